@@ -1,0 +1,9 @@
+using System;
+
+namespace ICSharpCode.SharpZipLib.Core
+{
+    /// <summary>
+	/// Delegate invoked when a directory is processed.
+	/// </summary>
+	public delegate void ProgressHandler(object sender, ProgressEventArgs e);
+}

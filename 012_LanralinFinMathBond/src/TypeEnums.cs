@@ -1,0 +1,22 @@
+namespace Lanralin.FinMath.Bond
+{
+    /// <summary>
+    /// Member order fixes the underlying values; None is zero.
+    /// </summary>
+    public enum CapitalGainsTaxKind
+    {
+        None,
+        Calc,
+        Ignore
+    }
+
+    public enum TaxMode
+    {
+        None,
+        Gross,
+        Net,
+        RelativeGross,
+        NetTaxRefine,
+    }
+
+}

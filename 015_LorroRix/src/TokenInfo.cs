@@ -1,0 +1,10 @@
+using System.Collections.Concurrent;
+
+
+namespace LorroRix {
+   internal class TokenInfo {
+      internal Token Token;
+      internal Token Prevtoken;
+   }
+
+}

@@ -1,0 +1,21 @@
+namespace Lanralin.Core
+{
+    /// <summary>
+    /// Kinds of output a bond calculation can produce. None is the zero default.
+    /// </summary>
+    public enum BondOut
+    {
+        None,
+        Flow,
+        Yield,
+        NominalYield,
+        Duration,
+        Convexity,
+        AdjustedValue,
+        Pari,
+        MakamPahak,
+        MakamEffictive,
+        MakamCommYield,
+        XDate,
+    };
+}

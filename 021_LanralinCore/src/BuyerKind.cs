@@ -1,0 +1,13 @@
+namespace Lanralin.Core
+{
+    /// <summary>
+    /// Trade direction or stance. None is the zero default.
+    /// </summary>
+    public enum BuyerKind
+    {
+        None,
+        Buy,
+        Sell,
+        Hold
+    }
+}

@@ -1,0 +1,16 @@
+using Misc;
+
+using Lanralin.Core;
+using Lanralin.Core.Test;
+
+namespace Lanralin.Core
+{
+    /// <summary>
+    /// This enum has no DataContract attribute, unlike its neighbours.
+    /// </summary>
+    public enum UserFileType
+    {
+        Xls,
+        Xml
+    }
+}

@@ -1,0 +1,13 @@
+using System.Data ;
+using Lanralin.Debug   ;
+
+namespace Lanralin.Core
+{
+    /// <summary>
+    /// Receives a query result table together with an error text for the same request.
+    /// </summary>
+    public interface ILanralinDayQueryClient
+    {
+        void DataReceived(DataTable dt, string err);
+    }
+}
