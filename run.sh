@@ -1,0 +1,18 @@
+#!/usr/bin/env bash
+# Starts one program of the system under Mono (inside Xvfb when there is no display):
+#   ./run.sh AceCheck [-silent ...] | TalsaDex ... | mdde2acewin ... | core ... | Ace ...
+# Build first with ./test.sh (or dotnet build Ace.sln).
+set -uo pipefail
+cd "$(dirname "$0")"
+prog=${1:?usage: ./run.sh AceCheck|TalsaDex|mdde2acewin|core|Ace [arguments]}; shift
+case "$prog" in
+  AceCheck) exe=bin/AceCheck/AceCheck.exe ;;
+  TalsaDex) exe=bin/TalsaDex/TalsaDex.exe ;;
+  mdde2acewin|Mdde2AceWin) exe=bin/mdde2acewin/mdde2acewin.exe ;;
+  core|LanralinCore) exe=bin/core/core.exe ;;
+  Ace) exe=bin/Ace/Ace.exe ;;
+  *) echo "unknown program: $prog" >&2; exit 2 ;;
+esac
+[ -f "$exe" ] || { echo "$prog is not built yet (no $exe)" >&2; exit 2; }
+export MONO_IOMAP=all
+if [ -n "${DISPLAY:-}" ]; then exec mono "$exe" "$@"; else exec xvfb-run -a mono "$exe" "$@"; fi
