@@ -8,11 +8,11 @@ namespace AceCheck
     {
       m_component = String.Format("גרסת {0}", ".Net");
       m_required = new Version("4.0");
-      if(!String.IsNullOrEmpty(Properties.Settings.Default.DotNet))
+      m_Ignore = String.Compare(Properties.Settings.Default.DotNet,"none",true) == 0;
+      if(!String.IsNullOrEmpty(Properties.Settings.Default.DotNet) && !m_Ignore)
       {
         m_required = new Version(Properties.Settings.Default.DotNet);
       }
-      m_Ignore = String.Compare(Properties.Settings.Default.DotNet,"none",true) == 0;
     }
 
     public override CheckResult RunCheck()
