@@ -58,7 +58,7 @@ namespace TalsaDex
             return string.Format("{0}.{1:00}", ver.Major, ver.Minor);
         }
 
-        static bool TryInitSecurity()
+        internal static bool TryInitSecurity()
         {
             string err;
             string allowedCertsFile = "acecert.ace";
@@ -520,7 +520,7 @@ namespace TalsaDex
         /// whose button is disabled, so it cannot be skipped. With 12 tries the wait is capped at
         /// roughly two minutes. Returns true if another instance is still running at the end.
         /// </summary>
-        bool CheckAnotherUpgRunning()
+        internal bool CheckAnotherUpgRunning()
         {
             if (string.IsNullOrEmpty(m_Upgrade.TargetProgramName))
             {

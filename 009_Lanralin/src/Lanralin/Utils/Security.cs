@@ -362,8 +362,8 @@ namespace Lanralin.Utils
 				// Determine the root CA certificate
 				var rootCert = chain.ChainElements[chain.ChainElements.Count - 1].Certificate;
 
-				// Check if root CA is self-signed (exclude it from output)
-				bool rootIsSelfSigned = rootCert.Subject == rootCert.Issuer;
+				// Check if root CA is self-signed (exclude it from output, unless it is the signing certificate itself)
+				bool rootIsSelfSigned = rootCert.Subject == rootCert.Issuer && chain.ChainElements.Count > 1;
 
 				var pemBuilder = new StringBuilder();
 				for (int i = 0; i < chain.ChainElements.Count - (rootIsSelfSigned ? 1 : 0); i++) // Exclude self-signed root
@@ -388,7 +388,7 @@ namespace Lanralin.Utils
 			}
 			else
 			{
-				var chaintoexport = "-----BEGIN CERTIFICATE-----\r\n" + FormatBase64WithLineBreaks(Convert.ToBase64String(cert.Export(X509ContentType.Cert)), 64) + "\r\n-----END CERTIFICATE-----\r\n";
+				var chaintoexport = "-----BEGIN CERTIFICATE-----" + Environment.NewLine + FormatBase64WithLineBreaks(Convert.ToBase64String(cert.Export(X509ContentType.Cert)), 64) + Environment.NewLine + "-----END CERTIFICATE-----" + Environment.NewLine;
 				var ret = BitConverter.ToString(SHA256.Create().ComputeHash(Encoding.UTF8.GetBytes(chaintoexport))).Replace("-", "");
 				return ret;
 			}
