@@ -353,7 +353,7 @@ namespace Lanralin.Core
                     // "price-" is written back as "price DESC".
                     if (f.RxIsMatch(@"\-\s*$"))
                     {
-                        f = RxMatch.Pre;
+                        f = rx.Pre;
                         desc = " DESC";
                     }
                     by = by + f + desc;
@@ -1870,7 +1870,7 @@ namespace Lanralin.Core
                 return;
 
             m_Query = null;
-            level = int.Parse(RxMatch.D1);
+            level = int.Parse(rx.D1);
             var indexList = new List<int>();
             int indexMain = -1;
             int i = 1;
@@ -3116,8 +3116,8 @@ namespace Lanralin.Core
             // parse. Any other element returns null with level 0.
             if (!e.Symbol.RxIsMatch(@"^(\d+)([-+]?)\^(.*?)\^"))
                 return null;
-            level = int.Parse(RxMatch.D1);
-            return RxMatch.D3;
+            level = int.Parse(rx.D1);
+            return rx.D3;
         }
 
         private bool IsUserHead(ClusterElement e)
