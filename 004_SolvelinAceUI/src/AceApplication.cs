@@ -105,13 +105,13 @@ namespace Solvelin.Ace.UI
 			m_StartTime = DateTime.Now;
 			m_Options = Options;
 
-			if (Misc.Misc.CheckFirstRun(true)) {
+			if (FensaVio.Misc.CheckFirstRun(true)) {
 				Lanralin.Logger.WriteInfo("First Run after install");
 				CopyLegacyFiles();
 			}
 
-			Misc.Misc.WriteVersionFile();
-			bool security_init = Misc.Misc.InitSecurity("ace");
+			FensaVio.Misc.WriteVersionFile();
+			bool security_init = FensaVio.Misc.InitSecurity("ace");
 			if (!security_init) {
 				AceLogger.WriteError("Failed to init Misc.Security - verifying files may not work");
 			}
@@ -169,7 +169,7 @@ namespace Solvelin.Ace.UI
 			// init userid and pass
 
 			string userid = m_Options.UserId;
-			string password = Misc.Misc.XorStringWithPassword(m_Options.Password);
+			string password = FensaVio.Misc.XorStringWithPassword(m_Options.Password);
 			string iisurl = m_Options.IISUrl;
 			DealerConnection dc = m_Options.DealerConnection;
 			iisurl = CoreUrlHelper.GetDealerRealUrl(m_Options.DealerConnection, iisurl, null, out dc);
@@ -420,7 +420,7 @@ namespace Solvelin.Ace.UI
 			AceRegistry.SaveToRegistry("CoreClient", "CoreUrl", uri);
 			AceRegistry.SaveToRegistry("CoreClient", "User", userid);
 			AceRegistry.SaveToRegistry("CoreClient", "UseHttp", false);
-			AceRegistry.SaveToRegistry("CoreClient", "Password", Misc.Misc.XorStringWithPassword(password));
+			AceRegistry.SaveToRegistry("CoreClient", "Password", FensaVio.Misc.XorStringWithPassword(password));
 			AceRegistry.SaveToRegistry("CoreClient", "ProxyUrl", proxyurl);
 			}
 		#region AceFile update
@@ -462,7 +462,7 @@ namespace Solvelin.Ace.UI
 					return;
 					}
 
-				Misc.Misc.ExtractZip(daily_file, "none", Lanralin.AceFile.Instance.RunDir, null
+				FensaVio.Misc.ExtractZip(daily_file, "none", Lanralin.AceFile.Instance.RunDir, null
 					, new string[] { @"\.ace$" }, true);
 
 				OnNewAceDaily();
@@ -602,7 +602,7 @@ namespace Solvelin.Ace.UI
 				}
 
 			try {
-				Misc.Misc.RunProcess(folder);
+				FensaVio.Misc.RunProcess(folder);
 				}
 			catch {
 				}
@@ -973,7 +973,7 @@ namespace Solvelin.Ace.UI
 			psi.WindowStyle = ProcessWindowStyle.Minimized;
 			psi.Arguments = "-runcheck";
 
-			Process proc = Misc.Misc.RunProcess(psi);
+			Process proc = FensaVio.Misc.RunProcess(psi);
 			if (proc == null) {
 				AceLogger.WriteError("Failed to Run core {0} (unsigned?)", corepath);
 				return false;
@@ -1238,7 +1238,7 @@ namespace Solvelin.Ace.UI
 		void InitBrowser() {
 			// init browser
 			aiefarm.BROWSER_TYPE browserType = aiefarm.BROWSER_TYPE.CHROME;
-			bool isV9 = Misc.Misc.IsExplorer9_Or_Later;
+			bool isV9 = FensaVio.Misc.IsExplorer9_Or_Later;
 			if ((m_Options.BrowserOptions == BrowserOptions.PreferInternet) && isV9)
 				browserType = aiefarm.BROWSER_TYPE.INTERNET;
 			aiefarm.Initialize("", browserType
@@ -1853,7 +1853,7 @@ namespace Solvelin.Ace.UI
 				return;
 			string splashProgPath = Path.Combine(AceFile.Instance.RunDir, "SplashScreen.exe");
 			if (File.Exists(splashProgPath)) {
-				Misc.Misc.RunProcess(splashProgPath);
+				FensaVio.Misc.RunProcess(splashProgPath);
 				}
 			}
 		//---------------------------------------------------------------------
@@ -2483,7 +2483,7 @@ namespace Solvelin.Ace.UI
 				}
 			string parms = "/install=\"AceExcelAddIn.dll\" /privileges=user"; ;
 			try {
-				int retc = Misc.Misc.RunSilentProg(registrator, parms, false, true);
+				int retc = FensaVio.Misc.RunSilentProg(registrator, parms, false, true);
 				Logger.WriteInfo("AddinRegistry: {0} ret={1}", registrator, retc);
 				}
 			catch (Exception x) {
@@ -2512,7 +2512,7 @@ namespace Solvelin.Ace.UI
 					Process.Start(file);
 					return;
 					}
-				Misc.Misc.RunProcess(fullpath);
+				FensaVio.Misc.RunProcess(fullpath);
 				}
 			catch (Exception x) {
 				AceLogger.WriteException(x, string.Format("could not start file {0} from command line", file));
@@ -2525,7 +2525,7 @@ namespace Solvelin.Ace.UI
 			try {
 				if (url != (rx)@"^\w+://")
 					url = "http://" + url;
-				Misc.Misc.RunProcess(url);
+				FensaVio.Misc.RunProcess(url);
 				}
 			catch (Exception x) {
 				AceLogger.WriteException(x, string.Format("could not start url {0} from command line", url));
@@ -3232,7 +3232,7 @@ namespace Solvelin.Ace.UI
 				}
 			string progParams = string.Format(@"-dir ""{0}""", dlg.SelectedPath);
 			Logger.WriteInfo("Start program {0}", progParams);
-			Misc.Misc.RunProcess(progName, progParams);
+			FensaVio.Misc.RunProcess(progName, progParams);
 			}
 		//---------------------------------------------------------------------
 		public AceCommandManager AceCommandManager {
@@ -3252,7 +3252,7 @@ namespace Solvelin.Ace.UI
 			}
 		//----------------------------------------------------------------------
 		public void ProvideHelp() {
-			Misc.Misc.RunProcess(m_Options.HelpUrl);
+			FensaVio.Misc.RunProcess(m_Options.HelpUrl);
 			}
 		//-----------------------------------------------------------------------
 		[GlobalizedDisplayName("כתבות")]

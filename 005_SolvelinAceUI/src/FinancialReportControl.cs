@@ -563,7 +563,7 @@ namespace Solvelin.Ace.UI
                 return;
             }
 
-            Misc.Misc.RunProcess(fileName, false);
+            FensaVio.Misc.RunProcess(fileName, false);
         }
 
         private string DataToCSV()

@@ -445,7 +445,7 @@ namespace Lanralin.Core
 
         public static LanralinHistConnectionType GetConfConnectionType()
         {
-            string conntype = Misc.Misc.GetAppConfigString(LanralinDbUpdater.UserHistRatesConfigSectionName,
+            string conntype = FensaVio.Misc.GetAppConfigString(LanralinDbUpdater.UserHistRatesConfigSectionName,
               "LanralinDbConnectionType", "");
             LanralinHistConnectionType connType = LanralinHistConnectionType.Local;
             if (string.IsNullOrEmpty(conntype) ||
@@ -458,7 +458,7 @@ namespace Lanralin.Core
 
         public static int GetConfigMaxDaysBack()
         {
-            return Misc.Misc.GetAppConfigInt(LanralinDbUpdater.UserHistRatesConfigSectionName,
+            return FensaVio.Misc.GetAppConfigInt(LanralinDbUpdater.UserHistRatesConfigSectionName,
               "LanralinDbMaxDaysBack", 7);
         }
 
@@ -807,7 +807,7 @@ namespace Lanralin.Core
                 return;
             }
             string fname = Path.Combine(LocalDBFolder, "connections");
-            Misc.Misc.WriteTextFile(fname, Name + " = " + conn);
+            FensaVio.Misc.WriteTextFile(fname, Name + " = " + conn);
         }
 
         public int GetMaxPackage()

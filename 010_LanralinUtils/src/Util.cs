@@ -11,6 +11,11 @@ namespace Lanralin.Utils
             MessageBox.Show(string.Format(f, s));
         }
 
+        public static string Format(string f, params object[] s)
+        {
+            return string.Format(f, s);
+        }
+
         public static void Beep()
         {
             SystemSounds.Beep.Play();

@@ -526,7 +526,7 @@ namespace Lanralin.Core
         protected double GetFieldDouble(string userId, Item item, Field field, Context context = null)
         {
             object o = GetFieldValue(userId, item, field, context);
-            return Misc.Misc.ConvertToDouble(o);
+            return FensaVio.Misc.ConvertToDouble(o);
         }
 
         protected string GetFieldString(string userId, Item item, Field field)
@@ -626,7 +626,7 @@ namespace Lanralin.Core
             FieldDefaults = new Dictionary<string, FieldInfo>();
 
             string filename = "CalcFieldsDefaults.ace";
-            XmlDocument doc = Misc.Misc.ReadFromFile(filename, false);
+            XmlDocument doc = FensaVio.Misc.ReadFromFile(filename, false);
             if (doc == null)
             {
                 AceLogger.WriteError("BaseCalcProvider.ReadFieldsDefaults: failed to load defaults from {0}", filename);

@@ -130,7 +130,7 @@ SELECT [Code]
                 // text.
                 if (!is_plain || content != ((rx)(rx_i)"Asset_code!"))
                 {
-                    content = Misc.Misc.ReadTextFile(fileName);
+                    content = FensaVio.Misc.ReadTextFile(fileName);
                     is_plain = (content != null) && (content == ((rx)(rx_i)"Asset_code!"));
                 }
 

@@ -36,7 +36,7 @@ namespace Lanralin.Core {
 
         public static void ExtractZip(string zipFile, string targetDir, IEnumerable<string> whiteList) {
             // The result is only logged, so a failed extraction does not stop the caller.
-            var isOk = Misc.Misc.ExtractZip(zipFile, "none", targetDir, null, whiteList, true);
+            var isOk = FensaVio.Misc.ExtractZip(zipFile, "none", targetDir, null, whiteList, true);
             Logger.WriteInfo("Extract {0} to {1}. ok={2}", zipFile, targetDir, isOk);
         }        
     }

@@ -41,7 +41,7 @@ namespace Lanralin.Core
             get
             {
                 // default is 12 hours
-                double vt = Misc.Misc.GetAppConfigInt("applicationSettings/Lanralin.Core.Properties.Settings", "ProviderDmpValidTime", 12);
+                double vt = FensaVio.Misc.GetAppConfigInt("applicationSettings/Lanralin.Core.Properties.Settings", "ProviderDmpValidTime", 12);
                 // The configured value is read as an int, so only whole hours are possible. 0 or a
                 // negative value becomes the 30-minute floor.
                 if (vt < 0.5) // minimum is 30 minutes
@@ -984,7 +984,7 @@ namespace Lanralin.Core
             {
                 return GetHubObject(t, val);
             }
-            return (Misc.Misc.ConvertToType(t, null, val));
+            return (FensaVio.Misc.ConvertToType(t, null, val));
         }
 
         /// <summary>

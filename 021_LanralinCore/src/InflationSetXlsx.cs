@@ -350,7 +350,7 @@ namespace Lanralin.Core
             try {
                 if (string.IsNullOrEmpty(fname) || !File.Exists(fname))
                     return false;
-                string s = Misc.Misc.ReadTextFile(fname); // utf-8 is default
+                string s = FensaVio.Misc.ReadTextFile(fname); // utf-8 is default
                 if (string.IsNullOrEmpty(s))
                     return false;
                 ret = new InflationSetXlsxMap();

@@ -12,7 +12,7 @@ namespace Lanralin.Core
 		internal static void DoBursaParams()
 		{
 			Logger.WriteInfo("M2kSupport: Creating BursaPrams...");
-			string dailyDataDir = Path.Combine(Misc.Misc.GetApplicationDirectory(), "DailyData");
+			string dailyDataDir = Path.Combine(FensaVio.Misc.GetApplicationDirectory(), "DailyData");
 			if (!Directory.Exists(dailyDataDir))
 			{
 				AceLogger.WriteError("M2kSupport: work directory {0} not found", dailyDataDir);
@@ -26,7 +26,7 @@ namespace Lanralin.Core
 			const string templateFilename = "BursaParams.template.ace";
 			string outFilename = Path.Combine(m2kDir, "BursaParams.ace");
 
-			XmlDocument xmlTemplate = Misc.Misc.ReadFromFile(templateFilename, false);
+			XmlDocument xmlTemplate = FensaVio.Misc.ReadFromFile(templateFilename, false);
 			if ((xmlTemplate == null) || String.IsNullOrEmpty(xmlTemplate.OuterXml))
 			{
 				AceLogger.WriteError("M2kSupport: cannot create BursaParams. Template {0} not found", templateFilename);

@@ -809,7 +809,7 @@ namespace Lanralin.CoreClient
             GetServiceInfo(url + "/Lanralin/Core/LanralinSession", out binding, out edaddr);
             var sessclient = new LanralinSessionClient(binding, edaddr);
             errMsg = "";
-            var token = (new CoreToken("internal", userid, url,software ,version, Misc.Misc.GetUserMachineInfo(), DateTime.Now.Add(m_RemoteTokenDuration))).ToString(false);
+            var token = (new CoreToken("internal", userid, url,software ,version, FensaVio.Misc.GetUserMachineInfo(), DateTime.Now.Add(m_RemoteTokenDuration))).ToString(false);
             var ret = sessclient.Login(userid, token);
             var done=(ret == null || ret.StartsWith("!error!"));
             if (done)
@@ -845,7 +845,7 @@ namespace Lanralin.CoreClient
             }
             else if (!string.IsNullOrEmpty(m_UserId))
             {
-                LoginToken = (new CoreToken("internal", m_UserId, m_CoreUrl,m_Software, m_Version, Misc.Misc.GetUserMachineInfo(), DateTime.Now.Add(m_RemoteTokenDuration))).ToString(false);
+                LoginToken = (new CoreToken("internal", m_UserId, m_CoreUrl,m_Software, m_Version, FensaVio.Misc.GetUserMachineInfo(), DateTime.Now.Add(m_RemoteTokenDuration))).ToString(false);
             }
             else
             {
@@ -1071,7 +1071,7 @@ namespace Lanralin.CoreClient
         private bool GetTokenFromDealer(string url,out string err)
         {
             err = null;
-            LoginToken=GetTokenFromDealer(url, m_OriginalCoreUrl, m_UserId, m_Password, m_Software, m_Version, Misc.Misc.GetUserMachineInfo(),out m_TokenServices);
+            LoginToken=GetTokenFromDealer(url, m_OriginalCoreUrl, m_UserId, m_Password, m_Software, m_Version, FensaVio.Misc.GetUserMachineInfo(),out m_TokenServices);
             if (m_LoginToken == null || CoreResult.IsCoreError(m_LoginToken))
             {
                 err = m_LoginToken ?? "!error!empty token";
@@ -1170,14 +1170,14 @@ namespace Lanralin.CoreClient
         public string GetRssUrl()
         {
             string ret = m_RssUrl;
-            if (Misc.Misc.IsEmptyServiceUrl(ret))
+            if (FensaVio.Misc.IsEmptyServiceUrl(ret))
             {
                 ret = GetCoreProperty("RssServiceUrl");
             }
 
-            if (Misc.Misc.IsEmptyServiceUrl(ret))
+            if (FensaVio.Misc.IsEmptyServiceUrl(ret))
             {
-                ret = Misc.Misc.DefaultCoreHubRssUrl;
+                ret = FensaVio.Misc.DefaultCoreHubRssUrl;
             }
             return ret;
         }
@@ -1252,7 +1252,7 @@ namespace Lanralin.CoreClient
                     }
                     if (renewNeeded)
                     {
-                        LoginToken = new CoreToken("internal", m_UserId, m_CoreUrl, m_Software, m_Version, Misc.Misc.GetUserMachineInfo(), DateTime.Now.Add(m_RemoteTokenDuration)).ToString(false);
+                        LoginToken = new CoreToken("internal", m_UserId, m_CoreUrl, m_Software, m_Version, FensaVio.Misc.GetUserMachineInfo(), DateTime.Now.Add(m_RemoteTokenDuration)).ToString(false);
                         m_SessionId = null;
                     }
                 }
@@ -1415,7 +1415,7 @@ namespace Lanralin.CoreClient
                 m_TokenTimer = new System.Threading.Timer(TokenTimer, null, 60000, -1);
                 if (updToConnect != null)
                 {
-                    if (Misc.Misc.IsEmptyServiceUrl(updToConnect))
+                    if (FensaVio.Misc.IsEmptyServiceUrl(updToConnect))
                     {
                         updToConnect = iisUrl;
                         services["downloads"] = updToConnect;
@@ -5309,7 +5309,7 @@ namespace Lanralin.CoreClient
                 var mhd = MultiGetHistData(mreq);
                 if (mhd == null || !string.IsNullOrEmpty(mhd.Error))
                 {
-                    FensaVio.Logger.WriteVerbose("DoLanralinHistData: response Error");
+                    Lanralin.Logger.WriteVerbose("DoLanralinHistData: response Error");
                     HistUpdatesEvent.WaitOne(dataLoopInterval);
                     continue;
                 }
@@ -5340,7 +5340,7 @@ namespace Lanralin.CoreClient
                         user.UpdatesNACount++;
                         if (user.UpdatesNACount > dataNAThreshold)
                         {
-                            FensaVio.Logger.WriteInfo("Hist Data Timeout: {0}({2}) {1}", user.User.Item.Symbol,
+                            Lanralin.Logger.WriteInfo("Hist Data Timeout: {0}({2}) {1}", user.User.Item.Symbol,
                                 user.UpdatesNACount,user.User.DataKind);
                             user.User.OnDataTimeOut();
                             user.UpdatesNACount = 0;
@@ -5489,7 +5489,7 @@ namespace Lanralin.CoreClient
                 lastEmptyLoop = DateTime.Now;
                 if (mtr == null || mtr.Responses == null || !string.IsNullOrEmpty(mtr.Error))
                 {
-                    FensaVio.Logger.WriteVerbose("DoTradesData: response Error");
+                    Lanralin.Logger.WriteVerbose("DoTradesData: response Error");
                     TradeUpdatesEvent.WaitOne(dataLoopInterval);
                     continue;
                 }

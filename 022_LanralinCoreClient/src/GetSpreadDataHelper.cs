@@ -127,7 +127,7 @@ namespace Lanralin.CoreClient
 							if (reqResults[r_i] == notInCache)
 								continue;
 							object parsedValue = null;
-							if (!Misc.Misc.TryParseBlind(reqResults[r_i], out parsedValue))
+							if (!FensaVio.Misc.TryParseBlind(reqResults[r_i], out parsedValue))
 								parsedValue = reqResults[r_i];
 							resArr[r_i] = parsedValue;
 							SpreadFuncInfo funcinfo = reqFuncArr[r_i];

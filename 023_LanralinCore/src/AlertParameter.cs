@@ -358,7 +358,7 @@ namespace Lanralin.Core
                     else
                     {
                         double d;
-                        if (Misc.Misc.TryParseBlind(sval, out d)) return d;
+                        if (FensaVio.Misc.TryParseBlind(sval, out d)) return d;
                         return sval;
                     }
                 case AlertParamKind.Bool:

@@ -246,7 +246,7 @@ namespace Lanralin.Core
 			if (m_DataType == tv)
 				return true;
 			object newVal;
-			return Misc.Misc.TryCangeType(val, m_DataType, out newVal);
+			return FensaVio.Misc.TryCangeType(val, m_DataType, out newVal);
 		}
 
 		/// <summary>

@@ -317,7 +317,7 @@ namespace Lanralin.Core
 		public bool TryConvert(object data, out object convertedData)
 		{
 			convertedData = null;
-			if (!Misc.Misc.TryCangeType(data, DataType, out convertedData))
+			if (!FensaVio.Misc.TryCangeType(data, DataType, out convertedData))
 				return false;
 			return true;
 		}

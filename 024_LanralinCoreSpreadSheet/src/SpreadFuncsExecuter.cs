@@ -1122,7 +1122,7 @@ namespace Lanralin.Core.SpreadSheet
                 return double.NaN;
             }
 
-            return Misc.Misc.ConvertToDouble(v);
+            return FensaVio.Misc.ConvertToDouble(v);
         }
 
         private string TranslateParamSymbol( string paramSymbol )
@@ -2276,7 +2276,7 @@ namespace Lanralin.Core.SpreadSheet
                 }
                 if ( o != null )
                 {
-                    price = Misc.Misc.ConvertToDouble( o );
+                    price = FensaVio.Misc.ConvertToDouble( o );
                 }
             }
 
@@ -3219,7 +3219,7 @@ namespace Lanralin.Core.SpreadSheet
                 return double.NaN;
             }
 
-            return Misc.Misc.ConvertToDouble(v);
+            return FensaVio.Misc.ConvertToDouble(v);
         }
 
         public object AceHist(object[] args)
@@ -4015,8 +4015,8 @@ namespace Lanralin.Core.SpreadSheet
                 return null;
             }
 
-            double target = Misc.Misc.ConvertToDouble(targetVal);
-            double basev = Misc.Misc.ConvertToDouble(baseVal);
+            double target = FensaVio.Misc.ConvertToDouble(targetVal);
+            double basev = FensaVio.Misc.ConvertToDouble(baseVal);
             if (double.IsNaN(target) || double.IsNaN(basev))
             {
                 return null;

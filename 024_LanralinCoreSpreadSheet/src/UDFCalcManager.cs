@@ -25,7 +25,7 @@ namespace Lanralin.Core.SpreadSheet
         {
             m_Provider = p;
             // Debug statistics are enabled only when the config value is exactly "True".
-            var l_IsDebug = Misc.Misc.GetAppConfigString(m_ConfigSection, "FieldsStats", "");
+            var l_IsDebug = FensaVio.Misc.GetAppConfigString(m_ConfigSection, "FieldsStats", "");
             IsDebug = l_IsDebug == "True";
         }
 

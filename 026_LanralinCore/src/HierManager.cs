@@ -82,8 +82,8 @@ namespace Lanralin.Core
       this.m_Core = core;
       core.RegisterNotificationListener((ICoreNotify) this);
       this.m_Timer = new Timer(new TimerCallback(this.HandleTimer), (object) null, -1, -1);
-      this.m_OutChainsFilename = Path.Combine(Misc.Misc.GetApplicationDirectory(), "CoreChains.ace");
-      this.m_AliasFilename = Path.Combine(Misc.Misc.GetApplicationDirectory(), "CoreChainsAlias.ace");
+      this.m_OutChainsFilename = Path.Combine(FensaVio.Misc.GetApplicationDirectory(), "CoreChains.ace");
+      this.m_AliasFilename = Path.Combine(FensaVio.Misc.GetApplicationDirectory(), "CoreChainsAlias.ace");
       // A missing or invalid saved tree is rebuilt synchronously once. If the second load still
       // fails, m_ChainsDictionary is left null.
       this.m_ChainsDictionary = this.LoadChains(this.m_OutChainsFilename, this.m_AliasFilename);
@@ -253,7 +253,7 @@ namespace Lanralin.Core
       Dictionary<string, ChainNode> dict = new Dictionary<string, ChainNode>();
       try
       {
-        XmlDocument document = Misc.Misc.ReadFromFile(fname, false);
+        XmlDocument document = FensaVio.Misc.ReadFromFile(fname, false);
         if (document == null)
         {
           AceLogger.WriteError("HierManager: Cannot LoadChains from {0}", (object) fname);
@@ -299,7 +299,7 @@ namespace Lanralin.Core
       Logger.WriteInfo("HierManager: loading chains aliases from {0}", (object) fname);
       try
       {
-        XmlDocument document = Misc.Misc.ReadFromFile(fname, false);
+        XmlDocument document = FensaVio.Misc.ReadFromFile(fname, false);
         if (document == null)
         {
           AceLogger.WriteError("HierManager: Cannot Load aliases from {0}", (object) fname);
@@ -474,7 +474,7 @@ namespace Lanralin.Core
       {
         Logger.WriteInfo("HierManager: Building new hierarchy...");
         this.SetItemsDictionary();
-        XmlDocument document = Misc.Misc.ReadFromFile(HierManager.m_MainHierFilename, false);
+        XmlDocument document = FensaVio.Misc.ReadFromFile(HierManager.m_MainHierFilename, false);
         if (document == null)
           throw new AceException("Cannot read from {0} hierarchy file", (object) HierManager.m_MainHierFilename);
         if (!(document.SelectSingleNode("MainHier") is XmlElement elSrc))
@@ -861,7 +861,7 @@ namespace Lanralin.Core
       try
       {
         Logger.WriteInfo("HierManager: including hierarchy from {0}", (object) inclFile);
-        XmlDocument document = Misc.Misc.ReadFromFile(inclFile, false);
+        XmlDocument document = FensaVio.Misc.ReadFromFile(inclFile, false);
         if (document == null)
         {
           AceLogger.WriteError("HierManager: failed to load xml {0}", (object) inclFile);

@@ -580,7 +580,7 @@ namespace Lanralin.Core
 
         bool IsEmptyServiceUrl(string url)
         {
-            return Misc.Misc.IsEmptyServiceUrl(url);
+            return FensaVio.Misc.IsEmptyServiceUrl(url);
         }
 
         /// <summary>
@@ -615,7 +615,7 @@ namespace Lanralin.Core
             // When no URL is set, the token entry may still ask for an override, in which case the
             // default core hub URL is used; otherwise an empty string is returned.
             url = GetTokenService(serviceId);
-            if (Misc.Misc.IsToOverrideServiceUrl(url))
+            if (FensaVio.Misc.IsToOverrideServiceUrl(url))
                 return FensaVio.Misc.DefaultCoreHubUrl;
 
             return "";
@@ -627,7 +627,7 @@ namespace Lanralin.Core
             String url = GetTokenService(serviceId);
             // An empty token entry or one marked for override falls back to the RSS URL in the
             // settings.
-            if (String.IsNullOrEmpty(url) || Misc.Misc.IsToOverrideServiceUrl(url))
+            if (String.IsNullOrEmpty(url) || FensaVio.Misc.IsToOverrideServiceUrl(url))
                 url = Settings.Default.RssUrl;
             return url;
         }

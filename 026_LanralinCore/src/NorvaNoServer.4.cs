@@ -486,7 +486,7 @@ namespace Lanralin.Core {
             try {
                 // Hands the restart to Rerun.exe and exits only if that process started; if it
                 // fails, the server keeps running.
-                if (Misc.Misc.RunProcess(proc, args, false) != null)
+                if (FensaVio.Misc.RunProcess(proc, args, false) != null)
                     Program.Exit();
                 else AceLogger.WriteError("failed to run {0} {1} to restart", proc, args);
             }
@@ -847,7 +847,7 @@ namespace Lanralin.Core {
         public bool CopySamplesFiles() {
             string src = Path.Combine(AceFile.Instance.AceAppData, "Samples\\UserAppData");
             if (Directory.Exists(src)) {
-                Misc.Misc.RecursiveCopy(src, AceFile.Instance.UserAppData);
+                FensaVio.Misc.RecursiveCopy(src, AceFile.Instance.UserAppData);
             }
 
             string coreRoot = this.GetCoreProperty("CoreRoot");
@@ -864,7 +864,7 @@ namespace Lanralin.Core {
             }
             src = Path.Combine(AceFile.Instance.AceAppData, "Samples\\Thub");
             if (Directory.Exists(src)) {
-                Misc.Misc.RecursiveCopy(src, thub);
+                FensaVio.Misc.RecursiveCopy(src, thub);
             }
 
             return true;

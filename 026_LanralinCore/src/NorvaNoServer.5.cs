@@ -345,7 +345,7 @@ namespace Lanralin.Core
                 {
                     try
                     {
-                        int taseType = Misc.Misc.SafeConvertToInt32(dt.Rows[i][codeColumn]);
+                        int taseType = FensaVio.Misc.SafeConvertToInt32(dt.Rows[i][codeColumn]);
                         // The stored code packs both values as type*100+subtype; a code of 3205
                         // gives type 32 and subtype 5. Subtypes of 100 or more cannot be
                         // represented.

@@ -180,7 +180,7 @@ namespace Lanralin.Core
 			AppDomain.CurrentDomain.UnhandledException += HandleUnhandledException;
 
 			// A failed security init is only logged and startup continues.
-			if (!Misc.Misc.InitSecurity("core"))
+			if (!FensaVio.Misc.InitSecurity("core"))
 			{
 				AceLogger.WriteError("Failed to init Misc.Security - verifying files may not work");
 			}
@@ -540,14 +540,14 @@ namespace Lanralin.Core
 
 			// Old XML trees are upgraded only on the first run of a new version. WriteVersionFile
 			// must follow this check, or the first-run marker would be set before it is tested.
-			if (Misc.Misc.CheckFirstRun(false))
+			if (FensaVio.Misc.CheckFirstRun(false))
 			{
 				Logger.WriteInfo("New Core version first run.");
 				m_ParamManager.UpdateOldXmlTrees();
 			}
 
 			// first run file marker
-			Misc.Misc.WriteVersionFile();
+			FensaVio.Misc.WriteVersionFile();
 
 			InitHttpOptions();
 

@@ -156,22 +156,22 @@ namespace Lanralin.Core
 
             if (pass[0] == 0x2380)
             {
-                pass = Misc.Misc.XorStringWithPassword(pass.Substring(1));
+                pass = FensaVio.Misc.XorStringWithPassword(pass.Substring(1));
             }
             else if (pass == (rx)@"^!~!")
             {
-                pass = Misc.Misc.XorStringWithPassword(rx.Post);
+                pass = FensaVio.Misc.XorStringWithPassword(rx.Post);
             }
             else if (pass == (rx)@"^!~~!")
             {
-                pass = Misc.Misc.XorStringWithPassword(Encoding.UTF8.GetString(Convert.FromBase64String(rx.Post)));
+                pass = FensaVio.Misc.XorStringWithPassword(Encoding.UTF8.GetString(Convert.FromBase64String(rx.Post)));
             }
             return pass;
         }
 
         public string GetEncryptedPassword(string pass)
         {
-            return "!~~!" + Convert.ToBase64String(Encoding.UTF8.GetBytes(Misc.Misc.XorStringWithPassword(pass)));
+            return "!~~!" + Convert.ToBase64String(Encoding.UTF8.GetBytes(FensaVio.Misc.XorStringWithPassword(pass)));
         }
 
         private void InitDealerConnection() 
@@ -217,7 +217,7 @@ namespace Lanralin.Core
                                 user,
                                 password,
                                 "core v" + NorvaNoServer.Instance.GetVersion().ToString(),
-                                Misc.Misc.GetUserMachineInfo(),
+                                FensaVio.Misc.GetUserMachineInfo(),
 								ref services,
                                 null);
             
@@ -611,9 +611,9 @@ namespace Lanralin.Core
                     InternalCoreTokenServices = tservices;
 
                     string chdns;
-                    if (tservices == null || !tservices.TryGetValue(Misc.Misc.CoreHubDnsName, out chdns))
-                        chdns = Misc.Misc.BaseCoreHubDNS;
-                    Misc.Misc.SetCoreHubDns(chdns);
+                    if (tservices == null || !tservices.TryGetValue(FensaVio.Misc.CoreHubDnsName, out chdns))
+                        chdns = FensaVio.Misc.BaseCoreHubDNS;
+                    FensaVio.Misc.SetCoreHubDns(chdns);
 
                     string strdate;
                     DateTime osupdtime;

@@ -294,8 +294,8 @@ namespace Lanralin.Core
                             }
                             else
                             {
-                                double val = Misc.Misc.ConvertToDouble(row[col.ColumnName]);
-                                double colVal = Misc.Misc.ConvertToDouble(row[colName]);
+                                double val = FensaVio.Misc.ConvertToDouble(row[col.ColumnName]);
+                                double colVal = FensaVio.Misc.ConvertToDouble(row[colName]);
                                 object rVal = "";
                                 // If either value isn't numeric, the result is an empty string,
                                 // not a number.
@@ -344,7 +344,7 @@ namespace Lanralin.Core
                     }
                     else
                     {
-                        double val = Misc.Misc.ConvertToDouble(row[col.ColumnName]);
+                        double val = FensaVio.Misc.ConvertToDouble(row[col.ColumnName]);
                         // A non-numeric current value gives DBNull rather than the empty string
                         // CalcQuarterdata uses.
                         if (double.IsNaN(val))
@@ -378,11 +378,11 @@ namespace Lanralin.Core
                                 // names as the input, and reads the values from the input row.
                                 int index = result.Columns.IndexOf(colNamePV);
                                 if (index >= 0)
-                                    val1 = Misc.Misc.ConvertToDouble(row[colNamePV]);
+                                    val1 = FensaVio.Misc.ConvertToDouble(row[colNamePV]);
 
                                 index = result.Columns.IndexOf(colNamePrev);
                                 if (index >= 0)
-                                    val0 = Misc.Misc.ConvertToDouble(row[colNamePrev]);
+                                    val0 = FensaVio.Misc.ConvertToDouble(row[colNamePrev]);
 
                                 // If either year-ago figure is missing, the trailing-year value is
                                 // DBNull.
@@ -802,7 +802,7 @@ namespace Lanralin.Core
             DataRow dr = table.Rows[rIndex];
             try
             {
-                var v = Misc.Misc.ConvertToDouble(dr[colName]);
+                var v = FensaVio.Misc.ConvertToDouble(dr[colName]);
                 return v;
             }
             catch

@@ -77,7 +77,7 @@ namespace Lanralin.Core.TBufProvider
                 return true;
             }
             var f = "userSettings/Lanralin.Core.Properties.Settings";
-            var s = Misc.Misc.GetAppConfigString(f, "DelayIntl", "");
+            var s = FensaVio.Misc.GetAppConfigString(f, "DelayIntl", "");
             int iDelayInterval;
             // A missing or non-numeric DelayIntl setting means a delay interval of 0.
             if (!Int32.TryParse(s, out iDelayInterval))

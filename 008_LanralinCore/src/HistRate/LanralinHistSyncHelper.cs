@@ -603,7 +603,7 @@ namespace Lanralin.Core.HistRate
             // active now.
             string connStr = "aochist = " + ConnectionString;
 
-            Misc.Misc.WriteTextFile(fname, connStr);
+            FensaVio.Misc.WriteTextFile(fname, connStr);
         }
     }
 }

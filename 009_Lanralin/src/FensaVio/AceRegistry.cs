@@ -1,4 +1,5 @@
 using System;
+using Lanralin;
 using Microsoft.Win32;
 
 namespace FensaVio

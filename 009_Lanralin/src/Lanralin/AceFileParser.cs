@@ -17,7 +17,7 @@ namespace Lanralin
             XmlElement root = null;
             if (def_file != null)
             {
-                XmlDocument doc = Misc.Misc.ReadFromFile(def_file, false);
+                XmlDocument doc = FensaVio.Misc.ReadFromFile(def_file, false);
                 if (doc == null)
                 {
                     AceLogger.WriteError("OuterFields: failed to read XML from {0}", def_file);

@@ -124,7 +124,7 @@ namespace Lanralin
                     // caller tries the next line definition.
                     if (!string.IsNullOrEmpty(field.Value) && (valStr != field.Value))
                         return null;
-                    object val = Misc.Misc.ConvertToType(field.DataType, field.Format, valStr);
+                    object val = FensaVio.Misc.ConvertToType(field.DataType, field.Format, valStr);
                     // Only double fields are scaled: "12.5" with mult 10 gives 125.0.
                     if (field.DataType == typeof(double))
                         val = (double)val * field.Mult;

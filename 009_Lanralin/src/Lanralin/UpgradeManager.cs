@@ -366,7 +366,7 @@ namespace Lanralin
         // source working.
         File.SetLastWriteTime(lastUpgFullPath, upgfi.LastWriteTime);
 
-        return Misc.Misc.ExtractZip(UpgradeFileNameFullPath, "none", UpgradeFolder, null, new string[] { @"(^|/)upgradefiles\.zip$", @"(^|/)info\.dat$", @"\.dif$" }, true);
+        return FensaVio.Misc.ExtractZip(UpgradeFileNameFullPath, "none", UpgradeFolder, null, new string[] { @"(^|/)upgradefiles\.zip$", @"(^|/)info\.dat$", @"\.dif$" }, true);
       }
       catch (Exception e)
       {

@@ -148,7 +148,7 @@ namespace Lanralin.Core.FastCalc
         {
             Dictionary<string, FieldInfo> newDict = new Dictionary<string, FieldInfo>();
 
-            XmlDocument doc = Misc.Misc.ReadFromFile(m_FileName, false);
+            XmlDocument doc = FensaVio.Misc.ReadFromFile(m_FileName, false);
 
             if (doc == null || doc.DocumentElement == null)
             {

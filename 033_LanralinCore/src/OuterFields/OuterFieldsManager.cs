@@ -35,11 +35,11 @@ namespace Lanralin.Core.OuterFields
         {
             m_Provider = provider;
 
-            m_TaseFolder = Misc.Misc.GetAppConfigString(OuterFieldsProvider.AppConfigSectionName, "FieldsDir", "OuterFields");
+            m_TaseFolder = FensaVio.Misc.GetAppConfigString(OuterFieldsProvider.AppConfigSectionName, "FieldsDir", "OuterFields");
             if (!Path.IsPathRooted(m_TaseFolder))
                 m_TaseFolder = Path.Combine(AceFile.Instance.RunDir, m_TaseFolder);
 
-            m_CSVFolder = Misc.Misc.GetAppConfigString(OuterFieldsProvider.AppConfigSectionName, "CsvDir", @"DailyData\Csv");
+            m_CSVFolder = FensaVio.Misc.GetAppConfigString(OuterFieldsProvider.AppConfigSectionName, "CsvDir", @"DailyData\Csv");
             if (!Path.IsPathRooted(m_CSVFolder))
                 m_CSVFolder = Path.Combine(AceFile.Instance.RunDir, m_CSVFolder);
 
@@ -205,7 +205,7 @@ namespace Lanralin.Core.OuterFields
                                     val = val.Trim();
                                     // Values are trimmed before conversion, so " 12 " converts
                                     // like "12".
-                                    object objVal = Misc.Misc.ConvertToType(fi.Field.DataType, null, val);
+                                    object objVal = FensaVio.Misc.ConvertToType(fi.Field.DataType, null, val);
                                     fi.AddValue(vals[keyField] as string, objVal);
                                 }
                             }
@@ -262,7 +262,7 @@ namespace Lanralin.Core.OuterFields
         private void LoadOuterFields(out HashSet<string> ignoredCSVFields)
         {
             ignoredCSVFields = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-            var xmlDoc = Misc.Misc.ReadFromFile(m_OuterFieldsFileName, false);
+            var xmlDoc = FensaVio.Misc.ReadFromFile(m_OuterFieldsFileName, false);
             if (xmlDoc == null)
             {
                 AceLogger.WriteError("OuterFieldsManager: failed to load fields from {0}", m_OuterFieldsFileName);

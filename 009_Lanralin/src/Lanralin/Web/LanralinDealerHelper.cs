@@ -36,7 +36,7 @@ namespace Lanralin.Web
 
 		public static string DefaultEmptyDealerUrl
 		{
-			get { return Misc.Misc.DefaultCoreHubUrl; }
+			get { return FensaVio.Misc.DefaultCoreHubUrl; }
 		}
 
 		public string LoginUrl
@@ -114,7 +114,7 @@ namespace Lanralin.Web
 			if (url == null)
 				throw new Exception("Dealer.GetToken - url is null");
 			m_RenewFailed = false;
-			if (Misc.Misc.IsEmptyServiceUrl(url))
+			if (FensaVio.Misc.IsEmptyServiceUrl(url))
 				url = DefaultEmptyDealerUrl;
 			Logger.WriteInfo("Dealer login/gettoken to {0} user={1} software={2} proxymode={3} proxyurl={4} ver={5}", url, user ?? "null", program ?? "null", Http.ProxyMode, Http.ProxyUrl, Version);
 			LoginUrl = url;
@@ -182,7 +182,7 @@ namespace Lanralin.Web
 		{
 			if (url == null)
 				throw new Exception("url is null");
-			if (Misc.Misc.IsEmptyServiceUrl(url))
+			if (FensaVio.Misc.IsEmptyServiceUrl(url))
 				url = DefaultEmptyDealerUrl;
 			if (string.IsNullOrEmpty(m_Version))
 				return "!error!token!no version";
@@ -242,7 +242,7 @@ namespace Lanralin.Web
 		{
 			if (url == null)
 				throw new Exception("url is null");
-			if (Misc.Misc.IsEmptyServiceUrl(url))
+			if (FensaVio.Misc.IsEmptyServiceUrl(url))
 				url = DefaultEmptyDealerUrl;
 			string postData = $"token={(HttpUtility.UrlEncode(token ?? ""))}";
 			try
@@ -265,7 +265,7 @@ namespace Lanralin.Web
 		{
 			if (url == null)
 				throw new Exception("url is null");
-			if (Misc.Misc.IsEmptyServiceUrl(url))
+			if (FensaVio.Misc.IsEmptyServiceUrl(url))
 				url = DefaultEmptyDealerUrl;
 			if (string.IsNullOrEmpty(m_Version))
 				return "!error!token!no version";

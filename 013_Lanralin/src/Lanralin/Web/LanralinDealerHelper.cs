@@ -65,7 +65,7 @@ namespace Lanralin.Web
         }
 
 
-        public static string DefaultEmptyDealerUrl { get { return Misc.Misc.DefaultCoreHubUrl; } }
+        public static string DefaultEmptyDealerUrl { get { return FensaVio.Misc.DefaultCoreHubUrl; } }
 
         public string LoginUrl { get; private set; }
 
@@ -185,7 +185,7 @@ namespace Lanralin.Web
             // softened again.
             m_RenewFailed = false;
             // An empty service url is replaced by the default hub url before anything is sent.
-            if (Misc.Misc.IsEmptyServiceUrl(url))
+            if (FensaVio.Misc.IsEmptyServiceUrl(url))
             {
                 url = DefaultEmptyDealerUrl;
             }
@@ -305,7 +305,7 @@ namespace Lanralin.Web
                 throw new Exception("url is null");
             }
 
-            if (Misc.Misc.IsEmptyServiceUrl(url))
+            if (FensaVio.Misc.IsEmptyServiceUrl(url))
             {
                 url = DefaultEmptyDealerUrl;
             }
@@ -411,7 +411,7 @@ namespace Lanralin.Web
                 throw new Exception("url is null");
             }
 
-            if (Misc.Misc.IsEmptyServiceUrl(url))
+            if (FensaVio.Misc.IsEmptyServiceUrl(url))
             {
                 url = DefaultEmptyDealerUrl;
             }
@@ -449,7 +449,7 @@ namespace Lanralin.Web
                 throw new Exception("url is null");
             }
 
-            if (Misc.Misc.IsEmptyServiceUrl(url))
+            if (FensaVio.Misc.IsEmptyServiceUrl(url))
             {
                 url = DefaultEmptyDealerUrl;
             }

@@ -345,7 +345,7 @@ namespace Lanralin.Core
             }
             // A StartMessageNumber of zero or more in config overrides the value set through
             // StartMessage; any negative result becomes 0.
-            int fileStart = Misc.Misc.GetAppConfigInt(@"applicationSettings/Lanralin.Core.Properties.K300Provider", "StartMessageNumber", -1);
+            int fileStart = FensaVio.Misc.GetAppConfigInt(@"applicationSettings/Lanralin.Core.Properties.K300Provider", "StartMessageNumber", -1);
             if (fileStart >= 0)
             {
                 m_StartMessage = fileStart;
@@ -386,7 +386,7 @@ namespace Lanralin.Core
                     if (msgErr == MessageErrorType)
                     {
                         AceLogger.WriteError("SpiderComm: Error on logon");
-                        string onError = Misc.Misc.GetAppConfigString(@"applicationSettings/Lanralin.Core.Properties.K300Provider", "OnError", "Exit");
+                        string onError = FensaVio.Misc.GetAppConfigString(@"applicationSettings/Lanralin.Core.Properties.K300Provider", "OnError", "Exit");
                         if (onError == "Restart")
                         {
                             m_StartMessage = 0;

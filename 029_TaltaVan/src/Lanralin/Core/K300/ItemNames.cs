@@ -28,7 +28,7 @@ namespace Lanralin.Core.K300
 
         internal ItemNames()
         {
-            string dir = Misc.Misc.GetAppConfigString("applicationSettings/Lanralin.Core.Properties.K300Provider", "NamesDir", "");
+            string dir = FensaVio.Misc.GetAppConfigString("applicationSettings/Lanralin.Core.Properties.K300Provider", "NamesDir", "");
             m_NamesFilename = Path.Combine(dir, m_NamesFilename);
             m_SeclistName = Path.Combine(dir, m_SeclistName);
             LoadNames();
@@ -81,7 +81,7 @@ namespace Lanralin.Core.K300
             m_NamesDict = new Dictionary<string, Tuple<string, string>>();
             LoadFromSeclist();
             m_AllFilesDates[m_NamesFilename] = GetLastWrite(m_NamesFilename);
-            XmlDocument xdoc = Misc.Misc.ReadFromFile(m_NamesFilename, false);
+            XmlDocument xdoc = FensaVio.Misc.ReadFromFile(m_NamesFilename, false);
             if (xdoc == null)
             {
                 AceLogger.WriteError("K300Provider: cannot read from {0}", m_NamesFilename);
