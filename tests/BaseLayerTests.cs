@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using Lanralin;
 using Solvelin.CSL;
 using Xunit;
@@ -121,6 +122,89 @@ namespace Tests
             Assert.Equal(1, BitConverter.ToInt16(b, 126 + 14));
             Assert.Equal((byte)BrValKind.BVK_LRATE, b[126 + 16]);
             Assert.Equal(22.0, BrUtil.svtod(BitConverter.ToInt32(b, 126 + 17)));
+        }
+    }
+
+    public class ArgsTests
+    {
+        const string Oplist = "-?; -do ; -out :s; -debug; -sheet :s ; -cell :s; -dir :s;";
+
+        static string Parse(params string[] argv)
+        {
+            Args.Opt.Clear();
+            Args.List.Clear();
+            return Args.TryProcessOptions(argv, Oplist);
+        }
+
+        [Fact]
+        public void OptionsComeBeforeTheFilesAndTakeTheirValuesFromTheNextWord()
+        {
+            Assert.Null(Parse("-do", "-out", "x-ToAce.xlsx", "-debug", "in.xls", "-cell"));
+            Assert.True(Args.bopt("-do"));
+            Assert.True(Args.bopt("-debug"));
+            Assert.False(Args.bopt("-dir"));
+            Assert.Equal("x-ToAce.xlsx", Args.Opt["-out"]);
+            Assert.Equal(new[] { "in.xls", "-cell" }, Args.List.Cast<string>());
+        }
+
+        [Fact]
+        public void AnUnknownOptionIsRefused()
+        {
+            Assert.Equal("bad option: -zip", Parse("-do", "-zip", "in.xls"));
+        }
+
+        [Fact]
+        public void AValueOptionAtTheEndLacksItsValue()
+        {
+            Assert.Equal("bad or missing parm for -out", Parse("-out"));
+            Assert.Throws<Exception>(() => Args.ProcessOptions(new[] { "-sheet" }, Oplist));
+        }
+    }
+
+    public class AceFileTests
+    {
+        [Fact]
+        public void UserFilesComeBeforeTheSharedUserFolderAndTheBuiltInOne()
+        {
+            string run = TempDir.Make(), user = TempDir.Make();
+            Directory.CreateDirectory(Path.Combine(run, "ApplicationData", "Layouts"));
+            Directory.CreateDirectory(Path.Combine(user, "Users", "bob", "Layouts"));
+            Directory.CreateDirectory(Path.Combine(user, "Layouts"));
+            foreach (string f in new[] { "a.ace", "b.ace", "c.ace" })
+                File.WriteAllText(Path.Combine(run, "ApplicationData", "Layouts", f), "sys");
+            File.WriteAllText(Path.Combine(user, "Layouts", "a.ace"), "shared");
+            File.WriteAllText(Path.Combine(user, "Layouts", "b.ace"), "shared");
+            File.WriteAllText(Path.Combine(user, "Users", "bob", "Layouts", "a.ace"), "bob");
+            try
+            {
+                AceFile.Instance.Init(user, run);
+                Assert.Equal(Path.Combine(user, "Users", "bob", "Layouts", "a.ace"), AceFile.Instance.GetFile("x!bob!y", "Layouts", "a.ace"));
+                Assert.Equal(Path.Combine(user, "Layouts", "b.ace"), AceFile.Instance.GetFile("bob", "Layouts", "b.ace"));
+                Assert.Equal(Path.Combine(run, "ApplicationData", "Layouts", "c.ace"), AceFile.Instance.GetFile("bob", "Layouts", "c.ace"));
+                Assert.Null(AceFile.Instance.GetUserNameFile("bob", "Layouts", "b.ace"));
+            }
+            finally
+            {
+                AceFile.Instance.Init(null);
+            }
+        }
+
+        [Fact]
+        public void WritesGoUnderTheUserFolderAndNeverIntoTheBuiltInOne()
+        {
+            string run = TempDir.Make(), user = TempDir.Make();
+            try
+            {
+                AceFile.Instance.Init(user, run);
+                Assert.Equal(Path.Combine(user, "Users", "bob", "x.ace"), AceFile.Instance.GetFilePathForWrite("bob", "x.ace"));
+                Assert.Throws<AceException>(() => AceFile.Instance.GetFilePathForWrite("bob", Path.Combine(run, "ApplicationData", "x.ace")));
+                AceFile.Instance.Init(null, run);
+                Assert.Null(AceFile.Instance.GetFilePathForWrite("bob", "x.ace"));
+            }
+            finally
+            {
+                AceFile.Instance.Init(null);
+            }
         }
     }
 }

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Configuration;
+using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.Linq;
@@ -13,6 +14,7 @@ using System.Text.RegularExpressions;
 using System.Xml;
 using ICSharpCode.SharpZipLib.Zip;
 using Lanralin;
+using Microsoft.Win32;
 
 namespace FensaVio
 {
@@ -135,6 +137,12 @@ namespace FensaVio
                 password = null;
             try
             {
+                string err;
+                if (signFile != null && !Lanralin.Utils.Security.VerifyZip(zipFile, signFile, out err, allowSelfSign, password))
+                {
+                    Logger.WriteError("ExtractZip: {0} failed verification: {1}", zipFile, err);
+                    return false;
+                }
                 Directory.CreateDirectory(targetDir);
                 using (var zip = new ZipFile(zipFile))
                 {
@@ -158,6 +166,88 @@ namespace FensaVio
             {
                 Logger.WriteException(ex, "ExtractZip: fail to extract " + zipFile);
                 return false;
+            }
+        }
+
+        // ---------------- programs
+
+        /// <summary>
+        /// Starts a program (after Security checked its signature), a document or a URL; null when
+        /// it was refused or failed. external: signed by a known third party rather than by us.
+        /// </summary>
+        public static Process RunProcess(string file, bool external = false)
+        {
+            string err;
+            return Started(Lanralin.Utils.Security.RunProcess(file, out err, external), file, err);
+        }
+
+        public static Process RunProcess(string file, string args, bool external = false)
+        {
+            string err;
+            return Started(Lanralin.Utils.Security.RunProcess(file, args, out err, external), file, err);
+        }
+
+        public static Process RunProcess(ProcessStartInfo psi, bool external = false)
+        {
+            string err;
+            return Started(Lanralin.Utils.Security.RunProcess(psi, out err, external), psi.FileName, err);
+        }
+
+        static Process Started(Process p, string file, string err)
+        {
+            if (p == null && err != null)
+                Logger.WriteError("RunProcess {0} refused: {1}", file, err);
+            return p;
+        }
+
+        /// <summary>
+        /// Runs a program, without a window unless showWindow; with wait, returns its exit code,
+        /// else 0 once it started. Throws when it cannot start.
+        /// </summary>
+        public static int RunSilentProg(string prog, string args, bool showWindow, bool wait)
+        {
+            var psi = new ProcessStartInfo(prog, args) { UseShellExecute = false, CreateNoWindow = !showWindow };
+            using (Process p = Process.Start(psi))
+            {
+                if (!wait)
+                    return 0;
+                p.WaitForExit();
+                return p.ExitCode;
+            }
+        }
+
+        /// <summary>
+        /// Loads the self-signed certificates the program may trust from acecert.ace beside it; a
+        /// missing file leaves only the formal ones.
+        /// </summary>
+        public static bool InitSecurity(string appName)
+        {
+            string file = Path.Combine(GetApplicationDirectory(), "acecert.ace");
+            if (!File.Exists(file))
+            {
+                Logger.WriteWarning("{0} security: allowed certs file {1} not exist", appName, file);
+                return true;
+            }
+            string err;
+            if (Lanralin.Utils.Security.LoadAllowedSelfSignCertificates(file, out err))
+                return true;
+            Logger.WriteError("{0} security: failed to load allowed certs from {1} - error {2}", appName, file, err);
+            return false;
+        }
+
+        /// <summary>
+        /// Internet Explorer 9 or later is installed.
+        /// </summary>
+        public static bool IsExplorer9_Or_Later
+        {
+            get
+            {
+                using (RegistryKey key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Internet Explorer"))
+                {
+                    string v = key == null ? null : (key.GetValue("svcVersion") ?? key.GetValue("Version")) as string;
+                    Version ver;
+                    return v != null && Version.TryParse(v, out ver) && ver.Major >= 9;
+                }
             }
         }
 
