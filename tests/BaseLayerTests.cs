@@ -207,4 +207,24 @@ namespace Tests
             }
         }
     }
+
+    public class LanralinDbQueryExecuterTests
+    {
+        [Fact]
+        public void RunsOnlySelectQueriesOnASQLiteFile()
+        {
+            string file = Path.Combine(TempDir.Make(), "aocday.db");
+            using (var c = new System.Data.SQLite.SQLiteConnection("data source=" + file))
+            {
+                c.Open();
+                using (var cmd = new System.Data.SQLite.SQLiteCommand("create table Packages(updid int); insert into Packages values (3), (7);", c))
+                    cmd.ExecuteNonQuery();
+            }
+            Lanralin.Core.LanralinDbQueryExecuter.SetConnectionString("aocday", "data source=" + file);
+            Assert.Equal(7, Lanralin.Core.LanralinDbQueryExecuter.GetLastPackage("aocday"));
+            string error;
+            Assert.Null(Lanralin.Core.LanralinDbQueryExecuter.ExecuteQuery("aocday", "delete from Packages", out error));
+            Assert.Equal("illegal query", error);
+        }
+    }
 }
