@@ -1,7 +1,6 @@
 using System.Diagnostics.CodeAnalysis;
 using System.ServiceModel;
 using System.ServiceModel.Web;
-using Lanralin.CommonServices;
 
 namespace Lanralin.Message
 {

@@ -3,7 +3,6 @@ using System.Diagnostics.CodeAnalysis;
 using System.Runtime.Serialization;
 using System.Text;
 using System.Web;
-using Lanralin.CommonServices;
 
 namespace Lanralin.Message
 {

@@ -596,8 +596,8 @@ namespace Lanralin.Core
 
     public enum ExecutionType
     {
-        Regular,
-        Simulation
+        Actual,
+        Simulated
     }
 
     public enum AggFunc

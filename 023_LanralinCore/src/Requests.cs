@@ -328,7 +328,7 @@ namespace Lanralin.Core
         public static string StyleString(this StanceValue sv)
         {
             // Neutral maps to null, meaning no style is applied.
-            if (sv == StanceValue.Neutral)
+            if (sv == StanceValue.None)
                 return null;
             return sv.ToString();
         }

@@ -837,9 +837,9 @@ namespace Lanralin.Core {
             if (x == 0) {
                 return StanceValue.None;
             }
-            if (x < -pct) return StanceValue.BigDown;
+            if (x < -pct) return StanceValue.StrongDown;
             if (x < 0) return StanceValue.Down;
-            if (x > pct) return StanceValue.BigUp;
+            if (x > pct) return StanceValue.StrongUp;
             if (x > 0) return StanceValue.Up;
             throw new Die("oops");
         }

@@ -5,10 +5,9 @@ namespace Lanralin {
     // new exceptions
     public class E : Exception {
         /// <summary>
-        /// The constructor is private, so instances come only from the implicit conversion from a
-        /// string, for example throw (E)"text".
+        /// Made with new E("text") or by the implicit conversion from a string, throw (E)"text".
         /// </summary>
-        E(string e) : base(e) { }
+        public E(string e) : base(e) { }
         public static implicit operator E(string ex) {
             return new E(ex);
         }

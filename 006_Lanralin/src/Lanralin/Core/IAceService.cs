@@ -22,7 +22,20 @@ namespace Lanralin.Core
         [EnumMember]
         Absolute,
         [EnumMember]
-        Lookup
+        Lookup,
+        // the names the server's GetStanceValue (026) and the field loaders (030, 037) use
+        [EnumMember]
+        LastPct,
+        [EnumMember]
+        OpenPct,
+        [EnumMember]
+        UpDown,
+        [EnumMember]
+        CompareWithField,
+        [EnumMember]
+        ReverseSign,
+        [EnumMember]
+        Unknown
     }
 
     /// <summary>

@@ -26,7 +26,37 @@ namespace Lanralin.Core
         RemoveElement,
 
         [DataMember]
-        DeleteGroup
+        DeleteGroup,
+
+        // the actions the storage forms (002) and the user-data providers (035, 038) name
+        [EnumMember]
+        Add,
+        [EnumMember]
+        Edit,
+        [EnumMember]
+        AddEntity,
+        [EnumMember]
+        EditEntity,
+        [EnumMember]
+        CreateStorage,
+        [EnumMember]
+        CreateUserStorage,
+        [EnumMember]
+        ChangeStorage,
+        [EnumMember]
+        SaveStorage,
+        [EnumMember]
+        SaveAs,
+        [EnumMember]
+        RemoveStorage,
+        [EnumMember]
+        AddField,
+        [EnumMember]
+        AddNewEditableField,
+        [EnumMember]
+        EditFieldProperties,
+        [EnumMember]
+        RemoveField
     }
 
 }
