@@ -3,6 +3,7 @@
 #   ./run.sh AceCheck [-silent ...] | TalsaDex ... | mdde2acewin ... | core ... | Ace ...
 # Build first with ./test.sh (or dotnet build Ace.sln).
 set -uo pipefail
+here=$PWD
 cd "$(dirname "$0")"
 prog=${1:?usage: ./run.sh AceCheck|TalsaDex|mdde2acewin|core|Ace [arguments]}; shift
 case "$prog" in
@@ -14,5 +15,7 @@ case "$prog" in
   *) echo "unknown program: $prog" >&2; exit 2 ;;
 esac
 [ -f "$exe" ] || { echo "$prog is not built yet (no $exe)" >&2; exit 2; }
+# TalsaDex works in the folder it is started from: the program's upgrade folder
+if [ "$prog" = TalsaDex ]; then exe=$PWD/$exe; cd "$here"; fi
 export MONO_IOMAP=all
 if [ -n "${DISPLAY:-}" ]; then exec mono "$exe" "$@"; else exec xvfb-run -a mono "$exe" "$@"; fi
