@@ -40,6 +40,7 @@ namespace Tests
         public void Dispose()
         {
             m_Form.Dispose();
+            Lanralin.Logger.CloseLogFile();
             Directory.SetCurrentDirectory(m_OldDir);
             Directory.Delete(m_Root, true);
         }
