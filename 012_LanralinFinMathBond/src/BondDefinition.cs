@@ -11,9 +11,9 @@ namespace Lanralin.FinMath.Bond {
     public class BondRec {
 		#region Sub declarations - enums
 		public enum BondType { None = 0, Goverment, Concern, Convert, };
-		public enum BondXDateKind { None = 0, Days, DayOfMonth };
-		public enum CouponComputationKind { DivEqualCoupon = 0, PowPerDay, PowEqualCoupon, DivPerDay };
-		public enum VariableCouponType { None = 0, Calced, Const_Flow }
+		public enum BondXDateKind { None = 0, Days, DayOfMonth, xfirstWednesday, xdateSpecDays = Days };
+		public enum CouponComputationKind { DivEqualCoupon = 0, PowPerDay, PowEqualCoupon, DivPerDay, none = DivEqualCoupon };
+		public enum VariableCouponType { None = 0, Calced, Const_Flow, NotVariable = None }
 		#endregion
 		#region Fields
 		public BondType BondKind;

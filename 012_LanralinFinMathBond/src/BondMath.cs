@@ -2782,7 +2782,7 @@ namespace Lanralin.FinMath.Bond
         /// <summary>
         /// Calculate the Yield of the bond
         /// </summary>        
-        public double calc_yield(double market_val, bool is_nominal)
+        public double calc_yield(double market_val, bool is_nominal = false)
         {
 
             if (IsZero(market_val))
@@ -2895,7 +2895,7 @@ namespace Lanralin.FinMath.Bond
         /// <summary>
         /// Calculate the derivative of the bond (aka duration)
         /// </summary>       
-        public double calc_derivative(double yield, double val0, bool is_nominal)
+        public double calc_derivative(double yield, double val0, bool is_nominal = false)
         {
             int count = result_rec.Count;
             double val = 0.0;
@@ -2937,7 +2937,7 @@ namespace Lanralin.FinMath.Bond
         /// <summary>
         /// Calculate Convexity (another risk measure)
         /// </summary>       
-        public double calc_convexity(double yield, double val0, bool is_nominal)
+        public double calc_convexity(double yield, double val0, bool is_nominal = false)
         {
             int count = result_rec.Count;
             double valt2 = 0.0;
@@ -3457,7 +3457,7 @@ namespace Lanralin.FinMath.Bond
         {
             return Calc_makam_effective_yield(rate, comm, is_buy, false);
         }
-        public double get_makm_pahak_yield(double rate, bool comm, bool is_buy)
+        public double get_makm_pahak_yield(double rate, bool comm = false, bool is_buy = false)
         {
             return Calc_makam_effective_yield(rate, comm, is_buy, true);
         }

@@ -17,6 +17,13 @@ namespace Lanralin.FinMath.Bond
         Net,
         RelativeGross,
         NetTaxRefine,
+        none = None,
+        bruto = Gross,
+        netto = Net,
+        TaxDeducted = Net,
+        Scema = RelativeGross,
+        withTaxRecovery = RelativeGross,
+        TaxFree = NetTaxRefine,
     }
 
 }

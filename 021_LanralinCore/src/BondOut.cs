@@ -17,5 +17,11 @@ namespace Lanralin.Core
         MakamEffictive,
         MakamCommYield,
         XDate,
+        YieldToExpiration = Yield,
+        YieldToExpirationNominal = NominalYield,
+        PariYieldToExpiration = Pari,
+        BahakYield = MakamEffictive,
+        BahakDepositYield = MakamPahak,
+        BahakCommissionYield = MakamCommYield,
     };
 }

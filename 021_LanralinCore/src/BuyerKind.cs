@@ -8,6 +8,10 @@ namespace Lanralin.Core
         None,
         Buy,
         Sell,
-        Hold
+        Hold,
+        Default = None,
+        Buyer = Buy,
+        Seller = Sell,
+        Client = Hold
     }
 }

@@ -1,3 +1,5 @@
+// Some callers name this enum HubMode.
+global using HubMode = Lanralin.Core.CoreHubMode;
 using System;
 
 namespace Lanralin.Core
@@ -10,6 +12,18 @@ namespace Lanralin.Core
     {
         None,
         Server,
-        Client
+        Client,
+        Save = 4,
+        Load = 8,
+        Nothing = None,
+        HubServerOnly = Server,
+        FirstCore = Server,
+        Hub = Server,
+        _Master = Server,
+        HubClientOnly = Client,
+        HubClient = Client,
+        Spider = Client,
+        _Slave = Client,
+        slave = Client
     }
 }

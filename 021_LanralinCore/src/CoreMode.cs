@@ -16,5 +16,17 @@ namespace Lanralin.Core
         SubHub,         // sub hub = receives updates from central hub and redistibuts
         Lite,           // = client core with subscribers, able to run dataproviders locally
         Center,          // = proxy core without subscribers - runs dataproviders on HubBleach updates
+        Dealer,
+        Spider,
+        Dealer_StandBy,
+        DealerProxy,
+        DealerProxyOnly,
+        CoreHub,
+        CoreHubOnly,
+        NewLogin,
+        Standalone = Undefined,
+        Normal = Undefined,
+        Tester = Local,
+        Publisher = SubHub,
     }
 }

@@ -22,6 +22,10 @@ namespace Lanralin.Core
         TotalVolume,
         TotalExVolume,
         Block,
-        None
+        None,
+        Aggressive,
+        IsAggressive = Aggressive,
+        DateTime = Time,
+        NONE = None
     };
 }

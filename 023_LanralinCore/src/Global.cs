@@ -505,7 +505,8 @@ namespace Lanralin.Core
     {
         Left,
         Center,
-        Right
+        Right,
+        TopCenter = Center
     }
 
     public enum FieldCategory
@@ -522,7 +523,13 @@ namespace Lanralin.Core
         Internal,
         Account,
         Aggregate,
-        UserDefined
+        UserDefined,
+        None = Other,
+        Unknown = Other,
+        Standard = Basic,
+        Static = Basic,
+        Logical = Calculated,
+        InternalDaily = Internal
     }
 
     /// <summary>
@@ -540,6 +547,17 @@ namespace Lanralin.Core
         SearchNameSpace = 16,
         SearchInternal = 32,
         SearchSource = 64,
+        ExactMatch = 128,
+        SearchAliases = 256,
+        MatchCase = CaseSensitive,
+        Symbol = SearchSymbol,
+        SearchSymbols = SearchSymbol,
+        Name = SearchName,
+        InternalName = SearchId,
+        NameSpace = SearchNameSpace,
+        Internal = SearchInternal,
+        IncludeInternal = SearchInternal,
+        Source = SearchSource,
         /// <summary>
         /// Default is only a name search, and it is case-insensitive because CaseSensitive is not
         /// set.
@@ -561,7 +579,14 @@ namespace Lanralin.Core
         Chain,
         Operator,
         Header,
-        Footer
+        Footer,
+        Field,
+        Leaf = Item,
+        Symbol = Item,
+        Data = Item,
+        TopOperator = Operator,
+        ItemHeader = Header,
+        ChainHeader = Header
     }
 
     public enum ClusterOperator
@@ -591,7 +616,15 @@ namespace Lanralin.Core
         Equal,
         NotEqual,
         Range,
-        NotInRange
+        NotInRange,
+        Find,
+        FindCase,
+        Gt = Bigger,
+        Ge = BiggerOrEqual,
+        Lt = Less,
+        Le = LessOrEqual,
+        Eq = Equal,
+        Ne = NotEqual
     }
 
     public enum ExecutionType
@@ -611,7 +644,18 @@ namespace Lanralin.Core
         min,
         max,
         count,
-        stddev
+        stddev,
+        Product,
+        None = none,
+        Default = none,
+        Unknown = none,
+        Sum = sum,
+        Average = avg,
+        WeightedAverage = wavg,
+        Min = min,
+        Max = max,
+        Count = count,
+        StdDev = stddev
     }
 }
 
@@ -649,7 +693,16 @@ namespace Lanralin.Core
         [EnumMember]
         Field = 64,
         [EnumMember]
-        Operator = 128
+        Operator = 128,
+        [EnumMember]
+        UIComponent = 256,
+        [EnumMember]
+        Color = 512,
+        Numeric = Number,
+        String = Text,
+        Enum = List,
+        Value = FieldValue,
+        FieldKind = Field
     }
 }
 
@@ -728,7 +781,22 @@ namespace Lanralin.Core
         ReadyNotInit,
         Starting,
         Down,
-        Unknown
+        Unknown,
+        OK = Ready,
+        Ok = Ready,
+        AllOK = Ready,
+        fine = Ready,
+        CoreIsRunning = Ready,
+        CORE_NORMAL = Ready,
+        CoreStatusLoaded = Ready,
+        Representative = Ready,
+        ConnectingToLanralin = ReadyNotInit,
+        Pending = Starting,
+        Error = Down,
+        CORE_FATAL = Down,
+        ShutDown = Down,
+        NotAvailable = Down,
+        Invalid = Unknown
     }
 
     /// <summary>
@@ -810,6 +878,85 @@ namespace Lanralin.Core
         ShortWeekChgDiff = 28,
         ShortWeekChgInSale = 29,
         ShortWeekChgInBuy = 30,
+        YTM = 31,
+        HistSplitCorrectedRates_DoNotUse = 32,
+        TheoreticClose = 33,
+        RealTime = 34,
+        Quarterly = 35,
+        Forex = 36,
+        Futures = 37,
+        BondFutures = 38,
+        BondSpot = 39,
+        TERMSBL = 40,
+        TERMSHEARUT = 41,
+        TERMSKAM = 42,
+        TERMSMAKAM = 43,
+        TERMSPIXATZUA = 44,
+        TERMSPRIVATEATZUA = 45,
+        TERMSTANBOWEVA = 46,
+        TERMSTANGMIYADAHIT = 47,
+        TERMSZMATIPRIVAT = 48,
+        YTD = 49,
+        MTD = 50,
+        WORKINGCAPITAL = 51,
+        TOTALASSETS = 52,
+        TOTALDEBT = 53,
+        TOTALEQUITY = 54,
+        TOTALLIABILITIES = 55,
+        OWNERSEQUITY = 56,
+        SHARESOUTSTANDING = 57,
+        DIVIDENDYIELD = 58,
+        DIVIDENDPAYOUT = 59,
+        CAPITALEXPENDITURE = 60,
+        // Names that callers use for the kinds above.
+        Unknown = None,
+        UnknownKind = None,
+        CurrentlyUnknown = None,
+        Rate = Rates,
+        Price = Rates,
+        Prices = Rates,
+        Day = Rates,
+        Yield = Yields,
+        Ptsoa = Yields,
+        ContinuousYield = Yields,
+        IV = Sigma,
+        ImpliedVolatility = Sigma,
+        Dividends = Dividend,
+        Intraday = IntraDay,
+        OrgRate = OriginalRates,
+        Source = OriginalRates,
+        Mlf = Duration,
+        Revach = HistSpread,
+        HistBaseSpread = HistSpread,
+        MarketCap = MarketValue,
+        PE = PERatio,
+        PeRatio = PERatio,
+        PBV = PBVRatio,
+        PbvRatio = PBVRatio,
+        Nav = NavRate,
+        FundNavRate = NavRate,
+        RedempRate = RedemptionRate,
+        FundRedemptionRate = RedemptionRate,
+        TradeablePrice = RedemptionRate,
+        SmartMonyT = SmartMoneyT,
+        SmartMonyM = SmartMoneyM,
+        SmartMonyF = SmartMoneyF,
+        SmartMonyP = SmartMoneyP,
+        SmartMonyE = SmartMoneyE,
+        SmartMonyN = SmartMoneyN,
+        SM50 = SmartMoneyT,
+        SM25 = SmartMoneyM,
+        SM14 = SmartMoneyF,
+        SM6 = SmartMoneyP,
+        SM3 = SmartMoneyE,
+        SM2 = SmartMoneyN,
+        SMUnified = SmartMoneyT,
+        SMInstitutional = SmartMoneyM,
+        SMOldFunds = SmartMoneyF,
+        SMPortfolioManagement = SmartMoneyP,
+        SMETF = SmartMoneyE,
+        SMESupply = SmartMoneyN,
+        ShortBalance = ShortWeekBalanceNisK,
     }
 
     [ServiceContract(Namespace = "solvelin")]
@@ -874,7 +1021,8 @@ namespace Lanralin.Core
     {
         Operator,
         Const,
-        Field
+        Field,
+        BinaryOp = Operator
     }
 
     public enum FCTokenKind

@@ -11,6 +11,11 @@ namespace Lanralin.Core
     public enum UserFileType
     {
         Xls,
-        Xml
+        Xml,
+        XlsFile = Xls,
+        Xlsx = Xls,
+        XmlFile = Xml,
+        XML = Xml,
+        Generic = Xml
     }
 }

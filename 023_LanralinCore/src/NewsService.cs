@@ -80,6 +80,37 @@ namespace Lanralin.Core
         /// </summary>
         [EnumMember]
         All = 0xff & ~Auto,
+        /// <summary>
+        /// The opening stage as the trade service labels it apart from OPEN, which it labels as
+        /// trading: the theoretic and open bits together.
+        /// </summary>
+        OPENING = THEORETIC | OPEN,
+        // Names that callers use for the stages above.
+        Undefined = NONE,
+        N_A = NONE,
+        Theoretic = THEORETIC,
+        THEORITICAL = THEORETIC,
+        PreOpening = THEORETIC,
+        Open = OPEN,
+        Opening = OPEN,
+        Trade = TRADE,
+        REGULAR = TRADE,
+        Session = TRADE,
+        Normal = TRADE,
+        Ranger = TRADE,
+        RangerMiss = TRADE,
+        RangerLevel = TRADE,
+        RangerMissLevel = TRADE,
+        NextLevel = TRADE,
+        NearLevel = TRADE,
+        VolClose = VOLCLOSE,
+        SUBMISSION = VOLCLOSE,
+        Close = CLOSE,
+        CLOSE_TRADE = CLOSE,
+        End = END,
+        END_OF_DAY = END,
+        Base = BASE,
+        FullSession = All,
     }
 
 }

@@ -20,7 +20,12 @@ namespace Lanralin.Core
         [EnumMember]
         New,
         [EnumMember]
-        Del
+        Del,
+        unknown = None,
+        Modified = Upd,
+        Added = New,
+        Deleted = Del,
+        delete = Del
     };
 
 }
