@@ -5,8 +5,6 @@ using System.ComponentModel;
 using System.Globalization;
 
 using Lanralin;
-using Lanralin.Core.Rule;
-using Ext = Lanralin.Core.Extension;
 
 namespace Lanralin.Core {
     public static class CoreBase {

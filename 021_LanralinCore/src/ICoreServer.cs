@@ -1,6 +1,5 @@
 using System;
 using Lanralin;
-using Lanralin.Core.Data;
 
 //
 // The core server object provides access to the Lanralin core.

@@ -152,10 +152,10 @@ namespace Lanralin.Core
                 if (ParameterKind != AlertParamKind.Field) return null;
                 if (m_Value == null) return null;
                 if (m_Value is FieldInfo) return m_Value as FieldInfo;
-                var field = m_Value as Field;
-                if (field == null) return null;
+                var @field = m_Value as Field;
+                if (@field == null) return null;
                 // A live Field is reduced to its symbols for transport.
-                return new FieldInfo(field.FullSymbol, field.Symbol);
+                return new FieldInfo(@field.FullSymbol, @field.Symbol);
             }
             set
             {

@@ -1,4 +1,3 @@
-using Lanralin.Db;
 using System;
 using System.Collections.Generic;
 using System.Linq;

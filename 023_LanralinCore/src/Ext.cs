@@ -30,5 +30,19 @@ namespace Lanralin.Core
             return source.IndexOf(toCheck, comp) >= 0;
         }
 
+        /// <summary>
+        /// Same as <c>s == (rx)pattern</c>: a match keeps its groups in D0..D2 and the text after it
+        /// in Post.
+        /// </summary>
+        public static bool Like(string s, string pattern)
+        {
+            return s == (rx)pattern;
+        }
+
+        public static string D0 { get { return rx.D0; } }
+        public static string D1 { get { return rx.D1; } }
+        public static string D2 { get { return rx.D2; } }
+        public static string Post { get { return rx.Post; } }
+
     }
 }

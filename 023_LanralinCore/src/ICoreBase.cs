@@ -4,9 +4,7 @@ using System.Collections.Generic;
 using System.ServiceModel;
 using System.ServiceModel.Description;
 
-using Misc;
 using Lanralin.Core;
-using Lanralin.Core.Test;
 
 namespace Lanralin.Core
 {

@@ -3,7 +3,6 @@ using System;
 using System.ServiceModel;
 using System.ServiceModel.Web;
 
-using Misc;
 
 using Lanralin.Core;
 

@@ -5,7 +5,6 @@ using System.ServiceModel.Web;
 using System.Web;
 using System.Xml.Linq;
 
-using Misc;
 
 using Lanralin.Core;
 

@@ -4,7 +4,6 @@ using System.ServiceModel;
 using System.ServiceModel.Description;
 
 
-using Misc;
 
 namespace Lanralin.Core
 {

@@ -3,7 +3,6 @@ using System;
 using System.Collections.Generic;
 using System.Collections;
 
-using Misc;
 
 namespace Lanralin.Core
 {

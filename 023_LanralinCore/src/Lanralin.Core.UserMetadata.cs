@@ -1,7 +1,5 @@
-using Misc;
 
 using Lanralin.Core;
-using Lanralin.Core.Test;
 
 namespace Lanralin.Core
 {

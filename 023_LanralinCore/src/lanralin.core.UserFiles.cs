@@ -3,7 +3,6 @@ using System.ServiceModel;
 using System.ServiceModel.Description;
 using System.Runtime.Serialization;
 
-using Misc;
 
 namespace Lanralin.Core
 {
