@@ -6,6 +6,8 @@ using System.Threading;
 using Lanralin;
 using Lanralin.Core;
 using Lanralin.Core.Base;
+using DocumentFormat.OpenXml.Packaging;
+using Xl = DocumentFormat.OpenXml.Spreadsheet;
 using Xunit;
 
 namespace Tests
@@ -217,6 +219,61 @@ namespace Tests
             Assert.False(trades[0].IsRealTrade());
             Assert.Equal("1101", trades[2].Item.Symbol);
             Assert.Same(CoreResult.NotAvailable, loaded.GetTrades("1102"));
+        }
+    }
+
+    public class InflationSetXlsxTests
+    {
+        // One row element a row from 1 down, as Excel writes them.
+        static void WriteSheet(string file, Dictionary<string, string> cells)
+        {
+            using (var doc = SpreadsheetDocument.Create(file, DocumentFormat.OpenXml.SpreadsheetDocumentType.Workbook))
+            {
+                var wb = doc.AddWorkbookPart();
+                wb.Workbook = new Xl.Workbook();
+                var ws = wb.AddNewPart<WorksheetPart>();
+                var data = new Xl.SheetData();
+                ws.Worksheet = new Xl.Worksheet(data);
+                wb.AddNewPart<SharedStringTablePart>().SharedStringTable = new Xl.SharedStringTable();
+                wb.AddNewPart<WorkbookStylesPart>().Stylesheet = new Xl.Stylesheet(new Xl.CellFormats(new Xl.CellFormat()));
+                wb.Workbook.AppendChild(new Xl.Sheets(new Xl.Sheet { Id = wb.GetIdOfPart(ws), SheetId = 1, Name = "infset" }));
+                int rows = cells.Keys.Max(c => int.Parse(new string(c.Where(char.IsDigit).ToArray())));
+                for (uint r = 1; r <= rows; r++)
+                {
+                    var row = new Xl.Row { RowIndex = r };
+                    foreach (var kv in cells.Where(c => c.Key.Substring(1) == r.ToString()).OrderBy(c => c.Key))
+                        row.AppendChild(new Xl.Cell { CellReference = kv.Key, DataType = Xl.CellValues.String, CellValue = new Xl.CellValue(kv.Value) });
+                    data.AppendChild(row);
+                }
+            }
+        }
+
+        [Fact]
+        public void SetIsReadFromTheCellsThatTheFoldersMapNames()
+        {
+            string dir = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "infset-" + Guid.NewGuid());
+            System.IO.Directory.CreateDirectory(dir);
+            try
+            {
+                System.IO.File.WriteAllText(System.IO.Path.Combine(dir, InflationSetXlsxManager.MapFileName), "C1, C2, C3, C4, C5, E3");
+                string file = System.IO.Path.Combine(dir, "shared1.xlsx");
+                WriteSheet(file, new Dictionary<string, string> {
+                    { "B1", "wrong" }, { "C1", "Plan A" }, { "C2", "1 1 1 1 1 1 1 1 1 1 1 1" }, { "C3", "0.3" },
+                    { "C4", "2.5" }, { "C5", "01/01/2024" }, { "E3", "1.2;" }, { "E4", "" }, { "E5", "0.8;" } });
+                InflationSetXlsxManager.Instance.Initialize(null, dir);
+
+                var set = new InflationSetXlsx(file);
+                Assert.True(set.Load());
+                Assert.Equal("shared1", set.ISetId);
+                Assert.Equal("Plan A (משותף)", set.ISetName);
+                Assert.Equal("2.5", set.YearlyInf);
+                Assert.Equal("1.2;0.8", set.PeriodInfs);
+            }
+            finally
+            {
+                System.IO.Directory.Delete(dir, true);
+                InflationSetXlsxManager.Instance.Initialize(null, null);
+            }
         }
     }
 

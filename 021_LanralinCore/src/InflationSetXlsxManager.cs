@@ -54,13 +54,14 @@ namespace Lanralin.Core
         public void Load()
         {
             var sets = new List<InflationSetXlsx>();
+            InflationSetXlsxMap map;
             if (string.IsNullOrEmpty(m_Folder) || !Directory.Exists(m_Folder))
             {
+                FieldsMap = new InflationSetXlsxMap();
                 Logger.WriteInfo("InflationSetXlsxManager - no inflation sets folder {0}", m_Folder ?? "");
             }
             else
             {
-                InflationSetXlsxMap map;
                 FieldsMap = InflationSetXlsxMap.TryLoadFromFile(Path.Combine(m_Folder, MapFileName), out map) ? map : new InflationSetXlsxMap();
                 foreach (string file in Directory.GetFiles(m_Folder, "*.xlsx"))
                 {
