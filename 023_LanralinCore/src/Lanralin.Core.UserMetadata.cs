@@ -1,7 +1,5 @@
-using Misc;
 
 using Lanralin.Core;
-using Lanralin.Core.Test;
 
 namespace Lanralin.Core
 {
@@ -11,6 +9,11 @@ namespace Lanralin.Core
     public enum UserFileType
     {
         Xls,
-        Xml
+        Xml,
+        XlsFile = Xls,
+        Xlsx = Xls,
+        XmlFile = Xml,
+        XML = Xml,
+        Generic = Xml
     }
 }
