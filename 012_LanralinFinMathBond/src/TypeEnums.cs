@@ -24,6 +24,7 @@ namespace Lanralin.FinMath.Bond
         Scema = RelativeGross,
         withTaxRecovery = RelativeGross,
         TaxFree = NetTaxRefine,
+        BruttoBruttoTax = Gross,
     }
 
 }

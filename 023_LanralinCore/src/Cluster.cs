@@ -3221,6 +3221,7 @@ namespace Lanralin.Core
             First = 1,
             Second = 2,
             Combine = 3,
+            FirstOrSecond = Combine,
         }
 
         public enum TopOperator

@@ -11,6 +11,7 @@ using Lanralin.FinMath.BScalc;
 using Lanralin.FinMath.Bond;
 using System.Text.RegularExpressions;
 using FarPoint.CalcEngine;
+using Bond = Lanralin.FinMath.Bond;
 
 namespace Lanralin.Core.SpreadSheet
 {
@@ -2106,7 +2107,7 @@ namespace Lanralin.Core.SpreadSheet
                     return CalcError.NotAvailable;
                 }
 
-                List<Lanralin.FinMath.Bond.BondFlowRec> flow = CoreServ.CoreBond.CalculateValue(UserId, item, Lanralin.FinMath.Bond.BondOut.Flow.ToString(), 
+                List<Lanralin.FinMath.Bond.BondFlowRec> flow = CoreServ.CoreBond.CalculateValue(UserId, item, BondOut.Flow.ToString(), 
                     rate, calcDate, coupon, nextCoupon, nextMonthInflation, linkAssetValue,
                      tax, commission, taxMode, buyer, infsetName) as List<Lanralin.FinMath.Bond.BondFlowRec>;
 

@@ -7,7 +7,6 @@ using Lanralin.SpreadSheet;
 using System.Text.RegularExpressions;
 using FarPoint.CalcEngine;
 
-using Lanralin.AceCallbackLayer;
 
 namespace Lanralin.Core.SpreadSheet
 {

@@ -5,7 +5,6 @@ using Lanralin.SpreadSheet;
 using FarPoint.CalcEngine;
 
 
-using Lanralin.AceCallbackLayer;
 using Lanralin;
 
 

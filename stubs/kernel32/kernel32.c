@@ -1,10 +1,34 @@
 /*
- * Stand-in for Windows' kernel32.dll under Mono: GlobalMemoryStatusEx, the one kernel32 function
- * AceCheck calls (MemCheck). It reads the machine's memory from /proc/meminfo. Built by
- * 003_AceCheck/AceCheck.csproj into libkernel32.so, which AceCheck.exe.config maps to with a dllmap.
+ * Stand-in for Windows' kernel32.dll under Mono: GlobalMemoryStatusEx, which AceCheck calls
+ * (MemCheck), reading the machine's memory from /proc/meminfo; GetCurrentThread and GetThreadTimes,
+ * which Lanralin's ThreadPerfCPU calls, from the calling thread's CPU clock. Built by
+ * 003_AceCheck/AceCheck.csproj and 001_SolvelinAceAccountProvider/Lanralin.csproj into
+ * libkernel32.so, which AceCheck.exe.config and Lanralin.dll.config map to with a dllmap.
  */
 #include <stdio.h>
 #include <string.h>
+#include <time.h>
+
+/* The pseudo handle that stands for the calling thread, as Windows gives it. */
+void *GetCurrentThread(void)
+{
+    return (void *)(long)-2;
+}
+
+/* Times in 100 ns units; only the calling thread's pseudo handle is known. The thread's CPU time
+   is all given as user time: Linux's thread clock does not split it. */
+int GetThreadTimes(void *thread, long long *creation, long long *exit, long long *kernel, long long *user)
+{
+    struct timespec ts;
+
+    if (thread != GetCurrentThread() || clock_gettime(CLOCK_THREAD_CPUTIME_ID, &ts) != 0)
+        return 0;
+    *creation = 0;
+    *exit = 0;
+    *kernel = 0;
+    *user = (long long)ts.tv_sec * 10000000 + ts.tv_nsec / 100;
+    return 1;
+}
 
 typedef struct {
     unsigned int Length;

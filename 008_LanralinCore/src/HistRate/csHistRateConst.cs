@@ -4,10 +4,7 @@ using System.Data;
 using Lanralin;
 
 using fastJSON;
-using Common;
 using System.IO.Packaging;
-using CoreObjects;
-using Easychart.Finance;
 
 namespace Lanralin.Core.HistRate
 {
