@@ -4,10 +4,7 @@ using System.ServiceModel;
 using System.Collections.Generic;
 using System.Xml.Linq;
 using Lanralin.Core;
-using Lanralin.Net.TCPServices;
-using Lanralin.Encrypter;
 using System.IO;
-using Lanralin.Net;
 using FensaVio;
 
 

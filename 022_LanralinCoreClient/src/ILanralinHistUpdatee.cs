@@ -1,6 +1,4 @@
 using System.ServiceModel;
-using Lanralin.Encrypter;
-using Lanralin.Net;
 using System.ServiceModel.Channels;
 using Lanralin.Core;
 

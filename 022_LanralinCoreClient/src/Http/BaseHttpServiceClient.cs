@@ -5,11 +5,9 @@ using Lanralin.Core;
 using System.ServiceModel.Web;
 using System.Net;
 using System.IO;
-using Lanralin.ChannelServices;
 using System.Collections.Specialized;
 using System.Security.Cryptography;
 using System.Web;
-using Lanralin.ChannelServices.Logic;
 using System.ComponentModel;
 using System.Collections.Generic;
 
@@ -114,6 +112,16 @@ namespace Lanralin.CoreClient.Http
 			TypeConverter typeConverter = TypeDescriptor.GetConverter(val.GetType());
 			if (typeConverter == null || !typeConverter.CanConvertTo(typeof(string)))
 				return val.ToString();
+			if (val.GetType().IsArray && typeConverter is ArrayConverter)
+			{
+				try
+				{
+					return fastJSON.json.stringify(val);
+				}
+				catch (Exception)
+				{
+				}
+			}
 			try
 			{
 				return typeConverter.ConvertToString(val);
@@ -172,6 +180,11 @@ namespace Lanralin.CoreClient.Http
 
 		protected string GetFuncResult(string fname, params object[] args)
 		{
+			return GetFuncResultInternal(fname, false, args);
+		}
+
+		protected string GetPostFuncResult(string fname, params object[] args)
+		{
 			return GetFuncResultInternal(fname, true, args);
 		}
 
@@ -192,7 +205,7 @@ namespace Lanralin.CoreClient.Http
 		
 		protected T GetFuncResult<T>(string fname, params object[] args)
 		{
-			return this.GetFuncResultInternal<T>(fname, true, args);
+			return this.GetFuncResultInternal<T>(fname, false, args);
 		}
 
 		protected T GetRestFuncResult<T>(string fname, params object[] args)

@@ -1,7 +1,5 @@
 using System.ServiceModel;
 using Lanralin.Core;
-using Lanralin.Encrypter;
-using Lanralin.Net;
 using System.ServiceModel.Channels;
 using System;
 

@@ -1,5 +1,4 @@
 using Lanralin.Core;
-using Lanralin.Encrypter;
 using System;
 using System.Data.SqlClient;
 using System.ServiceModel;

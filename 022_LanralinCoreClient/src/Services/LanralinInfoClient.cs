@@ -1,8 +1,6 @@
 using System.ServiceModel;
 using System.Xml.Linq;
 using Lanralin.Core;
-using Lanralin.Encrypter;
-using Lanralin.Net;
 using System.ServiceModel.Channels;
 
 namespace Lanralin.CoreClient.Services

@@ -1,8 +1,6 @@
 using System.ServiceModel;
 using Lanralin.Core;
-using Lanralin.Encrypter;
 using FensaVio;
-using Lanralin.Net;
 using System.ServiceModel.Channels;
 using System;
 
@@ -11,7 +9,7 @@ namespace Lanralin.CoreClient.Services
     /// <summary>
     /// Internal client for the session service; only Login shields the caller from exceptions.
     /// </summary>
-    internal class LanralinSessionClient : ClientBase<ILanralinSession>, ILanralinSession
+    public class LanralinSessionClient : ClientBase<ILanralinSession>, ILanralinSession
     {
         public LanralinSessionClient(System.ServiceModel.Channels.Binding binding, System.ServiceModel.EndpointAddress remoteAddress)
             : base(binding, remoteAddress)

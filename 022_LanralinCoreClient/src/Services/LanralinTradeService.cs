@@ -1,6 +1,5 @@
 using System.ServiceModel;
 using Lanralin.Core;
-using Lanralin.Net;
 using System.ServiceModel.Channels;
 
 namespace Lanralin.CoreClient.Services

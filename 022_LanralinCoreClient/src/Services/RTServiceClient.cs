@@ -2,9 +2,7 @@ using System;
 using System.Data;
 using System.Xml.Linq;
 using System.ServiceModel;
-using Lanralin.Encrypter;
 using Lanralin.Core;
-using Lanralin.Net;
 using System.ServiceModel.Channels;
 using FensaVio;
 

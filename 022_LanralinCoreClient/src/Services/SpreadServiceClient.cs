@@ -1,7 +1,5 @@
 using System.ServiceModel;
 using Lanralin.Core;
-using Lanralin.Encrypter;
-using Lanralin.Net;
 using System.ServiceModel.Channels;
 
 namespace Lanralin.CoreClient.Services
@@ -30,6 +28,11 @@ namespace Lanralin.CoreClient.Services
         public string[] RtdList(string sid, SpreadFuncInfo[] funcs)
         {
             return Channel.RtdList(sid, funcs);
+        }
+
+        public string[] RtdListEx(string sid, SpreadFuncRequest req)
+        {
+            return Channel.RtdListEx(sid, req);
         }
 
         public string GetStatus(string sid)

@@ -1,8 +1,6 @@
 using System;
 using System.ServiceModel;
 using Lanralin.Core;
-using Lanralin.Encrypter;
-using Lanralin.Net;
 using System.ServiceModel.Channels;
 
 namespace Lanralin.CoreClient.Services
