@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.IO;
-using Solvelin.Lanralin;
 using System.Xml.XPath;
 
 namespace Solvelin.Ace.Excel

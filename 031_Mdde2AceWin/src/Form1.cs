@@ -168,9 +168,9 @@ namespace Mdde2AceWin
                 // does not stop the conversion.
                 var res = conv.CheckFile(fs, out ExcelFileProps fileProps);
                 AddToLog($"The file {((fileProps.Type == ExcelFileType.M2kDde) ? "" : "does not ")}contains M2k DDE expresion!");
-                AddToLog($"The file {((fileProps.Type == ExcelFileType.T1Dde) ? "" : "does not ")}contains Trade1 DDE expersion!");
-                AddToLog($"The file {((fileProps.Type == ExcelFileType.T1Rtd) ? "" : "does not ")}contains Trade1 RTD expersion!");
-                AddToLog($"The file {((fileProps.Type == ExcelFileType.TermRtd) ? "" : "does not ")}contains Terminal RTD expersion!");
+                AddToLog($"The file {((fileProps.Type == ExcelFileType.Trade1Dde) ? "" : "does not ")}contains Trade1 DDE expersion!");
+                AddToLog($"The file {((fileProps.Type == ExcelFileType.Trade1Rtd) ? "" : "does not ")}contains Trade1 RTD expersion!");
+                AddToLog($"The file {((fileProps.Type == ExcelFileType.TerminalRtd) ? "" : "does not ")}contains Terminal RTD expersion!");
                 AddToLog($"The file {((fileProps.Macro) ? "" : "does not ")}contains Macros!");
 
                 try
@@ -235,9 +235,9 @@ namespace Mdde2AceWin
 
             var res = conv.CheckFile(srcFile, out ExcelFileProps fileProps);
             AddToLog($"The file {((fileProps.Type == ExcelFileType.M2kDde) ? "" : "does not ")}contains M2k DDE expersion!",true);
-            AddToLog($"The file {((fileProps.Type == ExcelFileType.T1Dde) ? "" : "does not ")}contains Trade1 DDE expersion!");
-            AddToLog($"The file {((fileProps.Type == ExcelFileType.T1Rtd) ? "" : "does not ")}contains Trade1 RTD expersion!");
-            AddToLog($"The file {((fileProps.Type == ExcelFileType.TermRtd) ? "" : "does not ")}contains Terminal RTD expersion!");
+            AddToLog($"The file {((fileProps.Type == ExcelFileType.Trade1Dde) ? "" : "does not ")}contains Trade1 DDE expersion!");
+            AddToLog($"The file {((fileProps.Type == ExcelFileType.Trade1Rtd) ? "" : "does not ")}contains Trade1 RTD expersion!");
+            AddToLog($"The file {((fileProps.Type == ExcelFileType.TerminalRtd) ? "" : "does not ")}contains Terminal RTD expersion!");
             AddToLog($"The file {((fileProps.Macro) ? "" : "does not ")}contains Macros!",true);
 
             // Check mode returns before an output name is chosen or a log file is created.
