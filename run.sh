@@ -17,5 +17,15 @@ esac
 [ -f "$exe" ] || { echo "$prog is not built yet (no $exe)" >&2; exit 2; }
 # TalsaDex works in the folder it is started from: the program's upgrade folder
 if [ "$prog" = TalsaDex ]; then exe=$PWD/$exe; cd "$here"; fi
+if [[ $exe == bin/mdde2acewin/* ]]; then
+  # mdde2acewin reads its field maps from the working folder, as when the client starts it in its own folder:
+  # it runs there, and the paths it is given (an existing file or folder, -out's file) are made absolute first.
+  args=(); prev=
+  for a in "$@"; do
+    if [[ $a != -* ]] && (cd "$here" && [[ -e $a || $prev == -out ]]); then a=$(cd "$here" && realpath -m -- "$a"); fi
+    args+=("$a"); prev=$a
+  done
+  set -- "${args[@]}"; cd bin/mdde2acewin; exe=mdde2acewin.exe
+fi
 export MONO_IOMAP=all
 if [ -n "${DISPLAY:-}" ]; then exec mono "$exe" "$@"; else exec xvfb-run -a mono "$exe" "$@"; fi
