@@ -1,5 +1,10 @@
 using System;
+using System.ComponentModel;
+using System.Security.Cryptography;
+using System.Text;
+using Lanralin.Core;
 using Lanralin.FinMath.Bond;
+using LorroRix;
 using Xunit;
 
 namespace Tests
@@ -38,6 +43,102 @@ namespace Tests
             var bm = TwoYearBond(TaxMode.None);
             Assert.False(bm.calc_flow());
             Assert.Contains("invalid tax mode", bm.CalcFlowError);
+        }
+    }
+
+    public class SecurityTests
+    {
+        const string Secret = "s3cr3t", Salt = "abcdefghijklmnopqrstuvwx";
+
+        // The core server's Security, for dealer "dealer1" and service "core"; requests come from
+        // this machine.
+        static Security Server()
+        {
+            return new Security("core", "core1", "dealer1", "core", secret: Secret, redirectMap: "", fGetClientIp: () => "127.0.0.1");
+        }
+
+        // A dealer's token: dealer!user!software!version!services!machine!expiry, then the hex SHA1 of
+        // that text + secret + salt, then the 24-character salt.
+        static string DealerToken(string user, DateTime expires)
+        {
+            string text = "dealer1!" + user + "!ace!7.1!core!ip=127.0.0.1,pc1!" + expires.ToString("o");
+            return text + "!" + Sha1(text + Secret + Salt) + Salt;
+        }
+
+        internal static string Sha1(string s)
+        {
+            return BitConverter.ToString(SHA1.Create().ComputeHash(Encoding.UTF8.GetBytes(s))).Replace("-", "");
+        }
+
+        [Fact]
+        public void SignedTokenOpensASessionFoundByItsHash()
+        {
+            var security = Server();
+            string tokenString = DealerToken("user1", DateTime.Now.AddHours(1));
+            string error;
+            Token token = security.ChallengeToken(tokenString, out error);
+            Assert.Null(error);
+            Assert.Equal("user1", token.UserId);
+            // the client sends the token's hash as its session id
+            Assert.Same(token, security.GetToken(Security.CalcTokenHash(tokenString).ToString(), out error));
+        }
+
+        [Fact]
+        public void ChangedOrExpiredTokenIsRefused()
+        {
+            var security = Server();
+            string error;
+            Assert.Null(security.ChallengeToken(DealerToken("user1", DateTime.Now.AddHours(1)).Replace("user1", "admin"), out error));
+            Assert.Equal("bad signature", error);
+            Assert.Null(security.ChallengeToken(DealerToken("user1", DateTime.Now.AddHours(-1)), out error));
+            Assert.Equal("expired", error);
+        }
+    }
+
+    public class CoreTokenTests
+    {
+        [Fact]
+        public void ToStringAndTryParseRoundTrip()
+        {
+            var expires = new DateTime(2030, 1, 2, 3, 4, 5);
+            string s = new CoreToken("internal", "user1", "net.tcp://localhost:4070", "ace", "7.1", "pc1", expires).ToString(false);
+            CoreToken token;
+            Assert.True(CoreToken.TryParse(s, out token, true, false));
+            Assert.Equal(new[] { "internal", "user1", "net.tcp://localhost:4070", "ace", "7.1", "pc1" },
+                new[] { token.ServerId, token.UserId, token.CoreId, token.Software, token.Version, token.Machine });
+            Assert.Equal(expires, token.ExpiresAt);
+            Assert.False(token.Valid);
+        }
+
+        [Fact]
+        public void ValidationAcceptsOnlyTheSignedToken()
+        {
+            // the code after the last '!' is SHA1(token text + salt) in hex, then the 24-character salt
+            string text = "dealer1!user1!ace:xl!7.1!core1!pc1!2030-01-02 03:04:05", salt = "abcdefghijklmnopqrstuvwx";
+            string code = SecurityTests.Sha1(text + salt) + salt;
+            CoreToken token;
+            Assert.True(CoreToken.TryParse(text + "!" + code, out token, true, true));
+            Assert.True(token.Valid);
+            Assert.Equal("ace", token.Software);
+            Assert.False(CoreToken.TryParse(text.Replace("user1", "admin") + "!" + code, out token, true, true));
+            Assert.False(CoreToken.TryParse(text + "!0000", out token, true, true));
+        }
+    }
+
+    public class SpreadFuncRequestJsonTests
+    {
+        // The rtdlistex query carries the request as JSON through its TypeConverter (WCF's query
+        // string converter and the HTTP clients call it): only the data members travel.
+        [Fact]
+        public void TravelsAsJsonOfItsDataMembers()
+        {
+            var converter = TypeDescriptor.GetConverter(typeof(SpreadFuncRequest));
+            var request = new SpreadFuncRequest { Functions = new[] { new SpreadFuncInfo("AceRate", new[] { "tase:1", "last" }, "A1") } };
+            request.Functions[0].Value = 5.0;
+            string json = converter.ConvertToString(request);
+            Assert.Equal("{\"Functions\":[{\"FuncName\":\"AceRate\",\"Args\":[\"tase:1\",\"last\"],\"CellContext\":\"A1\"}]}", json);
+            var back = (SpreadFuncRequest)converter.ConvertFromString(json);
+            Assert.Equal(request.Functions[0], back.Functions[0]);
         }
     }
 }

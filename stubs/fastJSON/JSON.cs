@@ -4,6 +4,7 @@
 // extensions ($type) are never written; a reference cycle is cut rather than followed.
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.IO;
 using System.Linq;
 using System.Runtime.Serialization;
@@ -31,7 +32,7 @@ namespace fastJSON
 
     public static class JSON
     {
-        static readonly JsonSerializerSettings ReadSettings = new JsonSerializerSettings { ContractResolver = new Resolver() };
+        static readonly Resolver Contracts = new Resolver();
 
         public static string ToJSON(object obj, JSONParameters param)
         {
@@ -41,12 +42,13 @@ namespace fastJSON
                 StringEscapeHandling = param.UseEscapedUnicode ? StringEscapeHandling.EscapeNonAscii : StringEscapeHandling.Default,
                 DateTimeZoneHandling = param.UseUTCDateTime ? DateTimeZoneHandling.Utc : DateTimeZoneHandling.Local,
                 ReferenceLoopHandling = ReferenceLoopHandling.Ignore,
+                ContractResolver = Contracts,
             });
         }
 
         public static T ToObject<T>(string json)
         {
-            return JsonConvert.DeserializeObject<T>(json, ReadSettings);
+            return JsonConvert.DeserializeObject<T>(json, new JsonSerializerSettings { ContractResolver = Contracts });
         }
 
         /// <summary>With no type given, the JSON is read as by Parse.</summary>
@@ -75,11 +77,21 @@ namespace fastJSON
         }
 
         /// <summary>
-        /// A class with no default constructor (and no single one Newtonsoft could call) is created
-        /// uninitialized and then filled, as WCF's serializers do.
+        /// A class is written and read by its members even when it carries a [TypeConverter] (the
+        /// contracts' converters turn them into JSON through this very class). One with no default
+        /// constructor (and no single one Newtonsoft could call) is created uninitialized and then
+        /// filled, as WCF's serializers do.
         /// </summary>
         class Resolver : DefaultContractResolver
         {
+            protected override JsonContract CreateContract(Type objectType)
+            {
+                var contract = base.CreateContract(objectType);
+                if (contract is JsonStringContract && objectType.IsClass && objectType.IsDefined(typeof(TypeConverterAttribute), true))
+                    return CreateObjectContract(objectType);
+                return contract;
+            }
+
             protected override JsonObjectContract CreateObjectContract(Type objectType)
             {
                 var contract = base.CreateObjectContract(objectType);

@@ -24,6 +24,7 @@ namespace Lanralin.Core {
             UserId = user;
             CoreId = core;
             Software = software;
+            FullSoftware = software;
             Version = version;
             Machine = machine;
             ExpiresAt = expire;

@@ -1,9 +1,7 @@
 using Lanralin.Core;
 using System.Reflection;
 using System.ServiceModel;
-using CalveRex;
 using fastJSON;
-using CalveRex.SupportOld;
 
 namespace Lanralin.CoreClient.Http
 {
