@@ -1,9 +1,12 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading.Tasks;
 using Lanralin.Core;
+using Lanralin.CoreClient;
 using Lanralin.CoreClient.Http;
 using Xunit;
 
@@ -85,6 +88,52 @@ namespace Tests
             var client = new TradeHttpClient("http://127.0.0.1:" + FreePort());
             var e = Assert.Throws<AceHttpServiceException>(() => client.GetJackTrades("TEVA", 1, 2, "sid", 2));
             Assert.IsType<WebException>(e.InnerException);
+        }
+    }
+
+    public class ClientClusterTests
+    {
+        class Owner : IClusterUser
+        {
+            public List<ClusterUpdates> Updates = new List<ClusterUpdates>();
+            public int ItemsChanged;
+            public ClientCluster Cluster { get; set; }
+            public void OnClusterUpdate(ClusterUpdates updates) { Updates.Add(updates); }
+            public void OnClusterItemsChanged() { ItemsChanged++; }
+            public void OnClusterError(string err) { }
+            public void OnHierarchyChanged() { }
+            public void OnClusterId(string clusterId) { }
+            public void OnAccountName(string context) { }
+        }
+
+        static RTCell Cell(int row, int col, string value) { return new RTCell { Row = row, Column = col, Value = value }; }
+
+        [Fact]
+        public void UpdateIsMergedIntoTheRowsItNames()
+        {
+            var owner = new Owner();
+            var cluster = new ClientCluster("c1", null, owner);
+            // row 0 names the columns' fields, column 0 the rows' items; the value cells may come first
+            cluster.OnUpdate(new CellArrayResponse
+            {
+                RowsCount = 2,
+                Cells = new[] { Cell(1, 1, "100"), Cell(2, 1, "200"), Cell(0, 1, "last"), Cell(1, 0, "TEVA"), Cell(2, 0, "NICE") }
+            });
+            var first = owner.Updates.Single().Cells.Single(c => c.RowIndex == 1 && c.ColumnIndex == 1);
+            Assert.Equal("teva", first.Item.Symbol);
+            Assert.Equal("last", first.Field.FullSymbol);
+            Assert.Null(first.PrevValue);
+            Assert.Equal(1, owner.ItemsChanged);
+            Assert.Equal(new[] { "teva", "nice" }, cluster.GetItems().Select(i => i.Symbol));
+
+            // the next update names only the changed cell; the row above the new count is dropped
+            cluster.OnUpdate(new CellArrayResponse { RowsCount = 1, Cells = new[] { Cell(1, 1, "101") } });
+            var second = owner.Updates[1].Cells.Single();
+            Assert.Equal("teva", second.Item.Symbol);
+            Assert.Equal("100", second.PrevValue);
+            Assert.Equal("101", cluster.GetLastUpdatedValue(new Item("TEVA"), new Field("last")));
+            Assert.Equal(new[] { "teva" }, cluster.GetItems().Select(i => i.Symbol));
+            Assert.Equal(2, owner.ItemsChanged);
         }
     }
 }
