@@ -62,10 +62,10 @@ namespace Tests
         }
     }
 
-    static class Sheets
+    static class SheetXml
     {
         /// <summary>A workbook file of one sheet: cells as (row, column, formula).</summary>
-        public static string Xml(params Tuple<int, int, string>[] cells)
+        public static string Make(params Tuple<int, int, string>[] cells)
         {
             var doc = new XmlDocument();
             XmlElement area = (XmlElement)doc.AppendChild(doc.CreateElement("Spread"))
@@ -137,11 +137,11 @@ namespace Tests
         {
             m_Core.Values["teva|last"] = 120.0;
             var book = new Workbook(new SpreadFuncsExecuter(m_Core.Core, "u1"));
-            Assert.True(book.LoadFromXml(Sheets.Xml(
-                Sheets.Cell(0, 0, "2"),
-                Sheets.Cell(1, 0, "3"),
-                Sheets.Cell(0, 1, "ACE(\"teva\", \"last\") * A1 + SUM(A1:A2)"),
-                Sheets.Cell(0, 2, "AcePrev(B1)"))));
+            Assert.True(book.LoadFromXml(SheetXml.Make(
+                SheetXml.Cell(0, 0, "2"),
+                SheetXml.Cell(1, 0, "3"),
+                SheetXml.Cell(0, 1, "ACE(\"teva\", \"last\") * A1 + SUM(A1:A2)"),
+                SheetXml.Cell(0, 2, "AcePrev(B1)"))));
             book.RecalculateSheets();
 
             IWorksheet sheet = book.ActiveSheetData;
@@ -157,7 +157,7 @@ namespace Tests
         public void SavingIntoAnExistingFileKeepsItsOtherContent()
         {
             string file = Path.GetTempFileName();
-            File.WriteAllText(file, Sheets.Xml(Sheets.Cell(0, 0, "1+1")).Replace("<Sheets>", "<Style>kept</Style><Sheets>"));
+            File.WriteAllText(file, SheetXml.Make(SheetXml.Cell(0, 0, "1+1")).Replace("<Sheets>", "<Style>kept</Style><Sheets>"));
             var book = new Workbook(new EmptySpreadFuncExecuter());
             Assert.True(book.LoadFromFile(file));
             book.ActiveSheetData.SetCellFormula(new CellLocation(2, 1), "A1*3");
@@ -182,11 +182,11 @@ namespace Tests
         public AlertsTests()
         {
             Directory.CreateDirectory(Path.Combine(m_User, "alerts"));
-            File.WriteAllText(Path.Combine(m_User, "alerts", "Above.ace"), Sheets.Xml(
-                Sheets.Cell(0, 0, "AlertParamOperator(\">\", \"op\")"),
-                Sheets.Cell(0, 1, "AlertParamNumber(100, \"limit\")"),
-                Sheets.Cell(0, 2, "ACE(0, \"last\")"),
-                Sheets.Cell(0, 3, "NEWALERT(ALERTCOMPARE(C1, A1, B1), ALERTDISTANCE(C1, A1, B1), \"last > limit\", \"Above the limit\", \"\")")));
+            File.WriteAllText(Path.Combine(m_User, "alerts", "Above.ace"), SheetXml.Make(
+                SheetXml.Cell(0, 0, "AlertParamOperator(\">\", \"op\")"),
+                SheetXml.Cell(0, 1, "AlertParamNumber(100, \"limit\")"),
+                SheetXml.Cell(0, 2, "ACE(0, \"last\")"),
+                SheetXml.Cell(0, 3, "NEWALERT(ALERTCOMPARE(C1, A1, B1), ALERTDISTANCE(C1, A1, B1), \"last > limit\", \"Above the limit\", \"\")")));
             AceFile.Instance.Init(m_User, m_Run);
             AlertsManager.Instance.Initialize(Core.Core);
         }
