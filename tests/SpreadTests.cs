@@ -242,3 +242,70 @@ namespace Tests
         }
     }
 }
+
+namespace Tests
+{
+    /// <summary>
+    /// User-defined fields of a workbook in the user's userformula folder: double_last@my, twice the
+    /// item's last.
+    /// </summary>
+    public class UDFTests : IDisposable
+    {
+        readonly SpreadCore m_Core = new SpreadCore();
+        readonly string m_Run = TempDir.Make(), m_User = TempDir.Make();
+
+        public UDFTests()
+        {
+            AceFile.Instance.Init(m_User, m_Run);
+        }
+
+        public void Dispose()
+        {
+            AceFile.Instance.Init(null);
+        }
+
+        UDFProvider Provider(string cacheTimeout)
+        {
+            Directory.CreateDirectory(Path.Combine(m_User, "userformula"));
+            File.WriteAllText(Path.Combine(m_User, "userformula", "calc.ace"), SheetXml.Make(
+                SheetXml.Cell(0, 0, "ACEENV(\"my\", \"" + cacheTimeout + "\")"),
+                SheetXml.Cell(1, 0, "NEWFIELD(\"Double_Last\", ACE(0, \"last\") * 2, \"Double last\")")));
+            var provider = new UDFProvider(false, false);
+            Assert.True(provider.Initialize(m_Core.Core));
+            return provider;
+        }
+
+        [Fact]
+        public void AFieldIsCalculatedOnItsWorkbookForTheItem()
+        {
+            m_Core.Values["teva|last"] = 120.0;
+            UDFProvider provider = Provider("0");
+
+            Assert.Equal("Double last", Assert.Single(provider.GetAllFields("u1")).Name);
+            Assert.Equal(240.0, provider.GetData("u1", new Item("teva"), new Field("double_last@my")));
+            m_Core.Values["teva|last"] = 130.0;
+            Assert.Equal(260.0, provider.GetData("u1", new Item("teva"), new Field("double_last@my")));
+            Assert.Equal(CoreResult.NotFound, provider.GetData("u1", new Item("teva"), new Field("double_last@other")));
+        }
+
+        [Fact]
+        public void WithACacheTimeoutTheFieldIsCalculatedOnTheCalcThread()
+        {
+            m_Core.Values["elal|last"] = 10.0;
+            UDFProvider provider = Provider("cache=60");
+            var field = new Field("double_last@my");
+
+            Assert.Equal(CoreResult.NotInCache, provider.GetData("u1", new Item("elal"), field));
+            object v = null;
+            for (int i = 0; i < 50 && !(v is double); i++)
+            {
+                Thread.Sleep(100);
+                v = provider.GetData("u1", new Item("elal"), field);
+            }
+            Assert.Equal(20.0, v);
+            // within the timeout the result at hand is given
+            m_Core.Values["elal|last"] = 11.0;
+            Assert.Equal(20.0, provider.GetData("u1", new Item("elal"), field));
+        }
+    }
+}
