@@ -33,7 +33,7 @@ namespace Solvelin.Ace.UI
 			InitializeComponent();
 
 			DealerUrl = CoreUrlHelper.GetDealerInternetUrl();
-			DrawStyle ds = IxnelixGui.Application.GetDrawStyle(this);
+			DrawStyle ds = MziGui.Application.GetDrawStyle(this);
 			DrawStyle.ApplyDrawStyle(this, ds);
 		}
 

@@ -63,7 +63,7 @@ namespace Solvelin.Ace.UI
                     }
                     return;
                 }
-                IxnelixGui.Dirty = true;
+                MziGui.Dirty = true;
             }
 
             // Commands that cannot be undone are executed but never recorded, and they leave the

@@ -13,8 +13,8 @@ namespace Solvelin.Ace.UI
     /// </summary>
     public class NewControlCommand : BasicCommand
     {
-        IxnelixSplitterPanel m_IxnelixSplitterPanel;
-        IIxnelixControl m_IxnelixControl;
+        MziSplitterPanel m_MziSplitterPanel;
+        IMziControl m_MziControl;
         object m_Source;
 
         public object Source
@@ -22,19 +22,19 @@ namespace Solvelin.Ace.UI
             get { return m_Source; }
         }
 
-        public NewControlCommand(IxnelixSplitterPanel aceSplitterPanel, IxnelixControlDescription aceControlDescription)
+        public NewControlCommand(MziSplitterPanel aceSplitterPanel, MziControlDescription aceControlDescription)
         {
             Caption = aceControlDescription.Name;
             Image = aceControlDescription.Image;
-            m_IxnelixSplitterPanel = aceSplitterPanel;
+            m_MziSplitterPanel = aceSplitterPanel;
             m_Source = aceControlDescription;
         }
         
-        public NewControlCommand(IxnelixSplitterPanel aceSplitterPanel, IxnelixControlDescription aceControlDescription, string caption)
+        public NewControlCommand(MziSplitterPanel aceSplitterPanel, MziControlDescription aceControlDescription, string caption)
         {
             Caption = caption;
             Image = aceControlDescription.Image;
-            m_IxnelixSplitterPanel = aceSplitterPanel;
+            m_MziSplitterPanel = aceSplitterPanel;
             m_Source = aceControlDescription;
         }
 
@@ -44,7 +44,7 @@ namespace Solvelin.Ace.UI
         /// A template whose ObjectType is null or is not a control leaves Source null, so Execute
         /// later logs and does nothing.
         /// </summary>
-        public NewControlCommand(IxnelixSplitterPanel aceSplitterPanel, IxnelixObjectTemplate template)
+        public NewControlCommand(MziSplitterPanel aceSplitterPanel, MziObjectTemplate template)
         {
             if (template == null)
             {
@@ -54,19 +54,19 @@ namespace Solvelin.Ace.UI
             {
                 return;
             }
-            if (!AceControlsManager.IsIxnelixControl(template.ObjectType))
+            if (!AceControlsManager.IsMziControl(template.ObjectType))
             {
                 Lanralin.Logger.WriteInfo("NewControlCommand. {0} is not a control", template.ObjectType.FullName);
                 return;
             }
             Caption = template.Name;
-            m_IxnelixSplitterPanel = aceSplitterPanel;
+            m_MziSplitterPanel = aceSplitterPanel;
             m_Source = template;
         }
 
-        public NewControlCommand(IxnelixSplitterPanel aceSplitterPanel, IIxnelixControl aceControl)
+        public NewControlCommand(MziSplitterPanel aceSplitterPanel, IMziControl aceControl)
         {
-            m_IxnelixSplitterPanel = aceSplitterPanel;
+            m_MziSplitterPanel = aceSplitterPanel;
             m_Source = aceControl;
         }
 
@@ -76,37 +76,37 @@ namespace Solvelin.Ace.UI
             Execute(null, null);
         }
 
-        public void Execute(IxnelixSplitterPanel aceSplitterPanel, System.Windows.Forms.IDataObject data)
+        public void Execute(MziSplitterPanel aceSplitterPanel, System.Windows.Forms.IDataObject data)
         {
             // The control is created only once, so Redo after Undo puts back the same instance
             // instead of building a new one.
-            if (m_IxnelixControl == null)
+            if (m_MziControl == null)
             {
                 if (m_Source == null)
                 {
                     Lanralin.Logger.WriteInfo("m_Source is null, no new control will be added");
                     return;
                 }
-                IIxnelixControl aceControl = m_Source as IIxnelixControl;
+                IMziControl aceControl = m_Source as IMziControl;
                 if (aceControl != null)
                 {
-                    m_IxnelixControl = aceControl;
+                    m_MziControl = aceControl;
                 }
                 // These casts are tried in order and a later match overwrites an earlier one; only
                 // one of them matches a given source.
-                IxnelixControlDescription aceControlDescription = m_Source as IxnelixControlDescription;
+                MziControlDescription aceControlDescription = m_Source as MziControlDescription;
                 if (aceControlDescription != null)
                 {
-                    m_IxnelixControl = aceControlDescription.CreateControl();
+                    m_MziControl = aceControlDescription.CreateControl();
                 }
-                IxnelixObjectTemplate template = m_Source as IxnelixObjectTemplate;
+                MziObjectTemplate template = m_Source as MziObjectTemplate;
                 if (template != null)
                 {
-                    m_IxnelixControl = template.CreateInstance(null) as IIxnelixControl;
+                    m_MziControl = template.CreateInstance(null) as IMziControl;
                 }
-                if (m_IxnelixControl == null)
+                if (m_MziControl == null)
                 {
-                    Lanralin.Logger.WriteInfo("m_IxnelixControl is null, no new control will be added");
+                    Lanralin.Logger.WriteInfo("m_MziControl is null, no new control will be added");
                     return;
                 }
             }
@@ -114,36 +114,36 @@ namespace Solvelin.Ace.UI
             // UnExecute works on the panel the control actually went into.
             if (aceSplitterPanel != null)
             {
-                m_IxnelixSplitterPanel = aceSplitterPanel;
+                m_MziSplitterPanel = aceSplitterPanel;
             }
-            if (m_IxnelixSplitterPanel == null)
+            if (m_MziSplitterPanel == null)
             {
-                Lanralin.Logger.WriteInfo("Cant execute, m_IxnelixSplitterPanel is null");
+                Lanralin.Logger.WriteInfo("Cant execute, m_MziSplitterPanel is null");
                 return;
             }
 			// Holding Shift over a panel that already holds a control opens the new control in a
 			// floating frame window instead of replacing the panel's content.
-			if (m_IxnelixSplitterPanel.Status == IxnelixSplitterPanel.PanelStatus.ContainsControl && (System.Windows.Forms.Control.ModifierKeys & System.Windows.Forms.Keys.Shift) != 0)
+			if (m_MziSplitterPanel.Status == MziSplitterPanel.PanelStatus.ContainsControl && (System.Windows.Forms.Control.ModifierKeys & System.Windows.Forms.Keys.Shift) != 0)
             {
                 OpenFloatingControl();
             }
             else
             {
-                m_IxnelixSplitterPanel.InternalAddControl(m_IxnelixControl);
-                m_IxnelixControl.ActiveStatus = true;
-                m_IxnelixControl.NotifyEvent(new AceApplicationEventArgs(AceApplicationEventType.ControlCreatedByUser));
+                m_MziSplitterPanel.InternalAddControl(m_MziControl);
+                m_MziControl.ActiveStatus = true;
+                m_MziControl.NotifyEvent(new AceApplicationEventArgs(AceApplicationEventType.ControlCreatedByUser));
             }
             // Dropped data is passed to the new control's non-public OnDragDrop method through
             // reflection. If the control has no such method, the drop data is silently ignored.
             if (data != null)
             {
-                MethodInfo mi = m_IxnelixControl.GetType().GetMethod("OnDragDrop", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+                MethodInfo mi = m_MziControl.GetType().GetMethod("OnDragDrop", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
                 if (mi == null)
                 {
                     return;
                 }
                 System.Windows.Forms.DragEventArgs dragEvent = new System.Windows.Forms.DragEventArgs(data, 0, 0, 0, System.Windows.Forms.DragDropEffects.All, System.Windows.Forms.DragDropEffects.None);
-                mi.Invoke(m_IxnelixControl, new object[] { dragEvent });
+                mi.Invoke(m_MziControl, new object[] { dragEvent });
             }
 
         }
@@ -154,7 +154,7 @@ namespace Solvelin.Ace.UI
         /// </summary>
         void OpenFloatingControl()
         {
-            IxnelixMesh aceMesh = IxnelixMesh.GetMesh(m_IxnelixControl as System.Windows.Forms.Control);
+            MziMesh aceMesh = MziMesh.GetMesh(m_MziControl as System.Windows.Forms.Control);
             if (aceMesh == null)
             {
                 return;
@@ -164,21 +164,21 @@ namespace Solvelin.Ace.UI
                 return;
             }
 
-            IxnelixFrameWin frame = new IxnelixFrameWin();
+            MziFrameWin frame = new MziFrameWin();
 
 
-            if (m_IxnelixControl is System.Windows.Forms.Control)
+            if (m_MziControl is System.Windows.Forms.Control)
             {
                 // The frame's border and caption size is the outer size minus the client size.
                 // With it, a 200x100 control gets a frame with a 200x100 client area.
                 int deltaWidth = frame.Width - frame.ClientRectangle.Width;
                 int deltaHeight = frame.Height - frame.ClientRectangle.Height;
-                System.Windows.Forms.Control control = m_IxnelixControl as System.Windows.Forms.Control; 
+                System.Windows.Forms.Control control = m_MziControl as System.Windows.Forms.Control; 
                 frame.Size = new System.Drawing.Size(control.Size.Width + deltaWidth, control.Size.Height + deltaHeight);
             }
 
             aceMesh.Controls.Add(frame);
-            frame.IxnelixSplitterPanel.InternalAddControl(m_IxnelixControl);
+            frame.MziSplitterPanel.InternalAddControl(m_MziControl);
             frame.BringToFront();
             // The new frame is brought to the front first, and then the mesh restores its own
             // z-order rules.
@@ -191,16 +191,16 @@ namespace Solvelin.Ace.UI
         /// </summary>
         public override void UnExecute()
         {
-            IxnelixArticle aceArticle = m_IxnelixSplitterPanel.Control as IxnelixArticle;
+            MziArticle aceArticle = m_MziSplitterPanel.Control as MziArticle;
             if (aceArticle == null)
             {
                 Lanralin.Logger.WriteInfo("NewControlCommand.UnExecute: aceControl is null. Probably control was moved to another location");
                 return;
             }
-            IxnelixControlView aceControlView = null;
-            foreach(IxnelixControlView item in aceArticle.ControlViewCollection)
+            MziControlView aceControlView = null;
+            foreach(MziControlView item in aceArticle.ControlViewCollection)
             {
-                if (item.IxnelixControl == m_IxnelixControl)
+                if (item.MziControl == m_MziControl)
                 {
                     aceControlView = item;
                     break;
@@ -210,7 +210,7 @@ namespace Solvelin.Ace.UI
             {
                 aceArticle.ControlViewCollection.Remove(aceControlView);
             }
-            IxnelixSplitterPanel aceSplitterPanel = IxnelixSplitterPanel.GetIxnelixSplitterPanel(aceArticle);
+            MziSplitterPanel aceSplitterPanel = MziSplitterPanel.GetMziSplitterPanel(aceArticle);
             if (aceSplitterPanel != null)
             {
                 aceSplitterPanel.InternalClearAll();
@@ -224,7 +224,7 @@ namespace Solvelin.Ace.UI
         DrawnPanel m_DrawnPanel;
 
         public NewDrawnPanelCommand(DrawnPanelsToolStrip drawnPanelsToolStrip)
-            : base("מאמר נשלף חדש", Util.ImageLoader.Load("Solvelin.Ace.UI.Resources.drawnpanel.png;Ixnelix"))
+            : base("מאמר נשלף חדש", Util.ImageLoader.Load("Solvelin.Ace.UI.Resources.drawnpanel.png;Mzi"))
         {
             m_DrawnPanelsToolStrip = drawnPanelsToolStrip;
         }
@@ -258,32 +258,32 @@ namespace Solvelin.Ace.UI
 
     public class NewPageCommand : BasicCommand
     {
-        IxnelixPage m_NewPage;
-        IxnelixNotebook m_IxnelixNotebook;
-        IxnelixPageView m_NewPageView;
+        MziPage m_NewPage;
+        MziNotebook m_MziNotebook;
+        MziPageView m_NewPageView;
         IApplication m_Application;
         int m_Index;
 
         /// <summary>
-        /// A null page means a new IxnelixPage is created on the first Execute and then kept for
+        /// A null page means a new MziPage is created on the first Execute and then kept for
         /// Redo. The index is the insertion position in the notebook.
         /// </summary>
-        public NewPageCommand(IxnelixNotebook aceWindow, IxnelixPage acePage, int index)
+        public NewPageCommand(MziNotebook aceWindow, MziPage acePage, int index)
             : base(Locale.GetString("דף חדש"))
         {
             m_Index = index;
-            m_IxnelixNotebook = aceWindow;
+            m_MziNotebook = aceWindow;
             m_NewPage = acePage;
-            m_Application = IxnelixGui.Application;
+            m_Application = MziGui.Application;
         }
 
         public override void Execute()
         {
             if (m_NewPage == null)
             {
-                m_NewPage = new IxnelixPage();
+                m_NewPage = new MziPage();
             }
-            m_NewPageView = m_IxnelixNotebook.InternalAddPage(m_NewPage, m_Index);
+            m_NewPageView = m_MziNotebook.InternalAddPage(m_NewPage, m_Index);
         }
 
         public override void UnExecute()
@@ -298,14 +298,14 @@ namespace Solvelin.Ace.UI
 
     public class NewWindowCommand : BasicCommand
     {
-        IxnelixZone m_IxnelixZone;
-        IxnelixNotebookView m_IxnelixNotebookView;
+        MziZone m_MziZone;
+        MziNotebookView m_MziNotebookView;
         Infragistics.Win.UltraWinTabs.TabOrientation m_TabOrientation;
 
-        public NewWindowCommand(IxnelixZone aceZone, Infragistics.Win.UltraWinTabs.TabOrientation tabs)
+        public NewWindowCommand(MziZone aceZone, Infragistics.Win.UltraWinTabs.TabOrientation tabs)
             : base(Locale.GetString("הוסף חלון"))
         {
-            m_IxnelixZone = aceZone;
+            m_MziZone = aceZone;
             m_TabOrientation = tabs;
             
         }
@@ -314,28 +314,28 @@ namespace Solvelin.Ace.UI
         {
             // The previous view is passed back in, so Redo reuses the same notebook view. The tab
             // orientation is set again each time.
-            m_IxnelixNotebookView = m_IxnelixZone.InternalAddWindow(m_IxnelixNotebookView);
-            m_IxnelixNotebookView.TabOrientation = m_TabOrientation;
+            m_MziNotebookView = m_MziZone.InternalAddWindow(m_MziNotebookView);
+            m_MziNotebookView.TabOrientation = m_TabOrientation;
         }
 
         public override void UnExecute()
         {
-            m_IxnelixZone.WindowViewCollection.Remove(m_IxnelixNotebookView);
-            m_IxnelixNotebookView.Hide();
+            m_MziZone.WindowViewCollection.Remove(m_MziNotebookView);
+            m_MziNotebookView.Hide();
         }
     }
 
 
     public class NewZoneCommand : BasicCommand
     {
-        IxnelixZone m_PreviousZone;
-        IxnelixZone m_NewZone;
+        MziZone m_PreviousZone;
+        MziZone m_NewZone;
         IApplication m_Application;
 
         public NewZoneCommand()
             : base(Locale.GetString("אזור חדש"))
         {
-            m_Application = IxnelixGui.Application;
+            m_Application = MziGui.Application;
         }
 
         public override void Execute()
@@ -345,7 +345,7 @@ namespace Solvelin.Ace.UI
             m_PreviousZone = m_Application.ZoneCollection.SelectedZone;
             if (m_NewZone == null)
             {
-                m_NewZone = new IxnelixZone();
+                m_NewZone = new MziZone();
             }
             m_Application.ZoneCollection.Add(m_NewZone);
             m_Application.Dirty = true;
@@ -366,7 +366,7 @@ namespace Solvelin.Ace.UI
         DrawnPanel m_DrawnPanel;
 
         public RemoveDrawnPanelCommand(DrawnPanelsToolStrip drawnPanelsToolStrip, DrawnPanel drawnPanel)
-            : base("מחק מאמר נשלף", Util.ImageLoader.Load("Solvelin.Ace.UI.Resources.delete.png;Ixnelix"))
+            : base("מחק מאמר נשלף", Util.ImageLoader.Load("Solvelin.Ace.UI.Resources.delete.png;Mzi"))
         {
             m_DrawnPanelsToolStrip = drawnPanelsToolStrip;
             m_DrawnPanel = drawnPanel;
@@ -385,79 +385,79 @@ namespace Solvelin.Ace.UI
 
     public class RemovePageCommand : BasicCommand
     {
-        IxnelixNotebook m_IxnelixNotebook;
-        IxnelixPageView m_AcePageView;
+        MziNotebook m_MziNotebook;
+        MziPageView m_AcePageView;
         /// <summary>
         /// Stays -1 if the view is not found in the notebook's PageViewCollection. Undo then passes
         /// -1 to InternalAddPage.
         /// </summary>
         int m_Index = -1;
 
-        public RemovePageCommand(IxnelixPageView acePageView)
+        public RemovePageCommand(MziPageView acePageView)
             : base(Locale.GetString("סגור דף"))
         {
             m_AcePageView = acePageView;
         }
 
         // if remove page is clicked and Execute is called,
-        // RemovePageCommand keeps the IxnelixPageView and it's index in IxnelixNotebook.PageViewCollection
+        // RemovePageCommand keeps the MziPageView and it's index in MziNotebook.PageViewCollection
         
         public override void Execute()
         {
-            m_IxnelixNotebook = m_AcePageView.IxnelixNotebook;
+            m_MziNotebook = m_AcePageView.MziNotebook;
 
-            for (int page = 0; page < m_IxnelixNotebook.PageViewCollection.Count; page++)
+            for (int page = 0; page < m_MziNotebook.PageViewCollection.Count; page++)
             {
-                if (m_IxnelixNotebook.PageViewCollection[page] == m_AcePageView)
+                if (m_MziNotebook.PageViewCollection[page] == m_AcePageView)
                 {
                     m_Index = page;
                     break;
                 }
             }
             m_AcePageView.PerformRemove();
-            IxnelixGui.Application.Dirty = true;
+            MziGui.Application.Dirty = true;
         }
 
         public override void UnExecute()
         {
-            if (m_IxnelixNotebook == null)
+            if (m_MziNotebook == null)
             {
                 throw new Lanralin.AceException("RemovePageCommand.UnExecute cannot be called unless RemovePageCommand.Execute was called first");
             }
             // The page is put back at its old position, which keeps the tab order the same after
             // Undo.
-            m_IxnelixNotebook.InternalAddPage(m_AcePageView.IxnelixPage, m_Index);
-            IxnelixGui.Application.Dirty = true;
+            m_MziNotebook.InternalAddPage(m_AcePageView.MziPage, m_Index);
+            MziGui.Application.Dirty = true;
         }
     }
 
     public class RemoveWindowViewCommand : BasicCommand
     {
-        IxnelixNotebookView m_IxnelixNotebookView;
+        MziNotebookView m_MziNotebookView;
 
-        public RemoveWindowViewCommand(IxnelixNotebookView aceWindowView)
+        public RemoveWindowViewCommand(MziNotebookView aceWindowView)
             : base(Locale.GetString("סגור חלון"))
         {
-            m_IxnelixNotebookView = aceWindowView;
+            m_MziNotebookView = aceWindowView;
         }
 
         public override void Execute()
         {
-            m_IxnelixNotebookView.InternalRemoveWindowView();
-            IxnelixGui.Dirty = true;
+            m_MziNotebookView.InternalRemoveWindowView();
+            MziGui.Dirty = true;
         }
 
         public override void UnExecute()
         {
             // Re-adds the view to the zone that its collection still points to after removal.
-            m_IxnelixNotebookView.IxnelixNotebookViewCollection.IxnelixZone.InternalAddWindow(m_IxnelixNotebookView);
-            IxnelixGui.Dirty = true;
+            m_MziNotebookView.MziNotebookViewCollection.MziZone.InternalAddWindow(m_MziNotebookView);
+            MziGui.Dirty = true;
         }
     }
 
     public class RemoveZoneCommand : BasicCommand
     {
-        IxnelixZone m_Zone;
+        MziZone m_Zone;
         IApplication m_Application;
         int m_Index;
 
@@ -465,12 +465,12 @@ namespace Solvelin.Ace.UI
         /// The index is where the zone is put back on Undo. An out-of-range value, such as -1 or
         /// one greater than Count, makes Undo append the zone at the end.
         /// </summary>
-        public RemoveZoneCommand(IxnelixZone aceZone, int index)
+        public RemoveZoneCommand(MziZone aceZone, int index)
         {
             m_Zone = aceZone;
             m_Index = index;
             Caption = string.Format("מחק את-{0}", aceZone.Caption);
-            m_Application = IxnelixGui.Application;
+            m_Application = MziGui.Application;
         }
 
         public override void Execute()
@@ -498,17 +498,17 @@ namespace Solvelin.Ace.UI
     public class ShowPropertiesCommand : AceSimpleCommand
     {
         public ShowPropertiesCommand(object obj)
-            : base(Locale.GetString("Properties"), Util.ImageLoader.Load("Solvelin.Ace.UI.Resources.properties.png;Ixnelix"), IxnelixGui.Application, "ShowPropertiesForObject", obj)
+            : base(Locale.GetString("Properties"), Util.ImageLoader.Load("Solvelin.Ace.UI.Resources.properties.png;Mzi"), MziGui.Application, "ShowPropertiesForObject", obj)
         {
         }
 
         public ShowPropertiesCommand(string caption, object obj)
-            : base(caption, Util.ImageLoader.Load("Solvelin.Ace.UI.Resources.properties.png;Ixnelix"), IxnelixGui.Application, "ShowPropertiesForObject", obj)
+            : base(caption, Util.ImageLoader.Load("Solvelin.Ace.UI.Resources.properties.png;Mzi"), MziGui.Application, "ShowPropertiesForObject", obj)
         {
         }
 
         public ShowPropertiesCommand(string caption, object obj, System.Drawing.Image image)
-            : base(caption, image, IxnelixGui.Application, "ShowPropertiesForObject", obj)
+            : base(caption, image, MziGui.Application, "ShowPropertiesForObject", obj)
         {
         }
     }
@@ -516,12 +516,12 @@ namespace Solvelin.Ace.UI
     public class ShowStyleEditorCommand : AceSimpleCommand
     {
         public ShowStyleEditorCommand(object obj, string caption)
-            : base(Locale.GetString(caption), Util.ImageLoader.Load("Solvelin.Ace.UI.Resources.skin.png;Ixnelix"), IxnelixGui.Application, "ShowStyleDialog", obj)
+            : base(Locale.GetString(caption), Util.ImageLoader.Load("Solvelin.Ace.UI.Resources.skin.png;Mzi"), MziGui.Application, "ShowStyleDialog", obj)
         {
         }
 
         public ShowStyleEditorCommand(object obj)
-            : this(obj, "סגנון " + (obj == null ? "מערכת" : IxnelixGui.GetDisplayName(obj.GetType())))
+            : this(obj, "סגנון " + (obj == null ? "מערכת" : MziGui.GetDisplayName(obj.GetType())))
         {
         }
     }
@@ -529,14 +529,14 @@ namespace Solvelin.Ace.UI
 
     public class SplitAtPointCommand : BasicCommand
     {
-        IxnelixSplitterPanel m_IxnelixSplitterPanel;
+        MziSplitterPanel m_MziSplitterPanel;
         System.Drawing.Point m_Pt;
         System.Windows.Forms.Orientation m_Orientation;
-        IIxnelixObject m_InnerControl;
+        IMziObject m_InnerControl;
 
-        public SplitAtPointCommand(IxnelixSplitterPanel aceSplitterPanel, System.Drawing.Point pt, System.Windows.Forms.Orientation orientation)
+        public SplitAtPointCommand(MziSplitterPanel aceSplitterPanel, System.Drawing.Point pt, System.Windows.Forms.Orientation orientation)
         {
-            m_IxnelixSplitterPanel = aceSplitterPanel;
+            m_MziSplitterPanel = aceSplitterPanel;
             m_Pt = pt;
             m_Orientation = orientation;
             Caption = m_Orientation == System.Windows.Forms.Orientation.Horizontal ?
@@ -550,51 +550,51 @@ namespace Solvelin.Ace.UI
             // instead of splitting again at the point.
             if (m_InnerControl == null)
             {
-				m_IxnelixSplitterPanel.InternalSplitAtPoint(m_Pt, m_Orientation);
+				m_MziSplitterPanel.InternalSplitAtPoint(m_Pt, m_Orientation);
             }
             else
             {
-                m_IxnelixSplitterPanel.Control = m_InnerControl;
+                m_MziSplitterPanel.Control = m_InnerControl;
             }
-            IxnelixGui.Application.Dirty = true;
+            MziGui.Application.Dirty = true;
         }
 
         public override void UnExecute()
         {
             // Saves the split content before clearing, so Redo can put it back.
-            m_InnerControl = m_IxnelixSplitterPanel.Control;
-            m_IxnelixSplitterPanel.InternalClearAll();
-            IxnelixGui.Application.Dirty = true;
+            m_InnerControl = m_MziSplitterPanel.Control;
+            m_MziSplitterPanel.InternalClearAll();
+            MziGui.Application.Dirty = true;
         }
     }
 
 
     public class TopLevelSplitCommand : BasicCommand
     {
-        IxnelixSplitterPanel m_IxnelixSplitterPanel;
-		IxnelixSplitterPanel.TopLevelSplitDirection m_Direction;
-        IIxnelixObject m_Control;
-        IxnelixSplitterPanel m_NewPanel;
+        MziSplitterPanel m_MziSplitterPanel;
+		MziSplitterPanel.TopLevelSplitDirection m_Direction;
+        IMziObject m_Control;
+        MziSplitterPanel m_NewPanel;
         int m_Distance = -1;
 		
-		public TopLevelSplitCommand(IxnelixSplitterPanel aceSplitterPanel, IxnelixSplitterPanel.TopLevelSplitDirection direction, int distance)
+		public TopLevelSplitCommand(MziSplitterPanel aceSplitterPanel, MziSplitterPanel.TopLevelSplitDirection direction, int distance)
         {
-            m_IxnelixSplitterPanel = aceSplitterPanel;
+            m_MziSplitterPanel = aceSplitterPanel;
             m_Direction = direction;
             m_Distance = distance;
             Caption = "צמצם ";
             switch (m_Direction)
             {
-                case IxnelixSplitterPanel.TopLevelSplitDirection.Bottom:
+                case MziSplitterPanel.TopLevelSplitDirection.Bottom:
                     Caption += "מלמטה";
                     break;
-                case IxnelixSplitterPanel.TopLevelSplitDirection.Top:
+                case MziSplitterPanel.TopLevelSplitDirection.Top:
                     Caption += "מלמעלה";
                     break;
-                case IxnelixSplitterPanel.TopLevelSplitDirection.Left:
+                case MziSplitterPanel.TopLevelSplitDirection.Left:
                     Caption += "משמאל";
                     break;
-                case IxnelixSplitterPanel.TopLevelSplitDirection.Right:
+                case MziSplitterPanel.TopLevelSplitDirection.Right:
                     Caption += "מימין";
                     break;
             }
@@ -606,19 +606,19 @@ namespace Solvelin.Ace.UI
         {
 			// The original content is saved before the split, so Undo can clear the panel and
 			// restore it.
-			m_Control = m_IxnelixSplitterPanel.Control;
-            m_NewPanel = m_IxnelixSplitterPanel.InternalTopLevelSplit(m_Direction, m_Distance);
+			m_Control = m_MziSplitterPanel.Control;
+            m_NewPanel = m_MziSplitterPanel.InternalTopLevelSplit(m_Direction, m_Distance);
         }
 
-        public IxnelixSplitterPanel NewPanel
+        public MziSplitterPanel NewPanel
         {
             get { return m_NewPanel; }
         }
 
         public override void UnExecute()
         {
-            m_IxnelixSplitterPanel.InternalClearAll();
-            m_IxnelixSplitterPanel.Control = m_Control;
+            m_MziSplitterPanel.InternalClearAll();
+            m_MziSplitterPanel.Control = m_Control;
         }
 
     }

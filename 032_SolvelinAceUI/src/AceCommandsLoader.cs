@@ -16,11 +16,11 @@ namespace Solvelin.Ace.UI
         /// </summary>
         internal class MethodBasedCommand: Solvelin.Ace.ICommand
         {
-            IIxnelixObject m_AceObject;
+            IMziObject m_AceObject;
             MethodInfo m_MethodInfo;
             AceCommandAttribute m_AceCommandAttribute;
 
-            internal MethodBasedCommand(IIxnelixObject aceObject, MethodInfo methodInfo)
+            internal MethodBasedCommand(IMziObject aceObject, MethodInfo methodInfo)
             {
                 this.m_AceObject = aceObject;
                 this.m_MethodInfo = methodInfo;
@@ -91,7 +91,7 @@ namespace Solvelin.Ace.UI
         /// Collects attributed methods declared on the object's own type, then the base object's
         /// commands for views, then its current commands. Null input gives null.
         /// </summary>
-        internal static List<ICommand> GetCommands(IIxnelixObject aceObject)
+        internal static List<ICommand> GetCommands(IMziObject aceObject)
         {
             if (aceObject == null)
                 return null;
@@ -117,7 +117,7 @@ namespace Solvelin.Ace.UI
 
             if (AceViewAttribute.IsView(aceObject.GetType()))
             {
-                List<ICommand> cmds = GetCommands(AceViewAttribute.GetBaseObject(aceObject) as IIxnelixObject);
+                List<ICommand> cmds = GetCommands(AceViewAttribute.GetBaseObject(aceObject) as IMziObject);
                 if (cmds != null)
                 {
                     foreach (ICommand cmd in cmds)

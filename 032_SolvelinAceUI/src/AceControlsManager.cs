@@ -8,33 +8,33 @@ using System.Diagnostics;
 
 namespace Solvelin.Ace.UI
 {
-    [AceObjectImageAttribute("Solvelin.Ace.UI.Resources.control.png;Ixnelix")]
+    [AceObjectImageAttribute("Solvelin.Ace.UI.Resources.control.png;Mzi")]
     [SaveAsElementAttribute]
-    public class AceControlsManager : IxnelixObjectNoId
+    public class AceControlsManager : MziObjectNoId
     {
 
-        private delegate void NotifyEventDelegate(IIxnelixControl c, AceApplicationEventArgs args);
+        private delegate void NotifyEventDelegate(IMziControl c, AceApplicationEventArgs args);
         private NotifyEventDelegate m_NotifyEventHandler;
-        static AceControlsManager m_IxnelixControlManager = null;
-        private IxnelixControlDescriptionCollection m_AvailableControlTypes = new IxnelixControlDescriptionCollection();
+        static AceControlsManager m_MziControlManager = null;
+        private MziControlDescriptionCollection m_AvailableControlTypes = new MziControlDescriptionCollection();
 
         static Dictionary<Type, bool> m_IsAceControlsDictionary = new Dictionary<Type, bool>();
         private string m_ExcludeList = "";
-        private IxnelixControlCollection m_LoadedControls = new IxnelixControlCollection();
+        private MziControlCollection m_LoadedControls = new MziControlCollection();
 
-        Dictionary<IIxnelixControl, IxnelixControlData> m_IxnelixControlDataDictionary = new Dictionary<IIxnelixControl, IxnelixControlData>();
+        Dictionary<IMziControl, MziControlData> m_MziControlDataDictionary = new Dictionary<IMziControl, MziControlData>();
 
         private AceControlsManager()
         {
-            LoadedControls.AfterInsert += new EventHandler<CollectionEventArgs<IIxnelixControl>>(HandleControlInsert);
-            LoadedControls.AfterRemove += new EventHandler<CollectionEventArgs<IIxnelixControl>>(HandleControlRemove);
+            LoadedControls.AfterInsert += new EventHandler<CollectionEventArgs<IMziControl>>(HandleControlInsert);
+            LoadedControls.AfterRemove += new EventHandler<CollectionEventArgs<IMziControl>>(HandleControlRemove);
 
             // Application events are only subscribed when an application already exists when the
             // instance is created. An instance created earlier never hears page or skin events.
-            if (IxnelixGui.Application != null)
+            if (MziGui.Application != null)
             {
-                IxnelixGui.Application.AceApplicationEvent += new AceApplicationEventHandler(Application_AceApplicationEvent);
-                IxnelixGui.Application.CurrentSkinChanged += new SkinEventHandler(Application_CurrentSkinChanged);
+                MziGui.Application.AceApplicationEvent += new AceApplicationEventHandler(Application_AceApplicationEvent);
+                MziGui.Application.CurrentSkinChanged += new SkinEventHandler(Application_CurrentSkinChanged);
             }
 
             m_NotifyEventHandler = new NotifyEventDelegate(NotifyEventHandler);
@@ -42,33 +42,33 @@ namespace Solvelin.Ace.UI
 
         void Application_CurrentSkinChanged(object sender, EventArgs e)
         {
-            foreach (IxnelixControlDescription acd in m_AvailableControlTypes)
+            foreach (MziControlDescription acd in m_AvailableControlTypes)
             {
                 acd.OnSkinChanged();
             }
         }
 
-        IxnelixControlCollection GetPageControls(IxnelixPage page)
+        MziControlCollection GetPageControls(MziPage page)
         {
             if (page == null)
             {
                 throw new AceNullParameterException("page");
             }
 
-            IxnelixControlCollection controls = new IxnelixControlCollection();
+            MziControlCollection controls = new MziControlCollection();
 
-            System.Collections.IEnumerator ie = page.IxnelixMesh.RootPanel.GetEnumerator();
+            System.Collections.IEnumerator ie = page.MziMesh.RootPanel.GetEnumerator();
             while (ie.MoveNext())
             {
-                IxnelixSplitterPanel panel = ie.Current as IxnelixSplitterPanel;
+                MziSplitterPanel panel = ie.Current as MziSplitterPanel;
                 if (panel != null)
                 {
-                    IxnelixArticle article = panel.Control as IxnelixArticle;
+                    MziArticle article = panel.Control as MziArticle;
                     if (article != null)
                     {
-                        foreach (IxnelixControlView mcv in article.ControlViewCollection)
+                        foreach (MziControlView mcv in article.ControlViewCollection)
                         {
-                            controls.Add(mcv.IxnelixControl);
+                            controls.Add(mcv.MziControl);
                         }
 
                     }
@@ -82,7 +82,7 @@ namespace Solvelin.Ace.UI
         {
             // Events raised while the application is loading are ignored. Only control-added and
             // page-added events are handled.
-            if (IxnelixGui.Application.IsLoading) return;
+            if (MziGui.Application.IsLoading) return;
 
             if ((e.EventType != AceApplicationEventType.ControlAddedToPage) &&
                 (e.EventType != AceApplicationEventType.PageAddedToWindow))
@@ -92,38 +92,38 @@ namespace Solvelin.Ace.UI
             // Search for a control being added to the page with requires other control views.
             // Add the required control view.
 
-            IxnelixPage page = null;
-            page = e.EventData as IxnelixPage;
+            MziPage page = null;
+            page = e.EventData as MziPage;
             if (page == null) return;
 
             // Every tool the page needs is ensured on the page's drawn panels before the added
             // control is looked at.
-            IxnelixControlDescription[] toolTypes =
+            MziControlDescription[] toolTypes =
                 NeededToolAttribute.GetNeededTools(page);
             if (toolTypes == null || toolTypes.Length == 0) return;
 
-            IxnelixControlDescription toolDescription = null;
+            MziControlDescription toolDescription = null;
             DrawnPanelByNeededTools(toolTypes, page.DrawnPanelCollection, ref toolDescription);
 
-            IIxnelixControl control;
-            control = e.EventData as IIxnelixControl;
-            page = e.EventData1 as IxnelixPage;
+            IMziControl control;
+            control = e.EventData as IMziControl;
+            page = e.EventData1 as MziPage;
             if (control == null || page == null) return;
 
-            IxnelixSplitterPanel panel;
-            panel = IxnelixSplitterPanel.GetIxnelixSplitterPanel(control as System.Windows.Forms.Control);
+            MziSplitterPanel panel;
+            panel = MziSplitterPanel.GetMziSplitterPanel(control as System.Windows.Forms.Control);
             // Controls that sit in a drawn panel are tool views themselves, so they do not trigger
             // a search for more tools.
-            if (panel == null || panel.Mode == IxnelixSplitterPanel.PanelMode.DrawnPanel) return;
+            if (panel == null || panel.Mode == MziSplitterPanel.PanelMode.DrawnPanel) return;
 
             if (page.IsLoading) return;
 
             ShowNeededTools(control, page);
         }
 
-        public void ShowNeededTools(IIxnelixObject aceObject, IxnelixPage acePage)
+        public void ShowNeededTools(IMziObject aceObject, MziPage acePage)
         {
-            IxnelixControlDescription[] toolTypes =
+            MziControlDescription[] toolTypes =
                 NeededToolAttribute.GetNeededTools(aceObject);
             if (toolTypes == null || toolTypes.Length == 0) return;
 
@@ -131,20 +131,20 @@ namespace Solvelin.Ace.UI
             Trace.Assert(drawnPanelCollection != null);
 
             DrawnPanel drawnPanel = null;
-            IxnelixControlDescription toolDescription = null;
+            MziControlDescription toolDescription = null;
 
             drawnPanel = DrawnPanelByNeededTools(toolTypes, drawnPanelCollection, ref toolDescription);
 
             if (drawnPanel == null) 
                 return;
 
-            IxnelixArticle article = drawnPanel.AceArticle;
+            MziArticle article = drawnPanel.AceArticle;
 
             // The first view whose control maps to the chosen tool description is selected.
             for(int i=0; i<article.ControlViewCollection.Count; ++i)
             {
-                IIxnelixControl control = article.ControlViewCollection[i].IxnelixControl;
-                if (control != null && GetIxnelixControlDescription(control) == toolDescription)
+                IMziControl control = article.ControlViewCollection[i].MziControl;
+                if (control != null && GetMziControlDescription(control) == toolDescription)
                 {
                     article.ControlViewCollection.SelectedIndex = i;
                     return;
@@ -152,14 +152,14 @@ namespace Solvelin.Ace.UI
             }
         }
 
-        DrawnPanel DrawnPanelByNeededTools(IxnelixControlDescription[] neededTools, DrawnPanelCollection drawnPanelCollection, ref IxnelixControlDescription toolDescription)
+        DrawnPanel DrawnPanelByNeededTools(MziControlDescription[] neededTools, DrawnPanelCollection drawnPanelCollection, ref MziControlDescription toolDescription)
         {
             DrawnPanel dp = null;
-            IIxnelixControl foundControl = null;
+            IMziControl foundControl = null;
 
             // Every non-null needed tool is found or created, in order. The panel and description
             // returned belong to the last tool that produced a panel. A null entry is skipped.
-            foreach (IxnelixControlDescription acd in neededTools)
+            foreach (MziControlDescription acd in neededTools)
             {
                 if (acd == null)
                     continue;
@@ -173,13 +173,13 @@ namespace Solvelin.Ace.UI
                 
                 // The article is built for every tool that has no panel yet, but it is only
                 // attached when CreateControl returns a control.
-                IxnelixArticle myArticle = new IxnelixArticle();
-                IIxnelixControl control = acd.CreateControl();
+                MziArticle myArticle = new MziArticle();
+                IMziControl control = acd.CreateControl();
                 if (control != null)
                 {
                     dp = new DrawnPanel();
                     dp.AceArticle = myArticle;
-                    myArticle.AddIxnelixControl(control, 0);
+                    myArticle.AddMziControl(control, 0);
                     drawnPanelCollection.Add(dp);
                     // The new control is told it was added, with itself as the event data, once
                     // its panel is in the collection.
@@ -191,25 +191,25 @@ namespace Solvelin.Ace.UI
             return dp;
         }
 
-        internal static DrawnPanel GetDrawnPanel(DrawnPanelCollection drawnPanelCollection, IxnelixControlDescription aceControlDescription, ref IIxnelixControl aceControl)
+        internal static DrawnPanel GetDrawnPanel(DrawnPanelCollection drawnPanelCollection, MziControlDescription aceControlDescription, ref IMziControl aceControl)
         {
             // Descriptions are resolved through the application's manager, not through this
             // instance.
-            AceControlsManager acm = IxnelixGui.Application.AceControlsManager;
+            AceControlsManager acm = MziGui.Application.AceControlsManager;
 
             foreach (DrawnPanel dp in drawnPanelCollection)
             {
-                IxnelixArticle ma = dp.AceArticle;
+                MziArticle ma = dp.AceArticle;
                 if (ma != null)
                 {
-                    foreach (IxnelixControlView mcv in ma.ControlViewCollection)
+                    foreach (MziControlView mcv in ma.ControlViewCollection)
                     {
-                        IIxnelixControl mc = mcv.IxnelixControl;
+                        IMziControl mc = mcv.MziControl;
                         if (mc != null)
                         {
                             // Descriptions are compared by reference, so a match needs the same
                             // description object held in the available list.
-                            if (acm.GetIxnelixControlDescription(mc) == aceControlDescription)
+                            if (acm.GetMziControlDescription(mc) == aceControlDescription)
                             {
                                 aceControl = mc;
                                 return dp;
@@ -224,27 +224,27 @@ namespace Solvelin.Ace.UI
 
 
 
-        void HandleControlInsert(object sender, CollectionEventArgs<IIxnelixControl> e)
+        void HandleControlInsert(object sender, CollectionEventArgs<IMziControl> e)
         {
-            IIxnelixControl control = e.Item;
+            IMziControl control = e.Item;
             Trace.Assert(control != null);
 
             // An existing data entry is kept if the control is inserted again.
-            if (!m_IxnelixControlDataDictionary.ContainsKey(control))
+            if (!m_MziControlDataDictionary.ContainsKey(control))
             {
-                m_IxnelixControlDataDictionary[control] = new IxnelixControlData();
+                m_MziControlDataDictionary[control] = new MziControlData();
             }
             // ControlCreated is raised on every insert, even when the data entry already existed.
-            IxnelixGui.OnAceApplicationEvent(AceApplicationEventType.ControlCreated, control);
+            MziGui.OnAceApplicationEvent(AceApplicationEventType.ControlCreated, control);
         }
 
-        void HandleControlRemove(object sender, CollectionEventArgs<IIxnelixControl> e)
+        void HandleControlRemove(object sender, CollectionEventArgs<IMziControl> e)
         {
-            IIxnelixControl control = e.Item;
+            IMziControl control = e.Item;
             Trace.Assert(control != null);
             // The data entry goes away with the control. Removing a control that has no entry does
             // nothing.
-            m_IxnelixControlDataDictionary.Remove(control);
+            m_MziControlDataDictionary.Remove(control);
         }
 
         public override string ToString()
@@ -258,11 +258,11 @@ namespace Solvelin.Ace.UI
             {
                 // The instance is created lazily and without locking, so the first access is
                 // expected to come from a single thread.
-                if (m_IxnelixControlManager == null)
+                if (m_MziControlManager == null)
                 {
-                    m_IxnelixControlManager = new AceControlsManager();
+                    m_MziControlManager = new AceControlsManager();
                 }
-                return m_IxnelixControlManager;
+                return m_MziControlManager;
             }
         }
 
@@ -307,9 +307,9 @@ namespace Solvelin.Ace.UI
             foreach (System.Type type in types)
             {
 
-                if (IsIxnelixControl(type))
+                if (IsMziControl(type))
                 {
-                    IxnelixControlDescription acd = new IxnelixControlDescription(type);
+                    MziControlDescription acd = new MziControlDescription(type);
                     m_AvailableControlTypes.Add(acd);
                     controlCount++;
                 }
@@ -348,9 +348,9 @@ namespace Solvelin.Ace.UI
             // namespace. An empty or null list drops nothing.
             if (!string.IsNullOrEmpty(m_ExcludeList)) names=m_ExcludeList.Split(';');
             foreach (string i in names) list.Add(i);
-            IxnelixControlDescriptionCollection availableControlTypes = new IxnelixControlDescriptionCollection();
+            MziControlDescriptionCollection availableControlTypes = new MziControlDescriptionCollection();
 
-            foreach (IxnelixControlDescription cd in m_AvailableControlTypes)
+            foreach (MziControlDescription cd in m_AvailableControlTypes)
                 if (!list.Contains(cd.Type.Name)) availableControlTypes.Add(cd);
 
             m_AvailableControlTypes = availableControlTypes;
@@ -358,7 +358,7 @@ namespace Solvelin.Ace.UI
 
 
         [AceObject]
-        public IxnelixControlDescriptionCollection AvailableControlTypes
+        public MziControlDescriptionCollection AvailableControlTypes
         {
             get
             {
@@ -370,16 +370,16 @@ namespace Solvelin.Ace.UI
             }
         }
 
-        public Dictionary<string, IxnelixControlDescriptionCollection> ControlsByCategory
+        public Dictionary<string, MziControlDescriptionCollection> ControlsByCategory
         {
             get
             {
-                Dictionary<string, IxnelixControlDescriptionCollection> dict = new Dictionary<string, IxnelixControlDescriptionCollection>();
+                Dictionary<string, MziControlDescriptionCollection> dict = new Dictionary<string, MziControlDescriptionCollection>();
                 // The empty-string key is always present, even with no uncategorised controls. It
                 // collects every description whose category is null or empty.
-                dict.Add(string.Empty, new IxnelixControlDescriptionCollection());
+                dict.Add(string.Empty, new MziControlDescriptionCollection());
 
-                foreach(IxnelixControlDescription acd in AvailableControlTypes)
+                foreach(MziControlDescription acd in AvailableControlTypes)
                 {
                     string category = acd.Category;
 
@@ -391,7 +391,7 @@ namespace Solvelin.Ace.UI
 
                     if (!dict.ContainsKey(category))
                     {
-                        dict.Add(category, new IxnelixControlDescriptionCollection());
+                        dict.Add(category, new MziControlDescriptionCollection());
                     }
 
                     dict[category].Add(acd);
@@ -401,17 +401,17 @@ namespace Solvelin.Ace.UI
             }
         }
 
-        internal Dictionary<IIxnelixControl, IxnelixControlData> IxnelixControlDataDictionary
+        internal Dictionary<IMziControl, MziControlData> MziControlDataDictionary
         {
             get
             {
-                return m_IxnelixControlDataDictionary;
+                return m_MziControlDataDictionary;
             }
         }
 
         [AceObject]
         [Saveable]
-        public IxnelixControlCollection LoadedControls
+        public MziControlCollection LoadedControls
         {
             get
             {
@@ -429,7 +429,7 @@ namespace Solvelin.Ace.UI
             return isControl;
         }
 
-        public static bool IsIxnelixControl(Type t)
+        public static bool IsMziControl(Type t)
         {
             if (t == null) return false;
 
@@ -438,16 +438,16 @@ namespace Solvelin.Ace.UI
             // only once. The cache is static and shared by every caller.
             if (m_IsAceControlsDictionary.TryGetValue(t, out result)) return result;
             // A type counts as a control only if it passes every check in this order: it
-            // implements IIxnelixControl, derives from a Windows Forms Control, carries
-            // IxnelixControlAttribute and has a public parameterless constructor. The first failed
+            // implements IMziControl, derives from a Windows Forms Control, carries
+            // MziControlAttribute and has a public parameterless constructor. The first failed
             // check caches false.
-            if (!typeof(IIxnelixControl).IsAssignableFrom(t))
+            if (!typeof(IMziControl).IsAssignableFrom(t))
                 return AddToDictionary(t, false);
 
             if (!typeof(System.Windows.Forms.Control).IsAssignableFrom(t))
                 return AddToDictionary(t, false);
 
-            if (!(Reflection.GetAttribute(typeof(IxnelixControlAttribute), t) is IxnelixControlAttribute))
+            if (!(Reflection.GetAttribute(typeof(MziControlAttribute), t) is MziControlAttribute))
                 return AddToDictionary(t, false);
 
             // Without a parameterless constructor, a description could not create instances of the
@@ -458,18 +458,18 @@ namespace Solvelin.Ace.UI
             return AddToDictionary(t, true);
         }
 
-        public static bool IsIxnelixControl(object obj)
+        public static bool IsMziControl(object obj)
         {
             if (obj == null) return false;
-            return IsIxnelixControl(obj.GetType());
+            return IsMziControl(obj.GetType());
         }
 
-        public void SaveAsTemplate(IIxnelixControl aceControl, bool withItems)
+        public void SaveAsTemplate(IMziControl aceControl, bool withItems)
         {
             SaveAsTemplate(aceControl, "", withItems);
         }
 
-        public void SaveAsTemplate(IIxnelixControl aceControl, string templateFileName, bool withItems)
+        public void SaveAsTemplate(IMziControl aceControl, string templateFileName, bool withItems)
         {
             if (aceControl == null)
                 return;
@@ -500,7 +500,7 @@ namespace Solvelin.Ace.UI
                 if (AceFile.Instance.IsSysPath(templateFileName))
                 {
                     string str = "לא ניתן לשמור קבצים למחיצת " + AceFile.Instance.RunDir;
-                    AceMessageBox.Show(((IIxnelixObject)IxnelixGui.Application).Caption, str);
+                    AceMessageBox.Show(((IMziObject)MziGui.Application).Caption, str);
                     return;
                 }
             }
@@ -521,7 +521,7 @@ namespace Solvelin.Ace.UI
             // for the template.
             aceControl.NotifyEvent(args);
 
-            IxnelixObjectTemplate myTemplate = new IxnelixObjectTemplate(templateName, aceControl, withItems);
+            MziObjectTemplate myTemplate = new MziObjectTemplate(templateName, aceControl, withItems);
             myTemplate.TemplateFileName = System.IO.Path.GetFileName(templateFileName);
             myTemplate.TemplatePath = templateFileName;
 
@@ -532,7 +532,7 @@ namespace Solvelin.Ace.UI
             AceFile.Instance.TryWriteUserXmlFile(null, xmlDoc, templateFileName);
         }
 
-        public bool ApplyTemplate(IxnelixObjectTemplate template, IIxnelixControl control)
+        public bool ApplyTemplate(MziObjectTemplate template, IMziControl control)
         {
             if (template == null) return false;
             if (control == null) return false;
@@ -547,12 +547,12 @@ namespace Solvelin.Ace.UI
             return true;
         }
 
-        public void SaveAsDefault(IIxnelixControl aceControl)
+        public void SaveAsDefault(IMziControl aceControl)
         {
             if (aceControl == null) 
                 return;
 
-            IxnelixObjectTemplate myTemplate = new IxnelixObjectTemplate("ברירת מחדל", aceControl, false);
+            MziObjectTemplate myTemplate = new MziObjectTemplate("ברירת מחדל", aceControl, false);
             string subFolder = "Templates";
             // There is one defaults file per control type, keyed by the full type name, for
             // example "Ns.MyControl.default" in Templates.
@@ -567,14 +567,14 @@ namespace Solvelin.Ace.UI
             AceFile.Instance.TryWriteUserXmlFile(null, xmlDoc, subFolder, fileName);
         }
 
-        public void ResetDefault(IIxnelixControl aceControl)
+        public void ResetDefault(IMziControl aceControl)
         {
             // aceControl must not be null here, unlike the other default methods.
             string fileName = string.Format("{0}.default", aceControl.GetType().FullName);
             AceFile.Instance.TryDelUserFile(null, "Templates", fileName);
         }
 
-        public void ApplyDefault(IIxnelixControl aceControl)
+        public void ApplyDefault(IMziControl aceControl)
         {
             if (aceControl == null) return;
 
@@ -603,9 +603,9 @@ namespace Solvelin.Ace.UI
             }
         }
 
-        public IxnelixControlDescription GetIxnelixControlDescription(string fullTypeName)
+        public MziControlDescription GetMziControlDescription(string fullTypeName)
         {
-            foreach (IxnelixControlDescription acd in m_AvailableControlTypes)
+            foreach (MziControlDescription acd in m_AvailableControlTypes)
             {
                 // The comparison ignores case. The first matching description wins, which matters
                 // when the same type has been loaded twice.
@@ -618,30 +618,30 @@ namespace Solvelin.Ace.UI
             return null;
         }
 
-        public IxnelixControlDescription GetIxnelixControlDescription(IIxnelixControl control)
+        public MziControlDescription GetMziControlDescription(IMziControl control)
         {
             if (control == null) return null;
 
             // Non-control objects and types return null rather than being looked up by name.
-            if (!IsIxnelixControl(control)) return null;
+            if (!IsMziControl(control)) return null;
 
-            return GetIxnelixControlDescription(control.GetType().FullName);
+            return GetMziControlDescription(control.GetType().FullName);
         }
 
-        public IxnelixControlDescription GetIxnelixControlDescription(Type t)
+        public MziControlDescription GetMziControlDescription(Type t)
         {
-            if (!IsIxnelixControl(t)) return null;
-            return GetIxnelixControlDescription(t.FullName);
+            if (!IsMziControl(t)) return null;
+            return GetMziControlDescription(t.FullName);
         }
 
 
-        private void NotifyEventHandler(IIxnelixControl c, AceApplicationEventArgs args)
+        private void NotifyEventHandler(IMziControl c, AceApplicationEventArgs args)
         {
             if (c == null) return;
             c.NotifyEvent(args);
         }
 
-        internal void NotifyEvent(IIxnelixControl control, AceApplicationEventType eventType, Object eventData, Object eventData1)
+        internal void NotifyEvent(IMziControl control, AceApplicationEventType eventType, Object eventData, Object eventData1)
         {
             if (control == null)
             {
@@ -664,23 +664,23 @@ namespace Solvelin.Ace.UI
             control.NotifyEvent(eventArgs);
         }
 
-        internal void NotifyEvent(IIxnelixControl control, AceApplicationEventType eventType, Object eventData)
+        internal void NotifyEvent(IMziControl control, AceApplicationEventType eventType, Object eventData)
         {
             NotifyEvent(control, eventType, eventData, null);
         }
 
-        internal void NotifyEvent(IIxnelixControl control, AceApplicationEventType eventType)
+        internal void NotifyEvent(IMziControl control, AceApplicationEventType eventType)
         {
             NotifyEvent(control, eventType, null, null);
         }
 
     }
 
-    class IxnelixControlData
+    class MziControlData
     {
-        Set<IxnelixControlView> m_Views = new Set<IxnelixControlView>();
+        Set<MziControlView> m_Views = new Set<MziControlView>();
 
-        public Set<IxnelixControlView> Views
+        public Set<MziControlView> Views
         {
             get { return m_Views; }
         }

@@ -7,7 +7,7 @@ namespace Solvelin.Ace.UI
 	/// Records one display's full bounds and work area for saving.
 	/// </summary>
 	[SaveAsElement]
-	public class AceScreen : IxnelixObject
+	public class AceScreen : MziObject
 	{
 		/// <summary>
 		/// Empty rectangles mark a record not taken from a screen.

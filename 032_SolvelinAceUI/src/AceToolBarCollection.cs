@@ -9,7 +9,7 @@ using Solvelin.Ace.Util;
 
 namespace Solvelin.Ace.UI
 {
-  [AceObjectImageAttribute("Solvelin.Ace.UI.Resources.toolbar.png;Ixnelix")]
+  [AceObjectImageAttribute("Solvelin.Ace.UI.Resources.toolbar.png;Mzi")]
   [SaveAsElement]
   public class AceToolBarCollection : AceCollection<AceToolBar>
   {

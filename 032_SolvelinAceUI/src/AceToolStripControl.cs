@@ -64,7 +64,7 @@ namespace Solvelin.Ace.UI
   {
     #region member fields
 
-    private IIxnelixControl m_IxnelixControl;
+    private IMziControl m_MziControl;
     private System.Reflection.PropertyInfo m_PropertyInfo;
 
     #endregion
@@ -75,10 +75,10 @@ namespace Solvelin.Ace.UI
 
     #endregion 
  
-    public AceToolStripEnumComboBox(IIxnelixControl c, System.Reflection.PropertyInfo pi)
+    public AceToolStripEnumComboBox(IMziControl c, System.Reflection.PropertyInfo pi)
     {
 
-      m_IxnelixControl = c;
+      m_MziControl = c;
       m_PropertyInfo = pi;
       ComboBox.DropDownStyle = System.Windows.Forms.ComboBoxStyle.DropDownList;
       ComboBox.SelectedIndexChanged += new EventHandler(ComboBox_SelectedIndexChanged);
@@ -97,7 +97,7 @@ namespace Solvelin.Ace.UI
 
       SetCurrentValueMethod();
 
-      m_IxnelixControl.PropertyChanged += new EventHandler(m_IxnelixControl_PropertiesChanged);
+      m_MziControl.PropertyChanged += new EventHandler(m_MziControl_PropertiesChanged);
     }
 
     private void ComboBox_SelectedIndexChanged(object sender, EventArgs e)
@@ -106,13 +106,13 @@ namespace Solvelin.Ace.UI
 
       // Writing back only when the value differs stops a selection made by SetCurrentValueMethod
       // from setting the property again.
-      if (!m_PropertyInfo.GetValue(m_IxnelixControl, null).Equals(o))
+      if (!m_PropertyInfo.GetValue(m_MziControl, null).Equals(o))
       {
-        m_PropertyInfo.SetValue(m_IxnelixControl, o, null);
+        m_PropertyInfo.SetValue(m_MziControl, o, null);
       }
     }
 
-    private void m_IxnelixControl_PropertiesChanged(object sender, System.EventArgs e)
+    private void m_MziControl_PropertiesChanged(object sender, System.EventArgs e)
     {
       SetCurrentValue();
     }
@@ -132,7 +132,7 @@ namespace Solvelin.Ace.UI
       if (ComboBox == null)
         return;
 
-      object o = m_PropertyInfo.GetValue(m_IxnelixControl, null);
+      object o = m_PropertyInfo.GetValue(m_MziControl, null);
       // If the current value has no matching item, the previous selection is left as it is.
       foreach (EnumPair ep in ComboBox.Items)
       {
@@ -175,15 +175,15 @@ namespace Solvelin.Ace.UI
   {
     #region member fields
 
-    protected IIxnelixControl m_IxnelixControl;
+    protected IMziControl m_MziControl;
     protected System.Reflection.PropertyInfo m_PropertyInfo;
 
     #endregion
 
 
-    public AceToolStripEnumDropDownButton(IIxnelixControl c, System.Reflection.PropertyInfo pi)
+    public AceToolStripEnumDropDownButton(IMziControl c, System.Reflection.PropertyInfo pi)
     {
-      m_IxnelixControl = c;
+      m_MziControl = c;
       m_PropertyInfo = pi;
       if (!pi.PropertyType.IsEnum)
         throw new AceException("Given property is not of type enum");
@@ -211,7 +211,7 @@ namespace Solvelin.Ace.UI
 
       SetCurrentValue();
 
-      m_IxnelixControl.PropertyChanged += new EventHandler(m_IxnelixControl_PropertyChanged);
+      m_MziControl.PropertyChanged += new EventHandler(m_MziControl_PropertyChanged);
     }
     protected string GetEnumValueDisplayName(object val)
     {
@@ -225,10 +225,10 @@ namespace Solvelin.Ace.UI
     }
     protected virtual void SetCurrentValue()
     {
-      object o = m_PropertyInfo.GetValue(m_IxnelixControl, null);
+      object o = m_PropertyInfo.GetValue(m_MziControl, null);
       Image = Reflection.GetEnumValueImage(o);
     }
-    private void m_IxnelixControl_PropertyChanged(object sender, EventArgs e)
+    private void m_MziControl_PropertyChanged(object sender, EventArgs e)
     {
       SetCurrentValue();
     }
@@ -238,10 +238,10 @@ namespace Solvelin.Ace.UI
       object o = Enum.Parse(m_PropertyInfo.PropertyType, mi.Name);
       // The image and text are changed only when the value really changes. The property setter
       // then raises PropertyChanged, which refreshes the image once more.
-      if (!m_PropertyInfo.GetValue(m_IxnelixControl, null).Equals(o))
+      if (!m_PropertyInfo.GetValue(m_MziControl, null).Equals(o))
       {
         Image = mi.Image;
-        m_PropertyInfo.SetValue(m_IxnelixControl, o, null);
+        m_PropertyInfo.SetValue(m_MziControl, o, null);
 
         if (DisplayStyle == ToolStripItemDisplayStyle.ImageAndText)
           Text = GetEnumValueDisplayName(o);
@@ -250,7 +250,7 @@ namespace Solvelin.Ace.UI
   }
   public class AceToolStripEnumDropDownButtonText : AceToolStripEnumDropDownButton
   {
-    public AceToolStripEnumDropDownButtonText(IIxnelixControl c, System.Reflection.PropertyInfo pi)
+    public AceToolStripEnumDropDownButtonText(IMziControl c, System.Reflection.PropertyInfo pi)
         : base(c, pi)
     {
       DisplayStyle = ToolStripItemDisplayStyle.ImageAndText;
@@ -263,7 +263,7 @@ namespace Solvelin.Ace.UI
     protected override void SetCurrentValue()
     {
       base.SetCurrentValue();
-      object o = m_PropertyInfo.GetValue(m_IxnelixControl, null);
+      object o = m_PropertyInfo.GetValue(m_MziControl, null);
       Text = GetEnumValueDisplayName(o);
     }
   }

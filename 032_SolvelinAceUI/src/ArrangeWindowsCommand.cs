@@ -8,7 +8,7 @@ namespace Solvelin.Ace.UI
 
     public class ArrangeWindowsCommand: BasicCommand
     {
-        IxnelixZone m_IxnelixZone;
+        MziZone m_MziZone;
         Rectangle[] m_OriginalBounds;
         TileDirection m_TileDirection;
 
@@ -16,19 +16,19 @@ namespace Solvelin.Ace.UI
         /// Records each window's bounds now, in collection order, so undo can restore them by
         /// index.
         /// </summary>
-        public ArrangeWindowsCommand(IxnelixZone aceZone, TileDirection direction)
+        public ArrangeWindowsCommand(MziZone aceZone, TileDirection direction)
         {
             this.Caption = "סדר ";
             this.Caption += (direction == TileDirection.Horizontal) ? Locale.GetString("אופקית") : Locale.GetString("אנכית");
 
-            this.m_IxnelixZone = aceZone;
+            this.m_MziZone = aceZone;
             this.m_TileDirection = direction;
 
-            IApplication app = IxnelixGui.Application;
+            IApplication app = MziGui.Application;
 
-            this.m_OriginalBounds = new Rectangle[this.m_IxnelixZone.WindowViewCollection.Count];
+            this.m_OriginalBounds = new Rectangle[this.m_MziZone.WindowViewCollection.Count];
             int i = 0;
-            foreach (IxnelixNotebookView view in this.m_IxnelixZone.WindowViewCollection)
+            foreach (MziNotebookView view in this.m_MziZone.WindowViewCollection)
             {
                 this.m_OriginalBounds[i] = view.Bounds;
                 i++;
@@ -37,8 +37,8 @@ namespace Solvelin.Ace.UI
 
         public override void Execute()
         {
-            IxnelixGui.Application.Dirty = true;
-            this.m_IxnelixZone.Tile(this.m_TileDirection, false);
+            MziGui.Application.Dirty = true;
+            this.m_MziZone.Tile(this.m_TileDirection, false);
         }
 
         /// <summary>
@@ -47,12 +47,12 @@ namespace Solvelin.Ace.UI
         /// </summary>
         public override void UnExecute()
         {
-            IxnelixGui.Application.Dirty = true;
+            MziGui.Application.Dirty = true;
             for (int i = 0; i < this.m_OriginalBounds.Length; i++)
             {
-                IxnelixNotebookView view = this.m_IxnelixZone.WindowViewCollection[i];
+                MziNotebookView view = this.m_MziZone.WindowViewCollection[i];
                 view.Bounds = this.m_OriginalBounds[i];
-                view.Show(this.m_IxnelixZone);
+                view.Show(this.m_MziZone);
             }                
         }
     }

@@ -603,27 +603,27 @@ namespace Solvelin.Ace.UI
     private List<ILTControl> m_ExtraList = new List<ILTControl>();
     private void ApplySkin()
     {
-      DrawStyle style = IxnelixGui.Application.GetDrawStyle("ArticleTitle");
+      DrawStyle style = MziGui.Application.GetDrawStyle("ArticleTitle");
       this.BackColor = style.BackColor;
       this.ForeColor = style.ForeColor;
       this.Font = style.Font;
 
-      DrawStyle inactiveStyle = IxnelixGui.Application.GetDrawStyle("InactiveArticleTitle");
+      DrawStyle inactiveStyle = MziGui.Application.GetDrawStyle("InactiveArticleTitle");
       this.InactiveBackColor = inactiveStyle.BackColor;
       this.InactiveForeColor = inactiveStyle.ForeColor;
 
-      DrawStyle toolTipStyle = IxnelixGui.Application.GetDrawStyle("ArticleToolBar/Tooltip");
+      DrawStyle toolTipStyle = MziGui.Application.GetDrawStyle("ArticleToolBar/Tooltip");
       this.ToolTipBackColor = toolTipStyle.BackColor;
       this.ToolTipForeColor = toolTipStyle.ForeColor;
 
-      DrawStyle selectedStyle = IxnelixGui.Application.GetDrawStyle("ArticleToolBar/SelectedIcon");
+      DrawStyle selectedStyle = MziGui.Application.GetDrawStyle("ArticleToolBar/SelectedIcon");
       this.LightColor = selectedStyle.BackColor;
       this.LightBorderColor = selectedStyle.ForeColor;
 
       // Unsubscribing before subscribing keeps at most one handler attached, even though ApplySkin
       // runs again on every skin change.
-      IxnelixGui.Application.CurrentSkinChanged -= new SkinEventHandler(HandleCurrentSkinChanged);
-      IxnelixGui.Application.CurrentSkinChanged += new SkinEventHandler(HandleCurrentSkinChanged);
+      MziGui.Application.CurrentSkinChanged -= new SkinEventHandler(HandleCurrentSkinChanged);
+      MziGui.Application.CurrentSkinChanged += new SkinEventHandler(HandleCurrentSkinChanged);
     }
     private void HandleCurrentSkinChanged(object sender, EventArgs e)
     {
@@ -638,7 +638,7 @@ namespace Solvelin.Ace.UI
       {
         // The skin event lives on the application, so this handler must be removed to avoid
         // keeping a disposed title bar alive and repainting it.
-        IxnelixGui.Application.CurrentSkinChanged -= new SkinEventHandler(HandleCurrentSkinChanged);
+        MziGui.Application.CurrentSkinChanged -= new SkinEventHandler(HandleCurrentSkinChanged);
         m_NormalList.Clear();
         m_SmallList.Clear();
         m_NavList.Clear();

@@ -7,19 +7,19 @@ namespace Solvelin.Ace.UI
 
     public class ChangeZoneCommand: BasicCommand
     {
-        IxnelixZone m_OriginalZone;
-        IxnelixZone m_NewZone;
+        MziZone m_OriginalZone;
+        MziZone m_NewZone;
         IApplication m_Application;
 
         /// <summary>
         /// At least one zone must be non-null; a null original leaves a caption, a null new zone
         /// leaves it empty.
         /// </summary>
-        public ChangeZoneCommand(IxnelixZone originalZone, IxnelixZone newZone)
+        public ChangeZoneCommand(MziZone originalZone, MziZone newZone)
         {
             this.m_OriginalZone = originalZone;
             this.m_NewZone = newZone;
-            this.m_Application = IxnelixGui.Application;
+            this.m_Application = MziGui.Application;
 
             if (originalZone == null && newZone == null)
                 throw new Lanralin.AceException("Cannot have both zones equal to null");

@@ -6,12 +6,12 @@ namespace Solvelin.Ace.UI
 
     public class ClearAllCommand: BasicCommand
     {
-        IxnelixSplitterPanel m_IxnelixSplitterPanel;
-        Solvelin.Ace.IIxnelixObject m_InnerControl;
+        MziSplitterPanel m_MziSplitterPanel;
+        Solvelin.Ace.IMziObject m_InnerControl;
 
-        public ClearAllCommand(IxnelixSplitterPanel aceSplitterPanel):base(Locale.GetString("מחק הכל"))
+        public ClearAllCommand(MziSplitterPanel aceSplitterPanel):base(Locale.GetString("מחק הכל"))
         {
-            this.m_IxnelixSplitterPanel = aceSplitterPanel;
+            this.m_MziSplitterPanel = aceSplitterPanel;
         }
 
         /// <summary>
@@ -20,13 +20,13 @@ namespace Solvelin.Ace.UI
         /// </summary>
         public override void Execute()
         {
-            this.m_InnerControl = this.m_IxnelixSplitterPanel.Control;
-            this.m_IxnelixSplitterPanel.InternalClearAll();
+            this.m_InnerControl = this.m_MziSplitterPanel.Control;
+            this.m_MziSplitterPanel.InternalClearAll();
         }
         
         public override void UnExecute()
         {
-            this.m_IxnelixSplitterPanel.Control = m_InnerControl;
+            this.m_MziSplitterPanel.Control = m_InnerControl;
         }
     }
 }

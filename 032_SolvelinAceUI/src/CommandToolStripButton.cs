@@ -34,11 +34,11 @@ namespace Solvelin.Ace.UI
                 if (!string.IsNullOrEmpty(this.Text))
                     this.DisplayStyle = System.Windows.Forms.ToolStripItemDisplayStyle.Text;
                 else
-                    this.DisplayStyle = IxnelixGui.Application.Options.CommandsDisplayStyle;
+                    this.DisplayStyle = MziGui.Application.Options.CommandsDisplayStyle;
 			}
             else
             {
-                this.DisplayStyle = IxnelixGui.Application.Options.CommandsDisplayStyle;
+                this.DisplayStyle = MziGui.Application.Options.CommandsDisplayStyle;
             }
 
             this.Click += delegate (object sender, EventArgs e){this.m_Command.Execute();};

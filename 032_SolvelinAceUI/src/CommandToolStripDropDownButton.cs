@@ -27,11 +27,11 @@ namespace Solvelin.Ace.UI
                 if (!string.IsNullOrEmpty(this.Text))
                     this.DisplayStyle = System.Windows.Forms.ToolStripItemDisplayStyle.Text;
                 else
-                    this.DisplayStyle = IxnelixGui.Application.Options.CommandsDisplayStyle;
+                    this.DisplayStyle = MziGui.Application.Options.CommandsDisplayStyle;
 			}
             else
             {
-                this.DisplayStyle = IxnelixGui.Application.Options.CommandsDisplayStyle;
+                this.DisplayStyle = MziGui.Application.Options.CommandsDisplayStyle;
             }
 
             this.DropDownOpening += new EventHandler(CommandToolStripDropDownButton_DropDownOpening);

@@ -10,7 +10,7 @@ namespace Solvelin.Ace.UI
     /// </summary>
     public class ControlFlasher
     {
-        IIxnelixControl m_CallerControl;
+        IMziControl m_CallerControl;
         private Color m_FlashColor = Color.Blue;
         private Color m_FlashBackColor = SystemColors.Control;
         private float m_FlashWidth = 8F;
@@ -26,12 +26,12 @@ namespace Solvelin.Ace.UI
         public ControlFlasher(Control control)
         {
             m_Control = control;
-            DrawStyle ds = IxnelixGui.Application.GetDrawStyle("Flash");
+            DrawStyle ds = MziGui.Application.GetDrawStyle("Flash");
             FlashColor = ds.ForeColor;
             FlashBackColor = ds.BackColor;
         }
 
-        public ControlFlasher(IIxnelixControl caller, Control control) : this(control)
+        public ControlFlasher(IMziControl caller, Control control) : this(control)
         {
             m_CallerControl = caller;
             m_RestoreHidenWin = true;
@@ -193,7 +193,7 @@ namespace Solvelin.Ace.UI
             flasher.Flash();
         }
 
-        public static void Flash(IIxnelixControl caller, Control control)
+        public static void Flash(IMziControl caller, Control control)
         {
             ControlFlasher flasher = new ControlFlasher(caller, control);
             flasher.Flash();

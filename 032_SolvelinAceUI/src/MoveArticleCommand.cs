@@ -7,10 +7,10 @@ namespace Solvelin.Ace.UI
 
     public class MoveArticleCommand: BasicCommand
     {
-        IxnelixSplitterPanel m_Source;
-        IxnelixSplitterPanel m_Destination;
+        MziSplitterPanel m_Source;
+        MziSplitterPanel m_Destination;
         
-        public MoveArticleCommand(IxnelixSplitterPanel source, IxnelixSplitterPanel destination):base(Locale.GetString("העבר מאמר"))
+        public MoveArticleCommand(MziSplitterPanel source, MziSplitterPanel destination):base(Locale.GetString("העבר מאמר"))
         {
             this.m_Source = source;
             this.m_Destination = destination;

@@ -8,15 +8,15 @@ namespace Solvelin.Ace.UI
 
     public class MoveWindowCommand: BasicCommand
     {
-        IxnelixNotebookView m_IxnelixNotebookView;
+        MziNotebookView m_MziNotebookView;
         Rectangle m_OriginalBounds;
         Rectangle m_NewBounds;
 
-        public MoveWindowCommand(IxnelixNotebookView aceWindowView, System.Drawing.Rectangle originalBounds, System.Drawing.Rectangle newBounds): base(Locale.GetString("הזז חלון"))
+        public MoveWindowCommand(MziNotebookView aceWindowView, System.Drawing.Rectangle originalBounds, System.Drawing.Rectangle newBounds): base(Locale.GetString("הזז חלון"))
         {
             // Marks the application dirty at construction, even if Execute never runs.
-            IxnelixGui.Application.Dirty = true;
-            this.m_IxnelixNotebookView = aceWindowView;
+            MziGui.Application.Dirty = true;
+            this.m_MziNotebookView = aceWindowView;
             this.m_OriginalBounds = originalBounds;
             this.m_NewBounds = newBounds;
         }
@@ -26,12 +26,12 @@ namespace Solvelin.Ace.UI
         /// </summary>
         public override void Execute()
         {
-            this.m_IxnelixNotebookView.Move(this.m_NewBounds);
+            this.m_MziNotebookView.Move(this.m_NewBounds);
         }
 
         public override void UnExecute()
         {
-            this.m_IxnelixNotebookView.Move(this.m_OriginalBounds);
+            this.m_MziNotebookView.Move(this.m_OriginalBounds);
         }
     }
 }

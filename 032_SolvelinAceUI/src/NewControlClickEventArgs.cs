@@ -7,16 +7,16 @@ namespace Solvelin.Ace.UI
     /// </summary>
     public class NewControlClickEventArgs: EventArgs
 	{
-        private IxnelixControlDescription m_IxnelixControlDescription;
+        private MziControlDescription m_MziControlDescription;
 
-        public NewControlClickEventArgs(IxnelixControlDescription aceControlDescription)
+        public NewControlClickEventArgs(MziControlDescription aceControlDescription)
 		{
-            this.m_IxnelixControlDescription = aceControlDescription;
+            this.m_MziControlDescription = aceControlDescription;
 		}
 
-        public IxnelixControlDescription IxnelixControlDescription
+        public MziControlDescription MziControlDescription
 		{
-			get {return this.m_IxnelixControlDescription;}
+			get {return this.m_MziControlDescription;}
 		}
 	}
 }

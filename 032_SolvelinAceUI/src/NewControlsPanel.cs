@@ -11,9 +11,9 @@ namespace Solvelin.Ace.UI
     using Solvelin.Ace;
     using Solvelin.Ace.Util;
     
-    [AceObjectImage("Solvelin.Ace.UI.Resources.emptyPanel.png;Ixnelix")]
+    [AceObjectImage("Solvelin.Ace.UI.Resources.emptyPanel.png;Mzi")]
     [DisplayName("תפריט כתבות ריקות")]
-    public class NewControlsPanel : System.Windows.Forms.FlowLayoutPanel, IIxnelixObject, ISaveable, System.ICloneable
+    public class NewControlsPanel : System.Windows.Forms.FlowLayoutPanel, IMziObject, ISaveable, System.ICloneable
     {
         private string m_Id;
 
@@ -35,7 +35,7 @@ namespace Solvelin.Ace.UI
 			this.DragLeave += new System.EventHandler(this.HandleDragLeave);
 			// This static application event holds a reference to the panel, so Dispose must unhook
 			// it or the panel stays alive.
-			IxnelixGui.Application.AceApplicationEvent += new AceApplicationEventHandler(this.Application_AceApplicationEvent);
+			MziGui.Application.AceApplicationEvent += new AceApplicationEventHandler(this.Application_AceApplicationEvent);
             this.HScroll = false;
             this.VScroll = false;
             // AutoScroll is set again here to false, so the earlier true never takes effect once
@@ -69,7 +69,7 @@ namespace Solvelin.Ace.UI
         {
             this.Controls.Clear();
             XmlDocument xmlDoc = new XmlDocument();
-            if (!Lanralin.AceFile.Instance.TryReadUserXmlFile(null, xmlDoc, "IxnelixPanelMenu.ace"))
+            if (!Lanralin.AceFile.Instance.TryReadUserXmlFile(null, xmlDoc, "MziPanelMenu.ace"))
             {
                 return;
             }
@@ -116,7 +116,7 @@ namespace Solvelin.Ace.UI
                         bool visible;
                         // A visible expression that fails to evaluate leaves Visible at its
                         // default of true.
-                        if (!LanralinMenuManager.TryEvalBoolProperty(IxnelixGui.Application, attribute.Value, out visible))
+                        if (!LanralinMenuManager.TryEvalBoolProperty(MziGui.Application, attribute.Value, out visible))
                             break;
                         toolStrip.Visible = visible;
                         break;
@@ -159,7 +159,7 @@ namespace Solvelin.Ace.UI
 
             // Drops are only accepted inside a splitter panel; otherwise the cursor shows no
             // effect.
-            IxnelixSplitterPanel panel = IxnelixSplitterPanel.GetIxnelixSplitterPanel(this);
+            MziSplitterPanel panel = MziSplitterPanel.GetMziSplitterPanel(this);
             if (panel == null)
             {
                 e.Effect = DragDropEffects.None;
@@ -171,7 +171,7 @@ namespace Solvelin.Ace.UI
 
         private void HandleDragLeave(object sender, EventArgs e)
         {
-            IxnelixSplitterPanel panel = IxnelixSplitterPanel.GetIxnelixSplitterPanel(this);
+            MziSplitterPanel panel = MziSplitterPanel.GetMziSplitterPanel(this);
             if (panel != null)
             {
                 DragEventsDispatcher.DispatchDragLeave(this, panel, e);
@@ -180,7 +180,7 @@ namespace Solvelin.Ace.UI
 
         private void HandleDragDrop(object sender, DragEventArgs e)
         {
-            IxnelixSplitterPanel panel = IxnelixSplitterPanel.GetIxnelixSplitterPanel(this);
+            MziSplitterPanel panel = MziSplitterPanel.GetMziSplitterPanel(this);
             if (panel == null)
             {
                 return;
@@ -192,22 +192,22 @@ namespace Solvelin.Ace.UI
             // blank setting or unknown type adds nothing.
             if (panel != null && panel.Control == null)
             {
-                var defControlNmae = IxnelixGui.Application.Options.NewPanelDefaultControl;
+                var defControlNmae = MziGui.Application.Options.NewPanelDefaultControl;
                 if (string.IsNullOrEmpty(defControlNmae))
                     return;
 
-                var ixnelixControlDesc = AceControlsManager.Instance.GetIxnelixControlDescription(defControlNmae);
+                var ixnelixControlDesc = AceControlsManager.Instance.GetMziControlDescription(defControlNmae);
                 if (ixnelixControlDesc == null)
                 {
                     Lanralin.Logger.WriteWarning("Cannot create a control of type {0}", defControlNmae);
                     return;
                 }
 
-                IIxnelixControl IxnelixControl = ixnelixControlDesc.CreateControl();
-                if (IxnelixControl == null)
+                IMziControl MziControl = ixnelixControlDesc.CreateControl();
+                if (MziControl == null)
                     return;
 
-                panel.AddControl(IxnelixControl);
+                panel.AddControl(MziControl);
             }
         }
 
@@ -223,13 +223,13 @@ namespace Solvelin.Ace.UI
                 this.NewControlClick(this, e);
         }
 
-        #region 1VM implementation of IIxnelixObject, ISaveable
+        #region 1VM implementation of IMziObject, ISaveable
 
         /// <summary>
         /// The id is built lazily from type name and hash code, e.g.
         /// "Solvelin.Ace.UI.NewControlsPanel.12345", and kept once set.
         /// </summary>
-        string IIxnelixObject.Id
+        string IMziObject.Id
         {
             get
             {
@@ -239,13 +239,13 @@ namespace Solvelin.Ace.UI
             }
         }
 
-        event EventHandler IIxnelixObject.PropertyChanged
+        event EventHandler IMziObject.PropertyChanged
         {
             add { throw new NotSupportedException(); }
             remove { throw new NotSupportedException(); }
         }
 
-        List<ICommand> IIxnelixObject.GetCurrentCommands(object caller)
+        List<ICommand> IMziObject.GetCurrentCommands(object caller)
         {
             return null;
         }
@@ -282,7 +282,7 @@ namespace Solvelin.Ace.UI
             throw new NotSupportedException();
         }
 
-        #endregion 1VM implementation of IIxnelixObject, ISaveable
+        #endregion 1VM implementation of IMziObject, ISaveable
 
         #region implementation of ICloneable
 
@@ -309,9 +309,9 @@ namespace Solvelin.Ace.UI
                 timer.Dispose();
             }
 
-            IxnelixSplitterPanel panel = IxnelixSplitterPanel.GetIxnelixSplitterPanel(this);
+            MziSplitterPanel panel = MziSplitterPanel.GetMziSplitterPanel(this);
             // The menu is shown only when the splitter panel is in normal visibility.
-            if (panel == null || panel.Status != IxnelixSplitterPanel.VisibilityStatus.Normal)
+            if (panel == null || panel.Status != MziSplitterPanel.VisibilityStatus.Normal)
                 return;
 
             panel.ShowMenu(this, this.PointToClient(Cursor.Position));
@@ -334,7 +334,7 @@ namespace Solvelin.Ace.UI
         {
             if (disposing)
             {
-                IxnelixGui.Application.AceApplicationEvent -= new AceApplicationEventHandler(this.Application_AceApplicationEvent);
+                MziGui.Application.AceApplicationEvent -= new AceApplicationEventHandler(this.Application_AceApplicationEvent);
 
                 foreach (Control control in this.Controls)
                 {

@@ -14,9 +14,9 @@ namespace Solvelin.Ace.UI
     /// <summary>
     /// Summary description for SysStatistic.
     /// </summary>
-    [IxnelixControlAttribute("מצב מערכת", "מצב מערכת", "", IxnelixControlUsage.None)]
-    [System.ComponentModel.TypeConverter(typeof(IxnelixControlTypeConverter))]
-    public class SysStatistic : IxnelixControlBase
+    [MziControlAttribute("מצב מערכת", "מצב מערכת", "", MziControlUsage.None)]
+    [System.ComponentModel.TypeConverter(typeof(MziControlTypeConverter))]
+    public class SysStatistic : MziControlBase
     {
         private System.ComponentModel.IContainer components;
         private AceToolBar aceToolBar1;

@@ -8,13 +8,13 @@ using Trace = System.Diagnostics.Trace;
 
 namespace Solvelin.Ace.UI
 {
-    public class IxnelixLink
+    public class MziLink
     {
         #region Private vars
-        private IxnelixControlDescription m_IxnelixControlDescription;
+        private MziControlDescription m_MziControlDescription;
         private IDataObject m_Data;
         private Dictionary<string, object> m_NamedProperties;
-        private IIxnelixControl m_ParentControl;
+        private IMziControl m_ParentControl;
         /// <summary>
         /// Starts as true; nothing in this class reads it.
         /// </summary>
@@ -22,9 +22,9 @@ namespace Solvelin.Ace.UI
         #endregion
 
         #region Constructors
-        public IxnelixLink(IxnelixControlDescription aceControlDescription, IDataObject data, Dictionary<string, object> namedProperties, IIxnelixControl parentControl)
+        public MziLink(MziControlDescription aceControlDescription, IDataObject data, Dictionary<string, object> namedProperties, IMziControl parentControl)
         {
-            m_IxnelixControlDescription = aceControlDescription;
+            m_MziControlDescription = aceControlDescription;
             m_Data = data;
             if (namedProperties == null)
             {
@@ -36,19 +36,19 @@ namespace Solvelin.Ace.UI
             }
             m_ParentControl = parentControl;
         }
-        public IxnelixLink(IxnelixControlDescription aceControlDescription, IDataObject data, Dictionary<string, object> namedProperties) :
+        public MziLink(MziControlDescription aceControlDescription, IDataObject data, Dictionary<string, object> namedProperties) :
             this(aceControlDescription, data, namedProperties, null)
         {
         }
-        public IxnelixLink(IxnelixControlDescription aceControlDescription, IDataObject data) : this(aceControlDescription, data, null)
+        public MziLink(MziControlDescription aceControlDescription, IDataObject data) : this(aceControlDescription, data, null)
         { }
-        public IxnelixLink(IxnelixControlDescription aceControlDescription) : this(aceControlDescription, null, null)
+        public MziLink(MziControlDescription aceControlDescription) : this(aceControlDescription, null, null)
         { }
         #endregion
 
-        public IxnelixControlDescription IxnelixControlDescription
+        public MziControlDescription MziControlDescription
         {
-            get { return m_IxnelixControlDescription; }
+            get { return m_MziControlDescription; }
         }
 
         public IDataObject Data
@@ -62,14 +62,14 @@ namespace Solvelin.Ace.UI
         }
 
         #region Create Control
-        public IIxnelixControl CreateControl()
+        public IMziControl CreateControl()
         {
             // With no description there is no way to build a control.
-            if (m_IxnelixControlDescription == null)
+            if (m_MziControlDescription == null)
                 throw new AceException("Invalid AceLink object. Both XmlElement and description are empty");
 
-            IIxnelixControl newControl;
-            newControl = m_IxnelixControlDescription.CreateControl();            
+            IMziControl newControl;
+            newControl = m_MziControlDescription.CreateControl();            
 
             #region Set properties
             if (m_NamedProperties != null)
@@ -149,7 +149,7 @@ namespace Solvelin.Ace.UI
         }
         #endregion
 
-        public IIxnelixControl ParentControl
+        public IMziControl ParentControl
         {
             get { return m_ParentControl; }
             set { m_ParentControl = value; }

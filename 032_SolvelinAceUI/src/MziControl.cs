@@ -19,42 +19,42 @@ using Lanralin;
 namespace Solvelin.Ace.UI
 {
     [AttributeUsage(AttributeTargets.Class)]
-    public class IxnelixControlAttribute : Attribute
+    public class MziControlAttribute : Attribute
     {
 
         /// <summary>
         /// Shared by every attribute and description without an image of their own.
         /// </summary>
         private static Image m_DefaultControlImage =
-                ImageLoader.Load("Solvelin.Ace.UI.Resources.control.png;Ixnelix");
+                ImageLoader.Load("Solvelin.Ace.UI.Resources.control.png;Mzi");
 
         public static Image DefaultControlImage
         {
             get { return m_DefaultControlImage; }
         }
 
-        bool m_IsIxnelixControl = true;
+        bool m_IsMziControl = true;
 
-        public IxnelixControlAttribute(string name)
-            : this(name, null, null, IxnelixControlUsage.Default, null, false)
+        public MziControlAttribute(string name)
+            : this(name, null, null, MziControlUsage.Default, null, false)
         {
         }
-        public IxnelixControlAttribute(string name, string description, string imageLocationString, IxnelixControlUsage aceControlUsage)
+        public MziControlAttribute(string name, string description, string imageLocationString, MziControlUsage aceControlUsage)
             : this(name, description, imageLocationString, aceControlUsage, null, false)
         {
         }
-        public IxnelixControlAttribute(string name, string description, string imageLocationString, IxnelixControlUsage aceControlUsage, string category)
+        public MziControlAttribute(string name, string description, string imageLocationString, MziControlUsage aceControlUsage, string category)
             : this(name, description, imageLocationString, aceControlUsage, category, false)
         {
         }
 
-        IxnelixControlUsage m_IxnelixControlUsage;
+        MziControlUsage m_MziControlUsage;
         string m_Name;
         public bool m_ToolStripVisible;
 
-        public IxnelixControlUsage IxnelixControlUsage
+        public MziControlUsage MziControlUsage
         {
-            get { return m_IxnelixControlUsage; }
+            get { return m_MziControlUsage; }
         }
 
         public string Name
@@ -98,7 +98,7 @@ namespace Solvelin.Ace.UI
 
         public const string Tools = "כלים";
 
-        public IxnelixControlAttribute(string name, string description, string imageLocationString, IxnelixControlUsage aceControlUsage, string category, bool toolStripVisible)
+        public MziControlAttribute(string name, string description, string imageLocationString, MziControlUsage aceControlUsage, string category, bool toolStripVisible)
         {
             m_Name = name;
 
@@ -121,7 +121,7 @@ namespace Solvelin.Ace.UI
             }
 
 
-            m_IxnelixControlUsage = aceControlUsage;
+            m_MziControlUsage = aceControlUsage;
             m_Category = category;
 
 
@@ -130,24 +130,24 @@ namespace Solvelin.Ace.UI
         }
 
         /// <summary>
-        /// Returns the first IxnelixControlAttribute on the type or its base types, or null if
+        /// Returns the first MziControlAttribute on the type or its base types, or null if
         /// there is none.
         /// </summary>
-        public static IxnelixControlAttribute GetIxnelixControlAttribute(Type t)
+        public static MziControlAttribute GetMziControlAttribute(Type t)
         {
-            object[] attributes = t.GetCustomAttributes(typeof(IxnelixControlAttribute), true);
+            object[] attributes = t.GetCustomAttributes(typeof(MziControlAttribute), true);
             if (attributes.GetLength(0) == 0)
                 return null;
             else
-                return (IxnelixControlAttribute)attributes[0];
+                return (MziControlAttribute)attributes[0];
         }
 
-        public IxnelixControlAttribute(bool isIxnelixControl)
+        public MziControlAttribute(bool isMziControl)
         {
-            m_IsIxnelixControl = false;
+            m_IsMziControl = false;
         }
 
-        public bool IsIxnelixControl { get { return m_IsIxnelixControl; } }
+        public bool IsMziControl { get { return m_IsMziControl; } }
 
         public string Category
         {
@@ -155,9 +155,9 @@ namespace Solvelin.Ace.UI
         }
 
     }
-    [AceObjectImage("Solvelin.Ace.UI.Resources.loadedcontrols.png;Ixnelix")]
+    [AceObjectImage("Solvelin.Ace.UI.Resources.loadedcontrols.png;Mzi")]
     [SaveAsElement()]
-    public class IxnelixControlCollection : AceCollectionWithEvents<IIxnelixControl>
+    public class MziControlCollection : AceCollectionWithEvents<IMziControl>
     {
 
         public override string ToString()
@@ -166,31 +166,31 @@ namespace Solvelin.Ace.UI
         }
 
         /// <summary>
-        /// Collects the IxnelixControl Ids referenced from a page's XML into required. Both the
+        /// Collects the MziControl Ids referenced from a page's XML into required. Both the
         /// root panel layout and floating frame windows are scanned. Controls nested any other way
         /// are not found by these paths.
         /// </summary>
         public static void SetRequiredControlsFromPage(XmlElement page, HashSet<string> required)
         {
-            XmlNodeList nodes = page.SelectNodes("IxnelixMesh/Solvelin.Ace.UI.IxnelixMesh/RootPanel/Solvelin.Ace.UI.MultiSplitter/IxnelixPanelCollection/Solvelin.Ace.UI.IxnelixPanelCollection/Solvelin.Ace.UI.IxnelixSplitterPanel/Control/Solvelin.Ace.UI.IxnelixArticle/ControlViewCollection/Solvelin.Ace.UI.IxnelixControlViewCollection/Solvelin.Ace.UI.IxnelixControlView");
+            XmlNodeList nodes = page.SelectNodes("MziMesh/Solvelin.Ace.UI.MziMesh/RootPanel/Solvelin.Ace.UI.MultiSplitter/MziPanelCollection/Solvelin.Ace.UI.MziPanelCollection/Solvelin.Ace.UI.MziSplitterPanel/Control/Solvelin.Ace.UI.MziArticle/ControlViewCollection/Solvelin.Ace.UI.MziControlViewCollection/Solvelin.Ace.UI.MziControlView");
             foreach (var node in nodes)
             {
                 XmlElement controlViewElem = node as XmlElement;
                 if (controlViewElem != null)
                 {
-                    string controlId = controlViewElem.GetAttribute("IxnelixControl");
+                    string controlId = controlViewElem.GetAttribute("MziControl");
                     // An element without the attribute adds an empty string. The set ignores
                     // duplicates.
                     required.Add(controlId);
                 }
             }
-            XmlNodeList frameNodes = page.SelectNodes("IxnelixMesh/Solvelin.Ace.UI.IxnelixMesh/AceFrameWinCollection/Solvelin.Ace.UI.IxnelixFrameWinCollection/Solvelin.Ace.UI.IxnelixFrameWin/IxnelixSplitterPanel/Solvelin.Ace.UI.IxnelixSplitterPanel/Control/Solvelin.Ace.UI.IxnelixArticle/ControlViewCollection/Solvelin.Ace.UI.IxnelixControlViewCollection/Solvelin.Ace.UI.IxnelixControlView");
+            XmlNodeList frameNodes = page.SelectNodes("MziMesh/Solvelin.Ace.UI.MziMesh/AceFrameWinCollection/Solvelin.Ace.UI.MziFrameWinCollection/Solvelin.Ace.UI.MziFrameWin/MziSplitterPanel/Solvelin.Ace.UI.MziSplitterPanel/Control/Solvelin.Ace.UI.MziArticle/ControlViewCollection/Solvelin.Ace.UI.MziControlViewCollection/Solvelin.Ace.UI.MziControlView");
             foreach (var node in frameNodes)
             {
                 XmlElement controlViewElem = node as XmlElement;
                 if (controlViewElem != null)
                 {
-                    string controlId = controlViewElem.GetAttribute("IxnelixControl");
+                    string controlId = controlViewElem.GetAttribute("MziControl");
                     required.Add(controlId);
                 }
             }
@@ -210,27 +210,27 @@ namespace Solvelin.Ace.UI
             var _ = AceControlsManager.Instance;
 
             // Works on a copy because controls are removed from this collection inside the loop.
-            IIxnelixControl[] controls = new IIxnelixControl[this.Count];
+            IMziControl[] controls = new IMziControl[this.Count];
             this.CopyTo(controls, 0);
 
-            var app = IxnelixGui.Application;
+            var app = MziGui.Application;
             HashSet<string> requiredControls = new HashSet<string>();
             XmlDocument xmlDoc = new XmlDocument();
             // The required set is gathered from every page first. Removing before all pages are
             // scanned would drop controls used only by later pages.
-            foreach (IxnelixPage page in app.PageCollection)
+            foreach (MziPage page in app.PageCollection)
             {
                 SetRequiredControlsFromPage(page.GetXmlElement(xmlDoc), requiredControls);
             }
 
-            foreach (IIxnelixControl control in controls)
+            foreach (IMziControl control in controls)
             {
                 var permanent = Reflection.GetAttribute(typeof(PermanentControlAttribute), control.GetType()) as PermanentControlAttribute;
                 if (permanent != null)
                     continue;
                 if (!(control is Control))
                     continue;
-                if (requiredControls.Contains(((IIxnelixObject)control).Id))
+                if (requiredControls.Contains(((IMziObject)control).Id))
                     continue;
 
                 this.Remove(control);
@@ -267,7 +267,7 @@ namespace Solvelin.Ace.UI
         /// Upgrade file, no newer file, or a template that fails to load, has no data or cannot
         /// create a control.
         /// </summary>
-        private static IIxnelixControl LoadControlFromTemplate(string templateFile, string templateTime, XmlElement el)
+        private static IMziControl LoadControlFromTemplate(string templateFile, string templateTime, XmlElement el)
         {
             // A trailing "!" marks a control loaded from user appdata. It is stripped before the
             // file name is matched and looked up.
@@ -311,10 +311,10 @@ namespace Solvelin.Ace.UI
                 return null;
             }
 
-            IxnelixObjectTemplate tmp = null;
+            MziObjectTemplate tmp = null;
             try
             {
-                tmp = IxnelixObjectTemplate.Load(path);
+                tmp = MziObjectTemplate.Load(path);
             }
             catch (Exception ex)
             {
@@ -337,7 +337,7 @@ namespace Solvelin.Ace.UI
             if (id == "")
                 id = null;
 
-            IIxnelixControl templateControl = tmp.CreateInstance(id) as IIxnelixControl;
+            IMziControl templateControl = tmp.CreateInstance(id) as IMziControl;
             if (templateControl == null)
             {
                 AceLogger.WriteError("LoadControlFromTemplate() - Failed to create control from template {0}", tmp.Name);
@@ -359,12 +359,12 @@ namespace Solvelin.Ace.UI
 
         /// <summary>
         /// Never returns null for a non-null element other than NewControlsControl. A control that
-        /// cannot be built becomes a IxnelixErrorControl placeholder, so the page keeps its slot
+        /// cannot be built becomes a MziErrorControl placeholder, so the page keeps its slot
         /// and the saved XML.
         /// </summary>
-        public static IIxnelixControl CreateControlFromElement(XmlElement el)
+        public static IMziControl CreateControlFromElement(XmlElement el)
         {
-            IIxnelixControl anchorPanelLayout = null;
+            IMziControl anchorPanelLayout = null;
 
             if (el == null) return null;
 
@@ -387,9 +387,9 @@ namespace Solvelin.Ace.UI
                 if (anchorPanelLayout != null)
                     return anchorPanelLayout;
 
-                // If CreateBareFromElement returns no IIxnelixControl, the next call throws and
+                // If CreateBareFromElement returns no IMziControl, the next call throws and
                 // this ends up in the catch like any other failure.
-                anchorPanelLayout = SaveableHelper.CreateBareFromElement(el) as IIxnelixControl;
+                anchorPanelLayout = SaveableHelper.CreateBareFromElement(el) as IMziControl;
                 // From here on, a thrown exception means the instance exists but LoadFromElement
                 // failed. Before this point it means creation itself failed. The flag picks the
                 // log message only.
@@ -419,7 +419,7 @@ namespace Solvelin.Ace.UI
             if (anchorPanelLayout != null)
                 return anchorPanelLayout;
 
-            IxnelixErrorControl error = AceObjectsCreator.Create("Solvelin.Ace.UI.IxnelixErrorControl") as IxnelixErrorControl;
+            MziErrorControl error = AceObjectsCreator.Create("Solvelin.Ace.UI.MziErrorControl") as MziErrorControl;
             if (null == error)
                 throw new AceException("Failed to create AceErrorControl");
             error.FailedControlName = el.Name;
@@ -428,11 +428,11 @@ namespace Solvelin.Ace.UI
             // NotFound. Otherwise it reports a constructor failure with the reason.
             if (string.IsNullOrEmpty(reason))
             {
-                error.Problem = IxnelixErrorControl.ProblemType.NotFound;
+                error.Problem = MziErrorControl.ProblemType.NotFound;
             }
             else
             {
-                error.Problem = IxnelixErrorControl.ProblemType.Constructor;
+                error.Problem = MziErrorControl.ProblemType.Constructor;
                 error.Reason = reason;
             }
 
@@ -496,7 +496,7 @@ namespace Solvelin.Ace.UI
 
                 
 
-                IIxnelixControl control = IxnelixControlCollection.CreateControlFromElement(el);
+                IMziControl control = MziControlCollection.CreateControlFromElement(el);
                 if (control != null)
                 {
                     // A template-created control may already be in the collection, so it is added
@@ -540,7 +540,7 @@ namespace Solvelin.Ace.UI
         }
     }
 
-    public class IxnelixControlDescription : IxnelixObject
+    public class MziControlDescription : MziObject
     {
         [GlobalizedDisplayName("שם"), GlobalizedCategory("Properties")]
         public string Name
@@ -562,9 +562,9 @@ namespace Solvelin.Ace.UI
 
 
         [GlobalizedDisplayName("אופני שימוש"), GlobalizedCategory("Properties")]
-        public IxnelixControlUsage IxnelixControlUsage
+        public MziControlUsage MziControlUsage
         {
-            get { return m_IxnelixControlUsage; }
+            get { return m_MziControlUsage; }
         }
 
         [GlobalizedDisplayName("קטגוריה"), GlobalizedCategory("Properties")]
@@ -587,28 +587,28 @@ namespace Solvelin.Ace.UI
         string m_Name;
         string m_Description;
         Image m_Image;
-        IxnelixControlUsage m_IxnelixControlUsage;
+        MziControlUsage m_MziControlUsage;
         string m_Category;
 
         List<string> m_AutoProperties = new List<string>();
 
 
         /// <summary>
-        /// Throws for types that are not Ace controls. Without a IxnelixControlAttribute, the type
+        /// Throws for types that are not Ace controls. Without a MziControlAttribute, the type
         /// name and default image are used and usage is All.
         /// </summary>
-        internal IxnelixControlDescription(Type t)
+        internal MziControlDescription(Type t)
         {
-            if (!AceControlsManager.IsIxnelixControl(t))
+            if (!AceControlsManager.IsMziControl(t))
                 throw new AceException("{0} is not an Ace control", t.FullName);
-            IxnelixControlAttribute attr = Reflection.GetAttribute(typeof(IxnelixControlAttribute), t) as IxnelixControlAttribute;
+            MziControlAttribute attr = Reflection.GetAttribute(typeof(MziControlAttribute), t) as MziControlAttribute;
             if (attr != null)
             {
                 m_Name = attr.Name;
                 m_Description = attr.Description;
                 m_Image = attr.Image;
         
-                m_IxnelixControlUsage = attr.IxnelixControlUsage;
+                m_MziControlUsage = attr.MziControlUsage;
                 m_Category = attr.Category;
                 m_Type = t;
                 m_ToolStripVisible = attr.ToolStripVisible;
@@ -618,11 +618,11 @@ namespace Solvelin.Ace.UI
             {
                 m_Name = t.Name;
                 m_Description = t.Name;
-                m_Image = IxnelixControlAttribute.DefaultControlImage;
+                m_Image = MziControlAttribute.DefaultControlImage;
 
 
 
-                m_IxnelixControlUsage = IxnelixControlUsage.All;
+                m_MziControlUsage = MziControlUsage.All;
                 m_Type = t;
                 m_ToolStripVisible = false;
 
@@ -651,7 +651,7 @@ namespace Solvelin.Ace.UI
         /// </summary>
         internal void OnSkinChanged()
         {
-            IxnelixControlAttribute attr = Reflection.GetAttribute(typeof(IxnelixControlAttribute), m_Type) as IxnelixControlAttribute;
+            MziControlAttribute attr = Reflection.GetAttribute(typeof(MziControlAttribute), m_Type) as MziControlAttribute;
             if (null == attr)
                 return;
 
@@ -664,7 +664,7 @@ namespace Solvelin.Ace.UI
             return this.Name;
         }
 
-        public IIxnelixControl CreateControl()
+        public IMziControl CreateControl()
         {
             return CreateControl(null);
         }
@@ -673,12 +673,12 @@ namespace Solvelin.Ace.UI
         /// Returns null rather than throwing when construction or applying defaults fails. The
         /// failure is logged.
         /// </summary>
-        public IIxnelixControl CreateControl(object[] args)
+        public IMziControl CreateControl(object[] args)
         {
-            IIxnelixControl control = null;
+            IMziControl control = null;
             try
             {
-                control = Activator.CreateInstance(m_Type, args) as IIxnelixControl;
+                control = Activator.CreateInstance(m_Type, args) as IMziControl;
                 AceControlsManager.Instance.ApplyDefault(control);
             }
             catch (Exception ex)
@@ -694,11 +694,11 @@ namespace Solvelin.Ace.UI
             return control;
         }
         /// <summary>
-        /// Calls an optional static GetNonCreatedCommands(IxnelixSplitterPanel) on the control type
+        /// Calls an optional static GetNonCreatedCommands(MziSplitterPanel) on the control type
         /// that returns List&lt;ICommand&gt;. A missing method, wrong signature or failed call all
         /// give null.
         /// </summary>
-        public List<ICommand> GetNonCreatedCommands(IxnelixSplitterPanel aceSplitterPanel)
+        public List<ICommand> GetNonCreatedCommands(MziSplitterPanel aceSplitterPanel)
         {
             System.Reflection.MethodInfo m = m_Type.GetMethod("GetNonCreatedCommands", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic);
             if (m == null)
@@ -709,7 +709,7 @@ namespace Solvelin.Ace.UI
                 Logger.WriteInfo("Control's GetNonCreatedCommands method has a wrong parameter list");
                 return null;
             }
-            if (par[0].ParameterType != typeof(IxnelixSplitterPanel))
+            if (par[0].ParameterType != typeof(MziSplitterPanel))
             {
                 Logger.WriteInfo("Control's GetNonCreatedCommands method has a wrong parameter list");
                 return null;
@@ -739,7 +739,7 @@ namespace Solvelin.Ace.UI
         public bool CanAcceptObjects(IDataObject data)
         {
             Type controlType = m_Type;
-            while (typeof(IIxnelixControl).IsAssignableFrom(controlType))
+            while (typeof(IMziControl).IsAssignableFrom(controlType))
             {
                 var m = m_Type.GetMethod("CanAcceptObjects", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.FlattenHierarchy, null, singleIDataObjectParam, null);
                 if (m == null)
@@ -762,8 +762,8 @@ namespace Solvelin.Ace.UI
 
     }
 
-    [AceObjectImage("Solvelin.Ace.UI.Resources.controls.png;Ixnelix")]
-    public class IxnelixControlDescriptionCollection : AceCollection<IxnelixControlDescription>
+    [AceObjectImage("Solvelin.Ace.UI.Resources.controls.png;Mzi")]
+    public class MziControlDescriptionCollection : AceCollection<MziControlDescription>
     {
         public override string ToString()
         {

@@ -5,9 +5,9 @@ using Solvelin.Ace.Util;
 namespace Solvelin.Ace.UI
 {
     [SaveAsElement]
-    public class IxnelixControlViewCollection : AceCollectionWithEvents<IxnelixControlView> 
+    public class MziControlViewCollection : AceCollectionWithEvents<MziControlView> 
     {
-        public IxnelixControlViewCollection()
+        public MziControlViewCollection()
         {
         }
         /// <summary>
@@ -36,7 +36,7 @@ namespace Solvelin.Ace.UI
             }
         }
 
-        public IxnelixControlView SelectedView
+        public MziControlView SelectedView
         {
             get
             {
@@ -52,10 +52,10 @@ namespace Solvelin.Ace.UI
             XmlElement collectionElement = doc.CreateElement(GetType().FullName);
             collectionElement.SetAttribute("Id", Id);
 
-            foreach (IxnelixControlView view in this)
+            foreach (MziControlView view in this)
             {
                 // Views holding the new-controls placeholder are not saved.
-                if (view.IxnelixControl is NewControlsControl) continue;
+                if (view.MziControl is NewControlsControl) continue;
                 XmlElement elem = view.GetXmlElement(doc, saveableOption);
                 collectionElement.AppendChild(elem);
             }

@@ -12,10 +12,10 @@ namespace Solvelin.Ace.UI
 	using System.Drawing;
 	using System.Windows.Forms;
 
-    [AceObjectImage("Solvelin.Ace.UI.Resources.mesh.png;Ixnelix")]
+    [AceObjectImage("Solvelin.Ace.UI.Resources.mesh.png;Mzi")]
 	[ToolboxItem(false)]
     [SaveAsElement]
-    public class IxnelixMesh : Panel, IIxnelixObject, ISaveable, ICloneable
+    public class MziMesh : Panel, IMziObject, ISaveable, ICloneable
     {
         private static Cursor m_SplitVertically;
         private static Cursor m_SplitHorizontally;
@@ -32,7 +32,7 @@ namespace Solvelin.Ace.UI
         private ICommand tileFrameWindowsCommand = null;
         private ICommand cascadeFrameWindowsCommand = null;
         private ICommand transformSplittersCommand = null; 
-        private AceSimpleCommand m_NewIxnelixControlCommand;
+        private AceSimpleCommand m_NewMziControlCommand;
         #endregion
 
         #region fields
@@ -40,7 +40,7 @@ namespace Solvelin.Ace.UI
         private MeshMode m_Mode;
         private int m_LastLeft = InitialWindowLeft;
         private int m_LastTop = InitialWindowTop;
-        private IxnelixFrameWinCollection m_AceFrameWinCollection = new IxnelixFrameWinCollection();
+        private MziFrameWinCollection m_AceFrameWinCollection = new MziFrameWinCollection();
 
         //
         // root panel
@@ -50,8 +50,8 @@ namespace Solvelin.Ace.UI
         //
         private MultiSplitter m_RootPanel = null;
         private string m_Id;
-        private IxnelixSplitterPanel m_ActivePanel = null;
-        private IxnelixArticle m_HotArticle = null;
+        private MziSplitterPanel m_ActivePanel = null;
+        private MziArticle m_HotArticle = null;
         #endregion
 
         #region constants
@@ -61,9 +61,9 @@ namespace Solvelin.Ace.UI
         #endregion
 
         #region ctors
-        public IxnelixMesh() : this(null) { }
+        public MziMesh() : this(null) { }
 
-        internal IxnelixMesh(MultiSplitter sp)
+        internal MziMesh(MultiSplitter sp)
             : base()
         {
             SetStyle(ControlStyles.ContainerControl | ControlStyles.UserPaint | ControlStyles.ResizeRedraw |
@@ -80,8 +80,8 @@ namespace Solvelin.Ace.UI
             this.Controls.Add(m_RootPanel);
 
             InterceptKeys.EscapeKeyDown += new EventHandler(InterceptKeys_EscapeKeyDown);
-            IxnelixGui.Application.AceApplicationEvent += new AceApplicationEventHandler(Application_AceApplicationEvent);
-            IxnelixGui.Application.CurrentSkinChanged += new SkinEventHandler(HandleCurrentSkinChanged);
+            MziGui.Application.AceApplicationEvent += new AceApplicationEventHandler(Application_AceApplicationEvent);
+            MziGui.Application.CurrentSkinChanged += new SkinEventHandler(HandleCurrentSkinChanged);
 
             ApplySkin();
 
@@ -89,9 +89,9 @@ namespace Solvelin.Ace.UI
             Refresh();
 
             ContextMenuStrip = new ContextMenuStripExt();
-            AddLinkLabel(IxnelixGui.SplitterPanelInfoText);
-            this.ControlRemoved += new ControlEventHandler(IxnelixMesh_ControlRemoved);
-            this.ControlAdded += new ControlEventHandler(IxnelixMesh_ControlAdded);
+            AddLinkLabel(MziGui.SplitterPanelInfoText);
+            this.ControlRemoved += new ControlEventHandler(MziMesh_ControlRemoved);
+            this.ControlAdded += new ControlEventHandler(MziMesh_ControlAdded);
             m_RootPanel.ControlAdded += new ControlEventHandler(m_RootPanel_ControlAdded);
             m_RootPanel.ControlRemoved += new ControlEventHandler(m_RootPanel_ControlRemoved);            
         }
@@ -120,11 +120,11 @@ namespace Solvelin.Ace.UI
             Control ctrl = GetChildAtPoint(p);
             if (ctrl == null)
                 return;
-            IxnelixArticle article = null;
-            IxnelixFrameWin win = ctrl as IxnelixFrameWin;
+            MziArticle article = null;
+            MziFrameWin win = ctrl as MziFrameWin;
             if (win != null)
             {
-                article = win.IxnelixSplitterPanel.Control as IxnelixArticle;
+                article = win.MziSplitterPanel.Control as MziArticle;
                 win.BringToFrontGently();
             }
             else
@@ -132,15 +132,15 @@ namespace Solvelin.Ace.UI
                 MultiSplitter sp = ctrl as MultiSplitter;
                 if (sp != null)
                 {
-                    IxnelixSplitterPanel panel = sp.IxnelixSplitterPanelAtPoint(p);
+                    MziSplitterPanel panel = sp.MziSplitterPanelAtPoint(p);
                     if(panel != null)
-                        article = panel.Control as IxnelixArticle;
+                        article = panel.Control as MziArticle;
                 }
 
             }
             if (article != null)
             {
-                IxnelixSplitterPanel panel = IxnelixSplitterPanel.GetIxnelixSplitterPanel(article);
+                MziSplitterPanel panel = MziSplitterPanel.GetMziSplitterPanel(article);
                 article.Activate();
                 ActivePanel = panel;
             }
@@ -185,7 +185,7 @@ namespace Solvelin.Ace.UI
             {
                 foreach (Control ctrl in this.Controls)
                 {
-                    if (ctrl is IxnelixFrameWin)
+                    if (ctrl is MziFrameWin)
                         return true;
                 }
 
@@ -197,13 +197,13 @@ namespace Solvelin.Ace.UI
         {
             get
             {
-                if (m_RootPanel == null || m_RootPanel.IxnelixPanelCollection == null)
+                if (m_RootPanel == null || m_RootPanel.MziPanelCollection == null)
                     return false;
 
                 // One panel only counts as content when it is not empty. Two or more panels always
                 // count, because a split layout is treated as content even if every pane is empty.
-                return m_RootPanel.IxnelixPanelCollection.Count > 1 ||
-                    m_RootPanel.IxnelixPanelCollection.Count == 1 && m_RootPanel.IxnelixPanelCollection[0].Status != IxnelixSplitterPanel.PanelStatus.Empty;
+                return m_RootPanel.MziPanelCollection.Count > 1 ||
+                    m_RootPanel.MziPanelCollection.Count == 1 && m_RootPanel.MziPanelCollection[0].Status != MziSplitterPanel.PanelStatus.Empty;
             }
         }
         #endregion
@@ -226,7 +226,7 @@ namespace Solvelin.Ace.UI
         private void OnControlRemoved()
         {
             if(this.AnyAceControl == false)
-                this.AddLinkLabel(IxnelixGui.SplitterPanelInfoText);
+                this.AddLinkLabel(MziGui.SplitterPanelInfoText);
 
             this.SetArticlesMaximizeDockEnabled();
         }
@@ -241,7 +241,7 @@ namespace Solvelin.Ace.UI
             this.OnControlRemoved();
         }
 
-        private void IxnelixMesh_ControlAdded(object sender, ControlEventArgs e)
+        private void MziMesh_ControlAdded(object sender, ControlEventArgs e)
         {
             this.OnControlAdded();
         }
@@ -251,9 +251,9 @@ namespace Solvelin.Ace.UI
         /// them, return early. This keeps removing the info link from calling OnControlRemoved,
         /// which could add the link straight back.
         /// </summary>
-        private void IxnelixMesh_ControlRemoved(object sender, ControlEventArgs e)
+        private void MziMesh_ControlRemoved(object sender, ControlEventArgs e)
         {
-            IxnelixFrameWin win = e.Control as IxnelixFrameWin;
+            MziFrameWin win = e.Control as MziFrameWin;
             if (win == null)
                 return;
 
@@ -273,7 +273,7 @@ namespace Solvelin.Ace.UI
         /// </summary>
         void Application_AceApplicationEvent(object sender, AceApplicationEventArgs e)
         {
-            IxnelixArticle article = e.EventData1 as IxnelixArticle;
+            MziArticle article = e.EventData1 as MziArticle;
             if (article == null || GetMesh(article) != this)
                 return;
 
@@ -329,8 +329,8 @@ namespace Solvelin.Ace.UI
             }
 
             m_InfoLink.Font = SystemFonts.StatusFont;
-            m_InfoLink.BackColor = IxnelixGui.Application.GetDrawStyle("SplitterPanel").BackColor;
-            m_InfoLink.LinkColor = IxnelixGui.Application.GetDrawStyle("SplitterPanel").ForeColor;
+            m_InfoLink.BackColor = MziGui.Application.GetDrawStyle("SplitterPanel").BackColor;
+            m_InfoLink.LinkColor = MziGui.Application.GetDrawStyle("SplitterPanel").ForeColor;
 
             m_InfoLink.Text = text;
             int left = (this.Width - m_InfoLink.Width) / 2;
@@ -372,7 +372,7 @@ namespace Solvelin.Ace.UI
             get
             {
                 int nWins = AceFrameWinCollection.Count;
-                int maxWins = IxnelixGui.Application.Options.MaxFrameWindows;
+                int maxWins = MziGui.Application.Options.MaxFrameWindows;
                 if (nWins >= maxWins)
                 {
                     string msg = " לא ניתן לפתוח יותר מ";
@@ -382,7 +382,7 @@ namespace Solvelin.Ace.UI
 
                     // The message is only shown when the mesh sits inside a notebook window.
                     // Without one, the refusal is silent.
-                    IxnelixNotebook nb = IxnelixNotebook.GetWindow(this);
+                    MziNotebook nb = MziNotebook.GetWindow(this);
                     if (nb != null)
                         AceMessageBox.Show(nb, "הודעת מערכת", msg);
 
@@ -420,27 +420,27 @@ namespace Solvelin.Ace.UI
 
         private void CreateCommands()
         {
-            m_NewIxnelixControlCommand = new AceSimpleCommand("חדש", ImageLoader.Load("Solvelin.Ace.UI.Resources.new.png;Ixnelix"), (object)null, (string)null, (object[])null);
-            this.startHorizontalSplittingCommand = new AceSimpleCommand("חתוך אפקית", ImageLoader.Load("Solvelin.Ace.UI.Resources.cuthorizontally.png;Ixnelix"), this, "StartHorizontalSplitting");
-            this.startVerticalSplittingCommand = new AceSimpleCommand("חתוך אנכית", ImageLoader.Load("Solvelin.Ace.UI.Resources.cutvertically.png;Ixnelix"), this, "StartVerticalSplitting");
+            m_NewMziControlCommand = new AceSimpleCommand("חדש", ImageLoader.Load("Solvelin.Ace.UI.Resources.new.png;Mzi"), (object)null, (string)null, (object[])null);
+            this.startHorizontalSplittingCommand = new AceSimpleCommand("חתוך אפקית", ImageLoader.Load("Solvelin.Ace.UI.Resources.cuthorizontally.png;Mzi"), this, "StartHorizontalSplitting");
+            this.startVerticalSplittingCommand = new AceSimpleCommand("חתוך אנכית", ImageLoader.Load("Solvelin.Ace.UI.Resources.cutvertically.png;Mzi"), this, "StartVerticalSplitting");
 
             // With only one notebook allowed, floating windows are the main way to work. The
             // caption drops the word for "floating", and a tile command is also offered.
-            bool singleNotebook = (IxnelixGui.Application.MaxAllowedNotebooks == 1);
+            bool singleNotebook = (MziGui.Application.MaxAllowedNotebooks == 1);
             if (singleNotebook)
                 NewFrameWindowCaption = "הוסף חלון";
 
             // NewFrameWindowCaption is a static field, so setting it above changes the caption for
             // every mesh made from then on.
-            this.openFrameWindowCommand = new AceSimpleCommand(NewFrameWindowCaption, ImageLoader.Load("Solvelin.Ace.UI.Resources.openframe.png;Ixnelix"), this, "OpenNewFrameWindow");
+            this.openFrameWindowCommand = new AceSimpleCommand(NewFrameWindowCaption, ImageLoader.Load("Solvelin.Ace.UI.Resources.openframe.png;Mzi"), this, "OpenNewFrameWindow");
             
             if (singleNotebook)
             {
-                this.tileFrameWindowsCommand = new AceSimpleCommand("סדר חלונות", ImageLoader.Load("Solvelin.Ace.UI.Resources.TileWindowsHorizontal.png;Ixnelix"), this, "TileFrameWindows", new object[] { TileDirection.Horizontal });
-                this.cascadeFrameWindowsCommand = new AceSimpleCommand("מדרג חלונות", ImageLoader.Load("Solvelin.Ace.UI.Resources.controls.png;Ixnelix"), this, "ArrangeFrameWindows");
+                this.tileFrameWindowsCommand = new AceSimpleCommand("סדר חלונות", ImageLoader.Load("Solvelin.Ace.UI.Resources.TileWindowsHorizontal.png;Mzi"), this, "TileFrameWindows", new object[] { TileDirection.Horizontal });
+                this.cascadeFrameWindowsCommand = new AceSimpleCommand("מדרג חלונות", ImageLoader.Load("Solvelin.Ace.UI.Resources.controls.png;Mzi"), this, "ArrangeFrameWindows");
             }
             else
-                this.cascadeFrameWindowsCommand = new AceSimpleCommand("מדרג חלונות צפים", ImageLoader.Load("Solvelin.Ace.UI.Resources.controls.png;Ixnelix"), this, "ArrangeFrameWindows");
+                this.cascadeFrameWindowsCommand = new AceSimpleCommand("מדרג חלונות צפים", ImageLoader.Load("Solvelin.Ace.UI.Resources.controls.png;Mzi"), this, "ArrangeFrameWindows");
         }
         #endregion
 
@@ -480,7 +480,7 @@ namespace Solvelin.Ace.UI
             // mouse events passed on from the transparent panels give a correct point in mesh
             // coordinates.
             Point meshPoint = PointToClient(Control.MousePosition);
-            IxnelixSplitterPanel panel = IxnelixSplitterPanelAtPoint(meshPoint);
+            MziSplitterPanel panel = MziSplitterPanelAtPoint(meshPoint);
             if (panel != null)
                 ActivePanel = panel;
 
@@ -502,7 +502,7 @@ namespace Solvelin.Ace.UI
             if ((ModifierKeys & Keys.Shift) != 0)
                 return;
 
-            this.Mode = IxnelixMesh.MeshMode.Normal;
+            this.Mode = MziMesh.MeshMode.Normal;
         }
 
         /// <summary>
@@ -511,7 +511,7 @@ namespace Solvelin.Ace.UI
         /// last. Bounds are compared in screen coordinates, because each candidate has its own
         /// client space.
         /// </summary>
-        public IxnelixSplitterPanel IxnelixSplitterPanelAtPoint(Point pt)
+        public MziSplitterPanel MziSplitterPanelAtPoint(Point pt)
         {
             Point screenPoint = this.PointToScreen(pt);
             foreach (Control c in this.Controls)
@@ -528,10 +528,10 @@ namespace Solvelin.Ace.UI
                     return drawnPanel.ContentPanel;
                 }
 
-                IxnelixFrameWin frameWin = c as IxnelixFrameWin;
+                MziFrameWin frameWin = c as MziFrameWin;
                 if (frameWin != null)
                 {
-                    IxnelixSplitterPanel panel = frameWin.IxnelixSplitterPanel;
+                    MziSplitterPanel panel = frameWin.MziSplitterPanel;
                     if (panel == null)
                         continue;
 
@@ -541,7 +541,7 @@ namespace Solvelin.Ace.UI
             }
 
             if (m_RootPanel != null)
-                return m_RootPanel.IxnelixSplitterPanelAtPoint(MouseLocation.Translate(this, m_RootPanel, pt));
+                return m_RootPanel.MziSplitterPanelAtPoint(MouseLocation.Translate(this, m_RootPanel, pt));
 
             return null;
         }
@@ -595,20 +595,20 @@ namespace Solvelin.Ace.UI
             if (RootPanel == null)
                 return;
 
-            foreach (IxnelixSplitterPanel panel in RootPanel)
+            foreach (MziSplitterPanel panel in RootPanel)
             {
-                if (panel.Status != IxnelixSplitterPanel.PanelStatus.ContainsControl)
+                if (panel.Status != MziSplitterPanel.PanelStatus.ContainsControl)
                     continue;
 
-                IxnelixArticle article = panel.Control as IxnelixArticle;
+                MziArticle article = panel.Control as MziArticle;
                 if (article == null)
                     continue;
 
-                IxnelixControlView view = article.CurrentControlView;
+                MziControlView view = article.CurrentControlView;
                 if (view == null)
                     continue;
 
-                IIxnelixControl control = view.IxnelixControl;
+                IMziControl control = view.MziControl;
                 if (control == null)
                     continue;
                 
@@ -626,11 +626,11 @@ namespace Solvelin.Ace.UI
             switch (this.m_Mode)
             {
                 case MeshMode.SplittingVertically:
-                    this.Cursor = IxnelixMesh.m_SplitVertically;
+                    this.Cursor = MziMesh.m_SplitVertically;
                     break;
 
                 case MeshMode.SplittingHorizontally:
-                    this.Cursor = IxnelixMesh.m_SplitHorizontally;
+                    this.Cursor = MziMesh.m_SplitHorizontally;
                     break;
 
                 default:
@@ -660,11 +660,11 @@ namespace Solvelin.Ace.UI
                 switch (m_Mode)
                 {
                     case MeshMode.SplittingVertically:
-                        this.Cursor = IxnelixMesh.m_SplitVertically;
+                        this.Cursor = MziMesh.m_SplitVertically;
                         break;
 
                     case MeshMode.SplittingHorizontally:
-                        this.Cursor = IxnelixMesh.m_SplitHorizontally;
+                        this.Cursor = MziMesh.m_SplitHorizontally;
                         break;
 
                     default:
@@ -695,7 +695,7 @@ namespace Solvelin.Ace.UI
             if (!this.IsFrameWindowsAllowed)
                 return;
 
-            IxnelixFrameWin win = new IxnelixFrameWin();
+            MziFrameWin win = new MziFrameWin();
 
             // When there are no windows, the cascade starts again from its first position.
             if (AceFrameWinCollection.Count == 0)
@@ -723,8 +723,8 @@ namespace Solvelin.Ace.UI
             // the mesh when the control arrives.
             this.Controls.Add(win);
 
-            IIxnelixControl control = IxnelixArticle.NewControlsControl;
-            win.IxnelixSplitterPanel.InternalAddControl(control);
+            IMziControl control = MziArticle.NewControlsControl;
+            win.MziSplitterPanel.InternalAddControl(control);
 
             win.BringToFront();
             // The new window is raised, and then any undrawn drawn panel is put back on top of it.
@@ -741,7 +741,7 @@ namespace Solvelin.Ace.UI
         public void ArrangeFrameWindows()
         {
             if (this.HasMaximizedWindow())
-                IxnelixGui.RestoreMaximizedIxnelixControl();
+                MziGui.RestoreMaximizedMziControl();
 
             int stepTop = 0;
             int stepLeft = this.Width * 5 / 6;
@@ -750,7 +750,7 @@ namespace Solvelin.Ace.UI
             // going backwards to preserve the windows order
             for (int i = m_AceFrameWinCollection.Count - 1; i >= 0; i--)
             {
-                IxnelixFrameWin win = m_AceFrameWinCollection[i];
+                MziFrameWin win = m_AceFrameWinCollection[i];
                 stepTop += 50;
                 stepLeft = stepLeft - 50;
 
@@ -780,17 +780,17 @@ namespace Solvelin.Ace.UI
                 return;
 
             if (this.HasMaximizedWindow())
-                IxnelixGui.RestoreMaximizedIxnelixControl();
+                MziGui.RestoreMaximizedMziControl();
 
-            IxnelixFrameWinCollection bottomWins = new IxnelixFrameWinCollection();
-            IxnelixFrameWinCollection topWins = new IxnelixFrameWinCollection();
-            IxnelixFrameWinCollection otherWins = new IxnelixFrameWinCollection();
+            MziFrameWinCollection bottomWins = new MziFrameWinCollection();
+            MziFrameWinCollection topWins = new MziFrameWinCollection();
+            MziFrameWinCollection otherWins = new MziFrameWinCollection();
 
             m_AceFrameWinCollection = AceFrameWinCollection;
 
             for (int i = 0; i < m_AceFrameWinCollection.Count; i++)
             {
-                IxnelixFrameWin win = m_AceFrameWinCollection[i];
+                MziFrameWin win = m_AceFrameWinCollection[i];
                 if (win != null)
                 {
                     switch (win.TilePosition)
@@ -853,7 +853,7 @@ namespace Solvelin.Ace.UI
         /// its part, or with keepSize only moves to its corner. For example, 5 windows give halves
         /// of 2 and 3. The 2 become halves of 1 and 1. The 3 become thirds of 1, 1 and 1.
         /// </summary>
-        private void InternalTileFrameWindows(IxnelixFrameWinCollection wins, Rectangle r, TileDirection direction, bool keepSize = false)
+        private void InternalTileFrameWindows(MziFrameWinCollection wins, Rectangle r, TileDirection direction, bool keepSize = false)
         {
             if (wins.Count == 0)
                 return;
@@ -906,9 +906,9 @@ namespace Solvelin.Ace.UI
                     r3 = new Rectangle(r.Right - r.Width / 3, r.Top, r.Width / 3, r.Height);
                 }
 
-                IxnelixFrameWinCollection wins1 = new IxnelixFrameWinCollection();
-                IxnelixFrameWinCollection wins2 = new IxnelixFrameWinCollection();
-                IxnelixFrameWinCollection wins3 = new IxnelixFrameWinCollection();
+                MziFrameWinCollection wins1 = new MziFrameWinCollection();
+                MziFrameWinCollection wins2 = new MziFrameWinCollection();
+                MziFrameWinCollection wins3 = new MziFrameWinCollection();
 
                 for (int i = 0; i < wins.Count; i++)
                 {
@@ -938,8 +938,8 @@ namespace Solvelin.Ace.UI
                     r2 = new Rectangle(r.Left + r.Width / 2, r.Top, r.Width / 2, r.Height);
                 }
 
-                IxnelixFrameWinCollection wins1 = new IxnelixFrameWinCollection();
-                IxnelixFrameWinCollection wins2 = new IxnelixFrameWinCollection();
+                MziFrameWinCollection wins1 = new MziFrameWinCollection();
+                MziFrameWinCollection wins2 = new MziFrameWinCollection();
                 for (int i = 0; i < wins.Count; i++)
                 {
                     if (i < wins.Count / 2)
@@ -959,12 +959,12 @@ namespace Solvelin.Ace.UI
 
         private bool HasMaximizedWindow()
         {
-            if (IxnelixGui.MaximizedControl == null)
+            if (MziGui.MaximizedControl == null)
                 return false;
-            if (IxnelixGui.MaximizeMode != IxnelixMaximizeMode.Window)
+            if (MziGui.MaximizeMode != MziMaximizeMode.Window)
                 return false;
 
-            IxnelixFrameWin win = IxnelixFrameWin.GetAceFrameWin(IxnelixGui.MaximizedControl as Control);
+            MziFrameWin win = MziFrameWin.GetAceFrameWin(MziGui.MaximizedControl as Control);
             if (win == null)
                 return false;
 
@@ -977,14 +977,14 @@ namespace Solvelin.Ace.UI
         /// is maximised now. If not, it must sit in a floating window while that window is not the
         /// only one. An article in the root panel alone cannot be maximised.
         /// </summary>
-        public bool AllowMaximizeArticle(IxnelixArticle article)
+        public bool AllowMaximizeArticle(MziArticle article)
         {
             MultiSplitter sp = m_RootPanel;
-            bool splitted = (sp != null && sp.Status == IxnelixSplitterPanel.PanelStatus.Splitted);
+            bool splitted = (sp != null && sp.Status == MziSplitterPanel.PanelStatus.Splitted);
             if (splitted)
             {
-                IxnelixPanelCollection children = sp.IxnelixPanelCollection;
-                splitted = (children != null && (children.Count == 1 && children[0] != null && children[0].Status == IxnelixSplitterPanel.PanelStatus.Splitted ||
+                MziPanelCollection children = sp.MziPanelCollection;
+                splitted = (children != null && (children.Count == 1 && children[0] != null && children[0].Status == MziSplitterPanel.PanelStatus.Splitted ||
                     children.Count > 1));
             }
             
@@ -997,10 +997,10 @@ namespace Solvelin.Ace.UI
             if (article.IsMaximized)
                 return true;
 
-            if (article == IxnelixArticle.GetArticle(IxnelixGui.MaximizedControl as Control))
+            if (article == MziArticle.GetArticle(MziGui.MaximizedControl as Control))
                 return true;
                 
-            if (IxnelixFrameWin.GetAceFrameWin(article) == null)
+            if (MziFrameWin.GetAceFrameWin(article) == null)
                 return false;
             
             return this.AceFrameWinCollection.Count != 1;
@@ -1010,7 +1010,7 @@ namespace Solvelin.Ace.UI
         /// An article that is not floating, or is already docked, can always use the dock button. A
         /// floating article can only dock if there is a panel for it to land on.
         /// </summary>
-        public bool AllowDockArticle(IxnelixArticle article)
+        public bool AllowDockArticle(MziArticle article)
         {
             if (article == null)
                 return false;
@@ -1018,11 +1018,11 @@ namespace Solvelin.Ace.UI
             if (article.IsDocked)
                 return true;
 
-            IxnelixFrameWin win = IxnelixFrameWin.GetAceFrameWin(article);
+            MziFrameWin win = MziFrameWin.GetAceFrameWin(article);
             if (win == null)
                 return true;
             
-            IxnelixSplitterPanel sp = article.GetLandingPanel(win);
+            MziSplitterPanel sp = article.GetLandingPanel(win);
 
             return (sp != null);
         }
@@ -1032,19 +1032,19 @@ namespace Solvelin.Ace.UI
             IEnumerator enumerator = this.GetEnumerator();
             while (enumerator.MoveNext())
             {
-                IxnelixSplitterPanel panel = enumerator.Current as IxnelixSplitterPanel;
-                if (panel != null && panel.Status == IxnelixSplitterPanel.PanelStatus.ContainsControl)
+                MziSplitterPanel panel = enumerator.Current as MziSplitterPanel;
+                if (panel != null && panel.Status == MziSplitterPanel.PanelStatus.ContainsControl)
                 {
-                    IxnelixArticle article = panel.Control as IxnelixArticle;
+                    MziArticle article = panel.Control as MziArticle;
                     if (article != null)
                         article.EnableMaximizeButton(this.AllowMaximizeArticle(article));
                 }
             }
         }
 
-        public IxnelixFrameWin OpenDetailsArticle(string fileName)
+        public MziFrameWin OpenDetailsArticle(string fileName)
         {
-            IxnelixArticle article = new IxnelixArticle();
+            MziArticle article = new MziArticle();
             if (article.LoadArticleFromFile(fileName, "Templates/Details", true) == false)
             {
                 article.Close();
@@ -1052,7 +1052,7 @@ namespace Solvelin.Ace.UI
                 return null;
             }
 
-            return IxnelixNotebook.OpenFloatingArticle(this, article, false);
+            return MziNotebook.OpenFloatingArticle(this, article, false);
         }
 
         /// <summary>
@@ -1064,12 +1064,12 @@ namespace Solvelin.Ace.UI
         {
             if (m_RootPanel != null)
             {
-                IxnelixSplitterPanel rootPanel = m_RootPanel;
-                if (rootPanel.Status != IxnelixSplitterPanel.PanelStatus.Splitted)
+                MziSplitterPanel rootPanel = m_RootPanel;
+                if (rootPanel.Status != MziSplitterPanel.PanelStatus.Splitted)
                     yield return rootPanel;
 
                 MultiSplitter sp = m_RootPanel;
-                foreach (IxnelixSplitterPanel panel in sp.Children)
+                foreach (MziSplitterPanel panel in sp.Children)
                 {
                     yield return panel;
                 }
@@ -1077,28 +1077,28 @@ namespace Solvelin.Ace.UI
 
             foreach (Control ctrl in this.Controls)
             {
-                if (ctrl is IxnelixFrameWin)
+                if (ctrl is MziFrameWin)
                 {
-                    IxnelixSplitterPanel panel = (ctrl as IxnelixFrameWin).IxnelixSplitterPanel;
+                    MziSplitterPanel panel = (ctrl as MziFrameWin).MziSplitterPanel;
                     yield return panel;
                 }
             }
         }
 
-        public List<IIxnelixControl> GetIxnelixControls()
+        public List<IMziControl> GetMziControls()
         {
-            List<IIxnelixControl> controls = new List<IIxnelixControl>();
+            List<IMziControl> controls = new List<IMziControl>();
 
             IEnumerator enumerator = this.GetEnumerator();
             while (enumerator.MoveNext())
             {
-                IxnelixSplitterPanel panel = enumerator.Current as IxnelixSplitterPanel;
-                if (panel != null && panel.Status == IxnelixSplitterPanel.PanelStatus.ContainsControl)
+                MziSplitterPanel panel = enumerator.Current as MziSplitterPanel;
+                if (panel != null && panel.Status == MziSplitterPanel.PanelStatus.ContainsControl)
                 {
-                    IxnelixArticle article = panel.Control as IxnelixArticle;
-                    if (article != null && article.ControlViewCollection != null && article.ControlViewCollection.SelectedView != null && article.ControlViewCollection.SelectedView.IxnelixControl != null)
+                    MziArticle article = panel.Control as MziArticle;
+                    if (article != null && article.ControlViewCollection != null && article.ControlViewCollection.SelectedView != null && article.ControlViewCollection.SelectedView.MziControl != null)
                     {
-                        controls.Add(article.ControlViewCollection.SelectedView.IxnelixControl);
+                        controls.Add(article.ControlViewCollection.SelectedView.MziControl);
                     }
                 }
             }
@@ -1120,13 +1120,13 @@ namespace Solvelin.Ace.UI
 
             foreach (Control ctrl in rootPanel.Controls)
             {
-                IxnelixSplitterPanel panel = ctrl as IxnelixSplitterPanel;
+                MziSplitterPanel panel = ctrl as MziSplitterPanel;
                 if (panel == null)
                     continue;
-                if (panel.Status != IxnelixSplitterPanel.PanelStatus.ContainsControl)
+                if (panel.Status != MziSplitterPanel.PanelStatus.ContainsControl)
                 continue;
                 
-                IxnelixFrameWin win = new IxnelixFrameWin();
+                MziFrameWin win = new MziFrameWin();
                 Point loc = panel.Location;
                 loc.X -= rootPanel.BarWidth / 2;
                 loc.Y -= rootPanel.BarWidth / 2;
@@ -1136,7 +1136,7 @@ namespace Solvelin.Ace.UI
                 sz.Width += rootPanel.BarWidth;
                 sz.Height += rootPanel.BarWidth;
                 win.Size = sz;
-                win.IxnelixSplitterPanel.InternalMoveArticle(panel);
+                win.MziSplitterPanel.InternalMoveArticle(panel);
 
                 this.Controls.Add(win);
                 win.BringToFront();
@@ -1170,13 +1170,13 @@ namespace Solvelin.Ace.UI
 
             // The windows are gathered first and removed afterwards, because changing Controls
             // while looping over it would break the loop.
-            List<IxnelixFrameWin> winsToClear = new List<IxnelixFrameWin>();
+            List<MziFrameWin> winsToClear = new List<MziFrameWin>();
             foreach (Control ctl in Controls)
             {
-                if (ctl is IxnelixFrameWin)
-                    winsToClear.Add(ctl as IxnelixFrameWin);
+                if (ctl is MziFrameWin)
+                    winsToClear.Add(ctl as MziFrameWin);
             }
-            foreach (IxnelixFrameWin win in winsToClear)
+            foreach (MziFrameWin win in winsToClear)
             {
                 Controls.Remove(win);
                 win.Close();
@@ -1191,8 +1191,8 @@ namespace Solvelin.Ace.UI
         /// </summary>
         internal void Close()
         {
-            IxnelixGui.Application.CurrentSkinChanged -= new SkinEventHandler(HandleCurrentSkinChanged);
-            IxnelixGui.Application.AceApplicationEvent -= new AceApplicationEventHandler(Application_AceApplicationEvent);
+            MziGui.Application.CurrentSkinChanged -= new SkinEventHandler(HandleCurrentSkinChanged);
+            MziGui.Application.AceApplicationEvent -= new AceApplicationEventHandler(Application_AceApplicationEvent);
             InterceptKeys.EscapeKeyDown -= new EventHandler(InterceptKeys_EscapeKeyDown);
 
             if (m_InfoLink != null)
@@ -1205,7 +1205,7 @@ namespace Solvelin.Ace.UI
             this.tileFrameWindowsCommand = null;
             this.cascadeFrameWindowsCommand = null;
             this.transformSplittersCommand = null;
-            this.m_NewIxnelixControlCommand = null;
+            this.m_NewMziControlCommand = null;
 
             this.ContextMenuStrip = null;
             if (RootPanel != null)
@@ -1214,32 +1214,32 @@ namespace Solvelin.Ace.UI
                 m_RootPanel.ControlRemoved -= new ControlEventHandler(m_RootPanel_ControlRemoved);
             }
 
-            List<IxnelixArticle> articlesToClose = new List<IxnelixArticle>();
+            List<MziArticle> articlesToClose = new List<MziArticle>();
 
         IEnumerator enumerator = GetEnumerator();
             while (enumerator.MoveNext())
             {
-                IxnelixSplitterPanel panel = enumerator.Current as IxnelixSplitterPanel;
-                if (panel != null && panel.Status == IxnelixSplitterPanel.PanelStatus.ContainsControl)
+                MziSplitterPanel panel = enumerator.Current as MziSplitterPanel;
+                if (panel != null && panel.Status == MziSplitterPanel.PanelStatus.ContainsControl)
                 {
-                    IxnelixArticle a = panel.Control as IxnelixArticle;
+                    MziArticle a = panel.Control as MziArticle;
                     if(a != null)
                         articlesToClose.Add(a);
                 }
             }
 
-            IxnelixPage page = IxnelixPage.GetPage(this);
+            MziPage page = MziPage.GetPage(this);
             if (page != null)
             {
                 foreach (DrawnPanel dp in page.DrawnPanelCollection)
                 {
-                    IxnelixArticle a = dp.AceArticle;
+                    MziArticle a = dp.AceArticle;
                     if (a != null)
                         articlesToClose.Add(a);
                 }
             }
 
-            foreach (IxnelixArticle article in articlesToClose)
+            foreach (MziArticle article in articlesToClose)
             {
                 article.Close();
             }
@@ -1263,15 +1263,15 @@ namespace Solvelin.Ace.UI
         /// windows.
         /// </summary>
         [Saveable]
-        public IxnelixFrameWinCollection AceFrameWinCollection
+        public MziFrameWinCollection AceFrameWinCollection
         {
             get
             {
-                IxnelixFrameWinCollection col = new IxnelixFrameWinCollection();
+                MziFrameWinCollection col = new MziFrameWinCollection();
                 foreach (Control ctrl in this.Controls)
                 {
-                    if (ctrl is IxnelixFrameWin)
-                        col.Add(ctrl as IxnelixFrameWin);
+                    if (ctrl is MziFrameWin)
+                        col.Add(ctrl as MziFrameWin);
                 }
 
                 m_AceFrameWinCollection = col;
@@ -1280,13 +1280,13 @@ namespace Solvelin.Ace.UI
             }
         }
 
-        public IxnelixSplitterPanel SplitterPanel
+        public MziSplitterPanel SplitterPanel
         {
             get
             {
                 // This assumes the root panel is present. It throws once the root has been
                 // detached by TransformSplitters.
-                return m_RootPanel.Controls[0] as IxnelixSplitterPanel;
+                return m_RootPanel.Controls[0] as MziSplitterPanel;
             }
         }
         #endregion
@@ -1301,9 +1301,9 @@ namespace Solvelin.Ace.UI
             OnMouseDown(e);
         }
 
-        public static IxnelixMesh GetMesh(Control c)
+        public static MziMesh GetMesh(Control c)
         {
-            return Window.GetParent<IxnelixMesh>(c);
+            return Window.GetParent<MziMesh>(c);
         }
 
         public string Id
@@ -1333,7 +1333,7 @@ namespace Solvelin.Ace.UI
             // allowed. The tile and cascade commands are put in a group between separators.
             if (caller.GetType() != typeof(ObjectBrowser))
             {
-                if (IxnelixGui.AllowSplitters)
+                if (MziGui.AllowSplitters)
                 {
                     commands.Add(this.startHorizontalSplittingCommand);
                     commands.Add(this.startVerticalSplittingCommand);
@@ -1362,7 +1362,7 @@ namespace Solvelin.Ace.UI
 
             get
             {
-                return "רשת ה" + ((IIxnelixObject)IxnelixGui.Application).Caption;
+                return "רשת ה" + ((IMziObject)MziGui.Application).Caption;
             }
             set
             {
@@ -1382,7 +1382,7 @@ namespace Solvelin.Ace.UI
                     break;
 
                 default:
-                    IxnelixSplitterPanel panel = SplitterPanel;
+                    MziSplitterPanel panel = SplitterPanel;
                     if (panel == null)
                         break;
                     panel.MenuClick(component, cmd, parm);
@@ -1392,9 +1392,9 @@ namespace Solvelin.Ace.UI
 
         private void PasteControl()
         {
-            IxnelixControlHelper.PasteControl(ActivePanel);
+            MziControlHelper.PasteControl(ActivePanel);
         }
-        public IxnelixSplitterPanel ActivePanel
+        public MziSplitterPanel ActivePanel
         {
             get
             {
@@ -1431,14 +1431,14 @@ namespace Solvelin.Ace.UI
             }
         }
 
-        private void SetHotArticle(IxnelixSplitterPanel activePanel)
+        private void SetHotArticle(MziSplitterPanel activePanel)
         {
             if (activePanel == null)
                 return;
 
-            IxnelixArticle article = activePanel.Control as IxnelixArticle;
+            MziArticle article = activePanel.Control as MziArticle;
 
-            IxnelixPage page = IxnelixPage.GetPage(this);
+            MziPage page = MziPage.GetPage(this);
             if (page != null)
                 page.ShowNeededTools();
 
@@ -1452,17 +1452,17 @@ namespace Solvelin.Ace.UI
 
         public event EventHandler ActivePanelChanged;
 
-        private static void DeactivatePanels(IxnelixSplitterPanel panel)
+        private static void DeactivatePanels(MziSplitterPanel panel)
         {
             ControlCollection ctrls = panel.ParentSplitter.Children;
             foreach (Control ctrl in ctrls)
             {
-                IxnelixSplitterPanel p = (IxnelixSplitterPanel)ctrl;
+                MziSplitterPanel p = (MziSplitterPanel)ctrl;
                 p.Active = false;
             }
         }
 
-        public IxnelixArticle HotArticle
+        public MziArticle HotArticle
         {
             get
             {
@@ -1471,15 +1471,15 @@ namespace Solvelin.Ace.UI
 
             set
             {
-                IxnelixSplitterPanel panel = IxnelixSplitterPanel.GetIxnelixSplitterPanel(value);
+                MziSplitterPanel panel = MziSplitterPanel.GetMziSplitterPanel(value);
                 ActivePanel = panel;
                 SetHotArticle(panel);
             }
         }
 
-        private static IxnelixSplitterPanel FindPanelById(IxnelixSplitterPanel panel, string id)
+        private static MziSplitterPanel FindPanelById(MziSplitterPanel panel, string id)
         {
-            foreach (IxnelixSplitterPanel c in panel.ParentSplitter.Children)
+            foreach (MziSplitterPanel c in panel.ParentSplitter.Children)
             {
                 if (c.Id == id)
                     return c;
@@ -1487,7 +1487,7 @@ namespace Solvelin.Ace.UI
             return null;
         }
 
-        public IxnelixSplitterPanel CreateExtraPanel(IIxnelixControl control)
+        public MziSplitterPanel CreateExtraPanel(IMziControl control)
         {
             return null;
         }
@@ -1510,7 +1510,7 @@ namespace Solvelin.Ace.UI
 
                 // Restoring the active panel only looks among the siblings of the root panel. An
                 // Id that is not found leaves the active panel unchanged.
-                IxnelixSplitterPanel panel = FindPanelById(m_RootPanel, value);
+                MziSplitterPanel panel = FindPanelById(m_RootPanel, value);
                 if (panel != null)
                 {
                     ActivePanel = panel;
@@ -1554,12 +1554,12 @@ namespace Solvelin.Ace.UI
             SaveableHelper helper = new SaveableHelper(this);
             helper.LoadProperties(xmlElement);
 
-            IxnelixFrameWinCollection wins = m_AceFrameWinCollection.Clone() as IxnelixFrameWinCollection;
+            MziFrameWinCollection wins = m_AceFrameWinCollection.Clone() as MziFrameWinCollection;
 
             // Iterating backwards to preserv the winsoows order 
             for (int i = wins.Count - 1; i >= 0; i--)
             {
-                IxnelixFrameWin win = wins[i];
+                MziFrameWin win = wins[i];
                 this.Controls.Add(win);
                 win.BringToFront();
             }
@@ -1571,15 +1571,15 @@ namespace Solvelin.Ace.UI
         /// The root panel and every floating window are copied in depth. The copies go into the new
         /// mesh in reverse, so the stacking order matches this mesh.
         /// </summary>
-        public IxnelixMesh Clone()
+        public MziMesh Clone()
         {
-            IxnelixMesh mesh = new IxnelixMesh(this.RootPanel.Clone());
+            MziMesh mesh = new MziMesh(this.RootPanel.Clone());
 
             m_AceFrameWinCollection = AceFrameWinCollection;
             // Iterating backwards to preserv the winsoows order 
             for (int i = m_AceFrameWinCollection.Count - 1; i >= 0; i--)
             {
-                IxnelixFrameWin win = m_AceFrameWinCollection[i].Clone() as IxnelixFrameWin;
+                MziFrameWin win = m_AceFrameWinCollection[i].Clone() as MziFrameWin;
                 mesh.Controls.Add(win);
                 win.BringToFront();
             }

@@ -17,16 +17,16 @@ using Solvelin.Ace.Util;
 
 namespace Solvelin.Ace.UI
 {
-	[TypeConverter(typeof(IxnelixNotebookTypeConverter))]
-	[AceObjectImage("Solvelin.Ace.UI.Resources.window.png;Ixnelix")]
+	[TypeConverter(typeof(MziNotebookTypeConverter))]
+	[AceObjectImage("Solvelin.Ace.UI.Resources.window.png;Mzi")]
   [DisplayName("דפדפת")]
-	public class IxnelixNotebook : XIxnelixBar, IIxnelixObject, ISaveable, ICloneable
+	public class MziNotebook : XMziBar, IMziObject, ISaveable, ICloneable
 	{
 		/// <summary>
 		/// Default placement is a 10% margin on the primary working area with 80% of its size. For
 		/// example, a 1920x1040 working area gives location (192,104) and size 1536x832.
 		/// </summary>
-		static IxnelixNotebook()
+		static MziNotebook()
 		{
 			Size size = Screen.PrimaryScreen.WorkingArea.Size;
 			DefaultWindowLocation = new System.Drawing.Point(size.Width / 10, size.Height / 10);
@@ -39,7 +39,7 @@ namespace Solvelin.Ace.UI
 		/// Counts every notebook ever constructed. The value only numbers the default caption and
 		/// is never decreased.
 		/// </summary>
-		private static int IxnelixNotebookCount = 0;
+		private static int MziNotebookCount = 0;
 		
 		private StdTabControl m_TabControl = null;
 		private Panel m_TabSpacePanel = null;
@@ -65,7 +65,7 @@ namespace Solvelin.Ace.UI
 		}
 		LoadStatus m_Status = LoadStatus.Created;
 		
-		private IxnelixPageViewCollection m_AcePageViewCollection = new IxnelixPageViewCollection();
+		private MziPageViewCollection m_AcePageViewCollection = new MziPageViewCollection();
 		private Rectangle m_LastKnownBounds = new Rectangle();
 		private static IApplication m_Application;
 		private ToolStripControlHost m_BarStripHost;
@@ -76,13 +76,13 @@ namespace Solvelin.Ace.UI
 		private string m_CurrentStatusIcon;
 		private string m_CurrentStatusText;
 		private string m_CurrentStatus;
-		private List<IxnelixZone> m_OtherZonesForMenu;
+		private List<MziZone> m_OtherZonesForMenu;
 		private string m_Caption;
 
-		public IxnelixNotebook()
+		public MziNotebook()
 		{
 			// Incremented first so the first window is captioned with number 1.
-			IxnelixNotebookCount++;
+			MziNotebookCount++;
 			// The window starts hidden. Becoming visible is what builds the menu, loads lazy
 			// properties and creates the tab control (see HandleVisibleChanged).
 			Visible = false;
@@ -90,13 +90,13 @@ namespace Solvelin.Ace.UI
 			MinimizeBox = true;
 			AllowDrop = true;
 			StartPosition = FormStartPosition.Manual;
-			SetIcon(IxnelixGui.Application.Icon);
+			SetIcon(MziGui.Application.Icon);
 			Size = DefaultWindowSize;
 			Location = DefaultWindowLocation;
-			Caption = string.Format("{0} {1}", Locale.GetString("דפדפת"), IxnelixNotebookCount);
+			Caption = string.Format("{0} {1}", Locale.GetString("דפדפת"), MziNotebookCount);
 			ShowInTaskbar = true;
 			RightToLeft = RightToLeft.Yes;
-			Size minimalSize = IxnelixGui.Application.Options.MinimalWindowSize;
+			Size minimalSize = MziGui.Application.Options.MinimalWindowSize;
 			MinimumSize = minimalSize;
 			// Seeds the bounds that are saved, in case the window is never moved or resized.
 			m_LastKnownBounds = new Rectangle(Location, Size);
@@ -112,26 +112,26 @@ namespace Solvelin.Ace.UI
 			DragOver += HandleDragOver;
 			DragDrop += HandleDragDrop;
 			MouseClick += HandleMouseClick;
-			IxnelixGui.Application.CurrentSkinChanged += new SkinEventHandler(HandleCurrentSkinChanged);
-			IxnelixGui.OnAceApplicationEvent(AceApplicationEventType.WindowCreated, this);
+			MziGui.Application.CurrentSkinChanged += new SkinEventHandler(HandleCurrentSkinChanged);
+			MziGui.OnAceApplicationEvent(AceApplicationEventType.WindowCreated, this);
 			// Polls the application status five times a second. The timer is started only by
 			// MakeAppMenu.
 			m_StatusTimer.Interval = 200;
 			m_StatusTimer.Tick += new EventHandler(M_StatusTimer_Tick);
 		}
 
-		public static IxnelixNotebook GetWindow(Control c)
+		public static MziNotebook GetWindow(Control c)
 		{
 			if (c == null)
 			{
 				return null;
 			}
-			IxnelixNotebook book = c as IxnelixNotebook;
+			MziNotebook book = c as MziNotebook;
 			if (book != null)
 			{
 				return book;
 			}
-			return Window.GetParent<IxnelixNotebook>(c);
+			return Window.GetParent<MziNotebook>(c);
 		}
 
 		private void HandleCurrentSkinChanged(object sender, SkinEventArgs e)
@@ -214,7 +214,7 @@ namespace Solvelin.Ace.UI
 		/// Goes through the undo list. InternalAddPage does the work without recording an undo
 		/// step.
 		/// </summary>
-		public void AddPage(IxnelixPage page, int index)
+		public void AddPage(MziPage page, int index)
 		{
 			NewPageCommand cmd = new NewPageCommand(this, page, index);
 			Application.AceCommandManager.AddToUndoList(cmd, true);
@@ -225,12 +225,12 @@ namespace Solvelin.Ace.UI
 		/// built from layout XML keeps the layout it loads. If the page is already shown in this
 		/// window, its existing view is returned and nothing is added.
 		/// </summary>
-		public IxnelixPageView InternalAddPage(IxnelixPage page, int index)
+		public MziPageView InternalAddPage(MziPage page, int index)
 		{
 			if (page == null)
 			{
-				page = new IxnelixPage();
-				if (!IxnelixGui.Application.IsLoading)
+				page = new MziPage();
+				if (!MziGui.Application.IsLoading)
 				{
 					page.SplitNewPage();
 				}
@@ -238,16 +238,16 @@ namespace Solvelin.Ace.UI
 			InternalLoadProperties();
 
 
-			foreach (IxnelixPageView pv in PageViewCollection)
+			foreach (MziPageView pv in PageViewCollection)
 			{
-				if (pv.IxnelixPage != null && pv.IxnelixPage == page)
+				if (pv.MziPage != null && pv.MziPage == page)
 				{
 					return pv;
 				}
 			}
 			
-			IxnelixPageView v = new IxnelixPageView();
-			v.IxnelixPage = page;
+			MziPageView v = new MziPageView();
+			v.MziPage = page;
 			if (!Application.PageCollection.Contains(page))
 			{
 				Application.PageCollection.Add(page);
@@ -278,7 +278,7 @@ namespace Solvelin.Ace.UI
 			}
 			if (disposing)
 			{
-				IxnelixGui.Application.CurrentSkinChanged -= new SkinEventHandler(HandleCurrentSkinChanged);
+				MziGui.Application.CurrentSkinChanged -= new SkinEventHandler(HandleCurrentSkinChanged);
 				// A window that still belongs to any zone is not disposed. The method returns
 				// before base.Dispose, so the form stays alive and the skin handler above stays
 				// detached.
@@ -334,13 +334,13 @@ namespace Solvelin.Ace.UI
 			}
 			// When a frame window is maximized inside a mesh, it is resized to follow the mesh
 			// after the form changes size.
-			if (IxnelixGui.MaximizedControl != null && IxnelixGui.MaximizeMode == MaximizeMode.AceFrameWin)
+			if (MziGui.MaximizedControl != null && MziGui.MaximizeMode == MaximizeMode.AceFrameWin)
 			{
-				Control c = IxnelixGui.MaximizedControl as Control;
-				IxnelixFrameWin w = IxnelixFrameWin.GetAceFrameWin(c);
+				Control c = MziGui.MaximizedControl as Control;
+				MziFrameWin w = MziFrameWin.GetAceFrameWin(c);
 				if (w != null)
 				{
-					IxnelixMesh parentMesh = IxnelixMesh.GetMesh(w);
+					MziMesh parentMesh = MziMesh.GetMesh(w);
 					if (parentMesh != null && (w.Width != parentMesh.Width || w.Height != parentMesh.Height))
 					{
 						w.Size = new Size(parentMesh.Width, parentMesh.Height);
@@ -355,12 +355,12 @@ namespace Solvelin.Ace.UI
 			EnsureTabControlCreated();
 			// Selecting a page in this window undoes a maximized view that belongs to another
 			// window.
-			if (IxnelixGui.MaxView != null && IxnelixGui.MaxView.IxnelixNotebook != this)
+			if (MziGui.MaxView != null && MziGui.MaxView.MziNotebook != this)
 			{
-				IxnelixGui.RestoreMaximizedIxnelixControl();
+				MziGui.RestoreMaximizedMziControl();
 			}
 			
-			IxnelixPageView pv = m_AcePageViewCollection.SelectedPageView;
+			MziPageView pv = m_AcePageViewCollection.SelectedPageView;
 			if (pv == null)
 			{
 				m_TabControl.SelectedIndex = -1;
@@ -370,7 +370,7 @@ namespace Solvelin.Ace.UI
 			
 			foreach (UltraTab tab in m_TabControl.Tabs)
 			{
-				IxnelixPageTabPage page =  tab.TabPage as IxnelixPageTabPage;
+				MziPageTabPage page =  tab.TabPage as MziPageTabPage;
 				if (page != null && page.AcePageView == pv)
 				{
 					m_TabControl.SelectedTab = tab;
@@ -386,18 +386,18 @@ namespace Solvelin.Ace.UI
 		/// </summary>
 		private void HandleDragDrop(object sender, DragEventArgs e)
 		{
-			if (!e.Data.GetDataPresent(typeof(IxnelixPageView)))
+			if (!e.Data.GetDataPresent(typeof(MziPageView)))
 			{
 				return;
 			}
-			IxnelixPageView moved = e.Data.GetData(typeof(IxnelixPageView)) as IxnelixPageView;
+			MziPageView moved = e.Data.GetData(typeof(MziPageView)) as MziPageView;
 			if (moved == null)
 			{
 				return;
 			}
 			Point p = new Point(e.X, e.Y);
 			p = PointToClient(p);
-			IxnelixPageView target = AcePageViewFromPoint(p);
+			MziPageView target = AcePageViewFromPoint(p);
 			// Dropping a tab on itself does nothing.
 			if (target == moved)
 			{
@@ -408,7 +408,7 @@ namespace Solvelin.Ace.UI
 			// only added and the source view is left untouched.
 			if (PageViewCollection.Count == 0)
 			{
-				AddPage(moved.IxnelixPage, -1);
+				AddPage(moved.MziPage, -1);
 				return;
 			}
 
@@ -420,7 +420,7 @@ namespace Solvelin.Ace.UI
 				{
 					return;
 				}
-				IxnelixPage page1 = moved.IxnelixPage;
+				MziPage page1 = moved.MziPage;
 				page1.CanDispose = false;
 				moved.Remove();
 				AddPage(page1, -1);
@@ -439,7 +439,7 @@ namespace Solvelin.Ace.UI
 			}
 			// The index is taken before the removal. When the dragged tab was left of the target,
 			// the page therefore lands just after the target instead of before it.
-			IxnelixPage page = moved.IxnelixPage;
+			MziPage page = moved.MziPage;
 			page.CanDispose = false;
 			moved.Remove();
 			AddPage(page, targetIndex);
@@ -449,16 +449,16 @@ namespace Solvelin.Ace.UI
 		{
 			// For article data the effect is left as it is, so another handler or the default
 			// decides.
-			if (e.Data.GetDataPresent(typeof(IxnelixArticle)))
+			if (e.Data.GetDataPresent(typeof(MziArticle)))
 			{
 				return;
 			}
-			if (!e.Data.GetDataPresent(typeof(IxnelixPageView)))
+			if (!e.Data.GetDataPresent(typeof(MziPageView)))
 			{
 				e.Effect = DragDropEffects.None;
 				return;
 			}
-			if (!(e.Data.GetData(typeof(IxnelixPageView)) is IxnelixPageView))
+			if (!(e.Data.GetData(typeof(MziPageView)) is MziPageView))
 			{
 				e.Effect = DragDropEffects.None;
 				return;
@@ -484,7 +484,7 @@ namespace Solvelin.Ace.UI
 				return;
 			}
 
-			IxnelixPageView pv = AcePageViewFromPoint(m_DragPoint);
+			MziPageView pv = AcePageViewFromPoint(m_DragPoint);
 			if (pv != null)
 			{
 				// Cleared before DoDragDrop, which blocks, so the moves it delivers cannot start a
@@ -499,12 +499,12 @@ namespace Solvelin.Ace.UI
 			m_DragPoint = Point.Empty;
 		}
 
-		private void HandlePageViewInsert(object sender, CollectionEventArgs<IxnelixPageView> e)
+		private void HandlePageViewInsert(object sender, CollectionEventArgs<MziPageView> e)
 		{
 			EnsureTabControlCreated();
 			InternalLoadProperties();
 
-			IxnelixPageView pv = e.Item;
+			MziPageView pv = e.Item;
 			if (pv == null)
 			{
 				return;
@@ -512,7 +512,7 @@ namespace Solvelin.Ace.UI
 			
 			// A tab is appended when the index is at or past the end, and inserted otherwise. The
 			// tab page is added to the control's children in both cases.
-			IxnelixPageTabPage tabPage = new IxnelixPageTabPage(pv, m_TabControl);
+			MziPageTabPage tabPage = new MziPageTabPage(pv, m_TabControl);
 			UltraTab tab = new UltraTab();
 			if (e.Index >= m_TabControl.Tabs.Count)
 			{
@@ -526,16 +526,16 @@ namespace Solvelin.Ace.UI
 				tab.TabPage = tabPage;
 			}
 			m_TabControl.Controls.Add(tabPage);
-			tab.Text = pv.IxnelixPage.Caption;
-			tab.Appearance.Image = pv.IxnelixPage.ImageIndex;
+			tab.Text = pv.MziPage.Caption;
+			tab.Appearance.Image = pv.MziPage.ImageIndex;
 			// A newly inserted page always becomes the selected one.
 			m_AcePageViewCollection.SelectedPageView = e.Item;
 
-			IxnelixGui.OnAceApplicationEvent(AceApplicationEventType.PageAddedToWindow, e.Item.IxnelixPage, this);
+			MziGui.OnAceApplicationEvent(AceApplicationEventType.PageAddedToWindow, e.Item.MziPage, this);
 		}
 
 		
-		private void HandlePageViewRemove(object sender, CollectionEventArgs<IxnelixPageView> e)
+		private void HandlePageViewRemove(object sender, CollectionEventArgs<MziPageView> e)
 		{
 			InternalLoadProperties();
 			
@@ -546,19 +546,19 @@ namespace Solvelin.Ace.UI
 			
 			foreach (UltraTab tab in m_TabControl.Tabs)
 			{
-				IxnelixPageTabPage page = tab.TabPage as IxnelixPageTabPage;
+				MziPageTabPage page = tab.TabPage as MziPageTabPage;
 				if (page != null && page.AcePageView == e.Item)
 				{
 					// Removing a tab disposes the page it showed. Callers that move a page must
 					// set CanDispose to false first.
 					m_TabControl.Tabs.Remove(tab);
 					
-					if (e.Item.IxnelixPage != null)
+					if (e.Item.MziPage != null)
 					{
-						e.Item.IxnelixPage.Dispose();
+						e.Item.MziPage.Dispose();
 					}
 					
-					IxnelixGui.OnAceApplicationEvent(AceApplicationEventType.PageRemovedFromWindow, e.Item.IxnelixPage, this);
+					MziGui.OnAceApplicationEvent(AceApplicationEventType.PageRemovedFromWindow, e.Item.MziPage, this);
 
 					// After a removal the last remaining page is selected, not the neighbour of
 					// the removed one.
@@ -571,7 +571,7 @@ namespace Solvelin.Ace.UI
 			}
 		}
 		
-		private IxnelixPageView AcePageViewFromPoint(Point pt)
+		private MziPageView AcePageViewFromPoint(Point pt)
 		{
 			InternalLoadProperties();
 
@@ -588,7 +588,7 @@ namespace Solvelin.Ace.UI
 			{
 				return null; 
 			}
-			IxnelixPageTabPage page = tab.TabPage as IxnelixPageTabPage;
+			MziPageTabPage page = tab.TabPage as MziPageTabPage;
 			if (page == null)
 			{
 				return null;
@@ -600,12 +600,12 @@ namespace Solvelin.Ace.UI
 		{
 			Point p = e.Location;
 			m_DragPoint = p;
-			IxnelixPageView pv = AcePageViewFromPoint(p);
+			MziPageView pv = AcePageViewFromPoint(p);
 			if (pv == null)
 			{
 				pv = PageViewCollection.SelectedPageView;
 				int s = m_TabControl.SelectedIndex;
-				if (pv != null && pv.IxnelixNotebook == null)
+				if (pv != null && pv.MziNotebook == null)
 				{
 					pv = null;
 				}
@@ -629,13 +629,13 @@ namespace Solvelin.Ace.UI
 			}
 
 			InternalLoadProperties();
-			if (PageViewCollection != null && PageViewCollection.SelectedPageView != null && PageViewCollection.SelectedPageView.IxnelixPage is MaxAcePage)
+			if (PageViewCollection != null && PageViewCollection.SelectedPageView != null && PageViewCollection.SelectedPageView.MziPage is MaxAcePage)
 			{
 				return;
 			}
 			
 			Point p = PointToClient(Control.MousePosition);
-			IxnelixPageView pv = AcePageViewFromPoint(p);
+			MziPageView pv = AcePageViewFromPoint(p);
 			if (pv != null)
 			{
 				pv.ShowMenu(this, p);
@@ -660,7 +660,7 @@ namespace Solvelin.Ace.UI
 		}
 
 		/// <summary>
-		/// Cached on first use. Later changes to IxnelixGui.Application are not seen here.
+		/// Cached on first use. Later changes to MziGui.Application are not seen here.
 		/// </summary>
 		private static IApplication Application
 		{
@@ -668,7 +668,7 @@ namespace Solvelin.Ace.UI
 			{
 				if (m_Application == null)
 				{
-					m_Application = IxnelixGui.Application;
+					m_Application = MziGui.Application;
 				}
 				return m_Application;
 			}
@@ -782,7 +782,7 @@ namespace Solvelin.Ace.UI
 				return;
 			}
 
-			if (IxnelixGui.MaxView != null && IxnelixGui.MaxView.IxnelixNotebook == this)
+			if (MziGui.MaxView != null && MziGui.MaxView.MziNotebook == this)
 			{
 				return;
 			}
@@ -809,7 +809,7 @@ namespace Solvelin.Ace.UI
 			m_MenuStrip.MouseEnter -= new EventHandler(m_MenuStrip_MouseEnter);
 			m_MenuStrip.MouseEnter += new EventHandler(m_MenuStrip_MouseEnter);
 
-			ContextMenuStrip cms = LanralinMenuManager.Instance.GetObjectMenus(this, "IxnelixBar", "AceButton");
+			ContextMenuStrip cms = LanralinMenuManager.Instance.GetObjectMenus(this, "MziBar", "AceButton");
 			m_MenuStrip.Items.Clear();
 			if (m_VerticalMenu != null)
 			{
@@ -904,7 +904,7 @@ namespace Solvelin.Ace.UI
 			
 			m_MenuStrip.Items.Add(new ToolStripSeparator());
 
-			IxnelixControlDescription mcd = AceControlsManager.Instance.GetIxnelixControlDescription("Solvelin.Ace.UI.BarTicker");
+			MziControlDescription mcd = AceControlsManager.Instance.GetMziControlDescription("Solvelin.Ace.UI.BarTicker");
 			if (mcd != null)
 			{
 				// The ticker keeps its state across rebuilds. The live control's XML is used
@@ -912,10 +912,10 @@ namespace Solvelin.Ace.UI
 				// default.
 				XmlElement savedXml = null;
 				
-				IIxnelixControl ctl = null;
+				IMziControl ctl = null;
 				if (m_BarStripHost != null)
 				{
-					ctl = m_BarStripHost.Control as IIxnelixControl;
+					ctl = m_BarStripHost.Control as IMziControl;
 					if (ctl != null)
 					{
 						savedXml = ((ISaveable)ctl).GetXmlElement(new XmlDocument());
@@ -927,7 +927,7 @@ namespace Solvelin.Ace.UI
 					XmlElement xmlElem = m_AssignedXml.SelectSingleNode("Solvelin.Ace.UI.BarTicker") as XmlElement;
 					if (xmlElem == null)
 					{
-						xmlElem = IxnelixGui.Application.BarTickerXml;
+						xmlElem = MziGui.Application.BarTickerXml;
 					}
 
 					if (xmlElem != null)
@@ -1040,7 +1040,7 @@ namespace Solvelin.Ace.UI
 
 		private void M_StatusMenuItem_Click(object sender, EventArgs e)
 		{
-			IxnelixGui.Application.ShowAboutForm();
+			MziGui.Application.ShowAboutForm();
 		}
 
 		[Flags]
@@ -1080,7 +1080,7 @@ namespace Solvelin.Ace.UI
 
 		private void m_MenuStrip_MouseEnter(object sender, EventArgs e)
 		{
-			if (IxnelixGui.Application.Options.NoteBookFocusOnMouseEnter)
+			if (MziGui.Application.Options.NoteBookFocusOnMouseEnter)
 			{
 				m_MenuStrip.Focus();
 			}
@@ -1103,7 +1103,7 @@ namespace Solvelin.Ace.UI
 			{
 				isVert = (bool)mi.Tag;
 			}
-			ContextMenuStrip cms = LanralinMenuManager.Instance.GetObjectMenus(this, "IxnelixBar", "AceButton");
+			ContextMenuStrip cms = LanralinMenuManager.Instance.GetObjectMenus(this, "MziBar", "AceButton");
 			for (int k = 0; k < cms.Items.Count; k++)
 			{
 				ToolStripMenuItem cit = cms.Items[k] as ToolStripMenuItem;
@@ -1150,9 +1150,9 @@ namespace Solvelin.Ace.UI
       if (m_StatusMenuItem == null)
         return;
 
-      string icon = IxnelixGui.Application.AceBar.StatusIconName;
-      string text = IxnelixGui.Application.AceBar.StatusText;
-      string status = IxnelixGui.Application.AceBar.Status;
+      string icon = MziGui.Application.AceBar.StatusIconName;
+      string text = MziGui.Application.AceBar.StatusText;
+      string status = MziGui.Application.AceBar.Status;
       
       // SetStatus is called only when the icon or text changed, which saves redrawing on every
       // tick.
@@ -1284,7 +1284,7 @@ namespace Solvelin.Ace.UI
 			{
 				return;
 			}
-			IxnelixPageTabPage page = tab.TabPage as IxnelixPageTabPage;
+			MziPageTabPage page = tab.TabPage as MziPageTabPage;
 			if (page == null || m_TabControl.SelectedIndex < 0)
 			{
 				m_AcePageViewCollection.SelectedPageView = null;
@@ -1333,7 +1333,7 @@ namespace Solvelin.Ace.UI
 
 			m_TabControl.SetFromDrawStyles("Notebook");
 			
-			DrawStyle ds = IxnelixGui.Application.GetDrawStyle(this);
+			DrawStyle ds = MziGui.Application.GetDrawStyle(this);
 			m_TabSpacePanel.BackColor = ds.BackColor;
 
 			SetTabPagesPanel();
@@ -1343,7 +1343,7 @@ namespace Solvelin.Ace.UI
 		{
 			foreach (Control c in m_TabControl.Controls)
 			{
-				IxnelixPageTabPage tp = c as IxnelixPageTabPage;
+				MziPageTabPage tp = c as MziPageTabPage;
 				if (tp != null)
 				{
 					tp.SetTabPanel(m_TabControl);
@@ -1353,10 +1353,10 @@ namespace Solvelin.Ace.UI
 
 		private void SetMenuDrawStyles()
 		{
-			m_MenuDs = IxnelixGui.Application.GetMenuDrawStyle("Main/");
-			m_MenuCheckedDs = IxnelixGui.Application.GetMenuDrawStyle("Main/Checked");
-			m_MenuSelectedDs = IxnelixGui.Application.GetMenuDrawStyle("Main/Selected");
-			m_MenuBorderDs = IxnelixGui.Application.GetMenuDrawStyle("Main/Border");
+			m_MenuDs = MziGui.Application.GetMenuDrawStyle("Main/");
+			m_MenuCheckedDs = MziGui.Application.GetMenuDrawStyle("Main/Checked");
+			m_MenuSelectedDs = MziGui.Application.GetMenuDrawStyle("Main/Selected");
+			m_MenuBorderDs = MziGui.Application.GetMenuDrawStyle("Main/Border");
 		}
 
 		private void SetClockStyle()
@@ -1365,7 +1365,7 @@ namespace Solvelin.Ace.UI
 			{
 				return;
 			}
-			DrawStyle ds = IxnelixGui.Application.GetDrawStyle("Clock");
+			DrawStyle ds = MziGui.Application.GetDrawStyle("Clock");
 			m_ClockMenuItem.BackColor = ds.BackColor;
 			m_ClockMenuItem.ForeColor = ds.ForeColor;
 			m_ClockMenuItem.Font = ds.Font;
@@ -1383,15 +1383,15 @@ namespace Solvelin.Ace.UI
 			{
 				return;
 			}
-			DrawStyle ds = IxnelixGui.Application.GetDrawStyle("Clock");
+			DrawStyle ds = MziGui.Application.GetDrawStyle("Clock");
 			m_ClockAndStatusMenuItem.BackColor = ds.BackColor;
 			m_ClockAndStatusMenuItem.ForeColor = ds.ForeColor;
 			m_ClockAndStatusMenuItem.Font = ds.Font;
 			
 			// status colors
-			DrawStyle dsOk = IxnelixGui.Application.GetDrawStyle("Status/Ok");
-			DrawStyle dsWarning = IxnelixGui.Application.GetDrawStyle("Status/Warning");
-			DrawStyle dsError = IxnelixGui.Application.GetDrawStyle("Status/Error");
+			DrawStyle dsOk = MziGui.Application.GetDrawStyle("Status/Ok");
+			DrawStyle dsWarning = MziGui.Application.GetDrawStyle("Status/Warning");
+			DrawStyle dsError = MziGui.Application.GetDrawStyle("Status/Error");
 
 			m_ClockAndStatusMenuItem.ColorOK = dsOk.ForeColor;
 			m_ClockAndStatusMenuItem.ColorWarning = dsWarning.ForeColor;
@@ -1434,15 +1434,15 @@ namespace Solvelin.Ace.UI
 			LanralinAttribsList res = new LanralinAttribsList();
 			if (m_OtherZonesForMenu == null)
 			{
-				m_OtherZonesForMenu = new List<IxnelixZone>();
+				m_OtherZonesForMenu = new List<MziZone>();
 			}
 			m_OtherZonesForMenu.Clear();
 
-			IApplication app = IxnelixGui.Application;
+			IApplication app = MziGui.Application;
 			// If the window is already in every zone, the list stays empty.
 			if ((Zones.Count < app.ZoneCollection.Count))
 			{
-				foreach (IxnelixZone z in app.ZoneCollection)
+				foreach (MziZone z in app.ZoneCollection)
 				{
 					if (!IsInZone(this, z))
 					{
@@ -1465,10 +1465,10 @@ namespace Solvelin.Ace.UI
 	  private LanralinAttribsList GetCurrentZonesMenu()
 	  {
 		  LanralinAttribsList res = new LanralinAttribsList();
-		  IApplication app = IxnelixGui.Application;
+		  IApplication app = MziGui.Application;
 		  for (int i = 0; i < app.ZoneCollection.Count; i++)
 		  {
-			  IxnelixZone z = app.ZoneCollection[i];
+			  MziZone z = app.ZoneCollection[i];
 
         Dictionary<string, object> d = new Dictionary<string, object>();
 
@@ -1486,7 +1486,7 @@ namespace Solvelin.Ace.UI
 	  {
 		  get
 		  {
-			  return (IxnelixGui.Application.ZoneCollection.Count > 0);
+			  return (MziGui.Application.ZoneCollection.Count > 0);
 		  }
 	  }
 
@@ -1541,8 +1541,8 @@ namespace Solvelin.Ace.UI
 				Invoke(del, new object[] { text });
 				return;
 			}
-			IxnelixZone zone = IxnelixGui.Application.ZoneCollection.SelectedZone;
-			string s = ((IIxnelixObject)IxnelixGui.Application).Caption + " - ";
+			MziZone zone = MziGui.Application.ZoneCollection.SelectedZone;
+			string s = ((IMziObject)MziGui.Application).Caption + " - ";
 			if (zone != null)
 			{
 				s += "אזור " + zone.Caption + " - ";
@@ -1600,24 +1600,24 @@ namespace Solvelin.Ace.UI
 		/// Builds a new snapshot of the zones on every call, from each zone that has a view of this
 		/// window.
 		/// </summary>
-		public ReadOnlyCollection<IxnelixZone> Zones
+		public ReadOnlyCollection<MziZone> Zones
 		{
 			get
 			{
-				IApplication app = IxnelixGui.Application;
-				Collection<IxnelixZone> col = new Collection<IxnelixZone>();
-				foreach (IxnelixZone z in app.ZoneCollection)
+				IApplication app = MziGui.Application;
+				Collection<MziZone> col = new Collection<MziZone>();
+				foreach (MziZone z in app.ZoneCollection)
 				{
-					foreach (IxnelixNotebookView v in z.WindowViewCollection)
+					foreach (MziNotebookView v in z.WindowViewCollection)
 					{
-						if (v.IxnelixNotebook == this)
+						if (v.MziNotebook == this)
 						{
 							col.Add(z);
 							break;
 						}
 					}
 				}
-				return new ReadOnlyCollection<IxnelixZone>(col);
+				return new ReadOnlyCollection<MziZone>(col);
 			}
 		}
 		
@@ -1628,13 +1628,13 @@ namespace Solvelin.Ace.UI
 			get
 			{
 				InternalLoadProperties();
-				ReadOnlyCollection<IxnelixZone> col = Zones;
+				ReadOnlyCollection<MziZone> col = Zones;
 				if (col.Count == 0)
 				{
 					return Locale.GetString("לא שייך לאף אזור");
 				}
 				StringBuilder sb = new StringBuilder();
-				foreach (IxnelixZone z in col)
+				foreach (MziZone z in col)
 				{
 					sb.Append(z.Caption);
 					sb.Append(';');
@@ -1644,20 +1644,20 @@ namespace Solvelin.Ace.UI
 		}
 
 
-		public static bool IsInZone(IxnelixNotebook window, IxnelixZone zone)
+		public static bool IsInZone(MziNotebook window, MziZone zone)
 		{
 			return (GetViewForZone(window, zone) != null);
 		}
 
-		private static IxnelixNotebookView GetViewForZone(IxnelixNotebook window, IxnelixZone zone)
+		private static MziNotebookView GetViewForZone(MziNotebook window, MziZone zone)
 		{
 			if (zone == null)
 			{
 				return null;
 			}
-			foreach (IxnelixNotebookView v in zone.WindowViewCollection)
+			foreach (MziNotebookView v in zone.WindowViewCollection)
 			{
-				if (v.IxnelixNotebook == window)
+				if (v.MziNotebook == window)
 				{
 					return v;
 				}
@@ -1668,7 +1668,7 @@ namespace Solvelin.Ace.UI
     [GlobalizedDisplayName("דפים")]
     [Saveable]
 		[AceObject]
-		public IxnelixPageViewCollection PageViewCollection
+		public MziPageViewCollection PageViewCollection
 		{
 			get
 			{
@@ -1703,7 +1703,7 @@ namespace Solvelin.Ace.UI
 				{
 					return;
 				}
-				IxnelixPageTabPage page = tab.TabPage as IxnelixPageTabPage;
+				MziPageTabPage page = tab.TabPage as MziPageTabPage;
 				if (page == null)
 				{
 					return;
@@ -1714,12 +1714,12 @@ namespace Solvelin.Ace.UI
 
     /// <summary>
     /// Returns the window's existing view in the zone if there is one. Returns null when the zone
-    /// already holds IxnelixGui.MaxAllowedNotebooks windows. Adding a window makes that zone the
+    /// already holds MziGui.MaxAllowedNotebooks windows. Adding a window makes that zone the
     /// selected one.
     /// </summary>
-    public IxnelixNotebookView AddToZone(IxnelixZone zone)
+    public MziNotebookView AddToZone(MziZone zone)
 		{
-			IxnelixNotebookView v = null;
+			MziNotebookView v = null;
 
 			InternalLoadProperties();
 			v = GetViewForZone(this, zone);
@@ -1728,15 +1728,15 @@ namespace Solvelin.Ace.UI
 				return v;
 			}
 
-			if (zone.WindowViewCollection.Count >= IxnelixGui.MaxAllowedNotebooks)
+			if (zone.WindowViewCollection.Count >= MziGui.MaxAllowedNotebooks)
 			{
 				return null;
 			}
 
-			v = new IxnelixNotebookView();
-			v.IxnelixNotebook = this;
+			v = new MziNotebookView();
+			v.MziNotebook = this;
 			zone.WindowViewCollection.Add(v);
-			IxnelixGui.Application.ZoneCollection.SelectedZone = zone;
+			MziGui.Application.ZoneCollection.SelectedZone = zone;
 			return v;
 		}        
 
@@ -1784,13 +1784,13 @@ namespace Solvelin.Ace.UI
 			
 			m_ActiveStatus = status;
 			
-			IxnelixPageView pageView = PageViewCollection.SelectedPageView;
+			MziPageView pageView = PageViewCollection.SelectedPageView;
 			if (pageView == null)
 			{
 				return;
 			}
 
-			IxnelixPage page = pageView.IxnelixPage;
+			MziPage page = pageView.MziPage;
 			if (page == null)
 			{
 				return;
@@ -1805,11 +1805,11 @@ namespace Solvelin.Ace.UI
 			
 			m_ActiveStatus = status;
 
-			foreach (IxnelixPageView pageView in PageViewCollection)
+			foreach (MziPageView pageView in PageViewCollection)
 			{
 				if (pageView != null)
 				{
-					IxnelixPage page = pageView.IxnelixPage;
+					MziPage page = pageView.MziPage;
 					if (page != null)
 					{
 						page.SetActiveStatus(status);
@@ -1820,7 +1820,7 @@ namespace Solvelin.Ace.UI
 		
 		public void MaximizeInScreen()
 		{
-			IxnelixNotebookView v = GetViewForZone(this, Application.ZoneCollection.SelectedZone);
+			MziNotebookView v = GetViewForZone(this, Application.ZoneCollection.SelectedZone);
 			if (v == null)
 			{
 				return;
@@ -1837,28 +1837,28 @@ namespace Solvelin.Ace.UI
 		{
 			if (keyData == Keys.F1)
 			{
-				IxnelixGui.Application.ProvideHelp();
+				MziGui.Application.ProvideHelp();
 				return true;
 			}
-			if (IxnelixGui.Application.ProcessIxnelixKey(this, ref msg, keyData))
+			if (MziGui.Application.ProcessMziKey(this, ref msg, keyData))
 			{
 				return true;
 			}
-			IxnelixPageView pv = PageViewCollection.SelectedPageView;
+			MziPageView pv = PageViewCollection.SelectedPageView;
 			if (pv == null)
 			{
 				return false;
 			}
-			IxnelixPage page = pv.IxnelixPage;
+			MziPage page = pv.MziPage;
 			if (page == null)
 			{
 				return false;
 			}
-			IxnelixBar bar = IxnelixGui.Application.AceBar;
+			MziBar bar = MziGui.Application.AceBar;
 			
 			if (keyData == Keys.Escape)
 			{
-				CloseDetailsWindowView(IxnelixGui.Application.ZoneCollection.SelectedZone, this, IxnelixGui.Application.Options.CloseAllDetailsOnEsc);
+				CloseDetailsWindowView(MziGui.Application.ZoneCollection.SelectedZone, this, MziGui.Application.Options.CloseAllDetailsOnEsc);
 
 			}
 
@@ -1873,7 +1873,7 @@ namespace Solvelin.Ace.UI
 
 		protected override void OnMouseWheel(MouseEventArgs e)
 		{
-			if (IxnelixGui.Application.ProcessMouseWheel(this, e))
+			if (MziGui.Application.ProcessMouseWheel(this, e))
 			{
 				return;
 			}
@@ -1887,15 +1887,15 @@ namespace Solvelin.Ace.UI
 		/// of the z-order down. Frames that are not details, or not allowed to close automatically,
 		/// are kept, and the front-most frame left is brought forward.
 		/// </summary>
-		public static void CloseDetailsWindowView(IxnelixZone zone, IxnelixNotebook book, bool all, bool forceClose = false)
+		public static void CloseDetailsWindowView(MziZone zone, MziNotebook book, bool all, bool forceClose = false)
 		{
-			IxnelixNotebookView[] arr = new IxnelixNotebookView[zone.WindowViewCollection.Count];
+			MziNotebookView[] arr = new MziNotebookView[zone.WindowViewCollection.Count];
 			zone.WindowViewCollection.CopyTo(arr, 0);
 
-			IxnelixNotebookView theOne = null;
-			foreach (IxnelixNotebookView v in arr)
+			MziNotebookView theOne = null;
+			foreach (MziNotebookView v in arr)
 			{
-				IxnelixNotebook w = v.IxnelixNotebook;
+				MziNotebook w = v.MziNotebook;
 				if (w != null && w.IsDetailsWindow)
 				{
 					if (all)
@@ -1916,17 +1916,17 @@ namespace Solvelin.Ace.UI
 
       if (theOne == null && book != null)
 			{
-				IxnelixFrameWin theOneFrame = null;
-				IxnelixFrameWin win = null;
+				MziFrameWin theOneFrame = null;
+				MziFrameWin win = null;
 				// Requires the book to have a selected page view.
-				IxnelixMesh mesh = book.PageViewCollection.SelectedPageView.IxnelixPage.IxnelixMesh;
+				MziMesh mesh = book.PageViewCollection.SelectedPageView.MziPage.MziMesh;
 				if (mesh == null)
 				{
 					return;
 				}
         for (int k = mesh.AceFrameWinCollection.Count - 1; k >= 0; k--)
 				{
-					IxnelixFrameWin w = mesh.AceFrameWinCollection[k];
+					MziFrameWin w = mesh.AceFrameWinCollection[k];
 					if (!w.IsDetails || (!forceClose && !w.AllowAutoClose))
 					{
 						win = w;
@@ -2029,18 +2029,18 @@ namespace Solvelin.Ace.UI
 		/// fields are set directly, so the details fields and menu flag do not trigger a rebuild,
 		/// and the ticker state is copied last, which builds the clone's menu if needed.
 		/// </summary>
-		public IxnelixNotebook Clone()
+		public MziNotebook Clone()
 		{
-			IxnelixNotebook res = new IxnelixNotebook();
+			MziNotebook res = new MziNotebook();
 			res.Caption = Caption;
 			res.Bounds = Bounds;
 			res.m_DetailsWindowType = DetailsType;
 			res.m_DetailsValue = DetailsValue;
 			
-			foreach (IxnelixPageView pv in m_AcePageViewCollection)
+			foreach (MziPageView pv in m_AcePageViewCollection)
 			{
-				IxnelixPageView apv = pv.Clone();
-				res.InternalAddPage(apv.IxnelixPage, -1);
+				MziPageView apv = pv.Clone();
+				res.InternalAddPage(apv.MziPage, -1);
 			}
 			res.TabOrientation = TabOrientation;
 			res.SelectedIndex = SelectedIndex;
@@ -2052,7 +2052,7 @@ namespace Solvelin.Ace.UI
 		/// <summary>
 		/// Builds the destination menu if needed, then copies the ticker state through its XML.
 		/// </summary>
-		internal static void CopyBarTicker(IxnelixNotebook src, IxnelixNotebook dest)
+		internal static void CopyBarTicker(MziNotebook src, MziNotebook dest)
 		{
 			if (src.m_BarStripHost != null)
 			{
@@ -2064,8 +2064,8 @@ namespace Solvelin.Ace.UI
 				if (dest.m_BarStripHost != null)
 				{
 					XmlDocument doc = new XmlDocument();
-					IIxnelixControl src1 = src.m_BarStripHost.Control as IIxnelixControl;
-					IIxnelixControl dest1 = dest.m_BarStripHost.Control as IIxnelixControl;
+					IMziControl src1 = src.m_BarStripHost.Control as IMziControl;
+					IMziControl dest1 = dest.m_BarStripHost.Control as IMziControl;
 					if (src1 != null && dest1 != null)
 					{
 						ISaveable ss = dest1 as ISaveable;
@@ -2110,7 +2110,7 @@ namespace Solvelin.Ace.UI
       // name "Solvelin.Ace.UI.BarTicker" in the assigned XML.
       if (m_BarStripHost != null && m_BarStripHost.Control != null)
       {
-        IIxnelixControl ctl = m_BarStripHost.Control as IIxnelixControl;
+        IMziControl ctl = m_BarStripHost.Control as IMziControl;
         if (ctl != null)
         {
           XmlElement xmlBarTicker = ((ISaveable)ctl).GetXmlElement(doc);
@@ -2134,7 +2134,7 @@ namespace Solvelin.Ace.UI
 		{
 			m_AssignedXml = xmlElement;
 
-			if (Visible || !IxnelixGui.Application.LazyLoading)
+			if (Visible || !MziGui.Application.LazyLoading)
 			{
 				InternalLoadProperties();
 			}
@@ -2178,7 +2178,7 @@ namespace Solvelin.Ace.UI
 				if (string.IsNullOrEmpty(m_Id))
 				{
 					// The result has the form "<full type name>.<hash>", for example
-					// "Solvelin.Ace.UI.IxnelixNotebook.12345678".
+					// "Solvelin.Ace.UI.MziNotebook.12345678".
 					m_Id = string.Format("{0}.{1}", GetType().FullName, GetHashCode());
 				}
 				return m_Id;
@@ -2192,12 +2192,12 @@ namespace Solvelin.Ace.UI
 					
 		internal void AdjustText()
 		{
-			IxnelixNotebookView v = GetViewForZone(this, IxnelixGui.Application.ZoneCollection.SelectedZone);
+			MziNotebookView v = GetViewForZone(this, MziGui.Application.ZoneCollection.SelectedZone);
 		}
 
 		private LanralinAttribsList GetUserTemplateMenus()
 		{
-			return IxnelixSplitterPanel.GetUserTemplateMenus();
+			return MziSplitterPanel.GetUserTemplateMenus();
 		}
 
     public override void MenuClick(string component, string cmd, string parm)
@@ -2222,13 +2222,13 @@ namespace Solvelin.Ace.UI
           // throws.
           if (!int.TryParse(parm, out index) || m_OtherZonesForMenu == null || index >= m_OtherZonesForMenu.Count)
           {
-            throw new AceException("IxnelixNotebook: invalid menu for Zone");
+            throw new AceException("MziNotebook: invalid menu for Zone");
           }
-          IxnelixZone z = m_OtherZonesForMenu[index];
+          MziZone z = m_OtherZonesForMenu[index];
           AddToZone(z);
           break;
         case "Rename":
-          string caption = IxnelixGui.RenameDialogBox("שנה שם דפדפת", Caption);
+          string caption = MziGui.RenameDialogBox("שנה שם דפדפת", Caption);
           if (!String.IsNullOrEmpty(caption))
           {
             Caption = caption;
@@ -2238,19 +2238,19 @@ namespace Solvelin.Ace.UI
           HasHorizontalMenu = !HasHorizontalMenu;
           break;
         case "NewPage":
-          IxnelixPageView pv = InternalAddPage(null, -1);
-          if (pv == null || pv.IxnelixMesh == null)
+          MziPageView pv = InternalAddPage(null, -1);
+          if (pv == null || pv.MziMesh == null)
           {
             break;
           }
-          if (IxnelixGui.NewPageWithFloatingWindow)
+          if (MziGui.NewPageWithFloatingWindow)
           {
-            pv.IxnelixMesh.OpenNewFrameWindow();
+            pv.MziMesh.OpenNewFrameWindow();
           }
-          IxnelixPage page = IxnelixPage.GetPage(pv.IxnelixMesh);
+          MziPage page = MziPage.GetPage(pv.MziMesh);
           if (page != null)
           {
-            CommandToolStripButton m = page.FindToolStripButton(IxnelixMesh.NewFrameWindowCaption);
+            CommandToolStripButton m = page.FindToolStripButton(MziMesh.NewFrameWindowCaption);
             if (m != null)
             {
               page.FlashToolStripButtonAndText(m, 1500);
@@ -2259,7 +2259,7 @@ namespace Solvelin.Ace.UI
           break;
         case "OpenTool":
           {
-            IxnelixPage p = PageViewCollection.SelectedPageView.IxnelixPage;
+            MziPage p = PageViewCollection.SelectedPageView.MziPage;
             if (p == null)
             {
               break;
@@ -2276,14 +2276,14 @@ namespace Solvelin.Ace.UI
               s = "Solvelin.Ace.UI." + s;
             }
 
-            p.OpenTool(IxnelixGui.Application.AceControlsManager.GetIxnelixControlDescription(s));
+            p.OpenTool(MziGui.Application.AceControlsManager.GetMziControlDescription(s));
             break;
           }
         case "Style":
-          IxnelixGui.Application.ShowStyleDialog(this);
+          MziGui.Application.ShowStyleDialog(this);
           break;
         case "Properties":
-          IxnelixGui.Application.ShowPropertiesForObject(this);
+          MziGui.Application.ShowPropertiesForObject(this);
           break;
         default:
           // Commands with the "zone:" or "mesh:" prefix are passed on with the prefix removed
@@ -2310,12 +2310,12 @@ namespace Solvelin.Ace.UI
     /// </summary>
     private void OpenArticleFromFile(string parm, bool template, bool floating)
     {
-      IxnelixPage page = PageViewCollection.SelectedPageView.IxnelixPage;
+      MziPage page = PageViewCollection.SelectedPageView.MziPage;
       if (page == null)
       {
         return;
       }
-      IxnelixMesh mesh = page.IxnelixMesh;
+      MziMesh mesh = page.MziMesh;
       if (mesh == null)
       {
         return;
@@ -2323,14 +2323,14 @@ namespace Solvelin.Ace.UI
 
       string moduleName, adjustWith, adjustTo;
       IDataObject dataObject = null;
-      IxnelixSplitterPanel.ParseOpenCommandParameters(parm, out moduleName, out adjustWith,
+      MziSplitterPanel.ParseOpenCommandParameters(parm, out moduleName, out adjustWith,
         out adjustTo, ref dataObject);
       
-      IxnelixArticle a = new IxnelixArticle();
+      MziArticle a = new MziArticle();
       if (!template || !a.LoadArticleTemplate(moduleName, true))
       {
         a.Close();
-        IxnelixSplitterPanel.OpenNewControlFromMenu(null, parm, null, template, true);
+        MziSplitterPanel.OpenNewControlFromMenu(null, parm, null, template, true);
         return;
       }
 
@@ -2344,10 +2344,10 @@ namespace Solvelin.Ace.UI
     /// frame is placed at the rectangle's location, or at the default floating location when the
     /// rectangle is empty.
     /// </summary>
-    public static IxnelixFrameWin OpenFloatingArticle(
-      IxnelixMesh mesh, IxnelixArticle a, bool show = true)
+    public static MziFrameWin OpenFloatingArticle(
+      MziMesh mesh, MziArticle a, bool show = true)
     {
-      IxnelixFrameWin w = new IxnelixFrameWin();
+      MziFrameWin w = new MziFrameWin();
       mesh.Controls.Add(w);
       if (!a.JumpoutRectangle.IsEmpty)
       {
@@ -2358,9 +2358,9 @@ namespace Solvelin.Ace.UI
       }
       else
       {
-        w.Location = IxnelixControlHelper.GetFloatingDefaultLocation(mesh, w.Width, w.Height);
+        w.Location = MziControlHelper.GetFloatingDefaultLocation(mesh, w.Width, w.Height);
       }
-      w.IxnelixSplitterPanel.InternalAddArticle(a);
+      w.MziSplitterPanel.InternalAddArticle(a);
 
       if (show)
       {
@@ -2390,28 +2390,28 @@ namespace Solvelin.Ace.UI
       }
       string fname = ofd.FileName;
 
-      IxnelixPage page = PageViewCollection.SelectedPageView.IxnelixPage;
+      MziPage page = PageViewCollection.SelectedPageView.MziPage;
       if (page == null)
       {
         return;
       }
-      IxnelixMesh mesh = page.IxnelixMesh;
+      MziMesh mesh = page.MziMesh;
       if (mesh == null)
       {
         return;
       }
 
-      IxnelixArticle a = new IxnelixArticle();
+      MziArticle a = new MziArticle();
       // A file that is not an article is tried as an object template. A failure is logged and
       // shown to the user.
       if (!a.LoadArticleFromFile(fname, null, true))
       {
         a.Close();
-        IxnelixObjectTemplate tmpl = null;
+        MziObjectTemplate tmpl = null;
         bool fileOpened = true;
         try
         {
-          tmpl = IxnelixObjectTemplate.Load(fname);
+          tmpl = MziObjectTemplate.Load(fname);
           fileOpened = tmpl != null;
         }
         catch (Exception ex)
@@ -2425,7 +2425,7 @@ namespace Solvelin.Ace.UI
           AceMessageBox.Show("שגיאה", "לא ניתן לפתוח את הקובץ {0}", fname);
           return;
         }
-        IxnelixSplitterPanel.OpenNewTemplate(null, tmpl, null, null, false);
+        MziSplitterPanel.OpenNewTemplate(null, tmpl, null, null, false);
         return;
       }
 
@@ -2434,12 +2434,12 @@ namespace Solvelin.Ace.UI
 
     private void MenuClickMesh(string component, string cmd, string parm)
 		{
-			IxnelixPage page = PageViewCollection.SelectedPageView.IxnelixPage;
+			MziPage page = PageViewCollection.SelectedPageView.MziPage;
 			if (page == null)
 			{
 				return;
 			}
-			IxnelixMesh imesh = page.IxnelixMesh;
+			MziMesh imesh = page.MziMesh;
 			if (imesh == null)
 			{
 				return;
@@ -2449,7 +2449,7 @@ namespace Solvelin.Ace.UI
 
 		private void MenuClickZone(string component, string cmd, string parm)
 		{
-			IxnelixZone zone = IxnelixGui.Application.ZoneCollection.SelectedZone;
+			MziZone zone = MziGui.Application.ZoneCollection.SelectedZone;
 			if (zone == null)
 			{
 				return;
@@ -2483,19 +2483,19 @@ namespace Solvelin.Ace.UI
 					zone.SwitchTo();
 					break;
 				case "NewZone":
-          IxnelixGui.Application.NewZone();
-					zone = IxnelixGui.Application.ZoneCollection.SelectedZone;
+          MziGui.Application.NewZone();
+					zone = MziGui.Application.ZoneCollection.SelectedZone;
 					if (zone != null)
 					{
 						zone.AddWindow(this);
 					}
 					break;
 				case "RenameZone":
-					zone.Caption = IxnelixGui.RenameDialogBox("שנה שם אזור", zone.Caption);
+					zone.Caption = MziGui.RenameDialogBox("שנה שם אזור", zone.Caption);
 					break;
 				case "Remove":
 					// The last remaining zone is never removed.
-					if (IxnelixGui.Application.ZoneCollection.Count > 1)
+					if (MziGui.Application.ZoneCollection.Count > 1)
 					{
 						zone.Remove(false);
 					}
@@ -2520,10 +2520,10 @@ namespace Solvelin.Ace.UI
     private LanralinAttribsList GetZoneNotebooks()
 		{
 			LanralinAttribsList res = new LanralinAttribsList();
-			IxnelixNotebookViewCollection col = IxnelixGui.Application.ZoneCollection.SelectedZone.WindowViewCollection;
+			MziNotebookViewCollection col = MziGui.Application.ZoneCollection.SelectedZone.WindowViewCollection;
 			for (int k = 0; k < col.Count; k++)
 			{
-				IxnelixNotebookView v = col[k];
+				MziNotebookView v = col[k];
 				Dictionary<string, object> d = new Dictionary<string, object>();
 				string name = string.Format("GetWindows{0}", k);
 				string cmd = string.Format("zone:GetWindows({0})", k);

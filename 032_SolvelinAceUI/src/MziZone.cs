@@ -19,13 +19,13 @@ using Infragistics.Win.UltraWinTabs;
 namespace Solvelin.Ace.UI
 {
 	/// <summary>
-	/// Provides support for Zone, name, image and list of IxnelixNotebookCollection
+	/// Provides support for Zone, name, image and list of MziNotebookCollection
 	/// </summary>
-	[TypeConverter(typeof(IxnelixZoneTypeConverter))]
+	[TypeConverter(typeof(MziZoneTypeConverter))]
 	[DefaultProperty("Caption")]
-	[AceObjectImage("Solvelin.Ace.UI.Resources.zones.png;Ixnelix")]
+	[AceObjectImage("Solvelin.Ace.UI.Resources.zones.png;Mzi")]
 	// If any member is added to this class please add the value to the clone method
-	public class IxnelixZone : IxnelixGuiObject
+	public class MziZone : MziGuiObject
 	{
 		[DllImport("kernel32.dll")]
 		static extern uint GetTempPath(uint nBufferLength,
@@ -33,12 +33,12 @@ namespace Solvelin.Ace.UI
 
 		string m_Caption;
 		Image m_Image;
-		IxnelixNotebookViewCollection m_WindowCollection = new IxnelixNotebookViewCollection();
+		MziNotebookViewCollection m_WindowCollection = new MziNotebookViewCollection();
 
 		/// <summary>
 		/// Default constructor
 		/// </summary>
-		public IxnelixZone()
+		public MziZone()
 			: this(null, null)
 		{
 		}
@@ -53,7 +53,7 @@ namespace Solvelin.Ace.UI
 		/// unnamed zone created in this process gets a different number; an empty image falls back
 		/// to the embedded zones icon.
 		/// </summary>
-		internal IxnelixZone(string caption, Image image)
+		internal MziZone(string caption, Image image)
 		{
 			if (string.IsNullOrEmpty(caption))
 			{
@@ -67,7 +67,7 @@ namespace Solvelin.Ace.UI
 
 			if (image == null)
 			{
-				m_Image = ImageLoader.Load("Solvelin.Ace.UI.Resources.zones.png;Ixnelix");
+				m_Image = ImageLoader.Load("Solvelin.Ace.UI.Resources.zones.png;Mzi");
 			}
 			else
 			{
@@ -83,11 +83,11 @@ namespace Solvelin.Ace.UI
 		/// The removed view is closed between the two events, so WindowRemovingFromZone handlers
 		/// still see an open notebook and WindowRemovedFromZone handlers see a closed one.
 		/// </summary>
-		private void m_WindowCollection_AfterRemove(object sender, CollectionEventArgs<IxnelixNotebookView> e)
+		private void m_WindowCollection_AfterRemove(object sender, CollectionEventArgs<MziNotebookView> e)
 		{
-			IxnelixGui.OnAceApplicationEvent(AceApplicationEventType.WindowRemovingFromZone, e.Item.IxnelixNotebook, this);
+			MziGui.OnAceApplicationEvent(AceApplicationEventType.WindowRemovingFromZone, e.Item.MziNotebook, this);
 			e.Item.Close();
-			IxnelixGui.OnAceApplicationEvent(AceApplicationEventType.WindowRemovedFromZone, e.Item.IxnelixNotebook, this);
+			MziGui.OnAceApplicationEvent(AceApplicationEventType.WindowRemovedFromZone, e.Item.MziNotebook, this);
 		}
 
 		/// <summary>
@@ -97,9 +97,9 @@ namespace Solvelin.Ace.UI
 		int GetWindowCountAtScreen(int id)
 		{
 			int count = 0;
-			foreach (IxnelixNotebookView aWv in WindowViewCollection)
+			foreach (MziNotebookView aWv in WindowViewCollection)
 			{
-				if (aWv.IxnelixNotebook != null && aWv.IxnelixNotebook.GetScreenId() == id)
+				if (aWv.MziNotebook != null && aWv.MziNotebook.GetScreenId() == id)
 				{
 					count++;
 				}
@@ -113,9 +113,9 @@ namespace Solvelin.Ace.UI
 		/// fewer of this zone's windows, for example 3 on screen 0 and 1 on screen 1 picks screen
 		/// 1. On a tie, or with one monitor, the primary working area is used.
 		/// </summary>
-		private void m_WindowCollection_AfterInsert(object sender, CollectionEventArgs<IxnelixNotebookView> e)
+		private void m_WindowCollection_AfterInsert(object sender, CollectionEventArgs<MziNotebookView> e)
 		{
-			IxnelixNotebookView aceWindowView = e.Item;
+			MziNotebookView aceWindowView = e.Item;
 			Rectangle objectBounds = Screen.PrimaryScreen.WorkingArea;
 			if (Screen.AllScreens.Length > 1)
 			{
@@ -135,19 +135,19 @@ namespace Solvelin.Ace.UI
 
 			// A view inserted without a notebook gets a new one that fills the chosen working area
 			// and has no details window.
-			if (aceWindowView.IxnelixNotebook == null)
+			if (aceWindowView.MziNotebook == null)
 			{
-				IxnelixNotebook notebook = new IxnelixNotebook();
-				aceWindowView.IxnelixNotebook = notebook;
+				MziNotebook notebook = new MziNotebook();
+				aceWindowView.MziNotebook = notebook;
 
 				notebook.Bounds = objectBounds;
 				notebook.DetailsType = DetailsWindowType.None;
 			}
 
-			IxnelixNotebook window = aceWindowView.IxnelixNotebook;
+			MziNotebook window = aceWindowView.MziNotebook;
 
-			IApplication application = IxnelixGui.Application;
-			IxnelixNotebookCollection windowCollection = application.WindowCollection;
+			IApplication application = MziGui.Application;
+			MziNotebookCollection windowCollection = application.WindowCollection;
 			// The notebook is registered with the application only once, so copies of a view that
 			// share a notebook do not add it twice.
 			if (!windowCollection.Contains(window))
@@ -155,7 +155,7 @@ namespace Solvelin.Ace.UI
 				windowCollection.Add(window);
 			}
 
-			IxnelixZoneCollection zoneCollection = application.ZoneCollection;
+			MziZoneCollection zoneCollection = application.ZoneCollection;
 			// Only the selected zone shows the window right away; windows of other zones stay
 			// hidden until that zone is activated.
 			if (this == zoneCollection.SelectedZone)
@@ -163,7 +163,7 @@ namespace Solvelin.Ace.UI
 				window.Visible = true;
 			}
 
-			IxnelixGui.OnAceApplicationEvent(AceApplicationEventType.WindowAddedToZone, window, this);
+			MziGui.OnAceApplicationEvent(AceApplicationEventType.WindowAddedToZone, window, this);
 		}
 
 		public override string ToString()
@@ -204,11 +204,11 @@ namespace Solvelin.Ace.UI
 
 
 		/// <summary>
-		/// Gets collection of IxnelixNotebookCollection
+		/// Gets collection of MziNotebookCollection
 		/// </summary>
 		[Saveable]
 		[AceObject]
-		public IxnelixNotebookViewCollection WindowViewCollection
+		public MziNotebookViewCollection WindowViewCollection
 		{
 			get
 			{
@@ -222,7 +222,7 @@ namespace Solvelin.Ace.UI
 		[GlobalizedDisplayName("תמונה")]
 		[GlobalizedCategory("Properties")]
 		[Saveable]
-		[DefaultValue("Solvelin.Ace.UI.Resources.zones.png;Ixnelix")]
+		[DefaultValue("Solvelin.Ace.UI.Resources.zones.png;Mzi")]
 		public Image Image
 		{
 			get
@@ -249,14 +249,14 @@ namespace Solvelin.Ace.UI
 		/// Make a deep copy of the zone
 		/// </summary>
 		/// <returns>A copy of this zone</returns>
-		public IxnelixZone Copy()
+		public MziZone Copy()
 		{
-			IxnelixZone zone = new IxnelixZone(Caption, Image);
+			MziZone zone = new MziZone(Caption, Image);
 
-			foreach (IxnelixNotebookView awv in m_WindowCollection)
+			foreach (MziNotebookView awv in m_WindowCollection)
 			{
-				IxnelixNotebookView copyAceWindowView = new IxnelixNotebookView();
-				copyAceWindowView.IxnelixNotebook = awv.IxnelixNotebook;
+				MziNotebookView copyAceWindowView = new MziNotebookView();
+				copyAceWindowView.MziNotebook = awv.MziNotebook;
 				copyAceWindowView.Bounds = awv.Bounds;
 				zone.WindowViewCollection.Add(copyAceWindowView);
 			}
@@ -271,22 +271,22 @@ namespace Solvelin.Ace.UI
 		/// </summary>
 		public void Activate()
 		{
-			IxnelixNotebookView ignoreWindow = null;
-			Control maxControl = IxnelixGui.MaximizedControl as Control;
+			MziNotebookView ignoreWindow = null;
+			Control maxControl = MziGui.MaximizedControl as Control;
 			if (maxControl != null)
 			{
-				IxnelixNotebook win = IxnelixNotebook.GetWindow(maxControl);
+				MziNotebook win = MziNotebook.GetWindow(maxControl);
 				if (win != null)
 				{
-					ignoreWindow = IxnelixNotebookView.GetIxnelixNotebookView(win);
+					ignoreWindow = MziNotebookView.GetMziNotebookView(win);
 				}
 			}
 
-			IxnelixNotebookViewCollection deleteList = new IxnelixNotebookViewCollection();
+			MziNotebookViewCollection deleteList = new MziNotebookViewCollection();
 			for (int i = 0; i < m_WindowCollection.Count; ++i)
 			{
-				IxnelixNotebookView awv = m_WindowCollection[i];
-				if (awv == ignoreWindow || (i < IxnelixGui.MaxAllowedNotebooks))
+				MziNotebookView awv = m_WindowCollection[i];
+				if (awv == ignoreWindow || (i < MziGui.MaxAllowedNotebooks))
 				{
 					awv.Show(this);
 				}
@@ -298,7 +298,7 @@ namespace Solvelin.Ace.UI
 
 			// Removal runs after the loop so the indexes stay valid while the collection is
 			// walked.
-			foreach (IxnelixNotebookView awv in deleteList)
+			foreach (MziNotebookView awv in deleteList)
 			{
 				m_WindowCollection.Remove(awv);
 			}
@@ -306,7 +306,7 @@ namespace Solvelin.Ace.UI
 
 		public void BringToFront(bool includeMinimized)
 		{
-			foreach (IxnelixNotebookView aceWindowView in m_WindowCollection)
+			foreach (MziNotebookView aceWindowView in m_WindowCollection)
 			{
 				BringWindowToFront(aceWindowView, includeMinimized);
 			}
@@ -317,9 +317,9 @@ namespace Solvelin.Ace.UI
 		/// right and bottom edges are checked before the left and top, so a window larger than that
 		/// box ends up aligned to its top-left corner.
 		/// </summary>
-		public void BringWindowToFront(IxnelixNotebookView aceWindowView, bool includeMinimized)
+		public void BringWindowToFront(MziNotebookView aceWindowView, bool includeMinimized)
 		{
-			IxnelixNotebook window = aceWindowView.IxnelixNotebook;
+			MziNotebook window = aceWindowView.MziNotebook;
 			if (window == null)
 			{
 				return;
@@ -388,12 +388,12 @@ namespace Solvelin.Ace.UI
 		/// </summary>
 		public void Deactivate()
 		{
-			foreach (IxnelixNotebookView aceWindowView in m_WindowCollection)
+			foreach (MziNotebookView aceWindowView in m_WindowCollection)
 			{
-				IxnelixNotebook win = aceWindowView.IxnelixNotebook;
+				MziNotebook win = aceWindowView.MziNotebook;
 				if (win != null)
 				{
-					if (!IxnelixNotebook.IsInZone(win, IxnelixGui.Application.ZoneCollection.SelectedZone))
+					if (!MziNotebook.IsInZone(win, MziGui.Application.ZoneCollection.SelectedZone))
 					{
 						aceWindowView.Hide();
 					}
@@ -411,7 +411,7 @@ namespace Solvelin.Ace.UI
 
 			for (int i = 0; i < WindowViewCollection.Count; i++)
 			{
-				IxnelixNotebookView w = WindowViewCollection[i];
+				MziNotebookView w = WindowViewCollection[i];
 				Dictionary<string, object> wnd = new Dictionary<string, object>();
 				string nameCommand = string.Format("GetWindows{0}", i);
 				string command = string.Format("GetWindows({0})", i);
@@ -451,7 +451,7 @@ namespace Solvelin.Ace.UI
 
 			string menu = "OtherZone";
 
-			if (this == IxnelixGui.Application.ZoneCollection.SelectedZone)
+			if (this == MziGui.Application.ZoneCollection.SelectedZone)
 			{
 				menu = "CurrentZone";
 			}
@@ -473,7 +473,7 @@ namespace Solvelin.Ace.UI
 				case "RenameZone":
 					// A cancelled or empty dialog result leaves the caption as it was, because of
 					// the guard in the Caption setter.
-					Caption = IxnelixGui.RenameDialogBox("שנה שם אזור", Caption);
+					Caption = MziGui.RenameDialogBox("שנה שם אזור", Caption);
 					break;
 
 				case "ChangeImage":
@@ -529,7 +529,7 @@ namespace Solvelin.Ace.UI
 					break;
 
 				case "Properties":
-					IxnelixGui.Application.ShowPropertiesForObject(this);
+					MziGui.Application.ShowPropertiesForObject(this);
 					break;
 
 				default:
@@ -538,7 +538,7 @@ namespace Solvelin.Ace.UI
 			}
 		}
 
-		public bool CanAddNotebook => WindowViewCollection.Count < IxnelixGui.MaxAllowedNotebooks;
+		public bool CanAddNotebook => WindowViewCollection.Count < MziGui.MaxAllowedNotebooks;
 
 		public override List<ICommand> GetCurrentCommands(object caller)
 		{
@@ -548,7 +548,7 @@ namespace Solvelin.Ace.UI
 
 		public void SwitchTo()
 		{
-			IxnelixGui.Application.ZoneCollection.SelectedZone = this;
+			MziGui.Application.ZoneCollection.SelectedZone = this;
 		}
 
 		/// <summary>
@@ -558,12 +558,12 @@ namespace Solvelin.Ace.UI
 		/// </summary>
 		public void Remove(bool forceRemove = false)
 		{
-			IApplication application = IxnelixGui.Application;
-			IxnelixZoneCollection zoneCollection = application.ZoneCollection;
+			IApplication application = MziGui.Application;
+			MziZoneCollection zoneCollection = application.ZoneCollection;
 
 			if (!forceRemove)
 			{
-				ObjectBrowser browser = IxnelixGui.Application.ObjectBrowser;
+				ObjectBrowser browser = MziGui.Application.ObjectBrowser;
 				bool propVisible = browser.Visible;
 				browser.Hide();
 				if (zoneCollection.Count <= 1)
@@ -599,7 +599,7 @@ namespace Solvelin.Ace.UI
 			application.AceCommandManager.AddToUndoList(command, true);
 
 			// After removal the first remaining zone is selected.
-			IList<IxnelixZone> zones = zoneCollection;
+			IList<MziZone> zones = zoneCollection;
 			if (zones.Count > 0)
 			{
 				zoneCollection.SelectedZone = zoneCollection[0];
@@ -608,10 +608,10 @@ namespace Solvelin.Ace.UI
 
 		public void InternalRemove()
 		{
-			IxnelixZoneCollection zoneCollection = IxnelixGui.Application.ZoneCollection;
-			IxnelixNotebookView[] arr = new IxnelixNotebookView[WindowViewCollection.Count];
+			MziZoneCollection zoneCollection = MziGui.Application.ZoneCollection;
+			MziNotebookView[] arr = new MziNotebookView[WindowViewCollection.Count];
 			WindowViewCollection.CopyTo(arr, 0);
-			foreach (IxnelixNotebookView window in arr)
+			foreach (MziNotebookView window in arr)
 			{
 				WindowViewCollection.Remove(window);
 			}
@@ -626,7 +626,7 @@ namespace Solvelin.Ace.UI
 		/// </summary>
 		public void AddWindow(string tabs)
 		{
-			if (WindowViewCollection.Count >= IxnelixGui.MaxAllowedNotebooks)
+			if (WindowViewCollection.Count >= MziGui.MaxAllowedNotebooks)
 			{
 				return;
 			}
@@ -638,7 +638,7 @@ namespace Solvelin.Ace.UI
 			}
 
 			NewWindowCommand command = new NewWindowCommand(this, orientation);
-			IxnelixGui.Application.AceCommandManager.AddToUndoList(command, true);
+			MziGui.Application.AceCommandManager.AddToUndoList(command, true);
 		}
 
 		/// <summary>
@@ -647,31 +647,31 @@ namespace Solvelin.Ace.UI
 		/// contents. book must not be null, and it must have a view because that view's bounds and
 		/// tab orientation are copied.
 		/// </summary>
-		public void AddWindow(IxnelixNotebook book)
+		public void AddWindow(MziNotebook book)
 		{
-			IxnelixNotebookView awv = null;
+			MziNotebookView awv = null;
 			if (book != null)
 			{
-				awv = IxnelixNotebookView.GetIxnelixNotebookView(book);
+				awv = MziNotebookView.GetMziNotebookView(book);
 			}
 
-			IxnelixNotebookView awvN = new IxnelixNotebookView();
-			IxnelixNotebook nb = new IxnelixNotebook();
+			MziNotebookView awvN = new MziNotebookView();
+			MziNotebook nb = new MziNotebook();
 			nb.Bounds = book.Bounds;
 
-			IxnelixPage page = book.PageViewCollection.SelectedPageView.IxnelixPage;
-			IxnelixPageView pv = new IxnelixPageView();
+			MziPage page = book.PageViewCollection.SelectedPageView.MziPage;
+			MziPageView pv = new MziPageView();
 
-			MultiSplitter oldSplit = page.IxnelixMesh.RootPanel;
+			MultiSplitter oldSplit = page.MziMesh.RootPanel;
 
 			MultiSplitter splitter = new MultiSplitter();
 			splitter.BarWidth = oldSplit.BarWidth;
 			splitter.SplitChildType = oldSplit.SplitChildType;
 			splitter.Bounds = oldSplit.Bounds;
-			IxnelixPanelCollection cl = new IxnelixPanelCollection();
-			foreach (IxnelixSplitterPanel panel in oldSplit.Children)
+			MziPanelCollection cl = new MziPanelCollection();
+			foreach (MziSplitterPanel panel in oldSplit.Children)
 			{
-				IxnelixSplitterPanel newPanel = new IxnelixSplitterPanel();
+				MziSplitterPanel newPanel = new MziSplitterPanel();
 				newPanel.Mode = panel.Mode;
 				newPanel.Bounds = panel.Bounds;
 
@@ -684,19 +684,19 @@ namespace Solvelin.Ace.UI
 			splitter.IgnoreResize = true;
 			var dockStyle = splitter.Dock;
 			splitter.Dock = DockStyle.None;
-			splitter.IxnelixPanelCollection = cl;
+			splitter.MziPanelCollection = cl;
 			splitter.IgnoreResize = false;
 			splitter.Dock = dockStyle;
-			IxnelixPage newPage = new IxnelixPage(new IxnelixMesh(splitter));
+			MziPage newPage = new MziPage(new MziMesh(splitter));
 
 			newPage.ActiveStatus = true;
 			newPage.ShowCommands = page.ShowCommands;
-			pv.IxnelixPage = newPage;
-			nb.InternalAddPage(pv.IxnelixPage, -1);
+			pv.MziPage = newPage;
+			nb.InternalAddPage(pv.MziPage, -1);
 			nb.TabOrientation = book.TabOrientation;
 			nb.HasHorizontalMenu = book.HasHorizontalMenu;
-			IxnelixNotebook.CopyBarTicker(book, nb);
-			awvN.IxnelixNotebook = nb;
+			MziNotebook.CopyBarTicker(book, nb);
+			awvN.MziNotebook = nb;
 			awvN.Bounds = awv.Bounds;
 			awvN.TabOrientation = awv.TabOrientation;
 
@@ -709,14 +709,14 @@ namespace Solvelin.Ace.UI
 		/// A null argument creates a new view with one empty page. The page is added after Add
 		/// because the AfterInsert handler is what creates the notebook.
 		/// </summary>
-		public IxnelixNotebookView InternalAddWindow(IxnelixNotebookView aceWindowView)
+		public MziNotebookView InternalAddWindow(MziNotebookView aceWindowView)
 		{
 			bool first = (aceWindowView == null);
 
-			IxnelixZoneCollection zoneCollection = IxnelixGui.Application.ZoneCollection;
+			MziZoneCollection zoneCollection = MziGui.Application.ZoneCollection;
 			if (first)
 			{
-				aceWindowView = new IxnelixNotebookView();
+				aceWindowView = new MziNotebookView();
 			}
 
 			WindowViewCollection.Add(aceWindowView);
@@ -724,16 +724,16 @@ namespace Solvelin.Ace.UI
 
 			if (first)
 			{
-				aceWindowView.IxnelixNotebook.InternalAddPage(null, -1);
+				aceWindowView.MziNotebook.InternalAddPage(null, -1);
 			}
 			SetActiveStatus(true);
-			aceWindowView.IxnelixNotebook.Focus();
+			aceWindowView.MziNotebook.Focus();
 			return aceWindowView;
 		}
 
 		public void ShowProperties()
 		{
-			IxnelixGui.Application.ShowPropertiesForObject(this);
+			MziGui.Application.ShowPropertiesForObject(this);
 		}
 
 
@@ -743,12 +743,12 @@ namespace Solvelin.Ace.UI
 		/// </summary>
 		internal void SetActiveStatus(bool status)
 		{
-			foreach (IxnelixNotebookView aceWindowView in m_WindowCollection)
+			foreach (MziNotebookView aceWindowView in m_WindowCollection)
 			{
-				IxnelixNotebook w = aceWindowView.IxnelixNotebook;
+				MziNotebook w = aceWindowView.MziNotebook;
 				if (w != null)
 				{
-					if (status || !IxnelixNotebook.IsInZone(w, IxnelixGui.Application.ZoneCollection.SelectedZone))
+					if (status || !MziNotebook.IsInZone(w, MziGui.Application.ZoneCollection.SelectedZone))
 					{
 						w.SetActiveStatus(status);
 					}
@@ -758,9 +758,9 @@ namespace Solvelin.Ace.UI
 
 		internal void SetActiveStatusComplete(bool status)
 		{
-			foreach (IxnelixNotebookView aceWindowView in m_WindowCollection)
+			foreach (MziNotebookView aceWindowView in m_WindowCollection)
 			{
-				IxnelixNotebook w = aceWindowView.IxnelixNotebook;
+				MziNotebook w = aceWindowView.MziNotebook;
 				if (w != null)
 				{
 					w.SetActiveStatusAllPages(status);
@@ -776,7 +776,7 @@ namespace Solvelin.Ace.UI
 		/// </summary>
 		public void Tile(TileDirection direction, bool createUndo)
 		{
-			IxnelixNotebookViewCollection windows = WindowViewCollection;
+			MziNotebookViewCollection windows = WindowViewCollection;
 
 			if (windows.Count == 0)
 			{
@@ -786,19 +786,19 @@ namespace Solvelin.Ace.UI
 			if (createUndo)
 			{
 				ArrangeWindowsCommand command = new ArrangeWindowsCommand(this, direction);
-				IxnelixGui.Application.AceCommandManager.AddToUndoList(command, false);
+				MziGui.Application.AceCommandManager.AddToUndoList(command, false);
 			}
 
 			Screen[] screens = Screen.AllScreens;
-			List<IxnelixNotebookView>[] byScreens = new List<IxnelixNotebookView>[screens.Length];
+			List<MziNotebookView>[] byScreens = new List<MziNotebookView>[screens.Length];
 			for (int i = 0; i < byScreens.Length; i++)
 			{
-				byScreens[i] = new List<IxnelixNotebookView>();
+				byScreens[i] = new List<MziNotebookView>();
 			}
 
-			foreach (IxnelixNotebookView w in windows)
+			foreach (MziNotebookView w in windows)
 			{
-				int id = w.IxnelixNotebook.GetScreenId();
+				int id = w.MziNotebook.GetScreenId();
 				// GetScreenId is used as an index into the current screen array, so it must be
 				// below AllScreens.Length.
 				byScreens[id].Add(w);
@@ -824,7 +824,7 @@ namespace Solvelin.Ace.UI
 
 				for (int j = 0; j < wndOnScreeen; j++)
 				{
-					IxnelixNotebookView wnd = byScreens[i][j];
+					MziNotebookView wnd = byScreens[i][j];
 
 					if (direction == TileDirection.Vertical)
 					{
@@ -854,13 +854,13 @@ namespace Solvelin.Ace.UI
 				return;
 			}
 
-			foreach (IxnelixNotebookView aceWindowView in m_WindowCollection)
+			foreach (MziNotebookView aceWindowView in m_WindowCollection)
 			{
 				SwitchWindowScreen(aceWindowView);
 			}
 		}
 
-		void SwitchWindowScreen(IxnelixNotebookView awv)
+		void SwitchWindowScreen(MziNotebookView awv)
 		{
 			if (Screen.AllScreens.Length < 2)
 			{
@@ -870,24 +870,24 @@ namespace Solvelin.Ace.UI
 			// Keeps the window's offset from the working-area corner. For example X=100 on a
 			// screen starting at 0 becomes X=2020 on one starting at 1920. Any screen id other
 			// than 0 is treated as the second screen.
-			int sourceScreenId = awv.IxnelixNotebook.Bounds.Location.GetScreenId();
+			int sourceScreenId = awv.MziNotebook.Bounds.Location.GetScreenId();
 			Screen source = Screen.AllScreens[0];
 			Screen target = Screen.AllScreens[1];
 			Point layoutPoint;
 			if (sourceScreenId == 0)
 			{
-				layoutPoint = awv.IxnelixNotebook.Bounds.Location;
+				layoutPoint = awv.MziNotebook.Bounds.Location;
 				layoutPoint = new Point(layoutPoint.X - source.WorkingArea.Left + target.WorkingArea.Left,
 					layoutPoint.Y - source.WorkingArea.Top + target.WorkingArea.Top);
 			}
 			else
 			{
-				layoutPoint = awv.IxnelixNotebook.Bounds.Location;
+				layoutPoint = awv.MziNotebook.Bounds.Location;
 				layoutPoint = new Point(layoutPoint.X - target.WorkingArea.Left + source.WorkingArea.Left,
 					layoutPoint.Y - target.WorkingArea.Top + source.WorkingArea.Top);
 			}
 
-			awv.Move(new Rectangle(layoutPoint, awv.IxnelixNotebook.Bounds.Size));
+			awv.Move(new Rectangle(layoutPoint, awv.MziNotebook.Bounds.Size));
 		}
 
 
@@ -898,7 +898,7 @@ namespace Solvelin.Ace.UI
 
 		void SaveZone()
 		{
-			IxnelixGui.Application.SaveCurrentZone();
+			MziGui.Application.SaveCurrentZone();
 		}
 
 		/// <summary>
@@ -908,14 +908,14 @@ namespace Solvelin.Ace.UI
 		/// </summary>
 		void CopyZone()
 		{
-			IxnelixZoneCollection zoneCollection = IxnelixGui.Application.ZoneCollection;
+			MziZoneCollection zoneCollection = MziGui.Application.ZoneCollection;
 
 			string newText = string.Format("{0} {1}", "עותק של ", this.Caption);
 			int zoneIndex = -1;
 
 			for (int i = 0; i < zoneCollection.Count; i++)
 			{
-				IxnelixZone zone = zoneCollection[i];
+				MziZone zone = zoneCollection[i];
 				if (zone.Caption == newText)
 				{
 					newText = string.Format("{0} {1} {2} {3}", "עותק ", m_copyZone++, "של ", this.Caption);
@@ -926,7 +926,7 @@ namespace Solvelin.Ace.UI
 				}
 			}
 
-			IxnelixZone copy = this.Clone();
+			MziZone copy = this.Clone();
 			copy.Caption = newText;
 			// The copy goes right after this zone; if this zone is not found, zoneIndex stays -1
 			// and the copy goes first.
@@ -939,11 +939,11 @@ namespace Solvelin.Ace.UI
 		/// <summary>
 		/// Unlike Copy, each view is cloned and added through InternalAddWindow.
 		/// </summary>
-		public IxnelixZone Clone()
+		public MziZone Clone()
 		{
-			IxnelixZone zone = new IxnelixZone(Caption, Image);
+			MziZone zone = new MziZone(Caption, Image);
 
-			foreach (IxnelixNotebookView awv in WindowViewCollection)
+			foreach (MziNotebookView awv in WindowViewCollection)
 			{
 				zone.InternalAddWindow(awv.Clone());
 			}
@@ -961,11 +961,11 @@ namespace Solvelin.Ace.UI
 			{
 				return;
 			}
-			IxnelixNotebookView current = null;
+			MziNotebookView current = null;
 
-			foreach (IxnelixNotebookView window in m_WindowCollection)
+			foreach (MziNotebookView window in m_WindowCollection)
 			{
-				if (window.IxnelixNotebook == Form.ActiveForm)
+				if (window.MziNotebook == Form.ActiveForm)
 				{
 					current = window;
 					break;
@@ -991,10 +991,10 @@ namespace Solvelin.Ace.UI
 		/// </summary>
 		public void AdjustLayoutToScreen(List<AceScreen> layoutScreens)
 		{
-			IxnelixZoneCollection zoneCollection = IxnelixGui.Application.ZoneCollection;
+			MziZoneCollection zoneCollection = MziGui.Application.ZoneCollection;
 			bool isCurrentZone = this == zoneCollection.SelectedZone;
 
-			foreach (IxnelixNotebookView notebook in WindowViewCollection)
+			foreach (MziNotebookView notebook in WindowViewCollection)
 			{
 				Rectangle bounds = notebook.Bounds;
 				if (bounds.Width <= 0 || bounds.Height <= 0)

@@ -15,29 +15,29 @@ namespace Solvelin.Ace.UI
 	using Lanralin;
 
 	[AceView("AcePage")]
-	public class IxnelixPageView : IxnelixObject, IIxnelixGuiObject
+	public class MziPageView : MziObject, IMziGuiObject
 	{
-		#region IxnelixPage
-		private IxnelixPage m_IxnelixPage;
+		#region MziPage
+		private MziPage m_MziPage;
 		[Saveable]
-		public IxnelixPage IxnelixPage
+		public MziPage MziPage
 		{
-			get { return m_IxnelixPage; }
+			get { return m_MziPage; }
 			set
 			{
 				// A null value or the same page is ignored without logging.
-				if (value == null || value == m_IxnelixPage)
+				if (value == null || value == m_MziPage)
 					return;
 				
 				// The page can be set once; later different values are logged and dropped, so a
 				// view never switches pages.
-				if (m_IxnelixPage != null)
+				if (m_MziPage != null)
 				{
 					Logger.WriteInfo("It is not allowed to change the AcePage property after it was set");
 					return;
 				}
 				
-				m_IxnelixPage = value;
+				m_MziPage = value;
 			}
 		}
 		#endregion
@@ -48,16 +48,16 @@ namespace Solvelin.Ace.UI
 		/// </summary>
 		private int m_copyPage = 2;
 		
-		public IxnelixPageView()
+		public MziPageView()
 		{
 
 		}
 
 		public override string ToString()
 		{
-			if (m_IxnelixPage == null)
+			if (m_MziPage == null)
 				return Locale.GetString("ריק");
-			return m_IxnelixPage.Caption;
+			return m_MziPage.Caption;
 		}
 
 		[GlobalizedDisplayName("כותרת"), GlobalizedCategory("Properties")]
@@ -65,18 +65,18 @@ namespace Solvelin.Ace.UI
 		{
 			// A view with no page reads as an empty caption, while ToString shows the localized
 			// text instead.
-			get { return IxnelixPage == null ? String.Empty : IxnelixPage.Caption; } 
+			get { return MziPage == null ? String.Empty : MziPage.Caption; } 
 			set
 			{
 				// Empty or unchanged captions are ignored, so no change notification fires for
 				// them.
 				if (String.IsNullOrEmpty(value))
 					return;
-				if (IxnelixPage == null)
+				if (MziPage == null)
 					return;
-				if (IxnelixPage.Caption == value)
+				if (MziPage.Caption == value)
 					return;
-				IxnelixPage.Caption = value;
+				MziPage.Caption = value;
 				OnPropertyChanged();
 			}
 		}
@@ -84,16 +84,16 @@ namespace Solvelin.Ace.UI
 		[GlobalizedDisplayName("תמונה"), GlobalizedCategory("Properties")]
 		public Image Image
 		{
-			get { return IxnelixPage == null ? ImageLoader.DefaultImage : IxnelixPage.Image; } 
+			get { return MziPage == null ? ImageLoader.DefaultImage : MziPage.Image; } 
 			set
 			{
 				// A null image is ignored, so an image can be replaced but not cleared here.
 				if (value == null)
 					return;
-				if (IxnelixPage == null)
+				if (MziPage == null)
 					return;
 				{
-					IxnelixPage.Image = value;
+					MziPage.Image = value;
 					OnPropertyChanged();
 				}
 			}
@@ -102,12 +102,12 @@ namespace Solvelin.Ace.UI
 		[AceObject]
 		public DrawnPanelCollection DrawnPanelCollection
 		{
-			get { return IxnelixPage == null ? null : IxnelixPage.DrawnPanelCollection; } 
+			get { return MziPage == null ? null : MziPage.DrawnPanelCollection; } 
 		}
 		
-		public IxnelixNotebook IxnelixNotebook
+		public MziNotebook MziNotebook
 		{
-			get { return IxnelixNotebook.GetWindow(IxnelixPage); }
+			get { return MziNotebook.GetWindow(MziPage); }
 		}
 		
 		/// <summary>
@@ -117,7 +117,7 @@ namespace Solvelin.Ace.UI
 		public void Remove()
 		{
 			var cmd = new RemovePageCommand(this);
-			var app = IxnelixGui.Application;
+			var app = MziGui.Application;
 			app.AceCommandManager.AddToUndoList(cmd, true);
 			app.Dirty = true;
 		}
@@ -125,9 +125,9 @@ namespace Solvelin.Ace.UI
 		public void PerformRemove()
 		{
 			// A page not placed in a notebook has nothing to remove from.
-			if ((IxnelixNotebook == null))
+			if ((MziNotebook == null))
 				return;
-			IxnelixNotebook.PageViewCollection.Remove(this);
+			MziNotebook.PageViewCollection.Remove(this);
 		}
 		public override List<ICommand> GetCurrentCommands(object caller)		
 		{
@@ -137,42 +137,42 @@ namespace Solvelin.Ace.UI
 		
 		public void ShowProperties()
 		{
-			IxnelixGui.Application.ShowPropertiesForObject(this);
+			MziGui.Application.ShowPropertiesForObject(this);
 		}
 
 		[AceObject]
-		public IxnelixMesh IxnelixMesh
+		public MziMesh MziMesh
 		{
-			get { return IxnelixPage == null ? null : IxnelixPage.IxnelixMesh; }
+			get { return MziPage == null ? null : MziPage.MziMesh; }
 		}
 
 		[GlobalizedDisplayName("הראה לוח פקודות"), GlobalizedCategory("Properties"), DefaultValue(true)]
 		[Saveable]
 		public bool ShowCommands
 		{
-			get { return IxnelixPage == null ? true : IxnelixPage.ShowCommands;  }
-			set { if (IxnelixPage != null) IxnelixPage.ShowCommands = value;  }
+			get { return MziPage == null ? true : MziPage.ShowCommands;  }
+			set { if (MziPage != null) MziPage.ShowCommands = value;  }
 		}
 		
 
 
 		private void SetTabOrientation(TabOrientation orientation)
 		{
-			IxnelixNotebook.TabOrientation = orientation;
+			MziNotebook.TabOrientation = orientation;
 		}
 		
 		/// <summary>
 		/// Caption and Image are set before the page exists, so both setters return early; only the
 		/// cloned page carries them.
 		/// </summary>
-		public IxnelixPageView Clone()
+		public MziPageView Clone()
 		{
-			var page = new IxnelixPageView();
+			var page = new MziPageView();
 
 			page.Caption = Caption;
 			page.Image = Image;
-			if (IxnelixPage != null)
-				page.IxnelixPage = IxnelixPage.Clone();
+			if (MziPage != null)
+				page.MziPage = MziPage.Clone();
 			
 			return page;
 		}
@@ -181,17 +181,17 @@ namespace Solvelin.Ace.UI
 		/// The name gets a number only when the plain copy name is already in the notebook, e.g. a
 		/// second copy of "Main" gets number 2 from the first counter value.
 		/// </summary>
-		private void AddPage(IxnelixPageView acePageView)
+		private void AddPage(MziPageView acePageView)
 		{
-			var col = IxnelixNotebook.PageViewCollection;
+			var col = MziNotebook.PageViewCollection;
 			var name = String.Format("{0} {1}", "עותק של ", Caption);
 			foreach (var apv in col)
 				if (apv.Caption == name)
 					name = String.Format("{0} {1} {2} {3}", "עותק ", m_copyPage++, "של ", Caption);
 			// Assumes the clone has a page; a view without one makes this throw.
-			acePageView.IxnelixPage.Caption = name;
+			acePageView.MziPage.Caption = name;
 			// -1 is the position passed for the new page.
-			IxnelixNotebook.AddPage(acePageView.IxnelixPage, -1);
+			MziNotebook.AddPage(acePageView.MziPage, -1);
 		}
 		
 		public void Duplicate()
@@ -202,12 +202,12 @@ namespace Solvelin.Ace.UI
 
 		private bool AllowDelete
 		{
-			get { return IxnelixNotebook.PageViewCollection.Count > 1; }
+			get { return MziNotebook.PageViewCollection.Count > 1; }
 		}
 		
 		private bool ActiveStatus
 		{
-			get { return IxnelixPage.ActiveStatus; }
+			get { return MziPage.ActiveStatus; }
 		}
 
 		public void ShowMenu(Control c, Point at)
@@ -223,7 +223,7 @@ namespace Solvelin.Ace.UI
 				case "Remove":
 					Remove(); break;
 				case "Rename":
-					var str = IxnelixGui.RenameDialogBox("שנה שם דף", Caption);
+					var str = MziGui.RenameDialogBox("שנה שם דף", Caption);
 					// A cancelled or empty rename leaves the caption as it was.
 					if (!String.IsNullOrEmpty(str))
 						Caption = str;
@@ -233,8 +233,8 @@ namespace Solvelin.Ace.UI
 				case "Copy":
 					Duplicate(); break;
 				case "Add":
-					if (IxnelixNotebook != null)
-						IxnelixNotebook.MenuClick(null, "NewPage", null);
+					if (MziNotebook != null)
+						MziNotebook.MenuClick(null, "NewPage", null);
 					break;
 				case "BottomRight":
 					SetTabOrientation(TabOrientation.BottomRight);
@@ -261,18 +261,18 @@ namespace Solvelin.Ace.UI
 					SetTabOrientation(TabOrientation.TopRight);
 					break;
 				case "ChangeImage":
-					var img = IxnelixGui.ChangeImageFileDialog(Path.Combine(AceFile.Instance.RunDir, "Image"));
+					var img = MziGui.ChangeImageFileDialog(Path.Combine(AceFile.Instance.RunDir, "Image"));
 					if (img != null)
 						Image = img;
 					break;
 				case "StyleBorder":
-					IxnelixGui.Application.ShowStyleDialog(IxnelixPage);
+					MziGui.Application.ShowStyleDialog(MziPage);
 					break;
 				case "StyleTab":
-					IxnelixGui.Application.ShowStyleDialog(IxnelixNotebook);
+					MziGui.Application.ShowStyleDialog(MziNotebook);
 					break;
 				case "Properties":
-					IxnelixGui.Application.ShowPropertiesForObject(this);	
+					MziGui.Application.ShowPropertiesForObject(this);	
 					break;
 			}
 		}

@@ -2,24 +2,24 @@ using Solvelin.Ace.UI;
 
 namespace Solvelin.Ace.UI
 {
-    public class MoveIxnelixControlCommand:BasicCommand
+    public class MoveMziControlCommand:BasicCommand
     {
-        IIxnelixControl m_Control;
-        IxnelixSplitterPanel m_Source;
+        IMziControl m_Control;
+        MziSplitterPanel m_Source;
         int m_SourceIndex;
         /// <summary>
         /// Stays 0 when the three-argument constructor is used.
         /// </summary>
         int destinationIndex;
-        IxnelixSplitterPanel m_Destination;
+        MziSplitterPanel m_Destination;
 
-        public MoveIxnelixControlCommand(IIxnelixControl control, IxnelixSplitterPanel source, IxnelixSplitterPanel destination, int destinationIndex) : 
+        public MoveMziControlCommand(IMziControl control, MziSplitterPanel source, MziSplitterPanel destination, int destinationIndex) : 
             this(control, source, destination)
         {
             this.destinationIndex = destinationIndex;
         }
 
-        public MoveIxnelixControlCommand(IIxnelixControl control, IxnelixSplitterPanel source, IxnelixSplitterPanel destination)
+        public MoveMziControlCommand(IMziControl control, MziSplitterPanel source, MziSplitterPanel destination)
         {
             this.m_Control = control;
             this.m_Source = source;
@@ -28,13 +28,13 @@ namespace Solvelin.Ace.UI
 
         public override void Execute()
         {
-            IxnelixArticle sourceArticl = this.m_Source.Control as IxnelixArticle;
-            IxnelixArticle destinationArticle = this.m_Destination.Control as IxnelixArticle;
+            MziArticle sourceArticl = this.m_Source.Control as MziArticle;
+            MziArticle destinationArticle = this.m_Destination.Control as MziArticle;
 
             if (sourceArticl == null)
                 return;
 
-            IxnelixControlView view = IxnelixControlView.GetIxnelixControlView(this.m_Control);
+            MziControlView view = MziControlView.GetMziControlView(this.m_Control);
             if (view == null)
                 return;
 
@@ -45,21 +45,21 @@ namespace Solvelin.Ace.UI
             this.m_SourceIndex = sourceArticl.ControlViewCollection.IndexOf(view);
 
             // Stops the panel being disposed while its view is briefly out of any collection.
-            view.IxnelixControlPanel.CanDispose = false;
+            view.MziControlPanel.CanDispose = false;
             sourceArticl.ControlViewCollection.Remove(view);
             this.m_Destination.InternalAddControlView(view, this.destinationIndex);
-            view.IxnelixControlPanel.CanDispose = true;
+            view.MziControlPanel.CanDispose = true;
         }
         
         public override void UnExecute()
         {
-            IxnelixArticle sourceArticle = this.m_Source.Control as IxnelixArticle;
-            IxnelixArticle destinationArticle = this.m_Destination.Control as IxnelixArticle;
+            MziArticle sourceArticle = this.m_Source.Control as MziArticle;
+            MziArticle destinationArticle = this.m_Destination.Control as MziArticle;
 
             if (destinationArticle == null)
                 return;
 
-            IxnelixControlView view = IxnelixControlView.GetIxnelixControlView(this.m_Control);
+            MziControlView view = MziControlView.GetMziControlView(this.m_Control);
             if (view == null)
                 return;
 

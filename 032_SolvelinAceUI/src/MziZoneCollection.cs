@@ -11,10 +11,10 @@ namespace Solvelin.Ace.UI
 	/// Represents a collection of zones.
 	/// </summary>
 	[SaveAsElement]
-	[AceObjectImage("Solvelin.Ace.UI.Resources.zones.png;Ixnelix")]
-	public class IxnelixZoneCollection : AceCollectionWithEvents<IxnelixZone>
+	[AceObjectImage("Solvelin.Ace.UI.Resources.zones.png;Mzi")]
+	public class MziZoneCollection : AceCollectionWithEvents<MziZone>
 	{
-		IxnelixZone m_SelectedZone;
+		MziZone m_SelectedZone;
 
 		#region Events
 
@@ -22,7 +22,7 @@ namespace Solvelin.Ace.UI
 		#endregion
 		#region Construction
 
-		public IxnelixZoneCollection()
+		public MziZoneCollection()
 		{
 			PropertyChanged += HandlePropertyChanged;
 		}
@@ -39,7 +39,7 @@ namespace Solvelin.Ace.UI
 			}
 
 			bool found = false;
-			foreach (IxnelixZone zone in this)
+			foreach (MziZone zone in this)
 			{
 				if (zone == m_SelectedZone)
 				{
@@ -60,7 +60,7 @@ namespace Solvelin.Ace.UI
 
 		#endregion
 
-		public void RelocateZone(IxnelixZone zone, int newIndex)
+		public void RelocateZone(MziZone zone, int newIndex)
 		{
 			int oldIndex = -1;
 			for (int i = 0; i < this.Count; i++)
@@ -87,10 +87,10 @@ namespace Solvelin.Ace.UI
 			}
 			// The selection is saved and set back in case removing and reinserting the zone
 			// changes it.
-			IxnelixZone current = IxnelixGui.Application.ZoneCollection.SelectedZone;
+			MziZone current = MziGui.Application.ZoneCollection.SelectedZone;
 			base.Remove(zone);
 			Insert(newIndex, zone);
-			IxnelixGui.Application.ZoneCollection.SelectedZone = current;
+			MziGui.Application.ZoneCollection.SelectedZone = current;
 		}
 
 
@@ -102,7 +102,7 @@ namespace Solvelin.Ace.UI
 		[Saveable]
 		[GlobalizedDisplayName("אזור נוכחי")]
 		[GlobalizedCategory("Properties")]
-		public IxnelixZone SelectedZone
+		public MziZone SelectedZone
 		{
 			get
 			{
@@ -114,7 +114,7 @@ namespace Solvelin.Ace.UI
 				{
 					return;
 				}
-				IxnelixZone oldValue = m_SelectedZone;
+				MziZone oldValue = m_SelectedZone;
 				// InternalSetZone runs while m_SelectedZone still holds the old zone, because it
 				// removes that zone's detail windows that are not in the new zone. The old zone's
 				// windows are then made inactive, except those shared with the new zone.
@@ -128,31 +128,31 @@ namespace Solvelin.Ace.UI
 					oldValue.SetActiveStatus(false);
 					oldValue.Deactivate();
 				}
-				IxnelixGui.OnAceApplicationEvent(AceApplicationEventType.SelectedZoneChanged, m_SelectedZone);
+				MziGui.OnAceApplicationEvent(AceApplicationEventType.SelectedZoneChanged, m_SelectedZone);
 
 			}
 		}
 
-		internal void InternalSetZone(IxnelixZone zone)
+		internal void InternalSetZone(MziZone zone)
 		{
 			// With nothing selected every zone is deactivated first, so only windows of the new
 			// zone remain shown.
 			if (m_SelectedZone == null)
 			{
-				foreach (var z in IxnelixGui.Application.ZoneCollection)
+				foreach (var z in MziGui.Application.ZoneCollection)
 				{
 					z.Deactivate();
 				}
 			}
 			else
 			{
-				var wins = new List<IxnelixNotebookView>();
+				var wins = new List<MziNotebookView>();
 				foreach (var wiew in m_SelectedZone.WindowViewCollection)
 				{
-					var window = wiew.IxnelixNotebook;
+					var window = wiew.MziNotebook;
 					if (window != null)
 					{
-						if (window.DetailsType != DetailsWindowType.None && !IxnelixNotebook.IsInZone(window, zone))
+						if (window.DetailsType != DetailsWindowType.None && !MziNotebook.IsInZone(window, zone))
 						{
 							wins.Add(wiew);
 						}
@@ -166,7 +166,7 @@ namespace Solvelin.Ace.UI
 					wiew.InternalRemoveWindowView();
 				}
 			}
-			IxnelixZone oldZone = m_SelectedZone;
+			MziZone oldZone = m_SelectedZone;
 			m_SelectedZone = zone;
 			if (m_SelectedZone != null)
 			{
@@ -186,22 +186,22 @@ namespace Solvelin.Ace.UI
 		/// Returns every zone holding the notebook that contains the control; a zone is listed once
 		/// for each view of that notebook it holds.
 		/// </summary>
-		public List<IxnelixZone> GetContainingZones(object obj)
+		public List<MziZone> GetContainingZones(object obj)
 		{
-			List<IxnelixZone> zones = new List<IxnelixZone>();
+			List<MziZone> zones = new List<MziZone>();
 
 			Control control = obj as Control;
 
 			if (control != null)
 			{
-				IxnelixNotebook window = control.GetParent<IxnelixNotebook>();
+				MziNotebook window = control.GetParent<MziNotebook>();
 				if (window != null)
 				{
-					foreach (IxnelixZone zone in this)
+					foreach (MziZone zone in this)
 					{
-						foreach (IxnelixNotebookView awv in zone.WindowViewCollection)
+						foreach (MziNotebookView awv in zone.WindowViewCollection)
 						{
-							if (awv.IxnelixNotebook == window)
+							if (awv.MziNotebook == window)
 							{
 								zones.Add(zone);
 							}

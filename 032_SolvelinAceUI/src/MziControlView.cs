@@ -15,20 +15,20 @@ using Misc = FensaVio.Misc;
 namespace Solvelin.Ace.UI
 {
     /// <summary>
-    /// A class that holds a specific view of a IxnelixControl
+    /// A class that holds a specific view of a MziControl
     /// </summary>
-    [AceView("IxnelixControl")]
-    public class IxnelixControlView : IxnelixObject
+    [AceView("MziControl")]
+    public class MziControlView : MziObject
     {
         #region Private vars
         /// <summary>
         /// Panel currently hosting the control; replaced on every control change and on
         /// back/forward navigation, and disposed when the view is removed.
         /// </summary>
-        private IxnelixControlPanel m_IxnelixControlPanel;
+        private MziControlPanel m_MziControlPanel;
         private ControlHistory m_ControlHistory = new ControlHistory();
         private AceToolBarCollection m_ToolBarsFromLayout;
-        private IIxnelixControl m_IxnelixControl;
+        private IMziControl m_MziControl;
         private string m_Caption;
         private MouseEventsDispatcher m_Dispatcher;
         private int m_AddedToPageCount = 0;
@@ -36,7 +36,7 @@ namespace Solvelin.Ace.UI
 
         #region Constructors
 
-        public IxnelixControlView()
+        public MziControlView()
         {
             // m_IsLoading gates the ToolBarCollection setter, so a toolbar layout is kept for
             // later only while a load is in progress.
@@ -46,7 +46,7 @@ namespace Solvelin.Ace.UI
 
         #endregion
 
-        #region Ixnelix Tool Bars
+        #region Mzi Tool Bars
 
         internal AceToolBarCollection ToolBarsFromLayout
         {
@@ -62,8 +62,8 @@ namespace Solvelin.Ace.UI
         {
             get
             {
-                if (m_IxnelixControlPanel == null) return null;
-                return m_IxnelixControlPanel.ToolBarCollection;
+                if (m_MziControlPanel == null) return null;
+                return m_MziControlPanel.ToolBarCollection;
             }
             internal set
             {
@@ -71,7 +71,7 @@ namespace Solvelin.Ace.UI
                 if (m_IsLoading) m_ToolBarsFromLayout = value;
                 // Without a panel the stored layout stays pending until AdjustToolbars is called
                 // again.
-                if (m_IxnelixControlPanel == null) return;
+                if (m_MziControlPanel == null) return;
                 AdjustToolbars();
             }
         }
@@ -82,12 +82,12 @@ namespace Solvelin.Ace.UI
         /// </summary>
         public void AdjustToolbars()
         {
-            if (m_IxnelixControlPanel == null) return;
+            if (m_MziControlPanel == null) return;
             if (m_ToolBarsFromLayout == null) return;
             /// Clean the panels before changing the toolbars location
             foreach (Edge edge in Enum.GetValues(typeof(Edge)))
             {
-                Panel p = AceToolBar.InternalPanelFromEdge(IxnelixControlPanel, edge);
+                Panel p = AceToolBar.InternalPanelFromEdge(MziControlPanel, edge);
                 // Every edge panel is emptied first, so toolbars not named in the layout, or
                 // hidden by it, end up in no panel at all.
                 if (p != null) p.Controls.Clear();
@@ -104,7 +104,7 @@ namespace Solvelin.Ace.UI
                     continue;
                 }
                 intoToolBar.ToolBarVisible = toolBar.ToolBarVisible;
-                Panel destPanel = AceToolBar.InternalPanelFromEdge(IxnelixControlPanel, toolBar.Edge);
+                Panel destPanel = AceToolBar.InternalPanelFromEdge(MziControlPanel, toolBar.Edge);
                 if (destPanel == null) continue;
                 intoToolBar.SetBounds(toolBar.ToolBarLocation.X, toolBar.ToolBarLocation.Y,
                                       toolBar.PreferredSize.Width,
@@ -122,41 +122,41 @@ namespace Solvelin.Ace.UI
 
         #endregion
 
-        #region IxnelixControl
+        #region MziControl
 
         /// <summary>
         /// The object model of this view
         /// </summary>
         [Saveable]
-        public IIxnelixControl IxnelixControl
+        public IMziControl MziControl
         {
-            get { return m_IxnelixControl; }
+            get { return m_MziControl; }
             set
             {
                 /// Return if we got the same control
-                if (m_IxnelixControl == value) return;
+                if (m_MziControl == value) return;
 
                 /// Remove ourself first
-                if (m_IxnelixControl != null)
+                if (m_MziControl != null)
                 {
-                    IxnelixControlData data;
+                    MziControlData data;
                     // Unregister from the old control's view list before switching, so the manager
                     // never lists this view under two controls.
-                    if (AceControlsManager.Instance.IxnelixControlDataDictionary.TryGetValue(m_IxnelixControl, out data))
+                    if (AceControlsManager.Instance.MziControlDataDictionary.TryGetValue(m_MziControl, out data))
                     {
                         data.Views.Remove(this);
                     }
                 }
 
-                InternalSetIxnelixControl(value);
+                InternalSetMziControl(value);
                 if (value != null)
                 {
                     // Make sure we do not add our self when new control placeholder keeps this
                     if (!(value is MaxPlaceHolderControl) && !(value is NewControlsControl) &&
                         !(value is NewControlsPlaceholderControl))
                     {
-                        IxnelixControlData data;
-                        if (AceControlsManager.Instance.IxnelixControlDataDictionary.TryGetValue(value, out data))
+                        MziControlData data;
+                        if (AceControlsManager.Instance.MziControlDataDictionary.TryGetValue(value, out data))
                         {
                             data.Views.Add(this);
                         }
@@ -169,12 +169,12 @@ namespace Solvelin.Ace.UI
                 }
 
                 // Any control change, including to null, marks the document as needing a save.
-                IxnelixGui.Application.Dirty = true;
+                MziGui.Application.Dirty = true;
 
                 /// Make sure to update navigation buttons
-                Control c = m_IxnelixControl as Control;
+                Control c = m_MziControl as Control;
                 if (c == null) return;
-                IxnelixArticle article = IxnelixArticle.GetArticle(c);
+                MziArticle article = MziArticle.GetArticle(c);
                 if (article == null) return;
                 article.RefreshNavigationButtons();
                 article.RefreshText();
@@ -209,17 +209,17 @@ namespace Solvelin.Ace.UI
             if (!CanGoBack) return;
             // Controls marked with InnerLinks handle their own history, found by reflection; the
             // view's panel history is not touched for them.
-            if (HasInnerLinks(IxnelixControl))
+            if (HasInnerLinks(MziControl))
             {
-                MethodInfo info = IxnelixControl.GetType().GetMethod("GoBack");
+                MethodInfo info = MziControl.GetType().GetMethod("GoBack");
                 if (info != null)
                 {
-                    info.Invoke(IxnelixControl, Type.EmptyTypes);
+                    info.Invoke(MziControl, Type.EmptyTypes);
                 }
                 return;
             }
 
-            Control c = IxnelixControlPanel;
+            Control c = MziControlPanel;
             if (c == null)
                 return;
             Control parent = c.Parent;
@@ -227,18 +227,18 @@ namespace Solvelin.Ace.UI
                 return;
             // Swaps the whole panel from history into the same parent, so the toolbar and tool
             // state follow the restored panel.
-            IxnelixControlPanel panel = m_ControlHistory.GoBack();
+            MziControlPanel panel = m_ControlHistory.GoBack();
             parent.Controls.Clear();
             parent.Controls.Add(panel);
-            m_IxnelixControlPanel = panel;
-            m_IxnelixControl = panel.IxnelixControl;
+            m_MziControlPanel = panel;
+            m_MziControl = panel.MziControl;
             // The cast assumes the stored panel's ToolsVisible is a bool; a different type throws
             // here.
             ToolsVisible = (bool)panel.ToolsVisible;
-            IxnelixArticle article = IxnelixArticle.GetArticle(panel);
+            MziArticle article = MziArticle.GetArticle(panel);
             if (article != null)
             {
-                article.AttachIxnelixControlView(this);
+                article.AttachMziControlView(this);
                 article.RefreshText();
                 article.RefreshNavigationButtons();
             }
@@ -251,20 +251,20 @@ namespace Solvelin.Ace.UI
 
         public bool SupportNavigation
         {
-            get { return HasInnerLinks(IxnelixControl); }
+            get { return HasInnerLinks(MziControl); }
         }
 
         public bool CanGoBack
         {
             get
             {
-                if (HasInnerLinks(IxnelixControl))
+                if (HasInnerLinks(MziControl))
                 {
-                    PropertyInfo prop = IxnelixControl.GetType().GetProperty("CanGoBack");
+                    PropertyInfo prop = MziControl.GetType().GetProperty("CanGoBack");
                     if (prop != null)
                     {
                         // Throws if the control's CanGoBack property is not a bool.
-                        return (bool) prop.GetValue(IxnelixControl, null);
+                        return (bool) prop.GetValue(MziControl, null);
                     }
                 }
                 return m_ControlHistory.CanGoBack;
@@ -275,31 +275,31 @@ namespace Solvelin.Ace.UI
         {
             if (!CanGoForward)
                 return;
-            if (HasInnerLinks(IxnelixControl))
+            if (HasInnerLinks(MziControl))
             {
-                MethodInfo info = IxnelixControl.GetType().GetMethod("GoForward");
+                MethodInfo info = MziControl.GetType().GetMethod("GoForward");
                 if (info != null)
                 {
-                    info.Invoke(IxnelixControl, Type.EmptyTypes);
+                    info.Invoke(MziControl, Type.EmptyTypes);
                 }
                 return;
             }
-            Control c = IxnelixControlPanel;
+            Control c = MziControlPanel;
             if (c == null)
                 return;
             Control parent = c.Parent;
             if (parent == null)
                 return;
-            IxnelixControlPanel panel = m_ControlHistory.GoForward();
+            MziControlPanel panel = m_ControlHistory.GoForward();
             parent.Controls.Clear();
             parent.Controls.Add(panel);
-            m_IxnelixControlPanel = panel;
-            m_IxnelixControl = panel.IxnelixControl;
+            m_MziControlPanel = panel;
+            m_MziControl = panel.MziControl;
             ToolsVisible = (bool)panel.ToolsVisible;
-            IxnelixArticle article = IxnelixArticle.GetArticle(panel);
+            MziArticle article = MziArticle.GetArticle(panel);
             if (article != null)
             {
-                article.AttachIxnelixControlView(this);
+                article.AttachMziControlView(this);
                 article.RefreshText();
                 article.RefreshNavigationButtons();
             }
@@ -309,12 +309,12 @@ namespace Solvelin.Ace.UI
         {
             get
             {
-                if (HasInnerLinks(IxnelixControl))
+                if (HasInnerLinks(MziControl))
                 {
-                    PropertyInfo prop = IxnelixControl.GetType().GetProperty("CanGoForward");
+                    PropertyInfo prop = MziControl.GetType().GetProperty("CanGoForward");
                     if (prop != null)
                     {
-                        return (bool) prop.GetValue(IxnelixControl, null);
+                        return (bool) prop.GetValue(MziControl, null);
                     }
                 }
                 return m_ControlHistory.CanGoForward;
@@ -326,48 +326,48 @@ namespace Solvelin.Ace.UI
         {
             get
             {
-                if (m_IxnelixControlPanel == null) return null;
-                return m_IxnelixControlPanel.ToolBarsManager;
+                if (m_MziControlPanel == null) return null;
+                return m_MziControlPanel.ToolBarsManager;
             }
         }
         /// <summary>
         /// Replaces the panel and rewires the property-changed handler; it does not touch the
-        /// manager's view lists, which the IxnelixControl setter handles.
+        /// manager's view lists, which the MziControl setter handles.
         /// </summary>
-        private void InternalSetIxnelixControl(IIxnelixControl value)
+        private void InternalSetMziControl(IMziControl value)
         {
-            if (m_IxnelixControl != null)
+            if (m_MziControl != null)
             {
-                m_IxnelixControl.PropertyChanged -= HandleIxnelixControlPropertyChanged;
+                m_MziControl.PropertyChanged -= HandleMziControlPropertyChanged;
             }
 
-            m_IxnelixControl = value;
+            m_MziControl = value;
             Control parent = null;
 
             /// Remove existing panel if exists
-            if (m_IxnelixControlPanel != null)
+            if (m_MziControlPanel != null)
             {
-                parent = m_IxnelixControlPanel.Parent;
+                parent = m_MziControlPanel.Parent;
                 // The old panel's parent is captured before disposing so the new panel can take
                 // its place.
-                m_IxnelixControlPanel.Dispose();
+                m_MziControlPanel.Dispose();
             }
 
             /// Create a new panel and add it to the container
-            m_IxnelixControlPanel = new IxnelixControlPanel(this);
+            m_MziControlPanel = new MziControlPanel(this);
             if (parent != null)
             {
                 parent.Controls.Clear();
-                parent.Controls.Add(m_IxnelixControlPanel);
+                parent.Controls.Add(m_MziControlPanel);
             }
 
             // A page is found only when the new panel has a parent; a fresh view with no parent
             // sends no ControlAddedToPage.
-            IxnelixPage page = IxnelixPage.GetPage(m_IxnelixControlPanel);
+            MziPage page = MziPage.GetPage(m_MziControlPanel);
             if (page != null)
             {
                 /// Send ControlAddedToPage note
-                IxnelixGui.OnAceApplicationEvent(AceApplicationEventType.ControlAddedToPage,value,page);
+                MziGui.OnAceApplicationEvent(AceApplicationEventType.ControlAddedToPage,value,page);
 
                 /// Send event to control
                 Trace.Assert(value != null);
@@ -377,7 +377,7 @@ namespace Solvelin.Ace.UI
 
             // Throws a NullReferenceException when value is null, so callers must not clear the
             // control through this method.
-            m_IxnelixControl.PropertyChanged += HandleIxnelixControlPropertyChanged;
+            m_MziControl.PropertyChanged += HandleMziControlPropertyChanged;
             OnPropertyChanged();
         }
 
@@ -387,9 +387,9 @@ namespace Solvelin.Ace.UI
         /// </summary>
         internal void HandleRemoved()
         {
-            if (m_IxnelixControlPanel != null)
+            if (m_MziControlPanel != null)
             {
-                m_IxnelixControlPanel.Dispose();
+                m_MziControlPanel.Dispose();
             }
             if (m_Dispatcher != null)
             {
@@ -397,50 +397,50 @@ namespace Solvelin.Ace.UI
             }
             m_Dispatcher = null;
             m_ControlHistory.Clear();
-            m_IxnelixControlPanel = null;
-            if (m_IxnelixControl != null)
+            m_MziControlPanel = null;
+            if (m_MziControl != null)
             {
-                m_IxnelixControl.PropertyChanged -= HandleIxnelixControlPropertyChanged;
+                m_MziControl.PropertyChanged -= HandleMziControlPropertyChanged;
             }
-            m_IxnelixControl = null;
+            m_MziControl = null;
         }
 
-        private void HandleIxnelixControlPropertyChanged(object sender, EventArgs e)
+        private void HandleMziControlPropertyChanged(object sender, EventArgs e)
         {
             OnPropertyChanged();
         }
 
-        internal IxnelixControlPanel IxnelixControlPanel
+        internal MziControlPanel MziControlPanel
         {
-            get { return m_IxnelixControlPanel; }
+            get { return m_MziControlPanel; }
         }
 
         public override string ToString()
         {
-            if (IxnelixControl == null)
+            if (MziControl == null)
             {
                 return Locale.GetString(")ריק(");
             }
-            return IxnelixControl.Caption;
+            return MziControl.Caption;
         }
 
         public Image Image
         {
             get
             {
-                if (IxnelixControl == null)
+                if (MziControl == null)
                 {
-                    return ImageLoader.GetImageForType(typeof(IIxnelixControl));
+                    return ImageLoader.GetImageForType(typeof(IMziControl));
                 }
-                return IxnelixControlHelper.GetIxnelixControlImage(IxnelixControl);
+                return MziControlHelper.GetMziControlImage(MziControl);
             }
         }
 
-        public IxnelixArticle GetCurrentArticle()
+        public MziArticle GetCurrentArticle()
         {
-            Control c = IxnelixControl as Control;
+            Control c = MziControl as Control;
             if (c == null) return null;
-            return IxnelixArticle.GetArticle(c);
+            return MziArticle.GetArticle(c);
         }
 
         [GlobalizedDisplayName("הראה לוח כלים")]
@@ -451,15 +451,15 @@ namespace Solvelin.Ace.UI
         {
             get
             {
-                if (m_IxnelixControlPanel == null)
+                if (m_MziControlPanel == null)
                     return false;
-                return m_IxnelixControlPanel.ToolsVisible;
+                return m_MziControlPanel.ToolsVisible;
             }
             set
             {
-                if (m_IxnelixControlPanel == null)
+                if (m_MziControlPanel == null)
                     return;
-                IxnelixArticle article = IxnelixArticle.GetArticle(m_IxnelixControlPanel);
+                MziArticle article = MziArticle.GetArticle(m_MziControlPanel);
                 if (article != null)
                 {
                     article.SetToolsButton(value);
@@ -467,15 +467,15 @@ namespace Solvelin.Ace.UI
                 // The article's tools button is synced before the early return, so it is updated
                 // even when the value has not changed.
                 if (value == ToolsVisible) return;
-                m_IxnelixControlPanel.ToolsVisible = value;
+                m_MziControlPanel.ToolsVisible = value;
             }
         }
 
         public void DispatchTo(Control c, MouseEventsDispatcher.Events events)
         {
-            if (IxnelixControl == null)
+            if (MziControl == null)
             {
-                Logger.WriteInfo("this.IxnelixControl is null. Very strange");
+                Logger.WriteInfo("this.MziControl is null. Very strange");
                 return;
             }
             if (m_Dispatcher != null)
@@ -486,7 +486,7 @@ namespace Solvelin.Ace.UI
             }
             // Only one dispatcher is active at a time; the previous one is stopped and disposed
             // first.
-            m_Dispatcher = new MouseEventsDispatcher(IxnelixControlPanel, c, events);
+            m_Dispatcher = new MouseEventsDispatcher(MziControlPanel, c, events);
         }
 
         public void StopDispatch()
@@ -504,15 +504,15 @@ namespace Solvelin.Ace.UI
             get { return (m_Dispatcher != null); }
         }
 
-        public static IxnelixControlView GetIxnelixControlView(IIxnelixControl c)
+        public static MziControlView GetMziControlView(IMziControl c)
         {
             Control ctrl = c as Control;
             if (ctrl == null) return null;
-            IxnelixArticle article = IxnelixArticle.GetArticle(ctrl);
+            MziArticle article = MziArticle.GetArticle(ctrl);
             if (article == null) return null;
-            foreach (IxnelixControlView view in article.ControlViewCollection)
+            foreach (MziControlView view in article.ControlViewCollection)
             {
-                if (view.IxnelixControl == c)
+                if (view.MziControl == c)
                 {
                     return view;
                 }
@@ -520,16 +520,16 @@ namespace Solvelin.Ace.UI
             return null;
         }
         #region Link Object Support
-        public IIxnelixControl NavigateTo(IxnelixLink aceLink)
+        public IMziControl NavigateTo(MziLink aceLink)
         {
             return NavigateTo(aceLink, NavigateOptions.Default);
         }
-        public IIxnelixControl NavigateTo(IxnelixLink aceLink, NavigateOptions navigateOptions)
+        public IMziControl NavigateTo(MziLink aceLink, NavigateOptions navigateOptions)
         {
             // Default is resolved from the application option to one of the two explicit modes.
             if (navigateOptions == NavigateOptions.Default)
             {
-                if (IxnelixGui.Application.Options.LinkOpensInNewArticle)
+                if (MziGui.Application.Options.LinkOpensInNewArticle)
                 {
                     navigateOptions = NavigateOptions.NewArticle;
                 }
@@ -540,21 +540,21 @@ namespace Solvelin.Ace.UI
             }
             if (navigateOptions == NavigateOptions.SameArticle)
             {
-                IxnelixArticle article = null;
-                Control c = IxnelixControl as Control;
+                MziArticle article = null;
+                Control c = MziControl as Control;
                 if (c != null)
                 {
-                    article = IxnelixArticle.GetArticle(c);
+                    article = MziArticle.GetArticle(c);
                 }
-                IIxnelixControl newControl = aceLink.CreateControl();
+                IMziControl newControl = aceLink.CreateControl();
                 // Replacing the control disposes the current panel; the article is read before
                 // this because afterwards it can no longer be reached from the old control.
-                IxnelixControl = newControl;
+                MziControl = newControl;
                 if (article != null)
                 {
-                    article.AttachIxnelixControlView(this);
+                    article.AttachMziControlView(this);
                 }
-                IxnelixGui.OnAceApplicationEvent(AceApplicationEventType.LinkNavigated, aceLink, newControl);
+                MziGui.OnAceApplicationEvent(AceApplicationEventType.LinkNavigated, aceLink, newControl);
                 if (aceLink.ParentControl != null)
                 {
                     AceApplicationEventArgs e = new AceApplicationEventArgs(AceApplicationEventType.LinkNavigated, aceLink, newControl);
@@ -565,14 +565,14 @@ namespace Solvelin.Ace.UI
             // Anything other than SameArticle is expected to be NewArticle here.
             Trace.Assert(navigateOptions == NavigateOptions.NewArticle);
 
-            IxnelixMesh mesh = IxnelixMesh.GetMesh(IxnelixControl as Control);
+            MziMesh mesh = MziMesh.GetMesh(MziControl as Control);
             // A view whose control sits in no mesh cannot open a new article, so the link is not
             // followed and null is returned.
             if (mesh == null) return null;
-            IxnelixSplitterPanel panel = mesh.CreateExtraPanel(IxnelixControl);
-            IIxnelixControl control = aceLink.CreateControl();
+            MziSplitterPanel panel = mesh.CreateExtraPanel(MziControl);
+            IMziControl control = aceLink.CreateControl();
             panel.AddControl(control);
-            IxnelixGui.OnAceApplicationEvent(AceApplicationEventType.LinkNavigated, aceLink, control);
+            MziGui.OnAceApplicationEvent(AceApplicationEventType.LinkNavigated, aceLink, control);
             if (aceLink.ParentControl != null)
             {
                 AceApplicationEventArgs e = new AceApplicationEventArgs(AceApplicationEventType.LinkNavigated, aceLink, control);
@@ -598,26 +598,26 @@ namespace Solvelin.Ace.UI
         /// Returns null for an empty id or when no loaded control matches; a maximized control is
         /// swapped for the placeholder that holds it.
         /// </summary>
-        public static IIxnelixControl GetControl(string id)
+        public static IMziControl GetControl(string id)
         {
             if (string.IsNullOrEmpty(id))
                 return null;
-            IxnelixApplication app = IxnelixGui.Application;
-            foreach (IIxnelixControl c in IxnelixGui.Application.AceControlsManager.LoadedControls)
+            MziApplication app = MziGui.Application;
+            foreach (IMziControl c in MziGui.Application.AceControlsManager.LoadedControls)
             {
                 if (c.Id == id)
                 {
-                    if (IxnelixGui.IsMaximized(c) && IxnelixGui.MaxPlaceHolderControl != null)
+                    if (MziGui.IsMaximized(c) && MziGui.MaxPlaceHolderControl != null)
                     {
-                        if (IxnelixGui.MaxPlaceHolderControl.MaximizedControl == c)
+                        if (MziGui.MaxPlaceHolderControl.MaximizedControl == c)
                         {
-                            return IxnelixGui.MaxPlaceHolderControl;
+                            return MziGui.MaxPlaceHolderControl;
                         }
                     }
                     return c;
                 }
             }
-            AceLogger.WriteError("IxnelixControlView: Cannot locate control whose id is {0}", id);
+            AceLogger.WriteError("MziControlView: Cannot locate control whose id is {0}", id);
             return null;
         }
 
@@ -655,10 +655,10 @@ namespace Solvelin.Ace.UI
         {
             m_IsLoading = true;
             Id = xmlElement.GetAttribute("Id");
-            IIxnelixControl control = GetControl(xmlElement.GetAttribute("IxnelixControl"));
+            IMziControl control = GetControl(xmlElement.GetAttribute("MziControl"));
             if (control != null)
             {
-                IxnelixControl = control;
+                MziControl = control;
             }
             bool result = false;
             if (bool.TryParse(xmlElement.GetAttribute("ToolsVisible"), out result))
@@ -682,21 +682,21 @@ namespace Solvelin.Ace.UI
             m_IsLoading = false;
         }
 
-        public IxnelixControlView Clone()
+        public MziControlView Clone()
         {
-            IxnelixControlView clone = new IxnelixControlView();
+            MziControlView clone = new MziControlView();
             clone.Caption = Caption;
-            if (IxnelixControl == null)
+            if (MziControl == null)
                 return clone;
-            IIxnelixControl cloned = IxnelixControl.Clone() as IIxnelixControl;
+            IMziControl cloned = MziControl.Clone() as IMziControl;
             if (cloned == null)
             {
                 return clone;
             }
             // Skips the setter's registration in the manager dictionary, so the clone is not added
             // to any control's view list here.
-            clone.InternalSetIxnelixControl(cloned);
-            clone.IxnelixControlPanel.Size = IxnelixControlPanel.Size;
+            clone.InternalSetMziControl(cloned);
+            clone.MziControlPanel.Size = MziControlPanel.Size;
             AceToolBarCollection toolBars;
             if (m_ToolBarsFromLayout != null)
             {
@@ -714,13 +714,13 @@ namespace Solvelin.Ace.UI
                 clone.m_ToolBarsFromLayout.Add(bar);
             }
             clone.ToolsVisible = this.ToolsVisible;
-            cloned.ActiveStatus = IxnelixControl.ActiveStatus;
+            cloned.ActiveStatus = MziControl.ActiveStatus;
             clone.ToolBarsManager.Refresh(true);
             // Marks the layout done before AdjustToolbars so the panel does not lay out toolbars
             // again on its own.
-            clone.IxnelixControlPanel.ToolBarsLayoutDone = true;
+            clone.MziControlPanel.ToolBarsLayoutDone = true;
             clone.AdjustToolbars();
-            clone.IxnelixControlPanel.OnSkinChanged();
+            clone.MziControlPanel.OnSkinChanged();
             return clone;
         }
         #endregion

@@ -9,10 +9,10 @@ using Trace = System.Diagnostics.Trace;
 
 namespace Solvelin.Ace.UI
 {
-    [IxnelixControl("Error Control", "Dummy Control indicating error", "",IxnelixControlUsage.None)]
-    [TypeConverter(typeof(IxnelixControlTypeConverter))]
+    [MziControl("Error Control", "Dummy Control indicating error", "",MziControlUsage.None)]
+    [TypeConverter(typeof(MziControlTypeConverter))]
     [ObjectBrowserUsage(ObjectBrowserUsage.Never)]
-    public class IxnelixErrorControl : IxnelixControlBase
+    public class MziErrorControl : MziControlBase
     {
         #region Error Message
 
@@ -37,7 +37,7 @@ namespace Solvelin.Ace.UI
         
         #endregion
 
-        public IxnelixErrorControl()
+        public MziErrorControl()
         {
             m_ProblemLabel = new Label();
             m_ProblemLabel.AutoSize = true;

@@ -16,28 +16,28 @@ namespace Solvelin.Ace.UI
 	/// <summary>
 	/// Usefull methods for AceControl
 	/// </summary>
-	public static class IxnelixControlHelper
+	public static class MziControlHelper
 	{
 		/// <summary>
 		/// Get AceDrawnPanels for control
 		/// </summary>
 		/// <param name="aceControl"></param>
 		/// <returns></returns>
-		public static DrawnPanelCollection GetDrawnPanels(IIxnelixControl aceControl)
+		public static DrawnPanelCollection GetDrawnPanels(IMziControl aceControl)
 		{
 			Control c = aceControl as Control;
 			if (c == null) return null;
 			
-			IxnelixPage page = IxnelixPage.GetPage(c);
+			MziPage page = MziPage.GetPage(c);
 			if (page == null) return null;
 			
 			return page.DrawnPanelCollection;
 		}
 		
-		public static ToolStripItem GetToolStripItem(IIxnelixControl aceControl, PropertyInfo pi)
+		public static ToolStripItem GetToolStripItem(IMziControl aceControl, PropertyInfo pi)
 		{
 			if (aceControl == null || pi == null) return null;
-			IxnelixControlView aceControlView = IxnelixControlView.GetIxnelixControlView(aceControl);
+			MziControlView aceControlView = MziControlView.GetMziControlView(aceControl);
 			if (aceControlView == null) return null;
 			ToolBarsManager tbm = aceControlView.ToolBarsManager;
 			if (tbm == null || tbm.PropertyMapping == null) return null;
@@ -46,10 +46,10 @@ namespace Solvelin.Ace.UI
 			return toolItem;
 		}
 
-        public static ToolStripItem GetToolStripItem(IIxnelixControl aceControl, ICommand command)
+        public static ToolStripItem GetToolStripItem(IMziControl aceControl, ICommand command)
         {
 			if (aceControl == null || command == null) return null;
-			IxnelixControlView aceControlView = IxnelixControlView.GetIxnelixControlView(aceControl);
+			MziControlView aceControlView = MziControlView.GetMziControlView(aceControl);
 			if (aceControlView == null) return null;
 			ToolBarsManager tbm = aceControlView.ToolBarsManager;
 			if (tbm == null) return null;
@@ -70,10 +70,10 @@ namespace Solvelin.Ace.UI
 			return Conv.color2str(c).Replace(" ", "");
 		}
 		
-		public static ICommand GetCommandByCaption(IIxnelixControl aceControl, string caption)
+		public static ICommand GetCommandByCaption(IMziControl aceControl, string caption)
 		{
 			if (aceControl == null) return null;
-			IxnelixControlView aceControlView = IxnelixControlView.GetIxnelixControlView(aceControl);
+			MziControlView aceControlView = MziControlView.GetMziControlView(aceControl);
 			if (aceControlView == null) return null;
 			ToolBarsManager tbm = aceControlView.ToolBarsManager;
 			if (tbm == null) return null;
@@ -88,20 +88,20 @@ namespace Solvelin.Ace.UI
 			return null;
 		}
 
-		public static IIxnelixControl CopyControl(IIxnelixControl control)
+		public static IMziControl CopyControl(IMziControl control)
 		{
-			// The copy is returned only if the deep copy still implements IIxnelixControl.
+			// The copy is returned only if the deep copy still implements IMziControl.
 			// Otherwise the result is null.
-			IIxnelixObject obj = IxnelixObject.DeepCopy(control);
-			return obj as IIxnelixControl;
+			IMziObject obj = MziObject.DeepCopy(control);
+			return obj as IMziControl;
 		}
 
         /// <summary>
         /// gets an image for ace control
         /// </summary>
-        public static Image GetIxnelixControlImage(IIxnelixControl control)
+        public static Image GetMziControlImage(IMziControl control)
         {
-            IxnelixControlDescription desc = IxnelixGui.Application.AceControlsManager.GetIxnelixControlDescription(control);
+            MziControlDescription desc = MziGui.Application.AceControlsManager.GetMziControlDescription(control);
             // Types with no registered description fall back to the image loader.
             if (desc == null) return ImageLoader.GetImageForObject(control);
             return desc.Image;
@@ -110,14 +110,14 @@ namespace Solvelin.Ace.UI
         /// <summary>
         /// gets an image for ace control
         /// </summary>
-        public static Image GetIxnelixControlImage(Type t)
+        public static Image GetMziControlImage(Type t)
         {
-            if (AceControlsManager.IsIxnelixControl(t) == true)
+            if (AceControlsManager.IsMziControl(t) == true)
 			{
-				IxnelixControlAttribute attr = Reflection.GetAttribute(typeof(IxnelixControlAttribute), t) as IxnelixControlAttribute;
-				// A type can pass IsIxnelixControl yet carry no attribute, or an attribute that
+				MziControlAttribute attr = Reflection.GetAttribute(typeof(MziControlAttribute), t) as MziControlAttribute;
+				// A type can pass IsMziControl yet carry no attribute, or an attribute that
 				// says it is not a control. Both cases use the generic type image.
-				if (attr == null || attr.IsIxnelixControl == false)
+				if (attr == null || attr.IsMziControl == false)
 				{
 					return ImageLoader.GetImageForType(t);
 				}
@@ -130,15 +130,15 @@ namespace Solvelin.Ace.UI
 		/// Activates the aceControls AceSplitterPanel
 		/// </summary>
 		/// <param name="control"></param>
-		public static void ActivatePanel(IIxnelixControl control)
+		public static void ActivatePanel(IMziControl control)
 		{
 			Control c = control as Control;
 			if (c == null) return;
 			
-			IxnelixMesh aceMesh = IxnelixMesh.GetMesh( c );
+			MziMesh aceMesh = MziMesh.GetMesh( c );
 			if (aceMesh == null) return;
 			
-			IxnelixSplitterPanel aceSP = IxnelixSplitterPanel.GetIxnelixSplitterPanel(c);
+			MziSplitterPanel aceSP = MziSplitterPanel.GetMziSplitterPanel(c);
 			if (aceSP == null) return;
 			
 			aceMesh.ActivePanel = aceSP;
@@ -150,22 +150,22 @@ namespace Solvelin.Ace.UI
         /// <param name="control"></param>
         /// <param name="aceControlDescription"></param>
         /// <returns></returns>
-        public static IIxnelixControl OpenTool(IIxnelixControl control, IxnelixControlDescription aceControlDescription)
+        public static IMziControl OpenTool(IMziControl control, MziControlDescription aceControlDescription)
         {
             Control c = control as Control;
             if (c == null) return null;
 
-            IxnelixPage aceManager = IxnelixPage.GetPage(c);
+            MziPage aceManager = MziPage.GetPage(c);
             // A control outside any page, for example one from the tree navigator, takes the
             // selected page of the notebook under the control's screen point.
             if (aceManager == null)
             {
-                // there is no IxnelixPage there was probably call from tree navigator
+                // there is no MziPage there was probably call from tree navigator
                 // then take actual one
-                IxnelixNotebook window = IxnelixControlHelper.GetNotebook(c.PointToScreen(c.Location));
+                MziNotebook window = MziControlHelper.GetNotebook(c.PointToScreen(c.Location));
                 if (window != null && window.PageViewCollection != null && window.PageViewCollection.SelectedPageView != null)
                 {
-                    aceManager = window.PageViewCollection.SelectedPageView.IxnelixPage;
+                    aceManager = window.PageViewCollection.SelectedPageView.MziPage;
                 }
             }
 
@@ -180,20 +180,20 @@ namespace Solvelin.Ace.UI
         /// </summary>
         /// <param name="aceControlType"></param>
         /// <returns></returns>
-        public static IIxnelixControl OpenTool(Type aceControlType)
+        public static IMziControl OpenTool(Type aceControlType)
         {
             // The screen is taken from the AceBar location, not from the mouse. A negative id
             // falls back to the first screen.
-            int screenId = Window.GetScreenId(IxnelixGui.Application.AceBar.Location);
+            int screenId = Window.GetScreenId(MziGui.Application.AceBar.Location);
             if (screenId < 0) screenId = 0;
-            IxnelixNotebook win = GetWindowFromScreen(screenId, false);
+            MziNotebook win = GetWindowFromScreen(screenId, false);
             if (win == null) return null;
             win.BringToFront();
             // GetWindowFromScreen only returns notebooks with at least one page, but
             // SelectedPageView is not checked for null here.
-            IxnelixPage page = win.PageViewCollection.SelectedPageView.IxnelixPage;
+            MziPage page = win.PageViewCollection.SelectedPageView.MziPage;
             if (page == null) return null;
-            return page.OpenTool(IxnelixGui.Application.AceControlsManager.GetIxnelixControlDescription(aceControlType));
+            return page.OpenTool(MziGui.Application.AceControlsManager.GetMziControlDescription(aceControlType));
         }
 
         /// <summary>
@@ -202,20 +202,20 @@ namespace Solvelin.Ace.UI
         /// <param name="control"></param>
         /// <param name="aceControlDescription"></param>
         /// <returns></returns>
-        public static IIxnelixControl GetTool(IIxnelixControl control, IxnelixControlDescription aceControlDescription)
+        public static IMziControl GetTool(IMziControl control, MziControlDescription aceControlDescription)
         {
             Control c = control as Control;
             if (c == null) return null;
 
-            IxnelixPage aceManager = IxnelixPage.GetPage(c);
+            MziPage aceManager = MziPage.GetPage(c);
             if (aceManager == null)
             {
-                // there is no IxnelixPage there was probably call from tree navigator
+                // there is no MziPage there was probably call from tree navigator
                 // then take actual one
-                IxnelixNotebook window = IxnelixControlHelper.GetNotebook(c.PointToScreen(c.Location));
+                MziNotebook window = MziControlHelper.GetNotebook(c.PointToScreen(c.Location));
                 if (window != null && window.PageViewCollection != null && window.PageViewCollection.SelectedPageView != null)
                 {
-                    aceManager = window.PageViewCollection.SelectedPageView.IxnelixPage;
+                    aceManager = window.PageViewCollection.SelectedPageView.MziPage;
                 }
             }
 
@@ -229,7 +229,7 @@ namespace Solvelin.Ace.UI
         /// </summary>
         /// <param name="pt"></param>
         /// <returns></returns>
-        public static IxnelixNotebook GetNotebook(Point pt)
+        public static MziNotebook GetNotebook(Point pt)
         {
             IntPtr hWnd = Win32.WindowFromPoint(new Win32.POINT { x = pt.X, y = pt.Y });
             if (hWnd == IntPtr.Zero) return null;
@@ -239,14 +239,14 @@ namespace Solvelin.Ace.UI
             hWnd = Win32.GetAncestor(hWnd, 3); // WindowFromPoint may return child window => we need the top form
             if (hWnd == IntPtr.Zero) return null;
 
-            IxnelixZone zone = IxnelixGui.Application.ZoneCollection.SelectedZone;
+            MziZone zone = MziGui.Application.ZoneCollection.SelectedZone;
             if (zone == null) return null;
             if (zone.WindowViewCollection == null || zone.WindowViewCollection.Count == 0) return null;
             // Only notebooks of the selected zone are searched. A window of another zone under the
             // point gives null.
-            foreach (IxnelixNotebookView winView in zone.WindowViewCollection)
+            foreach (MziNotebookView winView in zone.WindowViewCollection)
             {
-                IxnelixNotebook win = winView.IxnelixNotebook;
+                MziNotebook win = winView.MziNotebook;
                 if (win.Handle == hWnd) return win;
             }
             return null;
@@ -257,45 +257,45 @@ namespace Solvelin.Ace.UI
         /// </summary>
         /// <param name="screenId"></param>
         /// <returns></returns>
-        private static IxnelixNotebook GetWindowFromScreen(int screenId, bool includeMinimized = true)
+        private static MziNotebook GetWindowFromScreen(int screenId, bool includeMinimized = true)
         {
-            IxnelixZone zone = IxnelixGui.Application.ZoneCollection.SelectedZone;
+            MziZone zone = MziGui.Application.ZoneCollection.SelectedZone;
             if (zone == null) return null;
             if (zone.WindowViewCollection == null || zone.WindowViewCollection.Count == 0) return null;
             // The first pass prefers a notebook on the requested screen that has at least one
             // page. A minimized one counts only when includeMinimized is true.
-            foreach (IxnelixNotebookView win in zone.WindowViewCollection)
+            foreach (MziNotebookView win in zone.WindowViewCollection)
             {
-                if (screenId == Window.GetScreenId(win.IxnelixNotebook))
+                if (screenId == Window.GetScreenId(win.MziNotebook))
                 {
-                    if (win.IxnelixNotebook.WindowState != FormWindowState.Minimized || includeMinimized == true)
+                    if (win.MziNotebook.WindowState != FormWindowState.Minimized || includeMinimized == true)
                     {
-                        if (win.IxnelixNotebook.PageViewCollection.Count > 0)
-                            return win.IxnelixNotebook;
+                        if (win.MziNotebook.PageViewCollection.Count > 0)
+                            return win.MziNotebook;
                     }
                 }
             }
             // The fallback takes any notebook of the zone with pages, on any screen, so callers
             // can get a window from a different screen than asked for.
-            foreach (IxnelixNotebookView win in zone.WindowViewCollection)
+            foreach (MziNotebookView win in zone.WindowViewCollection)
             {
-                if (win.IxnelixNotebook.PageViewCollection.Count > 0)
+                if (win.MziNotebook.PageViewCollection.Count > 0)
                 {
-                    if(includeMinimized || win.IxnelixNotebook.WindowState != FormWindowState.Minimized)
-                        return win.IxnelixNotebook;
+                    if(includeMinimized || win.MziNotebook.WindowState != FormWindowState.Minimized)
+                        return win.MziNotebook;
                 }
             }
 
             return null;
         }
 
-        public static void SetActive(IIxnelixControl control)
+        public static void SetActive(IMziControl control)
         {
             Control c = control as Control;
             if (c == null) return;
 
-            IxnelixMesh aceMesh = IxnelixMesh.GetMesh(c);
-            IxnelixSplitterPanel aceSP = IxnelixSplitterPanel.GetIxnelixSplitterPanel(c);
+            MziMesh aceMesh = MziMesh.GetMesh(c);
+            MziSplitterPanel aceSP = MziSplitterPanel.GetMziSplitterPanel(c);
             if (aceMesh == null || aceSP == null) return;
 
             aceMesh.ActivePanel = aceSP;
@@ -306,7 +306,7 @@ namespace Solvelin.Ace.UI
         /// </summary>
         /// <param name="control"></param>
         /// <returns></returns>
-        public static bool IsShown(IIxnelixControl control)
+        public static bool IsShown(IMziControl control)
         {
             Control c = control as Control;
             // top container form must be visible + 
@@ -318,31 +318,31 @@ namespace Solvelin.Ace.UI
             Control tlc = c.TopLevelControl;
             if (tlc == null || tlc.Visible == false) return false;
             // article active tool must be showing the control +
-            IxnelixControlView aceView = IxnelixControlView.GetIxnelixControlView(control);
+            MziControlView aceView = MziControlView.GetMziControlView(control);
             if (aceView == null) return false;
-            IxnelixArticle aceArticle = IxnelixArticle.GetArticle(c);
+            MziArticle aceArticle = MziArticle.GetArticle(c);
             if (aceArticle == null) return false;
             if (aceArticle.ControlViewCollection.SelectedView != aceView) return false;
 
             // page must be active 
-            IxnelixPage aceMgr = IxnelixPage.GetPage(aceArticle);
+            MziPage aceMgr = MziPage.GetPage(aceArticle);
             if (aceMgr == null) return false;
-            IxnelixNotebook win = tlc as IxnelixNotebook;
+            MziNotebook win = tlc as MziNotebook;
             if (win == null) return false;
-            if (win.PageViewCollection.SelectedPageView.IxnelixPage != aceMgr) return false;
+            if (win.PageViewCollection.SelectedPageView.MziPage != aceMgr) return false;
             return true;
         }
 
-        private static bool IsFloatingNear(IxnelixFrameWinCollection frames, Point p, out IxnelixFrameWin fNeer)
+        private static bool IsFloatingNear(MziFrameWinCollection frames, Point p, out MziFrameWin fNeer)
         {
-            foreach (IxnelixFrameWin v in frames)
+            foreach (MziFrameWin v in frames)
             {
                 // A frame counts as near only when both its left and top offsets are strictly
                 // under the cascade distances, so frames on the same row but far down do not block
                 // the spot.
                 int dx = Math.Abs(v.Left - p.X);
                 int dy = Math.Abs(v.Top - p.Y);
-                if (dx < IxnelixGui.Application.Options.XCascade && dy < IxnelixGui.Application.Options.YCascade)
+                if (dx < MziGui.Application.Options.XCascade && dy < MziGui.Application.Options.YCascade)
                 {
                     fNeer = v;
                     return true;
@@ -352,9 +352,9 @@ namespace Solvelin.Ace.UI
             return false;
         }
 
-        internal static Point GetFloatingDefaultLocation(IxnelixMesh mesh, int width, int height)
+        internal static Point GetFloatingDefaultLocation(MziMesh mesh, int width, int height)
         {
-            IxnelixFrameWinCollection frames = mesh.AceFrameWinCollection;
+            MziFrameWinCollection frames = mesh.AceFrameWinCollection;
             // The start is centred in the mesh and clamped to 0 when the window is larger than the
             // mesh. For example, a mesh width of 800 and a window width of 400 give X 200.
             int topLeft = ((mesh.Width - width) / 2);
@@ -364,7 +364,7 @@ namespace Solvelin.Ace.UI
             Point p = new Point(topLeft, dH);
             Point pl = p;
             int iteration = 0;
-            IxnelixFrameWin fNeer;
+            MziFrameWin fNeer;
             // Each step moves one cascade offset right and down from the frame found nearby. When
             // an edge is passed the coordinate wraps to 0. For example, with a mesh width of 1000,
             // a window width of 400 and XCascade 20, a frame at Left 590 sends X to 610, which
@@ -378,8 +378,8 @@ namespace Solvelin.Ace.UI
                 {
                     return pl;
                 }
-                topLeft = fNeer.Left + IxnelixGui.Application.Options.XCascade;
-                dH = fNeer.Top + IxnelixGui.Application.Options.YCascade;
+                topLeft = fNeer.Left + MziGui.Application.Options.XCascade;
+                dH = fNeer.Top + MziGui.Application.Options.YCascade;
                 if (topLeft > mesh.Width - width)
                 {
                     topLeft = 0;
@@ -395,17 +395,17 @@ namespace Solvelin.Ace.UI
             return p;
         }
 
-        public static void ShowFloatingArticle(IxnelixMesh mesh, IIxnelixControl control, bool showTabs, bool hidden = false)
+        public static void ShowFloatingArticle(MziMesh mesh, IMziControl control, bool showTabs, bool hidden = false)
         {
             ShowFloatingArticle(mesh, control, showTabs, Point.Empty, hidden);
         }
 
-        public static void ShowFloatingArticle(IxnelixMesh mesh, IIxnelixControl control, bool showTabs, Point location, bool hidden)
+        public static void ShowFloatingArticle(MziMesh mesh, IMziControl control, bool showTabs, Point location, bool hidden)
         {
             if (mesh == null) return;
             if (hidden == false && mesh.IsFrameWindowsAllowed == false) return;
 
-            IxnelixFrameWin trwTool = new IxnelixFrameWin();
+            MziFrameWin trwTool = new MziFrameWin();
             Control toolControl = control as Control;
             // The control is cast without a null check, so a non-Control argument throws here.
             Size ctrlSize = toolControl.Size;
@@ -430,8 +430,8 @@ namespace Solvelin.Ace.UI
             if (location != Point.Empty) trwTool.Location = location;
             else trwTool.Location = GetFloatingDefaultLocation(mesh, trwTool.Width, trwTool.Height);
             mesh.Controls.Add(trwTool);
-            trwTool.IxnelixSplitterPanel.InternalAddControl(control);
-            IxnelixArticle article = IxnelixArticle.GetArticle(control as Control);
+            trwTool.MziSplitterPanel.InternalAddControl(control);
+            MziArticle article = MziArticle.GetArticle(control as Control);
             if (article != null && showTabs == false)
             {
                 article.ShowTabs = false;
@@ -493,7 +493,7 @@ namespace Solvelin.Ace.UI
         /// a pak se to udělá.
         /// </summary>
         /// <param name="c"></param>
-        public static void SetToolStripVisible(IIxnelixControl c)
+        public static void SetToolStripVisible(IMziControl c)
         {
             // The change is delayed to a later message-loop tick with a one-shot timer. The timer
             // stops and disposes itself on the first tick, so the setting runs once.
@@ -503,8 +503,8 @@ namespace Solvelin.Ace.UI
             {
                 t.Stop();
                 t.Dispose();
-                IxnelixControlView view = IxnelixControlView.GetIxnelixControlView(c);
-                IxnelixControlPanel panel = IxnelixControlPanel.GetIxnelixControlPanel(c as Control);
+                MziControlView view = MziControlView.GetMziControlView(c);
+                MziControlPanel panel = MziControlPanel.GetMziControlPanel(c as Control);
                 // A view takes precedence. The panel is used only when no view is found.
                 if (view != null)
                 {
@@ -524,19 +524,19 @@ namespace Solvelin.Ace.UI
         /// </summary>
         /// <param name="aceControlType"></param>
         /// <returns>new instance of mzioncontrol or null</returns>
-        public static IIxnelixControl OpenFloating(Type aceControlType)
+        public static IMziControl OpenFloating(Type aceControlType)
         {
             return OpenFloating(aceControlType, 0.5, 0.5);
         }
 
         /// <summary> 
         /// Create the aceControl in currently active/hovered registered window int context of
-        /// IxnelixMesh which contains the control. 
+        /// MziMesh which contains the control. 
         /// ixnelix control form will have half of the size of the window or screen.
         /// </summary>
         /// <param name="fullTypeName"></param>
         /// <returns>new instance of mzioncontrol or null</returns>
-        public static IIxnelixControl OpenFloating(string fullTypeName)
+        public static IMziControl OpenFloating(string fullTypeName)
         {
             return OpenFloating(fullTypeName, 0.5, 0.5);
         }
@@ -549,7 +549,7 @@ namespace Solvelin.Ace.UI
         /// <param name="xMult">between 0 and 1, should be less then 0.5, if set to 1 it will tries to place floating window to half of the screen</param>
         /// <param name="yMult">between 0 and 1, should be less then 0.5, if set to 1 it will tries to place floating window to half of the screen</param>
         /// <returns>new instance of mzioncontrol or null</returns>
-        public static IIxnelixControl OpenFloating(Type aceControlType, double xMult, double yMult)
+        public static IMziControl OpenFloating(Type aceControlType, double xMult, double yMult)
         {
             Size size = CalcNewControlSize(xMult, yMult);
             return OpenFloating(aceControlType, size, false);
@@ -557,14 +557,14 @@ namespace Solvelin.Ace.UI
 
         /// <summary> 
         /// Create the aceControl in currently active/hovered registered window int context of
-        /// IxnelixMesh which contains the control. 
+        /// MziMesh which contains the control. 
         /// ixnelix control form will have size resp. to xMult and yMult.
         /// </summary>
         /// <param name="fullTypeName"></param>
         /// <param name="xMult">between 0 and 1, should be less then 0.5, if set to 1 it will tries to place floating window to half of the screen</param>
         /// <param name="yMult">between 0 and 1, should be less then 0.5, if set to 1 it will tries to place floating window to half of the screen</param>
         /// <returns>new instance of mzioncontrol or null</returns>
-        public static IIxnelixControl OpenFloating(string fullTypeName, double xMult, double yMult)
+        public static IMziControl OpenFloating(string fullTypeName, double xMult, double yMult)
         {
             Size size = CalcNewControlSize(xMult, yMult);
             return OpenFloating(fullTypeName, size);
@@ -583,14 +583,14 @@ namespace Solvelin.Ace.UI
             // of the current screen. For example, a 1600x900 window with the defaults gives
             // 800x450.
             System.Drawing.Size screenSize;
-            IxnelixNotebook window = Form.ActiveForm as IxnelixNotebook;
+            MziNotebook window = Form.ActiveForm as MziNotebook;
             if (window != null)
             {
                 screenSize = window.Size;
             }
             else
             {
-                screenSize = IxnelixGui.GetCurrentScreenWorkingArea();
+                screenSize = MziGui.GetCurrentScreenWorkingArea();
             }
             int w = (int)(screenSize.Width * xMult);
             int h = (int)(screenSize.Height * yMult);
@@ -599,31 +599,31 @@ namespace Solvelin.Ace.UI
 
         /// <summary> 
         /// Create the aceControl in currently active/hovered registered window int context of
-        /// IxnelixMesh which contains the control. 
+        /// MziMesh which contains the control. 
         /// ixnelix control form will have aceControlSize.
         /// </summary>
         /// <param name="fullTypeName"></param>
         /// <param name="aceControlSize"></param>
         /// <returns>new instance of mzioncontrol or null</returns>
-        public static IIxnelixControl OpenFloating(string fullTypeName, System.Drawing.Size aceControlSize)
+        public static IMziControl OpenFloating(string fullTypeName, System.Drawing.Size aceControlSize)
         {
             // An unknown type name gives a null description, which throws here before any window
             // is opened.
-            return OpenFloatingControl(IxnelixGui.Application.AceControlsManager.GetIxnelixControlDescription(fullTypeName).CreateControl(), aceControlSize, false);
+            return OpenFloatingControl(MziGui.Application.AceControlsManager.GetMziControlDescription(fullTypeName).CreateControl(), aceControlSize, false);
         }
 
         /// <summary>
         /// Create the aceControl in currently active/hovered registered window int context of
-        /// IxnelixMesh which contains the control. 
+        /// MziMesh which contains the control. 
         /// ixnelix control form will have aceControlSize.
         /// </summary>
         /// <param name="aceControlType"></param>
         /// <param name="aceControlSize"></param>
         /// <param name="hidden"></param>
         /// <returns>new instance of mzioncontrol or null</returns>
-        public static IIxnelixControl OpenFloating(Type aceControlType, System.Drawing.Size aceControlSize, bool hidden = false)
+        public static IMziControl OpenFloating(Type aceControlType, System.Drawing.Size aceControlSize, bool hidden = false)
         {
-            return OpenFloatingControl(IxnelixGui.Application.AceControlsManager.GetIxnelixControlDescription(aceControlType).CreateControl(), aceControlSize, hidden);
+            return OpenFloatingControl(MziGui.Application.AceControlsManager.GetMziControlDescription(aceControlType).CreateControl(), aceControlSize, hidden);
         }
 
         /// <summary>
@@ -632,8 +632,8 @@ namespace Solvelin.Ace.UI
         /// <param name="aceControl"></param>
         /// <param name="aceControlSize"></param>
         /// <param name="hidden">means if form is created initially hidden</param>
-        /// <returns>that exact IxnelixControl - same as given in the parameters</returns>
-        public static IIxnelixControl OpenFloatingControl(IIxnelixControl aceControl, System.Drawing.Size aceControlSize, bool hidden = false)
+        /// <returns>that exact MziControl - same as given in the parameters</returns>
+        public static IMziControl OpenFloatingControl(IMziControl aceControl, System.Drawing.Size aceControlSize, bool hidden = false)
         {
             Rectangle bounds = new Rectangle(Point.Empty, aceControlSize);
             return OpenFloatingControl(aceControl, bounds, true, hidden);
@@ -645,7 +645,7 @@ namespace Solvelin.Ace.UI
         /// <param name="aceControl"></param>
         /// <param name="bounds"></param>
         /// <returns></returns>
-        public static IIxnelixControl OpenFloatingControl(IIxnelixControl aceControl, Rectangle bounds)
+        public static IMziControl OpenFloatingControl(IMziControl aceControl, Rectangle bounds)
         {
             return OpenFloatingControl(aceControl, bounds, true);
         }
@@ -654,19 +654,19 @@ namespace Solvelin.Ace.UI
         /// Projde všechna viditelná okna a vrátí ovládací prvky typu typename z jejich vybraných záložek.
         /// </summary>
         /// <param name="typename">Pokud je prázdné vrátí všechny</param>
-        public static List<IIxnelixControl> GetVisibleControls(string typename)
+        public static List<IMziControl> GetVisibleControls(string typename)
         {
-            List<IIxnelixControl> retButtons = new List<IIxnelixControl>();
-            if (IxnelixGui.Application.ZoneCollection == null || IxnelixGui.Application.ZoneCollection.Count == 0) return retButtons;
-            IxnelixZone zone = IxnelixGui.Application.ZoneCollection.SelectedZone;
+            List<IMziControl> retButtons = new List<IMziControl>();
+            if (MziGui.Application.ZoneCollection == null || MziGui.Application.ZoneCollection.Count == 0) return retButtons;
+            MziZone zone = MziGui.Application.ZoneCollection.SelectedZone;
             if (zone == null ) return retButtons;
 
             // najprv najdem okno pre aktuálny screen kde je myš teraz
             int currentScreen = Window.GetScreenId(System.Windows.Forms.Cursor.Position);
             // najprv vyberie okna z monitora kde klikol, potom okná z ostatných monitorov
-            IxnelixNotebookCollection wins = IxnelixNotebookCollection.GetWindows(currentScreen, zone);
-            List<IxnelixNotebook> arr = new List<IxnelixNotebook>();
-            foreach (IxnelixNotebook win in wins)
+            MziNotebookCollection wins = MziNotebookCollection.GetWindows(currentScreen, zone);
+            List<MziNotebook> arr = new List<MziNotebook>();
+            foreach (MziNotebook win in wins)
             {
                 if (!win.Visible || win.WindowState == FormWindowState.Minimized) continue;
                 arr.Add(win);
@@ -676,8 +676,8 @@ namespace Solvelin.Ace.UI
             {
                 if (screen != currentScreen)
                 {
-                    wins = IxnelixNotebookCollection.GetWindows(screen, zone);
-                    foreach (IxnelixNotebook win in wins)
+                    wins = MziNotebookCollection.GetWindows(screen, zone);
+                    foreach (MziNotebook win in wins)
                     {
                         if (!win.Visible || win.WindowState == FormWindowState.Minimized) continue;
                         arr.Add(win);
@@ -687,14 +687,14 @@ namespace Solvelin.Ace.UI
             }
 
             // z každého okna vezme vybranou záložku a přidá její komponenty odpovídající typu
-            foreach (IxnelixNotebook win in arr)
+            foreach (MziNotebook win in arr)
             {
                 if (win.PageViewCollection == null || win.PageViewCollection.Count == 0) continue;
-                IxnelixPageView page = win.PageViewCollection.SelectedPageView;
+                MziPageView page = win.PageViewCollection.SelectedPageView;
                 if (page == null) continue;
-                IxnelixMesh mesh = page.IxnelixMesh;
+                MziMesh mesh = page.MziMesh;
                 if (mesh == null) continue;
-                foreach (IIxnelixControl controlButton in mesh.GetIxnelixControls())
+                foreach (IMziControl controlButton in mesh.GetMziControls())
                 {
                     // A null or empty typename matches every control. Otherwise the short type
                     // name must match exactly.
@@ -712,16 +712,16 @@ namespace Solvelin.Ace.UI
         /// <param name="bounds"></param>
         /// <param name="showTabs">Opening of AceControl was from action menu</param>
         /// <param name="hidden">means if form is created initially hidden</param>
-        /// <returns>that exact IxnelixControl - same as given in the parameters</returns>
-        public static IIxnelixControl OpenFloatingControl(IIxnelixControl aceControl, Rectangle bounds, bool showTabs, bool hidden = false)
+        /// <returns>that exact MziControl - same as given in the parameters</returns>
+        public static IMziControl OpenFloatingControl(IMziControl aceControl, Rectangle bounds, bool showTabs, bool hidden = false)
         {
             Control c = aceControl as Control;
             if (aceControl == null || c == null) return null;
 
-            IxnelixMesh mesh = IxnelixMesh.GetMesh(c); 
+            MziMesh mesh = MziMesh.GetMesh(c); 
             if (mesh == null)
             {
-                // there is no IxnelixFlag set to Control, it was probably opened from some menu
+                // there is no MziFlag set to Control, it was probably opened from some menu
                 // so lets take context of the mesh is under mouse now
                 mesh = GetMeshAtPoint(System.Windows.Forms.Cursor.Position);
             }
@@ -735,10 +735,10 @@ namespace Solvelin.Ace.UI
             // ShowFloatingArticle applies the same rule.
             if (hidden == false && mesh.IsFrameWindowsAllowed == false) return null;
 
-            IxnelixNotebook win = IxnelixNotebook.GetWindow(mesh);
+            MziNotebook win = MziNotebook.GetWindow(mesh);
             if (win != null)
             {
-                IxnelixNotebookView winView = IxnelixNotebookView.GetIxnelixNotebookView(win);
+                MziNotebookView winView = MziNotebookView.GetMziNotebookView(win);
                 // A minimized owner window is restored first, otherwise the new floating frame
                 // would open inside a window that cannot be seen.
                 if (winView != null && winView.WindowState == FormWindowState.Minimized) winView.Restore();
@@ -749,9 +749,9 @@ namespace Solvelin.Ace.UI
             return aceControl;
         }
 
-        public static IxnelixMesh GetMeshAtPoint(Point pt)
+        public static MziMesh GetMeshAtPoint(Point pt)
         {
-            IxnelixNotebook win = GetNotebook(pt);
+            MziNotebook win = GetNotebook(pt);
             // This lookup goes from the window under the point, to an unminimized window on that
             // screen, to any window with pages including minimized ones.
             if (win == null)
@@ -763,9 +763,9 @@ namespace Solvelin.Ace.UI
                 win = GetWindowFromScreen(Window.GetScreenId(pt), true);
             }
             if (win == null) return null;
-            IxnelixPageView page = win.PageViewCollection.SelectedPageView;
+            MziPageView page = win.PageViewCollection.SelectedPageView;
             if (page == null) return null;
-            return page.IxnelixMesh;
+            return page.MziMesh;
         }
 	
 		/// <summary>
@@ -774,8 +774,8 @@ namespace Solvelin.Ace.UI
 		/// <param name="aceControl"></param>
 		/// <param name="placeHolder"></param>
 		/// <param name="posrect"></param>
-		/// <returns>that exact IxnelixControl - same as given in the parameters</returns>
-		public static IIxnelixControl OpenJumpout(IIxnelixControl aceControl, JumpoutPlaceHolderControl placeHolder, Rectangle posrect)
+		/// <returns>that exact MziControl - same as given in the parameters</returns>
+		public static IMziControl OpenJumpout(IMziControl aceControl, JumpoutPlaceHolderControl placeHolder, Rectangle posrect)
 		{
 			Control c = aceControl as Control;
 			if (aceControl == null || c == null) return null;
@@ -836,19 +836,19 @@ namespace Solvelin.Ace.UI
         /// <param name="templateFile"></param>
         /// <param name="aceControlSize"></param>
         /// <returns>new instance of mzioncontrol or null</returns>
-        public static IIxnelixControl OpenFloatingFromTemplate(string templateFile, System.Drawing.Size aceControlSize)
+        public static IMziControl OpenFloatingFromTemplate(string templateFile, System.Drawing.Size aceControlSize)
         {
             // check the file exist
             if (System.IO.File.Exists(templateFile) == false) return null;
-            IIxnelixControl aceControl;
-            IxnelixObjectTemplate aceTemplate = new IxnelixObjectTemplate();
+            IMziControl aceControl;
+            MziObjectTemplate aceTemplate = new MziObjectTemplate();
 
             try
             {
                 // load the template
                 XmlFileLoader.Load(templateFile, aceTemplate);
                 // create the new control from template
-                aceControl = aceTemplate.CreateInstance(null) as IIxnelixControl;
+                aceControl = aceTemplate.CreateInstance(null) as IMziControl;
             }
             catch (Exception)
             {
@@ -863,7 +863,7 @@ namespace Solvelin.Ace.UI
         /// Openning of AceControl from clipboard.
         /// </summary>
         /// <param name="aceSplitterPanel"></param>
-        public static void PasteControl(IxnelixSplitterPanel aceSplitterPanel)
+        public static void PasteControl(MziSplitterPanel aceSplitterPanel)
         {
             // The clipboard text is cast to string and trimmed with no null check, so CanPaste
             // must be called first. An empty clipboard reaches TrimStart as null.
@@ -874,7 +874,7 @@ namespace Solvelin.Ace.UI
             // character outside that set, such as '<' of the XML.
             xml = xml.TrimStart("CopyControl".ToCharArray());
 
-            IxnelixObjectTemplate aceTemplate = new IxnelixObjectTemplate();
+            MziObjectTemplate aceTemplate = new MziObjectTemplate();
             XmlDocument doc = new XmlDocument();
             doc.XmlResolver = null;
             try
@@ -892,20 +892,20 @@ namespace Solvelin.Ace.UI
             // caught here and reach the caller.
             aceTemplate.LoadFromElement(documentElement);
 
-            IIxnelixObject aceControl = aceTemplate.CreateInstance(null);
+            IMziObject aceControl = aceTemplate.CreateInstance(null);
 
-            IxnelixMesh aceMesh = IxnelixMesh.GetMesh(aceSplitterPanel);
+            MziMesh aceMesh = MziMesh.GetMesh(aceSplitterPanel);
             // If the mesh holds no control in any splitter panel, the pasted control opens as a
             // floating window instead of being added to this panel.
             if (aceMesh != null && aceMesh.AnyControlInSplitterPanel == false)
             {
-                OpenFloatingControl((IIxnelixControl)aceControl, Rectangle.Empty);
+                OpenFloatingControl((IMziControl)aceControl, Rectangle.Empty);
                 return;
             }
-            aceSplitterPanel.AddControl((IIxnelixControl)aceControl);
+            aceSplitterPanel.AddControl((IMziControl)aceControl);
             // The article must exist after AddControl. A null result from GetArticle would throw
             // at this call.
-            IxnelixArticle.GetArticle(aceControl as Control).SetActiveStatus(true);
+            MziArticle.GetArticle(aceControl as Control).SetActiveStatus(true);
         }
 
         /// <summary>
@@ -918,7 +918,7 @@ namespace Solvelin.Ace.UI
             if (string.IsNullOrEmpty(xml)) return false;
             // This cheap text check rejects most non-XML clipboard text before LoadXml, so the
             // usual case throws no exception.
-            if (xml.Contains("<") == false || xml.Contains(typeof(IxnelixObjectTemplate).FullName) == false) return false;
+            if (xml.Contains("<") == false || xml.Contains(typeof(MziObjectTemplate).FullName) == false) return false;
             XmlDocument doc = new XmlDocument();
             doc.XmlResolver = null;
             try
@@ -933,8 +933,8 @@ namespace Solvelin.Ace.UI
             if (documentElement != null)
             {
                 // Pasteable text must have a root element named exactly after the full name of
-                // IxnelixObjectTemplate. Any other well-formed XML is refused.
-                return documentElement.Name == typeof(IxnelixObjectTemplate).FullName;
+                // MziObjectTemplate. Any other well-formed XML is refused.
+                return documentElement.Name == typeof(MziObjectTemplate).FullName;
             }
             else
             {
@@ -948,7 +948,7 @@ namespace Solvelin.Ace.UI
         /// <param name="panel"></param>
         /// <param name="desc"></param>
         /// <param name="data"></param>
-        public static void AddNewControl(IxnelixSplitterPanel panel, IxnelixControlDescription desc, System.Windows.Forms.IDataObject data)
+        public static void AddNewControl(MziSplitterPanel panel, MziControlDescription desc, System.Windows.Forms.IDataObject data)
         {
             if (panel == null || desc == null) return;
             // With drop data, the command runs in the context of the panel and that data.
