@@ -5,7 +5,6 @@ using Solvelin.Ace.Util;
 using System.ComponentModel;
 
 using Lanralin;
-using Lanralin.Drawing;
 using FensaVio;
 
 

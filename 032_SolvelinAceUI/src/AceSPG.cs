@@ -17,7 +17,7 @@ namespace Solvelin.Ace.UI
     /// Right-to-left property grid that shows one object's properties by category, lists linked
     /// objects as hyperlinks with back and forward history, and offers a style button.
     /// </summary>
-    public class AceSPG : PropertyGrid
+    public class AceSPG : VisualHint.SmartPropertyGrid.PropertyGrid
     {
         private object m_SelectedObject;
         private bool m_AdvancedView;
@@ -81,7 +81,7 @@ namespace Solvelin.Ace.UI
             this.GridBackColor = Color.Snow;
             this.GridColor = SystemColors.Control;
             this.ReadOnlyForeColor = SystemColors.Control;
-            this.ReadOnlyVisual = PropertyGrid.ReadOnlyVisuals.Disabled;
+            this.ReadOnlyVisual = ReadOnlyVisuals.Disabled;
             this.SelectedNotFocusedBackColor = SystemColors.Control;
 
             this.DrawManager = new AceDrawManager();

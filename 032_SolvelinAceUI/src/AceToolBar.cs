@@ -10,7 +10,7 @@ namespace Solvelin.Ace.UI
   using System.Media;
 
   using Lanralin;
-  using Lanralin.Windows.Win32;
+  using static Lanralin.Windows.Win32;
 
 
   [AceObjectImage("Solvelin.Ace.UI.Resources.toolbar.png;Mzi")]
@@ -576,7 +576,7 @@ namespace Solvelin.Ace.UI
 
     public XmlElement GetXmlElement(XmlDocument doc)
     {
-      return this.GetXmlElement(doc, SaveableOption.None);
+      return this.GetXmlElement(doc, SaveableOption.Default);
     }
 
 

@@ -34,7 +34,7 @@ namespace Solvelin.Ace.UI
             m_ToolStripItemTypesDictionary.Add(typeof(bool), typeof(AceToolStripCheckBox));
             m_ToolStripItemTypesDictionary.Add(typeof(Font), typeof(AceToolStripFontPicker));
             m_ToolStripItemTypesDictionary.Add(typeof(Color), typeof(AceToolStripColorPicker));
-            m_ToolStripItemTypesDictionary.Add(typeof(DateTime), typeof(AceToolStripDatePicker));
+            m_ToolStripItemTypesDictionary.Add(typeof(DateTime), typeof(AceToolStripDateTime));
             m_ToolStripItemTypesDictionary.Add(typeof(DashStyle), typeof(AceToolStripDashStylePicker));
             m_ToolStripItemTypesDictionary.Add(typeof(HatchStyle), typeof(AceToolStripHatchStylePicker));
         }

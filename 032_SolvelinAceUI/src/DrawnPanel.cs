@@ -6,7 +6,6 @@ using System.ComponentModel;
 using System.Diagnostics;
 using System.Xml;
 using Solvelin.Ace.Util;
-using Solvelin.Ace.EditorHelpers.PropertyWindow;
 
 namespace Solvelin.Ace.UI
 {

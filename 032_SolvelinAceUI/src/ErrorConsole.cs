@@ -6,7 +6,6 @@ using System.ComponentModel;
 using System.Windows.Forms;
 using Solvelin.Ace;
 using Solvelin.Ace.Util;
-using Solvelin.Eng;
 
 namespace Solvelin.Ace.UI
 {

@@ -6,8 +6,6 @@ using System.Windows.Forms;
 using System.ComponentModel;
 using System.Reflection;
 using System.Xml;
-using Solvelin.Ace.Drawing;
-using Solvelin.Ace.Xml;
 using System.Drawing.Drawing2D;
 
 namespace Solvelin.Ace.UI
@@ -53,7 +51,7 @@ namespace Solvelin.Ace.UI
          if (MziPanelCollection != null && MziPanelCollection.Count == 1)
          {
             MziSplitterPanel child = MziPanelCollection[0];
-            if (child.Status == ProgramStatus.Empty)
+            if (child.Status == PanelStatus.Empty)
                child.HideNewControlsPanel();
          }
       }
@@ -76,12 +74,12 @@ namespace Solvelin.Ace.UI
 
       public IEnumerator<MziSplitterPanel> GetEmptyPanelsEnumerator()
       {
-         if (Status == ProgramStatus.Empty)
+         if (Status == PanelStatus.Empty)
             yield return this;
 
          foreach (MziSplitterPanel panel in this.Children)
          {
-            if (panel.Status == ProgramStatus.Empty)
+            if (panel.Status == PanelStatus.Empty)
                yield return panel;
          }
          yield break;
@@ -617,7 +615,7 @@ namespace Solvelin.Ace.UI
        /// </summary>
        private void RepeatMouseMove(object sender, EventArgs ev)
        {
-           if (oldModifiers != Control.ModifierKeys)
+           if (oldModifiers != System.Windows.Forms.Control.ModifierKeys)
                MultiSplitter_MouseMove(sender, prevMouseEventArgs);
        }
 
@@ -670,7 +668,7 @@ namespace Solvelin.Ace.UI
          // Removing before adding keeps a single subscription no matter how many moves occur.
          repeatMouseMove.Tick -= RepeatMouseMove;
          repeatMouseMove.Tick += RepeatMouseMove;
-         oldModifiers = Control.ModifierKeys;
+         oldModifiers = System.Windows.Forms.Control.ModifierKeys;
         
          if (splitMode || removeMode)
          {

@@ -11,7 +11,6 @@ using System.Text.RegularExpressions;
 using System.Windows.Forms;
 using Solvelin.Ace;
 using Solvelin.Ace.Util;
-using Solvelin.Ace.Interface;
 using Lanralin;
 
 

@@ -8,7 +8,6 @@ using System.Xml;
 
 using Solvelin.Ace.Util;
 using FensaVio;
-using Solvelin.Ace.Util.Design;
 
 namespace Solvelin.Ace.UI
 {
@@ -413,7 +412,7 @@ namespace Solvelin.Ace.UI
             if (m_XmlElement != null)
             {
                 // if control was loaded and wasn't brought up then we don't need to bring it up just to get the element
-                return m_XmlElement.CopyXmlElement(doc);
+                return Misc.CopyXmlElement(m_XmlElement, doc);
             }
             else if (!m_Constructed)
             {
@@ -455,7 +454,7 @@ namespace Solvelin.Ace.UI
         public XmlElement GetXmlElement(XmlDocument doc)
         {
 
-            return GetXmlElement(doc, SaveableOption.None);
+            return GetXmlElement(doc, SaveableOption.Default);
 
         }
 

@@ -11,6 +11,7 @@ using Solvelin.Ace.Util;
 using AceLogger = Lanralin.AceLogger;
 using Logger = Lanralin.Logger;
 using Misc = FensaVio.Misc;
+using AceException = Lanralin.AceException;
 
 namespace Solvelin.Ace.UI
 {
@@ -87,7 +88,7 @@ namespace Solvelin.Ace.UI
             /// Clean the panels before changing the toolbars location
             foreach (Edge edge in Enum.GetValues(typeof(Edge)))
             {
-                Panel p = AceToolBar.InternalPanelFromEdge(MziControlPanel, edge);
+                ToolStripPanel p = AceToolBar.InternalPanelFromEdge(MziControlPanel, edge);
                 // Every edge panel is emptied first, so toolbars not named in the layout, or
                 // hidden by it, end up in no panel at all.
                 if (p != null) p.Controls.Clear();
@@ -104,7 +105,7 @@ namespace Solvelin.Ace.UI
                     continue;
                 }
                 intoToolBar.ToolBarVisible = toolBar.ToolBarVisible;
-                Panel destPanel = AceToolBar.InternalPanelFromEdge(MziControlPanel, toolBar.Edge);
+                ToolStripPanel destPanel = AceToolBar.InternalPanelFromEdge(MziControlPanel, toolBar.Edge);
                 if (destPanel == null) continue;
                 intoToolBar.SetBounds(toolBar.ToolBarLocation.X, toolBar.ToolBarLocation.Y,
                                       toolBar.PreferredSize.Width,
@@ -602,7 +603,7 @@ namespace Solvelin.Ace.UI
         {
             if (string.IsNullOrEmpty(id))
                 return null;
-            MziApplication app = MziGui.Application;
+            IApplication app = MziGui.Application;
             foreach (IMziControl c in MziGui.Application.AceControlsManager.LoadedControls)
             {
                 if (c.Id == id)

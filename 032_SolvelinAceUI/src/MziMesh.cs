@@ -301,7 +301,7 @@ namespace Solvelin.Ace.UI
             foreach (Control control in this.Controls)
             {
                 DrawnPanel drawnPanel = control as DrawnPanel;
-                if (drawnPanel != null && drawnPanel.Status == DrawnPanel.DrawnPanelStatus.NotDrawn)
+                if (drawnPanel != null && drawnPanel.Status == DrawnPanelStatus.Open)
                 {
                     drawnPanel.BringToFront();
                     return;
@@ -517,7 +517,7 @@ namespace Solvelin.Ace.UI
             foreach (Control c in this.Controls)
             {
                 DrawnPanel drawnPanel = c as DrawnPanel;
-                if (drawnPanel != null && drawnPanel.Status == DrawnPanel.DrawnPanelStatus.NotDrawn)
+                if (drawnPanel != null && drawnPanel.Status == DrawnPanelStatus.Open)
                 {
                     // The bounds are built from Location, which is in parent coordinates, but are
                     // then mapped with the panel's own RectangleToScreen.
@@ -961,7 +961,7 @@ namespace Solvelin.Ace.UI
         {
             if (MziGui.MaximizedControl == null)
                 return false;
-            if (MziGui.MaximizeMode != MziMaximizeMode.Window)
+            if (MziGui.MaximizeMode != MaximizeType.MaximizeToParent)
                 return false;
 
             MziFrameWin win = MziFrameWin.GetAceFrameWin(MziGui.MaximizedControl as Control);
@@ -1454,7 +1454,7 @@ namespace Solvelin.Ace.UI
 
         private static void DeactivatePanels(MziSplitterPanel panel)
         {
-            ControlCollection ctrls = panel.ParentSplitter.Children;
+            IEnumerable ctrls = panel.ParentSplitter.Children;
             foreach (Control ctrl in ctrls)
             {
                 MziSplitterPanel p = (MziSplitterPanel)ctrl;
@@ -1540,7 +1540,7 @@ namespace Solvelin.Ace.UI
 
         public System.Xml.XmlElement GetXmlElement(System.Xml.XmlDocument doc)
         {
-            return GetXmlElement(doc, SaveableOption.None);
+            return GetXmlElement(doc, SaveableOption.Default);
         }
 
         public event EventHandler Serializing;

@@ -3,7 +3,6 @@ using Lanralin;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Text;
-using Infragistics.Shared;
 using Infragistics.Win.UltraWinTabControl;
 using System.Xml;
 using System.Windows.Forms;
@@ -334,7 +333,7 @@ namespace Solvelin.Ace.UI
 			}
 			// When a frame window is maximized inside a mesh, it is resized to follow the mesh
 			// after the form changes size.
-			if (MziGui.MaximizedControl != null && MziGui.MaximizeMode == MaximizeMode.AceFrameWin)
+			if (MziGui.MaximizedControl != null && MziGui.MaximizeMode == MaximizeType.MaximizeToParent)
 			{
 				Control c = MziGui.MaximizedControl as Control;
 				MziFrameWin w = MziFrameWin.GetAceFrameWin(c);
@@ -1854,7 +1853,7 @@ namespace Solvelin.Ace.UI
 			{
 				return false;
 			}
-			MziBar bar = MziGui.Application.AceBar;
+			XMziBar bar = MziGui.Application.AceBar;
 			
 			if (keyData == Keys.Escape)
 			{
@@ -2079,7 +2078,7 @@ namespace Solvelin.Ace.UI
 
 		public override XmlElement GetXmlElement(XmlDocument doc)
 		{
-      return GetXmlElement(doc, SaveableOption.Normal);
+      return GetXmlElement(doc, SaveableOption.Default);
 		}
 
     public XmlElement GetXmlElement(XmlDocument doc, SaveableOption saveableOption)

@@ -1,7 +1,6 @@
 using System.ComponentModel;
 using System.Windows.Forms;
 using Solvelin.Ace.Util;
-using Solvelin.Ace.Util.Win32;
 using Lanralin;
 using Solvelin.Ace;
 

@@ -9,7 +9,6 @@ using System.Media;
 
 
 using Solvelin.Ace.Util;
-using Solvelin.Ace.Util.Win32;
 using Lanralin;
 using Solvelin.Ace;
 using Infragistics.Win.UltraWinTabs;

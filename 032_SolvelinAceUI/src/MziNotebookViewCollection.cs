@@ -69,7 +69,7 @@ namespace Solvelin.Ace.UI
 				if (view.MziNotebook == null)
 					continue;
 
-				if (view.MziNotebook.DetailsType == DetailsType.None)
+				if (view.MziNotebook.DetailsType == DetailsWindowType.None)
 					mainCollection.Add(view);
 			}
 			return mainCollection.GetXmlElement(doc, saveableOption);

@@ -248,7 +248,7 @@ namespace Solvelin.Ace.UI
             }
         }
         /// <summary>
-        /// A click inside a drawn panel in PendingClose status is ignored, so using an open pop-out
+        /// A click inside a drawn panel in Open status is ignored, so using an open pop-out
         /// does not close it. Any other click closes auto-hide panels and makes the splitter panel
         /// under the pointer the active one.
         /// </summary>
@@ -259,7 +259,7 @@ namespace Solvelin.Ace.UI
             Point mousePos = Control.MousePosition;
             foreach (DrawnPanel dp in DrawnPanelCollection)
             {
-                if (dp.Status == DrawnPanelStatus.PendingClose)
+                if (dp.Status == DrawnPanelStatus.Open)
                 {
                     if (dp.Bounds.Contains(dp.PointToClient(mousePos)))
                     {
@@ -782,7 +782,7 @@ namespace Solvelin.Ace.UI
         {
             foreach (DrawnPanel dp in DrawnPanelCollection)
             {
-                if (dp.AutoHide && (dp.Status == DrawnPanelStatus.PendingClose))
+                if (dp.AutoHide && (dp.Status == DrawnPanelStatus.Open))
                 {
                     dp.Hide();
                 }
@@ -790,7 +790,7 @@ namespace Solvelin.Ace.UI
         }
         /// <summary>
         /// An existing drawn panel for the description is reused and shown if it is not in
-        /// PendingClose status. Otherwise a new article holding the new control is wrapped in a
+        /// Open status. Otherwise a new article holding the new control is wrapped in a
         /// drawn panel, added, and shown. Returns null for a null description.
         /// </summary>
         public IMziControl OpenTool(MziControlDescription aceControlDescription)
@@ -807,7 +807,7 @@ namespace Solvelin.Ace.UI
 
             if(tool != null)
             {
-                if(tool.Status != DrawnPanelStatus.PendingClose)
+                if(tool.Status != DrawnPanelStatus.Open)
                 {
                     col.SelectedIndex = -1;
                     tool.Show(false);
@@ -958,9 +958,9 @@ namespace Solvelin.Ace.UI
             foreach (DrawnPanel dp in DrawnPanelCollection)
             {
                 MziArticle article = dp.AceArticle;
-                // Only drawn panels in PendingClose status receive the status change; other drawn
+                // Only drawn panels in Open status receive the status change; other drawn
                 // panels are left as they are.
-                if (article != null && dp.Status == DrawnPanelStatus.PendingClose)
+                if (article != null && dp.Status == DrawnPanelStatus.Open)
                 {
                     article.SetActiveStatus(status);
                 }

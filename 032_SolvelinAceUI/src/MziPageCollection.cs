@@ -3,7 +3,6 @@ using System.ComponentModel.Design.Serialization;
 using System.Text;
 using Solvelin.Ace;
 using Solvelin.Ace.Util;
-using Solvelin.Ace.Resources;
 using Lanralin;
 
 namespace Solvelin.Ace.UI

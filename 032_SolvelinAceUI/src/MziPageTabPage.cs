@@ -2,7 +2,6 @@ using System;
 using System.Windows.Forms;
 using Lanralin;
 using Solvelin.Ace;
-using Solvelin.Ace.Support;
 using Infragistics.Win.UltraWinTabControl;
 
 namespace Solvelin.Ace.UI

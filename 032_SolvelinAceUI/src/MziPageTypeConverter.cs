@@ -3,7 +3,6 @@ using System.ComponentModel.Design.Serialization;
 using System.Globalization;
 using System.Resources;
 using Lanralin;
-using Solvelin.Ace.Invariant;
 using Solvelin.Ace.Util;
 using Solvelin.Ace;
 

@@ -3,7 +3,6 @@ using Infragistics.Win.UltraWinTabs;
 using System.Drawing;
 using System.Windows.Forms;
 using System.Text;
-using Solvelin.Ace.UI.Util;
 using Solvelin.Ace.Util;
 
 namespace Solvelin.Ace.UI
@@ -14,7 +13,7 @@ namespace Solvelin.Ace.UI
 	using System.ComponentModel;
 	using Lanralin;
 
-	[AceView("AcePage")]
+	[AceView("MziPage")]
 	public class MziPageView : MziObject, IMziGuiObject
 	{
 		#region MziPage

@@ -1,7 +1,6 @@
 using System;
 using Solvelin.Ace;
 using Solvelin.Ace.Util;
-using Solvelin.Ace.Resources;
 
 namespace Solvelin.Ace.UI
 {

@@ -7,7 +7,6 @@ using Lanralin;
 
 namespace Solvelin.Ace.UI
 {
-    using Solvelin.Ace.UI.Application;
 
     /// <summary>
     ///     Attribute that used to determine what is the MenuItem(if any) that 

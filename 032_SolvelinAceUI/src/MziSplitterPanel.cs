@@ -6,7 +6,6 @@ using System.Diagnostics;
 using System.IO;
 using Lanralin;
 using System.Windows.Forms;
-using Solvelin.Ace.Misc;
 using System.Xml;
 using Solvelin.Ace.Util;
 using Infragistics.Win;

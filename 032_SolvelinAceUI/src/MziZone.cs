@@ -9,10 +9,7 @@ using System.Text;
 using System.Windows.Forms;
 using System.Xml.Serialization;
 using Lanralin;
-using Lanralin.Numeral;
-using Solvelin.Ace.Controls;
 using Solvelin.Ace.Util;
-using Lanralin.Setting;
 using Infragistics.Win;
 using Infragistics.Win.UltraWinTabs;
 

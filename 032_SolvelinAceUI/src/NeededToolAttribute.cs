@@ -5,7 +5,6 @@ using Lanralin;
 
 namespace Solvelin.Ace.UI
 {
-    using Solvelin.Ace.UI.Application;
     /// <summary>
     ///     Indicates an Ace control that needs a certain tool a toolstrip needs to be selected
     /// </summary>

@@ -310,8 +310,8 @@ namespace Solvelin.Ace.UI
             }
 
             MziSplitterPanel panel = MziSplitterPanel.GetMziSplitterPanel(this);
-            // The menu is shown only when the splitter panel is in normal visibility.
-            if (panel == null || panel.Status != MziSplitterPanel.VisibilityStatus.Normal)
+            // The menu is shown only when the splitter panel is empty.
+            if (panel == null || panel.Status != MziSplitterPanel.PanelStatus.Empty)
                 return;
 
             panel.ShowMenu(this, this.PointToClient(Cursor.Position));

@@ -6,7 +6,6 @@ using System.Text.RegularExpressions;
 using System.Windows.Forms;
 using Solvelin.Ace.Util;
 using Infragistics.Win.UltraWinTabControl;
-using VisualHint.SmartPropertyGrid.PropertyGrid;
 
 namespace Solvelin.Ace.UI
 {

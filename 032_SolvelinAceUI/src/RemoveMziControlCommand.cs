@@ -37,7 +37,7 @@ namespace Solvelin.Ace.UI {
         public override bool CanUndo { get { return true; } }
 
         public override void UnExecute() {
-            IUiObject uio = m_Source.Control;
+            IMziObject uio = m_Source.Control;
             MziControlView cv = MziControlView.GetMziControlView(m_Control);
             if (cv == null) return;
             // Re-adding goes through the panel found at construction even if the control moved

@@ -45,8 +45,8 @@ namespace Solvelin.Ace.UI
                 // earlier setting.
                 this.AutoSize = false;
                 // A leading underscore is dropped and .ico is mapped to .png before loading.
-                image = image.rx_replace("^_", "");
-                image = image.rx_replace(@"\.ico$", ".png");
+                image = image.RxReplace("^_", "");
+                image = image.RxReplace(@"\.ico$", ".png");
                 this.Image = ImageLoader.Load(image);
                 this.AutoSize = autoSize;
             }

@@ -1,12 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Windows.Forms;
-using Solvelin.Ace.Data;
-using Solvelin.Ace.Services.Action;
-using Solvelin.Ace.UI.Grid;
 using Solvelin.Ace.UI;
-using Solvelin.UI.Grid.Filters;
-using Solvelin.UI.Grid.PreLoad;
 using Infragistics.Win;
 
 namespace Solvelin.Ace.UI

@@ -3,7 +3,6 @@ using System.Windows.Forms;
 using Lanralin.Windows;
 
 using Solvelin.Ace.Util;
-using Solvelin.Ace.Util.Win32;
 using Lanralin;
 using Solvelin.Ace;
 

@@ -5,7 +5,6 @@ namespace Solvelin.Ace.UI
    using System.Drawing;
    using System.Collections.Generic;
    using Infragistics.Win.UltraWinTabControl;
-   using MziControlWin;
    using Solvelin.Ace.Util;
    using System.Reflection;
    using Lanralin;
@@ -398,7 +397,7 @@ namespace Solvelin.Ace.UI
          }
          Size s = this.Size;
          Size pS = this.TabPageSize;
-         this.TabOrientation = m_MziControl.Orientation;
+         this.TabOrientation = (Infragistics.Win.UltraWinTabs.TabOrientation)m_MziControl.Orientation;
          // Whichever of height or width is larger than the page area gives the thickness of the
          // tab row. This covers both horizontal and vertical tab orientations.
          int newW = Math.Max(s.Height - pS.Height, s.Width - pS.Width);

@@ -2,7 +2,6 @@ using System.ComponentModel;
 using System.Windows.Forms;
 using System.Drawing.Design;
 using Solvelin.Ace.Util;
-using Solvelin.Ace.Util.Win32;
 using Lanralin;
 using Solvelin.Ace;
 

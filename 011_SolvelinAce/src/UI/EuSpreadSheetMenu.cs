@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 
 using System.Windows.Forms;
-using Lanralin.GUI;
 using Solvelin.Ace.Util;
 
 

@@ -6,8 +6,6 @@ using System.Drawing;
 using System.Diagnostics;
 
 using Lanralin;
-using Lanralin.Mz.Collections;
-using Lanralin.ExcelFile;
 
 namespace Solvelin.Ace.Util
 {

@@ -3,11 +3,6 @@ using System.Windows.Forms;
 using System.Drawing;
 
 using Lanralin;
-using Lanralin.ExcelFile;
-using Lanralin.Mz.Portfolio;
-using Lanralin.Mz.DynamicInfo;
-using Lanralin.Mz;
-using Lanralin.Mz.Collections;
 
 namespace Solvelin.Ace.Util
 {
@@ -41,7 +36,7 @@ namespace Solvelin.Ace.Util
             return maxId;
         }
 
-        public static int GetScreenId(Point pt)
+        public static int GetScreenId(this Point pt)
         {
             Screen[] screens = Screen.AllScreens;
             
@@ -63,7 +58,7 @@ namespace Solvelin.Ace.Util
         /// <summary>
         /// Starts at the parent, so c itself is never returned even if it is a T.
         /// </summary>
-        public static T GetParent<T>(Control c) where T : Control
+        public static T GetParent<T>(this Control c) where T : Control
         {
             if (c == null)
                 return null;

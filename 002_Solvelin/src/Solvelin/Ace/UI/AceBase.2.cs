@@ -65,7 +65,7 @@ namespace Solvelin.Ace.UI
             var sh = new SaveableHelper(this);
             switch (saveableOption)
             {
-                case SaveableOption.Identity:
+                case SaveableOption.IdentityOnly:
                     {
                         sh.PropertyCallback = IdentityOnlyPropertyCallback;
                         // Identity falls through to the default branch after installing the

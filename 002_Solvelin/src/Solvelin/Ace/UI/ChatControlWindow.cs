@@ -48,7 +48,7 @@ namespace Solvelin.Ace.UI
     {
       if(m_NeedNavigate && CoreClient.Instance.GetConnectionStatus() == ConnectionStatus.Connected)
       {
-        WindowStatus = Status.OPEN;
+        WindowStatus = Status.Ready;
         m_ChatControl.StartNavigate();
         m_ChatControl.ActiveStatus = true;
         m_NeedNavigate = false;
@@ -96,9 +96,9 @@ namespace Solvelin.Ace.UI
       // navigate again.
       e.Cancel = true;
       Visible = false;
-      if (WindowStatus == Status.OPEN)
+      if (WindowStatus == Status.Ready)
       {
-        WindowStatus = Status.CLOSED;
+        WindowStatus = Status.Closed;
       }
     }
 
@@ -106,7 +106,7 @@ namespace Solvelin.Ace.UI
     {
       // Unregisters here because the window is really destroyed only after ForceClose.
       CoreClient.Instance.UnRegisterCoreClientUser(this);
-      WindowStatus = Status.HIDDEN;
+      WindowStatus = Status.Disposed;
       Visible = false;
     }
 

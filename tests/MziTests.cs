@@ -1,0 +1,195 @@
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.IO;
+using System.Linq;
+using System.Windows.Forms;
+using System.Xml;
+using Lanralin;
+using Solvelin.Ace;
+using Solvelin.Ace.UI;
+using Xunit;
+
+namespace Tests
+{
+    public class MziTests
+    {
+        static MziControlTabDataCollection TwoTabs()
+        {
+            NamedPropertyCollection first = new NamedPropertyCollection();
+            first.Add(new NamedProperty("Columns", typeof(int), 7));
+            first.Add(new NamedProperty("Fore", typeof(Color), Color.Red));
+            MziControlTabDataCollection tabs = new MziControlTabDataCollection();
+            tabs.Add(new MziControlTabData("Stocks", first));
+            tabs.Add(new MziControlTabData("Bonds", null));
+            return tabs;
+        }
+
+        // A multi-tab control's tabs, as the layout saves them: [Saveable] attributes, a
+        // [SaveAsElement] property nested as an element, the items of a collection, and typed
+        // values read back through their type converters.
+        [Fact]
+        public void SaveableHelperRoundTripsTabsAndTheirNamedProperties()
+        {
+            XmlElement el = TwoTabs().GetXmlElement(new XmlDocument());
+
+            Assert.Equal("Solvelin.Ace.UI.MziControlTabDataCollection", el.Name);
+            XmlElement tab = (XmlElement)el.ChildNodes[0];
+            Assert.Equal("Stocks", tab.GetAttribute("Caption"));
+            Assert.NotNull(tab.SelectSingleNode("Properties/Solvelin.Ace.NamedPropertyCollection/Solvelin.Ace.NamedProperty[@Name='Columns']"));
+
+            MziControlTabDataCollection loaded = new MziControlTabDataCollection();
+            loaded.LoadFromElement(el);
+
+            Assert.Equal(new[] { "Stocks", "Bonds" }, loaded.Select(t => t.Caption).ToArray());
+            Assert.Equal(7, loaded[0].Properties.GetValue("columns"));
+            Assert.Equal(Color.Red, loaded[0].Properties.GetValue("Fore"));
+            Assert.Empty(loaded[1].Properties);
+        }
+
+        // Options: a [Saveable] SaveAsElement object and a collection without setters are loaded
+        // in place; values equal to their DefaultValue are not written.
+        [Fact]
+        public void OptionsLoadIntoTheirOwnObjects()
+        {
+            MziApplicationOptions options = new MziApplicationOptions();
+            options.LazyLoading = false;
+            options.SplitterBarWidth = SplitterBarWidth.Thin;
+            options.LayoutOptions.MaxNumOfFiles = 3;
+            options.AnnoyingMessages.Add(42);
+            XmlElement el = options.GetXmlElement(new XmlDocument());
+            Assert.False(new MziApplicationOptions().GetXmlElement(new XmlDocument()).HasAttribute("LazyLoading"));
+
+            MziApplicationOptions loaded = new MziApplicationOptions();
+            LayoutOptions layoutOptions = loaded.LayoutOptions;
+            loaded.LoadFromElement(el);
+
+            Assert.False(loaded.LazyLoading);
+            Assert.Equal(SplitterBarWidth.Thin, loaded.SplitterBarWidth);
+            Assert.Same(layoutOptions, loaded.LayoutOptions);
+            Assert.Equal(3, loaded.LayoutOptions.MaxNumOfFiles);
+            Assert.Equal(new[] { 42 }, loaded.AnnoyingMessages.ToArray());
+        }
+
+        // DependsOn: the property named is loaded first, whatever the order of the elements.
+        public class Holder : MziObjectNoId
+        {
+            public List<string> Order = new List<string>();
+            NamedPropertyCollection m_Second = new NamedPropertyCollection();
+            NamedPropertyCollection m_First = new NamedPropertyCollection();
+
+            [Saveable, SaveAsElement, DependsOn("First")]
+            public NamedPropertyCollection Second { get { Order.Add("Second"); return m_Second; } }
+
+            [Saveable, SaveAsElement]
+            public NamedPropertyCollection First { get { Order.Add("First"); return m_First; } }
+        }
+
+        [Fact]
+        public void DependsOnLoadsTheOtherPropertyFirst()
+        {
+            Holder h = new Holder();
+            h.Second.Add(new NamedProperty("a", typeof(string), "x"));
+            h.First.Add(new NamedProperty("b", typeof(string), "y"));
+            XmlElement el = h.GetXmlElement(new XmlDocument());
+            Assert.Equal("Second", el.ChildNodes[0].Name);
+
+            Holder loaded = new Holder();
+            loaded.LoadFromElement(el);
+
+            Assert.Equal(new[] { "First", "Second" }, loaded.Order.ToArray());
+            Assert.Equal("x", loaded.Second.GetValue("a"));
+        }
+
+        [Fact]
+        public void CreatorMakesObjectsFromEncodedTypeNamesOnly()
+        {
+            Assert.IsType<NamedProperty>(AceObjectsCreator.Create(XmlConvert.EncodeName(typeof(NamedProperty).FullName)));
+            Assert.Null(AceObjectsCreator.Create("No.Such.Type"));
+            Assert.Null(AceObjectsCreator.Create(typeof(string).FullName));
+        }
+
+        // The collection events the tab strip and the controls manager rest on: after an insert,
+        // after a remove, and a change of an item reported as a change of the collection.
+        [Fact]
+        public void CollectionEventsFireOnInsertRemoveAndItemChange()
+        {
+            MziControlTabDataCollection tabs = new MziControlTabDataCollection();
+            List<string> events = new List<string>();
+            tabs.AfterInsert += (s, e) => events.Add("insert " + e.Item.Caption + "@" + e.Index);
+            tabs.AfterRemove += (s, e) => events.Add("remove " + e.Item.Caption + "@" + e.Index);
+            int changes = 0;
+            tabs.PropertyChanged += delegate { changes++; };
+
+            MziControlTabData a = new MziControlTabData("a", null);
+            MziControlTabData b = new MziControlTabData("b", null);
+            tabs.Add(a);
+            Assert.Equal(0, tabs.SelectedIndex);
+            tabs.Insert(0, b);
+            int before = changes;
+            a.Caption = "A";
+            Assert.Equal(before + 1, changes);
+            tabs.Remove(a);
+            a.Caption = "again";
+            tabs.Clear();
+
+            Assert.Equal(new[] { "insert a@0", "insert b@0", "remove A@1", "remove b@0" }, events.ToArray());
+            Assert.Equal(-1, tabs.SelectedIndex);
+        }
+
+        [Fact]
+        public void MenuManagerBuildsTheMenuOfTheObjectFromTheXmlFile()
+        {
+            string runDir = Path.Combine(Path.GetTempPath(), "mzitest-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Path.Combine(runDir, "ApplicationData", "Menu"));
+            File.WriteAllText(Path.Combine(runDir, "ApplicationData", "Menu", "LanralinMenu.xml"),
+                "<XmlMenu>" +
+                "<Menu ControlName='MenuHost'>" +
+                " <Component Name='Shared'><Item Name='copy' Text='Copy' Command='Copy'/></Component>" +
+                " <Component Name='Main'>" +
+                "  <Item Name='title' Text='Open $Title$' Command='Open(1)' Symbol='F2'/>" +
+                "  <Item Name='lock' Text='Lock' Checked='$Locked$' Enabled='!$Locked$'/>" +
+                "  <Item Text='-'/>" +
+                "  <CopyItem Component='Shared'/>" +
+                "  <AutoItem Call='Entries'/>" +
+                " </Component>" +
+                "</Menu>" +
+                "</XmlMenu>");
+            AceFile.Instance.Init(null, runDir);
+            try
+            {
+                LanralinMenuManager m = LanralinMenuManager.Instance;
+                Assert.True(m.LoadMenus());
+                ContextMenuStrip menu = m.GetObjectMenus(new MenuHost(), "Main");
+                ToolStripItem[] items = menu.Items.Cast<ToolStripItem>().ToArray();
+
+                Assert.Equal(new[] { "Open Report", "Lock", "", "Copy", "Auto One" }, items.Select(i => i is ToolStripSeparator ? "" : i.Text).ToArray());
+                Assert.Equal("Open(1)", items[0].Tag);
+                Assert.False(items[1].Enabled);
+                Assert.Equal("Pick(7)", items[4].Tag);
+                string cmd;
+                Assert.True(m.TryGetSymbolCommand("F2", out cmd));
+                Assert.Equal("Open(1)", cmd);
+                Assert.Empty(m.GetObjectMenus(new MenuHost(), "Missing").Items);
+            }
+            finally
+            {
+                AceFile.Instance.Init(null, AppDomain.CurrentDomain.BaseDirectory);
+                Directory.Delete(runDir, true);
+            }
+        }
+    }
+
+    public class MenuHost
+    {
+        public string Title { get { return "Report"; } }
+        public bool Locked { get { return true; } }
+
+        public LanralinAttribsList Entries()
+        {
+            LanralinAttribsList l = new LanralinAttribsList();
+            l.Add(new Dictionary<string, object> { { "name", "one" }, { "text", "Auto One" }, { "command", "Pick(7)" } });
+            return l;
+        }
+    }
+}
