@@ -8,8 +8,8 @@ namespace Solvelin.Ace.UI
 {
     /// <summary>
     /// The strip of a page with a button for each of its drawn panels: a click slides the panel
-    /// out of the strip's edge, or back in. The drawn panels live in the page's mesh and open from
-    /// the same edge as the strip.
+    /// out of the strip's edge, or back in. Its first button makes a new drawn panel. The drawn
+    /// panels live in the page's mesh and open from the same edge as the strip.
     /// </summary>
     public class DrawnPanelsToolStrip : ToolStrip
     {
@@ -22,8 +22,7 @@ namespace Solvelin.Ace.UI
                 throw new AceNullParameterException("page");
             m_Page = page;
             GripStyle = ToolStripGripStyle.Hidden;
-            LayoutStyle = ToolStripLayoutStyle.VerticalStackWithOverflow;
-            TextDirection = ToolStripTextDirection.Vertical90;
+            Items.Add(new CommandToolStripButton(new NewDrawnPanelCommand(this)));
             DrawnPanelCollection.AfterInsert += HandlePanelInsert;
             DrawnPanelCollection.AfterRemove += HandlePanelRemove;
         }
@@ -48,14 +47,12 @@ namespace Solvelin.Ace.UI
         }
 
         /// <summary>
-        /// Moves the strip (its buttons read along it) and every drawn panel to the edge.
+        /// Moves every drawn panel to the edge of the strip (the page puts the strip in that edge's
+        /// tool strip panel, which lays it along the edge).
         /// </summary>
         public void SetDrawnPanelsLocation(Edge edge)
         {
             m_Edge = edge;
-            bool vertical = edge == Edge.Left || edge == Edge.Right;
-            LayoutStyle = vertical ? ToolStripLayoutStyle.VerticalStackWithOverflow : ToolStripLayoutStyle.HorizontalStackWithOverflow;
-            TextDirection = vertical ? ToolStripTextDirection.Vertical90 : ToolStripTextDirection.Horizontal;
             foreach (DrawnPanel dp in DrawnPanelCollection)
                 dp.Edge = edge;
         }
@@ -98,7 +95,7 @@ namespace Solvelin.Ace.UI
             dp.Edge = m_Edge;
             if (dp.Parent == null)
                 dp.Attach(m_Page.MziMesh);
-            Items.Insert(Math.Min(e.Index, Items.Count), new DrawnPanelToolStripItem(dp));
+            Items.Insert(Math.Min(e.Index + 1, Items.Count), new DrawnPanelToolStripItem(dp));
             MziGui.OnAceApplicationEvent(AceApplicationEventType.DrawnPanelOpened, dp, m_Page);
         }
 
