@@ -64,6 +64,10 @@ namespace Solvelin.Ace
   /// </summary>
   public class GlobalizedCategoryAttribute : CategoryAttribute
   {
+    public GlobalizedCategoryAttribute()
+    {
+    }
+
     public GlobalizedCategoryAttribute(string category) : base(category)
     {
     }

@@ -315,6 +315,8 @@ namespace Solvelin.Ace.UI
             }
             if (c != null)
                 c.OnMouseMove(e);
+            if (m_Pressed != null && m_Pressed != c)
+                m_Pressed.OnMouseMove(e);
             base.OnMouseMove(e);
         }
 
