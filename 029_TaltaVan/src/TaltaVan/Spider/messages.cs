@@ -2,7 +2,6 @@ using System;
 using System.Globalization;
 using System.Text;
 using TaltaVan.Types;
-using CoreObjects;
 
 namespace TaltaVan.Spider
 {

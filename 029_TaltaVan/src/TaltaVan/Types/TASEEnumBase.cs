@@ -6,7 +6,9 @@ namespace TaltaVan.Types
     {
         LastRecord,
         SingleRecord,
-        AllOtherRecords
+        AllOtherRecords,
+        // the provider's name for the last record of the trading day's list
+        LastRecordInTradingDay = LastRecord
     }
 
     public enum PriceCode
@@ -14,7 +16,9 @@ namespace TaltaVan.Types
         TheoreticalPrice,
         OpeningPrice,
         ClosingAuctionPrice,
-        ClosingPrice
+        ClosingPrice,
+        // a price of the continuous trading stage: no feed letter maps to it (TASEPriceCode)
+        ContinuousTrading
     }
 
     public enum RetransmissionCode
@@ -22,6 +26,25 @@ namespace TaltaVan.Types
         None,
         Retransmitted,
         CancelledOrFixed
+    }
+
+    /// <summary>
+    /// Type of the underlying asset of a derivative (FA, FP): an exchange index or a currency, whose
+    /// security code the provider looks up in its tables (code 1 is an index).
+    /// </summary>
+    public enum AssetType
+    {
+        TASEIndex = 1,
+        Currency = 2
+    }
+
+    /// <summary>
+    /// Underlying asset types whose asset id is itself the security code.
+    /// </summary>
+    public enum AssetType2
+    {
+        InterbankFXpair = 3,
+        FXcash = 4
     }
 
     [Serializable]

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Text;
 using System.IO;
 using Lanralin;
-using CoreObjects;
 using TaltaVan.Types;
 
 namespace Lanralin.Core.K300 {

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
-using CoreObjects;
 
 namespace Lanralin.Core.K300
 {
