@@ -1,8 +1,7 @@
 using System;
-using Lanralin.Core.XML;
 using System.Collections.Concurrent;
 using TaltaVan.Types;
-using VolAsyncTcpChannel;
+using Spider = TaltaVan.Spider;
 using ICSharpCode.SharpZipLib.Zip;
 using TaltaVan.Spider;
 

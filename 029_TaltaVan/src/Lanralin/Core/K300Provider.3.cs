@@ -213,7 +213,7 @@ namespace Lanralin.Core
 				}
 			}
 
-			switch (m.PriceCode)
+			switch ((TaltaVan.Types.PriceCode)m.PriceCode)
 			{
 				case TaltaVan.Types.PriceCode.OpeningPrice: // Open
 				{

@@ -12,14 +12,8 @@ namespace Lanralin.Core
         using System.Collections.Concurrent;
         using Lanralin;
 
-        using Lanralin.CoreBase;
-
         using FensaVio;
         using Lanralin.Core.K300;
-        using Lanralin.Core.Composite;
-
-        using _AddInInterfaces;
-
     #endregion
 
     public partial class K300Provider : ExternalProvider
@@ -465,6 +459,7 @@ namespace Lanralin.Core
             Active = 2,
             WaitingNewDate = 3,
             TimeSyncronizing = 4,
+            Unknown = 5,
         }
 
         #endregion

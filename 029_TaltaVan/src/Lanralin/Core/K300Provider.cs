@@ -5,7 +5,7 @@ using System.Collections.Generic;
 using System.Text;
 using TaltaVan;
 using TaltaVan.Spider;
-using Lanralin.Core.TransAct;
+using Types = TaltaVan.Types;
 using Lanralin.Core.K300;
 using System.Collections.Concurrent;
 

@@ -105,8 +105,9 @@ namespace Lanralin.Core.K300
             try
             {
                 // Trade dumps are written straight to the target file; a failure leaves it without
-                // the valid marker.
-                s = File.Create(m_Filename);
+                // the valid marker. The trades after the last save are appended to the file, which
+                // starts anew only when nothing was saved yet (or after ResetSave).
+                s = File.Open(m_Filename, m_LastSavedSeq < 0 ? FileMode.Create : FileMode.OpenOrCreate);
                 SaveToStream(s, m_LastSavedSeq, taseTime, updCounter, trades);
             }
             catch (Exception ex)

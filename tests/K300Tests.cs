@@ -1,0 +1,139 @@
+using System;
+using System.IO;
+using System.Threading;
+using K300Feed;
+using Lanralin.Core;
+using Moq;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>
+    /// K300Provider, the exchange's feed: records as the feed sends them, read from a file (the core's
+    /// "Read From IN") or from the feed's stand-in over TCP.
+    /// </summary>
+    public class K300Tests
+    {
+        // a security definition (VA) of item 1234 in market X: ordinal 1, last record of the day's list ("E")
+        static string VA(uint code, string name) =>
+            "VAE0001X" + code.ToString("D8") + name.PadLeft(10) + name.PadLeft(10) + name.PadLeft(15) + name.PadLeft(15)
+            + "001002010010" + "00" + "000123" + "IL0001234567";
+
+        // a last trade (VH) of item 1234: 105.00 at 10:15, 100 units, day's volume 5000, value 525000, 12 trades
+        static string VH(uint code) =>
+            "VHX" + code.ToString("D8") + " 105.00" + "10:15" + "   +1.00" + "   +0.00" + "000000100" + "000005000" + "000525000"
+            + "000012" + "  00";
+
+        static string NewDir()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "k300-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            return dir;
+        }
+
+        static K300Provider NewProvider()
+        {
+            var server = new Mock<ICoreServer>();
+            server.Setup(s => s.HubMode).Returns(CoreHubMode.None);
+            CoreBase.CoreServer = server.Object;
+            var p = new K300Provider();
+            p.Initialize(server.Object);
+            return p;
+        }
+
+        static object Get(K300Provider p, string item, string field)
+        {
+            return p.GetData("", new Item(item), new Field(field));
+        }
+
+        [Fact]
+        public void FeedMessagesFillTheItemsFields()
+        {
+            string file = Path.Combine(NewDir(), "k300.dat");
+            File.WriteAllLines(file, new[] { VA(1234, "TEVA"), VH(1234) });
+            var p = NewProvider();
+
+            Assert.True(p.ReadFromFile(file, 0));
+
+            Assert.Equal("TEVA", Get(p, "1234", "name_eng"));
+            Assert.Equal("X", Get(p, "1234", "marketid"));
+            Assert.Equal(105.0, Get(p, "1234", "last"));
+            Assert.Equal(100, Get(p, "1234", "last_trans_size"));
+            Assert.Equal(5000L, Get(p, "1234", "volume"));
+            Assert.Equal(12, Get(p, "1234", "tradescount"));
+            var trades = p.GetTrades("1234") as Trades;
+            Assert.Equal(1, trades.Count);
+            Assert.Equal(105.0, trades[0].Rate);
+        }
+
+        [Fact]
+        public void SecurityListIsIgnoredOnceTheSequenceWentBack()
+        {
+            string dir = NewDir();
+            string day = Path.Combine(dir, "day.dat"), again = Path.Combine(dir, "again.dat");
+            File.WriteAllLines(day, new[] { VA(1111, "AAA"), VH(1111) });
+            File.WriteAllLines(again, new[] { VA(2222, "BBB") });
+            var p = NewProvider();
+            p.ReadFromFile(day, 0);
+
+            // read from message 1 again: the repeated list neither adds 2222 nor removes 1111
+            p.ReadFromFile(again, 0);
+
+            Assert.Equal("AAA", Get(p, "1111", "name_eng"));
+            Assert.Equal(CoreResult.NotFound, Get(p, "2222", "name_eng"));
+        }
+
+        [Fact]
+        public void ProviderReadsTheFeedFromTheStandIn()
+        {
+            string dir = NewDir();
+            string feed = Path.Combine(dir, "feed.txt");
+            File.WriteAllLines(feed, new[] { "95 " + DateTime.Today.ToString("dd/MM/yy") + " 09:30:00.000", VA(1234, "TEVA"), VH(1234) });
+            var server = new K300FeedServer(0, feed, "k300user", "secret");
+            server.Start();
+            string config = Path.Combine(dir, "k300.config");
+            File.WriteAllText(config, Config(server.Port, dir));
+            var setup = new AppDomainSetup { ApplicationBase = Path.GetDirectoryName(typeof(K300Tests).Assembly.Location), ConfigurationFile = config };
+            AppDomain domain = AppDomain.CreateDomain("k300", null, setup);
+            try
+            {
+                // the provider's settings are those of the program's .config: it runs in a domain of its own
+                domain.DoCallBack(RunProviderOnFeed);
+                Assert.Equal("105|TEVA|3", domain.GetData("result") as string);
+            }
+            finally
+            {
+                AppDomain.Unload(domain);
+                server.Stop();
+            }
+        }
+
+        static void RunProviderOnFeed()
+        {
+            var p = NewProvider();
+            p.OnNotification(CoreResult.dbPrefetchNotify.ToString());
+            for (int i = 0; i < 200 && !(Get(p, "1234", "last") is double); i++)
+            {
+                Thread.Sleep(100);
+            }
+            AppDomain.CurrentDomain.SetData("result", Get(p, "1234", "last") + "|" + Get(p, "1234", "name_eng") + "|" + p.SpiderSequenceNumber);
+            p.Close();
+        }
+
+        static string Config(int port, string dir)
+        {
+            string s = "";
+            foreach (var kv in new[] { "TaseIPAndPort=127.0.0.1:" + port, "TaseUser=k300user", "TasePassword=secret", "Compressed=True",
+                "TradingDays=Sunday,Monday,Tuesday,Wednesday,Thursday,Friday,Saturday", "TradingHours=00:00-00:00", "DumpDir=" + dir, "NamesDir=" + dir })
+            {
+                string[] a = kv.Split(new[] { '=' }, 2);
+                s += "<setting name=\"" + a[0] + "\" serializeAs=\"String\"><value>" + a[1] + "</value></setting>";
+            }
+            const string type = "System.Configuration.{0}, System, Version=4.0.0.0, Culture=neutral, PublicKeyToken=b77a5c561934e089";
+            return "<?xml version=\"1.0\"?><configuration><configSections><sectionGroup name=\"applicationSettings\" type=\""
+                + string.Format(type, "ApplicationSettingsGroup") + "\"><section name=\"Lanralin.Core.Properties.K300Provider\" type=\""
+                + string.Format(type, "ClientSettingsSection") + "\"/></sectionGroup></configSections><applicationSettings>"
+                + "<Lanralin.Core.Properties.K300Provider>" + s + "</Lanralin.Core.Properties.K300Provider></applicationSettings></configuration>";
+        }
+    }
+}
