@@ -87,19 +87,20 @@ namespace Tests
         public void ProviderReadsTheFeedFromTheStandIn()
         {
             string dir = NewDir();
-            string feed = Path.Combine(dir, "feed.txt");
-            File.WriteAllLines(feed, new[] { "95 " + DateTime.Today.ToString("dd/MM/yy") + " 09:30:00.000", VA(1234, "TEVA"), VH(1234) });
+            string bin = Path.GetDirectoryName(typeof(K300Tests).Assembly.Location);
+            // the stand-in's sample: the day's list of two items, their base prices, TEVA's book and three trades
+            string feed = Path.Combine(bin, "sample-feed.txt");
             var server = new K300FeedServer(0, feed, "k300user", "secret");
             server.Start();
             string config = Path.Combine(dir, "k300.config");
             File.WriteAllText(config, Config(server.Port, dir));
-            var setup = new AppDomainSetup { ApplicationBase = Path.GetDirectoryName(typeof(K300Tests).Assembly.Location), ConfigurationFile = config };
+            var setup = new AppDomainSetup { ApplicationBase = bin, ConfigurationFile = config };
             AppDomain domain = AppDomain.CreateDomain("k300", null, setup);
             try
             {
                 // the provider's settings are those of the program's .config: it runs in a domain of its own
                 domain.DoCallBack(RunProviderOnFeed);
-                Assert.Equal("105|TEVA|3", domain.GetData("result") as string);
+                Assert.Equal("10160|TEVA|160|10140|10160|3|52500|10", domain.GetData("result") as string);
             }
             finally
             {
@@ -112,11 +113,14 @@ namespace Tests
         {
             var p = NewProvider();
             p.OnNotification(CoreResult.dbPrefetchNotify.ToString());
-            for (int i = 0; i < 200 && !(Get(p, "1234", "last") is double); i++)
+            string teva = "629014";
+            // the last message is TEVA's third trade
+            for (int i = 0; i < 200 && (p.GetTrades(teva) as Trades)?.Count != 3; i++)
             {
                 Thread.Sleep(100);
             }
-            AppDomain.CurrentDomain.SetData("result", Get(p, "1234", "last") + "|" + Get(p, "1234", "name_eng") + "|" + p.SpiderSequenceNumber);
+            AppDomain.CurrentDomain.SetData("result", string.Join("|", Get(p, teva, "last"), Get(p, teva, "name_eng"), Get(p, teva, "change"),
+                Get(p, teva, "bid"), Get(p, teva, "ask"), ((Trades)p.GetTrades(teva)).Count, Get(p, "1081124", "last"), p.SpiderSequenceNumber));
             p.Close();
         }
 
