@@ -224,8 +224,9 @@ namespace Lanralin.Core
 
         private void m_Spider_OnSpiderBeforeConnect(SpiderComm s)
         {
-            // a new connection goes on after the last record handled, unless another start was asked for
-            s.StartMessage = m_StartRequest >= 0 ? m_StartRequest : m_LastReceivedSeq + 1;
+            // a new connection goes on after the last record handled (a new day's from the start), unless
+            // another start was asked for
+            s.StartMessage = m_StartRequest >= 0 ? m_StartRequest : (m_LastMsgDate < DateTime.Today ? 0 : m_LastReceivedSeq + 1);
             m_StartRequest = -1;
         }
 
@@ -531,7 +532,7 @@ namespace Lanralin.Core
             m_SecDict = dict;
             m_LastReceivedSeq = seq;
             m_LastMsgTaseTime = taseTime;
-            m_LastMsgDate = seq >= 0 ? DateTime.Today : DateTime.MinValue;
+            m_LastMsgDate = m_DataDump.LastSave.Date;
             m_TAFeedState = seq >= 0 ? TAFeedState.Active : TAFeedState.Unknown;
 
             int tseq, tcounter;
