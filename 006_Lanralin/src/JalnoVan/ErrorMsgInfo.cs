@@ -1,6 +1,4 @@
 using System;
-using CalveRex;
-using CalveRex.SupportOld;
 
 using System.Text;
 

@@ -3,7 +3,6 @@ using Excel = Microsoft.Office.Interop.Excel;
 using System.Web.Services.Protocols;
 using Lanralin.Core;
 using System.Web.Security;
-using LanralinLogic;
 using Microsoft.Win32;
 using System.ServiceModel;
 using Lanralin.CoreClient.Services;
