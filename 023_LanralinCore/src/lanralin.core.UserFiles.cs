@@ -3,7 +3,6 @@ using System.ServiceModel;
 using System.ServiceModel.Description;
 using System.Runtime.Serialization;
 
-using Misc;
 
 namespace Lanralin.Core
 {
@@ -20,7 +19,12 @@ namespace Lanralin.Core
         [EnumMember]
         New,
         [EnumMember]
-        Del
+        Del,
+        unknown = None,
+        Modified = Upd,
+        Added = New,
+        Deleted = Del,
+        delete = Del
     };
 
 }
