@@ -109,7 +109,8 @@ namespace JalnoVan
         /// </summary>
         public AceFunctions()
         {
-            m_Helper = new LanralinDealerHelper(JalnoVan.Properties.Settings.Default.WebProxyMode);
+            Http.SetProxyMode(JalnoVan.Properties.Settings.Default.WebProxyMode);
+            m_Helper = new LanralinDealerHelper();
             Initialize();
         }
         public void Close()
@@ -430,7 +431,7 @@ namespace JalnoVan
             };
             services = services2;
             if (m_Helper == null)
-                m_Helper = new LanralinDealerHelper(JalnoVan.Properties.Settings.Default.WebProxyMode);
+                m_Helper = new LanralinDealerHelper();
             string token = m_Helper.GetToken(iisUrl, userId, password, software + " v" + version, machine, 
                 ref services2);
             Logger.WriteVerbose("Dealer GetToken returned: {0}", token == null ? "null" : token);
@@ -461,7 +462,7 @@ namespace JalnoVan
         private string RefreshDealerToken(string iisUrl, string oldToken)
         {
             Logger.WriteVerbose("Dealer RenewToken old = {0}", oldToken);
-            string newToken = m_Helper.RenewToken(iisUrl, oldToken);
+            string newToken = m_Helper.RenewToken(iisUrl, oldToken, DateTime.MaxValue);
             return newToken;
         }
         private void TokenTimer(object state)
@@ -532,7 +533,7 @@ namespace JalnoVan
             string sUseHttp = GetFromRegistry(regKey, "UseHttp");
             m_Password = XorStringWithPassword(GetFromRegistry(regKey, "Password"), PasswordKey);
             m_ProxyUrl = GetFromRegistry(regKey, "ProxyUrl");
-            LanralinDealerHelper.ProxyUrl = m_ProxyUrl;
+            Http.ProxyUrl = m_ProxyUrl;
             m_UseHttp = false;
             if (!string.IsNullOrEmpty(sUseHttp))
             {
