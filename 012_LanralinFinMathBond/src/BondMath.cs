@@ -1001,12 +1001,15 @@ namespace Lanralin.FinMath.Bond
             return (true);
         }
 
-        public double get_variable_base_ribit()
+        public double variable_base_ribit
         {
-            if (!double.IsNaN(ForeceBaseVariableCoupon))
-                return ForeceBaseVariableCoupon;
+            get
+            {
+                if (!double.IsNaN(ForeceBaseVariableCoupon))
+                    return ForeceBaseVariableCoupon;
 
-            return b.BaseVariableCoupon;
+                return b.BaseVariableCoupon;
+            }
         }
 
         bool get_variable_coupon_info(out double first_coupon, out double next_coupon)
@@ -1046,7 +1049,7 @@ namespace Lanralin.FinMath.Bond
 
             if (Double.IsNaN(f4))
             {
-                f4 = get_variable_base_ribit();
+                f4 = variable_base_ribit;
             }
 
             // The next coupon is the base rate plus bias when a base is known, otherwise the
@@ -1615,62 +1618,68 @@ namespace Lanralin.FinMath.Bond
         /// <summary>
         ///  Get last known madad 
         /// </summary>        
-        public double get_current_madad()
+        public double current_madad
         {
-
-            if (!ValidateIsSet())
-                return 0.0;
-
-            if (string.IsNullOrEmpty(this.b.GetLinkAsset()))
+            get
             {
-                return (0.0);
-            }
 
-            // The forced value always replaces the cached index. The bond's own value is used only
-            // when nothing is cached yet.
-            if (!double.IsNaN(ForceLinkedAssetKnownValue))
-                last_known_madad = this.ForceLinkedAssetKnownValue;
-            
-            if (double.IsNaN(last_known_madad))
-            {
-                last_known_madad = this.b.LinkedAssetKnownValue;
-                if (Double.IsNaN(last_known_madad))
+                if (!ValidateIsSet())
+                    return 0.0;
+
+                if (string.IsNullOrEmpty(this.b.GetLinkAsset()))
                 {
-                    bc_err(string.Format("get_current_madad: Invalid last_known_madad value"));
-                    return Double.NaN;
+                    return (0.0);
                 }
+
+                // The forced value always replaces the cached index. The bond's own value is used only
+                // when nothing is cached yet.
+                if (!double.IsNaN(ForceLinkedAssetKnownValue))
+                    last_known_madad = this.ForceLinkedAssetKnownValue;
+            
+                if (double.IsNaN(last_known_madad))
+                {
+                    last_known_madad = this.b.LinkedAssetKnownValue;
+                    if (Double.IsNaN(last_known_madad))
+                    {
+                        bc_err(string.Format("current_madad: Invalid last_known_madad value"));
+                        return Double.NaN;
+                    }
+                }
+                return (last_known_madad);
             }
-            return (last_known_madad);
         }
 
         /// <summary>
         /// last known madad / base madad
         /// </summary>         
-        public double get_madad_factor()
+        public double madad_factor
         {
-            if (!ValidateIsSet())
-                return 0.0;
+            get
+            {
+                if (!ValidateIsSet())
+                    return 0.0;
             
-            if (string.IsNullOrEmpty(this.b.GetLinkAsset()))
-            {
-                return (1.0);
-            }
+                if (string.IsNullOrEmpty(this.b.GetLinkAsset()))
+                {
+                    return (1.0);
+                }
 
-            last_known_madad = get_current_madad();
+                last_known_madad = current_madad;
 
-            double v = ForceLinkAssetBaseValue;
-            if (double.IsNaN(v))
-            {
-                v = b.LinkAssetBaseValue;
+                double v = ForceLinkAssetBaseValue;
+                if (double.IsNaN(v))
+                {
+                    v = b.LinkAssetBaseValue;
+                }
+                /* default coeff */
+                if (Double.IsNaN(v) || IsZero(v))
+                {
+                    // A base index that is missing or zero cannot give a factor, and NaN is returned
+                    // so callers can tell this apart from 1.0.
+                    return Double.NaN;
+                }
+                return (last_known_madad / v);
             }
-            /* default coeff */
-            if (Double.IsNaN(v) || IsZero(v))
-            {
-                // A base index that is missing or zero cannot give a factor, and NaN is returned
-                // so callers can tell this apart from 1.0.
-                return Double.NaN;
-            }
-            return (last_known_madad / v);
         }
 
         /* no adjusted value error (rate - since it`s not taxed yet) */
@@ -1684,7 +1693,7 @@ namespace Lanralin.FinMath.Bond
                 return true;
 
 
-            double madad = get_madad_factor();
+            double madad = madad_factor;
 
             if (Double.IsNaN(madad) || madad < 0)
             {
@@ -1694,7 +1703,7 @@ namespace Lanralin.FinMath.Bond
 
             // The rate is turned back to a base-currency price, without index and flow multiplier,
             // before the gain is measured against 100.
-            rate /= (madad * get_flow_mult());
+            rate /= (madad * flow_mult);
 
             double taxed_coup_tax = get_coup_tax_value(false);
 
@@ -1958,21 +1967,24 @@ namespace Lanralin.FinMath.Bond
         /// <summary>
         /// Force Flow Mult - no base rate to 1 in cases of null value - to make a clean calc if was not set
         /// </summary>       
-        public double get_flow_mult()
+        public double flow_mult
         {
-            double d = b.FlowMult;
-
-            if (double.IsNaN(d))
+            get
             {
-                d = 1.0;
-            }
+                double d = b.FlowMult;
 
-            return d;
+                if (double.IsNaN(d))
+                {
+                    d = 1.0;
+                }
+
+                return d;
+            }
         }
 
         bool add_flow_mult()
         {
-            double mult = get_flow_mult();
+            double mult = flow_mult;
 
             // A multiplier of exactly 1 is skipped so the values stay unchanged. A non-positive
             // multiplier stops the calculation.
@@ -2027,7 +2039,7 @@ namespace Lanralin.FinMath.Bond
                 }
                 return (true);
             }
-            last_known_madad = get_current_madad();
+            last_known_madad = current_madad;
 
             add_inflation_to_tazrim(bond_rec);
 
@@ -3161,7 +3173,7 @@ namespace Lanralin.FinMath.Bond
                 {
                     base_val = b.LinkAssetBaseValue;
                 }
-                last_known_madad = get_current_madad();
+                last_known_madad = current_madad;
                 if (Double.IsNaN(base_val) || base_val <= 0.0)
                 {
                     bc_warn("adjusted value error - base madad < 0");
@@ -3179,7 +3191,7 @@ namespace Lanralin.FinMath.Bond
             }
 
             
-            double flowMult = get_flow_mult();
+            double flowMult = flow_mult;
             if (flowMult <= 0.0)
             {
                 flowMult = 1.0;

@@ -24,6 +24,11 @@ namespace Lanralin.FinMath.Bond
         Scema = RelativeGross,
         withTaxRecovery = RelativeGross,
         TaxFree = NetTaxRefine,
+        Nachashev = Gross,
+        BruttoBruttoTax = Gross,
+        Pure = RelativeGross,
+        All = Net,
+        Pari = NetTaxRefine,
     }
 
 }

@@ -1,4 +1,4 @@
-namespace Lanralin.Core
+namespace Lanralin.FinMath.Bond
 {
     /// <summary>
     /// Kinds of output a bond calculation can produce. None is the zero default.
