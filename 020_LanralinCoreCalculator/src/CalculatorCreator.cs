@@ -57,7 +57,7 @@ namespace Lanralin.Core.Calculator
             string actualCode = code.Replace("__NAME__", name);
             actualCode = actualCode.Replace("__DESCRIPTION__", name);
             actualCode = actualCode.Replace("__CODE__", formula);
-            string baseCalcClassname = string.Format("FormulaCalculator_{0}", DateTime.Now.GetHashCode());
+            string baseCalcClassname = string.Format("FormulaCalculator_{0:X}", DateTime.Now.GetHashCode());
             actualCode = actualCode.Replace("__BASECALCULATORCLASSNAME__", baseCalcClassname);
 
             const string providerName = "CSharp";
@@ -66,6 +66,7 @@ namespace Lanralin.Core.Calculator
             var options = new CompilerParameters();
             options.GenerateInMemory = true;
             options.GenerateExecutable = false;
+            options.ReferencedAssemblies.Add(typeof(BaseCalculator).Assembly.Location);
             CompilerResults results = provider.CompileAssemblyFromSource(options, actualCode);
 
             if (results.Errors.Count > 0)

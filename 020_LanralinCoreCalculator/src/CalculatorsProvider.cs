@@ -7,7 +7,6 @@ using System.Security.Principal;
 using System.Timers;
 using System.Xml;
 using Lanralin;
-using Lanralin.Core.Interface;
 
 /// <summary>
 /// Serves calculated fields to the data server. Every non-abstract BaseCalculator in this assembly

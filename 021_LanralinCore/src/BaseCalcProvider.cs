@@ -574,6 +574,13 @@ namespace Lanralin.Core
             return o;
         }
 
+        // The same getters for a field given by its full symbol.
+        protected Item GetFieldItem(string userId, Item item, string field, Context context = null) { return GetFieldItem(userId, item, new Field(field), context); }
+        protected double GetFieldDouble(string userId, Item item, string field, Context context = null) { return GetFieldDouble(userId, item, new Field(field), context); }
+        protected string GetFieldString(string userId, Item item, string field) { return GetFieldString(userId, item, new Field(field)); }
+        protected bool GetFieldBool(string userId, Item item, string field) { return GetFieldBool(userId, item, new Field(field)); }
+        protected object GetFieldValue(string userId, Item item, string field, Context context = null) { return GetFieldValue(userId, item, new Field(field), context); }
+
         protected virtual FieldInfo DefineField(string symbol, string caption, Type dataType, Formatter formatter, bool isInternal, string group, string header = null)
         {
             if(String.IsNullOrEmpty(symbol))

@@ -353,7 +353,7 @@ namespace FensaVio
         /// <summary>
         /// NaN for null, DBNull and anything that is not a number.
         /// </summary>
-        public static double ConvertToDouble(object o)
+        public static double ConvertToDouble(this object o)
         {
             if (o == null || o is DBNull || o is DateTime)
                 return double.NaN;

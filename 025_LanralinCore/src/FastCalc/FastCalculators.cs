@@ -4,8 +4,6 @@ using System.Collections.Concurrent;
 using System.Data;
 using System.Reflection;
 using Lanralin.Core;
-using Lanralin.Core.Interface.ADO;
-using Lanralin.Core.Interface.Data;
 using Lanralin.CoreTS;
 
 namespace Lanralin.Core.FastCalc

@@ -1,0 +1,147 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Reflection;
+using System.Runtime.Remoting.Messaging;
+using System.Runtime.Remoting.Proxies;
+using Lanralin;
+using Lanralin.Core;
+using Lanralin.Core.Calculator;
+using Lanralin.FinMath.Bond;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>
+    /// The core server as the calculators see it: field values by "item|field", item types by
+    /// symbol; any other call gives its type's default.
+    /// </summary>
+    class CalcCore : RealProxy
+    {
+        public readonly Dictionary<string, object> Values = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
+        public readonly Dictionary<string, ItemType> Types = new Dictionary<string, ItemType>();
+
+        public CalcCore() : base(typeof(ICoreServer))
+        {
+            Core = (ICoreServer)GetTransparentProxy();
+        }
+
+        public ICoreServer Core { get; private set; }
+
+        static string Symbol(object o)
+        {
+            return o is CoreStringObject ? ((CoreStringObject)o).Symbol : (string)o;
+        }
+
+        public override IMessage Invoke(IMessage msg)
+        {
+            var call = (IMethodCallMessage)msg;
+            Type type = ((MethodInfo)call.MethodBase).ReturnType;
+            object ret = type.IsValueType && type != typeof(void) ? Activator.CreateInstance(type) : null;
+            if (call.MethodName == "GetData")
+            {
+                if (!Values.TryGetValue(Symbol(call.Args[1]) + "|" + Symbol(call.Args[2]), out ret))
+                    ret = CoreResult.NotFound;
+            }
+            else if (call.MethodName == "GetItemInfo")
+            {
+                ItemType t;
+                string symbol = (string)call.Args[0];
+                ret = Types.TryGetValue(symbol, out t) ? new ItemInfo(symbol, symbol, t) : null;
+            }
+            return new ReturnMessage(ret, call.Args, call.Args.Length, call.LogicalCallContext, call);
+        }
+    }
+
+    public class BondCalcProviderTests
+    {
+        // 4% yearly coupon, redeemed on 11/01/2027, calculated on 10/01/2025 (the parameters tree's
+        // calcdate; one ex-day, so this year's coupon is gone): the flow is 4 in one year and 104 in
+        // two. A last price of 4 / 1.06 + 104 / 1.06^2 = 3.773585 + 92.559630 = 96.333215 yields 6%,
+        // given as a fraction.
+        [Fact]
+        public void GrossYieldOfABondItemComesFromItsLastPrice()
+        {
+            string user = TempDir.Make();
+            File.WriteAllText(Path.Combine(user, ParamManager2.ParametersTreeFileName),
+                "<tree><calc id='General'><constParam id='CalcDate' value='10/01/2025'/>" +
+                "<constParam id='cpi' value='100'/><constParam id='CpiDate' value='15/12/2024'/></calc></tree>");
+            var core = new CalcCore();
+            core.Values["1101|last_known"] = 96.333215;
+            try
+            {
+                AceFile.Instance.Init(user);
+                var paramManager = new ParamManager2(core.Core);
+                var coreBond = new CoreBond(core.Core, paramManager);
+                coreBond.BondManager.LoadBondsFromDB(double.NaN); // no database here: no bonds
+                var rec = new BondRec { Code = 1101, LinkAsset = "nominal", Principal_PercentFinalYear = 100, ParValue = 100 };
+                rec.SetSimpleBond(4.0, 1, new DateTime(2027, 1, 11), new DateTime(2020, 1, 11), new DateTime(2021, 1, 11));
+                rec.SetXDate(BondRec.BondXDateKind.Days, 1, true);
+                Assert.True(coreBond.BondManager.AddBondRec(rec));
+                var provider = new BondCalcProvider(paramManager, coreBond);
+                provider.Initialize(core.Core);
+
+                object yield = provider.GetData("calc-user", new Item("1101"), new Field("yield_bruto"), null);
+
+                Assert.IsType<double>(yield);
+                Assert.Equal(0.06, (double)yield, 6);
+                Assert.Equal(CoreResult.NotFound, provider.GetData("calc-user", new Item("1102"), new Field("yield_bruto"), null));
+            }
+            finally
+            {
+                AceFile.Instance.Init(null);
+            }
+        }
+    }
+
+    public class CalculatorsProviderTests
+    {
+        [Fact]
+        public void AFormulaCompiledAtRunTimeServesItsField()
+        {
+            var core = new CalcCore();
+            core.Values["1234|last"] = 101.5;
+            var provider = new CalculatorsProvider();
+            provider.Initialize(core.Core);
+            try
+            {
+                BaseCalculator calc = CalculatorCreator.CreateFormulaCalculator("twice_last", "GetFieldDouble(new Field(\"last\")) * 2");
+                calc.Initialize(provider);
+                provider.AddNewCalculator(calc);
+
+                Assert.Equal(203.0, provider.GetData("", new Item("1234"), new Field("twice_last")));
+                Assert.Equal(CoreResult.NotFound, provider.GetData("", new Item("1234"), new Field("thrice_last")));
+            }
+            finally
+            {
+                provider.Close();
+            }
+        }
+    }
+
+    public class FastCalcProviderTests
+    {
+        [Fact]
+        public void ASpreadFieldIsCalculatedFromTheItemsQuotes()
+        {
+            var core = new CalcCore();
+            core.Values["1234|bid"] = 100.0;
+            core.Values["1234|ask"] = 101.0;
+            var provider = new FastCalcProvider();
+            string dir = Environment.CurrentDirectory;
+            try
+            {
+                // the fields file ships beside the program, which runs in its folder
+                Environment.CurrentDirectory = Path.GetDirectoryName(typeof(FastCalcProvider).Assembly.Location);
+                Assert.True(provider.Initialize(core.Core));
+            }
+            finally
+            {
+                Environment.CurrentDirectory = dir;
+            }
+
+            Assert.Equal(0.01, (double)provider.GetData("", new Item("1234"), new Field("buy_sell_spread_pcg")), 10);
+            Assert.Equal(CoreResult.NotFound, provider.GetData("", new Item("1234"), new Field("no_such_field")));
+        }
+    }
+}
