@@ -28,6 +28,29 @@ namespace Tests
 
         public ICoreServer Core { get; private set; }
 
+        /// <summary>The fields this provider defines are asked of it, as the core does.</summary>
+        public ILanralinDataProvider Provider;
+
+        /// <summary>
+        /// Runs the action with a parameters tree in the user folder that gives these parameters.
+        /// </summary>
+        public static void WithParams(Action action, params string[] idsAndValues)
+        {
+            string user = TempDir.Make(), tree = "<tree><calc id='General'>";
+            for (int i = 0; i < idsAndValues.Length; i += 2)
+                tree += "<constParam id='" + idsAndValues[i] + "' value='" + idsAndValues[i + 1] + "'/>";
+            File.WriteAllText(Path.Combine(user, ParamManager2.ParametersTreeFileName), tree + "</calc></tree>");
+            try
+            {
+                AceFile.Instance.Init(user);
+                action();
+            }
+            finally
+            {
+                AceFile.Instance.Init(null);
+            }
+        }
+
         static string Symbol(object o)
         {
             return o is CoreStringObject ? ((CoreStringObject)o).Symbol : (string)o;
@@ -41,7 +64,12 @@ namespace Tests
             if (call.MethodName == "GetData")
             {
                 if (!Values.TryGetValue(Symbol(call.Args[1]) + "|" + Symbol(call.Args[2]), out ret))
+                {
                     ret = CoreResult.NotFound;
+                    var field = new Field(Symbol(call.Args[2]));
+                    if (Provider != null && Provider.GetFieldInfo("", field) != null)
+                        ret = Provider.GetData((string)call.Args[0], new Item(Symbol(call.Args[1])), field, call.Args[3] as Context);
+                }
             }
             else if (call.MethodName == "GetItemInfo")
             {
@@ -62,15 +90,10 @@ namespace Tests
         [Fact]
         public void GrossYieldOfABondItemComesFromItsLastPrice()
         {
-            string user = TempDir.Make();
-            File.WriteAllText(Path.Combine(user, ParamManager2.ParametersTreeFileName),
-                "<tree><calc id='General'><constParam id='CalcDate' value='10/01/2025'/>" +
-                "<constParam id='cpi' value='100'/><constParam id='CpiDate' value='15/12/2024'/></calc></tree>");
             var core = new CalcCore();
             core.Values["1101|last_known"] = 96.333215;
-            try
+            CalcCore.WithParams(() =>
             {
-                AceFile.Instance.Init(user);
                 var paramManager = new ParamManager2(core.Core);
                 var coreBond = new CoreBond(core.Core, paramManager);
                 coreBond.BondManager.LoadBondsFromDB(double.NaN); // no database here: no bonds
@@ -86,11 +109,36 @@ namespace Tests
                 Assert.IsType<double>(yield);
                 Assert.Equal(0.06, (double)yield, 6);
                 Assert.Equal(CoreResult.NotFound, provider.GetData("calc-user", new Item("1102"), new Field("yield_bruto"), null));
-            }
-            finally
+            }, "CalcDate", "10/01/2025", "cpi", "100", "CpiDate", "15/12/2024");
+        }
+    }
+
+    public class BSCalcProviderTests
+    {
+        // A call (derivativetype 1) on item 1200 at 110, strike 100, a year to expiry, the
+        // parameters' 5% yearly rate and flat 20% sigma (no smile: volvol 0):
+        // d1 = (ln 1.1 + ln 1.05 + 0.2^2 / 2) / 0.2 = 0.820502, d2 = 0.620502,
+        // N(d1) = 0.794035, N(d2) = 0.732536; price = 110 * 0.794035 - 100 / 1.05 * 0.732536 = 17.578486.
+        [Fact]
+        public void AnOptionsTheoreticalPriceComesFromItsBaseAssetAndTheParameters()
+        {
+            var core = new CalcCore();
+            core.Types["8001"] = ItemType.option;
+            core.Values["8001|internal_symbol"] = "1200";
+            core.Values["8001|exercise_price_nominal"] = 100.0;
+            core.Values["8001|derivativetype"] = 1;
+            core.Values["8001|underlying_mult"] = 1.0;
+            core.Values["8001|internal_expiration_date_bursa"] = DateTime.Today.AddDays(365);
+            core.Values["8001|last_known"] = 17.0;
+            core.Values["1200|last_known"] = 110.0;
+            CalcCore.WithParams(() =>
             {
-                AceFile.Instance.Init(null);
-            }
+                var provider = new BSCalcProvider(new ParamManager2(core.Core));
+                core.Provider = provider;
+                provider.Initialize(core.Core);
+
+                Assert.Equal(17.578486, (double)provider.GetData("calc-user", new Item("8001"), new Field("bs_price"), null), 5);
+            }, "Sigma", "20", "IRate", "5", "CmdIRate", "0");
         }
     }
 
