@@ -327,7 +327,7 @@ namespace VisualHint.SmartPropertyGrid
     /// A toolbar (categorized and alphabetical buttons first), the rows, and the comments of the
     /// selected row below them.
     /// </summary>
-    public class PropertyGrid : UserControl
+    public class PropertyGrid : UserControl, ISupportInitialize
     {
         public enum DisplayModes
         {
@@ -355,6 +355,7 @@ namespace VisualHint.SmartPropertyGrid
         private DisplayModes m_DisplayMode;
         private CustomDrawManager m_DrawManager;
         private DrawManagers m_DrawingManager;
+        private bool m_Initializing;
 
         /// <summary>
         /// Kept for the in-place editor option; the Windows Forms grid uses its own editor.
@@ -620,8 +621,24 @@ namespace VisualHint.SmartPropertyGrid
                 HyperLinkPropertyClicked(this, new PropertyHyperLinkClickedEventArgs(row));
         }
 
+        /// <summary>
+        /// While the designer's code sets the grid up, the rows are not shown.
+        /// </summary>
+        public void BeginInit()
+        {
+            m_Initializing = true;
+        }
+
+        public void EndInit()
+        {
+            m_Initializing = false;
+            RebuildView();
+        }
+
         internal void RebuildView()
         {
+            if (m_Initializing)
+                return;
             if (m_InternalGrid.Rows.Count == 0 && m_SelectedObject != null && m_Grid.SelectedObject == m_SelectedObject)
                 return;
             m_Grid.SelectedObject = null;
