@@ -435,16 +435,40 @@ namespace VisualHint.SmartPropertyGrid
             set { m_Toolbar.Visible = value; }
         }
 
+        /// <summary>
+        /// Mono's grid draws the property names in SystemColors.ControlText whatever ViewForeColor
+        /// says, so on a dark back (the skins' default is orange on black) the names would vanish:
+        /// there the rows keep a light back and dark text.
+        /// </summary>
+        private static readonly bool s_NamesInControlText = Type.GetType("Mono.Runtime") != null;
+        private Color m_GridBackColor = SystemColors.Window;
+        private Color m_GridForeColor = SystemColors.ControlText;
+
+        private static bool Readable(Color back)
+        {
+            return !s_NamesInControlText || back.GetBrightness() >= 0.5f;
+        }
+
         public Color GridBackColor
         {
-            get { return m_Grid.ViewBackColor; }
-            set { m_Grid.ViewBackColor = value; }
+            get { return m_GridBackColor; }
+            set
+            {
+                m_GridBackColor = value;
+                m_Grid.ViewBackColor = Readable(value) ? value : SystemColors.Window;
+                m_Grid.ViewForeColor = Readable(value) ? m_GridForeColor : SystemColors.ControlText;
+            }
         }
 
         public Color GridForeColor
         {
-            get { return m_Grid.ViewForeColor; }
-            set { m_Grid.ViewForeColor = value; }
+            get { return m_GridForeColor; }
+            set
+            {
+                m_GridForeColor = value;
+                if (Readable(m_GridBackColor))
+                    m_Grid.ViewForeColor = value;
+            }
         }
 
         public Color GridColor
