@@ -29,9 +29,10 @@ namespace Solvelin.Ace
   }
 
   /// <summary>
-  /// Marks a property holding an object of its own, shown as a link in the property views.
+  /// Marks a property holding an object of its own, shown as a link in the property views. Classes
+  /// carry it too (002's ColumnSettings); on a class nothing reads it.
   /// </summary>
-  [AttributeUsage(AttributeTargets.Property)]
+  [AttributeUsage(AttributeTargets.Property | AttributeTargets.Class)]
   public class AceObjectAttribute : Attribute
   {
     public bool IsAceObject

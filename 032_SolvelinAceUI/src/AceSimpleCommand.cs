@@ -1,11 +1,13 @@
 using System;
+using System.Collections.Generic;
 using System.Drawing;
 using System.Reflection;
 
 using Lanralin;
 using Solvelin.Ace.Util;
+using Solvelin.Ace.UI;
 
-namespace Solvelin.Ace.UI
+namespace Solvelin.Ace
 {
     /// <summary>
     /// A command that calls a named method of an object with fixed parameters. The image may be
@@ -31,18 +33,42 @@ namespace Solvelin.Ace.UI
         {
         }
 
-        public AceSimpleCommand(string caption, Image image, object obj, string methodName, params object[] parameters)
-            : base(caption, image)
+        /// <summary>
+        /// The image is an Image, an image location string (which RefreshImage loads again) or
+        /// null.
+        /// </summary>
+        public AceSimpleCommand(string caption, object image, object obj, string methodName, params object[] parameters)
+            : base(caption, image as Image ?? ImageLoader.Load(image as string))
         {
+            m_ImageLocation = image as string;
             m_Object = obj;
             m_MethodName = methodName;
             m_Parameters = parameters;
         }
 
-        public AceSimpleCommand(string caption, string imageLocation, object obj, string methodName, params object[] parameters)
-            : this(caption, ImageLoader.Load(imageLocation), obj, methodName, parameters)
+        /// <summary>
+        /// A command that only holds sub commands (AddSubCommand), such as an export menu.
+        /// </summary>
+        public AceSimpleCommand(string caption, Image image, object obj)
+            : this(caption, image, obj, null)
         {
-            m_ImageLocation = imageLocation;
+        }
+
+        private List<ICommand> m_SubCommands;
+
+        /// <summary>
+        /// The commands of its menu (an export button's forms); null until one is added.
+        /// </summary>
+        public override List<ICommand> SubCommands
+        {
+            get { return m_SubCommands; }
+        }
+
+        public void AddSubCommand(ICommand command)
+        {
+            if (m_SubCommands == null)
+                m_SubCommands = new List<ICommand>();
+            m_SubCommands.Add(command);
         }
 
         public object[] Parameters

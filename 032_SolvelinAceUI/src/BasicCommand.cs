@@ -39,7 +39,7 @@ namespace Solvelin.Ace.UI
         public virtual bool Enabled
         {
 			get {return this.m_Enabled;}
-            internal set
+            set
             {
                 if (this.m_Enabled == value) 
                     return;
@@ -77,7 +77,7 @@ namespace Solvelin.Ace.UI
         public virtual bool Visible
         {
 			get {return this.m_Visible;}
-            internal set
+            set
             {
                 if (value == this.m_Visible)
                     return;

@@ -26,6 +26,10 @@ namespace Solvelin.Ace.UI
         int MaxAllowedZones { get; }
         MaximizeType MaximizeMode { get; }
         bool SuspendDesktopAlerts { get; set; }
+        /// <summary>
+        /// No desktop alerts are shown (002's DesktopAlertManager).
+        /// </summary>
+        bool SilentMode { get; set; }
         XmlElement BarTickerXml { get; }
 
         MziZoneCollection ZoneCollection { get; }

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Drawing;
+using System.Drawing.Imaging;
 using System.Windows.Forms;
 
 namespace Solvelin.Ace.UI
@@ -169,6 +170,35 @@ namespace Solvelin.Ace.UI
         }
 
         /// <summary>
+        /// Where the control is on its host; a new location keeps the size.
+        /// </summary>
+        public Point Location
+        {
+            get { return m_Bounds.Location; }
+            set { Bounds = new Rectangle(value, m_Bounds.Size); }
+        }
+
+        public int Width
+        {
+            get { return m_Bounds.Width; }
+        }
+
+        public int Height
+        {
+            get { return m_Bounds.Height; }
+        }
+
+        /// <summary>
+        /// A point of the host (the control's own coordinates are its host's) on the screen; the
+        /// point itself while the control has no host.
+        /// </summary>
+        public Point PointToScreen(Point p)
+        {
+            Control host = HostControl;
+            return host != null ? host.PointToScreen(p) : p;
+        }
+
+        /// <summary>
         /// Paints the children; a subclass paints itself first.
         /// </summary>
         public virtual void Paint(Graphics g)
@@ -225,6 +255,17 @@ namespace Solvelin.Ace.UI
         public event MouseEventHandler MouseUp;
         public event MouseEventHandler MouseMove;
 
+        /// <summary>
+        /// A press and release on the control; the event's point is on the screen, where a menu
+        /// opened from it shows.
+        /// </summary>
+        public event MouseEventHandler MouseClick;
+
+        /// <summary>
+        /// Shown at the pointer on a right click.
+        /// </summary>
+        public ContextMenuStrip ContextMenuStrip { get; set; }
+
         public string ToolTipText { get; set; }
         public Cursor Cursor { get; set; }
         internal bool Hot { get; set; }
@@ -234,6 +275,12 @@ namespace Solvelin.Ace.UI
         {
             if (Click != null)
                 Click(this, e);
+        }
+
+        protected internal virtual void OnMouseClick(MouseEventArgs e)
+        {
+            if (MouseClick != null)
+                MouseClick(this, e);
         }
 
         protected internal virtual void OnMouseEnter(EventArgs e)
@@ -276,7 +323,19 @@ namespace Solvelin.Ace.UI
 
         public LTExButton(string name) : base(name)
         {
+            AutoInActiveColor = true;
+            TextAlignV = StringAlignment.Center;
         }
+
+        /// <summary>
+        /// On an inactive title bar the image is drawn faded.
+        /// </summary>
+        public bool AutoInActiveColor { get; set; }
+
+        /// <summary>
+        /// Where the image sits vertically in the button: Near at the top, Far at the bottom.
+        /// </summary>
+        public StringAlignment TextAlignV { get; set; }
 
         public Image Image
         {
@@ -306,8 +365,18 @@ namespace Solvelin.Ace.UI
             }
             if (m_Image != null)
             {
-                Point at = new Point(r.X + (r.Width - m_Image.Width) / 2, r.Y + (r.Height - m_Image.Height) / 2);
-                if (Enabled)
+                int y = TextAlignV == StringAlignment.Near ? r.Y : TextAlignV == StringAlignment.Far
+                    ? r.Bottom - m_Image.Height : r.Y + (r.Height - m_Image.Height) / 2;
+                Point at = new Point(r.X + (r.Width - m_Image.Width) / 2, y);
+                if (Enabled && AutoInActiveColor && bar != null && !bar.Active)
+                {
+                    using (ImageAttributes faded = new ImageAttributes())
+                    {
+                        faded.SetColorMatrix(new ColorMatrix { Matrix33 = 0.5f });
+                        g.DrawImage(m_Image, new Rectangle(at, m_Image.Size), 0, 0, m_Image.Width, m_Image.Height, GraphicsUnit.Pixel, faded);
+                    }
+                }
+                else if (Enabled)
                     g.DrawImage(m_Image, at.X, at.Y, m_Image.Width, m_Image.Height);
                 else
                     ControlPaint.DrawImageDisabled(g, m_Image, at.X, at.Y, Color.Transparent);
@@ -352,8 +421,31 @@ namespace Solvelin.Ace.UI
             }
         }
 
+        /// <summary>
+        /// The area the text is drawn in: the bounds less a pixel on each side.
+        /// </summary>
+        public RectangleF TextBounds
+        {
+            get
+            {
+                Rectangle r = Bounds;
+                r.Inflate(-1, -1);
+                return r;
+            }
+        }
+
         public override void Paint(Graphics g)
         {
+            OnPaint(new PaintEventArgs(g, Bounds));
+            base.Paint(g);
+        }
+
+        /// <summary>
+        /// Paints the back and the text; subclasses (002's LTRTLabel) draw their value after it.
+        /// </summary>
+        public virtual void OnPaint(PaintEventArgs e)
+        {
+            Graphics g = e.Graphics;
             Control host = HostControl;
             Font font = Font ?? (host != null ? host.Font : Control.DefaultFont);
             if (!BackColor.IsEmpty)
@@ -367,8 +459,7 @@ namespace Solvelin.Ace.UI
                 flags |= TextFormatFlags.Right;
             else if (TextAlign == ContentAlignment.MiddleCenter || TextAlign == ContentAlignment.TopCenter || TextAlign == ContentAlignment.BottomCenter)
                 flags |= TextFormatFlags.HorizontalCenter;
-            TextRenderer.DrawText(g, m_Text, font, Bounds, fore, flags);
-            base.Paint(g);
+            TextRenderer.DrawText(g, m_Text, font, Rectangle.Round(TextBounds), fore, flags);
         }
     }
 

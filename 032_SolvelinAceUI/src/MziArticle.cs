@@ -113,26 +113,86 @@ namespace Solvelin.Ace.UI
             get { return Parent as MziSplitterPanel; }
         }
 
+        public ArticleTitle ArticleTitle
+        {
+            get { return m_Title; }
+        }
+
+        /// <summary>
+        /// The title's busy animation (the ok animation when UseOkBusyIndicator is set).
+        /// </summary>
+        public bool BusyIndicator
+        {
+            get { return m_Title.BusyIndicator; }
+            set { m_Title.BusyIndicator = value; }
+        }
+
+        public bool UseOkBusyIndicator
+        {
+            get { return m_Title.UseOkBusyIndicator; }
+            set { m_Title.UseOkBusyIndicator = value; }
+        }
+
+        /// <summary>
+        /// The control of the selected view, or null.
+        /// </summary>
+        public IMziControl GetSelectedControl()
+        {
+            MziControlView view = CurrentControlView;
+            return view == null ? null : view.MziControl;
+        }
+
+        /// <summary>
+        /// The control of the first view holding one of the type, with its index; null and -1 when
+        /// none does.
+        /// </summary>
+        public IMziControl GetMziControl(Type type, out int index)
+        {
+            for (index = 0; index < m_ControlViewCollection.Count; index++)
+            {
+                IMziControl c = m_ControlViewCollection[index].MziControl;
+                if (c != null && type.IsInstanceOfType(c))
+                    return c;
+            }
+            index = -1;
+            return null;
+        }
+
         /// <summary>
         /// A new view of the control, at the index (-1: at the end), selected.
         /// </summary>
         public void AddMziControl(IMziControl control, int index)
         {
+            InternalAddMziControl(control, index, true);
+        }
+
+        /// <summary>
+        /// A new view of the control, at the index (-1: at the end); select false keeps the view
+        /// shown now (an article that has none shows the new one).
+        /// </summary>
+        public void InternalAddMziControl(IMziControl control, int index, bool select)
+        {
             if (control == null)
                 throw new AceNullParameterException("control");
             MziControlView view = new MziControlView();
             view.MziControl = control;
-            InternalAddMziControlView(view, index);
+            InternalAddMziControlView(view, index, select);
         }
 
         internal void InternalAddMziControlView(MziControlView view, int index)
+        {
+            InternalAddMziControlView(view, index, true);
+        }
+
+        internal void InternalAddMziControlView(MziControlView view, int index, bool select)
         {
             if (view == null)
                 return;
             if (index < 0 || index > m_ControlViewCollection.Count)
                 index = m_ControlViewCollection.Count;
+            MziControlView shown = CurrentControlView;
             m_ControlViewCollection.Insert(index, view);
-            m_ControlViewCollection.SelectedIndex = index;
+            m_ControlViewCollection.SelectedIndex = (select || shown == null) ? index : m_ControlViewCollection.IndexOf(shown);
             AttachMziControlView(view);
             MziGui.OnAceApplicationEvent(AceApplicationEventType.ControlAddedToArticle, view.MziControl, this);
         }
@@ -597,7 +657,7 @@ namespace Solvelin.Ace.UI
         /// Loads an article saved in a file (an article element, or a template holding one) found
         /// in the folder (or as given); false when the file is missing or holds no article.
         /// </summary>
-        public bool LoadArticleFromFile(string fileName, string directory, bool floating)
+        public bool LoadArticleFromFile(string fileName, string directory = null, bool floating = false)
         {
             if (string.IsNullOrEmpty(fileName))
                 return false;
@@ -631,7 +691,7 @@ namespace Solvelin.Ace.UI
         /// <summary>
         /// Loads the article of a template of the user's Templates folder.
         /// </summary>
-        public bool LoadArticleTemplate(string templateName, bool floating)
+        public bool LoadArticleTemplate(string templateName, bool floating = false)
         {
             if (string.IsNullOrEmpty(templateName))
                 return false;

@@ -42,9 +42,45 @@ namespace Solvelin.Ace.UI
             : this(name, description, imageLocationString, aceControlUsage, null, false)
         {
         }
-        public MziControlAttribute(string name, string description, string imageLocationString, MziControlUsage aceControlUsage, string category)
-            : this(name, description, imageLocationString, aceControlUsage, category, false)
+        public MziControlAttribute(string name, string description, string imageLocationString, MziControlUsage usage, string grpName)
+            : this(name, description, imageLocationString, usage, grpName, false)
         {
+        }
+
+        /// <summary>
+        /// The forms 002, 004 and 005 use: no arguments (a base class of controls), name and
+        /// description with FileName, Usage and Category set by name, or name, description and image.
+        /// </summary>
+        public MziControlAttribute()
+            : this(null)
+        {
+        }
+        public MziControlAttribute(string name, string description)
+            : this(name, description, null, MziControlUsage.Default)
+        {
+        }
+        public MziControlAttribute(string name, string description, string imageLocationString)
+            : this(name, description, imageLocationString, MziControlUsage.Default)
+        {
+        }
+
+        /// <summary>
+        /// The image's location string; setting it loads the image (the default image when it fails).
+        /// </summary>
+        public string FileName
+        {
+            get { return m_ImageName; }
+            set
+            {
+                m_ImageName = value;
+                m_Image = String.IsNullOrEmpty(value) ? m_DefaultControlImage : (ImageLoader.Load(value) ?? m_DefaultControlImage);
+            }
+        }
+
+        public MziControlUsage Usage
+        {
+            get { return m_MziControlUsage; }
+            set { m_MziControlUsage = value; }
         }
 
         MziControlUsage m_MziControlUsage;
@@ -151,6 +187,7 @@ namespace Solvelin.Ace.UI
         public string Category
         {
             get { return m_Category; }
+            set { m_Category = value; }
         }
 
     }
@@ -570,6 +607,7 @@ namespace Solvelin.Ace.UI
         public string Category
         {
             get { return m_Category; }
+            set { m_Category = value; }
         }
         [GlobalizedDisplayName("הראה כלים"), GlobalizedCategory("Properties")]
         public bool ToolStripVisible { get { return m_ToolStripVisible; } }

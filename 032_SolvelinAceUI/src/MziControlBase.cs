@@ -34,7 +34,7 @@ namespace Solvelin.Ace.UI
         IMziGuiObject
     {
 
-        private bool m_FirstTime = true;
+        protected bool m_FirstTime = true;
         private bool m_Constructed;
         private bool m_ActiveStatus;
         private bool m_AlwaysActive;
@@ -97,7 +97,7 @@ namespace Solvelin.Ace.UI
             }
         }
 
-        public bool AllowAutoClose
+        public virtual bool AllowAutoClose
         {
             get
             {
@@ -281,7 +281,7 @@ namespace Solvelin.Ace.UI
 
         public event EventHandler CaptionChanged;
 
-        protected void OnCaptionChanged()
+        protected virtual void OnCaptionChanged()
         {
             if (CaptionChanged != null)
             {
@@ -488,7 +488,7 @@ namespace Solvelin.Ace.UI
         /// Failures are logged and swallowed, so a bad element leaves the panel partly loaded
         /// rather than aborting the whole workspace load. IsLoading is true only during this call.
         /// </summary>
-        void DoLoadFromElement()
+        protected void DoLoadFromElement()
         {
             try
             {
@@ -546,17 +546,21 @@ namespace Solvelin.Ace.UI
             Locked = vv;
         }
 
-        protected virtual void InternalLoadFromElement()
+        /// <summary>
+        /// True when the element was loaded; subclasses (002, 005) return false to load it later.
+        /// </summary>
+        protected virtual bool InternalLoadFromElement()
         {
             if (m_XmlElement == null)
             {
-                return;
+                return false;
             }
 
             new SaveableHelper(this).LoadProperties(m_XmlElement);
             // Clearing the element switches GetXmlElement from the copy-back path to live
             // serialization.
             m_XmlElement = null;
+            return true;
         }
 
         protected XmlElement XmlElement
@@ -621,12 +625,12 @@ namespace Solvelin.Ace.UI
 
         #region IDraggableContent Members
 
-        public bool CanAcceptDragDrop(IDataObject data)
+        public virtual bool CanAcceptDragDrop(IDataObject data)
         {
             return false;
         }
 
-        public void DropTheDrag(object sender, DragEventArgs drgevent)
+        public virtual void DropTheDrag(object sender, DragEventArgs drgevent)
         {
 
         }
@@ -638,7 +642,7 @@ namespace Solvelin.Ace.UI
         /// מחזיר את הכפתורים שאמורים לבוא בסרגל הכלים
         /// </summary>
         /// <returns></returns>
-        public List<ILTControl> GetControlButtons()
+        public virtual List<ILTControl> GetControlButtons()
         {
             return null;
         }
@@ -674,11 +678,11 @@ namespace Solvelin.Ace.UI
             }
         }
 
-        public void ShowMenu(string component, Point at)
+        public virtual void ShowMenu(string component, Point at)
         {
             LanralinMenuManager.Instance.ShowMenu(this, component, at, MenuClick);
         }
-        public void ShowMenu(Control c, object obj, string component, Point at)
+        public virtual void ShowMenu(Control c, object obj, string component, Point at)
         {
             LanralinMenuManager.Instance.ShowMenu(c, obj, component, at, MenuClick);
         }

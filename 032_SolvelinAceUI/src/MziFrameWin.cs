@@ -55,6 +55,12 @@ namespace Solvelin.Ace.UI
         [Saveable]
         public bool IsDetails { get; set; }
 
+        /// <summary>
+        /// The window goes with the details windows when all of them are closed (ESC), though it is
+        /// not one: 002 sets it on its alert, message and browser windows.
+        /// </summary>
+        public bool PlsCloseAll { get; set; }
+
         private IMziControl CurrentControl
         {
             get

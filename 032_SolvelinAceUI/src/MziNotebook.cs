@@ -1926,7 +1926,7 @@ namespace Solvelin.Ace.UI
         for (int k = mesh.AceFrameWinCollection.Count - 1; k >= 0; k--)
 				{
 					MziFrameWin w = mesh.AceFrameWinCollection[k];
-					if (!w.IsDetails || (!forceClose && !w.AllowAutoClose))
+					if (!(w.IsDetails || (all && w.PlsCloseAll)) || (!forceClose && !w.AllowAutoClose))
 					{
 						win = w;
 					}

@@ -103,6 +103,14 @@ namespace Solvelin.Ace.UI
         /// </summary>
         public string CaptionTipText { get; set; }
 
+        /// <summary>
+        /// The caption's text without its markup.
+        /// </summary>
+        public string Caption
+        {
+            get { return MLRenderer.GetInnerText(Text); }
+        }
+
         public Color InactiveBackColor { get; set; }
         public Color InactiveForeColor { get; set; }
         public Color ToolTipBackColor { get; set; }
@@ -354,8 +362,15 @@ namespace Solvelin.Ace.UI
             if (pressed != null)
             {
                 pressed.OnMouseUp(e);
-                if (c == pressed && pressed.Enabled && e.Button == MouseButtons.Left)
-                    pressed.OnClick(EventArgs.Empty);
+                if (c == pressed && pressed.Enabled)
+                {
+                    if (e.Button == MouseButtons.Left)
+                        pressed.OnClick(EventArgs.Empty);
+                    Point screen = PointToScreen(e.Location);
+                    pressed.OnMouseClick(new MouseEventArgs(e.Button, e.Clicks, screen.X, screen.Y, e.Delta));
+                    if (e.Button == MouseButtons.Right && pressed.ContextMenuStrip != null)
+                        pressed.ContextMenuStrip.Show(this, e.Location);
+                }
             }
             else if (cap && e.Button == MouseButtons.Left && CaptionLinkClicked != null)
             {
