@@ -327,7 +327,7 @@ namespace VisualHint.SmartPropertyGrid
     /// A toolbar (categorized and alphabetical buttons first), the rows, and the comments of the
     /// selected row below them.
     /// </summary>
-    public class PropertyGrid : UserControl
+    public class PropertyGrid : UserControl, ISupportInitialize
     {
         public enum DisplayModes
         {
@@ -355,6 +355,7 @@ namespace VisualHint.SmartPropertyGrid
         private DisplayModes m_DisplayMode;
         private CustomDrawManager m_DrawManager;
         private DrawManagers m_DrawingManager;
+        private bool m_Initializing;
 
         /// <summary>
         /// Kept for the in-place editor option; the Windows Forms grid uses its own editor.
@@ -434,16 +435,40 @@ namespace VisualHint.SmartPropertyGrid
             set { m_Toolbar.Visible = value; }
         }
 
+        /// <summary>
+        /// Mono's grid draws the property names in SystemColors.ControlText whatever ViewForeColor
+        /// says, so on a dark back (the skins' default is orange on black) the names would vanish:
+        /// there the rows keep a light back and dark text.
+        /// </summary>
+        private static readonly bool s_NamesInControlText = Type.GetType("Mono.Runtime") != null;
+        private Color m_GridBackColor = SystemColors.Window;
+        private Color m_GridForeColor = SystemColors.ControlText;
+
+        private static bool Readable(Color back)
+        {
+            return !s_NamesInControlText || back.GetBrightness() >= 0.5f;
+        }
+
         public Color GridBackColor
         {
-            get { return m_Grid.ViewBackColor; }
-            set { m_Grid.ViewBackColor = value; }
+            get { return m_GridBackColor; }
+            set
+            {
+                m_GridBackColor = value;
+                m_Grid.ViewBackColor = Readable(value) ? value : SystemColors.Window;
+                m_Grid.ViewForeColor = Readable(value) ? m_GridForeColor : SystemColors.ControlText;
+            }
         }
 
         public Color GridForeColor
         {
-            get { return m_Grid.ViewForeColor; }
-            set { m_Grid.ViewForeColor = value; }
+            get { return m_GridForeColor; }
+            set
+            {
+                m_GridForeColor = value;
+                if (Readable(m_GridBackColor))
+                    m_Grid.ViewForeColor = value;
+            }
         }
 
         public Color GridColor
@@ -620,8 +645,24 @@ namespace VisualHint.SmartPropertyGrid
                 HyperLinkPropertyClicked(this, new PropertyHyperLinkClickedEventArgs(row));
         }
 
+        /// <summary>
+        /// While the designer's code sets the grid up, the rows are not shown.
+        /// </summary>
+        public void BeginInit()
+        {
+            m_Initializing = true;
+        }
+
+        public void EndInit()
+        {
+            m_Initializing = false;
+            RebuildView();
+        }
+
         internal void RebuildView()
         {
+            if (m_Initializing)
+                return;
             if (m_InternalGrid.Rows.Count == 0 && m_SelectedObject != null && m_Grid.SelectedObject == m_SelectedObject)
                 return;
             m_Grid.SelectedObject = null;
