@@ -46,7 +46,7 @@ namespace Lanralin.Core
 		/// When isLocalFile has a value it overrides the IsLocal attribute; a NameSpace attribute
 		/// replaces any folder and marks the folder as coming from the namespace.
 		/// </summary>
-		public static UserFileInfo LoadInfoFromXml(XmlElement elRoot, bool? isLocalFile, string relFolder)
+		public static UserFileInfo LoadInfoFromXml(XmlElement elRoot, bool? isLocalFile = null, string relFolder = null)
 		{
 			if (elRoot.Name != StorageMetadata.FileRootElement)
 				throw new Exception("bad xml: missing root 'Storage' element ");

@@ -7,8 +7,6 @@ using System.Text.RegularExpressions;
 using System.Xml;
 using System.Diagnostics;
 using System.Xml.Linq;
-using Lanralin.Core.ExcelMgr;
-using Lanralin.Core.XmlMgr;
 
 
 namespace Lanralin.Core

@@ -48,7 +48,7 @@ namespace fastJSON
 
         public static T ToObject<T>(string json)
         {
-            return JsonConvert.DeserializeObject<T>(json, new JsonSerializerSettings { ContractResolver = Contracts });
+            return JsonConvert.DeserializeObject<T>(json, new JsonSerializerSettings { ContractResolver = Contracts, Converters = { new PlainObjects() } });
         }
 
         /// <summary>With no type given, the JSON is read as by Parse.</summary>
@@ -74,6 +74,18 @@ namespace fastJSON
             if (token is JArray arr)
                 return arr.Select(Plain).ToList();
             return ((JValue)token).Value;
+        }
+
+        /// <summary>A member typed object is read as by Parse, as fastJSON gives it.</summary>
+        class PlainObjects : JsonConverter
+        {
+            public override bool CanConvert(Type objectType) { return objectType == typeof(object); }
+            public override bool CanWrite { get { return false; } }
+            public override object ReadJson(JsonReader reader, Type objectType, object existingValue, JsonSerializer serializer)
+            {
+                return Plain(JToken.ReadFrom(reader));
+            }
+            public override void WriteJson(JsonWriter writer, object value, JsonSerializer serializer) { throw new NotSupportedException(); }
         }
 
         /// <summary>
