@@ -10,21 +10,21 @@ using Xunit;
 namespace Tests
 {
     /// <summary>
-    /// The core server as the providers see it: the members a test names answer from its table,
-    /// every other member gives its type's default.
+    /// An interface the program hands in (the core server as the providers see it): the members a
+    /// test names answer from its table, every other member gives its type's default.
     /// </summary>
-    class FakeCore : RealProxy
+    class Fake<T> : RealProxy
     {
         readonly Dictionary<string, Func<object[], object>> m_Answers;
 
-        FakeCore(Dictionary<string, Func<object[], object>> answers) : base(typeof(ICoreServer))
+        Fake(Dictionary<string, Func<object[], object>> answers) : base(typeof(T))
         {
             m_Answers = answers;
         }
 
-        public static ICoreServer Create(Dictionary<string, Func<object[], object>> answers = null)
+        public static T Create(Dictionary<string, Func<object[], object>> answers = null)
         {
-            return (ICoreServer)new FakeCore(answers ?? new Dictionary<string, Func<object[], object>>()).GetTransparentProxy();
+            return (T)new Fake<T>(answers ?? new Dictionary<string, Func<object[], object>>()).GetTransparentProxy();
         }
 
         public override IMessage Invoke(IMessage msg)
@@ -55,13 +55,13 @@ namespace Tests
             var first = new StoragesProvider(null);
             try
             {
-                first.Initialize(FakeCore.Create());
+                first.Initialize(Fake<ICoreServer>.Create());
                 Assert.Null(first.SetUserMetadata("bob", UserActionType.CreateUserStorage, Storage));
                 Assert.Null(first.UpdateData("bob", item, field, null, "buy at 95"));
                 first.Close();
 
                 var second = new StoragesProvider(null);
-                second.Initialize(FakeCore.Create());
+                second.Initialize(Fake<ICoreServer>.Create());
                 second.LoadUserStorage("bob");
                 Assert.Equal("buy at 95", second.GetData("bob", item, field));
                 Assert.Equal(CoreResult.NotFound, second.GetData("ann", item, field));
@@ -108,7 +108,7 @@ namespace Tests
                 catch (System.Net.HttpListenerException) { }
             }) { IsBackground = true };
             server.Start();
-            var core = FakeCore.Create(new Dictionary<string, Func<object[], object>>
+            var core = Fake<ICoreServer>.Create(new Dictionary<string, Func<object[], object>>
             {
                 ["GetCoreProperty"] = a => (string)a[0] == "AllowRss" ? "True" : null,
                 ["GetRssProxyService"] = a => "127.0.0.1:" + port,
@@ -134,6 +134,115 @@ namespace Tests
                 provider.Close();
                 listener.Stop();
             }
+        }
+    }
+}
+
+namespace Tests
+{
+    static class Sqlite
+    {
+        public static string Make(string dir, string name, string sql)
+        {
+            string file = Path.Combine(dir, name);
+            using (var c = new System.Data.SQLite.SQLiteConnection("Data Source=" + file))
+            {
+                c.Open();
+                using (var cmd = new System.Data.SQLite.SQLiteCommand(sql, c))
+                    cmd.ExecuteNonQuery();
+            }
+            return file;
+        }
+
+        public static object Scalar(string file, string sql)
+        {
+            using (var c = new System.Data.SQLite.SQLiteConnection("Data Source=" + file))
+            {
+                c.Open();
+                using (var cmd = new System.Data.SQLite.SQLiteCommand(sql, c))
+                    return cmd.ExecuteScalar();
+            }
+        }
+    }
+
+    public class LanralinHistTests
+    {
+        [Fact]
+        public void TheHistoryOfASecurityIsReadFromTheLocalCopyOfTheSQLiteDatabase()
+        {
+            string run = TempDir.Make(), net = TempDir.Make();
+            int day = (int)(new DateTime(2024, 3, 5) - new DateTime(1970, 1, 1)).TotalDays;
+            string db = Sqlite.Make(net, "aochist.db",
+                "create table Packages(updid int, dt int); insert into Packages values (4, " + day + ");" +
+                "create table HistTrade(Seccode text, Dt integer, Open real, High real, Low real, LastTrade real, Volume real);" +
+                "create view vHistTradeFixRates as select * from HistTrade;" +
+                "insert into HistTrade values ('1101', " + day + ", 10, 12, 9, 11, 500), ('1101', " + (day - 1) + ", 9, 10, 8, 10, 300), ('2202', " + day + ", 1, 1, 1, 1, 1);");
+            AceFile.Instance.Init(null, run);
+            CoreBase.SetProviderLoaded(Fake<ILanralinDataProvider>.Create(new Dictionary<string, Func<object[], object>> { ["GetName"] = a => "LanralinDb" }));
+            var core = Fake<ICoreServer>.Create(new Dictionary<string, Func<object[], object>> { ["CoreStatus"] = a => LanralinCoreStatus.Ready });
+            var hist = Lanralin.Core.HistRate.HistoricalDataManager.Instance;
+            hist.Initialize("Data Source=" + db, core);
+            hist.Perform();
+
+            Assert.Equal(Path.Combine(run, "db", "aochist", "aochist.db"), Path.GetFullPath(hist.ConnectionString.Substring("Data Source=".Length)));
+            var dp = hist.GetDataProvider(new Item("1101"), Lanralin.Core.HistSqlDataKind.Rates);
+            Assert.Equal(CoreResult.NoError, dp.ErrorResult);
+            Assert.Equal(new[] { 10.0, 11.0 }, dp.List.ConvertAll(p => p.Close).ToArray());
+            Assert.Equal(new DateTime(2024, 3, 5), dp.List[1].Time);
+        }
+    }
+
+    public class DbSyncTests
+    {
+        static string Package(string dir, string db, int num, string script)
+        {
+            string content = TempDir.Make();
+            File.WriteAllText(Path.Combine(content, "daily.sqlite"), script);
+            File.WriteAllText(Path.Combine(content, db + "_" + num + ".xml"), "<Package><Invoker>AdoTransaction</Invoker></Package>");
+            string pkg = Path.Combine(dir, db + "_" + num + ".pkg");
+            System.IO.Compression.ZipFile.CreateFromDirectory(content, pkg);
+            return pkg;
+        }
+
+        static bool? Sync(string db, string pkgs)
+        {
+            string cwd = Environment.CurrentDirectory;
+            Environment.CurrentDirectory = TempDir.Make();
+            try
+            {
+                using (var sync = new DbSync("aocday", "Data Source=" + db, null, null, null, Fake<ICoreServer>.Create()))
+                    return sync.StartSyncDbProcess(pkgs);
+            }
+            finally
+            {
+                Environment.CurrentDirectory = cwd;
+            }
+        }
+
+        [Fact]
+        public void PackagesAboveTheLocalOneRunTheirScriptsOnTheDatabaseInOrder()
+        {
+            string dir = TempDir.Make(), pkgs = TempDir.Make();
+            string db = Sqlite.Make(dir, "aocday.db", "create table Packages(updid int, dt int); insert into Packages values (1, 0);");
+            Package(pkgs, "aocday", 1, "create table Old(x int);");
+            Package(pkgs, "aocday", 2, "CREATE TABLE Rates(Seccode text, Rate real);\nINSERT INTO Rates VALUES ('1101', 95.5);\nINSERT INTO Packages VALUES (2, 0);");
+
+            Assert.True(Sync(db, pkgs));
+            Assert.Equal(95.5, Sqlite.Scalar(db, "select Rate from Rates where Seccode = '1101'"));
+            Assert.Equal(2, DbSync.GetLastPackageId("Data Source=" + db));
+            Assert.Null(Sqlite.Scalar(db, "select name from sqlite_master where name = 'Old'"));
+            Assert.Null(Sync(db, pkgs));
+        }
+
+        [Fact]
+        public void APackageOutOfSequenceStopsTheSyncAndChangesNothing()
+        {
+            string dir = TempDir.Make(), pkgs = TempDir.Make();
+            string db = Sqlite.Make(dir, "aocday.db", "create table Packages(updid int, dt int); insert into Packages values (1, 0);");
+            Package(pkgs, "aocday", 3, "CREATE TABLE Rates(Seccode text);\nINSERT INTO Packages VALUES (3, 0);");
+
+            Assert.Throws<DbSyncException>(() => Sync(db, pkgs));
+            Assert.Equal(1, DbSync.GetLastPackageId("Data Source=" + db));
         }
     }
 }

@@ -1,7 +1,7 @@
 using System;
 using System.Security.Cryptography;
 
-using Lanralin.Web.LanralinDealerHelper;
+using static Lanralin.Web.LanralinDealerHelper;
 using FensaVio;
 
 namespace Lanralin.Core

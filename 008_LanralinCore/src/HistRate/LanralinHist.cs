@@ -123,9 +123,9 @@ namespace Lanralin.Core.HistRate
             return GetEvents(symbol, null, null, null);
         }
 
-        public static DataTable GetHistoricData(out HistoricDataKind dataKind, string symbol, HistoricDataKind reqDataKind, DateTime? dtStart, DateTime? dtEnd, ICoreServer serv)
+        public static DataTable GetHistoricData(out HistoricDataKind dataKind, string symbol, HistoricDataKind reqDataKind, DateTime? dtStart = null, DateTime? dtEnd = null, ICoreServer CoreServ = null)
         {
-            ILanralinHistDbAdapter dbAdapter = CreateInstance(serv, symbol);
+            ILanralinHistDbAdapter dbAdapter = CreateInstance(CoreServ, symbol);
 
             DataTable result = dbAdapter.GetHistoricData(out dataKind, symbol, reqDataKind, dtStart, dtEnd);
             return result;
@@ -175,7 +175,7 @@ namespace Lanralin.Core.HistRate
             return GetHistoricRates(symbol, fixedRates, null, null, serv);
         }
 
-        public static DataTable GetIntraDayData(string symbol, DateTime? start, DateTime? end)
+        public static DataTable GetIntraDayData(string symbol, DateTime? start = null, DateTime? end = null)
         {
             ILanralinHistDbAdapter dbAdapter = CreateInstance(null, symbol);
 

@@ -4,7 +4,7 @@ using System.Data;
 using System.Data.Common;
 using System.Data.SqlClient;
 using System.Linq;
-using LanralinHist;
+using static Lanralin.Core.HistRate.LanralinHist;
 using System.Collections.Generic;
 
 namespace Lanralin.Core.HistRate

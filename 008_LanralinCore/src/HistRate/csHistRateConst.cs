@@ -4,9 +4,7 @@ using System.Data;
 using Lanralin;
 
 using fastJSON;
-using Common;
 using System.IO.Packaging;
-using CoreObjects;
 using Easychart.Finance;
 
 namespace Lanralin.Core.HistRate
@@ -48,7 +46,7 @@ namespace Lanralin.Core.HistRate
 
         public enum LanralinHistConnectionType
         {
-            Net,
+            Network,
             Packages,
             Local,
             Internet,
