@@ -5,7 +5,6 @@ using Lanralin;
 
 using fastJSON;
 using System.IO.Packaging;
-using Easychart.Finance;
 
 namespace Lanralin.Core.HistRate
 {
