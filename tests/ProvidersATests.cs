@@ -246,3 +246,41 @@ namespace Tests
         }
     }
 }
+
+namespace Tests
+{
+    public class AccountProviderTests
+    {
+        [Fact]
+        public void AccountsAndHoldingsAreReadFromTheCsvFileTheDefinitionsName()
+        {
+            string run = TempDir.Make();
+            string dir = Path.Combine(run, "ApplicationData", "Accounts");
+            Directory.CreateDirectory(dir);
+            File.WriteAllText(Path.Combine(dir, "AceExcelAccounts.xml"),
+                "<AceExcelAccounts ExcelFileName='accounts.csv' StartRow='1'>" +
+                "<Account><Column Name='A' Value='Id'/><Column Name='B' Value='Name'/></Account>" +
+                "<Item><Column Name='C' Value='Id'/><Column Name='D' Value='Amount'/><Column Name='E' Value='BuyRate'/></Item>" +
+                "</AceExcelAccounts>");
+            File.WriteAllText(Path.Combine(dir, "accounts.csv"),
+                "account,name,item,amount,rate\r\n1001,Growth,1101,300,95.5\r\n1001,Growth,2202,50,12\r\n1002,Income,1101,10,90\r\n");
+            AceFile.Instance.Init(null, run);
+            var provider = new Solvelin.Ace.AccountProvider.AccountProvider(new Lanralin.Core.Calculator.CalculatorsProvider());
+            Assert.True(provider.Initialize(Fake<ICoreServer>.Create(new Dictionary<string, Func<object[], object>> { ["Isin2Symbol"] = a => a[0] })));
+            List<IAceAccount> accounts = null;
+            for (int i = 0; i < 100 && (accounts == null || accounts.Count < 2); i++)
+            {
+                System.Threading.Thread.Sleep(100);
+                accounts = provider.GetAllAccounts("bob");
+            }
+
+            Assert.Equal(new[] { "Growth", "Income" }, accounts.ConvertAll(a => a.Name).ToArray());
+            var growth = new Context("account:1001");
+            Assert.Equal(300.0, provider.GetData("bob", new Item("1101"), new Field("buyamount"), growth));
+            Assert.Equal(95.5, provider.GetData("bob", new Item("1101"), new Field("avgbuyrate"), growth));
+            Assert.Equal(50.0, provider.GetData("bob", new Item("2202"), new Field("buyamount"), growth));
+            Assert.Equal(10.0, provider.GetData("bob", new Item("1101"), new Field("buyamount"), new Context("account:1002")));
+            Assert.Equal("Income", provider.GetData("bob", new Item("1101"), new Field("accountname"), new Context("account:1002")));
+        }
+    }
+}

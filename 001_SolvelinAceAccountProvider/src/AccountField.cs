@@ -1,6 +1,5 @@
 using System;
 using Lanralin.Core;
-using Lanralin.Core.Modules;
 
 namespace Solvelin.Ace.AccountProvider
 {

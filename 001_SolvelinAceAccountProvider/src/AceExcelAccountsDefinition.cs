@@ -4,7 +4,6 @@ using System.IO;
 using System.Xml;
 
 using Lanralin;
-using Lanralin.Xml;
 using Lanralin.Core;
 
 namespace Solvelin.Ace.AccountProvider

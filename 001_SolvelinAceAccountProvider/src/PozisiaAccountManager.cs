@@ -365,6 +365,11 @@ namespace Solvelin.Ace.AccountProvider
 
         #region private implementation
 
+        public override void SetAccount(IAceAccount account)
+        {
+            throw new NotSupportedException();
+        }
+
         public override IAceAccount GetAccountById(string userId, string id)
         {
             if (string.IsNullOrEmpty(id))

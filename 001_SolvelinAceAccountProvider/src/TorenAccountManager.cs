@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using Lanralin;
 using Lanralin.Collections;
-using Lanralin.Xml;
 
 using Lanralin.Core.Calculator;
 using Lanralin.Web;
@@ -62,6 +61,11 @@ namespace Solvelin.Ace.AccountProvider
             return new List<Item>();
         }
 
+
+        public override void SetAccount(IAceAccount account)
+        {
+            throw new NotSupportedException();
+        }
 
         public override IAceAccount GetAccountById(string userId, string id)
         {

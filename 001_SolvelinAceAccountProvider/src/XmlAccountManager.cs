@@ -17,6 +17,7 @@ using Solvelin.Ace;
 
 using Field = Lanralin.Core.Field;
 using Item = Lanralin.Core.Item;
+using Formatter = Lanralin.Core.Formatter;
 
 namespace Solvelin.Ace.AccountProvider
 {

@@ -134,7 +134,7 @@ namespace Lanralin.Core.Calculator
         }
 
 
-        public CalculatedField DefineField(string symbol, string caption, Type dataType, Formatter formatter)
+        public CalculatedField DefineField(string symbol, string caption, Type dataType, Formatter formatter = null)
         {
             return DefineField(symbol, caption, dataType, formatter, false);
         }
