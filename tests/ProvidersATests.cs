@@ -284,3 +284,56 @@ namespace Tests
         }
     }
 }
+
+namespace Tests
+{
+    public class SACalcProviderTests
+    {
+        [Fact]
+        public void ASalesFieldOfTheFinancialStatementsComesFromTheIssuersCompanyReports()
+        {
+            string dir = TempDir.Make();
+            string db = Sqlite.Make(dir, "sa.db",
+                "create table Companies(ID integer, Name text, FullName text, Kind text, Issuer integer);" +
+                "insert into Companies values (7, 'Delta', 'Delta Ltd', 'ר', 520);" +
+                "create table Balances(CompanyId integer, Comp_kind text, Date_balance text, Comments text, Revenues real, Total_balance real);" +
+                "insert into Balances values (7, 'ר', '31/03/2023', '', 100, 900), (7, 'ר', '31/12/2023', '', 400, 950), (7, 'ר', '31/03/2024', '', 120, 1000);");
+            File.WriteAllText(Path.Combine(dir, "aocquery.ace"),
+                "<Config><Queries Type='SA' Db='sa'>" +
+                "<Query Id='acompany' Query='select ID, Name, FullName, Kind, Issuer from Companies'/>" +
+                "<Query Id='vabaln' Query='select * from Balances where CompanyId = $companyid order by Date_balance'/>" +
+                "</Queries></Config>");
+            string cwd = Environment.CurrentDirectory;
+            Environment.CurrentDirectory = dir;
+            try
+            {
+                Assert.True(WelvaTia.QueryConfig.Instance.Init());
+            }
+            finally
+            {
+                Environment.CurrentDirectory = cwd;
+            }
+            LanralinDbQueryExecuter.SetConnectionString("sa", "Data Source=" + db);
+            var core = new CalcCore();
+            core.Values["1101|issuer_num"] = 520.0;
+            string user = TempDir.Make();
+            File.WriteAllText(Path.Combine(user, ParamManager2.ParametersTreeFileName), "<tree><calc id='General'></calc></tree>");
+            AceFile.Instance.Init(user, Path.GetDirectoryName(typeof(SADataProvider).Assembly.Location));
+            try
+            {
+                var provider = new Lanralin.Core.Calculator.SACalcProvider(new ParamManager2(core.Core));
+                provider.Initialize(core.Core);
+
+                Assert.Equal(120.0, provider.GetData("u", new Item("1101"), new Field("internal_sales1"), null));
+                Assert.Equal(100.0, provider.GetData("u", new Item("1101"), new Field("internal_sales2"), null));
+                Assert.Equal("R", provider.GetData("u", new Item("1101"), new Field("internal_financial_statement_type"), null));
+                Assert.Equal(CoreResult.NotAvailable, provider.GetData("u", new Item("2202"), new Field("internal_sales1"), null));
+                Assert.Equal(CoreResult.NotFound, provider.GetData("u", new Item("1101"), new Field("finrevenues"), null));
+            }
+            finally
+            {
+                AceFile.Instance.Init(null);
+            }
+        }
+    }
+}

@@ -173,7 +173,7 @@ namespace Lanralin.Core
         /// <summary>
         /// Errors and NaN skip formatting. A width of 0 means no limit.
         /// </summary>
-        public string ToString(object v, Type type, int width)
+        public string ToString(object v, Type type, int width = 0)
         {
             if (v == null)
                 v = CoreResult.NotAvailable;

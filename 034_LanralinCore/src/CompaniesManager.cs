@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
-using Lanralin.SA.OldConvert;
 using System.Data;
-using Lanralin.Base;
 using System.Text.RegularExpressions;
 
 namespace Lanralin.Core

@@ -2,14 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.Text;
 using WelvaTia;
-using Lanralin.Base;
-using Lanralin.GenSetup;
 using FensaVio;
 using System.Xml;
-using Lanralin.SA.OldConvert;
 using System.Data.SqlClient;
 using System.IO;
-using Lanralin.Msg;
 
 
 namespace Lanralin.Core

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Text;
 using System.IO;
 using System.Text.RegularExpressions;
-using Lanralin.SA.OldConvert;
 using System.Xml;
 
 namespace Lanralin.Core

@@ -1,5 +1,4 @@
 using System.Data ;
-using Lanralin.Debug   ;
 
 namespace Lanralin.Core
 {

@@ -1,7 +1,6 @@
 using System;
 using System.Data;
 using System.Threading;
-using Lanralin.Base;
 using FensaVio;
 using WelvaTia;
 

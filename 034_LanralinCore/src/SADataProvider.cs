@@ -2,7 +2,6 @@
 
 using System.ComponentModel;
 
-using Lanralin.Debug;
 using Lanralin.Core;
 
 #endregion // Using directives

@@ -1,4 +1,3 @@
-using Lanralin.Mis.Core;
 using System.Collections.Generic;
 
 namespace Lanralin.Core

@@ -4,7 +4,6 @@ using System.Data;
 using System.Linq;
 
 using Lanralin;
-using Lanralin.UnitsAndAssets;
 using Lanralin.Core;
 using Lanralin.Core.Calculator;
 

@@ -2,7 +2,6 @@
 
 using System.Data;
 
-using Lanralin.Debug;
 using Lanralin.Core;
 
 #endregion // Using directives
