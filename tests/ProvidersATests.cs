@@ -105,7 +105,7 @@ namespace Tests
                         ctx.Response.Close();
                     }
                 }
-                catch (System.Net.HttpListenerException) { }
+                catch (Exception) { } // the listener stopped
             }) { IsBackground = true };
             server.Start();
             var core = Fake<ICoreServer>.Create(new Dictionary<string, Func<object[], object>>
@@ -329,6 +329,38 @@ namespace Tests
                 Assert.Equal("R", provider.GetData("u", new Item("1101"), new Field("internal_financial_statement_type"), null));
                 Assert.Equal(CoreResult.NotAvailable, provider.GetData("u", new Item("2202"), new Field("internal_sales1"), null));
                 Assert.Equal(CoreResult.NotFound, provider.GetData("u", new Item("1101"), new Field("finrevenues"), null));
+            }
+            finally
+            {
+                AceFile.Instance.Init(null);
+            }
+        }
+    }
+}
+
+namespace Tests
+{
+    public class OuterFieldsProviderTests
+    {
+        [Fact]
+        public void AFieldOfTheDefinitionsTakesItsValuesFromItsCsvFileTimesItsMultiplier()
+        {
+            string run = TempDir.Make();
+            Directory.CreateDirectory(Path.Combine(run, "OuterFields"));
+            Directory.CreateDirectory(Path.Combine(run, "DailyData", "Csv"));
+            File.WriteAllText(Path.Combine(run, "OuterFields", "OuterFields.ace"),
+                "<Fields><Field Symbol='PE' Caption='PE' DataType='System.Double' Source='pe.csv' Multiplier='100'/></Fields>");
+            File.WriteAllText(Path.Combine(run, "DailyData", "Csv", "pe.csv"), "seccode,pe\r\n1101,0.125\r\n2202,0.5\r\n");
+            AceFile.Instance.Init(null, run);
+            try
+            {
+                var provider = new OuterFieldsProvider();
+                Assert.True(provider.Initialize(Fake<ICoreServer>.Create()));
+                provider.OnNotification(CoreResult.csvFilesChangedNotify.ToString());
+
+                Assert.Equal(12.5, provider.GetData("u", new Item("1101"), new Field("pe")));
+                Assert.Equal(50.0, provider.GetData("u", new Item("2202"), new Field("_pe")));
+                Assert.Equal(CoreResult.NotFound, provider.GetData("u", new Item("1101"), new Field("pb")));
             }
             finally
             {
