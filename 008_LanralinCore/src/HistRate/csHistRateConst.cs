@@ -45,7 +45,7 @@ namespace Lanralin.Core.HistRate
 
         public enum LanralinHistConnectionType
         {
-            Net,
+            Network,
             Packages,
             Local,
             Internet,

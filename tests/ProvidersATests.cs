@@ -1,0 +1,371 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Runtime.Remoting.Messaging;
+using System.Runtime.Remoting.Proxies;
+using Lanralin;
+using Lanralin.Core;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>
+    /// An interface the program hands in (the core server as the providers see it): the members a
+    /// test names answer from its table, every other member gives its type's default.
+    /// </summary>
+    class Fake<T> : RealProxy
+    {
+        readonly Dictionary<string, Func<object[], object>> m_Answers;
+
+        Fake(Dictionary<string, Func<object[], object>> answers) : base(typeof(T))
+        {
+            m_Answers = answers;
+        }
+
+        public static T Create(Dictionary<string, Func<object[], object>> answers = null)
+        {
+            return (T)new Fake<T>(answers ?? new Dictionary<string, Func<object[], object>>()).GetTransparentProxy();
+        }
+
+        public override IMessage Invoke(IMessage msg)
+        {
+            var call = (IMethodCallMessage)msg;
+            var method = (System.Reflection.MethodInfo)call.MethodBase;
+            object ret = null;
+            Func<object[], object> answer;
+            if (m_Answers.TryGetValue(method.Name, out answer))
+                ret = answer(call.Args);
+            else if (method.ReturnType.IsValueType && method.ReturnType != typeof(void))
+                ret = Activator.CreateInstance(method.ReturnType);
+            return new ReturnMessage(ret, null, 0, call.LogicalCallContext, call);
+        }
+    }
+
+    public class StoragesProviderTests
+    {
+        const string Storage = "<Storage><Metadata Symbol=\"notes\"><Fields><Field Symbol=\"note\" Name=\"Note\"/></Fields></Metadata></Storage>";
+
+        [Fact]
+        public void AValueSavedInAUserStorageIsReadBackAfterARestart()
+        {
+            string run = TempDir.Make(), user = TempDir.Make();
+            AceFile.Instance.Init(user, run);
+            var item = new Item("1234");
+            var field = new Field("note");
+            var first = new StoragesProvider(null);
+            try
+            {
+                first.Initialize(Fake<ICoreServer>.Create());
+                Assert.Null(first.SetUserMetadata("bob", UserActionType.CreateUserStorage, Storage));
+                Assert.Null(first.UpdateData("bob", item, field, null, "buy at 95"));
+                first.Close();
+
+                var second = new StoragesProvider(null);
+                second.Initialize(Fake<ICoreServer>.Create());
+                second.LoadUserStorage("bob");
+                Assert.Equal("buy at 95", second.GetData("bob", item, field));
+                Assert.Equal(CoreResult.NotFound, second.GetData("ann", item, field));
+                second.Close();
+            }
+            finally
+            {
+                AceFile.Instance.Init(null);
+            }
+        }
+    }
+}
+
+namespace Tests
+{
+    public class ItemMessagesProviderTests
+    {
+        [Fact]
+        public void ASecurityGetsTheCountAndIdsOfItsMessagesFromTheMessageService()
+        {
+            var listener = new System.Net.HttpListener();
+            int port = new Random().Next(20000, 40000);
+            listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
+            listener.Start();
+            var asked = new List<string>();
+            var server = new System.Threading.Thread(() =>
+            {
+                try
+                {
+                    while (listener.IsListening)
+                    {
+                        var ctx = listener.GetContext();
+                        string path = ctx.Request.Url.PathAndQuery;
+                        lock (asked) asked.Add(path);
+                        string body = path.Contains("/GetUserId?")
+                            ? "{\"GetUserIdResult\":5}"
+                            : "{\"GetSecuritiesWithMessagesResult\":{\"Error\":null,\"SecuritysInfo\":[{\"Key\":\"1234\",\"Value\":{\"Count\":2,\"Symbol\":\"1234\",\"MessageIds\":[7,9]}}]}}";
+                        byte[] b = System.Text.Encoding.UTF8.GetBytes(body);
+                        ctx.Response.ContentType = "application/json";
+                        ctx.Response.OutputStream.Write(b, 0, b.Length);
+                        ctx.Response.Close();
+                    }
+                }
+                catch (Exception) { } // the listener stopped
+            }) { IsBackground = true };
+            server.Start();
+            var core = Fake<ICoreServer>.Create(new Dictionary<string, Func<object[], object>>
+            {
+                ["GetCoreProperty"] = a => (string)a[0] == "AllowRss" ? "True" : null,
+                ["GetRssProxyService"] = a => "127.0.0.1:" + port,
+            });
+            var provider = new ItemMessagesProvider();
+            try
+            {
+                provider.Initialize(core);
+                var item = new Item("1234");
+                object count = null;
+                for (int i = 0; i < 100 && !(count is int); i++)
+                {
+                    System.Threading.Thread.Sleep(100);
+                    count = provider.GetData("", item, new Field("ItemMesgsCount"));
+                }
+                Assert.Equal(2, count);
+                Assert.Equal(new[] { 7, 9 }, (int[])provider.GetData("", item, new Field("itemmesgsids")));
+                Assert.Equal(CoreResult.NotAvailable, provider.GetData("", new Item("5678"), new Field("itemmesgscount")));
+                Assert.Contains("/Lanralin/Rss/GetSecuritiesWithMessages?u=5&d=0", asked);
+            }
+            finally
+            {
+                provider.Close();
+                listener.Stop();
+            }
+        }
+    }
+}
+
+namespace Tests
+{
+    static class Sqlite
+    {
+        public static string Make(string dir, string name, string sql)
+        {
+            string file = Path.Combine(dir, name);
+            using (var c = new System.Data.SQLite.SQLiteConnection("Data Source=" + file))
+            {
+                c.Open();
+                using (var cmd = new System.Data.SQLite.SQLiteCommand(sql, c))
+                    cmd.ExecuteNonQuery();
+            }
+            return file;
+        }
+
+        public static object Scalar(string file, string sql)
+        {
+            using (var c = new System.Data.SQLite.SQLiteConnection("Data Source=" + file))
+            {
+                c.Open();
+                using (var cmd = new System.Data.SQLite.SQLiteCommand(sql, c))
+                    return cmd.ExecuteScalar();
+            }
+        }
+    }
+
+    public class LanralinHistTests
+    {
+        [Fact]
+        public void TheHistoryOfASecurityIsReadFromTheLocalCopyOfTheSQLiteDatabase()
+        {
+            string run = TempDir.Make(), net = TempDir.Make();
+            int day = (int)(new DateTime(2024, 3, 5) - new DateTime(1970, 1, 1)).TotalDays;
+            string db = Sqlite.Make(net, "aochist.db",
+                "create table Packages(updid int, dt int); insert into Packages values (4, " + day + ");" +
+                "create table HistTrade(Seccode text, Dt integer, Open real, High real, Low real, LastTrade real, Volume real);" +
+                "create view vHistTradeFixRates as select * from HistTrade;" +
+                "insert into HistTrade values ('1101', " + day + ", 10, 12, 9, 11, 500), ('1101', " + (day - 1) + ", 9, 10, 8, 10, 300), ('2202', " + day + ", 1, 1, 1, 1, 1);");
+            AceFile.Instance.Init(null, run);
+            CoreBase.SetProviderLoaded(Fake<ILanralinDataProvider>.Create(new Dictionary<string, Func<object[], object>> { ["GetName"] = a => "LanralinDb" }));
+            var core = Fake<ICoreServer>.Create(new Dictionary<string, Func<object[], object>> { ["CoreStatus"] = a => LanralinCoreStatus.Ready });
+            var hist = Lanralin.Core.HistRate.HistoricalDataManager.Instance;
+            hist.Initialize("Data Source=" + db, core);
+            hist.Perform();
+
+            Assert.Equal(Path.Combine(run, "db", "aochist", "aochist.db"), Path.GetFullPath(hist.ConnectionString.Substring("Data Source=".Length)));
+            var dp = hist.GetDataProvider(new Item("1101"), Lanralin.Core.HistSqlDataKind.Rates);
+            Assert.Equal(CoreResult.NoError, dp.ErrorResult);
+            Assert.Equal(new[] { 10.0, 11.0 }, dp.List.ConvertAll(p => p.Close).ToArray());
+            Assert.Equal(new DateTime(2024, 3, 5), dp.List[1].Time);
+        }
+    }
+
+    public class DbSyncTests
+    {
+        static string Package(string dir, string db, int num, string script)
+        {
+            string content = TempDir.Make();
+            File.WriteAllText(Path.Combine(content, "daily.sqlite"), script);
+            File.WriteAllText(Path.Combine(content, db + "_" + num + ".xml"), "<Package><Invoker>AdoTransaction</Invoker></Package>");
+            string pkg = Path.Combine(dir, db + "_" + num + ".pkg");
+            System.IO.Compression.ZipFile.CreateFromDirectory(content, pkg);
+            return pkg;
+        }
+
+        static bool? Sync(string db, string pkgs)
+        {
+            string cwd = Environment.CurrentDirectory;
+            Environment.CurrentDirectory = TempDir.Make();
+            try
+            {
+                using (var sync = new DbSync("aocday", "Data Source=" + db, null, null, null, Fake<ICoreServer>.Create()))
+                    return sync.StartSyncDbProcess(pkgs);
+            }
+            finally
+            {
+                Environment.CurrentDirectory = cwd;
+            }
+        }
+
+        [Fact]
+        public void PackagesAboveTheLocalOneRunTheirScriptsOnTheDatabaseInOrder()
+        {
+            string dir = TempDir.Make(), pkgs = TempDir.Make();
+            string db = Sqlite.Make(dir, "aocday.db", "create table Packages(updid int, dt int); insert into Packages values (1, 0);");
+            Package(pkgs, "aocday", 1, "create table Old(x int);");
+            Package(pkgs, "aocday", 2, "CREATE TABLE Rates(Seccode text, Rate real);\nINSERT INTO Rates VALUES ('1101', 95.5);\nINSERT INTO Packages VALUES (2, 0);");
+
+            Assert.True(Sync(db, pkgs));
+            Assert.Equal(95.5, Sqlite.Scalar(db, "select Rate from Rates where Seccode = '1101'"));
+            Assert.Equal(2, DbSync.GetLastPackageId("Data Source=" + db));
+            Assert.Null(Sqlite.Scalar(db, "select name from sqlite_master where name = 'Old'"));
+            Assert.Null(Sync(db, pkgs));
+        }
+
+        [Fact]
+        public void APackageOutOfSequenceStopsTheSyncAndChangesNothing()
+        {
+            string dir = TempDir.Make(), pkgs = TempDir.Make();
+            string db = Sqlite.Make(dir, "aocday.db", "create table Packages(updid int, dt int); insert into Packages values (1, 0);");
+            Package(pkgs, "aocday", 3, "CREATE TABLE Rates(Seccode text);\nINSERT INTO Packages VALUES (3, 0);");
+
+            Assert.Throws<DbSyncException>(() => Sync(db, pkgs));
+            Assert.Equal(1, DbSync.GetLastPackageId("Data Source=" + db));
+        }
+    }
+}
+
+namespace Tests
+{
+    public class AccountProviderTests
+    {
+        [Fact]
+        public void AccountsAndHoldingsAreReadFromTheCsvFileTheDefinitionsName()
+        {
+            string run = TempDir.Make();
+            string dir = Path.Combine(run, "ApplicationData", "Accounts");
+            Directory.CreateDirectory(dir);
+            File.WriteAllText(Path.Combine(dir, "AceExcelAccounts.xml"),
+                "<AceExcelAccounts ExcelFileName='accounts.csv' StartRow='1'>" +
+                "<Account><Column Name='A' Value='Id'/><Column Name='B' Value='Name'/></Account>" +
+                "<Item><Column Name='C' Value='Id'/><Column Name='D' Value='Amount'/><Column Name='E' Value='BuyRate'/></Item>" +
+                "</AceExcelAccounts>");
+            File.WriteAllText(Path.Combine(dir, "accounts.csv"),
+                "account,name,item,amount,rate\r\n1001,Growth,1101,300,95.5\r\n1001,Growth,2202,50,12\r\n1002,Income,1101,10,90\r\n");
+            AceFile.Instance.Init(null, run);
+            var provider = new Solvelin.Ace.AccountProvider.AccountProvider(new Lanralin.Core.Calculator.CalculatorsProvider());
+            Assert.True(provider.Initialize(Fake<ICoreServer>.Create(new Dictionary<string, Func<object[], object>> { ["Isin2Symbol"] = a => a[0] })));
+            List<IAceAccount> accounts = null;
+            for (int i = 0; i < 100 && (accounts == null || accounts.Count < 2); i++)
+            {
+                System.Threading.Thread.Sleep(100);
+                accounts = provider.GetAllAccounts("bob");
+            }
+
+            Assert.Equal(new[] { "Growth", "Income" }, accounts.ConvertAll(a => a.Name).ToArray());
+            var growth = new Context("account:1001");
+            Assert.Equal(300.0, provider.GetData("bob", new Item("1101"), new Field("buyamount"), growth));
+            Assert.Equal(95.5, provider.GetData("bob", new Item("1101"), new Field("avgbuyrate"), growth));
+            Assert.Equal(50.0, provider.GetData("bob", new Item("2202"), new Field("buyamount"), growth));
+            Assert.Equal(10.0, provider.GetData("bob", new Item("1101"), new Field("buyamount"), new Context("account:1002")));
+            Assert.Equal("Income", provider.GetData("bob", new Item("1101"), new Field("accountname"), new Context("account:1002")));
+        }
+    }
+}
+
+namespace Tests
+{
+    public class SACalcProviderTests
+    {
+        [Fact]
+        public void ASalesFieldOfTheFinancialStatementsComesFromTheIssuersCompanyReports()
+        {
+            string dir = TempDir.Make();
+            string db = Sqlite.Make(dir, "sa.db",
+                "create table Companies(ID integer, Name text, FullName text, Kind text, Issuer integer);" +
+                "insert into Companies values (7, 'Delta', 'Delta Ltd', 'ר', 520);" +
+                "create table Balances(CompanyId integer, Comp_kind text, Date_balance text, Comments text, Revenues real, Total_balance real);" +
+                "insert into Balances values (7, 'ר', '31/03/2023', '', 100, 900), (7, 'ר', '31/12/2023', '', 400, 950), (7, 'ר', '31/03/2024', '', 120, 1000);");
+            File.WriteAllText(Path.Combine(dir, "aocquery.ace"),
+                "<Config><Queries Type='SA' Db='sa'>" +
+                "<Query Id='acompany' Query='select ID, Name, FullName, Kind, Issuer from Companies'/>" +
+                "<Query Id='vabaln' Query='select * from Balances where CompanyId = $companyid order by Date_balance'/>" +
+                "</Queries></Config>");
+            string cwd = Environment.CurrentDirectory;
+            Environment.CurrentDirectory = dir;
+            try
+            {
+                Assert.True(WelvaTia.QueryConfig.Instance.Init());
+            }
+            finally
+            {
+                Environment.CurrentDirectory = cwd;
+            }
+            LanralinDbQueryExecuter.SetConnectionString("sa", "Data Source=" + db);
+            var core = new CalcCore();
+            core.Values["1101|issuer_num"] = 520.0;
+            string user = TempDir.Make();
+            File.WriteAllText(Path.Combine(user, ParamManager2.ParametersTreeFileName), "<tree><calc id='General'></calc></tree>");
+            AceFile.Instance.Init(user, Path.GetDirectoryName(typeof(SADataProvider).Assembly.Location));
+            try
+            {
+                var provider = new Lanralin.Core.Calculator.SACalcProvider(new ParamManager2(core.Core));
+                provider.Initialize(core.Core);
+
+                Assert.Equal(120.0, provider.GetData("u", new Item("1101"), new Field("internal_sales1"), null));
+                Assert.Equal(100.0, provider.GetData("u", new Item("1101"), new Field("internal_sales2"), null));
+                Assert.Equal("R", provider.GetData("u", new Item("1101"), new Field("internal_financial_statement_type"), null));
+                Assert.Equal(CoreResult.NotAvailable, provider.GetData("u", new Item("2202"), new Field("internal_sales1"), null));
+                Assert.Equal(CoreResult.NotFound, provider.GetData("u", new Item("1101"), new Field("finrevenues"), null));
+            }
+            finally
+            {
+                AceFile.Instance.Init(null);
+            }
+        }
+    }
+}
+
+namespace Tests
+{
+    public class OuterFieldsProviderTests
+    {
+        [Fact]
+        public void AFieldOfTheDefinitionsTakesItsValuesFromItsCsvFileTimesItsMultiplier()
+        {
+            string run = TempDir.Make();
+            Directory.CreateDirectory(Path.Combine(run, "OuterFields"));
+            Directory.CreateDirectory(Path.Combine(run, "DailyData", "Csv"));
+            File.WriteAllText(Path.Combine(run, "OuterFields", "OuterFields.ace"),
+                "<Fields><Field Symbol='PE' Caption='PE' DataType='System.Double' Source='pe.csv' Multiplier='100'/></Fields>");
+            File.WriteAllText(Path.Combine(run, "DailyData", "Csv", "pe.csv"), "seccode,pe\r\n1101,0.125\r\n2202,0.5\r\n");
+            AceFile.Instance.Init(null, run);
+            try
+            {
+                var provider = new OuterFieldsProvider();
+                Assert.True(provider.Initialize(Fake<ICoreServer>.Create()));
+                provider.OnNotification(CoreResult.csvFilesChangedNotify.ToString());
+
+                Assert.Equal(12.5, provider.GetData("u", new Item("1101"), new Field("pe")));
+                Assert.Equal(50.0, provider.GetData("u", new Item("2202"), new Field("_pe")));
+                Assert.Equal(CoreResult.NotFound, provider.GetData("u", new Item("1101"), new Field("pb")));
+            }
+            finally
+            {
+                AceFile.Instance.Init(null);
+            }
+        }
+    }
+}
