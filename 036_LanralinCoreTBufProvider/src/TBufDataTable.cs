@@ -4,11 +4,8 @@ using System.IO;
 using System.Text;
 using System.Linq;
 using Solvelin.CSL;
-using Gvd2.Helper;
-using Gvd2.Config;
-using Lanralin.Item;
 using Lanralin;
-using CoreBase;
+using static Lanralin.Core.CoreBase;
 
 namespace Lanralin.Core.TBufProvider
 {

@@ -7,9 +7,7 @@ using Solvelin;
 using Solvelin.CSL;
 using Lanralin;
 using Lanralin.Core.Base;
-using Lanralin.DB;
 
-using Encer;
 
 namespace Lanralin.Core.TBufProvider
 {

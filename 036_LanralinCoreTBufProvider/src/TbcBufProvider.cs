@@ -16,7 +16,7 @@ namespace Lanralin.Core.TBufProvider
     /// Base buffer provider: serves fields and trades per numeric seccode, replicates "data" and
     /// "trades" hub tables, and keeps an item list keyed by the seccode string.
     /// </summary>
-    public class TbcBufProvider : Lanralin.Core.ExternalProvider
+    public abstract class TbcBufProvider : Lanralin.Core.ExternalProvider
     {
         internal TBufManager m_Manager;
 

@@ -12,7 +12,6 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using System.Xml;
 using Lanralin.Core;
-using Solvelin.Ace.Common;
 
 namespace Solvelin.Ace.YahooProvider {
     public class YahooFetcher {

@@ -7,7 +7,6 @@ using System.Data;
 using FensaVio;
 using Lanralin;
 using Lanralin.Core;
-using Lanralin.Excep;
 using System.Threading;
 using Solvelin.Ace.M2k;
 

@@ -1,6 +1,5 @@
 using Lanralin;
 using Lanralin.Core;
-using Lanralin.Excep;
 using System;
 using System.Diagnostics;
 using System.IO;

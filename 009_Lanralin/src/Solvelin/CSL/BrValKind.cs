@@ -3,7 +3,7 @@ using System.ComponentModel;
 namespace Solvelin.CSL
 {
     /// <summary>
-    /// Field codes with explicit values. The numbering has gaps: 8, 47 to 59 and 185 to 199 are
+    /// Field codes with explicit values. The numbering has gaps: 8, 50 to 59 and 185 to 199 are
     /// unused. Code must not assume every integer in range is a member, and Enum.IsDefined returns
     /// false for those numbers.
     /// </summary>
@@ -73,7 +73,14 @@ namespace Solvelin.CSL
         BVK_NAME = 45,
         BVK_MTCODE = 46,
         /// <summary>
-        /// Numbering jumps from 46 to 60 here. A new code placed in this gap must not reuse an
+        /// Codes of the TBuf providers (036): the day's base price from two sources, and a
+        /// value that is never negative.
+        /// </summary>
+        BaseNy = 47,
+        BaseNk = 48,
+        MYSP = 49,
+        /// <summary>
+        /// Numbering jumps from 49 to 60 here. A new code placed in this gap must not reuse an
         /// existing value.
         /// </summary>
         BVK_SECREF1 = 60,
@@ -221,5 +228,18 @@ namespace Solvelin.CSL
         /// needs at least 201 entries.
         /// </summary>
         BVK_LINE_SOURCE = 200,
+        /// <summary>
+        /// The names the TBuf providers (036) give the codes they read: the same codes.
+        /// </summary>
+        Invalid = BVK_NONE,
+        BShag = BVK_BRATE,
+        TrHighPrice = BVK_HI_RATE,
+        TrLowPrice = BVK_LO_RATE,
+        AskHoga1Price = BVK_ASK,
+        BidHoga1Price = BVK_BID,
+        BasValOrdPrcec = BVK_LRATE,
+        UpdTime = BVK_UTIME,
+        TrOpenPrice = BVK_ORATE,
+        TrFilQty = BVK_DVOL,
     }
 }
