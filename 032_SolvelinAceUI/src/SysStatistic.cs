@@ -1,12 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Windows.Forms;
-using Solvelin.Ace.Data;
-using Solvelin.Ace.Services.Action;
-using Solvelin.Ace.UI.Grid;
 using Solvelin.Ace.UI;
-using Solvelin.UI.Grid.Filters;
-using Solvelin.UI.Grid.PreLoad;
 using Infragistics.Win;
 
 namespace Solvelin.Ace.UI
@@ -14,9 +9,9 @@ namespace Solvelin.Ace.UI
     /// <summary>
     /// Summary description for SysStatistic.
     /// </summary>
-    [IxnelixControlAttribute("מצב מערכת", "מצב מערכת", "", IxnelixControlUsage.None)]
-    [System.ComponentModel.TypeConverter(typeof(IxnelixControlTypeConverter))]
-    public class SysStatistic : IxnelixControlBase
+    [MziControlAttribute("מצב מערכת", "מצב מערכת", "", MziControlUsage.None)]
+    [System.ComponentModel.TypeConverter(typeof(MziControlTypeConverter))]
+    public class SysStatistic : MziControlBase
     {
         private System.ComponentModel.IContainer components;
         private AceToolBar aceToolBar1;
