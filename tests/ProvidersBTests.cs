@@ -230,6 +230,9 @@ namespace Tests
         {
             Assert.Equal(545.1, (double)ReadLast(m_Journal), 6);
             Assert.Equal(2, m_Provider.BufPosition);
+            var item = new Item("1081124");
+            Assert.True(m_Provider.SetData(Constants.PRX_NULL, "", item, new Field("bid")));   // the null mark clears the value
+            Assert.Equal(CoreResult.NotFound, m_Provider.GetData("", item, new Field("bid")));
         }
 
         [Fact]
