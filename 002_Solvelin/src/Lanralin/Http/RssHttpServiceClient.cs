@@ -52,11 +52,11 @@ namespace Lanralin.Http
             }
 
             /// <summary>
-            /// The defaults -1, -1 and Unknown are passed through unchanged. Their meaning is
+            /// The defaults -1, -1 and All are passed through unchanged. Their meaning is
             /// decided by the server.
             /// </summary>
             public LanralinMessagesResult GetMessages(int userId, string sourcesIds, int daysBack, 
-                    int topN, LanralinReadState read = LanralinReadState.Unknown, string secsSymbols = null,
+                    int topN, LanralinReadState read = LanralinReadState.All, string secsSymbols = null,
                     string matchString = null, int bodyLength = -1, int lastMessageId = -1)
             {
                 string currentMethodName = System.Reflection.MethodBase.GetCurrentMethod().Name;
@@ -88,7 +88,7 @@ namespace Lanralin.Http
             }
 
             public string GetMessagesRequestId(int userId, string sourcesIds, int daysBack,
-                int topN, LanralinReadState read = LanralinReadState.Unknown, string secsSymbols = null,
+                int topN, LanralinReadState read = LanralinReadState.All, string secsSymbols = null,
                 string matchString = null, int bodyLength = -1, int lastMessageId = -1, int maxItems = 0)
             {
                 string currentMethodName = System.Reflection.MethodBase.GetCurrentMethod().Name;

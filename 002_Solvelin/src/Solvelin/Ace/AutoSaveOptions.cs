@@ -2,10 +2,9 @@ using System;
 using System.ComponentModel;
 
 using Lanralin.Core;
-using Lanralin.Mail;
 using Solvelin.Ace.Util;
 using Solvelin.Ace.UI;
-using Solvelin.fastJSON;
+using fastJSON;
 
 using fString = System.String;
 

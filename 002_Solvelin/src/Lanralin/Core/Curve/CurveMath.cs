@@ -1,6 +1,5 @@
 using System;
 
-using Lanralin.Xml;
 using Lanralin.Core;
 
 namespace Lanralin.Core.Curve

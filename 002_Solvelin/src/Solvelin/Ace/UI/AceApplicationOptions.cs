@@ -5,11 +5,9 @@ using System.IO;
 using System.Windows.Forms;
 using System.Xml;
 
-using MZTools.Common;
 
 using Lanralin;
 using Lanralin.Core;
-using Lanralin.DataProvider;
 
 namespace Solvelin.Ace.UI
 {

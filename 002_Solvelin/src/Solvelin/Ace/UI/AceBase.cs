@@ -8,9 +8,7 @@ using System.Text;
 using System.Linq;
 using System.Xml.Linq;
 
-using Mzi;
 using Lanralin;
-using Lanralin.Gui;
 using Lanralin.Core;
 using WelvaTia;
 using Lanralin.CoreClient;
@@ -435,7 +433,7 @@ namespace Solvelin.Ace.UI
 
         // The tab selector is expected as the first control of the parent; without it no fields
         // are dropped.
-        var ctrlNext = cc.Parent.Controls[0] as Lanralin.Gui.UltraTabSelectionControl;
+        var ctrlNext = cc.Parent.Controls[0] as UltraTabSelectionControl;
         if (ctrlNext == null) return;
 
         var meth = control.GetType().GetMethod("OnDragDrop", BindingFlags.NonPublic | BindingFlags.Instance);

@@ -1,7 +1,6 @@
 using Lanralin;
 using Lanralin.Core;
 using Janus.Windows.GridEX;
-using MziGui;
 using System;
 using System.ComponentModel;
 using System.Linq;

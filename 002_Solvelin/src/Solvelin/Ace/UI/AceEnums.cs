@@ -3,12 +3,10 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Windows.Forms;
 using System.Xml;
-using System.Windows.Automation;
 using System.Web;
 using Lanralin;
 using Lanralin.Message;
 using Lanralin.Core;
-using Lanralin.Xml;
 using System.Runtime.Serialization;
 
 /// <summary>

@@ -16,7 +16,6 @@ using System.Drawing;
 using Lanralin;
 using Microsoft.Win32;
 using FensaVio;
-using System.Windows.Forms.Integration;
 using System.ComponentModel.Design;
 
 namespace Solvelin.Ace.UI

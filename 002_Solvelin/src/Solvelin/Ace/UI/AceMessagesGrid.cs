@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Janus.Windows.GridEX;
-using Janus.Windows.GridEX.EditControls;
-using Janus.Windows.EditControls;
 using System.ComponentModel;
 using System.Windows.Forms;
 using Solvelin.Ace;

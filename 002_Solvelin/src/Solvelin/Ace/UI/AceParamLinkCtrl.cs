@@ -1,7 +1,6 @@
 using System.Drawing.Design;
 
 using Lanralin.Core;
-using Lanralin.Core.Alerting;
 
 using Solvelin.Ace.Util;
 

@@ -11,6 +11,7 @@ using System.Xml;
 using Lanralin;
 using Lanralin.Core;
 using Lanralin.CoreClient;
+using Core = Lanralin.Core;
 using Solvelin.Ace.Util;
 using System.Xml.Linq;
 

@@ -9,7 +9,6 @@ using Lanralin;
 using FensaVio;
 using System.Drawing;
 using System.Xml.Serialization;
-using Solvelin.LanralinBase.UI.NorvaNo;
 
 namespace Solvelin.Ace.UI
 {

@@ -1,7 +1,5 @@
 using System;
-using Mzi;
 using System.Windows.Forms;
-using FarmObjects;
 
 namespace Solvelin.Ace.UI
 {

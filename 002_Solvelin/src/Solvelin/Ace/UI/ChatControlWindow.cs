@@ -2,7 +2,6 @@ using Solvelin.AIEBrowser;
 using Lanralin.CoreClient;
 using System;
 using System.Windows.Forms;
-using System.Windows.Forms.Integration;
 
 namespace Solvelin.Ace.UI
 {

@@ -4,7 +4,7 @@ using Solvelin.Ace.UI;
 namespace Solvelin.Ace.UI
 {
 	[SaveAsElement]
-	public class DataGridViewColumnSettings : AceList<ColumnSettings>
+	public class DataGridViewColumnSettings : AceCollection<ColumnSettings>
 	{
 		public DataGridViewColumnSettings() : base() {}
 

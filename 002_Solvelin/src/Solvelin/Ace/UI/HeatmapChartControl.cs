@@ -2,7 +2,6 @@ using Solvelin.AIEBrowser;
 using Lanralin;
 using Lanralin.CoreClient;
 using Lanralin.Core;
-using MziGui;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -10,7 +9,6 @@ using System.Windows.Forms;
 using fastJSON;
 using System.ComponentModel;
 using System.Drawing;
-using aie;
 using System.Windows;
 
 namespace Solvelin.Ace.UI

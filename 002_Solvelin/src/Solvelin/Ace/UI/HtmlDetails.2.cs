@@ -1,7 +1,7 @@
 using System;
 using System.ComponentModel;
-using Solvelin.Lanralin;
-using Solvelin.Lanralin.CoreClient;
+using Lanralin;
+using Lanralin.CoreClient;
 
 namespace Solvelin.Ace.UI
 {

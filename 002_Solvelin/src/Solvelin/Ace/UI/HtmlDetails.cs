@@ -1,6 +1,4 @@
-using Solvelin.Ace.UI.Util;
 using Solvelin.Ace.Util;
-using Solvelin.AceInterop.UI;
 using System.ComponentModel;
 using Lanralin.Core;
 using Lanralin.Collections;

@@ -5,9 +5,9 @@ using System.Linq;
 using System.Text;
 using System.Xml.Linq;
 using System.Xml.XPath;
-using Solvelin.Lanralin;
-using Solvelin.Lanralin.Core;
-using Solvelin.Lanralin.CoreClient;
+using Lanralin;
+using Lanralin.Core;
+using Lanralin.CoreClient;
 
 namespace Solvelin.Ace.UI
 {
@@ -258,7 +258,7 @@ namespace Solvelin.Ace.UI
 			Send("ppd.setprop", "SetBondYieldTypes", json.FastToLower());
 		}
 
-		public override void OnClusterUpdate(Solvelin.Lanralin.CoreClient.ClusterUpdates updates)
+		public override void OnClusterUpdate(Lanralin.CoreClient.ClusterUpdates updates)
 		{
 			lock (m_SyncObj)
 			{
@@ -401,7 +401,7 @@ namespace Solvelin.Ace.UI
 			return hd;
 		}
 
-		protected override string ClusterUpdates2JSON(Solvelin.Lanralin.CoreClient.ClusterUpdates updates, bool forceEmpty = false)
+		protected override string ClusterUpdates2JSON(Lanralin.CoreClient.ClusterUpdates updates, bool forceEmpty = false)
 		{
 			if (updates == null || (!forceEmpty && updates.Cells.Count == 0)) return null;
 

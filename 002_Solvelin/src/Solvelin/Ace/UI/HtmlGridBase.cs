@@ -1,9 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Text;
-using Solvelin.Lanralin;
-using Solvelin.Lanralin.Core;
-using Solvelin.Lanralin.CoreClient;
+using Lanralin;
+using Lanralin.Core;
+using Lanralin.CoreClient;
 
 namespace Solvelin.Ace.UI
 {
@@ -27,7 +27,7 @@ namespace Solvelin.Ace.UI
 			SetHtmlCluster(cql);
 		}
 
-		public override void OnClusterUpdate(Solvelin.Lanralin.CoreClient.ClusterUpdates updates)
+		public override void OnClusterUpdate(Lanralin.CoreClient.ClusterUpdates updates)
 		{
 			// The check is made before the base update so it compares against the previous update
 			// time.

@@ -1,5 +1,5 @@
 using System.ComponentModel;
-using Solvelin.Lanralin.Core;
+using Lanralin.Core;
 
 namespace Solvelin.Ace.UI
 {

@@ -1,5 +1,6 @@
 using Solvelin.Ace;
 using Lanralin.Core;
+using Lanralin.CoreClient;
 using System;
 using System.Collections.Generic;
 using System.Drawing;

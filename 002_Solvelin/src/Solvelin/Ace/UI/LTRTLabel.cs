@@ -1,5 +1,6 @@
 using Lanralin;
 using Lanralin.Core;
+using Lanralin.CoreClient;
 using Solvelin.Ace;
 using System;
 #pragma warning disable CS0618

@@ -5,8 +5,6 @@ namespace Solvelin.Ace.UI {
     using System.Windows.Forms;
     using System.Drawing.Design;
     using Solvelin.Ace ;
-    using Solvelin.Ace.Controls ;
-    using Solvelin.Ace.HostViews ;
     using Solvelin.Ace.Util ;
     using Lanralin ;
 

@@ -7,7 +7,6 @@ namespace Solvelin.Ace.UI
 	using System.Windows.Forms;
 	using Lanralin;
 	using Lanralin.Message;
-	using NetUtils;
 	/// <summary>
 	/// Control which represents hirarchical view of rss feeds
 	/// </summary>

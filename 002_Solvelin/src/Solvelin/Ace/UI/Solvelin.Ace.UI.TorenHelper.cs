@@ -199,6 +199,11 @@ namespace Solvelin.Ace.UI
             return null;
         }
 
+        public object GetAccountRecordFieldValue(string account, string source, string fld)
+        {
+            return null;
+        }
+
         #endregion
 
 

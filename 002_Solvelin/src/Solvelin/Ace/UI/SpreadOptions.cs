@@ -1,4 +1,3 @@
-using FensaVio.Spread.OpenSpread;
 using Solvelin.Ace.Util;
 using System;
 using System.ComponentModel;

@@ -1,8 +1,6 @@
 using System;
 using System.Windows.Forms;
 using Lanralin;
-using Mzi;
-using FarmObjects;
 
 namespace Solvelin.Ace.UI
 {

@@ -12,11 +12,9 @@ using CoreStringObject = Lanralin.Core.CoreStringObject;
 using Lanralin.Message;
 using Microsoft.Win32;
 using Lanralin;
-using Solvelin.Ace.UI.Dialogs;
 using System.Windows.Input;
 using Lanralin.CoreClient;
 using System.IO;
-using Solvelin.Ace.UI.Messages;
 
 namespace Solvelin.Ace.UI
 {

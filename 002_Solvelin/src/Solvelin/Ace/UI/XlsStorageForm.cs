@@ -4,7 +4,6 @@ using System.Drawing;
 using System.Linq;
 using System.Windows.Forms;
 using Lanralin.Core;
-using Lanralin.Windows.Forms;
 using System.Xml;
 using System.Globalization;
 using System.Diagnostics;
@@ -14,7 +13,6 @@ using System.Text.RegularExpressions;
 using System.ComponentModel;
 using Lanralin;
 using System.Xml.Linq;
-using Solvelin.Ace.Client;
 
 namespace Solvelin.Ace.UI
 {

@@ -14,6 +14,10 @@ namespace Solvelin.Ace.UI
         Font = 0x2,
         Image = 0x4,
         FontColor = Color | Font,
-        All = Color | Font | Image
+        All = Color | Font | Image,
+        Colors = Color,
+        ColorSchemeChanged = Color,
+        FontChanged = Font,
+        Dimension = Font
     }
 }

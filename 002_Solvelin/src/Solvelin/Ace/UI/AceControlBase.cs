@@ -1,0 +1,251 @@
+using System;
+using System.ComponentModel;
+using System.Drawing;
+using System.Linq;
+using System.Reflection;
+using System.Windows.Forms;
+using Lanralin;
+
+namespace Solvelin.Ace.UI
+{
+    /// <summary>Marks a control class whose panel holds tabs of its own (IMultiTabMziControl).</summary>
+    [AttributeUsage(AttributeTargets.Class, Inherited = true)]
+    public class MultiTabAttribute : Attribute
+    {
+    }
+
+    /// <summary>
+    /// Base of the client's panels: skin draw styles by the control's type name (with a private style and
+    /// color group of its own), the application's GUI timer, double click, menus, and, for a [MultiTab]
+    /// class, its tabs: each tab keeps the values of the control's [TabData] properties.
+    /// </summary>
+    public class AceControlBase : MziControlBase, IMultiTabMziControl
+    {
+        private static Timer m_GuiTimer;
+        private MziControlTabDataCollection m_TabsData;
+        private MultiTabMziControlOrientation m_Orientation = MultiTabMziControlOrientation.Top;
+        private static MziControlTabData m_CopiedTab;
+
+        public AceControlBase()
+        {
+            DoubleClick += HandleDoubleClick;
+            if (InDesignMode)
+                return;
+
+            if (m_GuiTimer == null)
+            {
+                m_GuiTimer = new Timer { Interval = 1000 };
+                m_GuiTimer.Start();
+            }
+            m_GuiTimer.Tick += HandleGuiTimer;
+
+            if (IsMultiTab)
+            {
+                m_TabsData = new MziControlTabDataCollection();
+                m_TabsData.SelectedIndexChanged += (s, e) => SelectedIndexChanged?.Invoke(this, e);
+            }
+        }
+
+        protected bool InDesignMode
+        {
+            get { return DesignMode || LicenseManager.UsageMode == LicenseUsageMode.Designtime; }
+        }
+
+        #region Skin
+
+        /// <summary>The control's name in the skin: its type name without the namespace.</summary>
+        protected virtual string StyleID
+        {
+            get { return GetType().Name; }
+        }
+
+        /// <summary>Skin XML of the control's own draw styles, used before the skin's.</summary>
+        [Saveable]
+        [Browsable(false)]
+        [DefaultValue(null)]
+        public string PrivateStyle { get; set; }
+
+        /// <summary>The color group of the skin the control is drawn with; null for the default one.</summary>
+        [Saveable]
+        [Browsable(false)]
+        [DefaultValue(null)]
+        public string PrivateColorRef { get; set; }
+
+        public DrawStyle GetDrawStyle()
+        {
+            return GetDrawStyle(null, (string)null);
+        }
+
+        public DrawStyle GetDrawStyle(string elementsPath)
+        {
+            return GetDrawStyle(elementsPath, (string)null);
+        }
+
+        public DrawStyle GetDrawStyle(string elementsPath, string stance)
+        {
+            return AceSkinManager.Instance.CurrentSkin.GetDrawStyle(StyleID, this, elementsPath, null, stance);
+        }
+
+        public virtual string ControlDisplayName
+        {
+            get { return Caption; }
+        }
+
+        #endregion Skin
+
+        #region Events and menus
+
+        protected virtual void HandleDoubleClick(object sender, EventArgs e)
+        {
+        }
+
+        /// <summary>Called every second by the application's GUI timer while the control lives.</summary>
+        protected virtual void HandleGuiTimer(object sender, EventArgs e)
+        {
+        }
+
+        protected virtual void SetAllowDrop(bool allow)
+        {
+            AllowDrop = allow;
+        }
+
+        /// <summary>The menu of the point in the control: "Main" unless a control has parts.</summary>
+        protected virtual string GetMenuComponent(Point at)
+        {
+            return "Main";
+        }
+
+        protected virtual void ShowMenu(Point at)
+        {
+            ShowMenu(GetMenuComponent(at), at);
+        }
+
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing && m_GuiTimer != null)
+                m_GuiTimer.Tick -= HandleGuiTimer;
+            base.Dispose(disposing);
+        }
+
+        #endregion Events and menus
+
+        #region Tabs
+
+        public bool IsMultiTab
+        {
+            get { return Attribute.IsDefined(GetType(), typeof(MultiTabAttribute)); }
+        }
+
+        [Saveable]
+        [Browsable(false)]
+        public MziControlTabDataCollection TabsData
+        {
+            get { return m_TabsData; }
+            set
+            {
+                m_TabsData = value;
+                if (value != null)
+                    value.SelectedIndexChanged += (s, e) => SelectedIndexChanged?.Invoke(this, e);
+            }
+        }
+
+        public int TabCount
+        {
+            get { return m_TabsData == null ? 0 : m_TabsData.Count; }
+        }
+
+        public virtual int SelectedIndex
+        {
+            get { return m_TabsData == null ? 0 : m_TabsData.SelectedIndex; }
+            set
+            {
+                if (m_TabsData != null)
+                    m_TabsData.SelectedIndex = value;
+            }
+        }
+
+        [Saveable]
+        [DefaultValue(MultiTabMziControlOrientation.Top)]
+        public virtual MultiTabMziControlOrientation Orientation
+        {
+            get { return m_Orientation; }
+            set { m_Orientation = value; }
+        }
+
+        public event EventHandler SelectedIndexChanged;
+        public event TabChangeEventHandler TabAdded;
+        public event TabChangeEventHandler TabRemoved;
+
+        private PropertyInfo[] TabDataProperties
+        {
+            get { return GetType().GetProperties().Where(p => Attribute.IsDefined(p, typeof(TabDataAttribute)) && p.CanRead && p.CanWrite).ToArray(); }
+        }
+
+        /// <summary>The control's [TabData] values, what a tab keeps.</summary>
+        protected NamedPropertyCollection GetTabProperties()
+        {
+            var props = new NamedPropertyCollection();
+            foreach (var p in TabDataProperties)
+            {
+                object v = p.GetValue(this, null);
+                if (v is ICloneable c)
+                    v = c.Clone();
+                props.Add(new NamedProperty(p.Name, p.PropertyType, v));
+            }
+            return props;
+        }
+
+        /// <summary>Sets the control's [TabData] properties from a tab's values.</summary>
+        public void ApplyProperties(NamedPropertyCollection properties)
+        {
+            if (properties == null)
+                return;
+            foreach (NamedProperty np in properties)
+            {
+                var p = GetType().GetProperty(np.Name);
+                if (p != null && p.CanWrite)
+                    p.SetValue(this, np.Value, null);
+            }
+        }
+
+        /// <summary>Adds a tab holding the control's current [TabData] values.</summary>
+        public virtual void AddTab(bool select, object olist, string tabCaption)
+        {
+            if (m_TabsData == null)
+                return;
+            var tab = new MziControlTabData(tabCaption ?? ("לשונית " + (m_TabsData.Count + 1)), GetTabProperties());
+            m_TabsData.Add(tab, select);
+            TabAdded?.Invoke(this, new TabChangeEventArgs(m_TabsData.Count - 1, m_TabsData[m_TabsData.Count - 1]));
+        }
+
+        public void RemoveTab(int index)
+        {
+            if (m_TabsData == null || index < 0 || index >= m_TabsData.Count)
+                return;
+            var tab = m_TabsData[index];
+            m_TabsData.RemoveAt(index);
+            TabRemoved?.Invoke(this, new TabChangeEventArgs(index, tab));
+        }
+
+        public void CopyTab(int index)
+        {
+            if (m_TabsData != null && index >= 0 && index < m_TabsData.Count)
+                m_CopiedTab = MziObject.DeepCopy(m_TabsData[index]) as MziControlTabData;
+        }
+
+        public bool CanPasteTab()
+        {
+            return m_CopiedTab != null && m_TabsData != null;
+        }
+
+        public void PasteTab(int index)
+        {
+            if (!CanPasteTab())
+                return;
+            m_TabsData.Add(MziObject.DeepCopy(m_CopiedTab) as MziControlTabData, true);
+            TabAdded?.Invoke(this, new TabChangeEventArgs(m_TabsData.Count - 1, m_TabsData[m_TabsData.Count - 1]));
+        }
+
+        #endregion Tabs
+    }
+}
