@@ -104,7 +104,13 @@ namespace Lanralin.Message
         [EnumMember] 
         InfoPage,
         [EnumMember] 
-        Rss
+        RSS,
+        [EnumMember]
+        Group,
+        [EnumMember]
+        Root,
+        [EnumMember]
+        Terminate
     }
 
     [DataContract(Namespace = "")]

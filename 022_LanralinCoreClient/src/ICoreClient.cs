@@ -17,7 +17,8 @@ namespace Lanralin.CoreClient
     {
         None,
         Connecting,
-        Online
+        Online,
+        Connected = Online
     }
     /// <summary>
     /// The table and error text arrive together, so implementers must check err before using dt.
