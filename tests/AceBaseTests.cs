@@ -1,11 +1,14 @@
 using System.Collections.Generic;
+using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading.Tasks;
+using Lanralin;
 using Lanralin.Core.Curve;
 using Lanralin.Http;
 using Lanralin.Message;
+using Solvelin.Ace.UI;
 using Xunit;
 
 namespace Tests
@@ -69,6 +72,62 @@ namespace Tests
             finally
             {
                 listener.Close();
+            }
+        }
+
+        [Fact]
+        public void OptionsSavedInTheUserFolderAreLoadedBack()
+        {
+            string run = TempDir.Make(), user = TempDir.Make();
+            try
+            {
+                AceFile.Instance.Init(user, run);
+                // the account last used is saved as the default one; none here
+                AceBase.LastAccountUsed = "";
+                var saved = new AceApplicationOptions { SkinFileName = "dark.skin", BrowserOptions = BrowserOptions.Chrome, ShowLoader = false, OverrideServices = "core:net.tcp://127.0.0.1:4070, news:http://127.0.0.1:81" };
+                Assert.True(saved.SaveOptions());
+                Assert.True(File.Exists(Path.Combine(user, "options.ace")));
+
+                var loaded = new AceApplicationOptions();
+                Assert.True(loaded.LoadOptions());
+                Assert.Equal("dark.skin", loaded.SkinFileName);
+                Assert.Equal(BrowserOptions.Chrome, loaded.BrowserOptions);
+                Assert.False(loaded.ShowLoader);
+                // the core named in the overrides is the core the client connects to
+                Assert.Equal("net.tcp://127.0.0.1:4070", loaded.CoreUrl);
+                Assert.Equal("http://127.0.0.1:81", loaded.OverridSecvicesList["news"]);
+            }
+            finally
+            {
+                AceBase.LastAccountUsed = null;
+                AceFile.Instance.Init(null);
+            }
+        }
+
+        [Fact]
+        public void LoadedOptionsDropABadOverrideListAndTheOldDefaultSkin()
+        {
+            string run = TempDir.Make(), user = TempDir.Make();
+            try
+            {
+                AceFile.Instance.Init(user, run);
+                // the account last used is saved as the default one; none here
+                AceBase.LastAccountUsed = "";
+                var saved = new AceApplicationOptions { OverrideServices = "http://127.0.0.1:4070" };
+                saved.SetSkinFileName("default.skin");
+                Assert.True(saved.SaveOptions());
+
+                var loaded = new AceApplicationOptions();
+                Assert.True(loaded.LoadOptions());
+                Assert.Equal("", loaded.OverrideServices);
+                Assert.Empty(loaded.OverridSecvicesList);
+                Assert.Equal("", loaded.CoreUrl);
+                Assert.Equal("2020.skin", loaded.SkinFileName);
+            }
+            finally
+            {
+                AceBase.LastAccountUsed = null;
+                AceFile.Instance.Init(null);
             }
         }
     }

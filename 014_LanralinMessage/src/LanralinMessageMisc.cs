@@ -101,6 +101,7 @@ namespace Lanralin.Message
     {
         [EnumMember] 
         None = 0,
+        Undefined = None,
         [EnumMember] 
         InfoPage,
         [EnumMember] 
@@ -138,7 +139,8 @@ namespace Lanralin.Message
         [EnumMember] 
         VeryHigh,
         [EnumMember] 
-        Immediate
+        Immediate,
+        BigRedBar = Immediate
     }
 
     #endregion Enums

@@ -18,7 +18,8 @@ namespace Lanralin.CoreClient
         None,
         Connecting,
         Online,
-        Connected = Online
+        Connected = Online,
+        Ok = Online
     }
     /// <summary>
     /// The table and error text arrive together, so implementers must check err before using dt.

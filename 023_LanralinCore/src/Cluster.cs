@@ -3222,6 +3222,9 @@ namespace Lanralin.Core
             Second = 2,
             Combine = 3,
             FirstOrSecond = Combine,
+            // The names the client joins a cluster with itself by: its own parts.
+            Align = First,
+            ForEach = First,
         }
 
         public enum TopOperator

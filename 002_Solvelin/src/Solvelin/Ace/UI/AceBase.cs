@@ -253,7 +253,7 @@ namespace Solvelin.Ace.UI
     }
 
     public static IMziControl OpenFloatingArticle(MziMesh mesh, string controlFullName,
-      ItemList itemList, Item selectedItem, FieldChainList fieldListCollection)
+      ItemList itemList, Item selectedItem, FieldChainList fieldListCollection = null)
     {
       MziControlDescription description = Application.AceControlsManager.GetMziControlDescription(controlFullName);
       if (description == null) return null;

@@ -16,12 +16,12 @@ namespace Solvelin.Ace.UI
 
     /// <summary>
     /// Base of the client's panels: skin draw styles by the control's type name (with a private style and
-    /// color group of its own), the application's GUI timer, double click, menus, and, for a [MultiTab]
+    /// color group of its own), a GUI timer, double click, menus, and, for a [MultiTab]
     /// class, its tabs: each tab keeps the values of the control's [TabData] properties.
     /// </summary>
     public class AceControlBase : MziControlBase, IMultiTabMziControl
     {
-        private static Timer m_GuiTimer;
+        private Timer m_GuiTimer;
         private MziControlTabDataCollection m_TabsData;
         private MultiTabMziControlOrientation m_Orientation = MultiTabMziControlOrientation.Top;
         private static MziControlTabData m_CopiedTab;
@@ -32,12 +32,9 @@ namespace Solvelin.Ace.UI
             if (InDesignMode)
                 return;
 
-            if (m_GuiTimer == null)
-            {
-                m_GuiTimer = new Timer { Interval = 1000 };
-                m_GuiTimer.Start();
-            }
+            m_GuiTimer = new Timer { Interval = 1000 };
             m_GuiTimer.Tick += HandleGuiTimer;
+            m_GuiTimer.Start();
 
             if (IsMultiTab)
             {
@@ -99,9 +96,27 @@ namespace Solvelin.Ace.UI
         {
         }
 
-        /// <summary>Called every second by the application's GUI timer while the control lives.</summary>
+        /// <summary>Called every TimerInterval milliseconds (a second at first) while the control lives.</summary>
         protected virtual void HandleGuiTimer(object sender, EventArgs e)
         {
+        }
+
+        [Browsable(false)]
+        public int TimerInterval
+        {
+            get { return m_GuiTimer == null ? 1000 : m_GuiTimer.Interval; }
+            set
+            {
+                if (m_GuiTimer != null)
+                    m_GuiTimer.Interval = value;
+            }
+        }
+
+        /// <summary>Draws the control again in the skin's styles, after its colour group changed.</summary>
+        public void ApplySkin()
+        {
+            OnSkinChanged();
+            Invalidate(true);
         }
 
         protected virtual void SetAllowDrop(bool allow)
@@ -123,7 +138,11 @@ namespace Solvelin.Ace.UI
         protected override void Dispose(bool disposing)
         {
             if (disposing && m_GuiTimer != null)
+            {
                 m_GuiTimer.Tick -= HandleGuiTimer;
+                m_GuiTimer.Dispose();
+                m_GuiTimer = null;
+            }
             base.Dispose(disposing);
         }
 
@@ -213,9 +232,32 @@ namespace Solvelin.Ace.UI
         {
             if (m_TabsData == null)
                 return;
-            var tab = new MziControlTabData(tabCaption ?? ("לשונית " + (m_TabsData.Count + 1)), GetTabProperties());
+            var tab = new MziControlTabData(tabCaption ?? GetDefaultTabCaption(), GetTabProperties());
             m_TabsData.Add(tab, select);
             TabAdded?.Invoke(this, new TabChangeEventArgs(m_TabsData.Count - 1, m_TabsData[m_TabsData.Count - 1]));
+        }
+
+        /// <summary>The caption of a tab added without one.</summary>
+        protected virtual string GetDefaultTabCaption()
+        {
+            return "לשונית " + (TabCount + 1);
+        }
+
+        /// <summary>
+        /// After a layout load: a [MultiTab] control that loaded no tab gets one with its current
+        /// values, and the tab strip of its panel shows the loaded tabs.
+        /// </summary>
+        protected void BuildTabs()
+        {
+            if (m_TabsData == null)
+                return;
+            if (m_TabsData.Count == 0)
+                AddTab(true, null, null);
+            if (Parent != null)
+            {
+                foreach (var strip in Parent.Controls.OfType<UltraTabSelectionControl>())
+                    strip.BuildTabControl();
+            }
         }
 
         public void RemoveTab(int index)

@@ -167,6 +167,7 @@ namespace Solvelin.Ace.UI
 	{
 		[Solvelin.Ace.GlobalizedDescription("ללא מסחר")]
 		NoTrading = 0,
+		None = NoTrading,
 
 		[Solvelin.Ace.GlobalizedDescription("מערכת מסחר")]
 		Trading,
@@ -331,6 +332,7 @@ namespace Solvelin.Ace.UI
 		Default = 0,
 
 		Close = 1,
+		CloseAll = Close,
 
 		DoNothing = 2,
 	}
@@ -404,6 +406,7 @@ namespace Solvelin.Ace.UI
 	public enum ExportToExcelAction
 	{
 		Floating = 0,
+		OpenFloatingSpread = Floating,
 
 		EditWithExcel = 1,
 
@@ -497,6 +500,7 @@ namespace Solvelin.Ace.UI
 	internal enum DateTimeFormatMode
 	{
 		Unknown = 0,
+		None = Unknown,
 		OnlyTime = 1,
 		OnlyDate,
 		Both,

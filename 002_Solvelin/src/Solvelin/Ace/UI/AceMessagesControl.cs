@@ -858,20 +858,20 @@ namespace Solvelin.Ace.UI
 		{
 			get
 			{
-				return this.m_SplitContainer.Orientation == Orientation.Horizontal;
+				return this.m_SplitContainer.Orientation == System.Windows.Forms.Orientation.Horizontal;
 			}
 
 			set
 			{
-				if ((value && this.m_SplitContainer.Orientation == Orientation.Horizontal)
+				if ((value && this.m_SplitContainer.Orientation == System.Windows.Forms.Orientation.Horizontal)
 					||
-					(!value && this.m_SplitContainer.Orientation == Orientation.Vertical))
+					(!value && this.m_SplitContainer.Orientation == System.Windows.Forms.Orientation.Vertical))
 					return;
 
 				// The percent is kept across the orientation change, because the same distance
 				// would mean a different share of the new axis.
 				int p = this.Panel2Percent;
-				this.m_SplitContainer.Orientation = value ? Orientation.Horizontal : Orientation.Vertical;
+				this.m_SplitContainer.Orientation = value ? System.Windows.Forms.Orientation.Horizontal : System.Windows.Forms.Orientation.Vertical;
 				this.Panel2Percent = p;
 			}
 		}

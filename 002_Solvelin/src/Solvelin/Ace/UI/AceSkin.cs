@@ -214,7 +214,7 @@ namespace Solvelin.Ace.UI
       return this.TypeGetDrawStyle(o.GetType(), elem);
     }
 
-    public DrawStyle TypeGetDrawStyle(Type TypeName, string elementsPath)
+    public DrawStyle TypeGetDrawStyle(Type TypeName, string elementsPath = null)
     {
       // The namespace is stripped, so only the short type name is looked up as the control name.
       return this.GetDrawStyle(TypeName.ToString() - (rx)@".*\." / "", null, elementsPath, null, null);
@@ -232,7 +232,7 @@ namespace Solvelin.Ace.UI
       return "0x" + privateStyle.GetHashCode().ToString("x");
     }
    
-    public DrawStyle GetDrawStyle(string typeName, AceControlBase acb, string elementsPath, string fieldId, string stance)
+    public DrawStyle GetDrawStyle(string typeName, AceControlBase acb, string elementsPath, string fieldId = null, string stance = null)
     {
       string privateStyle = null;
       string privColorRef = null;

@@ -22,6 +22,7 @@ namespace Solvelin.Ace.UI
 
         private static readonly AceSkinManager m_Instance = new AceSkinManager();
         private AceSkin m_CurrentSkin;
+        private AceApplicationOptions m_Options;
         private readonly Dictionary<string, string> m_SkinNames = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
 
         public static AceSkinManager Instance
@@ -41,10 +42,32 @@ namespace Solvelin.Ace.UI
             }
         }
 
+        private AceApplicationOptions Options
+        {
+            get
+            {
+                var options = MziGui.Application?.Options as AceApplicationOptions;
+                if (options != m_Options)
+                {
+                    if (m_Options != null)
+                        m_Options.SkinFileChanged -= HandleSkinFileChanged;
+                    m_Options = options;
+                    if (m_Options != null)
+                        m_Options.SkinFileChanged += HandleSkinFileChanged;
+                }
+                return m_Options;
+            }
+        }
+
+        private void HandleSkinFileChanged(object sender, EventArgs e)
+        {
+            LoadSkin();
+        }
+
         /// <summary>Loads the skin file the options name; a missing file gives an empty skin.</summary>
         public void LoadSkin()
         {
-            string fileName = null;
+            string fileName = Options?.SkinFileName;
             if (string.IsNullOrEmpty(fileName))
                 fileName = DefaultSkinFile;
 

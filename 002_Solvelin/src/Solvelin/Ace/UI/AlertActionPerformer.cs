@@ -149,7 +149,7 @@ namespace Solvelin.Ace.UI
 			}
 
 			List<AlertToShow> trcvalertList = null;
-			using (Ace.TimedLock.Lock(this.m_AlertsLockObj))
+			using (TimedLock.Lock(this.m_AlertsLockObj))
 			{
 				trcvalertList = new List<AlertToShow>(alertsToDo);
 				// Clearing the caller's list under the lock hands ownership of the alerts to the
@@ -221,7 +221,7 @@ namespace Solvelin.Ace.UI
 				}
 			}
 
-			using (Ace.TimedLock.Lock(m_AlertsLockObj))
+			using (TimedLock.Lock(m_AlertsLockObj))
 			{
 				if (takeAll)
 					m_AlertsNextDisplay.Clear();
@@ -235,7 +235,7 @@ namespace Solvelin.Ace.UI
 
 		public void ClearPauseDisplay(AlertBase[] alertsList)
 		{
-			using (Ace.TimedLock.Lock(m_AlertsLockObj))
+			using (TimedLock.Lock(m_AlertsLockObj))
 			{
 				if (alertsList == null)
 				{
@@ -259,7 +259,7 @@ namespace Solvelin.Ace.UI
 		/// <returns></returns>
 		internal bool CheckIfToDisplay(List<AlertToShow> newAlerts)
 		{
-			using (Ace.TimedLock.Lock(m_AlertsLockObj))
+			using (TimedLock.Lock(m_AlertsLockObj))
 			{
 				// With no paused alerts every batch is shown.
 				if (m_AlertsNextDisplay.Count == 0)
@@ -297,7 +297,7 @@ namespace Solvelin.Ace.UI
 
 		public TimeSpan GetTimeToDisplay(int alertId)
 		{
-			using (Ace.TimedLock.Lock(m_AlertsLockObj))
+			using (TimedLock.Lock(m_AlertsLockObj))
 			{
 				if (m_AlertsNextDisplay.Count > 0)
 				{

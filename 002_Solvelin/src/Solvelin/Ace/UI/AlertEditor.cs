@@ -463,7 +463,7 @@ namespace Solvelin.Ace.UI
 			
 			m_ComboBoxRepeatChecks.ValueMember = "Minutes";
 			m_ComboBoxRepeatChecks.DisplayMember = "Caption";
-			List<AlertInterval> intervals = AlertIntervals.PauseChecksList();
+			AlertIntervals[] intervals = AlertIntervals.PauseChecksList();
 			m_ComboBoxRepeatChecks.DataSource = intervals;
 
 			// An interval of 0 or less has no matching entry, so the combo shows no selection.

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Windows.Forms;
 using System.Drawing;
 using Solvelin.Ace;
+using Lanralin;
 using Lanralin.Message;
 
 namespace Solvelin.Ace.UI

@@ -1,5 +1,6 @@
 using Lanralin;
 using Lanralin.Core;
+using CoreClient = Lanralin.CoreClient;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Windows.Forms;
@@ -335,7 +336,7 @@ namespace Solvelin.Ace.UI
                 var enmr = page.MziMesh.GetEnumerator();
                 while (enmr.MoveNext())
                 {
-                    if (!(enmr.Current is MziSplitterPanel spnl) || spnl.Status != MziSplitterPanel.PanelStatus.Floating)
+                    if (!(enmr.Current is MziSplitterPanel spnl) || !spnl.IsInFrameWin)
                         continue;
 
                     if (!(spnl.Control is MziArticle art) || art.ControlViewCollection.Count == 0) continue;

@@ -596,7 +596,7 @@ namespace Solvelin.Ace.UI
 			System.Windows.Forms.DragDropEffects effect = System.Windows.Forms.DragDropEffects.None;
 			System.Windows.Forms.DragEventArgs ev = new System.Windows.Forms.DragEventArgs(d, 0, 0, 0, System.Windows.Forms.DragDropEffects.All, effect);
 			var action = (ExportToExcelAction)(external ? 1 : 0);
-			AceBase.ExcelExport(this.GetMesh(), ev, action);
+			AceBase.ExcelExport(MziMesh.GetMesh(this), ev, action);
 		}
 
 		protected void OpenSingleControl(string fullTypeName, Item item)
@@ -607,7 +607,7 @@ namespace Solvelin.Ace.UI
 			if (desc == null) return;
 			ItemList items = new ItemList();
 			items.Add(item);
-			AceBase.OpenFloatingArticle(this.GetMesh(), desc.Type.FullName, items, item);
+			AceBase.OpenFloatingArticle(MziMesh.GetMesh(this), desc.Type.FullName, items, item);
 		}
 	}
 }

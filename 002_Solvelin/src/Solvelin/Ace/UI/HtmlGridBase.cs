@@ -129,7 +129,7 @@ namespace Solvelin.Ace.UI
 			}
 
 			var cluster = Cluster;
-			cluster.SetBounds(from, to);
+			cluster.SetBounds(from, to, -1, -1);
 		}
 
 		private void OnColumnsResized(string args)

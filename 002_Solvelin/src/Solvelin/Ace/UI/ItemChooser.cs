@@ -2026,7 +2026,7 @@ namespace Solvelin.Ace.UI
 			while (iter.MoveNext())
 			{
 				MziSplitterPanel mp = iter.Current as MziSplitterPanel;
-				if (mp.Status == MziSplitterPanel.PanelStatus.FloatingArticle)
+				if (mp.IsInFrameWin)
 				{
 					AceRTControlBase article = GetSearchControl(mp) as AceRTControlBase;
 					if (article != null && cluster2grid.ContainsKey(article.Cluster.ClusterId) == false)

@@ -1,4 +1,5 @@
 using Solvelin.Ace;
+using Lanralin;
 using Lanralin.Core;
 using Lanralin.CoreClient;
 using System;
@@ -256,6 +257,11 @@ namespace Solvelin.Ace.UI
                 if (!(rt is LTRTLabel lbl)) continue;
                 lbl.Item = m_Item;
             }
+        }
+
+        /// <summary>Gives the labels their fields; a details control whose labels are set in code overrides it.</summary>
+        public virtual void InitializeRTLables()
+        {
         }
 
         protected override void OnClusterChanged()

@@ -5,6 +5,7 @@ using System.Windows.Forms;
 
 using Lanralin;
 using Lanralin.Core;
+using CoreClient = Lanralin.CoreClient;
 
 namespace Solvelin.Ace.UI
 {

@@ -100,7 +100,7 @@ namespace Solvelin.Ace.UI
 			// Only the Source flag matters; a view marked with other bridge types alone cannot be
 			// dragged.
 			return att != null
-				&& (att.Type & AceBridgeTypes.Source) != 0;
+				&& (att.Type & AceBridgeType.Source) != 0;
 		}
 
 		#region IDisposable Members

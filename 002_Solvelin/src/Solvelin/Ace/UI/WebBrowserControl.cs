@@ -211,7 +211,7 @@ namespace Solvelin.Ace.UI
 				string url = e.Url;
 				// somwhow, we cannot get the state that it was pressed from aiebrowser 
 				// so we only capture it here.
-				if(((byte)Keyboard.GetKeyStates(Key.LeftCtrl) & 1) >0 ||((byte)Keyboard.GetKeyStates(Key.RightCtrl) & 1) >0)
+				if ((Control.ModifierKeys & Keys.Control) != 0)
 				{
 					url = GetReplaceItemsUrl(url);
 				}
@@ -344,7 +344,7 @@ namespace Solvelin.Ace.UI
 		protected virtual aiebrowser GetBrowser()
 		{
 			aiefarm.BROWSER_TYPE type = aiefarm.BROWSER_TYPE.BROWSER_IE;
-			if (AceBase.ApplicationOptions.BrowserOptions == ApplicationOptions.BrowserOption.NoActiveX)     //Not IE
+			if (AceBase.ApplicationOptions.BrowserOptions == BrowserOptions.Chrome)     //Not IE
 			{
 				type = aiefarm.BROWSER_TYPE.BROWSER_CEF;
 			}
