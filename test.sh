@@ -10,9 +10,13 @@ fi
 dotnet build Ace.sln -nologo -v q -clp:NoSummary || { echo "0 passed, 0 failed (build failed)"; exit 1; }
 runner=$(ls ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe)
 export MONO_IOMAP=all
+# A home folder of the run's own: the HKCU registry (~/.mono) and ApplicationData (~/.config) that the tests write
+# are not shared with another run on this machine.
+home=$(mktemp -d)
 out=$(mktemp)
-xvfb-run -a mono "$runner" bin/Tests/Tests.dll -noappdomain -parallel none 2>&1 | tee "$out"
+HOME=$home xvfb-run -a mono "$runner" bin/Tests/Tests.dll -noappdomain -parallel none 2>&1 | tee "$out"
 rc=${PIPESTATUS[0]}
+rm -rf "$home"
 summary=$(grep -E "Total: [0-9]+" "$out" | tail -1)
 total=$(sed -E 's/.*Total: ([0-9]+).*/\1/' <<<"$summary")
 errors=$(sed -E 's/.*Errors: ([0-9]+).*/\1/' <<<"$summary")

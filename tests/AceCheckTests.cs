@@ -92,7 +92,7 @@ namespace Tests
         [Fact]
         public void MemCheckMeetsTheMemorySettingOfThisMachine()
         {
-            AceCheckLogger.Init(System.IO.Path.Combine(System.IO.Path.GetTempPath(), "AceCheckTests.log"), false);
+            AceCheckLogger.Init(System.IO.Path.Combine(TempDir.Make(), "AceCheck.log"), false);
             Set("Memory", 500);
             MemCheck enough = new MemCheck();
             Assert.Equal(CheckResult.Pass, enough.RunCheck());

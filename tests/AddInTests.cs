@@ -105,6 +105,8 @@ namespace Tests
         public void Dispose()
         {
             m_Module.Dispose();
+            // the add-in opened the process's log (Logger.InitShare), which stays open: another test's Init would not take
+            Lanralin.Logger.CloseLogFile();
         }
 
         /// <summary>A worksheet function, as Excel calls it by its name.</summary>

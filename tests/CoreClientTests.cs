@@ -22,7 +22,7 @@ namespace Tests
             public JackTradeResponse GetJackTrades(params object[] args) { return GetRestFuncResult<JackTradeResponse>("GetJackTrades", args); }
         }
 
-        static int FreePort()
+        internal static int FreePort()
         {
             var l = new TcpListener(IPAddress.Loopback, 0);
             l.Start();

@@ -83,7 +83,7 @@ namespace Tests
         public void ASecurityGetsTheCountAndIdsOfItsMessagesFromTheMessageService()
         {
             var listener = new System.Net.HttpListener();
-            int port = new Random().Next(20000, 40000);
+            int port = BaseHttpServiceClientTests.FreePort();
             listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
             listener.Start();
             var asked = new List<string>();
@@ -178,17 +178,24 @@ namespace Tests
                 "create view vHistTradeFixRates as select * from HistTrade;" +
                 "insert into HistTrade values ('1101', " + day + ", 10, 12, 9, 11, 500), ('1101', " + (day - 1) + ", 9, 10, 8, 10, 300), ('2202', " + day + ", 1, 1, 1, 1, 1);");
             AceFile.Instance.Init(null, run);
-            CoreBase.SetProviderLoaded(Fake<ILanralinDataProvider>.Create(new Dictionary<string, Func<object[], object>> { ["GetName"] = a => "LanralinDb" }));
-            var core = Fake<ICoreServer>.Create(new Dictionary<string, Func<object[], object>> { ["CoreStatus"] = a => LanralinCoreStatus.Ready });
-            var hist = Lanralin.Core.HistRate.HistoricalDataManager.Instance;
-            hist.Initialize("Data Source=" + db, core);
-            hist.Perform();
+            try
+            {
+                CoreBase.SetProviderLoaded(Fake<ILanralinDataProvider>.Create(new Dictionary<string, Func<object[], object>> { ["GetName"] = a => "LanralinDb" }));
+                var core = Fake<ICoreServer>.Create(new Dictionary<string, Func<object[], object>> { ["CoreStatus"] = a => LanralinCoreStatus.Ready });
+                var hist = Lanralin.Core.HistRate.HistoricalDataManager.Instance;
+                hist.Initialize("Data Source=" + db, core);
+                hist.Perform();
 
-            Assert.Equal(Path.Combine(run, "db", "aochist", "aochist.db"), Path.GetFullPath(hist.ConnectionString.Substring("Data Source=".Length)));
-            var dp = hist.GetDataProvider(new Item("1101"), Lanralin.Core.HistSqlDataKind.Rates);
-            Assert.Equal(CoreResult.NoError, dp.ErrorResult);
-            Assert.Equal(new[] { 10.0, 11.0 }, dp.List.ConvertAll(p => p.Close).ToArray());
-            Assert.Equal(new DateTime(2024, 3, 5), dp.List[1].Time);
+                Assert.Equal(Path.Combine(run, "db", "aochist", "aochist.db"), Path.GetFullPath(hist.ConnectionString.Substring("Data Source=".Length)));
+                var dp = hist.GetDataProvider(new Item("1101"), Lanralin.Core.HistSqlDataKind.Rates);
+                Assert.Equal(CoreResult.NoError, dp.ErrorResult);
+                Assert.Equal(new[] { 10.0, 11.0 }, dp.List.ConvertAll(p => p.Close).ToArray());
+                Assert.Equal(new DateTime(2024, 3, 5), dp.List[1].Time);
+            }
+            finally
+            {
+                AceFile.Instance.Init(null);
+            }
         }
     }
 
@@ -265,22 +272,29 @@ namespace Tests
             File.WriteAllText(Path.Combine(dir, "accounts.csv"),
                 "account,name,item,amount,rate\r\n1001,Growth,1101,300,95.5\r\n1001,Growth,2202,50,12\r\n1002,Income,1101,10,90\r\n");
             AceFile.Instance.Init(null, run);
-            var provider = new Solvelin.Ace.AccountProvider.AccountProvider(new Lanralin.Core.Calculator.CalculatorsProvider());
-            Assert.True(provider.Initialize(Fake<ICoreServer>.Create(new Dictionary<string, Func<object[], object>> { ["Isin2Symbol"] = a => a[0] })));
-            List<IAceAccount> accounts = null;
-            for (int i = 0; i < 100 && (accounts == null || accounts.Count < 2); i++)
+            try
             {
-                System.Threading.Thread.Sleep(100);
-                accounts = provider.GetAllAccounts("bob");
-            }
+                var provider = new Solvelin.Ace.AccountProvider.AccountProvider(new Lanralin.Core.Calculator.CalculatorsProvider());
+                Assert.True(provider.Initialize(Fake<ICoreServer>.Create(new Dictionary<string, Func<object[], object>> { ["Isin2Symbol"] = a => a[0] })));
+                List<IAceAccount> accounts = null;
+                for (int i = 0; i < 100 && (accounts == null || accounts.Count < 2); i++)
+                {
+                    System.Threading.Thread.Sleep(100);
+                    accounts = provider.GetAllAccounts("bob");
+                }
 
-            Assert.Equal(new[] { "Growth", "Income" }, accounts.ConvertAll(a => a.Name).ToArray());
-            var growth = new Context("account:1001");
-            Assert.Equal(300.0, provider.GetData("bob", new Item("1101"), new Field("buyamount"), growth));
-            Assert.Equal(95.5, provider.GetData("bob", new Item("1101"), new Field("avgbuyrate"), growth));
-            Assert.Equal(50.0, provider.GetData("bob", new Item("2202"), new Field("buyamount"), growth));
-            Assert.Equal(10.0, provider.GetData("bob", new Item("1101"), new Field("buyamount"), new Context("account:1002")));
-            Assert.Equal("Income", provider.GetData("bob", new Item("1101"), new Field("accountname"), new Context("account:1002")));
+                Assert.Equal(new[] { "Growth", "Income" }, accounts.ConvertAll(a => a.Name).ToArray());
+                var growth = new Context("account:1001");
+                Assert.Equal(300.0, provider.GetData("bob", new Item("1101"), new Field("buyamount"), growth));
+                Assert.Equal(95.5, provider.GetData("bob", new Item("1101"), new Field("avgbuyrate"), growth));
+                Assert.Equal(50.0, provider.GetData("bob", new Item("2202"), new Field("buyamount"), growth));
+                Assert.Equal(10.0, provider.GetData("bob", new Item("1101"), new Field("buyamount"), new Context("account:1002")));
+                Assert.Equal("Income", provider.GetData("bob", new Item("1101"), new Field("accountname"), new Context("account:1002")));
+            }
+            finally
+            {
+                AceFile.Instance.Init(null);
+            }
         }
     }
 }

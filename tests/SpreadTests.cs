@@ -193,6 +193,8 @@ namespace Tests
 
         public void Dispose()
         {
+            // Initialize's thread starts the timers once it has loaded: Close stops them after that
+            ((Thread)typeof(AlertsManager).GetField("m_Thread", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(AlertsManager.Instance)).Join();
             AlertsManager.Instance.Close();
             AceFile.Instance.Init(null);
         }

@@ -182,7 +182,10 @@ namespace Lanralin.Core.SpreadSheet
                 }
                 foreach (AlertsSession ser in sessions)
                 {
-                    ser.OnSaveToFileTimeTick();
+                    // A client's save of the session holds it too: its own write of Alerts.Xml is
+                    // never taken for a change made outside, and the alerts reloaded.
+                    lock (ser)
+                        ser.OnSaveToFileTimeTick();
                 }
             }
 
@@ -327,7 +330,8 @@ namespace Lanralin.Core.SpreadSheet
             AlertsSession als;
             if (!GetAlertsSession(sid, out als))
                 return null;
-            return als.DeleteAlert(alertId);
+            lock (als)
+                return als.DeleteAlert(alertId);
         }
 
 
@@ -337,7 +341,8 @@ namespace Lanralin.Core.SpreadSheet
             AlertsSession als;
             if (!GetAlertsSession(sid, out als))
                 return null;
-            return als.ModifyAlert(alertXml);
+            lock (als)
+                return als.ModifyAlert(alertXml);
 
         }
 

@@ -116,6 +116,13 @@ namespace JalnoVan
         public void Close()
         {
             Logger.WriteInfo("Closing Ace Functions");
+            foreach (ClockItem item in new[] { m_DataThreadItem, m_ConnectionThreadItem, m_TokenThreadItem })
+                ClockThread.Instance.RemoveThreadItem(item);
+            m_DataThreadItem = m_ConnectionThreadItem = m_TokenThreadItem = null;
+            if (m_CounterThTimer != null)
+                m_CounterThTimer.Dispose();
+            if (m_CounterTTimer != null)
+                m_CounterTTimer.Dispose();
             if (m_DataTimer != null)
             {
                 m_DataTimer.Change(-1, -1);

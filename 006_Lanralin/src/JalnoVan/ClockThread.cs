@@ -32,6 +32,12 @@ namespace JalnoVan
             }
         }
 
+        public void RemoveThreadItem(ClockItem item)
+        {
+            lock (m_Items)
+                m_Items.Remove(item);
+        }
+
         void Run()
         {
             while (true)
