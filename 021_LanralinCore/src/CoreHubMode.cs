@@ -24,6 +24,8 @@ namespace Lanralin.Core
         HubClient = Client,
         Spider = Client,
         _Slave = Client,
-        slave = Client
+        slave = Client,
+        CoreHub = Server,
+        ClientHub = Client
     }
 }

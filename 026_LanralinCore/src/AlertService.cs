@@ -6,7 +6,6 @@ using System.Runtime.Serialization.Json;
 using System.Threading;
 
 using Lanralin;
-using Lanralin.Logging;
 using Lanralin.Collections;
 using System.ServiceModel;
 using System.ServiceModel.Web;

@@ -1,4 +1,3 @@
-using Lanralin.Interfaces;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;

@@ -1,4 +1,3 @@
-using Lanralin.Const;
 using Microsoft.XmlDiffPatch;
 using System;
 using System.Collections.Generic;

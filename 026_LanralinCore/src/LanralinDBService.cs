@@ -4,9 +4,6 @@ using System.ServiceModel;
 using System.ServiceModel.Web;
 using System.Data;
 using Lanralin.Collections;
-using Lanralin.Core.Impl;
-using Lanralin.Core.Types;
-using Lanralin.Core.CommandDispatcher;
 
 namespace Lanralin.Core {
     [ServiceBehavior(InstanceContextMode = InstanceContextMode.Single, ConcurrencyMode = ConcurrencyMode.Multiple)]

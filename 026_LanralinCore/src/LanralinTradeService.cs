@@ -3,15 +3,10 @@ using System.Collections.Generic;
 using System.ServiceModel.Web;
 using Lanralin;
 using Lanralin.Collections;
-using Lanralin.Podium;
 using System.ServiceModel;
-using Lanralin.Timing;
 using System.Threading;
 using LorroRix;
 using System.Linq;
-using Lanralin.Alerts;
-using Lanralin.Transactions;
-using Lanralin.ZMQ;
 using System.ServiceProcess;
 
 namespace Lanralin.Core

@@ -9,25 +9,15 @@ using System.ServiceModel.Description;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
-using Lanralin.LanralinDay;
 using Lanralin.Core.Calculator;
-using Lanralin.Core.Calculator.OfflineCalc;
-using Lanralin.Core.Download;
 using Lanralin.Core.HistRate;
 using Lanralin.Core.Properties;
-using Lanralin.Core.SecurityCallManager;
-using Lanralin.Core.SERVICES;
 using Lanralin.Core.SpreadSheet;
 using Lanralin.Core.TBufProvider;
 using FensaVio;
-using Lanralin.Provider;
-using Lanralin.System;
 using Lanralin.Wcf;
 using Solvelin.Ace.AccountProvider;
 using Solvelin.Ace.Daily;
-using Solvelin.Ace.Provider.ItemMessages;
-using Solvelin.Ace.ReportData.XData;
-using Unchained;
 
 namespace Lanralin.Core
 {

@@ -7,7 +7,6 @@ using System.Xml;
 using System.IO;
 using System.ServiceProcess;
 
-using Lanralin.Core.Data;
 using Lanralin.Core.HistRate;
 using System.Web.Hosting;
 

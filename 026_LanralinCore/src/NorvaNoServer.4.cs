@@ -8,29 +8,20 @@ using System.Threading;
 using System.Collections.Concurrent;
 using System.Diagnostics;
 
-using Lanralin.WcfLib;
 using Lanralin.Core;
 using Lanralin.Core.Calculator;
 using Lanralin.Core.SpreadSheet;
-using Lanralin.Onations.Providers;
-using FensaVio.Calendar;
 using FensaVio;
-using Lanralin.Onations.Lanralin3People;
-using Lanralin.Misc3People;
 using Solvelin.Ace.AccountProvider;
-using Solvelin.Ace3People;
 using System.IO;
 using System.ServiceModel;
 using System.Configuration;
 
 using Lanralin;
 using LorroRix;
-using Lanralin.Core.Hub.HttpAdapter;
 using System.Web;
 using System.Net.NetworkInformation;
 using Lanralin.Wcf;
-using FensaVio.WebClient;
-using Lanralin.Hub.Client;
 using System.Data;
 
 

@@ -6,16 +6,9 @@ using System.ServiceProcess;
 using System.ServiceModel.Channels;
 using System.ServiceModel.Web;
 using Lanralin;
-using Lanralin.Cluster;
-using Lanralin.MData.Risk;
-using Lanralin.Query;
-using Lanralin.Ratings;
 using htqp;
 using System.Net;
 using FensaVio;
-using Lanralin.CurveValuation;
-using Lanralin.Data.Distribution;
-using Lanralin.MData.RealTime.V2;
 
 namespace Lanralin.Core
 {

@@ -18,28 +18,10 @@ using Lanralin.Core.HistRate;
 using Lanralin.Core.SpreadSheet;
 using Solvelin.Ace.YahooProvider;
 using Lanralin.Core.TBufProvider;
-using Lanralin.Core.Features;
 using pay = Solvelin.Payment;
-using Lanralin.Db;
-using Lanralin.Db.Psurd;
 using Lanralin.Wcf;
-using Lanralin.Db.CoreObjectConverters;
-using Lanralin.Core.Snapshot;
 using Solvelin.Ace.M2k;
-using Lanralin.Core.Markaz;
-using Lanralin.Core.Orex;
-using Lanralin.Podium;
-using Lanralin.IspotLanralin.v1;
-using Lanralin.External.LiquidPoint;
-using Lanralin.Log;
-using static Lanralin.Core.Calculator.BaseCalcProvider;
-using Lanralin.Xml.Amd;
-using Lanralin.Db.UserSettings;
 using Solvelin.Ace.Daily;
-using Lanralin.CoreUtils;
-using Lanralin.Core.Predefined;
-using Lanralin.Core.CoreStorage;
-using Lanralin.Db.Model;
 
 namespace Lanralin.Core
 {

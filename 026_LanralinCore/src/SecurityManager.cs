@@ -17,7 +17,6 @@ using Lanralin.Collections;
 using FensaVio;
 using Lanralin.Web;
 using LorroRix;
-using AceServicesInterface;
 using Lanralin.Core.Properties;
 
 namespace Lanralin.Core

@@ -24,7 +24,7 @@ namespace Lanralin.Core
         /// <summary>
         /// The fault is left untouched, so clients receive whatever fault WCF builds by default.
         /// </summary>
-        public void ProvideFault(Exception error, MessageVersion version, ref Message fault)
+        public void ProvideFault(Exception error, MessageVersion version, ref System.ServiceModel.Channels.Message fault)
         {
         }
     }

@@ -13,7 +13,7 @@ namespace Lanralin
         /// count and size both zero or less. Null files means "*.log"; several patterns are
         /// separated by ';'.
         /// </summary>
-        public static bool Initialize(string files, bool subdir, TimeSpan timespan, int count, long size)
+        public static bool Initialize(string files, bool subdir, TimeSpan timespan, int count = 0, long size = 0L)
         {
             if (files == null)
             {

@@ -83,4 +83,13 @@ namespace Lanralin
             );
         }
     }
+
+    public static class EnumerableExtensions
+    {
+        public static void ForEach<T>(this System.Collections.Generic.IEnumerable<T> source, Action<T> action)
+        {
+            foreach (var item in source)
+                action(item);
+        }
+    }
 }
