@@ -402,7 +402,7 @@ namespace Lanralin.Core
       // is re-armed only for the retry cases: 10 s while the data provider is loading, 1 s after
       // Cyclic, and 60 s after Error.
       this.m_Timer.Change(-1, -1);
-      if (!CoreBase.IsProviderLoaded("LanralinDb"))
+      if (!CoreBase.IsProviderLoaded("aocdb"))
       {
         Logger.WriteInfo("HierManager: Timer called but aocdb not loaded yet. will try again");
         this.m_Timer.Change(10000, -1);
@@ -411,7 +411,7 @@ namespace Lanralin.Core
       {
         HierManager.HierState hierState = this.BuildHierarchy();
         if (hierState == HierManager.HierState.Changed)
-          this.m_Core.NotifyListeners((string) null, CoreResult.hierChangedNotify.ToString());
+          this.m_Core.NotifyListeners((ICoreNotify) null, CoreResult.hierChangedNotify.ToString());
         if (hierState == HierManager.HierState.Cyclic)
           this.m_Timer.Change(1000, -1);
         if (hierState != HierManager.HierState.Error)

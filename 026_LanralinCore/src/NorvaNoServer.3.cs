@@ -205,7 +205,7 @@ namespace Lanralin.Core
         }
 
         //Main core search
-        public ItemSearchInfo[] Search(string userId, string searchPattern, ItemSearchOptions itemSearchOptions, string typesToSearch, int maxNo)
+        public ItemSearchInfo[] Search(string userId, string searchPattern, ItemSearchOptions itemSearchOptions, string typesToSearch = null, int maxNo = int.MaxValue)
         {
             ItemInfoList itemInfoList = m_HierManager.GetAllItems();
             ItemSearchList result = new ItemSearchList();

@@ -18,7 +18,6 @@ using Lanralin.Core.HistRate;
 using Lanralin.Core.SpreadSheet;
 using Solvelin.Ace.YahooProvider;
 using Lanralin.Core.TBufProvider;
-using pay = Solvelin.Payment;
 using Lanralin.Wcf;
 using Solvelin.Ace.M2k;
 using Solvelin.Ace.Daily;

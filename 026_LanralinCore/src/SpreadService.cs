@@ -168,6 +168,13 @@ namespace Lanralin.Core
 
             return res;
         }
+        /// <summary>
+        /// RtdList of the request's functions (the form of the call the HTTP clients use).
+        /// </summary>
+        public string[] RtdListEx(string sid, SpreadFuncRequest req)
+        {
+            return RtdList(sid, req == null ? null : req.Functions);
+        }
         public string GetStatus(string sid)
         {
             IncrementCounter(Cnt.GetStatus);

@@ -612,7 +612,7 @@ namespace Lanralin.Core.HistRate
             // previous list but reports NotInCache.
             ErrorResult = CoreResult.NotInCache;
 
-            if (CoreBase.IsProviderLoaded("LanralinDb") == false)
+            if (CoreBase.IsProviderLoaded("aocdb") == false)
             {
                 return;
             }
@@ -809,7 +809,7 @@ namespace Lanralin.Core.HistRate
         public virtual void DoGetUpdatedData()
         {
             ErrorResult = CoreResult.NotInCache;
-            if (CoreBase.IsProviderLoaded("LanralinDb") == false)
+            if (CoreBase.IsProviderLoaded("aocdb") == false)
             {
                 return;
             }

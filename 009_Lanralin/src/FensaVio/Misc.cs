@@ -298,7 +298,7 @@ namespace FensaVio
         /// <summary>
         /// Minor is padded to two digits: version 3.5 gives "3.05".
         /// </summary>
-        public static string GetVersionString(Version ver)
+        public static string GetVersionString(this Version ver)
         {
             return string.Format("{0}.{1:00}", ver.Major, ver.Minor);
         }

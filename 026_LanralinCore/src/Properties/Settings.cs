@@ -372,6 +372,14 @@ namespace Lanralin.Core.Properties {
         [ApplicationScopedSetting()]
         [DefaultSettingValue("False")]
         public bool Enabled { get { return ((bool)(this["Enabled"])); } }
+
+        [ApplicationScopedSetting()]
+        [DefaultSettingValue("60000")]
+        public int FetchTimer { get { return ((int)(this["FetchTimer"])); } }
+
+        [ApplicationScopedSetting()]
+        [DefaultSettingValue("")]
+        public string Url { get { return ((string)(this["Url"])); } }
     }
 
     [global::System.Runtime.CompilerServices.CompilerGeneratedAttribute()]

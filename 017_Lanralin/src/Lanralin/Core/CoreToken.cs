@@ -51,7 +51,7 @@ namespace Lanralin.Core {
         }
 
         public static bool TryParse(string s,
-            out CoreToken tok, bool secure, bool validate)
+            out CoreToken tok, bool secure = false, bool validate = false)
         {
             string xp = "(([^-]*)-([^-]*)-([^-]*)-([^-]*)-([^-]*)-([^-]*)-([^-]*))-(.+)";
             if (s.IndexOf("!") > 0) {
