@@ -17,6 +17,13 @@ esac
 [ -f "$exe" ] || { echo "$prog is not built yet (no $exe)" >&2; exit 2; }
 # TalsaDex works in the folder it is started from: the program's upgrade folder
 if [ "$prog" = TalsaDex ]; then exe=$PWD/$exe; cd "$here"; fi
+# the core reads its data files (HierMain.ace, FieldChains.ace, ...) from the folder it runs in: its own; its index
+# provider reads the stand-in stubs/IndexFeed (Indx Url: 127.0.0.1:17400), started here for the core's run
+if [ "$prog" = core ] || [ "$prog" = LanralinCore ]; then
+  mono bin/IndexFeed/IndexFeed.exe 17400 >/dev/null 2>&1 & feed=$!
+  trap 'kill $feed 2>/dev/null' EXIT
+  cd "$(dirname "$exe")"; exe=$(basename "$exe")
+fi
 if [[ $exe == bin/mdde2acewin/* ]]; then
   # mdde2acewin reads its field maps from the working folder, as when the client starts it in its own folder:
   # it runs there, and the paths it is given (an existing file or folder, -out's file) are made absolute first.
@@ -28,4 +35,8 @@ if [[ $exe == bin/mdde2acewin/* ]]; then
   set -- "${args[@]}"; cd bin/mdde2acewin; exe=mdde2acewin.exe
 fi
 export MONO_IOMAP=all
+if [ -n "${feed:-}" ]; then
+  if [ -n "${DISPLAY:-}" ]; then mono "$exe" "$@"; else xvfb-run -a mono "$exe" "$@"; fi
+  exit $?
+fi
 if [ -n "${DISPLAY:-}" ]; then exec mono "$exe" "$@"; else exec xvfb-run -a mono "$exe" "$@"; fi

@@ -178,7 +178,7 @@ namespace Tests
                 "create view vHistTradeFixRates as select * from HistTrade;" +
                 "insert into HistTrade values ('1101', " + day + ", 10, 12, 9, 11, 500), ('1101', " + (day - 1) + ", 9, 10, 8, 10, 300), ('2202', " + day + ", 1, 1, 1, 1, 1);");
             AceFile.Instance.Init(null, run);
-            CoreBase.SetProviderLoaded(Fake<ILanralinDataProvider>.Create(new Dictionary<string, Func<object[], object>> { ["GetName"] = a => "LanralinDb" }));
+            CoreBase.SetProviderLoaded(Fake<ILanralinDataProvider>.Create(new Dictionary<string, Func<object[], object>> { ["GetName"] = a => "aocdb" }));
             var core = Fake<ICoreServer>.Create(new Dictionary<string, Func<object[], object>> { ["CoreStatus"] = a => LanralinCoreStatus.Ready });
             var hist = Lanralin.Core.HistRate.HistoricalDataManager.Instance;
             hist.Initialize("Data Source=" + db, core);

@@ -193,7 +193,7 @@ namespace Tests
             }
             AceFile.Instance.Init(TempDir.Make());
             CoreBase.CoreServer = m_Core;
-            CoreBase.SetProviderLoaded(Answering<ILanralinDataProvider>.Create(new Dictionary<string, Func<object[], object>> { ["GetName"] = a => "LanralinDb" }));
+            CoreBase.SetProviderLoaded(Answering<ILanralinDataProvider>.Create(new Dictionary<string, Func<object[], object>> { ["GetName"] = a => "aocdb" }));
         }
 
         public void Dispose()

@@ -485,7 +485,7 @@ namespace Lanralin.Core
         {
             bool waitToInit =
                 m_CoreServ.CoreStatus() != LanralinCoreStatus.Ready ||  // LanralinHistory is not initialized
-                !CoreBase.IsProviderLoaded("LanralinDb") ||                  // LanralinDb provider still not loaded (LanralinHistory initialize is not called yet)
+                !CoreBase.IsProviderLoaded("aocdb") ||                  // LanralinDb provider still not loaded (LanralinHistory initialize is not called yet)
                 m_CoreServ.IsDbOnDownload(DBId) ||                      // the db in on Downloading
                 CoreBase.IsLanralinDbProviderInPrefetch ||                   // wait to finish loading the prefetch
                 !IsInternetAndReadyToUpdate;                  // wait to finish loading the connection string if needed

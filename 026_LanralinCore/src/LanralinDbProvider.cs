@@ -95,7 +95,8 @@ namespace Lanralin.Core
             }
             foreach (XmlElement el in root.SelectNodes("Hier"))
                 m_Hiers.Add(el);
-            Load();
+            if (Load())
+                m_Core.NotifyListeners(this, CoreResult.itemlistChangedNotify.ToString());
             CoreBase.SetProviderLoaded(this);
             return true;
         }

@@ -201,7 +201,7 @@ namespace Lanralin.Core
             // display type, so the two lookups may disagree.
             object secType = GetData("", symbol, "sec_type_code@@aocdb");
             if (CoreResult.IsCoreError(secType)) return;
-            int intSecType = Convert.ToInt32(secType);
+            int intSecType = FensaVio.Misc.SafeConvertToInt32(secType);
             switch (intSecType)
             {
                 case 23:

@@ -601,7 +601,7 @@ namespace Lanralin.Core.TBufProvider
 			m_HubTables.SetupTables();
 
 			// wait the core to completely start and also the provider to be loaded
-			while (((ICoreBase)m_Provider.CoreServer).CoreStatus() != LanralinCoreStatus.fine || !CoreBase.IsProviderLoaded("LanralinDb"))
+			while (((ICoreBase)m_Provider.CoreServer).CoreStatus() != LanralinCoreStatus.fine || !CoreBase.IsProviderLoaded("aocdb"))
 			{
 				Thread.Sleep(10);
 			}

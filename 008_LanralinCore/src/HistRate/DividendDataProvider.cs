@@ -73,7 +73,7 @@ namespace Lanralin.Core.HistRate
             ErrorResult = CoreResult.NotInCache;
 
             // If LanralinDb is not present...
-            if (!CoreBase.IsProviderLoaded("LanralinDb"))
+            if (!CoreBase.IsProviderLoaded("aocdb"))
             {
                 return;
             }

@@ -127,7 +127,7 @@ namespace Lanralin.Core.HistRate
             int newTicks = m_DBUpdateTicks;
             try
             {
-                if (m_SyncHelper == null || m_CoreServ.CoreStatus() != LanralinCoreStatus.Ready || !CoreBase.IsProviderLoaded("LanralinDb")
+                if (m_SyncHelper == null || m_CoreServ.CoreStatus() != LanralinCoreStatus.Ready || !CoreBase.IsProviderLoaded("aocdb")
                     || m_CoreServ.IsDbOnDownload("hist") || !m_SyncHelper.IsInternetAndReadyToUpdate)
                 {
                     newTicks = m_DBNotReadyTicks;

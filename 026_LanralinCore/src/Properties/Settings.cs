@@ -370,33 +370,15 @@ namespace Lanralin.Core.Properties {
         public static Indx Default { get { return defaultInstance; } }
 
         [ApplicationScopedSetting()]
-        [DefaultSettingValue("False")]
+        [DefaultSettingValue("True")]
         public bool Enabled { get { return ((bool)(this["Enabled"])); } }
 
         [ApplicationScopedSetting()]
-        [DefaultSettingValue("60000")]
+        [DefaultSettingValue("10000")]
         public int FetchTimer { get { return ((int)(this["FetchTimer"])); } }
 
         [ApplicationScopedSetting()]
-        [DefaultSettingValue("")]
+        [DefaultSettingValue("http://127.0.0.1:17400/")]
         public string Url { get { return ((string)(this["Url"])); } }
-    }
-
-    [global::System.Runtime.CompilerServices.CompilerGeneratedAttribute()]
-    internal sealed partial class K300Provider : ApplicationSettingsBase {
-        private static K300Provider defaultInstance = ((K300Provider)(Synchronized(new K300Provider())));
-        public static K300Provider Default { get { return defaultInstance; } }
-
-        [ApplicationScopedSetting()]
-        [DefaultSettingValue("")]
-        public string TaseIPAndPort { get { return ((string)(this["TaseIPAndPort"])); } }
-
-        [ApplicationScopedSetting()]
-        [DefaultSettingValue("")]
-        public string TasePassword { get { return ((string)(this["TasePassword"])); } }
-
-        [ApplicationScopedSetting()]
-        [DefaultSettingValue("")]
-        public string TaseUser { get { return ((string)(this["TaseUser"])); } }
     }
 }

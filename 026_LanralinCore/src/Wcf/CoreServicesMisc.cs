@@ -32,7 +32,10 @@ namespace Lanralin.Wcf
                 tcp.ReaderQuotas.MaxStringContentLength = MaxMessageSize;
                 tcp.ReceiveTimeout = TimeSpan.MaxValue;
                 var url = new Uri(string.Format("net.tcp://localhost:{0}/{1}", info.TcpPort, info.Name));
-                host.AddServiceEndpoint(info.Contract, tcp, url);
+                if (TcpPortSharing.IsNeeded)
+                    host.AddServiceEndpoint(info.Contract, tcp, url, TcpPortSharing.Register(url)).Behaviors.Add(TcpPortSharing.ClientAddress);
+                else
+                    host.AddServiceEndpoint(info.Contract, tcp, url);
                 info.Tcp = new WcfServiceInfo.Endpoint { Url = url };
             }
             if (info.HttpPort != 0)
@@ -64,9 +67,13 @@ namespace Lanralin.Wcf
 
         public static bool OpenServiceHost(WcfServiceInfo info)
         {
+            // Mono's net.tcp host leaves an ambient transaction on the thread that opens it, and
+            // every database connection the thread opens afterwards would enlist in it.
+            var ambient = System.Transactions.Transaction.Current;
             try
             {
                 info.ServiceHost.Open();
+                System.Transactions.Transaction.Current = ambient;
                 Logger.WriteInfo("Service {0} opened (tcp={1} http={2})", info.Name,
                     info.Tcp == null ? "none" : info.Tcp.Url.ToString(), info.Http == null ? "none" : info.Http.Url.ToString());
                 return true;
