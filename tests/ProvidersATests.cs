@@ -180,7 +180,7 @@ namespace Tests
             AceFile.Instance.Init(null, run);
             try
             {
-                CoreBase.SetProviderLoaded(Fake<ILanralinDataProvider>.Create(new Dictionary<string, Func<object[], object>> { ["GetName"] = a => "LanralinDb" }));
+                CoreBase.SetProviderLoaded(Fake<ILanralinDataProvider>.Create(new Dictionary<string, Func<object[], object>> { ["GetName"] = a => "aocdb" }));
                 var core = Fake<ICoreServer>.Create(new Dictionary<string, Func<object[], object>> { ["CoreStatus"] = a => LanralinCoreStatus.Ready });
                 var hist = Lanralin.Core.HistRate.HistoricalDataManager.Instance;
                 hist.Initialize("Data Source=" + db, core);
