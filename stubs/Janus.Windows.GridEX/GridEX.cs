@@ -9,7 +9,8 @@
 // of owner-drawn columns, EditingCell before a check box is toggled, RowDoubleClick, and
 // SelectionChanged and CurrentCellChanged when the current row or cell changes. The format styles
 // (rows, group rows, header, selected row, focused cell, a row's and a cell's own) are laid over the
-// cells in that order. The group-by box, card view and column headers' check boxes are not shown.
+// cells in that order. A right-to-left grid is laid out from the right (Mono's view does not do it
+// itself). The group-by box, card view and column headers' check boxes are not shown.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -25,6 +26,9 @@ namespace Janus.Windows.GridEX
     {
         private const int GlyphSize = 9;
         private const int IndentWidth = 16;
+
+        /// <summary>Windows' DataGridView lays out a right-to-left grid from the right; Mono's does not, so the grid does it.</summary>
+        private static readonly bool s_ViewMirrors = Type.GetType("Mono.Runtime") == null;
 
         private readonly DataGridView m_View;
         private GridEXTable m_RootTable;
@@ -664,10 +668,13 @@ namespace Janus.Windows.GridEX
         private void SetViewCurrentCell(GridEXRow row)
         {
             m_CurrentRow = row;
-            if (m_CurrentColumn == null || !m_CurrentColumn.Visible || m_CurrentColumn.Table != m_RootTable)
-                m_CurrentColumn = FirstColumn();
-
             DataGridViewColumn column = m_CurrentColumn == null ? null : ViewColumnOf(m_CurrentColumn);
+            if (column == null || !column.Visible)
+            {
+                m_CurrentColumn = FirstColumn();
+                column = m_CurrentColumn == null ? null : ViewColumnOf(m_CurrentColumn);
+            }
+
             try
             {
                 m_View.CurrentCell = row == null || row.m_Position < 0 || column == null ? null : m_View[column.Index, row.m_Position];
@@ -737,12 +744,20 @@ namespace Janus.Windows.GridEX
 
         #region Columns
 
+        /// <summary>A right-to-left grid whose view does not mirror itself: its columns are shown from the right and Near is the right side.</summary>
+        private bool ReverseColumns
+        {
+            get { return RightToLeft == RightToLeft.Yes && !s_ViewMirrors; }
+        }
+
+        /// <summary>Makes the view's columns those of the root table; the view's own moves of the current cell meanwhile are undone.</summary>
         internal void ColumnsChanged()
         {
             if (m_SyncingColumns || m_RootTable == null)
                 return;
 
-            m_SyncingColumns = true;
+            bool updating = m_Updating;
+            m_SyncingColumns = m_Updating = true;
             try
             {
                 GridEXColumnCollection columns = m_RootTable.Columns;
@@ -753,9 +768,11 @@ namespace Janus.Windows.GridEX
                         m_View.Columns.RemoveAt(i);
                 }
 
-                int frozen = m_FrozenColumns;
-                foreach (GridEXColumn column in columns)
+                bool reverse = ReverseColumns;
+                List<DataGridViewColumn> order = new List<DataGridViewColumn>();
+                for (int i = 0; i < columns.Count; i++)
                 {
+                    GridEXColumn column = columns[reverse ? columns.Count - 1 - i : i];
                     DataGridViewColumn viewColumn = ViewColumnOf(column);
                     if (viewColumn == null)
                     {
@@ -770,17 +787,35 @@ namespace Janus.Windows.GridEX
                     viewColumn.Width = Math.Max(column.Width, viewColumn.MinimumWidth);
                     viewColumn.Visible = column.Visible;
                     viewColumn.Resizable = column.AllowSize ? DataGridViewTriState.True : DataGridViewTriState.False;
-                    viewColumn.Frozen = column.Visible && frozen-- > 0;
+                    viewColumn.Frozen = false;
+                    order.Add(viewColumn);
                 }
+
+                // The view's columns are shown in the root table's order (from the right when reversed).
+                for (int i = 0; i < order.Count; i++)
+                {
+                    if (order[i].DisplayIndex != i)
+                    {
+                        m_View.Columns.Clear();
+                        m_View.Columns.AddRange(order.ToArray());
+                        break;
+                    }
+                }
+
+                int frozen = reverse ? 0 : m_FrozenColumns;
+                foreach (DataGridViewColumn viewColumn in order)
+                    viewColumn.Frozen = viewColumn.Visible && frozen-- > 0;
+                SetViewCurrentCell(m_CurrentRow);
             }
             finally
             {
                 m_SyncingColumns = false;
+                m_Updating = updating;
             }
             m_View.Invalidate();
         }
 
-        /// <summary>The view's visible columns in the order they are shown.</summary>
+        /// <summary>The view's visible columns in the order they are read.</summary>
         private List<DataGridViewColumn> ShownColumns()
         {
             List<DataGridViewColumn> columns = new List<DataGridViewColumn>();
@@ -788,6 +823,8 @@ namespace Janus.Windows.GridEX
                 if (column.Visible)
                     columns.Add(column);
             columns.Sort(delegate(DataGridViewColumn a, DataGridViewColumn b) { return a.DisplayIndex.CompareTo(b.DisplayIndex); });
+            if (ReverseColumns)
+                columns.Reverse();
             return columns;
         }
 
@@ -825,8 +862,17 @@ namespace Janus.Windows.GridEX
 
         private void ApplyHeaderStyle()
         {
-            HeaderFormatStyle.ApplyTo(m_View.ColumnHeadersDefaultCellStyle);
+            DataGridViewCellStyle style = m_View.ColumnHeadersDefaultCellStyle;
+            style.Alignment = ReverseColumns ? DataGridViewContentAlignment.MiddleRight : DataGridViewContentAlignment.NotSet;
+            HeaderFormatStyle.ApplyTo(style, ReverseColumns);
             m_View.Invalidate();
+        }
+
+        protected override void OnRightToLeftChanged(EventArgs e)
+        {
+            base.OnRightToLeftChanged(e);
+            ColumnsChanged();
+            ApplyHeaderStyle();
         }
 
         /// <summary>Sets the root table's columns, sort keys and groups from a layout string (see GridEXLayout).</summary>
@@ -940,27 +986,41 @@ namespace Janus.Windows.GridEX
 
             GridEXColumn column = ColumnOf(e.ColumnIndex);
             DataGridViewCellStyle style = e.CellStyle;
+            bool reverse = ReverseColumns;
+            if (reverse)
+                style.Alignment = DataGridViewContentAlignment.MiddleRight;
             if (column.TextAlignment != TextAlignment.Default)
-                style.Alignment = GridEXFormatStyle.ToAlignment(column.TextAlignment);
+                style.Alignment = GridEXFormatStyle.ToAlignment(column.TextAlignment, reverse);
             if (column.ColumnType == ColumnType.CheckBox)
                 style.Alignment = column.CheckBoxAlignment == CheckBoxAlignment.Right ? DataGridViewContentAlignment.MiddleRight : DataGridViewContentAlignment.MiddleCenter;
 
-            (row.RowType == RowType.GroupHeader ? GroupRowFormatStyle : RowFormatStyle).ApplyTo(style);
+            (row.RowType == RowType.GroupHeader ? GroupRowFormatStyle : RowFormatStyle).ApplyTo(style, reverse);
             if (row.RowStyle != null)
-                row.RowStyle.ApplyTo(style);
+                row.RowStyle.ApplyTo(style, reverse);
             GridEXCell cell = row.GetCell(column, false);
             if (cell != null && cell.FormatStyle != null)
-                cell.FormatStyle.ApplyTo(style);
+                cell.FormatStyle.ApplyTo(style, reverse);
             if (row == m_CurrentRow)
             {
-                SelectedFormatStyle.ApplyTo(style);
+                ApplySelectedStyle(style, reverse);
                 if (CellSelectionMode == CellSelectionMode.SingleCell && column == m_CurrentColumn)
-                    FocusCellFormatStyle.ApplyTo(style);
+                    FocusCellFormatStyle.ApplyTo(style, reverse);
             }
 
             // The view's own selection colours would hide the styles: the current row is drawn as styled above.
             style.SelectionBackColor = style.BackColor;
             style.SelectionForeColor = style.ForeColor;
+        }
+
+        /// <summary>The selected row's style; the system's highlight colours where it gives none.</summary>
+        private void ApplySelectedStyle(DataGridViewCellStyle style, bool nearOnRight)
+        {
+            if (SelectedFormatStyle.BackColor.IsEmpty)
+            {
+                style.BackColor = SystemColors.Highlight;
+                style.ForeColor = SystemColors.HighlightText;
+            }
+            SelectedFormatStyle.ApplyTo(style, nearOnRight);
         }
 
         private void View_CellPainting(object sender, DataGridViewCellPaintingEventArgs e)
@@ -989,7 +1049,7 @@ namespace Janus.Windows.GridEX
             e.Graphics.DrawImage(image, bounds.X + (bounds.Width - size.Width) / 2, bounds.Y + (bounds.Height - size.Height) / 2, size.Width, size.Height);
         }
 
-        /// <summary>A group header's caption runs from its first text column (after the check boxes) to its last column.</summary>
+        /// <summary>A group header's caption runs over its cells from the first text column, in reading order.</summary>
         private void View_RowPostPaint(object sender, DataGridViewRowPostPaintEventArgs e)
         {
             GridEXRow row = VisibleRow(e.RowIndex);
@@ -998,16 +1058,16 @@ namespace Janus.Windows.GridEX
 
             Rectangle bounds = CaptionBounds(e.RowIndex, e.RowBounds);
             DataGridViewCellStyle style = new DataGridViewCellStyle(m_View.DefaultCellStyle);
-            GroupRowFormatStyle.ApplyTo(style);
+            GroupRowFormatStyle.ApplyTo(style, false);
             if (row.RowStyle != null)
-                row.RowStyle.ApplyTo(style);
+                row.RowStyle.ApplyTo(style, false);
             if (row == m_CurrentRow)
-                SelectedFormatStyle.ApplyTo(style);
+                ApplySelectedStyle(style, false);
 
             using (Brush back = new SolidBrush(style.BackColor))
                 e.Graphics.FillRectangle(back, bounds.X, bounds.Y, bounds.Width, bounds.Height - 1);
 
-            bool rightToLeft = m_View.RightToLeft == RightToLeft.Yes;
+            bool rightToLeft = RightToLeft == RightToLeft.Yes;
             int indent = row.Level * IndentWidth + 4;
             if (ExpandableGroups != InheritableBoolean.False)
             {
@@ -1030,29 +1090,29 @@ namespace Janus.Windows.GridEX
 
         private Rectangle CaptionBounds(int rowIndex, Rectangle rowBounds)
         {
-            DataGridViewColumn start = null;
-            foreach (DataGridViewColumn column in ShownColumns())
+            List<KeyValuePair<GridEXColumn, Rectangle>> cells = new List<KeyValuePair<GridEXColumn, Rectangle>>();
+            foreach (DataGridViewColumn column in m_View.Columns)
             {
-                if (column is DataGridViewCheckBoxColumn)
-                    start = null;
-                else if (start == null)
-                    start = column;
-            }
-
-            Rectangle row = rowBounds;
-            foreach (DataGridViewColumn column in ShownColumns())
-            {
-                Rectangle bounds = m_View.GetCellDisplayRectangle(column.Index, rowIndex, false);
+                Rectangle bounds = column.Visible ? m_View.GetCellDisplayRectangle(column.Index, rowIndex, false) : Rectangle.Empty;
                 if (bounds.Width > 0)
-                    row = row == rowBounds ? bounds : Rectangle.Union(row, bounds);
+                    cells.Add(new KeyValuePair<GridEXColumn, Rectangle>((GridEXColumn)column.Tag, bounds));
             }
 
-            Rectangle cell = start == null ? Rectangle.Empty : m_View.GetCellDisplayRectangle(start.Index, rowIndex, false);
-            if (cell.Width == 0)
-                return row;
-            return m_View.RightToLeft == RightToLeft.Yes
-                ? Rectangle.FromLTRB(row.Left, row.Top, cell.Right, row.Bottom)
-                : Rectangle.FromLTRB(cell.Left, row.Top, row.Right, row.Bottom);
+            bool rightToLeft = RightToLeft == RightToLeft.Yes;
+            cells.Sort(delegate(KeyValuePair<GridEXColumn, Rectangle> a, KeyValuePair<GridEXColumn, Rectangle> b)
+            {
+                return rightToLeft ? b.Value.X.CompareTo(a.Value.X) : a.Value.X.CompareTo(b.Value.X);
+            });
+
+            Rectangle caption = Rectangle.Empty;
+            foreach (KeyValuePair<GridEXColumn, Rectangle> cell in cells)
+            {
+                if (!caption.IsEmpty)
+                    caption = Rectangle.Union(caption, cell.Value);
+                else if (cell.Key.ColumnType == ColumnType.Text)
+                    caption = cell.Value;
+            }
+            return caption.IsEmpty ? rowBounds : caption;
         }
 
         private static Rectangle GlyphBounds(Rectangle caption, int level, bool rightToLeft)
@@ -1103,7 +1163,7 @@ namespace Janus.Windows.GridEX
             {
                 Rectangle cell = m_View.GetCellDisplayRectangle(e.ColumnIndex, e.RowIndex, false);
                 Point point = new Point(cell.X + e.X, cell.Y + e.Y);
-                Rectangle glyph = GlyphBounds(CaptionBounds(e.RowIndex, m_View.GetRowDisplayRectangle(e.RowIndex, true)), row.Level, m_View.RightToLeft == RightToLeft.Yes);
+                Rectangle glyph = GlyphBounds(CaptionBounds(e.RowIndex, m_View.GetRowDisplayRectangle(e.RowIndex, true)), row.Level, RightToLeft == RightToLeft.Yes);
                 glyph.Inflate(3, 3);
                 if (glyph.Contains(point))
                 {

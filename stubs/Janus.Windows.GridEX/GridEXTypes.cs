@@ -161,7 +161,8 @@ namespace Janus.Windows.GridEX
                 Changed(this, EventArgs.Empty);
         }
 
-        internal void ApplyTo(DataGridViewCellStyle style)
+        /// <summary>Lays the style over a cell's; nearOnRight: Near is the right side (a right-to-left grid the view does not mirror).</summary>
+        internal void ApplyTo(DataGridViewCellStyle style, bool nearOnRight)
         {
             if (!m_BackColor.IsEmpty)
                 style.BackColor = m_BackColor;
@@ -170,13 +171,13 @@ namespace Janus.Windows.GridEX
             if (m_Font != null)
                 style.Font = m_Font;
             if (m_TextAlignment != TextAlignment.Default)
-                style.Alignment = ToAlignment(m_TextAlignment);
+                style.Alignment = ToAlignment(m_TextAlignment, nearOnRight);
         }
 
-        /// <summary>Near is the reading side: left, or right in a right-to-left grid (the view mirrors it).</summary>
-        internal static DataGridViewContentAlignment ToAlignment(TextAlignment alignment)
+        /// <summary>Near is the reading side: left, or right in a right-to-left grid (which a view on Windows mirrors itself).</summary>
+        internal static DataGridViewContentAlignment ToAlignment(TextAlignment alignment, bool nearOnRight)
         {
-            return alignment == TextAlignment.Far ? DataGridViewContentAlignment.MiddleRight : DataGridViewContentAlignment.MiddleLeft;
+            return (alignment == TextAlignment.Far) != nearOnRight ? DataGridViewContentAlignment.MiddleRight : DataGridViewContentAlignment.MiddleLeft;
         }
     }
 
