@@ -6,16 +6,9 @@ using System.ServiceProcess;
 using System.ServiceModel.Channels;
 using System.ServiceModel.Web;
 using Lanralin;
-using Lanralin.Cluster;
-using Lanralin.MData.Risk;
-using Lanralin.Query;
-using Lanralin.Ratings;
 using htqp;
 using System.Net;
 using FensaVio;
-using Lanralin.CurveValuation;
-using Lanralin.Data.Distribution;
-using Lanralin.MData.RealTime.V2;
 
 namespace Lanralin.Core
 {
@@ -208,7 +201,7 @@ namespace Lanralin.Core
             // display type, so the two lookups may disagree.
             object secType = GetData("", symbol, "sec_type_code@@aocdb");
             if (CoreResult.IsCoreError(secType)) return;
-            int intSecType = Convert.ToInt32(secType);
+            int intSecType = FensaVio.Misc.SafeConvertToInt32(secType);
             switch (intSecType)
             {
                 case 23:
