@@ -105,7 +105,7 @@ namespace Tests
         public void Dispose()
         {
             m_Module.Dispose();
-            // the add-in opened the process's log (Logger.InitShare), which stays open: another test's Init would not take
+            // the add-in opened the process's log (Logger.InitShare) and leaves it open: closed, so another test's Init takes
             Lanralin.Logger.CloseLogFile();
         }
 

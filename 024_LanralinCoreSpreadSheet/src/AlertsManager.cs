@@ -182,8 +182,9 @@ namespace Lanralin.Core.SpreadSheet
                 }
                 foreach (AlertsSession ser in sessions)
                 {
-                    // A client's save of the session holds it too: its own write of Alerts.Xml is
-                    // never taken for a change made outside, and the alerts reloaded.
+                    // ModifyAlert and DeleteAlert hold the session too, so their own write of
+                    // Alerts.Xml is not taken for a change from outside (a reload, which logs the
+                    // alerted ones as occurred again).
                     lock (ser)
                         ser.OnSaveToFileTimeTick();
                 }
