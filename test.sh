@@ -14,7 +14,7 @@ export MONO_IOMAP=all
 # are not shared with another run on this machine.
 home=$(mktemp -d)
 out=$(mktemp)
-HOME=$home xvfb-run -a mono "$runner" bin/Tests/Tests.dll -noappdomain -parallel none 2>&1 | tee "$out"
+HOME=$home timeout 1800 xvfb-run -a mono "$runner" bin/Tests/Tests.dll -noappdomain -parallel none 2>&1 | tee "$out"
 rc=${PIPESTATUS[0]}
 rm -rf "$home"
 summary=$(grep -E "Total: [0-9]+" "$out" | tail -1)
