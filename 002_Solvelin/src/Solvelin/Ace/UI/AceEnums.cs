@@ -407,10 +407,13 @@ namespace Solvelin.Ace.UI
 	{
 		Floating = 0,
 		OpenFloatingSpread = Floating,
+		Clipboard = Floating,
 
 		EditWithExcel = 1,
+		Application = EditWithExcel,
 
 		AutoSaveToFile = 2,
+		File = AutoSaveToFile,
 	}
 
 
