@@ -1,6 +1,7 @@
 /*
  * Stand-in for Windows' user32.dll under Mono, for the window framework (Mzi): the calls on
- * native window menus, the cursor and native window handles. Under X11 the windows Mono makes
+ * native window menus, the cursor and native window handles, and the client's (004) search for
+ * its splash screen's window. Under X11 the windows Mono makes
  * have no system menu and no native handles this library could look up, so each call answers as
  * Windows does when the window or menu is not there: no menu, no window, failure. Built by
  * 011_SolvelinAce/Mzi.csproj into libuser32.so, which Mzi.dll.config and Lanralin.dll.config map
@@ -29,3 +30,8 @@ int ClipCursor(const RECT *lpRect) { return 0; }
 /* No native window is known at any point, nor an ancestor of one. */
 void *WindowFromPoint(POINT pt) { return NULL; }
 void *GetAncestor(void *hWnd, unsigned int gaFlags) { return NULL; }
+
+/* No native window of that class or title exists (the client's splash screen is never shown). */
+void *FindWindowW(const void *lpClassName, const void *lpWindowName) { return NULL; }
+void *FindWindowA(const char *lpClassName, const char *lpWindowName) { return NULL; }
+void *FindWindow(const void *lpClassName, const void *lpWindowName) { return NULL; }
