@@ -27,5 +27,7 @@ if [[ $exe == bin/mdde2acewin/* ]]; then
   done
   set -- "${args[@]}"; cd bin/mdde2acewin; exe=mdde2acewin.exe
 fi
+# the client works in its own folder (ApplicationData, its programs mdde2acewin.exe and ..\core\core.exe)
+if [ "$prog" = Ace ]; then cd bin/Ace; exe=Ace.exe; fi
 export MONO_IOMAP=all
 if [ -n "${DISPLAY:-}" ]; then exec mono "$exe" "$@"; else exec xvfb-run -a mono "$exe" "$@"; fi
