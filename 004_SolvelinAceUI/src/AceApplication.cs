@@ -19,11 +19,8 @@ using Lanralin.Core;
 using Lanralin.CoreClient;
 using Lanralin.Core.Curve;
 using FensaVio;
-using Lanralin.Report;
-using Lanralin.Sheets;
 
 using Solvelin.AIEBrowser;
-using Solvelin.Ace.UI.Documentation;
 using Solvelin.Ace.Util;
 
 using CoreClient = Lanralin.CoreClient;

@@ -4,10 +4,6 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Windows.Forms;
 
-using Lanralin.Utilities;
-using Lanralin.XmlInternetPassword;
-using Lanralin.Net;
-using Solvelin.Iquote.CoreUtils;
 using Lanralin.Web;
 
 namespace Solvelin.Ace.UI

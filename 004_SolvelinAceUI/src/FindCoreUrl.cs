@@ -4,11 +4,9 @@ using System.Drawing;
 using System.Linq;
 using System.Text.RegularExpressions;
 using System.Windows.Forms;
-using AceBase;
 using Lanralin;
 using FensaVio;
 using Lanralin.Web;
-using CoreClient;
 
 namespace Solvelin.Ace.UI
 {

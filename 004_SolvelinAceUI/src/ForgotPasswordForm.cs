@@ -3,12 +3,7 @@ using System.Drawing;
 using System.ComponentModel;
 using System.Windows.Forms;
 
-using FensaVio.Ftp;
-using Lanralin.Utilities;
-using Lanralin.Net;
-using Lanralin.XmlInternetPassword;
 
-using Solvelin.Iquote.CoreUtils;
 using Lanralin.Web;
 
 namespace Solvelin.Ace.UI

@@ -1,9 +1,6 @@
 using System;
-using Lanralin.Sockets;
-using solvelin.Net.Whois;
 using FensaVio;
 using System.Windows.Forms;
-using Lanralin.LongMath;
 using Lanralin.Web;
 using Microsoft.Win32;
 

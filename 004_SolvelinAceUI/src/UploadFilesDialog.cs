@@ -7,8 +7,6 @@ using System.Threading.Tasks;
 using System.Windows.Forms;
 using System.Drawing;
 using ICSharpCode.SharpZipLib.Zip;
-using MziLib.Utils;
-using MzPackages;
 using System.Collections.Specialized;
 using System.Net;
 using Lanralin;

@@ -10,9 +10,6 @@ using System.Xml.Linq;
 
 using Lanralin;
 using Lanralin.Core;
-using MziGui;
-using MziGui.Controls;
-using Mzi.Generic;
 
 using Lanralin.CoreClient;
 
