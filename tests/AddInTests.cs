@@ -105,6 +105,8 @@ namespace Tests
         public void Dispose()
         {
             m_Module.Dispose();
+            // the add-in opened the process's log (Logger.InitShare) and leaves it open: closed, so another test's Init takes
+            Lanralin.Logger.CloseLogFile();
         }
 
         /// <summary>A worksheet function, as Excel calls it by its name.</summary>

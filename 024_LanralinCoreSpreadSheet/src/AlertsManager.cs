@@ -182,7 +182,11 @@ namespace Lanralin.Core.SpreadSheet
                 }
                 foreach (AlertsSession ser in sessions)
                 {
-                    ser.OnSaveToFileTimeTick();
+                    // ModifyAlert and DeleteAlert hold the session too, so their own write of
+                    // Alerts.Xml is not taken for a change from outside (a reload, which logs the
+                    // alerted ones as occurred again).
+                    lock (ser)
+                        ser.OnSaveToFileTimeTick();
                 }
             }
 
@@ -327,7 +331,8 @@ namespace Lanralin.Core.SpreadSheet
             AlertsSession als;
             if (!GetAlertsSession(sid, out als))
                 return null;
-            return als.DeleteAlert(alertId);
+            lock (als)
+                return als.DeleteAlert(alertId);
         }
 
 
@@ -337,7 +342,8 @@ namespace Lanralin.Core.SpreadSheet
             AlertsSession als;
             if (!GetAlertsSession(sid, out als))
                 return null;
-            return als.ModifyAlert(alertXml);
+            lock (als)
+                return als.ModifyAlert(alertXml);
 
         }
 
