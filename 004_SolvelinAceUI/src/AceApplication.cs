@@ -1236,7 +1236,7 @@ namespace Solvelin.Ace.UI
 			// init browser
 			aiefarm.BROWSER_TYPE browserType = aiefarm.BROWSER_TYPE.CHROME;
 			bool isV9 = FensaVio.Misc.IsExplorer9_Or_Later;
-			if ((m_Options.BrowserOptions == BrowserOptions.PreferInternet) && isV9)
+			if ((m_Options.BrowserOptions == BrowserOptions.IExplorer) && isV9)
 				browserType = aiefarm.BROWSER_TYPE.INTERNET;
 			aiefarm.Initialize("", browserType
 				, AceMain.AChromeHostName, AceMain.AChromeNewHostName);
@@ -2300,16 +2300,16 @@ namespace Solvelin.Ace.UI
 		//---------------------------------------------------------------------
 		ItemChooserMode StringToItemChooserMode(string s) {
 			if(string.IsNullOrEmpty(s))
-				return ItemChooserMode.Default;
+				return ItemChooserMode.DetailsMode;
 			switch (s.ToLower()) {
 				case "gridchainmode":
-					return ItemChooserMode.GridChain;
+					return ItemChooserMode.GridChainMode;
 				case "findmode":
-					return ItemChooserMode.Find;
+					return ItemChooserMode.FindMode;
 				case "selectmode":
-					return ItemChooserMode.Select;
+					return ItemChooserMode.SelectMode;
 				}
-			return ItemChooserMode.Default;
+			return ItemChooserMode.DetailsMode;
 			}
 
 		//---------------------------------------------------------------------
@@ -2367,7 +2367,7 @@ namespace Solvelin.Ace.UI
 					return !string.IsNullOrEmpty(CoreClient.CoreClient.Instance.GetChatUrl());
 					}
 				case "istrading": {
-					return (m_Options.TradingMode != TradingMode.Normal);
+					return (m_Options.TradingMode != TradingModeOptions.NoTrading);
 					}
 				// This options are for trading buttons to appear
 				case "isuserskin": {
@@ -3563,7 +3563,7 @@ namespace Solvelin.Ace.UI
 				return false;
 			switch (keyData) {
 				case Keys.F9: {
-					OpenItemChooser(page, ItemChooserMode.Default);
+					OpenItemChooser(page, ItemChooserMode.DetailsMode);
 					return true;
 					}
 				case Keys.F10: {
@@ -3575,11 +3575,11 @@ namespace Solvelin.Ace.UI
 						break;
 						}
 				case Keys.F3: {
-					OpenItemChooser(page, ItemChooserMode.Find);
+					OpenItemChooser(page, ItemChooserMode.FindMode);
 					return true;
 					}
 				case Keys.F | Keys.Control: {
-					OpenItemChooser(page, ItemChooserMode.GridChain);
+					OpenItemChooser(page, ItemChooserMode.GridChainMode);
 					return true;
 					}
 				case Keys.F6: {
@@ -3684,15 +3684,15 @@ namespace Solvelin.Ace.UI
 			CheckRestoreLogVerbosity();
 			if (m_AppBar == null || m_AppBar.IsDisposed)
 				return;
-			ConnectionStatus status = ConnectionStatus.NotConnected;
+			ConnectionStatus status = ConnectionStatus.None;
 			try {
 				status = CoreClient.CoreClient.Instance.GetConnectionStatus();
 				bool m2kConnected = CoreClient.CoreClient.Instance.IsM2kDataConnected; // return DbDataStatus;
-				bool Core1Connection = CoreClient.CoreClient.Instance.Core1Connection;
+				string Core1Connection = CoreClient.CoreClient.Instance.Core1Connection;
 				}
 			catch (Exception) {
 				} /* work around fail */
-			AceMessagesManagerState messagesStatus = AceMessagesManagerState.Connecting;
+			AceMessagesManagerState messagesStatus = AceMessagesManagerState.Disconnected;
 			try {
 				messagesStatus = AceMessagesManager.Instance.State;
 				}
@@ -3701,13 +3701,13 @@ namespace Solvelin.Ace.UI
 
 			// Set LanralinSystemStatus with AceMesage server status
 			switch (messagesStatus) {
-				case AceMessagesManagerState.Open:
+				case AceMessagesManagerState.Active:
 					m_RssStatus.SetStatus("Ok", "מחובר לשרת ההודעות", "מחובר לשרת ההודעות");
 					break;
-				case AceMessagesManagerState.Connecting:
+				case AceMessagesManagerState.Disconnected:
 					m_RssStatus.SetStatus("Error", "מנותק משרת ההודעות", "מנותק משרת ההודעות");
 					break;
-				case AceMessagesManagerState.Offline:
+				case AceMessagesManagerState.NonFuctional:
 					m_RssStatus.SetStatus("Error", "שרת ההודעות לא פעיל", "שרת ההודעות לא פעיל");
 					break;
 				default:

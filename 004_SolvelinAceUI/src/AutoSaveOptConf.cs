@@ -108,7 +108,7 @@ namespace Solvelin.Ace.UI
             m_WednesdayChk.Checked = (Options.SaveDay & AutoSaveDay.Wednesday) == AutoSaveDay.Wednesday;
             m_TuesdayChk.Checked = (Options.SaveDay & AutoSaveDay.Tuesday) == AutoSaveDay.Tuesday;
             m_FridayChk.Checked = (Options.SaveDay & AutoSaveDay.Friday) == AutoSaveDay.Friday;
-            m_SaturdayChk.Checked = (Options.SaveDay & AutoSaveDay.Satday) == AutoSaveDay.Satday;
+            m_SaturdayChk.Checked = (Options.SaveDay & AutoSaveDay.Saturday) == AutoSaveDay.Saturday;
         }
 
         private void m_OpenFolderButton_Click(object sender, EventArgs e)
@@ -203,7 +203,7 @@ namespace Solvelin.Ace.UI
 
             if (m_SaturdayChk.Checked)
             {
-                sd |= AutoSaveDay.Satday;
+                sd |= AutoSaveDay.Saturday;
             }
 
             Options.SaveDay = sd;

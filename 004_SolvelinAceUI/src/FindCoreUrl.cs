@@ -117,7 +117,7 @@ namespace Solvelin.Ace.UI
 		}
 
 
-		private bool IsSupportCoreHubDns(DealerConnection conn) => conn == DealerConnection.Auto || conn == DealerConnection.IntraNet;
+		private bool IsSupportCoreHubDns(DealerConnection conn) => conn == DealerConnection.Auto || conn == DealerConnection.Local;
 
 		private string GetDefaultHubUrl()
 		{
@@ -181,7 +181,7 @@ namespace Solvelin.Ace.UI
 
 			var val = m_CoreUrlTxt.Text;
 			if (DealerConn == DealerConnection.Auto)
-				val = realConn == DealerConnection.IntraNet ? CoreUrlHelper.GetInternalServicesUrl() : "";
+				val = realConn == DealerConnection.Local ? CoreUrlHelper.GetInternalServicesUrl() : "";
 
 			OverridSecvicesList = AceApplicationOptions.ParseOverrideServices(val, out error);
 			if (!string.IsNullOrEmpty(error))
@@ -326,7 +326,7 @@ namespace Solvelin.Ace.UI
 		{
 			m_AutoConn.Checked = DealerConn == DealerConnection.Auto;
 			m_InternetConn.Checked = DealerConn == DealerConnection.Internet;
-			m_LocalComm.Checked = DealerConn == DealerConnection.IntraNet;
+			m_LocalComm.Checked = DealerConn == DealerConnection.Local;
 			m_LiteConn.Checked = DealerConn == DealerConnection.Lite;
 			m_CustomConn.Checked = DealerConn == DealerConnection.Custom;
 			SetAdvancedLabels();
@@ -397,7 +397,7 @@ namespace Solvelin.Ace.UI
 			}
 			else if (m_LocalComm.Checked)
 			{
-				DealerConn = DealerConnection.IntraNet;
+				DealerConn = DealerConnection.Local;
 				m_IISUrlTxt.Text = GetDefaultHubUrl();
 				m_CoreUrlTxt.Text = CoreUrlHelper.GetInternalServicesUrl();
 			}
@@ -429,7 +429,7 @@ namespace Solvelin.Ace.UI
 		{
 			m_CoreUrlTxt.Enabled = (m_IISUrlTxt.Enabled = m_CustomConn.Checked);
 			m_CoreDnsLbl.Visible = m_CoreDnsTxt.Visible = (DealerConn == DealerConnection.Auto
-				|| DealerConn == DealerConnection.IntraNet || DealerConn == DealerConnection.Lite);
+				|| DealerConn == DealerConnection.Local || DealerConn == DealerConnection.Lite);
 		}
 
 		string m_InternalIIsUrl = "";

@@ -104,18 +104,18 @@ namespace Solvelin.Ace.UI
             // realConn starts equal to dealerConn and changes only in the Both/Auto branch.
             switch (dealerConn)
             {
-                case DealerConnection.CoreHub:
+                case DealerConnection.Internet:
                     return GetDealerInternetUrl();
-                case DealerConnection.CoreLite:
+                case DealerConnection.Lite:
                     return GetDealerLiteUrl();
-                case DealerConnection.Manual:
+                case DealerConnection.Custom:
                     if (String.IsNullOrEmpty(url))
                         url = localurl;
                     return url;
-                // Both and Auto report Auto when the local probe answers. If it fails, Auto still
-                // returns the local address, while Both falls back to the internet server and
-                // reports CoreHub.
-                case DealerConnection.Both:
+                // Local and Auto report Auto when the local probe answers. If it fails, Auto still
+                // returns the local address, while Local falls back to the internet server and
+                // reports Internet.
+                case DealerConnection.Local:
                 case DealerConnection.Auto:
                     realConn = DealerConnection.Auto;
                     string rname;
@@ -129,7 +129,7 @@ namespace Solvelin.Ace.UI
                     }
                     if (dealerConn == DealerConnection.Auto)
                         return localurl;
-                    realConn = DealerConnection.CoreHub;
+                    realConn = DealerConnection.Internet;
                     return GetDealerInternetUrl();
                 // Adding a DealerConnection value without a case here makes this method throw.
                 default:

@@ -233,7 +233,7 @@ namespace Solvelin.Ace.UI
 		public override Object Clone()
 		{
 
-			DummyMziControl c = base.Clone() as DummyMziControl;
+			TestDetailsControl c = base.Clone() as TestDetailsControl;
 			c.FillColor = this.FillColor;
 			return c;
 		}

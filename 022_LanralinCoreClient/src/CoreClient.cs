@@ -830,6 +830,21 @@ namespace Lanralin.CoreClient
             m_RemoteTokenDuration = ts;
         }
 
+        /// <summary>
+        /// The operation's serializer behavior; Mono's WCF gives a client's operations none before the
+        /// channel opens, so one is added then.
+        /// </summary>
+        static DataContractSerializerOperationBehavior SerializerBehavior(OperationDescription op)
+        {
+            var b = op.Behaviors.Find<DataContractSerializerOperationBehavior>();
+            if (b == null)
+            {
+                b = new DataContractSerializerOperationBehavior(op);
+                op.Behaviors.Add(b);
+            }
+            return b;
+        }
+
         private bool InitAllServices()
         {
             m_Token = null;
@@ -877,13 +892,12 @@ namespace Lanralin.CoreClient
             foreach (OperationDescription op in m_LanralinRT.Endpoint.Contract.Operations)
             {
                 DataContractSerializerOperationBehavior dataContractBehavior =
-                op.Behaviors.Find<DataContractSerializerOperationBehavior>()
-                as DataContractSerializerOperationBehavior;
+                SerializerBehavior(op);
                 dataContractBehavior.MaxItemsInObjectGraph = int.MaxValue;
             }
             foreach (OperationDescription op in m_LanralinRT2.Endpoint.Contract.Operations)
             {
-                DataContractSerializerOperationBehavior dataContractBehavior = op.Behaviors.Find<DataContractSerializerOperationBehavior>() as DataContractSerializerOperationBehavior;
+                DataContractSerializerOperationBehavior dataContractBehavior = SerializerBehavior(op);
                 dataContractBehavior.MaxItemsInObjectGraph = int.MaxValue;
             }
 
@@ -894,7 +908,7 @@ namespace Lanralin.CoreClient
             m_LanralinHist = new LanralinHistService(bind2, ed);
             foreach (OperationDescription op in m_LanralinHist.Endpoint.Contract.Operations)
             {
-                DataContractSerializerOperationBehavior dataContractBehavior = op.Behaviors.Find<DataContractSerializerOperationBehavior>() as DataContractSerializerOperationBehavior;
+                DataContractSerializerOperationBehavior dataContractBehavior = SerializerBehavior(op);
                 dataContractBehavior.MaxItemsInObjectGraph = int.MaxValue;
             }
 
@@ -902,7 +916,7 @@ namespace Lanralin.CoreClient
             m_LanralinDayService = new LanralinDayService(bind2, ed);
             foreach (OperationDescription op in m_LanralinDayService.Endpoint.Contract.Operations)
             {
-                DataContractSerializerOperationBehavior dataContractBehavior = op.Behaviors.Find<DataContractSerializerOperationBehavior>() as DataContractSerializerOperationBehavior;
+                DataContractSerializerOperationBehavior dataContractBehavior = SerializerBehavior(op);
                 dataContractBehavior.MaxItemsInObjectGraph = int.MaxValue;
             }
 
@@ -910,7 +924,7 @@ namespace Lanralin.CoreClient
             m_LanralinDBService = new LanralinDBService(bind2, ed);
             foreach (OperationDescription op in m_LanralinDBService.Endpoint.Contract.Operations)
             {
-                DataContractSerializerOperationBehavior dataContractBehavior = op.Behaviors.Find<DataContractSerializerOperationBehavior>() as DataContractSerializerOperationBehavior;
+                DataContractSerializerOperationBehavior dataContractBehavior = SerializerBehavior(op);
                 dataContractBehavior.MaxItemsInObjectGraph = int.MaxValue;
             }
             
@@ -921,7 +935,7 @@ namespace Lanralin.CoreClient
             m_LanralinTrade = new Services.LanralinTradeService(bind2, ed);
             foreach (OperationDescription op in m_LanralinTrade.Endpoint.Contract.Operations)
             {
-                DataContractSerializerOperationBehavior dataContractBehavior = op.Behaviors.Find<DataContractSerializerOperationBehavior>() as DataContractSerializerOperationBehavior;
+                DataContractSerializerOperationBehavior dataContractBehavior = SerializerBehavior(op);
                 dataContractBehavior.MaxItemsInObjectGraph = int.MaxValue;
             }
 

@@ -120,6 +120,11 @@ namespace Solvelin.Ace.UI
         /// </summary>
         public static void ShowAnnoying(string caption, string text, params object[] args)
         {
+            ShowAnnoying(null, caption, text, args);
+        }
+
+        public static void ShowAnnoying(IWin32Window owner, string caption, string text, params object[] args)
+        {
             string message = Format(text, args);
             int hash = (caption + "\n" + message).GetHashCode();
             AceMessageBoxHashCodes annoying = MziGui.Application == null ? null : MziGui.Application.Options.AnnoyingMessages;
@@ -143,7 +148,7 @@ namespace Solvelin.Ace.UI
                 f.Controls.Add(again);
                 f.Controls.Add(ok);
                 f.AcceptButton = ok;
-                f.ShowDialog();
+                f.ShowDialog(owner);
                 if (again.Checked && annoying != null)
                 {
                     annoying.Add(hash);

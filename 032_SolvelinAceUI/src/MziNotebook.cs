@@ -2132,6 +2132,7 @@ namespace Solvelin.Ace.UI
 	  public override void LoadFromElement(XmlElement xmlElement)
 		{
 			m_AssignedXml = xmlElement;
+			m_Status = LoadStatus.XmlAssigned;
 
 			if (Visible || !MziGui.Application.LazyLoading)
 			{
@@ -2140,7 +2141,6 @@ namespace Solvelin.Ace.UI
 			else
 			{
 				m_Id = xmlElement.GetAttribute("Id");
-				m_Status = LoadStatus.XmlAssigned;
 			}			
 		}
 		

@@ -101,17 +101,35 @@ namespace Solvelin.Ace.UI
     }
 
     /// <summary>
-    /// Tells when the Escape key is pressed in any window of the application.
+    /// Tells when the Escape key is pressed in any window of the application. The client hooks the
+    /// keys (Initialize) when its options ask for it, and unhooks them (Dispose) when it ends.
     /// </summary>
     public static class InterceptKeys
     {
         private const int WM_KEYDOWN = 0x100;
+        private static readonly EscapeFilter m_Filter = new EscapeFilter();
 
         public static event EventHandler EscapeKeyDown;
 
         static InterceptKeys()
         {
-            Application.AddMessageFilter(new EscapeFilter());
+            Initialize();
+        }
+
+        public static bool IsInitialized { get; private set; }
+
+        public static void Initialize()
+        {
+            if (IsInitialized)
+                return;
+            Application.AddMessageFilter(m_Filter);
+            IsInitialized = true;
+        }
+
+        public static void Dispose()
+        {
+            Application.RemoveMessageFilter(m_Filter);
+            IsInitialized = false;
         }
 
         private class EscapeFilter : IMessageFilter

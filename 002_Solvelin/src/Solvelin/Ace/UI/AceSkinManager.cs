@@ -186,6 +186,23 @@ namespace Solvelin.Ace.UI
             return true;
         }
 
+        /// <summary>
+        /// Edits the current skin's color groups for the object (a control: its own group); the
+        /// skin is put back when the user cancels.
+        /// </summary>
+        public void ShowColorRefDialog(object obj)
+        {
+            using (var dlg = new ColorRefsEditor(CurrentSkin.XmlDoc.DocumentElement, CurrentSkin.XmlDoc.OuterXml, obj))
+                dlg.ShowDialog();
+        }
+
+        /// <summary>The current skin's fonts delta sizes larger (smaller when negative).</summary>
+        public void ChangeFontSize(int delta)
+        {
+            if (CurrentSkin.ChangeFontSize(delta))
+                OnCurrentSkinChanged(SkinChangeKind.FontChanged, null);
+        }
+
         /// <summary>Sets a control's own colors and font, not its children's.</summary>
         public static void SimpleApplyDrawStyle(Control c, DrawStyle ds)
         {

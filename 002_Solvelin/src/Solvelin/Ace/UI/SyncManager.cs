@@ -28,6 +28,14 @@ namespace Solvelin.Ace.UI
 		/// </summary>
 		static Queue<Tuple<string, ILanralinSyncable>> SyncTodo = new Queue<Tuple<string, ILanralinSyncable>>();
 
+		/// <summary>
+		/// The controls' item bridge (AceBase.BridgeSyncName) is the kind they sync by.
+		/// </summary>
+		static SyncManager()
+		{
+			AddSyncSupportKind(AceBase.BridgeSyncName);
+		}
+
 		public static void AddSyncSupportKind(string kind)
 		{
 			syncSupportKind.Add(kind);
