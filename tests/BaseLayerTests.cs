@@ -24,6 +24,7 @@ namespace Tests
         public void FileGetsOnlyTheLevelsOfFileVerbosity()
         {
             string dir = TempDir.Make();
+            Logger.CloseLogFile(); // another test may have left the logger initialized; Init then keeps its file
             Logger.FileVerbosity = SourceLevels.Warning;
             Logger.Init(Logger.RenameType.EveryDay, dir, "app", false);
             try
@@ -50,6 +51,7 @@ namespace Tests
             string dir = TempDir.Make();
             string log = Path.Combine(dir, "out.log");
             File.WriteAllText(log, "earlier run\n");
+            Logger.CloseLogFile();
             Logger.Init(Logger.RenameType.BeforeFileName, dir, "out", false);
             try
             {
