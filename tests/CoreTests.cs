@@ -1,11 +1,13 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
 using System.ServiceModel;
 using System.Threading;
+using System.Windows.Forms;
 using System.Xml;
 using IndexFeed;
 using Lanralin.Core;
@@ -178,16 +180,103 @@ namespace Tests
         }
     }
 
+    /// <summary>
+    /// Closes the message box of the given caption a program shows in this application domain, keeping its text,
+    /// as a user would.
+    /// </summary>
+    public class BoxCloser : MarshalByRefObject
+    {
+        volatile string m_Text;
+        volatile bool m_Stop;
+
+        public string Text { get { return m_Text; } }
+
+        public void Stop() { m_Stop = true; }
+
+        public void Start(string caption)
+        {
+            new Thread(() =>
+            {
+                var sw = Stopwatch.StartNew();
+                while (m_Text == null && !m_Stop && sw.Elapsed.TotalSeconds < 60)
+                {
+                    Thread.Sleep(100);
+                    Form box = null;
+                    try { box = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Visible && f.IsHandleCreated && f.Text == caption); }
+                    catch (InvalidOperationException) { }   // the list changed while read
+                    if (box == null)
+                        continue;
+                    // the box draws its message itself (Mono's MessageBoxForm keeps it in a field of its own)
+                    string message = string.Join(" ", box.GetType()
+                        .GetFields(BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.DeclaredOnly)
+                        .Where(f => f.FieldType == typeof(string)).Select(f => f.GetValue(box) as string));
+                    string text = box.Text + ": " + message;
+                    box.Invoke((Action)box.Close);
+                    m_Text = text;
+                }
+            }) { IsBackground = true }.Start();
+        }
+    }
+
     public class CoreProgramTests
     {
+        static MethodInfo Main()
+        {
+            return Assembly.LoadFrom(Path.Combine(CoreProcess.CoreDir, "core.exe")).EntryPoint;
+        }
+
         [Fact]
         public void RunCheckAnswersOneWithoutABoxWhileACoreRuns()
         {
-            string exe = Path.Combine(CoreProcess.CoreDir, "core.exe");
-            MethodInfo main = Assembly.LoadFrom(exe).EntryPoint;
             using (new Mutex(false, "NorvaNoZRun"))
             {
-                Assert.Equal(1, main.Invoke(null, new object[] { new[] { "-runcheck" } }));
+                Assert.Equal(1, Main().Invoke(null, new object[] { new[] { "-runcheck" } }));
+            }
+        }
+
+        [Fact]
+        public void ASecondCoreOfTheSameNameSaysSoAndAnswersOne()
+        {
+            string name = "CoreTest" + Guid.NewGuid().ToString("N");
+            var closer = new BoxCloser();
+            closer.Start("NorvaNoServer");
+            try
+            {
+                using (new Mutex(false, name))
+                    Assert.Equal(1, Main().Invoke(null, new object[] { new[] { "-name", name } }));
+            }
+            finally
+            {
+                closer.Stop();
+            }
+            Assert.Contains("already running", closer.Text);
+        }
+
+        [Fact]
+        public void ACoreWithoutItsConfigFileSaysSoAndAnswersTwo()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "core-noconfig-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            foreach (string f in Directory.GetFiles(CoreProcess.CoreDir, "*.dll").Concat(new[] { Path.Combine(CoreProcess.CoreDir, "core.exe") }))
+                File.Copy(f, Path.Combine(dir, Path.GetFileName(f)));
+            File.Copy(typeof(CoreProgramTests).Assembly.Location, Path.Combine(dir, "Tests.dll"), true);
+            AppDomain domain = AppDomain.CreateDomain("core-noconfig", null, new AppDomainSetup { ApplicationBase = dir, ConfigurationFile = Path.Combine(dir, "core.exe.config") });
+            try
+            {
+                var closer = (BoxCloser)domain.CreateInstanceAndUnwrap(typeof(BoxCloser).Assembly.FullName, typeof(BoxCloser).FullName);
+                closer.Start("NorvaNoServer");
+                // a core that finds a config starts for good: it gets a minute, then the domain goes
+                int rc = -1;
+                var run = new Thread(() => rc = domain.ExecuteAssembly(Path.Combine(dir, "core.exe"), new[] { "-name", "CoreTest" + Guid.NewGuid().ToString("N") }));
+                run.Start();
+                Assert.True(run.Join(TimeSpan.FromSeconds(60)), "the core did not end");
+                Assert.Equal(2, rc);
+                Assert.Contains("Config file is missing", closer.Text);
+            }
+            finally
+            {
+                AppDomain.Unload(domain);
+                try { Directory.Delete(dir, true); } catch (IOException) { } catch (UnauthorizedAccessException) { }
             }
         }
     }

@@ -98,7 +98,8 @@ namespace Lanralin.Core {
             m_RunMutex = new Mutex(false, RunMutexName);
 
             System.Configuration.Configuration config = System.Configuration.ConfigurationManager.OpenExeConfiguration(System.Configuration.ConfigurationUserLevel.None);
-            if (config==null || !config.HasFile) {
+            // Mono's HasFile is true also where the file is not there: the file itself is looked for too
+            if (config==null || !config.HasFile || !System.IO.File.Exists(config.FilePath)) {
                 MessageBox.Show("Config file is missing!", "NorvaNoServer");
                 return 2;
             }
