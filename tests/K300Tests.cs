@@ -14,9 +14,9 @@ namespace Tests
     /// </summary>
     public class K300Tests
     {
-        // a security definition (VA) of item 1234 in market X: ordinal 1, last record of the day's list ("E")
-        static string VA(uint code, string name) =>
-            "VAE0001X" + code.ToString("D8") + name.PadLeft(10) + name.PadLeft(10) + name.PadLeft(15) + name.PadLeft(15)
+        // a security definition (VA) in market X: ordinal 1, by default the last record of the day's list ("E")
+        static string VA(uint code, string name, string last = "E") =>
+            "VA" + last + "0001X" + code.ToString("D8") + name.PadLeft(10) + name.PadLeft(10) + name.PadLeft(15) + name.PadLeft(15)
             + "001002010010" + "00" + "000123" + "IL0001234567";
 
         // a last trade (VH) of item 1234: 105.00 at 10:15, 100 units, day's volume 5000, value 525000, 12 trades
@@ -31,10 +31,10 @@ namespace Tests
             return dir;
         }
 
-        static K300Provider NewProvider()
+        static K300Provider NewProvider(CoreHubMode mode = CoreHubMode.None)
         {
             var server = new Mock<ICoreServer>();
-            server.Setup(s => s.HubMode).Returns(CoreHubMode.None);
+            server.Setup(s => s.HubMode).Returns(mode);
             CoreBase.CoreServer = server.Object;
             var p = new K300Provider();
             p.Initialize(server.Object);
@@ -81,6 +81,33 @@ namespace Tests
 
             Assert.Equal("AAA", Get(p, "1111", "name_eng"));
             Assert.Equal(CoreResult.NotFound, Get(p, "2222", "name_eng"));
+        }
+
+        [Fact]
+        public void HubClientFollowsTheImageAndUpdatesOfTheFeedsCore()
+        {
+            string dir = NewDir();
+            string list = Path.Combine(dir, "list.dat"), trade = Path.Combine(dir, "trade.dat");
+            File.WriteAllLines(list, new[] { VA(1234, "TEVA", " ") });
+            File.WriteAllLines(trade, new[] { VH(1234) });
+            var client = NewProvider(CoreHubMode.Client);
+            var core = NewProvider(CoreHubMode.Server);
+            core.ReadFromFile(list, 0);
+
+            // the client takes the data table's image, then the updates after it (the core's next message),
+            // and the trades table's image
+            HubDataTable data = core.GetHubDataTable("data");
+            Assert.True(client.OnHubDataTable(data));
+            core.ReadFromFile(trade, 0);
+            foreach (var u in data.GetUpdates(data.ImageUpdateCounter))
+            {
+                client.UpdateFromMemory("data", u.Update);
+            }
+            Assert.True(client.OnHubDataTable(core.GetHubDataTable("trades")));
+
+            Assert.Equal("TEVA", Get(client, "1234", "name_eng"));
+            Assert.Equal(105.0, Get(client, "1234", "last"));
+            Assert.Equal(105.0, ((Trades)client.GetTrades("1234"))[0].Rate);
         }
 
         [Fact]
