@@ -25,6 +25,7 @@ namespace Tests
         public readonly string Url;
         public readonly IndexFeedServer Feed;
         readonly Process m_Core;
+        readonly string m_FeedFile = Path.Combine(Path.GetTempPath(), "indices-" + Guid.NewGuid().ToString("N") + ".json");
 
         /// <summary>The core's folder as the build leaves it, beside the tests' own.</summary>
         public static string CoreDir
@@ -34,9 +35,8 @@ namespace Tests
 
         public CoreProcess()
         {
-            string feedFile = Path.Combine(Path.GetTempPath(), "indices-" + Guid.NewGuid().ToString("N") + ".json");
-            File.WriteAllText(feedFile, "{\"report_type\": \"indices\", \"rows\": [{\"IndexID\": \"142\", \"lastIndexRate\": \"1234.5\", \"Change\": \"0.5\"}]}");
-            Feed = new IndexFeedServer(FreePort(), feedFile);
+            File.WriteAllText(m_FeedFile, "{\"report_type\": \"indices\", \"rows\": [{\"IndexID\": \"142\", \"lastIndexRate\": \"1234.5\", \"Change\": \"0.5\"}]}");
+            Feed = new IndexFeedServer(FreePort(), m_FeedFile);
             Feed.Start();
 
             string bin = CoreDir;
@@ -146,9 +146,19 @@ namespace Tests
 
         public void Dispose()
         {
-            if (!m_Core.HasExited)
+            if (m_Core != null && !m_Core.HasExited)
+            {
                 m_Core.Kill();
+                m_Core.WaitForExit(10000);
+            }
             Feed.Stop();
+            try
+            {
+                Directory.Delete(Dir, true);
+                File.Delete(m_FeedFile);
+            }
+            catch (IOException) { }
+            catch (UnauthorizedAccessException) { }
         }
     }
 
