@@ -19,7 +19,7 @@ namespace Tests
     /// The core server (core.exe) run as a process from a copy of its folder, its ports free ones and its index
     /// provider reading the index feed's stand-in; the tests talk to it over its WCF endpoints as the client does.
     /// </summary>
-    public sealed class CoreProcess : IDisposable
+    public class CoreProcess : IDisposable
     {
         public readonly string Dir = Path.Combine(Path.GetTempPath(), "core-" + Guid.NewGuid().ToString("N"));
         public readonly string Url;
@@ -33,7 +33,14 @@ namespace Tests
             get { return Path.GetFullPath(Path.Combine(Path.GetDirectoryName(typeof(CoreProcess).Assembly.Location), "..", "core")); }
         }
 
-        public CoreProcess()
+        /// <summary>The HTTP JSON server's address ("http://127.0.0.1:port/"), when the core was given one.</summary>
+        public readonly string HttpUrl;
+
+        public CoreProcess() : this(false)
+        {
+        }
+
+        protected CoreProcess(bool httpServer)
         {
             File.WriteAllText(m_FeedFile, "{\"report_type\": \"indices\", \"rows\": [{\"IndexID\": \"142\", \"lastIndexRate\": \"1234.5\", \"Change\": \"0.5\"}]}");
             Feed = new IndexFeedServer(FreePort(), m_FeedFile);
@@ -55,6 +62,11 @@ namespace Tests
             Set(config, "Indx", "Url", Feed.Url);
             Set(config, "Indx", "FetchTimer", "1000");
             Set(config, "Settings", "AppDataFolder", Path.Combine(Dir, "AppData"));
+            if (httpServer)
+            {
+                HttpUrl = "http://127.0.0.1:" + FreePort() + "/";
+                Set(config, "Settings", "HttpServerAddress", HttpUrl);
+            }
             config.Save(Path.Combine(Dir, "core.exe.config"));
 
             var psi = new ProcessStartInfo("mono", "core.exe") { WorkingDirectory = Dir, UseShellExecute = false, RedirectStandardOutput = true };
@@ -187,6 +199,43 @@ namespace Tests
             var rt = m_Core.Channel<IRTService>("LanralinRT");
 
             Assert.Equal("bad token id. NaN", rt.GetData("no-such-session", "142", "last", null));
+        }
+    }
+
+    /// <summary>The core process with its HTTP JSON server (htqp) on a free port of 127.0.0.1.</summary>
+    public sealed class CoreHttpProcess : CoreProcess
+    {
+        public CoreHttpProcess() : base(true)
+        {
+        }
+    }
+
+    public class CoreHttpTests : IClassFixture<CoreHttpProcess>
+    {
+        readonly CoreHttpProcess m_Core;
+
+        public CoreHttpTests(CoreHttpProcess core)
+        {
+            m_Core = core;
+        }
+
+        [Fact]
+        public void HttpApiAnswersThePermissionErrorUntilASessionBringsTheApiPermission()
+        {
+            var http = new WebClient();
+            string getData = m_Core.HttpUrl + "Lanralin/Core/LanralinRT/getdata?s=142&f=last&session=";
+
+            Assert.Contains("'error': 'permission'", http.DownloadString(getData + "none"));
+
+            string token = m_Core.Login("user2");
+            string answer = null;
+            for (var sw = Stopwatch.StartNew(); sw.Elapsed.TotalSeconds < 30; Thread.Sleep(500))
+            {
+                answer = http.DownloadString(getData + Uri.EscapeDataString(token));
+                if (!answer.Contains("'error': 'permission'"))
+                    break;
+            }
+            Assert.Equal("{\"GetDataResult\":\"1234.5\"}", answer);
         }
     }
 
