@@ -12,7 +12,6 @@ namespace Solvelin.Ace.UI
     using Easychart.Finance;
     using Easychart.Finance.Objects;
     using Easychart.Finance.Win;
-    using Easychart.Finance.XmlSerializer;
     using System.Collections.Generic;
     using System.IO;
     using System.Linq;

@@ -1,29 +1,15 @@
 using System;
 using Lanralin.Core;
-using Lanralin.CoreControls;
 using Lanralin.CoreClient;
-using Lanralin.CoreClient.Integration;
-using Lanralin.CoreClient.Windows;
-using Lanralin.CoreClient.Windows.Forms;
-using Lanralin.CoreClient.Wpf;
 using FensaVio;
-using Lanralin.Resources;
 using Easychart.Finance;
 using Easychart.Finance.DataProvider;
-using Easychart.Finance.ExtendFormula;
 using Easychart.Finance.Objects;
-using Easychart.Finance.Objects.Lines;
-using Easychart.Finance.Script;
 using Easychart.Finance.Win;
 using Infragistics.Win;
-using Infragistics.Win.AppStyling;
-using Infragistics.Win.AppStyling.Runtime;
-using Infragistics.Win.Misc;
-using Infragistics.Win.UltraWinToolbars;
 using Microsoft.Win32;
 using System.Drawing;
 using System.Windows.Forms;
-using TechnicalAnnotations = Easychart.Finance.Objects.TechnicalAnnotations;
 
 namespace Solvelin.Ace.UI
 {

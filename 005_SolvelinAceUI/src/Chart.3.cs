@@ -106,7 +106,7 @@ bool histview=IsHistCycle;bool isComparedShowAsPercent=m_StudiesManager.HasCompa
 IndexMaster);if(m_StudiesManager!=null)m_StudiesManager.SetPercentView((m_ShowAsPercent||
 isComparedShowAsPercent),histview);if((!histview)&&(m_ShowAsPercent))NeedSetBaseRateView();bool
  b2=m_ShowAsPercent;if(histview){HistDataKindDisplay kind=this.HistDataKind;if(kind==HistDataKindDisplay.
-Current)kind=this.HistSqlDataKindToDisplay(this.DisplayedDataKind);bool condition=kind!=HistDataKindDisplay.
+Auto)kind=this.HistSqlDataKindToDisplay(this.DisplayedDataKind);bool condition=kind!=HistDataKindDisplay.
 Yields&&kind!=HistDataKindDisplay.Sigma&&kind!=HistDataKindDisplay.Duration&&kind!=HistDataKindDisplay.
 HistSpread;if(isComparedShowAsPercent)condition&=kind!=HistDataKindDisplay.MarketValue&&kind!=HistDataKindDisplay.
 PBVRatio&&kind!=HistDataKindDisplay.PERatio;b2&=condition;isComparedShowAsPercent&=condition;}m_Chart.ShowAsPercent=

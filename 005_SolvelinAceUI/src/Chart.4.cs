@@ -226,7 +226,7 @@ namespace Solvelin.Ace.UI
 					this.m_EndTimeToolStrip.DateTimePicker.ValueChanged -= new EventHandler(this.m_EndTimeToolStrip_ValueChanged);
 				}
 				if (this.m_StudiesToolBar != null)
-					this.m_StudiesToolBar.PropertyChanged -= M_StudiesToolBar_PropertyChanged;
+					this.m_StudiesToolBar.PropertyChanged -= m_StudiesToolBar_PropertyChanged;
 
 				this.m_FixedPeriodToolStrips.Clear();
 				if (this.m_PeriodToolBar != null)

@@ -5,15 +5,10 @@ using System.Timers;
 using System.Windows.Forms;
 using System.Xml;
 using Easychart.Finance;
-using Easychart.Finance.Drawing;
 using Easychart.Finance.Win;
 using Solvelin.Ace;
-using Solvelin.Ace.Component.Chart;
 using Lanralin;
-using Lanralin.Chart;
-using Lanralin.Chart.WinForms;
 using Lanralin.Core;
-using Lanralin.Chart.Tools;
 using Lanralin.CoreClient;
 using FensaVio;
 
@@ -842,7 +837,7 @@ namespace Solvelin.Ace.UI
                 if (!Easychart.Finance.DataCycle.TryParse(value, out newCycle))
                     return;
                 // Values at HistDay or above belong to CustomHistDataCycle.
-                if (newCycle.CycleBase >= CycleBase.HistDay)
+                if (newCycle.CycleBase >= DataCycleBase.DAY)
                     return;
                 m_CustomIntradayDataCycle = newCycle.ToString();
                 UpdateCustomDataCycleToolStripCaption(m_CustomIntradayDataCycle, false);
@@ -872,7 +867,7 @@ namespace Solvelin.Ace.UI
                 Easychart.Finance.DataCycle newCycle;
                 if (!Easychart.Finance.DataCycle.TryParse(value, out newCycle))
                     return;
-                if (newCycle.CycleBase < CycleBase.HistDay)
+                if (newCycle.CycleBase < DataCycleBase.DAY)
                     return;
 
                 m_CustomHistDataCycle = newCycle.ToString();

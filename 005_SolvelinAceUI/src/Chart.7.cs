@@ -1,20 +1,14 @@
 using Easychart.Finance;
-using Solvelin.Ace.AceDataObjects;
-using Solvelin.Ace.Graphics.Charts;
-using Solvelin.Ace.Security;
 using Solvelin.Ace.Util;
-using Solvelin.API.Controls;
 using Lanralin.CoreClient;
 using Lanralin.Core;
 using System;
 using System.Collections.Generic;
+using Lanralin;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.Linq;
 using System.Windows.Forms;
-using Lanralin.Core.AIE.Indicators;
-using Lanralin.Core.AIE.OptionsVolatility;
-using WelvaTia.General;
 
 namespace Solvelin.Ace.UI
 {

@@ -46,8 +46,8 @@ namespace Solvelin.Ace.UI
 			this.TxtParam4 = new System.Windows.Forms.ToolStripTextBox();
 			this.m_SelectGraphColorToolStrip = new System.Windows.Forms.ToolStripButton();
 			this.TxtNoParam = new System.Windows.Forms.ToolStripLabel();
-			this.m_StartTimeToolStrip = new Solvelin.Ace.Finance.UI.Fin.ToolStripDateTime();
-			this.m_EndTimeToolStrip = new Solvelin.Ace.Finance.UI.Fin.ToolStripDateTime();
+			this.m_StartTimeToolStrip = new Solvelin.Ace.UI.ToolStripDateTime();
+			this.m_EndTimeToolStrip = new Solvelin.Ace.UI.ToolStripDateTime();
 			this.m_ToolTip = new System.Windows.Forms.ToolTip(this.components);
 			this.m_MonthIntervalToolStrip = new System.Windows.Forms.ToolStripButton();
 			this.m_WeekIntervalToolStrip = new System.Windows.Forms.ToolStripButton();
@@ -56,7 +56,7 @@ namespace Solvelin.Ace.UI
 			this.m_5MinIntervalToolStrip = new System.Windows.Forms.ToolStripButton();
 			this.m_TickIntervalToolStrip = new System.Windows.Forms.ToolStripButton();
 			this.toolStripLabel2 = new System.Windows.Forms.ToolStripLabel();
-			this.m_PeriodToolBar = new Solvelin.Ace.Finance.UI.Fin.AceToolBar();
+			this.m_PeriodToolBar = new Solvelin.Ace.UI.AceToolBar();
 			this.m_AddGraphTool = new System.Windows.Forms.ToolStripButton();
 			this.m_ReplaceGraphTool = new System.Windows.Forms.ToolStripButton();
 			this.m_YearPeriodToolStrip = new System.Windows.Forms.ToolStripButton();
@@ -67,9 +67,9 @@ namespace Solvelin.Ace.UI
 			this.m_DayStartPeriodToolStrip = new System.Windows.Forms.ToolStripButton();
 			this.m_ZoomInTool = new System.Windows.Forms.ToolStripButton();
 			this.m_ZoomOutTool = new System.Windows.Forms.ToolStripButton();
-			this.m_DatesToolBar = new Solvelin.Ace.Finance.UI.Fin.AceToolBar();
+			this.m_DatesToolBar = new Solvelin.Ace.UI.AceToolBar();
 			this.m_ShowStudiesToolBar = new System.Windows.Forms.ToolStripButton();
-			this.m_StudiesToolBar = new Solvelin.Ace.Finance.UI.Fin.AceToolBar();
+			this.m_StudiesToolBar = new Solvelin.Ace.UI.AceToolBar();
 			this.m_PeriodToolBar.SuspendLayout();
 			this.m_DatesToolBar.SuspendLayout();
 			this.m_StudiesToolBar.SuspendLayout();
@@ -90,7 +90,7 @@ namespace Solvelin.Ace.UI
 			this.m_Chart.BackColor = System.Drawing.Color.WhiteSmoke;
 			this.m_Chart.BackgroundText = "";
 			this.m_Chart.CausesValidation = false;
-			this.m_Chart.CurrentDataCycle.CycleBase = Easychart.Finance.DataCycleBase.Day;
+			this.m_Chart.CurrentDataCycle.CycleBase = Easychart.Finance.DataCycleBase.DAY;
 			this.m_Chart.DefaultFormulas = "MAIN;VOL";
 			this.m_Chart.Designing = false;
 			this.m_Chart.DisplayBackgroundText = false;
@@ -617,7 +617,7 @@ namespace Solvelin.Ace.UI
 			// 
 			this.m_StudiesToolBar.Caption = "סרגל כלים לא ידוע";
 			this.m_StudiesToolBar.Dock = System.Windows.Forms.DockStyle.Bottom;
-			this.m_StudiesToolBar.Edge = Solvelin.Ace.Finance.UI.Fin.Edge.Bottom;
+			this.m_StudiesToolBar.Edge = Solvelin.Ace.UI.Edge.Bottom;
 			this.m_StudiesToolBar.GripStyle = System.Windows.Forms.ToolStripGripStyle.Hidden;
 			this.m_StudiesToolBar.Items.AddRange(new System.Windows.Forms.ToolStripItem[] {
             this.AddStudyToolStrip,
@@ -660,6 +660,55 @@ namespace Solvelin.Ace.UI
 		}
 
 		#endregion
+
+		private System.Windows.Forms.Label m_NoChartLabel;
+		private Easychart.Finance.Win.ChartWinControl m_Chart;
+		private System.Windows.Forms.ToolStripButton StatisticWindowShowToolStrip;
+		private System.Windows.Forms.ToolStripButton ShowAsPercentToolStrip;
+		private System.Windows.Forms.ToolStripSplitButton GraphTypeToolStrip;
+		private System.Windows.Forms.ToolStripSplitButton DataKindToolStrip;
+		private System.Windows.Forms.ToolStripButton m_TemplateAutoSaveToolStrip;
+		private System.Windows.Forms.ToolStripButton m_TemplateAutoLoadToolStrip;
+		private System.Windows.Forms.ToolStripButton m_TemplateAutoDelToolStrip;
+		private System.Windows.Forms.ToolStripButton m_CompareToolStrip;
+		private System.Windows.Forms.ToolStripButton m_ViewLeftButton;
+		private System.Windows.Forms.ToolStripButton m_ViewrightButton;
+		private System.Windows.Forms.ToolStripSplitButton ChartPeriodOptionToolStrip;
+		private System.Windows.Forms.ToolStripSplitButton DataCycleToolStrip;
+		private System.Windows.Forms.ToolStripButton m_FixedBarsToolStrip;
+		private System.Windows.Forms.ToolStripButton AddStudyToolStrip;
+		private System.Windows.Forms.ToolStripSplitButton StudyListControl;
+		private System.Windows.Forms.ToolStripButton DelStudyToolStrip;
+		private System.Windows.Forms.ToolStripTextBox TxtParam1;
+		private System.Windows.Forms.ToolStripTextBox TxtParam2;
+		private System.Windows.Forms.ToolStripTextBox TxtParam3;
+		private System.Windows.Forms.ToolStripTextBox TxtParam4;
+		private System.Windows.Forms.ToolStripButton m_SelectGraphColorToolStrip;
+		private System.Windows.Forms.ToolStripLabel TxtNoParam;
+		private Solvelin.Ace.UI.ToolStripDateTime m_StartTimeToolStrip;
+		private Solvelin.Ace.UI.ToolStripDateTime m_EndTimeToolStrip;
+		private System.Windows.Forms.ToolTip m_ToolTip;
+		private System.Windows.Forms.ToolStripButton m_MonthIntervalToolStrip;
+		private System.Windows.Forms.ToolStripButton m_WeekIntervalToolStrip;
+		private System.Windows.Forms.ToolStripButton m_DayIntervalToolStrip;
+		private System.Windows.Forms.ToolStripButton m_HourIntervalToolStrip;
+		private System.Windows.Forms.ToolStripButton m_5MinIntervalToolStrip;
+		private System.Windows.Forms.ToolStripButton m_TickIntervalToolStrip;
+		private System.Windows.Forms.ToolStripLabel toolStripLabel2;
+		private Solvelin.Ace.UI.AceToolBar m_PeriodToolBar;
+		private System.Windows.Forms.ToolStripButton m_AddGraphTool;
+		private System.Windows.Forms.ToolStripButton m_ReplaceGraphTool;
+		private System.Windows.Forms.ToolStripButton m_YearPeriodToolStrip;
+		private System.Windows.Forms.ToolStripButton m_YearStartPeriodToolStrip;
+		private System.Windows.Forms.ToolStripButton m_Month6PeriodToolStrip;
+		private System.Windows.Forms.ToolStripButton m_Day5PeriodToolStrip;
+		private System.Windows.Forms.ToolStripButton m_DayPeriodToolStrip;
+		private System.Windows.Forms.ToolStripButton m_DayStartPeriodToolStrip;
+		private System.Windows.Forms.ToolStripButton m_ZoomInTool;
+		private System.Windows.Forms.ToolStripButton m_ZoomOutTool;
+		private Solvelin.Ace.UI.AceToolBar m_DatesToolBar;
+		private System.Windows.Forms.ToolStripButton m_ShowStudiesToolBar;
+		private Solvelin.Ace.UI.AceToolBar m_StudiesToolBar;
 	}
 }
 #pragma warning restore 1591

@@ -17,7 +17,6 @@ using Easychart.Finance;
 using Easychart.Finance.Objects;
 using Easychart.Finance.Win;
 using Janus.Windows.GridEX;
-using Mzi.Core;
 using static System.Math;
 using Keys = System.Windows.Forms.Keys;
 using Point = System.Drawing.Point;
@@ -100,6 +99,28 @@ namespace Solvelin.Ace.UI
 		private bool m_ShowOneAxisX;
 		private MainTransformType m_MainAreaNormalTransform;
 
+		private ChartDataCycle m_ChartDataCycle;
+		private TheoreticPointDisplay m_ShowTheoreticPoints;
+		private FormulaSkin m_FormulaSkin;
+		private ObjectManager m_Manager;
+		private ObjectToolPanel m_ToolPanel;
+		private ObjectTree m_ObjectTree;
+		private PropertyGrid m_PropGrid;
+		private BaseStudy m_SelectedStudy;
+		private string m_SavedSelectedFormulaName;
+		private int m_SavedSelectedFormulaIndex;
+		private int m_SavedAreaIndex;
+		private UserView m_LastUserView;
+		private string m_LayoutStudiesPens;
+		private XmlElement m_LayoutObjectsXmlElements;
+		private Item m_ClickedItem;
+		private bool m_DataChanged;
+		private bool m_FirstDataChanged;
+		private bool m_WaitingforFirstDataToRebind = true;
+		private bool m_TimeoutData;
+		private bool m_NeedSetBaseRate;
+		private bool m_NeedUpdateStatisticWindowShow;
+		private bool m_SuspendGuiTimer;
 		private bool IsInitialized = false;
 		private bool m_OnSetDecreasedItemListToCluster = false;
 

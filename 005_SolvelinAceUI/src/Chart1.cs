@@ -9,26 +9,13 @@ using System.Windows.Forms;
 using System.Windows.Forms.DataVisualization.Charting;
 using System.Xml;
 
-using Solvelin.Ace.Common;
-using Solvelin.Ace.Infra;
-using Solvelin.Ace.UI.Design;
 using Solvelin.Ace.Util;
 
 using Lanralin;
-using Lanralin.AceTrade.Data;
 using Lanralin.Core;
-using Lanralin.Orders.Common;
-using Lanralin.Orders.Logic;
 using Lanralin.CoreClient;
 using Easychart.Finance;
 using Easychart.Finance.Objects;
-using Easychart.Finance.Win.Balloon;
-using Easychart.Finance.Win.Controls;
-using Easychart.Finance.Win.Objects;
-using Lanralin.Orders.Mapper.Realtime;
-using Lanralin.Mt600.Common;
-using Lanralin.Mt600.Mapper.Realtime;
-using FarmCtrl;
 
 namespace Solvelin.Ace.UI
 {

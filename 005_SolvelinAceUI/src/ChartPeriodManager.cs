@@ -1,9 +1,6 @@
 using System;
 using System.Windows.Forms;
 using Easychart.Finance;
-using Solvelin.Update;
-using Easychart.Finance.VisualProgramming;
-using MathParser;
 
 namespace Solvelin.Ace.UI
 {
@@ -933,7 +930,7 @@ namespace Solvelin.Ace.UI
                 case ChartPeriodOption.Days3:
                 case ChartPeriodOption.Days5:
                     // Intraday bars from 15 minutes up to, but not including, daily.
-                    if (cycle < ChartDataCycle.DAY && cycle >= ChartDataCycle.MINUTES15)
+                    if (cycle < ChartDataCycle.DAY && cycle >= ChartDataCycle.MINUTE15)
                         return true;
 
                     return false;

@@ -1,9 +1,9 @@
 using System;
 using System.Collections.Generic;
+using Lanralin;
 using System.Linq;
 
 using Easychart.Finance.DataProvider;
-using Easychart.Finance.HHV2;
 using Lanralin.Core;
 using Solvelin.Ace;
 

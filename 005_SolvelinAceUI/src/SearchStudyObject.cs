@@ -3,7 +3,6 @@ using Easychart.Finance.Win;
 using System.Windows.Forms;
 using System.Drawing;
 using Easychart.Finance;
-using Easychart.Finance.Win.Widget;
 using Easychart.Finance.Objects;
 using Lanralin;
 

@@ -1,6 +1,5 @@
 using System;
 using Easychart.Finance;
-using Mzi;
 using Lanralin;
 
 namespace Solvelin.Ace.UI
