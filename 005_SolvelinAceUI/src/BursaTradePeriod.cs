@@ -1,9 +1,6 @@
 using System;
 using Lanralin.Core;
-using Lanralin.OrderEntry;
 using Lanralin.CoreClient;
-using Lanralin.UI.Controls;
-using Aiefu.Dal;
 using System.Text.RegularExpressions;
 
 namespace Solvelin.Ace.UI

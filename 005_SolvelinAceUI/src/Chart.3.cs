@@ -102,8 +102,8 @@ Width,0);}}}private void SetDataCycle(ChartDataCycle dataCycle){SetDataCycle(dat
 void SetShowAsPercent(bool b){bool wasShowAsPercent=m_ShowAsPercent;m_ShowAsPercent=b;
 // Percent view is driven by either the user's percent toggle or an index-master compare study;
 // either one is enough to turn the percent axis on.
-bool histview=IsHistCycle;bool isComparedShowAsPercent=m_StudiesManager.HasCompareStudy(ComparedStudy.
-IndexMaster);if(m_StudiesManager!=null)m_StudiesManager.SetPercentView((m_ShowAsPercent||
+bool histview=IsHistCycle;bool isComparedShowAsPercent=m_StudiesManager.HasCompareStudy(
+0);if(m_StudiesManager!=null)m_StudiesManager.SetPercentView((m_ShowAsPercent||
 isComparedShowAsPercent),histview);if((!histview)&&(m_ShowAsPercent))NeedSetBaseRateView();bool
  b2=m_ShowAsPercent;if(histview){HistDataKindDisplay kind=this.HistDataKind;if(kind==HistDataKindDisplay.
 Auto)kind=this.HistSqlDataKindToDisplay(this.DisplayedDataKind);bool condition=kind!=HistDataKindDisplay.

@@ -760,7 +760,7 @@ namespace Solvelin.Ace.UI
                 UpdateRequests();
             }
         }
-        public Lanralin.CoreClient.EasyChartDataManager DataManager { get { return m_DataManager; } }
+        public EasyChartDataManager DataManager { get { return m_DataManager; } }
         /// <summary>
         /// Returns a snapshot taken under the lock, so callers can iterate it while items change.
         /// </summary>
