@@ -10,7 +10,7 @@ using Tools = Lanralin.Windows.Win32;
 
 namespace Solvelin.Ace.UI
 {
-	internal enum ScrollerDirection
+	public enum ScrollerDirection
 	{
 		Left,
 		Right

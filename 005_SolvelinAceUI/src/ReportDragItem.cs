@@ -1,6 +1,7 @@
 using System;
 using System.Xml.Serialization;
 using Lanralin;
+using Lanralin.Core;
 
 namespace Solvelin.Ace.UI
 {

@@ -7,6 +7,7 @@ using System.Xml.Linq;
 using System.Threading;
 
 using Lanralin;
+using Lanralin.Core;
 using Lanralin.CoreClient;
 using WelvaTia;
 

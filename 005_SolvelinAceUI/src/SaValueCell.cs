@@ -5,7 +5,6 @@ using Solvelin.Ace;
 
 using Lanralin.Core;
 using DVT = System.Windows.Forms.DataVisualization.Charting;
-using Solvelin.Ace.Charting;
 using FensaVio;
 
 
@@ -33,7 +32,7 @@ namespace Solvelin.Ace.UI {
 			// Only when display, amortisation and period are all in their original modes is the
 			// raw cell value shown. Every other mode paints CalculatedValue, which stays null
 			// until Calc() has set it, so such a cell paints empty.
-			if (saGrid.DisplayMode == DisplayMode.Original && saGrid.AmortMethod == AmortMethod.Gross && saGrid.PeriodMode == PeriodMode.Original) {
+			if (saGrid.DisplayMode == DisplayMode.Original && saGrid.AmortMethod == AmortMethod.Gross && saGrid.PeriodMode == PeriodKind.Accumulated) {
 				cellValue = value;
 				formatter = ValFormatter;
 			} else if (saGrid.DisplayMode == DisplayMode.InternalPercent || saGrid.DisplayMode == DisplayMode.RelativePercent) {
@@ -230,19 +229,19 @@ namespace Solvelin.Ace.UI {
 
             if (this.AmortMethod != AmortMethod.Gross)
             {
-                if (reccordCurrency == Currency.Original || reccordCurrency == Currency.SLD)
+                if (reccordCurrency == Currency.NIS || reccordCurrency == Currency.SLD)
                 {
                     // No rebasing is needed when the two dates match.
                     if (cpi_date != fr_date)
                     {
                         double dtFrome;
-                        if (reccordCurrency == Currency.Original)
+                        if (reccordCurrency == Currency.NIS)
                             dtFrome = SADataProvider.Instance.GetQuarterLinkAssets(fr_date).Cpi;
                         else
                             dtFrome = SADataProvider.Instance.GetQuarterLinkAssets(fr_date).DollarRate;
 
                         double dtTo;
-                        if (reccordCurrency == Currency.Original)
+                        if (reccordCurrency == Currency.NIS)
                             dtTo = SADataProvider.Instance.GetQuarterLinkAssets(cpi_date).Cpi;
                         else
                             dtTo = SADataProvider.Instance.GetQuarterLinkAssets(cpi_date).DollarRate;

@@ -5,7 +5,7 @@ using Lanralin.Core;
 
 namespace Solvelin.Ace.UI
 {
-	public class TradeRowList : CollectionWithEvents<TradeRow>
+	public class TradeRowList : AceCollectionWithEvents<TradeRow>
 	{
 		public void AddTrade(TradeInfoEx ti)
 		{

@@ -23,6 +23,22 @@ namespace Lanralin.Core
         public bool IsBalField = true;
         public bool IsAccField;
 
+        /// <summary>A ratio (the relative format): shown as it is, never restated.</summary>
+        public bool IsRelField
+        {
+            get { return ValFmt == FormatType.FMT_DEF_REL; }
+        }
+
+        /// <summary>An amount (a value format), which restating multiplies.</summary>
+        public bool IsValField
+        {
+            get
+            {
+                return ValFmt <= FormatType.FMT_VAL2DIGITS_N || ValFmt == FormatType.FMT_VAL_SIGN
+                    || ValFmt == FormatType.FMT_VAL1DIGIT_SIGN || ValFmt == FormatType.FMT_DEF_VAL;
+            }
+        }
+
         /// <summary>
         /// DBField;Symbol;Section;Caption;Header;ValFmt;PercFmt;CompKind;IsBalField;IsAccField, the
         /// values after Section optional; with calculateCaptions an empty caption is made from the
