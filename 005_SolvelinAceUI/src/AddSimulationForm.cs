@@ -1,4 +1,5 @@
 using System;
+using CoreClient = Lanralin.CoreClient;
 using System.Windows.Forms;
 using Lanralin.Core;
 using Solvelin.Ace;

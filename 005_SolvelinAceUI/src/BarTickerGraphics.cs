@@ -3,9 +3,7 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Windows.Forms;
 using Lanralin.Windows;
-using Lanralin.Windows.Controls;
 using Lanralin.Core;
-using Lanralin.Core.Data;
 using Tools = Lanralin.Windows.Win32;
 
 namespace Solvelin.Ace.UI

@@ -57,7 +57,7 @@ namespace Solvelin.Ace.UI
                 return string.Empty;
 
             // Time Columns
-            bool containTime = m_Chart.CurrentDataCycle.CycleBase >= Lanralin.Core.CycleType.Minute1;
+            bool containTime = m_Chart.CurrentDataCycle.CycleBase >= DataCycleBase.MINUTE;
 
             // Setting Name here writes the header text onto the provider's own series objects, not
             // onto copies.

@@ -1,6 +1,7 @@
  using System;
  using Lanralin.CoreClient;
  using Lanralin.Core;
+ using Lanralin;
 
 
 namespace Solvelin.Ace.UI

@@ -1,5 +1,6 @@
  using Lanralin.CoreClient;
  using Lanralin.Core;
+ using Lanralin;
 
 
 namespace Solvelin.Ace.UI

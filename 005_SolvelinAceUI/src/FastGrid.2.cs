@@ -10,14 +10,7 @@ using System.Xml.Serialization;
 using Lanralin;
 using Lanralin.Core;
 using Lanralin.CoreClient;
-using Solvelin.Ace.Controls.SingleCellGrid;
-using Solvelin.Ace.Controls.Status;
-using Solvelin.Ace.Converters.ValueConverters;
-using Solvelin.Ace.Dialogs;
-using Solvelin.Ace.NotificationEvents;
-using CoreClient;
 using Infragistics.Win;
-using InfragisticsWrapper;
 
 namespace Solvelin.Ace.UI {
   /// <summary>

@@ -13,7 +13,6 @@ using Lanralin.CoreClient;
 using Lanralin.Core;
 using Lanralin;
 using System.Windows.Threading;
-using Solvelin.AceCommon.Windows;
 namespace Solvelin.Ace.UI
 {
 	public partial class FastGrid : AceRTControlBase, IFieldObjPropertiesControl, IAutoSaveControl

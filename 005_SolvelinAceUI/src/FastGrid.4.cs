@@ -5,14 +5,11 @@ using System.Drawing;
 using System.Windows.Forms;
 using Solvelin.Ace;
 using Solvelin.Ace.UI;
-using Solvelin.Ace.Design;
 using System.Collections.Generic;
 using Lanralin.CoreClient;
 using Solvelin.Ace.Util;
-using Infragistics.Win.UltraWinGrid;
 using Lanralin.Core;
 using Lanralin;
-using Lanralin.ToolClient;
 using System.Text.RegularExpressions;
 
 namespace Solvelin.Ace.UI

@@ -2,22 +2,15 @@ using System;
 using System.Collections.Generic;
 using System.Collections;
 using System.Windows.Forms;
-using Solvelin.Ace.ApplicationBar;
 using Lanralin.Core;
 using Lanralin.CoreClient;
-using Lanralin.Core.Exceptions;
 using System.Xml.Serialization;
 using System.Drawing;
 using Lanralin;
-using AceBase;
 using System.Windows.Forms.VisualStyles;
-using Solvelin.Ace.MziChartNode;
 using Solvelin.Ace.UI;
 using System.Collections.Concurrent;
 using System.Linq;
-using Infragistics.Documents.Excel;
-using Lanralin.Core.Global.FInMath;
-using Lanralin.Controls.Excel;
 
 namespace Solvelin.Ace.UI
 {

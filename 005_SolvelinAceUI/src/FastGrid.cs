@@ -6,18 +6,12 @@ using System.Drawing;
 using System.Windows.Forms;
 using System.Threading;
 
-using aiefarm;
-using aiefarm.Gui.SkinGui;
 
 using Lanralin;
 using FensaVio;
-using Lanralin.Colors;
-using Lanralin.CoreObjects;
 using Lanralin.CoreClient;
-using Lanralin.Geo;
 using Lanralin.UI;
 using Lanralin.Core;
-using Lanralin.Converters;
 
 using Solvelin.Ace;
 

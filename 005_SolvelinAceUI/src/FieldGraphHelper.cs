@@ -4,12 +4,16 @@ using System.Threading;
 
 using Lanralin;
 using Lanralin.Core;
-using Lanralin.Core.Messages;
-using Lanralin.Core.Cluster;
 using Lanralin.CoreClient;
 
 namespace Solvelin.Ace.UI
 {
+    /// <summary>Told the updates of a field graph helper's inner cluster.</summary>
+    public interface IFieldGraphHelperUser
+    {
+        void OnInnerHelperClusterUpdate(Lanralin.CoreClient.ClusterUpdates updates);
+    }
+
     /// <summary>
     /// Collects live cluster row updates into graph points, filters them by DataFilter, and keeps
     /// axis limits and number formats. Access to the lists is guarded by a lock on m_ItemInfoList.

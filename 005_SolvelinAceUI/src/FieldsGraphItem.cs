@@ -4,8 +4,6 @@ using System.Diagnostics;
 using Lanralin;
 using Lanralin.Core;
 
-using Solvelin.Ace.Parser;
-using Solvelin.Ace.Controls;
 
 namespace Solvelin.Ace.UI
 {

@@ -5,10 +5,8 @@ using System.Windows.Forms;
 using GridUpdateType = Lanralin.CoreClient.ClusterUpdates.UpdateType;
 
 using Lanralin.Core;
-using Lanralin.Core.Cluster;
 using Lanralin.CoreClient;
 using Solvelin.Ace.Util;
-using Solvelin.Ace.Controls;
 using Lanralin;
 using Solvelin.Ace.UI;
 using System.Windows.Forms.DataVisualization.Charting;

@@ -2,7 +2,6 @@
 
 using System.Drawing;
 using System.Windows.Forms;
-using Lanralin.Core.Services.Permissions;
 
 #endregion
 

@@ -5,7 +5,6 @@ using Infragistics.Win;
 using Infragistics.Win.UltraWinTabControl;
 using Lanralin.Core;
 using System.ComponentModel;
-using Solvelin.Ace.UI.Resources;
 using Lanralin.CoreClient;
 using Solvelin.Ace;
 

@@ -1,7 +1,5 @@
 using System.Drawing.Design;
 using Lanralin;
-using Solvelin.Ace.Graph;
-using Solvelin.Ace.GridUtil;
 
 namespace Solvelin.Ace.UI
 {

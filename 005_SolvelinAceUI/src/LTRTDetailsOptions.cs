@@ -1,5 +1,4 @@
 using Lanralin.Core;
-using Solvelin.Connector.Common;
 using Janus.Windows.GridEX;
 using Janus.Windows.UI;
 using Janus.Windows.UI.Dock;

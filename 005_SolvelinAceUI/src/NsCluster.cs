@@ -3,8 +3,6 @@ namespace Solvelin.Ace.UI
     using System;
     using Lanralin;
     using Lanralin.CoreClient;
-    using Lanralin.CoreObjects;
-    using Lanralin.CoreObjects.SystemObjects.Cluster;
 
     /// <summary>
     /// This class manages a cluster for the get ns, the namespace informatations

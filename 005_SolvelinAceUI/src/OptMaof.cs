@@ -5,15 +5,11 @@ using System.ComponentModel;
 using System.Windows.Forms;
 using Easychart.Finance;
 using Easychart.Finance.Win;
-using Solvelin.Ace.Definitions;
-using Solvelin.Ace.UI.Definitions;
 using Lanralin.Core;
 using Lanralin.CoreClient;
 using Solvelin.Ace.UI.Properties;
-using Easychart.Finance.Data;
 using System.Reflection;
 using System.Diagnostics;
-using Solvelin.Ace.Definitions.DataProvider;
 
 namespace Solvelin.Ace.UI
 {

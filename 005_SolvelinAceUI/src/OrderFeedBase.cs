@@ -1,11 +1,9 @@
 using System;
-using Infragistics.Win.UltraWinGrid;
 using Infragistics.Win;
 using System.Windows.Forms;
 using System.Reflection;
 using Lanralin;
 using Lanralin.Core;
-using Solvelin.NorvaNo;
 
 namespace Solvelin.Ace.UI
 {

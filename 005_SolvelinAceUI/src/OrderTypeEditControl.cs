@@ -1,12 +1,13 @@
 using System;
 using System.Windows.Forms;
 
-using Solvelin.NorvaNo;
-using Solvelin.Ace.Misc;
 using Lanralin.Core;
 
 namespace Solvelin.Ace.UI
 {
+    public delegate void OrderTypeChangedHandler(object sender, EventArgs e);
+    public delegate void TorenOrderChangedHandler(object sender, EventArgs e);
+
     public partial class OrderTypeEditControl : UserControl
     {
         public event OrderTypeChangedHandler OrderTypeChanged;

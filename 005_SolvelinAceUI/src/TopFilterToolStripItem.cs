@@ -4,10 +4,7 @@ using System.Windows.Forms;
 using System.Reflection;
 using Lanralin;
 using Lanralin.Core;
-using Lanralin.Core.Cluster;
 using Lanralin.CoreClient;
-using Lanralin.Core.DataFarms;
-using Solvelin.Ace.Controls;
 using Solvelin.Ace.Util;
 
 namespace Solvelin.Ace.UI

@@ -1,4 +1,3 @@
-using Solvelin.Ace.UI.Chart;
 
 namespace Solvelin.Ace.UI
 {

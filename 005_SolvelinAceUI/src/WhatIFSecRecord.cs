@@ -1,4 +1,5 @@
 using System;
+using CoreClient = Lanralin.CoreClient;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
