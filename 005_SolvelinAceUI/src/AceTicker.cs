@@ -1018,7 +1018,7 @@ namespace Solvelin.Ace.UI
                 return;	// the control is in the catalog!
 			// Any connection status other than LoggingOn stops the strip and sets
 			// m_StartRenderingOnConnect, so OnConnectToCore restarts it later.
-			if (CoreClient.GetConnectionStatus() != ConnectionStatus.LoggingOn)
+			if (CoreClient.GetConnectionStatus() != ConnectionStatus.Online)
 			{
 				m_RenderingTimer.Stop();
 				m_StartRenderingOnConnect = true;

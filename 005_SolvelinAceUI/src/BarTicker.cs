@@ -15,6 +15,7 @@ using Lanralin.Core;
 using Lanralin.CoreClient;
 using Solvelin.Ace.Util;
 using Solvelin.Ace;
+using FieldInfo = Lanralin.Core.FieldInfo;
 
 namespace Solvelin.Ace.UI
 {

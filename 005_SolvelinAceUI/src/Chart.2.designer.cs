@@ -694,7 +694,7 @@ namespace Solvelin.Ace.UI
                 Cluster.GetNewClusterId(true);     // Until GetClusterId will be called, the control won't get any callbacks from Ace  // BID-3171
                 OnClusterChanged();
                 OnPropertyChanged();
-                if (LinkAccount != LinkAccountsOptions.Unlink)
+                if (LinkAccount != LinkAccountsOptions.NoLink)
                 {
                     Sync(AceBase.AccountSyncName);
                 }                

@@ -171,7 +171,7 @@ GetRecommendPercentFormat(main);ExchangeIntraday intraday=ChartPeriodManager.Unk
 // Exchange intraday hours and holidays default to the unknown-exchange tables. Israel and US main
 // items get their own tables.
 IExchangeHoliday holiday=ChartPeriodManager.UnknownExchangeHolidy;if(oldtype==BursaTradePeriod.ItemExchangeType.
-Israel){intraday=ChartPeriodManager.IsraelExchangeIntraday;holiday=ChartPeriodManager.IsraelExchangeHolidy;
+ISR){intraday=ChartPeriodManager.IsraelExchangeIntraday;holiday=ChartPeriodManager.IsraelExchangeHolidy;
 }else if(oldtype==BursaTradePeriod.ItemExchangeType.US){intraday=ChartPeriodManager.IntlExchangeIntraday;
 // With a symmetrical compare, the intraday session is built from the whole item list rather than
 // from the main item's exchange alone.

@@ -10,6 +10,7 @@ using System.Reflection;
 using System.Windows;
 using System.Windows.Forms;
 using System.Xml;
+using Lanralin;
 using Lanralin.Core;
 using FensaVio;
 using Lanralin.UI;

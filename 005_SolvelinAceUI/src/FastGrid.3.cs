@@ -552,7 +552,7 @@ namespace Solvelin.Ace.UI
 			if (tsi1 == null)
 				return;
 
-			tsi1.Visible = Context != null && AceBase.ApplicationOptions.TradingMode != TradingMode.NO;
+			tsi1.Visible = Context != null && AceBase.ApplicationOptions.TradingMode != TradingModeOptions.NoTrading;
 			tsi1.Enabled = CanTransmitOrder;
 		}
 
@@ -1032,7 +1032,7 @@ namespace Solvelin.Ace.UI
 			{
 				if (objects.GetData(this.GetType()) as AceRTControlBase != this)
 				{
-					base.BaseHandleDragDrop(sender, e);
+					base.HandleDragDrop(sender, e);
 					return;
 				}
 
@@ -1049,7 +1049,7 @@ namespace Solvelin.Ace.UI
 
 			try
 			{
-				base.BaseHandleDragDrop(sender, e);
+				base.HandleDragDrop(sender, e);
 			}
 			catch (Exception ex)
 			{

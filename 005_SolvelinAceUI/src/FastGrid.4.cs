@@ -82,7 +82,7 @@ namespace Solvelin.Ace.UI
       {
         Lanralin.CoreClient.ItemList itemList = e.Data.GetData(typeof(Lanralin.CoreClient.ItemList)) as Lanralin.CoreClient.ItemList;
         if (itemList != null && itemList.Count == 1 && itemList[0] != null && itemList[0].Symbol == "#")
-          m_ContextClusterType = ContextClusterType.ContextRow1;
+          m_ContextClusterType = ContextClusterType.PortfolioOnly;
       }
       base.HandleDragDrop(sender, e);
       if (itemClusterEmpty && !IsItemClusterEmpty() && ContainsOnlyDefaultTabsAndFields())
@@ -138,7 +138,7 @@ namespace Solvelin.Ace.UI
           }
         }
       }
-      return Solvelin.Ace.AceBase.GetDefaultFields(type, viewType);
+      return AceBase.GetDefaultFields(type, viewType);
     }
 
     protected virtual void GetDragData(Point pt, out List<object> data)
@@ -626,7 +626,7 @@ namespace Solvelin.Ace.UI
             // row to the tallest multi-line header.
             headerText = Regex.Replace(fieldInfo.Header, "\\|", "\n");
             Lanralin.Core.Context mergedContexts = Lanralin.Core.Context.MergeContexts(Context, ((Lanralin.Core.Field) fieldInfo).Context);
-            headerText = Solvelin.Ace.AceBase.ReplaceColumnHeaderContext(headerText, mergedContexts);
+            headerText = AceBase.ReplaceColumnHeaderContext(headerText, mergedContexts);
           }
           if (headerText == "" && fieldInfo.Name != null)
             headerText = Regex.Replace(fieldInfo.Name, "\\|", "\n");

@@ -642,11 +642,11 @@ namespace Solvelin.Ace.UI {
                 // synthetic drag event, and a hot export uses None.
                 if (exportMode == ExportMode.Snapshot) e = DragDropEffects.Scroll;
                 DragEventArgs event1 = new DragEventArgs(d, 0, 0, 0, DragDropEffects.All, e);
-            ExportToExcelAction a = ExportToExcelAction.Clipboard;
+            ExportToExcelAction a = ExportToExcelAction.Floating;
             // A file name takes precedence over the external flag. Without a file name, the flag
             // chooses between opening the application and using the clipboard.
-            if (fname != null) a = ExportToExcelAction.File;
-            else if (external) a = ExportToExcelAction.Application;
+            if (fname != null) a = ExportToExcelAction.AutoSaveToFile;
+            else if (external) a = ExportToExcelAction.EditWithExcel;
             AceBase.ExcelExport(MziMesh.GetMesh(this), event1, a, new string[] { fname });
         }
 
@@ -669,7 +669,7 @@ namespace Solvelin.Ace.UI {
         {
             // The linked account and context are reset before the save so that they are not stored
             // with the saved state.
-            LinkAccount = LinkAccountsOptions.None;
+            LinkAccount = LinkAccountsOptions.NoLink;
             Context = null;
             MziGui.Application.ProviderCommand("clearudfcache");
         }

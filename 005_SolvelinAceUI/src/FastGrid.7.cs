@@ -80,7 +80,7 @@ namespace Solvelin.Ace.UI
 			string atField;
 			Cluster.GetTop(out top, out take, out atField);
 			if (atField != col.FullSymbol)		// look only for top condition for current column
-				top = Lanralin.Core.Cluster.TopOperator.none;
+				top = Lanralin.Core.Cluster.TopOperator.None;
 
 			string key = "";
 			// Only one style key applies, in this order of precedence: selected, then sort
@@ -93,7 +93,7 @@ namespace Solvelin.Ace.UI
 				key = "SortDesc";
 			else if (e.ColumnIndex >= 0 && fn != null)
 				key = "Filtered";
-			else if (top != Lanralin.Core.Cluster.TopOperator.none)
+			else if (top != Lanralin.Core.Cluster.TopOperator.None)
 				key = "Top";
 
 			string cs = "ColumnHeader";
@@ -108,7 +108,7 @@ namespace Solvelin.Ace.UI
 			e.Graphics.FillRectangle(backBrush, e.CellBounds);
 
             DrawStyle ds = base.ControlToStyle.GetDrawStyle("GridLines");
-			if (ApplicationOptions.ShowGridLines())
+			if (AceBase.ApplicationOptions.ShowGridLines())
 			{
 				Rectangle rectCb = e.CellBounds;
 				rectCb.Inflate(0, -1);
@@ -132,9 +132,9 @@ namespace Solvelin.Ace.UI
 			string cap_str = f_strF.ToString(caption, typeof(string), cap_len);
 
 			string str_top = string.Empty;
-			if (top == Lanralin.Core.Cluster.TopOperator.oldest)
+			if (top == Lanralin.Core.Cluster.TopOperator.Top)
 				str_top = "Ý";
-			else if (top == Lanralin.Core.Cluster.TopOperator.newest)
+			else if (top == Lanralin.Core.Cluster.TopOperator.Bottom)
 				str_top = "Þ";
 
 			if (so == SortOrder.Descending)
@@ -184,7 +184,7 @@ namespace Solvelin.Ace.UI
 
 			e.Graphics.FillRectangle(backBrush, e.CellBounds);
 
-			if (ApplicationOptions.ShowGridLines())
+			if (AceBase.ApplicationOptions.ShowGridLines())
 			{
 				using (Pen p = new Pen(base.ControlToStyle.GetDrawStyle("GridLines").ForeColor))
 				{

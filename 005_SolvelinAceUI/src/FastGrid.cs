@@ -323,7 +323,7 @@ namespace Solvelin.Ace.UI
         }
         #endregion
         #region Configurable Properties
-        [DefaultValue(ContextClusterType.TradeRisk)]
+        [DefaultValue(ContextClusterType.ClusterOnly)]
         [Saveable]
         [MziPropertyAttribute("Solvelin.Ace.UI.Resources.NoAccount.png;Mzi")]
         [GlobalizedCategory("Properties")]
@@ -351,7 +351,7 @@ namespace Solvelin.Ace.UI
 
 				FixClusterFromContextType(m_ContextClusterType);
 			}
-		}protected ContextClusterType m_ContextClusterType = ContextClusterType.TradeRisk;
+		}protected ContextClusterType m_ContextClusterType = ContextClusterType.ClusterOnly;
         
         [Saveable]
         [DefaultValue(2)]
@@ -397,7 +397,7 @@ namespace Solvelin.Ace.UI
                 foreach (DataGridViewColumn col in m_DataGridView.Columns)
                 {
                     FieldInfo field = TabColumns[col.Index];
-                    if (GetSortDirection(field) != RecordSortDirection.None)
+                    if (GetSortDirection(field) != SortOrder.None)
                         m_DataGridView.InvalidateColumn(col.Index);
                     ClearSort();
                 }

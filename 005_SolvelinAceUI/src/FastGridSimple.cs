@@ -3,7 +3,6 @@ using System.Drawing;
 using System.Windows.Forms;
 using System.ComponentModel;
 
-using Janus.Windows.GridEX.EditControls;
 using Lanralin.Core;
 using Janus.Windows.GridEX;
 

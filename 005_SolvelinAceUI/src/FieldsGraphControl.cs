@@ -766,7 +766,7 @@ namespace Solvelin.Ace.UI
             AxisXField = CoreClient.GetFieldInfo("market_value");
             AxisYField = CoreClient.GetFieldInfo("PercentChange");
             
-            AxisYField = new FieldInfo("");
+            AxisYField = new FieldInfo("", "");
         }
 
         /// <summary>
@@ -1120,7 +1120,7 @@ namespace Solvelin.Ace.UI
                 return;
             }
 
-            Point p = Cursor.Position;
+            Point p = System.Windows.Forms.Cursor.Position;
             bool adaptX = ControlContainsPoint(m_AxisXIcon, p);
             bool adaptY = ControlContainsPoint(m_AxisYIcon, p);
             if (!adaptX && !adaptY)
@@ -1358,7 +1358,7 @@ namespace Solvelin.Ace.UI
             SaveFileDialog sfd = new SaveFileDialog();
             sfd.DefaultExt = "bmp";
             sfd.Filter = "Object File(*.bmp)|*.bmp";
-            string fname = FieldGraphHelper.GetDefaultFileName("FieldsGraph");
+            string fname = FieldGraphHelper.GetDefaultFileName("FieldsGraph", null, ".bmp");
             sfd.FileName = fname; 
             if (sfd.ShowDialog() != DialogResult.OK)
             {

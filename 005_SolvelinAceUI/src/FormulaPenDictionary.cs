@@ -121,7 +121,7 @@ namespace Solvelin.Ace.UI
 	}
 
 	[Serializable, SaveAsElement]
-	public class ColorAceList : AceList<SavableColor>
+	public class ColorAceList : AceCollection<SavableColor>
 	{
 		public ColorAceList()
 		{}

@@ -5,6 +5,7 @@ using System.Reflection;
 using Lanralin;
 using Lanralin.Core;
 using Lanralin.CoreClient;
+using static Lanralin.Core.Cluster;
 using Solvelin.Ace.Util;
 
 namespace Solvelin.Ace.UI

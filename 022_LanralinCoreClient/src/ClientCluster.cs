@@ -146,7 +146,7 @@ namespace Lanralin.CoreClient
         /// cluster. The query is reset, the cluster is refreshed, and all caches are emptied under
         /// the cache lock. LastUpdate is set to MinValue so the next poll is not delayed.
         /// </summary>
-        public void GetNewClusterId(bool clear = true)
+        public void GetNewClusterId(bool forceNewID = true)
         {
             CoreClient core = Core as CoreClient;
             if (core == null)

@@ -118,6 +118,12 @@ namespace Solvelin.Ace.UI
             get { return m_Title; }
         }
 
+        public bool ShowTitle
+        {
+            get { return m_Title.Visible; }
+            set { m_Title.Visible = value; }
+        }
+
         /// <summary>
         /// The title's busy animation (the ok animation when UseOkBusyIndicator is set).
         /// </summary>

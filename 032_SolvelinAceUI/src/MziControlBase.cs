@@ -89,6 +89,7 @@ namespace Solvelin.Ace.UI
                     // Marks the control as built, so GetXmlElement serializes live properties
                     // instead of writing a bare Id element.
                     m_Constructed = true;
+                    OnControlActivateDone();
                 }
                 else
                 {
@@ -168,6 +169,13 @@ namespace Solvelin.Ace.UI
         protected virtual void OnControlActivate(bool firstTime)
         {
 
+        }
+
+        /// <summary>
+        /// Called after the control has activated.
+        /// </summary>
+        protected virtual void OnControlActivateDone()
+        {
         }
 
         public override string ToString()
@@ -303,11 +311,17 @@ namespace Solvelin.Ace.UI
             print.Print(this);
         }
 
+        private FrameWinTilePos m_TilePosition = FrameWinTilePos.Regular;
+
         public FrameWinTilePos TilePosition
         {
             get
             {
-                return FrameWinTilePos.Regular;
+                return m_TilePosition;
+            }
+            set
+            {
+                m_TilePosition = value;
             }
         }
         #endregion
@@ -568,6 +582,10 @@ namespace Solvelin.Ace.UI
             get
             {
                 return m_XmlElement;
+            }
+            set
+            {
+                m_XmlElement = value;
             }
         }
 

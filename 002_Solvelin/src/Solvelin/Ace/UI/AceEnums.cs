@@ -138,8 +138,11 @@ namespace Solvelin.Ace.UI
 		[Solvelin.Ace.EnumDisplayName("שבועיים"),
 		Solvelin.Ace.GlobalizedDescription("שבועיים"),
 		Solvelin.Ace.AceObjectImage("Solvelin.Ace.UI.Resources.2Weeks.png;Mzi")]
-		TwoWeeks = 14
-		
+		TwoWeeks = 14,
+
+		[Solvelin.Ace.EnumDisplayName("חודש"),
+		Solvelin.Ace.GlobalizedDescription("חודש")]
+		Month = 30
 	};
 
 	/// <summary>
