@@ -281,7 +281,7 @@ namespace Solvelin.Ace.UI
                 GroupCurveMath SelectedMath = SelectedMathManager;
                 if (SelectedMath == null || SelectedMath.TradeMath == null)
                 {
-                    return CurveVolumeKind.Closing;
+                    return CurveVolumeKind.None;
                 }
                 return AceCurveMathManager.Instance.FieldToVolumeKind(SelectedMath.TradeMath.VolField);
             }
@@ -309,7 +309,7 @@ namespace Solvelin.Ace.UI
                 GroupCurveMath SelectedMath = SelectedMathManager;
                 if (SelectedMath == null || SelectedMath.TradeMath == null)
                 {
-                    return CurveYieldKind.YieldGross;
+                    return CurveYieldKind.Gross;
                 }
                 return SelectedMath.YieldKind;
             }
@@ -654,8 +654,8 @@ namespace Solvelin.Ace.UI
                 // properties. Those setters return early without a selected curve, so only the
                 // toolbar parts they update before that check change.
                 m_GraphNameListToolStrip.Text = "לא נבחר גרף";
-                YieldKind = CurveYieldKind.YieldGross;
-                VolumeKind = CurveVolumeKind.Closing;
+                YieldKind = CurveYieldKind.Gross;
+                VolumeKind = CurveVolumeKind.None;
                 Period = CurveDataManager.YieldCurveGraph;
 
                 MinimumDays = 0;
@@ -671,7 +671,7 @@ namespace Solvelin.Ace.UI
                 Period = cmm.Period;
                 // The trade-only buttons are enabled only when the selected curve is a trade
                 // curve, not a historical one.
-                traded = (cmm.CurveMath.Kind == CurveMathKind.Trade);
+                traded = (cmm.CurveMath.Kind == CurveMathKind.TradeCurve);
                 VolumeKind = AceCurveMathManager.Instance.FieldToVolumeKind(cmm.TradeMath.VolField);
                 MinimumDays = cmm.TradeMath.MinimumExpDays;
                 UseMinimumDaysOnDisplay = cmm.TradeMath.UseMinExpDaysDisplay;
@@ -772,7 +772,7 @@ namespace Solvelin.Ace.UI
                         // yield-kind text empty instead of throwing from the tooltip event.
                         CurveYieldKind kind = (CurveYieldKind)e.HitTestResult.Series.Tag;
                         strKind = "ברוטו";
-                        if (kind == CurveYieldKind.YieldNet)
+                        if (kind == CurveYieldKind.Net)
                         {
                             strKind = "נטו";
                         }
@@ -1045,7 +1045,7 @@ namespace Solvelin.Ace.UI
 
         private CurveYieldKind SelectedYieldKindToolStrip()
         {
-            CurveYieldKind yieldKind = CurveYieldKind.YieldGross;
+            CurveYieldKind yieldKind = CurveYieldKind.Gross;
             if (m_YieldKindToolStrip.Tag != null)
             {
                 yieldKind = (CurveYieldKind)m_YieldKindToolStrip.Tag;
