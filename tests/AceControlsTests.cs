@@ -1,0 +1,213 @@
+using System;
+using System.Linq;
+using BindingFlags = System.Reflection.BindingFlags;
+using Lanralin;
+using Lanralin.Core;
+using Lanralin.Core.Curve;
+using Lanralin.CoreClient;
+using Moq;
+using Solvelin.Ace;
+using Solvelin.Ace.UI;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>
+    /// The client's application as the controls see it (MziGui.Application, AceBase.Application),
+    /// with its options and an application bar on this thread; the program's AceApplication
+    /// stands here.
+    /// </summary>
+    sealed class ClientApp : IDisposable
+    {
+        class Bar : XMziBar
+        {
+        }
+
+        readonly Bar m_Bar = new Bar();
+        readonly IApplication m_Old;
+        static readonly System.Reflection.FieldInfo s_RT = typeof(CoreClient).GetField("m_LanralinRT", BindingFlags.Instance | BindingFlags.NonPublic);
+
+        static ClientApp()
+        {
+            // the sync kinds the program registers at its start
+            foreach (string kind in new[] { AceBase.ArticleSyncName, AceBase.BridgeSyncName, AceBase.AccountSyncName, AceBase.FinReportSyncName })
+                SyncManager.AddSyncSupportKind(kind);
+        }
+
+        public ClientApp()
+        {
+            // The core client holds the proxy of its core's RT service, as after its initialization;
+            // it stays offline (nothing listens at the address), so no call goes out.
+            s_RT.SetValue(CoreClient.Instance, new Lanralin.CoreClient.Services.RTServiceClient(
+                new System.ServiceModel.NetTcpBinding(), new System.ServiceModel.EndpointAddress("net.tcp://127.0.0.1:9/Lanralin/Core/LanralinRT")));
+            var app = new Mock<IApplication>();
+            app.Setup(a => a.Options).Returns(new AceApplicationOptions());
+            app.Setup(a => a.AceBar).Returns(m_Bar);
+            app.Setup(a => a.GetDrawStyle(It.IsAny<string>())).Returns(() => new DrawStyle());
+            app.Setup(a => a.GetDrawStyle(It.IsAny<object>())).Returns(() => new DrawStyle());
+            m_Old = MziGui.Application;
+            MziGui.Application = app.Object;
+            AceBase.Application = app.Object;
+        }
+
+        /// <summary>A tick of a control's GUI timer.</summary>
+        public static void Tick(AceControlBase control)
+        {
+            typeof(AceControlBase).GetMethod("HandleGuiTimer", BindingFlags.Instance | BindingFlags.NonPublic)
+                .Invoke(control, new object[] { null, EventArgs.Empty });
+        }
+
+        public void Dispose()
+        {
+            MziGui.Application = m_Old;
+            AceBase.Application = m_Old;
+            m_Bar.Dispose();
+            s_RT.SetValue(CoreClient.Instance, null);
+        }
+    }
+
+    public class AceControlsTests
+    {
+        static RTCell Cell(int row, int col, string value) { return new RTCell { Row = row, Column = col, Value = value }; }
+
+        static string[] Symbols(ClientCluster cluster)
+        {
+            return cluster.Elements.Where(e => e.Kind == ClusterElementKind.Symbol).Select(e => e.Symbol.ToLower()).ToArray();
+        }
+
+        [Fact]
+        public void FastGridShowsARowAnItemAndUpdatesACellOnADataChange()
+        {
+            using (new ClientApp())
+            using (var grid = new FastGrid())
+            {
+                grid.Cluster.Columns.Add(new FieldInfo("last", "Last"));
+                // the core's answer: row 0 names the fields, column 0 the rows' items
+                grid.Cluster.OnUpdate(new CellArrayResponse
+                {
+                    RowsCount = 2,
+                    Cells = new[] { Cell(0, 1, "last"), Cell(1, 0, "TEVA"), Cell(2, 0, "NICE"), Cell(1, 1, "100"), Cell(2, 1, "200") }
+                });
+                ClientApp.Tick(grid);
+                Assert.Equal(2, grid.DataGrid.RowCount);
+                var cell = (CellData)grid.DataGrid.Rows[1].Cells[0].Value;
+                Assert.Equal("nice", cell.Item.Symbol);
+                Assert.Equal("200", cell.Value);
+
+                grid.Cluster.OnUpdate(new CellArrayResponse { RowsCount = 2, Cells = new[] { Cell(2, 1, "201") } });
+                Assert.Equal("201", ((CellData)grid.DataGrid.Rows[1].Cells[0].Value).Value);
+            }
+        }
+    
+        [Fact]
+        public void ChartBuildsTheSeriesOfItsItemFromTheHistoryDataTheCoreSends()
+        {
+            var item = new ItemInfo("teva", "Teva");
+            var users = new System.Collections.Generic.List<ILanralinHistUser>();
+            var core = new Mock<ICoreClient>();
+            core.Setup(c => c.GetItemInfo(It.IsAny<string>(), It.IsAny<string>())).Returns(item);
+            core.Setup(c => c.CreateLanralinHistUser(It.IsAny<Item>(), It.IsAny<HistSqlDataKind>(), It.IsAny<string>(), It.IsAny<TradeStage>(), It.IsAny<DateTime>(), It.IsAny<DateTime>()))
+                .Returns<Item, HistSqlDataKind, string, TradeStage, DateTime, DateTime>((i, k, cycle, stage, from, to) => new LanralinHistUser(i) { DataKind = k });
+            core.Setup(c => c.RegisterLanralinHistUser(It.IsAny<ILanralinHistUser>())).Callback<ILanralinHistUser>(users.Add);
+            var listener = new Mock<ILanralinHistUpdatee>();
+
+            var manager = new ChartHistoricalDataManager(core.Object, listener.Object);
+            manager.AddItem(item);
+            // the core answers the item's rates (not its dividends): three days, the second one missing
+            ILanralinHistUser rates = users.Single(u => u.DataKind != HistSqlDataKind.Dividend);
+            var days = new ChartPointInfoList
+            {
+                new ChartPointInfo(new DateTime(2024, 3, 3), 101, 100, 102, 99, 1000),
+                new ChartPointInfo(new DateTime(2024, 3, 5), 104, 101, 105, 100, 3000),
+            };
+            rates.OnDataUpdate(days);
+            listener.Verify(l => l.OnDataUpdate(rates, It.IsAny<bool>()));
+
+            using (var chart = new Easychart.Finance.Win.ChartWinControl())
+            {
+                chart.HistoryDataManager = manager.DataManager;
+                chart.CurrentDataCycle = Easychart.Finance.DataCycle.Parse("DAY");
+                chart.DefaultFormulas = "MAIN;VOL";
+                chart.Symbol = "teva";
+                chart.TryImmediateBindData();
+                var main = chart.Chart.Areas[0].FormulaDataArray.Single();
+                Assert.Equal(new double[] { 101, 104 }, main.Data);
+                Assert.Equal(new DateTime(2024, 3, 5), chart.Chart.IndexToDate(1));
+                Assert.Equal(new double[] { 1000, 3000 }, chart.Chart.Areas[1].FormulaDataArray.Single().Data);
+            }
+            manager.Dispose();
+        }
+    
+        [Fact]
+        public void OptionsGridPutsEachCallOfTheChainBesideItsPut()
+        {
+            using (new ClientApp())
+            using (var grid = new OptMaofGrid())
+            {
+                // the chain's answer: two calls, the first naming its put (ParityOption), the second none
+                grid.Cluster.OnUpdate(new CellArrayResponse
+                {
+                    RowsCount = 2,
+                    Cells = new[]
+                    {
+                        Cell(0, 1, "name"), Cell(0, 2, "ParityOption"), Cell(0, 3, "exercise_price_nominal"),
+                        Cell(1, 0, "C1500"), Cell(1, 1, "C 1500"), Cell(1, 2, "P1500"), Cell(1, 3, "1500"),
+                        Cell(2, 0, "C1600"), Cell(2, 1, "C 1600"), Cell(2, 3, "1600"),
+                    }
+                });
+                Assert.Equal(new[] { "c1500", "c1600" }, Symbols(grid.CallGrid.Cluster));
+                // a call without a put keeps a placeholder row, so the rows of both sides stay aligned
+                Assert.Equal(new[] { "p1500", "empty" }, Symbols(grid.PutGrid.Cluster));
+            }
+        }
+
+        [Fact]
+        public void YieldCurvePointsAreTheFittedCurveOverTheBondsDurationsAndTheirTrades()
+        {
+            var data = CurveDataManager.Instance;
+            data.RedemptionDateField = new FieldInfo("redemptiondate", "redemption");
+            data.RateDateField = new FieldInfo("last_rate_date", "rate date");
+            data.GrossYieldField = new FieldInfo("yield_bruto", "yield");
+            data.GrossDurField = new FieldInfo("duration_bruto", "duration");
+            try
+            {
+                var core = new Mock<ICoreClient>();
+                core.Setup(c => c.CreateCluster(It.IsAny<string>(), It.IsAny<IClusterUser>())).Returns<string, IClusterUser>((q, user) => new ClientCluster("curve", null, user));
+                core.Setup(c => c.GetItemName(It.IsAny<string>())).Returns<string>(s => s.ToUpper());
+                var trades = new TradeCurveMath(1, "bonds", core.Object) { DisplayTradePoints = true };
+                var curve = new GroupCurveMath(1) { TradeMath = trades, Caption = "bonds" };
+                string due = DateTime.Today.AddYears(5).ToString("d");
+                // three bonds on the line yield = 1 + 2 ln(duration): durations 1, e and e^2
+                trades.Cluster.OnUpdate(new CellArrayResponse
+                {
+                    RowsCount = 3,
+                    Cells = new[]
+                    {
+                        Cell(0, 1, "redemptiondate"), Cell(0, 3, "yield_bruto"), Cell(0, 5, "duration_bruto"),
+                        Cell(1, 0, "b3"), Cell(1, 1, due), Cell(1, 3, "5"), Cell(1, 5, Math.Exp(2).ToString("R")),
+                        Cell(2, 0, "b1"), Cell(2, 1, due), Cell(2, 3, "1"), Cell(2, 5, "1"),
+                        Cell(3, 0, "b2"), Cell(3, 1, due), Cell(3, 3, "3"), Cell(3, 5, Math.E.ToString("R")),
+                    }
+                });
+                curve.CalculatePoints();
+
+                CurvePointList line = curve.CurvePoints[0];
+                Assert.Equal(curve.MathId, line.Id);
+                Assert.Equal(1, curve.FirstValue, 10);
+                Assert.Equal(Math.Exp(2), curve.LastValue, 10);
+                Assert.Equal(GroupCurveMath.CurvePointsCount + 1, line.Count);
+                Assert.Equal(1, line[0].XValue, 10);
+                Assert.All(line, p => Assert.Equal(1 + 2 * Math.Log(p.XValue), p.YValue, 8));
+                // the trades, by duration, in the series of the curve's id and "_"
+                CurvePointList points = curve.CurvePoints[1];
+                Assert.Equal(curve.MathId + "_", points.Id);
+                Assert.Equal(new[] { "B1", "B2", "B3" }, points.Select(p => ((TradeCurvePoint)p).ItemName));
+                Assert.Equal(new double[] { 1, 3, 5 }, points.Select(p => p.YValue));
+            }
+            finally
+            {
+                data.RedemptionDateField = data.RateDateField = data.GrossYieldField = data.GrossDurField = null;
+            }
+        }
+    }
+}
