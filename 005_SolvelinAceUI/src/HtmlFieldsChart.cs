@@ -2,7 +2,6 @@ using System;
 using System.ComponentModel;
 using System.Windows.Forms;
 
-using GridUpdateType = Lanralin.CoreClient.ClusterUpdates.UpdateType;
 
 using Lanralin.Core;
 using Lanralin.CoreClient;

@@ -4,6 +4,7 @@ using System.Windows.Forms;
 using System.Reflection;
 using Lanralin;
 using Lanralin.Core;
+using FieldInfo = Lanralin.Core.FieldInfo;
 
 namespace Solvelin.Ace.UI
 {
