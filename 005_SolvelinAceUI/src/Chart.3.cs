@@ -102,11 +102,11 @@ Width,0);}}}private void SetDataCycle(ChartDataCycle dataCycle){SetDataCycle(dat
 void SetShowAsPercent(bool b){bool wasShowAsPercent=m_ShowAsPercent;m_ShowAsPercent=b;
 // Percent view is driven by either the user's percent toggle or an index-master compare study;
 // either one is enough to turn the percent axis on.
-bool histview=IsHistCycle;bool isComparedShowAsPercent=m_StudiesManager.HasCompareStudy(ComparedStudy.
-IndexMaster);if(m_StudiesManager!=null)m_StudiesManager.SetPercentView((m_ShowAsPercent||
+bool histview=IsHistCycle;bool isComparedShowAsPercent=m_StudiesManager.HasCompareStudy(
+0);if(m_StudiesManager!=null)m_StudiesManager.SetPercentView((m_ShowAsPercent||
 isComparedShowAsPercent),histview);if((!histview)&&(m_ShowAsPercent))NeedSetBaseRateView();bool
  b2=m_ShowAsPercent;if(histview){HistDataKindDisplay kind=this.HistDataKind;if(kind==HistDataKindDisplay.
-Current)kind=this.HistSqlDataKindToDisplay(this.DisplayedDataKind);bool condition=kind!=HistDataKindDisplay.
+Auto)kind=this.HistSqlDataKindToDisplay(this.DisplayedDataKind);bool condition=kind!=HistDataKindDisplay.
 Yields&&kind!=HistDataKindDisplay.Sigma&&kind!=HistDataKindDisplay.Duration&&kind!=HistDataKindDisplay.
 HistSpread;if(isComparedShowAsPercent)condition&=kind!=HistDataKindDisplay.MarketValue&&kind!=HistDataKindDisplay.
 PBVRatio&&kind!=HistDataKindDisplay.PERatio;b2&=condition;isComparedShowAsPercent&=condition;}m_Chart.ShowAsPercent=
@@ -171,7 +171,7 @@ GetRecommendPercentFormat(main);ExchangeIntraday intraday=ChartPeriodManager.Unk
 // Exchange intraday hours and holidays default to the unknown-exchange tables. Israel and US main
 // items get their own tables.
 IExchangeHoliday holiday=ChartPeriodManager.UnknownExchangeHolidy;if(oldtype==BursaTradePeriod.ItemExchangeType.
-Israel){intraday=ChartPeriodManager.IsraelExchangeIntraday;holiday=ChartPeriodManager.IsraelExchangeHolidy;
+ISR){intraday=ChartPeriodManager.IsraelExchangeIntraday;holiday=ChartPeriodManager.IsraelExchangeHolidy;
 }else if(oldtype==BursaTradePeriod.ItemExchangeType.US){intraday=ChartPeriodManager.IntlExchangeIntraday;
 // With a symmetrical compare, the intraday session is built from the whole item list rather than
 // from the main item's exchange alone.

@@ -2,13 +2,10 @@ using System;
 using System.ComponentModel;
 using System.Windows.Forms;
 
-using GridUpdateType = Lanralin.CoreClient.ClusterUpdates.UpdateType;
 
 using Lanralin.Core;
-using Lanralin.Core.Cluster;
 using Lanralin.CoreClient;
 using Solvelin.Ace.Util;
-using Solvelin.Ace.Controls;
 using Lanralin;
 using Solvelin.Ace.UI;
 using System.Windows.Forms.DataVisualization.Charting;
