@@ -27,13 +27,6 @@ namespace Tests
         readonly IApplication m_Old;
         static readonly System.Reflection.FieldInfo s_RT = typeof(CoreClient).GetField("m_LanralinRT", BindingFlags.Instance | BindingFlags.NonPublic);
 
-        static ClientApp()
-        {
-            // the sync kinds the program registers at its start
-            foreach (string kind in new[] { AceBase.ArticleSyncName, AceBase.BridgeSyncName, AceBase.AccountSyncName, AceBase.FinReportSyncName })
-                SyncManager.AddSyncSupportKind(kind);
-        }
-
         public ClientApp()
         {
             // The core client holds the proxy of its core's RT service, as after its initialization;

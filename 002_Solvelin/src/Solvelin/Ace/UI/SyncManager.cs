@@ -29,11 +29,12 @@ namespace Solvelin.Ace.UI
 		static Queue<Tuple<string, ILanralinSyncable>> SyncTodo = new Queue<Tuple<string, ILanralinSyncable>>();
 
 		/// <summary>
-		/// The controls' item bridge (AceBase.BridgeSyncName) is the kind they sync by.
+		/// The kinds the controls sync by: article, item bridge, account and financial report.
 		/// </summary>
 		static SyncManager()
 		{
-			AddSyncSupportKind(AceBase.BridgeSyncName);
+			foreach (string kind in new[] { AceBase.ArticleSyncName, AceBase.BridgeSyncName, AceBase.AccountSyncName, AceBase.FinReportSyncName })
+				AddSyncSupportKind(kind);
 		}
 
 		public static void AddSyncSupportKind(string kind)
