@@ -28,6 +28,15 @@ namespace Solvelin.Ace.UI
 		/// </summary>
 		static Queue<Tuple<string, ILanralinSyncable>> SyncTodo = new Queue<Tuple<string, ILanralinSyncable>>();
 
+		/// <summary>
+		/// The kinds the controls sync by: article, item bridge, account and financial report.
+		/// </summary>
+		static SyncManager()
+		{
+			foreach (string kind in new[] { AceBase.ArticleSyncName, AceBase.BridgeSyncName, AceBase.AccountSyncName, AceBase.FinReportSyncName })
+				AddSyncSupportKind(kind);
+		}
+
 		public static void AddSyncSupportKind(string kind)
 		{
 			syncSupportKind.Add(kind);
