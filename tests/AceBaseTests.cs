@@ -1,13 +1,17 @@
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading.Tasks;
 using Lanralin;
+using Lanralin.Core;
 using Lanralin.Core.Curve;
+using Lanralin.CoreClient;
 using Lanralin.Http;
 using Lanralin.Message;
+using Moq;
 using Solvelin.Ace.UI;
 using Xunit;
 
@@ -128,6 +132,63 @@ namespace Tests
             {
                 AceBase.LastAccountUsed = null;
                 AceFile.Instance.Init(null);
+            }
+        }
+
+        [Fact]
+        public void ItemChooserTreeOpensAChainWithItsContentAndFindsItsItems()
+        {
+            var core = new Mock<ICoreClient>();
+            var chain = new ChainNode("tase", "Tel Aviv") { Content = new ItemInfo[] { new ChainNode("banks", "Banks"), new ItemInfo("TEVA", "Teva", ItemType.Stock) } };
+            core.Setup(c => c.GetChain("tase")).Returns(chain);
+            var root = new ItemTreeNode(new ChainNode("tase", "Tel Aviv"), core.Object);
+
+            // a chain shows it can be opened before its content is asked for
+            Assert.False(root.ChildrenQueried);
+            Assert.Single(root.Nodes);
+            Assert.Null(root.FindItem("teva"));
+
+            root.QueryChildren();
+            Assert.Equal(new[] { "Banks", "Teva" }, root.Nodes.Cast<System.Windows.Forms.TreeNode>().Select(n => n.Text));
+            Assert.Equal(new[] { "Chain", "Stock" }, root.Nodes.Cast<System.Windows.Forms.TreeNode>().Select(n => n.ImageKey));
+            Assert.Equal("Teva", root.FindItem("TEVA").Item.Name);
+            // the sub chain's own content is read only when it is opened
+            core.Verify(c => c.GetChain("banks"), Times.Never());
+        }
+
+        [Fact]
+        public void ItemChooserSearchResultsTakeTheRatesOfTheirItems()
+        {
+            using (new ClientApp())
+            using (var chooser = new ItemChooser())
+            {
+                var rates = new RatesCluster(CoreClient.Instance, chooser, RatesCluster.RatesType.Last);
+                try
+                {
+                    var found = new ItemInfoList { new ChainNode("banks", "Banks"), new ItemInfo("TEVA", "Teva", ItemType.Stock), new ItemInfo("NICE", "Nice", ItemType.Stock) };
+                    rates.Set(found, RatesCluster.RatesType.Last | RatesCluster.RatesType.PercentChange);
+                    // the found items, not the chains, with the fields of the rates asked for
+                    Assert.Equal(new[] { "teva", "nice" }, rates.Cluster.Elements.Where(e => e.Kind == ClusterElementKind.Symbol).Select(e => e.Symbol.ToLower()));
+                    Assert.Equal(new[] { "last_known", "percentchange" }, rates.Cluster.Columns.Select(f => f.FullSymbol));
+
+                    rates.Cluster.OnUpdate(new CellArrayResponse
+                    {
+                        RowsCount = 2,
+                        Cells = new[]
+                        {
+                            new RTCell { Row = 0, Column = 1, Value = "last_known" }, new RTCell { Row = 0, Column = 2, Value = "percentchange" },
+                            new RTCell { Row = 1, Column = 0, Value = "TEVA" }, new RTCell { Row = 2, Column = 0, Value = "NICE" },
+                            new RTCell { Row = 1, Column = 1, Value = "100" }, new RTCell { Row = 2, Column = 2, Value = "-1.5" },
+                        }
+                    });
+                    Assert.Equal("100", rates.GetCell("teva", "last_known").Value);
+                    Assert.Equal("-1.5", rates.GetCell("nice", "percentchange").Value);
+                    Assert.Null(rates.GetCell("nice", "last_known"));
+                }
+                finally
+                {
+                    CoreClient.Instance.UnRegisterCluster(rates.Cluster);
+                }
             }
         }
     }
