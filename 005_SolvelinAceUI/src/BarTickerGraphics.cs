@@ -3,14 +3,12 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Windows.Forms;
 using Lanralin.Windows;
-using Lanralin.Windows.Controls;
 using Lanralin.Core;
-using Lanralin.Core.Data;
 using Tools = Lanralin.Windows.Win32;
 
 namespace Solvelin.Ace.UI
 {
-	internal enum ScrollerDirection
+	public enum ScrollerDirection
 	{
 		Left,
 		Right

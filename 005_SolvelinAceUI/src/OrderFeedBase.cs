@@ -1,11 +1,10 @@
 using System;
-using Infragistics.Win.UltraWinGrid;
 using Infragistics.Win;
 using System.Windows.Forms;
 using System.Reflection;
 using Lanralin;
 using Lanralin.Core;
-using Solvelin.NorvaNo;
+using FieldInfo = Lanralin.Core.FieldInfo;
 
 namespace Solvelin.Ace.UI
 {
