@@ -34,6 +34,10 @@ namespace Tests
             File.WriteAllText(Path.Combine(m_App, "obsolete.txt"), "obsolete");
             Directory.SetCurrentDirectory(m_UpgDir);
             Security.SetAllowedCertificates(Security.GetCertHash(Pfx, ""));
+            // The form logs into the folder of the running program (here the test runner's) unless
+            // a log is open: the test's own goes into its folder.
+            Lanralin.Logger.CloseLogFile();
+            Lanralin.Logger.Init(Lanralin.Logger.RenameType.EveryRun, m_Root, "TalsaDex", false);
             m_Form = new UpgradeForm(new string[0]);
         }
 
