@@ -139,6 +139,44 @@ namespace Tests
         }
     
         [Fact]
+        public void StatementsGridHangsEachLineUnderTheTotalAfterItAndHidesItWhenTheTotalCollapses()
+        {
+            var table = new System.Data.DataTable();
+            table.Columns.Add("title", typeof(string));
+            table.Columns.Add("depth", typeof(int));
+            table.Columns.Add("FieldProperties", typeof(object));
+            table.Columns.Add("ValFormatter", typeof(object));
+            table.Columns.Add("PercFormatter", typeof(object));
+            table.Columns.Add("12/23", typeof(double));
+            table.Columns.Add("03/24", typeof(double));
+            // a statement's lines come before their total: cash and receivables make current assets, current and
+            // fixed make the assets; then the liabilities (lines without values: the hierarchy alone)
+            foreach (var line in new object[][] { new object[] { "cash", 3 }, new object[] { "receivables", 3 }, new object[] { "current", 2 },
+                new object[] { "fixed", 2 }, new object[] { "assets", 1 }, new object[] { "liabilities", 1 } })
+                table.Rows.Add(line[0], line[1], null, null, null, null, null);
+            using (var form = new System.Windows.Forms.Form())
+            using (var grid = new SaGrid())
+            {
+                form.Controls.Add(grid);
+                grid.DataSource = table;
+                var rows = grid.Rows.Cast<SaGridRow>().ToArray();
+                Assert.Equal(new[] { 3, 3, 2, 2, 1, 1 }, rows.Select(r => r.Level).ToArray());
+                Assert.Equal(new[] { false, false, true, false, true, false }, rows.Select(r => r.HasChildren).ToArray());
+                // collapsing a total (the current line, as the click on its button makes it) hides the lines under
+                // it, down its whole subtree
+                grid.CurrentCell = rows[4].Cells["title"];
+                rows[4].Expanded = false;
+                Assert.Equal(new[] { false, false, false, false, true, true }, rows.Select(r => r.Visible).ToArray());
+                // opening it again shows them, but the lines under a collapsed total stay hidden
+                rows[2].Expanded = false;
+                rows[4].Expanded = true;
+                Assert.Equal(new[] { false, false, true, true, true, true }, rows.Select(r => r.Visible).ToArray());
+                rows[2].Expanded = true;
+                Assert.All(rows, r => Assert.True(r.Visible));
+            }
+        }
+
+        [Fact]
         public void OptionsGridPutsEachCallOfTheChainBesideItsPut()
         {
             using (new ClientApp())

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Windows.Forms;
 using System.Drawing;
 using System.Reflection;
+using Lanralin.Core;
 
 namespace Solvelin.Ace.UI
 {

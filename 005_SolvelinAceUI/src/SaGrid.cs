@@ -645,8 +645,9 @@ namespace Solvelin.Ace.UI
             if (collTitle.Value != null)
                 m_SelectedRowValue = collTitle.Value.ToString();
             // The current cell moves to the title cell so the keyboard expand and collapse act on
-            // this row.
-            this.CurrentCell = collTitle;
+            // this row. (Mono raises SelectionChanged again on any move, so only a move to another cell is made.)
+            if (this.CurrentCell != collTitle)
+                this.CurrentCell = collTitle;
         }
 
         public object DataSource

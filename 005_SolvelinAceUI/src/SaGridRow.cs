@@ -19,6 +19,14 @@ namespace Solvelin.Ace.UI
             m_Expanded = true;
         }
 
+        /// <summary>A copy of the row (as the grid makes its rows of the template), with its own list of children: Mono copies a row member by member.</summary>
+        public override object Clone()
+        {
+            SaGridRow row = (SaGridRow)base.Clone();
+            row.m_Children = new List<SaGridRow>();
+            return row;
+        }
+
         private void Collapse()
         {
             m_Expanded = false;

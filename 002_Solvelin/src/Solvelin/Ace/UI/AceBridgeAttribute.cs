@@ -25,7 +25,7 @@ namespace Solvelin.Ace.UI
         CommandSink = Destination,
         Messages = Destination,
         Browser = Destination,
-        Companies = Destination,
+        Companies = Source | Destination,
         Queries = Destination,
         ServerToControl = Destination,
         Simple = Destination,
