@@ -2027,8 +2027,14 @@ namespace Solvelin.Ace.UI
 			}
 		//----------------------------------------------------------------------
 		bool m_OnExistMethod;
+		bool m_Exiting;
 		public void Exit(bool coreExit) {
 			if (m_AppBar == null || m_AppBar.Disposing || m_AppBar.IsDisposed) {
+				// Application.Exit closes the windows, whose closing asks to exit again; Mono's
+				// Application.Exit, unlike .NET's, does not refuse such a nested call
+				if (m_Exiting)
+					return;
+				m_Exiting = true;
 				OnAceApplicationEvent(AceApplicationEventType.ApplicationExit, null, null);
 				if (coreExit)
 					m_AceRestart.CloseAttachedProcess();

@@ -42,6 +42,8 @@ namespace Solvelin.Ace.UI
 			System.Windows.Forms.Application.Run();
 			app.FinalCleanup();
 			Logger.CloseLogFile();
+			// the core client's and the services' threads end with the program
+			Environment.Exit(0);
 		}
 	}
 }
