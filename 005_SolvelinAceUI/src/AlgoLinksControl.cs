@@ -24,7 +24,7 @@ namespace Solvelin.Ace.UI {
         public ItemInfo SecItem
         {
             get
-            { return m_AceHoldings.Item; }
+            { return Lanralin.CoreClient.CoreClient.Instance.GetItemInfo(m_AceHoldings.Item.Symbol); }
         }
 
         [Browsable(false)]
@@ -77,7 +77,7 @@ namespace Solvelin.Ace.UI {
 
         public ItemType ItemType
         {
-            get { return m_AceHoldings.Item.ItemType; }
+            get { return SecItem.ItemType; }
         }
 
         [DisplayName("סוג נייר")]
@@ -111,7 +111,7 @@ namespace Solvelin.Ace.UI {
         [DisplayName("שם נייר")]
         public string SecName
         {
-            get { return m_AceHoldings.Item.Name; }
+            get { return SecItem.Name; }
         }
 
         [DisplayName("כמות")]
@@ -330,7 +330,7 @@ namespace Solvelin.Ace.UI {
         private System.ComponentModel.IContainer components;
         private System.Windows.Forms.Label label2;
         public System.Windows.Forms.TextBox m_AccountTextBox;
-        public event AccountSelectedHandler AccountSelected;
+        public event EventHandler AccountSelected;
 
         public AccountEditControl() {
             InitializeComponent();

@@ -61,7 +61,7 @@ namespace Solvelin.Ace.UI
                 if (!m_IsCall.HasValue)
                 {
                     bool returnet;
-                    if (bool.TryParse(CoreClient.CoreClient.Instance.GetData(SecItem.Symbol, "IsCall"), out returnet))
+                    if (bool.TryParse(Convert.ToString(CoreClient.CoreClient.Instance.GetData(SecItem.Symbol, "IsCall")), out returnet))
                     {
                         m_IsCall = returnet;
                     }
