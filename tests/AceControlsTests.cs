@@ -192,6 +192,56 @@ namespace Tests
             }
         }
 
+        static System.Collections.Generic.IEnumerable<LTRTLabel> Labels(System.Collections.Generic.IEnumerable<ILTControl> controls)
+        {
+            return controls.SelectMany(c => Labels(c.LTControls).Concat(c is LTRTLabel l ? new[] { l } : new LTRTLabel[0]));
+        }
+
+        /// <summary>
+        /// The details control as the details window gives it an item (pending while inactive, taken when it
+        /// activates), then the core's first answer for the kind it shows: the value of the field.
+        /// </summary>
+        static object ShowDetails(MziControlDescription description, string symbol, Type kind, string field, string value)
+        {
+            using (var details = (LTRTDetails)description.CreateControl())
+            {
+                details.ReplaceActiveItem(new Item(symbol));
+                details.ActiveStatus = true;
+                var shown = (LTRTDetailsBase)details.Controls.Cast<System.Windows.Forms.Control>().Single();
+                Assert.IsType(kind, shown);
+                int column = shown.Cluster.Columns.FindIndex(f => f.Symbol == field) + 1;
+                Assert.True(column > 0);
+                shown.Cluster.OnUpdate(new CellArrayResponse { RowsCount = 1, Cells = new[] { Cell(0, column, field), Cell(1, 0, symbol), Cell(1, column, value) } });
+                return Labels(shown.LTControls).First(l => l.Field.Symbol == field).Value;
+            }
+        }
+
+        [Fact]
+        public void ItemDetailsShowTheKindOfTheItemsTypeWithTheValuesOfTheCore()
+        {
+            var items = (System.Collections.Concurrent.ConcurrentDictionary<string, ItemInfo>)typeof(CoreClient)
+                .GetField("m_CachedItems", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(CoreClient.Instance);
+            using (new ClientApp())
+            {
+                // the core's items: a stock and an option
+                items["teva"] = new ItemInfo("teva", "Teva", ItemType.Stock);
+                items["c1500"] = new ItemInfo("c1500", "C 1500", ItemType.Option);
+                try
+                {
+                    AceControlsManager.Instance.LoadFrom(typeof(LTRTDetails).Assembly);
+                    var description = AceControlsManager.Instance.AvailableControlTypes.Cast<MziControlDescription>().First(d => d.Type == typeof(LTRTDetails));
+                    Assert.Equal("5.5", ShowDetails(description, "teva", typeof(LTRTDetailsContinuous), "lasttrade", "5.5"));
+                    Assert.Equal("120", ShowDetails(description, "c1500", typeof(LTRTDetailsOptions), "margin7", "120"));
+                }
+                finally
+                {
+                    ItemInfo removed;
+                    items.TryRemove("teva", out removed);
+                    items.TryRemove("c1500", out removed);
+                }
+            }
+        }
+
         [Fact]
         public void YieldCurvePointsAreTheFittedCurveOverTheBondsDurationsAndTheirTrades()
         {

@@ -1,7 +1,5 @@
 using Lanralin.Core;
 using Janus.Windows.GridEX;
-using Janus.Windows.UI;
-using Janus.Windows.UI.Dock;
 using System;
 using System.Drawing;
 using System.Windows.Forms;

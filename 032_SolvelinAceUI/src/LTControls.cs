@@ -503,7 +503,8 @@ namespace Solvelin.Ace.UI
         {
             foreach (ILTControl c in m_LTControls)
             {
-                if (c.Visible)
+                // a child that is a real control (a panel within the panel) paints itself
+                if (c.Visible && !(c is Control))
                     c.Paint(g);
             }
         }

@@ -497,7 +497,9 @@ namespace Solvelin.Ace.UI
 		Recent = 1,
 		Percent,
 		Yield,
-		Calc
+		Calc,
+		OptionCalcData,
+		ViewWithGraph
 	}
 
 	/// <summary>

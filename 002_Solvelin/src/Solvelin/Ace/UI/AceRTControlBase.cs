@@ -1911,7 +1911,9 @@ namespace Solvelin.Ace.UI
         protected override void OnControlDeactivated()
         {
             base.OnControlDeactivated();
-            Cluster.Enabled = false;
+            // a control disposed while active is deactivated after its cluster is gone
+            if (Cluster != null)
+                Cluster.Enabled = false;
         }
 
         protected virtual void OnContextChanged(Core.Context newContext)

@@ -95,8 +95,9 @@ namespace Solvelin.Ace.UI
         protected override void OnControlDeactivated()
         {
             // Disables the cluster before leaving so no further updates arrive for a hidden
-            // control.
-            Cluster.Enabled = false;
+            // control (a disposed one has none).
+            if (Cluster != null)
+                Cluster.Enabled = false;
             base.OnControlDeactivated();
 
             using (TimedLock.Lock(SyncRoot))
@@ -256,6 +257,11 @@ namespace Solvelin.Ace.UI
             {
                 if (!(rt is LTRTLabel lbl)) continue;
                 lbl.Item = m_Item;
+                // The cluster tells of its items after their values (OnClusterUpdate came first and
+                // found no label of the item), so the labels take the values it holds.
+                var cu = Cluster.GetLastUpdatedCell(m_Item, lbl.Field);
+                if (cu != null)
+                    lbl.UpdateAndHighlight(AceParentControl, cu);
             }
         }
 
