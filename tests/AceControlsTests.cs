@@ -25,6 +25,7 @@ namespace Tests
 
         readonly Bar m_Bar = new Bar();
         readonly IApplication m_Old;
+        MziZoneCollection m_Zones;
         static readonly System.Reflection.FieldInfo s_RT = typeof(CoreClient).GetField("m_LanralinRT", BindingFlags.Instance | BindingFlags.NonPublic);
 
         public ClientApp()
@@ -38,6 +39,17 @@ namespace Tests
             app.Setup(a => a.AceBar).Returns(m_Bar);
             app.Setup(a => a.GetDrawStyle(It.IsAny<string>())).Returns(() => new DrawStyle());
             app.Setup(a => a.GetDrawStyle(It.IsAny<object>())).Returns(() => new DrawStyle());
+            app.Setup(a => a.AceControlsManager).Returns(AceControlsManager.Instance);
+            // one zone, the selected one, made when first asked for
+            app.Setup(a => a.ZoneCollection).Returns(() =>
+            {
+                if (m_Zones == null)
+                {
+                    m_Zones = new MziZoneCollection { new MziZone() };
+                    m_Zones.SelectedZone = m_Zones[0];
+                }
+                return m_Zones;
+            });
             m_Old = MziGui.Application;
             MziGui.Application = app.Object;
             AceBase.Application = app.Object;
@@ -239,6 +251,101 @@ namespace Tests
                     items.TryRemove("teva", out removed);
                     items.TryRemove("c1500", out removed);
                 }
+            }
+        }
+
+        [Fact]
+        public void DetailsWindowOpensAnItemsDetailsFromTheShippedTemplate()
+        {
+            var items = (System.Collections.Concurrent.ConcurrentDictionary<string, ItemInfo>)typeof(CoreClient)
+                .GetField("m_CachedItems", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(CoreClient.Instance);
+            // the program's folder, as the build ships it: ApplicationData/Templates/Details/Stock.template
+            AceFile.Instance.Init(null, System.IO.Path.GetDirectoryName(typeof(AceControlsTests).Assembly.Location));
+            items["teva"] = new ItemInfo("teva", "Teva", ItemType.Stock);
+            try
+            {
+                using (new ClientApp())
+                using (var mesh = new MziMesh())
+                using (var grid = new FastGrid())
+                {
+                    AceControlsManager.Instance.LoadFrom(typeof(LTRTDetails).Assembly);
+                    mesh.RootPanel.Children.Cast<MziSplitterPanel>().First().AddControl(grid);
+                    // the grid's "details" of its item: a floating details article beside it
+                    Assert.True(DetailsWindow.Instance.Show(grid, items["teva"], false));
+                    var window = mesh.AceFrameWinCollection.Cast<MziFrameWin>().Single(w => w.IsDetails);
+                    var details = (LTRTDetails)((MziArticle)window.MziSplitterPanel.Control).GetSelectedControl();
+                    // the core's answer: the details' item
+                    details.Cluster.OnUpdate(new CellArrayResponse { RowsCount = 1, Cells = new[] { Cell(1, 0, "teva") } });
+                    var shown = (LTRTDetailsBase)details.Controls.Cast<System.Windows.Forms.Control>().Single();
+                    Assert.IsType<LTRTDetailsContinuous>(shown);
+                    int column = shown.Cluster.Columns.FindIndex(f => f.Symbol == "lasttrade") + 1;
+                    shown.Cluster.OnUpdate(new CellArrayResponse { RowsCount = 1, Cells = new[] { Cell(0, column, "lasttrade"), Cell(1, 0, "teva"), Cell(1, column, "5.5") } });
+                    Assert.Equal("5.5", Labels(shown.LTControls).First(l => l.Field.Symbol == "lasttrade").Value);
+                    // saved with the layout under the id its view names
+                    Assert.Equal(details.Id, details.GetXmlElement(new System.Xml.XmlDocument()).GetAttribute("Id"));
+                    // the page's tools it needs are those the program has (it names the parameters' chooser too)
+                    Assert.DoesNotContain(null, NeededToolAttribute.GetNeededTools(details));
+                }
+            }
+            finally
+            {
+                ItemInfo removed;
+                items.TryRemove("teva", out removed);
+                AceFile.Instance.Init(null);
+            }
+        }
+
+        [Fact]
+        public void NewWindowsToolsOpenTheShippedControlKinds()
+        {
+            // the program's folder, as the build ships it: ApplicationData/MziPanelMenu.ace
+            AceFile.Instance.Init(null, System.IO.Path.GetDirectoryName(typeof(AceControlsTests).Assembly.Location));
+            try
+            {
+                using (new ClientApp())
+                using (var form = new System.Windows.Forms.Form())
+                using (var mesh = new MziMesh())
+                {
+                    AceControlsManager.Instance.LoadFrom(typeof(FastGrid).Assembly);
+                    AceControlsManager.Instance.LoadFrom(typeof(AceMessagesControl).Assembly);
+                    MziSplitterPanel.NewControlsPanel.LoadItems();
+                    form.Controls.Add(mesh);
+                    form.Show();
+                    // F10: a new window whose empty article shows the tools of the menu
+                    mesh.OpenNewFrameWindow();
+                    var window = mesh.AceFrameWinCollection.Cast<MziFrameWin>().Single();
+                    var tools = MziSplitterPanel.NewControlsPanel.Controls.OfType<NewControlTool>().ToArray();
+                    Assert.Equal(3, tools.Length);
+                    Assert.Same(window.MziSplitterPanel, MziSplitterPanel.GetMziSplitterPanel(tools[0]));
+                    // the grid's tool puts a new grid in the window
+                    tools[0].SplitButton.PerformButtonClick();
+                    Assert.IsType<FastGrid>(((MziArticle)window.MziSplitterPanel.Control).GetSelectedControl());
+                }
+            }
+            finally
+            {
+                AceFile.Instance.Init(null);
+            }
+        }
+
+        [Fact]
+        public void FundCompositionViewsOpenWithTheShippedHtmlClustersAndTemplates()
+        {
+            // the program's folder, as the build ships it: ApplicationData/web/clusters.xml, web/html/templates
+            AceFile.Instance.Init(null, System.IO.Path.GetDirectoryName(typeof(AceControlsTests).Assembly.Location));
+            try
+            {
+                using (new ClientApp())
+                {
+                    AceControlsManager.Instance.LoadFrom(typeof(HodekControl).Assembly);
+                    foreach (var type in new[] { typeof(HodekControl), typeof(FundComposition) })
+                        using (var view = (System.Windows.Forms.Control)AceControlsManager.Instance.GetMziControlDescription(type.FullName).CreateControl())
+                            Assert.IsType(type, view);
+                }
+            }
+            finally
+            {
+                AceFile.Instance.Init(null);
             }
         }
 

@@ -53,6 +53,23 @@ namespace Solvelin.Ace.UI
             }
         }
 
+        /// <summary>
+        /// An item set while the control is active is known once the core answers with it: the
+        /// layout of its type is made then (on the UI thread).
+        /// </summary>
+        public override void OnClusterItemsChanged()
+        {
+            var bar = MziGui.Application.AceBar;
+            if (bar != null && bar.InvokeRequired)
+            {
+                bar.BeginInvoke(new Action(OnClusterItemsChanged));
+                return;
+            }
+            base.OnClusterItemsChanged();
+            if (!IsDisposed)
+                OnClusterChanged();
+        }
+
         protected override void OnControlDeactivated()
         {
             base.OnControlDeactivated();

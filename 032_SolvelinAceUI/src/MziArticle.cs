@@ -660,8 +660,9 @@ namespace Solvelin.Ace.UI
         #region Opening
 
         /// <summary>
-        /// Loads an article saved in a file (an article element, or a template holding one) found
-        /// in the folder (or as given); false when the file is missing or holds no article.
+        /// Loads an article saved in a file (an article element, or a template holding one or a
+        /// control) found in the folder (or as given); false when the file is missing or holds
+        /// neither.
         /// </summary>
         public bool LoadArticleFromFile(string fileName, string directory = null, bool floating = false)
         {
@@ -680,9 +681,20 @@ namespace Solvelin.Ace.UI
                     XmlElement data = root.SelectSingleNode("Data") as XmlElement;
                     root = data == null ? null : data.FirstChild as XmlElement;
                 }
-                if (root == null || root.Name != typeof(MziArticle).FullName)
+                if (root == null)
                     return false;
-                LoadFromElement(root);
+                if (root.Name == typeof(MziArticle).FullName)
+                    LoadFromElement(root);
+                else
+                {
+                    // a control's template (as AceControlsManager.SaveAsTemplate writes it): the
+                    // article shows a new control made from it
+                    MziObjectTemplate template = MziObjectTemplate.Load(path);
+                    IMziControl control = template == null ? null : template.CreateInstance() as IMziControl;
+                    if (control == null)
+                        return false;
+                    AddMziControl(control, -1);
+                }
             }
             catch (Exception ex)
             {

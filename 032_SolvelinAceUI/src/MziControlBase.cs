@@ -426,7 +426,10 @@ namespace Solvelin.Ace.UI
             if (m_XmlElement != null)
             {
                 // if control was loaded and wasn't brought up then we don't need to bring it up just to get the element
-                return Misc.CopyXmlElement(m_XmlElement, doc);
+                // (under the Id its views name: a template's element has none)
+                XmlElement copy = Misc.CopyXmlElement(m_XmlElement, doc);
+                copy.SetAttribute("Id", Id);
+                return copy;
             }
             else if (!m_Constructed)
             {

@@ -151,8 +151,9 @@ namespace Solvelin.Ace.UI
             {
                 MziControlDescription mzcd = (attrib as NeededToolAttribute).MziControlDescription;
                 // Attribute entries are de-duplicated, but the dynamic ones added next are
-                // appended as they are, so a tool present in both lists appears twice.
-                if (!result.Contains(mzcd))
+                // appended as they are, so a tool present in both lists appears twice. A tool the
+                // registries do not hold is left out.
+                if (mzcd != null && !result.Contains(mzcd))
                 {
                     result.Add(mzcd);
                 }

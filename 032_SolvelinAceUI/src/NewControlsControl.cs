@@ -42,6 +42,20 @@ namespace Solvelin.Ace.UI
         protected override void OnVisibleChanged(EventArgs e)
         {
             base.OnVisibleChanged(e);
+            TakeTools();
+        }
+
+        /// <summary>
+        /// Put in a window already shown, it is not told of a visibility change under Mono.
+        /// </summary>
+        protected override void OnParentChanged(EventArgs e)
+        {
+            base.OnParentChanged(e);
+            TakeTools();
+        }
+
+        private void TakeTools()
+        {
             if (!Visible)
                 return;
             NewControlsPanel tools = MziSplitterPanel.NewControlsPanel;
