@@ -299,7 +299,8 @@ namespace Tests
         public void NewWindowsToolsOpenTheShippedControlKinds()
         {
             // the program's folder, as the build ships it: ApplicationData/MziPanelMenu.ace
-            AceFile.Instance.Init(null, System.IO.Path.GetDirectoryName(typeof(AceControlsTests).Assembly.Location));
+            string folder = System.IO.Path.GetDirectoryName(typeof(AceControlsTests).Assembly.Location);
+            AceFile.Instance.Init(null, folder);
             try
             {
                 using (new ClientApp())
@@ -311,11 +312,18 @@ namespace Tests
                     MziSplitterPanel.NewControlsPanel.LoadItems();
                     form.Controls.Add(mesh);
                     form.Show();
+                    // the menu names each control the client registers for a page
+                    var kinds = System.Xml.Linq.XDocument.Load(System.IO.Path.Combine(folder, "ApplicationData", "MziPanelMenu.ace"))
+                        .Root.Elements("Item").Select(e => (string)e.Attribute("Component")).ToArray();
+                    Assert.Equal(AceControlsManager.Instance.AvailableControlTypes.Cast<MziControlDescription>()
+                        .Where(d => (d.Type.Assembly == typeof(FastGrid).Assembly || d.Type.Assembly == typeof(AceMessagesControl).Assembly)
+                            && d.MziControlUsage != MziControlUsage.None && d.MziControlUsage != MziControlUsage.Never && !string.IsNullOrEmpty(d.Name))
+                        .Select(d => d.Type.FullName).OrderBy(n => n), kinds.OrderBy(n => n));
                     // F10: a new window whose empty article shows the tools of the menu
                     mesh.OpenNewFrameWindow();
                     var window = mesh.AceFrameWinCollection.Cast<MziFrameWin>().Single();
                     var tools = MziSplitterPanel.NewControlsPanel.Controls.OfType<NewControlTool>().ToArray();
-                    Assert.Equal(3, tools.Length);
+                    Assert.Equal(kinds.Length, tools.Length);
                     Assert.Same(window.MziSplitterPanel, MziSplitterPanel.GetMziSplitterPanel(tools[0]));
                     // the grid's tool puts a new grid in the window
                     tools[0].SplitButton.PerformButtonClick();
@@ -396,6 +404,23 @@ namespace Tests
             {
                 data.RedemptionDateField = data.RateDateField = data.GrossYieldField = data.GrossDurField = null;
             }
+        }
+
+        [Fact]
+        public void LoggerDialogKeepsTheChosenVerbosityInTheOptions()
+        {
+            var level = Logger.FileVerbosity;
+            using (new ClientApp())
+            using (var dialog = new LoggerDialog())
+            {
+                Func<string, object> field = name => typeof(LoggerDialog).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(dialog);
+                dialog.Show();
+                ((System.Windows.Forms.ComboBox)field("m_ComboClientVerbosity")).SelectedItem = "Verbose";
+                ((System.Windows.Forms.Button)field("m_ButtonOK")).PerformClick();
+                Assert.Equal(System.Diagnostics.SourceLevels.Verbose, ((AceApplicationOptions)MziGui.Application.Options).LoggerOptions.FileVerbosity);
+                Assert.Equal(System.Diagnostics.SourceLevels.Verbose, Logger.FileVerbosity);
+            }
+            Logger.FileVerbosity = level;
         }
     }
 }

@@ -172,7 +172,7 @@ namespace Solvelin.Ace.UI
                 ao.LoggerOptions.RestoreVerbosityTime = DateTime.MinValue;
             }
 
-            Lanralin.Logger.FileVerbosity = level;
+            Lanralin.Logger.FileVerbosity = ao.LoggerOptions.FileVerbosity = level;
             Lanralin.Logger.WriteLine(
                 "LoggerDialog Set Client Verbosity to {0} (Restore to {1} @{2})",
                 ao.LoggerOptions.FileVerbosity,

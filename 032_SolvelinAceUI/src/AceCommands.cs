@@ -343,11 +343,18 @@ namespace Solvelin.Ace.UI
             // The zone that was selected before is saved, so Undo can select it again. The new
             // zone is created once and reused on Redo.
             m_PreviousZone = m_Application.ZoneCollection.SelectedZone;
-            if (m_NewZone == null)
+            bool created = m_NewZone == null;
+            if (created)
             {
                 m_NewZone = new MziZone();
             }
             m_Application.ZoneCollection.Add(m_NewZone);
+            // A zone shows in its windows (their menus lead to the other zones): a new one opens
+            // with a window of one empty page.
+            if (created)
+            {
+                m_NewZone.InternalAddWindow(null);
+            }
             m_Application.Dirty = true;
             m_Application.ZoneCollection.InternalSetZone(m_NewZone);
         }

@@ -295,9 +295,9 @@ namespace Solvelin.Ace.UI
 
         public override Size GetPreferredSize(Size constrainingSize)
         {
-            // Nothing to fill in the overflow menu or on a vertical strip, so the default size is
-            // used there.
-            if (IsOnOverflow || (Owner.Orientation == Orientation.Vertical))
+            // Nothing to fill in the overflow menu, on a vertical strip or on none (Mono lays a
+            // strip out while its items leave it), so the default size is used there.
+            if (IsOnOverflow || Owner == null || (Owner.Orientation == Orientation.Vertical))
             {
                 return base.DefaultSize;
             }

@@ -120,7 +120,8 @@ namespace Solvelin.Ace.UI
             m_Strip.Dock = DockStyle.Fill;
             m_Strip.Items.Add(m_SplitButton);
             Controls.Add(m_Strip);
-            Size = new Size(TextRenderer.MeasureText(caption, Font).Width + 60, 28);
+            // measured in the button's own font (a strip's, not the tool's)
+            Size = new Size(TextRenderer.MeasureText(caption, m_SplitButton.Font).Width + 60, 28);
         }
 
         /// <summary>

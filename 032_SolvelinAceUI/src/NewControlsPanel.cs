@@ -38,9 +38,8 @@ namespace Solvelin.Ace.UI
 			MziGui.Application.AceApplicationEvent += new AceApplicationEventHandler(this.Application_AceApplicationEvent);
             this.HScroll = false;
             this.VScroll = false;
-            // AutoScroll is set again here to false, so the earlier true never takes effect once
-            // construction ends.
-            this.AutoScroll = false;
+            // The tools a window cannot show at once are scrolled to.
+            this.AutoScroll = true;
             LoadItems(); 
 		}
 
