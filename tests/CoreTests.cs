@@ -191,6 +191,7 @@ namespace Tests
 
             Assert.Equal("1234.5", rt.GetData(token, "142", "last", null));
             Assert.Equal("TA-35", rt.GetData(token, "142", "name", null));
+            Assert.Equal("0.5", rt.GetData(token, "142", "change", null));   // the feed's own change
         }
 
         [Fact]

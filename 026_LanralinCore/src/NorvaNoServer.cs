@@ -727,10 +727,11 @@ namespace Lanralin.Core
 			m_Providers.Add(m_BondCalcProvider);
 			m_Providers.Add(m_OtherCalcProvider);
 			m_Providers.Add(m_CalcsProvider);
-			m_Providers.Add(m_FastCalcProvider);
-			m_Providers.Add(m_OuterFieldsProvider);
+			// the index feed's own fields (e.g. change) before the fast calculators that derive them
 			if (m_IndexProvider != null)
 				m_Providers.Add(m_IndexProvider);
+			m_Providers.Add(m_FastCalcProvider);
+			m_Providers.Add(m_OuterFieldsProvider);
 			if (Properties.Settings.Default.TbcBufEnable)
 			{
 				foreach (TbcBufProvider tblbufProvider in m_TbcBufProviders)

@@ -5,6 +5,7 @@ using System.Configuration;
 namespace Lanralin.Core.Properties {
 
     [global::System.Runtime.CompilerServices.CompilerGeneratedAttribute()]
+    [SettingsProvider(typeof(ExeUserSettingsProvider))]
     internal sealed partial class Settings : ApplicationSettingsBase {
         private static Settings defaultInstance = ((Settings)(Synchronized(new Settings())));
         public static Settings Default { get { return defaultInstance; } }
@@ -253,6 +254,7 @@ namespace Lanralin.Core.Properties {
     }
 
     [global::System.Runtime.CompilerServices.CompilerGeneratedAttribute()]
+    [SettingsProvider(typeof(ExeUserSettingsProvider))]
     internal sealed partial class Connection : ApplicationSettingsBase {
         private static Connection defaultInstance = ((Connection)(Synchronized(new Connection())));
         public static Connection Default { get { return defaultInstance; } }
@@ -279,6 +281,7 @@ namespace Lanralin.Core.Properties {
     }
 
     [global::System.Runtime.CompilerServices.CompilerGeneratedAttribute()]
+    [SettingsProvider(typeof(ExeUserSettingsProvider))]
     internal sealed partial class Secure : ApplicationSettingsBase {
         private static Secure defaultInstance = ((Secure)(Synchronized(new Secure())));
         public static Secure Default { get { return defaultInstance; } }
@@ -380,5 +383,26 @@ namespace Lanralin.Core.Properties {
         [ApplicationScopedSetting()]
         [DefaultSettingValue("http://127.0.0.1:17400/")]
         public string Url { get { return ((string)(this["Url"])); } }
+    }
+
+    /// <summary>
+    /// The provider of the classes with user-scoped settings. Mono's LocalFileSettingsProvider reads a
+    /// user-scoped value of core.exe.config's userSettings and then puts the default in its place at
+    /// the per-user levels, whose copy of the section holds no value: a setting that comes back at its
+    /// default takes core.exe.config's value.
+    /// </summary>
+    internal class ExeUserSettingsProvider : LocalFileSettingsProvider {
+        public override SettingsPropertyValueCollection GetPropertyValues(SettingsContext context, SettingsPropertyCollection collection) {
+            var values = base.GetPropertyValues(context, collection);
+            var section = ConfigurationManager.GetSection("userSettings/" + context["GroupName"]) as ClientSettingsSection;
+            if (section == null)
+                return values;
+            foreach (SettingElement element in section.Settings) {
+                var value = values[element.Name];
+                if (value != null && element.Value.ValueXml != null && Equals(value.SerializedValue, value.Property.DefaultValue))
+                    value.SerializedValue = element.Value.ValueXml.InnerText.Trim();
+            }
+            return values;
+        }
     }
 }
