@@ -11,7 +11,7 @@ case "$prog" in
   TalsaDex) exe=bin/TalsaDex/TalsaDex.exe ;;
   mdde2acewin|Mdde2AceWin) exe=bin/mdde2acewin/mdde2acewin.exe ;;
   core|LanralinCore) exe=bin/core/core.exe ;;
-  Ace) exe=bin/Ace/Ace.exe ;;
+  Ace) exe=bin/Ace/AceClient.exe ;;
   *) echo "unknown program: $prog" >&2; exit 2 ;;
 esac
 [ -f "$exe" ] || { echo "$prog is not built yet (no $exe)" >&2; exit 2; }
@@ -39,7 +39,7 @@ fi
 if [ "$prog" = Ace ]; then
   mono bin/Dealer/Dealer.exe 4080 >/dev/null 2>&1 & feed=$!
   trap 'kill $feed 2>/dev/null' EXIT
-  sleep 1; cd bin/Ace; exe=Ace.exe
+  sleep 1; cd bin/Ace; exe=AceClient.exe
 fi
 export MONO_IOMAP=all
 if [ -n "${feed:-}" ]; then

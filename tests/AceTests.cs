@@ -95,7 +95,7 @@ namespace Tests
     }
 
     /// <summary>
-    /// The client program's login: it is started (bin/Ace/Ace.exe, its own user folder) with the
+    /// The client program's login: it is started (bin/Ace/AceClient.exe, its own user folder) with the
     /// dealer at a local listener that records what the client asks (its core hub's address, the
     /// "corehubdns" of the saved services). The client checks the address first; with a saved user
     /// it then logs in, without one it asks in the connection dialog (FindCoreUrl), which no one
@@ -159,7 +159,7 @@ namespace Tests
             Directory.CreateDirectory(dir);
             File.WriteAllText(Path.Combine(dir, "options.ace"), options);
             string aceDir = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(typeof(AceLoginTests).Assembly.Location), "..", "Ace"));
-            var psi = new ProcessStartInfo("mono", "Ace.exe") { WorkingDirectory = aceDir, UseShellExecute = false };
+            var psi = new ProcessStartInfo("mono", "AceClient.exe") { WorkingDirectory = aceDir, UseShellExecute = false };
             psi.EnvironmentVariables["HOME"] = m_Home;
             psi.EnvironmentVariables["XDG_CONFIG_HOME"] = m_Home;
             psi.EnvironmentVariables["MONO_IOMAP"] = "all";
