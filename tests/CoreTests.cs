@@ -67,6 +67,7 @@ namespace Tests
                 HttpUrl = "http://127.0.0.1:" + FreePort() + "/";
                 Set(config, "Settings", "HttpServerAddress", HttpUrl);
             }
+            Configure(config);
             config.Save(Path.Combine(Dir, "core.exe.config"));
 
             var psi = new ProcessStartInfo("mono", "core.exe") { WorkingDirectory = Dir, UseShellExecute = false, RedirectStandardOutput = true };
@@ -102,13 +103,26 @@ namespace Tests
             }
         }
 
-        static void Set(XmlDocument config, string section, string name, string value)
+        /// <summary>The settings of a core of its own (its stand-ins'), before it starts.</summary>
+        protected virtual void Configure(XmlDocument config)
+        {
+        }
+
+        /// <summary>Sets a setting of core.exe.config; one its section does not hold is added to it.</summary>
+        protected static void Set(XmlDocument config, string section, string name, string value)
         {
             var el = config.SelectSingleNode("//Lanralin.Core.Properties." + section + "/setting[@name='" + name + "']/value");
+            if (el == null)
+            {
+                var setting = config.CreateElement("setting");
+                setting.SetAttribute("name", name);
+                config.SelectSingleNode("//Lanralin.Core.Properties." + section).AppendChild(setting);
+                el = setting.AppendChild(config.CreateElement("value"));
+            }
             el.InnerText = value;
         }
 
-        static int FreePort()
+        protected static int FreePort()
         {
             var l = new TcpListener(IPAddress.Loopback, 0);
             l.Start();
@@ -156,7 +170,7 @@ namespace Tests
             }
         }
 
-        public void Dispose()
+        public virtual void Dispose()
         {
             if (m_Core != null && !m_Core.HasExited)
             {
@@ -200,6 +214,87 @@ namespace Tests
             var rt = m_Core.Channel<IRTService>("LanralinRT");
 
             Assert.Equal("bad token id. NaN", rt.GetData("no-such-session", "142", "last", null));
+        }
+    }
+
+    /// <summary>
+    /// The core process with its feeds' providers enabled as a user enables them in core.exe.config, each reading its
+    /// stand-in on a free port of 127.0.0.1: K300 (K300Feed, from a data file of its own), Yahoo (YahooQuotes, as the
+    /// web proxy of Connection's ProxyUrl, a user-scoped setting).
+    /// </summary>
+    public sealed class CoreFeedsProcess : CoreProcess
+    {
+        public readonly string K300Data = TempFile("VA 0001X00629014      TEVA      TEVA           TEVA           TEVA00100201001000000123IL0000629014\n"
+            + "VHX00629014  1015009:45   +1.50   +0.00000000250000000250000025375000001  00\n");
+        public K300Feed.K300FeedServer K300;
+        public readonly YahooQuotes.QuoteServer Yahoo = new YahooQuotes.QuoteServer(0, TempFile("s,n,l1\nIBM,\"IBM\",182.35\n"));
+
+        static string TempFile(string text)
+        {
+            string file = Path.GetTempFileName();
+            File.WriteAllText(file, text);
+            return file;
+        }
+
+        protected override void Configure(XmlDocument config)
+        {
+            K300 = new K300Feed.K300FeedServer(0, K300Data, "k300user", "secret");
+            K300.Start();
+            Yahoo.Start();
+            Set(config, "Settings", "K300Enabled", "True");
+            Set(config, "K300Provider", "TaseIPAndPort", "127.0.0.1:" + K300.Port);
+            Set(config, "K300Provider", "TaseUser", "k300user");
+            Set(config, "K300Provider", "TasePassword", "secret");
+            Set(config, "K300Provider", "TradingDays", "Sunday,Monday,Tuesday,Wednesday,Thursday,Friday,Saturday");
+            Set(config, "K300Provider", "TradingHours", "00:00-23:59");
+            Set(config, "Yahoo", "Enabled", "True");
+            Set(config, "Yahoo", "MinimalTimer", "500");
+            Set(config, "Connection", "ProxyUrl", "127.0.0.1:" + Yahoo.Port);
+        }
+
+        /// <summary>The core's answer once it is the expected one (the feeds come some seconds after the start).</summary>
+        public string WaitData(string token, string item, string field, string expected)
+        {
+            var rt = Channel<IRTService>("LanralinRT");
+            string answer = null;
+            for (var sw = Stopwatch.StartNew(); sw.Elapsed.TotalSeconds < 40 && answer != expected; Thread.Sleep(500))
+                answer = rt.GetData(token, item, field, null);
+            return answer;
+        }
+
+        public override void Dispose()
+        {
+            base.Dispose();
+            K300?.Stop();
+            Yahoo.Stop();
+        }
+    }
+
+    public class CoreFeedsTests : IClassFixture<CoreFeedsProcess>
+    {
+        readonly CoreFeedsProcess m_Core;
+
+        public CoreFeedsTests(CoreFeedsProcess core)
+        {
+            m_Core = core;
+        }
+
+        [Fact]
+        public void TheK300ProviderReadsTheFeedOnceTheMainDatabaseIsLoaded()
+        {
+            string token = m_Core.Login("user1");
+
+            Assert.Equal("10150", m_Core.WaitData(token, "629014", "last", "10150"));
+            File.AppendAllText(m_Core.K300Data, "VHX00629014  1017509:55   +1.50   +0.00000000100000000350000035375000002  00\n");
+            Assert.Equal("10175", m_Core.WaitData(token, "629014", "last", "10175"));
+        }
+
+        [Fact]
+        public void TheYahooProviderDownloadsThroughTheProxyOfTheUserSettings()
+        {
+            string token = m_Core.Login("user1");
+
+            Assert.Equal("182.35", m_Core.WaitData(token, "IBM", "last", "182.35"));
         }
     }
 

@@ -512,7 +512,7 @@ namespace Lanralin.Core
             }
             else if (ConnectionType == LanralinHistConnectionType.Local)
             {
-                return LanralinHistSyncHelper.GetFileLastWriteTime(NetDBFile) > LanralinHistSyncHelper.GetFileLastWriteTime(LocalDbFile);
+                return LastUpdateTime == DateTime.MinValue || LanralinHistSyncHelper.GetFileLastWriteTime(NetDBFile) > LanralinHistSyncHelper.GetFileLastWriteTime(LocalDbFile);
             }
             else if (ConnectionType == LanralinHistConnectionType.LocalNoCopy)
             {
@@ -670,6 +670,10 @@ namespace Lanralin.Core
                             IncErrorsStatus();
                         }
                         SetConnectionString(false); //restore the connection to local
+                    }
+                    else
+                    {
+                        LastUpdateTime = localWriteTime; // the first pass over an up-to-date copy
                     }
                 }
                 if (updtime != LastUpdateTime)
