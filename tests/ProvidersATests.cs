@@ -58,6 +58,7 @@ namespace Tests
                 first.Initialize(Fake<ICoreServer>.Create());
                 Assert.Null(first.SetUserMetadata("bob", UserActionType.CreateUserStorage, Storage));
                 Assert.Null(first.UpdateData("bob", item, field, null, "buy at 95"));
+                Assert.True(File.Exists(Path.Combine(user, "Users", "bob", "userstorage", "notes.ace")));
                 first.Close();
 
                 var second = new StoragesProvider(null);

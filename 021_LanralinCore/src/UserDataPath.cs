@@ -20,19 +20,16 @@ namespace Lanralin.Core
     
         public String FileExtension {get { return ".ace"; } }
         /// <summary>
-        /// Paths are lowercased so the string Replace and StartsWith checks below can compare them
-        /// with lowercased input.
+        /// Paths keep their case, as the file system has them; the checks below lower-case them
+        /// to compare them with lowercased input.
         /// </summary>
-        public String SysRootPath { get { return System.IO.Path.Combine(AceFile.Instance.AceAppData, RootFolder).ToLower();} }
-        public String UserRootPath { get {  return System.IO.Path.Combine(AceFile.Instance.UserAppData, RootFolder).ToLower();} }
+        public String SysRootPath { get { return System.IO.Path.Combine(AceFile.Instance.AceAppData, RootFolder);} }
+        public String UserRootPath { get {  return System.IO.Path.Combine(AceFile.Instance.UserAppData, RootFolder);} }
         public String RootSharedFolder { get; set; }
 
-        /// <summary>
-        /// Lowercased to match the other path properties used in comparisons.
-        /// </summary>
         public static String GetUserRootFolder(String userId, String rootFolder)
         {
-            return AceFile.Instance.GetUserNameRelFolder(userId, rootFolder).ToLower();
+            return AceFile.Instance.GetUserNameRelFolder(userId, rootFolder);
         }
 
         /// <summary>
@@ -45,7 +42,7 @@ namespace Lanralin.Core
                 return UserRootPath;
             }
             var userPath = System.IO.Path.Combine(AceFile.Instance.UserAppData, AceFile.Instance.GetUserNameRelFolder(userId));
-            return System.IO.Path.Combine(userPath, RootFolder).ToLower();
+            return System.IO.Path.Combine(userPath, RootFolder);
         }
 
         /// <summary>
@@ -129,7 +126,7 @@ namespace Lanralin.Core
 
         /// <summary>
         /// Expects an already lowercased path, because the roots it compares against are
-        /// lowercased.
+        /// lowercased here.
         /// </summary>
         public String CheckIsUserPath(String userId, String fileNameLower)
         {
@@ -137,7 +134,7 @@ namespace Lanralin.Core
             var isShared = !String.IsNullOrEmpty(RootSharedFolder);
             // A plain prefix test, so a sibling folder whose name starts with the user root also
             // passes.
-            if (directoryName.StartsWith(GetUserIdFullRootPath(userId)))
+            if (directoryName.StartsWith(GetUserIdFullRootPath(userId).ToLower()))
             {
                 return null;
             }

@@ -528,7 +528,7 @@ namespace Lanralin.Core
                                 // Only definitions whose lower-cased path contains this user's
                                 // folder may be deleted; for the empty user id the check is
                                 // skipped.
-                                if (!string.IsNullOrEmpty(userId) && !stg.Info.FileName.ToLower().Contains(m_UserDataPath.GetUserIdFullRootPath(userId)))
+                                if (!string.IsNullOrEmpty(userId) && !stg.Info.FileName.ToLower().Contains(m_UserDataPath.GetUserIdFullRootPath(userId).ToLower()))
                                     return "!error!sys! unable to delete system (non user) field: " + fSymbol;
                                 if (action == UserActionType.RemoveStorage)
                                     return RemoveStorage(userId, stg, true);
@@ -584,7 +584,7 @@ namespace Lanralin.Core
                     // editing it unregisters it without deleting the file and creates a new file
                     // in the user's own folder.
                     if (!string.IsNullOrEmpty(userId) && exitsStorage.Info.IsLocal
-                        && !exitsStorage.Info.FileName.ToLower().Contains(m_UserDataPath.GetUserIdFullRootPath(userId)))
+                        && !exitsStorage.Info.FileName.ToLower().Contains(m_UserDataPath.GetUserIdFullRootPath(userId).ToLower()))
                     {
                         //move the storage to the user local area
                         RemoveStorage(userId, exitsStorage,false);
@@ -697,7 +697,7 @@ namespace Lanralin.Core
                 // A file outside this user's own folder is a shared or system definition already
                 // parsed for the empty user id, so its StorageFile instance is reused instead of
                 // read again; only files under the user's folder are parsed per user.
-                if (!string.IsNullOrEmpty(userId) && !file.ToLower().Contains(m_UserDataPath.GetUserIdFullRootPath(userId)))
+                if (!string.IsNullOrEmpty(userId) && !file.ToLower().Contains(m_UserDataPath.GetUserIdFullRootPath(userId).ToLower()))
                 {
                     storage = GetDefaultSessionStorage(file);
                 }
@@ -1134,7 +1134,7 @@ namespace Lanralin.Core
             // Returns 1 for files under the system or user root, 0 for files under the shared
             // folder, and -1 for anything else or when no shared folder is set; callers treat any
             // non-zero value as local.
-            if (folder.Contains(m_UserDataPath.SysRootPath) || folder.Contains(m_UserDataPath.UserRootPath))
+            if (folder.Contains(m_UserDataPath.SysRootPath.ToLower()) || folder.Contains(m_UserDataPath.UserRootPath.ToLower()))
                 return 1;
             if (m_UserDataPath.RootSharedFolder == null) return -1;
             return folder.StartsWith(m_UserDataPath.RootSharedFolder, StringComparison.OrdinalIgnoreCase) ? 0 : -1;
