@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.IO.Compression;
 using System.Reflection;
+using System.Runtime.InteropServices;
 using System.Windows.Forms;
 using Lanralin.Utils;
 using TalsaDex;
@@ -153,6 +154,42 @@ namespace Tests
 
             AssertProgramUnchanged();
             Assert.False(File.Exists(Path.Combine(m_Root, "outside.txt")));
+        }
+
+        [DllImport("libc")]
+        static extern int setrlimit(int resource, long[] limit);
+
+        [DllImport("libc")]
+        static extern IntPtr signal(int sig, IntPtr handler);
+
+        /// <summary>
+        /// The backup cannot be zipped when the zip cannot be written (here it is larger than the
+        /// files this process may write, RLIMIT_FSIZE, with SIGXFSZ ignored, as on a full disk).
+        /// </summary>
+        [Fact]
+        public void BackupThatCannotBeZippedPutsTheFilesBack()
+        {
+            byte[] big = new byte[60000];
+            new Random(1).NextBytes(big);
+            File.WriteAllBytes(Path.Combine(m_App, "prog.exe"), big);
+            File.WriteAllBytes(Path.Combine(m_App, "obsolete.txt"), big);
+            MakePackage("<file Action='copy' Path='prog.exe'/><file Action='del' Path='obsolete.txt'/>");
+            Upgrade upg = NewUpgrade();
+            signal(25, (IntPtr)1);
+            Assert.Equal(0, setrlimit(1, new long[] { 100000, -1 }));
+            bool done;
+            try
+            {
+                done = upg.StartUpgrade("prog");
+            }
+            finally
+            {
+                setrlimit(1, new long[] { -1, -1 });
+            }
+
+            Assert.False(done);
+            Assert.Equal(big, File.ReadAllBytes(Path.Combine(m_App, "prog.exe")));
+            Assert.Equal(big, File.ReadAllBytes(Path.Combine(m_App, "obsolete.txt")));
         }
 
         [Fact]

@@ -169,8 +169,9 @@ namespace TalsaDex
 
         /// <summary>
         /// The backup is zipped even when it failed half way, since the files it already moved
-        /// away come back from that zip. Before a restore, every listed file that was backed up or
-        /// written by the upgrade is removed, so files the package added are gone as well.
+        /// away come back from that zip, or from the backup folder when it cannot be zipped.
+        /// Before a restore, every listed file that was backed up or written by the upgrade is
+        /// removed, so files the package added are gone as well.
         /// </summary>
         bool ApplyFiles(UpgFileInfoList list)
         {
@@ -202,7 +203,14 @@ namespace TalsaDex
             catch (Exception ex)
             {
                 Logger.WriteException(ex, "fail to zip backup folder " + backupDir);
-                return Fail(string.Format("הגיבוי נכשל, הקבצים נשמרו ב {0}", backupDir));
+                foreach (UpgFileInfo upgFile in list)
+                {
+                    if (upgFile.IsBackUp && !File.Exists(upgFile.FullFileName) && !fm.CopyFile(Path.Combine(backupDir, upgFile.FileRelativePath), upgFile.FullFileName))
+                    {
+                        return Fail(string.Format("הגיבוי נכשל, הקבצים נשמרו ב {0}", backupDir));
+                    }
+                }
+                return Fail("הגיבוי נכשל, הקבצים שוחזרו");
             }
             if (ok)
             {
