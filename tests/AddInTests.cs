@@ -87,6 +87,33 @@ namespace Tests
         }
     }
 
+    public class AddInNetTcpTests
+    {
+        /// <summary>Over net.tcp the add-in's clients are made at its start, before any call to the core.</summary>
+        [Fact]
+        public void InitializeOverNetTcpSucceeds()
+        {
+            const string Key = @"SOFTWARE\Solvelin\CoreClient";
+            using (RegistryKey key = Registry.CurrentUser.CreateSubKey(Key))
+            {
+                key.SetValue("CoreUrl", "net.tcp://127.0.0.1:1");
+                key.SetValue("UseHttp", "False");
+                key.SetValue("User", "tester");
+            }
+            var functions = new AceFunctions();
+            try
+            {
+                Assert.True(functions.Initialize());
+            }
+            finally
+            {
+                functions.Close();
+                Lanralin.Logger.CloseLogFile();
+                Registry.CurrentUser.DeleteSubKeyTree(Key, false);
+            }
+        }
+    }
+
     public class AddInTests : IClassFixture<AddInCore>, IDisposable
     {
         readonly AddInCore m_Core;

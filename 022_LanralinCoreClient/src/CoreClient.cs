@@ -834,7 +834,7 @@ namespace Lanralin.CoreClient
         /// The operation's serializer behavior; Mono's WCF gives a client's operations none before the
         /// channel opens, so one is added then.
         /// </summary>
-        static DataContractSerializerOperationBehavior SerializerBehavior(OperationDescription op)
+        public static DataContractSerializerOperationBehavior SerializerBehavior(OperationDescription op)
         {
             var b = op.Behaviors.Find<DataContractSerializerOperationBehavior>();
             if (b == null)

@@ -359,7 +359,7 @@ namespace JalnoVan
                 OperationDescriptionCollection ops = (m_DataService as SpreadServiceClient).Endpoint.Contract.Operations;
                 foreach (OperationDescription op in ops)
                 {
-                    DataContractSerializerOperationBehavior b = op.Behaviors.Find<DataContractSerializerOperationBehavior>();
+                    DataContractSerializerOperationBehavior b = Lanralin.CoreClient.CoreClient.SerializerBehavior(op);
                     b.MaxItemsInObjectGraph = int.MaxValue;
                 }
             }
