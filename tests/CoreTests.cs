@@ -40,7 +40,8 @@ namespace Tests
         {
         }
 
-        protected CoreProcess(bool httpServer)
+        /// <summary>A core with its HTTP JSON server when asked, and this SQL run on its main database first.</summary>
+        protected CoreProcess(bool httpServer, string mainSql = null)
         {
             File.WriteAllText(m_FeedFile, "{\"report_type\": \"indices\", \"rows\": [{\"IndexID\": \"142\", \"lastIndexRate\": \"1234.5\", \"Change\": \"0.5\"}]}");
             Feed = new IndexFeedServer(FreePort(), m_FeedFile);
@@ -53,6 +54,8 @@ namespace Tests
                 Directory.CreateDirectory(Path.GetDirectoryName(target));
                 File.Copy(file, target);
             }
+            if (mainSql != null)
+                Sqlite.Make(Path.Combine(Dir, "db", "aocmain"), "aocmain.db", mainSql);
             int port = FreePort();
             Url = "net.tcp://localhost:" + port;
             var config = new XmlDocument();
@@ -236,6 +239,78 @@ namespace Tests
                     break;
             }
             Assert.Equal("{\"GetDataResult\":\"1234.5\"}", answer);
+        }
+    }
+
+    /// <summary>
+    /// The core process with data of the user's own in its main database: a bond (its row, its flow and the known CPI
+    /// that the parameters take from CoreZParams) and a call on TA-35 (142) whose row gives its type (db_type 32, an
+    /// option), underlying, strike 1200, expiry in 365 days and multiplier 1.
+    /// </summary>
+    public sealed class CoreUserDataProcess : CoreProcess
+    {
+        public CoreUserDataProcess() : base(false,
+            "insert into BondsCooked (Code, Name, Redumption_date, Principal_pct_last_year, Linked_asset, Coupon_pct_per_year, Bond_issue_date, X_days, Kind, Bonds_amount, First_payment_date_after_issue) " +
+            "values (5001, 'Test 0430', '11/01/2030', 100, 'nominal', 4, '11/01/2020', '1', 1, 100, '11/01/2021');" +
+            "insert into BondsFlowCooked values (5001, '11/01/2027', 0, 4), (5001, '11/01/2028', 0, 4), (5001, '11/01/2029', 0, 4), (5001, '11/01/2030', 100, 4);" +
+            "insert into CoreZParams values ('general', '', 'cpi', '105.3', '/tree/calc[@id=''general'']/param[@id=''cpi'']/combo/item[@id=''bursa'']', '');" +
+            "insert into CoreZParams values ('general', '', 'CpiDate', '15/11/2026', '/tree/calc[@id=''general'']/param[@id=''cpidate'']/combo/item[@id=''bursa'']', '');" +
+            "insert into items (symbol, name, db_type, sec_type_code, commodity_code, internal_exercise_price, internal_expiration_date_bursa, internal_underlyine_mult) " +
+            "values ('8001', 'C 1200 TA35', '32', 46, '142', 1200, '" + DateTime.Today.AddDays(365).ToString("yyyy-MM-dd") + "', 1);")
+        {
+        }
+    }
+
+    public class CoreCalculatorsTests : IClassFixture<CoreUserDataProcess>
+    {
+        readonly CoreUserDataProcess m_Core;
+
+        public CoreCalculatorsTests(CoreUserDataProcess core)
+        {
+            m_Core = core;
+        }
+
+        // calculated on 10/01/2027, one ex-day before the coupon: the flow is 4, 4 and 104 in one, two and three
+        // years; 4 / 1.06 + 4 / 1.06^2 + 104 / 1.06^3 = 94.654076 yields 6%
+        [Fact]
+        public void ABondOfTheMainDatabaseGetsItsYieldFromItsFlow()
+        {
+            string token = m_Core.Login("bonds");
+            var rt = m_Core.Channel<IRTService>("LanralinRT");
+
+            string yield = rt.GetBondCalcData(token, "5001", "yield_bruto", 94.654076, new DateTime(2027, 1, 10), double.NaN, double.NaN, double.NaN);
+
+            Assert.Equal(0.06, double.Parse(yield), 3);
+            Assert.Equal(CoreResult.NotFound.ToString(), rt.GetBondCalcData(token, "5002", "yield_bruto", 94.654076, new DateTime(2027, 1, 10), double.NaN, double.NaN, double.NaN));
+        }
+
+        [Fact]
+        public void AParameterIsSetByItsCalcsPathAndTheExchangesValueComesBack()
+        {
+            string token = m_Core.Login("params");
+            var rt = m_Core.Channel<IRTService>("LanralinRT");
+
+            Assert.Equal("105.3", rt.GetParamValue(token, "", "cpi").ToString());
+            Assert.Equal("", rt.SetParamValue(token, "general/cpi", "user", "106.1"));
+            Assert.Equal("106.1", rt.GetParamValue(token, "", "cpi").ToString());
+            Assert.Equal("!error!PRM!fail to find unique item", rt.SetParamValue(token, "cpi", "user", "107"));
+            Assert.Equal("", rt.SetParamValue(token, "general/cpi", "bursa", ""));
+            Assert.Equal("105.3", rt.GetParamValue(token, "", "cpi").ToString());
+            Assert.Contains("<calc id=\"bs\"", rt.GetParams(token));
+        }
+
+        // the call at 1234.5 (the feed's TA-35), strike 1200, a year to expiry, 4% yearly rate, flat 20% sigma:
+        // d1 = (ln(1234.5 / 1200) + ln 1.04 + 0.2^2 / 2) / 0.2, price = 1234.5 N(d1) - 1200 / 1.04 N(d1 - 0.2) = 140.806103
+        [Fact]
+        public void AnOptionOfTheMainDatabaseGetsItsTheoreticalPriceFromTheUsersParameters()
+        {
+            string token = m_Core.Login("options");
+            var rt = m_Core.Channel<IRTService>("LanralinRT");
+            Assert.Equal("142", rt.GetData(token, "8001", "internal_symbol", null));
+
+            Assert.Equal("||", rt.SetParamValue(token, "bs/Sigma|bs/IRate|bs/CmdIRate", "user", "20|4|0"));
+
+            Assert.Equal(140.806103, double.Parse(rt.GetData(token, "8001", "bs_price", null)), 4);
         }
     }
 

@@ -108,7 +108,6 @@ namespace Lanralin.Core
         BondCpi = Bond,
         ItemGeneralTypeIgrotHov = Bond,
         it30 = Bond,
-        com2 = GovBond,
         Gov = GovBond,
         StateBond = GovBond,
         Corp = ConBond,
@@ -135,6 +134,7 @@ namespace Lanralin.Core
         FuturesContract = Future,
         Future_Financial = Future,
         Maof = Derivative,
+        com2 = Derivative, // options and futures: their underlying is their commodity_code (internal_symbol)
         it128 = Warrant,
         warrant = Warrant,
         Warrants = Warrant,

@@ -198,7 +198,11 @@ namespace Lanralin.Core
             string name = symbol;
             if (!string.IsNullOrEmpty(m_NameColumn) && row.Table.Columns.Contains(m_NameColumn) && row[m_NameColumn] != DBNull.Value)
                 name = row[m_NameColumn].ToString();
-            return new ItemInfo(symbol, name, ItemType.Unknown);
+            // the item's type is the number of its db_type field, as the feed providers read db_type@@aocdb
+            int type;
+            if (!int.TryParse(GetData(null, new Item(symbol), new Field("db_type")).ToString(), out type))
+                type = (int)ItemType.Unknown;
+            return new ItemInfo(symbol, name, (ItemType)type);
         }
 
         public ItemInfo GetItemInfo(string userId, string symbol)
