@@ -144,6 +144,37 @@ namespace Tests
         }
     
         [Fact]
+        public void ChartOpensWithCandlesAndItsMenuSwitchesTheGraphToALineAndBack()
+        {
+            // the program's folder, as the build ships it: ApplicationData/Plugins (the charts' formulas)
+            AceFile.Instance.Init(null, System.IO.Path.GetDirectoryName(typeof(AceControlsTests).Assembly.Location));
+            try
+            {
+                using (new ClientApp())
+                using (var chart = new Chart())
+                {
+                    Assert.True(chart.Initialize());
+                    var button = (System.Windows.Forms.ToolStripSplitButton)typeof(Chart).GetField("GraphTypeToolStrip", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(chart);
+                    var line = button.DropDownItems[0].Text;
+                    var candle = button.DropDownItems[1].Text;
+                    Assert.True(chart.IsCandleGraphType);
+                    Assert.Equal(candle, button.Text);
+
+                    chart.MenuClick(null, "LineGraphTypeCommandClick", null);
+                    Assert.True(chart.IsLineGraphType);
+                    Assert.Equal(line, button.Text);
+                    chart.MenuClick(null, "CandleGraphTypeCommandClick", null);
+                    Assert.True(chart.IsCandleGraphType);
+                    Assert.Equal(candle, button.Text);
+                }
+            }
+            finally
+            {
+                AceFile.Instance.Init(null);
+            }
+        }
+
+        [Fact]
         public void StatementsGridHangsEachLineUnderTheTotalAfterItAndHidesItWhenTheTotalCollapses()
         {
             var table = new System.Data.DataTable();

@@ -70,6 +70,20 @@ namespace Tests
         }
 
         [Fact]
+        public void TheTextAClusterRebuildsParsesBackToTheSameItemsAndOperators()
+        {
+            var cluster = new Cluster(new ItemsCore());
+            cluster.Parse(Query);
+            // the client rebuilds its clusters' text after connecting (AceRTControlBase.ReloadCluster)
+            cluster.Query = null;
+            var again = new Cluster(new ItemsCore());
+            again.Parse(cluster.Query);
+
+            Assert.Equal(new[] { "1101", "+", "1102", "+", "1103" }, again.Elements.Select(e => e.Symbol));
+            Assert.Equal(cluster.Elements.Select(e => e.Kind), again.Elements.Select(e => e.Kind));
+        }
+
+        [Fact]
         public void WhereFilterKeepsPassingItemsInSortOrder()
         {
             var core = new ItemsCore().Add("1101", "last", 150.0).Add("1102", "last", 90.0).Add("1103", "last", 210.0);

@@ -29,6 +29,8 @@ namespace Lanralin.Core
             switch (Kind)
             {
                 case ClusterElementKind.Leaf:
+                case ClusterElementKind.Chain:
+                case ClusterElementKind.Operator:
                 case ClusterElementKind.Field:
                     s = Symbol;
                     break;
@@ -37,7 +39,6 @@ namespace Lanralin.Core
                     s = String.Format("'{0}'", Symbol);
                     break;
 
-                // Any kind other than Leaf, Field or Header prints as "Error" and ignores Context.
                 default:
                     return "Error";
             }

@@ -12,7 +12,14 @@ using Easychart.Finance.DataProvider;
 namespace Easychart.Finance
 {
     public enum ScaleType { Linear, Normal, Log, Logarithmic, SquareRoot }
-    public enum StockRenderType { Candle, CandleStick, CANDLE_RENDER, ST_CANDLE, Bar, Line, LINE_RENDER, ST_LINE, Polygon }
+    /// <summary>How the main bars are drawn: candles, or a line of the closes (the chart's callers name each kind in
+    /// several ways, one value a kind), or a polygon.</summary>
+    public enum StockRenderType
+    {
+        Candle, CandleStick = Candle, CANDLE_RENDER = Candle, ST_CANDLE = Candle,
+        Line, Bar = Line, LINE_RENDER = Line, ST_LINE = Line,
+        Polygon
+    }
     public enum StickRenderType { Histogram, Column, ThickColumn, SingleLine, ThickLine, Bar, HighLow }
     public enum MainTransformType { Default, Normal, Full, FormulaValues, NominalValue, Percent, RelativeToStart, ToFirstInView }
     public enum ChartErrorStatus { OK, NoData, Error }
@@ -452,8 +459,7 @@ namespace Easychart.Finance
         {
             var old = g.Clip;
             g.SetClip(area.Rect);
-            bool candles = data.OHLC != null && stockType != StockRenderType.Line && stockType != StockRenderType.LINE_RENDER
-                && stockType != StockRenderType.ST_LINE && stockType != StockRenderType.Polygon;
+            bool candles = data.OHLC != null && stockType == StockRenderType.Candle;
             float w = (float)Math.Max(1, CandleWidth);
             var points = new List<PointF>();
             for (int i = Math.Max(0, m_StartBar); i <= m_EndBar && i < data.Length; i++)
