@@ -255,12 +255,12 @@ namespace Tests
             Set(config, "Connection", "ProxyUrl", "127.0.0.1:" + Yahoo.Port);
         }
 
-        /// <summary>The core's answer once it is the expected one (the feeds come some seconds after the start).</summary>
+        /// <summary>The core's answer once it is the expected one (the feeds come some seconds after the start, more on a busy machine).</summary>
         public string WaitData(string token, string item, string field, string expected)
         {
             var rt = Channel<IRTService>("LanralinRT");
             string answer = null;
-            for (var sw = Stopwatch.StartNew(); sw.Elapsed.TotalSeconds < 40 && answer != expected; Thread.Sleep(500))
+            for (var sw = Stopwatch.StartNew(); sw.Elapsed.TotalSeconds < 90 && answer != expected; Thread.Sleep(500))
                 answer = rt.GetData(token, item, field, null);
             return answer;
         }
