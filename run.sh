@@ -35,10 +35,12 @@ if [[ $exe == bin/mdde2acewin/* ]]; then
   set -- "${args[@]}"; cd bin/mdde2acewin; exe=mdde2acewin.exe
 fi
 # the client works in its own folder (ApplicationData, its programs mdde2acewin.exe and ..\core\core.exe); it logs
-# in through the dealer, the stand-in stubs/Dealer (127.0.0.1:4080, its CoreHubDns), started here for its run
+# in through the dealer, the stand-in stubs/Dealer (127.0.0.1:4080, its CoreHubDns), and reads its messages from the
+# messages service, the stand-in stubs/RssServer (127.0.0.1:4090, the core's RssUrl), both started here for its run
 if [ "$prog" = Ace ]; then
   mono bin/Dealer/Dealer.exe 4080 >/dev/null 2>&1 & feed=$!
-  trap 'kill $feed 2>/dev/null' EXIT
+  mono bin/RssServer/RssServer.exe 4090 >/dev/null 2>&1 & rss=$!
+  trap 'kill $feed $rss 2>/dev/null' EXIT
   sleep 1; cd bin/Ace; exe=Ace.exe
 fi
 export MONO_IOMAP=all

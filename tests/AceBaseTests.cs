@@ -80,6 +80,49 @@ namespace Tests
         }
 
         [Fact]
+        public void AMessagesRequestGivesItsMessagesWithBodyAndSourceKeepsTheirReadMarksAndTellsOfOnesGone()
+        {
+            string data = Path.Combine(TempDir.Make(), "messages.xml");
+            File.WriteAllText(data, "<Messages><Source Id='1' Caption='Exchange' /><Source Id='2' Caption='Reports' />"
+                + "<Rss><Group Name='All'><RssFeed Id='1' /><RssFeed Id='2' /></Group></Rss>"
+                + "<Message Id='7' Source='1' Time='00:01' Securities='142'><Title>Halt</Title><Body>Trading halted</Body></Message>"
+                + "<Message Id='8' Source='2' Time='00:02' Securities='143'><Title>Report</Title><Body>Profit up</Body></Message></Messages>");
+            int port = BaseHttpServiceClientTests.FreePort();
+            var host = RssServer.MessageService.Start(new RssServer.MessageService(data), port);
+            try
+            {
+                // as AceMessagesManager asks: the user (added at first), his sources tree, a view's request
+                var rss = new RssHttpServiceClient("http://127.0.0.1:" + port + "/Lanralin/Rss");
+                Assert.True(rss.GetUserId("trader") <= 0);
+                int user = rss.AddUser("trader");
+                Assert.Contains("<RssFeed Id=\"2\" />", rss.GetUserSourcesTree(user));
+                string id = rss.GetMessagesRequestId(user, "1,2", 1, int.MaxValue, LanralinReadState.All, "142");
+                var message = Assert.Single(rss.GetMessagesRequestUpdates(id, null, null).Messages);
+                Assert.Equal(new object[] { 7, 1, "Trading halted", false }, new object[] { message.Id, message.SourceId, message.MessageBody, message.Read });
+
+                // a read mark goes with the next updates and is kept for the user's later requests
+                Assert.True(Assert.Single(rss.GetMessagesRequestUpdates(id, "7", null).Messages).Read);
+                rss.CloseMessagesRequest(id);
+                Assert.StartsWith(LanralinMessagesResult.ErrorRequestId, rss.GetMessagesRequestUpdates(id, null, null).Error);
+                id = rss.GetMessagesRequestId(user, "1,2", 1, int.MaxValue, LanralinReadState.Read);
+                Assert.Equal(7, Assert.Single(rss.GetMessagesRequestUpdates(id, null, null).Messages).Id);
+
+                // a message gone from the service comes as a Terminate, which the view removes
+                var doc = System.Xml.Linq.XDocument.Load(data);
+                doc.Root.Elements("Message").First(e => (string)e.Attribute("Id") == "7").Remove();
+                doc.Save(data);
+                File.SetLastWriteTimeUtc(data, System.DateTime.UtcNow.AddSeconds(5));
+                message = Assert.Single(rss.GetMessagesRequestUpdates(id, null, null).Messages);
+                Assert.Equal(7, message.Id);
+                Assert.Equal(LanralinMessageType.Terminate, message.MessageType);
+            }
+            finally
+            {
+                host.Close();
+            }
+        }
+
+        [Fact]
         public void OptionsSavedInTheUserFolderAreLoadedBack()
         {
             string run = TempDir.Make(), user = TempDir.Make();

@@ -127,7 +127,7 @@ namespace Tests
                 Assert.Equal(2, count);
                 Assert.Equal(new[] { 7, 9 }, (int[])provider.GetData("", item, new Field("itemmesgsids")));
                 Assert.Equal(CoreResult.NotAvailable, provider.GetData("", new Item("5678"), new Field("itemmesgscount")));
-                Assert.Contains("/Lanralin/Rss/GetSecuritiesWithMessages?u=5&d=0", asked);
+                Assert.Contains("/Lanralin/Rss/Mesg/GetSecuritiesWithMessages?u=5&d=0", asked);
             }
             finally
             {

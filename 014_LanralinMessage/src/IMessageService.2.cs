@@ -52,6 +52,7 @@ namespace Lanralin.Message
         [OperationContract]
         string GetMessagesRequestId(int userId, string sourcesIds, int daysBack, int topN, LanralinReadState read = LanralinReadState.All, string secsSymbols = null, string matchString = null, int bodyLength = -1, int lastMessageId = -1, int maxItems = 0);
 
+        [OperationContract]
         [WebGet(UriTemplate = "CloseMessagesRequest?id={requestId}", ResponseFormat = WebMessageFormat.Json, BodyStyle = WebMessageBodyStyle.Wrapped)]
         void CloseMessagesRequest(string requestId);
 

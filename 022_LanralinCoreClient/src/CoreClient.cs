@@ -1326,7 +1326,9 @@ namespace Lanralin.CoreClient
             // init timer callback for connection
             // will be immediate
             TimerCallback tcbc = new TimerCallback(CheckConnectionTimer);
-            m_ConnectionTimer = new System.Threading.Timer(tcbc, null, 0, Timeout.Infinite);
+            // (started once the field holds it: the callback uses it)
+            m_ConnectionTimer = new System.Threading.Timer(tcbc, null, Timeout.Infinite, Timeout.Infinite);
+            m_ConnectionTimer.Change(0, Timeout.Infinite);
 
             // run thread for get clusters updates
             m_ClusterUpdatesThread = new Thread(DoClusterUpdates);

@@ -132,7 +132,7 @@ namespace Lanralin.Core
                 return false;
             }
             string url = m_Url.ToLower().IndexOf("http") < 0 ? "http://" + m_Url : m_Url;
-            url = url.TrimEnd('/') + "/Lanralin/Rss";
+            url = url.TrimEnd('/') + "/Lanralin/Rss/Mesg";
             var client = new MessageServiceClient(new WebHttpBinding(), new EndpointAddress(url));
             client.Endpoint.Behaviors.Add(new WebHttpBehavior());
             try

@@ -4,10 +4,34 @@ using System.Configuration;
 
 namespace Lanralin.Core.Properties {
 
+    /// <summary>
+    /// Mono's settings provider reads user-scoped settings from the user's own file only, not from the
+    /// userSettings section of core.exe.config (which the connection form writes, MainForm.SetoToconfig): a
+    /// user-scoped setting that still has its default takes the value that section gives it.
+    /// </summary>
+    static class UserSettingsOfProgram {
+        public static void Apply(ApplicationSettingsBase settings) {
+            foreach (SettingsPropertyValue v in settings.PropertyValues) {
+                if (v.Property.Attributes[typeof(UserScopedSettingAttribute)] == null || !Equals(v.SerializedValue, v.Property.DefaultValue))
+                    continue;
+                string value = FensaVio.Misc.GetAppConfigString("userSettings/" + settings.GetType().FullName, v.Name, null);
+                if (value != null) {
+                    v.SerializedValue = value;
+                    v.Deserialized = false;
+                }
+            }
+        }
+    }
+
     [global::System.Runtime.CompilerServices.CompilerGeneratedAttribute()]
     internal sealed partial class Settings : ApplicationSettingsBase {
         private static Settings defaultInstance = ((Settings)(Synchronized(new Settings())));
         public static Settings Default { get { return defaultInstance; } }
+
+        protected override void OnSettingsLoaded(object sender, SettingsLoadedEventArgs e) {
+            base.OnSettingsLoaded(sender, e);
+            UserSettingsOfProgram.Apply(this);
+        }
 
         [ApplicationScopedSetting()]
         [DefaultSettingValue("False")]
@@ -257,6 +281,11 @@ namespace Lanralin.Core.Properties {
         private static Connection defaultInstance = ((Connection)(Synchronized(new Connection())));
         public static Connection Default { get { return defaultInstance; } }
 
+        protected override void OnSettingsLoaded(object sender, SettingsLoadedEventArgs e) {
+            base.OnSettingsLoaded(sender, e);
+            UserSettingsOfProgram.Apply(this);
+        }
+
         [UserScopedSetting()]
         [DefaultSettingValue("")]
         public string DealerUrl { get { return ((string)(this["DealerUrl"])); } set { this["DealerUrl"] = value; } }
@@ -282,6 +311,11 @@ namespace Lanralin.Core.Properties {
     internal sealed partial class Secure : ApplicationSettingsBase {
         private static Secure defaultInstance = ((Secure)(Synchronized(new Secure())));
         public static Secure Default { get { return defaultInstance; } }
+
+        protected override void OnSettingsLoaded(object sender, SettingsLoadedEventArgs e) {
+            base.OnSettingsLoaded(sender, e);
+            UserSettingsOfProgram.Apply(this);
+        }
 
         [ApplicationScopedSetting()]
         [DefaultSettingValue("False")]

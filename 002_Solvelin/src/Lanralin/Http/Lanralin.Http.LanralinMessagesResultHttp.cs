@@ -87,32 +87,29 @@ namespace Lanralin.Http
          [DataMember(IsRequired = false, EmitDefaultValue = false)]
         public string Received { get; set; }
 
-        /// <summary>
-        /// These properties have no setter, so they keep their defaults after construction.
-        /// </summary>
         [DataMember]
         public bool ContainsFullBody 
         {
-            get;
+            get; set;
         }
         
         [DataMember]
         public string MessageBody 
         {
-            get;
+            get; set;
         }
 
 
         [DataMember]
         public LanralinMessageTextType TextType
         {
-            get;
+            get; set;
         }
 
         [DataMember]
         public LanralinMessageType MessageType 
         {
-            get;
+            get; set;
         }
 
         [DataMember]
@@ -121,7 +118,7 @@ namespace Lanralin.Http
         [DataMember]
         public int SourceId
         {
-            get;
+            get; set;
         }
 
         [DataMember]
