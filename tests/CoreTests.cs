@@ -36,6 +36,9 @@ namespace Tests
         /// <summary>The HTTP JSON server's address ("http://127.0.0.1:port/"), when the core was given one.</summary>
         public readonly string HttpUrl;
 
+        /// <summary>The address of the services' WebGet endpoints (httpPort), open once a session brings "ht".</summary>
+        public readonly string WebUrl = "http://127.0.0.1:" + FreePort() + "/";
+
         public CoreProcess() : this(false)
         {
         }
@@ -58,7 +61,7 @@ namespace Tests
             var config = new XmlDocument();
             config.Load(Path.Combine(Dir, "core.exe.config"));
             Set(config, "WCFService", "tcpPort", port.ToString());
-            Set(config, "WCFService", "httpPort", FreePort().ToString());
+            Set(config, "WCFService", "httpPort", new Uri(WebUrl).Port.ToString());
             Set(config, "Indx", "Url", Feed.Url);
             Set(config, "Indx", "FetchTimer", "1000");
             Set(config, "Settings", "AppDataFolder", Path.Combine(Dir, "AppData"));
@@ -236,6 +239,50 @@ namespace Tests
                     break;
             }
             Assert.Equal("{\"GetDataResult\":\"1234.5\"}", answer);
+        }
+    }
+
+    public class CoreWebGetTests : IClassFixture<CoreHttpProcess>
+    {
+        readonly CoreHttpProcess m_Core;
+
+        public CoreWebGetTests(CoreHttpProcess core)
+        {
+            m_Core = core;
+        }
+
+        static string Get(string url)
+        {
+            try
+            {
+                return new WebClient().DownloadString(url);
+            }
+            catch (WebException e)
+            {
+                return e.Message;
+            }
+        }
+
+        [Fact]
+        public void BothHttpEndpointsReadOneTokenAndTheTemplatesQueryNamesAndNoRequestEndsTheCore()
+        {
+            // the token's machine part holds "ip=..."
+            string token = Uri.EscapeDataString(m_Core.Login("user3"));
+            foreach (string url in new[] { m_Core.WebUrl, m_Core.HttpUrl })
+            {
+                string answer = null;
+                for (var sw = Stopwatch.StartNew(); sw.Elapsed.TotalSeconds < 30; Thread.Sleep(500))
+                    if ((answer = Get(url + "Lanralin/Core/LanralinRT/getdata?s=142&f=last&session=" + token)).Contains("Result"))
+                        break;
+                Assert.Equal("{\"GetDataResult\":\"1234.5\"}", answer);
+                string info = url + "Lanralin/Core/LanralinInfo/";
+                Assert.Equal("{\"GetCorePropertyResult\":\"CoreRoot\"}", Get(info + "getcoreproperty?p=CoreRoot&session=" + token));
+                Assert.Contains("user3", Get(info + "getuserproperty?p=UserAppDataFolder&session=" + token));
+                Assert.Contains("GetStatusExtResult", Get(info + "getstatusext?includeUsers=true"));
+            }
+            // a query value of another type is answered with a fault, and the core goes on
+            Assert.Contains("500", Get(m_Core.WebUrl + "Lanralin/Core/LanralinAlert/DeleteAlert?s=x&i=abc"));
+            Assert.Equal(LanralinCoreStatus.Ready, m_Core.Channel<ILanralinInfo>("LanralinInfo").GetStatus());
         }
     }
 

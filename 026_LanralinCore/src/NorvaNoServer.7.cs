@@ -36,7 +36,18 @@ namespace Lanralin.Core
                     {
                         var types = method.GetParameters().Select(p => p.ParameterType).Concat(new[] { method.ReturnType }).ToArray();
                         var del = Delegate.CreateDelegate(Expression.GetDelegateType(types), info.Instance, method);
-                        m_HttpServer.Listen(id, del, method.Name, MapWebGetParams(template), needPerms);
+                        // the template names the contract's parameters, which the implementation (the delegate's
+                        // method, whose names the server reads) may call otherwise (p={name}: pname)
+                        var mapping = MapWebGetParams(template);
+                        var implNames = new Lanralin.Collections.DSi<string>();
+                        foreach (var p in method.GetParameters())
+                            implNames[p.Name] = del.Method.GetParameters()[p.Position].Name;
+                        foreach (var alias in mapping.Keys.ToList())
+                            mapping[alias] = implNames.TryGetValue(mapping[alias], out string implName) ? implName : mapping[alias];
+                        foreach (var p in implNames)
+                            if (!mapping.ContainsKey(p.Key))
+                                mapping[p.Key] = p.Value;
+                        m_HttpServer.Listen(id, del, method.Name, mapping, needPerms);
                     }
                     catch (Exception ex)
                     {

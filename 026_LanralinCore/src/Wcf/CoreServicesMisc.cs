@@ -46,7 +46,7 @@ namespace Lanralin.Wcf
                 http.ReaderQuotas.MaxStringContentLength = MaxMessageSize;
                 var url = new Uri(string.Format("{0}://localhost:{1}/{2}", info.Ssl ? "https" : "http", info.HttpPort, info.Name));
                 var ep = host.AddServiceEndpoint(info.Contract, http, url);
-                ep.Behaviors.Add(new WebHttpBehavior());
+                ep.Behaviors.Add(new CoreWebHttpBehavior());
                 info.Http = new WcfServiceInfo.Endpoint { Url = url };
             }
             if (host.Description.Endpoints.Count == 0)
