@@ -51,10 +51,8 @@ namespace Lanralin.Core
             m_ItemCombo.DroppedDown = m_FieldCombo.DroppedDown = false;
 
             string user = m_User.Text;
-            // These are null when text was typed without choosing an entry, and then the results
-            // show "***".
-            string itemSymbol = (m_ItemCombo.SelectedItem as SearchItem)?.Symbol;
-            string fieldSymbol = (m_FieldCombo.SelectedItem as SearchItem)?.Symbol;
+            string itemSymbol = GetChosen(m_ItemCombo)?.Symbol;
+            string fieldSymbol = GetChosen(m_FieldCombo)?.Symbol;
 
             if (!string.IsNullOrEmpty(itemSymbol))
             {
@@ -96,6 +94,16 @@ namespace Lanralin.Core
 
             m_Value.Text = value.ToString();
             m_ValueType.Text = value.GetType().FullName;
+        }
+
+        /// <summary>
+        /// The combo's entry: the selected one, or the one its text shows (Mono's combo box forgets
+        /// its selection when the focus leaves it).
+        /// </summary>
+        private static SearchItem GetChosen(System.Windows.Forms.ComboBox combo)
+        {
+            return combo.SelectedItem as SearchItem
+                ?? combo.Items.OfType<SearchItem>().FirstOrDefault(x => x.ToString() == combo.Text);
         }
 
         private void button2_Click(object sender, System.EventArgs e)
@@ -253,6 +261,7 @@ namespace Lanralin.Core
                 // Newest first, stored with the looked-up name rather than the entry's own text.
                 m_LatestFields.Insert(0, new SearchItem(field.Symbol, m_FieldName.Text));
                 m_FieldName.Enabled = true;
+                m_ButtonCheck.Enabled = GetChosen(m_ItemCombo) != null;
             }
         }
 
@@ -340,6 +349,7 @@ namespace Lanralin.Core
                 m_ItemCombo.SelectedItem = item;
                 m_LatestItems.Insert(0, new SearchItem(item.Symbol, m_ItemName.Text));
                 m_ItemName.Enabled = true;
+                m_ButtonCheck.Enabled = GetChosen(m_FieldCombo) != null;
             }
         }
 
