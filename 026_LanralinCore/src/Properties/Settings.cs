@@ -4,34 +4,11 @@ using System.Configuration;
 
 namespace Lanralin.Core.Properties {
 
-    /// <summary>
-    /// Mono's settings provider reads user-scoped settings from the user's own file only, not from the
-    /// userSettings section of core.exe.config (which the connection form writes, MainForm.SetoToconfig): a
-    /// user-scoped setting that still has its default takes the value that section gives it.
-    /// </summary>
-    static class UserSettingsOfProgram {
-        public static void Apply(ApplicationSettingsBase settings) {
-            foreach (SettingsPropertyValue v in settings.PropertyValues) {
-                if (v.Property.Attributes[typeof(UserScopedSettingAttribute)] == null || !Equals(v.SerializedValue, v.Property.DefaultValue))
-                    continue;
-                string value = FensaVio.Misc.GetAppConfigString("userSettings/" + settings.GetType().FullName, v.Name, null);
-                if (value != null) {
-                    v.SerializedValue = value;
-                    v.Deserialized = false;
-                }
-            }
-        }
-    }
-
     [global::System.Runtime.CompilerServices.CompilerGeneratedAttribute()]
+    [SettingsProvider(typeof(ExeUserSettingsProvider))]
     internal sealed partial class Settings : ApplicationSettingsBase {
         private static Settings defaultInstance = ((Settings)(Synchronized(new Settings())));
         public static Settings Default { get { return defaultInstance; } }
-
-        protected override void OnSettingsLoaded(object sender, SettingsLoadedEventArgs e) {
-            base.OnSettingsLoaded(sender, e);
-            UserSettingsOfProgram.Apply(this);
-        }
 
         [ApplicationScopedSetting()]
         [DefaultSettingValue("False")]
@@ -277,14 +254,10 @@ namespace Lanralin.Core.Properties {
     }
 
     [global::System.Runtime.CompilerServices.CompilerGeneratedAttribute()]
+    [SettingsProvider(typeof(ExeUserSettingsProvider))]
     internal sealed partial class Connection : ApplicationSettingsBase {
         private static Connection defaultInstance = ((Connection)(Synchronized(new Connection())));
         public static Connection Default { get { return defaultInstance; } }
-
-        protected override void OnSettingsLoaded(object sender, SettingsLoadedEventArgs e) {
-            base.OnSettingsLoaded(sender, e);
-            UserSettingsOfProgram.Apply(this);
-        }
 
         [UserScopedSetting()]
         [DefaultSettingValue("")]
@@ -308,14 +281,10 @@ namespace Lanralin.Core.Properties {
     }
 
     [global::System.Runtime.CompilerServices.CompilerGeneratedAttribute()]
+    [SettingsProvider(typeof(ExeUserSettingsProvider))]
     internal sealed partial class Secure : ApplicationSettingsBase {
         private static Secure defaultInstance = ((Secure)(Synchronized(new Secure())));
         public static Secure Default { get { return defaultInstance; } }
-
-        protected override void OnSettingsLoaded(object sender, SettingsLoadedEventArgs e) {
-            base.OnSettingsLoaded(sender, e);
-            UserSettingsOfProgram.Apply(this);
-        }
 
         [ApplicationScopedSetting()]
         [DefaultSettingValue("False")]
@@ -414,5 +383,26 @@ namespace Lanralin.Core.Properties {
         [ApplicationScopedSetting()]
         [DefaultSettingValue("http://127.0.0.1:17400/")]
         public string Url { get { return ((string)(this["Url"])); } }
+    }
+
+    /// <summary>
+    /// The provider of the classes with user-scoped settings. Mono's LocalFileSettingsProvider reads a
+    /// user-scoped value of core.exe.config's userSettings and then puts the default in its place at
+    /// the per-user levels, whose copy of the section holds no value: a setting that comes back at its
+    /// default takes core.exe.config's value.
+    /// </summary>
+    internal class ExeUserSettingsProvider : LocalFileSettingsProvider {
+        public override SettingsPropertyValueCollection GetPropertyValues(SettingsContext context, SettingsPropertyCollection collection) {
+            var values = base.GetPropertyValues(context, collection);
+            var section = ConfigurationManager.GetSection("userSettings/" + context["GroupName"]) as ClientSettingsSection;
+            if (section == null)
+                return values;
+            foreach (SettingElement element in section.Settings) {
+                var value = values[element.Name];
+                if (value != null && element.Value.ValueXml != null && Equals(value.SerializedValue, value.Property.DefaultValue))
+                    value.SerializedValue = element.Value.ValueXml.InnerText.Trim();
+            }
+            return values;
+        }
     }
 }
