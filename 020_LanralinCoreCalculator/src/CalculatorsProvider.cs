@@ -233,9 +233,13 @@ public class CalculatorsProvider: ILanralinDataProvider, ICoreNotify
             {
                 continue;
             }
-			// GetConstructor returns null for a type with no parameterless constructor. Invoking
-			// it then throws, and the catch below logs and skips that type.
+			// A type with no parameterless constructor (TorenCalculator takes its manager) is
+			// created by its owner, not here.
 			System.Reflection.ConstructorInfo constructorInfo = type.GetConstructor(Type.EmptyTypes);
+			if (constructorInfo == null)
+			{
+				continue;
+			}
 			BaseCalculator instance = null;
 			try
 			{
