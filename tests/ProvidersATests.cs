@@ -73,6 +73,37 @@ namespace Tests
                 AceFile.Instance.Init(null);
             }
         }
+
+        [Fact]
+        public void AValueSavedInASharedStorageIsReadByAnotherUser()
+        {
+            string run = TempDir.Make(), user = TempDir.Make(), cwd = Environment.CurrentDirectory;
+            Directory.CreateDirectory(Path.Combine(run, "CoreRoot"));
+            AceFile.Instance.Init(user, run);
+            Environment.CurrentDirectory = run;  // the core's folder, where the shipped CoreRoot property "CoreRoot" is
+            var core = Fake<ICoreServer>.Create(new Dictionary<string, Func<object[], object>> { ["GetCoreProperty"] = a => "CoreRoot" });
+            var item = new Item("1234");
+            try
+            {
+                var first = new StoragesProvider("CoreRoot");
+                first.Initialize(core);
+                Assert.Null(first.SetUserMetadata("bob", UserActionType.CreateUserStorage, Storage.Replace("<Metadata", "<Metadata IsLocal=\"False\"")));
+                Assert.Null(first.UpdateData("bob", item, new Field("note"), null, "buy at 95"));
+                first.Close();
+                Assert.True(File.Exists(Path.Combine(run, "CoreRoot", "userstorage", "notes.ace")));
+
+                var second = new StoragesProvider("CoreRoot");
+                second.Initialize(core);
+                second.LoadUserStorage("ann");
+                Assert.Equal("buy at 95", second.GetData("ann", item, new Field("note")));
+                second.Close();
+            }
+            finally
+            {
+                Environment.CurrentDirectory = cwd;
+                AceFile.Instance.Init(null);
+            }
+        }
     }
 }
 

@@ -45,7 +45,8 @@ namespace Lanralin.Core
         {
             if (!string.IsNullOrEmpty(coreRoot))
             {
-                m_UserDataPath.RootSharedFolder= Path.Combine(coreRoot, m_UserDataPath.RootFolder);
+                // full, as the files are read: AceFile would put a relative one under the user's folder
+                m_UserDataPath.RootSharedFolder= Path.GetFullPath(Path.Combine(coreRoot, m_UserDataPath.RootFolder));
             }
         }
         public string SharedStoragePath
@@ -358,7 +359,7 @@ namespace Lanralin.Core
             string coreRootDir = m_Core.GetCoreProperty("CoreRoot");
             if (!string.IsNullOrEmpty(coreRootDir))
             {
-                coreRootDir = Path.Combine(coreRootDir, m_UserDataPath.RootFolder);
+                coreRootDir = Path.GetFullPath(Path.Combine(coreRootDir, m_UserDataPath.RootFolder));
             }
             // A notification that leaves the shared folder unchanged does not trigger a full
             // reload.
@@ -1151,7 +1152,7 @@ namespace Lanralin.Core
                 throw new AceException("Missing shared folder name!");
             if (!Directory.Exists(folder))
             {
-                string coreroot= null;
+                string coreroot= m_Core.GetCoreProperty("CoreRoot");
                 if (!folder.Contains(coreroot) || !Directory.Exists(coreroot))
                     throw new AceException("The folder '{0}' defined as the shared storages folder doesn't exist.", folder);
                 try
