@@ -1326,7 +1326,8 @@ namespace Lanralin.CoreClient
             // init timer callback for connection
             // will be immediate
             TimerCallback tcbc = new TimerCallback(CheckConnectionTimer);
-            m_ConnectionTimer = new System.Threading.Timer(tcbc, null, 0, Timeout.Infinite);
+            m_ConnectionTimer = new System.Threading.Timer(tcbc, null, Timeout.Infinite, Timeout.Infinite);
+            m_ConnectionTimer.Change(0, Timeout.Infinite);
 
             // run thread for get clusters updates
             m_ClusterUpdatesThread = new Thread(DoClusterUpdates);
@@ -1680,7 +1681,7 @@ namespace Lanralin.CoreClient
         {
             int maxSize = 9999999;
             ed = new EndpointAddress(uri);
-            bind = new NetTcpBinding(SecurityMode.None, false);
+            bind = Type.GetType("Mono.Runtime") != null ? new OneCallAtATimeNetTcpBinding(SecurityMode.None, false) : new NetTcpBinding(SecurityMode.None, false);
             bind.MaxBufferSize = maxSize;
             bind.MaxReceivedMessageSize = maxSize;
             bind.ReaderQuotas.MaxStringContentLength = maxSize;

@@ -38,6 +38,8 @@ namespace Solvelin.Ace.UI
 
         public MziArticle()
         {
+            // An article fills the splitter panel or frame window that holds it.
+            Dock = DockStyle.Fill;
             m_Content.Dock = DockStyle.Fill;
             m_Title.Dock = DockStyle.Top;
             m_Tabs.Dock = DockStyle.Bottom;
