@@ -1326,6 +1326,7 @@ namespace Lanralin.CoreClient
             // init timer callback for connection
             // will be immediate
             TimerCallback tcbc = new TimerCallback(CheckConnectionTimer);
+            // (started once the field holds it: the callback uses it)
             m_ConnectionTimer = new System.Threading.Timer(tcbc, null, Timeout.Infinite, Timeout.Infinite);
             m_ConnectionTimer.Change(0, Timeout.Infinite);
 
