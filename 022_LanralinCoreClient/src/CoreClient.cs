@@ -1682,7 +1682,7 @@ namespace Lanralin.CoreClient
         {
             int maxSize = 9999999;
             ed = new EndpointAddress(uri);
-            bind = new NetTcpBinding(SecurityMode.None, false);
+            bind = Type.GetType("Mono.Runtime") != null ? new OneCallAtATimeNetTcpBinding(SecurityMode.None, false) : new NetTcpBinding(SecurityMode.None, false);
             bind.MaxBufferSize = maxSize;
             bind.MaxReceivedMessageSize = maxSize;
             bind.ReaderQuotas.MaxStringContentLength = maxSize;
