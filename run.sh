@@ -11,7 +11,7 @@ case "$prog" in
   TalsaDex) exe=bin/TalsaDex/TalsaDex.exe ;;
   mdde2acewin|Mdde2AceWin) exe=bin/mdde2acewin/mdde2acewin.exe ;;
   core|LanralinCore) exe=bin/core/core.exe ;;
-  Ace) exe=bin/Ace/Ace.exe ;;
+  Ace) exe=bin/Ace/AceClient.exe ;;
   *) echo "unknown program: $prog" >&2; exit 2 ;;
 esac
 [ -f "$exe" ] || { echo "$prog is not built yet (no $exe)" >&2; exit 2; }
@@ -35,11 +35,13 @@ if [[ $exe == bin/mdde2acewin/* ]]; then
   set -- "${args[@]}"; cd bin/mdde2acewin; exe=mdde2acewin.exe
 fi
 # the client works in its own folder (ApplicationData, its programs mdde2acewin.exe and ..\core\core.exe); it logs
-# in through the dealer, the stand-in stubs/Dealer (127.0.0.1:4080, its CoreHubDns), started here for its run
+# in through the dealer, the stand-in stubs/Dealer (127.0.0.1:4080, its CoreHubDns), and reads its messages from the
+# messages service, the stand-in stubs/RssServer (127.0.0.1:4090, the core's RssUrl), both started here for its run
 if [ "$prog" = Ace ]; then
   mono bin/Dealer/Dealer.exe 4080 >/dev/null 2>&1 & feed=$!
-  trap 'kill $feed 2>/dev/null' EXIT
-  sleep 1; cd bin/Ace; exe=Ace.exe
+  mono bin/RssServer/RssServer.exe 4090 >/dev/null 2>&1 & rss=$!
+  trap 'kill $feed $rss 2>/dev/null' EXIT
+  sleep 1; cd bin/Ace; exe=AceClient.exe
 fi
 export MONO_IOMAP=all
 if [ -n "${feed:-}" ]; then

@@ -45,7 +45,8 @@ namespace Lanralin.Core
         {
             if (!string.IsNullOrEmpty(coreRoot))
             {
-                m_UserDataPath.RootSharedFolder= Path.Combine(coreRoot, m_UserDataPath.RootFolder);
+                // full, as the files are read: AceFile would put a relative one under the user's folder
+                m_UserDataPath.RootSharedFolder= Path.GetFullPath(Path.Combine(coreRoot, m_UserDataPath.RootFolder));
             }
         }
         public string SharedStoragePath
@@ -358,7 +359,7 @@ namespace Lanralin.Core
             string coreRootDir = m_Core.GetCoreProperty("CoreRoot");
             if (!string.IsNullOrEmpty(coreRootDir))
             {
-                coreRootDir = Path.Combine(coreRootDir, m_UserDataPath.RootFolder);
+                coreRootDir = Path.GetFullPath(Path.Combine(coreRootDir, m_UserDataPath.RootFolder));
             }
             // A notification that leaves the shared folder unchanged does not trigger a full
             // reload.
@@ -528,7 +529,7 @@ namespace Lanralin.Core
                                 // Only definitions whose lower-cased path contains this user's
                                 // folder may be deleted; for the empty user id the check is
                                 // skipped.
-                                if (!string.IsNullOrEmpty(userId) && !stg.Info.FileName.ToLower().Contains(m_UserDataPath.GetUserIdFullRootPath(userId)))
+                                if (!string.IsNullOrEmpty(userId) && !stg.Info.FileName.ToLower().Contains(m_UserDataPath.GetUserIdFullRootPath(userId).ToLower()))
                                     return "!error!sys! unable to delete system (non user) field: " + fSymbol;
                                 if (action == UserActionType.RemoveStorage)
                                     return RemoveStorage(userId, stg, true);
@@ -584,7 +585,7 @@ namespace Lanralin.Core
                     // editing it unregisters it without deleting the file and creates a new file
                     // in the user's own folder.
                     if (!string.IsNullOrEmpty(userId) && exitsStorage.Info.IsLocal
-                        && !exitsStorage.Info.FileName.ToLower().Contains(m_UserDataPath.GetUserIdFullRootPath(userId)))
+                        && !exitsStorage.Info.FileName.ToLower().Contains(m_UserDataPath.GetUserIdFullRootPath(userId).ToLower()))
                     {
                         //move the storage to the user local area
                         RemoveStorage(userId, exitsStorage,false);
@@ -697,7 +698,7 @@ namespace Lanralin.Core
                 // A file outside this user's own folder is a shared or system definition already
                 // parsed for the empty user id, so its StorageFile instance is reused instead of
                 // read again; only files under the user's folder are parsed per user.
-                if (!string.IsNullOrEmpty(userId) && !file.ToLower().Contains(m_UserDataPath.GetUserIdFullRootPath(userId)))
+                if (!string.IsNullOrEmpty(userId) && !file.ToLower().Contains(m_UserDataPath.GetUserIdFullRootPath(userId).ToLower()))
                 {
                     storage = GetDefaultSessionStorage(file);
                 }
@@ -1134,7 +1135,7 @@ namespace Lanralin.Core
             // Returns 1 for files under the system or user root, 0 for files under the shared
             // folder, and -1 for anything else or when no shared folder is set; callers treat any
             // non-zero value as local.
-            if (folder.Contains(m_UserDataPath.SysRootPath) || folder.Contains(m_UserDataPath.UserRootPath))
+            if (folder.Contains(m_UserDataPath.SysRootPath.ToLower()) || folder.Contains(m_UserDataPath.UserRootPath.ToLower()))
                 return 1;
             if (m_UserDataPath.RootSharedFolder == null) return -1;
             return folder.StartsWith(m_UserDataPath.RootSharedFolder, StringComparison.OrdinalIgnoreCase) ? 0 : -1;
@@ -1151,7 +1152,7 @@ namespace Lanralin.Core
                 throw new AceException("Missing shared folder name!");
             if (!Directory.Exists(folder))
             {
-                string coreroot= null;
+                string coreroot= m_Core.GetCoreProperty("CoreRoot");
                 if (!folder.Contains(coreroot) || !Directory.Exists(coreroot))
                     throw new AceException("The folder '{0}' defined as the shared storages folder doesn't exist.", folder);
                 try
