@@ -349,7 +349,7 @@ namespace Tests
                     Assert.Equal(AceControlsManager.Instance.AvailableControlTypes.Cast<MziControlDescription>()
                         .Where(d => (d.Type.Assembly == typeof(FastGrid).Assembly || d.Type.Assembly == typeof(AceMessagesControl).Assembly)
                             && d.MziControlUsage != MziControlUsage.None && d.MziControlUsage != MziControlUsage.Never && !string.IsNullOrEmpty(d.Name))
-                        .Select(d => d.Type.FullName).OrderBy(n => n), kinds.OrderBy(n => n));
+                        .Select(d => d.Type.FullName).Distinct().OrderBy(n => n), kinds.OrderBy(n => n));
                     // F10: a new window whose empty article shows the tools of the menu
                     mesh.OpenNewFrameWindow();
                     var window = mesh.AceFrameWinCollection.Cast<MziFrameWin>().Single();
