@@ -438,6 +438,40 @@ namespace Tests
         }
 
         [Fact]
+        public void ArticleTitlesLinkUnderTheMouseIsTheOneDrawnThere()
+        {
+            // the program's folder, as the build ships it: the title's images
+            AceFile.Instance.Init(null, System.IO.Path.GetDirectoryName(typeof(AceControlsTests).Assembly.Location));
+            try
+            {
+                using (new ClientApp())
+                using (var form = new System.Windows.Forms.Form { Width = 600, Height = 400 })
+                {
+                    var article = new MziArticle();
+                    form.Controls.Add(article);
+                    article.AddMziControl(new FastGrid(), -1);
+                    form.Show();
+                    var title = (TitleBarLT)typeof(MziArticle).GetField("m_Title", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(article);
+                    title.Refresh();
+                    // a grid without items: "<btn id=Item ..>ללא ניירות</btn>  חשבון <btn id=Account ..>בחר</btn>",
+                    // right to left: its items' link is the rightmost text
+                    var area = ((MLRenderer)typeof(TitleBarLT).GetField("m_Renderer", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(title)).VisibleTextArea;
+                    Assert.True(area.Width > 0);
+                    Func<int, TitleBarCaptionEventArgs> linkAt = x => (TitleBarCaptionEventArgs)typeof(TitleBarLT)
+                        .GetMethod("CaptionLinkAt", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(title, new object[] { new System.Drawing.Point(x, title.Height / 2) });
+                    TitleBarCaptionEventArgs link = linkAt(area.Right - 3);
+                    Assert.Equal("Item", link.Id);
+                    Assert.Equal("ללא ניירות", link.Text);
+                    Assert.Null(linkAt(area.Left - 3));
+                }
+            }
+            finally
+            {
+                AceFile.Instance.Init(null);
+            }
+        }
+
+        [Fact]
         public void LoggerDialogKeepsTheChosenVerbosityInTheOptions()
         {
             var level = Logger.FileVerbosity;

@@ -274,10 +274,7 @@ namespace Solvelin.Ace.UI
                     return ce;
             }
             if (m_TitlePanel.Bounds.Contains(p))
-            {
-                string id;
-                cap = !string.IsNullOrEmpty(m_Renderer.GetHitText(p, out id));
-            }
+                cap = CaptionLinkAt(p) != null;
             return null;
         }
 
@@ -288,8 +285,9 @@ namespace Solvelin.Ace.UI
         {
             if (!m_TitlePanel.Bounds.Contains(p))
                 return null;
+            // the renderer takes the point from the left of the text it drew
             string id;
-            string text = m_Renderer.GetHitText(p, out id);
+            string text = m_Renderer.GetHitText(new Point(p.X - m_Renderer.VisibleTextArea.X, p.Y - m_Renderer.VisibleTextArea.Y), out id);
             if (string.IsNullOrEmpty(text))
                 return null;
             return new TitleBarCaptionEventArgs(id, text);
