@@ -9,6 +9,7 @@ using System.ServiceModel;
 using System.Threading;
 using System.Windows.Forms;
 using System.Xml;
+using System.Xml.Linq;
 using IndexFeed;
 using Lanralin.Core;
 using Xunit;
@@ -62,6 +63,7 @@ namespace Tests
             Set(config, "Indx", "Url", Feed.Url);
             Set(config, "Indx", "FetchTimer", "1000");
             Set(config, "Settings", "AppDataFolder", Path.Combine(Dir, "AppData"));
+            Set(config, "Settings", "TbcBufEnable", "True");   // the TBuf providers, none of them configured
             if (httpServer)
             {
                 HttpUrl = "http://127.0.0.1:" + FreePort() + "/";
@@ -192,6 +194,18 @@ namespace Tests
             Assert.Equal("1234.5", rt.GetData(token, "142", "last", null));
             Assert.Equal("TA-35", rt.GetData(token, "142", "name", null));
             Assert.Equal("0.5", rt.GetData(token, "142", "change", null));   // the feed's own change
+        }
+
+        /// <summary>What the core's window shows as CoreInfo: TBuf providers without configuration are left out.</summary>
+        [Fact]
+        public void CoreInfoTellsOfTheRunningProviders()
+        {
+            string token = m_Core.Login("user1");
+
+            XElement info = m_Core.Channel<ILanralinInfo>("LanralinInfo").GetCoreInfo(token);
+
+            Assert.NotNull(info.Descendants("Provider").FirstOrDefault(p => (string)p.Attribute("Name") == "indx"));
+            Assert.Empty(info.Descendants().Where(e => e.Name.LocalName.StartsWith("BufProvider.")));
         }
 
         [Fact]

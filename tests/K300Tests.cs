@@ -151,6 +151,34 @@ namespace Tests
             p.Close();
         }
 
+        [Fact]
+        public void StatusReadsTheSettingsAfterTheCoreUsedSystemWeb()
+        {
+            string dir = NewDir();
+            string config = Path.Combine(dir, "k300.config");
+            File.WriteAllText(config, Config(1, dir));
+            var setup = new AppDomainSetup { ApplicationBase = Path.GetDirectoryName(typeof(K300Tests).Assembly.Location), ConfigurationFile = config };
+            AppDomain domain = AppDomain.CreateDomain("k300status", null, setup);
+            try
+            {
+                domain.DoCallBack(StatusAfterSystemWeb);
+                Assert.Equal("k300user", domain.GetData("result") as string);
+            }
+            finally
+            {
+                AppDomain.Unload(domain);
+            }
+        }
+
+        static void StatusAfterSystemWeb()
+        {
+            // the core's hub and HTTP servers encode with HttpUtility: Mono's System.Web then takes over the configuration
+            System.Web.HttpUtility.UrlEncode("a b");
+            var p = NewProvider();
+            AppDomain.CurrentDomain.SetData("result", p.GetStatus(null, new System.Xml.XmlDocument()).GetAttribute("UserName"));
+            p.Close();
+        }
+
         static string Config(int port, string dir)
         {
             string s = "";

@@ -777,6 +777,8 @@ namespace Lanralin.Core
 					Logger.WriteInfo("provider {0} initialized OK", provider.GetName());
 				}
 			}
+			// a TBuf provider that found no configuration disabled itself in Initialize: it is ignored
+			m_Providers.RemoveAll(p => p is TbcBufProvider && !((TbcBufProvider)p).Enabled);
 
 			// Dictionary.Add throws on a duplicate name, so these three providers must return
 			// distinct GetName values.

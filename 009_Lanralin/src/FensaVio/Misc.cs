@@ -25,6 +25,12 @@ namespace FensaVio
     {
         // ---------------- application settings
 
+        // The program's .config, read as ConfigurationManager.GetSection reads it: under Mono, once the program uses
+        // System.Web (HttpUtility), its configuration system takes over GetSection, which then throws
+        // NotImplementedException for a settings section.
+        static readonly Lazy<Configuration> m_Config = new Lazy<Configuration>(() => ConfigurationManager.OpenMappedExeConfiguration(
+            new ExeConfigurationFileMap { ExeConfigFilename = AppDomain.CurrentDomain.SetupInformation.ConfigurationFile }, ConfigurationUserLevel.None));
+
         /// <summary>
         /// The value of a setting of an applicationSettings or userSettings section of the program's
         /// .config, e.g. ("applicationSettings/Lanralin.Core.Properties.Settings", "MaxUsers", "").
@@ -33,8 +39,12 @@ namespace FensaVio
         {
             try
             {
-                var cs = ConfigurationManager.GetSection(section) as ClientSettingsSection;
-                SettingElement el = cs == null ? null : cs.Settings.Get(key);
+                SettingElement el;
+                lock (m_Config)
+                {
+                    var cs = m_Config.Value.GetSection(section) as ClientSettingsSection;
+                    el = cs == null ? null : cs.Settings.Get(key);
+                }
                 if (el != null && el.Value != null && el.Value.ValueXml != null)
                     return el.Value.ValueXml.InnerText;
             }
