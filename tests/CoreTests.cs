@@ -176,6 +176,16 @@ namespace Tests
             }
         }
 
+        /// <summary>The core's answer once it is the expected one (the feeds come some seconds after the start, more on a busy machine).</summary>
+        public string WaitData(string token, string item, string field, string expected)
+        {
+            var rt = Channel<IRTService>("LanralinRT");
+            string answer = null;
+            for (var sw = Stopwatch.StartNew(); sw.Elapsed.TotalSeconds < 90 && answer != expected; Thread.Sleep(500))
+                answer = rt.GetData(token, item, field, null);
+            return answer;
+        }
+
         public virtual void Dispose()
         {
             if (m_Core != null && !m_Core.HasExited)
@@ -226,13 +236,16 @@ namespace Tests
     /// <summary>
     /// The core process with its feeds' providers enabled as a user enables them in core.exe.config, each reading its
     /// stand-in on a free port of 127.0.0.1: K300 (K300Feed, from a data file of its own), Yahoo (YahooQuotes, as the
-    /// web proxy of Connection's ProxyUrl, a user-scoped setting).
+    /// web proxy of Connection's ProxyUrl, a user-scoped setting); and a core hub (HubMode Server) on HubListenPort.
     /// </summary>
     public sealed class CoreFeedsProcess : CoreProcess
     {
         public readonly string K300Data = TempFile("VA 0001X00629014      TEVA      TEVA           TEVA           TEVA00100201001000000123IL0000629014\n"
-            + "VHX00629014  1015009:45   +1.50   +0.00000000250000000250000025375000001  00\n");
+            + "VAE0002X01081124     ELBIT     ELBIT          ELBIT          ELBIT00100201001000000123IL0001081124\n"
+            + "VHX00629014  1015009:45   +1.50   +0.00000000250000000250000025375000001  00\n"
+            + "VHX01081124  5250009:46   +1.50   +0.00000000010000000010000005250000001  00\n");
         public K300Feed.K300FeedServer K300;
+        public int HubPort;
         public readonly YahooQuotes.QuoteServer Yahoo = new YahooQuotes.QuoteServer(0, TempFile("s,n,l1\nIBM,\"IBM\",182.35\n"));
 
         static string TempFile(string text)
@@ -256,16 +269,9 @@ namespace Tests
             Set(config, "Yahoo", "Enabled", "True");
             Set(config, "Yahoo", "MinimalTimer", "500");
             Set(config, "Connection", "ProxyUrl", "127.0.0.1:" + Yahoo.Port);
-        }
-
-        /// <summary>The core's answer once it is the expected one (the feeds come some seconds after the start, more on a busy machine).</summary>
-        public string WaitData(string token, string item, string field, string expected)
-        {
-            var rt = Channel<IRTService>("LanralinRT");
-            string answer = null;
-            for (var sw = Stopwatch.StartNew(); sw.Elapsed.TotalSeconds < 90 && answer != expected; Thread.Sleep(500))
-                answer = rt.GetData(token, item, field, null);
-            return answer;
+            HubPort = FreePort();
+            Set(config, "Settings", "HubMode", "Server");
+            Set(config, "HubServer", "HubListenPort", HubPort.ToString());
         }
 
         public override void Dispose()
@@ -296,11 +302,41 @@ namespace Tests
         }
 
         [Fact]
+        public void AClientCoreReadsTheK300TableOfItsCoreHub()
+        {
+            HubClientCoreProcess.HubPort = m_Core.HubPort;
+            using (var client = new HubClientCoreProcess())
+            {
+                // the client core's hub client brings the token of its first session to the hub
+                string token = client.Login("user1");
+
+                Assert.Equal("52500", client.WaitData(token, "1081124", "last", "52500"));
+            }
+        }
+
+        [Fact]
         public void TheYahooProviderDownloadsThroughTheProxyOfTheUserSettings()
         {
             string token = m_Core.Login("user1");
 
             Assert.Equal("182.35", m_Core.WaitData(token, "IBM", "last", "182.35"));
+        }
+    }
+
+    /// <summary>A core of HubMode Client whose core hub (appSettings CoreHubDns) is on HubPort of this machine.</summary>
+    public sealed class HubClientCoreProcess : CoreProcess
+    {
+        public static int HubPort;
+
+        protected override void Configure(XmlDocument config)
+        {
+            Set(config, "Settings", "HubMode", "Client");
+            Set(config, "Settings", "K300Enabled", "True");
+            var appSettings = config.CreateElement("appSettings");
+            var add = (XmlElement)appSettings.AppendChild(config.CreateElement("add"));
+            add.SetAttribute("key", "CoreHubDns");
+            add.SetAttribute("value", "127.0.0.1:" + HubPort);
+            config.DocumentElement.InsertAfter(appSettings, config.SelectSingleNode("//configSections"));
         }
     }
 

@@ -88,6 +88,7 @@ namespace Lanralin.Core
                 {
                     m_SocketListener = new HubServerListener(this, m_ProxyOnly);
                     m_SocketListener.Initialize(m_Port);
+                    new Thread(m_SocketListener.ListenLoop) { Name = "HubServerListener", IsBackground = true }.Start();
                 }
                 return m_Listener != null || m_SocketListener != null;
             }

@@ -394,9 +394,8 @@ namespace Lanralin.Core
           var outStr1 = Server.GetBasicHubInfo(remoteAddress, LocalAddress(socket));
           SendStatus(socket, HttpStatusCode.OK, outStr1, remoteAddress, false);
           return true;
-        default:
-          SendError(socket, HttpStatusCode.BadRequest, "bad service", remoteAddress);
-          return true;
+        default: // not a proxied service: the hub's own (hubcmd, hubtables) follow
+          return false;
       }
     }
     public static void SendStatus(Socket socket, HttpStatusCode status, string contentType, string s, string address, bool close)
