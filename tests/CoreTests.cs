@@ -179,10 +179,18 @@ namespace Tests
         /// <summary>The core's answer once it is the expected one (the feeds come some seconds after the start, more on a busy machine).</summary>
         public string WaitData(string token, string item, string field, string expected)
         {
-            var rt = Channel<IRTService>("LanralinRT");
             string answer = null;
             for (var sw = Stopwatch.StartNew(); sw.Elapsed.TotalSeconds < 90 && answer != expected; Thread.Sleep(500))
-                answer = rt.GetData(token, item, field, null);
+            {
+                try
+                {
+                    answer = Channel<IRTService>("LanralinRT").GetData(token, item, field, null);
+                }
+                catch (Exception e) when (e is CommunicationException || e is TimeoutException)
+                {
+                    // the services reopen when the first session brings its permissions
+                }
+            }
             return answer;
         }
 
