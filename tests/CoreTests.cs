@@ -244,7 +244,8 @@ namespace Tests
     /// <summary>
     /// The core process with its feeds' providers enabled as a user enables them in core.exe.config, each reading its
     /// stand-in on a free port of 127.0.0.1: K300 (K300Feed, from a data file of its own), Yahoo (YahooQuotes, as the
-    /// web proxy of Connection's ProxyUrl, a user-scoped setting); and a core hub (HubMode Server) on HubListenPort.
+    /// web proxy of Connection's ProxyUrl, a user-scoped setting), M2k (the terminal's stand-in m2k.exe, which the
+    /// provider starts from its folder); and a core hub (HubMode Server) on HubListenPort.
     /// </summary>
     public sealed class CoreFeedsProcess : CoreProcess
     {
@@ -254,6 +255,7 @@ namespace Tests
             + "VHX01081124  5250009:46   +1.50   +0.00000000010000000010000005250000001  00\n");
         public K300Feed.K300FeedServer K300;
         public int HubPort;
+        public readonly string M2kFolder = Path.Combine(Path.GetTempPath(), "m2k-" + Guid.NewGuid().ToString("N"));
         public readonly YahooQuotes.QuoteServer Yahoo = new YahooQuotes.QuoteServer(0, TempFile("s,n,l1\nIBM,\"IBM\",182.35\n"));
 
         static string TempFile(string text)
@@ -277,6 +279,15 @@ namespace Tests
             Set(config, "Yahoo", "Enabled", "True");
             Set(config, "Yahoo", "MinimalTimer", "500");
             Set(config, "Connection", "ProxyUrl", "127.0.0.1:" + Yahoo.Port);
+            Directory.CreateDirectory(M2kFolder);
+            string stub = Path.GetDirectoryName(typeof(M2k.M2kTerminal).Assembly.Location);
+            foreach (string f in new[] { "m2k.exe", "m2kbursa.anf", "m2kdata.txt" })
+                File.Copy(Path.Combine(stub, f), Path.Combine(M2kFolder, f));
+            int m2kPort = FreePort();
+            File.WriteAllText(Path.Combine(M2kFolder, "m2k.cfg"), "[comm]\nmode=tcp\n[ace]\nport=" + m2kPort + "\nversion=3.50\ndata=m2kdata.txt\n");
+            Set(config, "Settings", "M2kEnabled", "True");
+            Set(config, "M2kProvider", "M2Kport", m2kPort.ToString());
+            Set(config, "M2kProvider", "MgmConfigurationPath", M2kFolder);
             HubPort = FreePort();
             Set(config, "Settings", "HubMode", "Server");
             Set(config, "HubServer", "HubListenPort", HubPort.ToString());
@@ -287,6 +298,11 @@ namespace Tests
             base.Dispose();
             K300?.Stop();
             Yahoo.Stop();
+            try
+            {
+                Directory.Delete(M2kFolder, true);
+            }
+            catch (IOException) { }
         }
     }
 
@@ -307,6 +323,16 @@ namespace Tests
             Assert.Equal("10150", m_Core.WaitData(token, "629014", "last", "10150"));
             File.AppendAllText(m_Core.K300Data, "VHX00629014  1017509:55   +1.50   +0.00000000100000000350000035375000002  00\n");
             Assert.Equal("10175", m_Core.WaitData(token, "629014", "last", "10175"));
+        }
+
+        [Fact]
+        public void TheM2kProviderJoinedToTheCoreGivesTheTerminalsValues()
+        {
+            string token = m_Core.Login("user1");
+
+            Assert.Equal("101.31", m_Core.WaitData(token, "1135912", "last", "101.31"));
+            File.AppendAllText(Path.Combine(m_Core.M2kFolder, "m2kdata.txt"), "1135912|4|101.5\n");
+            Assert.Equal("101.5", m_Core.WaitData(token, "1135912", "last", "101.5"));
         }
 
         [Fact]

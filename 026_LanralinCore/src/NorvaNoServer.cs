@@ -42,6 +42,7 @@ namespace Lanralin.Core
 		ILanralinDataProvider				   m_AccountProvider;
 		ILanralinDataProvider				   m_XDataProvider;
 		ILanralinDataProvider				   m_K300Provider;
+		ILanralinDataProvider				   m_M2kProvider;
 		ILanralinDataProvider				   m_IndexProvider;
 		ILanralinDataProvider				   m_OuterFieldsProvider;
 		ILanralinDataProvider				   m_FallBackProvider;
@@ -188,11 +189,16 @@ namespace Lanralin.Core
 			m_LanralinDbProvider = new LanralinDbProvider(null, null);
 			m_HubDbProvider = new LanralinDbProvider("HubDb", "HubDbConfig.ace");
 
-			// Providers switched off by settings stay null; InitializeData skips null K300 and
+			// Providers switched off by settings stay null; InitializeData skips null K300, M2k and
 			// index providers.
 			if (Properties.Settings.Default.K300Enabled)
 			{
 				m_K300Provider = new K300Provider();
+			}
+
+			if (Properties.Settings.Default.M2kEnabled)
+			{
+				m_M2kProvider = new M2kRTProvider();
 			}
 
 			if (Properties.Indx.Default.Enabled)
@@ -682,6 +688,8 @@ namespace Lanralin.Core
 			initProviders.Add(m_FastCalcProvider);
 			if (m_K300Provider != null)
 				initProviders.Add(m_K300Provider);
+			if (m_M2kProvider != null)
+				initProviders.Add(m_M2kProvider);
 			if (m_IndexProvider != null)
 				initProviders.Add(m_IndexProvider);
 			if (Properties.Settings.Default.TbcBufEnable)
@@ -741,6 +749,8 @@ namespace Lanralin.Core
 
 			if (m_K300Provider != null)
 				m_Providers.Add(m_K300Provider);
+			if (m_M2kProvider != null)
+				m_Providers.Add(m_M2kProvider);
 
 			if (m_SACalcProvider != null)
 				m_Providers.Add(m_SACalcProvider);

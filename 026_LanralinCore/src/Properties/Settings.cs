@@ -98,6 +98,10 @@ namespace Lanralin.Core.Properties {
         [DefaultSettingValue("False")]
         public bool K300Enabled { get { return ((bool)(this["K300Enabled"])); } }
 
+        [ApplicationScopedSetting()]
+        [DefaultSettingValue("False")]
+        public bool M2kEnabled { get { return ((bool)(this["M2kEnabled"])); } }
+
         [UserScopedSetting()]
         [DefaultSettingValue("")]
         public string LanralinDownloadServer { get { return ((string)(this["LanralinDownloadServer"])); } set { this["LanralinDownloadServer"] = value; } }
