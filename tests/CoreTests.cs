@@ -9,6 +9,7 @@ using System.ServiceModel;
 using System.Threading;
 using System.Windows.Forms;
 using System.Xml;
+using System.Xml.Linq;
 using IndexFeed;
 using Lanralin.Core;
 using Xunit;
@@ -68,6 +69,7 @@ namespace Tests
             Set(config, "Indx", "Url", Feed.Url);
             Set(config, "Indx", "FetchTimer", "1000");
             Set(config, "Settings", "AppDataFolder", Path.Combine(Dir, "AppData"));
+            Set(config, "Settings", "TbcBufEnable", "True");   // the TBuf providers, none of them configured
             if (httpServer)
             {
                 HttpUrl = "http://127.0.0.1:" + FreePort() + "/";
@@ -176,6 +178,24 @@ namespace Tests
             }
         }
 
+        /// <summary>The core's answer once it is the expected one (the feeds come some seconds after the start, more on a busy machine).</summary>
+        public string WaitData(string token, string item, string field, string expected)
+        {
+            string answer = null;
+            for (var sw = Stopwatch.StartNew(); sw.Elapsed.TotalSeconds < 90 && answer != expected; Thread.Sleep(500))
+            {
+                try
+                {
+                    answer = Channel<IRTService>("LanralinRT").GetData(token, item, field, null);
+                }
+                catch (Exception e) when (e is CommunicationException || e is TimeoutException)
+                {
+                    // the services reopen when the first session brings its permissions
+                }
+            }
+            return answer;
+        }
+
         public virtual void Dispose()
         {
             if (m_Core != null && !m_Core.HasExited)
@@ -214,6 +234,18 @@ namespace Tests
             Assert.Equal("0.5", rt.GetData(token, "142", "change", null));   // the feed's own change
         }
 
+        /// <summary>What the core's window shows as CoreInfo: TBuf providers without configuration are left out.</summary>
+        [Fact]
+        public void CoreInfoTellsOfTheRunningProviders()
+        {
+            string token = m_Core.Login("user1");
+
+            XElement info = m_Core.Channel<ILanralinInfo>("LanralinInfo").GetCoreInfo(token);
+
+            Assert.NotNull(info.Descendants("Provider").FirstOrDefault(p => (string)p.Attribute("Name") == "indx"));
+            Assert.Empty(info.Descendants().Where(e => e.Name.LocalName.StartsWith("BufProvider.")));
+        }
+
         [Fact]
         public void RTGetDataWithABadSessionAnswersTheSessionErrorNotData()
         {
@@ -226,13 +258,18 @@ namespace Tests
     /// <summary>
     /// The core process with its feeds' providers enabled as a user enables them in core.exe.config, each reading its
     /// stand-in on a free port of 127.0.0.1: K300 (K300Feed, from a data file of its own), Yahoo (YahooQuotes, as the
-    /// web proxy of Connection's ProxyUrl, a user-scoped setting).
+    /// web proxy of Connection's ProxyUrl, a user-scoped setting), M2k (the terminal's stand-in m2k.exe, which the
+    /// provider starts from its folder); and a core hub (HubMode Server) on HubListenPort.
     /// </summary>
     public sealed class CoreFeedsProcess : CoreProcess
     {
         public readonly string K300Data = TempFile("VA 0001X00629014      TEVA      TEVA           TEVA           TEVA00100201001000000123IL0000629014\n"
-            + "VHX00629014  1015009:45   +1.50   +0.00000000250000000250000025375000001  00\n");
+            + "VAE0002X01081124     ELBIT     ELBIT          ELBIT          ELBIT00100201001000000123IL0001081124\n"
+            + "VHX00629014  1015009:45   +1.50   +0.00000000250000000250000025375000001  00\n"
+            + "VHX01081124  5250009:46   +1.50   +0.00000000010000000010000005250000001  00\n");
         public K300Feed.K300FeedServer K300;
+        public int HubPort;
+        public readonly string M2kFolder = Path.Combine(Path.GetTempPath(), "m2k-" + Guid.NewGuid().ToString("N"));
         public readonly YahooQuotes.QuoteServer Yahoo = new YahooQuotes.QuoteServer(0, TempFile("s,n,l1\nIBM,\"IBM\",182.35\n"));
 
         static string TempFile(string text)
@@ -256,16 +293,18 @@ namespace Tests
             Set(config, "Yahoo", "Enabled", "True");
             Set(config, "Yahoo", "MinimalTimer", "500");
             Set(config, "Connection", "ProxyUrl", "127.0.0.1:" + Yahoo.Port);
-        }
-
-        /// <summary>The core's answer once it is the expected one (the feeds come some seconds after the start, more on a busy machine).</summary>
-        public string WaitData(string token, string item, string field, string expected)
-        {
-            var rt = Channel<IRTService>("LanralinRT");
-            string answer = null;
-            for (var sw = Stopwatch.StartNew(); sw.Elapsed.TotalSeconds < 90 && answer != expected; Thread.Sleep(500))
-                answer = rt.GetData(token, item, field, null);
-            return answer;
+            Directory.CreateDirectory(M2kFolder);
+            string stub = Path.GetDirectoryName(typeof(M2k.M2kTerminal).Assembly.Location);
+            foreach (string f in new[] { "m2k.exe", "m2kbursa.anf", "m2kdata.txt" })
+                File.Copy(Path.Combine(stub, f), Path.Combine(M2kFolder, f));
+            int m2kPort = FreePort();
+            File.WriteAllText(Path.Combine(M2kFolder, "m2k.cfg"), "[comm]\nmode=tcp\n[ace]\nport=" + m2kPort + "\nversion=3.50\ndata=m2kdata.txt\n");
+            Set(config, "Settings", "M2kEnabled", "True");
+            Set(config, "M2kProvider", "M2Kport", m2kPort.ToString());
+            Set(config, "M2kProvider", "MgmConfigurationPath", M2kFolder);
+            HubPort = FreePort();
+            Set(config, "Settings", "HubMode", "Server");
+            Set(config, "HubServer", "HubListenPort", HubPort.ToString());
         }
 
         public override void Dispose()
@@ -273,6 +312,11 @@ namespace Tests
             base.Dispose();
             K300?.Stop();
             Yahoo.Stop();
+            try
+            {
+                Directory.Delete(M2kFolder, true);
+            }
+            catch (IOException) { }
         }
     }
 
@@ -296,11 +340,51 @@ namespace Tests
         }
 
         [Fact]
+        public void TheM2kProviderJoinedToTheCoreGivesTheTerminalsValues()
+        {
+            string token = m_Core.Login("user1");
+
+            Assert.Equal("101.31", m_Core.WaitData(token, "1135912", "last", "101.31"));
+            File.AppendAllText(Path.Combine(m_Core.M2kFolder, "m2kdata.txt"), "1135912|4|101.5\n");
+            Assert.Equal("101.5", m_Core.WaitData(token, "1135912", "last", "101.5"));
+        }
+
+        [Fact]
+        public void AClientCoreReadsTheK300TableOfItsCoreHub()
+        {
+            HubClientCoreProcess.HubPort = m_Core.HubPort;
+            using (var client = new HubClientCoreProcess())
+            {
+                // the client core's hub client brings the token of its first session to the hub
+                string token = client.Login("user1");
+
+                Assert.Equal("52500", client.WaitData(token, "1081124", "last", "52500"));
+            }
+        }
+
+        [Fact]
         public void TheYahooProviderDownloadsThroughTheProxyOfTheUserSettings()
         {
             string token = m_Core.Login("user1");
 
             Assert.Equal("182.35", m_Core.WaitData(token, "IBM", "last", "182.35"));
+        }
+    }
+
+    /// <summary>A core of HubMode Client whose core hub (appSettings CoreHubDns) is on HubPort of this machine.</summary>
+    public sealed class HubClientCoreProcess : CoreProcess
+    {
+        public static int HubPort;
+
+        protected override void Configure(XmlDocument config)
+        {
+            Set(config, "Settings", "HubMode", "Client");
+            Set(config, "Settings", "K300Enabled", "True");
+            var appSettings = config.CreateElement("appSettings");
+            var add = (XmlElement)appSettings.AppendChild(config.CreateElement("add"));
+            add.SetAttribute("key", "CoreHubDns");
+            add.SetAttribute("value", "127.0.0.1:" + HubPort);
+            config.DocumentElement.InsertAfter(appSettings, config.SelectSingleNode("//configSections"));
         }
     }
 
