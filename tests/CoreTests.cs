@@ -345,6 +345,10 @@ namespace Tests
                 string token = client.Login("user1");
 
                 Assert.Equal("52500", client.WaitData(token, "1081124", "last", "52500"));
+                // two trades at once: the hub's updates after its image, each in its turn
+                File.AppendAllText(m_Core.K300Data, "VHX01081124  5260009:50   +1.50   +0.00000000010000000020000010510000002  00\n"
+                    + "VHX01081124  5270009:51   +1.50   +0.00000000010000000030000015780000003  00\n");
+                Assert.Equal("52700", client.WaitData(token, "1081124", "last", "52700"));
             }
         }
 

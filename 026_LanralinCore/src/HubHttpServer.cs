@@ -366,7 +366,7 @@ namespace Lanralin.Core
                             bool resend;
                             lock (c.ResendTables)
                                 resend = c.ResendTables.Remove(key);
-                            int counter;
+                            int counter = -1;
                             List<HubUpdate> updates = null;
                             if (!resend && counters.TryGetValue(table, out counter))
                                 updates = table.GetUpdates(counter);
@@ -397,13 +397,13 @@ namespace Lanralin.Core
                                 writer.Write(upd.Update.Length);
                                 writer.Write(upd.Update);
                                 counters[table] = upd.Counter;
+                                Send(c, writer, p.GetName(), name, upd.Update.Length);   // one update a message, as the client reads them
                             }
                             if (updates.Count > 0)
                             {
-                                Send(c, writer, p.GetName(), name, updates.Sum(u => u.Update.Length));
                                 int left;
                                 DateTime counterTime, lastTime;
-                                if (table.GetUpdatesStatus(counters[table], out left, out counterTime, out lastTime))
+                                if (table.GetUpdatesStatus(counter, out left, out counterTime, out lastTime))   // from the counter the batch followed
                                     m_ServerStats.AddSendDelayStats(user, remoteAddress, p.GetName(), name, left, counterTime, lastTime);
                                 sent = true;
                             }
