@@ -198,6 +198,8 @@ namespace Solvelin.Ace.UI
             // The cluster is created after the control is added and before Dock is set, so the new
             // layout receives its data binding while it is already parented.
             m_DetailsBase.Cluster = CoreClient.CreateCluster(Cluster.Query, m_DetailsBase);
+            // the layout was activated with the cluster it was made with: its new one serves it as active
+            m_DetailsBase.Cluster.Enabled = m_DetailsBase.ActiveStatus;
             m_DetailsBase.Dock = DockStyle.Fill;
             // The saved view mode is pushed into the new layout. From this point the getter reads
             // the mode back from that layout.

@@ -29,7 +29,9 @@ namespace Lanralin.Core
                 return result;
             }
             HistSqlDataKind kind;
-            if (!Enum.TryParse(datakind, true, out kind) || kind == HistSqlDataKind.None)
+            // RealTime (the chart's default) asks for the item's own kind, which the rates' provider reads
+            // (the store's Auto) and tells in the answer's DataKind
+            if (!Enum.TryParse(datakind, true, out kind) || kind == HistSqlDataKind.None || kind == HistSqlDataKind.RealTime)
                 kind = HistSqlDataKind.Rates;
             ISqlDataProvider provider = kind == HistSqlDataKind.IntraDay
                 ? (ISqlDataProvider)new IntradayDataProvider()

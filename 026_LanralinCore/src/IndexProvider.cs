@@ -26,6 +26,10 @@ namespace Lanralin.Core
                 { "time", Tuple.Create("Time", typeof(string), (Func<IndexRecordJs, object>)(r => r.time)) },
                 { "tradedate", Tuple.Create("Trade Date", typeof(string), (Func<IndexRecordJs, object>)(r => r.TradeDate)) },
                 { "ratetype", Tuple.Create("Rate Type", typeof(string), (Func<IndexRecordJs, object>)(r => r.IndexTradingRateType)) },
+                // the names the client's views ask the last rate and its time by (the K300 provider answers
+                // lasttrade with its last, and updatetime is its time of the item's update)
+                { "lasttrade", Tuple.Create("Last", typeof(double), (Func<IndexRecordJs, object>)(r => ToDouble(r.lastIndexRate))) },
+                { "updatetime", Tuple.Create("Update Time", typeof(string), (Func<IndexRecordJs, object>)(r => r.time)) },
             };
 
         private Dictionary<string, IndexRecordJs> m_Rows = new Dictionary<string, IndexRecordJs>();

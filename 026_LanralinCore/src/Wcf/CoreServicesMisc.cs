@@ -13,6 +13,13 @@ namespace Lanralin.Wcf
     public static class CoreServicesMisc
     {
         const int MaxMessageSize = 9999999;
+        /// <summary>
+        /// Under Mono the hosts wait on pool threads (each service's net.tcp accept, HTTP accept and
+        /// dequeue, each session's reads), and once all its threads wait Mono's pool adds more only
+        /// slowly: accepts and calls would wait minutes for a thread. The pool starts threads at once
+        /// up to this count.
+        /// </summary>
+        const int MonoMinPoolThreads = 200;
 
         public static bool CreateAndOpenServiceHost(WcfServiceInfo info, bool enableDebug)
         {
@@ -70,6 +77,10 @@ namespace Lanralin.Wcf
             // Mono's net.tcp host leaves an ambient transaction on the thread that opens it, and
             // every database connection the thread opens afterwards would enlist in it.
             var ambient = System.Transactions.Transaction.Current;
+            int workers, ports;
+            System.Threading.ThreadPool.GetMinThreads(out workers, out ports);
+            if (TcpPortSharing.IsNeeded && workers < MonoMinPoolThreads)
+                System.Threading.ThreadPool.SetMinThreads(MonoMinPoolThreads, ports);
             try
             {
                 info.ServiceHost.Open();
