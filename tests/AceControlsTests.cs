@@ -105,6 +105,26 @@ namespace Tests
         }
     
         [Fact]
+        public void FastGridsTimerTickAfterItsRowsShrinkBelowTheFirstShownRow()
+        {
+            using (new ClientApp())
+            using (var form = new System.Windows.Forms.Form())
+            using (var grid = new FastGrid { Dock = System.Windows.Forms.DockStyle.Fill })
+            {
+                form.Controls.Add(grid);
+                form.Show();
+                grid.Cluster.Columns.Add(new FieldInfo("last", "Last"));
+                grid.Cluster.OnUpdate(new CellArrayResponse { RowsCount = 3, Cells = new[] { Cell(0, 1, "last"), Cell(1, 0, "A"), Cell(2, 0, "B"), Cell(3, 0, "C") } });
+                ClientApp.Tick(grid);
+                grid.DataGrid.FirstDisplayedScrollingRowIndex = 2;
+                // the chain's grid takes fewer rows: its highlights are cleared on the rows it has
+                grid.Cluster.OnUpdate(new CellArrayResponse { RowsCount = 1, Cells = new[] { Cell(0, 1, "last"), Cell(1, 0, "A") } });
+                ClientApp.Tick(grid);
+                Assert.Equal(1, grid.DataGrid.RowCount);
+            }
+        }
+
+        [Fact]
         public void ChartBuildsTheSeriesOfItsItemFromTheHistoryDataTheCoreSends()
         {
             var item = new ItemInfo("teva", "Teva");

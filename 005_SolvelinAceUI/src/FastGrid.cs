@@ -217,7 +217,8 @@ namespace Solvelin.Ace.UI
             // Only the displayed rows are scanned, so off-screen cells keep their highlight flag
             // until they are scrolled into view and the next timer tick reaches them.
             int firstRow = m_DataGridView.FirstDisplayedScrollingRowIndex;
-            int lastRow = m_DataGridView.FirstDisplayedScrollingRowIndex + m_DataGridView.DisplayedRowCount(true);
+            // (Mono keeps the first displayed row after the rows below it are removed)
+            int lastRow = Math.Min(m_DataGridView.FirstDisplayedScrollingRowIndex + m_DataGridView.DisplayedRowCount(true), m_DataGridView.RowCount);
             for (int rowIndex = firstRow; rowIndex < lastRow; rowIndex++)
             {
                 foreach (DataGridViewCell cell in m_DataGridView.Rows[rowIndex].Cells)
