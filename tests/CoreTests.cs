@@ -234,6 +234,17 @@ namespace Tests
             Assert.Equal("0.5", rt.GetData(token, "142", "change", null));   // the feed's own change
         }
 
+        /// <summary>An item of a provider beside the main database (the shipped XData sample): its details' type is
+        /// its own item type's, the database having the security type's field but not the item.</summary>
+        [Fact]
+        public void RTGetItemInfoOfAnXDataItemNamesIt()
+        {
+            string token = m_Core.Login("user1");
+            var rt = m_Core.Channel<IRTService>("LanralinRT");
+
+            Assert.Equal("Sample fund", rt.GetItemInfo(token, "X.FUND1").Name);
+        }
+
         /// <summary>What the core's window shows as CoreInfo: TBuf providers without configuration are left out.</summary>
         [Fact]
         public void CoreInfoTellsOfTheRunningProviders()

@@ -145,13 +145,12 @@ namespace Lanralin.Core
             }
 
             object secType = GetData("", item.Symbol, "sec_type_code");
-            // When no security type code is available, the item's own general type decides
-            // instead.
-            if (CoreResult.IsCoreError(secType))
+            // When no security type code is available (an error, or the empty answer of a
+            // provider that has the field but not the item, as the database's for an XData
+            // item), the item's own general type decides instead.
+            int intSecType;
+            if (CoreResult.IsCoreError(secType) || !int.TryParse(Convert.ToString(secType), out intSecType))
                 return GetDetailsTypeFromItemType(item);
-            // Convert.ToInt32 throws if the value is not numeric; only core errors are filtered
-            // out above.
-            int intSecType = Convert.ToInt32(secType);
             bool isBond = false;
             switch (intSecType)
             {
