@@ -233,6 +233,53 @@ namespace Tests
         }
 
         [Fact]
+        public void FinancialReportShowsTheBalanceOfItsCompanyByQuarter()
+        {
+            // the program's folder, as the build ships it: ApplicationData/SuperAnalyst
+            AceFile.Instance.Init(null, System.IO.Path.GetDirectoryName(typeof(AceControlsTests).Assembly.Location));
+            var sa = Solvelin.Ace.UI.SADataProvider.Instance;
+            var flags = BindingFlags.Instance | BindingFlags.NonPublic;
+            try
+            {
+                // the company and its balance rows, as the core's SA queries (acompany, vabaln) give them
+                var companies = new System.Data.DataTable();
+                foreach (var c in new[] { "ID", "Name", "FullName", "Kind", "Issuer", "Anaf" })
+                    companies.Columns.Add(c, c == "ID" || c == "Issuer" || c == "Anaf" ? typeof(int) : typeof(string));
+                companies.Rows.Add(1, "Demo", "Demo Ltd", "ר", 520, 1);
+                var balances = new System.Data.DataTable();
+                foreach (var c in new[] { "CompanyId", "Comp_kind", "Date_balance", "Currency", "Comments" })
+                    balances.Columns.Add(c, c == "CompanyId" ? typeof(int) : typeof(string));
+                foreach (var c in new[] { "Shareholder_equity", "Total_balance" })
+                    balances.Columns.Add(c, typeof(double));
+                balances.Rows.Add(1, "ר", "30/06/2026", "NIS", "", 5200.0, 12800.0);
+                balances.Rows.Add(1, "ר", "30/09/2026", "NIS", "", 5450.0, 13100.0);
+                typeof(Solvelin.Ace.UI.SADataProvider).GetField("m_CompaniesListTable", flags).SetValue(sa, companies);
+                ((System.Collections.Generic.Dictionary<int, System.Data.DataTable>)typeof(Solvelin.Ace.UI.SADataProvider).GetField("m_CompanyBalancesTables", flags).GetValue(sa))[1] = balances;
+                typeof(Solvelin.Ace.UI.SADataProvider).GetProperty("Initialized").SetValue(sa, true);
+                using (new ClientApp())
+                using (var form = new System.Windows.Forms.Form())
+                using (var report = new FinancialReportControl())
+                {
+                    form.Controls.Add(report);
+                    form.Show();
+                    object data = typeof(FinancialReportControl).GetMethod("GetData", flags)
+                        .Invoke(report, new object[] { new Company(1, "Demo", "Demo Ltd", "ר"), null, null });
+                    typeof(FinancialReportControl).GetMethod("BindData", flags).Invoke(report, new[] { data });
+                    var grid = (SaGrid)typeof(FinancialReportControl).GetField("m_Grid", flags).GetValue(report);
+                    Assert.True(grid.Visible);
+                    var equity = grid.Rows.Cast<System.Windows.Forms.DataGridViewRow>().Single(r => (string)r.Cells["title"].Value == "הון עצמי");
+                    Assert.Equal(new[] { "5200", "5450" }, new[] { equity.Cells["06/26"].Value, equity.Cells["09/26"].Value });
+                }
+            }
+            finally
+            {
+                typeof(Solvelin.Ace.UI.SADataProvider).GetProperty("Initialized").SetValue(sa, false);
+                typeof(Solvelin.Ace.UI.SADataProvider).GetField("m_CompaniesListTable", flags).SetValue(sa, null);
+                AceFile.Instance.Init(null);
+            }
+        }
+
+        [Fact]
         public void OptionsGridPutsEachCallOfTheChainBesideItsPut()
         {
             using (new ClientApp())

@@ -80,6 +80,26 @@ namespace Solvelin.Ace.UI
 			return true;
 		}
 
+		/// <summary>
+		/// The item of a cluster the control was loaded with (its layout) is known once the core
+		/// answers with it: its company is found then (on the UI thread).
+		/// </summary>
+		public override void OnClusterItemsChanged()
+		{
+			var bar = MziGui.Application.AceBar;
+			if (bar != null && bar.InvokeRequired)
+			{
+				bar.BeginInvoke(new Action(OnClusterItemsChanged));
+				return;
+			}
+			base.OnClusterItemsChanged();
+			Item item = GetActiveItem();
+			if (IsDisposed || item == null || (m_Item != null && m_Item.Symbol == item.Symbol))
+				return;
+			m_Item = item;
+			Company = GetItemCompany(item);
+		}
+
 		protected override bool OnConnectToCore()
 		{
 			if (!base.OnConnectToCore())

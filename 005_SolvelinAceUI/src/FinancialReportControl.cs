@@ -319,7 +319,12 @@ namespace Solvelin.Ace.UI
             if (m_AvailableReportSections == null)
                 return null;
 
-            return SADataProvider.Instance.GetReportSection(company.CompanyId, this.ReportSection, PeriodMode);
+            System.Data.DataTable table = SADataProvider.Instance.GetReportSection(company.CompanyId, this.ReportSection, PeriodMode);
+            // the report builder's table leads with the field's symbol, which the grid (title,
+            // depth and formatters, then the values) does not take
+            if (table != null && table.Columns.Contains("fieldSymbol"))
+                table.Columns.Remove("fieldSymbol");
+            return table;
         }
 
         bool EqualReportSectionLists(List<ReportSection> rsList1, List<ReportSection> rsList2)

@@ -97,6 +97,10 @@ namespace Solvelin.Ace.UI
 			{
 				if (m_RepBuilder == null)
 					m_RepBuilder = new ReportBuilder();
+				// the statements' fields files are read at the first use, as the core's financial
+				// calculators do
+				if (!m_RepBuilder.Initialized)
+					m_RepBuilder.Initialize();
 				return m_RepBuilder;
 			}
 		}
