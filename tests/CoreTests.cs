@@ -268,7 +268,7 @@ namespace Tests
             + "VHX00629014  1015009:45   +1.50   +0.00000000250000000250000025375000001  00\n"
             + "VHX01081124  5250009:46   +1.50   +0.00000000010000000010000005250000001  00\n");
         public K300Feed.K300FeedServer K300;
-        public int HubPort;
+        public int HubPort, HubPrefixPort;
         public readonly string M2kFolder = Path.Combine(Path.GetTempPath(), "m2k-" + Guid.NewGuid().ToString("N"));
         public readonly YahooQuotes.QuoteServer Yahoo = new YahooQuotes.QuoteServer(0, TempFile("s,n,l1\nIBM,\"IBM\",182.35\n"));
 
@@ -305,6 +305,8 @@ namespace Tests
             HubPort = FreePort();
             Set(config, "Settings", "HubMode", "Server");
             Set(config, "HubServer", "HubListenPort", HubPort.ToString());
+            HubPrefixPort = FreePort();
+            Set(config, "HubServer", "HubListenerPrefix", "http://127.0.0.1:" + HubPrefixPort + "/");
         }
 
         public override void Dispose()
@@ -363,6 +365,76 @@ namespace Tests
                 File.AppendAllText(m_Core.K300Data, "VHX01081124  5260009:50   +1.50   +0.00000000010000000020000010510000002  00\n"
                     + "VHX01081124  5270009:51   +1.50   +0.00000000010000000030000015780000003  00\n");
                 Assert.Equal("52700", client.WaitData(token, "1081124", "last", "52700"));
+            }
+        }
+
+        [Fact]
+        public void TheCoreHubServesKeptAliveConnectionsWhileItStreamsTheTablesOnOne()
+        {
+            string token = m_Core.Login("user1");
+            using (var stream = HubConnection())
+            using (var other = HubConnection())
+            {
+                // a client core asks its tables on a connection that its earlier request kept alive
+                Assert.Contains("\"hub\":\"NorvaNoServer\"", HubAsk(stream, "/"));
+                HubSend(stream, "/hubtables?version=1&token=" + Uri.EscapeDataString(token));
+                string tables = HubReceive(stream);
+                while (!tables.Contains("<Config"))
+                    tables += HubReceive(stream);   // the stream has begun: its configurations first
+                Assert.StartsWith("HTTP/1.1 200", tables);
+                // the hub's root (its basic info) asked twice on one connection: the second on the kept-alive one
+                Assert.Contains("\"status\"", HubAsk(other, "/"));
+                Assert.Contains("\"status\"", HubAsk(other, "/"));
+            }
+        }
+
+        [Fact]
+        public void TheCoreHubKeepsRunningWhenItsClientsDropTheirConnections()
+        {
+            for (int i = 0; i < 400; i++)
+            {
+                // a peer gone (reset) before the hub's listener of HubListenerPrefix reads its request
+                using (var socket = new Socket(SocketType.Stream, ProtocolType.Tcp) { LingerState = new LingerOption(true, 0) })
+                {
+                    socket.Connect(IPAddress.Loopback, m_Core.HubPrefixPort);
+                    HubSend(socket, "/hubcmd?cmd=stats");
+                }
+            }
+            Thread.Sleep(2000);
+
+            Assert.Contains("\"status\"", new WebClient().DownloadString("http://127.0.0.1:" + m_Core.HubPrefixPort + "/"));
+        }
+
+        Socket HubConnection()
+        {
+            var socket = new Socket(SocketType.Stream, ProtocolType.Tcp) { ReceiveTimeout = 15000 };
+            socket.Connect(IPAddress.Loopback, m_Core.HubPort);
+            return socket;
+        }
+
+        static void HubSend(Socket socket, string path)
+        {
+            socket.Send(System.Text.Encoding.ASCII.GetBytes("GET " + path + " HTTP/1.1\r\nHost: 127.0.0.1\r\n\r\n"));
+        }
+
+        static string HubReceive(Socket socket)
+        {
+            var buffer = new byte[65536];
+            int n = socket.Receive(buffer);
+            Assert.True(n > 0, "the hub closed the connection");
+            return System.Text.Encoding.UTF8.GetString(buffer, 0, n);
+        }
+
+        /// <summary>A GET on the connection and its whole reply (headers and the body of its Content-Length).</summary>
+        static string HubAsk(Socket socket, string path)
+        {
+            HubSend(socket, path);
+            for (string reply = HubReceive(socket); ; reply += HubReceive(socket))
+            {
+                int head = reply.IndexOf("\r\n\r\n");
+                var length = System.Text.RegularExpressions.Regex.Match(reply, "Content-Length: (\\d+)");
+                if (head > 0 && length.Success && System.Text.Encoding.UTF8.GetByteCount(reply.Substring(head + 4)) >= int.Parse(length.Groups[1].Value))
+                    return reply;
             }
         }
 

@@ -111,6 +111,25 @@ namespace Tests
         }
 
         [Fact]
+        public void HubTableTellsNothingLeftToAClientThatHasEveryUpdate()
+        {
+            string dir = NewDir();
+            string list = Path.Combine(dir, "list.dat"), trades = Path.Combine(dir, "trades.dat");
+            File.WriteAllLines(list, new[] { VA(1234, "TEVA", " ") });
+            File.WriteAllLines(trades, new[] { VH(1234), VH(1234) });
+            var core = NewProvider(CoreHubMode.Server);
+            core.ReadFromFile(list, 0);
+            HubDataTable data = core.GetHubDataTable("data");
+            core.ReadFromFile(trades, 0);
+
+            // the hub's send stats after it sent the last update (the Cores popup's Send Updates and Send Delay)
+            Assert.True(data.GetUpdatesStatus(data.LastUpdate, out int left, out DateTime counterTime, out DateTime lastTime));
+            Assert.Equal(0, left);
+            Assert.Equal(lastTime, counterTime);
+            Assert.NotEqual(DateTime.MinValue, lastTime);
+        }
+
+        [Fact]
         public void ProviderReadsTheFeedFromTheStandIn()
         {
             string dir = NewDir();

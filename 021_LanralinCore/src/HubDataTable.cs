@@ -290,9 +290,9 @@ namespace Lanralin.Core
 				if (m_UpdatesCounterDictionary.TryGetValue(counter, out idx))
 				{
 					// Found by exact counter, so the next update to send sits at the following
-					// index. When counter is the last one, idx equals Count and the indexing below
-					// goes past the end.
-					idx++;
+					// index; when counter is the last one, nothing is left and the last update
+					// gives both times.
+					idx = Math.Min(idx + 1, m_CurrUpdates.Count - 1);
 				}
 				else
 				{

@@ -163,12 +163,12 @@ namespace Lanralin.Core
                 if (provider2.HubTables.OnHubDataTable(table))
                 {
                     Interlocked.Increment(ref Images);
-                    SetTableInfo(pname, tname, counter, counter);
+                    SetTableInfo(pname, tname, counter, counter, DateTime.UtcNow);
                 }
                 return true;
             }
             int upd = msg.ReadInt32();
-            msg.ReadInt64();
+            var updTime = new DateTime(msg.ReadInt64(), DateTimeKind.Utc);
             byte[] bytes = msg.ReadBytes(msg.ReadInt32());
             if (provider2 == null || provider2.HubTables == null)
                 return true;
@@ -180,21 +180,26 @@ namespace Lanralin.Core
             }
             provider2.AddHubUpdate(tname, bytes);
             Interlocked.Increment(ref Updates);
-            SetTableInfo(pname, tname, upd, upd);
+            SetTableInfo(pname, tname, upd, upd, updTime);
             return true;
         }
 
-        private void SetTableInfo(string provider, string table, int requested, int last)
+        /// <summary>
+        /// The table's state for the hub's alive stats: the counters applied, the hub's time (UTC)
+        /// of the update applied (an image is current) and when it was applied here (their
+        /// difference is this core's delay).
+        /// </summary>
+        private void SetTableInfo(string provider, string table, int requested, int last, DateTime time)
         {
-            string now = DateTime.Now.ToString("o");
             lock (m_Tables)
             {
                 HubTableAliveInfo info;
                 if (!m_Tables.TryGetValue(provider + ":" + table, out info))
-                    m_Tables[provider + ":" + table] = info = new HubTableAliveInfo { Provider = provider, Table = table, TimeRequested = now };
+                    m_Tables[provider + ":" + table] = info = new HubTableAliveInfo { Provider = provider, Table = table };
                 info.CounterRequested = requested;
                 info.CounterLast = last;
-                info.TimeLast = now;
+                info.TimeRequested = time.ToString("o");
+                info.TimeLast = DateTime.UtcNow.ToString("o");
             }
         }
 

@@ -182,6 +182,11 @@ namespace Lanralin.Core
     internal void AddStats(string table, uint bytes)
     {
       m_Stats.AddStats(bytes);
+      // A message of no table (alive) counts toward the client's figures only, as in AddBlocked.
+      if(table == null)
+      {
+        return;
+      }
       // GetOrAdd builds a new HubTableStats on every call. It is discarded when the key already
       // exists, so the constructor must stay free of side effects.
       var tableStats = m_TableStats.GetOrAdd(table, new HubTableStats(table));

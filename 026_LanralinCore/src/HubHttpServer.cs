@@ -119,7 +119,7 @@ namespace Lanralin.Core
                 query = HttpUtility.ParseQueryString(url.Substring(q + 1));
             }
             path = path.TrimEnd('/');
-            int p = path.IndexOf('/', 1);
+            int p = path.Length < 2 ? -1 : path.IndexOf('/', 1);
             service = p < 0 ? "" : path.Substring(p);
             return p < 0 ? path : path.Substring(0, p);
         }
@@ -155,9 +155,10 @@ namespace Lanralin.Core
         private void HandleContext(HttpListenerContext ctx)
         {
             var request = ctx.Request;
-            string remote = request.RemoteEndPoint == null ? "" : request.RemoteEndPoint.ToString();
+            string remote = "";
             try
             {
+                remote = request.RemoteEndPoint == null ? "" : request.RemoteEndPoint.ToString();   // throws once the client is gone
                 string postData = null;
                 if (request.HttpMethod == "POST")
                 {
@@ -366,7 +367,7 @@ namespace Lanralin.Core
                             bool resend;
                             lock (c.ResendTables)
                                 resend = c.ResendTables.Remove(key);
-                            int counter = -1;
+                            int counter;
                             List<HubUpdate> updates = null;
                             if (!resend && counters.TryGetValue(table, out counter))
                                 updates = table.GetUpdates(counter);
@@ -403,7 +404,7 @@ namespace Lanralin.Core
                             {
                                 int left;
                                 DateTime counterTime, lastTime;
-                                if (table.GetUpdatesStatus(counter, out left, out counterTime, out lastTime))   // from the counter the batch followed
+                                if (table.GetUpdatesStatus(counters[table], out left, out counterTime, out lastTime))
                                     m_ServerStats.AddSendDelayStats(user, remoteAddress, p.GetName(), name, left, counterTime, lastTime);
                                 sent = true;
                             }
@@ -418,6 +419,7 @@ namespace Lanralin.Core
                     {
                         writer.Write(MsgAlive);
                         listener.OnFlush(writer, conn, true);
+                        m_ServerStats.AddStats(user, remoteAddress, null, null, 1);   // the client's traffic: it stays in the stats
                         lastSent = DateTime.Now;
                     }
                 }
@@ -429,8 +431,11 @@ namespace Lanralin.Core
             finally
             {
                 lock (m_Connections)
+                {
                     m_Connections.Remove(c);
-                m_ServerStats.RemoveStat(user, remoteAddress);
+                    if (!m_Connections.Any(x => x.User == user))   // the stats are the user's: a new stream of his keeps them
+                        m_ServerStats.RemoveStat(user, remoteAddress);
+                }
                 try { listener.OnClose(conn); } catch { }
                 try { listener.OnDispose(conn); } catch { }
             }

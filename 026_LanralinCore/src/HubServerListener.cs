@@ -315,8 +315,9 @@ namespace Lanralin.Core
           SendReply(socket, "Transfer-Encoding: chunked");
           SendReply(socket, "");
 
-          // reply will return if done writing, blocking is ok because we'll continue with a new thread
-          Server.StartSendNewProtocol(token, version, socket, remoteAddress, this);
+          // the stream runs on a thread of its own until the client goes: a kept-alive connection is asked on the
+          // sockets' thread, which serves every other kept-alive connection
+          new Thread(() => Server.StartSendNewProtocol(token, version, socket, remoteAddress, this)) { Name = "HubServerListener.Stream", IsBackground = true }.Start();
           return false;
         case "":  // '/' empty string
           var msgl = Server.GetBasicHubInfo(remoteAddress, LocalAddress(socket));
