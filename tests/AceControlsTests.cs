@@ -252,6 +252,7 @@ namespace Tests
                 details.ActiveStatus = true;
                 var shown = (LTRTDetailsBase)details.Controls.Cast<System.Windows.Forms.Control>().Single();
                 Assert.IsType(kind, shown);
+                Assert.True(shown.Cluster.Enabled);   // the core client asks the core for enabled clusters only
                 int column = shown.Cluster.Columns.FindIndex(f => f.Symbol == field) + 1;
                 Assert.True(column > 0);
                 shown.Cluster.OnUpdate(new CellArrayResponse { RowsCount = 1, Cells = new[] { Cell(0, column, field), Cell(1, 0, symbol), Cell(1, column, value) } });
@@ -305,6 +306,7 @@ namespace Tests
                     Assert.True(DetailsWindow.Instance.Show(grid, items["teva"], false));
                     var window = mesh.AceFrameWinCollection.Cast<MziFrameWin>().Single(w => w.IsDetails);
                     var details = (LTRTDetails)((MziArticle)window.MziSplitterPanel.Control).GetSelectedControl();
+                    Assert.Equal(window.MziSplitterPanel.ClientSize, ((MziArticle)window.MziSplitterPanel.Control).Size);   // fills its window
                     // the core's answer: the details' item
                     details.Cluster.OnUpdate(new CellArrayResponse { RowsCount = 1, Cells = new[] { Cell(1, 0, "teva") } });
                     var shown = (LTRTDetailsBase)details.Controls.Cast<System.Windows.Forms.Control>().Single();

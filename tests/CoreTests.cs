@@ -232,6 +232,52 @@ namespace Tests
             Assert.Equal("1234.5", rt.GetData(token, "142", "last", null));
             Assert.Equal("TA-35", rt.GetData(token, "142", "name", null));
             Assert.Equal("0.5", rt.GetData(token, "142", "change", null));   // the feed's own change
+            Assert.Equal("1234.5", rt.GetData(token, "142", "lasttrade", null));   // the name the item details ask it by
+        }
+
+        /// <summary>The client's threads call at once over one client of a service (Mono's net.tcp session).</summary>
+        [Fact]
+        public void CallsAtOnceOverOneClientOfTheCoreClientGetTheirOwnAnswers()
+        {
+            string token = m_Core.Login("user1");
+            System.ServiceModel.NetTcpBinding binding;
+            EndpointAddress address;
+            Lanralin.CoreClient.CoreClient.Instance.GetServiceInfo(m_Core.Url + "/Lanralin/Core/LanralinRT", out binding, out address);
+            using (var rt = new Lanralin.CoreClient.Services.RTServiceClient(binding, address))
+            {
+                rt.Open();
+                var expected = new[] { Tuple.Create("last", "1234.5"), Tuple.Create("name", "TA-35"), Tuple.Create("change", "0.5") };
+                var answers = new System.Collections.Concurrent.ConcurrentBag<Tuple<string, string>>();
+                var threads = Enumerable.Range(0, 6).Select(t => new Thread(() =>
+                {
+                    for (int i = 0; i < 10; i++)
+                    {
+                        var f = expected[(t + i) % expected.Length];
+                        answers.Add(Tuple.Create(f.Item2, rt.GetData(token, "142", f.Item1, null)));
+                    }
+                })).ToList();
+                threads.ForEach(t => t.Start());
+                threads.ForEach(t => t.Join());
+                Assert.Equal(60, answers.Count);
+                Assert.All(answers, a => Assert.Equal(a.Item1, a.Item2));
+            }
+        }
+
+        /// <summary>The chart asks an item's history as RealTime: the item's own kind, the daily bars of the history database.</summary>
+        [Fact]
+        public void TheChartsHistoryRequestAnswersTheItemsDailyBars()
+        {
+            string token = m_Core.Login("user1");
+            int day = (int)(new DateTime(2026, 12, 10) - new DateTime(1970, 1, 1)).TotalDays;
+            Sqlite.Make(Path.Combine(m_Core.Dir, "db", "aochist"), "aochist.db",
+                "insert into HistTrade values ('143', " + (day - 1) + ", 10, 12, 9, 11, 500, 0), ('143', " + day + ", 11, 13, 10, 12, 600, 0)");
+            var request = new HistDataRequest { ID = "1", Seccode = "143", DataKind = HistSqlDataKind.RealTime.ToString(), TradeStage = "Normal" };
+
+            var answer = m_Core.Channel<ILanralinHistService>("LanralinHist").MultiGetHistData(token, new MultiHistDataRequest(new System.Collections.Generic.List<HistDataRequest> { request })).Responses.Single();
+
+            Assert.Equal(new[] { 11.0, 12.0 }, answer.Values.Select(v => v.Close));
+            Assert.Equal(new DateTime(2026, 12, 10), answer.Values[1].Time);
+            Assert.NotEqual(HistSqlDataKind.RealTime.ToString(), answer.DataKind);
         }
 
         /// <summary>What the core's window shows as CoreInfo: TBuf providers without configuration are left out.</summary>
