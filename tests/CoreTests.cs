@@ -245,7 +245,9 @@ namespace Tests
             Lanralin.CoreClient.CoreClient.Instance.GetServiceInfo(m_Core.Url + "/Lanralin/Core/LanralinRT", out binding, out address);
             using (var rt = new Lanralin.CoreClient.Services.RTServiceClient(binding, address))
             {
+                var ambient = System.Transactions.Transaction.Current;   // Mono's net.tcp leaves one (see Channel)
                 rt.Open();
+                System.Transactions.Transaction.Current = ambient;
                 var expected = new[] { Tuple.Create("last", "1234.5"), Tuple.Create("name", "TA-35"), Tuple.Create("change", "0.5") };
                 var answers = new System.Collections.Concurrent.ConcurrentBag<Tuple<string, string>>();
                 var threads = Enumerable.Range(0, 6).Select(t => new Thread(() =>
