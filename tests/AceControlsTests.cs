@@ -252,6 +252,7 @@ namespace Tests
                 details.ActiveStatus = true;
                 var shown = (LTRTDetailsBase)details.Controls.Cast<System.Windows.Forms.Control>().Single();
                 Assert.IsType(kind, shown);
+                Assert.True(shown.Cluster.Enabled);   // the core client asks the core for enabled clusters only
                 int column = shown.Cluster.Columns.FindIndex(f => f.Symbol == field) + 1;
                 Assert.True(column > 0);
                 shown.Cluster.OnUpdate(new CellArrayResponse { RowsCount = 1, Cells = new[] { Cell(0, column, field), Cell(1, 0, symbol), Cell(1, column, value) } });
@@ -305,6 +306,7 @@ namespace Tests
                     Assert.True(DetailsWindow.Instance.Show(grid, items["teva"], false));
                     var window = mesh.AceFrameWinCollection.Cast<MziFrameWin>().Single(w => w.IsDetails);
                     var details = (LTRTDetails)((MziArticle)window.MziSplitterPanel.Control).GetSelectedControl();
+                    Assert.Equal(window.MziSplitterPanel.ClientSize, ((MziArticle)window.MziSplitterPanel.Control).Size);   // fills its window
                     // the core's answer: the details' item
                     details.Cluster.OnUpdate(new CellArrayResponse { RowsCount = 1, Cells = new[] { Cell(1, 0, "teva") } });
                     var shown = (LTRTDetailsBase)details.Controls.Cast<System.Windows.Forms.Control>().Single();
@@ -434,6 +436,40 @@ namespace Tests
             finally
             {
                 data.RedemptionDateField = data.RateDateField = data.GrossYieldField = data.GrossDurField = null;
+            }
+        }
+
+        [Fact]
+        public void ArticleTitlesLinkUnderTheMouseIsTheOneDrawnThere()
+        {
+            // the program's folder, as the build ships it: the title's images
+            AceFile.Instance.Init(null, System.IO.Path.GetDirectoryName(typeof(AceControlsTests).Assembly.Location));
+            try
+            {
+                using (new ClientApp())
+                using (var form = new System.Windows.Forms.Form { Width = 600, Height = 400 })
+                {
+                    var article = new MziArticle();
+                    form.Controls.Add(article);
+                    article.AddMziControl(new FastGrid(), -1);
+                    form.Show();
+                    var title = (TitleBarLT)typeof(MziArticle).GetField("m_Title", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(article);
+                    title.Refresh();
+                    // a grid without items: "<btn id=Item ..>ללא ניירות</btn>  חשבון <btn id=Account ..>בחר</btn>",
+                    // right to left: its items' link is the rightmost text
+                    var area = ((MLRenderer)typeof(TitleBarLT).GetField("m_Renderer", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(title)).VisibleTextArea;
+                    Assert.True(area.Width > 0);
+                    Func<int, TitleBarCaptionEventArgs> linkAt = x => (TitleBarCaptionEventArgs)typeof(TitleBarLT)
+                        .GetMethod("CaptionLinkAt", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(title, new object[] { new System.Drawing.Point(x, title.Height / 2) });
+                    TitleBarCaptionEventArgs link = linkAt(area.Right - 3);
+                    Assert.Equal("Item", link.Id);
+                    Assert.Equal("ללא ניירות", link.Text);
+                    Assert.Null(linkAt(area.Left - 3));
+                }
+            }
+            finally
+            {
+                AceFile.Instance.Init(null);
             }
         }
 
