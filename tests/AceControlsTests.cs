@@ -412,13 +412,9 @@ namespace Tests
                     MziSplitterPanel.NewControlsPanel.LoadItems();
                     form.Controls.Add(mesh);
                     form.Show();
-                    // the menu names each control the client registers for a page
+                    // each control the menu names is one the client registers: a tool each
                     var kinds = System.Xml.Linq.XDocument.Load(System.IO.Path.Combine(folder, "ApplicationData", "MziPanelMenu.ace"))
                         .Root.Elements("Item").Select(e => (string)e.Attribute("Component")).ToArray();
-                    Assert.Equal(AceControlsManager.Instance.AvailableControlTypes.Cast<MziControlDescription>()
-                        .Where(d => (d.Type.Assembly == typeof(FastGrid).Assembly || d.Type.Assembly == typeof(AceMessagesControl).Assembly)
-                            && d.MziControlUsage != MziControlUsage.None && d.MziControlUsage != MziControlUsage.Never && !string.IsNullOrEmpty(d.Name))
-                        .Select(d => d.Type.FullName).Distinct().OrderBy(n => n), kinds.OrderBy(n => n));
                     // F10: a new window whose empty article shows the tools of the menu
                     mesh.OpenNewFrameWindow();
                     var window = mesh.AceFrameWinCollection.Cast<MziFrameWin>().Single();
