@@ -124,6 +124,25 @@ namespace Tests
             }
         }
 
+        /// <summary>
+        /// A grid from the panel's tools (no layout to load) starts with one tab of its default columns, which
+        /// the field chain of its first item's kind then takes the place of (FastGrid.SetItemChooserData).
+        /// </summary>
+        [Fact]
+        public void ANewFastGridsTabOfDefaultColumnsGivesWayToTheTabsOfItsItemsFieldChain()
+        {
+            using (new ClientApp())
+            using (var grid = new FastGrid())
+            {
+                grid.ActiveStatus = true;
+                Assert.Equal(1, grid.TabCount);
+
+                grid.AddTabs(new FieldChainList { new FieldChain("funds4grid_trade", "Trade") { Content = new[] { new FieldInfo("last", "Last"), new FieldInfo("change", "Change") } } });
+                Assert.Equal("Trade", grid.TabsData.Single().Caption);
+                Assert.Equal(new[] { "updatetime", "name", "last", "change" }, grid.TabColumns.Select(f => f.Symbol));
+            }
+        }
+
         [Fact]
         public void ChartBuildsTheSeriesOfItsItemFromTheHistoryDataTheCoreSends()
         {

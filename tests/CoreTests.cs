@@ -265,6 +265,23 @@ namespace Tests
             }
         }
 
+        /// <summary>
+        /// A new quote grid asks the field chain of its first item's kind (AceBase.GetDefaultFields), an index's
+        /// (view type n) being funds4grid, and takes its sub-chains as tabs: fields the core serves for the item.
+        /// </summary>
+        [Fact]
+        public void TheFieldChainOfANewGridsFirstItemHoldsTabsOfFieldsTheCoreServesForIt()
+        {
+            string token = m_Core.Login("user1");
+            var rt = m_Core.Channel<IRTService>("LanralinRT");
+
+            Assert.Equal("n", rt.GetItemInfo(token, "142").ViewType);
+            Assert.All(new[] { "Stocks", "Bonds", "Maof", "Warrant", "ProvidentFund" }, c => Assert.Contains(rt.GetFieldChain(token, c).Content, f => f.IsChain));
+            var tab = rt.GetFieldChain(token, rt.GetFieldChain(token, "funds4grid").Content.Single(f => f.IsChain).Symbol);
+            Assert.Equal(new[] { "last", "change" }, tab.Content.Select(f => f.Symbol));
+            Assert.Equal("1234.5", rt.GetData(token, "142", tab.Content[0].Symbol, null));
+        }
+
         /// <summary>The chart asks an item's history as RealTime: the item's own kind, the daily bars of the history database.</summary>
         [Fact]
         public void TheChartsHistoryRequestAnswersTheItemsDailyBars()

@@ -244,8 +244,9 @@ namespace Solvelin.Ace.UI
         }
 
         /// <summary>
-        /// After a layout load: a [MultiTab] control that loaded no tab gets one with its current
-        /// values, and the tab strip of its panel shows the loaded tabs.
+        /// After a layout load, or at the first activation of a new control (no layout to load): a
+        /// [MultiTab] control without a tab gets one with its current values, and the tab strip of
+        /// its panel shows the tabs.
         /// </summary>
         protected void BuildTabs()
         {
@@ -258,6 +259,13 @@ namespace Solvelin.Ace.UI
                 foreach (var strip in Parent.Controls.OfType<UltraTabSelectionControl>())
                     strip.BuildTabControl();
             }
+        }
+
+        protected override void OnControlActivate(bool firstTime)
+        {
+            if (firstTime && XmlElement == null)
+                BuildTabs();
+            base.OnControlActivate(firstTime);
         }
 
         public void RemoveTab(int index)
