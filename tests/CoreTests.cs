@@ -272,7 +272,7 @@ namespace Tests
             string token = m_Core.Login("user1");
             int day = (int)(new DateTime(2026, 12, 10) - new DateTime(1970, 1, 1)).TotalDays;
             Sqlite.Make(Path.Combine(m_Core.Dir, "db", "aochist"), "aochist.db",
-                "insert into HistTrade values ('143', " + (day - 1) + ", 10, 12, 9, 11, 500, 0), ('143', " + day + ", 11, 13, 10, 12, 600, 0)");
+                "delete from HistTrade; insert into HistTrade values ('143', " + (day - 1) + ", 10, 12, 9, 11, 500, 0), ('143', " + day + ", 11, 13, 10, 12, 600, 0)");
             var request = new HistDataRequest { ID = "1", Seccode = "143", DataKind = HistSqlDataKind.RealTime.ToString(), TradeStage = "Normal" };
 
             var answer = m_Core.Channel<ILanralinHistService>("LanralinHist").MultiGetHistData(token, new MultiHistDataRequest(new System.Collections.Generic.List<HistDataRequest> { request })).Responses.Single();
@@ -280,6 +280,25 @@ namespace Tests
             Assert.Equal(new[] { 11.0, 12.0 }, answer.Values.Select(v => v.Close));
             Assert.Equal(new DateTime(2026, 12, 10), answer.Values[1].Time);
             Assert.NotEqual(HistSqlDataKind.RealTime.ToString(), answer.DataKind);
+        }
+
+        /// <summary>The chart's intraday modes ask the IntraDay kind: the bars of the history database's IntraDay table,
+        /// their times in seconds since 1970, the rate column the bar's open.</summary>
+        [Fact]
+        public void TheChartsIntradayRequestAnswersTheItemsIntradayBars()
+        {
+            string token = m_Core.Login("user1");
+            long ten = (long)(new DateTime(2026, 12, 10, 10, 0, 0) - new DateTime(1970, 1, 1)).TotalSeconds;
+            Sqlite.Make(Path.Combine(m_Core.Dir, "db", "aochist"), "aochist.db", "delete from IntraDay; insert into IntraDay values " +
+                "('143', '" + (ten + 900) + "', 11, 13, 10, 12, 600, 0), ('143', '" + ten + "', 10, 12, 9, 11, 500, 0)");
+            var request = new HistDataRequest { ID = "1", Seccode = "143", DataKind = HistSqlDataKind.Intraday.ToString(), Cycle = "", TradeStage = "PreOpening, Session" };
+
+            var answer = m_Core.Channel<ILanralinHistService>("LanralinHist").MultiGetHistData(token, new MultiHistDataRequest(new System.Collections.Generic.List<HistDataRequest> { request })).Responses.Single();
+
+            Assert.Equal(new[] { 11.0, 12.0 }, answer.Values.Select(v => v.Close));
+            Assert.Equal(new[] { 10.0, 11.0 }, answer.Values.Select(v => v.Open));
+            Assert.Equal(new DateTime(2026, 12, 10, 10, 15, 0), answer.Values[1].Time);
+            Assert.Equal(HistSqlDataKind.Intraday, (HistSqlDataKind)Enum.Parse(typeof(HistSqlDataKind), answer.DataKind));
         }
 
         /// <summary>An item of a provider beside the main database (the shipped XData sample): its details' type is

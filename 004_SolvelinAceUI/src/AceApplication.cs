@@ -3465,6 +3465,8 @@ namespace Solvelin.Ace.UI
 			DrawStyle borderDs = GetMenuDrawStyle("Border");
 
 			LanralinMenuManager.Instance.SetDrawStyles(mainDs, checkDs, selDs, borderDs);
+			// the toolbars' renderer (its drop-downs' brushes) takes the new skin's styles too
+			MziToolStripRenderer.OnSkinChanged();
 
 			aiefarm.SetBackgroundColor(GetDrawStyle("").BackColor);
 
