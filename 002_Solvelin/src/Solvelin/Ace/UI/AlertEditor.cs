@@ -217,6 +217,9 @@ namespace Solvelin.Ace.UI
 				exAlerts = CoreClient.Instance.GetAlertsToEdit(m_ItemId);
 			}
 
+			// Under Mono adding the first page selects it and raises SelectedIndexChanged: the
+			// selection below is the one that loads the alert.
+			m_TabControl.SelectedIndexChanged -= tabControl1_SelectedIndexChanged;
 			int tabIndex = 0;
 			TabPage newTab = null;
 			TabPage selectedTab = null;
@@ -246,6 +249,7 @@ namespace Solvelin.Ace.UI
 			}
 			
 			TabPage addtab = AddNewTabPage();
+			m_TabControl.SelectedIndexChanged += tabControl1_SelectedIndexChanged;
 
 			// Setting the index to -1 first means the next assignment always raises
 			// SelectedIndexChanged, even when the tab to select is already the current one. That
