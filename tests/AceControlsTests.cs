@@ -143,6 +143,24 @@ namespace Tests
             }
         }
 
+        /// <summary>
+        /// A chain's grid from the chain chooser (AceBase.OpenFloatingArticle) takes the default fields it is given
+        /// through the tab strip of the panel it is shown in, beside its update time and name.
+        /// </summary>
+        [Fact]
+        public void AFloatingGridTakesTheFieldsItIsGivenOnItsPanelsTabStrip()
+        {
+            using (new ClientApp())
+            using (var grid = new FastGrid())
+            using (new MTContentPanel(grid))
+            {
+                var fields = new FieldChainList { new FieldChain("funds4grid_trade", "Trade") { Content = new[] { new FieldInfo("last", "Last"), new FieldInfo("change", "Change") } } };
+                typeof(AceBase).GetMethod("SimulateFieldDropOnTab", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, new object[] { grid, fields });
+                Assert.Equal("Trade", grid.TabsData.Single().Caption);
+                Assert.Equal(new[] { "updatetime", "name", "last", "change" }, grid.TabColumns.Select(f => f.Symbol));
+            }
+        }
+
         [Fact]
         public void ChartBuildsTheSeriesOfItsItemFromTheHistoryDataTheCoreSends()
         {

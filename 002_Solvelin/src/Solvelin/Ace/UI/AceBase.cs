@@ -431,9 +431,9 @@ namespace Solvelin.Ace.UI
         var cc = control as AceControlBase;
         if (cc == null || cc.IsMultiTab == false) return;
 
-        // The tab selector is expected as the first control of the parent; without it no fields
+        // The tab selector is expected beside the control in its parent; without it no fields
         // are dropped.
-        var ctrlNext = cc.Parent.Controls[0] as UltraTabSelectionControl;
+        var ctrlNext = cc.Parent.Controls.OfType<UltraTabSelectionControl>().FirstOrDefault();
         if (ctrlNext == null) return;
 
         var meth = control.GetType().GetMethod("OnDragDrop", BindingFlags.NonPublic | BindingFlags.Instance);
