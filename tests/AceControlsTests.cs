@@ -411,6 +411,8 @@ namespace Tests
                     var window = mesh.AceFrameWinCollection.Cast<MziFrameWin>().Single(w => w.IsDetails);
                     var details = (LTRTDetails)((MziArticle)window.MziSplitterPanel.Control).GetSelectedControl();
                     Assert.Equal(window.MziSplitterPanel.ClientSize, ((MziArticle)window.MziSplitterPanel.Control).Size);   // fills its window
+                    mesh.ActivePanel = window.MziSplitterPanel;   // the new window takes the focus: the grid stays live
+                    Assert.True(grid.ActiveStatus);
                     // the core's answer: the details' item
                     details.Cluster.OnUpdate(new CellArrayResponse { RowsCount = 1, Cells = new[] { Cell(1, 0, "teva") } });
                     var shown = (LTRTDetailsBase)details.Controls.Cast<System.Windows.Forms.Control>().Single();

@@ -532,9 +532,13 @@ namespace Solvelin.Ace.UI
             SetActiveStatus(true);
         }
 
+        /// <summary>
+        /// The panel lost the focus to another: only the title shows it; the controls stay live while
+        /// the page shows them (SetActiveStatus).
+        /// </summary>
         public void Deactivate()
         {
-            SetActiveStatus(false);
+            m_Title.Active = false;
         }
 
         /// <summary>
