@@ -1841,7 +1841,7 @@ namespace Solvelin.Ace.UI
 				return;
 			}
 			// The tree's items are the chain's (symbol, name): the template and the fields go by the item's view type.
-			item = CoreClient.GetItemInfo(item.FullSymbol, "");
+			item = CoreClient.GetItemInfo(item.FullSymbol, "") ?? item;
 			IMziControl control = null;
 			Lanralin.Core.ChainNode[] cns = CoreClient.GetItemChains(item.Symbol);
 			if (cns == null || cns.Length == 0)
