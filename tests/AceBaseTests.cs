@@ -98,7 +98,7 @@ namespace Tests
                 Assert.Contains("<RssFeed Id=\"2\" />", rss.GetUserSourcesTree(user));
                 string id = rss.GetMessagesRequestId(user, "1,2", 1, int.MaxValue, LanralinReadState.All, "142");
                 var message = Assert.Single(rss.GetMessagesRequestUpdates(id, null, null).Messages);
-                Assert.Equal(new object[] { 7, 1, "Trading halted", false }, new object[] { message.Id, message.SourceId, message.MessageBody, message.Read });
+                Assert.Equal(new object[] { 7, 1, "Trading halted", false, LanralinMessageTextType.Text }, new object[] { message.Id, message.SourceId, message.MessageBody, message.Read, message.TextType });
 
                 // a read mark goes with the next updates and is kept for the user's later requests
                 Assert.True(Assert.Single(rss.GetMessagesRequestUpdates(id, "7", null).Messages).Read);

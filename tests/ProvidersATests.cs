@@ -89,6 +89,8 @@ namespace Tests
                 first.Initialize(core);
                 Assert.Null(first.SetUserMetadata("bob", UserActionType.CreateUserStorage, Storage.Replace("<Metadata", "<Metadata IsLocal=\"False\"")));
                 Assert.Null(first.UpdateData("bob", item, new Field("note"), null, "buy at 95"));
+                first.OnUserLogin("ann", "ace", "5.0");  // while the core runs, which started with no shared storage
+                Assert.Equal("buy at 95", first.GetData("ann", item, new Field("note")));
                 first.Close();
                 Assert.True(File.Exists(Path.Combine(run, "CoreRoot", "userstorage", "notes.ace")));
 
@@ -157,7 +159,7 @@ namespace Tests
                     count = provider.GetData("", item, new Field("ItemMesgsCount"));
                 }
                 Assert.Equal(2, count);
-                Assert.Equal(new[] { 7, 9 }, (int[])provider.GetData("", item, new Field("itemmesgsids")));
+                Assert.Equal("7,9", provider.GetData("", item, new Field("itemmesgsids")));
                 Assert.Equal(CoreResult.NotAvailable, provider.GetData("", new Item("5678"), new Field("itemmesgscount")));
                 Assert.Contains("/Lanralin/Rss/Mesg/GetSecuritiesWithMessages?u=5&d=0", asked);
             }

@@ -94,9 +94,8 @@ namespace Lanralin.Core
                     case "itemmesgscount":
                         return msgs.Count;
                     case "itemmesgsids":
-                        // Returns a copy of the identifiers, so callers cannot change the
-                        // manager's list.
-                        return msgs.MessageIds.ToArray();
+                        // The field is a string: the identifiers joined by commas.
+                        return string.Join(",", msgs.MessageIds);
                 }
 
             return CoreResult.NotAvailable;

@@ -662,10 +662,11 @@ namespace Lanralin.Core
         {
             lock (m_SessionStorages)
             {
-                // The entry keyed by the empty user id is created by the startup load; if that
-                // load added no storage, this indexer throws KeyNotFoundException, which
-                // LoadStorage catches and logs as a failed file.
-                var defSessionStorages = m_SessionStorages[""];
+                // The entry keyed by the empty user id is created by the startup load; while that
+                // load added no storage (a shared file made since), the file is read for the user.
+                Dictionary<string, StorageFile> defSessionStorages;
+                if (!m_SessionStorages.TryGetValue("", out defSessionStorages))
+                    return null;
                 foreach (var storage in defSessionStorages.Values)
                 {
                     if (string.Compare(file, storage.Info.FileName, true) == 0)

@@ -1,6 +1,7 @@
 // Stand-in for the aiefarm browser (browser windows of IE or Chrome hosted by a farm process; not served
 // by any package registry). Mono has no browser engine here, so aiebrowser is a plain HTML text view: it
-// reads the page it is sent to (a file, or http/https) and shows its text without the markup. No script
+// reads the page it is sent to (a file, or http/https) and shows its text without the markup, in the colours
+// of the style of the page's body (black on white when it gives none), as a browser draws them. No script
 // runs in it, so pages send it no notifications and EvalScript does nothing. Only the members the code
 // calls are here.
 using System;
@@ -126,7 +127,7 @@ namespace Solvelin.AIEBrowser
             {
                 text = url + Environment.NewLine + ex.Message;
             }
-            m_View.Text = ToPlainText(text);
+            LoadHtml(text);
             AddressChanged?.Invoke(new aieBrowserEventArgs(url, null));
         }
 
@@ -134,14 +135,31 @@ namespace Solvelin.AIEBrowser
         public void LoadHtml(string html)
         {
             m_View.Text = ToPlainText(html);
+            m_View.BackColor = BodyColor(html, "background-color") ?? SystemColors.Window;
+            m_View.ForeColor = BodyColor(html, "color") ?? SystemColors.WindowText;
         }
 
-        /// <summary>The text of a page: scripts, styles and tags dropped, entities decoded.</summary>
+        /// <summary>A colour of the style of the page's body tag; null when it gives none.</summary>
+        private static Color? BodyColor(string html, string style)
+        {
+            string body = Regex.Match(html ?? "", @"<body\b[^>]*>", RegexOptions.IgnoreCase).Value;
+            Match m = Regex.Match(body, @"(?<![\w-])" + style + @"\s*:\s*([^;""']+)", RegexOptions.IgnoreCase);
+            try
+            {
+                return m.Success ? ColorTranslator.FromHtml(m.Groups[1].Value.Trim()) : (Color?)null;
+            }
+            catch (Exception)
+            {
+                return null;
+            }
+        }
+
+        /// <summary>The text of a page: scripts, styles, title and tags dropped, entities decoded.</summary>
         public static string ToPlainText(string html)
         {
             if (string.IsNullOrEmpty(html))
                 return "";
-            string s = Regex.Replace(html, @"<(script|style)[^>]*>.*?</\1>", "", RegexOptions.Singleline | RegexOptions.IgnoreCase);
+            string s = Regex.Replace(html, @"<(script|style|title)[^>]*>.*?</\1>", "", RegexOptions.Singleline | RegexOptions.IgnoreCase);
             s = Regex.Replace(s, @"<(br|/p|/div|/tr|/h\d|/li)[^>]*>", "\r\n", RegexOptions.IgnoreCase);
             s = Regex.Replace(s, "<[^>]*>", "");
             s = WebUtility.HtmlDecode(s);

@@ -165,9 +165,8 @@ namespace Lanralin.Http
 
 
 
-                // The text type is always passed as Html, whatever value the TextType field holds.
                 var msg = new LanralinMessage(this.Id, this.SourceId, this.Sender, this.MessageType, this.Subject, this.MessageBody,
-                    this.ContainsFullBody, published, received, link, this.RightToLeft, 0, LanralinMessageTextType.Html)
+                    this.ContainsFullBody, published, received, link, this.RightToLeft, 0, this.TextType)
                 {
                     RelatedItems = this.RelatedItems,
                     Read = this.Read,

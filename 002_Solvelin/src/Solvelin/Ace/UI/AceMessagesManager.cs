@@ -551,7 +551,10 @@ namespace Solvelin.Ace.UI
             {
                 return " Bad or empty xml";
             }
-            m_SourcesRootGroup.Name = reader.Value;
+            // The root keeps the name it was made with when the tree's first node gives none (the
+            // <Rss> element has no value).
+            if (!string.IsNullOrEmpty(reader.Value))
+                m_SourcesRootGroup.Name = reader.Value;
             AceMessagesSourcesGroup parent = null;
             AceMessagesSourcesGroup curr = m_SourcesRootGroup;
 
