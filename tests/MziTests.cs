@@ -180,6 +180,21 @@ namespace Tests
         }
     }
 
+    public class MLRendererTests
+    {
+        // A caption (right to left, lines centred) leaves the shared typographic format as it was:
+        // Mono's text boxes draw their text with it.
+        [Fact]
+        public void ACaptionLeavesTheSharedTypographicFormatAsItWas()
+        {
+            using (var bmp = new Bitmap(200, 20))
+            using (var g = Graphics.FromImage(bmp))
+                new MLRenderer { Input = "כותרת" }.Render(g);
+            Assert.Equal(StringAlignment.Near, StringFormat.GenericTypographic.LineAlignment);
+            Assert.False(StringFormat.GenericTypographic.FormatFlags.HasFlag(StringFormatFlags.DirectionRightToLeft));
+        }
+    }
+
     public class MenuHost
     {
         public string Title { get { return "Report"; } }

@@ -562,7 +562,7 @@ namespace Solvelin.Ace.UI
                 else
                     p = new PointF(m_StartingPoint.X, m_ParentControl.Height - m_StartingPoint.Y);
             }
-            strf = StringFormat.GenericTypographic;
+            strf = new StringFormat(StringFormat.GenericTypographic); // a copy: Mono's text boxes draw with the shared one
             strf.LineAlignment = StringAlignment.Near;
             strf.Alignment = StringAlignment.Near;
             int aldy = 4;
@@ -703,7 +703,7 @@ namespace Solvelin.Ace.UI
                 else
                     p = new PointF((int)m_StartingPoint.X, m_ParentControl.Height - (int)m_StartingPoint.Y);
             }
-            strf = StringFormat.GenericTypographic;
+            strf = new StringFormat(StringFormat.GenericTypographic); // a copy: Mono's text boxes draw with the shared one
             strf.LineAlignment = StringAlignment.Near;
             strf.Alignment = StringAlignment.Near;
             string aldy = "  ";

@@ -468,9 +468,9 @@ namespace Solvelin.Ace.UI {
             }
 
             g.PageUnit = System.Drawing.GraphicsUnit.Display;
-            // GenericTypographic returns a shared instance, so flag changes made here persist into
-            // later renders and other users of it.
-            StringFormat sf = StringFormat.GenericTypographic;
+            // A copy: GenericTypographic is shared, and Mono's text boxes draw with it (with the
+            // right-to-left flag and centred lines set here their text fell outside them).
+            StringFormat sf = new StringFormat(StringFormat.GenericTypographic);
             sf.LineAlignment = StringAlignment.Center;
             sf.Alignment = StringAlignment.Near;
 
