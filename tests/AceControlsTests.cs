@@ -317,6 +317,38 @@ namespace Tests
         }
 
         [Fact]
+        public void FinancialReportTakesTheItemHandedFromItsCaptionLink()
+        {
+            // the program's folder, as the build ships it: the title's images
+            AceFile.Instance.Init(null, System.IO.Path.GetDirectoryName(typeof(AceControlsTests).Assembly.Location));
+            var listeners = (System.Collections.Generic.List<ISADataProviderListener>)typeof(Solvelin.Ace.UI.SADataProvider)
+                .GetField("m_Listeners", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(Solvelin.Ace.UI.SADataProvider.Instance);
+            try
+            {
+                using (new ClientApp())
+                using (var form = new System.Windows.Forms.Form())
+                using (var report = new FinancialReportControl())
+                {
+                    // a report made from the tools after the login, as the item chooser hands it its item
+                    var article = new MziArticle();
+                    form.Controls.Add(article);
+                    article.AddMziControl(report, -1);
+                    form.Show();
+                    report.ActiveStatus = true;
+                    Assert.Contains("ללא ניירות", article.Text);
+                    report.ReplaceActiveItem(new Item("x.tech2"));
+                    // the title links the item, and the report hears the provider's load, which finds its company
+                    Assert.Contains("x.tech2", article.Text);
+                    Assert.Contains(report, listeners);
+                }
+            }
+            finally
+            {
+                AceFile.Instance.Init(null);
+            }
+        }
+
+        [Fact]
         public void OptionsGridPutsEachCallOfTheChainBesideItsPut()
         {
             using (new ClientApp())

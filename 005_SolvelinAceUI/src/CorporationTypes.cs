@@ -76,6 +76,9 @@ namespace Solvelin.Ace.UI
 			if (!changed && m_Item != null && item != null && m_Item.Symbol == item.Symbol)
 				return false;
 			m_Item = item;
+			// a control made from the tools after the login has not joined the provider in
+			// OnConnectToCore: it hears the provider's first load, which this lookup may start
+			SADataProvider.Instance.AddListener(this);
 			Company = GetItemCompany(item);
 			return true;
 		}
