@@ -329,6 +329,18 @@ namespace Tests
             Assert.Equal("Sample fund", rt.GetItemInfo(token, "X.FUND1").Name);
         }
 
+        /// <summary>The day database's status is Ok from the updater's first pass over its shipped copy, not its next one five minutes on.</summary>
+        [Fact]
+        public void TheDayDatabaseIsOkFromTheUpdatersFirstPass()
+        {
+            var info = m_Core.Channel<ILanralinInfo>("LanralinInfo");
+            Func<string> day = () => info.GetStatusExt(false).Services.Single(s => s.Service == "db" && s.SubService == "aocday").Status;
+            for (DateTime end = DateTime.Now.AddSeconds(30); day() != "Ok" && DateTime.Now < end; Thread.Sleep(1000))
+            {
+            }
+            Assert.Equal("Ok", day());
+        }
+
         /// <summary>What the core's window shows as CoreInfo: TBuf providers without configuration are left out.</summary>
         [Fact]
         public void CoreInfoTellsOfTheRunningProviders()

@@ -674,6 +674,7 @@ namespace Lanralin.Core
                     else
                     {
                         LastUpdateTime = localWriteTime; // the first pass over an up-to-date copy
+                        m_DbStatus.SetStatus("Ok", "נתונים מעודכנים", "Database is up to date");
                     }
                 }
                 if (updtime != LastUpdateTime)
