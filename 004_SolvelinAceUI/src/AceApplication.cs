@@ -1410,8 +1410,8 @@ namespace Solvelin.Ace.UI
 			}
 		//---------------------------------------------------------------------
 		public void LoadEmptyLayout() {
-			string layoutFileName = AceFile.Instance.GetFile(null, LayoutDir, "Empty.ace");
-			Trace.Assert(!string.IsNullOrEmpty(layoutFileName), "Fail to load Empty.ace layout file");
+			string layoutFileName = AceFile.Instance.GetFile(null, LayoutDir, "empty.ace");
+			Trace.Assert(!string.IsNullOrEmpty(layoutFileName), "Fail to load empty.ace layout file");
 
 			CancelEventArgs ev = new CancelEventArgs();
 			PromptSaveLayout(ev, true);
@@ -1481,7 +1481,7 @@ namespace Solvelin.Ace.UI
 				|| !AceFile.Instance.FileExists(null, LayoutDir, defaultLay)) {
 				if (!forceUseEmpty)
 					Logger.WriteInfo("Layout file {0} does not exist. Using a default one", layoutFile);
-				layoutFile = "Empty.ace";
+				layoutFile = "empty.ace";
 				useDefault = false;
 				}
 
@@ -1982,6 +1982,8 @@ namespace Solvelin.Ace.UI
 			}
 		//---------------------------------------------------------------------
 		private void HandleObjectBrowserClosing(object sender, CancelEventArgs e) {
+			if (m_Closing)
+				return;
 			e.Cancel = true;
 			m_ObjectBrowser.Hide();
 			}

@@ -521,7 +521,7 @@ namespace Solvelin.Ace.UI
 		protected override void HandleGuiTimer(object sender, EventArgs e)
 		{
 			base.HandleGuiTimer(sender, e);
-			if (IsDisposed || Disposing || m_SuspendGuiTimer)
+			if (IsDisposed || Disposing || m_SuspendGuiTimer || !IsInitialized)
 				return;
 
 			SetSafeErrorData();

@@ -188,6 +188,10 @@ namespace Solvelin.Ace.UI
 
                 if (m_RealContentPanel != null)
                 {
+                    // The control is made inactive while it is whole, as an article does before it
+                    // lets a control go: its own Dispose frees what its deactivation uses.
+                    if (MziControl != null)
+                        MziControl.ActiveStatus = false;
                     m_RealContentPanel.MouseHover -= new EventHandler(HandleMouseHover);
                     m_RealContentPanel.Dispose();
                 }
