@@ -472,6 +472,69 @@ namespace Tests
         }
 
         [Fact]
+        public void ATickerAndAMessagesTableCloseWithTheirWindowWhileShown()
+        {
+            string folder = System.IO.Path.GetDirectoryName(typeof(AceControlsTests).Assembly.Location);
+            AceFile.Instance.Init(null, folder);
+            try
+            {
+                using (new ClientApp())
+                {
+                    var form = new System.Windows.Forms.Form();
+                    var mesh = new MziMesh();
+                    AceControlsManager.Instance.LoadFrom(typeof(AceTicker).Assembly);
+                    AceControlsManager.Instance.LoadFrom(typeof(AceMessagesControl).Assembly);
+                    MziSplitterPanel.NewControlsPanel.LoadItems();
+                    form.Controls.Add(mesh);
+                    form.Show();
+                    var kinds = System.Xml.Linq.XDocument.Load(System.IO.Path.Combine(folder, "ApplicationData", "MziPanelMenu.ace"))
+                        .Root.Elements("Item").Select(e => (string)e.Attribute("Component")).ToList();
+                    // F10 and a tool, twice: a window of each kind, shown (active) as on a page in view
+                    foreach (var kind in new[] { typeof(AceTicker), typeof(AceMessagesControl) })
+                    {
+                        mesh.OpenNewFrameWindow();
+                        var tools = MziSplitterPanel.NewControlsPanel.Controls.OfType<NewControlTool>().ToArray();
+                        tools[kinds.IndexOf(kind.FullName)].SplitButton.PerformButtonClick();
+                    }
+                    var controls = mesh.AceFrameWinCollection.Cast<MziFrameWin>()
+                        .Select(w => (MziControlBase)((MziArticle)w.MziSplitterPanel.Control).GetSelectedControl()).ToArray();
+                    Assert.Equal(new[] { "AceMessagesControl", "AceTicker" }, controls.Select(c => c.GetType().Name).OrderBy(n => n));
+                    foreach (var control in controls)
+                        control.ActiveStatus = true;
+                    // closing the window disposes them: each is made inactive while it is whole
+                    Assert.Null(Record.Exception(() => form.Dispose()));
+                    Assert.All(controls, c => Assert.False(c.ActiveStatus));
+                }
+            }
+            finally
+            {
+                AceMessagesManager.Instance.StopUpdate();
+                AceFile.Instance.Init(null);
+            }
+        }
+
+        [Fact]
+        public void AChartsGuiTimerLeavesItAloneUntilItIsFirstShown()
+        {
+            AceFile.Instance.Init(null, System.IO.Path.GetDirectoryName(typeof(AceControlsTests).Assembly.Location));
+            try
+            {
+                using (new ClientApp())
+                using (var chart = new Chart())
+                {
+                    // a chart in a zone not shown: its timer ticks before its first activation made its parts
+                    Assert.Null(Record.Exception(() => ClientApp.Tick(chart)));
+                    Assert.True(chart.Initialize());
+                    ClientApp.Tick(chart);
+                }
+            }
+            finally
+            {
+                AceFile.Instance.Init(null);
+            }
+        }
+
+        [Fact]
         public void FundCompositionViewsOpenWithTheShippedHtmlClustersAndTemplates()
         {
             // the program's folder, as the build ships it: ApplicationData/web/clusters.xml, web/html/templates
