@@ -9,7 +9,8 @@ namespace Lanralin.Core
 {
     /// <summary>
     /// Answers the history and trades requests of the hist and trade services: an item's history
-    /// of a data kind read from the history database (HistoricalDataProvider, IntradayDataProvider),
+    /// of a data kind read from the history database (HistoricalDataProvider, IntradayDataProvider,
+    /// DividendDataProvider),
     /// its trades of the day from the providers (NorvaNoServer.GetTrades), cut to the requested
     /// times and gathered into the requested cycle: a number of minutes, or d(ay), w(eek),
     /// m(onth), y(ear); none keeps every point.
@@ -35,6 +36,8 @@ namespace Lanralin.Core
                 kind = HistSqlDataKind.Rates;
             ISqlDataProvider provider = kind == HistSqlDataKind.IntraDay
                 ? (ISqlDataProvider)new IntradayDataProvider()
+                : kind == HistSqlDataKind.Dividend
+                ? new DividendDataProvider()
                 : new HistoricalDataProvider(kind, NorvaNoServer.Instance);
             provider.Item = new Item(seccode);
             provider.DoGetUpdatedData();
