@@ -117,6 +117,36 @@ namespace Tests
             Assert.True(File.Exists(Path.Combine(m_UpgDir, "UpgOutput.xml")));
         }
 
+        [DllImport("libc")]
+        static extern int chmod(string path, int mode);
+
+        /// <summary>
+        /// A second upgrade of the client: it hands on its own "-lay" (from the first upgrade) with
+        /// -upglay. prog.exe is a script that writes the arguments it is started with.
+        /// </summary>
+        [Fact]
+        public void RestartAfterASecondUpgradeHoldsOneLayout()
+        {
+            File.WriteAllText(Path.Combine(m_App, "prog.exe"), "#!/bin/sh\nprintf '%s\\n' \"$@\" > args.tmp; mv args.tmp args.txt\n");
+            Assert.Equal(0, chmod(Path.Combine(m_App, "prog.exe"), 493));
+            MakePackage("<file Action='copy' Path='sub/new.txt'/>");
+            UpgradeForm form = new UpgradeForm(new[] { "-upgrade", "prog", "-heb", "prog", "-upglay", "restartlay.ace", "-debugimg", "-lay", "restartlay.ace" });
+            // the success box waits 15 s for its button: closed at once
+            Timer close = new Timer { Interval = 200 };
+            close.Tick += (s, e) => { foreach (Form f in Application.OpenForms) if (f is TimedMessageBox) { f.Close(); break; } };
+            close.Start();
+            form.Show();
+            string args = Path.Combine(m_App, "args.txt");
+            DateTime end = DateTime.Now.AddSeconds(20);
+            while (!File.Exists(args) && DateTime.Now < end)
+            {
+                Application.DoEvents();
+            }
+            close.Dispose();
+
+            Assert.Equal("-debugimg\n-lay\nrestartlay.ace\n", File.ReadAllText(args));
+        }
+
         [Theory]
         [InlineData(true)]
         [InlineData(false)]

@@ -445,7 +445,8 @@ namespace TalsaDex
 
         /// <summary>
         /// A service is started again. A program is started from its folder with the arguments
-        /// TalsaDex did not use itself, and with "-lay file" when -upglay named a layout.
+        /// TalsaDex did not use itself, and with "-lay file" when -upglay named a layout, in place of
+        /// the "-lay file" among them (the program's own, passed on after an earlier upgrade).
         /// </summary>
         public void RerunTargetProgram(List<string> args)
         {
@@ -457,6 +458,11 @@ namespace TalsaDex
             List<string> progArgs = new List<string>(args);
             if (!string.IsNullOrEmpty(UpgLayoutFile))
             {
+                int lay = progArgs.FindIndex(a => string.Compare(a, "-lay", true) == 0);
+                if (lay >= 0)
+                {
+                    progArgs.RemoveRange(lay, Math.Min(2, progArgs.Count - lay));
+                }
                 progArgs.Add("-lay");
                 progArgs.Add(UpgLayoutFile);
             }
