@@ -943,7 +943,10 @@ namespace Solvelin.Ace.UI
 				c.Dock = DockStyle.Fill;
 				c.MinimumSize = new Size(50, 20);
 				// The old host is replaced, not reused. m_BarStripHost stays set afterwards, and
-				// other code takes that as "the menu has been built".
+				// other code takes that as "the menu has been built". The old one goes with its ticker,
+				// which no longer shows: left to the finalizer, Mono's host disposes it on that thread.
+				if (m_BarStripHost != null)
+					m_BarStripHost.Dispose();
 				m_BarStripHost = new ToolStripStretchHost(c, "BarTickerHost");
 				m_BarStripHost.Margin = Padding.Empty;
 				m_BarStripHost.Padding = Padding.Empty;
