@@ -231,6 +231,26 @@ namespace Tests
             }
         }
 
+        /// <summary>The study chooser's tree: the groups of the shipped Studies.xml name the charts' formulas, all but those a
+        /// chart adds itself (MAIN, DIVIDEND), which stay under "אחר".</summary>
+        [Fact]
+        public void TheStudyTreeGroupsTheChartsFormulasAsTheShippedStudiesFileNamesThem()
+        {
+            AceFile.Instance.Init(null, System.IO.Path.GetDirectoryName(typeof(AceControlsTests).Assembly.Location));
+            try
+            {
+                var groups = new StudyTreeData().StudyTreeNode.TreeNodeDataItems;
+
+                Assert.Contains(groups[0].TreeNodeDataItems, n => n.StudyInfo.StudyType == "RATES");
+                Assert.Equal("אחר", groups.Last().Text);
+                Assert.Equal(new[] { "DIVIDEND", "MAIN" }, groups.Last().TreeNodeDataItems.Select(n => n.StudyInfo.StudyType).OrderBy(t => t));
+            }
+            finally
+            {
+                AceFile.Instance.Init(null);
+            }
+        }
+
         [Fact]
         public void StatementsGridHangsEachLineUnderTheTotalAfterItAndHidesItWhenTheTotalCollapses()
         {
