@@ -576,6 +576,31 @@ namespace Tests
         }
 
         [Fact]
+        public void SendLogsGathersTheLogTheClientWritesToday()
+        {
+            string dir = TempDir.Make();
+            Logger.CloseLogFile();
+            Logger.Init(Logger.RenameType.EveryDay, dir, "ace", false);
+            try
+            {
+                using (new ClientApp())
+                using (var dialog = new UploadFilesDialog())
+                {
+                    var args = new object[1];
+                    var files = (System.Collections.Generic.List<string>)typeof(UploadFilesDialog)
+                        .GetMethod("GetFilesToSend", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(dialog, args);
+                    Assert.Equal("log", args[0]);
+                    Assert.Equal(System.IO.Path.Combine(dir, "ace_" + DateTime.Now.ToString("yyyyMMdd") + ".log"), files[0]);
+                    Assert.True(System.IO.File.Exists(files[0]));
+                }
+            }
+            finally
+            {
+                Logger.CloseLogFile();
+            }
+        }
+
+        [Fact]
         public void LoggerDialogKeepsTheChosenVerbosityInTheOptions()
         {
             var level = Logger.FileVerbosity;

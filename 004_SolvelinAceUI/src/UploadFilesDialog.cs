@@ -342,14 +342,14 @@ namespace Solvelin.Ace.UI
             if (m_RadioLog.Checked)
             {
                 ftype = "log";
-                files.Add(System.IO.Path.Combine(AceFile.Instance.RunDir, "AceClient.log"));
+                files.Add(Logger.LogFileName);
                 string corePath = AceApplication.GetLocalCorePath();
-                // GetLocalCorePath may return null. core.log is looked for in the same directory
-                // as the core path.
+                // GetLocalCorePath may return null. The core's log of today is looked for in the
+                // same directory as the core path.
                 if (corePath != null)
                     corePath = Path.GetDirectoryName(corePath);
                 if (corePath != null)
-                    files.Add(System.IO.Path.Combine(corePath, "core.log"));
+                    files.Add(System.IO.Path.Combine(corePath, "core" + DateTime.Now.ToString("_yyyyMMdd") + ".log"));
             }
             else if (m_RadioScreen.Checked)
             {
