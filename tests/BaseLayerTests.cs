@@ -208,6 +208,56 @@ namespace Tests
         }
     }
 
+    public class MailerTests
+    {
+        [Fact]
+        public void AMailWithoutAUserGoesOutWithItsAttachment()
+        {
+            string file = Path.Combine(TempDir.Make(), "Layout.ace");
+            File.WriteAllText(file, "<layout/>");
+            // an SMTP server on this machine that takes one mail and keeps what it was sent
+            var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            listener.Start();
+            var got = new System.Text.StringBuilder();
+            var server = new System.Threading.Thread(() =>
+            {
+                try
+                {
+                    using (var client = listener.AcceptTcpClient())
+                    using (var reader = new StreamReader(client.GetStream()))
+                    using (var writer = new StreamWriter(client.GetStream()) { AutoFlush = true, NewLine = "\r\n" })
+                    {
+                        writer.WriteLine("220 test");
+                        bool data = false;
+                        for (string line; (line = reader.ReadLine()) != null; )
+                        {
+                            got.AppendLine(line);
+                            if (data && line == ".") { data = false; writer.WriteLine("250 ok"); }
+                            else if (data) continue;
+                            else if (line.StartsWith("DATA")) { data = true; writer.WriteLine("354 go on"); }
+                            else if (line.StartsWith("QUIT")) { writer.WriteLine("221 bye"); break; }
+                            else writer.WriteLine("250 ok");
+                        }
+                    }
+                }
+                catch (IOException) { }   // the client went away; what it sent is kept
+            });
+            server.Start();
+
+            var mailer = new Lanralin.Utils.Mailer("127.0.0.1", "", null);
+            mailer.SmtpClient.Port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
+            mailer.Send("trader@mail.example", "desk@mail.example", "Layout.ace", "the layout", new[] { file });
+            Assert.True(server.Join(10000));
+            listener.Stop();
+
+            string mail = got.ToString();
+            Assert.Contains("RCPT TO:<desk@mail.example>", mail);
+            Assert.DoesNotContain("AUTH", mail);
+            Assert.Contains("filename=Layout.ace", mail);
+            Assert.Contains(Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes("<layout/>")), mail);
+        }
+    }
+
     public class LanralinDbQueryExecuterTests
     {
         [Fact]

@@ -16,11 +16,18 @@ namespace Lanralin.Utils
             m_SmtpClient.Host = host;
 
             // Explicit credentials are used only when both name and password are non-empty; if
-            // either is missing, the Windows login of the running process is sent instead.
+            // either is missing, the Windows login of the running process is sent instead, and
+            // where there is none (Mono does not implement it) the mail goes without credentials.
             if (string.IsNullOrEmpty(user_name) ||
                 string.IsNullOrEmpty(password))
             {
-                m_SmtpClient.UseDefaultCredentials = true;
+                try
+                {
+                    m_SmtpClient.UseDefaultCredentials = true;
+                }
+                catch (NotImplementedException)
+                {
+                }
             }
             else
             {
