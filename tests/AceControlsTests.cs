@@ -576,6 +576,34 @@ namespace Tests
         }
 
         [Fact]
+        public void AGridsTitleNamesItsItemsOnceTheyAreAdded()
+        {
+            AceFile.Instance.Init(null, System.IO.Path.GetDirectoryName(typeof(AceControlsTests).Assembly.Location));
+            try
+            {
+                using (new ClientApp())
+                using (var form = new System.Windows.Forms.Form())
+                {
+                    var article = new MziArticle();
+                    form.Controls.Add(article);
+                    var grid = new FastGrid();
+                    article.AddMziControl(grid, -1);
+                    form.Show();
+                    Assert.Contains("ללא ניירות", article.Text);
+
+                    // the grid raises CaptionChanged, the article's view passes it on
+                    Assert.True(grid.SetCluster("142"));
+                    Assert.Contains("142", article.Text);
+                    Assert.DoesNotContain("ללא ניירות", article.Text);
+                }
+            }
+            finally
+            {
+                AceFile.Instance.Init(null);
+            }
+        }
+
+        [Fact]
         public void SendLogsGathersTheLogTheClientWritesToday()
         {
             string dir = TempDir.Make();

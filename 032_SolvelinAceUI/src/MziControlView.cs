@@ -340,6 +340,7 @@ namespace Solvelin.Ace.UI
             if (m_MziControl != null)
             {
                 m_MziControl.PropertyChanged -= HandleMziControlPropertyChanged;
+                m_MziControl.CaptionChanged -= HandleMziControlCaptionChanged;
             }
 
             m_MziControl = value;
@@ -379,6 +380,7 @@ namespace Solvelin.Ace.UI
             // Throws a NullReferenceException when value is null, so callers must not clear the
             // control through this method.
             m_MziControl.PropertyChanged += HandleMziControlPropertyChanged;
+            m_MziControl.CaptionChanged += HandleMziControlCaptionChanged;
             OnPropertyChanged();
         }
 
@@ -402,6 +404,7 @@ namespace Solvelin.Ace.UI
             if (m_MziControl != null)
             {
                 m_MziControl.PropertyChanged -= HandleMziControlPropertyChanged;
+                m_MziControl.CaptionChanged -= HandleMziControlCaptionChanged;
             }
             m_MziControl = null;
         }
@@ -409,6 +412,12 @@ namespace Solvelin.Ace.UI
         private void HandleMziControlPropertyChanged(object sender, EventArgs e)
         {
             OnPropertyChanged();
+        }
+
+        private void HandleMziControlCaptionChanged(object sender, EventArgs e)
+        {
+            if (CaptionChanged != null)
+                CaptionChanged(this, EventArgs.Empty);
         }
 
         internal MziControlPanel MziControlPanel
