@@ -38,8 +38,17 @@ namespace Solvelin.Ace.UI
 			Logger.FileVerbosity = options.LoggerOptions.FileVerbosity;
 
 			var app = new AceApplication(options);
-			app.InitGui();
-			System.Windows.Forms.Application.Run();
+			try
+			{
+				app.InitGui();
+				System.Windows.Forms.Application.Run();
+			}
+			catch (AceException x)
+			{
+				// a start InitGui refuses (-lay with a missing file) is told, and the client ends
+				AceLogger.WriteException(x, "Client start failed");
+				AceMessageBox.Show("שגיאה", "{0}", x.Message);
+			}
 			app.FinalCleanup();
 			Logger.CloseLogFile();
 			// the core client's and the services' threads end with the program
