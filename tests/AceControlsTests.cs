@@ -317,6 +317,38 @@ namespace Tests
         }
 
         [Fact]
+        public void FinancialReportTakesTheItemHandedFromItsCaptionLink()
+        {
+            // the program's folder, as the build ships it: the title's images
+            AceFile.Instance.Init(null, System.IO.Path.GetDirectoryName(typeof(AceControlsTests).Assembly.Location));
+            var listeners = (System.Collections.Generic.List<ISADataProviderListener>)typeof(Solvelin.Ace.UI.SADataProvider)
+                .GetField("m_Listeners", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(Solvelin.Ace.UI.SADataProvider.Instance);
+            try
+            {
+                using (new ClientApp())
+                using (var form = new System.Windows.Forms.Form())
+                using (var report = new FinancialReportControl())
+                {
+                    // a report made from the tools after the login, as the item chooser hands it its item
+                    var article = new MziArticle();
+                    form.Controls.Add(article);
+                    article.AddMziControl(report, -1);
+                    form.Show();
+                    report.ActiveStatus = true;
+                    Assert.Contains("ללא ניירות", article.Text);
+                    report.ReplaceActiveItem(new Item("x.tech2"));
+                    // the title links the item, and the report hears the provider's load, which finds its company
+                    Assert.Contains("x.tech2", article.Text);
+                    Assert.Contains(report, listeners);
+                }
+            }
+            finally
+            {
+                AceFile.Instance.Init(null);
+            }
+        }
+
+        [Fact]
         public void OptionsGridPutsEachCallOfTheChainBesideItsPut()
         {
             using (new ClientApp())
@@ -630,34 +662,6 @@ namespace Tests
                     Assert.Equal("Item", link.Id);
                     Assert.Equal("ללא ניירות", link.Text);
                     Assert.Null(linkAt(area.Left - 3));
-                }
-            }
-            finally
-            {
-                AceFile.Instance.Init(null);
-            }
-        }
-
-        [Fact]
-        public void AGridsTitleNamesItsItemsOnceTheyAreAdded()
-        {
-            AceFile.Instance.Init(null, System.IO.Path.GetDirectoryName(typeof(AceControlsTests).Assembly.Location));
-            try
-            {
-                using (new ClientApp())
-                using (var form = new System.Windows.Forms.Form())
-                {
-                    var article = new MziArticle();
-                    form.Controls.Add(article);
-                    var grid = new FastGrid();
-                    article.AddMziControl(grid, -1);
-                    form.Show();
-                    Assert.Contains("ללא ניירות", article.Text);
-
-                    // the grid raises CaptionChanged, the article's view passes it on
-                    Assert.True(grid.SetCluster("142"));
-                    Assert.Contains("142", article.Text);
-                    Assert.DoesNotContain("ללא ניירות", article.Text);
                 }
             }
             finally

@@ -414,8 +414,19 @@ namespace Solvelin.Ace.UI
             OnPropertyChanged();
         }
 
+        /// <summary>
+        /// The control's caption (its items' link...) changed: the article showing the view
+        /// writes its title again, on the control's thread.
+        /// </summary>
         private void HandleMziControlCaptionChanged(object sender, EventArgs e)
         {
+            Control c = sender as Control;
+            if (c != null && c.InvokeRequired)
+            {
+                if (c.IsHandleCreated)
+                    c.BeginInvoke(new EventHandler(HandleMziControlCaptionChanged), sender, e);
+                return;
+            }
             if (CaptionChanged != null)
                 CaptionChanged(this, EventArgs.Empty);
         }
