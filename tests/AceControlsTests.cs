@@ -337,6 +337,38 @@ namespace Tests
         }
 
         [Fact]
+        public void FinancialReportTakesTheItemHandedFromItsCaptionLink()
+        {
+            // the program's folder, as the build ships it: the title's images
+            AceFile.Instance.Init(null, System.IO.Path.GetDirectoryName(typeof(AceControlsTests).Assembly.Location));
+            var listeners = (System.Collections.Generic.List<ISADataProviderListener>)typeof(Solvelin.Ace.UI.SADataProvider)
+                .GetField("m_Listeners", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(Solvelin.Ace.UI.SADataProvider.Instance);
+            try
+            {
+                using (new ClientApp())
+                using (var form = new System.Windows.Forms.Form())
+                using (var report = new FinancialReportControl())
+                {
+                    // a report made from the tools after the login, as the item chooser hands it its item
+                    var article = new MziArticle();
+                    form.Controls.Add(article);
+                    article.AddMziControl(report, -1);
+                    form.Show();
+                    report.ActiveStatus = true;
+                    Assert.Contains("ללא ניירות", article.Text);
+                    report.ReplaceActiveItem(new Item("x.tech2"));
+                    // the title links the item, and the report hears the provider's load, which finds its company
+                    Assert.Contains("x.tech2", article.Text);
+                    Assert.Contains(report, listeners);
+                }
+            }
+            finally
+            {
+                AceFile.Instance.Init(null);
+            }
+        }
+
+        [Fact]
         public void OptionsGridPutsEachCallOfTheChainBesideItsPut()
         {
             using (new ClientApp())
@@ -655,6 +687,31 @@ namespace Tests
             finally
             {
                 AceFile.Instance.Init(null);
+            }
+        }
+
+        [Fact]
+        public void SendLogsGathersTheLogTheClientWritesToday()
+        {
+            string dir = TempDir.Make();
+            Logger.CloseLogFile();
+            Logger.Init(Logger.RenameType.EveryDay, dir, "ace", false);
+            try
+            {
+                using (new ClientApp())
+                using (var dialog = new UploadFilesDialog())
+                {
+                    var args = new object[1];
+                    var files = (System.Collections.Generic.List<string>)typeof(UploadFilesDialog)
+                        .GetMethod("GetFilesToSend", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(dialog, args);
+                    Assert.Equal("log", args[0]);
+                    Assert.Equal(System.IO.Path.Combine(dir, "ace_" + DateTime.Now.ToString("yyyyMMdd") + ".log"), files[0]);
+                    Assert.True(System.IO.File.Exists(files[0]));
+                }
+            }
+            finally
+            {
+                Logger.CloseLogFile();
             }
         }
 
