@@ -290,7 +290,8 @@ namespace Solvelin.Ace.UI
                     // wake the loop early.
                     m_DoGetUpdatesWait.WaitOne(UpdateInterval);
                 }
-                catch (Exception ex)
+                // StopUpdate's abort ends the loop; it is no failure of the server
+                catch (Exception ex) when (!(ex is ThreadAbortException))
                 {
                     AceLogger.WriteException(ex, "Failed to get data from LanralinRssServer");
                     // Any failure in the polling pass marks the manager disconnected and waits 10
