@@ -231,6 +231,26 @@ namespace Tests
             }
         }
 
+        /// <summary>The study chooser's tree: the groups of the shipped Studies.xml name the charts' formulas, all but those a
+        /// chart adds itself (MAIN, DIVIDEND), which stay under "אחר".</summary>
+        [Fact]
+        public void TheStudyTreeGroupsTheChartsFormulasAsTheShippedStudiesFileNamesThem()
+        {
+            AceFile.Instance.Init(null, System.IO.Path.GetDirectoryName(typeof(AceControlsTests).Assembly.Location));
+            try
+            {
+                var groups = new StudyTreeData().StudyTreeNode.TreeNodeDataItems;
+
+                Assert.Contains(groups[0].TreeNodeDataItems, n => n.StudyInfo.StudyType == "RATES");
+                Assert.Equal("אחר", groups.Last().Text);
+                Assert.Equal(new[] { "DIVIDEND", "MAIN" }, groups.Last().TreeNodeDataItems.Select(n => n.StudyInfo.StudyType).OrderBy(t => t));
+            }
+            finally
+            {
+                AceFile.Instance.Init(null);
+            }
+        }
+
         [Fact]
         public void StatementsGridHangsEachLineUnderTheTotalAfterItAndHidesItWhenTheTotalCollapses()
         {
@@ -667,6 +687,31 @@ namespace Tests
             finally
             {
                 AceFile.Instance.Init(null);
+            }
+        }
+
+        [Fact]
+        public void SendLogsGathersTheLogTheClientWritesToday()
+        {
+            string dir = TempDir.Make();
+            Logger.CloseLogFile();
+            Logger.Init(Logger.RenameType.EveryDay, dir, "ace", false);
+            try
+            {
+                using (new ClientApp())
+                using (var dialog = new UploadFilesDialog())
+                {
+                    var args = new object[1];
+                    var files = (System.Collections.Generic.List<string>)typeof(UploadFilesDialog)
+                        .GetMethod("GetFilesToSend", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(dialog, args);
+                    Assert.Equal("log", args[0]);
+                    Assert.Equal(System.IO.Path.Combine(dir, "ace_" + DateTime.Now.ToString("yyyyMMdd") + ".log"), files[0]);
+                    Assert.True(System.IO.File.Exists(files[0]));
+                }
+            }
+            finally
+            {
+                Logger.CloseLogFile();
             }
         }
 
