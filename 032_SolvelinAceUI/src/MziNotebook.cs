@@ -982,6 +982,8 @@ namespace Solvelin.Ace.UI
 			if (m_ClockAndStatusMenuItem != null)
 			{
 				m_ClockAndStatusMenuItem.Stop();
+				// as the ticker's host above: not left to the finalizer
+				m_ClockAndStatusMenuItem.Dispose();
 			}
 			m_ClockAndStatusMenuItem = new ClockAndStatusToolStrip();
 			SetClockAndStatusStyle();
