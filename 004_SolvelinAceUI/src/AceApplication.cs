@@ -2275,7 +2275,34 @@ namespace Solvelin.Ace.UI
 					ResetHubTablesCoreCommand();
 					break;
 					}
+				case "OpenStorageForm":  {
+					OpenStorageForm(parm, UserActionType.CreateUserStorage);
+					break;
+					}
+				case "AddStorageField":  {
+					OpenStorageForm(parm, UserActionType.AddField);
+					break;
+					}
 				}
+			}
+		//---------------------------------------------------------------------
+		/// <summary>
+		/// Opens a storage form (StorageForm, XlsStorageForm) by name over the core's metadata: of a new storage, or of
+		/// the storage that holds a field the user names, with a new field.
+		/// </summary>
+		void OpenStorageForm(string dialog, UserActionType action) {
+			string field = null;
+			if (action == UserActionType.AddField) {
+				field = MziGui.RenameDialogBox("סמל שדה באיחסון (שדה@קבוצה)", "");
+				if (string.IsNullOrEmpty(field))
+					return;
+				}
+			System.Xml.Linq.XElement metadata = CoreClient.CoreClient.Instance.GetUserMetadata("storage", field, action);
+			if (metadata == null || metadata.Name == "Error") {
+				AceMessageBox.Show("איחסון", metadata == null ? "אין איחסון בשרת" : metadata.Value);
+				return;
+				}
+			MziDialogLoader.Open(AceBar, dialog, action, metadata);
 			}
 		//---------------------------------------------------------------------
 		void ShowAieBrowsersInfo() {

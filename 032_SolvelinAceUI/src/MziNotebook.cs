@@ -765,8 +765,30 @@ namespace Solvelin.Ace.UI
 			if (res.DropDownItems.Count == 0)
 			{
 				res.Click += OnStartMenuClick;
+				res.MouseUp += OnStartMenuMouseUp;
 			}
 			return res;
+		}
+
+		/// <summary>
+		/// A right click on a zone of the zones list (GetCurrentZonesMenu's "getzone(i)") closes the list and shows that
+		/// zone's menu, once the click is handled.
+		/// </summary>
+		private void OnStartMenuMouseUp(object sender, MouseEventArgs e)
+		{
+			ToolStripMenuItem b = sender as ToolStripMenuItem;
+			int idx;
+			if (e.Button != MouseButtons.Right || b == null || b.Tag == null || b.Tag.ToString() != (rx)@"^getzone\((\d+)\)$"
+				|| !int.TryParse(rx.D1, out idx) || idx >= MziGui.Application.ZoneCollection.Count)
+			{
+				return;
+			}
+			for (ToolStripDropDown dd = b.Owner as ToolStripDropDown; dd != null; dd = dd.OwnerItem?.Owner as ToolStripDropDown)
+			{
+				dd.Close();
+			}
+			MziZone zone = MziGui.Application.ZoneCollection[idx];
+			BeginInvoke(new Action(() => zone.ShowMenu(this, PointToClient(Cursor.Position))));
 		}
 
 		/// <summary>
@@ -1036,6 +1058,7 @@ namespace Solvelin.Ace.UI
 				return;
 			}
 			mi.Click -= OnStartMenuClick;
+			mi.MouseUp -= OnStartMenuMouseUp;
 			for (int k = 0; k < mi.DropDownItems.Count; k++)
 			{
 				FreeMenusClickEvents(mi.DropDownItems[k] as ToolStripMenuItem);

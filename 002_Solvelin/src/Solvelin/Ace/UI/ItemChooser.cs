@@ -2288,6 +2288,9 @@ namespace Solvelin.Ace.UI
 			}
 
 			m_MenuSelectedItem = node.Item;
+			// The menu's commands that act on the tree's selection (OpenSingleControl, OpenMultiControl, FindInGrid)
+			// act on the node the menu is for.
+			m_ItemsTreeView.SelectedNode = node;
 
 			// Right-clicking a non-folder item also makes it the item that ExpandItem opens.
 			if (m_MenuSelectedItem.IsChain == false)

@@ -18,7 +18,7 @@ namespace Solvelin.Ace.UI
         /// Defaults to creating a storage when SetProperties is never called or gets fewer than two
         /// values.
         /// </summary>
-        private UserActionType m_CurrAction = UserActionType.CreateStorage;
+        private UserActionType m_CurrAction = UserActionType.CreateUserStorage;
 
         private string m_FieldToEditSymbol;
         private System.Xml.Linq.XElement m_Metadata;
@@ -221,7 +221,7 @@ namespace Solvelin.Ace.UI
             UserFieldInfo ufi = null;
             switch (m_CurrAction)
             {
-                case UserActionType.CreateStorage:
+                case UserActionType.CreateUserStorage:
                     m_CreateField.Text = "צור איחסון";
                     this.Text = "איחסון חדש";
                     SetStorageInfoToControls(m_StorageInfo);
@@ -246,7 +246,7 @@ namespace Solvelin.Ace.UI
                         SetFieldInfoToControls(ufi, false);
                     break;
 
-                case UserActionType.AddNewEditableField:
+                case UserActionType.AddField:
                     m_CreateField.Text = "הוסף שדה";
                     this.Text = "הוספת שדה ניתן לעריכה";
                     SetStorageInfoToControls(m_StorageInfo);
@@ -345,7 +345,7 @@ namespace Solvelin.Ace.UI
 
             // Storage identity, placement, account dependence and group can change only while the
             // storage is being created.
-            bool enable = (m_CurrAction == UserActionType.CreateStorage);
+            bool enable = (m_CurrAction == UserActionType.CreateUserStorage);
 
             m_StorageSymbol.Enabled = m_LocalStorage.Enabled = m_AccountCheckBox.Enabled = m_StorageNameSpace.Enabled = enable;
             m_SharedStorage.Enabled = enable && m_SharedStorage.Visible;
@@ -467,7 +467,7 @@ namespace Solvelin.Ace.UI
             string refresult;
             switch (m_CurrAction)
             {
-                case UserActionType.CreateStorage:
+                case UserActionType.CreateUserStorage:
                     refresult = SetNewStorageInfo();
                     if (refresult != null)
                     {
@@ -490,7 +490,7 @@ namespace Solvelin.Ace.UI
                     }
                     break;
 
-                case UserActionType.AddNewEditableField:
+                case UserActionType.AddField:
                     ufi = CreateFieldInfo();
                     if (ufi == null)
                         return;

@@ -25,7 +25,7 @@ namespace Solvelin.Ace.UI
 
         string m_FieldToEditSymbol = null;
 
-        UserActionType m_CurrAction = UserActionType.Add;
+        UserActionType m_CurrAction = UserActionType.CreateUserStorage;
         XElement m_Metadata;
         UserFileInfo m_StorageInfo;
         List<FieldInfo> m_FieldsInfo;
@@ -127,7 +127,7 @@ namespace Solvelin.Ace.UI
         /// <param name="props">array with UserActionType at index 0, the MetaData XElement at index 1 and optionally the symbol of the edited field at index 2</param>
         public override void SetProperties(params object[] props)
         {
-            // With fewer than two items, nothing is set: the action stays Add and m_Metadata stays
+            // With fewer than two items, nothing is set: the action stays CreateUserStorage and m_Metadata stays
             // null.
             if (props == null || props.Length < 2)
             {
@@ -150,7 +150,7 @@ namespace Solvelin.Ace.UI
         {
             var updatedSomething = false;
 
-            if (m_CurrAction == UserActionType.Add)
+            if (m_CurrAction == UserActionType.CreateUserStorage)
             {
                 // When adding, DataFileKind is forced to Xls if the attribute exists; if it is
                 // absent, nothing is added.
@@ -228,12 +228,12 @@ namespace Solvelin.Ace.UI
             UserFieldInfo editedFieldInfo = null;
             switch (this.m_CurrAction)
             {
-                case UserActionType.Add:
+                case UserActionType.CreateUserStorage:
                     this.m_CreateField.Text = "צור איחסון";
                     this.Text = "איחסון חדש";
 
                     SetStorageInfoToControls(this.m_StorageInfo);
-                    // In Add the new storage's field is taken as the last one in the loaded list.
+                    // In CreateUserStorage the new storage's field is taken as the last one in the loaded list.
                     editedFieldInfo = m_FieldsInfo.Last() as UserFieldInfo;
                     if (editedFieldInfo != null)
                     {
@@ -252,7 +252,7 @@ namespace Solvelin.Ace.UI
                         SetFieldInfoToControls(editedFieldInfo, false);
                     }
                     break;
-                case UserActionType.AddEntity:
+                case UserActionType.AddField:
                     this.m_CreateField.Text = (@"הוסף שדה");
                     this.Text = (@"הוספת שדה ניתן לעריכה");
                     // fill all fields as readonly editboxes
@@ -355,7 +355,7 @@ namespace Solvelin.Ace.UI
 
             // Storage-level controls are editable only when adding a new storage; every other
             // action shows them read-only.
-            bool notEditable = m_CurrAction == UserActionType.Add;
+            bool notEditable = m_CurrAction == UserActionType.CreateUserStorage;
 
             m_StorageNameSpace.Enabled = m_OpneDataFileTextBox.Enabled = notEditable;
 
@@ -476,7 +476,7 @@ namespace Solvelin.Ace.UI
         private void OpenDataFileBtnClick(object sender, EventArgs e)
         {
             // The data file can only be chosen while adding a storage.
-            if (m_CurrAction != UserActionType.Add)
+            if (m_CurrAction != UserActionType.CreateUserStorage)
                 return;
 
             var isLocal = m_LocalStorage.Checked;
@@ -557,7 +557,7 @@ namespace Solvelin.Ace.UI
             switch (m_CurrAction)
             {
 
-                case UserActionType.Add:
+                case UserActionType.CreateUserStorage:
                     // The storage info must be rebuilt before CreateFieldInfo runs, because
                     // CreateFieldInfo reads IsAccount from m_StorageInfo to decide whether an
                     // account column is required.
@@ -572,7 +572,7 @@ namespace Solvelin.Ace.UI
                     if (field == null)
                         return;
 
-                    // In Add and AddEntity the edited field is the last entry of m_FieldsInfo, the
+                    // In CreateUserStorage and AddField the edited field is the last entry of m_FieldsInfo, the
                     // same one loaded into the controls on load. Replacing it in place keeps the
                     // list's length and order.
                     m_FieldsInfo[m_FieldsInfo.Count - 1] = field;
@@ -588,7 +588,7 @@ namespace Solvelin.Ace.UI
                     }
                     break;
 
-                case UserActionType.AddEntity:
+                case UserActionType.AddField:
                     field = this.CreateFieldInfo();
                     if (field == null)
                         return;
