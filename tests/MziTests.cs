@@ -180,6 +180,55 @@ namespace Tests
         }
     }
 
+    public class ShippedMenusTests
+    {
+        static string[] Commands(ToolStripItemCollection items)
+        {
+            return items.Cast<ToolStripItem>().SelectMany(i => new[] { i.Tag as string }
+                .Concat(i is ToolStripMenuItem m ? Commands(m.DropDownItems) : new string[0])).Where(c => c != null).ToArray();
+        }
+
+        // The client's menus file gives the window framework's objects their menus, under the short type name and the
+        // component each one's ShowMenu names, with the commands its MenuClick handles (a part copied from a menu
+        // above); a zone's menu copies the zone, through the zone's own MenuClick.
+        [Fact]
+        public void TheClientsMenusGiveTheFrameworksObjectsTheirCommands()
+        {
+            using (new ClientApp())
+            {
+                AceFile.Instance.Init(null, Path.GetDirectoryName(typeof(ShippedMenusTests).Assembly.Location));  // the program's ApplicationData
+                LanralinMenuManager m = LanralinMenuManager.Instance;
+                m.MenuFileName = "LanralinMenu2.xml";
+                try
+                {
+                    Assert.True(m.LoadMenus());
+                    var zones = MziGui.Application.ZoneCollection;
+                    MziZone zone = zones.SelectedZone;
+                    string[] current = Commands(m.GetObjectMenus(zone, "CurrentZone").Items);
+                    Assert.Contains("RenameZone", current);
+                    Assert.Contains("SwitchTo", Commands(m.GetObjectMenus(zone, "OtherZone").Items));
+                    Assert.Equal(new[] { "Rename", "Add" }, Commands(m.GetObjectMenus(new MziPageView(), "Main").Items).Take(2));
+                    Assert.Contains("SplitHorizontal", Commands(m.GetObjectMenus(this, "MziSplitterPanel", "Main").Items));
+                    string[] notebook = Commands(m.GetObjectMenus(this, "MziNotebook", "Main").Items);
+                    Assert.Contains("NewPage", notebook);
+                    Assert.Contains("NewControl(Solvelin.Ace.UI.FastGrid)", notebook);
+                    Assert.Contains("zone:RenameZone", notebook);
+                    Assert.Contains("FindInGrid", Commands(m.GetObjectMenus(this, "ItemChooser", "Chain").Items));
+                    Assert.Contains("CopyZone", current);
+
+                    m.PerformMenuClick("CurrentZone", Point.Empty, "CopyZone", zone.MenuClick);
+
+                    Assert.Equal(2, zones.Count);
+                    Assert.EndsWith(zone.Caption, zones[1].Caption);
+                }
+                finally
+                {
+                    m.MenuFileName = "LanralinMenu.xml";
+                }
+            }
+        }
+    }
+
     public class MLRendererTests
     {
         // A caption (right to left, lines centred) leaves the shared typographic format as it was:

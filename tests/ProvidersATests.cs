@@ -1,8 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Runtime.Remoting.Messaging;
 using System.Runtime.Remoting.Proxies;
+using System.Xml.Linq;
 using Lanralin;
 using Lanralin.Core;
 using Xunit;
@@ -70,6 +72,44 @@ namespace Tests
             }
             finally
             {
+                AceFile.Instance.Init(null);
+            }
+        }
+
+        static void Name(XElement field, string symbol)
+        {
+            foreach (string a in new[] { "Symbol", "Name", "Header" })
+                field.SetAttributeValue(a, symbol);
+        }
+
+        // The client's storage forms' exchange (the bar's new storage and new field): the core's metadata of a new
+        // storage sent back with its field named (CreateUserStorage), then that of a new field beside it (AddField):
+        // the storage keeps both fields, and the new one takes a value.
+        [Fact]
+        public void AStorageMadeAsTheFormsAskTakesASecondFieldAndItsValue()
+        {
+            string run = TempDir.Make(), user = TempDir.Make();
+            AceFile.Instance.Init(user, run);
+            var provider = new StoragesProvider(null);
+            var item = new Item("1234");
+            try
+            {
+                provider.Initialize(Fake<ICoreServer>.Create());
+                XElement created = provider.GetUserMetadata("bob", null, UserActionType.CreateUserStorage);
+                Name(created.Descendants("Field").Single(), "target");
+                Assert.Null(provider.SetUserMetadata("bob", UserActionType.CreateUserStorage, created.ToString()));
+                XElement added = provider.GetUserMetadata("bob", "target", UserActionType.AddField);
+                Name(added.Descendants("Field").Last(), "stop");
+                Assert.Null(provider.SetUserMetadata("bob", UserActionType.AddField, added.ToString()));
+
+                Assert.Null(provider.UpdateData("bob", item, new Field("stop"), null, "90"));
+                Assert.Equal(90.0, Convert.ToDouble(provider.GetData("bob", item, new Field("stop"))));  // the new field's format is a number
+                Assert.Equal(new[] { "target", "stop" }, provider.GetUserMetadata("bob", "stop", UserActionType.None)
+                    .Descendants("Field").Select(f => (string)f.Attribute("Symbol")).ToArray());
+            }
+            finally
+            {
+                provider.Close();
                 AceFile.Instance.Init(null);
             }
         }
