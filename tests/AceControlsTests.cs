@@ -40,6 +40,7 @@ namespace Tests
             app.Setup(a => a.GetDrawStyle(It.IsAny<string>())).Returns(() => new DrawStyle());
             app.Setup(a => a.GetDrawStyle(It.IsAny<object>())).Returns(() => new DrawStyle());
             app.Setup(a => a.AceControlsManager).Returns(AceControlsManager.Instance);
+            app.Setup(a => a.PageCollection).Returns(new MziPageCollection());
             // one zone, the selected one, made when first asked for
             app.Setup(a => a.ZoneCollection).Returns(() =>
             {
@@ -561,6 +562,54 @@ namespace Tests
             finally
             {
                 AceMessagesManager.Instance.StopUpdate();
+                AceFile.Instance.Init(null);
+            }
+        }
+
+        /// <summary>A chart and a study chooser from a page's tools (F10): the chooser adds a study to the chart the user
+        /// made active on the page, and the chart's studies toolbar, switched on, lies inside the chart's window.</summary>
+        [Fact]
+        public void AStudyChooserFromTheToolsAddsToTheActiveChartWhoseStudiesToolbarShows()
+        {
+            string folder = System.IO.Path.GetDirectoryName(typeof(AceControlsTests).Assembly.Location);
+            AceFile.Instance.Init(null, folder);
+            try
+            {
+                using (new ClientApp())
+                using (var form = new System.Windows.Forms.Form())
+                {
+                    var page = new MziPage();
+                    AceControlsManager.Instance.LoadFrom(typeof(Chart).Assembly);
+                    MziSplitterPanel.NewControlsPanel.LoadItems();
+                    form.Controls.Add(page);
+                    form.Show();
+                    foreach (var kind in new[] { typeof(Chart), typeof(StudyChooser) })
+                    {
+                        page.MziMesh.OpenNewFrameWindow();
+                        string name = AceControlsManager.Instance.GetMziControlDescription(kind).Name;
+                        MziSplitterPanel.NewControlsPanel.Controls.OfType<NewControlTool>().First(t => t.SplitButton.Text == name).SplitButton.PerformButtonClick();
+                    }
+                    var windows = page.MziMesh.AceFrameWinCollection.Cast<MziFrameWin>().ToArray();
+                    Func<MziFrameWin, MziControlBase> control = w => (MziControlBase)((MziArticle)w.MziSplitterPanel.Control).GetSelectedControl();
+                    var chartWindow = windows.Single(w => control(w) is Chart);
+                    var chart = (Chart)control(chartWindow);
+                    var chooser = windows.Select(control).OfType<StudyChooser>().Single();
+                    chart.ActiveStatus = chooser.ActiveStatus = true;
+
+                    page.MziMesh.ActivePanel = chartWindow.MziSplitterPanel;
+                    Assert.Same(chart, chooser.ActiveChart);
+
+                    // the window shows its tools before the user switches the studies toolbar on
+                    MziControlPanel.GetMziControlPanel(chart).ToolsVisible = true;
+                    System.Windows.Forms.Application.DoEvents();
+                    chart.ShowStidiesTools = true;
+                    var toolbar = (System.Windows.Forms.Control)typeof(Chart).GetField("m_StudiesToolBar", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(chart);
+                    Assert.True(toolbar.Visible);
+                    Assert.InRange(toolbar.Parent.Bottom, toolbar.Height, toolbar.Parent.Parent.ClientSize.Height);
+                }
+            }
+            finally
+            {
                 AceFile.Instance.Init(null);
             }
         }

@@ -335,6 +335,10 @@ namespace Solvelin.Ace.UI
             {
                 m_ShowStidiesTools = value;
                 m_StudiesToolBar.ToolBarVisible = m_ShowStidiesTools;
+                // Mono's toolbar container does not lay out its bottom panel again when the
+                // panel grows with this toolbar: it stayed below the container's edge.
+                if (m_StudiesToolBar.Parent != null && m_StudiesToolBar.Parent.Parent != null)
+                    m_StudiesToolBar.Parent.Parent.PerformLayout();
                 m_ShowStudiesToolBar.Checked = m_ShowStidiesTools;
                 OnPropertyChanged();
             }

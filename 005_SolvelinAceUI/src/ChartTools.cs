@@ -39,7 +39,8 @@ namespace Solvelin.Ace.UI
 
 	/// <summary>
 	/// The studies of the charts, grouped as the studies file lists them: a double click adds one
-	/// to the active chart, and one can be dragged onto a chart's area.
+	/// to the active chart (the one that opened the chooser, else the last chart made active on the
+	/// chooser's page), and one can be dragged onto a chart's area.
 	/// </summary>
 	[MziControl("ניתוחים טכניים", "בחירת ניתוח טכני לגרף", "__chart.png", MziControlUsage.Chooser)]
 	public class StudyChooser : AceRTControlBase
@@ -52,7 +53,7 @@ namespace Solvelin.Ace.UI
 			m_Tree.NodeMouseDoubleClick += (s, e) =>
 			{
 				var info = e.Node.Tag as StudyInfo;
-				if (info != null && ActiveChart != null)
+				if (info != null && ActiveChart != null && !ActiveChart.IsDisposed)
 					ActiveChart.AddStudyToView(info);
 			};
 			m_Tree.ItemDrag += (s, e) =>
@@ -73,6 +74,29 @@ namespace Solvelin.Ace.UI
 			m_Tree.Nodes.Clear();
 			m_Tree.Nodes.Add(ToNode(new StudyTreeData().StudyTreeNode));
 			m_Tree.Nodes[0].Expand();
+			m_Page = MziPage.GetPage(this);
+			if (m_Page == null)
+				return;
+			m_Page.ActiveControlChanged += HandleActiveControlChanged;
+			HandleActiveControlChanged(m_Page, EventArgs.Empty);
+		}
+
+		private MziPage m_Page;
+
+		private void HandleActiveControlChanged(object sender, EventArgs e)
+		{
+			MziSplitterPanel panel = m_Page.MziMesh.ActivePanel;
+			var article = panel == null ? null : panel.Control as MziArticle;
+			var chart = article == null ? null : article.GetSelectedControl() as Chart;
+			if (chart != null)
+				ActiveChart = chart;
+		}
+
+		protected override void Dispose(bool disposing)
+		{
+			if (disposing && m_Page != null)
+				m_Page.ActiveControlChanged -= HandleActiveControlChanged;
+			base.Dispose(disposing);
 		}
 
 		private static TreeNode ToNode(StudyTreeNodeData data)
