@@ -318,19 +318,21 @@ namespace Tests
             Assert.Equal(HistSqlDataKind.Intraday, (HistSqlDataKind)Enum.Parse(typeof(HistSqlDataKind), answer.DataKind));
         }
 
-        /// <summary>The chart asks its main item's dividends (the Dividend kind): the rows of the history database's vDividends.</summary>
+        /// <summary>The chart asks its main item's dividends (the Dividend kind): the rows of the history database's vDividends,
+        /// in date order whatever order they were inserted in.</summary>
         [Fact]
-        public void TheChartsDividendRequestAnswersTheItemsDividends()
+        public void TheChartsDividendRequestAnswersTheItemsDividendsInDateOrder()
         {
             string token = m_Core.Login("user1");
             int day = (int)(new DateTime(2026, 12, 10) - new DateTime(1970, 1, 1)).TotalDays;
-            Sqlite.Make(Path.Combine(m_Core.Dir, "db", "aochist"), "aochist.db", "delete from vDividends; insert into vDividends values ('143', " + day + ", 1, 2.5)");
+            Sqlite.Make(Path.Combine(m_Core.Dir, "db", "aochist"), "aochist.db",
+                "delete from vDividends; insert into vDividends values ('143', " + day + ", 1, 2.5); insert into vDividends values ('143', " + (day - 7) + ", 1, 1.5)");
             var request = new HistDataRequest { ID = "1", Seccode = "143", DataKind = HistSqlDataKind.Dividend.ToString(), Cycle = "", TradeStage = "Normal" };
 
             var answer = m_Core.Channel<ILanralinHistService>("LanralinHist").MultiGetHistData(token, new MultiHistDataRequest(new System.Collections.Generic.List<HistDataRequest> { request })).Responses.Single();
 
-            Assert.Equal(new DateTime(2026, 12, 10), answer.Values.Single().Time);
-            Assert.Equal(2.5, answer.Values.Single().Close);
+            Assert.Equal(new[] { new DateTime(2026, 12, 3), new DateTime(2026, 12, 10) }, answer.Values.Select(v => v.Time));
+            Assert.Equal(new[] { 1.5, 2.5 }, answer.Values.Select(v => v.Close));
         }
 
         /// <summary>An item of a provider beside the main database (the shipped XData sample): its details' type is

@@ -371,6 +371,10 @@ namespace Solvelin.Ace.UI
 			this.m_EndTimeToolStrip.ToolTipText = "תאריך סוף";
 			this.m_EndTimeToolStrip.Value = new System.DateTime(2009, 5, 6, 0, 0, 0, 0);
 			// 
+			// m_ToolTip
+			// 
+			this.m_ToolTip.ShowAlways = true;
+			// 
 			// m_MonthIntervalToolStrip
 			// 
 			this.m_MonthIntervalToolStrip.AutoSize = false;

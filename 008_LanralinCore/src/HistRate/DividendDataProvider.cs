@@ -120,6 +120,8 @@ namespace Lanralin.Core.HistRate
                     }
                 }
 
+                // The table is read in its own order; the series goes out in date order.
+                chartDataSource.SortTime();
                 m_List = chartDataSource;
                 // An empty result after a successful read counts as invalid data, not as success.
                 if (chartDataSource.Count > 0)
