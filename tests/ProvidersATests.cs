@@ -275,6 +275,26 @@ namespace Tests
             Assert.Null(Sync(db, pkgs));
         }
 
+        /// <summary>The day service asks the day database's last package every minute: an empty Packages table has none.</summary>
+        [Fact]
+        public void AnEmptyPackagesTableHasNoLastPackageAndLogsNoError()
+        {
+            string dir = TempDir.Make(), old = LanralinDayExecuter.ConnectionString;
+            LanralinDayExecuter.ConnectionString = "Data Source=" + Sqlite.Make(dir, "aocday.db", "create table Packages(updid int, dt int);");
+            Logger.CloseLogFile();
+            Logger.Init(Logger.RenameType.EveryDay, dir, "core", false);
+            try
+            {
+                Assert.Equal(0, LanralinDayExecuter.UpdateLastPackage());
+            }
+            finally
+            {
+                Logger.CloseLogFile();
+                LanralinDayExecuter.ConnectionString = old;
+            }
+            Assert.DoesNotContain("last package", File.ReadAllText(Logger.LogFileName));
+        }
+
         [Fact]
         public void APackageOutOfSequenceStopsTheSyncAndChangesNothing()
         {

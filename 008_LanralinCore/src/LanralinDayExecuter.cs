@@ -113,7 +113,8 @@ namespace Lanralin.Core
             try
             {
                 var p = t.Rows[0]["lastpkg"];
-                if(p == null)
+                // max() of an empty table is NULL: there is no last package.
+                if(p == null || p == DBNull.Value)
                     return 0;
 
                 // The provider may return the max value as int, long or another type, so each is

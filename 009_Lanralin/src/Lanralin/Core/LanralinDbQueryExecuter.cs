@@ -167,7 +167,8 @@ namespace Lanralin.Core {
 			}
 			try {
 				var o = dt.Rows[0]["lastpkg"];
-				if (o == null) {
+				// max() of an empty table is NULL: there is no last package.
+				if (o == null || o == DBNull.Value) {
 					return 0;
 				}
 				if (o is int) {
