@@ -124,6 +124,100 @@ namespace Tests
             }
         }
 
+        class RightClickedGrid : FastGrid
+        {
+            public readonly System.Collections.Generic.List<string> Shown = new System.Collections.Generic.List<string>();
+
+            public override void ShowMenu(string component, System.Drawing.Point at)
+            {
+                Shown.Add(component);
+            }
+        }
+
+        static void RightClick(System.Windows.Forms.Control part, System.Drawing.Point at)
+        {
+            var e = new System.Windows.Forms.MouseEventArgs(System.Windows.Forms.MouseButtons.Right, 1, at.X, at.Y, 0);
+            foreach (var on in new[] { "OnMouseDown", "OnMouseUp" })
+                part.GetType().GetMethod(on, BindingFlags.Instance | BindingFlags.NonPublic, null, new[] { typeof(System.Windows.Forms.MouseEventArgs) }, null).Invoke(part, new object[] { e });
+            System.Windows.Forms.Application.DoEvents();
+        }
+
+        /// <summary>A right click on the grid inside a control reaches the control's menu of the part clicked, once.</summary>
+        [Fact]
+        public void ARightClickOnAGridsHeaderOrRowShowsTheMenuOfThatPartOnce()
+        {
+            using (new ClientApp())
+            using (var form = new System.Windows.Forms.Form())
+            using (var grid = new RightClickedGrid { Dock = System.Windows.Forms.DockStyle.Fill })
+            {
+                form.Controls.Add(grid);
+                form.Show();
+                grid.Cluster.Columns.Add(new FieldInfo("last", "Last"));
+                grid.Cluster.OnUpdate(new CellArrayResponse { RowsCount = 1, Cells = new[] { Cell(0, 1, "last"), Cell(1, 0, "A"), Cell(1, 1, "10") } });
+                ClientApp.Tick(grid);
+                var cell = grid.DataGrid.GetCellDisplayRectangle(0, 0, false);
+                RightClick(grid.DataGrid, new System.Drawing.Point(cell.X + 5, cell.Y - 5));
+                RightClick(grid.DataGrid, new System.Drawing.Point(cell.X + 5, cell.Y + 5));
+                Assert.Equal(new[] { "ColumnHeader", "Main" }, grid.Shown.ToArray());
+            }
+        }
+
+        static System.Collections.Generic.IEnumerable<System.Windows.Forms.ToolStripItem> Items(System.Windows.Forms.ToolStripItemCollection items)
+        {
+            foreach (System.Windows.Forms.ToolStripItem i in items)
+            {
+                yield return i;
+                var m = i as System.Windows.Forms.ToolStripMenuItem;
+                if (m != null)
+                    foreach (var sub in Items(m.DropDownItems))
+                        yield return sub;
+            }
+        }
+
+        /// <summary>
+        /// The controls' menus of the shipped menu file: a grid's header menu deletes and sorts the column clicked, its
+        /// row menu adds an item and holds the item commands every real-time control shares, and a chart's menu
+        /// changes its period; each command as the menu hands it to the control.
+        /// </summary>
+        [Fact]
+        public void TheShippedMenusOfAGridAndAChartRunTheirCommandsOnThePartClicked()
+        {
+            AceFile.Instance.Init(null, System.IO.Path.GetDirectoryName(typeof(AceControlsTests).Assembly.Location));
+            var menus = LanralinMenuManager.Instance;
+            menus.MenuFileName = "LanralinMenu2.xml";
+            try
+            {
+                Assert.True(menus.LoadMenus());
+                Func<object, string, string, string> tag = (control, component, name) =>
+                    (string)Items(menus.GetObjectMenus(control, component).Items).Single(i => i.Name == name).Tag;
+                using (new ClientApp())
+                using (var grid = new FastGrid())
+                using (var chart = new Chart())
+                {
+                    grid.Cluster.Columns.Add(new FieldInfo("last", "Last"));
+                    grid.Cluster.Columns.Add(new FieldInfo("change", "Change"));
+                    int change = grid.TabColumns.Count - 1;
+                    grid.SelectedColumnIndex = change;
+                    Assert.Equal("SortColumn(" + change + ",desc,1)", tag(grid, "ColumnHeader", "SortDesc"));
+                    menus.PerformMenuClick("ColumnHeader", System.Drawing.Point.Empty, tag(grid, "ColumnHeader", "DeleteColumn"), grid.MenuClick);
+                    Assert.Equal("last", grid.TabColumns.Cast<FieldInfo>().Last().Symbol);
+                    var main = menus.GetObjectMenus(grid, "Main").Items.Cast<System.Windows.Forms.ToolStripItem>().Select(i => i.Name).ToArray();
+                    Assert.Equal("AddItem", main[0]);
+                    Assert.Contains("CopyItemToClipboard", main);
+                    Assert.Contains("SaveAsTemplate", main);
+
+                    Assert.True(chart.Initialize());
+                    menus.PerformMenuClick("Main", System.Drawing.Point.Empty, tag(chart, "Main", "YearPeriod"), chart.MenuClick);
+                    Assert.True(chart.IsYearPeriod);
+                }
+            }
+            finally
+            {
+                menus.MenuFileName = "LanralinMenu.xml";
+                AceFile.Instance.Init(null);
+            }
+        }
+
         /// <summary>
         /// A grid from the panel's tools (no layout to load) starts with one tab of its default columns, which
         /// the field chain of its first item's kind then takes the place of (FastGrid.SetItemChooserData).

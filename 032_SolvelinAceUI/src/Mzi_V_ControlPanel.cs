@@ -596,6 +596,13 @@ namespace Solvelin.Ace.UI
                 if (article != null)
                     article.SetToolsButton(value);
 
+                // The toolbars, left empty while the control was inactive at the build, are made when shown.
+                if (value && m_ToolbarsManager != null)
+                {
+                    m_ToolbarsManager.Refresh(false);
+                    if (!m_ToolBarsLayoutDone)
+                        LayoutToolbars();
+                }
                 this.SetPanelsVisibility(value);
 
                 // The field is written last, so code reached during the switch still sees the

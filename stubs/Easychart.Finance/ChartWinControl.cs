@@ -118,7 +118,14 @@ namespace Easychart.Finance.Win
         public bool ResetYAfterXChanged { get; set; }
         public ScaleType ScaleType { get; set; }
         public StickRenderType StickRenderType { get; set; }
-        public StockRenderType StockRenderType { get; set; } = StockRenderType.Candle;
+        private StockRenderType m_StockRenderType = StockRenderType.Candle;
+
+        /// <summary>Candles or a line: the chart is drawn again in the kind set.</summary>
+        public StockRenderType StockRenderType
+        {
+            get { return m_StockRenderType; }
+            set { m_StockRenderType = value; Invalidate(); }
+        }
         public MainTransformType MainAreaNormalTransformType { get; set; }
         public bool ShowIndicatorValueTextInMain { get; set; }
         public bool ShowCrossCursor { get; set; }

@@ -25,6 +25,7 @@ namespace Solvelin.Ace.UI
         private MziControlTabDataCollection m_TabsData;
         private MultiTabMziControlOrientation m_Orientation = MultiTabMziControlOrientation.Top;
         private static MziControlTabData m_CopiedTab;
+        private bool m_RightButtonDown;
 
         public AceControlBase()
         {
@@ -133,6 +134,61 @@ namespace Solvelin.Ace.UI
         protected virtual void ShowMenu(Point at)
         {
             ShowMenu(GetMenuComponent(at), at);
+        }
+
+        /// <summary>
+        /// A right click on the control, or on a part of it (its grid, chart...; not a control with menus of its own),
+        /// shows the menu of the point: once, however many of them pass the click on.
+        /// </summary>
+        protected override void OnMouseDown(MouseEventArgs e)
+        {
+            if (e.Button == MouseButtons.Right)
+                m_RightButtonDown = true;
+            base.OnMouseDown(e);
+        }
+
+        protected override void OnMouseUp(MouseEventArgs e)
+        {
+            base.OnMouseUp(e);
+            if (e.Button != MouseButtons.Right || !m_RightButtonDown || IsDisposed)
+                return;
+            m_RightButtonDown = false;
+            // Shown once the click has ended, as the grid or chart under it keeps the mouse until then.
+            Point at = e.Location;
+            BeginInvoke((MethodInvoker)delegate
+            {
+                if (!IsDisposed)
+                    ShowMenu(at);
+            });
+        }
+
+        protected override void OnControlAdded(ControlEventArgs e)
+        {
+            base.OnControlAdded(e);
+            PassRightClickOf(e.Control);
+        }
+
+        private void PassRightClickOf(Control part)
+        {
+            if (part is AceControlBase)
+                return;
+            part.MouseDown += HandlePartMouseDown;
+            part.MouseUp += HandlePartMouseUp;
+            part.ControlAdded += (s, e) => PassRightClickOf(e.Control);
+            foreach (Control c in part.Controls)
+                PassRightClickOf(c);
+        }
+
+        private void HandlePartMouseDown(object sender, MouseEventArgs e)
+        {
+            if (e.Button == MouseButtons.Right)
+                OnMouseDown(MouseLocation.Translate((Control)sender, this, e));
+        }
+
+        private void HandlePartMouseUp(object sender, MouseEventArgs e)
+        {
+            if (e.Button == MouseButtons.Right)
+                OnMouseUp(MouseLocation.Translate((Control)sender, this, e));
         }
 
         protected override void Dispose(bool disposing)
