@@ -39,6 +39,8 @@ namespace Tests
             app.Setup(a => a.AceBar).Returns(m_Bar);
             app.Setup(a => a.GetDrawStyle(It.IsAny<string>())).Returns(() => new DrawStyle());
             app.Setup(a => a.GetDrawStyle(It.IsAny<object>())).Returns(() => new DrawStyle());
+            app.Setup(a => a.GetMenuDrawStyle(It.IsAny<string>())).Returns(() => new DrawStyle());
+            app.Setup(a => a.WindowCollection).Returns(new MziNotebookCollection());
             app.Setup(a => a.AceControlsManager).Returns(AceControlsManager.Instance);
             // one zone, the selected one, made when first asked for
             app.Setup(a => a.ZoneCollection).Returns(() =>
@@ -50,6 +52,7 @@ namespace Tests
                 }
                 return m_Zones;
             });
+            app.As<IMziObject>().Setup(a => a.Caption).Returns("Ace");   // a window's title begins with it
             m_Old = MziGui.Application;
             MziGui.Application = app.Object;
             AceBase.Application = app.Object;
@@ -687,6 +690,56 @@ namespace Tests
             finally
             {
                 AceFile.Instance.Init(null);
+            }
+        }
+
+        [Fact]
+        public void ArticleTitleHoldsItsButtonsAndTheWindowsTitleTheCaptionsText()
+        {
+            // the program's folder, as the build ships it: the title's images
+            AceFile.Instance.Init(null, System.IO.Path.GetDirectoryName(typeof(AceControlsTests).Assembly.Location));
+            try
+            {
+                using (new ClientApp())
+                using (var form = new System.Windows.Forms.Form { Width = 600, Height = 400 })
+                {
+                    var article = new MziArticle();
+                    form.Controls.Add(article);
+                    article.AddMziControl(new FastGrid(), -1);
+                    form.Show();
+                    var title = (TitleBarLT)typeof(MziArticle).GetField("m_Title", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(article);
+                    // a window's title and a page's tab take the caption's text; the title keeps its links
+                    Assert.Equal("ללא ניירות  חשבון בחר", article.Text);
+                    Assert.Contains("<btn id=Item", title.Text);
+                    // at a normal width the title holds its buttons, the close button rightmost; a click on it closes the article
+                    ILTControl close = title.LTControls.Single(c => c.Name == "BtnClose");
+                    Assert.Contains(title.LTControls, c => c.Name == "BtnMax");
+                    Assert.Equal(title.ClientSize.Width - 1, close.Bounds.Right);
+                    var at = new System.Windows.Forms.MouseEventArgs(System.Windows.Forms.MouseButtons.Left, 1, close.Bounds.X + 5, close.Bounds.Y + 5, 0);
+                    foreach (string name in new[] { "OnMouseDown", "OnMouseUp" })
+                        typeof(TitleBarLT).GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(title, new object[] { at });
+                    Assert.True(article.IsDisposed);
+                }
+            }
+            finally
+            {
+                AceFile.Instance.Init(null);
+            }
+        }
+
+        [Fact]
+        public void WindowsTickerGoesWithTheWindow()
+        {
+            using (new ClientApp())
+            {
+                AceControlsManager.Instance.LoadFrom(typeof(BarTicker).Assembly);
+                var window = new MziNotebook();
+                window.Show();   // shown, the window builds its menu with its ticker
+                var ticker = (BarTicker)((System.Windows.Forms.ToolStripControlHost)typeof(MziNotebook)
+                    .GetField("m_BarStripHost", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(window)).Control;
+                window.Dispose();
+                // a ticker left behind keeps its cluster and the core's updates for it
+                Assert.True(ticker.IsDisposed);
             }
         }
 

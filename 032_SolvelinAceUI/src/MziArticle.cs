@@ -333,7 +333,7 @@ namespace Solvelin.Ace.UI
             {
                 m_Tabs.Tabs.Clear();
                 foreach (MziControlView v in m_ControlViewCollection)
-                    m_Tabs.Tabs.Add(v.Id, ViewCaption(v));
+                    m_Tabs.Tabs.Add(v.Id, MLRenderer.GetInnerText(ViewCaption(v)));
                 m_Tabs.Visible = m_ShowTabs && m_ControlViewCollection.Count > 1;
             }
             finally
@@ -379,7 +379,8 @@ namespace Solvelin.Ace.UI
         #region Title
 
         /// <summary>
-        /// The title and Text follow the caption of the selected view.
+        /// The title and Text follow the caption of the selected view: the title with its links'
+        /// markup, Text (a window's title, a page's tab) without it.
         /// </summary>
         public void RefreshText()
         {
@@ -388,8 +389,8 @@ namespace Solvelin.Ace.UI
             m_Title.Text = text;
             if (view != null && view.MziControl != null)
                 m_Title.Icon = MziControlHelper.GetMziControlImage(view.MziControl);
-            if (Text != text)
-                Text = text;
+            if (Text != m_Title.Caption)
+                Text = m_Title.Caption;
         }
 
         public void RefreshNavigationButtons()

@@ -285,6 +285,18 @@ namespace Solvelin.Ace.UI
 				{
 					return;
 				}
+				// The window's ticker and clock go with it, before the window's handle (as in
+				// MakeAppMenu).
+				if (m_BarStripHost != null)
+				{
+					m_BarStripHost.Control.Dispose();
+					m_BarStripHost.Dispose();
+				}
+				if (m_ClockAndStatusMenuItem != null)
+				{
+					m_ClockAndStatusMenuItem.Stop();
+					m_ClockAndStatusMenuItem.Dispose();
+				}
 			}
 			base.Dispose(disposing);
 			if (disposing)
@@ -944,9 +956,13 @@ namespace Solvelin.Ace.UI
 				c.MinimumSize = new Size(50, 20);
 				// The old host is replaced, not reused. m_BarStripHost stays set afterwards, and
 				// other code takes that as "the menu has been built". The old one goes with its ticker,
-				// which no longer shows: left to the finalizer, Mono's host disposes it on that thread.
+				// which no longer shows: left to the finalizer, Mono's host disposes it on that thread,
+				// and Mono's host disposes the ticker only while it has a handle.
 				if (m_BarStripHost != null)
+				{
+					m_BarStripHost.Control.Dispose();
 					m_BarStripHost.Dispose();
+				}
 				m_BarStripHost = new ToolStripStretchHost(c, "BarTickerHost");
 				m_BarStripHost.Margin = Padding.Empty;
 				m_BarStripHost.Padding = Padding.Empty;

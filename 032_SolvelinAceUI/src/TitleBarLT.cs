@@ -22,6 +22,7 @@ namespace Solvelin.Ace.UI
         private Image m_Icon;
         private StringAlignment m_TextAlignment = StringAlignment.Near;
         private bool m_SmallMode;
+        private bool m_ModeSet;
         private bool m_Active = true;
         private Rectangle m_UpdRect;
         private LTControlWithEvents m_Hot;
@@ -206,10 +207,16 @@ namespace Solvelin.Ace.UI
 
         /// <summary>
         /// Lays the buttons out again and decides small mode: the bar is small when its buttons
-        /// leave less than 16 pixels for the caption.
+        /// leave less than 16 pixels for the caption. The first layout with a width starts the
+        /// bar in the normal mode, which puts its buttons.
         /// </summary>
         internal void PerformLTLayout()
         {
+            if (!m_ModeSet && ClientSize.Width > 0)
+            {
+                m_ModeSet = true;
+                OnSmallModeChanged();
+            }
             int needed = IconSize + 2 + 16;
             foreach (ILTControl c in m_LTControls)
             {
@@ -364,6 +371,9 @@ namespace Solvelin.Ace.UI
                 {
                     if (e.Button == MouseButtons.Left)
                         pressed.OnClick(EventArgs.Empty);
+                    // a close button's click takes the bar with its window
+                    if (IsDisposed)
+                        return;
                     Point screen = PointToScreen(e.Location);
                     pressed.OnMouseClick(new MouseEventArgs(e.Button, e.Clicks, screen.X, screen.Y, e.Delta));
                     if (e.Button == MouseButtons.Right && pressed.ContextMenuStrip != null)
