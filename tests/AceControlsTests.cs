@@ -837,6 +837,46 @@ namespace Tests
         }
 
         [Fact]
+        public void ArticleTitlesLinksAreDrawnUnderlinedInTheShippedSkin()
+        {
+            // the program's folder, as the build ships it: the title's images and ApplicationData/Skins/2020.skin
+            string folder = System.IO.Path.GetDirectoryName(typeof(AceControlsTests).Assembly.Location);
+            AceFile.Instance.Init(null, folder);
+            try
+            {
+                var doc = new System.Xml.XmlDocument();
+                doc.Load(System.IO.Path.Combine(folder, "ApplicationData", "Skins", "2020.skin"));
+                var skin = new AceSkin("2020") { XmlDoc = doc };
+                using (new ClientApp())
+                using (var form = new System.Windows.Forms.Form { Width = 600, Height = 400 })
+                {
+                    // the title's styles from the skin, as AceApplication.GetDrawStyle gives them
+                    Mock.Get(MziGui.Application).Setup(a => a.GetDrawStyle(It.IsAny<string>())).Returns<string>(p => skin.GetDrawStyle("Mzi", null, p));
+                    var article = new MziArticle();
+                    form.Controls.Add(article);
+                    article.AddMziControl(new FastGrid(), -1);
+                    form.Show();
+                    var title = (TitleBarLT)typeof(MziArticle).GetField("m_Title", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(article);
+                    using (var bmp = new System.Drawing.Bitmap(title.Width, title.Height))
+                    {
+                        using (var g = System.Drawing.Graphics.FromImage(bmp))
+                            typeof(System.Windows.Forms.Control).GetMethod("OnPaint", BindingFlags.Instance | BindingFlags.NonPublic)
+                                .Invoke(title, new object[] { new System.Windows.Forms.PaintEventArgs(g, title.ClientRectangle) });
+                        // a link's underline: a row of the caption drawn in one stretch, longer than a letter
+                        var area = ((MLRenderer)typeof(TitleBarLT).GetField("m_Renderer", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(title)).VisibleTextArea;
+                        Func<int, int> longestRun = y => Enumerable.Range(area.Left, area.Width)
+                            .Aggregate(new[] { 0, 0 }, (r, x) => bmp.GetPixel(x, y).R > 200 ? new[] { r[0] + 1, Math.Max(r[1], r[0] + 1) } : new[] { 0, r[1] })[1];
+                        Assert.True(Enumerable.Range(0, bmp.Height).Max(longestRun) > 20);
+                    }
+                }
+            }
+            finally
+            {
+                AceFile.Instance.Init(null);
+            }
+        }
+
+        [Fact]
         public void ArticleTitleHoldsItsButtonsAndTheWindowsTitleTheCaptionsText()
         {
             // the program's folder, as the build ships it: the title's images
