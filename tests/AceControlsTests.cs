@@ -926,6 +926,25 @@ namespace Tests
             }
         }
 
+        /// <summary>
+        /// An item chosen from a ticker's caption link in place of one of its items is the one its cluster asks
+        /// the core for (AceRTControlBase.SetItemFromChooser), beside the items it keeps.
+        /// </summary>
+        [Fact]
+        public void AnItemChosenInPlaceOfATickersItemIsTheOneItsClusterAsksFor()
+        {
+            using (new ClientApp())
+            using (var ticker = new BarTicker())
+            using (var chooser = new ItemChooser())
+            {
+                ticker.Cluster.Add(new Item("142"));
+                ticker.Cluster.Add(new Item("143"));
+                Assert.Contains("FROM 142 + 143", ticker.Cluster.Query);
+                Assert.True(ticker.SetChooserData(chooser, new Item("142"), new Item("137")));
+                Assert.Contains("FROM 137 + 143", ticker.Cluster.Query);
+            }
+        }
+
         [Fact]
         public void SendLogsGathersTheLogTheClientWritesToday()
         {

@@ -2971,6 +2971,7 @@ namespace Solvelin.Ace.UI
                             Cluster.Elements[i] = new ClusterElement(newItem.Symbol,
                                 (line.IsChain ? ClusterElementKind.Chain : ClusterElementKind.Item),
                                 ce.Context);
+                            Cluster.GetNewClusterId(true);
                             return true;
                         }
                     }
