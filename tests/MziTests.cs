@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.Linq;
+using System.Runtime.InteropServices;
 using System.Windows.Forms;
 using System.Xml;
 using Lanralin;
@@ -176,6 +177,75 @@ namespace Tests
             {
                 AceFile.Instance.Init(null, AppDomain.CurrentDomain.BaseDirectory);
                 Directory.Delete(runDir, true);
+            }
+        }
+
+        // an X key or button event (XKeyEvent and XButtonEvent share this layout; XEvent is 192 bytes)
+        [StructLayout(LayoutKind.Sequential, Size = 192)]
+        struct XInputEvent
+        {
+            public int type; public IntPtr serial; public int send_event; public IntPtr display;
+            public IntPtr window, root, subwindow, time; public int x, y, x_root, y_root; public uint state, keycode; public int same_screen;
+        }
+
+        [DllImport("libX11.so.6")] static extern IntPtr XOpenDisplay(string name);
+        [DllImport("libX11.so.6")] static extern int XKeysymToKeycode(IntPtr display, IntPtr keysym);
+        [DllImport("libX11.so.6")] static extern int XSendEvent(IntPtr display, IntPtr window, bool propagate, IntPtr mask, ref XInputEvent e);
+        [DllImport("libX11.so.6")] static extern int XCloseDisplay(IntPtr display);
+
+        // A menu shown by ShowMenu waits in DoEvents, where Mono's drop-down gets no keys and no click outside it:
+        // Escape (keysym ff1b) or a click (button 1) on the window beside it closes it with no command, the click
+        // going no further, and Down and Enter choose its item. The X events go to the window as the server's would.
+        [Theory]
+        [InlineData(new[] { 0xff1b }, "")]
+        [InlineData(new[] { 1 }, "")]
+        [InlineData(new[] { 0xff54, 0xff0d }, "Open(1)")]
+        public void AMenuShownTakesItsKeysAndClosesOnAClickBesideIt(int[] input, string command)
+        {
+            string runDir = Path.Combine(Path.GetTempPath(), "mzitest-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Path.Combine(runDir, "ApplicationData", "Menu"));
+            File.WriteAllText(Path.Combine(runDir, "ApplicationData", "Menu", "LanralinMenu.xml"),
+                "<XmlMenu><Menu ControlName='MenuHost'><Component Name='Main'>" +
+                "<Item Name='open' Text='Open' Command='Open(1)'/></Component></Menu></XmlMenu>");
+            AceFile.Instance.Init(null, runDir);
+            IntPtr display = XOpenDisplay(null);
+            using (Form form = new Form { StartPosition = FormStartPosition.Manual, Bounds = new Rectangle(0, 0, 400, 300) })
+            using (Timer press = new Timer { Interval = 300 })
+            using (Timer giveUp = new Timer { Interval = 5000 })
+            {
+                LanralinMenuManager m = LanralinMenuManager.Instance;
+                int clicks = 0;
+                try
+                {
+                    Assert.True(m.LoadMenus());
+                    form.MouseDown += (s, e) => clicks++;
+                    form.Show();
+                    press.Tick += (s, e) =>
+                    {
+                        press.Stop();
+                        foreach (int key in input)
+                            for (int type = 2; type <= 3; type++)  // KeyPress, KeyRelease; ButtonPress, ButtonRelease two on
+                            {
+                                XInputEvent ev = new XInputEvent { window = form.Handle, x = 300, y = 200, same_screen = 1 };
+                                ev.type = key == 1 ? type + 2 : type;
+                                ev.keycode = key == 1 ? 1u : (uint)XKeysymToKeycode(display, (IntPtr)key);
+                                XSendEvent(display, form.Handle, false, (IntPtr)(key == 1 ? 4 << (type - 2) : 1 << (type - 2)), ref ev);
+                            }
+                        XCloseDisplay(display);
+                    };
+                    giveUp.Tick += (s, e) => { giveUp.Stop(); m.CloseOpenedMenu(); };
+                    press.Start();
+                    giveUp.Start();
+
+                    Assert.Equal(command, m.ShowMenu(form, new MenuHost(), "Main", new Point(10, 10)));
+                    Assert.True(giveUp.Enabled, "the menu stayed open until closed from outside");
+                    Assert.Equal(0, clicks);
+                }
+                finally
+                {
+                    AceFile.Instance.Init(null, AppDomain.CurrentDomain.BaseDirectory);
+                    Directory.Delete(runDir, true);
+                }
             }
         }
     }

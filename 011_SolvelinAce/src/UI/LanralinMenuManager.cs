@@ -10,7 +10,7 @@ using System.Reflection;
 using Solvelin.Ace.Util;
 namespace Solvelin.Ace.UI
 {
-	public class LanralinMenuManager
+	public class LanralinMenuManager : IMessageFilter
 	{
 		private LanralinMenuManager.ControlMenuInfo m_CurrentControlMenuInfo;
 		private ContextMenuStrip m_MenuList;
@@ -27,6 +27,11 @@ namespace Solvelin.Ace.UI
 		private ContextMenuStrip m_ContextMenuStrip;
 		private bool m_WaitingForClosingMenu;
 		private Dictionary<string, string> m_SymbolToCommand;
+		private const int WM_KEYFIRST = 0x100;
+		private const int WM_KEYLAST = 0x109;
+		private const int WM_LBUTTONDOWN = 0x201;
+		private const int WM_RBUTTONDOWN = 0x204;
+		private const int WM_MBUTTONDOWN = 0x207;
 
 		static LanralinMenuManager()
 		{
@@ -1073,14 +1078,52 @@ namespace Solvelin.Ace.UI
 		/// Pumps messages until the Closed handler clears the flag, so ShowMenu stays synchronous
 		/// while clicks still reach OnMenuClick. Anything the pumped messages do, including
 		/// re-entering this class, runs inside this loop.
+		/// Mono's drop-down takes its keys and closes on a click outside it only in the main message
+		/// loop, which DoEvents does not run: the message filter below does both while the menu waits.
 		/// </summary>
 		private void WaitForClosingMenu()
 		{
 			this.m_WaitingForClosingMenu = true;
+			Application.AddMessageFilter(this);
 			while (this.m_WaitingForClosingMenu)
 			{
 				Application.DoEvents();
 			}
+			Application.RemoveMessageFilter(this);
+		}
+
+		/// <summary>
+		/// While the menu is open the keys go to its innermost open drop-down, and a button pressed
+		/// outside its drop-downs closes it and goes no further.
+		/// </summary>
+		public bool PreFilterMessage(ref Message m)
+		{
+			if (!this.m_WaitingForClosingMenu)
+			{
+				return false;
+			}
+			if (m.Msg >= WM_KEYFIRST && m.Msg <= WM_KEYLAST)
+			{
+				ToolStripDropDown dropDown = this.m_ContextMenuStrip;
+				for (int i = 0; i < dropDown.Items.Count; i++)
+				{
+					ToolStripMenuItem mi = dropDown.Items[i] as ToolStripMenuItem;
+					if (mi != null && mi.HasDropDownItems && mi.DropDown.Visible)
+					{
+						dropDown = mi.DropDown;
+						i = -1;
+					}
+				}
+				m.HWnd = dropDown.Handle;
+				dropDown.PreProcessMessage(ref m);
+				return true;
+			}
+			if ((m.Msg == WM_LBUTTONDOWN || m.Msg == WM_RBUTTONDOWN || m.Msg == WM_MBUTTONDOWN) && !(Control.FromHandle(m.HWnd) is ToolStripDropDown))
+			{
+				this.m_ContextMenuStrip.Close(ToolStripDropDownCloseReason.AppClicked);
+				return true;
+			}
+			return false;
 		}
 
 		public void CloseOpenedMenu()
