@@ -911,6 +911,39 @@ namespace Tests
         }
 
         [Fact]
+        public void ArticleTitleNarrowedShowsItsSmallModeAndWidenedItsButtons()
+        {
+            AceFile.Instance.Init(null, System.IO.Path.GetDirectoryName(typeof(AceControlsTests).Assembly.Location));
+            try
+            {
+                using (new ClientApp())
+                using (var form = new System.Windows.Forms.Form { Width = 600, Height = 400 })
+                {
+                    var article = new MziArticle();
+                    form.Controls.Add(article);
+                    article.AddMziControl(new FastGrid(), -1);
+                    form.Show();
+                    var title = (TitleBarLT)typeof(MziArticle).GetField("m_Title", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(article);
+                    // the width its buttons and 16 pixels of caption take
+                    int needed = 18 + 16 + title.LTControls.Where(c => c.Visible).Sum(c => c.GetPreferredSize().Width + 1);
+                    int frame = form.Width - title.ClientSize.Width;
+                    // a pixel narrower the title turns small, its close button alone (without the fix the
+                    // buttons it takes out and puts back decide the mode again until the stack overflows)
+                    form.Width = needed - 1 + frame;
+                    Assert.True(title.SmallMode);
+                    Assert.Equal(new[] { "BtnClose" }, title.LTControls.Where(c => c.Name.StartsWith("Btn")).Select(c => c.Name));
+                    form.Width = needed + frame;
+                    Assert.False(title.SmallMode);
+                    Assert.Contains(title.LTControls, c => c.Name == "BtnMax");
+                }
+            }
+            finally
+            {
+                AceFile.Instance.Init(null);
+            }
+        }
+
+        [Fact]
         public void WindowsTickerGoesWithTheWindow()
         {
             using (new ClientApp())
@@ -920,9 +953,15 @@ namespace Tests
                 window.Show();   // shown, the window builds its menu with its ticker
                 var ticker = (BarTicker)((System.Windows.Forms.ToolStripControlHost)typeof(MziNotebook)
                     .GetField("m_BarStripHost", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(window)).Control;
+                // the exit closes a window that still belongs to its zone: the window stays, its ticker goes
+                var view = new MziNotebookView { MziNotebook = window };
+                MziGui.Application.ZoneCollection[0].WindowViewCollection.Add(view);
                 window.Dispose();
-                // a ticker left behind keeps its cluster and the core's updates for it
+                // a ticker left behind keeps its cluster and the core's updates for it, and its host's
+                // finalizer lays out the window's menu over disposed images
                 Assert.True(ticker.IsDisposed);
+                MziGui.Application.ZoneCollection[0].WindowViewCollection.Remove(view);   // and the window with its last view
+                Assert.True(window.IsDisposed);
             }
         }
 

@@ -278,15 +278,10 @@ namespace Solvelin.Ace.UI
 			if (disposing)
 			{
 				MziGui.Application.CurrentSkinChanged -= new SkinEventHandler(HandleCurrentSkinChanged);
-				// A window that still belongs to any zone is not disposed. The method returns
-				// before base.Dispose, so the form stays alive and the skin handler above stays
-				// detached.
-				if (Zones != null && Zones.Count > 0)
-				{
-					return;
-				}
 				// The window's ticker and clock go with it, before the window's handle (as in
-				// MakeAppMenu).
+				// MakeAppMenu), also at the exit, which closes the windows that still belong to a
+				// zone: left to the finalizer, Mono's hosts dispose them on that thread and lay out
+				// the menu strip over disposed images.
 				if (m_BarStripHost != null)
 				{
 					m_BarStripHost.Control.Dispose();
@@ -296,6 +291,13 @@ namespace Solvelin.Ace.UI
 				{
 					m_ClockAndStatusMenuItem.Stop();
 					m_ClockAndStatusMenuItem.Dispose();
+				}
+				// A window that still belongs to any zone is not disposed. The method returns
+				// before base.Dispose, so the form stays alive and the skin handler above stays
+				// detached.
+				if (Zones != null && Zones.Count > 0)
+				{
+					return;
 				}
 			}
 			base.Dispose(disposing);

@@ -23,6 +23,8 @@ namespace Solvelin.Ace.UI
         private StringAlignment m_TextAlignment = StringAlignment.Near;
         private bool m_SmallMode;
         private bool m_ModeSet;
+        private bool m_InLayout;
+        private int m_NormalWidth;
         private bool m_Active = true;
         private Rectangle m_UpdRect;
         private LTControlWithEvents m_Hot;
@@ -207,27 +209,42 @@ namespace Solvelin.Ace.UI
 
         /// <summary>
         /// Lays the buttons out again and decides small mode: the bar is small when its buttons
-        /// leave less than 16 pixels for the caption. The first layout with a width starts the
-        /// bar in the normal mode, which puts its buttons.
+        /// leave less than 16 pixels for the caption, and normal again once it is as wide as its
+        /// normal buttons needed. The first layout with a width starts the bar in the normal mode,
+        /// which puts its buttons. The buttons that a change of mode adds and removes are laid out
+        /// once, after it, and do not decide the mode again.
         /// </summary>
         internal void PerformLTLayout()
         {
-            if (!m_ModeSet && ClientSize.Width > 0)
+            if (m_InLayout)
+                return;
+            m_InLayout = true;
+            try
             {
-                m_ModeSet = true;
-                OnSmallModeChanged();
+                if (!m_ModeSet && ClientSize.Width > 0)
+                {
+                    m_ModeSet = true;
+                    OnSmallModeChanged();
+                }
+                int needed = IconSize + 2 + 16;
+                foreach (ILTControl c in m_LTControls)
+                {
+                    if (c.Visible)
+                        needed += c.GetPreferredSize().Width + ButtonSpacing;
+                }
+                if (!m_SmallMode && ClientSize.Width > 0 && ClientSize.Width < needed)
+                {
+                    m_NormalWidth = needed;
+                    SmallMode = true;
+                }
+                else if (m_SmallMode && ClientSize.Width >= m_NormalWidth)
+                    SmallMode = false;
+                mm_LTControlsUpdRect = PositionButtons();
             }
-            int needed = IconSize + 2 + 16;
-            foreach (ILTControl c in m_LTControls)
+            finally
             {
-                if (c.Visible)
-                    needed += c.GetPreferredSize().Width + ButtonSpacing;
+                m_InLayout = false;
             }
-            if (!m_SmallMode && ClientSize.Width > 0 && ClientSize.Width < needed)
-                SmallMode = true;
-            else if (m_SmallMode && ClientSize.Width >= needed + 16)
-                SmallMode = false;
-            mm_LTControlsUpdRect = PositionButtons();
         }
 
         protected override void OnResize(EventArgs e)
