@@ -898,32 +898,6 @@ namespace Tests
                     ILTControl close = title.LTControls.Single(c => c.Name == "BtnClose");
                     Assert.Contains(title.LTControls, c => c.Name == "BtnMax");
                     Assert.Equal(title.ClientSize.Width - 1, close.Bounds.Right);
-                    var at = new System.Windows.Forms.MouseEventArgs(System.Windows.Forms.MouseButtons.Left, 1, close.Bounds.X + 5, close.Bounds.Y + 5, 0);
-                    foreach (string name in new[] { "OnMouseDown", "OnMouseUp" })
-                        typeof(TitleBarLT).GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(title, new object[] { at });
-                    Assert.True(article.IsDisposed);
-                }
-            }
-            finally
-            {
-                AceFile.Instance.Init(null);
-            }
-        }
-
-        [Fact]
-        public void ArticleTitleNarrowedShowsItsSmallModeAndWidenedItsButtons()
-        {
-            AceFile.Instance.Init(null, System.IO.Path.GetDirectoryName(typeof(AceControlsTests).Assembly.Location));
-            try
-            {
-                using (new ClientApp())
-                using (var form = new System.Windows.Forms.Form { Width = 600, Height = 400 })
-                {
-                    var article = new MziArticle();
-                    form.Controls.Add(article);
-                    article.AddMziControl(new FastGrid(), -1);
-                    form.Show();
-                    var title = (TitleBarLT)typeof(MziArticle).GetField("m_Title", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(article);
                     // the width its buttons and 16 pixels of caption take
                     int needed = 18 + 16 + title.LTControls.Where(c => c.Visible).Sum(c => c.GetPreferredSize().Width + 1);
                     int frame = form.Width - title.ClientSize.Width;
@@ -935,6 +909,11 @@ namespace Tests
                     form.Width = needed + frame;
                     Assert.False(title.SmallMode);
                     Assert.Contains(title.LTControls, c => c.Name == "BtnMax");
+                    close = title.LTControls.Single(c => c.Name == "BtnClose");
+                    var at = new System.Windows.Forms.MouseEventArgs(System.Windows.Forms.MouseButtons.Left, 1, close.Bounds.X + 5, close.Bounds.Y + 5, 0);
+                    foreach (string name in new[] { "OnMouseDown", "OnMouseUp" })
+                        typeof(TitleBarLT).GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(title, new object[] { at });
+                    Assert.True(article.IsDisposed);
                 }
             }
             finally
