@@ -771,9 +771,9 @@ namespace Tests
                     string message = string.Join(" ", box.GetType()
                         .GetFields(BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.DeclaredOnly)
                         .Where(f => f.FieldType == typeof(string)).Select(f => f.GetValue(box) as string));
-                    string text = box.Text + ": " + message;
+                    // the text is kept before the box closes: the caller reads it once the box is gone
+                    m_Text = box.Text + ": " + message;
                     box.Invoke((Action)box.Close);
-                    m_Text = text;
                 }
             }) { IsBackground = true }.Start();
         }
