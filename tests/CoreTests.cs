@@ -105,6 +105,7 @@ namespace Tests
                 }
                 catch (Exception) when (DateTime.Now < end && !m_Core.HasExited)
                 {
+                    Drop("LanralinInfo");
                 }
                 if (DateTime.Now > end)
                     throw new TimeoutException("the core is not ready");
@@ -139,7 +140,14 @@ namespace Tests
             return port;
         }
 
-        /// <summary>A client of the core's service (LanralinInfo, LanralinSession, LanralinRT...), bound as the client binds.</summary>
+        /// <summary>The client that Channel made for each service, kept while it serves.</summary>
+        readonly System.Collections.Generic.Dictionary<string, ICommunicationObject> m_Channels = new System.Collections.Generic.Dictionary<string, ICommunicationObject>();
+
+        /// <summary>
+        /// A client of the core's service (LanralinInfo, LanralinSession, LanralinRT...), bound as the client binds.
+        /// One client a service is made and kept: a client that ends can leave its session on Mono's listener after
+        /// its socket is gone, and while it is there the listener drops each new connection to the service.
+        /// </summary>
         public T Channel<T>(string service)
         {
             var binding = new NetTcpBinding(SecurityMode.None, false) { SendTimeout = TimeSpan.FromSeconds(15) };
@@ -148,11 +156,31 @@ namespace Tests
             var ambient = System.Transactions.Transaction.Current;
             try
             {
-                return new ChannelFactory<T>(binding, Url + "/Lanralin/Core/" + service).CreateChannel();
+                lock (m_Channels)
+                {
+                    ICommunicationObject kept;
+                    if (!m_Channels.TryGetValue(service, out kept) || kept.State > CommunicationState.Opened)
+                        m_Channels[service] = kept = (ICommunicationObject)new ChannelFactory<T>(binding, Url + "/Lanralin/Core/" + service).CreateChannel();
+                    return (T)kept;
+                }
             }
             finally
             {
                 System.Transactions.Transaction.Current = ambient;
+            }
+        }
+
+        /// <summary>Lets the service's client go once a call on it failed (the core not up yet, or its services reopened).</summary>
+        void Drop(string service)
+        {
+            lock (m_Channels)
+            {
+                ICommunicationObject kept;
+                if (m_Channels.TryGetValue(service, out kept))
+                {
+                    kept.Abort();
+                    m_Channels.Remove(service);
+                }
             }
         }
 
@@ -173,6 +201,7 @@ namespace Tests
                 }
                 catch (Exception e) when (i < 5 && (e is CommunicationException || e is TimeoutException))
                 {
+                    Drop("LanralinSession");
                     Thread.Sleep(2000);
                 }
             }
@@ -191,6 +220,7 @@ namespace Tests
                 catch (Exception e) when (e is CommunicationException || e is TimeoutException)
                 {
                     // the services reopen when the first session brings its permissions
+                    Drop("LanralinRT");
                 }
             }
             return answer;
