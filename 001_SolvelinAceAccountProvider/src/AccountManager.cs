@@ -58,8 +58,8 @@ namespace Solvelin.Ace.AccountProvider
                     m_Simulations =
                         XElement.Load(AceFile.Instance.GetFile(null, SimulationsFileName, false));
                     // Max throws on a file with no Trans elements, and int.Parse throws on a bad
-                    // TradeID; the catch then logs and leaves the loaded tree in place with the
-                    // highest ID at zero.
+                    // TradeID; the catch then logs, keeps any loaded tree (or starts an empty one)
+                    // and sets the highest ID to the floor.
                     m_HighestSimulationTradeID =
                         m_Simulations.Elements("Account").Elements("Item").Elements("Trans").Max(
                             x => int.Parse(x.Attribute("TradeID").Value));
@@ -71,6 +71,9 @@ namespace Solvelin.Ace.AccountProvider
                 catch (Exception e)
                 {
                     AceLogger.WriteException(e, "Simulations file read failure");
+                    if (m_Simulations == null)
+                        m_Simulations = XElement.Parse("<Simulations></Simulations>");
+                    m_HighestSimulationTradeID = SimulationsTradeIDStartFromHere;
                 }
         }
 
