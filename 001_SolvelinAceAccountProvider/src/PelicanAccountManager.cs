@@ -52,7 +52,8 @@ namespace Solvelin.Ace.AccountProvider
         private void CheckForUpdatesThreadMethod(object o)
         {
             Thread.CurrentThread.IsBackground = true;
-            Thread.CurrentThread.Name = "AccountsUpdateChecker";
+            if (Thread.CurrentThread.Name == null)
+                Thread.CurrentThread.Name = "AccountsUpdateChecker";
             SqlConnection conn = null;
             try
             {
@@ -65,8 +66,10 @@ namespace Solvelin.Ace.AccountProvider
                 if (reader.HasRows && reader.Read())
                 {
                     nRows = (int) reader[0];
-                    minUpdate = (DateTime) reader[1];
-                    maxUpdate = (DateTime) reader[2];
+                    if (!(reader[1] is DBNull))
+                        minUpdate = (DateTime) reader[1];
+                    if (!(reader[2] is DBNull))
+                        maxUpdate = (DateTime) reader[2];
                 }
                 reader.Close();
 
@@ -353,9 +356,12 @@ namespace Solvelin.Ace.AccountProvider
             if (account == null)
                 return;
 
-            account.AccountHoldings.Clear();
-            account.Orders.Clear();
-            account.Executions.Clear();
+            lock (m_AccountsCache)
+            {
+                account.AccountHoldings.Clear();
+                account.Orders.Clear();
+                account.Executions.Clear();
+            }
 
             RefreshSimulationsInCache(account);
 
@@ -397,12 +403,15 @@ namespace Solvelin.Ace.AccountProvider
                     {
                         Item i = new Item(reader["Poz_sec_code"].ToString());
                         AceHolding holding;
-                        if (account.AccountHoldings.ContainsKey(i))
-                            holding = account.AccountHoldings[i];
-                        else
+                        lock (m_AccountsCache)
                         {
-                            holding = new AceHolding(i);
-                            account.AccountHoldings.Add(i, holding);
+                            if (account.AccountHoldings.ContainsKey(i))
+                                holding = account.AccountHoldings[i];
+                            else
+                            {
+                                holding = new AceHolding(i);
+                                account.AccountHoldings.Add(i, holding);
+                            }
                         }
                         holding.CurrentParVal = (double) reader["Par_val"];
                         holding.MorningAvgBuyRate = holding.AvgBuyRate = (double) reader["Avg_buy_rate"];
