@@ -84,11 +84,13 @@ namespace Solvelin.Ace.AccountProvider
             // Timer callbacks run on pool threads, so this marks and names whichever pool thread
             // runs the check.
             Thread.CurrentThread.IsBackground = true;
-            Thread.CurrentThread.Name = "AccountsUpdateChecker";
+            if (Thread.CurrentThread.Name == null)
+                Thread.CurrentThread.Name = "AccountsUpdateChecker";
+            SqlConnection conn = null;
             try
             {
                 // 1. check if there were updates
-                SqlConnection conn = new SqlConnection(this.PozisiaConnectionString);
+                conn = new SqlConnection(this.PozisiaConnectionString);
                 string sql = "SELECT dbo.dbver2()";
                 SqlCommand cmd = new SqlCommand(sql, conn);
                 SqlDataReader dr;
@@ -148,7 +150,8 @@ namespace Solvelin.Ace.AccountProvider
                 {
                     // Rebuilt from scratch each time the data changes, so symbols that left the
                     // export do not keep an old currency.
-                    m_ItemCurrencyDictionary.Clear();
+                    lock (m_ItemCurrencyDictionary)
+                        m_ItemCurrencyDictionary.Clear();
 
                     XElement root = XElement.Parse(@"<AceExternalItems></AceExternalItems>");
                     root.Add(new XAttribute(@"Source", @"Pozisia"));
@@ -199,7 +202,8 @@ namespace Solvelin.Ace.AccountProvider
 
                             // The symbol is the raw pisin, while holdings look up the item symbol;
                             // the two match only where the item symbol equals the pisin.
-                            m_ItemCurrencyDictionary[symbol] = code;
+                            lock (m_ItemCurrencyDictionary)
+                                m_ItemCurrencyDictionary[symbol] = code;
                         } // while there are records
 
                         itemsElemant = XElement.Parse(@"<AceExternalFields></AceExternalFields>");
@@ -292,8 +296,15 @@ namespace Solvelin.Ace.AccountProvider
                 AceLogger.WriteException(ex, "CheckForUpdates: Failed to read the Pozisia database");
                 m_PozisiaDBAcessible = false;
             }
+            catch (Exception ex)
+            {
+                AceLogger.WriteException(ex, "CheckForUpdates: Failed to check for updates");
+            }
             finally
             {
+                if (conn != null)
+                    conn.Close();
+
                 // now make sure we get rescheduled for next updates frequency time
                 m_RescheduleTimer = new Timer(this.CheckForUpdatesThreadMethod, 0, TimeSpan.FromMinutes(Options.CheckForUpdatesPeriod), TimeSpan.FromMilliseconds(-1));
             } // of finally
@@ -309,7 +320,7 @@ namespace Solvelin.Ace.AccountProvider
             this.DefineField("AvgSimBuyRate", @"שער קניה ממוצע לסימולציות", typeof(double));
             this.DefineField("BankValue", @"שווי בנק בש""ח", typeof(double));
             this.DefineField("BankRate", @"שער בנק בש""ח", typeof(double));
-            this.DefineField("Currency", @"מטבע", typeof(double));
+            this.DefineField("Currency", @"מטבע", typeof(string));
             this.DefineField("BalanceKind", @"סוג אחזקה", typeof(double));
         } //CreateFields
 
@@ -525,9 +536,10 @@ namespace Solvelin.Ace.AccountProvider
                 return;
             }
 
-            // Clearing and then refilling is not done under a lock, so readers may see partial
+            // Each change is made under the cache lock, but readers may still see partial
             // holdings while the load runs.
-            a.AccountHoldings.Clear();
+            lock (m_AccountsCache)
+                a.AccountHoldings.Clear();
 
             RefreshSimulationsInCache(a);
 
@@ -591,14 +603,17 @@ namespace Solvelin.Ace.AccountProvider
                         {
                             AceHolding h;
 
-                            if (a.AccountHoldings.ContainsKey(item))
+                            lock (m_AccountsCache)
                             {
-                                h = a.AccountHoldings[item];
-                            }
-                            else
-                            {
-                                h = new AceHolding(item);
-                                a.AccountHoldings.Add(item, h);
+                                if (a.AccountHoldings.ContainsKey(item))
+                                {
+                                    h = a.AccountHoldings[item];
+                                }
+                                else
+                                {
+                                    h = new AceHolding(item);
+                                    a.AccountHoldings.Add(item, h);
+                                }
                             }
 
                             h.CurrentParVal = (double)dr["Par_val"];
@@ -609,8 +624,11 @@ namespace Solvelin.Ace.AccountProvider
                             h.BalanceKind = (int)dr["Bal_kind"];
 
                             string currency;
-                            if (!this.m_ItemCurrencyDictionary.TryGetValue(item.Symbol,out currency))
-                                currency = @"ILS";
+                            lock (this.m_ItemCurrencyDictionary)
+                            {
+                                if (!this.m_ItemCurrencyDictionary.TryGetValue(item.Symbol,out currency))
+                                    currency = @"ILS";
+                            }
 
                             h.Currency = currency;
                         }
@@ -629,7 +647,8 @@ namespace Solvelin.Ace.AccountProvider
                 holding.Currency = "ILS";
                 // Add throws if this item is already present; that exception is caught below and
                 // logged as a database failure.
-                a.AccountHoldings.Add(cash, holding);
+                lock (m_AccountsCache)
+                    a.AccountHoldings.Add(cash, holding);
             }
             catch (Exception ex)
             {
