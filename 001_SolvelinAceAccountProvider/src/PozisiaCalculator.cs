@@ -74,7 +74,7 @@ namespace Solvelin.Ace.AccountProvider
                 this.SetOutput(@"CurrentParValWithSimulations", account.GetItemHoldings(userId, item).CurrentParVal + account.GetItemHoldings(userId, item).SimParVal);
                 this.SetOutput(@"CurrentValueWithSimulations", (account.GetItemHoldings(userId, item).CurrentParVal + account.GetItemHoldings(userId, item).SimParVal) * rate * mult);
 
-                this.SetOutput(@"DailyValueChange", cv - account.GetItemHoldings(userId, item).MorningParVal * morningRate * mult);
+                this.SetOutput(@"DailyValueChange", cv - (account.GetItemHoldings(userId, item).MorningParVal * morningRate * mult + (item.Symbol.StartsWith("L51") ? account.GetItemHoldings(userId, item).BankValue : 0.0)));
                 // The profit compares the current value with the cost of the current par at the
                 // average buy rate.
                 this.SetOutput(@"TotalProfit", cv - account.GetItemHoldings(userId, item).CurrentParVal * account.GetItemHoldings(userId, item).AvgBuyRate * mult);
