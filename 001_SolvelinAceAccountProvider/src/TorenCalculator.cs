@@ -86,7 +86,7 @@ namespace Solvelin.Ace.AccountProvider
                 SetOutput("TotalProfitOrigCurr", curValOrigCurr);
 
                 SetOutput("CurrentValue", currVal * currRate);
-                SetOutput("MorningValue", currMornVal * currRate);
+                SetOutput("MorningValue", currMornVal * currBase);
 
                 SetOutput("TotalProfit", profVal);
                 // A near-zero morning value would blow up the ratio, so the percentage is reported
