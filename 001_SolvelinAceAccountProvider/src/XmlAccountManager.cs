@@ -374,8 +374,8 @@ namespace Solvelin.Ace.AccountProvider
 
                     // Changed accounts are dropped as well, so readers get the new holding values
                     // on their next lookup.
-                    foreach (var account in removed)
-                        m_AccountsCache.Remove(account.Id);
+                    foreach (var key in m_AccountsCache.Keys.Where(k => removed.Contains(m_AccountsCache[k])).ToList())
+                        m_AccountsCache.Remove(key);
 
                     foreach (var account in changed.Keys)
                         m_AccountsCache.Remove(account.Id);
@@ -615,9 +615,13 @@ namespace Solvelin.Ace.AccountProvider
             if (account == null) // not AceXmlAccount
                 return null;
 
-            if (!m_AccountsCache.ContainsKey(account.Id))
-                return null;
-            var accountLive = m_AccountsCache[account.Id];
+            IAceAccount accountLive;
+            lock (m_AccountsCache)
+            {
+                if (!m_AccountsCache.ContainsKey(account.Id))
+                    return null;
+                accountLive = m_AccountsCache[account.Id];
+            }
             if (accountLive == null)
                 return null; // ??? should not happen
             if (accountLive.AccountHoldings == null)
@@ -744,9 +748,9 @@ namespace Solvelin.Ace.AccountProvider
             {
                 XlsAccount accInfo = accounts[acct_num];
                 AceXmlAccount account = new AceXmlAccount(acct_num);
-                // Assumes the account property definitions include a Name property; the indexer
-                // throws if no row supplied it.
-                account.Name = accInfo.Properties["Name"];
+                // An account whose rows supplied no Name gets an empty name.
+                string accName;
+                account.Name = accInfo.Properties.TryGetValue("Name", out accName) ? accName : string.Empty;
                 ret.Add(account);
 
                 foreach (var itemId in accInfo.Items.Keys)
@@ -865,6 +869,8 @@ namespace Solvelin.Ace.AccountProvider
             var valueTrim = def.TrimValues;
 
             Logger.WriteVerbose("Opening excel file {0}", temp_name);
+            try
+            {
             using (SpreadsheetDocument document = SpreadsheetDocument.Open(temp_name, false))
             {
                 WorkbookPart workbookPart = document.WorkbookPart;
@@ -995,6 +1001,11 @@ namespace Solvelin.Ace.AccountProvider
                     }
                 }
             }
+            }
+            finally
+            {
+                File.Delete(temp_name);
+            }
             return accounts;
         }
 
@@ -1006,7 +1017,7 @@ namespace Solvelin.Ace.AccountProvider
         {
             // Get the string table part containing the values. 
             // Note that this could be null if there are no string values.
-            SharedStringTable sst = wbPart.GetPartsOfType<SharedStringTablePart>().First().SharedStringTable;
+            SharedStringTable sst = wbPart.GetPartsOfType<SharedStringTablePart>().Select(p => p.SharedStringTable).FirstOrDefault();
 
             // Get the cell styles part containing the cell formats and number formats.
             CellFormats cellFormats = wbPart.GetPartsOfType<WorkbookStylesPart>().First().Stylesheet.CellFormats;
@@ -1129,7 +1140,7 @@ namespace Solvelin.Ace.AccountProvider
             File.Copy(src_path, temp_name);
 
             Logger.WriteVerbose("Reading excel CSV file {0}", temp_name);
-            using (var fs = new FileStream(temp_name, FileMode.Open, FileAccess.Read))
+            using (var fs = new FileStream(temp_name, FileMode.Open, FileAccess.Read, FileShare.Read, 4096, FileOptions.DeleteOnClose))
             {
                 CSVReader csv = new CSVReader(fs, Encoding.GetEncoding("ISO-8859-8-I"));
                 int linecount = csv.GetLineCount();
