@@ -64,9 +64,9 @@ namespace Lanralin.Http
                     url = (string)objVal;
                 }
 
-                // Caption may be null here. If UnescapeDataString throws on it, the catch below
-                // turns that into a logged null result.
-                var src = new LanralinMessageSource(messageType, id, Uri.UnescapeDataString(caption)) 
+                // Caption may be null here. It is unescaped only when present and passed on
+                // as null otherwise.
+                var src = new LanralinMessageSource(messageType, id, caption == null ? null : Uri.UnescapeDataString(caption)) 
                     {
                         IsDefault = isDefault, 
                         Url = url, 
