@@ -25,13 +25,13 @@ namespace Lanralin.Http
             res.Error = Error;
             res.SecuritysInfo = new Dictionary<string, LanralinSeurityMessage>();
 
-            // A null SecuritysInfo or a non-dictionary entry throws here, because this loop sits
+            // A null SecuritysInfo or a non-dictionary entry is skipped here, because this loop sits
             // outside the per-entry try.
-            for (int i = 0; i < SecuritysInfo.Count; i++)
+            for (int i = 0; SecuritysInfo != null && i < SecuritysInfo.Count; i++)
             {
                 var sec =SecuritysInfo[i] as Dictionary<string, object>;
                 
-                if (sec.ContainsKey("Key") && sec.ContainsKey("Value"))
+                if (sec != null && sec.ContainsKey("Key") && sec.ContainsKey("Value"))
                 {
                     string key =   sec["Key"].ToString();
                     var value  =   sec["Value"] as Dictionary<string, object>;
