@@ -127,7 +127,7 @@ namespace Solvelin.Ace.UI
             int index = m_AccountsListBox.SelectedIndex;
             // The list box index maps directly into m_AccountsList. A drag with no valid selection
             // is cancelled.
-            if (index >= 0 && index < m_AccountsList.Count)
+            if (m_AccountsList != null && index >= 0 && index < m_AccountsList.Count)
                 item = m_AccountsList[index];
 
             if (item == null)
@@ -158,7 +158,7 @@ namespace Solvelin.Ace.UI
         {
             string text = m_SearchBox.Text;
             // One typed character matches too many accounts, so searching starts at two.
-            if (text.Length < 2)
+            if (text.Length < 2 || m_AccountsList == null)
             {
                 m_SearchResultsGrid.Visible = false;
                 return;
@@ -421,7 +421,7 @@ namespace Solvelin.Ace.UI
         {
             // A mismatch in count means the list box and m_AccountsList are out of step. Indexing
             // one by the other could pick the wrong account, so nothing happens.
-            if (m_AccountsListBox.SelectedIndex < 0 || m_AccountsListBox.Items.Count != m_AccountsList.Count)
+            if (m_AccountsListBox.SelectedIndex < 0 || m_AccountsList == null || m_AccountsListBox.Items.Count != m_AccountsList.Count)
                 // not found or the accounts list has to be updated
                 return;
 
@@ -674,7 +674,7 @@ namespace Solvelin.Ace.UI
             get
             {
                 var row = m_AccountsListBox.SelectedIndex;
-                if (row < 0 || row >= m_AccountsList.Count)
+                if (row < 0 || m_AccountsList == null || row >= m_AccountsList.Count)
                     return null;
 
                 return m_AccountsList[row];
