@@ -1830,8 +1830,7 @@ namespace Solvelin.Ace.UI
                 elem.AppendChild(last);
                 // Skips the write when the serialized options plus recent items match the last
                 // successful build, so repeated saves with no change touch no file. The cached
-                // text is updated before the write, so a failed write is not retried until
-                // something changes.
+                // text is updated before the write and cleared again if the write fails.
                 if (elem.OuterXml == m_LastSavedContent)
                     return true;
                 m_LastSavedContent = elem.OuterXml;
@@ -1839,14 +1838,18 @@ namespace Solvelin.Ace.UI
                 // built into a full XmlDocument for writing.
                 doc.AppendChild(elem);
                 #endregion
-                // A write failure returns false without restoring the cached content, so the same
-                // content is not written again until it changes.
+                // A write failure returns false and clears the cached content, so the next save
+                // writes the same content again.
                 if (!AceFile.Instance.TryWriteUserXmlFile(null, doc, m_OptionsFileName, SaveOptionsBackups))
+                {
+                    m_LastSavedContent = "";
                     return false;
+                }
                 return true;
             }
             catch
             {
+                m_LastSavedContent = "";
                 throw;
             }
             finally
