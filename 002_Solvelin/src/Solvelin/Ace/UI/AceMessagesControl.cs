@@ -1602,7 +1602,11 @@ namespace Solvelin.Ace.UI
 				// something to clear; an empty delta does nothing and skips the grid refill.
 				if (arrivedMesgs.Count == 0)
 				{
-					if (!this.m_TotalRefresh || m_Messages.Count == 0)
+					if (!this.m_TotalRefresh)
+						return;
+
+					this.m_TotalRefresh = false;
+					if (m_Messages.Count == 0)
 						return;
 
 					this.m_Messages.Clear();
