@@ -556,7 +556,7 @@ namespace Solvelin.Ace.UI
             // <Rss> element has no value).
             if (!string.IsNullOrEmpty(reader.Value))
                 m_SourcesRootGroup.Name = reader.Value;
-            AceMessagesSourcesGroup parent = null;
+            var parents = new Stack<AceMessagesSourcesGroup>();
             AceMessagesSourcesGroup curr = m_SourcesRootGroup;
 
             while (reader.Read())
@@ -576,11 +576,14 @@ namespace Solvelin.Ace.UI
                         name = reader.GetAttribute("Name");
                         var newGroup = new AceMessagesSourcesGroup(name, msgType);
                         curr.SubGroups.Add(newGroup);
-                        // Only one parent level is remembered, so after closing a group nested two
-                        // or more levels deep, later items go to its direct parent rather than
-                        // further up.
-                        parent = curr;
-                        curr = newGroup;
+                        // Every open group level is remembered, so after closing a group, later
+                        // items go back to the group that contained it. An empty group has no end
+                        // element and is not entered.
+                        if (!reader.IsEmptyElement)
+                        {
+                            parents.Push(curr);
+                            curr = newGroup;
+                        }
                     }
                     else if (string.Compare(name, "RssFeed", true) == 0)
                     {
@@ -613,9 +616,9 @@ namespace Solvelin.Ace.UI
                     // Reached the end of the element 
                     if (string.Compare(name, "Group", true) == 0)
                     {
-                        if (parent != null)
+                        if (parents.Count > 0)
                         {
-                            curr = parent;
+                            curr = parents.Pop();
                         }
                     }
                 }
@@ -828,7 +831,14 @@ namespace Solvelin.Ace.UI
             // Releases the request on the server before removing the listener locally.
             if (listener.MessagesRequestId != null)
             {
-                m_ServiceHttpClient.CloseMessagesRequest(listener.MessagesRequestId);
+                try
+                {
+                    m_ServiceHttpClient.CloseMessagesRequest(listener.MessagesRequestId);
+                }
+                catch (Exception ex)
+                {
+                    AceLogger.WriteException(ex, $"Failed to close messages request {listener.MessagesRequestId}");
+                }
             }
             using (TimedLock.Lock(this.m_MessagesListeners))
             {
