@@ -88,7 +88,7 @@ namespace Solvelin.Ace.UI {
 
         private void SetWindowSize() {
             m_HelpLabel.Text = m_MsgLink.Text;
-            Width = Math.Max(m_HelpLabel.Width + 40, 300);
+            Width = Math.Max(m_HelpLabel.PreferredWidth + 40, 300);
         }
 
         private void m_MsgLink_LinkClicked(object sender, LinkLabelLinkClickedEventArgs e) {
