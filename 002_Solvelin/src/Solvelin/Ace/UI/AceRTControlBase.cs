@@ -497,7 +497,7 @@ namespace Solvelin.Ace.UI
                     return String.Empty;
 
                 ItemInfo cii = CoreClient.GetItemInfo(item.Symbol);
-                if (cii.ViewType == null)
+                if (cii == null || cii.ViewType == null)
                     return "s";
 
                 return cii.ViewType.ToString();
@@ -1558,9 +1558,10 @@ namespace Solvelin.Ace.UI
                         return true;
                     // The index comes from the "GetItemAlerts(i)" command text. i counts only
                     // non-cluster alerts, while m_ItemAlerts holds all alerts, so the index is
-                    // range-checked.
-                    if (m_ItemAlerts != null && ia >= 0 && ia < m_ItemAlerts.Length)
-                        OpenAlertEditor(item.Symbol, m_ItemAlerts[ia].Id, null);
+                    // applied to the non-cluster alerts only and range-checked.
+                    var itemAlerts = m_ItemAlerts?.Where(a => !a.IsClusterAlert).ToArray();
+                    if (itemAlerts != null && ia >= 0 && ia < itemAlerts.Length)
+                        OpenAlertEditor(item.Symbol, itemAlerts[ia].Id, null);
                     return true;
                 case "GetAlertTemplates":
                     if ((object)item == null)
@@ -1578,8 +1579,9 @@ namespace Solvelin.Ace.UI
                     int ca = 0;
                     if (!int.TryParse(parm, out ca))
                         return true;
-                    if (m_ClusterAlerts != null && ca >= 0 && ca < m_ClusterAlerts.Length)
-                        OpenAlertEditor(m_AlertsClusterString, m_ClusterAlerts[ca].Id, null);
+                    var clusterAlerts = m_ClusterAlerts?.Where(a => a.IsClusterAlert).ToArray();
+                    if (clusterAlerts != null && ca >= 0 && ca < clusterAlerts.Length)
+                        OpenAlertEditor(m_AlertsClusterString, clusterAlerts[ca].Id, null);
                     return true;
                 case "GetClusterAlertTemplates":
                     if (m_AlertsClusterString == null)
@@ -2597,6 +2599,8 @@ namespace Solvelin.Ace.UI
 
             string symbol = el.GetAttribute("Field");
             Core.FieldInfo fi = GetFieldFromOldSymbol(symbol);
+            if (fi == null)
+                return null;
 
             int i;
             // Old layouts stored widths in pixels. Dividing by 8 gives characters, for example 96
