@@ -214,11 +214,10 @@ namespace Solvelin.Ace.UI
 			if (takeAll)
 			{
 				var palerts = CoreClient.Instance.GetAlerts(null, false);
-				if (palerts != null)
-				{
-					list = new AlertBase[palerts.Length];
-					palerts.CopyTo(list, 0);
-				}
+				if (palerts == null)
+					return;
+				list = new AlertBase[palerts.Length];
+				palerts.CopyTo(list, 0);
 			}
 
 			using (TimedLock.Lock(m_AlertsLockObj))
