@@ -134,11 +134,11 @@ namespace Solvelin.Ace.UI
 					frame.PlsCloseAll = true;
 				}
 
+				m_TabControl.TabPages.Clear();
+				// Tabs are built on the first activation, when the alert list is fetched from the
+				// server.
+				BuildPages();
 			}
-			m_TabControl.TabPages.Clear();
-			// Tabs are rebuilt on every activation, so each time the control becomes active the
-			// alert list is fetched from the server again.
-			BuildPages();
 
 			m_Timer.Start();
 		}
@@ -674,7 +674,7 @@ namespace Solvelin.Ace.UI
 			if (m_TabControl.TabCount == 2) //last alert for delete
 			{
 				ShowAlert(null);
-				if (AceMessageBox.Show(this, AceMessageBoxButtons.YesNo, new String[] { "צא", "צור התראה" }, AceMessageBoxResult.No, "אין התראות", "כל ההתראות נמחקו.האם לצאת או ליצור התראה חדשה? ") == AceMessageBoxResult.No)
+				if (AceMessageBox.Show(this, AceMessageBoxButtons.YesNo, new String[] { "צא", "צור התראה" }, AceMessageBoxResult.No, "אין התראות", "כל ההתראות נמחקו.האם לצאת או ליצור התראה חדשה? ") == AceMessageBoxResult.Yes)
 				{
 					lastDeleted = true;
 				}
