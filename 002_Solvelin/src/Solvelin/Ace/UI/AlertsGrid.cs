@@ -365,10 +365,15 @@ namespace Solvelin.Ace.UI
 
             // Decides by the displayed text of the cell, so it depends on the exact caption
             // FormatTimeGap returns for no pending delay.
-            if (hasRowSelection && current.Cells["TimeToNextDisplay"].Value.ToString() == "מיידי")
+            if (hasRowSelection && Convert.ToString(current.Cells["TimeToNextDisplay"].Value) == "מיידי")
             {
                 tsMenuItemDelayChecked.Visible = true;
                 tsMenuItemDelayRemove.Visible = false;
+            }
+            else
+            {
+                tsMenuItemDelayChecked.Visible = true;
+                tsMenuItemDelayRemove.Visible = true;
             }
 
 
