@@ -748,7 +748,7 @@ namespace Solvelin.Ace.UI {
             else
             {
                 ds = AceSkinManager.Instance.CurrentSkin.GetDrawStyle(t.Name, null, null, null, "Header");
-                Font = ds.Font;
+                f = ds.Font;
             }
             Rectangle cf = e.Bounds;
             cf.Height--;
