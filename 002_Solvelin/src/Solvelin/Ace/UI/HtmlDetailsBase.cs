@@ -116,7 +116,7 @@ namespace Solvelin.Ace.UI
 		/// <summary>
 		/// Runs on a worker thread and returns null if the active cluster changes mid-loop, so
 		/// tables for a stale instrument are dropped. On that early return the busy indicator is
-		/// left set.
+		/// cleared when the new cluster queries no tables; otherwise its own query clears it.
 		/// </summary>
 		private Dictionary<string, LanralinDBResponse> QueryData(out string cid)
 		{
@@ -126,7 +126,12 @@ namespace Solvelin.Ace.UI
 			Dictionary<string, LanralinDBResponse> dic = new Dictionary<string, LanralinDBResponse>();
 			foreach (var id in m_DbQueryIds)
 			{
-				if (cid != m_lastClusterId) return null;
+				if (cid != m_lastClusterId)
+				{
+					if (m_DbQueryIds.Count == 0)
+						AceBase.SetBusyIndicator(this, false);
+					return null;
+				}
 				string db, query;
 				if (GetDbQuery(id, out db, out query))
 				{
