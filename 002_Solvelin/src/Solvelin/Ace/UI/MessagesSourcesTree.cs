@@ -132,8 +132,8 @@ namespace Solvelin.Ace.UI
 				{
 					// Child feeds are removed from the manager and the lookup maps before the
 					// group node itself is removed.
-					foreach (TreeNode node in nodeToDelete.Nodes)
-						this.DeleteNode(node);
+					for (int i = nodeToDelete.Nodes.Count - 1; i >= 0; i--)
+						this.DeleteNode(nodeToDelete.Nodes[i]);
 					nodeToDelete.Nodes.Clear();
 					this.m_GroupNodes.Remove(groupToDelete);
 					nodeToDelete.Remove();
