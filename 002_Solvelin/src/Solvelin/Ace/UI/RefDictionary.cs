@@ -16,6 +16,7 @@ namespace Solvelin.Ace.UI
         public void LoadFromSkinXml(XmlDocument doc)
         {
             Clear();
+            m_DefaultGroup = null;
             if (doc == null)
                 return;
 
