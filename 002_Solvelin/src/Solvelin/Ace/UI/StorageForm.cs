@@ -650,8 +650,8 @@ namespace Solvelin.Ace.UI
         /// </summary>
         private string SetNewStorageInfo()
         {
-            // This checks the symbol loaded with the storage, not the text in the box.
-            if (String.IsNullOrEmpty(m_StorageInfo.Symbol))
+            // This checks the symbol typed in the box, which becomes the new storage symbol.
+            if (String.IsNullOrEmpty(m_StorageSymbol.Text.Trim()))
                 return "סמל איחסון לא יכול להיות ריק";
             bool isLocal = m_LocalStorage.Checked;
             string ns = null;
