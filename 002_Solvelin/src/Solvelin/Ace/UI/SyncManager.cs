@@ -369,7 +369,15 @@ namespace Solvelin.Ace.UI
 					SyncVisited[todo.Item1].UnionWith(controls);
 				}
 
-				object val = todo.Item2.GetSyncValue(todo.Item1);
+				object val = null;
+				try
+				{
+					val = todo.Item2.GetSyncValue(todo.Item1);
+				}
+				catch (Exception exc)
+				{
+					AceLogger.WriteException(exc, string.Format("failed to get sync value of {0} kind {1}", todo.Item2.GetType().Name, todo.Item1));
+				}
 				// A null source value sets nothing, yet its targets stay marked visited for the
 				// rest of the pass.
 				if (val != null)
