@@ -864,16 +864,15 @@ namespace Solvelin.Ace.UI
             if (drgevent.Data.GetDataPresent("UniformResourceLocator"))
             {
                 MemoryStream ms = drgevent.Data.GetData("UniformResourceLocator") as MemoryStream;
-                // Position zero means nothing was written into the stream, so there is no URL to
-                // read.
-                if (ms == null || ms.Position == 0)
+                // An empty stream has no URL to read.
+                if (ms == null || ms.Length == 0)
                 {//a single 0 returned
                     return;
                 }
 
                 byte[] data = ms.ToArray();
-                // Only the bytes up to the stream's current position are decoded as ASCII.
-                string url = System.Text.Encoding.ASCII.GetString(data, 0, (int)ms.Position);
+                // The whole stream is decoded as ASCII and trailing null characters are removed.
+                string url = System.Text.Encoding.ASCII.GetString(data, 0, data.Length).TrimEnd('\0');
 
                 WebAddress = url;
                 return;
