@@ -28,6 +28,10 @@ namespace AceCheck
 
       // The count is recorded as found for display next to the required number.
       m_found = screensCount;
+      if (screensCount < (int)m_required)
+      {
+        return CheckResult.Warning;
+      }
       return CheckResult.Pass;
     }
   }
