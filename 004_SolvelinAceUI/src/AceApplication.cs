@@ -2091,6 +2091,8 @@ namespace Solvelin.Ace.UI
 						MessageBoxButtons.OK, MessageBoxIcon.Error,
 						MessageBoxDefaultButton.Button1, MessageBoxOptions.DefaultDesktopOnly);
 					frm = CoreUrlHelper.ShowFindCoreUrlForm(m_Options, IsSupportLocalCore());
+					if (frm.Result != DialogResult.OK)
+						return;
 					}
 				WriteConnectionDataToRegistry(frm.IISUrl, frm.CoreUrl, frm.UserId, frm.Password, m_Options.ProxyUrl);
 				SaveOptions();
