@@ -87,6 +87,7 @@ namespace Solvelin.Ace.UI
             // While copying is on, the core group only mirrors the client values, so it is
             // disabled.
             this.m_GroupCore.Enabled = !this.m_CheckCopyCore.Checked;
+            this.CopyPropertiesToCore();
         }
 
         private void m_CheckClientRestore_CheckedChanged(object sender, EventArgs e)
@@ -206,7 +207,7 @@ namespace Solvelin.Ace.UI
             DateTime restoreTime = DateTime.MinValue;
             if (this.m_CheckCoreRestore.Checked)
             {
-                restoreTime = this.m_TimeClientRestore.Value;
+                restoreTime = this.m_TimeCoreRestore.Value;
             }
 
             MziGui.Application.ProviderCommand(
