@@ -126,9 +126,9 @@ namespace Solvelin.Ace.UI
 					col.MinimumWidth = 20;
 					col.HeaderText = name;
 					col.ReadOnly = true;
-					// Col.Index is still -1 before Add, so this evaluates before the column gets
-					// its real index.
-					col.Frozen = col.Index < 3;
+					// Col.Index is still -1 before Add, so the loop index gives the column's
+					// position.
+					col.Frozen = i < 3;
 					m_Grid.Columns.Add(col);
 				}
 
@@ -214,11 +214,9 @@ namespace Solvelin.Ace.UI
 				return;
 			if (updates.RowsCount < 0 || null == updates.Cells)
 				return;
-			// When the row count differs and the update arrives off the UI thread, the whole
-			// update is replayed on the grid's thread, so rows are added and cells written where
-			// the DataGridView owns them. An update with an unchanged row count carries on on the
-			// calling thread.
-			if (m_Grid.RowCount != updates.RowsCount && m_Grid.InvokeRequired)
+			// When the update arrives off the UI thread, the whole update is replayed on the
+			// grid's thread, so rows are added and cells written where the DataGridView owns them.
+			if (m_Grid.InvokeRequired)
 			{
 				// in case rows has been changed, redraw needed
 				System.Action act = () =>
