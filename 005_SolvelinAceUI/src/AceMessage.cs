@@ -4,16 +4,18 @@ namespace Solvelin.Ace.UI
 {
 	public class AceMessage
 	{
+		private readonly DateTime m_Received = DateTime.Now;
+
 		#region Properties
 
 		/// <summary>
-		/// Returns the current local time on every read rather than a stored receipt time.
+		/// Returns the local time at which the message was created.
 		/// </summary>
 		public DateTime Received
 		{
 			get
 			{
-				return DateTime.Now;
+				return m_Received;
 			}
 		}
 		#endregion
