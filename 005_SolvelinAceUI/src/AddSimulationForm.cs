@@ -165,7 +165,7 @@ namespace Solvelin.Ace.UI
             else if ((prevAmount * amount) >= 0)
             {
                 newValue = value + prevValue;
-                newCost = newValue / newAmount;            
+                newCost = newValue / newAmount / mult;            
             }
 
             // The box being typed in is not rewritten, so the caret and partial input such as "1."
