@@ -142,11 +142,12 @@ public class BaseStudy
         m_FormulaBase = FormulaBase.GetFormulaByName(name);
         m_Name = m_FormulaBase.TypeName.ToUpper();
         // An unknown formula keeps the given name, uppercased, and ends here, so it has no
-        // parameters and its pens stay unset.
+        // parameters and an empty pen list.
         if (m_Name.IndexOf("ERROR") != -1)
         {
             m_Name = name0.ToUpper();
             m_IsError = true;
+            InitPens();
             return;
         }
 
