@@ -365,7 +365,7 @@ namespace Solvelin.Ace.UI
             ItemInfo newItemInfo = CoreClient.GetItemInfo(newItem.Symbol);
             // Chains cannot be charted, so the chooser is refused and the item list is left
             // unchanged.
-            if (newItemInfo.IsChain)
+            if (newItemInfo == null || newItemInfo.IsChain)
                 return false;
             if (previousItem == null)
                 itemList.Add(newItemInfo);
