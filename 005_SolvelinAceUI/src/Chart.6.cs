@@ -288,7 +288,7 @@ namespace Solvelin.Ace.UI
 
                 if (index >= 0 && ItemList.Count > index)
                     item = ItemList[index];
-                else if (study.Params.Count > 0 && !string.IsNullOrEmpty(study.Params[0].Value) && item.Symbol != study.Params[0].Value)
+                else if (study.Params.Count > 0 && !string.IsNullOrEmpty(study.Params[0].Value) && (item == null || item.Symbol != study.Params[0].Value))
                     item = new Item(study.Params[0].Value);
 
                 if (item != null)
