@@ -295,7 +295,7 @@ namespace Solvelin.Ace.UI
 			{
 				if (isHistCycle)
 					return "{OPEN}:פתיחה {HIGH}:גבוה {LOW}:נמוך {CLOSE}:סגירה {D:yyyy-MM-dd}";
-				return "{OPEN}:פתיחה {HIGH}:גבוה {LOW}:נמוך {CLOSE}:סגירה {D:yyyy-MM-dd hh:mm:ss}";
+				return "{OPEN}:פתיחה {HIGH}:גבוה {LOW}:נמוך {CLOSE}:סגירה {D:yyyy-MM-dd HH:mm:ss}";
 			}
 			
 			ItemInfo item = MainItem;
@@ -303,7 +303,7 @@ namespace Solvelin.Ace.UI
 				return string.Empty;
 			if (isHistCycle)
 				return item.Name + " {CLOSE} {D:yyyy-MM-dd}";
-			return item.Name + " {CLOSE} {D:yyyy-MM-dd hh:mm:ss}";
+			return item.Name + " {CLOSE} {D:yyyy-MM-dd HH:mm:ss}";
 		}
 
 		private bool IsAllowToRebindDataAfterFirstChange()
@@ -429,7 +429,7 @@ namespace Solvelin.Ace.UI
 
 			// When both session times are empty, no session is defined and the data is not used to
 			// widen it.
-			if (newStartTime == DateTime.MinValue   &&   newEndTime == DateTime.MinValue)
+			if (newStartTime == DateTime.FromOADate(0)   &&   newEndTime == DateTime.FromOADate(0))
 				return;
 				
 			DateTime firstTime, lastTime;
