@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Linq;
 using System.Text;
 
@@ -36,9 +37,9 @@ namespace Solvelin.Ace.UI
                 return string.Empty;
             }
 
-            // Uses the current culture's number format, so the decimal separator follows the
-            // user's regional settings.
-            return v.ToString();
+            // Uses the invariant culture's number format, so the decimal separator is always a
+            // period regardless of the user's regional settings.
+            return v.ToString(CultureInfo.InvariantCulture);
         }
 
 
@@ -57,7 +58,7 @@ namespace Solvelin.Ace.UI
                 return string.Empty;
 
             // Time Columns
-            bool containTime = m_Chart.CurrentDataCycle.CycleBase >= DataCycleBase.MINUTE;
+            bool containTime = m_Chart.CurrentDataCycle.CycleBase < DataCycleBase.DAY;
 
             // Setting Name here writes the header text onto the provider's own series objects, not
             // onto copies.
@@ -95,9 +96,9 @@ namespace Solvelin.Ace.UI
                     sb.Append(dateData.Name.ToCsvValue());
                     sb.Append(delimiter);
 
-                    // The Time column is written only when containTime is false, and the header
+                    // The Time column is written only when containTime is true, and the header
                     // has the same condition so the columns line up.
-                    if (containTime == false)
+                    if (containTime)
                     {
                         // Time
                         sb.Append("Time");
@@ -119,7 +120,7 @@ namespace Solvelin.Ace.UI
                     sb.Append(DateTime.FromOADate(dateData[i]).ToShortDateString());
                     sb.Append(delimiter);
 
-                    if (containTime == false)
+                    if (containTime)
                     {
                         // Time
                         sb.Append(DateTime.FromOADate(dateData[i]).ToShortTimeString());
