@@ -403,9 +403,11 @@ namespace Solvelin.Ace.UI
 					return;
 				}
 				
-				// The entry is replaced with the user that reported the change, and that user's
-				// full list is loaded into the dummy's points.
-				m_ExtraList[dummy] = user;
+				// The entry is replaced with the user that reported the change unless that user is a
+				// main or dividend subscription, and that user's full list is loaded into the
+				// dummy's points.
+				if (!m_SqlList.ContainsValue(user) && !m_DivList.ContainsValue(user))
+					m_ExtraList[dummy] = user;
 
 				m_DataManager.ClearItemPoints(dummy);
 				m_DataManager.AddPointsList(dummy, user.List);
