@@ -264,7 +264,7 @@ namespace Solvelin.Ace.UI
                     start = dt.AddMilliseconds(start.Millisecond);
                 }
 
-                SetStartTimeValue(start);
+                SetStartTimeValue(isAuto ? start : value);
 
 				// Fixed-bar mode is switched off for this refresh so the range is not recomputed
 				// from TotalBars over the chosen date. It is then restored, and the resulting bar
@@ -710,7 +710,7 @@ namespace Solvelin.Ace.UI
                         DateTime newTradeDayTime = BursaTradePeriod.NewTradeDayTime(m_Chart.Symbol);
                         // Once the session has ended and the next trade day time is also past,
                         // both ends roll forward one day.
-                        if (DateTime.Now > m_EndTime && newTradeDayTime > m_EndTime)
+                        if (DateTime.Now > m_EndTime && newTradeDayTime > m_EndTime && DateTime.Now > newTradeDayTime)
                         {
                             m_StartTime = m_StartTime.AddDays(1);
                             m_EndTime = m_EndTime.AddDays(1);
