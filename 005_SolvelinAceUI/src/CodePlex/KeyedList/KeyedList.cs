@@ -401,7 +401,8 @@ namespace CodePlex.KeyedList
         /// <returns>Index of item; -1 if not found</returns>
         public int IndexOf(TKey key)
         {
-            return IndexOf(this[key]);
+            TItem item;
+            return TryGetValue(key, out item) ? IndexOf(item) : -1;
         }
 
         #endregion
