@@ -67,9 +67,8 @@ namespace Solvelin.Ace.UI
 		public static ObjectCollection XmlToObjects(XmlElement element)
 		{
 			System.Xml.Serialization.XmlSerializer x = ObjectsSerializer;
-			// The XML is turned into ASCII bytes, so characters outside ASCII become question
-			// marks before it is read back.
-			MemoryStream ms = new MemoryStream(System.Text.ASCIIEncoding.ASCII.GetBytes(element.OuterXml));
+			// The XML is turned into UTF-8 bytes before it is read back.
+			MemoryStream ms = new MemoryStream(System.Text.Encoding.UTF8.GetBytes(element.OuterXml));
 			return (x.Deserialize(ms) as DrawObjectsSerializer).Objects;
 		}
 
