@@ -21,10 +21,10 @@ namespace Solvelin.Ace.UI
         Dictionary<ItemInfo, EasyChartDataProvider> m_ChartItemPointsDpDictionary;
 
         /// <summary>
-        /// Keys are stored as given by item.Symbol, but GetData lowercases its lookup, so only
-        /// lowercase symbols are ever found.
+        /// Keys are stored as given by item.Symbol and compared ignoring case, so GetData's
+        /// lowercased lookup finds symbols of any case.
         /// </summary>
-        Dictionary<string, ItemInfo> m_SymbolToItem = new Dictionary<string, ItemInfo>();
+        Dictionary<string, ItemInfo> m_SymbolToItem = new Dictionary<string, ItemInfo>(StringComparer.OrdinalIgnoreCase);
 
         /// <summary>
         /// Only read on each GetData call; changing it takes effect on the next request and fires
@@ -184,8 +184,8 @@ namespace Solvelin.Ace.UI
 
                 m_ChartItemPointsDpDictionary.Add(item, new EasyChartDataProvider(this, item));
                 
-                // Dictionary.Add throws if a different ItemInfo with the same Symbol has already
-                // been added.
+                // Dictionary.Add throws if a different ItemInfo with the same Symbol (ignoring
+                // case) has already been added.
                 m_SymbolToItem.Add(item.Symbol, item);
 
                 return true;
@@ -208,13 +208,16 @@ namespace Solvelin.Ace.UI
 
 
         /// <summary>
-        /// This method does not take the manager lock, unlike the other members.
+        /// This method takes the manager lock, like the other members.
         /// </summary>
         public bool RemovePointAt(ItemInfo item, int index)
         {
-            EasyChartDataProvider dp = null;
-            if (!m_ChartItemPointsDpDictionary.TryGetValue(item, out dp)) return false;
-            return dp.RemovePointAt(index);
+            using (TimedLock.Lock(m_ChartItemPointsDpDictionary))
+            {
+                EasyChartDataProvider dp = null;
+                if (!m_ChartItemPointsDpDictionary.TryGetValue(item, out dp)) return false;
+                return dp.RemovePointAt(index);
+            }
         }
         public void AddPointsList(ItemInfo item, ChartPointInfoList list)
         {
