@@ -887,7 +887,7 @@ namespace FML
             // The marker is centred on its bar and anchored at the bottom of the pane.
             targetVal.Align = FormulaAlign.Center;
             targetVal.VAlign = VerticalAlign.Bottom;
-            return new FormulaPackage(new FormulaData[] { DRAWIMAGE(IF(targetVal != double.NaN, true, false), targetVal, Image) });
+            return new FormulaPackage(new FormulaData[] { DRAWIMAGE(IF(targetVal - targetVal == 0, true, false), targetVal, Image) });
         }
 
         /// <summary>
