@@ -393,13 +393,13 @@ namespace Solvelin.Ace.UI {
         return;
       }
 
-      // ReplaceSort with primary=false keeps index 0 as it is and looks for the same field only
-      // from index 1 on, comparing names with any trailing "-" removed. Example: with ["price-",
-      // "vol"], replacing "vol-" gives ["price-", "vol-"]. A field found nowhere from index 1 on
-      // is appended, so the primary sort field is never overwritten here.
+      // ReplaceSort with primary=false looks for the same field at every index, comparing names
+      // with any trailing "-" removed, and replaces it in place. Example: with ["price-",
+      // "vol"], replacing "vol-" gives ["price-", "vol-"]. A field found nowhere
+      // is appended, so no other sort field is overwritten here.
       string basic = f - (rx)@"-\s*$" / "";
 
-      for (int i = 1; i < Cluster.SortFields.Count; i++) {
+      for (int i = 0; i < Cluster.SortFields.Count; i++) {
         if (Cluster.SortFields[i] - (rx)@"-\s*$" / "" == basic) {
           Cluster.SortFields[i] = f;
           return;
