@@ -19,13 +19,16 @@ namespace Solvelin.Ace.UI
 	{
 		protected override bool SetItemChooserData(Item previousItem, Item newItem)
 		{
-			// Batch mode is ended only on success. An early return here leaves batch mode started.
+			// Batch mode is ended on every return path.
 			this.StartBatchMode();
 
 			bool wasEmpty = this.IsItemClusterEmpty();
 
 			if (!base.SetItemChooserData(previousItem, newItem))
+			{
+				this.EndBatchMode();
 				return false;
+			}
 
 			// Default fields are added only on the first item added to an empty cluster, and only
 			// while the tabs are still the defaults, so user layouts are never overwritten.
@@ -349,7 +352,8 @@ namespace Solvelin.Ace.UI
 		{
 			// Selecting the first cell before scanning moves focus off any cell still being
 			// edited.
-			DataGrid.Rows[0].Cells[0].Selected = true;
+			if (DataGrid.RowCount > 0)
+				DataGrid.Rows[0].Cells[0].Selected = true;
 
 			Dictionary<string, Dictionary<string, double>> fastOrders = new Dictionary<string, Dictionary<string, double>>();
 
@@ -688,7 +692,7 @@ namespace Solvelin.Ace.UI
 						String text;
 						String url;
 
-						if (IsLink(cellData.Column))
+						if (cellData.Column != null && IsLink(cellData.Column))
 							if (LinkCellData.TryParseLink(cell.Value, out text, out url))
 								cellData = new LinkCellData(cellData) { Text = text, Url = url };
 
@@ -837,7 +841,7 @@ namespace Solvelin.Ace.UI
 			if (visibleLastRow < 0)
 				visibleLastRow = (m_DataGridView.Height - m_DataGridView.ColumnHeadersHeight) / m_ActualRowsHeight;
 
-			for (int i = visiblfeFirstRow; i < visibleLastRow && i < m_DataGridView.RowCount; i++)
+			for (int i = Math.Max(0, visiblfeFirstRow); i < visibleLastRow && i < m_DataGridView.RowCount; i++)
 			{
 				CellData cd = m_DataGridView.Rows[i].Cells[0].Tag as CellData;
 				if (cd != null && cd.Item != null && cd.Item.Symbol == item.Symbol)
