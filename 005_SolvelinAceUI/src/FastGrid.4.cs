@@ -50,6 +50,8 @@ namespace Solvelin.Ace.UI
         return;
       if (rowIndex1 < 0 || rowIndex2 < 0)
         return;
+      if (rowIndex1 == rowIndex2)
+        return;
       Lanralin.CoreClient.ItemList itemList = new Lanralin.CoreClient.ItemList();
       for (int index = 0; index < m_DataGridView.RowCount; ++index)
       {
