@@ -918,7 +918,7 @@ namespace Solvelin.Ace.UI
             }
             // CurrentCell is still read for header and footer rows, where this method never set
             // it.
-            CellData cd = m_DataGridView.CurrentCell.Tag as CellData;
+            CellData cd = m_DataGridView.CurrentCell == null ? null : m_DataGridView.CurrentCell.Tag as CellData;
             // Editable cells enter edit mode on selection, except link cells, which open their
             // link on click instead.
             if (cd != null && IsEditableField(cd.Column) && isItem)
