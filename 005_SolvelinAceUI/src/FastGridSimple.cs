@@ -82,6 +82,9 @@ namespace Solvelin.Ace.UI
             if (e.Data.GetDataPresent(typeof(FieldInfo)))
                 dataObject.SetData(e.Data.GetData(typeof(FieldInfo)) as FieldInfo);
 
+            if (e.Data.GetDataPresent(typeof(Field)))
+                dataObject.SetData(typeof(Field), e.Data.GetData(typeof(Field)));
+
             if (e.Data.GetDataPresent(typeof(Lanralin.Core.Context)))
                 dataObject.SetData(e.Data.GetData(typeof(Lanralin.Core.Context)) as Lanralin.Core.Context);
 
