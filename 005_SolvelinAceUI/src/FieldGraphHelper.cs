@@ -400,30 +400,32 @@ namespace Solvelin.Ace.UI
         /// </summary>
         public void DoFilterValues()
         {
-            // The filtered list and the counters are reset outside the lock, so a reader in
-            // another thread may briefly see an empty list.
-            if (FilteredList != null)
-            {
-                FilteredList.Clear();
-            }
-            else
-            {
-                FilteredList = new FieldGraphItemList();
-            }
-            m_NaNOrZeroCount = 0;
-            m_MinX = double.NaN;
-            m_MaxX = double.NaN;
-            m_MinY = double.NaN;
-            m_MaxY = double.NaN;
             using (TimedLock.Lock(m_ItemInfoList))
             {
+                // The filtered list and the counters are reset under the lock, together with the
+                // refill.
+                if (FilteredList != null)
+                {
+                    FilteredList.Clear();
+                }
+                else
+                {
+                    FilteredList = new FieldGraphItemList();
+                }
+                m_NaNOrZeroCount = 0;
+                m_MinX = double.NaN;
+                m_MaxX = double.NaN;
+                m_MinY = double.NaN;
+                m_MaxY = double.NaN;
                 for (int i = 0; i < m_ItemInfoList.Count; i++)
                 {
-                    FieldsGraphItem ix = m_ItemInfoList[i];
-                    if (ix == null || ix.Item == null)
+                    FieldsGraphItem raw = m_ItemInfoList[i];
+                    if (raw == null || raw.Item == null)
                     {
                         continue;
                     }
+                    // Filtered points are copies, so the raw values stay as received.
+                    FieldsGraphItem ix = (FieldsGraphItem)raw.Clone();
                     // Counted before filtering, so NaNOrZeroCount covers rows that are later
                     // dropped.
                     bool hasNaNOrZero = IsNaNOrZero(ix.XValue) || IsNaNOrZero(ix.YValue);
@@ -450,8 +452,7 @@ namespace Solvelin.Ace.UI
                             }
                         default: // FieldsGraphControl.PointDataFilter.NullIsZero:
                             {
-                                // NaN values are overwritten in the raw item itself, so the raw
-                                // list keeps the zero even if the filter mode changes later.
+                                // NaN values are set to zero in the filtered copy only.
                                 if (double.IsNaN(ix.XValue))
                                 {
                                     ix.XValue = 0;
@@ -471,9 +472,7 @@ namespace Solvelin.Ace.UI
                     {
                         if (ix.XValue > 0)
                         {
-                            // Also rewrites the raw item, so running the filter again with log
-                            // display on takes the log a second time; e.g. 1000 becomes 3, then
-                            // about 0.477.
+                            // Only the filtered copy is rewritten; e.g. 1000 becomes 3.
                             ix.XValue = Math.Log10(ix.XValue);
                         }
                         else
