@@ -910,10 +910,10 @@ namespace Solvelin.Ace.UI
             {
                 AxisY2Field = CoreClient.GetFieldInfo(m_LayoutAxisY2Field);
             }
+            m_AfterLayout = true;
             AxisXRange = m_LayoutAxisXRange;
             AxisYRange = m_LayoutAxisYRange;
 
-            m_AfterLayout = true;
             UpdateInnerCluster();
             return true;
         }
@@ -1094,7 +1094,7 @@ namespace Solvelin.Ace.UI
 
         private void OnImageDrageOver(System.Windows.Forms.DragEventArgs drgevent)
         {
-            Field fi = drgevent.Data.GetData(typeof(Field)) as Field;
+            Field fi = drgevent.Data.GetData(typeof(FieldInfo)) as Field;
             Item ii = drgevent.Data.GetData(typeof(Item)) as Item;
             if (fi != null && ii != null)
             {
