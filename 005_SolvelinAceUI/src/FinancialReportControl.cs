@@ -310,10 +310,10 @@ namespace Solvelin.Ace.UI
                 // If the company has no sections the selection falls back to Undefined; if the
                 // current section is not offered, the first available one is chosen instead.
                 if ((m_AvailableReportSections == null) || (m_AvailableReportSections.Count < 1))
-                    ReportSection = ReportSection.Undefined;
+                    m_ReportSection = ReportSection.Undefined;
 
-                else if (!m_AvailableReportSections.Contains(ReportSection))
-                    ReportSection = AvailableReportSections[0];
+                else if (!m_AvailableReportSections.Contains(m_ReportSection))
+                    m_ReportSection = m_AvailableReportSections[0];
             }
 
             if (m_AvailableReportSections == null)
