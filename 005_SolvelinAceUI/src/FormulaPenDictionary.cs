@@ -98,9 +98,8 @@ namespace Solvelin.Ace.UI
 			if (bs == null)
 				return null;
 
-			// The name is passed as given, not upper-cased, so it finds only entries whose key
-			// matches this exact case.
-			return GetStudyNamePens(bs.Name);
+			// The name is upper-cased to match the case in which keys are stored.
+			return GetStudyNamePens(bs.Name.ToUpper());
 		}
 		
 		public override object Clone()
