@@ -490,6 +490,7 @@ namespace Solvelin.Ace.UI
             if (!GetConditionValues(column, out cVal1, out cVal2)) return;
 
             ClientCluster cluster = m_Grid.Cluster;
+            if (cluster == null) return;
             if (cluster.Filter == null)
             {
                 // With no filter at all, "none" has nothing to remove.
