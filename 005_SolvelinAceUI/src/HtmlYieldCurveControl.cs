@@ -351,7 +351,7 @@ namespace Solvelin.Ace.UI
 
             // Pending cluster updates are flushed as one message per group id on each GUI timer
             // tick.
-            lock (m_ClusterUpdatesHolder)
+            lock (m_ClusterUpdatesHolderDic)
             {
                 foreach (var key in m_ClusterUpdatesHolderDic.Keys)
                 {
@@ -614,6 +614,8 @@ namespace Solvelin.Ace.UI
                 // Maps item symbol to parameter name. A symbol used for two parameters of the same
                 // group would throw on the duplicate key here.
                 var secs = m_ParamsSecs.Where(x => x.Key.Item1 == id).ToDictionary(x => x.Value, x => x.Key.Item2);
+                if (secs.Count == 0)
+                    return;
                 foreach (var symbol in secs.Keys)
                 {
                     string resp = Lanralin.CoreClient.CoreClient.Instance.GetKnownRate(symbol, dt);
