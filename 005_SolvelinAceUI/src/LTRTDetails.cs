@@ -52,15 +52,12 @@ namespace Solvelin.Ace.UI
 		{
 			get {return m_Chain;}
 			// Setting a non-null chain switches the control into chain mode. Setting null later
-			// leaves m_IsChain true, so Caption keeps using the chain branch.
+			// switches it back, so Caption uses the base caption again.
 			set 	
     			{
 					m_Chain = value;
 						// if Chain into which Instrument fell changed 
-					if(m_Chain != null)
-					{
-						m_IsChain = true;
-					}
+					m_IsChain = (m_Chain != null);
 				}
 		}
 		[Saveable]
