@@ -76,6 +76,7 @@ namespace Solvelin.Ace.UI
 
         private void FillCombo()
         {
+            object oldItem = this.ComboBox.SelectedItem;
             Items.Clear();
 
             IList lst = CoreClient.Instance.GetAvailableBaseAssetsNames();
@@ -83,6 +84,8 @@ namespace Solvelin.Ace.UI
             {
                 Items.Add(branch);
             }
+            if (oldItem != null && Items.Contains(oldItem))
+                this.ComboBox.SelectedItem = oldItem;
             int c = 0;
             // The static list feeds OptionBranchConverter, so property grids show only what this
             // combo loaded most recently, across all instances.
