@@ -32,6 +32,11 @@ namespace Solvelin.Ace.UI
 		/// </summary>
 		private static int m_InInitialize = 0;
 
+		/// <summary>
+		/// Set when a load is asked for; a running load checks it on exit and loads once more.
+		/// </summary>
+		private static int m_ReloadRequested = 0;
+
 		private Dictionary<DateTime, QuarterLinkAssets> m_QuarterLinkAssets;
 		private int m_SysLastQuarter = 0;
 
@@ -141,10 +146,12 @@ namespace Solvelin.Ace.UI
 			if (CoreClient.Instance.GetConnectionStatus() != ConnectionStatus.Connected)
 				return;
 
-			// A second call while a load is running returns at once instead of loading twice; the
-			// finally block clears the flag on every exit path.
+			// A second call while a load is running returns at once and leaves a request for the
+			// running load to load again; the finally block clears the flag on every exit path.
+			Interlocked.Exchange(ref m_ReloadRequested, 1);
 			if (Interlocked.CompareExchange(ref m_InInitialize, 1, 0) == 1)
 				return;
+			Interlocked.Exchange(ref m_ReloadRequested, 0);
 
 			try
 			{
@@ -201,6 +208,8 @@ namespace Solvelin.Ace.UI
 			finally
 			{
 				m_InInitialize = 0;
+				if (Interlocked.Exchange(ref m_ReloadRequested, 0) == 1)
+					InitializeData();
 			}
 		}
 
@@ -529,7 +538,7 @@ namespace Solvelin.Ace.UI
 		{
 			DataTable dt = GetCompanyBalanceTable(companyId);
 
-			if (dt == null)
+			if (dt == null || dt.Rows.Count == 0)
 				return DateTime.MinValue;
 
 			DateTime date;
@@ -546,7 +555,7 @@ namespace Solvelin.Ace.UI
 		{
 			DataTable dt = GetCompanyBalanceTable(companyId);
 
-			if (dt == null)
+			if (dt == null || dt.Rows.Count == 0)
 				return DateTime.MinValue;
 
 			DateTime date;
