@@ -173,7 +173,7 @@ namespace Solvelin.Ace.UI
         /// <param name="e">The <see cref="System.Windows.Forms.KeyEventArgs"/> instance containing the event data.</param>
         private void SaGrid_KeyDown(object sender, KeyEventArgs e)
         {
-            if (e.KeyCode == Keys.Left || e.KeyCode == Keys.Right)
+            if ((e.KeyCode == Keys.Left || e.KeyCode == Keys.Right) && CurrentRow != null)
             {
                 SaGridRow row = (SaGridRow)CurrentRow;
                 // Left sets the current row to expanded and Right sets it to collapsed; rows
@@ -233,7 +233,7 @@ namespace Solvelin.Ace.UI
             {
                 double totalVal;
                 if (row.Cells[colIndex].Value != System.DBNull.Value &&
-                    !double.TryParse(row.Cells[colIndex].Value.ToString(), out totalVal))
+                    double.TryParse(row.Cells[colIndex].Value.ToString(), out totalVal))
                 {
                     CalcInternalPercent(row, colIndex, totalVal);
                     ((SaValueCell)row.Cells[colIndex]).CalculatedValue = 1.0;
@@ -260,14 +260,15 @@ namespace Solvelin.Ace.UI
             {
                 for (int col = m_FirstValColIndex; col < Columns.Count; col++)
                 {
-                    // Columns are named by quarter number, so subtracting 4 gives the same quarter
+                    // Columns keep their quarter number in Tag, so subtracting 4 gives the same quarter
                     // one year earlier: quarter 40 compares with 36.
                     int prevColName = (int)Columns[col].Tag - 4;
+                    DataGridViewColumn prevCol = FindQuarterColumn(prevColName);
                     // When there is no earlier year, or either value is empty, the change is shown
                     // as zero.
-                    if (!Columns.Contains(prevColName.ToString()) ||
+                    if (prevCol == null ||
                         row.Cells[col].Value == System.DBNull.Value ||
-                        row.Cells[prevColName.ToString()].Value == System.DBNull.Value)
+                        row.Cells[prevCol.Index].Value == System.DBNull.Value)
                     {
                         ((SaValueCell)row.Cells[col]).CalculatedValue = 0.0;
                     }
@@ -279,7 +280,7 @@ namespace Solvelin.Ace.UI
                             type != typeof(string))
                         {
                             double val = Convert.ToDouble(row.Cells[col].Value);
-                            double prevValue = Convert.ToDouble(row.Cells[prevColName.ToString()].Value);
+                            double prevValue = Convert.ToDouble(row.Cells[prevCol.Index].Value);
 
                             // A zero on either side also gives zero instead of dividing by zero or
                             // showing -100%; otherwise 110 against 100 gives 0.1.
@@ -295,6 +296,19 @@ namespace Solvelin.Ace.UI
                     }
                 }
             }
+        }
+
+        private DataGridViewColumn FindQuarterColumn(int quarter)
+        {
+            for (int c = m_FirstValColIndex; c < Columns.Count; c++)
+            {
+                if (Columns[c].Tag is int && (int)Columns[c].Tag == quarter)
+                {
+                    return Columns[c];
+                }
+            }
+
+            return null;
         }
 
         /// <summary>
