@@ -793,7 +793,7 @@ namespace Solvelin.Ace.UI
                     {
                         sizt = g.MeasureString(aldy, ds.Font);
                     }
-                    pn.X = pn.X + doneM * sizt.Width;
+                    pn.X = p.X + doneM * sizt.Width;
                     // In PageUpDown mode with vertical orientation each value is centred across
                     // the control instead of being indented.
                     if (m_ScrollerAlignment == ScrollerAlignment.PageUpDown)
