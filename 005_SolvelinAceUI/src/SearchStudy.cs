@@ -136,8 +136,11 @@ namespace Solvelin.Ace.UI
 		private bool StartSearch(string studyName,System.Collections.IComparer compare)
 		{
 			// The result is cleared first so a failed search never leaves an earlier hit in place.
-			m_ResultPoint.Date = DateTime.MinValue;
-			m_ResultPoint.Rate = double.NaN;
+			if(m_ResultPoint != null)
+			{
+				m_ResultPoint.Date = DateTime.MinValue;
+				m_ResultPoint.Rate = double.NaN;
+			}
 
 			if(m_Chart == null||compare == null)
 				return false;
