@@ -132,10 +132,12 @@ namespace Solvelin.Ace.UI
 
 		private void SetMarkerValues()
 		{
-			// A failed search returns here without hiding the marker, so an earlier marker stays
-			// visible.
+			// A failed search hides the marker and returns here.
 			if(!m_SearchStudy.IsAnyFounded)
+			{
+				Enabled = false;
 				return;
+			}
 			
 			m_Label.Location = GetResultPointPoz();
 			m_ToolTip.SetToolTip(m_Label,this.Hint);
