@@ -479,7 +479,7 @@ namespace Solvelin.Ace.UI
 				if (!TryGetItemBaseRate(symbol, out d, isHist) || double.IsNaN(d))
 					d = 0.0;
 
-				newVals = d.ToString();
+				newVals = d.ToString(System.Globalization.CultureInfo.InvariantCulture);
 			}
 			var newStudy = $"{newName}({symbol})";
 			// Absolute view leaves newVals empty, giving "ITEMC(X)" with no base-rate argument.
