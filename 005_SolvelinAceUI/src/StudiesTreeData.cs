@@ -248,7 +248,10 @@ namespace Solvelin.Ace.UI
                         {
                             for (int i = 0; i < color.ChildNodes.Count; i++)
                             {
-                                string blackListStudy = GetStudyInfo(color.ChildNodes[i]).StudyName.ToUpper();
+                                StudyInfo blackInfo = GetStudyInfo(color.ChildNodes[i]);
+                                if (blackInfo == null || blackInfo.StudyName == null)
+                                    continue;
+                                string blackListStudy = blackInfo.StudyName.ToUpper();
                                 if (!m_BlackList.Contains(blackListStudy))
                                     m_BlackList.Add(blackListStudy);
                             }
@@ -275,7 +278,7 @@ namespace Solvelin.Ace.UI
                                 StudyInfo sti = GetStudyInfo(cnode.ChildNodes[i]);
                                 // GetStudyInfo returns null for unknown types; blacklisted studies
                                 // are skipped by the name taken from the type attribute.
-                                if (sti == null || m_BlackList.Contains(sti.StudyName.ToUpper()))
+                                if (sti == null || sti.StudyName == null || m_BlackList.Contains(sti.StudyName.ToUpper()))
                                     continue;
                                 FormulaBase fb;
                                 string picker = sti.StudyType.ToUpper();
@@ -341,8 +344,7 @@ namespace Solvelin.Ace.UI
         }
 
         /// <summary>
-        /// A node not named "study" yields an empty StudyInfo whose StudyName is null, which
-        /// callers that upper-case StudyName cannot handle.
+        /// A node not named "study" yields an empty StudyInfo whose StudyName is null.
         /// </summary>
         private StudyInfo GetStudyInfo(XmlNode study)
         {
