@@ -51,16 +51,19 @@ namespace Solvelin.Ace.UI
 		{
 			List<TickerItem> itemsToRemove = new List<TickerItem>();
 
-			foreach (TickerItemBase it in this)
+			lock (this)
 			{
-				TickerItem tickitem = it as TickerItem;
-				if (tickitem == null) continue;
+				foreach (TickerItemBase it in this)
+				{
+					TickerItem tickitem = it as TickerItem;
+					if (tickitem == null) continue;
 
-				if (tickitem.Item.Equals(item)) itemsToRemove.Add(tickitem);
+					if (tickitem.Item.Equals(item)) itemsToRemove.Add(tickitem);
+				}
+
+				foreach (TickerItem it in itemsToRemove)
+					this.Remove(it);
 			}
-
-			foreach (TickerItem it in itemsToRemove)
-				this.Remove(it);
 		}
 
 		TickerItem GetTickerItem(Item item)
@@ -126,7 +129,7 @@ namespace Solvelin.Ace.UI
 				}
 				// Text items are moved ahead of all ticker items in the rebuilt list; each
 				// distinct Item then appears once.
-				newlist.Add(item);
+				if (item != null) newlist.Add(item);
 			}
 
 			this.Clear();
