@@ -175,7 +175,11 @@ namespace Solvelin.Ace.UI
             {
                 return;
             }
-            int count = Convert.ToInt32(m.Groups[1].Value);
+            int count;
+            if (!int.TryParse(m.Groups[1].Value, out count))
+            {
+                return;
+            }
             // Zero is ignored rather than treated as "all".
             if (count == 0)
             {
