@@ -699,7 +699,7 @@ namespace Solvelin.Ace.UI
             using (TimedLock.Lock(m_DataGridView))
             {
                 m_TradesChanged = true;
-                m_TotalRefresh = TotalRefresh;
+                m_TotalRefresh = m_TotalRefresh || TotalRefresh;
                 // Only the first update after a new Item is handled at once. Every later update
                 // just sets the flags and waits for the GUI timer, so a burst of updates costs one
                 // rebind per tick.
@@ -1826,12 +1826,12 @@ namespace Solvelin.Ace.UI
                 case m_RateChangePointsIndex:
                     // With a base trade the point change is the plain difference of rates, for
                     // example 102.5 - 100.0 = 2.5. Without one it is derived from the row's
-                    // RateChange as Rate - Rate * (1 - RateChange): a rate of 102.5 and a change
-                    // of 0.025 give 102.5 - 102.5 * 0.975 = 2.5625.
+                    // RateChange as Rate - Rate / (1 + RateChange): a rate of 102.5 and a change
+                    // of 0.025 give 102.5 - 102.5 / 1.025 = 2.5.
                     if (base_ti != null)
                         e.Value = row.Rate - base_ti.Rate;
                     else
-                        e.Value = row.Rate - row.Rate * (1 - row.RateChange);
+                        e.Value = row.Rate - row.Rate / (1 + row.RateChange);
                     break;
                 case m_PrevRateChangeIndex:
                     e.Value = row.PrevRateChange;
