@@ -150,7 +150,7 @@ namespace Solvelin.Ace.UI
 
                 double d = !double.IsNaN(gamma) ? gamma : 0;
                 var ddd = (d * m_DeltaMult) * m_DeltaMult;
-                return Convert.ToDecimal(ddd) * Math.Abs(Position);
+                return Convert.ToDecimal(ddd) * Position;
             }
         }
 
@@ -171,7 +171,7 @@ namespace Solvelin.Ace.UI
                 m_MC.CalcBSPriceAndGreeks(0, 0, 0, 0, StrikePrice, m_Days.Value, m_UnderlyingAssetPrice.Value, Mult, IsCall, m_Sigma.Value, m_Interest.Value, m_BaseCurrInterest.Value, fut, out delta, out theta, out omega, out gamma, out vega, out rho);
 
                 double d = !double.IsNaN(vega) ? vega : 0;
-                return Convert.ToDecimal(d) * Math.Abs(Position);
+                return Convert.ToDecimal(d) * Position;
             }
         }
 
