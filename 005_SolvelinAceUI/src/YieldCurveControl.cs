@@ -63,6 +63,7 @@ namespace Solvelin.Ace.UI
         private static Dictionary<string, Image> m_ImageDictionary = null;
         private bool m_NeedCalculateCurv = false;
         private bool m_NeedDrawCurv = false;
+        private bool m_InYieldKindInit = false;
         System.Windows.Forms.DragDropEffects m_LastDropDownEffect = DragDropEffects.None;
         bool m_OnDragDrop = false;
         private Random m_RandomColor = new Random();
@@ -1020,7 +1021,13 @@ namespace Solvelin.Ace.UI
             int idx;
             if (!YieldKindToIndex.TryGetValue(YieldKind, out idx))
             {
+                if (m_InYieldKindInit)
+                {
+                    return;
+                }
+                m_InYieldKindInit = true;
                 InitYieldKindToolStrip();
+                m_InYieldKindInit = false;
                 // When the current kind has no menu entry, the menu is rebuilt once and the lookup
                 // retried. If it still fails, the button text is left as it is.
                 if (!YieldKindToIndex.TryGetValue(YieldKind, out idx))
@@ -1488,7 +1495,7 @@ namespace Solvelin.Ace.UI
             // A pending recalculation goes ahead only once UpdateSeconds have passed since the
             // last calculation. With the default 20, a request made 5 seconds after the last run
             // waits about 15 more seconds. The first tick only starts the clock.
-            NeedCalculateCurv(m_NeedCalculateCurv && ((DateTime.Now - m_LastUpdateTime).TotalSeconds >= UpdateSeconds));
+            bool calcDue = ((DateTime.Now - m_LastUpdateTime).TotalSeconds >= UpdateSeconds);
 
             bool _NeedDrawCurv = false;
             bool _NeedCalculateCurv = false;
@@ -1497,14 +1504,17 @@ namespace Solvelin.Ace.UI
             // tick and is not lost.
             using (TimedLock.Lock(this))
             {
-                if (!m_NeedCalculateCurv && !m_NeedDrawCurv)
+                if (!(m_NeedCalculateCurv && calcDue) && !m_NeedDrawCurv)
                 {
                     return;
                 }
                 _NeedDrawCurv = m_NeedDrawCurv;
-                _NeedCalculateCurv = m_NeedCalculateCurv;
+                _NeedCalculateCurv = m_NeedCalculateCurv && calcDue;
                 m_NeedDrawCurv = false;
-                m_NeedCalculateCurv = false;
+                if (_NeedCalculateCurv)
+                {
+                    m_NeedCalculateCurv = false;
+                }
             }
             if (_NeedCalculateCurv)
             {
