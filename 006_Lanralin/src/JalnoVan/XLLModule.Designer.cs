@@ -775,7 +775,7 @@ namespace JalnoVan
                     [System.Runtime.InteropServices.Optional]object infsetName) {
             return Check(Module.CallWorksheetFunction(AddinExpress.MSO.ADXExcelWorksheetFunction.RTD,
                     "Solvelin.AceRTDServer", "", "AceFunction", "ACEFLOWCELL", item, row, field,
-                    rate, FixDateTimeToString(calcDate), coupon, nvc, nminf, linkedAsset, tax, commission, taxMode, buyer));
+                    rate, FixDateTimeToString(calcDate), coupon, nvc, nminf, linkedAsset, tax, commission, taxMode, buyer, infsetName));
         }
         public static object ACENS(object item, object tau, object beta1, object beta2, object beta3,
                     [System.Runtime.InteropServices.Optional]object rate,
