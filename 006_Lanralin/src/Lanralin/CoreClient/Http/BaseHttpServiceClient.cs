@@ -79,9 +79,9 @@ namespace Lanralin.CoreClient.Http
             for (int i = 0; i < parts.Length; i++)
             {
                 string part = parts[i];
-                // A part without "=", or whose value is not wrapped in braces, is skipped, but its
-                // index is still counted. ArgsIndexes therefore keys on the part's position in the
-                // query, not on a running count of arguments.
+                // A part without "=", or whose value is not wrapped in braces, is skipped and not
+                // counted. ArgsIndexes therefore keys on a running count of arguments, not on the
+                // part's position in the query.
                 if (part == (rx)"=")
                 {
                     string par = rx.Pre;
@@ -90,7 +90,7 @@ namespace Lanralin.CoreClient.Http
                     {
                         label = rx.D1;
                         func.Args.Add(par, label);
-                        func.ArgsIndexes.Add(i, par);
+                        func.ArgsIndexes.Add(func.ArgsIndexes.Count, par);
                     }
                 }
             }
@@ -221,7 +221,7 @@ namespace Lanralin.CoreClient.Http
             {
                 var arg = args[i];
                 string label;
-                // Argument i must line up with query part i of the template, so the arguments
+                // Argument i must line up with placeholder i of the template, so the arguments
                 // follow the template's order.
                 if (!func.ArgsIndexes.TryGetValue(i, out label))
                 {
