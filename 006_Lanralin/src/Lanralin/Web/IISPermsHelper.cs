@@ -246,7 +246,7 @@ namespace Lanralin.Web
                     Logger.WriteError("Failed to login to {0}. error = {1}", url, err);
                     return false;
                 }
-                return text.Contains(user);
+                return rw.StatusCode == HttpStatusCode.Found || text.Contains(user);
             }
             catch (WebException webException)
             {
