@@ -78,6 +78,9 @@ namespace Lanralin.Web
         public LanralinDealerHelper(string proxy)
         {
             m_OldHelper = new IISPermsHelper(proxy);
+
+            // enable SSL3, TLS1.2 and TLS1.3 in addition to the current protocols
+            System.Net.ServicePointManager.SecurityProtocol |= (SecurityProtocolType)(48 | 3072 | 12288);
             if (proxy == null) return;
             
             if (System.Text.RegularExpressions.Regex.IsMatch(proxy, "^none$", System.Text.RegularExpressions.RegexOptions.IgnoreCase))
@@ -87,8 +90,6 @@ namespace Lanralin.Web
             else if (System.Text.RegularExpressions.Regex.IsMatch(proxy, "^network$", System.Text.RegularExpressions.RegexOptions.IgnoreCase))
             	ProxyMode = WebProxyMode.DefaultNetworkCredentials;
 
-            // enable SSL3, TLS1.2 and TLS1.3 in addition to the current protocols
-            System.Net.ServicePointManager.SecurityProtocol |= (SecurityProtocolType)(48 | 3072 | 12288);
         }
 
 		#region version
