@@ -174,7 +174,7 @@ namespace Solvelin.Ace.Excel
                 // An empty DataType is created first so that its text can be set.
                 if (cell.DataType == null)
                     cell.DataType = new DocumentFormat.OpenXml.EnumValue<CellValues>();
-                if (!cell.DataType.InnerText.Equals(cellInfo.CellType))
+                if (!cellInfo.CellType.Equals(cell.DataType.InnerText))
                     cell.DataType.InnerText = cellInfo.CellType;
             }
             if (cellInfo.RefToM2kField != null)
