@@ -249,7 +249,7 @@ namespace Solvelin.Ace.Excel
                 }
                 after = m2kFormula.ToString();
                 // non needed brackets
-                after = Regex.Replace(after, @"^\((.+)\)$", "$1");
+                after = Regex.Replace(after, @"^\(((?>[^()]+|\((?<d>)|\)(?<-d>))+(?(d)(?!)))\)$", "$1");
                 // check if unchanged formula
                 if (cellInfo.Formula.Equals(after))
                     return false;
