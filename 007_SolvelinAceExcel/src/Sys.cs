@@ -41,6 +41,15 @@ namespace Solvelin.Ace.Excel
             }
             catch
             {
+                // remove the temporary copy so it does not block later copies
+                try
+                {
+                    if (File.Exists(tmpDest))
+                        File.Delete(tmpDest);
+                }
+                catch
+                {
+                }
                 return false;
             }
         }
