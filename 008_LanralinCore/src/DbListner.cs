@@ -284,6 +284,16 @@ namespace Lanralin.Core
                 if (serverLastPkgId < 0)
                 {
                     serverLastPkgId = PackagesDownloader.Instance.GetLastPackageNum(DbName, out err);
+                    if (err != 0)
+                    {
+                        string estr = string.Format("internal error ({0}): db={1} fail to get last package", err, DbName);
+                        Lanralin.Logger.WriteError(estr);
+                        if (PackagesDownloader.IsDealerAccessError(err))
+                        {
+                            throw new DownloaderDealerAccessException(estr, err);
+                        }
+                        return false;
+                    }
                 }
                 Lanralin.Logger.WriteInfo("dbsync identity '{0}': server = {1}, local = {2}", DbName, serverLastPkgId, last_package_id);
                 PackagesDownloader.Instance.TryCleanOldPackages(pkgsDownDir);
@@ -381,8 +391,8 @@ namespace Lanralin.Core
                     {
                         last_package_id = db.GetLastPackageId();
                         // Same ordering rule as the online path. The disk list is filtered to ids
-                        // above the local one but not sorted by id, so a missing or out-of-order
-                        // file stops the sync here.
+                        // above the local one and sorted by id, so a missing file stops the sync
+                        // here.
                         if (pkg.PackageNum != last_package_id + 1)
                         {
                             string estr = string.Format("{0} internal error - problem with local/remote packages {1}/{2}", DbName, last_package_id, pkg.Descreption);
@@ -455,8 +465,8 @@ namespace Lanralin.Core
             }//StartSyncDbProcess()
 
             /// <summary>
-            /// Lists the "&lt;dbname&gt;_&lt;num&gt;.pkg" files with ids above localLastId, in
-            /// directory order, since the sorted copy is not the one used. Any exception sets err
+            /// Lists the "&lt;dbname&gt;_&lt;num&gt;.pkg" files with ids above localLastId, sorted
+            /// by id. Any exception sets err
             /// to -1005 and returns whatever was collected so far.
             /// </summary>
             public static List<PackgeFileInfo> GetPakagesListFromDisk(string dbpkgsDir, string dbname, out int err, int localLastId = -1)
@@ -507,7 +517,7 @@ namespace Lanralin.Core
                     Lanralin.AceLogger.WriteException(ex, "<DbSync>: " + dbname + " fail to get files from " + pkgExchange);
                     err = -1005;
                 }
-                return packages;
+                return packages.OrderBy(p => p.PackageNum).ToList();
             }
         
             /// <summary>
