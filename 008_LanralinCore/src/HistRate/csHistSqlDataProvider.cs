@@ -833,9 +833,9 @@ namespace Lanralin.Core.HistRate
             if (dt == null || DataIndex.IsSet() == false)
             {
                 m_List = nl;
-                // Reads the Item property again rather than the local copy. Item can be reassigned
-                // from another thread between these reads.
-                Logger.WriteVerbose("Invalid data from SQL for " + Item.Symbol);
+                // Uses the local copy, since Item can be reassigned from another thread. The copy
+                // may be null when no item was set.
+                Logger.WriteVerbose("Invalid data from SQL for " + (item != null ? item.Symbol : String.Empty));
                 return;
             }
 
