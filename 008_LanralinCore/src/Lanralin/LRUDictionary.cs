@@ -68,7 +68,11 @@ namespace Lanralin
             }
             set
             {
-                this.Add(key, value);
+                lock (this)
+                {
+                    this.Add(key, value);
+                    m_CacheData[key] = value;
+                }
             }
         }
         public Dictionary<Tkey, TValue>.KeyCollection Keys
