@@ -40,9 +40,9 @@ namespace Lanralin.Core
                 return null;
             }
 
-            // The whole query is lowercased before it runs, so any quoted literal in it is
-            // lowercased too.
-            var q = query.Trim().ToLower();
+            // The query is trimmed before it runs; its case, including any quoted literal,
+            // is kept as given.
+            var q = query.Trim();
             // The connection is opened and closed by Fill itself; the finally block closes it
             // again on failure.
             SQLiteConnection con = new SQLiteConnection(ConnectionString, true);
