@@ -96,7 +96,7 @@ namespace Lanralin.Core
         private void ConvertScriptEncoding(String script, Encoding trgEncoding)
         {
             Encoding encoding = StringUtils.GetFileEncoding(script);
-            if (encoding == trgEncoding)
+            if (encoding.CodePage == trgEncoding.CodePage)
                 return;
             // The backup name uses the detected encoding's name; File.Copy without overwrite
             // throws if that backup already exists from an earlier run.
@@ -106,12 +106,15 @@ namespace Lanralin.Core
             {
                 using (System.IO.StreamWriter writer = new System.IO.StreamWriter(script, false, trgEncoding))
                 {
-                    // Each char is converted on its own, so a surrogate pair is split into two
-                    // separate conversions.
+                    // Each char is converted on its own, except that a surrogate pair is kept
+                    // together in one conversion.
                     while (reader.Peek() >= 0)
                     {
                         char ch = (char)reader.Read();
-                        Byte[] bytes = encoding.GetBytes(ch.ToString());
+                        string s = ch.ToString();
+                        if (char.IsHighSurrogate(ch) && reader.Peek() >= 0)
+                            s += (char)reader.Read();
+                        Byte[] bytes = encoding.GetBytes(s);
                         bytes = Encoding.Convert(encoding, trgEncoding, bytes);
                         writer.Write(trgEncoding.GetString(bytes));
                     }
