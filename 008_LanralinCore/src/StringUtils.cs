@@ -33,7 +33,7 @@ namespace Lanralin.Core
 		{
 			Encoding srcEncoding = Encoding.Default;
 			byte[] iBytes = new byte[5];
-			FileStream sr = new FileStream(srcFile, FileMode.Open);
+			FileStream sr = new FileStream(srcFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
 			sr.Read(iBytes, 0, 5);
 			sr.Close();
 			if (iBytes[0] == 0xEF && iBytes[1] == 0xBB && iBytes[2] == 0xBF)
