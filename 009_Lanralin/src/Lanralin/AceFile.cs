@@ -129,7 +129,7 @@ namespace Lanralin {
         }
         public string GetUserNameAppDataFolder(string userName) {
             userName = StripUser(userName);
-            if (string.IsNullOrEmpty(userName)) {
+            if (string.IsNullOrEmpty(userName) || !this.IsValidUserAppData()) {
                 return this.UserAppData;
             }
             return Path.Combine(this.UserAppData, Instance.GetUserNameRelFolder(userName));
@@ -1003,15 +1003,14 @@ namespace Lanralin {
                 // The user subfolder is searched first by a recursive call with a null user name,
                 // which searches UserAppData/Users/<name>/dir. If nothing is found there, the
                 // search falls back to the shared UserAppData/dir.
-                dir = Path.Combine(this.GetUserNameRelFolder(userName), dir);
-                string str = this.FindUserFile(null, fname, dir);
+                string str = this.FindUserFile(null, fname, Path.Combine(this.GetUserNameRelFolder(userName), dir ?? string.Empty));
                 if (!string.IsNullOrEmpty(str)) {
                     return str;
                 }
             }
             // If UserAppData is empty, baseDirectory is "" or a relative dir. Directory.Exists
             // then resolves it against the current directory.
-            string baseDirectory = this.UserAppData;
+            string baseDirectory = this.UserAppData ?? string.Empty;
             if (!string.IsNullOrEmpty(dir)) {
                 baseDirectory = Path.Combine(baseDirectory, dir);
             }
