@@ -25,7 +25,7 @@ namespace Lanralin
                     return;
                 }
                 root = doc.DocumentElement;
-                if ((root == null) && (root.Name != "file"))
+                if ((root == null) || (root.Name != "file"))
                 {
                     return;
                 }
