@@ -278,6 +278,10 @@ namespace Lanralin {
 			if (v is long) { return ApplyTo(width, (double) (long) v); }
 			if (v is UInt32) { return ApplyTo(width, (double) (UInt32)v); }
 			if (v is Int16) { return ApplyTo(width, (double) (Int16)v); }
+			if (v is float) { return ApplyTo(width, (double) (float)v); }
+			if (v is decimal) { return ApplyTo(width, (double) (decimal)v); }
+			if (v is byte) { return ApplyTo(width, (double) (byte)v); }
+			if (v is UInt64) { return ApplyTo(width, (double) (UInt64)v); }
 
 			if (v is DateTime) { return ApplyTo(width, (DateTime) v); }
  
@@ -313,11 +317,18 @@ namespace Lanralin {
 			if (string.IsNullOrEmpty(sval)) {
 				return false;
 			}
+			bool paren = sval.StartsWith("(") && sval.EndsWith(")");
 			if (sval == (rx)@"[GMK]?%?\)?$") { // strip a scale, percent or closing parenthesis suffix
 				sval = rx.Pre;
 			}
+			if (paren) { // strip the opening parenthesis of a negative value
+				sval = sval.Substring(1);
+			}
 			if (!double.TryParse(sval, out f)) {
 				return false;
+			}
+			if (paren) {
+				f = -f;
 			}
 			if (fmt_sections.Count < 1) {
 				return true;
