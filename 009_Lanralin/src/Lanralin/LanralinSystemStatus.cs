@@ -21,9 +21,10 @@ namespace Lanralin
             lock (m_ServiceStatuses)
             {
                 m_ServiceStatuses.Add(status);
-                // Replaces the list with a sorted copy, so the lock object changes and later
-                // callers lock another instance.
-                m_ServiceStatuses = m_ServiceStatuses.OrderBy(x => x.Priority).ToList();
+                // Refills the same list in sorted order, so the lock object stays the same.
+                List<LanralinServiceStatus> sorted = m_ServiceStatuses.OrderBy(x => x.Priority).ToList();
+                m_ServiceStatuses.Clear();
+                m_ServiceStatuses.AddRange(sorted);
             }
         }
 
