@@ -399,9 +399,8 @@ namespace Lanralin
       }
 
 
-      // Throws if the file already exists in the Upgrade folder, because no overwrite flag is
-      // passed.
-      File.Copy(upgProg, Path.Combine(UpgradeFolder, upgexe));
+      // Overwrites a copy already left in the Upgrade folder by an earlier attempt.
+      File.Copy(upgProg, Path.Combine(UpgradeFolder, upgexe), true);
       Logger.WriteInfo("Upgrade file: {0} - ok", upgProg);
       return true;
     }
