@@ -16,7 +16,7 @@ namespace Lanralin.Utils
   public class bat
   {
     private static readonly string[] EchoModes = new string[] { "on", "off" };
-    private static readonly string VarPattern = @"%(?<token>[a-zA-Z][a-zA-Z0-9_]*)%";  // %var%
+    private static readonly string VarPattern = @"%(?<token>[a-zA-Z_][a-zA-Z0-9_]*)%";  // %var%
     private static readonly string CmdArgPattern = @"%(?<arg>\d+)";  // %1
 
     private static readonly string[] reservedDirs = new string[] { @"c:\windows", @"i:\issue", @"i:\git", @"c:\user" };
@@ -156,7 +156,7 @@ namespace Lanralin.Utils
 
     public void Set(string key, string value)
     {
-      this[V(key)] = value;
+      this[key] = value;
     }
 
     public bool IsSet(string key)
@@ -683,7 +683,7 @@ namespace Lanralin.Utils
         if (line == (rx)@"\s+\d{2}:\d{2}:\d{2}\.\d{3}\s+\[[EC]\].+") {
           var content = rx.D0.Trim();
           if (listener_ != null) {
-            listener_.WriteForwardEvent(p.StartInfo.FileName, content);
+            listener_.WriteForwardEvent(p.StartInfo.FileName, "{0}", content);
           }
         }
       }
@@ -852,7 +852,7 @@ namespace Lanralin.Utils
           }
         }
         if (modiNum > 0) {
-          File.WriteAllLines(asminfo, lines);
+          File.WriteAllLines(bat_.S(asminfo), lines);
         }
         return modiNum > 0;
       }
@@ -957,7 +957,7 @@ namespace Lanralin.Utils
         // The sql text is put inside double quotes without escaping, so a double quote in the
         // statement ends the -Q argument.
         var arg = BuildSqlArgs() + S(osqlargs) + @" -Q """ + sql + @"""";
-        if (bat_.Execute(@"osql.exe " + arg) != 0) {
+        if (RunOsql(arg) != 0) {
           bat_.Bail("fail execute sql script");
         }
       }
@@ -968,7 +968,7 @@ namespace Lanralin.Utils
           bat_.Bail("missing server/db name");
         }
         var arg = BuildSqlArgs() + S(osqlargs) + @" -i " + bat_.S(filename);
-        if (bat_.Execute(@"osql.exe " + arg) != 0) {
+        if (RunOsql(arg) != 0) {
           bat_.Bail("fail execute sql script");
         }
       }
@@ -982,6 +982,21 @@ namespace Lanralin.Utils
           arg += " -d " + Db;
         }
         return arg;
+      }
+
+      private int RunOsql(string arg)
+      {
+        // With a user login the command line holds the credentials, so it is not echoed.
+        var old = echoOn_;
+        if (!IsTrusted) {
+          bat_.Echo(false);
+        }
+        try {
+          return bat_.Execute(@"osql.exe " + arg);
+        }
+        finally {
+          bat_.Echo(old);
+        }
       }
 
       private string S(string s)
