@@ -335,7 +335,7 @@ namespace Lanralin.Utils
 				String pemString = ExportCertificateAsPEM(cert);
 
 				// Compute SHA-256 hash of the text file
-				byte[] txtHash = SHA256.Create().ComputeHash(Encoding.UTF8.GetBytes(filteredContent));
+				byte[] txtHash = SHA256.Create().ComputeHash(Encoding.UTF8.GetBytes(filteredContent.TrimEnd()));
 
 				// Sign the hash with the private key           
 				byte[] txtSignature = privateKey.SignHash(txtHash, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
