@@ -155,7 +155,7 @@ namespace Lanralin.Utils
 		{	
 			Encoding enc = Encoding.Default;
 			byte[] buffer = new byte[5];
-			FileStream file = new FileStream(srcFile, FileMode.Open);
+			FileStream file = new FileStream(srcFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
 			file.Read(buffer, 0, 5);
 			file.Close();
 			if (buffer[0] == 0xef && buffer[1] == 0xbb && buffer[2] == 0xbf)
