@@ -548,7 +548,7 @@ namespace Lanralin.Web
 				num += 10;
 				return pfx + num + sfx;
 			}
-			m = Regex.Match(url ?? "", @"^(https?://)?([a-z\d]+)(/d)?(\..*)$", RegexOptions.IgnoreCase);
+			m = Regex.Match(url ?? "", @"^(https?://)?([a-z\d]+?)(\d+)?(\..*)$", RegexOptions.IgnoreCase);
 			if (m.Success)
 			{
 				string pfx = m.Groups[1].Value + m.Groups[2].Value, sfx = m.Groups[4].Value;
@@ -805,7 +805,7 @@ namespace Lanralin.Web
 				if (Regex.IsMatch(fi.Name, @"\bweb\.config$", RegexOptions.IgnoreCase))
 					continue;
 				sdate = Regex.Replace(sdate, "  ", " ");
-				if (!DateTime.TryParseExact(sdate, "M/d/yyyy h:mm tt", null, DateTimeStyles.None, out fi.Date))
+				if (!DateTime.TryParseExact(sdate, "M/d/yyyy h:mm tt", CultureInfo.InvariantCulture, DateTimeStyles.None, out fi.Date))
 					fi.Date = DateTime.MinValue;
 				if (!long.TryParse(ssize, out fi.Size))
 					fi.Size = 0;
