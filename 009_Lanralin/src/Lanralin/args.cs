@@ -55,9 +55,9 @@ namespace Lanralin
 			StringDictionary rex = new StringDictionary();
 			rex.Add("b", @"[+-]?");
 			rex.Add("s", @".+");
-			rex.Add("i", @"[+-]?`d+");
-			rex.Add("n", @"[+-]?`d+");
-			rex.Add("v", @"[+-]?`d+(`.`d*)?");
+			rex.Add("i", @"[+-]?\d+");
+			rex.Add("n", @"[+-]?\d+");
+			rex.Add("v", @"[+-]?\d+(\.\d*)?");
 
 			StringDictionary flag = new StringDictionary();
 			StringDictionary type = new StringDictionary();
