@@ -55,7 +55,7 @@ namespace Lanralin
 			var info = new HttpRequestInfo(request);
 			var moreFmtInfo =  info.GetSummary();
 
-			Logger.WriteCritical(fmt + Environment.NewLine + moreFmtInfo, args);
+			Logger.WriteCritical(fmt + Environment.NewLine + Escape(moreFmtInfo, args), args);
 		}
 
 		//===========================================
@@ -65,7 +65,7 @@ namespace Lanralin
 			HttpRequestInfo info = new HttpRequestInfo(request);
 			var moreFmtInfo =  info.GetSummary();
 
-			Logger.WriteError(fmt + Environment.NewLine + moreFmtInfo, args);
+			Logger.WriteError(fmt + Environment.NewLine + Escape(moreFmtInfo, args), args);
 		}
 
 		//===========================================
@@ -75,7 +75,7 @@ namespace Lanralin
 			HttpRequestInfo info = new HttpRequestInfo(request);
 			var moreFmtInfo = info.GetSummary();
 
-			Logger.WriteWarning(fmt + Environment.NewLine + moreFmtInfo, args);
+			Logger.WriteWarning(fmt + Environment.NewLine + Escape(moreFmtInfo, args), args);
 		}
 
 		//===========================================
@@ -85,7 +85,7 @@ namespace Lanralin
 			HttpRequestInfo info = new HttpRequestInfo(request);
 			var moreFmtInfo = info.GetSummary();
 
-			Logger.WriteInfo(fmt + Environment.NewLine + moreFmtInfo, args);
+			Logger.WriteInfo(fmt + Environment.NewLine + Escape(moreFmtInfo, args), args);
 		}
 
 		//===========================================
@@ -95,7 +95,17 @@ namespace Lanralin
 			HttpRequestInfo info = new HttpRequestInfo(request);
 			var moreFmtInfo = info.GetSummary();
 
-			Logger.WriteVerbose(fmt + Environment.NewLine + moreFmtInfo, args);
+			Logger.WriteVerbose(fmt + Environment.NewLine + Escape(moreFmtInfo, args), args);
+		}
+
+		//===========================================
+		static string Escape(string info, object[] args)
+		//===========================================
+		{
+			// Logger formats the text only when args are given; else it writes it as it is.
+			if (args == null || args.Length == 0)
+				return info;
+			return info.Replace("{", "{{").Replace("}", "}}");
 		}
 
 	} // class
