@@ -208,6 +208,8 @@ namespace TalsaDex
                         
                         // Do not retry on delete file fail
                         upgFile.IsBackUp = CopyFile(sourcefile, destfile);
+                        if (!upgFile.IsBackUp)
+                            return false;
                     }
                     else
                     {
