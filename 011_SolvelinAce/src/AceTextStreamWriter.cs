@@ -79,6 +79,7 @@ namespace Solvelin.Ace
       }
 
       m_StreamWriter.Close();
+      m_StreamWriter = null;
 
       // With MoveToOld the previous file is archived under a timestamped name before the temp file
       // takes its place.
@@ -106,8 +107,13 @@ namespace Solvelin.Ace
           Directory.CreateDirectory(oldFolder);
         }
 
-        string newPath = GetTimedFname(Fname);
-        File.Move(Fname, Path.Combine(oldFolder, newPath));
+        string timedName = GetTimedFname(Fname);
+        string newPath = Path.Combine(oldFolder, timedName);
+        for (int n = 1; File.Exists(newPath); n++)
+        {
+          newPath = Path.Combine(oldFolder, Path.GetFileNameWithoutExtension(timedName) + "-" + n + Path.GetExtension(timedName));
+        }
+        File.Move(Fname, newPath);
         
       }
 
