@@ -529,6 +529,12 @@ namespace Solvelin.Ace
         }
         else
         {
+          if (pi.PropertyType == typeof(XmlElement))
+          {
+            pi.SetValue(obj, (XmlElement)xe.CloneNode(true), null);
+            break;
+          }
+
           // test for cloneable element
           anObject = pi.GetValue(obj, null);
         }
