@@ -64,7 +64,7 @@ namespace Solvelin.Ace.UI
                 result = PROVIDER.CompileAssemblyFromSource(CP, fullSource);
 
                 // A missing assembly counts as failure even when no errors were reported.
-                if (result == null || result.CompiledAssembly == null) 
+                if (result == null || (!result.Errors.HasErrors && result.CompiledAssembly == null)) 
                 {
                     UpdateLastError("Compile error. No error info", fullSource);
                     return false;
