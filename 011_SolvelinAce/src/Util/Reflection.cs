@@ -372,15 +372,17 @@ namespace Solvelin.Ace.Util
             string tname = img.GetType().Name;
             // build file name
             string localFileName;
-            // Probes names such as Bitmap1.png, Bitmap2.png and so on. The check runs relative to
-            // the current directory, not the folder the image is written to.
+            string existingPath;
+            // Probes names such as Bitmap1.png, Bitmap2.png and so on. The check runs against
+            // the folder the image is written to.
             int i = 1;
             do
             {
                 localFileName = string.Format("{0}{1}.{2}", tname, i, ext);
                 i++;
+                existingPath = Lanralin.AceFile.Instance.GetFile(null, "Image", localFileName);
             }
-            while (System.IO.File.Exists(localFileName));
+            while (!string.IsNullOrEmpty(existingPath) && System.IO.File.Exists(existingPath));
 
 
             if (!Lanralin.AceFile.Instance.TryWriteUserImage(null, img, "Image", localFileName))
