@@ -73,6 +73,7 @@ namespace Solvelin.Ace.Util
 				{
 					throw new AceException(" time limit exceeded.");
 				}
+				p.WaitForExit();
 				return null; // success
 			}
 			catch (Exception ex)
