@@ -46,6 +46,7 @@ namespace Lanralin.FinMath.Bond
         bool was_err;
 
         bool is_in_x_days; // in next x days, if flow cleaned in XDays
+        bool inflation_err;
 
         public static bool DoubleEquals(double d1, double d2)
         {
@@ -1766,9 +1767,9 @@ namespace Lanralin.FinMath.Bond
         /// </summary>        
         public double get_capital_gains(double rate)
         {
-            if (rate == 0)
+            if (rate == 0 || double.IsNaN(rate))
                 return 0.0;
-            // The gain is measured against par 100. A zero rate means not set, and gives no gain.
+            // The gain is measured against par 100. A zero or NaN rate means not set, and gives no gain.
             return (rate - 100.0);
         }
 
@@ -1896,6 +1897,7 @@ namespace Lanralin.FinMath.Bond
             if (double.IsNaN(v) || v <= 0)
             {
                 bc_err("unable to add inflation to bond with base madad <= 0");
+                inflation_err = true;
                 for (int i = 0; i < flow_rec.Count; i++)
                 {
                     flow_rec[i].NominalReceipt = 0.0;
@@ -1941,6 +1943,7 @@ namespace Lanralin.FinMath.Bond
                 if (IsZero(a) && !String.IsNullOrEmpty(rs))
                 {
                     bc_err(rs);
+                    inflation_err = true;
                     return;
                 }
 
@@ -2041,10 +2044,11 @@ namespace Lanralin.FinMath.Bond
             }
             last_known_madad = current_madad;
 
+            inflation_err = false;
             add_inflation_to_tazrim(bond_rec);
 
             add_inflation_to_tazrim(early_redemption_rec);
-            return (true);
+            return (!inflation_err);
         }
 
         bool nominal2real()
@@ -2229,7 +2233,13 @@ namespace Lanralin.FinMath.Bond
             {
                 // A failed cleanup or correction of the early flow is not fatal. The early flow is
                 // cleared, and use_redemption_flow then falls back to the regular flow.
+                CouponDate saved_last_xdate = last_xdate;
+                bool saved_is_in_x_days = is_in_x_days;
+                DateTime saved_prev_in_xdate = prev_pedion_date_in_xdate;
                 clean_tazrim(early_redemption_rec, true);
+                last_xdate = saved_last_xdate;
+                is_in_x_days = saved_is_in_x_days;
+                prev_pedion_date_in_xdate = saved_prev_in_xdate;
                 if (!correct_early_pidionot())
                 {
                     early_redemption_rec.Clear();
