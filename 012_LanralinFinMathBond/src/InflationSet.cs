@@ -145,7 +145,10 @@ namespace Lanralin.FinMath.Bond {
 				return false;
 			}
 			int year = Convert.ToInt32(m.Groups[1].Value);
-			double val = Convert.ToDouble(m.Groups[2].Value);
+			double val;
+			if (!double.TryParse(m.Groups[2].Value, out val)) {
+				return false;
+			}
 			if (double.IsNaN(val)) {
 				return false;
 			}
@@ -166,7 +169,8 @@ namespace Lanralin.FinMath.Bond {
 			if (m.Success) {
 				year = Convert.ToInt32(m.Groups[1].Value);
 				month = Convert.ToInt32(m.Groups[2].Value);
-				val = Convert.ToDouble(m.Groups[3].Value);
+				if (!double.TryParse(m.Groups[3].Value, out val))
+					return false;
 			} else {
 				// mm/yyyy=val
 				m = Regex.Match(inf, @"^\s*(\d\d)/(\d\d\d\d)\s*=\s*(-?[\d\.]+)\s*$");
@@ -175,7 +179,8 @@ namespace Lanralin.FinMath.Bond {
 				}
 				year = Convert.ToInt32(m.Groups[2].Value);
 				month = Convert.ToInt32(m.Groups[1].Value);
-				val = Convert.ToDouble(m.Groups[3].Value);
+				if (!double.TryParse(m.Groups[3].Value, out val))
+					return false;
 			}
 			if (double.IsNaN(val)) {
 				return false;
@@ -217,6 +222,7 @@ namespace Lanralin.FinMath.Bond {
 			if (m_CpiInflationDateCache == null
 				|| !m_CpiInflationDateCache.BelongsTo(nextMonthInf, stateDate)) {
 				m_CpiInflationDateCache = new CpiInflationDateCache(nextMonthInf, stateDate);
+				m_LastInflationHold = new LastInflationHold();
 			}
 			double cpiDateInf = m_CpiInflationDateCache.TryGetDateInflation(infDate, nextMonthInf, stateDate);
 			if (!Double.IsNaN(cpiDateInf)) {
@@ -256,9 +262,9 @@ namespace Lanralin.FinMath.Bond {
 			// intermediate summ recomputation
 			DateTime dtx = cpiDateTemp; dtx = dtx.AddMonths(1);
 			// Reuses the compound product up to the last month reached, when the start is the same
-			// and the target is not earlier.
+			// and the target is later.
 			if (m_LastInflationHold.StartDate == dtx && m_LastInflationHold.EndDate != DateTime.MinValue
-				&& refDate >= m_LastInflationHold.EndDate) {
+				&& refDate > m_LastInflationHold.EndDate) {
 				totalInf = m_LastInflationHold.Inflation;
 				dtx = m_LastInflationHold.EndDate.AddMonths(1);
 			} else {
@@ -419,11 +425,15 @@ namespace Lanralin.FinMath.Bond {
 			return ret;
 		}
 		/// <summary>
-		/// The period values, CPI date, CPI rate and caches are not copied, so a clone starts with
+		/// The caches are not copied, so a clone starts with
 		/// none of them.
 		/// </summary>
 		public object Clone() {
 			InflationSet set = new InflationSet();
+			set.m_CpiDate = m_CpiDate;
+			set.m_CpiRate = m_CpiRate;
+			foreach (KeyValuePair<Period, double> kv in m_PeriodInflation)
+				set.m_PeriodInflation[(Period)kv.Key.Clone()] = kv.Value;
 			set.Name = Name;
 			set.Base = Base;
 			set.Description = Description;
