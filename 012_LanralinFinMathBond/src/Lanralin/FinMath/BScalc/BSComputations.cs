@@ -101,7 +101,7 @@ namespace Lanralin.FinMath.BScalc
 			// Vega and rho are per 1 point of vol or rate, hence the division by 100.
 			vega = Ntagd1 * Sr * qt / 100;
 			theta = -Ntagd1 * Sr *sigma / (2 *qt) - r * exprtx * Nd2;
-			rho = exprtx * Nd2 / 100.0;
+			rho = t * exprtx * Nd2 / 100.0;
 			
 			//Adjust total greeks by mult factor
 			delta = delta * Mult;
