@@ -111,8 +111,8 @@ namespace Lanralin
 
         public virtual void Start(bool immediate)
         {
-            // -1 is Timeout.Infinite, so without immediate the first run waits one full interval.
-            int initInterval = -1;
+            // Without immediate the first run waits one full interval.
+            int initInterval = m_Interval;
             if (immediate)
             {
                 initInterval = 0;
@@ -279,6 +279,16 @@ namespace Lanralin
             }
             catch
             {
+                try
+                {
+                    if (File.Exists(tempDest))
+                    {
+                        File.Delete(tempDest);
+                    }
+                }
+                catch
+                {
+                }
                 return false;
             }
         }
