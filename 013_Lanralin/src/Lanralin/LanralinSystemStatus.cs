@@ -18,9 +18,11 @@ namespace Lanralin
             lock(m_ServiceStatuses)
             {
                 m_ServiceStatuses.Add(status);
-                // The list is rebuilt after each add, so callers holding ServiceStatuses keep the
-                // old list and lose the lock object it shared.
-                m_ServiceStatuses = m_ServiceStatuses.OrderBy(x => x.Priority).ToList();
+                // The list is re-sorted in place after each add, so callers holding ServiceStatuses
+                // keep the same list and the lock object it shares.
+                var sorted = m_ServiceStatuses.OrderBy(x => x.Priority).ToList();
+                m_ServiceStatuses.Clear();
+                m_ServiceStatuses.AddRange(sorted);
             }
         }
 
