@@ -208,7 +208,7 @@ namespace Lanralin.Web
             }
 
             // second get token
-            string postdata = $"username={user}&password={password}&program={program}&machine={machine}";
+            string postdata = $"username={HttpUtility.UrlEncode(user)}&password={HttpUtility.UrlEncode(password)}&program={HttpUtility.UrlEncode(program)}&machine={HttpUtility.UrlEncode(machine)}";
 
             try
             {
