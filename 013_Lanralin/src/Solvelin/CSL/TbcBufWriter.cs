@@ -14,8 +14,8 @@ namespace Solvelin.CSL
 
 
         /// <summary>
-        /// Empties the buffer file once per day when the current hour falls inside the reset
-        /// window, then moves the window ahead one day.
+        /// Empties the buffer file once per day at the first check on or after the start of the
+        /// reset window, then moves the window ahead to the next day still to come.
         /// </summary>
         public static void
         ChkBufFileReset()
@@ -36,12 +36,17 @@ namespace Solvelin.CSL
             // starts at 06:00.
             DateTime Now2 = new DateTime(Now.Year, Now.Month, Now.Day, Now.Hour, 0, 0);
 
-            if (minUp <= Now2 && Now2 <= maxUp)
+            if (minUp <= Now2)
             {
 
                 /// 다음날 초기화 리셋 시간.
                 ms_nextMinUpdateTime = minUp.AddDays(1);
                 ms_nextMaxUpdateTime = maxUp.AddDays(1);
+                while (ms_nextMaxUpdateTime < Now2)
+                {
+                    ms_nextMinUpdateTime = ms_nextMinUpdateTime.AddDays(1);
+                    ms_nextMaxUpdateTime = ms_nextMaxUpdateTime.AddDays(1);
+                }
                 Lanralin.Logger.WriteInfo("Reset dat file. reset houre = [{0},{1}], now it's {2}", ms_nextMinUpdateTime, ms_nextMaxUpdateTime, Now);
 
                 // The stream position is left alone; Write seeks to the end before every append.
