@@ -74,16 +74,16 @@ namespace Lanralin.Message
             if (TopN > 0)
                 sb.AppendFormat("TopN({0}) and ", TopN);
             if (!string.IsNullOrEmpty(SecSymbols))
-                sb.AppendFormat("SecSymbols in ({0}) and", SecSymbols);
+                sb.AppendFormat("SecSymbols in ({0}) and ", SecSymbols);
             if (DaysBack >= 0)
-                sb.AppendFormat("PublishedDate >= '{0}' and", DateTime.Now.Date.AddDays(-1 * (DaysBack - 1)));
+                sb.AppendFormat("PublishedDate >= '{0}' and ", DateTime.Now.Date.AddDays(-1 * (DaysBack - 1)));
             if (ReadFilter != LanralinReadState.All)
-                sb.AppendFormat("Read={0} and", (ReadFilter == LanralinReadState.Read));
+                sb.AppendFormat("Read={0} and ", (ReadFilter == LanralinReadState.Read));
             if (!string.IsNullOrEmpty(FilterByString))
-                sb.AppendFormat("(Title or description LIKE {0}) and", FilterByString);
+                sb.AppendFormat("(Title or description LIKE {0}) and ", FilterByString);
             //To ensure only new items is retrieved
             if (LastMessageId > 0)
-                sb.AppendFormat("MesgId>{0} and", LastMessageId);
+                sb.AppendFormat("MesgId>{0} and ", LastMessageId);
             //Just to remove the last ' and '
             if (sb.Length > 0 && sb[sb.Length - 1] == ' ')
                 sb.Length--;
