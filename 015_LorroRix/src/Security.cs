@@ -51,7 +51,7 @@ namespace LorroRix
 			{
 				Dealers = new HashSet<string>(StringComparer.CurrentCultureIgnoreCase);
 				Log.Info("<secure> dealers = {0}", dealers);
-				foreach (var dealer in dealers.Split(',').Where(x => x.Trim().Length > 0).Distinct())
+				foreach (var dealer in dealers.Split(',').Select(x => x.Trim()).Where(x => x.Length > 0).Distinct())
 					Dealers.Add(dealer);
 			}
 			else
@@ -61,11 +61,11 @@ namespace LorroRix
 			}
 
 			Log.Info("<secure> services = {0}", services);
-			foreach (var service in services.Split(',').Where(x => x.Trim().Length > 0).Distinct())
+			foreach (var service in services.Split(',').Select(x => x.Trim()).Where(x => x.Length > 0).Distinct())
 				Services.Add(service);
 
 			RedirectMap = new Lanralin.Collections.DSi<string>();
-			foreach (var redirect in Options.Redirections.Split(';'))
+			foreach (var redirect in (Options.Redirections ?? "").Split(';'))
 			{
 				var st = redirect.TrimEnd();
 				if (st == "")
@@ -111,7 +111,7 @@ namespace LorroRix
 			if (FromOutside && token.RedirectPart == "")
 			{
 				// prevent non authorized service; local clients are not checked here
-				if (IsLocalClient() == false)
+				if (IsLocalClient(GetRequestIp) == false)
 				{
 					if (ServerId != null && !token.ServiceExists(ServerId) && !token.ServiceExists(ServiceType))
 					{
@@ -138,7 +138,7 @@ namespace LorroRix
 			if (Options.IgnoreCheckIp)
 				return true;
 
-			if (token.IsAnonymous && IsLocalClient() == false)
+			if (token.IsAnonymous && IsLocalClient(GetRequestIp) == false)
 			{
 				error = "anonymous client not from local";
 				return false;
@@ -207,7 +207,7 @@ namespace LorroRix
 			}
 
 			// ? rare: if we ask the local server, we have no else, so root=anonymous
-			if (tok.UserId == "" && IsLocalClient())
+			if (tok.UserId == "" && IsLocalClient(GetRequestIp))
 				tok.IsAnonymous = true;
 
 			error = IsValid(tok);
@@ -333,7 +333,7 @@ namespace LorroRix
 						return null;
 					}
 
-					if (oldtoken.IsAnonymous && IsLocalClient() == false)
+					if (oldtoken.IsAnonymous && IsLocalClient(GetRequestIp) == false)
 					{
 						error = "anonymous token not from local";
 						return null;
@@ -406,7 +406,10 @@ namespace LorroRix
 		public void RemoveOldTokens()
 		{
 			int removed = 0;
-			foreach (var ti in new List<TokenInfo>(TokensByKey.Values))
+			List<TokenInfo> snapshot;
+			lock (TokenSync)
+				snapshot = new List<TokenInfo>(TokensByKey.Values);
+			foreach (var ti in snapshot)
 				if (ti.Token.ExpiresAt.AddSeconds(30) < DateTime.Now)
 				{
 					removed++;
