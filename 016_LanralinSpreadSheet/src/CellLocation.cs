@@ -45,10 +45,16 @@ namespace Lanralin.SpreadSheet
                 int  r;
                 int  c;
 
-                // Parsed as short, so a number above 32767 throws OverflowException instead of
-                // returning false. "R0C1" yields row -1.
-                r = short.Parse(m.Groups[1].Value) - 1;
-                c = short.Parse(m.Groups[2].Value) - 1;
+                // Parsed as int; a number too large for int returns false. "R0C1" yields row -1.
+                if (!int.TryParse(m.Groups[1].Value, out r) || !int.TryParse(m.Groups[2].Value, out c))
+                {
+                    cl = CellLocation.None;
+
+                    return false;
+                }
+
+                r -= 1;
+                c -= 1;
 
                 cl = new CellLocation(r, c);
 
