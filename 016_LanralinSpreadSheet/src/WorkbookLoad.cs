@@ -116,7 +116,8 @@ namespace Lanralin.SpreadSheet
 			
 			try
 			{
-				using (XmlTextWriter xw = new  XmlTextWriter(fileName, System.Text.Encoding.UTF8))
+				string tempName = fileName + ".tmp";
+				using (XmlTextWriter xw = new  XmlTextWriter(tempName, System.Text.Encoding.UTF8))
 				{
 					xw.Formatting = Formatting.Indented;
 					xw.WriteProcessingInstruction("xml", "version='1.0' encoding='UTF-8'");
@@ -130,8 +131,10 @@ namespace Lanralin.SpreadSheet
 					// Write the Sheets
 					if (!CreateSheetsNode(xw, sheets))
 					{
-						// Returning inside the using block still closes the writer, but leaves a
-						// partial file on disk.
+						// The partial temporary file is removed before returning; the target file
+						// is left untouched.
+						xw.Close();
+						System.IO.File.Delete(tempName);
 						return false;
 					}
 					
@@ -139,6 +142,10 @@ namespace Lanralin.SpreadSheet
 					xw.WriteEndElement();
 					xw.WriteEndElement();
 				}
+				if (System.IO.File.Exists(fileName))
+					System.IO.File.Replace(tempName, fileName, null);
+				else
+					System.IO.File.Move(tempName, fileName);
 				return true;
 			}
 			catch (Exception e)        
