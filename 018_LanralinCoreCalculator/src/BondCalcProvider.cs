@@ -271,7 +271,7 @@ namespace Lanralin.Core.Calculator
             val = m_BondManager.GetValue(BondOut.YieldToExpirationNominal, TaxMode.Nachashev, BuyerKind.Default, bm);
             SetOutput(context, item, pvalues, "yield_bruto_nominal", ValueToDouble(val) / 100);
 
-            val = m_BondManager.GetValue(BondOut.YieldToExpirationNominal, TaxMode.Nachashev, BuyerKind.Default, bm);
+            val = m_BondManager.GetValue(BondOut.YieldToExpirationNominal, TaxMode.All, BuyerKind.Default, bm);
             SetOutput(context, item, pvalues, "yield_neto_nominal", ValueToDouble(val) / 100);
 
 
@@ -1252,25 +1252,25 @@ namespace Lanralin.Core.Calculator
             #endregion
             #region Yield-Plus
             // The fluent yield is a stored fraction and is turned back to percent, while the bruto
-            // values here are already /100. The differences below therefore mix units as they
-            // stand. A NaN or zero fluent yield outputs 0.
+            // values here are already /100, so they are scaled back to percent before the
+            // difference. A NaN or zero fluent yield outputs 0.
             double yield_fluent = GetFieldDouble(userId, item, FluentYieldField) * 100;
             if (double.IsNaN(yield_fluent))
             {
                 yield_fluent = 0;
             }
 
-            SetOutput(context, item, pvalues, "yield_plus_bid", yield_fluent == 0 ? 0 : (brutoBuy1 - yield_fluent) / 100);
-            SetOutput(context, item, pvalues, "yield_plus_bid2", yield_fluent == 0 ? 0 : (brutoBuy2 - yield_fluent) / 100);
-            SetOutput(context, item, pvalues, "yield_plus_bid3", yield_fluent == 0 ? 0 : (brutoBuy3 - yield_fluent) / 100);
-            SetOutput(context, item, pvalues, "yield_plus_bid4", yield_fluent == 0 ? 0 : (brutoBuy4 - yield_fluent) / 100);
-            SetOutput(context, item, pvalues, "yield_plus_bid5", yield_fluent == 0 ? 0 : (brutoBuy5 - yield_fluent) / 100);
+            SetOutput(context, item, pvalues, "yield_plus_bid", yield_fluent == 0 ? 0 : (brutoBuy1 * 100 - yield_fluent) / 100);
+            SetOutput(context, item, pvalues, "yield_plus_bid2", yield_fluent == 0 ? 0 : (brutoBuy2 * 100 - yield_fluent) / 100);
+            SetOutput(context, item, pvalues, "yield_plus_bid3", yield_fluent == 0 ? 0 : (brutoBuy3 * 100 - yield_fluent) / 100);
+            SetOutput(context, item, pvalues, "yield_plus_bid4", yield_fluent == 0 ? 0 : (brutoBuy4 * 100 - yield_fluent) / 100);
+            SetOutput(context, item, pvalues, "yield_plus_bid5", yield_fluent == 0 ? 0 : (brutoBuy5 * 100 - yield_fluent) / 100);
 
-            SetOutput(context, item, pvalues, "yield_plus_ask", yield_fluent == 0 ? 0 : (brutoSell1 - yield_fluent) / 100);
-            SetOutput(context, item, pvalues, "yield_plus_ask2", yield_fluent == 0 ? 0 : (brutoSell2 - yield_fluent) / 100);
-            SetOutput(context, item, pvalues, "yield_plus_ask3", yield_fluent == 0 ? 0 : (brutoSell3 - yield_fluent) / 100);
-            SetOutput(context, item, pvalues, "yield_plus_ask4", yield_fluent == 0 ? 0 : (brutoSell4 - yield_fluent) / 100);
-            SetOutput(context, item, pvalues, "yield_plus_ask5", yield_fluent == 0 ? 0 : (brutoSell5 - yield_fluent) / 100);
+            SetOutput(context, item, pvalues, "yield_plus_ask", yield_fluent == 0 ? 0 : (brutoSell1 * 100 - yield_fluent) / 100);
+            SetOutput(context, item, pvalues, "yield_plus_ask2", yield_fluent == 0 ? 0 : (brutoSell2 * 100 - yield_fluent) / 100);
+            SetOutput(context, item, pvalues, "yield_plus_ask3", yield_fluent == 0 ? 0 : (brutoSell3 * 100 - yield_fluent) / 100);
+            SetOutput(context, item, pvalues, "yield_plus_ask4", yield_fluent == 0 ? 0 : (brutoSell4 * 100 - yield_fluent) / 100);
+            SetOutput(context, item, pvalues, "yield_plus_ask5", yield_fluent == 0 ? 0 : (brutoSell5 * 100 - yield_fluent) / 100);
             #endregion
             #region Yield-Effective
             // The item type decides whether the effective and deposit yields are calculated or set
