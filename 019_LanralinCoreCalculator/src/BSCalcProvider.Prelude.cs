@@ -503,12 +503,19 @@ namespace Lanralin.Core.Calculator
             Logger.WriteVerbose("options list cache for parity search done: {0} base asset types", m_BaseAssetTypes.Count);
         }
 
+        [ThreadStatic]
+        private static HashSet<string> m_ChainPath;
+
         private List<ItemInfo> GetDescendants(ChainNode cnode)
         {
+            if (m_ChainPath == null)
+            {
+                m_ChainPath = new HashSet<string>();
+            }
             List<ItemInfo> ll = new List<ItemInfo>();
             var content = cnode.Content;
             // The watchdog counts nested chain expansions at this level only. It stops after more
-            // than 1000 to bound self-referencing chains.
+            // than 1000, or when a chain is already being expanded, to bound self-referencing chains.
             int watchdog = 0;
             for (int i = 0; i < content.Length; i++)
             {
@@ -523,12 +530,19 @@ namespace Lanralin.Core.Calculator
                     Logger.WriteWarning("BSCalc GetDescendants() - chain {0} does not exist?!", content[i].Symbol);
                     continue;
                 }
-                if (watchdog++ > 1000)
+                if (watchdog++ > 1000 || !m_ChainPath.Add(content[i].Symbol))
                 {
                     AceLogger.WriteError("BSCalc GetDescendants() - watchdog called! (chain symbol recursion?)");
                     break;
                 }
-                ll.AddRange(GetDescendants(subcn));
+                try
+                {
+                    ll.AddRange(GetDescendants(subcn));
+                }
+                finally
+                {
+                    m_ChainPath.Remove(content[i].Symbol);
+                }
             }
             return ll;
         }
