@@ -268,7 +268,9 @@ namespace Lanralin.Core.Calculator
             }
             catch
             {
-                // ignored
+                // mark every output of the item as a calc error
+                for (int i = 0; i < m_CurrentOutput.Length; i++)
+                    m_CurrentOutput[i] = CoreResult.CalcError;
             }
 
             if (m_CurrentOutput == null && m_CalcFields[index].DataType == typeof(bool))
