@@ -263,12 +263,13 @@ public class CalculatorsProvider: ILanralinDataProvider, ICoreNotify
     }
 
     /// <summary>
-    /// Clears the four calculator tables but not m_Fields2Calculator.
+    /// Clears the four calculator tables and m_Fields2Calculator.
     /// </summary>
     internal void ClearCalculators()
     {
         lock (this)
         {
+            m_Fields2Calculator.Clear();
             m_Calculators.Clear();
             m_CalculatorIndex.Clear();
             m_CalculatorDictionary.Clear();
