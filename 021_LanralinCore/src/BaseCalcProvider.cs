@@ -826,14 +826,19 @@ namespace Lanralin.Core
                 ParamsValues p2v2 = null;
                 // The key pairs the context with the item's base parameter values, so the same
                 // context over different base values is cached separately. Entries are never
-                // removed, and the dictionary is used without a lock.
-                if (!ParamOverrideCache.TryGetValue(Tuple.Create(context, pvalues), out p2v2))
+                // removed, and the dictionary is accessed under its own lock.
+                bool cached;
+                lock (ParamOverrideCache)
+                {
+                    cached = ParamOverrideCache.TryGetValue(Tuple.Create(context, pvalues), out p2v2);
+                }
+                if (!cached)
                 {
                     // calc and add to cache
                     object v;
                     foreach (KeyValuePair<string, string> kvp in context.Values)
                     {
-                        string pname = kvp.Key;
+                        string pname = kvp.Key.FastToLower();
 
                         // Only context values naming a parameter known to some group, and not
                         // ignored for this group, can override; all others are skipped.
@@ -870,7 +875,10 @@ namespace Lanralin.Core
                         p2v2 = ParamManager.GetUniquePValues(p2v2);
                     }
                     
-                    ParamOverrideCache.Add(Tuple.Create(context, pvalues), p2v2);
+                    lock (ParamOverrideCache)
+                    {
+                        ParamOverrideCache[Tuple.Create(context, pvalues)] = p2v2;
+                    }
                 }
                 
                 pvalues = p2v2;
