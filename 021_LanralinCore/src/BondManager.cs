@@ -25,7 +25,7 @@ namespace Lanralin.Core
         }
 
         //==============================================================================================================
-        public double CpiMult { get; private set; }
+        public double CpiMult { get { return m_CpiMult; } private set { m_CpiMult = value; } }
 
         public BizDaysDictionary Holidays
         {
