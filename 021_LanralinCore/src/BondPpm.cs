@@ -854,6 +854,11 @@ SELECT [Code]
         // ---------------------------
         bool read_commented_file(string fname, out List<string> lines)
         {
+            if (!System.IO.File.Exists(fname))
+            {
+                lines = new List<string>();
+                return false;
+            }
             // Private files are read in the OEM Hebrew code page, not the ANSI page.
             Encoding oem = Encoding.GetEncoding(Hebrew.OemCodePage);
             string[] rl = System.IO.File.ReadAllLines(fname, oem);
