@@ -978,10 +978,10 @@ namespace Lanralin.Core
                 infSetName = GetCurrentInfSet(userId);
             }
             BondMath math = null;
-            MathKeyCache key = new MathKeyCache(item, rate, calcDate, couponPerYear, nextVariableCoupon, nextMontInf,
+            MathKeyCache key = new MathKeyCache(item, 0.0, calcDate, couponPerYear, nextVariableCoupon, nextMontInf,
                 linkedAssetValue, tax, commission, taxMode, infSetName);
 
-            // The cache holds one entry per user and per full parameter set. A BondMath is built
+            // The cache holds one entry per user and per parameter set other than the rate. A BondMath is built
             // under the lock only on a miss, and it is stored only when it is not null, so
             // failures are retried on the next call.
             lock (m_BondMathCache)
@@ -1015,9 +1015,9 @@ namespace Lanralin.Core
                 rate = GetFieldDouble(userId, item, m_LastKnown);
             }
             math.Rate = GetBondRateForCalc(rate, math.is_makam());
-            // Double.MaxValue (and DateTime.MaxValue for the date) means "leave as is". NaN does
-            // not mean that: a NaN commission, tax or coupon is forced onto the math object, and
-            // the convenience overloads below pass NaN.
+            // Double.MaxValue (and DateTime.MaxValue for the date) means "leave as is", so the
+            // values GetBondMath took from the user's parameters stay. A NaN value is forced onto
+            // the math object.
             if (commission != Double.MaxValue)
             {
                 math.ForceCommission = commission;
@@ -1410,20 +1410,20 @@ namespace Lanralin.Core
     double couponPerYear, double nextVariableCoupon, double nextMontInf, double linkedAssetValue, string infSetName)
         {
             return CalculateValue(userId, item, fieldOut, rate, calcDate, couponPerYear, nextVariableCoupon,  nextMontInf,
-                linkedAssetValue, double.NaN, double.NaN, TaxMode.Gross, BuyerKind.Hold, infSetName);
+                linkedAssetValue, Double.MaxValue, Double.MaxValue, TaxMode.Gross, BuyerKind.Hold, infSetName);
         }
 
         public object CalculateValue(string userId, Item item, string fieldOut, double rate, DateTime calcDate)
         {
             return CalculateValue(userId, item, fieldOut, rate, calcDate, double.NaN, double.NaN,
-            double.NaN, double.NaN, "");
+            Double.MaxValue, Double.MaxValue, "");
         }
 
         public double CalculateYield(string userId, Item item, double rate, DateTime calcDate,
             double tax, double commission, TaxMode taxMode = TaxMode.Gross)
         {
             var val = CalculateValue(userId, item, BondOut.Yield.ToString(), rate, calcDate,
-                double.NaN, double.NaN, double.NaN, double.NaN,
+                double.NaN, double.NaN, Double.MaxValue, Double.MaxValue,
                  tax, commission, taxMode, BuyerKind.Hold, "");
             if (val is double)
             {
