@@ -89,7 +89,7 @@ namespace Lanralin.Core
             /// <summary>
             /// Order: names starting with the pattern, or with the pattern after the "שער " prefix,
             /// come first; then shorter weighted length; then ordinal-culture string comparison.
-            /// The StartsWith checks throw on a null Name.
+            /// A null Name never counts as starting with the pattern.
             /// </summary>
             public int Compare(FieldInfo ib1, FieldInfo ib2)
             {
@@ -98,8 +98,8 @@ namespace Lanralin.Core
                     return 0;
                 }
 
-                bool bMatch1 = ib1.Name.StartsWith(SearchPattern);
-                if (!bMatch1)
+                bool bMatch1 = ib1.Name != null && ib1.Name.StartsWith(SearchPattern);
+                if (!bMatch1 && ib1.Name != null)
                 {
                     if (ib1.Name.StartsWith("שער " + SearchPattern))
                     {
@@ -107,8 +107,8 @@ namespace Lanralin.Core
                     }
                 }
 
-                bool bMatch2 = ib2.Name.StartsWith(SearchPattern);
-                if (!bMatch2)
+                bool bMatch2 = ib2.Name != null && ib2.Name.StartsWith(SearchPattern);
+                if (!bMatch2 && ib2.Name != null)
                 {
                     if (ib2.Name.StartsWith("שער " + SearchPattern))
                     {
