@@ -624,7 +624,7 @@ namespace Lanralin.Core
                 ushort days = (ushort)(dt.Date - new DateTime(1970, 1, 1)).TotalDays;
                 bw.Write(days);
             }
-            else if(dt.Year >= 2000 && dt.Year < 2100 && dt.Ticks % 10000000 == 0) // seconds
+            else if(dt.Year >= 2000 && dt.Year < 2100 && dt.Ticks % 10000000 == 0 && (dt - new DateTime(2000, 1, 1, 0, 0, 0, dt.Kind)).TotalSeconds <= Int32.MaxValue) // seconds
             {
                 int seconds = (int)(dt - new DateTime(2000, 1, 1, 0, 0, 0, dt.Kind)).TotalSeconds;
                 bw.Write((byte)(type_mask | type_dt_2000));
