@@ -143,7 +143,9 @@ namespace Lanralin.Core
             retValue = null;
             var sheetData = wsPart.Worksheet.GetFirstChild<SheetData>();
             var rows = sheetData.Elements();
-            int rowsCount = rows.Count();
+            int rowsCount = Math.Max(rows.Count(), rows.OfType<Row>()
+                .Select(r => r.RowIndex != null ? (int)r.RowIndex.Value : 0)
+                .DefaultIfEmpty(0).Max());
             string colName = "D";
             int firstRowInd = 1;
             if (!string.IsNullOrEmpty(firstCellName)) {
@@ -161,8 +163,8 @@ namespace Lanralin.Core
             }
 
             StringBuilder sb = new StringBuilder();
-            // Scans from the configured start row to the row-element count, so it assumes rows are
-            // written densely from row 1. Each lookup is a full cell search, so the loop grows
+            // Scans from the configured start row to the last row number present in the sheet.
+            // Each lookup is a full cell search, so the loop grows
             // quadratically with sheet size.
             for (int rowInd = firstRowInd - 1; rowInd < rowsCount; rowInd++) {
                 string s = string.Format("{0}{1}", colName, rowInd+1);
