@@ -189,6 +189,7 @@ namespace Lanralin.Core
       {
             InitTranslateRegex();
             ProcessSyntax();
+            m_Sections.Clear();
 
 
 			// Files are decoded as ISO-8859-8-I, not with the default encoding.
@@ -245,7 +246,7 @@ namespace Lanralin.Core
                     }
                     // The pattern is anchored with ^ and $, so the value must match from start to
                     // end, not just contain a match.
-                    if (!String.IsNullOrEmpty(checkRegEx) && !Regex.IsMatch(val, "^" + checkRegEx + @"$"))
+                    if (!String.IsNullOrEmpty(checkRegEx) && !Regex.IsMatch(val, "^(?:" + checkRegEx + @")$"))
                         throw new CoupException(string.Format("illegal val ({0}) at {1}", val, fileLines[i]));
 					if (!sec.ContainsKey(key))
 					{
