@@ -206,8 +206,8 @@ namespace Lanralin.Core
 					continue;
 				}
 
-				// The first group is greedy, so "a=b=c" gives key "a=b" and value "c".
-				m = Regex.Match(line, @"^(.*)\s*=\s*(.*)$");
+				// The first group is lazy, so "a=b=c" gives key "a" and value "b=c".
+				m = Regex.Match(line, @"^(.*?)\s*=\s*(.*)$");
 
 				if (!m.Success)
 				{
