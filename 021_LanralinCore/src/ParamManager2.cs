@@ -1343,7 +1343,7 @@ namespace Lanralin.Core
             // are not searched.
             if (childNode.Name == "calc")
             {
-                string path = string.Format(m_ParamGroupFormat, m_GeneralCalcId) + string.Format(m_ParamFormat, paramId) + "/combo/item[1 + ../@selectedIndex]";
+                string path = string.Format(m_ParamGroupFormat, m_GeneralCalcId.ToLower()) + string.Format(m_ParamFormat, paramId) + "/combo/item[1 + ../@selectedIndex]";
                 XmlNode selInNode = paramsXml.SelectSingleNode(path);
                 if (selInNode == null)
                     return null;
@@ -1800,8 +1800,8 @@ namespace Lanralin.Core
                     return;
             }
 
-            string xpathFormat = "/tree/calc/key[@id='{0}']";
-            string xpath = string.Format(xpathFormat, KeyId);
+            string xpathFormat = "/tree/calc[@id='{0}']/key[@id='{1}']";
+            string xpath = string.Format(xpathFormat, GroupId.ToLower(), KeyId.ToLower());
 
             XmlNode keyNode = paramsXml.SelectSingleNode(xpath);
             if (keyNode != null)
