@@ -132,7 +132,7 @@ namespace Lanralin.CoreClient
                     if (asset == null || !asset.IsChain || asset.IsEmpty || asset.Content == null || asset.Content.Length == 0)
                     {
                         Logger.WriteWarning("AceBase.InitBaseAssets() - no chain {0}", der.Symbol);
-                        return;
+                        continue;
                     }
                     var subchain = asset.Content[0];
                     var symbol = subchain.Symbol;
@@ -675,7 +675,8 @@ namespace Lanralin.CoreClient
             catch (Exception e)
             {
                 AceLogger.WriteException(e);
-                throw;
+                SetNeedReinit();
+                return;
             }
             if (resLogin == null || resLogin.StartsWith("!error!"))
             {
@@ -724,7 +725,8 @@ namespace Lanralin.CoreClient
             catch (Exception e)
             {
                 AceLogger.WriteException(e);
-                throw;
+                SetNeedReinit();
+                return;
             }
             SetConnected();
         }
