@@ -84,9 +84,9 @@ namespace Lanralin.Core
             if (actInfo == null)
                 return false;
 
-            // KindName and OutputVal must be non-null here or Equals throws.
-            if (!KindName.Equals(actInfo.KindName)) return false;
-            if (!OutputVal.Equals(actInfo.OutputVal)) return false;
+            // KindName and OutputVal may be null; a null matches only another null.
+            if (!String.Equals(KindName, actInfo.KindName)) return false;
+            if (!String.Equals(OutputVal, actInfo.OutputVal)) return false;
             if (! Props.EqualsTo(actInfo.Props)) return false;
 
             return true;
