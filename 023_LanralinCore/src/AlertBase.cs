@@ -81,10 +81,10 @@ namespace Lanralin.Core
             if (alert == null) return false;
 
             if (Id != alert.Id) return false;
-            // TemplateId and BaseCaption must be non-null on this instance or these calls throw.
+            // TemplateId must be non-null on this instance or this call throws.
             if (!TemplateId.Equals(alert.TemplateId)) return false;
             if (!Created.Equals(alert.Created)) return false;
-            if (!BaseCaption.Equals(alert.BaseCaption)) return false;
+            if (!String.Equals(BaseCaption, alert.BaseCaption)) return false;
             
             if ((ActionsList == null) != (alert.ActionsList == null)) return false;
             if ((ActionsList != null) && (alert.ActionsList != null))
