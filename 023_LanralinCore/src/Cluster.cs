@@ -108,10 +108,11 @@ namespace Lanralin.Core
                 lock (this)
                 {
                     m_Context = value;
+                    m_Query = null;
                 }
             }
         }
-        public ExpNode Filter { get { return m_Filter; } set { m_Filter = value; } }
+        public ExpNode Filter { get { return m_Filter; } set { m_Filter = value; m_Query = null; } }
         public List<SimpleFilterObject> SimpleFilter
         {
             get
@@ -164,12 +165,14 @@ namespace Lanralin.Core
         {
             m_Columns = new FieldInfoList();
             AddFields(columns);
+            m_Query = null;
         }
 
 
         public virtual void AddField(FieldInfo field)
         {
             m_Columns.Add(field);
+            m_Query = null;
         }
         public virtual void InsertField(int index, FieldInfo field)
         {
@@ -980,6 +983,7 @@ namespace Lanralin.Core
             m_topOp = op;
             m_topCount = count;
             m_topField = field;
+            m_Query = null;
         }
         public void GetTop(out TopOperator op, out int count, out string field)
         {
@@ -1194,7 +1198,10 @@ namespace Lanralin.Core
                 elemetString = GetHeaderSymbol(ih);
             }
 
+            int countBefore = m_Elements.Count;
             AddNeededPlusOp(index);
+            if (m_Elements.Count > countBefore)
+                index++;
 
             m_Elements.Insert(index, new ClusterElement(elemetString, kind, i.GetContextString()));
             Expanded = false;
@@ -1234,6 +1241,7 @@ namespace Lanralin.Core
                 }
             }
 
+            m_Query = null;
             Expanded = false;
         }
 
@@ -1249,7 +1257,7 @@ namespace Lanralin.Core
             if (m_Elements[idx - 1].Kind == ClusterElementKind.Operator)
                 return;
 
-            m_Elements.Add(new ClusterElement("+", ClusterElementKind.Operator, null));
+            m_Elements.Insert(idx, new ClusterElement("+", ClusterElementKind.Operator, null));
         }
 
         private bool Expanded
@@ -1412,8 +1420,9 @@ namespace Lanralin.Core
 
                 lock (m_ExpandedClusters)
                 {
-                    // Expansions are shared through the static cache keyed by cluster instance, so
-                    // a cached list is reused until it is cleared.
+                    // Expansions are registered in the static cache keyed by cluster instance. An
+                    // entry left from an earlier expansion is dropped so the list is rebuilt.
+                    m_ExpandedClusters.Remove(this);
                     m_ExpandedClusters.TryGetValue(this, out m_expandedList);
                 }
                 if (m_expandedList == null)
@@ -2540,7 +2549,7 @@ namespace Lanralin.Core
                             if (i == srcList.Count)
                                 break;
                             AceLogger.WriteError("Cluster.collapse() - unexpected header level {0} in the middle of the cluster", level);
-                            destList = new List<ClusterElement>(m_FilteredList);
+                            destList = new List<ClusterElement>(srcList);
                             break;
                         }
                         header2Dig = false;
