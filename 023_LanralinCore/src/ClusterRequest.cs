@@ -87,8 +87,8 @@ namespace Lanralin.Core
                 if (mcr != null)
                 {
                     string strRet = "";
-                    // If Requests is null, this throws a NullReferenceException.
-                    foreach (ClusterRequest cluster in mcr.Requests)
+                    // If Requests is null, the result is empty text.
+                    foreach (ClusterRequest cluster in mcr.Requests ?? new ClusterRequest[0])
                     {
                         if (strRet != "")
                             strRet += " ";
@@ -104,9 +104,9 @@ namespace Lanralin.Core
 
         ClusterRequest ParseClusterRequest(string s)
         {
-            // Negative numbers do not match the pattern, so a -1 written by ConvertTo reads back
-            // as a default request.
-            if (s != (rx)@"^([a-zA-Z0-9]+),(\d+),(\d+),(\d+),(\d+)$")
+            // Negative numbers match the pattern, so a -1 written by ConvertTo reads back
+            // as -1.
+            if (s != (rx)@"^([a-zA-Z0-9]+),(-?\d+),(-?\d+),(-?\d+),(-?\d+)$")
                 return new ClusterRequest();
             try
             {
