@@ -132,7 +132,7 @@ namespace Lanralin.Core
                 sOprd1 = "(" + sOprd1 + ")";
             // Unary form: the operator comes before its only operand.
             if (Operand2 == null)
-                return s + " " + Operand1.ToString();
+                return s + " " + sOprd1;
 
             String sOprd2 = Operand2.ToString();
             if (Operand2.Kind == FilterOp.Operator && Cluster.Op2HigherPrec(Operand2.Value.ToString(), s))
@@ -250,7 +250,7 @@ namespace Lanralin.Core
 
                 if (Operand1 == null)
                     return Operand2;
-                if (Operand2 == null)
+                if (Operand2 == null && !IsUnary(x))
                     return Operand1;
             }
             return this;
@@ -393,8 +393,8 @@ namespace Lanralin.Core
                 case "-":
                 case "**":
                 case "/":
-                    // Unary minus has no second operand, so only "-" accepts a null s2d.
-                    if (f1d == null || (s2d == null && op != "-"))
+                    // Unary minus has no second operand, so only unary "-" accepts a null s2d.
+                    if (f1d == null || (s2d == null && (op != "-" || Operand2 != null)))
                         return CoreResult.BadEval;   // not applicable
                     break;
 
