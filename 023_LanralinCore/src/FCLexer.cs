@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Globalization;
 
 namespace Lanralin.Core
 {
@@ -183,7 +184,7 @@ namespace Lanralin.Core
             else if (Ext.Like(s, @"^[-+]?\d*\.\d+([eE][-+]?\d+)?"))
             {
                 tk = FCTokenKind.Double;
-                val_tok = Double.Parse(Ext.D0);
+                val_tok = Double.Parse(Ext.D0, CultureInfo.InvariantCulture);
             }
             else if (Ext.Like(s, "^[-+]?\\d{10,}"))
             {
