@@ -106,6 +106,7 @@ namespace Lanralin.Core
 
         private void SetFullSymbol(string value)
         {
+            Context = null;
             // Shortcuts
             if (value == "" || value.IndexOf('@') < 0 && value[value.Length - 1] != '}')
             {
