@@ -422,7 +422,7 @@ namespace Lanralin.Core
         public bool IsEditable { get; set; }
 
         /// <summary>
-        /// Setting this also resets the cached full path to the new value. DataFullFileName then
+        /// Setting this also clears the cached full path. DataFullFileName then
         /// recomputes it on the next read, or returns it unchanged if it is already set.
         /// </summary>
         public string DataFileName
@@ -434,7 +434,8 @@ namespace Lanralin.Core
 
             set
             {
-                m_DataFullFileName = m_DataFile = value;
+                m_DataFile = value;
+                m_DataFullFileName = null;
             }
         }
 
