@@ -377,8 +377,7 @@ namespace Solvelin.Ace.UI
             }
 
 
-            if (!hasRowSelection)
-                tsMenuItemDelayAll.Enabled = false;
+            tsMenuItemDelayAll.Enabled = hasRowSelection;
         }
 
         /// <summary>
