@@ -299,7 +299,7 @@ namespace Solvelin.Ace.UI
                     dt = dt.AddSeconds(end.Second);
                     end = dt.AddMilliseconds(end.Millisecond);
                 }
-                SetEndTimeValue(end);
+                SetEndTimeValue(isAuto ? end : value);
 
                 bool show = this.ShowFixedBarsNumber;
                 this.ShowFixedBarsNumber = false;
