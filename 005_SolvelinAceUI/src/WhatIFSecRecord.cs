@@ -125,10 +125,9 @@ namespace Solvelin.Ace.UI
 
                 double d = !double.IsNaN(delta) ? delta : 0;
                 // Delta is scaled once by m_DeltaMult, and gamma below is scaled twice since it is
-                // second order in the underlying. Sign comes from the model, as the position size
-                // is applied as an absolute value.
+                // second order in the underlying.
                 var ddd = (d * m_DeltaMult);
-                return Convert.ToDecimal(ddd) * Math.Abs(Position);
+                return Convert.ToDecimal(ddd) * Position;
             }
         }
 
