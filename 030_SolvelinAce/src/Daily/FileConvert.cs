@@ -27,9 +27,9 @@ namespace Solvelin.Ace.Daily
                     section = section_m.Groups[1].Value + "::";
                     continue;
                 }
-                // The first group is greedy, so the split is at the last '=': "a=b=c" yields key
-                // "a=b" and value "c".
-                Match m = Regex.Match(line, "^(.*)\\s*=\\s*(.*)$");
+                // The first group is lazy, so the split is at the first '=': "a=b=c" yields key
+                // "a" and value "b=c".
+                Match m = Regex.Match(line, "^(.*?)\\s*=\\s*(.*)$");
                 if (!m.Success) 
                 {
                     Lanralin.AceLogger.WriteError("non x=y line: " + line);
