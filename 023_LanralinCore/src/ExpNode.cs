@@ -93,7 +93,7 @@ namespace Lanralin.Core
             {
                 // Doubles print with "R" so the text parses back to the same value.
                 if (this.Value is Double)
-                    s = ((Double)this.Value).ToString("R");
+                    s = ((Double)this.Value).ToString("R", System.Globalization.CultureInfo.InvariantCulture);
                 else
                     s = Value.ToString();
             }
