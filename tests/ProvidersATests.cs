@@ -390,6 +390,67 @@ namespace Tests
                 AceFile.Instance.Init(null);
             }
         }
+
+        [Fact]
+        public void AnAccountAskedForBeforeTheFileHasItIsFoundOnceTheFileAddsIt()
+        {
+            string run = TempDir.Make();
+            string dir = Path.Combine(run, "ApplicationData", "Accounts");
+            Directory.CreateDirectory(dir);
+            File.WriteAllText(Path.Combine(dir, "AceExcelAccounts.xml"),
+                "<AceExcelAccounts ExcelFileName='accounts.csv' StartRow='1' CheckInterval='100ms'>" +
+                "<Account><Column Name='A' Value='Id'/><Column Name='B' Value='Name'/></Account>" +
+                "<Item><Column Name='C' Value='Id'/><Column Name='D' Value='Amount'/></Item></AceExcelAccounts>");
+            string csv = Path.Combine(dir, "accounts.csv");
+            File.WriteAllText(csv, "account,name,item,amount\r\n1001,Growth,1101,300\r\n");
+            AceFile.Instance.Init(null, run);
+            try
+            {
+                var provider = new Solvelin.Ace.AccountProvider.AccountProvider(new Lanralin.Core.Calculator.CalculatorsProvider());
+                Assert.True(provider.Initialize(Fake<ICoreServer>.Create(new Dictionary<string, Func<object[], object>> { ["Isin2Symbol"] = a => a[0] })));
+                for (int i = 0; i < 100 && (provider.GetAllAccounts("bob") ?? new List<IAceAccount>()).Count < 1; i++)
+                    System.Threading.Thread.Sleep(100);
+                var income = new Context("account:1002");
+                Assert.IsNotType<double>(provider.GetData("bob", new Item("1101"), new Field("buyamount"), income));
+
+                // the file gets the account; the next check of the file makes it known
+                File.WriteAllText(csv, "account,name,item,amount\r\n1001,Growth,1101,300\r\n1002,Income,1101,10\r\n");
+                File.SetLastWriteTime(csv, DateTime.Now.AddSeconds(5));
+                object amount = null;
+                for (int i = 0; i < 100 && !(amount is double); i++)
+                {
+                    System.Threading.Thread.Sleep(100);
+                    amount = provider.GetData("bob", new Item("1101"), new Field("buyamount"), income);
+                }
+                Assert.Equal(10.0, amount);
+            }
+            finally
+            {
+                AceFile.Instance.Init(null);
+            }
+        }
+
+        [Fact]
+        public void ASimulatedTradeAfterASavedFileWithNoSimulationsTakesAnIdFromTheFloor()
+        {
+            string run = TempDir.Make(), user = TempDir.Make();
+            Directory.CreateDirectory(Path.Combine(run, "ApplicationData"));
+            // the file as saved once the user deleted every simulated trade
+            File.WriteAllText(Path.Combine(user, "Simulations.xml"), "<Simulations />");
+            AceFile.Instance.Init(user, run);
+            try
+            {
+                var provider = new Solvelin.Ace.AccountProvider.AccountProvider(new Lanralin.Core.Calculator.CalculatorsProvider());
+                Assert.True(provider.Initialize(Fake<ICoreServer>.Create(new Dictionary<string, Func<object[], object>>())));
+                var account = new Solvelin.Ace.AccountProvider.AceXmlAccount("1001");
+                account.AddSimulation(new Item("1101"), 10, 95.5m, 0, DateTime.Now);
+                Assert.Equal(1000000001, Assert.Single(account.GetItemSimulationTrades(new Item("1101"))).TradeID);
+            }
+            finally
+            {
+                AceFile.Instance.Init(null);
+            }
+        }
     }
 }
 
