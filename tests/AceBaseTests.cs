@@ -234,5 +234,22 @@ namespace Tests
                 }
             }
         }
+
+        // Pausing all alerts asks the core for its alerts; offline it gets none, and the pauses already set stay.
+        [Fact]
+        public void PausingAllAlertsOfflineKeepsThePausesAlreadySet()
+        {
+            AlertActionPerformer performer = AlertActionPerformer.Instance;
+            performer.ResetPauseDisplay(10, new AlertBase[] { new Alert { Id = 7 } });
+            try
+            {
+                performer.ResetPauseDisplay(20, null);
+                Assert.InRange(performer.GetTimeToDisplay(7), System.TimeSpan.FromMinutes(9), System.TimeSpan.FromMinutes(10));
+            }
+            finally
+            {
+                performer.ClearPauseDisplay(null);
+            }
+        }
     }
 }

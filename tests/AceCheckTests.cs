@@ -112,5 +112,17 @@ namespace Tests
             Set("DotNet", "none");
             Assert.True(new DotNetCheck().Ignore);
         }
+
+        // This machine has one screen: short of the two required it warns, and with one required it passes.
+        [Fact]
+        public void ScreensCheckWarnsWhenThereAreFewerScreensThanRequired()
+        {
+            AceCheckLogger.Init(System.IO.Path.Combine(TempDir.Make(), "AceCheck.log"), false);
+            Set("Screens", 2);
+            Assert.Equal(CheckResult.Warning, new ScreensCheck().RunCheck());
+            Set("Screens", 1);
+            Assert.Equal(CheckResult.Pass, new ScreensCheck().RunCheck());
+            AceCheckLogger.Close();
+        }
     }
 }
