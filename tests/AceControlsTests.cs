@@ -297,6 +297,67 @@ namespace Tests
             }
             manager.Dispose();
         }
+
+        /// <summary>The chart's data for Excel: minute bars have a time column beside their date, days have none.</summary>
+        [Fact]
+        public void AChartsDataForExcelHasATimeColumnForMinuteBarsOnly()
+        {
+            var item = new ItemInfo("teva", "Teva");
+            var users = new System.Collections.Generic.List<ILanralinHistUser>();
+            var core = new Mock<ICoreClient>();
+            core.Setup(c => c.GetItemInfo(It.IsAny<string>(), It.IsAny<string>())).Returns(item);
+            core.Setup(c => c.CreateLanralinHistUser(It.IsAny<Item>(), It.IsAny<HistSqlDataKind>(), It.IsAny<string>(), It.IsAny<TradeStage>(), It.IsAny<DateTime>(), It.IsAny<DateTime>()))
+                .Returns<Item, HistSqlDataKind, string, TradeStage, DateTime, DateTime>((i, k, cycle, stage, from, to) => new LanralinHistUser(i) { DataKind = k });
+            core.Setup(c => c.RegisterLanralinHistUser(It.IsAny<ILanralinHistUser>())).Callback<ILanralinHistUser>(users.Add);
+            var manager = new ChartHistoricalDataManager(core.Object, new Mock<ILanralinHistUpdatee>().Object);
+            manager.AddItem(item);
+            users.Single(u => u.DataKind != HistSqlDataKind.Dividend).OnDataUpdate(new ChartPointInfoList
+            {
+                new ChartPointInfo(new DateTime(2024, 3, 3, 10, 0, 0), 101, 100, 102, 99, 1000),
+                new ChartPointInfo(new DateTime(2024, 3, 3, 10, 1, 0), 104, 101, 105, 100, 3000),
+            });
+            foreach (var cycle in new[] { "MINUTE", "DAY" })
+                using (var chart = new Easychart.Finance.Win.ChartWinControl())
+                {
+                    chart.HistoryDataManager = chart.IntraDataManager = manager.DataManager;
+                    chart.CurrentDataCycle = Easychart.Finance.DataCycle.Parse(cycle);
+                    chart.DefaultFormulas = "MAIN";
+                    chart.Symbol = "teva";
+                    chart.TryImmediateBindData();
+                    string[] lines = new ChartExcelExportManager(chart).GetChartDataText().Split(new[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries);
+                    Assert.Equal(cycle == "MINUTE", lines[0].StartsWith("Date,Time,Open,"));
+                    Assert.Equal(lines[0].Split(',').Length, lines[1].Split(',').Length);
+                }
+            manager.Dispose();
+        }
+
+        /// <summary>A study that asks for the chart item's own kind of data gets a subscription of its own; removing the
+        /// study ends that one, and the chart's, which the same update feeds, goes on.</summary>
+        [Fact]
+        public void RemovingAStudyOfTheChartsOwnDataEndsItsSubscriptionAndNotTheCharts()
+        {
+            var item = new ItemInfo("teva", "Teva");
+            var users = new System.Collections.Generic.List<ILanralinHistUser>();
+            var core = new Mock<ICoreClient>();
+            core.Setup(c => c.GetItemInfo(It.IsAny<string>(), It.IsAny<string>())).Returns(item);
+            core.Setup(c => c.CreateLanralinHistUser(It.IsAny<Item>(), It.IsAny<HistSqlDataKind>(), It.IsAny<string>(), It.IsAny<TradeStage>(), It.IsAny<DateTime>(), It.IsAny<DateTime>()))
+                .Returns<Item, HistSqlDataKind, string, TradeStage, DateTime, DateTime>((i, k, cycle, stage, from, to) => new LanralinHistUser(i) { DataKind = k });
+            core.Setup(c => c.RegisterLanralinHistUser(It.IsAny<ILanralinHistUser>())).Callback<ILanralinHistUser>(users.Add);
+            core.Setup(c => c.UnRegisterLanralinHistUser(It.IsAny<ILanralinHistUser>())).Callback<ILanralinHistUser>(u => users.Remove(u));
+
+            var manager = new ChartHistoricalDataManager(core.Object, new Mock<ILanralinHistUpdatee>().Object);
+            manager.AddItem(item);
+            ILanralinHistUser rates = users.Single(u => u.DataKind != HistSqlDataKind.Dividend);
+            manager.BaseStudyHelper.AddToRequiredTypes("teva", rates.DataKind);
+            ILanralinHistUser study = users.Last();
+            Assert.NotSame(rates, study);
+
+            rates.OnDataUpdate(new ChartPointInfoList { new ChartPointInfo(new DateTime(2024, 3, 3), 101, 100, 102, 99, 1000) });
+            manager.BaseStudyHelper.RemoveFromRequiredTypes("teva", rates.DataKind);
+            Assert.Contains(rates, users);
+            Assert.DoesNotContain(study, users);
+            manager.Dispose();
+        }
     
         [Fact]
         public void ChartOpensWithCandlesAndItsMenuSwitchesTheGraphToALineAndBack()
@@ -1001,6 +1062,27 @@ namespace Tests
                 ((System.Windows.Forms.Button)field("m_ButtonOK")).PerformClick();
                 Assert.Equal(System.Diagnostics.SourceLevels.Verbose, ((AceApplicationOptions)MziGui.Application.Options).LoggerOptions.FileVerbosity);
                 Assert.Equal(System.Diagnostics.SourceLevels.Verbose, Logger.FileVerbosity);
+            }
+            Logger.FileVerbosity = level;
+        }
+
+        /// <summary>Copying turned off, the core's level changed and copying turned on again: the core is sent the
+        /// client's level, as the core's group shows.</summary>
+        [Fact]
+        public void LoggerDialogSendsTheCoreTheClientsVerbosityOnceCopyingIsBackOn()
+        {
+            var level = Logger.FileVerbosity;
+            using (new ClientApp())
+            using (var dialog = new LoggerDialog())
+            {
+                Func<string, object> field = name => typeof(LoggerDialog).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(dialog);
+                dialog.Show();
+                var copy = (System.Windows.Forms.CheckBox)field("m_CheckCopyCore");
+                copy.Checked = false;
+                ((System.Windows.Forms.ComboBox)field("m_ComboCoreVerbosity")).SelectedItem = level == System.Diagnostics.SourceLevels.Off ? "Error" : "Off";
+                copy.Checked = true;
+                ((System.Windows.Forms.Button)field("m_ButtonOK")).PerformClick();
+                Mock.Get(MziGui.Application).Verify(a => a.ProviderCommand(It.Is<string>(s => s.StartsWith("SetLogger?level=" + level + "&"))));
             }
             Logger.FileVerbosity = level;
         }
