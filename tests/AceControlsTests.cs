@@ -146,6 +146,21 @@ namespace Tests
             System.Windows.Forms.Application.DoEvents();
         }
 
+        [Fact]
+        public void AShiftClickOnTheFirstSortedColumnTurnsItsSortInPlace()
+        {
+            using (new ClientApp())
+            using (var grid = new FastGrid())
+            {
+                var last = new FieldInfo("last", "Last");
+                grid.Cluster.Columns.Add(last);
+                grid.Cluster.SortFields.Add(last.FullSymbol + "-");
+                // a header click with Shift held on the column sorted first, descending: it turns ascending
+                typeof(FastGrid).GetMethod("SetColumnSorting", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(grid, new object[] { true, last });
+                Assert.Equal(new[] { last.FullSymbol }, grid.Cluster.SortFields.ToArray());
+            }
+        }
+
         /// <summary>A right click on the grid inside a control reaches the control's menu of the part clicked, once.</summary>
         [Fact]
         public void ARightClickOnAGridsHeaderOrRowShowsTheMenuOfThatPartOnce()
@@ -407,6 +422,24 @@ namespace Tests
             finally
             {
                 AceFile.Instance.Init(null);
+            }
+        }
+
+        [Fact]
+        public void FieldsGraphShowsItsXValuesAsReceivedOnceItsLogarithmicAxisIsTurnedOff()
+        {
+            using (new ClientApp())
+            {
+                // the graph's helper, as FieldsGraphControl feeds it its cluster's updates: a row's item, its X and Y
+                var helper = new FieldGraphHelper(CoreClient.Instance, null);
+                helper.SetUpdates(new ClusterUpdates { RowsCount = 1, Cells = new System.Collections.Generic.List<ClusterCellUpdate> {
+                    new ClusterCellUpdate { RowIndex = 1, ColumnIndex = 0, Item = new Item("TEVA") },
+                    new ClusterCellUpdate { RowIndex = 1, ColumnIndex = 1, Value = "1000" },
+                    new ClusterCellUpdate { RowIndex = 1, ColumnIndex = 2, Value = "5" } } });
+                helper.AxisXLogarithmicDisplay = true;
+                Assert.Equal(3, helper.FilteredList.Single().XValue, 6);
+                helper.AxisXLogarithmicDisplay = false;
+                Assert.Equal(1000, helper.FilteredList.Single().XValue);
             }
         }
 
