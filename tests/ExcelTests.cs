@@ -33,7 +33,8 @@ namespace Tests
                 ws.Worksheet = new Worksheet(new SheetData(new Row(
                     new Cell { CellReference = "A1", CellFormula = new CellFormula("[1]!'LAST 1234'"), CellValue = new CellValue("100") },
                     new Cell { CellReference = "B1", CellFormula = new CellFormula("[2]!upds_no1"), CellValue = new CellValue("7") },
-                    new Cell { CellReference = "C1", CellFormula = new CellFormula("RTD(\"terminal\",,\"ta.tase.55\",\"bid\")") }) { RowIndex = 1 }));
+                    new Cell { CellReference = "C1", CellFormula = new CellFormula("RTD(\"terminal\",,\"ta.tase.55\",\"bid\")") },
+                    new Cell { CellReference = "D1", CellFormula = new CellFormula("([1]!'LAST 1234')-([1]!'LAST 55')") }) { RowIndex = 1 }));
                 wb.Workbook.Append(new Sheets(new Sheet { Name = "Sheet1", SheetId = 1, Id = wb.GetIdOfPart(ws) }));
                 if (!dde)
                     return path;
@@ -88,6 +89,8 @@ namespace Tests
                 Assert.Null(cells["B1"].CellFormula);
                 Assert.Equal("7", cells["B1"].CellValue.Text);
                 Assert.Equal("ACE(55,\"bid\")", cells["C1"].CellFormula.Text);
+                // Brackets around the whole formula go; these two pairs each hold one link and stay.
+                Assert.Equal("(ACE(1234,\"last\"))-(ACE(55,\"last\"))", cells["D1"].CellFormula.Text);
                 Assert.Null(wb.Workbook.ExternalReferences);
                 Assert.Empty(wb.ExternalWorkbookParts);
                 Assert.True(wb.Workbook.CalculationProperties.FullCalculationOnLoad.Value);

@@ -315,6 +315,19 @@ namespace Tests
             Assert.Null(Sync(db, pkgs));
         }
 
+        /// <summary>The files on disk come in the folder's order, aocday_10 before aocday_9 by name: they run by number.</summary>
+        [Fact]
+        public void PackagesOnDiskRunByTheirNumberWhateverTheFolderOrder()
+        {
+            string dir = TempDir.Make(), pkgs = TempDir.Make();
+            string db = Sqlite.Make(dir, "aocday.db", "create table Packages(updid int, dt int); insert into Packages values (8, 0);");
+            for (int num = 9; num <= 12; num++)
+                Package(pkgs, "aocday", num, "INSERT INTO Packages VALUES (" + num + ", 0);");
+
+            Assert.True(Sync(db, pkgs));
+            Assert.Equal(12, DbSync.GetLastPackageId("Data Source=" + db));
+        }
+
         /// <summary>The day service asks the day database's last package every minute: an empty Packages table has none.</summary>
         [Fact]
         public void AnEmptyPackagesTableHasNoLastPackageAndLogsNoError()
