@@ -180,6 +180,7 @@ namespace Tests
                 AceFile.Instance.Init(user, run);
                 Assert.Equal(Path.Combine(user, "Users", "bob", "Layouts", "a.ace"), AceFile.Instance.GetFile("x!bob!y", "Layouts", "a.ace"));
                 Assert.Equal(Path.Combine(user, "Layouts", "b.ace"), AceFile.Instance.GetFile("bob", "Layouts", "b.ace"));
+                Assert.Equal(Path.Combine(user, "Layouts", "b.ace"), AceFile.Instance.FindFile("bob", "b.ace", "Layouts"));
                 Assert.Equal(Path.Combine(run, "ApplicationData", "Layouts", "c.ace"), AceFile.Instance.GetFile("bob", "Layouts", "c.ace"));
                 Assert.Null(AceFile.Instance.GetUserNameFile("bob", "Layouts", "b.ace"));
             }

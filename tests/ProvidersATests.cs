@@ -348,6 +348,23 @@ namespace Tests
             Assert.DoesNotContain("last package", File.ReadAllText(Logger.LogFileName));
         }
 
+        /// <summary>The day service puts the item's symbol or ISIN into a day query as a quoted literal.</summary>
+        [Fact]
+        public void ADayQueryKeepsTheCaseOfItsQuotedSymbol()
+        {
+            string dir = TempDir.Make(), old = LanralinDayExecuter.ConnectionString, err;
+            LanralinDayExecuter.ConnectionString = "Data Source=" + Sqlite.Make(dir, "aocday.db", "create table Sec(Symbol text, Name text); insert into Sec values ('TEVA', 'Teva');");
+            try
+            {
+                var t = LanralinDayExecuter.ExecuteQuery("select Name from Sec where Symbol = 'TEVA'", out err);
+                Assert.Equal(new object[] { "Teva" }, t.Rows.Cast<System.Data.DataRow>().Select(r => r[0]));
+            }
+            finally
+            {
+                LanralinDayExecuter.ConnectionString = old;
+            }
+        }
+
         [Fact]
         public void APackageOutOfSequenceStopsTheSyncAndChangesNothing()
         {
