@@ -86,7 +86,9 @@ namespace Tests
         // 4% yearly coupon, redeemed on 11/01/2027, calculated on 10/01/2025 (the parameters tree's
         // calcdate; one ex-day, so this year's coupon is gone): the flow is 4 in one year and 104 in
         // two. A last price of 4 / 1.06 + 104 / 1.06^2 = 3.773585 + 92.559630 = 96.333215 yields 6%,
-        // given as a fraction.
+        // given as a fraction. Net of a 25% coupon tax and the default 20% gains tax on the discount,
+        // the flow is 3 and 103 - 0.2 * (100 - 96.333215) = 102.266643: 4.602484% net, nominal too
+        // since the bond is not linked.
         [Fact]
         public void GrossYieldOfABondItemComesFromItsLastPrice()
         {
@@ -97,7 +99,7 @@ namespace Tests
                 var paramManager = new ParamManager2(core.Core);
                 var coreBond = new CoreBond(core.Core, paramManager);
                 coreBond.BondManager.LoadBondsFromDB(double.NaN); // no database here: no bonds
-                var rec = new BondRec { Code = 1101, LinkAsset = "nominal", Principal_PercentFinalYear = 100, ParValue = 100 };
+                var rec = new BondRec { Code = 1101, LinkAsset = "nominal", Principal_PercentFinalYear = 100, ParValue = 100, Tax = 25 };
                 rec.SetSimpleBond(4.0, 1, new DateTime(2027, 1, 11), new DateTime(2020, 1, 11), new DateTime(2021, 1, 11));
                 rec.SetXDate(BondRec.BondXDateKind.Days, 1, true);
                 Assert.True(coreBond.BondManager.AddBondRec(rec));
@@ -108,6 +110,7 @@ namespace Tests
 
                 Assert.IsType<double>(yield);
                 Assert.Equal(0.06, (double)yield, 6);
+                Assert.Equal(0.046025, (double)provider.GetData("calc-user", new Item("1101"), new Field("yield_neto_nominal"), null), 6);
                 Assert.Equal(CoreResult.NotFound, provider.GetData("calc-user", new Item("1102"), new Field("yield_bruto"), null));
             }, "CalcDate", "10/01/2025", "cpi", "100", "CpiDate", "15/12/2024");
         }
