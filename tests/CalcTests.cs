@@ -114,6 +114,28 @@ namespace Tests
                 Assert.Equal(CoreResult.NotFound, provider.GetData("calc-user", new Item("1102"), new Field("yield_bruto"), null));
             }, "CalcDate", "10/01/2025", "cpi", "100", "CpiDate", "15/12/2024");
         }
+
+        // The same bond before its first trade, with no last price: its net flow still ends in the
+        // redemption of 100 and the last coupon of 4 less its 25% tax.
+        [Fact]
+        public void ABondWithoutAPriceStillShowsItsNetFlow()
+        {
+            var core = new CalcCore();
+            CalcCore.WithParams(() =>
+            {
+                var paramManager = new ParamManager2(core.Core);
+                var coreBond = new CoreBond(core.Core, paramManager);
+                coreBond.BondManager.LoadBondsFromDB(double.NaN);
+                var rec = new BondRec { Code = 1101, LinkAsset = "nominal", Principal_PercentFinalYear = 100, ParValue = 100, Tax = 25 };
+                rec.SetSimpleBond(4.0, 1, new DateTime(2027, 1, 11), new DateTime(2020, 1, 11), new DateTime(2021, 1, 11));
+                rec.SetXDate(BondRec.BondXDateKind.Days, 1, true);
+                Assert.True(coreBond.BondManager.AddBondRec(rec));
+                var provider = new BondCalcProvider(paramManager, coreBond);
+                provider.Initialize(core.Core);
+
+                Assert.EndsWith(", 103, 103, 103\n", (string)provider.GetData("calc-user", new Item("1101"), new Field("flow"), null));
+            }, "CalcDate", "10/01/2025", "cpi", "100", "CpiDate", "15/12/2024");
+        }
     }
 
     public class BSCalcProviderTests
