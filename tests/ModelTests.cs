@@ -106,6 +106,33 @@ namespace Tests
 
             Assert.Equal(new[] { "1101", "1103" }, cluster.GetResultItems().Select(e => e.Symbol));
         }
+
+        [Fact]
+        public void ANegatedConjunctionKeepsItsMeaningWhenTheTextIsRebuilt()
+        {
+            var core = new ItemsCore().Add("1101", "last", 150.0).Add("1102", "last", 90.0).Add("1103", "last", 250.0);
+            var cluster = new Cluster(core);
+            cluster.Parse("from 1101 + 1102 + 1103 where not (last > 100 and last < 200)");
+            cluster.Query = null;
+            var again = new Cluster(core);
+            again.Parse(cluster.Query);
+
+            again.DoFilter();
+
+            Assert.Equal(new[] { "1102", "1103" }, again.GetResultItems().Select(e => e.Symbol));
+        }
+
+        [Fact]
+        public void AnItemAddedAfterTheItemsWereListedIsListedToo()
+        {
+            var cluster = new Cluster(new ItemsCore());
+            cluster.Parse("from 1101 + 1102");
+            cluster.GetResultItems();
+
+            cluster.Add(new Item("1103"));
+
+            Assert.Equal(new[] { "1101", "1102", "1103" }, cluster.GetResultItems().Select(e => e.Symbol));
+        }
     }
 
     public class FormatterTests
@@ -238,7 +265,7 @@ namespace Tests
 
     public class InflationSetXlsxTests
     {
-        // One row element a row from 1 down, as Excel writes them.
+        // One row element a row from 1 down, none for an empty row, as Excel writes them.
         static void WriteSheet(string file, Dictionary<string, string> cells)
         {
             using (var doc = SpreadsheetDocument.Create(file, DocumentFormat.OpenXml.SpreadsheetDocumentType.Workbook))
@@ -257,7 +284,8 @@ namespace Tests
                     var row = new Xl.Row { RowIndex = r };
                     foreach (var kv in cells.Where(c => c.Key.Substring(1) == r.ToString()).OrderBy(c => c.Key))
                         row.AppendChild(new Xl.Cell { CellReference = kv.Key, DataType = Xl.CellValues.String, CellValue = new Xl.CellValue(kv.Value) });
-                    data.AppendChild(row);
+                    if (row.HasChildren)
+                        data.AppendChild(row);
                 }
             }
         }
@@ -288,6 +316,21 @@ namespace Tests
                 System.IO.Directory.Delete(dir, true);
                 InflationSetXlsxManager.Instance.Initialize(null, null);
             }
+        }
+
+        // The default positions leave row 6 empty between the values and the periods.
+        [Fact]
+        public void PeriodsBelowAnEmptyRowAreAllRead()
+        {
+            string file = System.IO.Path.Combine(TempDir.Make(), "plan.xlsx");
+            WriteSheet(file, new Dictionary<string, string> {
+                { "B1", "Plan" }, { "B2", "1 1 1 1 1 1 1 1 1 1 1 1" }, { "B3", "0.3" }, { "B4", "2.5" }, { "B5", "" },
+                { "D7", "1.2;" }, { "D8", "0.8;" } });
+
+            var set = new InflationSetXlsx(file);
+
+            Assert.True(set.Load());
+            Assert.Equal("1.2;0.8", set.PeriodInfs);
         }
     }
 
