@@ -441,7 +441,7 @@ namespace Lanralin.Web
                 if (System.Text.RegularExpressions.Regex.IsMatch(dfi.Name, @"\bweb\.config$", System.Text.RegularExpressions.RegexOptions.IgnoreCase)) continue;
                 
                 dt = System.Text.RegularExpressions.Regex.Replace(dt, "  ", " ");
-                if (!DateTime.TryParseExact(dt, "M/d/yyyy h:mm tt", null, System.Globalization.DateTimeStyles.None, out dfi.Date))
+                if (!DateTime.TryParseExact(dt, "M/d/yyyy h:mm tt", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out dfi.Date))
                     dfi.Date = DateTime.MinValue;
                 
                 if (!long.TryParse(sz, out dfi.Size)) dfi.Size = 0;

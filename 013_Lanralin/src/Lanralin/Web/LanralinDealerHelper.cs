@@ -1244,7 +1244,7 @@ namespace Lanralin.Web
                 // Double spaces are collapsed so the exact "M/d/yyyy h:mm tt" parse can succeed.
                 // Parsing uses the current culture's AM/PM designators.
                 sdate = Regex.Replace(sdate, "  ", " ");
-                if (!DateTime.TryParseExact(sdate, "M/d/yyyy h:mm tt", null, System.Globalization.DateTimeStyles.None, out fi.Date))
+                if (!DateTime.TryParseExact(sdate, "M/d/yyyy h:mm tt", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out fi.Date))
                 {
                     // An unparsable date becomes MinValue and an unparsable size becomes 0. Such
                     // entries rarely match a local file, so they are downloaded again.
