@@ -86,7 +86,7 @@ namespace Lanralin.CoreClient.Http
 					continue;
 				post = rx.D1;
 				res.Args.Add(pre, post);
-				res.ArgsIndexes.Add(i, pre);
+				res.ArgsIndexes.Add(res.ArgsIndexes.Count, pre);
 			}
 
 			return res;
