@@ -313,19 +313,27 @@ namespace Tests
             manager.Dispose();
         }
 
-        /// <summary>The chart's data for Excel: minute bars have a time column beside their date, days have none.</summary>
-        [Fact]
-        public void AChartsDataForExcelHasATimeColumnForMinuteBarsOnly()
+        /// <summary>The chart data of "teva" from a core whose history subscriptions are the list's.</summary>
+        static ChartHistoricalDataManager TevaChartData(System.Collections.Generic.List<ILanralinHistUser> users)
         {
             var item = new ItemInfo("teva", "Teva");
-            var users = new System.Collections.Generic.List<ILanralinHistUser>();
             var core = new Mock<ICoreClient>();
             core.Setup(c => c.GetItemInfo(It.IsAny<string>(), It.IsAny<string>())).Returns(item);
             core.Setup(c => c.CreateLanralinHistUser(It.IsAny<Item>(), It.IsAny<HistSqlDataKind>(), It.IsAny<string>(), It.IsAny<TradeStage>(), It.IsAny<DateTime>(), It.IsAny<DateTime>()))
                 .Returns<Item, HistSqlDataKind, string, TradeStage, DateTime, DateTime>((i, k, cycle, stage, from, to) => new LanralinHistUser(i) { DataKind = k });
             core.Setup(c => c.RegisterLanralinHistUser(It.IsAny<ILanralinHistUser>())).Callback<ILanralinHistUser>(users.Add);
+            core.Setup(c => c.UnRegisterLanralinHistUser(It.IsAny<ILanralinHistUser>())).Callback<ILanralinHistUser>(u => users.Remove(u));
             var manager = new ChartHistoricalDataManager(core.Object, new Mock<ILanralinHistUpdatee>().Object);
             manager.AddItem(item);
+            return manager;
+        }
+
+        /// <summary>The chart's data for Excel: minute bars have a time column beside their date, days have none.</summary>
+        [Fact]
+        public void AChartsDataForExcelHasATimeColumnForMinuteBarsOnly()
+        {
+            var users = new System.Collections.Generic.List<ILanralinHistUser>();
+            var manager = TevaChartData(users);
             users.Single(u => u.DataKind != HistSqlDataKind.Dividend).OnDataUpdate(new ChartPointInfoList
             {
                 new ChartPointInfo(new DateTime(2024, 3, 3, 10, 0, 0), 101, 100, 102, 99, 1000),
@@ -351,17 +359,8 @@ namespace Tests
         [Fact]
         public void RemovingAStudyOfTheChartsOwnDataEndsItsSubscriptionAndNotTheCharts()
         {
-            var item = new ItemInfo("teva", "Teva");
             var users = new System.Collections.Generic.List<ILanralinHistUser>();
-            var core = new Mock<ICoreClient>();
-            core.Setup(c => c.GetItemInfo(It.IsAny<string>(), It.IsAny<string>())).Returns(item);
-            core.Setup(c => c.CreateLanralinHistUser(It.IsAny<Item>(), It.IsAny<HistSqlDataKind>(), It.IsAny<string>(), It.IsAny<TradeStage>(), It.IsAny<DateTime>(), It.IsAny<DateTime>()))
-                .Returns<Item, HistSqlDataKind, string, TradeStage, DateTime, DateTime>((i, k, cycle, stage, from, to) => new LanralinHistUser(i) { DataKind = k });
-            core.Setup(c => c.RegisterLanralinHistUser(It.IsAny<ILanralinHistUser>())).Callback<ILanralinHistUser>(users.Add);
-            core.Setup(c => c.UnRegisterLanralinHistUser(It.IsAny<ILanralinHistUser>())).Callback<ILanralinHistUser>(u => users.Remove(u));
-
-            var manager = new ChartHistoricalDataManager(core.Object, new Mock<ILanralinHistUpdatee>().Object);
-            manager.AddItem(item);
+            var manager = TevaChartData(users);
             ILanralinHistUser rates = users.Single(u => u.DataKind != HistSqlDataKind.Dividend);
             manager.BaseStudyHelper.AddToRequiredTypes("teva", rates.DataKind);
             ILanralinHistUser study = users.Last();
