@@ -123,7 +123,7 @@ namespace Lanralin.Core
             // A segment that does not match the pattern becomes a default request rather than
             // failing the whole batch, so the output array always has one entry per '@'-separated
             // segment.
-            if (s != (rx)"^([a-zA-Z0-9]+);([a-zA-Z0-9]+);([a-zA-Z0-9]+);([a-zA-Z0-9]+);([a-zA-Z0-9\\s]+);([\\d-:]+);([\\d-:]+)$")
+            if (s != (rx)"^([a-zA-Z0-9]+);([a-zA-Z0-9]+);([a-zA-Z0-9]+);([a-zA-Z0-9]+);([a-zA-Z0-9\\s]+);([\\d-: ]+);([\\d-: ]+)$")
                 return new HistDataRequest();
             try
             {
