@@ -28,6 +28,10 @@ namespace Lanralin.Core.SpreadSheet
 
         private Thread m_Thread;
 
+        private readonly object m_TimerLock = new object();
+
+        private bool m_Closed;
+
         private ICoreServer m_CoreServ;
 
         static AlertsManager()
@@ -71,6 +75,10 @@ namespace Lanralin.Core.SpreadSheet
             Logger.WriteInfo("Start initialize {0}", Name);
             // The session with the empty id is loaded first, before the timers start.
             LoadSession("");
+            lock (m_TimerLock)
+            {
+                m_Closed = false;
+            }
             // Both timers fire immediately and then repeat; Change returning false for either is
             // treated as fatal.
             if (!m_ChecksTimer.Change(0, 200) || !m_SaveToFileTimer.Change(0, 1000))
@@ -156,7 +164,11 @@ namespace Lanralin.Core.SpreadSheet
             }
             finally
             {
-                m_ChecksTimer.Change(200, 200);
+                lock (m_TimerLock)
+                {
+                    if (!m_Closed)
+                        m_ChecksTimer.Change(200, 200);
+                }
             }
 
             // CPU use of this tick is measured and published through PerfCPU.
@@ -166,8 +178,8 @@ namespace Lanralin.Core.SpreadSheet
 
 
         /// <summary>
-        /// Like the check timer, stopped while saving and restarted afterwards; this handler has no
-        /// catch, so an exception thrown by a session's save is not handled here.
+        /// Like the check timer, stopped while saving and restarted afterwards; an exception thrown
+        /// by a session's save is logged.
         /// </summary>
         private void HandleSaveToFileTimerTick(object stateInfo)
         {
@@ -189,10 +201,17 @@ namespace Lanralin.Core.SpreadSheet
                         ser.OnSaveToFileTimeTick();
                 }
             }
-
+            catch (Exception x)
+            {
+                AceLogger.WriteException(x, "Failed handling alerts save timer");
+            }
             finally
             {
-                m_SaveToFileTimer.Change(1000, 1000);
+                lock (m_TimerLock)
+                {
+                    if (!m_Closed)
+                        m_SaveToFileTimer.Change(1000, 1000);
+                }
             }
 
         }
@@ -203,8 +222,12 @@ namespace Lanralin.Core.SpreadSheet
         /// </summary>
         public void Close()
         {
-            m_ChecksTimer.Change(Timeout.Infinite, Timeout.Infinite);
-            m_SaveToFileTimer.Change(Timeout.Infinite, Timeout.Infinite);
+            lock (m_TimerLock)
+            {
+                m_Closed = true;
+                m_ChecksTimer.Change(Timeout.Infinite, Timeout.Infinite);
+                m_SaveToFileTimer.Change(Timeout.Infinite, Timeout.Infinite);
+            }
 
             AlertsSession[] sessions = null;
             lock (m_AlertsSessions)
