@@ -195,8 +195,8 @@ namespace Lanralin.Core.SpreadSheet
                 foreach (AlertsSession ser in sessions)
                 {
                     // ModifyAlert and DeleteAlert hold the session too, so their own write of
-                    // Alerts.Xml is not taken for a change from outside (a reload, which logs the
-                    // alerted ones as occurred again).
+                    // Alerts.Xml is not taken for a change from outside (a reload, which clears the
+                    // log of the alerts that occurred).
                     lock (ser)
                         ser.OnSaveToFileTimeTick();
                 }

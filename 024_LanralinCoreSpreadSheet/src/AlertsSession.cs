@@ -327,7 +327,7 @@ namespace Lanralin.Core.SpreadSheet
             // the file.
             if (lastAlertSave != m_LastXmlSaveTime)
             {
-                ReloadAlerts(false);
+                ReloadAlerts(true);
                 return;
             }
         }
