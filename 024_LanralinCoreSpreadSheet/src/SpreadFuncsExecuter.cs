@@ -658,6 +658,20 @@ namespace Lanralin.Core.SpreadSheet
                     }
                 }
 
+                if (rusuncik)
+                {
+                    foreach (string key in dicOld.Keys)
+                    {
+                        if (!dicNew.ContainsKey(key))
+                        {
+                            foreach (string line in dicOld[key])
+                            {
+                                sb.AppendLine("-\t" + line);
+                            }
+                        }
+                    }
+                }
+
                 return sb.ToString();
             }
             catch (Exception e)
@@ -705,7 +719,10 @@ namespace Lanralin.Core.SpreadSheet
 
             string key = clusterStr + userId;
 
-            m_ClustersDictionary.TryGetValue(key, out clusterid);
+            lock (m_ClustersDictionary)
+            {
+                m_ClustersDictionary.TryGetValue(key, out clusterid);
+            }
 
             if (clusterid != null)
             {                
@@ -781,7 +798,10 @@ namespace Lanralin.Core.SpreadSheet
                 Cluster clusterBs = null;
                 
                 string clusterid = null;
-                m_ClustersDictionary.TryGetValue(key, out clusterid);
+                lock (m_ClustersDictionary)
+                {
+                    m_ClustersDictionary.TryGetValue(key, out clusterid);
+                }
 
                 if (clusterid != null)
                 {
@@ -919,9 +939,12 @@ namespace Lanralin.Core.SpreadSheet
             Cluster clusterBs = null;
 
             string clusterId = null;
-            string key = clusterStr + UserId;
+            string key = clusterStr + (ActiveContext != null ? ActiveContext.ToString() : "") + UserId;
             
-            m_ClustersDictionary.TryGetValue(key, out clusterId);
+            lock (m_ClustersDictionary)
+            {
+                m_ClustersDictionary.TryGetValue(key, out clusterId);
+            }
 
             if (clusterId != null)
             {               
@@ -2156,12 +2179,12 @@ namespace Lanralin.Core.SpreadSheet
                     return rec.Receipt;
                 }
 
-                if (field == "fC" || field == "flowC")
+                if (field == "fc" || field == "flowc")
                 {
                     return rec.CouponReceipt;
                 }
 
-                if (field == "fR" || field == "flowR")
+                if (SpreadTypeConvert.ToString(args[2]) == "fR" || field == "flowr")
                 {
                     return rec.RedemptionReceipt;
                 }
