@@ -185,7 +185,16 @@ namespace Lanralin.Core.SpreadSheet
                     // not blocked by a slow workbook. A workbook removed after dequeue is still
                     // calculated once.
                     if (qi != null)
-                        qi.WBook.OnCalculate(qi.Context, qi.Item);
+                    {
+                        try
+                        {
+                            qi.WBook.OnCalculate(qi.Context, qi.Item);
+                        }
+                        catch (Exception ex)
+                        {
+                            AceLogger.WriteError("UDF Calc - calculation failed for item {0} wbook {1}: {2}", qi.Item.Symbol, qi.WBook.FullSymbol, ex);
+                        }
+                    }
                 }
                 // With an empty queue the thread wakes every 10 ms. Otherwise it sleeps until the
                 // first due time, or until AddToQueue signals a new entry. An overdue head gives a
