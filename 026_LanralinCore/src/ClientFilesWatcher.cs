@@ -49,6 +49,7 @@ namespace Lanralin.Core
             // timestamp leaves the snapshot stale.
             m_Watcher.NotifyFilter = NotifyFilters.FileName | NotifyFilters.Size;
             m_Watcher.Changed += HandleWatchFolderChanged;
+            m_Watcher.Created += HandleWatchFolderChanged;
             m_Watcher.Deleted += HandleWatchFolderChanged;
             m_Watcher.Renamed += m_Watcher_Renamed;
             m_Watcher.EnableRaisingEvents = true;
