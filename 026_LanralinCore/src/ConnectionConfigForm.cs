@@ -202,10 +202,10 @@ namespace Lanralin.Core
 
             bool noUserData = Settings.Default.NoUserData;
             bool hasUserData = coreMode != CoreMode.Api;
-            if (hasUserData != noUserData)
+            if (hasUserData == noUserData)
             {
-                Settings.Default.NoUserData = hasUserData;
-                MainForm.SetoToconfig(pname, "NoUserData", SettingsSerializeAs.String, hasUserData.ToString(), "userSettings");
+                Settings.Default.NoUserData = !hasUserData;
+                MainForm.SetoToconfig(pname, "NoUserData", SettingsSerializeAs.String, (!hasUserData).ToString(), "userSettings");
             }
 
             // Each radio maps to a differently named mode: Local to Tester, API to Dealer, Core1
