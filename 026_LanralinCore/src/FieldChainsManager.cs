@@ -42,7 +42,10 @@ namespace Lanralin.Core
             // them when a sourced chain is first expanded in GetFieldChain.
             ReadNs2HebTranslationFile();
 
-            Init(doc);
+            lock (m_FieldChainsDictionary)
+            {
+                Init(doc);
+            }
             m_LastFieldChainsRead = DateTime.Now;            
             Logger.WriteInfo("FieldChainsManager initialized with {0} chains", m_FieldChainsDictionary.Keys.Count);
           
@@ -82,7 +85,7 @@ namespace Lanralin.Core
                     string val = thens.GetAttribute("value");
                     string heb = thens.GetAttribute("hebrew");
                     if (!string.IsNullOrEmpty(val) && !string.IsNullOrEmpty(heb))
-                        m_Eng2HebDictionary.Add(val, heb);
+                        m_Eng2HebDictionary[val] = heb;
                 }
             }
         }
@@ -390,8 +393,7 @@ namespace Lanralin.Core
             
             symbol = symbol.ToLower();
             FieldChain fc = null;
-            // Lookups lock the dictionary, but ReInit and CreateChain write to it without this
-            // lock.
+            // Lookups lock the dictionary, and ReInit holds the same lock while rebuilding it.
             lock( m_FieldChainsDictionary )
             {
             	if( m_FieldChainsDictionary.TryGetValue( symbol , out fc ) )
@@ -429,7 +431,7 @@ namespace Lanralin.Core
                         chain.Content = fields;
                         lock (m_FieldChainsDictionary)
                         {
-                            var toRemove = (from x in m_FieldChainsDictionary where x.Value.Source == chain.Source && x.Value.Symbol != symbol select x.Key).ToArray();
+                            var toRemove = (from x in m_FieldChainsDictionary where x.Value.Source == chain.Source && x.Value.Symbol != chain.Symbol select x.Key).ToArray();
                             foreach (var key in toRemove)
                             {
                                 m_FieldChainsDictionary.Remove(key);
