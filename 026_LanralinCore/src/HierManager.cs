@@ -84,12 +84,12 @@ namespace Lanralin.Core
       this.m_OutChainsFilename = Path.Combine(FensaVio.Misc.GetApplicationDirectory(), "CoreChains.ace");
       this.m_AliasFilename = Path.Combine(FensaVio.Misc.GetApplicationDirectory(), "CoreChainsAlias.ace");
       // A missing or invalid saved tree is rebuilt synchronously once. If the second load still
-      // fails, m_ChainsDictionary is left null.
+      // fails, m_ChainsDictionary starts empty.
       this.m_ChainsDictionary = this.LoadChains(this.m_OutChainsFilename, this.m_AliasFilename);
       if (this.m_ChainsDictionary == null)
       {
         this.BuildHierarchy();
-        this.m_ChainsDictionary = this.LoadChains(this.m_OutChainsFilename, this.m_AliasFilename);
+        this.m_ChainsDictionary = this.LoadChains(this.m_OutChainsFilename, this.m_AliasFilename) ?? new Dictionary<string, ChainNode>();
       }
       this.RebuildItemsCache();
       this.InitializeDynamicChains();
@@ -962,6 +962,8 @@ namespace Lanralin.Core
             if (flag)
               items1.Add(Tuple.Create<XmlElement, ItemInfo>(chainEl, itemInfo));
           }
+          else
+            itemInfoSet.Add(itemInfo);
         }
         foreach (ItemInfo itemInfo in itemInfoSet)
           itemInfoList.Remove(itemInfo);
