@@ -29,6 +29,12 @@ namespace Lanralin.Core
 
         }
 
+        void HubTablesPopup_FormClosed(object sender, FormClosedEventArgs e)
+        {
+            m_Timer.Stop();
+            m_Timer.Dispose();
+        }
+
         void M_Timer_Tick(object sender, EventArgs e)
         {
             this.UpdateGrid();
@@ -89,7 +95,7 @@ namespace Lanralin.Core
 
             string minus = "";
             if (span.TotalMilliseconds < 0)
-                minus = "-";
+                minus = "\\-";
 
             if (spav < 60)
             {
@@ -250,6 +256,7 @@ namespace Lanralin.Core
             this.Name = "HubTablesPopup";
             this.Text = "HubTablesPopup";
             this.Load += new System.EventHandler(this.HubTablesPopup_Load);
+            this.FormClosed += new System.Windows.Forms.FormClosedEventHandler(this.HubTablesPopup_FormClosed);
             ((System.ComponentModel.ISupportInitialize)(this.dataGridView1)).EndInit();
             this.ResumeLayout(false);
         }
