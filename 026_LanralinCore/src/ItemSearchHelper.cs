@@ -229,11 +229,12 @@ namespace Lanralin.Core
 
         public string GetReplaceString(string input)
         {
-            // The lookup is case-sensitive on the raw input, while exact keys were lowercased when
-            // loaded. Only lowercase input finds an exact replacement. Null input throws here.
-            if (m_ReplaceExactLookup.ContainsKey(input))
+            // The exact lookup lowercases the input to match exact keys, which were lowercased when
+            // loaded. Null input throws here.
+            string lowered = input.ToLower();
+            if (m_ReplaceExactLookup.ContainsKey(lowered))
             {
-                input = m_ReplaceExactLookup[input];
+                input = m_ReplaceExactLookup[lowered];
                 return input;
             }
 
