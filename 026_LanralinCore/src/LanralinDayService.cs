@@ -41,7 +41,8 @@ namespace Lanralin.Core
 
 		private void InitTimer()
 		{
-			m_Timer = new Timer(HandleTimer, null, 0, Timeout.Infinite);
+			m_Timer = new Timer(HandleTimer, null, Timeout.Infinite, Timeout.Infinite);
+			m_Timer.Change(0, Timeout.Infinite);
 		}
 
 		private void HandleTimer(object state)
