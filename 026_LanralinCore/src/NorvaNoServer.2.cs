@@ -684,6 +684,8 @@ namespace Lanralin.Core
                 return false;
 
             K300Provider p = m_K300Provider as K300Provider;
+            if (p == null)
+                return false;
             return p.ReadFromFile(fileName, speed);
         }
 
@@ -778,13 +780,13 @@ namespace Lanralin.Core
             // flag is always cleared in finally, even after an error.
             if (IsHubBleachMode)
             {
+                if (m_OnDBDownloadFromzip)
+                {
+                    Logger.WriteVerbose("ignore copy DB file from zip - copying in process");
+                    return;
+                }
                 try
                 {
-                    if (m_OnDBDownloadFromzip)
-                    {
-                        Logger.WriteVerbose("ignore copy DB file from zip - copying in process");
-                        return;
-                    }
                     m_OnDBDownloadFromzip = true;
                     if (force || LanralinMainUpdater.NeedDownloadDb())
                         LanralinMainUpdater.ProcessDbFromDownlodedZip();
