@@ -498,9 +498,9 @@ namespace Lanralin.Core
 
             recursionKey.itemid = item.Symbol;
             recursionKey.fieldid = field.FullSymbol;
-            // Repeat item/field pairs on the stack are rejected only while field stats are on;
-            // with stats off, a cycle runs until the depth limit above ends the process.
-            if (m_WithFieldsStats && m_RecursionStack.Contains(recursionKey))
+            // Repeat item/field pairs on the stack are rejected, so a cycle ends here before
+            // reaching the depth limit above.
+            if (m_RecursionStack.Exists(k => k.itemid == recursionKey.itemid && k.fieldid == recursionKey.fieldid))
             {
                 AceLogger.WriteError("NorvaNoServer recursion detected for item {0} field {1}", recursionKey.itemid, recursionKey.fieldid);
                 return CoreResult.CalcError;
@@ -661,9 +661,11 @@ namespace Lanralin.Core
                     prov = p;
             }
 
-            // The cache key does not include user, context or attrib, so whichever provider
-            // answers first for an item and field is reused for every later caller.
-            m_ProvidersCache[pt] = prov;
+            // The cache key does not include user or context, so whichever provider answers first
+            // for an item and field is reused for every later caller; attrib-filtered searches are
+            // not cached.
+            if (string.IsNullOrEmpty(attrib))
+                m_ProvidersCache[pt] = prov;
 
             return res;
         }
