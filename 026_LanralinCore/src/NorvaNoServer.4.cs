@@ -962,10 +962,10 @@ namespace Lanralin.Core {
 
         public string Isin2Symbol(string symbol) {
             // Only 12-character strings are looked up. Keys are stored lower case and the lookup
-            // does not lower the input, so the symbol must already be lower case to match.
+            // lowers the input to match.
             if (symbol == null || symbol.Length != 12) return symbol;
             string ret;
-            if (this.m_IsinToSymbol.TryGetValue(symbol, out ret)) return ret;
+            if (this.m_IsinToSymbol.TryGetValue(symbol.FastToLower(), out ret)) return ret;
             return symbol;
         }
 
