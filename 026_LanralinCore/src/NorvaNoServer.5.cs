@@ -22,10 +22,10 @@ namespace Lanralin.Core
             // check that version is of format {major}.{minor}...
             if (version != (rx)@"^(\d+\.\d+)\.")
                 return false;
-            Double versionNum;
-            // The captured major.minor is read as a double, so minor parts compare as decimals:
-            // "4.3" counts as greater than "4.23", and "4.100" equals 4.1.
-            if (!Double.TryParse(rx.D1, out versionNum))
+            Version versionNum;
+            // The captured major.minor is read as a version, so minor parts compare as integers:
+            // "4.3" counts as less than "4.23", and "4.100" is greater than "4.1".
+            if (!Version.TryParse(rx.D1, out versionNum))
                 return false;
             switch (feature)
             {
@@ -35,13 +35,13 @@ namespace Lanralin.Core
                         // Only "ace" clients qualify, matched case-insensitively; a parsed version
                         // of exactly 0.0 is accepted as well, so "0.0.x" builds get the feature
                         // regardless of the threshold.
-                        return versionNum > 3.14 || versionNum.Equals(0.0);
+                        return versionNum > new Version(3, 14) || versionNum == new Version(0, 0);
                     }
                     return false;
                 case "LanralinHist":
                     if (software == (rx)(rx_i)"^ace$")
                     {
-                        return versionNum >= 4.0 || versionNum.Equals(0.0);
+                        return versionNum >= new Version(4, 0) || versionNum == new Version(0, 0);
                     }
                     return false;
                 case "Search2":
@@ -49,7 +49,7 @@ namespace Lanralin.Core
                     //     feature, even thought the bug has been fixed in the mean-time
                     if (software == (rx)(rx_i)"^ace$")
                     {
-                        return versionNum > 4.23 || versionNum.Equals(0.0);
+                        return versionNum > new Version(4, 23) || versionNum == new Version(0, 0);
                     }
                     // Unlike the other cases, a non-ace software falls through here to the final
                     // true, so Search2 is reported available for every non-ace client with a
