@@ -12,6 +12,9 @@ namespace Lanralin.Core
         ICoreServer m_Core;
         M2kItemsManager m_M2kItemsManager;
         Dictionary<string, List<string>> m_SysRelatedItems = new Dictionary<string, List<string>>();
+        Dictionary<string, List<string>> m_PublishedRelatedItems = new Dictionary<string, List<string>>();
+        readonly object m_Lock = new object();
+        readonly object m_LoadLock = new object();
         
         public RelatedItemsManager(ICoreServer core, M2kItemsManager m2kim)
         {
@@ -25,8 +28,11 @@ namespace Lanralin.Core
         {
             try
             {
-                if(LoadSystemRelatedItems())
-                    OnCollectionChanged();
+                lock(m_LoadLock)
+                {
+                    if(LoadSystemRelatedItems())
+                        OnCollectionChanged();
+                }
             }
             catch(Exception e)
             {
@@ -55,9 +61,8 @@ namespace Lanralin.Core
         private bool LoadSystemRelatedItems()
         {
             Logger.WriteVerbose("Starting setting/creating related items");
-            // A new dictionary is built and the field is replaced at the start, not after the
-            // build. Readers see partial data while a load runs, and the lock in AddItems is on
-            // the new object.
+            // A new dictionary is built and handed to readers only after the build. Loads are
+            // serialized by the caller.
             m_SysRelatedItems = new Dictionary<string, List<string>>();
             Field fIssuerId = new Field("issuer_num");
             Field fArbitrageValue = new Field("arbitrage_sec_code");
@@ -117,7 +122,11 @@ namespace Lanralin.Core
             // If no item had an issuer, the previous groups are already gone and listeners are not
             // notified.
             if(added == 0)
+            {
+                lock(m_Lock)
+                    m_PublishedRelatedItems = m_SysRelatedItems;
                 return false;
+            }
 
             // An arbitrage item joins its primary's issuer group only when the primary has an
             // issuer. Chains of arbitrage links are not followed.
@@ -131,6 +140,8 @@ namespace Lanralin.Core
             foreach(var items in issuerIdLookup.Values)
                 AddItems(items);
             Logger.WriteInfo("RelatedItemsManager read {0} items", m_SysRelatedItems.Count);
+            lock(m_Lock)
+                m_PublishedRelatedItems = m_SysRelatedItems;
             return true;
         }
         private void AddItems(IEnumerable<string> items)
@@ -162,12 +173,12 @@ namespace Lanralin.Core
 
         public List<string> GetRelatedItems(string item)
         {
-            lock(m_SysRelatedItems)
+            lock(m_Lock)
             {
-                if(!m_SysRelatedItems.ContainsKey(item))
+                if(!m_PublishedRelatedItems.ContainsKey(item))
                     return new List<string>();
                 // A copy is returned so callers can't change the shared list outside the lock.
-                return m_SysRelatedItems[item].ToList();
+                return m_PublishedRelatedItems[item].ToList();
             }
         }
 
