@@ -407,12 +407,13 @@ namespace Lanralin.Core
 
 				if (cleanUp)
 				{
-					var lastTotalObj = row.Cells["TotalCellsUpdated"].Value;
-					// The cast needs Item2 to be an int, because this cell is only ever set from
+					var lastTotalObj = row.Cells["TotalCellsUpdated"].Tag;
+					// The cast needs Item2 to be an int, because this Tag is only ever set from
 					// Item2.
 					var lastTotal = lastTotalObj == null ? 0 : (int)lastTotalObj;
 					var newTotal = cdata.Item2 - lastTotal;
 					var ps = newTotal * 1000.0 / totalms;
+					row.Cells["TotalCellsUpdated"].Tag = cdata.Item2;
 
 					row.Cells ["UpdPerSec"].Value = ps.ToString ("0.000");	
 				}
