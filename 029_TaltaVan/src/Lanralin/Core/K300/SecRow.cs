@@ -152,12 +152,14 @@ namespace Lanralin.Core.K300 {
 		#region << Serialization >>
 		internal void Write(BinaryWriter bw) {
 			// The byte count and byte ids limit a saved row to 255 fields.
-			bw.Write((byte)this.m_Vals.Keys.Count);
-			foreach (TAFeedField ff in this.m_Vals.Keys) {
-				object o = this.GetValue(ff);
-				byte b = (byte)ff;
-				bw.Write(b);
-				WriteObject(bw, o);
+			lock (this.m_Vals) {
+				bw.Write((byte)this.m_Vals.Keys.Count);
+				foreach (TAFeedField ff in this.m_Vals.Keys) {
+					object o = this.GetValue(ff);
+					byte b = (byte)ff;
+					bw.Write(b);
+					WriteObject(bw, o);
+				}
 			}
 		}
 		internal void Read(BinaryReader br) {
