@@ -158,6 +158,7 @@ namespace Lanralin.Core.K300
 				else
 				{
 					SecToken token = tokenList[tokenList.Count - 1];
+					while (token.Option1 != null) token = token.Option1;
 					token.Option1 = popToken;
 				}
 			}
