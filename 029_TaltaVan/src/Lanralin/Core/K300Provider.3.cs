@@ -205,7 +205,7 @@ namespace Lanralin.Core
 				// On a closing price, the history shifts only when the close differs: the old
 				// LastTradeRate moves to PrevTrade and the old PrevTrade to PrevPrevTrade.
 				object oldClose = sr.GetValue(TAFeedField.LastTradeRate);
-				if (oldClose != m.Price)
+				if (!object.Equals(oldClose, (double)(decimal)m.Price))
 				{
 					object oldPrevTrade = sr.GetValue(TAFeedField.PrevTrade);
 					sr.SetValue(TAFeedField.PrevTrade, oldClose, false);
