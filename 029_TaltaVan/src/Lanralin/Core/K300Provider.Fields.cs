@@ -208,8 +208,8 @@ namespace Lanralin.Core
 
 				double multiplier = 1.0;
 				string mult = el.GetAttribute("Multiplier");
-				if(!String.IsNullOrEmpty(mult))
-					Double.TryParse(mult, out multiplier);
+				if(!String.IsNullOrEmpty(mult) && !Double.TryParse(mult, out multiplier))
+					multiplier = 1.0;
 
 				// add field
 				K300Field f = new K300Field(sym, String.Empty, caption, dataType, cat, upd, calculated, multiplier);
