@@ -262,6 +262,13 @@ namespace Lanralin.Core
                         OnSpiderFatalError(this, ex.Message);
                     }
                 }
+                finally
+                {
+                    if (m_Socket != null)
+                    {
+                        m_Socket.Close();
+                    }
+                }
                 // Set again so that the next stretch outside trading hours logs its waiting
                 // message once.
                 firstTime = true;
@@ -328,13 +335,13 @@ namespace Lanralin.Core
                 m_inflater = new ICSharpCode.SharpZipLib.Zip.Compression.Inflater();
             }
             m_SequenceNumber = -1;
-            m_Socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
-            m_Socket.ReceiveTimeout = 300000; // 5 min
             try
             {
                 // The address is resolved again on each connect, so a DNS change is picked up
                 // without a restart.
                 m_SpiderEndPoint = GetIPEndPoint(m_IpAndPort);
+                m_Socket = new Socket(m_SpiderEndPoint.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
+                m_Socket.ReceiveTimeout = 300000; // 5 min
                 m_Socket.Connect(m_SpiderEndPoint);
                 Logger.WriteInfo("SpiderComm: Connected successfully to {0}", m_SpiderEndPoint);
             }
@@ -447,6 +454,10 @@ namespace Lanralin.Core
 
                 byte[] buffer = null;
                 buffer = r.ReadBytes(currentMsgLength);
+                if (buffer.Length < currentMsgLength)
+                {
+                    throw new EndOfStreamException("TASP: Connection closed in the middle of a message");
+                }
 
                 LastReadTime = DateTime.UtcNow;
                 if (m_IsComperssed)
