@@ -218,10 +218,10 @@ namespace TaltaVan.Spider
             this.SecurityStatusCode = SecurityStatusCode;
             DateTime expDate = DateTime.MinValue;
             // If parsing fails, TryParseExact leaves expDate as DateTime.MinValue, so a bad or
-            // blank date is stored as MinValue and no exception is thrown. With a null provider
-            // the current culture is used, and the '/' in the format matches that culture's date
-            // separator.
-            DateTime.TryParseExact(ExpirationDateStr, "dd/MM/yyyy", null,
+            // blank date is stored as MinValue and no exception is thrown. With the invariant
+            // culture as provider, the '/' in the format matches a literal slash whatever the
+            // current culture is.
+            DateTime.TryParseExact(ExpirationDateStr, "dd/MM/yyyy", System.Globalization.CultureInfo.InvariantCulture,
                       System.Globalization.DateTimeStyles.AssumeLocal, out expDate);
             this.ExpirationDate = expDate;
             this.ExercisePrice = new TASEDecimalExercisePrice(ExercisePrice);
@@ -235,7 +235,7 @@ namespace TaltaVan.Spider
             this.ExactExpirationDate = DateTime.MinValue;
             // The local expDate is reused for each date. Each TryParseExact call always overwrites
             // it, so no earlier date carries over into this one.
-            DateTime.TryParseExact(ExactExpDate, "dd/MM/yyyy", null,
+            DateTime.TryParseExact(ExactExpDate, "dd/MM/yyyy", System.Globalization.CultureInfo.InvariantCulture,
                       System.Globalization.DateTimeStyles.AssumeLocal, out expDate);
             this.ExactExpirationDate = expDate;
             this.MinimumBlockOrderSize = MinimumBlockOrderSize.Trim().Length == 0 ? 0 : uint.Parse(MinimumBlockOrderSize);
@@ -243,7 +243,7 @@ namespace TaltaVan.Spider
             // Byte.Parse throws on any value above 255.
             this.ExpirationWeekDay = ExpirationWeekDay.Trim().Length == 0 ? (byte)0 : Byte.Parse(ExpirationWeekDay);
             this.IndexRecordDate = DateTime.MinValue;
-            DateTime.TryParseExact(IndexRecordDate, "dd/MM/yyyy", null,
+            DateTime.TryParseExact(IndexRecordDate, "dd/MM/yyyy", System.Globalization.CultureInfo.InvariantCulture,
                       System.Globalization.DateTimeStyles.AssumeLocal, out expDate);
             this.IndexRecordDate = expDate;
             this.ExpirationTypeCode = ExpirationTypeCode;
@@ -314,9 +314,9 @@ namespace TaltaVan.Spider
             Encoding.ASCII.GetBytes(BasePrice.ToString(), 0, 7, msgBytes, 40);
             Encoding.ASCII.GetBytes(BasePriceType.ToString(), 0, 1, msgBytes, 47);
             Encoding.ASCII.GetBytes(SecurityStatusCode.ToString(), 0, 1, msgBytes, 48);
-            // This gives 10 characters, such as "05/03/2024" with the culture's date separator. A
+            // This gives 10 characters, such as "05/03/2024" with a slash as the separator. A
             // date that was never parsed is written as 01/01/0001.
-            Encoding.ASCII.GetBytes(ExpirationDate.ToString("dd/MM/yyyy"), 0, 10, msgBytes, 49);
+            Encoding.ASCII.GetBytes(ExpirationDate.ToString("dd/MM/yyyy", System.Globalization.CultureInfo.InvariantCulture), 0, 10, msgBytes, 49);
             // The exercise price field is 9 bytes wide, not the 7 used by the other prices.
             Encoding.ASCII.GetBytes(ExercisePrice.ToString(), 0, 9, msgBytes, 59);
             Encoding.ASCII.GetBytes(MultiplicationFactor.ToString(), 0, 7, msgBytes, 68);
