@@ -66,7 +66,7 @@ namespace TaltaVan.Spider
             UnderlyingAssetID = SpiderParser.ParseUInt32(UnderlyingAssetIDStr);
             // The return value of TryParseExact is ignored; on failure it sets d to
             // DateTime.MinValue, so a bad date is stored as MinValue.
-            DateTime d = DateTime.MinValue; DateTime.TryParseExact(ExpirationDateStr, "dd/MM/yyyy", null, DateTimeStyles.AssumeLocal, out d);
+            DateTime d = DateTime.MinValue; DateTime.TryParseExact(ExpirationDateStr, "dd/MM/yyyy", CultureInfo.InvariantCulture, DateTimeStyles.AssumeLocal, out d);
             ExpirationDate = d;
             this.FinalPriceAtExpiration = new TASEDecimalPrice(FinalPriceAtExpiration);
             this.MultFactor = new TASEDecimalPrice(MultFactor);
