@@ -46,14 +46,14 @@ namespace TaltaVan.Spider {
         		if (f1.Length >    1)
         			throw new Exception("f1 too long: f1.Length ");
         	System.Text.Encoding.ASCII.GetBytes( f1.PadLeft(   1)            ,0, 1,ret, 2);
-        	// The '/' in this pattern, like ':' in the time patterns, is replaced by the current
-        	// culture's separator. The bytes written therefore depend on the thread culture, and
-        	// the width stays 8 only while that separator is one character.
-        	System.Text.Encoding.ASCII.GetBytes(Date.ToString("dd/MM/yy")    ,0, 8,ret, 3);
+        	// The '/' in this pattern, like ':' in the time pattern below, is formatted with the
+        	// invariant culture. The bytes written therefore do not depend on the thread culture,
+        	// and the width stays 8.
+        	System.Text.Encoding.ASCII.GetBytes(Date.ToString("dd/MM/yy", System.Globalization.CultureInfo.InvariantCulture)    ,0, 8,ret, 3);
         		if (f2.Length >    1)
         			throw new Exception("f2 too long: f2.Length ");
         	System.Text.Encoding.ASCII.GetBytes( f2.PadLeft(   1)            ,0, 1,ret,11);
-        	System.Text.Encoding.ASCII.GetBytes(Time.ToString("HH:mm:ss.fff"),0,12,ret,12);
+        	System.Text.Encoding.ASCII.GetBytes(Time.ToString("HH:mm:ss.fff", System.Globalization.CultureInfo.InvariantCulture),0,12,ret,12);
         	return ret;
         }
         /// <summary>
@@ -203,7 +203,7 @@ namespace TaltaVan.Spider {
         	System.Text.Encoding.ASCII.GetBytes(SecurityStatusCode.ToString()          ,0, 1,ret,48);
         	// A four-digit year keeps this field at 10 characters only for years 1000 to 9999.
         	// Years with fewer digits are padded by the format to keep the width.
-        	System.Text.Encoding.ASCII.GetBytes(ExpirationDate.ToString("dd/MM/yyyy")  ,0,10,ret,49);
+        	System.Text.Encoding.ASCII.GetBytes(ExpirationDate.ToString("dd/MM/yyyy", System.Globalization.CultureInfo.InvariantCulture)  ,0,10,ret,49);
         	System.Text.Encoding.ASCII.GetBytes(ExercisePrice.ToString()               ,0, 9,ret,59);
         	System.Text.Encoding.ASCII.GetBytes(MultiplicationFactor.ToString()        ,0, 7,ret,68);
         	System.Text.Encoding.ASCII.GetBytes(VolumeCalculatingCode.ToString()       ,0, 1,ret,75);
@@ -521,7 +521,7 @@ namespace TaltaVan.Spider {
         	System.Text.Encoding.ASCII.GetBytes(MarketID.ToString()                  ,0, 1,ret, 2);
         	System.Text.Encoding.ASCII.GetBytes(SecurityID.ToString("D8")            ,0, 8,ret, 3);
         	System.Text.Encoding.ASCII.GetBytes(BaseYield.ToString()                 ,0, 7,ret,11);
-        	System.Text.Encoding.ASCII.GetBytes(RedemptionDate.ToString("dd/MM/yyyy"),0,10,ret,18);
+        	System.Text.Encoding.ASCII.GetBytes(RedemptionDate.ToString("dd/MM/yyyy", System.Globalization.CultureInfo.InvariantCulture),0,10,ret,18);
         	System.Text.Encoding.ASCII.GetBytes(CompoundInterest.ToString()          ,0, 7,ret,28);
         	return ret;
         }
