@@ -492,7 +492,7 @@ namespace TaltaVan.Spider
 			DateTime tmpDate = DateTime.MinValue;
 			// An unparsable date is left as DateTime.MinValue and comes back out of Serialize as
 			// "01/01/0001".
-			DateTime.TryParseExact(redemptionDate, "dd/MM/yyyy", null, DateTimeStyles.AssumeLocal, out tmpDate);
+			DateTime.TryParseExact(redemptionDate, "dd/MM/yyyy", CultureInfo.InvariantCulture, DateTimeStyles.AssumeLocal, out tmpDate);
 			this.RedemptionDate = tmpDate;
 			this.CompoundInterest = new TaltaVan.Types.TASEDecimalYiled(CompoundInterest);
 		}
@@ -516,7 +516,7 @@ namespace TaltaVan.Spider
 			System.Text.Encoding.ASCII.GetBytes(this.MarketID.ToString() , 0, 1, retVal, 2);
 			System.Text.Encoding.ASCII.GetBytes(this.SecurityID.ToString("D8") , 0, 8, retVal, 3);
 			System.Text.Encoding.ASCII.GetBytes(this.BaseYield.ToString() , 0, 7, retVal, 11);
-			System.Text.Encoding.ASCII.GetBytes(this.RedemptionDate.ToString("dd/MM/yyyy") , 0, 10, retVal, 18);
+			System.Text.Encoding.ASCII.GetBytes(this.RedemptionDate.ToString("dd/MM/yyyy", CultureInfo.InvariantCulture) , 0, 10, retVal, 18);
 			System.Text.Encoding.ASCII.GetBytes(this.CompoundInterest.ToString() , 0, 7, retVal, 28);
 			return retVal;
 		}		
