@@ -265,19 +265,19 @@ namespace TaltaVan.Types
             if (d < decimal.Zero)
             {
                 // Magnitudes up to 100 keep one decimal and larger ones are rounded to whole
-                // numbers, so the signed text fits the 6-character column, e.g. -12.34 gives "
-                // -12.3" and 250 gives "  +250".
+                // numbers, so the signed text fits the 7-character column, e.g. -12.34 gives "
+                //  -12.3" and 250 gives "   +250".
                 if (d >= -100)
-                    return ("-" + (-d).ToString("###0.0")).PadLeft(6);
+                    return ("-" + (-d).ToString("###0.0")).PadLeft(7);
                 else
-                    return ("-" + (-d).ToString("######")).PadLeft(6);
+                    return ("-" + (-d).ToString("######")).PadLeft(7);
             }
             else if (d > decimal.Zero)
             {
                 if (d <= 100)
-                    return ("+" + d.ToString("###0.0")).PadLeft(6);
+                    return ("+" + d.ToString("###0.0")).PadLeft(7);
                 else
-                    return ("+" + d.ToString("######")).PadLeft(6);
+                    return ("+" + d.ToString("######")).PadLeft(7);
             }
             else
                 return "    0.0";
