@@ -102,6 +102,7 @@ namespace Solvelin.Ace.Daily
                             // or more levels deeper also stops it rather than being attached.
                             if (subLevel - level != 1)
                             {
+                                currentIdx--;
                                 break;
                             }
                             int tillIndex;
@@ -114,9 +115,8 @@ namespace Solvelin.Ace.Daily
                 }
             } while (currentIdx < readLines.Length - 1);
             // Stepping back one line leaves the line that stopped the loop for the caller to read;
-            // when the loop ran to the end of the file, the last line is still consumed twice by
-            // the caller only if it was a branch line.
-            readTillIndex = currentIdx - 1;
+            // when the loop ran to the end of the file, the last line counts as consumed here.
+            readTillIndex = currentIdx;
             return newBranchNode;
         }
 
