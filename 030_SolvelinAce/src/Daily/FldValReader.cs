@@ -268,6 +268,7 @@ namespace Solvelin.Ace.Daily
                     m_Fields.Add(new FieldInfo(fieldNo, t));
                 }
             }
+            reader.Close();
         }
 
         private void Init()
