@@ -122,9 +122,9 @@ namespace Solvelin.Ace.Daily
 				Directory.CreateDirectory(this.m_M2kCsvDir);
 
 			string str = Misc.GetAppConfigString(M2kRTProvider.m_UserM2kConfigSectionName, "SolvelinDailyFiles", "");
-			// Drops every entry ending in .ace (with its trailing comma) so those files are never
+			// Drops every entry ending in .ace (with its trailing separator) so those files are never
 			// copied by MakeSolvelinDaily.
-			str = Regex.Replace(str, @"[^,]+\.ace,?", "", RegexOptions.IgnoreCase);
+			str = Regex.Replace(str, @"[^,;]+\.ace[,;]?", "", RegexOptions.IgnoreCase);
 			m_M2kFilesToWatch = str.Split(new char[] { ',', ';' }, StringSplitOptions.RemoveEmptyEntries);
 
 			// CSVs are made before the hierarchy and the daily copy; each step takes and releases
@@ -194,6 +194,11 @@ namespace Solvelin.Ace.Daily
 				try
 				{
 					mutexGranted = m_M2kMutex.WaitOne(waitTime, false);
+				}
+				catch(AbandonedMutexException)
+				{
+					Logger.WriteInfo("M2k mutex abandoned - acquired");
+					mutexGranted = true;
 				}
 				catch(Exception)
 				{
@@ -370,12 +375,11 @@ namespace Solvelin.Ace.Daily
 			string bndycFile = System.IO.Path.Combine(path, "m2kbndyc.sec");
 			if(!System.IO.File.Exists(bndycFile))
 				return;
-			// Read as code page 1255 but written back with the default UTF-8 encoding, so the
-			// file's encoding changes on each pass.
+			// Read and written back with code page 1255, so the file's encoding is kept.
 			string content = System.IO.File.ReadAllText(bndycFile, System.Text.Encoding.GetEncoding(1255));
 			// Any whitespace between "<?" and "xml" is removed, e.g. "<?  xml" becomes "<?xml".
 			content = System.Text.RegularExpressions.Regex.Replace(content, @"\<\?\s+xml", "<?xml");
-			System.IO.File.WriteAllText(bndycFile, content);
+			System.IO.File.WriteAllText(bndycFile, content, System.Text.Encoding.GetEncoding(1255));
 		}
 
 		/// <summary>
