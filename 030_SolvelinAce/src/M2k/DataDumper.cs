@@ -3,6 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.Text;
 using System.IO;
+using System.Globalization;
 
 namespace Solvelin.Ace.M2k
 {
@@ -146,12 +147,12 @@ namespace Solvelin.Ace.M2k
 				return;
 			}
 
-			// DateTime is stored as text in the current culture's format and parsed back with
-			// DateTime.Parse, so a file must be read under the same culture it was written with.
+			// DateTime is stored as round-trip text and parsed back with DateTime.Parse, which also
+			// reads older files written in the current culture's format under that same culture.
 			if (o is DateTime)
 			{
 				bw.Write(datetime_type);
-				bw.Write(o.ToString());
+				bw.Write(((DateTime)o).ToString("o", CultureInfo.InvariantCulture));
 				return;
 			}
 
@@ -198,7 +199,7 @@ namespace Solvelin.Ace.M2k
 
 				case datetime_type:
 					string s = br.ReadString();
-					DateTime dt = DateTime.Parse(s);
+					DateTime dt = DateTime.Parse(s, CultureInfo.CurrentCulture, DateTimeStyles.RoundtripKind);
 					return dt;
 
 				case int32_type:
