@@ -53,7 +53,7 @@ namespace Solvelin.Ace.M2k
 			var dumper = new DataDumper(m_BigMasterTable);
 			string result = "failed";
 			// Holding the table lock for the whole dump stops SetData from adding rows while it is
-			// written. Cell writes only lock their row, so a row can still change during the dump.
+			// written. Cell writes also take the table lock, so a row does not change during the dump.
 			lock (m_BigMasterTable)
 			{
 				if (dumper.SaveToFile(fname))
@@ -135,7 +135,7 @@ namespace Solvelin.Ace.M2k
 				fieldId = "last";
 
 			Dictionary<string, object> cells = null;
-			// During a save, reads skip locking so they don't wait for the dump to finish.
+			// During a save, the row lookup skips the table lock so it doesn't wait for the dump to finish.
 			if (inSave)
 			{
 				if (!m_BigMasterTable.TryGetValue(itemId, out cells))
@@ -156,21 +156,11 @@ namespace Solvelin.Ace.M2k
 			}
 
 			object v = null;
-			if (inSave)
+			lock (cells)
 			{
 				if (!cells.TryGetValue(fieldId, out v))
 				{
 					return null;
-				}
-			}
-			else
-			{
-				lock (cells)
-				{
-					if (!cells.TryGetValue(fieldId, out v))
-					{
-						return null;
-					}
 				}
 			}
 			return v;
@@ -255,17 +245,17 @@ namespace Solvelin.Ace.M2k
 					cells = new Dictionary<string, object>();
 					m_BigMasterTable.Add(itemId, cells);
 				}
-			}
 
-			lock (cells)
-			{
-				if (cells.ContainsKey(fieldId))
+				lock (cells)
 				{
-					cells[fieldId] = v;
-				}
-				else
-				{
-					cells.Add(fieldId, v);
+					if (cells.ContainsKey(fieldId))
+					{
+						cells[fieldId] = v;
+					}
+					else
+					{
+						cells.Add(fieldId, v);
+					}
 				}
 			}
 		}
