@@ -86,8 +86,8 @@ namespace Solvelin.Ace.M2k
 		}
 
 		/// <summary>
-		/// Precedence: an excluded code always loses. With no include rules, everything else
-		/// passes. Then an included code, then an excluded type, then an included type.
+		/// Precedence: an excluded code always loses. With no include rules, everything not of an
+		/// excluded type passes. Then an included code, then an excluded type, then an included type.
 		/// </summary>
 		public bool IsWithItem(ItemInfo it)
 		{
@@ -95,11 +95,11 @@ namespace Solvelin.Ace.M2k
 			{
 				return false;
 			}
-			// An exclude-only list (for example "-Option") returns here, so its type exclusions
-			// are never checked.
+			// An exclude-only list (for example "-Option") returns here, after checking its type
+			// exclusions; the masks start at Unknown, so that bit stands for no type here.
 			if (this.m_IncCodes.Count == 0 && this.m_IncTypeMask == ItemType.Unknown)
 			{
-				return true;
+				return (this.m_ExcTypeMask & ~ItemType.Unknown & it.ItemType) == ItemType.None;
 			}
 			if (this.m_IncCodes.Contains(it.Symbol))
 			{
