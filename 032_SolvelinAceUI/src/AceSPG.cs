@@ -512,12 +512,13 @@ namespace Solvelin.Ace.UI
             get { return m_SelectedObject; }
             set
             {
-                // Reselecting the current object adds no history entry. A new selection is
-                // appended at the end without dropping the forward entries.
+                // Reselecting the current object adds no history entry. A new selection drops
+                // the forward entries and is appended after the current one.
                 if (m_SelectedObject == value)
                     return;
 
                 //update history before stting
+                m_History.RemoveRange(m_HistoryIndex + 1, m_History.Count - m_HistoryIndex - 1);
                 m_History.Add(value);
                 m_HistoryIndex = m_History.Count - 1;
                 InternalSetObject(value);
