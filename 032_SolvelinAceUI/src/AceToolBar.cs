@@ -166,7 +166,7 @@ namespace Solvelin.Ace.UI
 
       // Limits the cursor to the control panel's screen area for the whole drag; HandleEndDrag
       // releases the limit.
-      Rectangle mzicontrolPanelScreenRectangle = mzicontrolPanel.RectangleToScreen(mzicontrolPanel.Bounds);
+      Rectangle mzicontrolPanelScreenRectangle = mzicontrolPanel.RectangleToScreen(mzicontrolPanel.ClientRectangle);
 
       RECT rect = new RECT();
       rect.left = mzicontrolPanelScreenRectangle.Left;
@@ -179,12 +179,9 @@ namespace Solvelin.Ace.UI
 
     private void HandleEndDrag(object sender, System.EventArgs e)
     {
-      // Clips the cursor to a 0..10000 rectangle, which in practice releases the limit set in
+      // Releases the cursor limit set in
       // HandleBeginDrag. This runs before the early returns so the cursor is never left clipped.
-      RECT rect = new RECT();
-      rect.bottom = 10000;
-      rect.right = 10000;
-      ClipCursor(ref rect);
+      System.Windows.Forms.Cursor.Clip = Rectangle.Empty;
 
       if (this.Parent == null || this.m_Panel == null)
       {
