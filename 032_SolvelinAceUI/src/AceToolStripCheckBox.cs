@@ -139,20 +139,18 @@ namespace Solvelin.Ace.UI
 				return;
 			}
 
-			// Checked is assigned on the calling thread; only the image swap is marshalled to the
-			// control's thread.
-			Checked = (bool) m_PropertyInfo.GetValue(m_MziControl, null);
-
+			// Checked and the image swap are both applied on the control's thread.
 			Control control = m_MziControl as Control;
 
-			// SetImage runs on the owner's UI thread; BeginInvoke queues it without blocking the
+			// The update runs on the owner's UI thread; BeginInvoke queues it without blocking the
 			// thread that raised the event.
 			if (control != null && control.InvokeRequired)
 			{
-				control.BeginInvoke(new VoidDelegateVoid(SetImage));
+				control.BeginInvoke(new EventHandler(HandlePropertiesChanged), sender, e);
 			}
 			else
 			{
+				Checked = (bool) m_PropertyInfo.GetValue(m_MziControl, null);
 				SetImage();
 			}
 		}
