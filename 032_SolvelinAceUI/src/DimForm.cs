@@ -157,9 +157,8 @@ namespace Solvelin.Ace.UI
                 }
                 else
                 {
-                    // Location is relative to the parent. Converting through the top-level control
-                    // is only accurate when the parent is the form itself.
-                    p = c.TopLevelControl.PointToScreen(c.Location);
+                    // Location is relative to the parent, so it is converted through the parent.
+                    p = c.Parent.PointToScreen(c.Location);
                 }
                 im = CaptureImage(new Rectangle(p, c.Size));
             }
