@@ -107,6 +107,10 @@ namespace Solvelin.Ace.UI
             var page = MziPage.GetPage(m_ContentPanel);
             if (page != null)
             {
+                if (e.Control is MziArticle)
+                {
+                    ((MziArticle)e.Control).TextChanged -= HandleArticleTextChanged;
+                }
                 page.DrawnPanelCollection.Remove(this);               
             }            
             else
