@@ -40,12 +40,12 @@ namespace Solvelin.Ace.UI {
     }
 
     /// <summary>
-    /// Only an empty collection resets the selection; other removals leave the stored index as it
-    /// was.
+    /// A removal that leaves the stored index past the end moves it to the last panel, or to -1
+    /// when none remain.
     /// </summary>
     private void HandleAfterRemove(object sender, CollectionEventArgs<DrawnPanel> e) {
-      if (this.Count == 0) {
-        m_SelectedIndex = -1;
+      if (m_SelectedIndex >= this.Count) {
+        m_SelectedIndex = this.Count - 1;
       }
       e.Item.StatusChanged -= HandleItemStatusChanged;
     }
@@ -93,6 +93,9 @@ namespace Solvelin.Ace.UI {
         int order2 = GetDrawnPanelOrder(this[i]);
         if (order < order2) {
           this.Insert(i, dp);
+          if (m_SelectedIndex >= i) {
+            m_SelectedIndex++;
+          }
           return;
         }
       }
