@@ -477,6 +477,7 @@ namespace Solvelin.Ace.UI
                 catch (Exception e)
                 {
                     Lanralin.Logger.WriteInfo("Failed to load file {0}. {1}", fullItemsFileName, e.Message);
+                    xmlDocDataControl = null;
                 }
             }
             else
