@@ -42,7 +42,7 @@ namespace Solvelin.Ace.UI
             {
                 // A single view is always selected, whatever the index.
                 if (Count == 1) return this[0];
-                if (m_SelectedIndex < 0 || Count == 0) return null;
+                if (m_SelectedIndex < 0 || Count == 0 || m_SelectedIndex >= Count) return null;
                 return this[m_SelectedIndex];
             }
         }
