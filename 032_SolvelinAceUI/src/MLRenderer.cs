@@ -307,7 +307,7 @@ namespace Solvelin.Ace.UI {
                         string s = v[1];
                         // A color like "color=10, 20, 30" is split into three tokens by the space
                         // split; the two following tokens are joined back before conversion.
-                        if (s.Contains(",") && i + 2 < al.Length) {    // there were 2 commas in the color string so we use the next values
+                        if (s.Contains(",") && s.Split(',').Length < 3 && i + 2 < al.Length) {    // there were 2 commas in the color string so we use the next values
                             s = s + al[i + 1] + al[i + 2];
                             i += 2;
                         }
@@ -386,7 +386,8 @@ namespace Solvelin.Ace.UI {
                     sf.Alignment = StringAlignment.Far;
                     break;
                 case "/ltr":
-                    sf.FormatFlags = sf.FormatFlags | StringFormatFlags.DirectionRightToLeft;
+                    if (RightToLeft == RightToLeft.Yes)
+                        sf.FormatFlags = sf.FormatFlags | StringFormatFlags.DirectionRightToLeft;
                     sf.Alignment = StringAlignment.Near; 
                     break;
             }
@@ -520,10 +521,10 @@ namespace Solvelin.Ace.UI {
                         || attr.StartsWith("btn")
                         || attr.StartsWith("/btn")) {
 
-                        // Y is 0 and height is the text height, so hit testing covers the top band
-                        // rather than the centered text; size is empty when no text preceded the
+                        // The rectangle is vertically centered on the line like the drawn text;
+                        // size is empty when no text preceded the
                         // tag.
-                        RectangleF hit_rect = new RectangleF(new PointF(p.X, 0.0f), size);
+                        RectangleF hit_rect = new RectangleF(new PointF(p.X, p.Y - size.Height / 2.0f), size);
                         ProcessSpecial(attr, before, hit_rect);
                     }
                     ProcessAttribute(attr, sf);
