@@ -64,8 +64,8 @@ namespace Solvelin.Ace.UI
                 return;
 
             destinationArticle.ControlViewCollection.Remove(view);
-            // Undo inserts at the destination index, not at the recorded source index.
-            this.m_Source.InternalAddControlView(view, destinationIndex);
+            // Undo inserts at the recorded source index.
+            this.m_Source.InternalAddControlView(view, this.m_SourceIndex);
         }
     }
 }
