@@ -220,7 +220,7 @@ namespace Solvelin.Ace.UI
          Control[] controls = new Control[this.Controls.Count];
          this.Controls.CopyTo(controls, 0);
          foreach (Control c in controls)
-            c.Dispose();
+            if (c != m_SplitLine) c.Dispose();
 
          this.Controls.Clear();
       }
@@ -333,6 +333,7 @@ namespace Solvelin.Ace.UI
       /// </summary>
       protected override void OnSizeChanged(EventArgs e)
       {
+         base.OnSizeChanged(e);
          if (IsDisposed || Disposing)
             return;
          XMziBar mziBar = MziGui.Application.AceBar;
