@@ -187,6 +187,8 @@ public class MziApplicationOptions : MziObjectNoId
             if (value == m_CommandsDisplayStyle || value == ToolStripItemDisplayStyle.None)
                 return;
             m_CommandsDisplayStyle = value;
+            if (MziGui.Application == null)
+                return;
             // The new style is pushed at once to every page and to every loaded control's toolbar
             // items before anyone is notified.
             foreach (var page in MziGui.Application.PageCollection)
