@@ -52,7 +52,10 @@ namespace Solvelin.Ace.UI
 
             // Subscribes to the application-wide skin event. The application object lives longer
             // than the panel, so Dispose must unsubscribe or the panel is never collected.
-            MziGui.Application.CurrentSkinChanged += HandleCurrentSkinChanged;
+            if (MziGui.Application != null)
+            {
+                MziGui.Application.CurrentSkinChanged += HandleCurrentSkinChanged;
+            }
 
             if (AceControlsManager.IsMziControl(this) &&
                 MziGui.Application != null &&
@@ -124,7 +127,10 @@ namespace Solvelin.Ace.UI
         {
             if (disposing)
             {
-                MziGui.Application.CurrentSkinChanged -= HandleCurrentSkinChanged;
+                if (MziGui.Application != null)
+                {
+                    MziGui.Application.CurrentSkinChanged -= HandleCurrentSkinChanged;
+                }
 
                 // if a mzi control is the visible one, 
                 // window doesn't get notification about losing focus 
