@@ -307,10 +307,11 @@ namespace Solvelin.Ace.UI
             }
 
             XmlElement ourData = Data;
-            // Setting the Id writes into the element returned by Data; for an in-memory template
-            // that is the cached element, so the new Id stays for later calls.
+            // Setting the Id writes into a copy of the element returned by Data, so the cached
+            // element of an in-memory template keeps its own Id for later calls.
             if (ourData != null && id != null)
             {
+                ourData = (XmlElement)ourData.CloneNode(true);
                 ourData.SetAttribute("Id", id);
             }
 
