@@ -134,6 +134,7 @@ namespace Solvelin.Ace.UI
             // The drawn-panel strip starts on the left edge; DrawnPanelEdge moves it to another
             // edge.
             m_MainPanel.LeftToolStripPanel.Join(m_DrawnPanelsToolStrip);
+            m_MainPanel.TopToolStripPanel.Join(m_CommandStrip);
 
             // IgnoreResize is raised while the mesh is added to its container; the added line
             // spacing keeps the resize work out of that stretch. The flag is cleared right after
@@ -261,7 +262,7 @@ namespace Solvelin.Ace.UI
             {
                 if (dp.Status == DrawnPanelStatus.Open)
                 {
-                    if (dp.Bounds.Contains(dp.PointToClient(mousePos)))
+                    if (dp.ClientRectangle.Contains(dp.PointToClient(mousePos)))
                     {
                         return;
                     }
@@ -619,7 +620,7 @@ namespace Solvelin.Ace.UI
         }
 
         /// <summary>
-        /// Setting the current edge is a no-op. After moving the strip the dirty flag is cleared.
+        /// Setting the current edge is a no-op. After moving the strip the dirty flag is set.
         /// </summary>
         [Saveable]
         [GlobalizedDisplayName("צד מאמרים נשלפים")]
@@ -654,7 +655,7 @@ namespace Solvelin.Ace.UI
                         m_MainPanel.RightToolStripPanel.Join(m_DrawnPanelsToolStrip);
                         break;
                 }
-                MziGui.Dirty = false;
+                MziGui.Dirty = true;
             }
         }
 
