@@ -109,12 +109,14 @@ namespace Solvelin.Ace.UI
                 // Removing a newly built delegate works because delegates compare equal by target
                 // and method.
                 MziGui.Application.CurrentSkinChanged -= new SkinEventHandler(HandleCurrentSkinChanged);
-                // These fields are static, so this acts on the shared clue panel and dispatcher,
-                // whichever panel currently hosts them.
-                if (m_NewControlsPanel != null)
+                // These fields are static, so only the panel currently hosting the shared clue
+                // panel releases them.
+                if (m_NewControlsPanel != null && m_NewControlsPanel.Parent == this)
+                {
                     m_NewControlsPanel.NewControlClick -= m_NewControlsPanel_NewControlClick;
-                if (m_NewControlsPanelDispatcher != null)
-                    m_NewControlsPanelDispatcher.StopDispatch();
+                    if (m_NewControlsPanelDispatcher != null)
+                        m_NewControlsPanelDispatcher.StopDispatch();
+                }
             }
             base.Dispose(disposing);
         }
@@ -689,7 +691,8 @@ namespace Solvelin.Ace.UI
             if(mesh == null)
                 return;
 
-            Control control = mesh.GetChildAtPoint(e.Location);
+            MouseEventArgs m = MouseLocation.Translate(sender as Control, mesh, e);
+            Control control = mesh.GetChildAtPoint(m.Location);
             MziFrameWin frameWin = control as MziFrameWin;
             if (frameWin != null)
             {
@@ -698,7 +701,6 @@ namespace Solvelin.Ace.UI
                 return;
             }
             mesh.RefreshCursor();
-            MouseEventArgs m = MouseLocation.Translate(sender as Control, mesh, e);
 
             mesh.FireMouseDown(m);
         }
@@ -1720,7 +1722,7 @@ namespace Solvelin.Ace.UI
 			// object template.
 			if (article.LoadArticleFromFile(srcTemplateFile, null, false))
 			{
-				if (panel.Status == PanelStatus.Empty)
+				if (panel != null && panel.Status == PanelStatus.Empty)
 				{
 					panel.Control = article;
 					MziMesh mesh = MziMesh.GetMesh(panel);
@@ -1768,7 +1770,7 @@ namespace Solvelin.Ace.UI
 				AceLogger.WriteError("Failed to create control from template {0}", aceObjectTemplate.Name);
 				return null;
 			}
-            if (userCaption != "")
+            if (!string.IsNullOrEmpty(userCaption))
                 mziControl.UserCaption = userCaption;
 			mziControl.TemplateFile = aceObjectTemplate.TemplateFileName;
 			// Templates outside the system paths get a trailing "!" on TemplateFile.
