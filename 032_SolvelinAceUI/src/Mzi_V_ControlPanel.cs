@@ -431,7 +431,8 @@ namespace Solvelin.Ace.UI
                             else
                                 tb.SetBounds(pred.Left, pred.Bottom + 3, s.Width, s.Height);
                         }
-                        tb.SetBounds(this.Margin.Left, 3, s.Width, s.Height);
+                        if (count == 0)
+                            tb.SetBounds(this.Margin.Left, 3, s.Width, s.Height);
                     }
                     tsp.Controls.Add(tb);
 
@@ -753,7 +754,8 @@ namespace Solvelin.Ace.UI
                 brush = m_SelectedBrush;
             }
 
-            e.Graphics.FillRectangle(brush, e.ImageRectangle);
+            if (brush != null)
+                e.Graphics.FillRectangle(brush, e.ImageRectangle);
 
             bool isChecked = false;
 
