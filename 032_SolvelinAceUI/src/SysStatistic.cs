@@ -25,6 +25,7 @@ namespace Solvelin.Ace.UI
             // Required for Windows Form Designer support
             //
             InitializeComponent();
+            GetLoadedAssemlbies();
         }
 
         /// <summary>
