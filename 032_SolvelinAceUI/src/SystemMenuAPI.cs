@@ -23,9 +23,9 @@ namespace Solvelin.Ace.UI
 
 		public static long RemoveSysMenu(int mnuHandle, int mnuPosition)
 		{
-			// 4096 and 2048 are passed as the Win32 menu flags for by-position removal and
+			// 1024 and 2048 are passed as the Win32 menu flags for by-position removal and
 			// separator.
-			return Win32.RemoveMenu(mnuHandle, mnuPosition, 4096);
+			return Win32.RemoveMenu(mnuHandle, mnuPosition, 1024);
 		}
 
 		public static long AppendSysMenu(int mnuHandle, int MenuID, string mnuText)
