@@ -33,6 +33,7 @@ namespace Solvelin.Ace.UI
         private Dictionary<ICommand, ToolStripItem> m_CommandMapping = new Dictionary<ICommand, ToolStripItem>();
         private AceToolBarCollection m_ToolBars;
         private bool m_NeedsRefresh = true;
+        private List<ToolStripItem> m_GeneratedItems = new List<ToolStripItem>();
 
         #endregion
 
@@ -244,7 +245,15 @@ namespace Solvelin.Ace.UI
             }
             // The full type name is used as an XPath element name, so a type name that is not a
             // valid XML name cannot be matched.
-            XmlElement aceElement = rootElement.SelectSingleNode(m_AceObject.GetType().FullName) as XmlElement;
+            XmlElement aceElement = null;
+            try
+            {
+                aceElement = rootElement.SelectSingleNode(m_AceObject.GetType().FullName) as XmlElement;
+            }
+            catch (System.Xml.XPath.XPathException)
+            {
+                aceElement = null;
+            }
 
             if (aceElement == null)
             {
@@ -330,9 +339,17 @@ namespace Solvelin.Ace.UI
             }
 
             // remove all toolbar items
+            foreach (ToolStripItem item in m_GeneratedItems)
+            {
+                if (item.Owner != null)
+                {
+                    item.Owner.Items.Remove(item);
+                }
+            }
+            m_GeneratedItems.Clear();
             foreach (AceToolBar tb in m_ToolBars)
             {
-                // User-defined toolbars keep their items; only generated ones are emptied and
+                // User-defined toolbars keep their designer items; only generated ones are emptied and
                 // rebuilt.
                 if (!tb.UserDefined)
                 {
@@ -437,6 +454,7 @@ namespace Solvelin.Ace.UI
                 // m_PropertyMapping is not cleared, so entries are overwritten per property on
                 // each refresh.
                 m_ToolBars[toolbarName].Items.Add(toolStripItem);
+                m_GeneratedItems.Add(toolStripItem);
                 m_PropertyMapping[pi] = toolStripItem;
 
             }
@@ -483,7 +501,9 @@ namespace Solvelin.Ace.UI
                 // Separators go on the toolbar but are not mapped to a command.
                 if (command is AceSeparatorCommand)
                 {
-                    m_ToolBars[toolbarName].Items.Add(new ToolStripSeparator());
+                    ToolStripSeparator separator = new ToolStripSeparator();
+                    m_ToolBars[toolbarName].Items.Add(separator);
+                    m_GeneratedItems.Add(separator);
                     continue;
                 }
                 AceLinkCommand alc = command as AceLinkCommand;
@@ -516,6 +536,7 @@ namespace Solvelin.Ace.UI
                 }
                 tsi.ImageScaling = ToolStripItemImageScaling.None;
                 m_ToolBars[toolbarName].Items.Add(tsi);
+                m_GeneratedItems.Add(tsi);
                 m_CommandMapping.Add(command, tsi);
             }
         }
