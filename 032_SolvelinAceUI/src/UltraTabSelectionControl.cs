@@ -95,6 +95,9 @@ namespace Solvelin.Ace.UI
             m_MziControl.TabAdded -= new TabChangeEventHandler(m_MziControl_TabAdded);
             m_MziControl.TabRemoved -= new TabChangeEventHandler(m_MziControl_TabRemoved);
             m_MziControl.LockedChanged -= new EventHandler(m_MziControl_LockedChanged);
+            if (m_MziControl.TabsData != null)
+               for (int i = 0; i < m_MziControl.TabsData.Count; i++)
+                  m_MziControl.TabsData[i].PropertyChanged -= new EventHandler(TabData_PropertyChanged);
          }
          m_MziControl = null;
          m_ContentPanel = null;
