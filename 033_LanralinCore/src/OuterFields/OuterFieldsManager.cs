@@ -193,7 +193,7 @@ namespace Lanralin.Core.OuterFields
                         {
                             OField fi = null;
                             // A column matches a field by Symbol first, then by InternalId.
-                            fieldsBySymbol.TryGetValue(key, out fi);
+                            fieldsBySymbol.TryGetValue(key.ToLower(), out fi);
                             if (fi == null)
                                 fieldsByInternalId.TryGetValue(key, out fi);
 
