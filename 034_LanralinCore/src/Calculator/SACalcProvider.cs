@@ -171,9 +171,9 @@ namespace Lanralin.Core.Calculator
 		//-----------------------------------------------------------------
 		private object CalculateAndSetData(string userId, Item item, Field f, Context context, ParamsValues pvalues, bool parmless, string fieldsGroup, SAItemReport saireport, bool fullReport, bool isOrgLeketField = false)
 		{
-			// A parameterless ("underscore") call is accepted only for the "prelude" group. Every
+			// A parameterless ("underscore") call is accepted only for the "default" group. Every
 			// other group needs finkind and findate, so it gets an error string.
-			if (parmless && fieldsGroup != "prelude")
+			if (parmless && fieldsGroup != "default")
 				return "!error!UND!Bad Underscore field";
 
 			object ret = CoreResult.NotAvailable;
@@ -560,9 +560,9 @@ namespace Lanralin.Core.Calculator
 			string dbfld = Ext.FastToLower(dpfld.DBField);
 			string fieldsym = Ext.FastToLower(dpfld.Symbol);
 
-			// Add throws if the same DB field name is defined twice, even when the symbol check
-			// below would have ignored the field.
-			DBFieldToSymbol.Add(dbfld, fieldsym);
+			// A DB field name defined more than once keeps its first symbol mapping.
+			if (!DBFieldToSymbol.ContainsKey(dbfld))
+				DBFieldToSymbol.Add(dbfld, fieldsym);
 
 			string sym = m_FldPrefix + fieldsym;
 
