@@ -111,7 +111,7 @@ namespace Lanralin.Core
                 re = new Regex(searchPattern, RegexOptions.IgnoreCase|RegexOptions.Compiled);
             }
             bool bSearchCompanyName = (searchOptions & CompanySearchOptions.SearchName) != 0;
-            bool bSearchCompanyFullName = (searchOptions & CompanySearchOptions.SearchName) != 0;
+            bool bSearchCompanyFullName = (searchOptions & CompanySearchOptions.SearchFullName) != 0;
             foreach (Company c in m_Companies.Values)
             {
                 if (bSearchCompanyName && re.Match(c.Name).Success)
