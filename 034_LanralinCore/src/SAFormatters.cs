@@ -75,7 +75,7 @@ namespace Lanralin.Core
         /// <summary>
         /// Default SA value formatter.
         /// </summary>
-        static Formatter m_Val1DigitSignFmt = new Formatter("#,0.##;-#,0.##;#");
+        static Formatter m_Val1DigitSignFmt = new Formatter("+#,0.#;-#,0.#;#");
 
         /// <summary>
         /// Default SA string formatter.
