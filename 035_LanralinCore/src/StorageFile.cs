@@ -414,8 +414,8 @@ namespace Lanralin.Core
                 try
                 {
                     // FieldsBySheet is keyed by sheet, not by field. So the maps are rebuilt
-                    // whenever the number of fields differs from the number of sheet entries.
-                    if (Fields.Count != FieldsBySheet.Count)
+                    // whenever the fields listed across all sheets differ from Fields.
+                    if (Fields.Count != FieldsBySheet.Values.Sum(l => l.Count) || FieldsBySheet.Values.Any(l => l.Any(s => !Fields.ContainsKey(s))))
                     {
                         // Returning here leaves m_Values unchanged. The finally block still closes
                         // the workbook and deletes any temporary copy.
