@@ -182,12 +182,13 @@ namespace Lanralin.Core.TBufProvider
             {
                 bw.Write(m_Table.Keys.Count);
                 // Keys are written while the table lock is held so the count and the rows stay
-                // consistent; rows are not locked individually.
+                // consistent; each row is also locked while it is written.
                 foreach (int seccode in m_Table.Keys)
                 {
                     bw.Write(seccode);
                     TbufDataRow dr = m_Table[seccode];
-                    dr.Write(bw);
+                    lock (dr)
+                        dr.Write(bw);
                 }
             }
         }
@@ -229,8 +230,9 @@ namespace Lanralin.Core.TBufProvider
                 }
             // Only fields absent before cause a cache clear; changed values of existing fields do
             // not.
-            if (dr.Read(br))
-                m_Provider.CoreServer.ClearProvidersCache();
+            lock (dr)
+                if (dr.Read(br))
+                    m_Provider.CoreServer.ClearProvidersCache();
             return;
         }  
         /// <summary>
