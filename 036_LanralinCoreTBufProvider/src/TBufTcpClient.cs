@@ -129,11 +129,12 @@ namespace Lanralin.Core.TBufProvider
 			// The first read blocks, subject to the 5 second ReadTimeout; ReadByte returns -1 at
 			// end of stream, which is then cast to a char.
 			string buf = "" + (char)networkStream.ReadByte();
-			// The line ends at a newline, at 80 characters, or when no more bytes are buffered
-			// yet, so a slow reply can come back cut short.
-			while ( buf.Length<80 && networkStream.DataAvailable ) {
-				char c = (char)networkStream.ReadByte();
-				if (c=='\n') break;
+			// The line ends at a newline, at 80 characters, or at end of stream; each read waits
+			// for the next byte, subject to the same ReadTimeout.
+			while ( buf.Length<80 ) {
+				int b = networkStream.ReadByte();
+				if (b < 0 || b=='\n') break;
+				char c = (char)b;
 				buf += c;
 			}
 			return buf;
@@ -175,7 +176,8 @@ namespace Lanralin.Core.TBufProvider
 				return "reset";	// time to reset all our processing because of this new day
 			}
 
-			Match m = Regex.Match(line, @"^take (\d+) from (\d+) (\d+) size (\d+)$");
+			// The word "sent" is optional, so a header with or without it is read.
+			Match m = Regex.Match(line, @"^take (\d+) from (\d+) (?:sent )?(\d+) size (\d+)$");
 			if (!m.Success) throw new Exception("bad recv");
 			int tot = Int32.Parse(m.Groups[1].Value);
 			int start = Int32.Parse(m.Groups[2].Value);
@@ -217,8 +219,8 @@ namespace Lanralin.Core.TBufProvider
 				records = recvBinBuffer(pack, sent);
 			recvRecs += sent;
 
-			// This compares the record count with the payload byte size from this reply.
-			if (recvRecs>=size) return "ok";
+			// This compares the record count with the total buffered on the server from this reply.
+			if (recvRecs>=tot) return "ok";
 			return "delay";
 		}
 	}
