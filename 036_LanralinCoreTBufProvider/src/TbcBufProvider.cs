@@ -501,10 +501,10 @@ namespace Lanralin.Core.TBufProvider
 
             int delta_hours;
             // Missing numbers default to DeltaHours 0, and an unparsable DST defaults to true.
-            if (!Int32.TryParse(e.Attribute("DeltaHours").Value, out delta_hours))
+            if (!Int32.TryParse(e.Attribute("DeltaHours")?.Value, out delta_hours))
                 delta_hours = 0;
             bool dst;
-            if (!Boolean.TryParse(e.Attribute("DST").Value, out dst))
+            if (!Boolean.TryParse(e.Attribute("DST")?.Value, out dst))
                 dst = true;
             return new ConvertTime()
             {
