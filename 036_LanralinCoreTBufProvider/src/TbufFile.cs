@@ -352,7 +352,8 @@ namespace Lanralin.Core.TBufProvider
         /// <summary>
         /// Collapses all pending records to one per security code, keeping the first record's
         /// object and merging later ones into it. Value kinds keep their order of first appearance,
-        /// and the last value and last update time win.
+        /// and the last value and last update time win, except that the high, low and open keep
+        /// the highest, lowest and first value.
         /// </summary>
         private void DiluteRecords()
         {
@@ -389,7 +390,11 @@ namespace Lanralin.Core.TBufProvider
                 bool matched = false;
                 for (int r1 = 0; r1 < v1.Count; r1 ++) {
                     if (v1[r1].Item1 == bvk) {
-                        v1[r1] = v2[r2];
+                        bool keep = bvk == (byte)BrValKind.TrOpenPrice
+                            || (bvk == (byte)BrValKind.TrHighPrice && BrUtil.svtod(v1[r1].Item2) >= BrUtil.svtod(sval))
+                            || (bvk == (byte)BrValKind.TrLowPrice && BrUtil.svtod(v1[r1].Item2) <= BrUtil.svtod(sval));
+                        if (!keep)
+                            v1[r1] = v2[r2];
                         matched = true;
                         break;
                     }
