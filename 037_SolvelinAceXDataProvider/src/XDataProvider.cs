@@ -437,7 +437,11 @@ namespace Solvelin.Ace.XDataProvider
             Dictionary<string, FieldInfo> fields = new Dictionary<string, FieldInfo>(StringComparer.OrdinalIgnoreCase);
             foreach (string k in m_ItemsDictionary.Keys)
             {
-                items[k] = m_ItemsDictionary[k];
+                XItem src = m_ItemsDictionary[k];
+                XItem copy = new XItem(src.Symbol, src.Name, src.Currency, src.Source, src.SourceSymbol);
+                foreach (KeyValuePair<string, object> kv in src.FieldValues)
+                    copy.FieldValues[kv.Key] = kv.Value;
+                items[k] = copy;
             }
             foreach (string k in m_FieldsDictionary.Keys)
             {
