@@ -75,16 +75,16 @@ namespace Solvelin.Ace.YahooProvider
                     // Every origin clamps the target into 0..Length-1, so seeking past either end
                     // lands on the first or last char; with Length 10, Seek(15, Begin) gives 9 and
                     // Seek(-3, Begin) gives 0.
-                    m_Position = (int)Math.Min(Math.Max(offset, 0), Length - 1);
+                    m_Position = (int)Math.Min(Math.Max(offset, 0), Math.Max(Length - 1, 0));
                     return m_Position;
 
                 case SeekOrigin.End:
                     // From End, an offset of 0 means the last char, not the place after it.
-                    m_Position = (int)Math.Min(Math.Max(Length - 1 + offset, 0), Length - 1);
+                    m_Position = (int)Math.Min(Math.Max(Length - 1 + offset, 0), Math.Max(Length - 1, 0));
                     return m_Position;
 
                 case SeekOrigin.Current:
-                    m_Position = (int)Math.Min(Math.Max(Position + offset, 0), Length - 1);
+                    m_Position = (int)Math.Min(Math.Max(Position + offset, 0), Math.Max(Length - 1, 0));
                     return m_Position;
 
                 default:
