@@ -152,7 +152,7 @@ namespace Solvelin.Ace.YahooProvider {
             // Drops the sign and the trailing '%', then applies the sign as a factor. Example:
             // "+1.25%" gives 0.0125.
             string pctShort = pct.Substring(1, pct.Length - 2);
-            return factor * Convert.ToDouble(pctShort) / 100.0;
+            return factor * Convert.ToDouble(pctShort, usCulture) / 100.0;
         }
 
         private static double ConvertToYearHigh(string val) {
@@ -162,7 +162,7 @@ namespace Solvelin.Ace.YahooProvider {
             }
 
             string yh = m.Value;
-            return Convert.ToDouble(yh);
+            return Convert.ToDouble(yh, usCulture);
         }
         private static double ConvertToYearLow(string val) {
             Match m = YearLowRegex.Match(val);
@@ -171,7 +171,7 @@ namespace Solvelin.Ace.YahooProvider {
             }
 
             string yl = m.Value.Substring(0, m.Value.Length - 1);
-            return Convert.ToDouble(yl);
+            return Convert.ToDouble(yl, usCulture);
         }
         private static double ConvertToDayHigh(string val) {
             Match m = DayHighRegex.Match(val);
@@ -180,7 +180,7 @@ namespace Solvelin.Ace.YahooProvider {
             }
 
             string yh = m.Value;
-            return Convert.ToDouble(yh);
+            return Convert.ToDouble(yh, usCulture);
         }
         private static double ConvertToDayLow(string val) {
             Match m = DayLowRegex.Match(val);
@@ -191,7 +191,7 @@ namespace Solvelin.Ace.YahooProvider {
             // Same trimming as ConvertToYearLow: the trailing '-' of the range is dropped before
             // conversion.
             string yl = m.Value.Substring(0, m.Value.Length - 1);
-            return Convert.ToDouble(yl);
+            return Convert.ToDouble(yl, usCulture);
         }
 
         private static DateTime ConvertToLastTradeTime(string val) {
@@ -230,10 +230,12 @@ namespace Solvelin.Ace.YahooProvider {
             }
 
             if(DateTime.TryParseExact(val, "h:m", usCulture, DateTimeStyles.None, out result)) {
-                // "12:15 PM" stays at 12:15, and "1:05 PM" becomes 13:05. "12:xx AM" is not
-                // shifted to hour 0, so it is read as 12:xx.
+                // "12:15 PM" stays at 12:15, and "1:05 PM" becomes 13:05. "12:xx AM" is
+                // shifted to hour 0.
                 if(isPM && result.Hour < 12) {
                     result = result.AddHours(12);
+                } else if(!isPM && result.Hour == 12) {
+                    result = result.AddHours(-12);
                 }
 
                 TimeSpan span = result - DateTime.Now;
@@ -310,15 +312,15 @@ namespace Solvelin.Ace.YahooProvider {
                 return ConvertToLastTradeTime(val);
             }
 
-            // Other fields use the type's TypeConverter with the current culture. A conversion
-            // failure yields null, not an exception.
+            // Other fields use the type's TypeConverter with the US culture of the downloaded text.
+            // A conversion failure yields null, not an exception.
             TypeConverter converter = TypeDescriptor.GetConverter(field.DataType);
             if(converter == null) {
                 return val;
             }
 
             try {
-                return converter.ConvertFromString(val);
+                return converter.ConvertFromString(null, (CultureInfo)usCulture, val);
             } catch(Exception) {
                 return null;
             }
