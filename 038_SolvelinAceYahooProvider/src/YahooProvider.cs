@@ -377,6 +377,9 @@ namespace Solvelin.Ace.YahooProvider
                     return symbols;
                 }
 
+                if (startIndex >= count)
+                    startIndex = 0;
+
                 int i = startIndex;
                 while (symbols.Count < groupCount)
                 {
@@ -394,6 +397,8 @@ namespace Solvelin.Ace.YahooProvider
                     }
 
                     i++;
+                    if (i >= count)
+                        i = 0;
                     // Stops after one full lap, so the loop ends even when fewer than groupCount
                     // entries are fresh. Without this check, a list of only stale entries would
                     // never end the loop.
@@ -838,7 +843,7 @@ namespace Solvelin.Ace.YahooProvider
             object field = GetFieldInfo(fieldid) as YField;
             if (field == null)
             {
-                if (fieldid == "sec_type_code" && m_ItemsDictionary.ContainsKey(itemid) || m_GoodItems.Contains(itemid))
+                if (fieldid == "sec_type_code" && (m_ItemsDictionary.ContainsKey(itemid) || IsGoodItem(itemid)))
                 {
                     return 15;
                 }
@@ -952,6 +957,14 @@ namespace Solvelin.Ace.YahooProvider
             }
 
             return v;
+        }
+
+        private bool IsGoodItem(string itemid)
+        {
+            lock (m_UnknownItems)
+            {
+                return m_GoodItems.Contains(itemid);
+            }
         }
 
         public object GetData(string itemid, string fieldid, string contextid = null)
