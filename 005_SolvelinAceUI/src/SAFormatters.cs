@@ -22,7 +22,7 @@ namespace Solvelin.Ace.UI
         static Formatter m_Perc2DigitsFmt = new Formatter("+0.##%;-0.##%;#");
         static Formatter m_Perc2DigitsNFmt = new Formatter("+0.00%;-0.00%;#");
         static Formatter m_ValSignFmt = new Formatter("#,0.##;-#,0.##;#");
-        static Formatter m_Val1DigitSignFmt = new Formatter("#,0.##;-#,0.##;#");
+        static Formatter m_Val1DigitSignFmt = new Formatter("+#,0.#;-#,0.#;#");
         static Formatter m_StringFmt = new Formatter("");
         static Formatter m_DateFmt = new Formatter("dd-MM-yy");
 
