@@ -141,4 +141,22 @@ namespace Tests
             Assert.Equal(request.Functions[0], back.Functions[0]);
         }
     }
+
+    public class MultiHistDataRequestTests
+    {
+        // The multigethistdata query carries the requests as text through their TypeConverter, dates and times
+        // written "dd-MM-yy HH:mm:ss".
+        [Fact]
+        public void TravelsAsTextWithItsDatesAndTimes()
+        {
+            var converter = TypeDescriptor.GetConverter(typeof(MultiHistDataRequest));
+            var request = new HistDataRequest { ID = "1", Seccode = "143", DataKind = "RealTime", Cycle = "DAY", TradeStage = "Normal",
+                StartDt = new DateTime(2026, 12, 1, 10, 0, 0), EndDt = new DateTime(2026, 12, 10, 18, 30, 0) };
+            string text = converter.ConvertToString(new MultiHistDataRequest(new System.Collections.Generic.List<HistDataRequest> { request }));
+            var back = ((MultiHistDataRequest)converter.ConvertFromString(text)).Requests[0];
+            Assert.Equal("143", back.Seccode);
+            Assert.Equal(request.StartDt, back.StartDt);
+            Assert.Equal(request.EndDt, back.EndDt);
+        }
+    }
 }
