@@ -548,8 +548,11 @@ namespace Tests
             Directory.CreateDirectory(Path.Combine(run, "OuterFields"));
             Directory.CreateDirectory(Path.Combine(run, "DailyData", "Csv"));
             File.WriteAllText(Path.Combine(run, "OuterFields", "OuterFields.ace"),
-                "<Fields><Field Symbol='PE' Caption='PE' DataType='System.Double' Source='pe.csv' Multiplier='100'/></Fields>");
+                "<Fields><Field Symbol='PE' Caption='PE' DataType='System.Double' Source='pe.csv' Multiplier='100'/>" +
+                "<Field Symbol='Beta' Caption='Beta' DataType='System.Double' Source='beta.csv'/></Fields>");
             File.WriteAllText(Path.Combine(run, "DailyData", "Csv", "pe.csv"), "seccode,pe\r\n1101,0.125\r\n2202,0.5\r\n");
+            // a column named in capitals as the definitions name the field
+            File.WriteAllText(Path.Combine(run, "DailyData", "Csv", "beta.csv"), "seccode,Beta\r\n1101,1.5\r\n");
             AceFile.Instance.Init(null, run);
             try
             {
@@ -559,6 +562,7 @@ namespace Tests
 
                 Assert.Equal(12.5, provider.GetData("u", new Item("1101"), new Field("pe")));
                 Assert.Equal(50.0, provider.GetData("u", new Item("2202"), new Field("_pe")));
+                Assert.Equal(1.5, provider.GetData("u", new Item("1101"), new Field("beta")));
                 Assert.Equal(CoreResult.NotFound, provider.GetData("u", new Item("1101"), new Field("pb")));
             }
             finally
