@@ -25,7 +25,10 @@ namespace Lanralin.Core
         public void Start()
         {
             if (m_Timer == null)
-                m_Timer = new Timer(CheckFiles, null, 0, Timeout.Infinite);
+            {
+                m_Timer = new Timer(CheckFiles, null, Timeout.Infinite, Timeout.Infinite);
+                m_Timer.Change(0, Timeout.Infinite);
+            }
         }
 
         private void CheckFiles(object state)
