@@ -45,7 +45,8 @@ namespace Lanralin.Core
         public override bool Initialize(ICoreServer server)
         {
             CoreServer = server;
-            m_Timer = new Timer(FetchTimer, null, 0, Timeout.Infinite);
+            m_Timer = new Timer(FetchTimer, null, Timeout.Infinite, Timeout.Infinite);
+            m_Timer.Change(0, Timeout.Infinite);
             return true;
         }
 
