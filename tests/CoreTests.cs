@@ -400,12 +400,51 @@ namespace Tests
             Assert.Empty(info.Descendants().Where(e => e.Name.LocalName.StartsWith("BufProvider.")));
         }
 
+        /// <summary>The search's replacement of the shipped itemsearchhelper.ace (ta35 for TA-35) is found whatever the case typed.</summary>
+        [Fact]
+        public void ASearchTypedInCapitalsTakesItsReplacement()
+        {
+            string token = m_Core.Login("user1");
+            var rt = m_Core.Channel<IRTService>("LanralinRT");
+
+            Assert.Contains(rt.SearchItem(token, "TA35", 10), i => i.Symbol == "142");
+        }
+
         [Fact]
         public void RTGetDataWithABadSessionAnswersTheSessionErrorNotData()
         {
             var rt = m_Core.Channel<IRTService>("LanralinRT");
 
             Assert.Equal("bad token id. NaN", rt.GetData("no-such-session", "142", "last", null));
+        }
+    }
+
+    /// <summary>The core process with the user's translations file (ns2heb.ace) naming one value twice, in two cases.</summary>
+    public sealed class CoreTranslationsProcess : CoreProcess
+    {
+        protected override void Configure(XmlDocument config)
+        {
+            Directory.CreateDirectory(Path.Combine(Dir, "AppData"));
+            File.WriteAllText(Path.Combine(Dir, "AppData", "ns2heb.ace"),
+                "<Namespaces><Namespace value=\"Stocks\" hebrew=\"מניות\" /><Namespace value=\"stocks\" hebrew=\"מניות\" /></Namespaces>");
+        }
+    }
+
+    public class CoreTranslationsTests : IClassFixture<CoreTranslationsProcess>
+    {
+        readonly CoreTranslationsProcess m_Core;
+
+        public CoreTranslationsTests(CoreTranslationsProcess core)
+        {
+            m_Core = core;
+        }
+
+        [Fact]
+        public void ATranslationNamedTwiceLeavesTheCoreStartingWithItsFieldChains()
+        {
+            string token = m_Core.Login("user1");
+
+            Assert.Contains(m_Core.Channel<IRTService>("LanralinRT").GetFieldChain(token, "Stocks").Content, f => f.IsChain);
         }
     }
 
