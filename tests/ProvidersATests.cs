@@ -8,6 +8,7 @@ using System.Xml.Linq;
 using Lanralin;
 using Lanralin.Core;
 using Xunit;
+using Xl = DocumentFormat.OpenXml.Spreadsheet;
 
 namespace Tests
 {
@@ -106,6 +107,58 @@ namespace Tests
                 Assert.Equal(90.0, Convert.ToDouble(provider.GetData("bob", item, new Field("stop"))));  // the new field's format is a number
                 Assert.Equal(new[] { "target", "stop" }, provider.GetUserMetadata("bob", "stop", UserActionType.None)
                     .Descendants("Field").Select(f => (string)f.Attribute("Symbol")).ToArray());
+            }
+            finally
+            {
+                provider.Close();
+                AceFile.Instance.Init(null);
+            }
+        }
+
+        // An Excel storage's cells as (sheet, cell, text): the item ids in column A, a field's values in its column.
+        static void WriteBook(string file, params string[][] cells)
+        {
+            using (var doc = DocumentFormat.OpenXml.Packaging.SpreadsheetDocument.Create(file, DocumentFormat.OpenXml.SpreadsheetDocumentType.Workbook))
+            {
+                var wb = doc.AddWorkbookPart();
+                wb.Workbook = new Xl.Workbook(new Xl.Sheets());
+                uint id = 1;
+                foreach (var sheet in cells.GroupBy(c => c[0]))
+                {
+                    var ws = wb.AddNewPart<DocumentFormat.OpenXml.Packaging.WorksheetPart>();
+                    var row = new Xl.Row { RowIndex = 2 };
+                    foreach (var c in sheet)
+                        row.AppendChild(new Xl.Cell { CellReference = c[1], DataType = Xl.CellValues.String, CellValue = new Xl.CellValue(c[2]) });
+                    ws.Worksheet = new Xl.Worksheet(new Xl.SheetData(row));
+                    wb.Workbook.Sheets.AppendChild(new Xl.Sheet { Id = wb.GetIdOfPart(ws), SheetId = id++, Name = sheet.Key });
+                }
+            }
+        }
+
+        // Two fields on one sheet and one on another: once the lone field is removed, the storage still reads the
+        // file's new values of the others.
+        [Fact]
+        public void AnExcelStorageReadsItsFileAfterAFieldIsRemoved()
+        {
+            string run = TempDir.Make(), user = TempDir.Make();
+            string dir = Path.Combine(user, "Users", "bob", "userstorage");
+            Directory.CreateDirectory(dir);
+            File.WriteAllText(Path.Combine(dir, "book.ace"), "<Storage><Metadata Symbol=\"book\" DataFileKind=\"Xlsx\"><Fields>" +
+                "<Field Symbol=\"a\" Name=\"A\" FieldKeyRef=\"one:A2\" FieldColumn=\"B\"/><Field Symbol=\"b\" Name=\"B\" FieldKeyRef=\"one:A2\" FieldColumn=\"C\"/>" +
+                "<Field Symbol=\"c\" Name=\"C\" FieldKeyRef=\"two:A2\" FieldColumn=\"B\"/></Fields></Metadata></Storage>");
+            WriteBook(Path.Combine(dir, "book.xlsx"), new[] { "one", "A2", "1234" }, new[] { "one", "B2", "1" }, new[] { "one", "C2", "2" }, new[] { "two", "A2", "1234" }, new[] { "two", "B2", "3" });
+            AceFile.Instance.Init(user, run);
+            var provider = new StoragesProvider(null);
+            var item = new Item("1234");
+            try
+            {
+                provider.Initialize(Fake<ICoreServer>.Create());
+                provider.LoadUserStorage("bob");
+                Assert.Equal("1", provider.GetData("bob", item, new Field("a")).ToString());
+                WriteBook(Path.Combine(dir, "book.xlsx"), new[] { "one", "A2", "1234" }, new[] { "one", "B2", "5" }, new[] { "one", "C2", "2" }, new[] { "two", "A2", "1234" }, new[] { "two", "B2", "3" });
+
+                Assert.Null(provider.SetUserMetadata("bob", UserActionType.RemoveField, "c"));
+                Assert.Equal("5", provider.GetData("bob", item, new Field("a")).ToString());
             }
             finally
             {
