@@ -34,8 +34,8 @@ namespace TaltaVan.Spider
         }
 
         /// <summary>
-        /// Builds the message from text fields. ParseExact with a null provider uses the current
-        /// culture, and a bad or differently shaped field throws FormatException.
+        /// Builds the message from text fields. ParseExact with the invariant culture reads '/' and
+        /// ':' as they are, and a bad or differently shaped field throws FormatException.
         /// </summary>
         internal N95Message(string f1,
                             string Date,
@@ -44,10 +44,10 @@ namespace TaltaVan.Spider
                              )
         {
             this.f1 = f1;
-            this.Date = DateTime.ParseExact(Date, "dd/MM/yy", null);
+            this.Date = DateTime.ParseExact(Date, "dd/MM/yy", System.Globalization.CultureInfo.InvariantCulture);
             this.f2 = f2;
             // The text holds only a time of day, so the parsed Time takes the current date.
-            this.Time = DateTime.ParseExact(Time, "HH:mm:ss.fff", null);
+            this.Time = DateTime.ParseExact(Time, "HH:mm:ss.fff", System.Globalization.CultureInfo.InvariantCulture);
         }
 
 
@@ -75,14 +75,14 @@ namespace TaltaVan.Spider
             }
             System.Text.Encoding.ASCII.GetBytes(f1.PadLeft(1), 0, 1, serializedMessage, 2);
             // Exactly 8 characters are copied, so the formatted date must be at least 8 long.
-            System.Text.Encoding.ASCII.GetBytes(Date.ToString("dd/MM/yy"), 0, 8, serializedMessage, 3);
+            System.Text.Encoding.ASCII.GetBytes(Date.ToString("dd/MM/yy", System.Globalization.CultureInfo.InvariantCulture), 0, 8, serializedMessage, 3);
             if (f2.Length > 1)
             {
                 throw new Exception("f2 too long: f2.Length ");
             }
             System.Text.Encoding.ASCII.GetBytes(f2.PadLeft(1), 0, 1, serializedMessage, 11);
             // "HH:mm:ss.fff" always yields 12 characters, for example "09:30:05.250".
-            System.Text.Encoding.ASCII.GetBytes(Time.ToString("HH:mm:ss.fff"), 0, 12, serializedMessage, 12);
+            System.Text.Encoding.ASCII.GetBytes(Time.ToString("HH:mm:ss.fff", System.Globalization.CultureInfo.InvariantCulture), 0, 12, serializedMessage, 12);
             return serializedMessage;
         }
     }
