@@ -48,7 +48,7 @@ namespace TaltaVan.Spider
 			Final = new TASEDecimalBase(final);
 			// Date must be exactly dd/MM/yyyy; anything else leaves DateFinal as
 			// DateTime.MinValue.
-			DateTime dt = DateTime.MinValue; DateTime.TryParseExact(dateFinal, "dd/MM/yyyy", null, System.Globalization.DateTimeStyles.AssumeLocal, out dt);
+			DateTime dt = DateTime.MinValue; DateTime.TryParseExact(dateFinal, "dd/MM/yyyy", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.AssumeLocal, out dt);
 			DateFinal = dt;
 		}
 	}
