@@ -903,7 +903,7 @@ namespace Lanralin.Core
             var now = DateTime.Now;
             // The header pattern is the configured header, then the rx "%T" composition with
             // today's date as dd/MM/yy; only a bulletin page dated today triggers an update.
-            string headerRegex = header + (rx)@"%T" / now.ToString("dd/MM/yy");
+            string headerRegex = header + (rx)@"%T" / now.ToString("dd/MM/yy", System.Globalization.CultureInfo.InvariantCulture);
             bool found = false;
             foreach (string s in msgsArray)
             {
