@@ -67,6 +67,21 @@ namespace Tests
         }
 
         [Fact]
+        public void ClosingPriceShiftsTheTradeHistoryOnlyWhenItDiffersFromTheLastTrade()
+        {
+            // a closing price (VG, price code "E") of item 1234
+            Func<string, string> close = price => "VGX00001234" + price + "E" + "000000100" + " " + "   +1.00" + "       ";
+            string file = Path.Combine(NewDir(), "k300.dat");
+            File.WriteAllLines(file, new[] { VA(1234, "TEVA"), VH(1234), close(" 105.00"), close(" 106.00") });
+            var p = NewProvider();
+
+            // the close at the last trade's 105 keeps the history, the close at 106 shifts it once
+            Assert.True(p.ReadFromFile(file, 0));
+            Assert.Equal(CoreResult.NotAvailable, Get(p, "1234", "prevprevtrade"));
+            Assert.Equal(105.0, Get(p, "1234", "prevtrade"));
+        }
+
+        [Fact]
         public void SecurityListIsIgnoredOnceTheSequenceWentBack()
         {
             string dir = NewDir();
