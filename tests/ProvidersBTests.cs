@@ -209,11 +209,11 @@ namespace Tests
             AceFile.Instance.Init(null);
         }
 
-        object ReadLast(string buffer)
+        object ReadLast(string buffer, string auto = "", string rows = "")
         {
             File.WriteAllText(Path.Combine(m_Dir, "sgbuf.config.ace"),
-                "<TBuf><Buffer File='" + buffer + "' Days='Sunday,Monday,Tuesday,Wednesday,Thursday,Friday,Saturday' Times='00:00-00:00' IdleSleep='20'/>" +
-                "<BvkTable><Row Seccode='0' Bvk='BVK_LRATE' Field='last'/><Row Seccode='0' Bvk='BVK_BID' Field='bid'/></BvkTable></TBuf>");
+                "<TBuf><Buffer File='" + buffer + "' Days='Sunday,Monday,Tuesday,Wednesday,Thursday,Friday,Saturday' Times='00:00-00:00' IdleSleep='20'" + auto + "/>" +
+                "<BvkTable><Row Seccode='0' Bvk='BVK_LRATE' Field='last'/><Row Seccode='0' Bvk='BVK_BID' Field='bid'/>" + rows + "</BvkTable></TBuf>");
             Environment.CurrentDirectory = m_Dir;
             m_Provider = new SGBufProvider();
             Assert.True(m_Provider.Initialize(m_Core));
@@ -233,6 +233,17 @@ namespace Tests
             var item = new Item("1081124");
             Assert.True(m_Provider.SetData(Constants.PRX_NULL, "", item, new Field("bid")));   // the null mark clears the value
             Assert.Equal(CoreResult.NotFound, m_Provider.GetData("", item, new Field("bid")));
+        }
+
+        [Fact]
+        public void TheAutoOpenAndLowOfOneReadAreItsFirstAndLowestTrades()
+        {
+            // Both trades of the journal (544.3, then 545.1) come in one read.
+            ReadLast(m_Journal, " AutoHilo='true' AutoOpen='true'",
+                "<Row Seccode='0' Bvk='BVK_LO_RATE' Field='low'/><Row Seccode='0' Bvk='BVK_ORATE' Field='open'/>");
+            var item = new Item("1081124");
+            Assert.Equal(544.3, (double)m_Provider.GetData("", item, new Field("low")), 6);
+            Assert.Equal(544.3, (double)m_Provider.GetData("", item, new Field("open")), 6);
         }
 
         [Fact]
