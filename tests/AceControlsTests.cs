@@ -1016,6 +1016,64 @@ namespace Tests
         }
 
         [Fact]
+        public void AnArticleClosesWithTheLastOfItsThreeViewsShown()
+        {
+            AceFile.Instance.Init(null, System.IO.Path.GetDirectoryName(typeof(AceControlsTests).Assembly.Location));
+            try
+            {
+                using (new ClientApp())
+                using (var form = new System.Windows.Forms.Form { Width = 600, Height = 400 })
+                {
+                    var article = new MziArticle();
+                    form.Controls.Add(article);
+                    for (int i = 0; i < 3; i++)
+                        article.AddMziControl(new FastGrid(), -1);
+                    form.Show();
+                    // its views go one by one, the first first: the tabs ask for the shown view while
+                    // its index is past the views left
+                    Assert.Equal(2, article.ControlViewCollection.SelectedIndex);
+                    article.Close();
+                    Assert.True(article.IsDisposed);
+                }
+            }
+            finally
+            {
+                AceFile.Instance.Init(null);
+            }
+        }
+
+        [Fact]
+        public void ObjectBrowsersBackAfterANewObjectGoesToTheObjectLeft()
+        {
+            // the program's folder, as the build ships it: the grid's images
+            AceFile.Instance.Init(null, System.IO.Path.GetDirectoryName(typeof(AceControlsTests).Assembly.Location));
+            try
+            {
+                using (new ClientApp())
+                using (var browser = new ObjectBrowser())
+                {
+                    Mock.Get(MziGui.Application).Setup(a => a.ObjectBrowser).Returns(browser);
+                    var grid = (AceSPG)typeof(ObjectBrowser).GetField("m_PropertyGridStandard", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(browser);
+                    var back = (System.Windows.Forms.ToolStripButton)typeof(AceSPG).GetField("m_BackButton", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(grid);
+                    object first = new AceApplicationOptions(), second = new AceApplicationOptions(), third = new AceApplicationOptions();
+                    browser.Show();
+                    browser.Navigate(first);
+                    browser.Navigate(second);
+                    back.PerformClick();
+                    Assert.Same(first, browser.ReferencedObject);
+                    // the object left behind goes from the history with the new one
+                    browser.Navigate(third);
+                    back.PerformClick();
+                    Assert.Same(first, browser.ReferencedObject);
+                }
+            }
+            finally
+            {
+                AceFile.Instance.Init(null);
+            }
+        }
+
+        [Fact]
         public void WindowsTickerGoesWithTheWindow()
         {
             using (new ClientApp())
