@@ -72,6 +72,18 @@ namespace Tests
             Assert.Equal(new[] { 42 }, loaded.AnnoyingMessages.ToArray());
         }
 
+        // A new page shows its commands: the command strip stands in the page's top tool strip panel.
+        [Fact]
+        public void APageShowsItsCommandStripAtTheTop()
+        {
+            using (new ClientApp())
+            using (MziPage page = new MziPage())
+            {
+                ToolStripContainer container = page.Controls.OfType<ToolStripContainer>().Single();
+                Assert.Single(container.TopToolStripPanel.Controls.OfType<AceToolBar>());
+            }
+        }
+
         // DependsOn: the property named is loaded first, whatever the order of the elements.
         public class Holder : MziObjectNoId
         {
