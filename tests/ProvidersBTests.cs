@@ -318,5 +318,20 @@ namespace Tests
                 server.Stop();
             }
         }
+
+        [Fact]
+        public void NoSymbolIsFetchedOnceNoneWasAskedForInTheLastMinute()
+        {
+            var p = new Solvelin.Ace.YahooProvider.YahooProvider(false, 100, "AllItems");
+            p.AddItem("ibm", "IBM");
+            var active = (List<Tuple<string, string, DateTime>>)typeof(Solvelin.Ace.YahooProvider.YahooProvider)
+                .GetField("m_ActiveSymbols", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(p);
+            active[0] = Tuple.Create("ibm", "IBM", DateTime.Now.AddMinutes(-2));   // asked for two minutes ago
+            List<string> symbols = null;
+            var fetch = new Thread(() => { int index = 0; symbols = p.GetActiveSymbolsList(ref index, 50); }) { IsBackground = true };
+            fetch.Start();
+            Assert.True(fetch.Join(5000));
+            Assert.Empty(symbols);
+        }
     }
 }
