@@ -1,71 +1,96 @@
-using System.Collections.Generic;
-using System.Linq;
+using System;
 using System.ServiceModel;
+using System.ServiceModel.Web;
+using System.Collections.Generic;
+using FensaVio;
 
 namespace Lanralin.Message
 {
-	/// <summary>
-	/// Implemented by MessageServiceClient, which forwards every member unchanged to the service
-	/// channel.
-	/// </summary>
-	public interface IMessageService
-	{
-		/// <summary>
-		/// Starts a polling request. The returned id is what GetMessagesRequestUpdates and
-		/// CloseMessagesRequest take. The filters follow GetMessages. Keep these defaults equal to
-		/// MessageServiceClient's, since callers get the defaults of the type they call through.
-		/// </summary>
-		string GetMessagesRequestId(int userId, string sourcesIds, int daysBack, int topN, LanralinReadState read = LanralinReadState.All, string itemsSymbols = null, string matchString = null, int bodyLength = -1, int lastMessageId = -1, int maxItems = 0);
-		/// <summary>
-		/// readList and unreadList are null by default and are sent as given.
-		/// </summary>
-		LanralinMessagesResult GetMessagesRequestUpdates(string requestId, string readList = null, string unreadList = null);
-		void CloseMessagesRequest(string requestId);
+    /// <summary>
+    /// The namespace is part of the contract identity, so changing it breaks clients bound to the
+    /// existing contract.
+    /// </summary>
+    [ServiceContract(Namespace = "solvelin")]
+    public interface IMessageService
+    {
+        /// <summary>
+        /// Every operation uses the Wrapped body style, so JSON responses arrive as an object keyed
+        /// by the operation name plus "Result", e.g. {"GetUserIdResult": 5}. Renaming a method
+        /// therefore changes the response shape even when its URL stays the same.
+        /// </summary>
+        [OperationContract]
+        [WebGet(UriTemplate = "GetUserId?l={userLogin}", ResponseFormat = WebMessageFormat.Json, BodyStyle = WebMessageBodyStyle.Wrapped)]
+        int GetUserId(string userLogin);
 
-		/// <summary>
-		/// Поиск сообщений по условиям
-		/// </summary>
-		/// <param name="userId">ID пользователя</param>
-		/// <param name="sourcesIds">Список источников (через запятую), если задан равным "-1", то выбираются все источники</param>
-		/// <param name="daysBack">Загружать за последних N дней, если равно нулю, то без ограничения</param>
-		/// <param name="topN">Первое N из сообщений</param>
-		/// <param name="itemsSymbols">Массив меток, хотя бы одна из которых содержится в загруженном сообщении, null означает отсутствие фильтра по меткам</param>
-		/// <param name="matchString">Строка, по которой будет осуществляться отбор новостей. Работа аналогична команде DSEARCH: вхождение подстроки в дату/время, заголовок и тело новости</param>
-		/// <param name="bodyLength">Длина тела сообщения. -1 полное сообщение, 0 вообще без тела сообщения, >0 определенное кол-во символов из сообщения</param>
-		/// <param name="lastMessageId">Финиш по идентификатору новости</param>
-		LanralinMessagesResult GetMessages( int userId, string sourcesIds, int daysBack, int topN, LanralinReadState read, string itemsSymbols, string matchString, int bodyLength = -1, int lastMessageId = -1 );
 
-		/// <summary>
-		/// Shorter form of GetMessages, without the read-state, ticker, text and lastMessageId
-		/// filters.
-		/// </summary>
-		LanralinMessagesResult GetMessages2(int userId, string sourcesIds, int daysBack, int topN, int bodyLength = -1);
+        /// <summary>
+        /// The URL path comes from the UriTemplate, not the method name, so clients call
+        /// GetUserFeedsTree while the response wrapper is keyed GetUserSourcesTreeResult.
+        /// </summary>
+        [WebGet(UriTemplate = "GetUserFeedsTree?u={userId}", ResponseFormat = WebMessageFormat.Json, BodyStyle = WebMessageBodyStyle.Wrapped)]
+        [OperationContract]
+        string GetUserSourcesTree(int userId);
 
-		// тело сообщения
-		string GetMessageBody(int userId, int messageId);
-		
-		// тикеры
-		List<string> GetMessageSecurities( int userId, int messageId );
+        /// <summary>
+        /// Lists of IDs travel as a single string because GET query values must be convertible by
+        /// the query-string converter, which does not bind collections.
+        /// </summary>
+        [OperationContract]
+        [WebGet(UriTemplate = "GetSourcesInfo?s={sourcesIds}", ResponseFormat = WebMessageFormat.Json, BodyStyle = WebMessageBodyStyle.Wrapped)]
+        List<LanralinMessageSource> GetSources(string sourcesIds);
 
-		// отметить сообщения прочитанными
-		bool MarkMessagesAsRead( int userId, string messagesIds, bool read );
 
-		LanralinMessageSource GetSource( int sourceId );
-		List<LanralinMessageSource> GetSources( string sourcesIds );
+        [WebGet(UriTemplate = "GetSource?s={sourceId}", ResponseFormat = WebMessageFormat.Json, BodyStyle = WebMessageBodyStyle.Wrapped)]
+        [OperationContract]
+        LanralinMessageSource GetSource(int sourceId);
 
-		int AddUser( string userLogin );
-		LanralinMessageSource AddSource( int userId, LanralinMessageType mtype, string caption, string url );
-		string DeleteSource( int userId, int sourceId );
-		string EditSource( int userId, int sourceId, string newCaption, string newUrl );
+        /// <summary>
+        /// Each query variable name must match a parameter name; read is an enum parsed from the
+        /// query string.
+        /// </summary>
+        [WebGet(UriTemplate = "GetMessagesRequestId?u={userId}&s={sourcesIds}&d={daysBack}&t={topN}&r={read}&i={secsSymbols}&m={matchString}&b={bodyLength}&l={lastMessageId}&max={maxItems}", ResponseFormat = WebMessageFormat.Json, BodyStyle = WebMessageBodyStyle.Wrapped)]
+        [OperationContract]
+        string GetMessagesRequestId(int userId, string sourcesIds, int daysBack, int topN, LanralinReadState read = LanralinReadState.All, string secsSymbols = null, string matchString = null, int bodyLength = -1, int lastMessageId = -1, int maxItems = 0);
 
-		string SetUserDefaultFeedsTree(int userId);
-		bool SaveUserFeedsTree( int userId, string feedsTree );
+        [OperationContract]
+        [WebGet(UriTemplate = "CloseMessagesRequest?id={requestId}", ResponseFormat = WebMessageFormat.Json, BodyStyle = WebMessageBodyStyle.Wrapped)]
+        void CloseMessagesRequest(string requestId);
 
-		/// <summary>
-		/// Возвращает список инструментов, по которым создано хотя бы одно сообщение в указанном промежутке
-		/// </summary>
-		/// <param name="userId">Id пользователя</param>
-		/// <param name="daysBack">Текущий день и дней в прошлое</param>
-		LanralinSecurityMessageResult GetSecuritiesWithMessages( int userId, int daysBack );
-	}
+        /// <summary>
+        /// The request ID is the string returned by GetMessagesRequestId. Read and unread IDs go in
+        /// as strings for the same query-binding reason as sourcesIds.
+        /// </summary>
+        [OperationContract]
+        [WebGet(UriTemplate = "GetMessagesRequestUpdates?id={requestId}&r={readList}&u={unreadList}", ResponseFormat = WebMessageFormat.Json, BodyStyle = WebMessageBodyStyle.Wrapped)]
+        LanralinMessagesResult GetMessagesRequestUpdates(string requestId, string readList, string unreadList);
+
+        [OperationContract]
+        [WebGet(UriTemplate = "GetMessages?u={userId}&s={sourcesIds}&d={daysBack}&t={topN}&r={read}&i={secsSymbols}&m={matchString}&b={bodyLength}&l={lastMessageId}", ResponseFormat = WebMessageFormat.Json, BodyStyle = WebMessageBodyStyle.Wrapped)]
+        LanralinMessagesResult GetMessages(int userId, string sourcesIds, int daysBack, int topN, LanralinReadState read = LanralinReadState.All, string secsSymbols = null, string matchString = null, int bodyLength = -1, int lastMessageId = -1);
+
+        [OperationContract]
+        [WebGet(UriTemplate = "GetMessages2?u={userId}&s={sourcesIds}&d={daysBack}&t={topN}&b={bodyLength}", ResponseFormat = WebMessageFormat.Json, BodyStyle = WebMessageBodyStyle.Wrapped)]
+        LanralinMessagesResult GetMessages2(int userId, string sourcesIds, int daysBack, int topN, int bodyLength = -1);
+
+        /// <summary>
+        /// A state change is served over GET, so the query string carries both the message IDs and
+        /// the target read flag.
+        /// </summary>
+        [OperationContract]
+        [WebGet(UriTemplate = "MarkMessagesAsRead?u={userId}&m={messagesIds}&r={read}", ResponseFormat = WebMessageFormat.Json, BodyStyle = WebMessageBodyStyle.Wrapped)]
+        bool MarkMessagesAsRead(int userId, string messagesIds, bool read);
+
+        [OperationContract]
+        [WebGet(UriTemplate = "GetMessageBody?u={userId}&m={messageId}", ResponseFormat = WebMessageFormat.Json, BodyStyle = WebMessageBodyStyle.Wrapped)]
+        string GetMessageBody(int userId, int messageId);
+
+        [OperationContract]
+        [WebGet(UriTemplate = "GetMessageSecurities?u={userId}&m={messageId}", ResponseFormat = WebMessageFormat.Json, BodyStyle = WebMessageBodyStyle.Wrapped)]
+        List<string> GetMessageSecurities(int userId, int messageId);
+
+
+        [WebGet(UriTemplate = "GetSecuritiesWithMessages?u={userId}&d={daysBack}", ResponseFormat = WebMessageFormat.Json, BodyStyle = WebMessageBodyStyle.Wrapped)]
+        [OperationContract]
+        LanralinSecurityMessageResult GetSecuritiesWithMessages(int userId, int daysBack);
+    }
 }
