@@ -1,134 +1,136 @@
 using System;
+using System.Collections.Generic;
+using System.Text.RegularExpressions;
 
 namespace TaltaVan.Types
 {
-    public enum LastRecordIndicator
+    [System.Serializable]
+    public class TASEEnumBase<T>
     {
-        LastRecord,
-        SingleRecord,
-        AllOtherRecords,
-        // the provider's name for the last record of the trading day's list
-        LastRecordInTradingDay = LastRecord
-    }
+        static Dictionary<string, T> ms_vals = new Dictionary<string, T>();
+        static Dictionary<T, string> ms_rvals = new Dictionary<T, string>();
 
-    public enum PriceCode
-    {
-        TheoreticalPrice,
-        OpeningPrice,
-        ClosingAuctionPrice,
-        ClosingPrice,
-        // a price of the continuous trading stage: no feed letter maps to it (TASEPriceCode)
-        ContinuousTrading
-    }
+        protected T l;
 
-    public enum RetransmissionCode
-    {
-        None,
-        Retransmitted,
-        CancelledOrFixed
-    }
+        public static void AddValues(string s, T v)
+        {
+            // Maps are static, so each closed type T has one pair shared by all instances. A
+            // repeated text or value makes Dictionary.Add throw, and a throw on the second Add
+            // leaves the two maps out of step.
+            ms_vals.Add(s, v);
+            ms_rvals.Add(v, s);
+        }
 
-    /// <summary>
-    /// Type of the underlying asset of a derivative (FA, FP): an exchange index or a currency, whose
-    /// security code the provider looks up in its tables (code 1 is an index).
-    /// </summary>
-    public enum AssetType
-    {
-        TASEIndex = 1,
-        Currency = 2
-    }
+        public static implicit operator T(TASEEnumBase<T> x)
+        {
+            return x.l;
+        }
 
-    /// <summary>
-    /// Underlying asset types whose asset id is itself the security code.
-    /// </summary>
-    public enum AssetType2
-    {
-        InterbankFXpair = 3,
-        FXcash = 4
-    }
+        public TASEEnumBase(string p)
+        {
+            string v = p;
+            if (string.IsNullOrEmpty(p))
+            {
+                // A null or empty input takes the first registered key that contains at least one
+                // space.
+                foreach(var k in ms_vals.Keys)
+                {
+                    if (Regex.Match(k, " +").Success)
+                    {
+                        v = k;
+                        break;
+                    }
+                }
 
-    [Serializable]
-    public class TASELastRecordIndicator : TASEEnumBase<LastRecordIndicator>
-    {
+                // v still equals p only when no such key was found.
+                if (v == p)
+                {
+                    throw new Exception(l.GetType().Name + "Can't be created from empty string");
+                }
+            }
+
+            if( !ms_vals.ContainsKey( v ) )
+            {
+                throw new Exception( "Unrecognized " + l.GetType().Name + ": " + v );
+            }
+            l = ms_vals[ v ]; 
+        }
+
+        public TASEEnumBase(T p)
+        {
+            if( !ms_rvals.ContainsKey( p ) )
+            {
+                throw new Exception( "Unrecognized " + l.GetType().Name + ": " + p );
+            }
+            l = p;
+        }
+
+        public TASEEnumBase()
+        {
+            // T must be an enum. This takes the first value Enum.GetValues returns, which need not
+            // be registered, so ToString can then throw KeyNotFoundException.
+            Array a = Enum.GetValues(typeof(T));
+            l = (T) a.GetValue(0);
+        }
+
+        public override string ToString()
+        {
+            // Throws KeyNotFoundException for a value that was never registered.
+            return ms_rvals[l];
+        }
+
+        public static explicit operator string(TASEEnumBase<T> x)
+        {
+            return x.ToString();
+        }
+
         /// <summary>
-        /// The static constructor registers the one-letter feed codes with the shared generic base
-        /// before any instance is parsed; a blank code stands for every record that is neither last
-        /// nor single.
+        /// Equality is by the wrapped value only, and GetHashCode below hashes the same value to
+        /// stay consistent.
         /// </summary>
-        static TASELastRecordIndicator()
+        public static bool operator ==(TASEEnumBase<T> a, TASEEnumBase<T> b)
         {
-            TASEEnumBase<LastRecordIndicator>.AddValues("E", LastRecordIndicator.LastRecord);
-            TASEEnumBase<LastRecordIndicator>.AddValues("S", LastRecordIndicator.SingleRecord);
-            TASEEnumBase<LastRecordIndicator>.AddValues(" ", LastRecordIndicator.AllOtherRecords);
+            // If both are null, or both are same instance, return true.
+            if (object.ReferenceEquals(a, b))
+            {
+                return true;
+            }
+
+            // If one is null, but not both, return false.
+            if (((object)a == null) || ((object)b == null))
+            {
+                return false;
+            }
+
+            // Return true if the fields match:
+            return a.l.Equals(b.l);
         }
 
-        public TASELastRecordIndicator()
+        public static bool operator !=(TASEEnumBase<T> a, TASEEnumBase<T> b)
         {
+            return !(a == b);
         }
 
-        public TASELastRecordIndicator(String p)
-            : base(p)
+        public override bool Equals(System.Object o)
         {
+            if (o == null)
+            {
+                return false;
+            }
+
+            TASEEnumBase<T> p = o as TASEEnumBase<T>;
+            if ((object)p == null)
+            {
+                return false;
+            }
+
+            // Return true if the fields match:
+            return l.Equals(p.l);
         }
 
-        public TASELastRecordIndicator(LastRecordIndicator p)
-            : base(p)
+        public override int GetHashCode()
         {
-        }
-    }
-
-    [Serializable]
-    public class TASEPriceCode : TASEEnumBase<PriceCode>
-    {
-        static TASEPriceCode()
-        {
-            // "E" maps to ClosingPrice here but to LastRecord in the last-record indicator, so the
-            // same letter is read differently by each field type.
-            TASEEnumBase<PriceCode>.AddValues("P", PriceCode.TheoreticalPrice);
-            TASEEnumBase<PriceCode>.AddValues("O", PriceCode.OpeningPrice);
-            TASEEnumBase<PriceCode>.AddValues("C", PriceCode.ClosingAuctionPrice);
-            TASEEnumBase<PriceCode>.AddValues("E", PriceCode.ClosingPrice);
-        }
-
-        public TASEPriceCode()
-        {
-        }
-
-        public TASEPriceCode(String p)
-            : base(p)
-        {
-        }
-
-        public TASEPriceCode(PriceCode p)
-            : base(p)
-        {
+            return l.GetHashCode();
         }
     }
-
-    [Serializable]
-    public class TASERetransmissionCode : TASEEnumBase<RetransmissionCode>
-    {
-        static TASERetransmissionCode()
-        {
-            // A blank code means the record is a normal first transmission.
-            TASEEnumBase<RetransmissionCode>.AddValues(" ", RetransmissionCode.None);
-            TASEEnumBase<RetransmissionCode>.AddValues("R", RetransmissionCode.Retransmitted);
-            TASEEnumBase<RetransmissionCode>.AddValues("C", RetransmissionCode.CancelledOrFixed);
-        }
-
-        public TASERetransmissionCode()
-        {
-        }
-
-        public TASERetransmissionCode(String p)
-            : base(p)
-        {
-        }
-
-        public TASERetransmissionCode(RetransmissionCode p)
-            : base(p)
-        {
-        }
-    }
-
 }
