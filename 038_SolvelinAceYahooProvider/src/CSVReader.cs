@@ -5,7 +5,7 @@ using System.Text;
 namespace Solvelin.Ace
 {
     /// <summary>
-    /// Reads the lines of a CSV text (001's account files, 038's Yahoo quotes): fields split by
+    /// Reads the lines of a CSV text (the account files, the Yahoo quotes): fields split by
     /// commas, a quoted field may hold commas, line breaks and doubled quotes.
     /// </summary>
     public class CSVReader

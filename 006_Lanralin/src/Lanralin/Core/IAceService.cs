@@ -23,7 +23,7 @@ namespace Lanralin.Core
         Absolute,
         [EnumMember]
         Lookup,
-        // the names the server's GetStanceValue (026) and the field loaders (030, 037) use
+        // the names the server's GetStanceValue and the field loaders of the M2k and XData providers use
         [EnumMember]
         LastPct,
         [EnumMember]

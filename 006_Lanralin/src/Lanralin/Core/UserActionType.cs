@@ -28,7 +28,7 @@ namespace Lanralin.Core
         [DataMember]
         DeleteGroup,
 
-        // the actions the storage forms (002) and the user-data providers (035, 038) name
+        // the actions the storage forms and the user-data providers (StoragesProvider, YahooProvider) name
         [EnumMember]
         Add,
         [EnumMember]

@@ -73,7 +73,7 @@ namespace Solvelin.CSL
         BVK_NAME = 45,
         BVK_MTCODE = 46,
         /// <summary>
-        /// Codes of the TBuf providers (036): the day's base price from two sources, and a
+        /// Codes of the TBuf providers: the day's base price from two sources, and a
         /// value that is never negative.
         /// </summary>
         BaseNy = 47,
@@ -229,7 +229,7 @@ namespace Solvelin.CSL
         /// </summary>
         BVK_LINE_SOURCE = 200,
         /// <summary>
-        /// The names the TBuf providers (036) give the codes they read: the same codes.
+        /// The names the TBuf providers give the codes they read: the same codes.
         /// </summary>
         Invalid = BVK_NONE,
         BShag = BVK_BRATE,
