@@ -4,7 +4,7 @@ namespace Lanralin.Core.Properties
 {
     /// <summary>
     /// The K300 provider's settings: the applicationSettings section Lanralin.Core.Properties.K300Provider
-    /// of core.exe.config, which the provider (029) reads by its keys (README, "Settings").
+    /// of core.exe.config, which the provider reads by its keys (README, "Settings").
     /// </summary>
     internal sealed class K300Provider : ApplicationSettingsBase
     {
