@@ -30,7 +30,7 @@ namespace Solvelin.Ace
 
   /// <summary>
   /// Marks a property holding an object of its own, shown as a link in the property views. Classes
-  /// carry it too (002's ColumnSettings); on a class nothing reads it.
+  /// carry it too (ColumnSettings); on a class nothing reads it.
   /// </summary>
   [AttributeUsage(AttributeTargets.Property | AttributeTargets.Class)]
   public class AceObjectAttribute : Attribute

@@ -27,7 +27,7 @@ namespace Solvelin.Ace.UI
         MaximizeType MaximizeMode { get; }
         bool SuspendDesktopAlerts { get; set; }
         /// <summary>
-        /// No desktop alerts are shown (002's DesktopAlertManager).
+        /// No desktop alerts are shown (by DesktopAlertManager).
         /// </summary>
         bool SilentMode { get; set; }
         XmlElement BarTickerXml { get; }

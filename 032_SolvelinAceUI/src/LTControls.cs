@@ -441,7 +441,7 @@ namespace Solvelin.Ace.UI
         }
 
         /// <summary>
-        /// Paints the back and the text; subclasses (002's LTRTLabel) draw their value after it.
+        /// Paints the back and the text; subclasses (LTRTLabel) draw their value after it.
         /// </summary>
         public virtual void OnPaint(PaintEventArgs e)
         {

@@ -48,7 +48,7 @@ namespace Solvelin.Ace.UI
         }
 
         /// <summary>
-        /// The forms 002, 004 and 005 use: no arguments (a base class of controls), name and
+        /// The forms the client's controls use: no arguments (a base class of controls), name and
         /// description with FileName, Usage and Category set by name, or name, description and image.
         /// </summary>
         public MziControlAttribute()

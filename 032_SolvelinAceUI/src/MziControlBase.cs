@@ -570,7 +570,7 @@ namespace Solvelin.Ace.UI
         }
 
         /// <summary>
-        /// True when the element was loaded; subclasses (002, 005) return false to load it later.
+        /// True when the element was loaded; subclasses (the client's controls) return false to load it later.
         /// </summary>
         protected virtual bool InternalLoadFromElement()
         {

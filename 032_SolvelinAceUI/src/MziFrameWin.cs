@@ -57,7 +57,7 @@ namespace Solvelin.Ace.UI
 
         /// <summary>
         /// The window goes with the details windows when all of them are closed (ESC), though it is
-        /// not one: 002 sets it on its alert, message and browser windows.
+        /// not one: AceBase sets it on its alert, message and browser windows.
         /// </summary>
         public bool PlsCloseAll { get; set; }
 
