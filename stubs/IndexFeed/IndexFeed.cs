@@ -1,5 +1,5 @@
 // Stand-in for the exchange's report of the indices' rates, which cannot be had here. The core's index provider
-// (026, IndexProvider) reads it over HTTP from its Indx Url setting and takes a row per index (IndexResponseJs).
+// (IndexProvider) reads it over HTTP from its Indx Url setting and takes a row per index (IndexResponseJs).
 // It listens on 127.0.0.1 and answers every GET with the report: the content of a JSON file
 //   {"report_type": "...", "rows": [{"IndexID": "142", "TradeDate": "...", "time": "...", "lastIndexRate": "...",
 //    "Change": "...", "IndexTradingRateType": "..."}, ...]}

@@ -1,8 +1,8 @@
 // Stand-in for the messages (RSS) service, the vendor's server that cannot be had here. The client's messages
-// manager (002 AceMessagesManager over RssHttpServiceClient: the sources tree, the messages views, their read marks)
-// and the core's message counts (028 MessageServiceManager, ItemMessagesProvider; a hub core passes /lanralin/rss on
+// manager (AceMessagesManager over RssHttpServiceClient: the sources tree, the messages views, their read marks)
+// and the core's message counts (MessageServiceManager, ItemMessagesProvider; a hub core passes /lanralin/rss on
 // to it, HubRssProxy) call it at <url>/Lanralin/Rss/Mesg/<operation>. It serves there, on 127.0.0.1, the project's
-// own contract (014 IMessageAdminService, WCF's JSON over GET) with the operations those callers use:
+// own contract (IMessageAdminService, WCF's JSON over GET) with the operations those callers use:
 //   GetUserId, AddUser                    the user of a login (a new login is added)
 //   GetUserFeedsTree, SaveUserFeedsTree,  the user's sources tree (<Rss><Group Name=".."><RssFeed Id=".."/>...),
 //   SetUserDefaultFeedsTree               the file's default tree until the user saves one of his own

@@ -1,5 +1,5 @@
 // Stand-in for Yahoo's HTTP quote service (finance.yahoo.com/d/quotes.csv), which cannot be had here. The core's
-// Yahoo provider (038, YahooFetcher) downloads its quotes from it through the web proxy that the core's settings
+// Yahoo provider (YahooFetcher) downloads its quotes from it through the web proxy that the core's settings
 // name (Connection's ProxyUrl, "127.0.0.1:<port>"): it listens on 127.0.0.1 and answers
 //   GET http://<host>/d/quotes.csv?f=<tags>&s=<symbols>   (or GET /d/quotes.csv?... when asked directly)
 // with one CSV line a symbol: the values of the tags in f (a letter, or a letter and a digit: s symbol, n name,

@@ -1,5 +1,5 @@
 // Stand-in for the TBuf server ("bufserv"), which serves a day's TBuf journal over TCP and cannot be had here. The
-// core's TBuf providers (036, TBufTcpClient) read it. It listens on 127.0.0.1 and speaks the protocol as
+// core's TBuf providers (TBufTcpClient) read it. It listens on 127.0.0.1 and speaks the protocol as
 // TBufTcpClient reads it, from a journal file in the form the providers read from disk (records of 126 bytes:
 // counter, time_t, security, kind, value count, then a byte and an int per value):
 //   the server greets with "hello ..."; the client sends "login <user> <version> <password>" and gets "ok"

@@ -2,7 +2,7 @@
  * Stand-in for Windows' kernel32.dll under Mono: GlobalMemoryStatusEx, which AceCheck calls
  * (MemCheck), reading the machine's memory from /proc/meminfo; GetCurrentThread and GetThreadTimes,
  * which Lanralin's ThreadPerfCPU calls, from the calling thread's CPU clock. Built by
- * 003_AceCheck/AceCheck.csproj and 001_SolvelinAceAccountProvider/Lanralin.csproj into
+ * AceCheck.csproj and Lanralin.csproj into
  * libkernel32.so, which AceCheck.exe.config and Lanralin.dll.config map to with a dllmap.
  */
 #include <stdio.h>

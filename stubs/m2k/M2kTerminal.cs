@@ -1,5 +1,5 @@
 // Stand-in for the M2k terminal (m2k.exe), a market-data terminal program that cannot be had here. The core's
-// M2k provider (030, Mgm) starts it from its configuration folder with "-ace" and reads it over TCP. It listens on
+// M2k provider (Mgm) starts it from its configuration folder with "-ace" and reads it over TCP. It listens on
 // 127.0.0.1 and answers the MGM requests as Mgm reads them, from the terminal data in a text file:
 //   a request: the magic 0xACE3 and the command (two 16-bit numbers, little-endian), then its parameters;
 //   a reply: the magic and a result code that tells the layout of what follows (0 keep-alive, 1 a double,

@@ -1,10 +1,10 @@
 /*
  * Stand-in for Windows' user32.dll under Mono, for the window framework (Mzi): the calls on
- * native window menus, the cursor and native window handles, and the client's (004) search for
+ * native window menus, the cursor and native window handles, and the client's search for
  * its splash screen's window. Under X11 the windows Mono makes
  * have no system menu and no native handles this library could look up, so each call answers as
  * Windows does when the window or menu is not there: no menu, no window, failure. Built by
- * 011_SolvelinAce/Mzi.csproj into libuser32.so, which Mzi.dll.config and Lanralin.dll.config map
+ * Mzi.csproj into libuser32.so, which Mzi.dll.config and Lanralin.dll.config map
  * user32.dll to with a dllmap.
  */
 #include <stddef.h>

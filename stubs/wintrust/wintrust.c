@@ -4,7 +4,7 @@
  * core, mdde2acewin, TalsaDex) to check its Authenticode signature. This machine has no
  * Authenticode trust store, so every file answers as an unsigned file does on Windows
  * (TRUST_E_NOSIGNATURE): the check stays in force and such programs are not started. Built by
- * 001_SolvelinAceAccountProvider/Lanralin.csproj into libwintrust.so, which Lanralin.dll.config
+ * Lanralin.csproj into libwintrust.so, which Lanralin.dll.config
  * maps wintrust.dll to with a dllmap.
  */
 
