@@ -994,8 +994,8 @@ namespace Tests
                     // the width its buttons and 16 pixels of caption take
                     int needed = 18 + 16 + title.LTControls.Where(c => c.Visible).Sum(c => c.GetPreferredSize().Width + 1);
                     int frame = form.Width - title.ClientSize.Width;
-                    // a pixel narrower the title turns small, its close button alone (without the fix the
-                    // buttons it takes out and puts back decide the mode again until the stack overflows)
+                    // a pixel narrower the title turns small, its close button alone (the buttons it takes out and
+                    // puts back don't decide the mode again, which would overflow the stack)
                     form.Width = needed - 1 + frame;
                     Assert.True(title.SmallMode);
                     Assert.Equal(new[] { "BtnClose" }, title.LTControls.Where(c => c.Name.StartsWith("Btn")).Select(c => c.Name));

@@ -19,7 +19,7 @@ using Xunit;
 namespace Tests
 {
     /// <summary>
-    /// The client (004): its upgrade manager's rules. Packages come to a download folder as the
+    /// The client: its upgrade manager's rules. Packages come to a download folder as the
     /// core hands them on; the manager works in the Upgrade folder beside the program.
     /// </summary>
     public class AceTests : IDisposable

@@ -97,7 +97,7 @@ namespace Tests
 
     public class TbcBufWriterTests
     {
-        // The layout TbufFile (036) reads: 126-byte records, the first int the record index xor 0xCEACBEEF.
+        // The layout TbufFile reads: 126-byte records, the first int the record index xor 0xCEACBEEF.
         [Fact]
         public void WritesRecordsOfTheTBufJournalLayout()
         {

@@ -14,7 +14,7 @@ namespace Tests
 {
     public class BaseHttpServiceClientTests
     {
-        // Calls the trade service's WebGet operations the way the HTTP clients of 006 and 002 do.
+        // Calls the trade service's WebGet operations the way the session, spread and messages HTTP clients do.
         class TradeHttpClient : BaseHttpServiceClient
         {
             public TradeHttpClient(string url) : base(url, "aoctrade", typeof(ILanralinTradeService)) { }

@@ -71,7 +71,7 @@ namespace Tests
     }
 
     /// <summary>
-    /// 030: the M2k provider reads the terminal (its stand-in, on a copy of the stand-in's sample data) over MGM.
+    /// The M2k provider reads the terminal (its stand-in, on a copy of the stand-in's sample data) over MGM.
     /// </summary>
     public class M2kProviderTests : IDisposable
     {
@@ -163,7 +163,7 @@ namespace Tests
     }
 
     /// <summary>
-    /// 036: a TBuf provider reads a journal that 013's TbcBufWriter wrote, from the file or from the TBuf server.
+    /// A TBuf provider reads a journal that TbcBufWriter wrote, from the file or from the TBuf server.
     /// </summary>
     public class TBufProviderTests : IDisposable
     {
@@ -263,7 +263,7 @@ namespace Tests
     }
 
     /// <summary>
-    /// 037: the XData provider loads the items and fields of the XData files (the sample that ships with it).
+    /// The XData provider loads the items and fields of the XData files (the sample that ships with it).
     /// </summary>
     public class XDataProviderTests
     {
@@ -284,7 +284,7 @@ namespace Tests
     }
 
     /// <summary>
-    /// 038: the Yahoo provider downloads the quotes of the items asked for from the quote service (its stand-in,
+    /// The Yahoo provider downloads the quotes of the items asked for from the quote service (its stand-in,
     /// reached as the web proxy that the core's settings name).
     /// </summary>
     public class YahooProviderTests
