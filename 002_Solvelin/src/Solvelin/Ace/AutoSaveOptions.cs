@@ -6,8 +6,6 @@ using Solvelin.Ace.Util;
 using Solvelin.Ace.UI;
 using fastJSON;
 
-using fString = System.String;
-
 namespace Solvelin.Ace
 {
     /// <summary>
@@ -22,12 +20,12 @@ namespace Solvelin.Ace
         private DateTime? m_EndTime;
         private TimeSpan? m_Interval;
         private bool m_TimeFileName;
-        private fString m_AutoSaveFolder;
+        private string m_AutoSaveFolder;
         /// <summary>
         /// Starts as "Csv" even though the property declares DefaultValue(null), so this field is
         /// never null unless the class is deserialized otherwise.
         /// </summary>
-        private fString m_DefaultFileType = "Csv";
+        private string m_DefaultFileType = "Csv";
 
         public AutoSaveOptions()
         {
@@ -147,7 +145,7 @@ namespace Solvelin.Ace
         [GlobalizedCategory("Properties")]
         [Saveable]
         [DefaultValue(null)]
-        public fString AutoSaveFolder
+        public string AutoSaveFolder
         {
             get { return m_AutoSaveFolder; }
             set
@@ -168,7 +166,7 @@ namespace Solvelin.Ace
         [GlobalizedCategory("Properties")]
         [Saveable]
         [DefaultValue(null)]
-        public fString DefaultFileType
+        public string DefaultFileType
         {
             get { return m_DefaultFileType; }
             set
@@ -188,7 +186,7 @@ namespace Solvelin.Ace
         }
         #region MziObjectNoId members
 
-		public override fString ToString()
+		public override string ToString()
 		{
             // The caption is localized, so Caption and ToString can differ between languages.
             return Util.Locale.GetString("שמירה אוטומטית");
