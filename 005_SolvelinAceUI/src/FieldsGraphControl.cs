@@ -7,7 +7,6 @@ using Lanralin;
 using Solvelin.Ace;
 
 using Lanralin.Core;
-using DataNode = System.Windows.Forms.DataVisualization.Charting.DataPoint;
 using System.Text.RegularExpressions;
 using System.Drawing;
 using Lanralin.CoreClient;
@@ -2157,7 +2156,7 @@ namespace Solvelin.Ace.UI
                 manyDifferentValues = manyDifferentValues || (!double.IsNaN(lastValueX) && lastValueX != fi.XValue);
                 lastValueX = fi.XValue;
 
-                DataNode dn = new DataNode(fi.XValue, fi.YValue);
+                DataPoint dn = new DataPoint(fi.XValue, fi.YValue);
                 if (ShowSmartLabel)
                 {
                     dn.Label = GetLabelText(fi);
@@ -2170,7 +2169,7 @@ namespace Solvelin.Ace.UI
 
                 if (serieXY2 != null && IsValidDouble(fi.Y2Value))
                 {
-                    DataNode dn2 = new DataNode(fi.XValue, fi.Y2Value);
+                    DataPoint dn2 = new DataPoint(fi.XValue, fi.Y2Value);
                     if (ShowSmartLabel)
                     {
                         dn2.Label = GetLabelText(fi, true);
@@ -2262,7 +2261,7 @@ namespace Solvelin.Ace.UI
             {
                 for (int i = 0; i < series.Points.Count; i++)
                 {
-                    DataNode dp = series.Points[i];
+                    DataPoint dp = series.Points[i];
                     double pointX = dp.XValue;
                     double pointY = dp.YValues[0];
                     if (pointX < areaMinX || pointX > areaMaxX || pointY < areaMinY || pointY > areaMaxY)
@@ -2300,7 +2299,7 @@ namespace Solvelin.Ace.UI
             }
             for (int i = 0; i < count; i++)
             {
-                serieXYOnly.Points.Add(new DataNode(i + 1, i + 1));
+                serieXYOnly.Points.Add(new DataPoint(i + 1, i + 1));
             }
             return serieXYOnly;
         }
