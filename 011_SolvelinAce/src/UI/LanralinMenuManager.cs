@@ -270,17 +270,17 @@ namespace Solvelin.Ace.UI
 
 		private LanralinMenuInfo GetMenuInfo(XmlNode node)
 		{
-			string text = node.Name.ToLower();
-			if (text != "item" && text != "autoitem" && text != "copyitem" && text != "codeitem")
+			string nodeName = node.Name.ToLower();
+			if (nodeName != "item" && nodeName != "autoitem" && nodeName != "copyitem" && nodeName != "codeitem")
 			{
 				return null;
 			}
 			LanralinMenuInfo lanralinMenuInfo;
-			if (text == "autoitem")
+			if (nodeName == "autoitem")
 			{
 				lanralinMenuInfo = new LanralinAutoMenuInfo();
 			}
-			else if (text == "codeitem")
+			else if (nodeName == "codeitem")
 			{
 				lanralinMenuInfo = new LanralinCodeMenuInfo();
 			}
@@ -288,57 +288,57 @@ namespace Solvelin.Ace.UI
 			{
 				lanralinMenuInfo = new LanralinMenuInfo();
 			}
-			string value = null;
+			string symbol = null;
 			for (int i = 0; i < node.Attributes.Count; i++)
 			{
 				XmlAttribute xmlAttribute = node.Attributes[i];
-				string value2 = xmlAttribute.Value;
-				string text2 = xmlAttribute.Name.ToLower();
-				string text3 = text2;
+				string attributeValue = xmlAttribute.Value;
+				string attributeName = xmlAttribute.Name.ToLower();
+				string text3 = attributeName;
 				switch (text3)
 				{
 				case "name":
-					lanralinMenuInfo.Name = value2;
+					lanralinMenuInfo.Name = attributeValue;
 					break;
 				case "text":
-					lanralinMenuInfo.Text = value2;
+					lanralinMenuInfo.Text = attributeValue;
 					break;
 				case "symbol":
-					value = value2;
+					symbol = attributeValue;
 					break;
 				case "image":
-					lanralinMenuInfo.Image = value2;
+					lanralinMenuInfo.Image = attributeValue;
 					break;
 				case "enabled":
-					lanralinMenuInfo.Enabled = value2;
+					lanralinMenuInfo.Enabled = attributeValue;
 					break;
 				case "visible":
 				case "available":
-					lanralinMenuInfo.Available = value2;
+					lanralinMenuInfo.Available = attributeValue;
 					break;
 				case "checked":
-					lanralinMenuInfo.Checked = value2;
+					lanralinMenuInfo.Checked = attributeValue;
 					break;
 				case "command":
-					lanralinMenuInfo.Command = value2;
+					lanralinMenuInfo.Command = attributeValue;
 					break;
 				case "component":
-					lanralinMenuInfo.Copy = value2;
+					lanralinMenuInfo.Copy = attributeValue;
 					break;
 				case "call":
 				{
 					LanralinAutoMenuInfo lanralinAutoMenuInfo = lanralinMenuInfo as LanralinAutoMenuInfo;
 					if (lanralinAutoMenuInfo != null)
 					{
-						lanralinAutoMenuInfo.Call = value2;
+						lanralinAutoMenuInfo.Call = attributeValue;
 					}
 					break;
 				}
 				}
 			}
-			if (!string.IsNullOrEmpty(value))
+			if (!string.IsNullOrEmpty(symbol))
 			{
-				this.SetSymbolCommand(value, lanralinMenuInfo.Command);
+				this.SetSymbolCommand(symbol, lanralinMenuInfo.Command);
 			}
 			LanralinCodeMenuInfo lanralinCodeMenuInfo = lanralinMenuInfo as LanralinCodeMenuInfo;
 			if (lanralinCodeMenuInfo != null)
@@ -752,18 +752,18 @@ namespace Solvelin.Ace.UI
 			{
 				minfo = new LanralinMenuInfo();
 			}
-			object value2;
-			object value3;
-			object value4;
+			object name;
+			object text;
+			object command;
 			// name, text and command are required. Without them EvalAutoProperty throws, and the
 			// caller turns that into a disabled error item.
-			if (!itemData.TryGetValue("name", out value2) || value2 == null || !itemData.TryGetValue("text", out value3) || value3 == null || !itemData.TryGetValue("command", out value4) || value4 == null)
+			if (!itemData.TryGetValue("name", out name) || name == null || !itemData.TryGetValue("text", out text) || text == null || !itemData.TryGetValue("command", out command) || command == null)
 			{
 				return false;
 			}
-			minfo.Name = value2.ToString();
-			minfo.Text = value3.ToString();
-			minfo.Command = value4.ToString();
+			minfo.Name = name.ToString();
+			minfo.Text = text.ToString();
+			minfo.Command = command.ToString();
 			if (itemData.TryGetValue("available", out value) && value != null)
 			{
 				minfo.Available = value.ToString();
@@ -808,20 +808,20 @@ namespace Solvelin.Ace.UI
 				toolStripMenuItem.Checked = flag;
 				toolStripMenuItem.CheckOnClick = true;
 			}
-			object obj2 = null;
-			if (itemData.TryGetValue("image", out obj2) && obj2 != null)
+			object imageValue = null;
+			if (itemData.TryGetValue("image", out imageValue) && imageValue != null)
 			{
-				Image image = obj2 as Image;
+				Image image = imageValue as Image;
 				if (image != null)
 				{
 					toolStripMenuItem.Image = image;
 				}
 				else
 				{
-					toolStripMenuItem.Image = this.EvalImageProperty(obj2.ToString());
+					toolStripMenuItem.Image = this.EvalImageProperty(imageValue.ToString());
 				}
 			}
-			bool flag2 = false;
+			bool hasItems = false;
 			LanralinAutoMenuInfo lanralinAutoMenuInfo = lanralinMenuInfo as LanralinAutoMenuInfo;
 			// An entry with "call" expands recursively into a submenu, as does an entry with an
 			// "items" list. Either one makes the entry a parent with no command.
@@ -832,26 +832,26 @@ namespace Solvelin.Ace.UI
 				{
 					toolStripMenuItem.DropDownItems.Add(list[i]);
 				}
-				flag2 = true;
+				hasItems = true;
 			}
-			object obj3;
-			if (itemData.TryGetValue("items", out obj3))
+			object itemsValue;
+			if (itemData.TryGetValue("items", out itemsValue))
 			{
-				LanralinMenuInfoList lanralinMenuInfoList = obj3 as LanralinMenuInfoList;
+				LanralinMenuInfoList lanralinMenuInfoList = itemsValue as LanralinMenuInfoList;
 				if (lanralinMenuInfoList != null)
 				{
 					for (int j = 0; j < lanralinMenuInfoList.Count; j++)
 					{
-						List<ToolStripItem> list2 = this.EvalMenuInfo(obj, lanralinMenuInfoList[j]);
-						for (int k = 0; k < list2.Count; k++)
+						List<ToolStripItem> childItems = this.EvalMenuInfo(obj, lanralinMenuInfoList[j]);
+						for (int k = 0; k < childItems.Count; k++)
 						{
-							toolStripMenuItem.DropDownItems.Add(list2[k]);
+							toolStripMenuItem.DropDownItems.Add(childItems[k]);
 						}
 					}
-					flag2 = true;
+					hasItems = true;
 				}
 			}
-			if (!flag2)
+			if (!hasItems)
 			{
 				toolStripMenuItem.Tag = text;
 				toolStripMenuItem.Click += this.OnMenuClick;
@@ -873,10 +873,10 @@ namespace Solvelin.Ace.UI
 			Match match = Regex.Match(text, "\\x24(?<prop>[^\\s^\\(^\\)]+)");
 			if (match.Success)
 			{
-				string text2 = match.Groups["prop"].Value.ToLower();
+				string key = match.Groups["prop"].Value.ToLower();
 				string value = match.Groups[0].Value;
 				object obj;
-				if (itemData.TryGetValue(text2, out obj))
+				if (itemData.TryGetValue(key, out obj))
 				{
 					text = text.Replace(value, obj.ToString());
 				}
@@ -911,10 +911,10 @@ namespace Solvelin.Ace.UI
 				return string.Empty;
 			}
 			string text = val;
-			string text2 = null;
-			string value = null;
-			string input = null;
-			string name = null;
+			string propertyName = null;
+			string methodName = null;
+			string token = null;
+			string negation = null;
 			// Two token forms are recognised. "$Name$" (no parenthesis inside) reads a property,
 			// and "$Method(arg)$" calls a method through InvokeMenuMethod. A leading "!" inverts a
 			// bool result. For example, "!$IsLocked$" with IsLocked == true gives "False". For a
@@ -923,46 +923,46 @@ namespace Solvelin.Ace.UI
 			Match match = Regex.Match(text, "(?<not>!)?\\x24(?<prop>[^\\(]+)\\x24");
 			if (match.Success)
 			{
-				text2 = match.Groups["prop"].Value;
-				name = match.Groups["not"].Value;
-				input = match.Groups[0].Value;
+				propertyName = match.Groups["prop"].Value;
+				negation = match.Groups["not"].Value;
+				token = match.Groups[0].Value;
 			}
 			else
 			{
 				match = Regex.Match(text, "(!)?\\x24([^$]+)\\x24");
 				if (match.Success)
 				{
-					value = match.Groups[2].Value;
-					name = match.Groups[1].Value;
-					input = match.Groups[0].Value;
+					methodName = match.Groups[2].Value;
+					negation = match.Groups[1].Value;
+					token = match.Groups[0].Value;
 				}
 			}
-			object obj2 = null;
-			if (!string.IsNullOrEmpty(text2))
+			object result = null;
+			if (!string.IsNullOrEmpty(propertyName))
 			{
-				obj2 = LanralinMenuManager.GetPropertyValue(obj, text2);
+				result = LanralinMenuManager.GetPropertyValue(obj, propertyName);
 			}
-			else if (!string.IsNullOrEmpty(value))
+			else if (!string.IsNullOrEmpty(methodName))
 			{
-				obj2 = LanralinMenuManager.InvokeMenuMethod(obj, value);
+				result = LanralinMenuManager.InvokeMenuMethod(obj, methodName);
 			}
 			// If the property or method is not found or returns null, the text comes back
 			// unchanged with the token still in it. A bool field then fails bool.TryParse, so the
 			// item keeps its default state.
-			if (obj2 == null)
+			if (result == null)
 			{
 				return text;
 			}
-			string text3 = obj2.ToString();
-			if (obj2 is bool && !string.IsNullOrEmpty(name))
+			string resultText = result.ToString();
+			if (result is bool && !string.IsNullOrEmpty(negation))
 			{
-				text3 = (!(bool)obj2).ToString();
+				resultText = (!(bool)result).ToString();
 			}
 			else
 			{
-				text3 = name + text3;
+				resultText = negation + resultText;
 			}
-			text = text.Replace(input, text3);
+			text = text.Replace(token, resultText);
 			return text;
 		}
 
