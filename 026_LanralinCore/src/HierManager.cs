@@ -137,12 +137,12 @@ namespace Lanralin.Core
       // as "abc" for the given user.
       if (this.m_ChainsDictionary.TryGetValue(symbol, out chain))
       {
-        string str1 = "$user:";
-        string str2 = "$dynamic:";
-        if (symbol.StartsWith(str1))
-          return this.m_Core.GetUserChain(symbol.Remove(0, str1.Length), userid);
-        if (symbol.StartsWith(str2))
-          return this.m_Core.GetDynamicChain(symbol.Remove(0, str2.Length), userid);
+        string userPrefix = "$user:";
+        string dynamicPrefix = "$dynamic:";
+        if (symbol.StartsWith(userPrefix))
+          return this.m_Core.GetUserChain(symbol.Remove(0, userPrefix.Length), userid);
+        if (symbol.StartsWith(dynamicPrefix))
+          return this.m_Core.GetDynamicChain(symbol.Remove(0, dynamicPrefix.Length), userid);
         return chain;
       }
       return (ChainNode) null;
@@ -316,25 +316,25 @@ namespace Lanralin.Core
             {
               if (obj is XmlElement xmlElement)
               {
-                string attribute1 = xmlElement.GetAttribute("Chain");
-                string attribute2 = xmlElement.GetAttribute("Alias");
-                if (!string.IsNullOrEmpty(attribute1) && !string.IsNullOrEmpty(attribute2))
+                string chainName = xmlElement.GetAttribute("Chain");
+                string alias = xmlElement.GetAttribute("Alias");
+                if (!string.IsNullOrEmpty(chainName) && !string.IsNullOrEmpty(alias))
                 {
-                  if (chains.ContainsKey(attribute2.ToLower()))
+                  if (chains.ContainsKey(alias.ToLower()))
                   {
-                    AceLogger.WriteError("HierManager: LoadAliases() - alias chain {0} (to {1}) is already defined", (object) attribute2, (object) attribute1);
+                    AceLogger.WriteError("HierManager: LoadAliases() - alias chain {0} (to {1}) is already defined", (object) alias, (object) chainName);
                   }
                   else
                   {
                     ChainNode chainNode;
-                    if (!chains.TryGetValue(attribute1.ToLower(), out chainNode))
+                    if (!chains.TryGetValue(chainName.ToLower(), out chainNode))
                     {
-                      AceLogger.WriteError("HierManager: LoadAliases() - chain {0} not found", (object) attribute1);
+                      AceLogger.WriteError("HierManager: LoadAliases() - chain {0} not found", (object) chainName);
                     }
                     else
                     {
-                      Logger.WriteVerbose("HierManager: LoadAliases() - adding alias {0} to chain {1}", (object) attribute2, (object) attribute1);
-                      chains.Add(attribute2.ToLower(), chainNode);
+                      Logger.WriteVerbose("HierManager: LoadAliases() - adding alias {0} to chain {1}", (object) alias, (object) chainName);
+                      chains.Add(alias.ToLower(), chainNode);
                     }
                   }
                 }
@@ -641,9 +641,9 @@ namespace Lanralin.Core
             bool Result = xmlElement.GetAttribute("Dynamic") == "True";
             if (Result)
               name = "DynamicChain";
-            string attribute1 = xmlElement.GetAttribute("Symbol");
+            string symbol = xmlElement.GetAttribute("Symbol");
             XmlElement element = dstEl.OwnerDocument.CreateElement(name);
-            element.SetAttribute("Symbol", attribute1);
+            element.SetAttribute("Symbol", symbol);
             element.SetAttribute("Name", xmlElement.GetAttribute("Name"));
             if (Result)
             {
@@ -652,47 +652,47 @@ namespace Lanralin.Core
             }
             else
             {
-              string attribute2 = xmlElement.GetAttribute("Alias");
-              if (attribute2 != "")
-                element.SetAttribute("Alias", attribute2);
-              string attribute3 = xmlElement.GetAttribute("Where");
-              string attribute4 = xmlElement.GetAttribute("Sort");
-              string attribute5 = xmlElement.GetAttribute("Source");
+              string alias = xmlElement.GetAttribute("Alias");
+              if (alias != "")
+                element.SetAttribute("Alias", alias);
+              string whereExp = xmlElement.GetAttribute("Where");
+              string sort = xmlElement.GetAttribute("Sort");
+              string chainSource = xmlElement.GetAttribute("Source");
               // An explicit Source is also used for later siblings in this loop, because the local
               // parameter is overwritten and passed on.
-              if (string.IsNullOrEmpty(attribute5))
-                attribute5 = source;
+              if (string.IsNullOrEmpty(chainSource))
+                chainSource = source;
               else
-                source = attribute5;
+                source = chainSource;
               string baseWhere = xmlElement.GetAttribute("BaseWhere");
               // A chain with no children, no Where, no source and no BaseWhere is emitted as an
               // empty element, with no provider lookup.
-              if (xmlElement.ChildNodes.Count == 0 && string.IsNullOrEmpty(attribute3) && string.IsNullOrEmpty(source) && string.IsNullOrEmpty(baseWhere))
+              if (xmlElement.ChildNodes.Count == 0 && string.IsNullOrEmpty(whereExp) && string.IsNullOrEmpty(source) && string.IsNullOrEmpty(baseWhere))
               {
                 dstEl.AppendChild((XmlNode) element);
               }
               else
               {
-                ItemInfoList baseItems1 = this.GetBaseItems(baseWhere, baseItems, attribute5);
+                ItemInfoList chainItems = this.GetBaseItems(baseWhere, baseItems, chainSource);
                 if (!bool.TryParse(xmlElement.GetAttribute("Distinct"), out Result))
                   Result = distinctBase;
-                HashSet<string> usedItems1 = new HashSet<string>();
-                bool baseFiltered1 = this.DoWhereExpression(element, attribute3, attribute4, baseItems1, usedItems1, usedItems, Result);
+                HashSet<string> chainUsedItems = new HashSet<string>();
+                bool chainFiltered = this.DoWhereExpression(element, whereExp, sort, chainItems, chainUsedItems, usedItems, Result);
                 dstEl.AppendChild((XmlNode) element);
-                this.DoHierarchyChain(xmlElement, element, source, baseItems1, usedItems1, Result, baseFiltered1);
+                this.DoHierarchyChain(xmlElement, element, source, chainItems, chainUsedItems, Result, chainFiltered);
                 // The leftovers chain, named Symbol_OTHERS, collects base items no sub-branch
                 // used. It is added only under the root or where BaseWhere is set, though note
                 // that a missing attribute reads as "", which skips it.
-                if (baseWhere != "" || attribute1 == "root")
+                if (baseWhere != "" || symbol == "root")
                 {
-                  ItemInfoList leftover = this.GetLeftoverItems(baseItems1, usedItems1);
+                  ItemInfoList leftover = this.GetLeftoverItems(chainItems, chainUsedItems);
                   if (leftover.Count > 0)
-                    this.AddLeftoversChain(element, leftover, usedItems1);
+                    this.AddLeftoversChain(element, leftover, chainUsedItems);
                 }
                 // Symbols used in the subtree are passed up, so distinct siblings and the parent's
                 // leftovers exclude them.
                 if (usedItems != null)
-                  usedItems.UnionWith((IEnumerable<string>) usedItems1);
+                  usedItems.UnionWith((IEnumerable<string>) chainUsedItems);
               }
             }
           }
@@ -746,24 +746,24 @@ namespace Lanralin.Core
       // Both permissions granted means every item is allowed. A retail-limited item otherwise
       // needs "ri". An international item needs "di", or else "ri" together with a related code
       // that is not retail-limited.
-      bool flag = this.m_Core.AllowPermission(string.Empty, "di", true);
-      bool flag1 = this.m_Core.AllowPermission(string.Empty, "ri", true);
-      if (flag && flag1)
+      bool diAllowed = this.m_Core.AllowPermission(string.Empty, "di", true);
+      bool riAllowed = this.m_Core.AllowPermission(string.Empty, "ri", true);
+      if (diAllowed && riAllowed)
         return true;
       bool isIntl;
       bool isRetailLimited;
       this.m_Core.GetItemIntlType(item.Symbol, out isIntl, out isRetailLimited);
       if (isRetailLimited)
-        return flag1;
+        return riAllowed;
       if (isIntl)
       {
-        if (flag)
+        if (diAllowed)
           return true;
-        if (!flag1)
+        if (!riAllowed)
           return false;
-        bool isRetailLimited1;
-        this.m_Core.GetItemIntlType(M2kMisc.GetReutersRTSecCode(item.Symbol), out bool _, out isRetailLimited1);
-        return !isRetailLimited1;
+        bool relatedRetailLimited;
+        this.m_Core.GetItemIntlType(M2kMisc.GetReutersRTSecCode(item.Symbol), out bool _, out relatedRetailLimited);
+        return !relatedRetailLimited;
       }
       return true;
     }
@@ -934,7 +934,7 @@ namespace Lanralin.Core
       if (ilist == null || ilist.Count == 0)
         return false;
       List<ItemInfo> itemInfoList = new List<ItemInfo>((IEnumerable<ItemInfo>) ilist);
-      List<Tuple<XmlElement, ItemInfo>> items1 = new List<Tuple<XmlElement, ItemInfo>>();
+      List<Tuple<XmlElement, ItemInfo>> matchedItems = new List<Tuple<XmlElement, ItemInfo>>();
       Stopwatch stopwatch = Stopwatch.StartNew();
       int num = 30000;
       // Items whose filter evaluates to a "nic" result are skipped but kept in the working list,
@@ -950,17 +950,17 @@ namespace Lanralin.Core
           // branch.
           if (!distinct || !usedItems.Contains(itemInfo.Symbol) && (prevUsed == null || !prevUsed.Contains(itemInfo.Symbol)))
           {
-            bool flag = true;
+            bool matches = true;
             if (cluster != null)
             {
               object obj = cluster.Filter.Eval((IExpNodeDataField) new ExpNodeClasterDataField((ICoreBase) this.m_Core, string.Empty, (Item) itemInfo));
               if (CoreResult.IsNic(obj))
                 continue;
-              flag = obj is bool flag1 ? flag1 : false;
+              matches = obj is bool passes ? passes : false;
               itemInfoSet.Add(itemInfo);
             }
-            if (flag)
-              items1.Add(Tuple.Create<XmlElement, ItemInfo>(chainEl, itemInfo));
+            if (matches)
+              matchedItems.Add(Tuple.Create<XmlElement, ItemInfo>(chainEl, itemInfo));
           }
           else
             itemInfoSet.Add(itemInfo);
@@ -973,14 +973,14 @@ namespace Lanralin.Core
       // "ordinal" is always appended as the last sort key, so items that compare equal on the
       // configured fields still get a fixed order. Without it, the saved file could change between
       // builds and cause false Changed results.
-      List<string> list = new List<string>(cluster.SortFields);
-      list.Add("ordinal");
+      List<string> sortFields = new List<string>(cluster.SortFields);
+      sortFields.Add("ordinal");
       // An empty result still returns true, which tells the caller the base was filtered. That
       // keeps DoHierarchyChain from adding every base item to a chain whose Where expression
       // simply matched nothing.
-      if (items1.Count == 0)
+      if (matchedItems.Count == 0)
         return true;
-      foreach (Tuple<XmlElement, ItemInfo> tuple in this.SortItems(items1, list, cluster))
+      foreach (Tuple<XmlElement, ItemInfo> tuple in this.SortItems(matchedItems, sortFields, cluster))
         this.AddItem(tuple.Item1, tuple.Item2, usedItems);
       return true;
     }
