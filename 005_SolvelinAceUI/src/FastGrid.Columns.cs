@@ -490,19 +490,19 @@ namespace Solvelin.Ace.UI
         // The loop runs from the end, so nothing is read after it has been overwritten. Example:
         // inserting 2 at index 1 with 5 columns copies 2→4, then 1→3, while index 0 keeps its
         // entry.
-        for (int index1 = TabColumns.Count - 1; index1 > index && index1 >= fieldInfoList.Count; --index1)
+        for (int column = TabColumns.Count - 1; column > index && column >= fieldInfoList.Count; --column)
         {
           int num;
-          if (m_ColumnWidths.TryGetValue(index1 - fieldInfoList.Count, out num))
-            m_ColumnWidths[index1] = num;
-          if (m_ColumnWidthAdjust.TryGetValue(index1 - fieldInfoList.Count, out num))
-            m_ColumnWidthAdjust[index1] = num;
+          if (m_ColumnWidths.TryGetValue(column - fieldInfoList.Count, out num))
+            m_ColumnWidths[column] = num;
+          if (m_ColumnWidthAdjust.TryGetValue(column - fieldInfoList.Count, out num))
+            m_ColumnWidthAdjust[column] = num;
         }
         // The inserted slots lose any stale width. RebuildColumns then derives their width from
         // the field.
-        for (int index1 = 0; index1 < fieldInfoList.Count; ++index1)
+        for (int offset = 0; offset < fieldInfoList.Count; ++offset)
         {
-          int key = index + index1;
+          int key = index + offset;
           if (m_ColumnWidths.ContainsKey(key))
             m_ColumnWidths.Remove(key);
           if (m_ColumnWidthAdjust.ContainsKey(key))
@@ -568,11 +568,11 @@ namespace Solvelin.Ace.UI
           m_DataGridView.Columns.RemoveAt(m_DataGridView.Columns.Count - 2);
         // Number of new columns needed, not counting the spare. With 5 fields and only the spare
         // left, 5 - (1 - 1) = 5 columns are added in one AddRange.
-        int num1 = fieldInfoList.Count - (m_DataGridView.Columns.Count - 1);
-        if (num1 > 0)
+        int missingColumns = fieldInfoList.Count - (m_DataGridView.Columns.Count - 1);
+        if (missingColumns > 0)
         {
-          DataGridViewTextBoxColumn[] gridViewTextBoxColumnArray = new DataGridViewTextBoxColumn[num1];
-          for (int index = 0; index < num1; ++index)
+          DataGridViewTextBoxColumn[] gridViewTextBoxColumnArray = new DataGridViewTextBoxColumn[missingColumns];
+          for (int index = 0; index < missingColumns; ++index)
           {
             DataGridViewTextBoxColumn textBoxColumn = new DataGridViewTextBoxColumn();
             textBoxColumn.SortMode = DataGridViewColumnSortMode.Programmatic;
@@ -584,10 +584,10 @@ namespace Solvelin.Ace.UI
         m_DataGridView.Columns.RemoveAt(m_DataGridView.Columns.Count - 1);
       }
       m_DataGridView.SuspendLayout();
-      int index1 = 0;
+      int columnIndex = 0;
       foreach (Lanralin.Core.FieldInfo fieldInfo in fieldInfoList)
       {
-        DataGridViewTextBoxColumn textBoxColumn = m_DataGridView.Columns[index1++] as DataGridViewTextBoxColumn;
+        DataGridViewTextBoxColumn textBoxColumn = m_DataGridView.Columns[columnIndex++] as DataGridViewTextBoxColumn;
         if (textBoxColumn != null)
         {
           textBoxColumn.SortMode = DataGridViewColumnSortMode.Programmatic;
@@ -644,8 +644,8 @@ namespace Solvelin.Ace.UI
       {
         // If the column requested by m_ColumnIndexToMakeVisible lies outside the range currently
         // shown, scrolling jumps to it. The request is single-use and is cleared either way.
-        int num1 = displayedScrollingColumnIndex + m_DataGridView.DisplayedColumnCount(false);
-        if (this.m_ColumnIndexToMakeVisible >= 0 && (this.m_ColumnIndexToMakeVisible < displayedScrollingColumnIndex || this.m_ColumnIndexToMakeVisible > num1))
+        int lastDisplayedIndex = displayedScrollingColumnIndex + m_DataGridView.DisplayedColumnCount(false);
+        if (this.m_ColumnIndexToMakeVisible >= 0 && (this.m_ColumnIndexToMakeVisible < displayedScrollingColumnIndex || this.m_ColumnIndexToMakeVisible > lastDisplayedIndex))
           displayedScrollingColumnIndex = this.m_ColumnIndexToMakeVisible;
         this.m_ColumnIndexToMakeVisible = -1;
         m_DataGridView.FirstDisplayedScrollingColumnIndex = displayedScrollingColumnIndex;
@@ -671,17 +671,17 @@ namespace Solvelin.Ace.UI
     private void SetColumnHeadersHeight()
     {
       // The header height is at least 20 px, or the tallest measured header text plus 6.
-      int num1 = 20;
+      int height = 20;
       DrawStyle drawStyle = ((AceControlBase) base.ControlToStyle).GetDrawStyle("ColumnHeader", "");
       for (int index = 0; index < m_DataGridView.ColumnCount; ++index)
       {
         Size textSize = TextRenderer.MeasureText(m_DataGridView.Columns[index].HeaderText, drawStyle.Font);
-        int num2 = textSize.Height + 6;
-        if (num2 > num1)
-          num1 = num2;
+        int textHeight = textSize.Height + 6;
+        if (textHeight > height)
+          height = textHeight;
       }
       m_DataGridView.ColumnHeadersVisible = m_DisplayColumnHeaders;
-      m_DataGridView.ColumnHeadersHeight = num1;
+      m_DataGridView.ColumnHeadersHeight = height;
     }
 
     private Size GetAvgCharSize(string s)
@@ -818,8 +818,8 @@ namespace Solvelin.Ace.UI
       Lanralin.Core.FieldInfoList fieldInfoList = new Lanralin.Core.FieldInfoList();
       for (int index = 0; index < TabColumns.Count; ++index)
         fieldInfoList.Add((Lanralin.Core.FieldInfo)null);
-      Dictionary<int, int> dictionary1 = new Dictionary<int, int>();
-      Dictionary<int, int> dictionary2 = new Dictionary<int, int>();
+      Dictionary<int, int> columnWidths = new Dictionary<int, int>();
+      Dictionary<int, int> columnWidthAdjust = new Dictionary<int, int>();
       foreach (DataGridViewColumn column in (BaseCollection)m_DataGridView.Columns)
       {
         // Fields, widths and adjusts are all re-keyed from model index to display index, so the
@@ -827,16 +827,16 @@ namespace Solvelin.Ace.UI
         fieldInfoList[column.DisplayIndex] = TabColumns[column.Index];
         int num;
         if (m_ColumnWidths.TryGetValue(column.Index, out num))
-          dictionary1[column.DisplayIndex] = num;
+          columnWidths[column.DisplayIndex] = num;
         if (m_ColumnWidthAdjust.TryGetValue(column.Index, out num))
-          dictionary2[column.DisplayIndex] = num;
+          columnWidthAdjust[column.DisplayIndex] = num;
       }
       // m_HandleTabColumnsChanged is cleared while the reordered list is assigned and the re-keyed
       // widths are installed, and it is set again after both.
       m_HandleTabColumnsChanged = false;
       TabColumns = fieldInfoList;
-      m_ColumnWidths = dictionary1;
-      m_ColumnWidthAdjust = dictionary2;
+      m_ColumnWidths = columnWidths;
+      m_ColumnWidthAdjust = columnWidthAdjust;
       m_HandleTabColumnsChanged = true;
       OnPropertyChanged();
       m_DataGridView.AllowUserToOrderColumns = false;
