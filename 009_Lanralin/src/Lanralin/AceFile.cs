@@ -790,35 +790,35 @@ namespace Lanralin {
             if (!this.IsValidUserAppData()) {
                 return null;
             }
-            string str = "-Copy";
+            string suffix = "-Copy";
             if (!string.IsNullOrEmpty(postfix)) {
-                str = postfix;
+                suffix = postfix;
             }
-            string str2 = Path.GetFileNameWithoutExtension(fileName) + str;
+            string baseName = Path.GetFileNameWithoutExtension(fileName) + suffix;
             // Path.GetDirectoryName returns null for a root path and "" for a bare name.
             // Path.Combine accepts "", so a bare name stays relative and is placed under the user
             // folder by RenameAppToUser.
-            str2 = Path.Combine(Path.GetDirectoryName(fileName), str2);
-            str2 = this.RenameAppToUser(userName, str2);
-            if (str2 == null) {
+            baseName = Path.Combine(Path.GetDirectoryName(fileName), baseName);
+            baseName = this.RenameAppToUser(userName, baseName);
+            if (baseName == null) {
                 return null;
             }
             string extension = Path.GetExtension(fileName);
-            string str4 = null;
+            string newFileName = null;
             int i;
             // Candidates are tried in order: "name-Copy.ext", then "name-Copy1.ext" up to
             // "name-Copy99.ext". Index 0 adds no number. If all 100 names exist, i ends at 100 and
             // the method throws.
             for (i = 0; i < 100; i++) {
-                str4 = string.Format("{0}{1}{2}", str2, (i == 0) ? "" : i.ToString(), extension);
-                if (!File.Exists(str4)) {
+                newFileName = string.Format("{0}{1}{2}", baseName, (i == 0) ? "" : i.ToString(), extension);
+                if (!File.Exists(newFileName)) {
                     break;
                 }
             }
             if (i >= 100) {
                 throw new Exception(string.Format("Too many copies of {0}. delete old files", fileName));
             }
-            return str4;
+            return newFileName;
         }
         public string GetFileNameInUser(string userName, string fileName) {
             if (!this.IsValidUserAppData()) {
@@ -838,13 +838,13 @@ namespace Lanralin {
             // The match against AceAppData ignores case, but the whole path is lowercased first,
             // so the returned path is always lower case. If the path is not under AceAppData,
             // nothing is replaced and the path is only checked against the built-in folder.
-            string str2 = fileName.ToLower().Replace(this.AceAppData.ToLower(), userAppData);
+            string userPath = fileName.ToLower().Replace(this.AceAppData.ToLower(), userAppData);
             // This check runs after the rewrite. If UserAppData lies under the built-in folder,
             // the rewritten path still points into it, and the method returns null.
-            if (this.IsRootedSysPath(str2)) {
+            if (this.IsRootedSysPath(userPath)) {
                 return null;
             }
-            return str2;
+            return userPath;
         }
 
         public List<System.IO.FileInfo> GetUserFiles(string userName, string dir) {
@@ -881,7 +881,7 @@ namespace Lanralin {
 
             // get combined list of user files
             List<FileInfo> list = null;
-            List<FileInfo> list2 = null, list1 = null;
+            List<FileInfo> userFiles = null, appFiles = null;
 
             string userDir = this.UserAppData;
             string appDir = this.AceAppData;
@@ -899,15 +899,15 @@ namespace Lanralin {
             }
             if (isValidUserAppData) {
                 // 查詢user資料夾內的檔案
-                list2 = GetFiles(userDir, searchPattern, searchOption);
+                userFiles = GetFiles(userDir, searchPattern, searchOption);
                 if (hasUserName) {
                     //UserAppData/Users/name/dir combines the earlmy
-                    list2 = GetCombinedFiles(GetFiles(userFolder, searchPattern, searchOption), list2);
+                    userFiles = GetCombinedFiles(GetFiles(userFolder, searchPattern, searchOption), userFiles);
                 }
             }
             if (!write) {
                 // 查詢Ace ApplicationData內的資料夾
-                list1 = GetFiles(appDir, searchPattern, searchOption);
+                appFiles = GetFiles(appDir, searchPattern, searchOption);
             }
 
             // write with a valid user folder gives user files only. No user folder and not write
@@ -916,13 +916,13 @@ namespace Lanralin {
             // list.
             if (isValidUserAppData && write) {
                 //正常的定義下，應該不要查閱Ace ApplicationData資料夾
-                list = list2;
+                list = userFiles;
             } else if (!isValidUserAppData && !write) {
                 //正常的定義下，不能查閱user資料夾
-                list = list1;
+                list = appFiles;
             } else {
                 //正常的定義下，user會合併user資料夾和Ace ApplicationData資料夾
-                list = GetCombinedFiles(list2, list1);
+                list = GetCombinedFiles(userFiles, appFiles);
             }
 
             return list;
