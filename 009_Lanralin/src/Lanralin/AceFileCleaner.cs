@@ -29,10 +29,10 @@ namespace Lanralin
                 return false;
             }
             // Background thread, so it never keeps the process alive on exit.
-            Thread thread1 = new Thread(CleanupThread);
-            thread1.Name = "FileCleanup";
-            thread1.IsBackground = true;
-            thread1.Start();
+            Thread thread = new Thread(CleanupThread);
+            thread.Name = "FileCleanup";
+            thread.IsBackground = true;
+            thread.Start();
             return true;
         }
 
@@ -47,10 +47,10 @@ namespace Lanralin
                     {
                         // Both the run directory and the user app data directory are scanned for
                         // every pattern, so a file matching two patterns is listed twice.
-                        DirectoryInfo info = new DirectoryInfo(AceFile.Instance.RunDir);
-                        fileList.AddRange(info.GetFiles(str, IncludeSubDirectories ? SearchOption.AllDirectories : SearchOption.TopDirectoryOnly));
-                        DirectoryInfo info2 = new DirectoryInfo(AceFile.Instance.UserAppData);
-                        fileList.AddRange(info2.GetFiles(str, IncludeSubDirectories ? SearchOption.AllDirectories : SearchOption.TopDirectoryOnly));
+                        DirectoryInfo runDir = new DirectoryInfo(AceFile.Instance.RunDir);
+                        fileList.AddRange(runDir.GetFiles(str, IncludeSubDirectories ? SearchOption.AllDirectories : SearchOption.TopDirectoryOnly));
+                        DirectoryInfo userDir = new DirectoryInfo(AceFile.Instance.UserAppData);
+                        fileList.AddRange(userDir.GetFiles(str, IncludeSubDirectories ? SearchOption.AllDirectories : SearchOption.TopDirectoryOnly));
                     }
                     // Oldest first; the count rule deletes from the front and the size rule keeps
                     // from the back.
@@ -60,11 +60,11 @@ namespace Lanralin
                     Dictionary<string, FileInfo> dictionary = new Dictionary<string, FileInfo>();
                     if (MaxTime.TotalHours > 0.0)
                     {
-                        foreach (FileInfo info3 in fileList)
+                        foreach (FileInfo file in fileList)
                         {
-                            if ((info3.LastWriteTime + MaxTime) < DateTime.Now)
+                            if ((file.LastWriteTime + MaxTime) < DateTime.Now)
                             {
-                                dictionary[info3.FullName] = info3;
+                                dictionary[file.FullName] = file;
                             }
                         }
                     }
@@ -78,27 +78,27 @@ namespace Lanralin
                     }
                     if (MaxSize > 0L)
                     {
-                        long num2 = 0L;
+                        long totalSize = 0L;
                         // Sums sizes from newest to oldest; once the running total passes MaxSize
                         // every older file is marked, so the newest files that fit are kept.
                         for (int j = fileList.Count - 1; j >= 0; j--)
                         {
-                            num2 += fileList[j].Length;
-                            if (num2 > MaxSize)
+                            totalSize += fileList[j].Length;
+                            if (totalSize > MaxSize)
                             {
                                 dictionary[fileList[j].FullName] = fileList[j];
                             }
                         }
                     }
                     Logger.WriteInfo("AceFileCleanup: about to delete {0} files out of {1}", new object[] { dictionary.Count, fileList.Count });
-                    foreach (FileInfo info4 in dictionary.Values)
+                    foreach (FileInfo file in dictionary.Values)
                     {
                         // Skips files accessed in the last 30 seconds; they stay marked and are
                         // checked again on the next pass.
-                        if (info4.LastAccessTime.AddSeconds(30.0) < DateTime.Now)
+                        if (file.LastAccessTime.AddSeconds(30.0) < DateTime.Now)
                         {
-                            info4.Delete();
-                            Logger.WriteVerbose("AceFileCleanup: deleted file {0} (time={1})", new object[] { info4.FullName, info4.LastWriteTime });
+                            file.Delete();
+                            Logger.WriteVerbose("AceFileCleanup: deleted file {0} (time={1})", new object[] { file.FullName, file.LastWriteTime });
                         }
                     }
 
@@ -109,10 +109,10 @@ namespace Lanralin
                         timeSpan = new TimeSpan(1, 0, 0);
                     Thread.Sleep(timeSpan);
                 }
-                catch (Exception exception1)
+                catch (Exception exception)
                 {
                     // Any failure waits an hour and retries; the loop never ends.
-                    AceLogger.WriteException(exception1, "Exception in File Cleanup thread");
+                    AceLogger.WriteException(exception, "Exception in File Cleanup thread");
                     Thread.Sleep(new TimeSpan(1, 0, 0));
                 }
             }
