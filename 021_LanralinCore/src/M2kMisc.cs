@@ -33,10 +33,10 @@ namespace Lanralin.Core
 
     public static string GetComStockSecCode(string secCode)
     {
-      double result1;
-      if (!double.TryParse(secCode, out result1))
+      double code;
+      if (!double.TryParse(secCode, out code))
         return secCode;
-      if (result1 < 70100000.0 || result1 >= 70300000.0)
+      if (code < 70100000.0 || code >= 70300000.0)
         return secCode;
       char[] charArray = secCode.ToCharArray();
       // The third character picks the feed range (0 = 700xxxxx, 1 = 701xxxxx, 2 = 702xxxxx), so
@@ -47,10 +47,10 @@ namespace Lanralin.Core
 
     public static string GetReutersRTSecCode(string secCode)
     {
-      double result1;
-      if (!double.TryParse(secCode, out result1))
+      double code;
+      if (!double.TryParse(secCode, out code))
         return secCode;
-      if (result1 < 70000000.0 || result1 >= 70200000.0)
+      if (code < 70000000.0 || code >= 70200000.0)
         return secCode;
       char[] charArray = secCode.ToCharArray();
       charArray.SetValue((object) '2', 2);
@@ -59,11 +59,11 @@ namespace Lanralin.Core
 
     public static string GetReutersDelaySecCode(string secCode)
     {
-      double result1;
-      if (!double.TryParse(secCode, out result1))
+      double code;
+      if (!double.TryParse(secCode, out code))
         return secCode;
       // Codes already in the delayed range are returned unchanged.
-      if (result1 < 70000000.0 || result1 >= 70300000.0 || result1 >= 70100000.0 && result1 < 70200000.0)
+      if (code < 70000000.0 || code >= 70300000.0 || code >= 70100000.0 && code < 70200000.0)
         return secCode;
       char[] charArray = secCode.ToCharArray();
       charArray.SetValue((object) '1', 2);
