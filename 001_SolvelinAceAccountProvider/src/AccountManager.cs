@@ -286,21 +286,21 @@ namespace Solvelin.Ace.AccountProvider
                 return new List<Item>();
 
             Item[] items = a.GetHoldings(userId);
-            List<Item> list2 = new List<Item>();
+            List<Item> holdings = new List<Item>();
             foreach (Item i in items)
             {
                 // Each holding is copied to a new Item so the context can be set without changing
                 // the account's own item.
                 Item i2 = new Item(i.FullSymbol);
                 if (i2.Context == null) i2.Context = context;
-                list2.Add(i2);
+                holdings.Add(i2);
             }
             // The header goes first, followed by the account's items.
             ItemHeader header = new ItemHeader("ניירות לחשבון " + a.Name, "", 1);
             header.Context = context;
             var result = new List<Item>();
             result.Add(header);
-            result.AddRange(list2);
+            result.AddRange(holdings);
 
             return result;
 
@@ -333,13 +333,13 @@ namespace Solvelin.Ace.AccountProvider
                 var itemsInList = account.GetHoldings(userId);
                 foreach (Item i in itemsInList)
                 {
-                    List<IAceAccount> list2;
-                    if (!allItems.TryGetValue(i, out list2))
+                    List<IAceAccount> holders;
+                    if (!allItems.TryGetValue(i, out holders))
                     {
-                        list2 = new List<IAceAccount>();
-                        allItems[i] = list2;
+                        holders = new List<IAceAccount>();
+                        allItems[i] = holders;
                     }
-                    list2.Add(account);
+                    holders.Add(account);
                 }
             }
 
