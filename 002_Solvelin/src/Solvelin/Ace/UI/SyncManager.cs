@@ -128,17 +128,17 @@ namespace Solvelin.Ace.UI
 				List<object> todelete = new List<object>();
 				foreach (var x in syncDict[kind])
 				{
-					object arg1 = x.Key;
-					var arg2 = x.Value;
+					object source = x.Key;
+					var destinations = x.Value;
 					// A key is notified only if src is still reachable from it, checked before its
 					// direct edge to src is removed below.
-					if (arg1 is ILanralinSyncable && donotify && GetAllSync(kind, arg1 as ILanralinSyncable).Contains(src))
-						toupdate.Add(arg1 as ILanralinSyncable);
-					arg2.Remove(src);
+					if (source is ILanralinSyncable && donotify && GetAllSync(kind, source as ILanralinSyncable).Contains(src))
+						toupdate.Add(source as ILanralinSyncable);
+					destinations.Remove(src);
 					// Sources left with no destinations are collected and removed after the loop,
 					// because the dictionary cannot change while it is enumerated.
-					if (arg2.Count == 0)
-						todelete.Add(arg1);
+					if (destinations.Count == 0)
+						todelete.Add(source);
 				}
 				foreach (var x in todelete)
 					syncDict[kind].Remove(x);
