@@ -311,10 +311,10 @@ namespace Lanralin.Core
         void m_ButtonOk_Click(object sender, EventArgs e)
         {
             string msg = "save changes and restart";
-            DialogResult result1 = MessageBoxTopMost.Show(msg, "NorvaNoServer",
+            DialogResult answer = MessageBoxTopMost.Show(msg, "NorvaNoServer",
                                                   MessageBoxButtons.OKCancel,
                                                   MessageBoxIcon.Information);
-            if (result1 != DialogResult.OK)
+            if (answer != DialogResult.OK)
             {
                 return;
             }
