@@ -818,7 +818,7 @@ namespace Solvelin.Ace.UI
                 this.m_AccountId});
             gridCellStyle.Alignment = DataGridViewContentAlignment.MiddleLeft;
             gridCellStyle.BackColor = SystemColors.Window;
-            gridCellStyle.Font = new Font("Microsoft Sans Serif", 8.25F, FontStyle.Regular, GraphicsUnit.Point, ((byte)(177)));
+            gridCellStyle.Font = new Font("Microsoft Sans Serif", 8.25F, FontStyle.Regular, GraphicsUnit.Point, 177);
             gridCellStyle.ForeColor = SystemColors.ControlText;
             gridCellStyle.SelectionBackColor = SystemColors.MenuHighlight;
             gridCellStyle.SelectionForeColor = SystemColors.Window;

@@ -37,7 +37,7 @@ namespace Solvelin.Ace.UI
       // A non-ItemInfo item is turned into a full ItemInfo by symbol; this assumes every such Item
       // is a CoreStringObject.
       if (item as ItemInfo == null)
-        item = CoreClient.Instance.GetItemInfo((item as CoreStringObject).Symbol);
+        item = CoreClient.Instance.GetItemInfo(item.Symbol);
 
       MziSplitterPanel ctrl = null;
       MziFrameWin mf = c as MziFrameWin;

@@ -71,12 +71,12 @@ namespace Solvelin.Ace.UI
 
         public DrawStyle GetDrawStyle()
         {
-            return GetDrawStyle(null, (string)null);
+            return GetDrawStyle(null, null);
         }
 
         public DrawStyle GetDrawStyle(string elementsPath)
         {
-            return GetDrawStyle(elementsPath, (string)null);
+            return GetDrawStyle(elementsPath, null);
         }
 
         public DrawStyle GetDrawStyle(string elementsPath, string stance)

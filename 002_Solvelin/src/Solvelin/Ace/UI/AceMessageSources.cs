@@ -265,7 +265,7 @@ namespace Solvelin.Ace.UI
             // The items are copied before clearing because the event must still list what was
             // removed. Clearing an empty collection still raises the event, with an empty removed
             // list.
-            var removed = new List<AceMessageSource>((IEnumerable<AceMessageSource>) this);
+            var removed = new List<AceMessageSource>(this);
 
             base.ClearItems();
             OnCollectionChanged(null, removed);
@@ -525,7 +525,7 @@ namespace Solvelin.Ace.UI
 
         protected override void ClearItems()
         {
-            var removed = new List<AceMessagesSourcesGroup>((IEnumerable<AceMessagesSourcesGroup>) this);
+            var removed = new List<AceMessagesSourcesGroup>(this);
 
             base.ClearItems();
             OnCollectionChanged(null, removed);

@@ -74,7 +74,7 @@ namespace Solvelin.Ace.UI
 			var mziBar = AceBase.Application.AceBar;
 			if (mziBar != null && mziBar.InvokeRequired && !mziBar.IsDisposed && !mziBar.Disposing)
 			{
-				mziBar.Invoke((Action)delegate()
+				mziBar.Invoke(delegate()
 				{
 					this.ManagerStateChanged(sender, e);
 				});
@@ -935,7 +935,7 @@ namespace Solvelin.Ace.UI
 			}
 		}
 
-		[Saveable, DefaultValue((string)null)]
+		[Saveable, DefaultValue(null)]
 		[DependsOn("Props")]
 		public CollapsedGroupsCollection CollapsedGroups
 		{
@@ -1237,7 +1237,7 @@ namespace Solvelin.Ace.UI
 		{
 			if (m_IssuerIdField == null)
 			{
-				m_IssuerIdField = ((ICoreBase)CoreClient).GetFieldInfo("issuer_num", "");
+				m_IssuerIdField = CoreClient.GetFieldInfo("issuer_num", "");
 			}
 
 			bool isNew = true;

@@ -33,7 +33,7 @@ namespace Solvelin.Ace.UI {
             return AceSkinManager
                 .Instance
                 .CurrentSkin
-                .GetDrawStyle( StyleID, (AceControlBase)null,
+                .GetDrawStyle( StyleID, null,
                     elementsPath, null, null ) ;
         }
 

@@ -1551,7 +1551,7 @@ namespace Solvelin.Ace.UI
                     OpenClusterTemplate(parm);
                     return true;
                 case "GetItemAlerts":
-                    if ((object)item == null)
+                    if (item == null)
                         return true;
                     int ia = 0;
                     if (!int.TryParse(parm, out ia))
@@ -1564,7 +1564,7 @@ namespace Solvelin.Ace.UI
                         OpenAlertEditor(item.Symbol, itemAlerts[ia].Id, null);
                     return true;
                 case "GetAlertTemplates":
-                    if ((object)item == null)
+                    if (item == null)
                         return true;
                     int ita = 0;
                     if (!int.TryParse(parm, out ita))
@@ -3079,7 +3079,7 @@ namespace Solvelin.Ace.UI
         {
             var attr = new LanralinAttribsList();
             Item item = GetActiveItem();
-            if ((object)item == null)
+            if (item == null)
                 return attr;
 
             m_ItemAlerts = CoreClient.GetAlerts(item.Symbol, false);
@@ -3108,7 +3108,7 @@ namespace Solvelin.Ace.UI
         {
             LanralinAttribsList attr = new LanralinAttribsList();
             Item item = GetActiveItem();
-            if ((object)item == null)
+            if (item == null)
                 return attr;
 
             var templates = CoreClient.GetAlertsTemplates(item.Symbol);

@@ -514,7 +514,7 @@ namespace Solvelin.Ace.UI
             m_BtnEdit.Click += m_EditBtn_Click;
 
             m_BtnDoForMarked.Anchor = AnchorStyles.Right;
-            m_BtnDoForMarked.Font = new Font("Microsoft Sans Serif", 8.25F, FontStyle.Regular, GraphicsUnit.Point, ((byte)(177)));
+            m_BtnDoForMarked.Font = new Font("Microsoft Sans Serif", 8.25F, FontStyle.Regular, GraphicsUnit.Point, 177);
             m_BtnDoForMarked.Location = new Point(310, 0);
             m_BtnDoForMarked.MinimumSize = new Size(60, 23);
             m_BtnDoForMarked.Name = "m_BtnDoForMarked";
@@ -528,7 +528,7 @@ namespace Solvelin.Ace.UI
 
             m_BtnPauseAll.Anchor = AnchorStyles.Left;
             m_BtnPauseAll.AutoSize = true;
-            m_BtnPauseAll.Font = new Font("Microsoft Sans Serif", 8.25F, FontStyle.Regular, GraphicsUnit.Point, ((byte)(177)));
+            m_BtnPauseAll.Font = new Font("Microsoft Sans Serif", 8.25F, FontStyle.Regular, GraphicsUnit.Point, 177);
             m_BtnPauseAll.Location = new Point(0, 0);
             m_BtnPauseAll.MinimumSize = new Size(60, 23);
             m_BtnPauseAll.Name = "m_BtnPauseAll";

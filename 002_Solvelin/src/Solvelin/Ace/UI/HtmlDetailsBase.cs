@@ -415,7 +415,7 @@ namespace Solvelin.Ace.UI
 			var first = updates.Cells.Where(x => x.RowIndex == 1).FirstOrDefault();
 			if (first == null)
 			{
-				AceLogger.WriteError("HtmlDetails bad updates: {0} cells out of {1} rows (cell[0].RowIndex={2}) in cluster: {3}", updates.Cells.Count, updates.RowsCount, updates.Cells.Count > 0 ? (object)updates.Cells[0].RowIndex : "none", this.Cluster);
+				AceLogger.WriteError("HtmlDetails bad updates: {0} cells out of {1} rows (cell[0].RowIndex={2}) in cluster: {3}", updates.Cells.Count, updates.RowsCount, updates.Cells.Count > 0 ? updates.Cells[0].RowIndex : "none", this.Cluster);
 				return null;
 			}
 			// only send updates for the cell that is being shown

@@ -2510,8 +2510,8 @@ namespace Solvelin.Ace.UI
 			// 
 			// m_HiddenSearchBox
 			// 
-			this.m_HiddenSearchBox.Anchor = ((System.Windows.Forms.AnchorStyles)(((System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Left) 
-			| System.Windows.Forms.AnchorStyles.Right)));
+			this.m_HiddenSearchBox.Anchor = ((System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Left) 
+			| System.Windows.Forms.AnchorStyles.Right);
 			this.m_HiddenSearchBox.Location = new System.Drawing.Point(0, 2);
 			this.m_HiddenSearchBox.Name = "m_HiddenSearchBox";
 			this.m_HiddenSearchBox.Size = new System.Drawing.Size(191, 20);
@@ -2525,8 +2525,8 @@ namespace Solvelin.Ace.UI
 			this.m_SearchResultsGrid.AllowUserToAddRows = false;
 			this.m_SearchResultsGrid.AllowUserToDeleteRows = false;
 			this.m_SearchResultsGrid.AllowUserToResizeRows = false;
-			this.m_SearchResultsGrid.Anchor = ((System.Windows.Forms.AnchorStyles)(((System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Left) 
-			| System.Windows.Forms.AnchorStyles.Right)));
+			this.m_SearchResultsGrid.Anchor = ((System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Left) 
+			| System.Windows.Forms.AnchorStyles.Right);
 			this.m_SearchResultsGrid.AutoSizeRowsMode = System.Windows.Forms.DataGridViewAutoSizeRowsMode.AllCells;
 			this.m_SearchResultsGrid.BackgroundColor = System.Drawing.SystemColors.Window;
 			this.m_SearchResultsGrid.CellBorderStyle = System.Windows.Forms.DataGridViewCellBorderStyle.None;
@@ -2541,7 +2541,7 @@ namespace Solvelin.Ace.UI
             this.m_ItemSymbol});
 			dataGridViewCellStyle1.Alignment = System.Windows.Forms.DataGridViewContentAlignment.MiddleLeft;
 			dataGridViewCellStyle1.BackColor = System.Drawing.SystemColors.Window;
-			dataGridViewCellStyle1.Font = new System.Drawing.Font("Microsoft Sans Serif", 8.25F, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.Point, ((byte)(177)));
+			dataGridViewCellStyle1.Font = new System.Drawing.Font("Microsoft Sans Serif", 8.25F, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.Point, 177);
 			dataGridViewCellStyle1.ForeColor = System.Drawing.SystemColors.ControlText;
 			dataGridViewCellStyle1.SelectionBackColor = System.Drawing.SystemColors.MenuHighlight;
 			dataGridViewCellStyle1.SelectionForeColor = System.Drawing.SystemColors.Window;

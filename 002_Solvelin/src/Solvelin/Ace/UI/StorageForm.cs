@@ -845,7 +845,7 @@ namespace Solvelin.Ace.UI
             // 
             // m_StorageNameSpace
             // 
-            this.m_StorageNameSpace.Anchor = ((AnchorStyles)((AnchorStyles.Top | AnchorStyles.Right)));
+            this.m_StorageNameSpace.Anchor = (AnchorStyles.Top | AnchorStyles.Right);
             this.m_StorageNameSpace.Location = new System.Drawing.Point(14, 67);
             this.m_StorageNameSpace.Name = "m_StorageNameSpace";
             this.m_StorageNameSpace.RightToLeft = RightToLeft.No;
@@ -854,7 +854,7 @@ namespace Solvelin.Ace.UI
             // 
             // m_StorageNSLabel
             // 
-            this.m_StorageNSLabel.Anchor = ((AnchorStyles)((AnchorStyles.Top | AnchorStyles.Right)));
+            this.m_StorageNSLabel.Anchor = (AnchorStyles.Top | AnchorStyles.Right);
             this.m_StorageNSLabel.Location = new System.Drawing.Point(147, 70);
             this.m_StorageNSLabel.Name = "m_StorageNSLabel";
             this.m_StorageNSLabel.Size = new System.Drawing.Size(40, 15);
@@ -884,7 +884,7 @@ namespace Solvelin.Ace.UI
             // 
             // m_StorageSymbolLabel
             // 
-            this.m_StorageSymbolLabel.Anchor = ((AnchorStyles)((AnchorStyles.Top | AnchorStyles.Right)));
+            this.m_StorageSymbolLabel.Anchor = (AnchorStyles.Top | AnchorStyles.Right);
             this.m_StorageSymbolLabel.Location = new System.Drawing.Point(331, 70);
             this.m_StorageSymbolLabel.Name = "m_StorageSymbolLabel";
             this.m_StorageSymbolLabel.Size = new System.Drawing.Size(102, 18);
@@ -957,7 +957,7 @@ namespace Solvelin.Ace.UI
             // 
             // m_UserFileTypeLabel
             // 
-            this.m_UserFileTypeLabel.Anchor = ((AnchorStyles)((AnchorStyles.Top | AnchorStyles.Right)));
+            this.m_UserFileTypeLabel.Anchor = (AnchorStyles.Top | AnchorStyles.Right);
             this.m_UserFileTypeLabel.Location = new System.Drawing.Point(331, 13);
             this.m_UserFileTypeLabel.Name = "m_UserFileTypeLabel";
             this.m_UserFileTypeLabel.Size = new System.Drawing.Size(102, 18);
@@ -966,7 +966,7 @@ namespace Solvelin.Ace.UI
             // 
             // m_StorageSymbol
             // 
-            this.m_StorageSymbol.Anchor = ((AnchorStyles)((AnchorStyles.Top | AnchorStyles.Right)));
+            this.m_StorageSymbol.Anchor = (AnchorStyles.Top | AnchorStyles.Right);
             this.m_StorageSymbol.Location = new System.Drawing.Point(202, 67);
             this.m_StorageSymbol.Name = "m_StorageSymbol";
             this.m_StorageSymbol.RightToLeft = RightToLeft.No;
@@ -993,7 +993,7 @@ namespace Solvelin.Ace.UI
             // 
             // m_FieldSymbol
             // 
-            this.m_FieldSymbol.Anchor = ((AnchorStyles)((AnchorStyles.Top | AnchorStyles.Right)));
+            this.m_FieldSymbol.Anchor = (AnchorStyles.Top | AnchorStyles.Right);
             this.m_FieldSymbol.Location = new System.Drawing.Point(14, 9);
             this.m_FieldSymbol.Name = "m_FieldSymbol";
             this.m_FieldSymbol.RightToLeft = RightToLeft.No;
@@ -1003,7 +1003,7 @@ namespace Solvelin.Ace.UI
             // 
             // m_FieldSymbolLabel
             // 
-            this.m_FieldSymbolLabel.Anchor = ((AnchorStyles)((AnchorStyles.Top | AnchorStyles.Right)));
+            this.m_FieldSymbolLabel.Anchor = (AnchorStyles.Top | AnchorStyles.Right);
             this.m_FieldSymbolLabel.Location = new System.Drawing.Point(331, 12);
             this.m_FieldSymbolLabel.Name = "m_FieldSymbolLabel";
             this.m_FieldSymbolLabel.Size = new System.Drawing.Size(103, 18);
@@ -1012,7 +1012,7 @@ namespace Solvelin.Ace.UI
             // 
             // m_FieldFormatter
             // 
-            this.m_FieldFormatter.Anchor = ((AnchorStyles)((AnchorStyles.Top | AnchorStyles.Right)));
+            this.m_FieldFormatter.Anchor = (AnchorStyles.Top | AnchorStyles.Right);
             this.m_FieldFormatter.FormattingEnabled = true;
             this.m_FieldFormatter.Location = new System.Drawing.Point(202, 87);
             this.m_FieldFormatter.Name = "m_FieldFormatter";
@@ -1022,7 +1022,7 @@ namespace Solvelin.Ace.UI
             // 
             // m_FieldFormatterLabel
             // 
-            this.m_FieldFormatterLabel.Anchor = ((AnchorStyles)((AnchorStyles.Top | AnchorStyles.Right)));
+            this.m_FieldFormatterLabel.Anchor = (AnchorStyles.Top | AnchorStyles.Right);
             this.m_FieldFormatterLabel.Location = new System.Drawing.Point(330, 90);
             this.m_FieldFormatterLabel.Name = "m_FieldFormatterLabel";
             this.m_FieldFormatterLabel.Size = new System.Drawing.Size(103, 18);
@@ -1031,7 +1031,7 @@ namespace Solvelin.Ace.UI
             // 
             // m_FieldHeader
             // 
-            this.m_FieldHeader.Anchor = ((AnchorStyles)((AnchorStyles.Top | AnchorStyles.Right)));
+            this.m_FieldHeader.Anchor = (AnchorStyles.Top | AnchorStyles.Right);
             this.m_FieldHeader.Location = new System.Drawing.Point(14, 61);
             this.m_FieldHeader.Name = "m_FieldHeader";
             this.m_FieldHeader.Size = new System.Drawing.Size(312, 20);
@@ -1039,7 +1039,7 @@ namespace Solvelin.Ace.UI
             // 
             // m_FieldHeaderLabel
             // 
-            this.m_FieldHeaderLabel.Anchor = ((AnchorStyles)((AnchorStyles.Top | AnchorStyles.Right)));
+            this.m_FieldHeaderLabel.Anchor = (AnchorStyles.Top | AnchorStyles.Right);
             this.m_FieldHeaderLabel.Location = new System.Drawing.Point(330, 64);
             this.m_FieldHeaderLabel.Name = "m_FieldHeaderLabel";
             this.m_FieldHeaderLabel.Size = new System.Drawing.Size(103, 18);
@@ -1048,7 +1048,7 @@ namespace Solvelin.Ace.UI
             // 
             // m_FieldCaption
             // 
-            this.m_FieldCaption.Anchor = ((AnchorStyles)((AnchorStyles.Top | AnchorStyles.Right)));
+            this.m_FieldCaption.Anchor = (AnchorStyles.Top | AnchorStyles.Right);
             this.m_FieldCaption.Location = new System.Drawing.Point(14, 35);
             this.m_FieldCaption.Name = "m_FieldCaption";
             this.m_FieldCaption.Size = new System.Drawing.Size(311, 20);
@@ -1057,7 +1057,7 @@ namespace Solvelin.Ace.UI
             // 
             // m_FieldCaptionLabel
             // 
-            this.m_FieldCaptionLabel.Anchor = ((AnchorStyles)((AnchorStyles.Top | AnchorStyles.Right)));
+            this.m_FieldCaptionLabel.Anchor = (AnchorStyles.Top | AnchorStyles.Right);
             this.m_FieldCaptionLabel.Location = new System.Drawing.Point(330, 38);
             this.m_FieldCaptionLabel.Name = "m_FieldCaptionLabel";
             this.m_FieldCaptionLabel.Size = new System.Drawing.Size(103, 18);

@@ -958,9 +958,9 @@ namespace Solvelin.Ace.UI
             // 
             // styles
             // 
-            this.styles.Anchor = ((System.Windows.Forms.AnchorStyles)((((System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Bottom) 
+            this.styles.Anchor = (((System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Bottom) 
             | System.Windows.Forms.AnchorStyles.Left) 
-            | System.Windows.Forms.AnchorStyles.Right)));
+            | System.Windows.Forms.AnchorStyles.Right);
             this.styles.BorderStyle = System.Windows.Forms.BorderStyle.FixedSingle;
             this.styles.ContextMenuStrip = this.contextMenuStrip1;
             this.styles.DrawMode = System.Windows.Forms.DrawMode.OwnerDrawFixed;
@@ -1048,7 +1048,7 @@ namespace Solvelin.Ace.UI
             // 
             // button1
             // 
-            this.button1.Anchor = ((System.Windows.Forms.AnchorStyles)((System.Windows.Forms.AnchorStyles.Bottom | System.Windows.Forms.AnchorStyles.Left)));
+            this.button1.Anchor = (System.Windows.Forms.AnchorStyles.Bottom | System.Windows.Forms.AnchorStyles.Left);
             this.button1.Location = new System.Drawing.Point(7, 244);
             this.button1.Name = "button1";
             this.button1.Size = new System.Drawing.Size(75, 23);
@@ -1059,7 +1059,7 @@ namespace Solvelin.Ace.UI
             // 
             // FontSize
             // 
-            this.FontSize.Anchor = ((System.Windows.Forms.AnchorStyles)((System.Windows.Forms.AnchorStyles.Bottom | System.Windows.Forms.AnchorStyles.Left)));
+            this.FontSize.Anchor = (System.Windows.Forms.AnchorStyles.Bottom | System.Windows.Forms.AnchorStyles.Left);
             this.FontSize.Location = new System.Drawing.Point(7, 213);
             this.FontSize.Name = "FontSize";
             this.FontSize.Size = new System.Drawing.Size(36, 20);
@@ -1069,7 +1069,7 @@ namespace Solvelin.Ace.UI
             // 
             // applyGlobal
             // 
-            this.applyGlobal.Anchor = ((System.Windows.Forms.AnchorStyles)((System.Windows.Forms.AnchorStyles.Bottom | System.Windows.Forms.AnchorStyles.Right)));
+            this.applyGlobal.Anchor = (System.Windows.Forms.AnchorStyles.Bottom | System.Windows.Forms.AnchorStyles.Right);
             this.applyGlobal.AutoSize = true;
             this.applyGlobal.Location = new System.Drawing.Point(125, 214);
             this.applyGlobal.Name = "applyGlobal";
@@ -1080,7 +1080,7 @@ namespace Solvelin.Ace.UI
             // 
             // ChangeFont
             // 
-            this.ChangeFont.Anchor = ((System.Windows.Forms.AnchorStyles)((System.Windows.Forms.AnchorStyles.Bottom | System.Windows.Forms.AnchorStyles.Left)));
+            this.ChangeFont.Anchor = (System.Windows.Forms.AnchorStyles.Bottom | System.Windows.Forms.AnchorStyles.Left);
             this.ChangeFont.Location = new System.Drawing.Point(49, 210);
             this.ChangeFont.Name = "ChangeFont";
             this.ChangeFont.Size = new System.Drawing.Size(52, 23);
@@ -1092,7 +1092,7 @@ namespace Solvelin.Ace.UI
             // 
             // label1
             // 
-            this.label1.Anchor = ((System.Windows.Forms.AnchorStyles)((System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Right)));
+            this.label1.Anchor = (System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Right);
             this.label1.AutoSize = true;
             this.label1.Location = new System.Drawing.Point(73, 7);
             this.label1.Name = "label1";
@@ -1102,7 +1102,7 @@ namespace Solvelin.Ace.UI
             // 
             // buttonCancel
             // 
-            this.buttonCancel.Anchor = ((System.Windows.Forms.AnchorStyles)((System.Windows.Forms.AnchorStyles.Bottom | System.Windows.Forms.AnchorStyles.Right)));
+            this.buttonCancel.Anchor = (System.Windows.Forms.AnchorStyles.Bottom | System.Windows.Forms.AnchorStyles.Right);
             this.buttonCancel.DialogResult = System.Windows.Forms.DialogResult.Cancel;
             this.buttonCancel.Location = new System.Drawing.Point(103, 244);
             this.buttonCancel.Name = "buttonCancel";
@@ -1113,7 +1113,7 @@ namespace Solvelin.Ace.UI
             // 
             // buttonOK
             // 
-            this.buttonOK.Anchor = ((System.Windows.Forms.AnchorStyles)((System.Windows.Forms.AnchorStyles.Bottom | System.Windows.Forms.AnchorStyles.Right)));
+            this.buttonOK.Anchor = (System.Windows.Forms.AnchorStyles.Bottom | System.Windows.Forms.AnchorStyles.Right);
             this.buttonOK.DialogResult = System.Windows.Forms.DialogResult.OK;
             this.buttonOK.Location = new System.Drawing.Point(184, 244);
             this.buttonOK.Name = "buttonOK";

@@ -905,7 +905,7 @@ namespace Solvelin.Ace.UI
                     continue;
                 }
 
-                var existRef = fi.Reference as XlsFieldReference;
+                var existRef = fi.Reference;
                 if (existRef == null)
                 {
                     continue;
