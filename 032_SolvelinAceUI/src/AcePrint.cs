@@ -119,14 +119,14 @@ namespace Solvelin.Ace.UI
             }
 
 
-            float dblRatio = (float)m_Image.Width / (float)m_Image.Height;
+            float dblRatio = m_Image.Width / (float)m_Image.Height;
 
             int w = Math.Min(e.MarginBounds.Width, m_Image.Width);
             int h = Math.Min(e.MarginBounds.Height, m_Image.Height);
 
             // The image is scaled to fit the margins without changing its aspect ratio, and it is
             // never enlarged. For example, a 1000x500 image in a 600x800 area becomes 600x300.
-            if ((float)w / (float)h > dblRatio)
+            if (w / (float)h > dblRatio)
             {
                 w = (int)(h * dblRatio);
             }

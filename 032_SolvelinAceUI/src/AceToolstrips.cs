@@ -37,7 +37,7 @@ namespace Solvelin.Ace.UI
             }
             // Reads the value before subscribing, so the first text comes from the current
             // property value.
-            string s = m_Converter.ConvertToInvariantString(pi.GetValue(m_MZIControl, (object[])null));
+            string s = m_Converter.ConvertToInvariantString(pi.GetValue(m_MZIControl, null));
             m_MZIControl.PropertyChanged += new EventHandler(m_AceControl_PropertiesChanged);
             this.TextBox.KeyPress += new KeyPressEventHandler(TextBox_KeyPress);
             this.TextBox.LostFocus += new EventHandler(TextBox_LostFocus);

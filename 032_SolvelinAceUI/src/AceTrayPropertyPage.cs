@@ -132,8 +132,8 @@ namespace Solvelin.Ace.UI
             // 
             // m_ShowClock
             // 
-            this.m_ShowClock.Anchor = ((System.Windows.Forms.AnchorStyles)(((System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Left)
-                        | System.Windows.Forms.AnchorStyles.Right)));
+            this.m_ShowClock.Anchor = ((System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Left)
+                        | System.Windows.Forms.AnchorStyles.Right);
             this.m_ShowClock.Location = new System.Drawing.Point(3, 3);
             this.m_ShowClock.Name = "m_ShowClock";
             this.m_ShowClock.RightToLeft = System.Windows.Forms.RightToLeft.Yes;
@@ -144,8 +144,8 @@ namespace Solvelin.Ace.UI
             // 
             // m_ShowSeconds
             // 
-            this.m_ShowSeconds.Anchor = ((System.Windows.Forms.AnchorStyles)(((System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Left)
-                        | System.Windows.Forms.AnchorStyles.Right)));
+            this.m_ShowSeconds.Anchor = ((System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Left)
+                        | System.Windows.Forms.AnchorStyles.Right);
             this.m_ShowSeconds.Location = new System.Drawing.Point(3, 33);
             this.m_ShowSeconds.Name = "m_ShowSeconds";
             this.m_ShowSeconds.RightToLeft = System.Windows.Forms.RightToLeft.Yes;

@@ -284,7 +284,7 @@ namespace Solvelin.Ace.UI
       // 
       this.m_ClockLabel.Dock = System.Windows.Forms.DockStyle.Top;
       this.m_ClockLabel.AutoSize = true;
-      this.m_ClockLabel.Font = new System.Drawing.Font("Microsoft Sans Serif", 9.75F, System.Drawing.FontStyle.Bold, System.Drawing.GraphicsUnit.Point, ((byte)(177)));
+      this.m_ClockLabel.Font = new System.Drawing.Font("Microsoft Sans Serif", 9.75F, System.Drawing.FontStyle.Bold, System.Drawing.GraphicsUnit.Point, 177);
       this.m_ClockLabel.ForeColor = System.Drawing.SystemColors.ControlLightLight;
       this.m_ClockLabel.Name = "m_ClockLabel";
       this.m_ClockLabel.TabIndex = 1;
@@ -294,7 +294,7 @@ namespace Solvelin.Ace.UI
       // 
       this.m_StatusLabel.Dock = System.Windows.Forms.DockStyle.Top;
       this.m_StatusLabel.AutoSize = true;
-      this.m_StatusLabel.Font = new System.Drawing.Font("Microsoft Sans Serif", 9.75F, System.Drawing.FontStyle.Bold, System.Drawing.GraphicsUnit.Point, ((byte)(177)));
+      this.m_StatusLabel.Font = new System.Drawing.Font("Microsoft Sans Serif", 9.75F, System.Drawing.FontStyle.Bold, System.Drawing.GraphicsUnit.Point, 177);
       this.m_StatusLabel.ForeColor = System.Drawing.SystemColors.ControlLightLight;
       this.m_StatusLabel.Name = "m_StatusLabel";
       this.m_StatusLabel.TabIndex = 2;

@@ -64,11 +64,11 @@ namespace Solvelin.Ace.UI {
         return int.MaxValue;
       }
       MziControlViewCollection controlViewCollection = article.ControlViewCollection;
-      if ((object)controlViewCollection == null) {
+      if (controlViewCollection == null) {
         return int.MaxValue;
       }
       MziControlView view = controlViewCollection.SelectedView;
-      if ((object)view == null) {
+      if (view == null) {
         return int.MaxValue;
       }
       DrawnPanelOrderAttribute ditAtt = DrawnPanelOrderAttribute.GetDrawnPanelOrderAttribute(view.MziControl);
@@ -162,7 +162,7 @@ namespace Solvelin.Ace.UI {
       }
       internal set {
         // Compared by reference, so an equal but distinct panel is not taken as the current one.
-        if ((object)value == (object)SelectedPanel) {
+        if (value == SelectedPanel) {
           return;
         }
         if (value == null) {
@@ -170,7 +170,7 @@ namespace Solvelin.Ace.UI {
           return;
         }
         for (int i = 0; i < this.Count; i++) {
-          if ((object)this[i] == (object)value) {
+          if (this[i] == value) {
             SelectedIndex = i;
             return;
           }
@@ -191,7 +191,7 @@ namespace Solvelin.Ace.UI {
         if (a != null) {
           foreach (MziControlView v in  a.ControlViewCollection) {
             IMziControl mc = v.MziControl;
-            if ((mc != null) && ((object)cm.GetMziControlDescription(mc) == (object)aceControlDescription)) {
+            if ((mc != null) && (cm.GetMziControlDescription(mc) == aceControlDescription)) {
               return d;
             }
           }

@@ -96,11 +96,11 @@ namespace Solvelin.Ace.UI
 			m_AnimTimer = new System.Windows.Forms.Timer();
 			m_StartPoint = start;
 			m_EndPoint = end;
-			m_SpeedX = (float)(m_EndPoint.X - m_StartPoint.X) / (float)NumberOfSteps;
-			m_SpeedY = (float)(m_EndPoint.Y - m_StartPoint.Y) / (float)NumberOfSteps;
+			m_SpeedX = (m_EndPoint.X - m_StartPoint.X) / (float)NumberOfSteps;
+			m_SpeedY = (m_EndPoint.Y - m_StartPoint.Y) / (float)NumberOfSteps;
 			m_CurrTick = 0;
 			m_AnimForm = new AnimForm(start);
-			m_Aspect = (float)this.Width / (float)this.Height;
+			m_Aspect = this.Width / (float)this.Height;
 
 			m_AnimForm.Show();
 			m_AnimForm.SetSize(m_Aspect);
@@ -114,8 +114,8 @@ namespace Solvelin.Ace.UI
 		{
 			// Each position is worked out from the tick count instead of being added step by step,
 			// so rounding errors do not build up.
-			int curX = (int)(m_SpeedX * (float)m_CurrTick + (float)m_StartPoint.X);
-			int curY = (int)(m_SpeedY * (float)m_CurrTick + (float)m_StartPoint.Y);
+			int curX = (int)(m_SpeedX * m_CurrTick + m_StartPoint.X);
+			int curY = (int)(m_SpeedY * m_CurrTick + m_StartPoint.Y);
 			if (Math.Abs(m_EndPoint.X - curX) < 4)
 				curX = m_EndPoint.X;
 			if (Math.Abs(m_EndPoint.Y - curY) < 4)
@@ -180,7 +180,7 @@ namespace Solvelin.Ace.UI
 			this.m_ListBox.BackColor = System.Drawing.Color.Black;
 			this.m_ListBox.ColumnWidth = 50;
 			this.m_ListBox.Dock = System.Windows.Forms.DockStyle.Fill;
-			this.m_ListBox.Font = new System.Drawing.Font("Arial", 9.75F, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.Point, ((byte)(177)));
+			this.m_ListBox.Font = new System.Drawing.Font("Arial", 9.75F, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.Point, 177);
 			this.m_ListBox.ForeColor = System.Drawing.Color.White;
 			this.m_ListBox.FormattingEnabled = true;
 			this.m_ListBox.HorizontalScrollbar = true;

@@ -375,7 +375,7 @@ namespace Solvelin.Ace.UI
       private void ApplySplitterWinSizeChanged(Boolean isHorz, Int32 from, Int32 to)
       {
          if (from == to || to < 0) return;
-         double k = (double)to / (double)from;
+         double k = to / (double)from;
          // Keyed by line position, so several panels on one line yield a single entry. When
          // growing, keys are negated so the farthest lines move first and never pass a line that
          // has not moved yet. When shrinking, the nearest lines move first.

@@ -266,7 +266,7 @@ namespace Solvelin.Ace.UI
                     continue;
                 if (!(control is Control))
                     continue;
-                if (requiredControls.Contains(((IMziObject)control).Id))
+                if (requiredControls.Contains(control.Id))
                     continue;
 
                 this.Remove(control);

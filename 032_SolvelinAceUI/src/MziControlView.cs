@@ -235,7 +235,7 @@ namespace Solvelin.Ace.UI
             m_MziControl = panel.MziControl;
             // The cast assumes the stored panel's ToolsVisible is a bool; a different type throws
             // here.
-            ToolsVisible = (bool)panel.ToolsVisible;
+            ToolsVisible = panel.ToolsVisible;
             MziArticle article = MziArticle.GetArticle(panel);
             if (article != null)
             {
@@ -296,7 +296,7 @@ namespace Solvelin.Ace.UI
             parent.Controls.Add(panel);
             m_MziControlPanel = panel;
             m_MziControl = panel.MziControl;
-            ToolsVisible = (bool)panel.ToolsVisible;
+            ToolsVisible = panel.ToolsVisible;
             MziArticle article = MziArticle.GetArticle(panel);
             if (article != null)
             {

@@ -46,7 +46,7 @@ namespace Solvelin.Ace.UI
             m_ProblemLabel.TextAlign = ContentAlignment.MiddleLeft;
             m_ProblemLabel.ForeColor = Color.DarkRed;
             m_ProblemLabel.BackColor = SystemColors.ControlLightLight;
-            m_ProblemLabel.Font = new Font("Microsoft Sans Serif", 12.0F, FontStyle.Italic, GraphicsUnit.Point, ((System.Byte)(177)));
+            m_ProblemLabel.Font = new Font("Microsoft Sans Serif", 12.0F, FontStyle.Italic, GraphicsUnit.Point, 177);
             Controls.Add(m_ProblemLabel);                  
         }
         public override string ToString()

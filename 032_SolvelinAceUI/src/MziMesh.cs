@@ -160,7 +160,7 @@ namespace Solvelin.Ace.UI
                     // coordinates. For example, LParam 0x00C80064 gives X 100 and Y 200. The high
                     // word is masked and shifted as a long so that the sign bit of the int cannot
                     // spread into Y.
-                    Point point = new Point(m.LParam.ToInt32() & 0xffff, (int)((long)(m.LParam.ToInt32() & 0xffff0000) >> 16));
+                    Point point = new Point(m.LParam.ToInt32() & 0xffff, (int)((m.LParam.ToInt32() & 0xffff0000) >> 16));
 
                     ProcessParentNotifyMessage(point);
                 }
@@ -420,7 +420,7 @@ namespace Solvelin.Ace.UI
 
         private void CreateCommands()
         {
-            m_NewMziControlCommand = new AceSimpleCommand("חדש", ImageLoader.Load("Solvelin.Ace.UI.Resources.new.png;Mzi"), (object)null, (string)null, (object[])null);
+            m_NewMziControlCommand = new AceSimpleCommand("חדש", ImageLoader.Load("Solvelin.Ace.UI.Resources.new.png;Mzi"), null, null, null);
             this.startHorizontalSplittingCommand = new AceSimpleCommand("חתוך אפקית", ImageLoader.Load("Solvelin.Ace.UI.Resources.cuthorizontally.png;Mzi"), this, "StartHorizontalSplitting");
             this.startVerticalSplittingCommand = new AceSimpleCommand("חתוך אנכית", ImageLoader.Load("Solvelin.Ace.UI.Resources.cutvertically.png;Mzi"), this, "StartVerticalSplitting");
 
@@ -1579,7 +1579,7 @@ namespace Solvelin.Ace.UI
             // Iterating backwards to preserv the winsoows order 
             for (int i = m_AceFrameWinCollection.Count - 1; i >= 0; i--)
             {
-                MziFrameWin win = m_AceFrameWinCollection[i].Clone() as MziFrameWin;
+                MziFrameWin win = m_AceFrameWinCollection[i].Clone();
                 mesh.Controls.Add(win);
                 win.BringToFront();
             }

@@ -953,7 +953,7 @@ namespace Solvelin.Ace.UI
 					ctl = m_BarStripHost.Control as IMziControl;
 					if (ctl != null)
 					{
-						savedXml = ((ISaveable)ctl).GetXmlElement(new XmlDocument());
+						savedXml = ctl.GetXmlElement(new XmlDocument());
 					}
 				}
 				ctl = mcd.CreateControl();
@@ -973,7 +973,7 @@ namespace Solvelin.Ace.UI
 				
 				if (savedXml != null)
 				{
-					((ISaveable)ctl).LoadFromElement(savedXml);
+					ctl.LoadFromElement(savedXml);
 				}
 				Control c = ctl as Control;
 				c.Dock = DockStyle.Fill;
@@ -1180,7 +1180,7 @@ namespace Solvelin.Ace.UI
 					// attached it to a leaf.
 					newItem.Click -= OnStartMenuClick;
 					newItem.Click += OnStartMenuClick;
-					mi.DropDownItems.Add(newItem as ToolStripMenuItem);
+					mi.DropDownItems.Add(newItem);
 				}
 				break;
 			}
@@ -2113,8 +2113,8 @@ namespace Solvelin.Ace.UI
 					IMziControl dest1 = dest.m_BarStripHost.Control as IMziControl;
 					if (src1 != null && dest1 != null)
 					{
-						ISaveable ss = dest1 as ISaveable;
-						ss.LoadFromElement(((ISaveable)src1).GetXmlElement(doc));
+						ISaveable ss = dest1;
+						ss.LoadFromElement(src1.GetXmlElement(doc));
 					}
 				}
 			}
@@ -2158,7 +2158,7 @@ namespace Solvelin.Ace.UI
         IMziControl ctl = m_BarStripHost.Control as IMziControl;
         if (ctl != null)
         {
-          XmlElement xmlBarTicker = ((ISaveable)ctl).GetXmlElement(doc);
+          XmlElement xmlBarTicker = ctl.GetXmlElement(doc);
           el.AppendChild(xmlBarTicker);
         }
       }

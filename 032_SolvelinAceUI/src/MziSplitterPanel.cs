@@ -1281,8 +1281,8 @@ namespace Solvelin.Ace.UI
         void DrawInfoText(Graphics g, string infoText, Font f)
         {
             SizeF size = g.MeasureString(infoText, f);
-            float x = ((float)ClientRectangle.Width - size.Width) / 2;
-            float y = ((float)ClientRectangle.Height - size.Height) / 2;
+            float x = (ClientRectangle.Width - size.Width) / 2;
+            float y = (ClientRectangle.Height - size.Height) / 2;
             // Black text on a bright background (brightness above 0.5), white otherwise. The text
             // is centered in the client area.
             using (Brush b = new SolidBrush(BackColor.GetBrightness() > .5f ? Color.Black : Color.White))

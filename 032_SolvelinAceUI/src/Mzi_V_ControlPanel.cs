@@ -358,7 +358,7 @@ namespace Solvelin.Ace.UI
 
                 c = value as Control;
                 if (c != null)
-                    this.m_RealContentPanel.Controls.Add((Control)c);
+                    this.m_RealContentPanel.Controls.Add(c);
             }
         }
         #endregion

@@ -176,7 +176,7 @@ namespace Solvelin.Ace.UI
             LanralinMenuInfoList res = new LanralinMenuInfoList();
             for (int i = 0; i < this.Count; i++)
             {
-                res.Add((LanralinMenuInfo)this[i].Clone());
+                res.Add(this[i].Clone());
             }
             return res;
         }
