@@ -579,7 +579,7 @@ namespace Solvelin.Ace.UI
                     ICommand deleteHitItem = new AceSimpleCommand(Util.Locale.GetString("מחק נייר " + m_HitItem.Item.Symbol), "Solvelin.Ace.UI.Resources.delete.png;Mzi", this, "DeleteItem");
                     list.Add(deleteHitItem);
                 }
-                AceSimpleCommand cmn = new AceSimpleCommand("מחק שדה", (Image)null, this, string.Empty);
+                AceSimpleCommand cmn = new AceSimpleCommand("מחק שדה", null, this, string.Empty);
                 foreach (FieldInfo fi in FieldInfoList)
                 {
                     // The name column is never offered for removal, so every item keeps its symbol
@@ -656,7 +656,7 @@ namespace Solvelin.Ace.UI
             if (null == fis)
                 return;
 
-            FieldInfo fi = fis.Find((item) => { return ((FieldInfo)item).Symbol == symbol; });
+            FieldInfo fi = fis.Find((item) => { return item.Symbol == symbol; });
             if (null == fi)
                 return;
 

@@ -156,7 +156,7 @@ namespace Solvelin.Ace.UI
 		{
 			if( m_BufferedGraphics == null) return;
 			
-			Color back = ((AceControlBase)m_Parent).GetDrawStyle().BackColor;
+			Color back = m_Parent.GetDrawStyle().BackColor;
 
 			m_BufferedGraphics.Graphics.Clear(back);
 		}
@@ -185,7 +185,7 @@ namespace Solvelin.Ace.UI
 			{
 				if( m_Font == null)
 				{
-					DrawStyle style = ((AceControlBase)m_Parent).GetDrawStyle();
+					DrawStyle style = m_Parent.GetDrawStyle();
 					m_Font = style.Font;
 				}
 				return m_Font;
@@ -224,7 +224,7 @@ namespace Solvelin.Ace.UI
 			{
 				if( m_TitleDrawStyle == null)
 				{
-					m_TitleDrawStyle = ((AceControlBase)m_Parent).GetDrawStyle();
+					m_TitleDrawStyle = m_Parent.GetDrawStyle();
 				}
 				return m_TitleDrawStyle;
 			}
@@ -309,7 +309,7 @@ namespace Solvelin.Ace.UI
 			float x = dir * item.Location.X - moveX;
 
 			// erase the old item.
-			using( Brush eraser = new SolidBrush(((AceControlBase)m_Parent).GetDrawStyle().BackColor))
+			using( Brush eraser = new SolidBrush(m_Parent.GetDrawStyle().BackColor))
 			{
 				Rectangle r = Rectangle.Ceiling(new RectangleF(x, item.Location.Y, item.Size.Width, item.Size.Height));
 				g.FillRectangle(eraser, r);

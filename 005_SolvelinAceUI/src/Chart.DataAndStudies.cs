@@ -945,8 +945,8 @@ namespace Solvelin.Ace.UI
 				// restored by its position.
 				foreach (FormulaData fData in m_Chart.Chart.SelectedArea.FormulaDataArray)
 				{
-					if ((fData.ParentFormula as FormulaBase)
-						== (m_Chart.Chart.SelectedArea.SelectedFormula as FormulaBase))
+					if (fData.ParentFormula
+						== m_Chart.Chart.SelectedArea.SelectedFormula)
 					{
 						if (object.Equals(fData, m_Chart.Chart.SelectedArea.SelectedData))
 							break;
@@ -970,7 +970,7 @@ namespace Solvelin.Ace.UI
 			else if (name.Contains(StudiesManager.ItemCStudyName))
 			{
 				string symbol = m_SelectedStudy.GetParamValue(0);
-				return ((ICoreBase)CoreClient).GetItemInfo(symbol, "");
+				return CoreClient.GetItemInfo(symbol, "");
 			}
 			return null;
 		}

@@ -150,10 +150,10 @@ m_WaitingforFirstDataToRebind=true;ItemInfo oldmain=MainItem;bool
 true;m_NoChartLabel.Visible=false;if(m_OnSetDecreasedItemListToCluster){m_ItemList=CloneItemInfoList(newList);
 }else if(!AddItems(newList,false)){ItemInfoList
  itemlist=CloneItemInfoList(m_ItemList);m_ItemList.Clear();SetDecreasedItemListToCluster(itemlist);
-}CoreClient.ForceHistUpdatesNow();Item main=(Item)MainItem;if(main!=null){BursaTradePeriod.ItemExchangeType oldtype=
+}CoreClient.ForceHistUpdatesNow();Item main=MainItem;if(main!=null){BursaTradePeriod.ItemExchangeType oldtype=
 BursaTradePeriod.GetExchangeType(main);if(ShowDividends)InsertMainItemDividendStudy();if(!main.Equals(
 oldmain)){lock(m_Manager){if(m_LayoutObjectsXmlElements==null)m_Manager.Objects.Clear();m_LayoutObjectsXmlElements=
-null;}var mainitemtype=BursaTradePeriod.GetExchangeType((Item)oldmain);if(oldtype==mainitemtype&&ChartPeriodOption==
+null;}var mainitemtype=BursaTradePeriod.GetExchangeType(oldmain);if(oldtype==mainitemtype&&ChartPeriodOption==
 Solvelin.Ace.UI.ChartPeriodOption.Auto){m_Chart.StartTime=m_ChartPeriodManager.ViewStartTime;m_Chart.EndTime=
 m_ChartPeriodManager.ViewEndTime;}else{m_Chart.EndTime=DateTime.MinValue;}m_Chart.ResetStatisticWindow();
 // A new main item clears the drawn objects, unless a layout is still pending, and that pending

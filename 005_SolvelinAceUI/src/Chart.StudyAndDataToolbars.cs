@@ -133,7 +133,7 @@ namespace Solvelin.Ace.UI
                     // Scales the character count by the ratio of available width to text width,
                     // then takes 3 more off to leave room for "..". For example, 40 characters at
                     // 200px in a 100px control gives 40×0.5−3 = 17 characters.
-                    int strLen = (int)(str.Length * ((double)StudyListControl.Size.Width / (double)strSize.Width) - 3);
+                    int strLen = (int)(str.Length * (StudyListControl.Size.Width / (double)strSize.Width) - 3);
                     // A very narrow control can give zero or a negative length; in that case the
                     // full name is kept.
                     if (strLen > 0)
@@ -471,7 +471,7 @@ namespace Solvelin.Ace.UI
 
             foreach (HistDataKindDisplay dt in displayValues)
             {
-               HistDataKindDisplay displayValue = (HistDataKindDisplay)dt;
+               HistDataKindDisplay displayValue = dt;
                // Without SmartMoney permission the six SmartMoney kinds are left out of the menu;
                // the short-balance kind is not part of that check.
                if (!IsSMPerm &&
@@ -601,7 +601,7 @@ namespace Solvelin.Ace.UI
             
             foreach (StockRenderType sr in displayValues)
             {
-                StockRenderType renderType = (StockRenderType)sr;
+                StockRenderType renderType = sr;
                 string st = GraphTypeToString(renderType);
                 ToolStripMenuItem menuItem = new ToolStripMenuItem(st);
                 GraphTypeToolStrip.DropDownItems.Add(menuItem);

@@ -377,11 +377,11 @@ namespace Solvelin.Ace.UI
         }
         private void AddGraphCommand()
         {
-            OpenItemChooser((string)null);
+            OpenItemChooser(null);
         }
         private void ReplaceGraphCommand()
         {
-            String symbol = (MainItem == null) ? null : ((CoreStringObject)MainItem).Symbol;
+            String symbol = (MainItem == null) ? null : MainItem.Symbol;
             OpenItemChooser(symbol);
         }
         private void m_ReplaceGraphTool_Click(object sender, EventArgs e)

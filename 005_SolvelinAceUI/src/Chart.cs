@@ -813,7 +813,7 @@ namespace Solvelin.Ace.UI
 				if (item is ItemHeader || item is ItemFooter)
 					continue;
 
-				ItemInfo itemInfo = ((ICoreBase)CoreClient).GetItemInfo(item.Symbol, "");
+				ItemInfo itemInfo = CoreClient.GetItemInfo(item.Symbol, "");
 				if ((itemInfo == null) || string.IsNullOrEmpty(itemInfo.Symbol))
 					continue;
 
@@ -846,7 +846,7 @@ namespace Solvelin.Ace.UI
 			newCluster.AddRange(ItemList);
 			if (newCluster.Count > 0)
 				newCluster.RemoveAt(0);
-			ItemInfo itemInfo = ((ICoreBase)CoreClient).GetItemInfo(item.Symbol, "");
+			ItemInfo itemInfo = CoreClient.GetItemInfo(item.Symbol, "");
 			// When the core has no info for the symbol, a placeholder is built from the symbol
 			// alone so the chart still shows it.
 			if ((itemInfo == null || string.IsNullOrEmpty(itemInfo.Symbol)))

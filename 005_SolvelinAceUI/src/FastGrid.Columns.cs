@@ -41,7 +41,7 @@ namespace Solvelin.Ace.UI
       Lanralin.Core.Item item = data.GetData(typeof(Lanralin.Core.Item)) as Lanralin.Core.Item;
       ItemInfo itemInfo = data.GetData(typeof(Lanralin.Core.ItemInfo)) as ItemInfo;
       if (itemInfo != null)
-        item = (Lanralin.Core.Item) itemInfo;
+        item = itemInfo;
       Point client1 = m_DataGridView.PointToClient(new Point(e.X, e.Y));
       DataGridView.HitTestInfo hitTestInfo2 = m_DataGridView.HitTest(client1.X, client1.Y);
       int rowIndex2 = hitTestInfo2.RowIndex;
@@ -66,7 +66,7 @@ namespace Solvelin.Ace.UI
           }
         }
       }
-      Cluster.Reorder((IEnumerable<Item>) itemList);
+      Cluster.Reorder(itemList);
       OnClusterChanged();
       RefreshClusterId();
     }
@@ -127,15 +127,15 @@ namespace Solvelin.Ace.UI
       string viewType = "";
       // The type and view type are taken from the first item whose info resolves. When no item
       // resolves, the result is Equity with an empty view type.
-      foreach (ClusterElement allItem in ((Lanralin.Core.Cluster) Cluster).GetAllItems())
+      foreach (ClusterElement allItem in Cluster.GetAllItems())
       {
         if (allItem.Kind == ClusterElementKind.Item)
         {
-          ItemInfo itemInfo = ((Lanralin.Core.ICoreBase) CoreClient).GetItemInfo(allItem.Symbol, "");
+          ItemInfo itemInfo = CoreClient.GetItemInfo(allItem.Symbol, "");
           if (itemInfo != null)
           {
             type = itemInfo.ItemType;
-            viewType = ((Item)itemInfo).ViewType;
+            viewType = itemInfo.ViewType;
             break;
           }
         }
@@ -149,14 +149,14 @@ namespace Solvelin.Ace.UI
       if (SelectedItem != null)
       {
         if (SelectedItem is Lanralin.CoreClient.ClientItem)
-          data.Add((object) new Lanralin.Core.Item(SelectedItem.NoContextSymbol));
+          data.Add(new Lanralin.Core.Item(SelectedItem.NoContextSymbol));
         else
-          data.Add((object) SelectedItem);
+          data.Add(SelectedItem);
       }
       if (SelectedColumn != null)
-        data.Add((object) SelectedColumn);
+        data.Add(SelectedColumn);
       if (Context != null)
-        data.Add((object) Context);
+        data.Add(Context);
 
       DataGridView.HitTestInfo hitTestInfo = m_DataGridView.HitTest(pt.X, pt.Y);
       data.Add(hitTestInfo);
@@ -168,9 +168,9 @@ namespace Solvelin.Ace.UI
       if (hitTestInfo.Type == DataGridViewHitTestType.RowHeader)
       {
         if (!data.Contains(itemByRow))
-          data.Add((object) itemByRow);
+          data.Add(itemByRow);
         FieldInfoList fieldInfoList = TabColumns.Clone() as FieldInfoList;
-        data.Add((object) fieldInfoList);
+        data.Add(fieldInfoList);
       }
     }
 
@@ -185,10 +185,10 @@ namespace Solvelin.Ace.UI
         if (IsAllGridDragLocation(e.Location))
         {
           DataObject local_1 = new DataObject();
-          local_1.SetData("Cluster", ((object) Cluster).ToString());
-          local_1.SetData((object) this);
-          e.Data = (object) local_1;
-          e.DragSource = (Component) this;
+          local_1.SetData("Cluster", Cluster.ToString());
+          local_1.SetData(this);
+          e.Data = local_1;
+          e.DragSource = this;
         }
         else
         {
@@ -200,7 +200,7 @@ namespace Solvelin.Ace.UI
           }
           else
           {
-            Lanralin.Core.ItemFooter allFooter1 = (Lanralin.Core.ItemFooter) null;
+            Lanralin.Core.ItemFooter allFooter1 = null;
             Lanralin.CoreClient.ItemList allItems = new Lanralin.CoreClient.ItemList();
             List<object> local_5 = new List<object>();
             foreach (object o in data)
@@ -225,21 +225,21 @@ namespace Solvelin.Ace.UI
                 Lanralin.Core.FieldInfo field = o as Lanralin.Core.FieldInfo;
                 // Each FieldInfo is also carried as a plain Field built from its full symbol.
                 if (field != null)
-                  local_5.Add((object) new Lanralin.Core.Field(((Lanralin.Core.Field) field).FullSymbol));
+                  local_5.Add(new Lanralin.Core.Field(field.FullSymbol));
               }
             }
             DataObject dragData = new DataObject();
             if (allFooter1 != null)
-              dragData.SetData(typeof(Lanralin.Core.ItemFooter), (object) allFooter1);
+              dragData.SetData(typeof(Lanralin.Core.ItemFooter), allFooter1);
             // When items are present, MakeData creates a new data object. That replaces the one
             // holding the footer, so the footer is kept only in a drag without items.
             if (allItems.Count > 0)
-              dragData = CommonDragArgs.MakeData(allItems, (Lanralin.Core.Context) null);
+              dragData = CommonDragArgs.MakeData(allItems, null);
             foreach (object obj in local_5)
               dragData.SetData(obj.GetType(), obj);
-            dragData.SetData((object) this);
-            e.Data = (object) dragData;
-            e.DragSource = (Component) this;
+            dragData.SetData(this);
+            e.Data = dragData;
+            e.DragSource = this;
           }
         }
       }
@@ -287,19 +287,19 @@ namespace Solvelin.Ace.UI
     {
       get
       {
-        return Lanralin.Core.Cluster.FieldInfoListTostring(((Lanralin.Core.Cluster) Cluster).Columns, ((Lanralin.Core.ICoreBase) CoreClient));
+        return Lanralin.Core.Cluster.FieldInfoListTostring(Cluster.Columns, CoreClient);
       }
       // The columns are cleared before parsing. A parse failure or a null result leaves the tab
       // with no columns, and exceptions are swallowed.
       set
       {
-        ((Lanralin.Core.Cluster) Cluster).Columns.Clear();
+        Cluster.Columns.Clear();
         try
         {
-          Lanralin.Core.FieldInfoList fildInfoList = Lanralin.Core.Cluster.ParseFieldInfoList(value, ((Lanralin.Core.ICoreBase) CoreClient), "");
+          Lanralin.Core.FieldInfoList fildInfoList = Lanralin.Core.Cluster.ParseFieldInfoList(value, CoreClient, "");
           if (fildInfoList == null)
             return;
-          ((Lanralin.Core.Cluster) Cluster).Columns.AddRange((IEnumerable<Lanralin.Core.FieldInfo>) fildInfoList);
+          Cluster.Columns.AddRange(fildInfoList);
         }
         catch (Exception )
         {
@@ -391,8 +391,8 @@ namespace Solvelin.Ace.UI
     private void CreateDefaultColumns()
     {
       m_DefaultColumns = new FieldInfoList();
-      m_DefaultColumns.Add(((Lanralin.Core.ICoreBase) CoreClient).GetFieldInfo("updatetime", ""));
-      m_DefaultColumns.Add(((Lanralin.Core.ICoreBase) CoreClient).GetFieldInfo("name", ""));
+      m_DefaultColumns.Add(CoreClient.GetFieldInfo("updatetime", ""));
+      m_DefaultColumns.Add(CoreClient.GetFieldInfo("name", ""));
     }
 
     public void AddTabs(FieldChainList groupList)
@@ -414,7 +414,7 @@ namespace Solvelin.Ace.UI
           {
             try
             {
-              Lanralin.Core.FieldInfoList fildInfoList = Lanralin.Core.Cluster.ParseFieldInfoList(property.Value as string, ((Lanralin.Core.ICoreBase) CoreClient), "");
+              Lanralin.Core.FieldInfoList fildInfoList = Lanralin.Core.Cluster.ParseFieldInfoList(property.Value as string, CoreClient, "");
               if (fildInfoList != null)
                 fieldInfoList = fildInfoList;
             }
@@ -431,8 +431,8 @@ namespace Solvelin.Ace.UI
       foreach (FieldChain group in (List<Lanralin.Core.FieldChain>) groupList)
       {
         Lanralin.Core.FieldInfoList olist = new Lanralin.Core.FieldInfoList();
-        olist.AddRange((IEnumerable<Lanralin.Core.FieldInfo>) group.Content);
-        AddTab(false, (object)olist, group.Name);
+        olist.AddRange(group.Content);
+        AddTab(false, olist, group.Name);
       }
       if (TabsData.Count > 0)
       {
@@ -452,22 +452,22 @@ namespace Solvelin.Ace.UI
       if (Locked)
         return;
       Lanralin.Core.FieldInfoList olist1 = olist as Lanralin.Core.FieldInfoList;
-      base.AddTab(select, (object)olist1, tabCaption);
+      base.AddTab(select, olist1, tabCaption);
       // Each new tab's columns are the default columns followed by the group's fields. Both the
       // list property and the string property are written, so either restore path matches.
       Lanralin.Core.FieldInfoList fieldInfoList = m_DefaultColumns.Clone() as Lanralin.Core.FieldInfoList;
       if (olist1 != null)
-        fieldInfoList.AddRange((IEnumerable<Lanralin.Core.FieldInfo>) olist1);
+        fieldInfoList.AddRange(olist1);
       foreach (NamedProperty property in TabsData[TabsData.Count - 1].Properties)
       {
         if (property.Name == "TabColumns")
         {
-          property.Value = (object) (fieldInfoList.Clone() as Lanralin.Core.FieldInfoList);
+          property.Value = fieldInfoList.Clone() as Lanralin.Core.FieldInfoList;
         }
         else
         {
           if (property.Name == "TabColumnsAsString")
-            property.Value = (object) Lanralin.Core.Cluster.FieldInfoListTostring(fieldInfoList.Clone() as Lanralin.Core.FieldInfoList, ((Lanralin.Core.ICoreBase) CoreClient));
+            property.Value = Lanralin.Core.Cluster.FieldInfoListTostring(fieldInfoList.Clone() as Lanralin.Core.FieldInfoList, CoreClient);
         }
       }
       if (!select)
@@ -557,13 +557,13 @@ namespace Solvelin.Ace.UI
       int displayedScrollingColumnIndex = m_DataGridView.FirstDisplayedScrollingColumnIndex;
       Lanralin.Core.FieldInfo selectedColumn = SelectedColumn;
       List<Lanralin.Core.FieldInfo> fieldInfoList;
-      using (TimedLock.Lock((object) this))
+      using (TimedLock.Lock(this))
       {
-        fieldInfoList = new List<Lanralin.Core.FieldInfo>((IEnumerable<Lanralin.Core.FieldInfo>) TabColumns);
+        fieldInfoList = new List<Lanralin.Core.FieldInfo>(TabColumns);
         // A spare column is added first, and every column before it is removed. The grid therefore
         // never reaches zero columns during the rebuild, and the spare is dropped once the new
         // columns are in place.
-        m_DataGridView.Columns.Add((DataGridViewColumn) new DataGridViewTextBoxColumn());
+        m_DataGridView.Columns.Add(new DataGridViewTextBoxColumn());
         while (m_DataGridView.Columns.Count > 1)
           m_DataGridView.Columns.RemoveAt(m_DataGridView.Columns.Count - 2);
         // Number of new columns needed, not counting the spare. With 5 fields and only the spare
@@ -579,7 +579,7 @@ namespace Solvelin.Ace.UI
             gridViewTextBoxColumnArray[index] = textBoxColumn;
           }
 
-          m_DataGridView.Columns.AddRange((DataGridViewColumn[])gridViewTextBoxColumnArray);
+          m_DataGridView.Columns.AddRange(gridViewTextBoxColumnArray);
         }
         m_DataGridView.Columns.RemoveAt(m_DataGridView.Columns.Count - 1);
       }
@@ -591,7 +591,7 @@ namespace Solvelin.Ace.UI
         if (textBoxColumn != null)
         {
           textBoxColumn.SortMode = DataGridViewColumnSortMode.Programmatic;
-          textBoxColumn.Name = ((Lanralin.Core.CoreStringObject) fieldInfo).Symbol;
+          textBoxColumn.Name = fieldInfo.Symbol;
           int num = textBoxColumn.Width;
           if (fieldInfo.Width != 0)
             num = GetColumnWidthInPixels(fieldInfo.Width);
@@ -627,7 +627,7 @@ namespace Solvelin.Ace.UI
             // A '|' in a header becomes a line break. SetColumnHeadersHeight then sizes the header
             // row to the tallest multi-line header.
             headerText = Regex.Replace(fieldInfo.Header, "\\|", "\n");
-            Lanralin.Core.Context mergedContexts = Lanralin.Core.Context.MergeContexts(Context, ((Lanralin.Core.Field) fieldInfo).Context);
+            Lanralin.Core.Context mergedContexts = Lanralin.Core.Context.MergeContexts(Context, fieldInfo.Context);
             headerText = AceBase.ReplaceColumnHeaderContext(headerText, mergedContexts);
           }
           if (headerText == "" && fieldInfo.Name != null)
@@ -672,7 +672,7 @@ namespace Solvelin.Ace.UI
     {
       // The header height is at least 20 px, or the tallest measured header text plus 6.
       int height = 20;
-      DrawStyle drawStyle = ((AceControlBase) base.ControlToStyle).GetDrawStyle("ColumnHeader", "");
+      DrawStyle drawStyle = ControlToStyle.GetDrawStyle("ColumnHeader", "");
       for (int index = 0; index < m_DataGridView.ColumnCount; ++index)
       {
         Size textSize = TextRenderer.MeasureText(m_DataGridView.Columns[index].HeaderText, drawStyle.Font);
@@ -688,7 +688,7 @@ namespace Solvelin.Ace.UI
     {
       if (string.IsNullOrEmpty(s))
         s = "0";
-      DrawStyle drawStyle = ((AceControlBase) base.ControlToStyle).GetDrawStyle();
+      DrawStyle drawStyle = ControlToStyle.GetDrawStyle();
       return TextRenderer.MeasureText(s, drawStyle.Font);
     }
 
@@ -710,7 +710,7 @@ namespace Solvelin.Ace.UI
       if (avgCharWidth == 0)
         return 0;
       // Returns 0 when the measured character width is 0, which avoids a divide by zero.
-      return Convert.ToInt32(Math.Ceiling((double) pixels / (double) avgCharWidth));
+      return Convert.ToInt32(Math.Ceiling(pixels / (double) avgCharWidth));
     }
 
     protected void OnColumnWidthChanged(int columnIndex, int width)
@@ -814,10 +814,10 @@ namespace Solvelin.Ace.UI
       if (m_DataGridView.Columns.Count != TabColumns.Count)
         throw new AceException("columns!= grid columns");
 
-      this._columnIndeces = (int[])null;
+      this._columnIndeces = null;
       Lanralin.Core.FieldInfoList fieldInfoList = new Lanralin.Core.FieldInfoList();
       for (int index = 0; index < TabColumns.Count; ++index)
-        fieldInfoList.Add((Lanralin.Core.FieldInfo)null);
+        fieldInfoList.Add(null);
       Dictionary<int, int> columnWidths = new Dictionary<int, int>();
       Dictionary<int, int> columnWidthAdjust = new Dictionary<int, int>();
       foreach (DataGridViewColumn column in (BaseCollection)m_DataGridView.Columns)

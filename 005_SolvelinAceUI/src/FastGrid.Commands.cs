@@ -404,7 +404,7 @@ namespace Solvelin.Ace.UI {
             string dir = defs[1];
             bool replace = defs[2] == "1";
             if (index < 0 || index >= TabColumns.Count) return;
-            string s = ((Lanralin.Core.Field)TabColumns[index]).FullSymbol;
+            string s = TabColumns[index].FullSymbol;
             // With "none", replace clears every sort. Otherwise only this column's sort is
             // removed.
             if (dir == (Lanralin.rx)(Lanralin.rx_i)"^none$") { if (replace) ClearSort(); else RemoveSort(s); }
@@ -536,7 +536,7 @@ namespace Solvelin.Ace.UI {
                 // The entry is checked only when the column already uses this function with this
                 // weight field. The symbols are compared without regard to case.
                 if (column != null && column.AggFunc.Equals(value) && column.WavgField != null &&
-                    ((Lanralin.Core.CoreStringObject)column.WavgField).Symbol.Equals(((Lanralin.Core.CoreStringObject)f).Symbol, StringComparison.OrdinalIgnoreCase))
+                    column.WavgField.Symbol.Equals(f.Symbol, StringComparison.OrdinalIgnoreCase))
                     m.Checked = "True";
                 l.Add(m);
             }

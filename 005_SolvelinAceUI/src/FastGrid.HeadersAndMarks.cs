@@ -128,7 +128,7 @@ namespace Solvelin.Ace.UI
 			// Average character width is taken from three digits in the header font. It turns the
 			// pixel width into a character budget: a 70px cell with 7px digits gives cap_len 10.
 			double w_char = e.Graphics.MeasureString("000", style.Font).Width / 3;
-			int cap_len = Convert.ToInt32(Math.Ceiling(((double)rect.Width) / w_char));
+			int cap_len = Convert.ToInt32(Math.Ceiling(rect.Width / w_char));
 			string cap_str = f_strF.ToString(caption, typeof(string), cap_len);
 
 			string str_top = string.Empty;
@@ -226,7 +226,7 @@ namespace Solvelin.Ace.UI
 
 				if (cd.Value != null)
 				{
-					string valueText = cd.Value as string;
+					string valueText = cd.Value;
 					// Core error strings are never appended to the branch caption; only a real,
 					// non-empty value is shown in parentheses.
 					if (!string.IsNullOrEmpty(valueText) && !CoreResult.IsCoreError(valueText))
@@ -268,7 +268,7 @@ namespace Solvelin.Ace.UI
 			valueRect.Inflate(-1, -1);
 
 			RightToLeft rtl = col.RightToLeft ? RightToLeft.Yes : RightToLeft.No;
-			StringAlignment align = (StringAlignment)col.StringAlign;
+			StringAlignment align = col.StringAlign;
 			AceSkinManager.DrawTextWithStyle(e.Graphics, value, valueRect, null, style, rtl, align, StringAlignment.Center);
 		}
 		// ==========================================================================

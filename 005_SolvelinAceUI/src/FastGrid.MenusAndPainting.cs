@@ -420,7 +420,7 @@ namespace Solvelin.Ace.UI
                 }
                 rectangle.Inflate(-1, -1);
                 System.Windows.Forms.RightToLeft rtl = (col != null && col.RightToLeft) ? System.Windows.Forms.RightToLeft.Yes : System.Windows.Forms.RightToLeft.No;
-                System.Drawing.StringAlignment align = col != null ? (System.Drawing.StringAlignment)col.StringAlign : System.Drawing.StringAlignment.Near;
+                System.Drawing.StringAlignment align = col != null ? col.StringAlign : System.Drawing.StringAlignment.Near;
                 int width = 0;
                 string field = "";
                 if (col != null) 

@@ -30,7 +30,7 @@ namespace Solvelin.Ace.UI
 			Width = 300;
 			Height = 140;
 			double d;
-			m_Value = dataType == typeof(double) && double.TryParse(value, out d) ? (object)d : value;
+			m_Value = dataType == typeof(double) && double.TryParse(value, out d) ? d : value;
 			var ok = new Button { Text = "אישור", DialogResult = DialogResult.OK, Dock = DockStyle.Bottom };
 			AcceptButton = ok;
 			Controls.AddRange(new Control[] { ok, m_Sample, m_FormatBox });

@@ -230,7 +230,7 @@ namespace Solvelin.Ace.UI
         #region properties
         [DisplayName("הדגש עליה ירידה")]
         [GlobalizedCategory("Properties")]
-        [MziProperty((Type)null, "כללי", @"Solvelin.Ace.UI.FieldsGraph.Resources.upDown.png;AceControls")]
+        [MziProperty(null, "כללי", @"Solvelin.Ace.UI.FieldsGraph.Resources.upDown.png;AceControls")]
         [Saveable]
         [DefaultValue(false)]
         public bool PaintUpDown
@@ -256,7 +256,7 @@ namespace Solvelin.Ace.UI
 
         [DisplayName("חבר בין נקודות הגרף")]
         [GlobalizedCategory("Properties")]
-        [MziProperty((Type)null, "כללי", @"Solvelin.Ace.UI.FieldsGraph.Resources.connectPoints.png;AceControls")]
+        [MziProperty(null, "כללי", @"Solvelin.Ace.UI.FieldsGraph.Resources.connectPoints.png;AceControls")]
         [Saveable]
         [DefaultValue(false)]
         public bool ShowSpline
@@ -306,7 +306,7 @@ namespace Solvelin.Ace.UI
         }
 
         [DisplayName("הצג לוג X")]
-        [MziProperty((Type)null, "כללי", @"Solvelin.Ace.UI.FieldsGraph.Resources.logX.png;AceControls")]
+        [MziProperty(null, "כללי", @"Solvelin.Ace.UI.FieldsGraph.Resources.logX.png;AceControls")]
         [Saveable]
         [GlobalizedCategory("Properties")]
         [DefaultValue(false)]
@@ -699,7 +699,7 @@ namespace Solvelin.Ace.UI
         [Saveable]
         [DefaultValue(true)]
         [DisplayName("הצג מקרא")]
-        [MziProperty((Type)null, "כללי", "showLabel.png", "FalseImage=NoShowLabel.png")]
+        [MziProperty(null, "כללי", "showLabel.png", "FalseImage=NoShowLabel.png")]
         public bool DisplayStaticticLegend
         {
             get
@@ -2892,7 +2892,7 @@ namespace Solvelin.Ace.UI
             // 
             // m_AxisXIcon
             // 
-            this.m_AxisXIcon.Anchor = ((System.Windows.Forms.AnchorStyles)((System.Windows.Forms.AnchorStyles.Bottom | System.Windows.Forms.AnchorStyles.Right)));
+            this.m_AxisXIcon.Anchor = (System.Windows.Forms.AnchorStyles.Bottom | System.Windows.Forms.AnchorStyles.Right);
             this.m_AxisXIcon.Location = new System.Drawing.Point(675, 435);
             this.m_AxisXIcon.Name = "m_AxisXIcon";
             this.m_AxisXIcon.Size = new System.Drawing.Size(32, 32);

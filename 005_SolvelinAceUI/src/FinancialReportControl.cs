@@ -13,7 +13,7 @@ using Solvelin.Ace;
 namespace Solvelin.Ace.UI
 {
     [TypeConverter(typeof(MziControlTypeConverter))]
-    [MziControlAttribute("דוח כספי", "דוח כספי", "__Portfolio.png", MziControlUsage.Normal, (string)null, true)]
+    [MziControlAttribute("דוח כספי", "דוח כספי", "__Portfolio.png", MziControlUsage.Normal, null, true)]
 	[ToolBarLayout("קישורים", true, Edge.Left)]
 	[DiscoveryLevel(-1)]
 	[CorporationLinkControl]
@@ -119,7 +119,7 @@ namespace Solvelin.Ace.UI
                 ri.ColumnView	= ColumnViewMode;
 
 
-                return (object)ri;
+                return ri;
             }
 
             else

@@ -358,7 +358,7 @@ namespace Solvelin.Ace.UI
             // 
             this.m_ValueEdit.AutoSize = false;
             this.m_ValueEdit.BorderStyle = System.Windows.Forms.BorderStyle.FixedSingle;
-            this.m_ValueEdit.Font = new System.Drawing.Font("Tahoma", 8.25F, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.Point, ((byte)(0)));
+            this.m_ValueEdit.Font = new System.Drawing.Font("Tahoma", 8.25F, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.Point, 0);
             this.m_ValueEdit.Name = "m_ValueEdit";
             this.m_ValueEdit.RightToLeft = System.Windows.Forms.RightToLeft.No;
             this.m_ValueEdit.Size = new System.Drawing.Size(80, 21);

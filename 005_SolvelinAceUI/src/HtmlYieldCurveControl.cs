@@ -140,7 +140,7 @@ namespace Solvelin.Ace.UI
             {
                 // Re-enters on the UI thread through AceBar and returns, so the rest of the method
                 // runs only there.
-                MziGui.Application.AceBar.BeginInvoke((Action)(() => DoItemNavigate(it)));
+                MziGui.Application.AceBar.BeginInvoke(() => DoItemNavigate(it));
                 return;
             }
 

@@ -46,7 +46,7 @@ namespace Solvelin.Ace.UI
         {
             // The property is looked up by the fixed name "OptionBranch" on the sender, not
             // through m_PropertyInfo, so the sender must expose that name.
-            PropertyInfo pi = ((Object)sender).GetType().GetProperty("OptionBranch");
+            PropertyInfo pi = sender.GetType().GetProperty("OptionBranch");
             Trace.Assert(pi != null, "Need to have a property OptionBranch");
             object val = pi.GetValue(sender, null);
 
@@ -156,7 +156,7 @@ namespace Solvelin.Ace.UI
         private void m_MziControl_PropertyChanged(object sender, EventArgs e)
         {
             Trace.Assert(sender != null, "sender should not be null");
-            PropertyInfo pi = ((Object)sender).GetType().GetProperty("OptionType");
+            PropertyInfo pi = sender.GetType().GetProperty("OptionType");
             Trace.Assert(pi != null, "Need to have a property OptionType");
             object val = pi.GetValue(sender, null);
 

@@ -1465,7 +1465,7 @@ namespace Solvelin.Ace.UI
             // callLabel
             // 
             this.callLabel.Dock = System.Windows.Forms.DockStyle.Fill;
-            this.callLabel.Font = new System.Drawing.Font("Microsoft Sans Serif", 8.25F, System.Drawing.FontStyle.Bold, System.Drawing.GraphicsUnit.Point, ((byte)(177)));
+            this.callLabel.Font = new System.Drawing.Font("Microsoft Sans Serif", 8.25F, System.Drawing.FontStyle.Bold, System.Drawing.GraphicsUnit.Point, 177);
             this.callLabel.Location = new System.Drawing.Point(0, 0);
             this.callLabel.Margin = new System.Windows.Forms.Padding(0);
             this.callLabel.Name = "callLabel";
@@ -1477,7 +1477,7 @@ namespace Solvelin.Ace.UI
             // putLabel
             // 
             this.putLabel.Dock = System.Windows.Forms.DockStyle.Fill;
-            this.putLabel.Font = new System.Drawing.Font("Microsoft Sans Serif", 8.25F, System.Drawing.FontStyle.Bold, System.Drawing.GraphicsUnit.Point, ((byte)(177)));
+            this.putLabel.Font = new System.Drawing.Font("Microsoft Sans Serif", 8.25F, System.Drawing.FontStyle.Bold, System.Drawing.GraphicsUnit.Point, 177);
             this.putLabel.Location = new System.Drawing.Point(300, 0);
             this.putLabel.Margin = new System.Windows.Forms.Padding(0);
             this.putLabel.Name = "putLabel";

@@ -674,7 +674,7 @@ namespace Solvelin.Ace.UI
             {
                 //set position
                 if (this.ScrollerDirection == ScrollerDirection.Left)
-                    p = new PointF((int)m_StartingPoint.X, m_StartingPoint.Y);
+                    p = new PointF(m_StartingPoint.X, m_StartingPoint.Y);
                 else
                     p = new PointF(m_ParentControl.Width - m_StartingPoint.X, m_StartingPoint.Y);
                 //set width
@@ -699,9 +699,9 @@ namespace Solvelin.Ace.UI
                 m_StartingPoint.X = px;
 
                 if (this.ScrollerDirection == ScrollerDirection.Left)
-                    p = new PointF((int)m_StartingPoint.X, (int)m_StartingPoint.Y);
+                    p = new PointF(m_StartingPoint.X, m_StartingPoint.Y);
                 else
-                    p = new PointF((int)m_StartingPoint.X, m_ParentControl.Height - (int)m_StartingPoint.Y);
+                    p = new PointF(m_StartingPoint.X, m_ParentControl.Height - m_StartingPoint.Y);
             }
             strf = new StringFormat(StringFormat.GenericTypographic); // a copy: Mono's text boxes draw with the shared one
             strf.LineAlignment = StringAlignment.Near;

@@ -222,7 +222,7 @@ namespace Solvelin.Ace.UI
                 }
             }
 
-            (m_Grid.Cluster as Cluster).GetTop(out op, out count, out field);
+            m_Grid.Cluster.GetTop(out op, out count, out field);
 
             // Every item is unchecked first, so at most one stays checked after this.
             ToolStripMenuItem selection = GetMenuItem(op, count, field);

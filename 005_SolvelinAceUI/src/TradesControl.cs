@@ -1941,7 +1941,7 @@ namespace Solvelin.Ace.UI
             // This is the width of one digit, averaged over three, and so how many characters fit
             // in the cell. For example, a 60 px cell with 7 px digits fits ceil(60 / 7) = 9.
             double len = g.MeasureString("000", font).Width / 3.0;
-            return Convert.ToInt32(Math.Ceiling((double)w / len));
+            return Convert.ToInt32(Math.Ceiling(w / len));
         }
 
         private void HandleTotalRowCellPainting(DataGridView grid, DataGridViewCellPaintingEventArgs e, bool selected)
@@ -2369,7 +2369,7 @@ namespace Solvelin.Ace.UI
             this.m_TopDataGridView.ColumnHeadersBorderStyle = System.Windows.Forms.DataGridViewHeaderBorderStyle.Single;
             topHeadersStyle.Alignment = System.Windows.Forms.DataGridViewContentAlignment.MiddleLeft;
             topHeadersStyle.BackColor = System.Drawing.SystemColors.Control;
-            topHeadersStyle.Font = new System.Drawing.Font("Microsoft Sans Serif", 8.25F, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.Point, ((byte)(177)));
+            topHeadersStyle.Font = new System.Drawing.Font("Microsoft Sans Serif", 8.25F, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.Point, 177);
             topHeadersStyle.ForeColor = System.Drawing.SystemColors.WindowText;
             topHeadersStyle.SelectionBackColor = System.Drawing.SystemColors.Highlight;
             topHeadersStyle.SelectionForeColor = System.Drawing.SystemColors.HighlightText;
@@ -2378,7 +2378,7 @@ namespace Solvelin.Ace.UI
             this.m_TopDataGridView.ColumnHeadersHeightSizeMode = System.Windows.Forms.DataGridViewColumnHeadersHeightSizeMode.AutoSize;
             topCellStyle.Alignment = System.Windows.Forms.DataGridViewContentAlignment.MiddleLeft;
             topCellStyle.BackColor = System.Drawing.SystemColors.Window;
-            topCellStyle.Font = new System.Drawing.Font("Microsoft Sans Serif", 8.25F, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.Point, ((byte)(177)));
+            topCellStyle.Font = new System.Drawing.Font("Microsoft Sans Serif", 8.25F, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.Point, 177);
             topCellStyle.ForeColor = System.Drawing.SystemColors.ControlText;
             topCellStyle.SelectionBackColor = System.Drawing.SystemColors.Highlight;
             topCellStyle.SelectionForeColor = System.Drawing.SystemColors.HighlightText;
@@ -2394,7 +2394,7 @@ namespace Solvelin.Ace.UI
             this.m_TopDataGridView.RowHeadersBorderStyle = System.Windows.Forms.DataGridViewHeaderBorderStyle.None;
             topRowHeadersStyle.Alignment = System.Windows.Forms.DataGridViewContentAlignment.MiddleLeft;
             topRowHeadersStyle.BackColor = System.Drawing.SystemColors.Control;
-            topRowHeadersStyle.Font = new System.Drawing.Font("Microsoft Sans Serif", 8.25F, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.Point, ((byte)(177)));
+            topRowHeadersStyle.Font = new System.Drawing.Font("Microsoft Sans Serif", 8.25F, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.Point, 177);
             topRowHeadersStyle.ForeColor = System.Drawing.SystemColors.WindowText;
             topRowHeadersStyle.SelectionBackColor = System.Drawing.SystemColors.Highlight;
             topRowHeadersStyle.SelectionForeColor = System.Drawing.SystemColors.HighlightText;
@@ -2489,7 +2489,7 @@ namespace Solvelin.Ace.UI
             this.m_TotalGrid.AllowUserToResizeRows = false;
             totalHeadersStyle.Alignment = System.Windows.Forms.DataGridViewContentAlignment.MiddleLeft;
             totalHeadersStyle.BackColor = System.Drawing.SystemColors.Control;
-            totalHeadersStyle.Font = new System.Drawing.Font("Microsoft Sans Serif", 8.25F, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.Point, ((byte)(177)));
+            totalHeadersStyle.Font = new System.Drawing.Font("Microsoft Sans Serif", 8.25F, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.Point, 177);
             totalHeadersStyle.ForeColor = System.Drawing.SystemColors.WindowText;
             totalHeadersStyle.SelectionBackColor = System.Drawing.SystemColors.Highlight;
             totalHeadersStyle.SelectionForeColor = System.Drawing.SystemColors.HighlightText;
@@ -2499,7 +2499,7 @@ namespace Solvelin.Ace.UI
             this.m_TotalGrid.ColumnHeadersVisible = false;
             totalCellStyle.Alignment = System.Windows.Forms.DataGridViewContentAlignment.MiddleLeft;
             totalCellStyle.BackColor = System.Drawing.SystemColors.Window;
-            totalCellStyle.Font = new System.Drawing.Font("Microsoft Sans Serif", 8.25F, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.Point, ((byte)(177)));
+            totalCellStyle.Font = new System.Drawing.Font("Microsoft Sans Serif", 8.25F, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.Point, 177);
             totalCellStyle.ForeColor = System.Drawing.SystemColors.ControlText;
             totalCellStyle.SelectionBackColor = System.Drawing.SystemColors.Highlight;
             totalCellStyle.SelectionForeColor = System.Drawing.SystemColors.HighlightText;
@@ -2513,7 +2513,7 @@ namespace Solvelin.Ace.UI
             this.m_TotalGrid.RightToLeft = System.Windows.Forms.RightToLeft.Yes;
             totalRowHeadersStyle.Alignment = System.Windows.Forms.DataGridViewContentAlignment.MiddleLeft;
             totalRowHeadersStyle.BackColor = System.Drawing.SystemColors.Control;
-            totalRowHeadersStyle.Font = new System.Drawing.Font("Microsoft Sans Serif", 8.25F, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.Point, ((byte)(177)));
+            totalRowHeadersStyle.Font = new System.Drawing.Font("Microsoft Sans Serif", 8.25F, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.Point, 177);
             totalRowHeadersStyle.ForeColor = System.Drawing.SystemColors.WindowText;
             totalRowHeadersStyle.SelectionBackColor = System.Drawing.SystemColors.Highlight;
             totalRowHeadersStyle.SelectionForeColor = System.Drawing.SystemColors.HighlightText;

@@ -144,7 +144,7 @@ namespace Solvelin.Ace.UI
 		/// <summary>The math of the curve shown: the trade curve's or the period's.</summary>
 		public ICurveMath CurveMath
 		{
-			get { return m_Period == CurveDataManager.YieldCurveGraph || m_HistMath == null ? (ICurveMath)m_TradeMath : m_HistMath; }
+			get { return m_Period == CurveDataManager.YieldCurveGraph || m_HistMath == null ? m_TradeMath : m_HistMath; }
 		}
 
 		public List<CurvePointList> CurvePoints
