@@ -2619,7 +2619,7 @@ namespace Solvelin.Ace.UI
 			foreach (MziNotebook mzig in m_MziNotebookCollection) {
 				if (!neededWindows.Contains(mzig.Id))
 					continue;
-				notebookCollElem.AppendChild(((XMziBar)mzig).GetXmlElement(doc));
+				notebookCollElem.AppendChild(mzig.GetXmlElement(doc));
 				foreach (MziPageView pageview in mzig.PageViewCollection) {
 					if (pageview.MziPage != null) {
 						neededPages.Add(pageview.MziPage.Id);
@@ -3032,7 +3032,7 @@ namespace Solvelin.Ace.UI
 				foreach (MziNotebook mzig in m_MziNotebookCollection) {
 					if (!neededWindows.Contains(mzig.Id))
 						continue;
-					notebookCollElem.AppendChild(((XMziBar)mzig).GetXmlElement(doc));
+					notebookCollElem.AppendChild(mzig.GetXmlElement(doc));
 					foreach (MziPageView pageview in mzig.PageViewCollection) {
 						if (pageview.MziPage != null) {
 							neededPages.Add(pageview.MziPage.Id);
@@ -3199,7 +3199,7 @@ namespace Solvelin.Ace.UI
 				);
 			if (miget == null)
 				return c;
-			return miget.Invoke(c, (object[]) null);
+			return miget.Invoke(c, null);
 			}
 
 

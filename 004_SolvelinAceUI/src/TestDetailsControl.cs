@@ -49,7 +49,7 @@ namespace Solvelin.Ace.UI
 			this.m_Label.Anchor = System.Windows.Forms.AnchorStyles.None;
 			this.m_Label.AutoSize = true;
 			this.m_Label.BackColor = System.Drawing.Color.WhiteSmoke;
-			this.m_Label.Font = new System.Drawing.Font("Microsoft Sans Serif", 18F, System.Drawing.FontStyle.Bold, System.Drawing.GraphicsUnit.Point, ((byte)(177)));
+			this.m_Label.Font = new System.Drawing.Font("Microsoft Sans Serif", 18F, System.Drawing.FontStyle.Bold, System.Drawing.GraphicsUnit.Point, 177);
 			this.m_Label.ForeColor = System.Drawing.Color.Black;
 			this.m_Label.Location = new System.Drawing.Point(3, 63);
 			this.m_Label.Name = "m_Label";
@@ -63,7 +63,7 @@ namespace Solvelin.Ace.UI
 			// 
 			// m_LabelName
 			// 
-			this.m_LabelName.Anchor = ((System.Windows.Forms.AnchorStyles)(System.Windows.Forms.AnchorStyles.Right));
+			this.m_LabelName.Anchor = System.Windows.Forms.AnchorStyles.Right;
 			this.m_LabelName.Location = new System.Drawing.Point(345, 15);
 			this.m_LabelName.Name = "m_LabelName";
 			this.m_LabelName.Size = new System.Drawing.Size(66, 23);
@@ -72,7 +72,7 @@ namespace Solvelin.Ace.UI
 			// 
 			// label1
 			// 
-			this.label1.Anchor = ((System.Windows.Forms.AnchorStyles)(System.Windows.Forms.AnchorStyles.Right));
+			this.label1.Anchor = System.Windows.Forms.AnchorStyles.Right;
 			this.label1.Location = new System.Drawing.Point(279, 15);
 			this.label1.Name = "label1";
 			this.label1.Size = new System.Drawing.Size(36, 23);
@@ -81,7 +81,7 @@ namespace Solvelin.Ace.UI
 			// 
 			// m_LabelLast
 			// 
-			this.m_LabelLast.Anchor = ((System.Windows.Forms.AnchorStyles)(System.Windows.Forms.AnchorStyles.Right));
+			this.m_LabelLast.Anchor = System.Windows.Forms.AnchorStyles.Right;
 			this.m_LabelLast.Location = new System.Drawing.Point(183, 14);
 			this.m_LabelLast.Name = "m_LabelLast";
 			this.m_LabelLast.Size = new System.Drawing.Size(66, 24);

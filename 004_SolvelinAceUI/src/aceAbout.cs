@@ -500,7 +500,7 @@ namespace Solvelin.Ace.UI {
 			// 
 			// label1
 			// 
-			this.label1.Font = new System.Drawing.Font("Tahoma", 9F, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.Point, ((byte)(177)));
+			this.label1.Font = new System.Drawing.Font("Tahoma", 9F, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.Point, 177);
 			this.label1.Location = new System.Drawing.Point(193, 9);
 			this.label1.Size = new System.Drawing.Size(138, 16);
 			this.label1.Text = "אודות מגמה 20/20z";
@@ -539,7 +539,7 @@ namespace Solvelin.Ace.UI {
 			// 
 			// m_VersionLabel
 			// 
-			this.m_VersionLabel.Anchor = ((System.Windows.Forms.AnchorStyles)((System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Right)));
+			this.m_VersionLabel.Anchor = (System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Right);
 			this.m_VersionLabel.Location = new System.Drawing.Point(441, 26);
 			this.m_VersionLabel.Name = "m_VersionLabel";
 			this.m_VersionLabel.Size = new System.Drawing.Size(137, 16);
@@ -568,7 +568,7 @@ namespace Solvelin.Ace.UI {
 			// 
 			// m_PermsLabel
 			// 
-			this.m_PermsLabel.Anchor = ((System.Windows.Forms.AnchorStyles)((System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Right)));
+			this.m_PermsLabel.Anchor = (System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Right);
 			this.m_PermsLabel.Location = new System.Drawing.Point(465, 94);
 			this.m_PermsLabel.Name = "m_PermsLabel";
 			this.m_PermsLabel.Size = new System.Drawing.Size(113, 16);
@@ -588,7 +588,7 @@ namespace Solvelin.Ace.UI {
 			// 
 			// m_RSSServerLabel
 			// 
-			this.m_RSSServerLabel.Anchor = ((System.Windows.Forms.AnchorStyles)((System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Right)));
+			this.m_RSSServerLabel.Anchor = (System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Right);
 			this.m_RSSServerLabel.Location = new System.Drawing.Point(465, 128);
 			this.m_RSSServerLabel.Name = "m_RSSServerLabel";
 			this.m_RSSServerLabel.Size = new System.Drawing.Size(113, 16);
@@ -608,7 +608,7 @@ namespace Solvelin.Ace.UI {
 			// 
 			// label3
 			// 
-			this.label3.Anchor = ((System.Windows.Forms.AnchorStyles)((System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Right)));
+			this.label3.Anchor = (System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Right);
 			this.label3.Location = new System.Drawing.Point(426, 111);
 			this.label3.Name = "label3";
 			this.label3.Size = new System.Drawing.Size(152, 16);
@@ -628,7 +628,7 @@ namespace Solvelin.Ace.UI {
 			// 
 			// m_PozServerLabel
 			// 
-			this.m_PozServerLabel.Anchor = ((System.Windows.Forms.AnchorStyles)((System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Right)));
+			this.m_PozServerLabel.Anchor = (System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Right);
 			this.m_PozServerLabel.Location = new System.Drawing.Point(465, 145);
 			this.m_PozServerLabel.Name = "m_PozServerLabel";
 			this.m_PozServerLabel.Size = new System.Drawing.Size(113, 16);
@@ -648,7 +648,7 @@ namespace Solvelin.Ace.UI {
 			// 
 			// label5
 			// 
-			this.label5.Anchor = ((System.Windows.Forms.AnchorStyles)((System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Right)));
+			this.label5.Anchor = (System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Right);
 			this.label5.Location = new System.Drawing.Point(465, 77);
 			this.label5.Name = "label5";
 			this.label5.Size = new System.Drawing.Size(113, 16);
@@ -667,7 +667,7 @@ namespace Solvelin.Ace.UI {
 			// 
 			// label6
 			// 
-			this.label6.Anchor = ((System.Windows.Forms.AnchorStyles)((System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Right)));
+			this.label6.Anchor = (System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Right);
 			this.label6.Location = new System.Drawing.Point(426, 60);
 			this.label6.Name = "label6";
 			this.label6.Size = new System.Drawing.Size(152, 16);
@@ -686,7 +686,7 @@ namespace Solvelin.Ace.UI {
 			// 
 			// label7
 			// 
-			this.label7.Anchor = ((System.Windows.Forms.AnchorStyles)((System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Right)));
+			this.label7.Anchor = (System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Right);
 			this.label7.Location = new System.Drawing.Point(461, 203);
 			this.label7.Name = "label7";
 			this.label7.Size = new System.Drawing.Size(117, 16);
@@ -695,7 +695,7 @@ namespace Solvelin.Ace.UI {
 			// 
 			// label4
 			// 
-			this.label4.Anchor = ((System.Windows.Forms.AnchorStyles)((System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Right)));
+			this.label4.Anchor = (System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Right);
 			this.label4.Location = new System.Drawing.Point(441, 162);
 			this.label4.Name = "label4";
 			this.label4.Size = new System.Drawing.Size(137, 16);
@@ -729,7 +729,7 @@ namespace Solvelin.Ace.UI {
 			// 
 			// label8
 			// 
-			this.label8.Anchor = ((System.Windows.Forms.AnchorStyles)((System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Right)));
+			this.label8.Anchor = (System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Right);
 			this.label8.Location = new System.Drawing.Point(461, 178);
 			this.label8.Name = "label8";
 			this.label8.Size = new System.Drawing.Size(117, 16);
@@ -783,7 +783,7 @@ namespace Solvelin.Ace.UI {
 			this.Controls.Add(this.m_PermsLabel);
 			this.Controls.Add(this.m_Version);
 			this.Controls.Add(this.m_VersionLabel);
-			this.Font = new System.Drawing.Font("Tahoma", 9F, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.Point, ((byte)(0)));
+			this.Font = new System.Drawing.Font("Tahoma", 9F, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.Point, 0);
 			this.FormBorderStyle = System.Windows.Forms.FormBorderStyle.FixedSingle;
 			this.MaximizeBox = false;
 			this.MinimizeBox = false;
