@@ -3059,7 +3059,7 @@ namespace Solvelin.Ace.UI
             this.m_Chart.Location = new System.Drawing.Point(0, 0);
             this.m_Chart.Name = "m_Chart";
             this.m_Chart.Palette = System.Windows.Forms.DataVisualization.Charting.ChartColorPalette.Pastel;
-            series8.BorderColor = System.Drawing.Color.FromArgb(((byte)(120)), ((byte)(64)), ((byte)(64)), ((byte)(64)));
+            series8.BorderColor = System.Drawing.Color.FromArgb(120, 64, 64, 64);
             series8.BorderWidth = 2;
             series8.ChartArea = "Default";
             series8.ChartType = System.Windows.Forms.DataVisualization.Charting.SeriesChartType.Line;
@@ -3068,7 +3068,7 @@ namespace Solvelin.Ace.UI
             series8.ShadowOffset = 1;
             series8.XValueType = System.Windows.Forms.DataVisualization.Charting.ChartValueType.Double;
             series8.YValueType = System.Windows.Forms.DataVisualization.Charting.ChartValueType.Double;
-            series9.BorderColor = System.Drawing.Color.FromArgb(((byte)(120)), ((byte)(64)), ((byte)(64)), ((byte)(64)));
+            series9.BorderColor = System.Drawing.Color.FromArgb(120, 64, 64, 64);
             series9.BorderWidth = 2;
             series9.ChartArea = "Default";
             series9.ChartType = System.Windows.Forms.DataVisualization.Charting.SeriesChartType.Line;
