@@ -647,7 +647,7 @@ namespace Solvelin.Ace.UI
 			string pre = "";
 			string tryrx = @"^(core:)(.*);";
 			string tryrxu = @"^(coreuser:)(.*);";
-			while (count < 5 && (s == (rx)(rx_i)tryrx || s == (rx)(rx_i)tryrxu)) {
+			while (count < 5 && (s == (rx_i)tryrx || s == (rx_i)tryrxu)) {
 				if (count == 0)
 					pre += rx.Pre;
 				count++;
@@ -993,7 +993,7 @@ namespace Solvelin.Ace.UI
 
 			string corepath = Path.Combine(appdir, @"..\core", corefilename);   // run from common
 																				// in case of debug
-			if (appdir == (rx)(rx_i)@"(bin\\(debug|release))\\?$") {
+			if (appdir == (rx_i)@"(bin\\(debug|release))\\?$") {
 				string predir = rx.Pre;
 				string bitness = rx.D1.ToLower();
 				bitness += "64"; // support x64 only
@@ -3792,7 +3792,7 @@ namespace Solvelin.Ace.UI
 				}
 
 			m_AppBar.SetStatusInfo(icons_list, status_name, status_tooltip);
-			if (acss != null && status_name != null && status_name != (rx)(rx_i)"^ok") {
+			if (acss != null && status_name != null && status_name != (rx_i)"^ok") {
 				status_tooltip += " - " + acss.FullStatus;
 				}
 			if (m_About != null) {

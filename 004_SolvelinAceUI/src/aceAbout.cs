@@ -199,7 +199,7 @@ namespace Solvelin.Ace.UI {
 			if (string.IsNullOrEmpty(basetype))
 				basetype = "None";
 			else
-				if (basetype == (rx)(rx_i)"^toren")
+				if (basetype == (rx_i)"^toren")
 					basetype += " : " + CoreClient.Instance.GetCoreProperty("TorenURL");
 				else
 					basetype += " : " + CoreClient.Instance.GetCoreProperty("AccountConnectionString");

@@ -395,7 +395,7 @@ namespace Solvelin.Ace.UI
             }
             // Returns true when no symbol can be read from the drop data; a dropped Item or
             // ItemInfo is refused only when its symbol matches the pattern, case-insensitively.
-            return symbol == null || symbol != (rx)(rx_i)"^(all|root|tasetade)$"; 
+            return symbol == null || symbol != (rx_i)"^(all|root|tasetade)$"; 
         }
 
         #region Order

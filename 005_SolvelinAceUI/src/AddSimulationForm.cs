@@ -105,7 +105,7 @@ namespace Solvelin.Ace.UI
             // rate stays empty until the user types one.
             string last = res.Values[3];
 
-            if (last != (rx)(rx_i)"^!error!")
+            if (last != (rx_i)"^!error!")
                 m_Rate.Text = last;
 
             Text = String.Format("הזנת הוראת סימולציה ל{0} בחשבון {1}", CoreClient.CoreClient.Instance.GetItemName(item), context["account"]);

@@ -407,11 +407,11 @@ namespace Solvelin.Ace.UI {
             string s = TabColumns[index].FullSymbol;
             // With "none", replace clears every sort. Otherwise only this column's sort is
             // removed.
-            if (dir == (Lanralin.rx)(Lanralin.rx_i)"^none$") { if (replace) ClearSort(); else RemoveSort(s); }
+            if (dir == (Lanralin.rx_i)"^none$") { if (replace) ClearSort(); else RemoveSort(s); }
             else
             {
                 // A trailing "-" on the symbol marks a descending sort.
-                if (dir == (Lanralin.rx)(Lanralin.rx_i)"^desc$") s += "-";
+                if (dir == (Lanralin.rx_i)"^desc$") s += "-";
                 if (replace) ReplaceSort(s, true);
                 else AddSort(s);
             }

@@ -1048,10 +1048,10 @@ namespace Solvelin.Ace.UI
             {
                 // The item symbol and the core root are put into the URL through the rx operators,
                 // and the core root is applied even when there is no item.
-                url += (Lanralin.rx)(Lanralin.rx_i)@"\$symbol\$" / lcd.Item.Symbol;
+                url += (Lanralin.rx_i)@"\$symbol\$" / lcd.Item.Symbol;
             }
 
-            url += (Lanralin.rx)(Lanralin.rx_i)@"\$hub\$" / Lanralin.CoreClient.CoreClient.Instance.GetCoreProperty("CoreRoot");
+            url += (Lanralin.rx_i)@"\$hub\$" / Lanralin.CoreClient.CoreClient.Instance.GetCoreProperty("CoreRoot");
 
             if (IsLinkExternal(lcd))
             {
@@ -1088,7 +1088,7 @@ namespace Solvelin.Ace.UI
         {
             return lcd.Column.Formatter != null
                 && lcd.Column.Formatter.FormatString != null
-                && lcd.Column.Formatter.FormatString == (Lanralin.rx)(Lanralin.rx_i)@"^exturl$";
+                && lcd.Column.Formatter.FormatString == (Lanralin.rx_i)@"^exturl$";
         }
 
         #endregion

@@ -163,7 +163,7 @@ namespace Solvelin.Ace.UI
                 // CancelOrder reports failure as a string starting with "err:", matched
                 // case-insensitively. Only the text after the prefix is shown.
                 string err = AceBase.TradeHelper.CancelOrder(accountId, orderId, symbol);
-                if (err == (rx)(rx_i)"^err:")
+                if (err == (rx_i)"^err:")
                 {
                     string er = rx.Post;
                     AceMessageBox.Show("מחיקת הוראה נכשלה", er);

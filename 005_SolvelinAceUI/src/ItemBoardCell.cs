@@ -230,16 +230,16 @@ namespace Solvelin.Ace.UI
                 return false;
 
             // A scheme-prefixed string becomes the url with a null text, so Value shows the url.
-            if (s == (rx)(rx_i)"^(https?|ftp|file)://")
+            if (s == (rx_i)"^(https?|ftp|file)://")
             {
                 url = s;
                 return true;
             }
 
-            if (s == (rx)(rx_i)@"^[a-z][a-z0-9\.]*\.[a-z]{2,3}(\.[a-z]{2,3})?(/|$)")
+            if (s == (rx_i)@"^[a-z][a-z0-9\.]*\.[a-z]{2,3}(\.[a-z]{2,3})?(/|$)")
             {
                 text = s;
-                if (s != (rx)(rx_i)"^www\\.")
+                if (s != (rx_i)"^www\\.")
                     s = "www." + s;
                 url = "http://" + s;
                 return true;

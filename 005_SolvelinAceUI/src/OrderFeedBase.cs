@@ -51,7 +51,7 @@ namespace Solvelin.Ace.UI
             if (m_SelectedItem == null)
                 return false;
             // Only buy, sell and sellshort pass, matched case-insensitively.
-            if (op != (rx)(rx_i)"^buy|sell(short)?$")
+            if (op != (rx_i)"^buy|sell(short)?$")
                 return false;
             // Only zero is rejected; a negative amount passes this check.
             if (amount == 0)
@@ -59,7 +59,7 @@ namespace Solvelin.Ace.UI
 
             // A limit price is required only for the limit and lmo sub-operations; other
             // sub-operations ignore it.
-            if (subop == (rx)(rx_i)"^limit|lmo$" && limit == 0.0M)
+            if (subop == (rx_i)"^limit|lmo$" && limit == 0.0M)
                 return false;
 
             return true;

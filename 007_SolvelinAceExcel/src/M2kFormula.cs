@@ -272,7 +272,7 @@ namespace Solvelin.Ace.Excel
         private string ConvertRtd(string server, string topic1, string topic2)
         {
             var entityAce = topic1;
-            if (entityAce == (Lanralin.rx)(Lanralin.rx_i)@"^\s*""?ta\.tase\.(\d+)""?$")
+            if (entityAce == (Lanralin.rx_i)@"^\s*""?ta\.tase\.(\d+)""?$")
                 entityAce = Lanralin.rx.D1;
             string doubleName = topic2;
             GetAceField4Formula(ref doubleName);

@@ -1222,7 +1222,7 @@ namespace Solvelin.Ace.UI
 			}
 			// The match works only for names with the "app:" prefix and reads rx.D1 as the rest of
 			// the name. Any other name, or a value that is not a bool, gives false.
-			if (p == (rx)(rx_i)@"^app:(.+)$")
+			if (p == (rx_i)@"^app:(.+)$")
 			{
 				p = rx.D1;
 				object v = GetAppProperty(p);

@@ -332,7 +332,7 @@ namespace JalnoVan
         {
             m_TokenServices = null;
             m_LoginToken = "";
-            if (string.IsNullOrEmpty(m_CoreUrl) || m_LoginToken == null || m_LoginToken == (rx)(rx_i)"!error!")
+            if (string.IsNullOrEmpty(m_CoreUrl) || m_LoginToken == null || m_LoginToken == (rx_i)"!error!")
             {
                 Logger.WriteInfo("Init Ervices Error: CoreUrl={0}, LoginToken={1}", 
                     m_CoreUrl == null ? "" : m_CoreUrl, 

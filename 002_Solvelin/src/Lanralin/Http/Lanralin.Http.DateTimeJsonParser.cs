@@ -20,7 +20,7 @@ namespace Lanralin.Http
             dt = default(DateTime);
                 // Check if the string is in JSON format: /Date(1537185288000+0300)/
                 const string regPatt = @"\/Date\((\d+)(([+-]\d\d)(\d\d))?\)\/";
-                if (s == (rx)(rx_i)regPatt)
+                if (s == (rx_i)regPatt)
                 {
                     long millisecs = long.Parse(rx.D1);
                     string offset = rx.D2;

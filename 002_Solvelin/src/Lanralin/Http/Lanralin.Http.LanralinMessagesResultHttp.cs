@@ -158,7 +158,7 @@ namespace Lanralin.Http
                 Uri link = null;
                 // A link is only built when it starts with http or https, ignoring case and
                 // leading spaces. Other schemes leave the link null.
-                if((this.Link??"") == (rx)(rx_i)@"^\s*http(s)?") 
+                if((this.Link??"") == (rx_i)@"^\s*http(s)?") 
                 {
                     link = new Uri(this.Link);
                 }

@@ -815,7 +815,7 @@ namespace Solvelin.Ace.UI
                 string u = s.Trim();
                 // An entry that starts with a scheme has no service name in front of it, which
                 // would otherwise be split at the scheme's colon; it is rejected instead.
-                if (u == (rx)(rx_i)"^(http(s)?|net.tcp)://")
+                if (u == (rx_i)"^(http(s)?|net.tcp)://")
                 {
                     err = string.Format("!error!svcname!{0}", u);
                     return null;
@@ -823,7 +823,7 @@ namespace Solvelin.Ace.UI
 
                 // Splits at the first colon only, so the value may itself contain colons, as URLs
                 // do.
-                if (u == (rx)(rx_i)"^\\s*([^:]+)\\s*:\\s*(.*)$")
+                if (u == (rx_i)"^\\s*([^:]+)\\s*:\\s*(.*)$")
                 {
                     string svcName = rx.D1;
                     string val = rx.D2;
@@ -1965,7 +1965,7 @@ namespace Solvelin.Ace.UI
             if (string.IsNullOrEmpty(trv))
                 return;
             DateTime dt;
-            if (trv == (rx)(rx_i)"^(\\d+)days$") //has timeout
+            if (trv == (rx_i)"^(\\d+)days$") //has timeout
             {
                 // The pattern guarantees digits only, but a count too large for int makes
                 // int.Parse throw; LoadOptions catches that as a failed load.

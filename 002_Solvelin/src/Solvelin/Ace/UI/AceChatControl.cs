@@ -177,7 +177,7 @@ namespace Solvelin.Ace.UI
         return;
       }
 
-      if (e.Url == (rx)(rx_i)"saveuser")
+      if (e.Url == (rx_i)"saveuser")
       {
         var d = fastJSON.json.ToObject<ChatUserDataJs>(e.Url);
         // The page wraps the profile in a typed envelope, and only its data part is kept and
@@ -187,7 +187,7 @@ namespace Solvelin.Ace.UI
         return;
       }
 
-      if(e.Url == (rx)(rx_i)"saverooms")
+      if(e.Url == (rx_i)"saverooms")
       {
         var d = fastJSON.json.ToObject<ChatRoomsDataJs>(e.Url);
         m_Rooms = d;
@@ -195,7 +195,7 @@ namespace Solvelin.Ace.UI
         return;
       }
 
-      if (e.Url == (rx)(rx_i)"^chatstatus\\.")
+      if (e.Url == (rx_i)"^chatstatus\\.")
       {
         // A disconnected or connecting status makes the control ask the page to reconnect, which
         // together with the timer poll gives automatic retries.

@@ -1272,7 +1272,7 @@ namespace Solvelin.Ace.UI
             
             // Only "app:<name>" properties are supported. The name comes from the regex group, so
             // "app:Caption" asks the application for "Caption".
-            if (prop == (rx)(rx_i)"^app:(.+)$")
+            if (prop == (rx_i)"^app:(.+)$")
             {
                 prop = rx.D1;
                 object o = GetAppProperty(prop);
@@ -1374,7 +1374,7 @@ namespace Solvelin.Ace.UI
             context = null;
             if (parm == null)
                 return false;
-            if (parm != (rx)(rx_i)"\\s*,\\s*")
+            if (parm != (rx_i)"\\s*,\\s*")
                 return false;
             templateFile = rx.Pre.Trim();
             context = rx.Post.Trim();
@@ -1461,7 +1461,7 @@ namespace Solvelin.Ace.UI
                 case "mi":
                 case "match":
                     // "mi" and "match" match case-insensitively. "m" matches case-sensitively.
-                    if (prop0 == (rx)(rx_i)val)
+                    if (prop0 == (rx_i)val)
                         return true;
                     break;
                 case "m":
@@ -2625,7 +2625,7 @@ namespace Solvelin.Ace.UI
 
             // A bare "solvelin:<digits>" symbol becomes "solvelin_<digits>". Any text up to the
             // last comma is then dropped.
-            symbol -= (rx)(rx_i)"^(solvelin):(\\d+)$" / "$1_$2";
+            symbol -= (rx_i)"^(solvelin):(\\d+)$" / "$1_$2";
             symbol -= (rx)"^.*," / "";
             Lanralin.Core.FieldInfo fi = CoreClient.GetFieldInfo(symbol);
 

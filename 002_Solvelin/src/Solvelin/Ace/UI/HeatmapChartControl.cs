@@ -92,11 +92,11 @@ namespace Solvelin.Ace.UI
       string skinRegx = "skin=[^&]+";
       if(!string.IsNullOrEmpty(url1))
       {
-        url1 = url1 - (rx)(rx_i)skinRegx / "";
+        url1 = url1 - (rx_i)skinRegx / "";
       }
       if (!string.IsNullOrEmpty(url2))
       {
-        url2 = url2 - (rx)(rx_i)skinRegx / "";
+        url2 = url2 - (rx_i)skinRegx / "";
       }
 
       return base.IsEqualUrls(url1, url2);
@@ -195,7 +195,7 @@ namespace Solvelin.Ace.UI
 
     protected override void browser__HTMLNotify(Solvelin.AIEBrowser.aieBrowserEventArgs e)
     {
-      if (e.Url == (rx)(rx_i)"readyforproperty")
+      if (e.Url == (rx_i)"readyforproperty")
       {
         // The page reports it is ready, so the stored layout properties are sent and a new cluster
         // id is requested to refill the data.
@@ -205,25 +205,25 @@ namespace Solvelin.Ace.UI
         return;
       }
 
-      if(e.Url == (rx)(rx_i)"setpropertyvalue\\((.*)\\)")
+      if(e.Url == (rx_i)"setpropertyvalue\\((.*)\\)")
       {
         SetPropertyValueCmd(rx.D1);
         return;
       }
 
-      if (e.Url == (rx)(rx_i)"getpropertyvalue\\((.*)\\)")
+      if (e.Url == (rx_i)"getpropertyvalue\\((.*)\\)")
       {
         GetPropertyValueCmd(rx.D1);
         return;
       }
 
-      if (e.Url == (rx)(rx_i)"opendetails\\((.*)\\)")
+      if (e.Url == (rx_i)"opendetails\\((.*)\\)")
       {
         OpenDetailsCmd(rx.D1);
         return;
       }
 
-      if (e.Url == (rx)(rx_i)"htmllog:")
+      if (e.Url == (rx_i)"htmllog:")
       {
         Logger.WriteInfo("-- {0}", e.Url);
         return;

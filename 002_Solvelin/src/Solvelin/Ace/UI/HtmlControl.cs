@@ -83,7 +83,7 @@ namespace Solvelin.Ace.UI
 			d = double.NaN;
 			if (String.IsNullOrEmpty(value)) return false;
 			value = value.Trim();
-			if (value == (rx)(rx_i)@"^([+-]?[\d\.,]+)([%mk]?)$")
+			if (value == (rx_i)@"^([+-]?[\d\.,]+)([%mk]?)$")
 			{
 				// Commas are removed as thousands separators, and the dot is parsed under the
 				// current culture.

@@ -118,7 +118,7 @@ namespace Solvelin.Ace.UI
             {
                 OnHtmlLayout();
             }
-            else if (e.Url == (rx)(rx_i)"setexcelcommands") //send from html when ready
+            else if (e.Url == (rx_i)"setexcelcommands") //send from html when ready
             {
                 m_SupportExcelCommand = true;
                 if (m_ExportCommand != null)

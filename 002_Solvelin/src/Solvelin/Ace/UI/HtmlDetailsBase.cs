@@ -55,7 +55,7 @@ namespace Solvelin.Ace.UI
 			{
 				OpenSingleControl(rx.Post, GetActiveItem());
 			}
-			else if (e.Url == (rx)(rx_i)@"^doexport(ex)?:")
+			else if (e.Url == (rx_i)@"^doexport(ex)?:")
 			{
 				HandleExportMessage(rx.Post, rx.D1 == "ex");
 			}
@@ -372,7 +372,7 @@ namespace Solvelin.Ace.UI
 				Item item = GetActiveItem();
 				// Symbols starting with "#" are not shown as a single item, and navigation then
 				// reports failure.
-				if(item == null || item.Symbol == null || item.Symbol == (rx)(rx_i)"^#") return false;
+				if(item == null || item.Symbol == null || item.Symbol == (rx_i)"^#") return false;
 				SetActiveItem(item);
 			}
 			return res;

@@ -2249,7 +2249,7 @@ namespace Solvelin.Ace.UI
 
 		bool IsYahooChain
 		{
-			get { return m_MenuSelectedItem != null && m_MenuSelectedItem.Symbol == (rx)(rx_i)"^#?yahoo"; }
+			get { return m_MenuSelectedItem != null && m_MenuSelectedItem.Symbol == (rx_i)"^#?yahoo"; }
 		}
 
 		public override Item GetActiveItem()

@@ -155,7 +155,7 @@ namespace Solvelin.Ace.UI
 			// start with "sys_", and that match also ignores case.
 			if (string.Compare(group, DefaultGroupName, true) == 0)
 				return true;
-			if (group == (rx)(rx_i)"^sys_")
+			if (group == (rx_i)"^sys_")
 				return true;
 			return false;
 		}

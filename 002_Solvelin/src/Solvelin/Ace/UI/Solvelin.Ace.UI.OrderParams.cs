@@ -26,7 +26,7 @@ namespace Solvelin.Ace.UI
                 {
                     return false;
                 }
-                return Instructions == (rx)(rx_i)"jumbo";
+                return Instructions == (rx_i)"jumbo";
             }
         }
     }

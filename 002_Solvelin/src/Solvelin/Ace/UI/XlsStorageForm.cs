@@ -717,7 +717,7 @@ namespace Solvelin.Ace.UI
         private string GetKeyRefString()
         {
             var keySelector = this.m_SymbolCol.Text;
-            if (keySelector != (rx)(rx_i)@"^[a-z]+$")
+            if (keySelector != (rx_i)@"^[a-z]+$")
                 keySelector += " ";
 
             // The reference is built as sheet name, a colon, the key column, then the start row.
