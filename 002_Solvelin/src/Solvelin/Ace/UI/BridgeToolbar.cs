@@ -44,8 +44,7 @@ namespace Solvelin.Ace.UI
 			get
 			{
 				// Null if the hosted control was replaced with something other than a BridgeUI.
-				var content = this.Control as BridgeUI;
-				return content;
+				return this.Control as BridgeUI;
 			}
 		}
 		public override string Text

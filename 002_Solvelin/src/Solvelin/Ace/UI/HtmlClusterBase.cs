@@ -283,8 +283,7 @@ namespace Solvelin.Ace.UI
                         return "{}";
                     }
                     var assets = fastJSON.JSON.ToJSON(msg.Data, jsonParams);
-                    var json = HttpUtility.JavaScriptStringEncode(String.Format("{{ \"BaseAssetsResult\": {0} }}", assets));
-                    return json;
+                    return HttpUtility.JavaScriptStringEncode(String.Format("{{ \"BaseAssetsResult\": {0} }}", assets));
             }
 
             return base.StringifyMessageData(msg);

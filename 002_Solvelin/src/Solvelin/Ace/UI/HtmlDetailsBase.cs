@@ -107,8 +107,7 @@ namespace Solvelin.Ace.UI
 				var json = fastJSON.JSON.ToJSON(d, jsonParams);
 				// The JSON is escaped as a JavaScript string literal because the message payload
 				// is embedded in script code.
-				var res = System.Web.HttpUtility.JavaScriptStringEncode(String.Format("{{ \"MultiQueryResult\": {0} }}", json));
-				return res;
+				return System.Web.HttpUtility.JavaScriptStringEncode(String.Format("{{ \"MultiQueryResult\": {0} }}", json));
 			}
 			return base.StringifyMessageData(msg);
 		}

@@ -182,8 +182,7 @@ namespace Solvelin.Ace.UI
 			object val = GetPropertyValue( m_AceControl, prop );
 			// A missing property and a null value both reach the page as an empty string.
 			PropertyValueJs o = new PropertyValueJs { name = prop, val = val != null ? val.ToString() : "" };
-			string result = ToJson(o);
-			return result;
+			return ToJson(o);
 		}
 
 		private string GetPropertyInfoCmd( string prop )
@@ -192,8 +191,7 @@ namespace Solvelin.Ace.UI
 			PropertyInfoJs info = GetPropertyInfoJs( prop );
 			if (info == null)
 				return "{}";
-			string result = ToJson(info);
-			return result;
+			return ToJson(info);
 		}
 
 		private bool SetPropertyValueCmd( string prop )
@@ -217,8 +215,7 @@ namespace Solvelin.Ace.UI
 			}
 			prop = prop.Trim();
 			val = val.Trim();
-			bool result = SetPropertyValueCmd( prop, val );
-			return result;
+			return SetPropertyValueCmd( prop, val );
 		}
 
 		private bool SetPropertyValueCmd( string prop, string val )
@@ -284,8 +281,7 @@ namespace Solvelin.Ace.UI
 			if (p == null)
 				return null;
 
-			object val = p.GetValue( obj, null );
-			return val;
+			return p.GetValue( obj, null );
 		}
 
 		private System.Reflection.PropertyInfo GetPropertyInfo(object obj, string prop)
@@ -293,8 +289,7 @@ namespace Solvelin.Ace.UI
 			if (string.IsNullOrEmpty( prop ))
 				return null;
 
-			var p = obj.GetType().GetProperty( prop, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic );
-			return p;
+			return obj.GetType().GetProperty( prop, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic );
 		}
 
 		private string GetPropTypeName(System.Reflection.PropertyInfo propInfo)
