@@ -145,8 +145,7 @@ namespace Solvelin.Ace.UI
     internal DrawStyle OneGetDrawStyle(string controlName, string element, string fieldId, string stance,
       string privColorRef)
     {
-      string myControlName =controlName;
-      string path = "Control[@Name='"+myControlName+"']";
+      string path = "Control[@Name='"+controlName+"']";
       string elems = "";
       if (null != element && "" != element)
       {
