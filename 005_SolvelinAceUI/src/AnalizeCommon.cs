@@ -218,8 +218,7 @@ namespace Solvelin.Ace.UI
             else
             {
                 m_BSMC.Init(stkprice, strike, interest, days, baseCurrInterest, mult);
-                double theoreticalPrice = m_BSMC.CalcBSPrice(iscall, sigma);
-                return theoreticalPrice;
+                return m_BSMC.CalcBSPrice(iscall, sigma);
             }
         }
 

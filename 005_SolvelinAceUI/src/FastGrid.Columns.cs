@@ -632,8 +632,7 @@ namespace Solvelin.Ace.UI
           }
           if (headerText == "" && fieldInfo.Name != null)
             headerText = Regex.Replace(fieldInfo.Name, "\\|", "\n");
-          string str = headerText;
-          textBoxColumn.HeaderCell.ToolTipText = str;
+          textBoxColumn.HeaderCell.ToolTipText = headerText;
           textBoxColumn.HeaderText = headerText;
           textBoxColumn.ReadOnly = !IsEditableField(fieldInfo);
           textBoxColumn.Frozen = textBoxColumn.Index < m_FrozenColumnsCount;

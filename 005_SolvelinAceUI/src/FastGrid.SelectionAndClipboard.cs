@@ -215,8 +215,7 @@ namespace Solvelin.Ace.UI {
       if (hit.ColumnIndex < 0 || hit.RowIndex < 0) {
         return null;
       }
-      CellData cd = m_DataGridView.Rows[hit.RowIndex].Cells[hit.ColumnIndex].Tag as CellData;
-      return cd;
+      return m_DataGridView.Rows[hit.RowIndex].Cells[hit.ColumnIndex].Tag as CellData;
     }
 
 

@@ -1317,8 +1317,7 @@ namespace Solvelin.Ace.UI
 
         public override List<ICommand> GetCurrentCommands(Object caller)
         {
-            List<ICommand> commands = base.GetCurrentCommands(caller);
-            return commands;
+            return base.GetCurrentCommands(caller);
         }
 
         public override void ShowMenu(string component, Point at)

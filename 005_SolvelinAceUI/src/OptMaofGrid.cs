@@ -1048,8 +1048,7 @@ namespace Solvelin.Ace.UI
 		{
 			get 
 			{
-				string ret = Lanralin.Core.Cluster.FieldInfoListTostring(callGrid.TabColumns, CoreClient);
-				return ret;
+				return Lanralin.Core.Cluster.FieldInfoListTostring(callGrid.TabColumns, CoreClient);
 			}
 			set
 			{
@@ -1065,8 +1064,7 @@ namespace Solvelin.Ace.UI
 		{
 			get
 			{
-				string ret = Lanralin.Core.Cluster.FieldInfoListTostring(putGrid.TabColumns, CoreClient);
-				return ret;
+				return Lanralin.Core.Cluster.FieldInfoListTostring(putGrid.TabColumns, CoreClient);
 			}
 			set
 			{

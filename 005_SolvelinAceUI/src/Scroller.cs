@@ -986,8 +986,7 @@ namespace Solvelin.Ace.UI
         {
             get
             {
-                int cou = m_TickerList.GetCountFrom(m_LastRenderedId);
-                return cou;
+                return m_TickerList.GetCountFrom(m_LastRenderedId);
             }
         }
 

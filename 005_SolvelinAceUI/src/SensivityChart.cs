@@ -79,8 +79,7 @@ namespace Solvelin.Ace.UI
 
             url = url + "&control=" + this.GetType().Name;
 
-            Uri urlObj = new Uri(url);
-            return urlObj;
+            return new Uri(url);
         }
     }
 }

@@ -495,8 +495,7 @@ namespace Solvelin.Ace.UI
             if (formatter == null)
                 formatter = new Formatter();
 
-            string formatted = formatter.ToString(val, val.GetType(), width);
-            return formatted;
+            return formatter.ToString(val, val.GetType(), width);
         }
 
         private string GetFormattedValue(object value, int ColumnIndex, int width, bool isTopGrid)

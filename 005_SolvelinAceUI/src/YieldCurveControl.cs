@@ -426,8 +426,7 @@ namespace Solvelin.Ace.UI
                 // cluster and toolbars. PrepareMathManagerList applies it later.
                 if (ActiveStatus)
                 {
-                    int idx = value;
-                    SelectGraphAtIndex(idx);
+                    SelectGraphAtIndex(value);
                 }
                 else
                 {
@@ -944,8 +943,7 @@ namespace Solvelin.Ace.UI
                 m_GraphNameListToolStrip.DropDownItems.Add(m_MathManagerList[i].Caption);
                 int indx = m_GraphNameListToolStrip.DropDownItems.Count - 1;
                 m_GraphNameListToolStrip.DropDownItems[indx].Tag = m_MathManagerList[i];
-                Color c = forecolor;
-                m_GraphNameListToolStrip.DropDownItems[indx].ForeColor = c;
+                m_GraphNameListToolStrip.DropDownItems[indx].ForeColor = forecolor;
             }
             if (SelectedgraphIndex < 0)
             {
@@ -1006,8 +1004,7 @@ namespace Solvelin.Ace.UI
                 ToolStripItem mnu = m_YieldKindToolStrip.DropDownItems[indx];
                 mnu.Tag = kind;
                 mnu.Text = ttxt;
-                Color c = forecolor;
-                mnu.ForeColor = c;
+                mnu.ForeColor = forecolor;
                 mnu.DisplayStyle = m_YieldKindToolStrip.DisplayStyle;
             }
             UpdateYieldKindToolStrip();
@@ -1078,8 +1075,7 @@ namespace Solvelin.Ace.UI
                 tsdbuttom.DropDownItems.Add(group.Caption);
                 int indx = tsdbuttom.DropDownItems.Count - 1;
                 tsdbuttom.DropDownItems[indx].Tag = group.Code;
-                Color c = forecolor;
-                tsdbuttom.DropDownItems[indx].ForeColor = c;
+                tsdbuttom.DropDownItems[indx].ForeColor = forecolor;
             }
         }
 
@@ -1377,8 +1373,7 @@ namespace Solvelin.Ace.UI
                 ToolStripItem mnu = m_VolKindToolStrip.DropDownItems[indx];
                 mnu.Tag = kind;
                 mnu.Text = ttxt;
-                Color c = forecolor;
-                mnu.ForeColor = c;
+                mnu.ForeColor = forecolor;
                 mnu.DisplayStyle = m_VolKindToolStrip.DisplayStyle;
             }
             UpdateVolKindToolStrip();
