@@ -130,8 +130,7 @@ namespace Solvelin.Ace.UI
 		}
 		public override List<ICommand> GetCurrentCommands(object caller)		
 		{
-			var cmds = new List<ICommand>();
-			return cmds;
+			return new List<ICommand>();
 		}
 		
 		public void ShowProperties()

@@ -539,8 +539,7 @@ namespace Solvelin.Ace.UI
 
 		public override List<ICommand> GetCurrentCommands(object caller)
 		{
-			List<ICommand> commands = new List<ICommand>();
-			return commands;
+			return new List<ICommand>();
 		}
 
 		public void SwitchTo()
