@@ -78,15 +78,13 @@ namespace Solvelin.Ace.Excel
         {
             string str = encoder.GetString(array);
             // The '.' matches any single character between the service and the topic.
-            var match = Regex.IsMatch(str, @"(soltavel|mivzak).(tbl|onl|db|name|global)");
-            return match;
+            return Regex.IsMatch(str, @"(soltavel|mivzak).(tbl|onl|db|name|global)");
         }
 
         private bool FindT1DdeClue(byte[] array, Encoding encoder)
         {
             string str = encoder.GetString(array);
-            var match = Regex.IsMatch(str, @"tradeone.cds");
-            return match;
+            return Regex.IsMatch(str, @"tradeone.cds");
         }
 
         /// <summary>

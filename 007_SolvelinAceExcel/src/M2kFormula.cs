@@ -276,8 +276,7 @@ namespace Solvelin.Ace.Excel
                 entityAce = Lanralin.rx.D1;
             string doubleName = topic2;
             GetAceField4Formula(ref doubleName);
-            var ret = String.Format("ACE({0},{1})", entityAce, doubleName);
-            return ret;
+            return String.Format("ACE({0},{1})", entityAce, doubleName);
         }
 
         /// <summary>
