@@ -51,10 +51,10 @@ public class MziApplicationOptions : MziObjectNoId
     private const int DefaultMinimalPanelWidth = 60;
 
     /// <summary>
-    /// This must stay equal to DefaultMinimalPanelWidth and the DefaultValue(60) attribute, or the
+    /// This must stay equal to DefaultMinimalPanelWidth and the DefaultValue attribute, or the
     /// grid shows the default as changed.
     /// </summary>
-    private int m_MinimalPanelWidth = 60;
+    private int m_MinimalPanelWidth = DefaultMinimalPanelWidth;
 
     private bool m_ToolsOpenUponCreation;
 
@@ -338,7 +338,7 @@ public class MziApplicationOptions : MziObjectNoId
     [GlobalizedDisplayName("רוחב וגובה מינימליים למאמר")]
     [GlobalizedCategory("Properties")]
     [Saveable]
-    [DefaultValue(60)]
+    [DefaultValue(DefaultMinimalPanelWidth)]
     public int MinimalPanelWidth
     {
         get => m_MinimalPanelWidth;
