@@ -671,7 +671,7 @@ namespace Solvelin.Ace.UI
     {
       // The header height is at least 20 px, or the tallest measured header text plus 6.
       int height = 20;
-      DrawStyle drawStyle = ControlToStyle.GetDrawStyle("ColumnHeader", "");
+      DrawStyle drawStyle = base.ControlToStyle.GetDrawStyle("ColumnHeader", "");
       for (int index = 0; index < m_DataGridView.ColumnCount; ++index)
       {
         Size textSize = TextRenderer.MeasureText(m_DataGridView.Columns[index].HeaderText, drawStyle.Font);
@@ -687,7 +687,7 @@ namespace Solvelin.Ace.UI
     {
       if (string.IsNullOrEmpty(s))
         s = "0";
-      DrawStyle drawStyle = ControlToStyle.GetDrawStyle();
+      DrawStyle drawStyle = base.ControlToStyle.GetDrawStyle();
       return TextRenderer.MeasureText(s, drawStyle.Font);
     }
 
