@@ -402,7 +402,7 @@ namespace Solvelin.Ace.AccountProvider
         /// </summary>
         private Stance ParseStance(string stance, /* just for error msg */ string field)
         {
-            if (stance != (rx)(rx_i)@"^(\w+)(:.+)?$")
+            if (stance != (rx_i)@"^(\w+)(:.+)?$")
             {
                 Logger.WriteError("Fail parse stance for field {0}", field);
                 return new Stance(); // None

@@ -169,7 +169,7 @@ namespace Solvelin.Ace.AccountProvider
                 string spanPart = "m";
                 // Accepts a number with an optional unit h, m, s or ms, in any case. Example: "90
                 // s" gives 90 seconds. Without a unit, the whole text is parsed as minutes.
-                if (checkInterval == (rx)(rx_i)@"^(\d+)\s*([hms]s?)$")
+                if (checkInterval == (rx_i)@"^(\d+)\s*([hms]s?)$")
                 {
                     timePart = rx.D1;
                     spanPart = rx.D2.ToLower();

@@ -488,7 +488,7 @@ namespace Lanralin.Core
                         string fname = Files[i].Name.Trim().ToLower();
                         // The comparison operator works as a regex match, and the captured groups
                         // are read from rx.D1 and rx.D2 afterwards.
-                        if (fname != (Lanralin.rx)(Lanralin.rx_i)@"^(\w+)_(\d+).pkg")
+                        if (fname != (Lanralin.rx_i)@"^(\w+)_(\d+).pkg")
                         {   //stands for   dbname_99.pkg
                             continue;
                         }
@@ -536,7 +536,7 @@ namespace Lanralin.Core
                     var finfo = new FileInfo(pkgPath);
 
                     PackgeFileInfo pkg = new PackgeFileInfo();
-                    if (fname != (Lanralin.rx)(Lanralin.rx_i)@"^(\w+)_(\d+).pkg")
+                    if (fname != (Lanralin.rx_i)@"^(\w+)_(\d+).pkg")
                     {
                         return null;
                     }

@@ -34,7 +34,7 @@ namespace Lanralin.Core
             error = string.Empty;
             // Only a single SELECT statement passes: the text must start with "select" after
             // optional whitespace and contain no semicolon, so chained statements are refused.
-            if (query != (rx)(rx_i)@"^\s*select[^;]*$")
+            if (query != (rx_i)@"^\s*select[^;]*$")
             {
                 error = "illegal query";
                 return null;
@@ -66,7 +66,7 @@ namespace Lanralin.Core
         public static object ExecuteScalar(string query, out string error)
         {
             error = string.Empty;
-            if (query != (rx)(rx_i)@"^\s*select[^;]*$")
+            if (query != (rx_i)@"^\s*select[^;]*$")
             {
                 error = "illegal query";
                 return null;
@@ -94,7 +94,7 @@ namespace Lanralin.Core
         {
             // When no connection string is set or it has no leading "data source=" part, the
             // result is DateTime.MinValue; otherwise rx.D1 holds the captured file path.
-            if (ConnectionString == null || ConnectionString != (rx)(rx_i)@"^data source=([^;]+)")
+            if (ConnectionString == null || ConnectionString != (rx_i)@"^data source=([^;]+)")
                 return DateTime.MinValue;
             var f = rx.D1;
             if (!File.Exists(f))

@@ -124,7 +124,7 @@ namespace Lanralin.Core
                 return;
             }
             NetDBFile = connectionString;
-            NetDBFile -= (rx)(rx_i)"^Data\\s+Source\\s*=\\s*([^;]+).*$" / "$1";
+            NetDBFile -= (rx_i)"^Data\\s+Source\\s*=\\s*([^;]+).*$" / "$1";
             string local_fname = Path.GetFileName(NetDBFile);
             if (ConnectionType == LanralinHistConnectionType.Internet || ConnectionType == LanralinHistConnectionType.LocalNoCopy)
             {
@@ -208,7 +208,7 @@ namespace Lanralin.Core
             m_OnDBDownload = true;
 
             string down_url = GetDownloadUrl(local_fname != null &&
-                (local_fname == (rx)(rx_i)"aocmain"));
+                (local_fname == (rx_i)"aocmain"));
 
             //local temp
             string tmpdir = GetTempDir();

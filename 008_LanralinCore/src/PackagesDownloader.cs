@@ -66,7 +66,7 @@ namespace Lanralin.Core
             foreach (var fi in files)
             {
                 string name = Path.GetFileName(fi.Name);
-                if (name != (rx)(rx_i)@"^(\w+)_(\d+)\.pkg$" || string.Compare(rx.D1, db, true) != 0)
+                if (name != (rx_i)@"^(\w+)_(\d+)\.pkg$" || string.Compare(rx.D1, db, true) != 0)
                     continue;
                 var pkg = new PackgeFileInfo(fi) { Name = name, PackageNum = int.Parse(rx.D2) };
                 if (pkg.PackageNum >= first)

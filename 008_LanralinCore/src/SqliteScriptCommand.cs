@@ -22,7 +22,7 @@ namespace Lanralin.Core
 
             // Takes the file path from the "data source" key (case-insensitive, spaces allowed
             // around '='); everything up to the next ';' becomes rx.D1.
-            if (ConnectionString != (rx)(rx_i)@"data[ ]+source[ ]*[=][ ]*([^;]+)[;]?.*$")
+            if (ConnectionString != (rx_i)@"data[ ]+source[ ]*[=][ ]*([^;]+)[;]?.*$")
             {
                 throw new Exception("error while parsing connection string: " + ConnectionString);
             }
@@ -41,7 +41,7 @@ namespace Lanralin.Core
             {
                 var script = Script;
                 // Backslashes in the path are doubled for the .read argument.
-                script += (rx)(rx_i)@"\\" / @"\\";
+                script += (rx_i)@"\\" / @"\\";
                 RunCommandInfo.Arguments += " \".read " + script + "\"";
 
                 //convert input file to UTF8 

@@ -300,7 +300,7 @@ namespace Lanralin.FinMath.Bond {
 				errs = "GetMidmonthInflation: wrong date";
 				return Double.NaN;
 			}
-			inf15daysInMonth *= ((double)monthDay / (double)days);
+			inf15daysInMonth *= (monthDay / (double)days);
 
 			totalInf = totalInf * (1.0 + inf15daysInMonth / 100.0);
 			return (totalInf - 1.0) * 100.0;

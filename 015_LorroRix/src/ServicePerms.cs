@@ -90,7 +90,7 @@ namespace LorroRix {
       public string GetServicePermissions(string service) {
          string p = GetStringPerms(service);
          string pattern = @"^" + service + ":";
-         return (p - (rx)(rx_i)pattern / "").Trim();
+         return (p - (rx_i)pattern / "").Trim();
       }
       public string GetStringPerms( string service ) {
          if (string.IsNullOrEmpty(service) || !TryGetValue(service, out var i) ) {

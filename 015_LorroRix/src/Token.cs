@@ -247,7 +247,7 @@ namespace LorroRix {
       public static bool parseMachine( string s, out string machine, out string ip ) {
          machine = "";
          ip = "";
-         if ( s != (rx)(rx_i)@"^\s*ip=\s*(.+?)\s*(,\s*(.+)\s*)?$" ) {
+         if ( s != (rx_i)@"^\s*ip=\s*(.+?)\s*(,\s*(.+)\s*)?$" ) {
             return false;
          }
          machine = rx.D3;
@@ -262,7 +262,7 @@ namespace LorroRix {
       internal static bool ParseRedirection(string tokenstr, out string redirect, out string nonredirect) {
          redirect = null;
          nonredirect = null;
-         if (tokenstr != (rx)(rx_i)@"^(\w+,\w+)@(.+)$") {
+         if (tokenstr != (rx_i)@"^(\w+,\w+)@(.+)$") {
             return false;
          } else {
             redirect = rx.D1;
@@ -286,7 +286,7 @@ namespace LorroRix {
          return null;
       }
       public static string ParseId(string tokenstr) {
-         if (tokenstr != (rx)(rx_i)@"^((\w+,\w+)@)?((\w+)!(\w+)?!(\w+))") {
+         if (tokenstr != (rx_i)@"^((\w+,\w+)@)?((\w+)!(\w+)?!(\w+))") {
             return null;
          }
          return rx.D3;

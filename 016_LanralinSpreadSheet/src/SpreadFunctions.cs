@@ -768,10 +768,10 @@ namespace Lanralin.SpreadSheet
         private object GetContext(object[] args)
         {
             // Returns #VALUE! when there is no context or it has no symbol.
-            if (FuncsExecuter.ActiveContext == null || ((CoreStringObject)FuncsExecuter.ActiveContext).Symbol == null)
+            if (FuncsExecuter.ActiveContext == null || FuncsExecuter.ActiveContext.Symbol == null)
                 return CalcError.Value;
             if (args.Length < 2 || args[1] == null)
-                return ((CoreStringObject)FuncsExecuter.ActiveContext).Symbol;
+                return FuncsExecuter.ActiveContext.Symbol;
 
             string s = args[1].ToString();
             return FuncsExecuter.ActiveContext[s];

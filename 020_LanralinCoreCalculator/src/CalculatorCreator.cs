@@ -80,7 +80,7 @@ namespace Lanralin.Core.Calculator
             {
                 Assembly asm = results.CompiledAssembly;
                 Type type = asm.GetType("Solvelin.Ace.Finance." + baseCalcClassname);
-                var ctor = (ConstructorInfo[])type.GetConstructors();
+                var ctor = type.GetConstructors();
                 System.Diagnostics.Trace.Assert(ctor.GetLength(0) == 1);
                 ConstructorInfo constructor = ctor.GetValue(0) as ConstructorInfo;
                 return constructor.Invoke(new object[] { }) as BaseCalculator;

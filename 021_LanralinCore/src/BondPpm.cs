@@ -128,10 +128,10 @@ SELECT [Code]
 
                 // If the XOR-decoded content is not recognised, the file is read again as plain
                 // text.
-                if (!is_plain || content != ((rx)(rx_i)"Asset_code!"))
+                if (!is_plain || content != (rx_i)"Asset_code!")
                 {
                     content = FensaVio.Misc.ReadTextFile(fileName);
-                    is_plain = (content != null) && (content == ((rx)(rx_i)"Asset_code!"));
+                    is_plain = (content != null) && (content == (rx_i)"Asset_code!");
                 }
 
 
@@ -721,7 +721,7 @@ SELECT [Code]
                     // A non-empty last date alone marks the bond as convertible, even when all
                     // codes and ratios are 0.
                     isConv = true;
-                    BizDays holiday = m_BizDaysCollection[((BondRec)b).BizHolidaysName];
+                    BizDays holiday = m_BizDaysCollection[b.BizHolidaysName];
                     b.convert_last_date = new CouponDate(holiday, convSday);
                 }
             }

@@ -324,7 +324,7 @@ namespace Lanralin.Core
             string value = valueObj as string;
             // A current-set value that matches "error" is ignored, and the default set name is
             // kept.
-            if (value != null && value != (rx)(rx_i)"error")
+            if (value != null && value != (rx_i)"error")
             {
                 paramName = value;
             }
@@ -344,7 +344,7 @@ namespace Lanralin.Core
                 // The pattern is a prefix match, ignoring case, against "id,header[, true]"
                 // entries. So "ab" also matches a set named "abc", and the name is used as a regex
                 // without escaping.
-                if (infsets[i] == (rx)(rx_i)("^\\s*" + infsetname))
+                if (infsets[i] == (rx_i)("^\\s*" + infsetname))
                 {
                     return true;
                 }

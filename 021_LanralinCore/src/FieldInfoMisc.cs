@@ -93,7 +93,7 @@ namespace Lanralin.Core
             /// </summary>
             public int Compare(FieldInfo ib1, FieldInfo ib2)
             {
-                if ((object)ib1 == (object)ib2)
+                if (ib1 == ib2)
                 {
                     return 0;
                 }

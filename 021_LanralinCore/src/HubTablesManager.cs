@@ -606,7 +606,7 @@ namespace Lanralin.Core
         private static void WriteBoolean(BinaryWriter bw, object o)
         {
             // type_true is type_false + 1, so the increment turns the false tag into the true tag.
-            byte b = (byte)(type_mask | type_false);
+            byte b = type_mask | type_false;
             if ((bool)o)
                 b++;
             bw.Write(b);

@@ -5,7 +5,7 @@ namespace Lanralin.Core
     public static bool IsComstock(Lanralin.Core.ItemInfo item)
     {
       int result;
-      return !int.TryParse(((CoreStringObject) item).Symbol, out result) ? false : M2kMisc.IsComstock(result);
+      return !int.TryParse(item.Symbol, out result) ? false : M2kMisc.IsComstock(result);
     }
 
     public static bool IsComstock(int seccode)
@@ -41,7 +41,7 @@ namespace Lanralin.Core
       char[] charArray = secCode.ToCharArray();
       // The third character picks the feed range (0 = 700xxxxx, 1 = 701xxxxx, 2 = 702xxxxx), so
       // the check digit must be redone after the swap.
-      charArray.SetValue((object) '0', 2);
+      charArray.SetValue('0', 2);
       return M2kMisc.GetSecCodeWithCheckDigit(new string(charArray));
     }
 
@@ -53,7 +53,7 @@ namespace Lanralin.Core
       if (code < 70000000.0 || code >= 70200000.0)
         return secCode;
       char[] charArray = secCode.ToCharArray();
-      charArray.SetValue((object) '2', 2);
+      charArray.SetValue('2', 2);
       return M2kMisc.GetSecCodeWithCheckDigit(new string(charArray));
     }
 
@@ -66,7 +66,7 @@ namespace Lanralin.Core
       if (code < 70000000.0 || code >= 70300000.0 || code >= 70100000.0 && code < 70200000.0)
         return secCode;
       char[] charArray = secCode.ToCharArray();
-      charArray.SetValue((object) '1', 2);
+      charArray.SetValue('1', 2);
       return M2kMisc.GetSecCodeWithCheckDigit(new string(charArray));
     }
 

@@ -269,7 +269,7 @@ namespace Lanralin.Core
             string xpath = null;
             // The item must be a CoreStringObject; any other type throws an InvalidCastException
             // here.
-            XpathTuple key = new XpathTuple(userId, ((CoreStringObject)item).Symbol, plist);
+            XpathTuple key = new XpathTuple(userId, item.Symbol, plist);
             lock (this)
             {
                 if (m_XpathCache.TryGetValue(key, out xpath))

@@ -123,7 +123,7 @@ namespace Lanralin.CoreClient
             {
                 if (der.IsChain)
                 {
-                    if (der.Symbol != (rx)(rx_i)"der$")
+                    if (der.Symbol != (rx_i)"der$")
                     {
                         Logger.WriteWarning("AceBase.InitBaseAssets() - bad root chain symbol {0}", der.Symbol);
                         continue;
@@ -137,7 +137,7 @@ namespace Lanralin.CoreClient
                     var subchain = asset.Content[0];
                     var symbol = subchain.Symbol;
                     var name = subchain.Name;
-                    if (symbol != (rx)(rx_i)"opt$")
+                    if (symbol != (rx_i)"opt$")
                     {
                         Logger.WriteWarning("AceBase.InitBaseAssets() - bad chain symbol {0}", symbol);
                         continue;
@@ -229,7 +229,7 @@ namespace Lanralin.CoreClient
             {
                 return null; // no http url
             }
-            if (url != (rx)(rx_i)"^http")
+            if (url != (rx_i)"^http")
             {
                 url = "http://" + url;
             }
@@ -869,7 +869,7 @@ namespace Lanralin.CoreClient
                 LoginToken = "";
             }
 
-            if (m_CoreUrl == null || m_LoginToken == null || m_LoginToken == (rx)(rx_i)"!error!")
+            if (m_CoreUrl == null || m_LoginToken == null || m_LoginToken == (rx_i)"!error!")
             {
                 SetNeedReinit();
                 return false;
@@ -1463,7 +1463,7 @@ namespace Lanralin.CoreClient
                 var newtoken = RefreshDealerToken(m_ActualDealerUrl,m_LoginToken,m_TokenExpireAt);
                 Logger.WriteVerbose("IIS RenewToken returned: {0}", MaskToken(newtoken));
                 CoreToken cctok;
-                if (newtoken != null && newtoken == (rx)(rx_i)"^!error!")
+                if (newtoken != null && newtoken == (rx_i)"^!error!")
                 {
                     string err = rx.Post;
                     AceLogger.WriteError("Token renewal failed. mesg={0}. dealer={1} user={2}",newtoken,m_ActualDealerUrl,m_UserId);
@@ -1475,7 +1475,7 @@ namespace Lanralin.CoreClient
                         ReinitServices(newtoken);
                         m_ConnectionTimer.Change(0, -1);
                     }
-                    else if (err == (rx)(rx_i)"^token!bad http response")
+                    else if (err == (rx_i)"^token!bad http response")
                     {
                         intervalMinutes = 5;
                     }
@@ -1616,7 +1616,7 @@ namespace Lanralin.CoreClient
             //tell the world we are disconnected
             SetDisconnected();
 
-            if (token != null && token == (rx)(rx_i)"!error!")
+            if (token != null && token == (rx_i)"!error!")
             {
                 if (rx.Post == "token!Rejected")
                 {
@@ -2028,7 +2028,7 @@ namespace Lanralin.CoreClient
                 {
                     m_CoreUsers.Remove(user);
                 }
-                if ((object)m_CoreMainClient == (object)user)
+                if (m_CoreMainClient == user)
                 {
                     m_CoreMainClient = null;
                 }
@@ -2422,7 +2422,7 @@ namespace Lanralin.CoreClient
             {
                 return "error";
             }
-            if (attr.Value == (rx)(rx_i)"^!error!")
+            if (attr.Value == (rx_i)"^!error!")
             {
                 return rx.Post;
             }
@@ -3816,7 +3816,7 @@ namespace Lanralin.CoreClient
 
         bool IsLocalCore()
         {
-            return m_CoreUrl == (rx)(rx_i)"localhost";
+            return m_CoreUrl == (rx_i)"localhost";
         }
 
         DateTime m_PrevForceClusterUpdates = DateTime.MinValue;

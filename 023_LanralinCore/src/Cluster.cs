@@ -2118,7 +2118,7 @@ namespace Lanralin.Core
                         case FCTokenKind.Int:
                             // Integer literals are stored as doubles, so comparisons with numeric
                             // field values always use one numeric type.
-                            nodes.Push(new ExpNode((double)(int)tok.Value));
+                            nodes.Push(new ExpNode((int)tok.Value));
                             break;
                         case FCTokenKind.Double:
                             nodes.Push(new ExpNode((double)tok.Value));
@@ -3209,7 +3209,7 @@ namespace Lanralin.Core
                         Context context2 = Context.MergeContexts(context, fi.Context);
 
                         object val = null;
-                        object val2 = Core.GetData(UserId, item, (Field)fi, context2);
+                        object val2 = Core.GetData(UserId, item, fi, context2);
 
                         // For wavg and wsum, the weight comes from WavgField. The value passes
                         // through Stats.Add's second argument and counts as a weight only if it is

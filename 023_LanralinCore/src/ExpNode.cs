@@ -293,17 +293,17 @@ namespace Lanralin.Core
             if (o is Double)
                 return (Double)o;
             if (o is Byte)
-                return (Double)(Byte)o;
+                return (Byte)o;
             if (o is Int16)
-                return (Double)(Int16)o;
+                return (Int16)o;
             if (o is Int32)
-                return (Double)(Int32)o;
+                return (Int32)o;
             if (o is UInt32)
-                return (Double)(UInt32)o;
+                return (UInt32)o;
             if (o is Int64)
-                return (Double)(Int64)o;
+                return (Int64)o;
             if (o is UInt64)
-                return (Double)(UInt64)o;
+                return (UInt64)o;
             return null;
         }
 
@@ -383,7 +383,7 @@ namespace Lanralin.Core
             if (s3d == null && third is Int32?)
                 s3d = (Int32?)third;
             if (s3d == null && third is Int16)
-                s3d = (Int32)(Int16)third;
+                s3d = (Int16)third;
 
             double cmp = 0;
             switch (op)

@@ -70,7 +70,7 @@ namespace Lanralin.Core
         {
             // Matches only "url" or "exturl" in any case, while IsLink below matches any text that
             // ends in "url".
-            return fmt != null && fmt == (rx)(rx_i)"^(ext)?url$";
+            return fmt != null && fmt == (rx_i)"^(ext)?url$";
         }
 
         [XmlIgnore]
@@ -78,7 +78,7 @@ namespace Lanralin.Core
         {
             get
             {
-                return FormatString != null && FormatString == (rx)(rx_i)"url$";
+                return FormatString != null && FormatString == (rx_i)"url$";
             }
         }
 

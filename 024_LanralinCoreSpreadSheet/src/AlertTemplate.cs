@@ -80,7 +80,7 @@ namespace Lanralin.Core.SpreadSheet
         /// </summary>
         public bool CheckAlert(Alert alert, bool forCurrent, bool fromTimer)
         {
-            alert.NextCheckTime = alert.ChecksInterval > 0 ? DateTime.Now.AddSeconds(alert.ChecksInterval) : (DateTime?)null;
+            alert.NextCheckTime = alert.ChecksInterval > 0 ? DateTime.Now.AddSeconds(alert.ChecksInterval) : null;
             if (!fromTimer && !alert.AlertImmediate)
                 return false;
             bool? prev = alert.CondVal;

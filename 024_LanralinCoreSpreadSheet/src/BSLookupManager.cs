@@ -51,7 +51,7 @@ namespace Lanralin.Core.SpreadSheet
                 return CoreResult.NotAvailable;
             double price = GetDouble(userId, underlying, "lasttrade");
             OptionRec atm = Atm(options, expiries[idx], isCall, price);
-            return atm == null ? (object)CoreResult.NotAvailable : atm.Symbol;
+            return atm == null ? CoreResult.NotAvailable : atm.Symbol;
         }
 
         /// <summary>

@@ -344,7 +344,7 @@ namespace Lanralin.Core.SpreadSheet
                 Context context = null;
 
                 string userId = UserId;
-                if (cxtStr == (rx)(rx_i)@"from\s")
+                if (cxtStr == (rx_i)@"from\s")
                 {
                     Cluster clusterBs = GetCluster(cxtStr);
                     if (clusterBs == null)
@@ -368,7 +368,7 @@ namespace Lanralin.Core.SpreadSheet
                 if (args.Length > 1)
                 {
                     string paramArg = SpreadTypeConvert.ToString(args[1]);
-                    if (paramArg == (rx)(rx_i)@"^name$")
+                    if (paramArg == (rx_i)@"^name$")
                     {
                         IAceAccount acc = CoreServ.GetAccount(userId, context);
                         if (acc == null)
@@ -378,7 +378,7 @@ namespace Lanralin.Core.SpreadSheet
 
                         return acc.Name;
                     }
-                    else if (paramArg == "" || paramArg == (rx)(rx_i)@"^id$")
+                    else if (paramArg == "" || paramArg == (rx_i)@"^id$")
                     {
                         return context.Symbol;
                     }
@@ -489,7 +489,7 @@ namespace Lanralin.Core.SpreadSheet
 
             string item = SpreadTypeConvert.ToString(args[0]);
             string field = SpreadTypeConvert.ToString(args[1]);
-            if (string.IsNullOrEmpty(item) || string.IsNullOrEmpty(field) || field != (rx)(rx_i)"^fin")
+            if (string.IsNullOrEmpty(item) || string.IsNullOrEmpty(field) || field != (rx_i)"^fin")
             {
                 return CalcError.NotAvailable;
             }
@@ -704,12 +704,12 @@ namespace Lanralin.Core.SpreadSheet
 
         public static Cluster GetCluster(ICoreServer core, string userId, Context context, string clusterStr, out string clusterid)
         {
-            if (context != null && clusterStr != (rx)(rx_i)@"\bcontext\s+'")
+            if (context != null && clusterStr != (rx_i)@"\bcontext\s+'")
             {
                 clusterStr += $" context '{context}'";
             }
 
-            if ( clusterStr != (rx)(rx_i)"headers")
+            if ( clusterStr != (rx_i)"headers")
             {
                 clusterStr += " headers none,nototal";
             }
@@ -1422,7 +1422,7 @@ namespace Lanralin.Core.SpreadSheet
         private FilterTradeInfoList GetTradesList(string symbol, bool realOnly = true)
         {
             CoreError err;
-            Trades tradesX = CoreServ.GetTrades(symbol, (string)null, out err);
+            Trades tradesX = CoreServ.GetTrades(symbol, null, out err);
             if (err != CoreResult.NoError || tradesX == null)
             {
                 return null;
@@ -1627,7 +1627,7 @@ namespace Lanralin.Core.SpreadSheet
                     return null;
                 }
 
-                return isidx ? tradeIndex : (object)dt;
+                return isidx ? tradeIndex : dt;
             }
 
             if ( double.IsNaN( sum ) )
@@ -2349,7 +2349,7 @@ namespace Lanralin.Core.SpreadSheet
                 }
             }
 
-            return CoreServ.CoreBond.CalculateYield( UserId, (Item)itemInfo, price, calcDate, tax, comission, taxMode );
+            return CoreServ.CoreBond.CalculateYield( UserId, itemInfo, price, calcDate, tax, comission, taxMode );
         }
 
 

@@ -100,25 +100,25 @@ namespace Lanralin.Core.SpreadSheet
                 case TradeField.AvgVolume:
                     return ti.AvgVolume;
                 case TradeField.ExVolume:
-                    return cti == null ? (object)null : cti.ExVolume;
+                    return cti == null ? null : cti.ExVolume;
                 case TradeField.AvgExVolume:
-                    return cti == null ? (object)null : cti.AvgExVolume;
+                    return cti == null ? null : cti.AvgExVolume;
                 case TradeField.Change:
-                    return baseTrade == null || baseTrade.Rate == 0 ? (object)null : ti.Rate / baseTrade.Rate - 1;
+                    return baseTrade == null || baseTrade.Rate == 0 ? null : ti.Rate / baseTrade.Rate - 1;
                 case TradeField.ChangePoints:
-                    return baseTrade == null ? (object)null : ti.Rate - baseTrade.Rate;
+                    return baseTrade == null ? null : ti.Rate - baseTrade.Rate;
                 case TradeField.PrevChange:
-                    return prev == null || prev.Rate == 0 ? (object)null : ti.Rate / prev.Rate - 1;
+                    return prev == null || prev.Rate == 0 ? null : ti.Rate / prev.Rate - 1;
                 case TradeField.PrevChangePoints:
-                    return prev == null ? (object)null : ti.Rate - prev.Rate;
+                    return prev == null ? null : ti.Rate - prev.Rate;
                 case TradeField.TotalTrades:
-                    return cti == null ? (object)null : cti.Trades;
+                    return cti == null ? null : cti.Trades;
                 case TradeField.TradeStage:
                     return cti == null ? (object)null : cti.TradeStage.ToString();
                 case TradeField.Jumbo:
-                    return cti == null ? (object)null : cti.Jumbo;
+                    return cti == null ? null : cti.Jumbo;
                 case TradeField.Block:
-                    return cti == null ? (object)null : cti.Block;
+                    return cti == null ? null : cti.Block;
                 case TradeField.TotalVolume:
                 case TradeField.TotalExVolume:
                     return Total(ti, field == TradeField.TotalExVolume);
@@ -218,7 +218,7 @@ namespace Lanralin.Core.SpreadSheet
             Result = null;
             BaseTrade = null;
             CoreError err;
-            Trades trades = m_CoreServ.GetTrades(m_Item.Symbol, (string)null, out err);
+            Trades trades = m_CoreServ.GetTrades(m_Item.Symbol, null, out err);
             if (err != CoreResult.NoError || trades == null)
                 return;
 

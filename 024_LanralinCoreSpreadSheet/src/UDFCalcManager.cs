@@ -107,7 +107,7 @@ namespace Lanralin.Core.SpreadSheet
                         m_DoCalcEvent.Set();
                         return;
                     }
-                    calcAt = calcAt.AddTicks((long)(1 + rand.Next(50)));
+                    calcAt = calcAt.AddTicks(1 + rand.Next(50));
                     i++;
                 }
             }

@@ -76,10 +76,10 @@ namespace Lanralin.Core.SpreadSheet
             m_FieldsByCell[cell] = fldInfo;
             // A later field with the same symbol replaces the earlier one in this map, though any
             // other cell keeping the earlier field still holds it.
-            m_FieldsBySymbol[((CoreStringObject)fldInfo).Symbol] = fldInfo;
+            m_FieldsBySymbol[fldInfo.Symbol] = fldInfo;
             // An optional second argument of true marks the symbol so IgnoreFieldInfo reports it.
             if (args.Length > 1 && args[1] is bool && (bool)args[1])
-                m_IgnoreFields.Add(((CoreStringObject)fldInfo).Symbol);
+                m_IgnoreFields.Add(fldInfo.Symbol);
             // Until data arrives the cell shows a placeholder built from the field name.
             return GetDefaultValue(fldInfo);
         }

@@ -209,7 +209,7 @@ namespace Lanralin.Core
                 // A field that declares a CompKind applies only to that kind, compared through the
                 // rx_i match. When it doesn't match, its date cells are filled with empty strings,
                 // so the row still appears.
-                bool valid = string.IsNullOrEmpty(curField.CompKind) || curField.CompKind == (rx)(rx_i)compKind;
+                bool valid = string.IsNullOrEmpty(curField.CompKind) || curField.CompKind == (rx_i)compKind;
 
                 if (curField.IsBalField)
                 {
@@ -732,7 +732,7 @@ namespace Lanralin.Core
 
                                 // The comment is tested with a case-insensitive pattern. A null
                                 // comment counts as a non-match.
-                                bool v = s1 == (rx)(rx_i)"תקינה IFRS";
+                                bool v = s1 == (rx_i)"תקינה IFRS";
                                 val = v ? "כן" : "לא";
                                 rrow[col.ColumnName] = val;
                                 break;

@@ -112,7 +112,7 @@ namespace Lanralin.Core
                 AceLogger.WriteError("SADataProvider: unknown db {0}", db);
                 return null;
             }
-            DbConnection con = LanralinDbQueryExecuter.IsSqLiteConnectionString(conn) ? (DbConnection)new SQLiteConnection(conn) : new SqlConnection(conn);
+            DbConnection con = LanralinDbQueryExecuter.IsSqLiteConnectionString(conn) ? new SQLiteConnection(conn) : new SqlConnection(conn);
             try
             {
                 using (DbCommand cmd = con.CreateCommand())

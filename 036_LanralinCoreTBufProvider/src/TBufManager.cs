@@ -125,7 +125,7 @@ namespace Lanralin.Core.TBufProvider
 		internal DateTime	m_DataImageTime = DateTime.MinValue;
 		internal DateTime	m_TradesImageTime = DateTime.MinValue;
 
-		private const UInt16 cFileDoneOK = unchecked((UInt16)unchecked(0x71D0));
+		private const UInt16 cFileDoneOK = unchecked(unchecked(0x71D0));
 
 		public TBufManager(TbcBufProvider provider)
 		{
@@ -211,7 +211,7 @@ namespace Lanralin.Core.TBufProvider
 
 			if (fi == null)
 			{
-				fi = ((ICoreBase)CoreBase.CoreServer).GetFieldInfo(fieldid, "");
+				fi = CoreBase.CoreServer.GetFieldInfo(fieldid, "");
 				// A placeholder FieldInfo is cached too, so an unknown field asks the core server
 				// only once.
 				if (fi == null) // didnt load - create a dummy nonexist field
@@ -601,7 +601,7 @@ namespace Lanralin.Core.TBufProvider
 			m_HubTables.SetupTables();
 
 			// wait the core to completely start and also the provider to be loaded
-			while (((ICoreBase)m_Provider.CoreServer).CoreStatus() != LanralinCoreStatus.fine || !CoreBase.IsProviderLoaded("aocdb"))
+			while (m_Provider.CoreServer.CoreStatus() != LanralinCoreStatus.fine || !CoreBase.IsProviderLoaded("aocdb"))
 			{
 				Thread.Sleep(10);
 			}

@@ -50,23 +50,23 @@ namespace Lanralin.Core.TBufProvider
 
 			// Each multi-byte field is read little-endian: two bytes 0x FA 0x2B give 0x2BFA, which
 			// is the magic value 11258.
-			int g1 = (int)pack[idx+(k++)] + (int)(pack[idx+(k++)]<<8);
+			int g1 = pack[idx+(k++)] + (pack[idx+(k++)]<<8);
 			if (youngMag != g1) throw new Exception("bad magic ${magic}%x expected ${binMagic}%x in ${buf}");
-			int t1 = (int)pack[idx+(k++)] + (int)(pack[idx+(k++)]<<8) + (int)(pack[idx+(k++)]<<16) + (int)(pack[idx+(k++)]<<24);
-			int s1 = (int)pack[idx+(k++)] + (int)(pack[idx+(k++)]<<8) + (int)(pack[idx+(k++)]<<16) + (int)(pack[idx+(k++)]<<24);
+			int t1 = pack[idx+(k++)] + (pack[idx+(k++)]<<8) + (pack[idx+(k++)]<<16) + (pack[idx+(k++)]<<24);
+			int s1 = pack[idx+(k++)] + (pack[idx+(k++)]<<8) + (pack[idx+(k++)]<<16) + (pack[idx+(k++)]<<24);
 			TBufFile.TBufRecord rec = new TBufFile.TBufRecord();
 			rec.Time = t1;
 			rec.Seccode = s1;
-			rec.TransKind = (Solvelin.CSL.TbcTransKind)(short)((int)pack[idx+(k++)] + (int)(pack[idx+(k++)]<<8));
-			int tots1 = (int)pack[idx+(k++)] + (int)(pack[idx+(k++)]<<8); 
+			rec.TransKind = (Solvelin.CSL.TbcTransKind)(short)(pack[idx+(k++)] + (pack[idx+(k++)]<<8));
+			int tots1 = pack[idx+(k++)] + (pack[idx+(k++)]<<8); 
 			// After the 15-byte header (length, magic, time, seccode, kind, count), each value
 			// takes 5 bytes: with 3 values, pos must be 15 + 15 = 30.
 			if (pos-k != tots1*5) {
 				throw new Exception("bad Buf len ${buflen}");
 			}
 			for (int nval = 0; nval < tots1; nval++) {
-				int kind = (int)pack[idx + (k++)];
-				int val = (int)pack[idx+(k++)] + (int)(pack[idx+(k++)]<<8) + (int)(pack[idx+(k++)]<<16) + (int)(pack[idx+(k++)]<<24);
+				int kind = pack[idx + (k++)];
+				int val = pack[idx+(k++)] + (pack[idx+(k++)]<<8) + (pack[idx+(k++)]<<16) + (pack[idx+(k++)]<<24);
 				rec.Values.Add(new Tuple<byte,int>((byte)kind,val));
 				// If a kind repeats, the index keeps the last position where it was seen.
 				rec.BvkIndex[(Solvelin.CSL.BrValKind)kind] = nval;
@@ -194,7 +194,7 @@ namespace Lanralin.Core.TBufProvider
 			if (sent > maxRecords) throw new Exception("bad recv, sent " + sent + " exceeds requested " + maxRecords);
 			// Because a record's length fits in one byte, sent records can never need more than
 			// sent * 255 bytes. The multiply is done in long so it cannot overflow.
-			if (binary && (long)size > (long)sent * 255) throw new Exception("bad recv, size " + size + " too large for " + sent + " records");
+			if (binary && size > (long)sent * 255) throw new Exception("bad recv, size " + size + " too large for " + sent + " records");
 
 			byte[] pack = new Byte[size];
 			int rsize = networkStream.Read(pack, 0, size);

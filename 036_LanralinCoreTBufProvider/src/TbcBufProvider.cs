@@ -722,10 +722,10 @@ namespace Lanralin.Core.TBufProvider
             {
                 TBufFile the_file = m_Manager.m_BufFile;
                 root.SetAttribute("Mode", the_file.Mode.ToString());
-                int the_size = (int)the_file.BufferSize;
+                int the_size = the_file.BufferSize;
                 // Reported position is relative to the buffer end, so 0 means at the end and
                 // values below zero are behind it.
-                int cpos = (int)the_file.CurrPos - the_size;
+                int cpos = the_file.CurrPos - the_size;
                 root.SetAttribute("Size", the_size.ToString());
                 root.SetAttribute("Position", cpos.ToString());
             }

@@ -146,7 +146,7 @@ namespace Lanralin.Core.TBufProvider
             if (bvf == null)
                 return CoreResult.NotFound;
             object sval = m_DataTable.GetValue(seccode, bvf.Bvk);
-            if (sval != (object)CoreResult.NotFound) {
+            if (sval != CoreResult.NotFound) {
                 sval = ConvertToType(type, sval);
                 if (type == typeof(double) && sval is double && bvf.Mult != 0 && bvf.Mult != 1)
                     sval = (double)sval * bvf.Mult;
@@ -179,7 +179,7 @@ namespace Lanralin.Core.TBufProvider
                 // kind and the value.
                 bw.Write(1);
                 int bvk = (int)bvf.Bvk;
-                bw.Write((int)bvk);
+                bw.Write(bvk);
                 HubTablesManager.WriteObject(bw, sval);
                 byte[] ptr = ms.ToArray();
                 bw.Close();
@@ -583,8 +583,8 @@ namespace Lanralin.Core.TBufProvider
             // that item already feeds the delayed code.
             if (IsDelaySeccode(seccode)) {
                 int tseccode = GetRealTimeSeccode(seccode);
-                var ii = ((ICoreBase)m_Provider.CoreServer).GetItemInfo(tseccode.ToString(), "");
-                if ((object)ii != null) {   // skip delay updates if corresp realtime exist
+                var ii = m_Provider.CoreServer.GetItemInfo(tseccode.ToString(), "");
+                if (ii != null) {   // skip delay updates if corresp realtime exist
                     return;
                 }
             }
@@ -771,7 +771,7 @@ namespace Lanralin.Core.TBufProvider
             if (price_ != null && !CoreResult.IsCoreError(price_))
                 ask = (double)price_;
             // Only trades that differ from the last recorded one produce a hub "trades" update.
-            var ti = m_Trades.AddTradeIfChanged(ii, new CoreBaseTradeInfo((ITrades)null, 0, dtm, price, volume, bid, ask));
+            var ti = m_Trades.AddTradeIfChanged(ii, new CoreBaseTradeInfo(null, 0, dtm, price, volume, bid, ask));
             if (ti == null)
                 return;
             AddTradeUpdate(ti);

@@ -64,7 +64,7 @@ namespace Solvelin.Ace.YahooProvider
 
             // Each char becomes one byte holding only its low 8 bits, so Length counts chars, not
             // encoded bytes.
-            return m_s[(int)(m_Position++)];
+            return m_s[m_Position++];
         }
 
         public override long Seek(long offset, SeekOrigin origin)

@@ -941,7 +941,7 @@ namespace Solvelin.Ace.YahooProvider {
             // An internal symbol prefixed "_d_" is read from summaryDetail, and one prefixed "_p_"
             // is read from price. The prefix is stripped before the lookup, so "_d_bid" looks up
             // "bid". The match is case-insensitive, and unprefixed symbols go to price.
-            if(internalSymbol == (Lanralin.rx)(Lanralin.rx_i)@"^_([dp])_") {
+            if(internalSymbol == (Lanralin.rx_i)@"^_([dp])_") {
                 internalSymbol = Lanralin.rx.Post;
                 usePrice = Lanralin.rx.D1.ToLower() != "d";
             }

@@ -80,7 +80,7 @@ namespace Lanralin.Core.HistRate
 
             ChartPointInfoList chartDataSource = new ChartPointInfoList();
 
-            Item item = this.Item as Item;
+            Item item = this.Item;
             m_DateToIndex.Clear();
 
            

@@ -47,7 +47,7 @@ namespace Lanralin.Core.HistRate
             if (i < 0)
                 { error = Missing(points, error); return null; }
             double v = FieldValue(points, i, field);
-            return double.IsNaN(v) ? (double?)null : v;
+            return double.IsNaN(v) ? null : v;
         }
 
         /// <summary>
@@ -292,7 +292,7 @@ namespace Lanralin.Core.HistRate
                 ItemDpElement el;
                 if (!cache.TryGetValue(item, out el))
                 {
-                    dp = intraday ? (ISqlDataProvider)new IntradayDataProvider() : new HistoricalDataProvider(dataKind, CoreServ);
+                    dp = intraday ? new IntradayDataProvider() : new HistoricalDataProvider(dataKind, CoreServ);
                     dp.Item = item;
                     cache.Add(item, el = new ItemDpElement(dp));
                     dp.Start();

@@ -41,7 +41,7 @@ namespace Lanralin.Core.HistRate
               m_LocalConnectionString = netConnectionString;
               return;
             }
-            NetDBFile -= (rx)(rx_i)@"^Data\s+Source\s*=\s*([^;]+).*$" / "$1";
+            NetDBFile -= (rx_i)@"^Data\s+Source\s*=\s*([^;]+).*$" / "$1";
 
             // For Internet and LocalNoCopy, a relative source path is resolved under the run
             // folder and also becomes the local folder, so LocalDBFolder follows it.

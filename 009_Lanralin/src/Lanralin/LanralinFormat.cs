@@ -274,14 +274,14 @@ namespace Lanralin {
 		/// <param name="v">The actual value</param>
 		public string ApplyTo(int width, object v) {
 			if (v is double) { return ApplyTo(width, (double) v); }
-			if (v is int) { return ApplyTo(width, (double) (int) v); }
-			if (v is long) { return ApplyTo(width, (double) (long) v); }
-			if (v is UInt32) { return ApplyTo(width, (double) (UInt32)v); }
-			if (v is Int16) { return ApplyTo(width, (double) (Int16)v); }
+			if (v is int) { return ApplyTo(width, (int) v); }
+			if (v is long) { return ApplyTo(width, (long) v); }
+			if (v is UInt32) { return ApplyTo(width, (UInt32)v); }
+			if (v is Int16) { return ApplyTo(width, (Int16)v); }
 			if (v is float) { return ApplyTo(width, (double) (float)v); }
 			if (v is decimal) { return ApplyTo(width, (double) (decimal)v); }
-			if (v is byte) { return ApplyTo(width, (double) (byte)v); }
-			if (v is UInt64) { return ApplyTo(width, (double) (UInt64)v); }
+			if (v is byte) { return ApplyTo(width, (byte)v); }
+			if (v is UInt64) { return ApplyTo(width, (UInt64)v); }
 
 			if (v is DateTime) { return ApplyTo(width, (DateTime) v); }
  

@@ -717,11 +717,11 @@ namespace Lanralin.Core.FastCalc
             {
                 // Suffix rules are case-insensitive and are applied only for the listed type
                 // codes; any other code is treated as Tel Aviv.
-                if (official_symbol == (rx)(rx_i)@"\.(ob?)?$")
+                if (official_symbol == (rx_i)@"\.(ob?)?$")
                     return "ניו-יורק";
-                if (official_symbol == (rx)(rx_i)@"\.li$")
+                if (official_symbol == (rx_i)@"\.li$")
                     return "לונדון";
-                if (official_symbol == (rx)(rx_i)@"\.de$")
+                if (official_symbol == (rx_i)@"\.de$")
                     return "גרמניה";
                 return "חול";
             }

@@ -176,7 +176,7 @@ namespace Solvelin.Ace.Daily
 			}
 			else if(name == "Solvelin.Ace.Finance.Item")
 			{
-				XmlElement itemEl = aceHierNode as XmlElement;
+				XmlElement itemEl = aceHierNode;
 				if(itemEl == null)
 					return;
 

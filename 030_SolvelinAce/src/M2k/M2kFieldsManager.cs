@@ -279,7 +279,7 @@ namespace Solvelin.Ace.M2k
 		public FieldInfoList GetFields()
 				{
 					var ret = new FieldInfoList();
-					ret.AddRange((IEnumerable<FieldInfo>)m_FieldsDictionary.Values);
+					ret.AddRange(m_FieldsDictionary.Values);
 					return ret;
 				}
 

@@ -1346,7 +1346,7 @@ namespace Solvelin.Ace.M2k
 				return null;
 			}
 
-			bw.Write((ushort)numOfFields);
+			bw.Write(numOfFields);
 			bytesToWrite += 2;
 			foreach (int f in flist)
 			{

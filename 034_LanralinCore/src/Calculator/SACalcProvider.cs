@@ -143,7 +143,7 @@ namespace Lanralin.Core.Calculator
 			if (GetCachedFieldValue(item, f, context, pvalues, out ret))
 				return ret;
 
-			if (f == null || f.Symbol != (rx)(rx_i)"^fin")
+			if (f == null || f.Symbol != (rx_i)"^fin")
 				return CoreResult.NotAvailable;
 
 			string fieldssect = Ext.FastToLower(fieldsGroup);
@@ -326,7 +326,7 @@ namespace Lanralin.Core.Calculator
 				return true;
 
 			if (!string.IsNullOrEmpty(dpfld.CompKind))
-				return dpfld.CompKind == (rx)(rx_i)company.RepKind.ToString();
+				return dpfld.CompKind == (rx_i)company.RepKind.ToString();
 
 			return true;
 		}
@@ -405,8 +405,8 @@ namespace Lanralin.Core.Calculator
 				balanceDate = GetDateTime(M, y);
 				return true;
 			}
-			else if (findate == (rx)(rx_i)@"^(q)([1-4])[-\./]?(\d\d(\d\d)?)$" ||
-					 findate == (rx)(rx_i)@"^(\d\d(\d\d)?)[-\./]?(q)([1-4])$")
+			else if (findate == (rx_i)@"^(q)([1-4])[-\./]?(\d\d(\d\d)?)$" ||
+					 findate == (rx_i)@"^(\d\d(\d\d)?)[-\./]?(q)([1-4])$")
 			{
 				string qs, ys;
 				if (rx.D1 == "q")
@@ -428,7 +428,7 @@ namespace Lanralin.Core.Calculator
 				balanceDate = GetDateTime(M, y);
 				return true;
 			}
-			else if (findate == (rx)(rx_i)@"^((q)([1-4]))?[-\./]?y(\d+)$") //last quarter    q3y3  means before 3 years
+			else if (findate == (rx_i)@"^((q)([1-4]))?[-\./]?y(\d+)$") //last quarter    q3y3  means before 3 years
 			{
 				string qs;
 				if (rx.D2 == "q")
@@ -485,7 +485,7 @@ namespace Lanralin.Core.Calculator
 			if (!SADataProvider.Instance.RepBuilder.Initialized)
 				SADataProvider.Instance.RepBuilder.Initialize();
 
-			ReportSectionDPFieldDictionary rsdpflddic = SADataProvider.Instance.RepBuilder.ReportFields.ReportSecionFields as ReportSectionDPFieldDictionary;
+			ReportSectionDPFieldDictionary rsdpflddic = SADataProvider.Instance.RepBuilder.ReportFields.ReportSecionFields;
 
 			foreach (var section in rsdpflddic.Keys)
 			{
@@ -508,7 +508,7 @@ namespace Lanralin.Core.Calculator
 				return;
 
 			string sect = Ext.FastToLower(rs.ToString());
-			ListOfFields lflds = sections[rs] as ListOfFields;
+			ListOfFields lflds = sections[rs];
 			for (int i = 0; i < lflds.Count; ++i)
 			{
 				DPField dpfld;
@@ -629,7 +629,7 @@ namespace Lanralin.Core.Calculator
 			full = false;
 			// A leading "f" asks for the full report, and the rest of the string picks the period
 			// kind. An empty kind means yearly, so "f" alone means full yearly.
-			if (s == (rx)(rx_i)"^f") //Full report
+			if (s == (rx_i)"^f") //Full report
 			{
 				full = true;
 				s = rx.Post;
@@ -690,7 +690,7 @@ namespace Lanralin.Core.Calculator
 			DefineLeketFieldSet("internal_credit_pub", "אשראי ציבורי{0}", "Credit_to_public", "Balance", FormatType.FMT_DEF_VAL, dates);
 			DefineLeketFieldSet("internal_ins_claims", "תביעות תלויות{0}", "Liabilities_financial", "Balance", FormatType.FMT_DEF_VAL, dates);
 
-			DefineField("internal_financial_statement_type", "סוג דוח כספי", typeof(string), new Formatter(""), true, LeketGroup, (string)null);
+			DefineField("internal_financial_statement_type", "סוג דוח כספי", typeof(string), new Formatter(""), true, LeketGroup, null);
 		}
 
 		//-----------------------------------------------------------------

@@ -79,7 +79,7 @@ namespace Lanralin.Core.Calculator
             // Casts Item to CoreStringObject for the log text, so an Item of another type throws
             // here.
             Logger.WriteVerbose("SAItemReport: getting data for item ({0}, {1})",
-                ((CoreStringObject)Item).Symbol, Section);
+                Item.Symbol, Section);
 
             ReportTable = SADataProvider.Instance.GetReportSection(Table,
                 Section, Period);

@@ -63,17 +63,17 @@ namespace Lanralin.Web
         {
             if (proxy == null)
                 return;
-            if (proxy == (rx)(rx_i)@"^none$")
+            if (proxy == (rx_i)@"^none$")
             {
                 ProxyMode = WebProxyMode.None;
                 return;
             }
-            if (proxy == (rx)(rx_i)@"^default$")
+            if (proxy == (rx_i)@"^default$")
             {
                 ProxyMode = WebProxyMode.Default;
                 return;
             }
-            if (proxy == (rx)(rx_i)@"^network$")
+            if (proxy == (rx_i)@"^network$")
             {
                 ProxyMode = WebProxyMode.DefaultNetworkCredentials;
             }
@@ -352,7 +352,7 @@ namespace Lanralin.Web
                 }
                 else
                 {
-                    if (text == (rx)(rx_i)@"^(.+?)@@@(.+)$")
+                    if (text == (rx_i)@"^(.+?)@@@(.+)$")
                     {
                         string token = rx.D1;
                         string srvs = rx.D2;

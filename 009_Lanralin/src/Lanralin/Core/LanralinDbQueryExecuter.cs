@@ -19,7 +19,7 @@ namespace Lanralin.Core {
 		public static ConcurrentDictionary<string, string> ConnectionStrings = new ConcurrentDictionary<string, string>();
 
 		public static bool IsSqLiteConnectionString(string connectionString) {
-			return (connectionString != (rx)(rx_i)"initial catalog");
+			return (connectionString != (rx_i)"initial catalog");
 		}
 
 		/// <summary>
@@ -52,7 +52,7 @@ namespace Lanralin.Core {
 				select_query_regex += "|exec";
 			}
 			select_query_regex += @")[^;]*$";
-			if (string.IsNullOrEmpty(query) || query != (rx)(rx_i)select_query_regex)	{
+			if (string.IsNullOrEmpty(query) || query != (rx_i)select_query_regex)	{
 				error = "illegal query";
                 return null;
             }
@@ -100,7 +100,7 @@ namespace Lanralin.Core {
 
 		public static object ExecuteScalar(string db, string query, out string error) {
 			error = string.Empty;
-			if (query != (rx)(rx_i)@"^\s*select[^;]*$") {
+			if (query != (rx_i)@"^\s*select[^;]*$") {
 				error = "illegal query";
 				return null;
 			}
@@ -147,7 +147,7 @@ namespace Lanralin.Core {
 			if (conn == null) {
 				return DateTime.MinValue;
 			}
-			if (conn != (rx)(rx_i)@"^data source=([^;]+)") {
+			if (conn != (rx_i)@"^data source=([^;]+)") {
 				return DateTime.MinValue;
 			}
 			string path = rx.D1;

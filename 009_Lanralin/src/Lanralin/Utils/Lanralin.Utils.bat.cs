@@ -568,7 +568,7 @@ namespace Lanralin.Utils
       Echo0(cs);
       // Only dir, copy, xcopy and sub are run through cmd.exe. The match is on the raw command;
       // the expanded one is what runs. Only dir has its output captured and printed.
-      if (cmd != (rx)(rx_i)"^\\s*(dir|copy|xcopy|sub)(\\.exe)?.*$") {
+      if (cmd != (rx_i)"^\\s*(dir|copy|xcopy|sub)(\\.exe)?.*$") {
         Bail("Shell command is not supported");
       }
       var readout = rx.D1.Equals("dir", StringComparison.CurrentCultureIgnoreCase);

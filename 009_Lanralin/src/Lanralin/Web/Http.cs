@@ -12,19 +12,19 @@ namespace Lanralin.Web
         public static void SetProxyMode(string proxy)
         {
             if (proxy == null) { return;  }
-            if (proxy == (rx)(rx_i)"^none$")
+            if (proxy == (rx_i)"^none$")
             {
                 ProxyMode = LanralinDealerHelper.WebProxyMode.None;
                 return;
             }
 
-            if (proxy == (rx)(rx_i)"^default$")
+            if (proxy == (rx_i)"^default$")
             {
                 ProxyMode = LanralinDealerHelper.WebProxyMode.Default;
                 return;
             }
 
-            if (proxy == (rx)(rx_i)"^network$")
+            if (proxy == (rx_i)"^network$")
             {
                 ProxyMode = LanralinDealerHelper.WebProxyMode.DefaultNetworkCredentials;
             }

@@ -147,7 +147,7 @@ using TaltaVan.Spider;
             EndUpdate(so, true);
 
             // don't send trades here - they'll be sent by the trades queue watcher          
-            m_K300Trades.AddTrade((uint)m.SecurityID, so, "VB", m.SeqNumber, null);
+            m_K300Trades.AddTrade(m.SecurityID, so, "VB", m.SeqNumber, null);
         }
 
         /// <summary>
@@ -229,7 +229,7 @@ using TaltaVan.Spider;
             EndUpdate(so, true);            
 
             // don't send trades here - they'll be sent by the trades queue watcher
-            m_K300Trades.AddTrade((uint)m.SecurityID, so, "FB", m.SeqNumber, null);
+            m_K300Trades.AddTrade(m.SecurityID, so, "FB", m.SeqNumber, null);
         }
 
         /// <summary>
@@ -239,13 +239,13 @@ using TaltaVan.Spider;
         /// </summary>
         private void HandleLastTradeMessage(FHMessage m, DateTime t)
         {
-            K300.SecRow so = FindSecRow((uint)m.SecurityID, false);
+            K300.SecRow so = FindSecRow(m.SecurityID, false);
             if (so == null)
             {
                 so = OutOfOrdMsg(m, m.SecurityID);
             }
 
-            so.StartUpdate((uint)m.SecurityID);
+            so.StartUpdate(m.SecurityID);
 
             bool isCOBT = false;
             VHMessage vhm = m as VHMessage;
@@ -384,11 +384,11 @@ using TaltaVan.Spider;
             string tradeType = (vhm == null) ? "FH" : "VH";
             if (!isCOBT)
             {
-                m_K300Trades.AddTrade((uint)m.SecurityID, so, tradeType, m.SeqNumber, null);
+                m_K300Trades.AddTrade(m.SecurityID, so, tradeType, m.SeqNumber, null);
             }
             else
             {
-                m_K300Trades.AddBlockTrade((uint)m.SecurityID, so, tradeType, m.SeqNumber, m.LastTradePrice);
+                m_K300Trades.AddBlockTrade(m.SecurityID, so, tradeType, m.SeqNumber, m.LastTradePrice);
             }
         }
 
@@ -866,7 +866,7 @@ using TaltaVan.Spider;
 
         private void HandleVEMessage(VEMessage m, DateTime t)
         {
-            var so = FindSecRow((uint)m.SecurityID, false);
+            var so = FindSecRow(m.SecurityID, false);
             if (so == null)
             {
                 so = OutOfOrdMsg(m, m.SecurityID);

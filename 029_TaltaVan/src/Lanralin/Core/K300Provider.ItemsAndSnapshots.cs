@@ -235,7 +235,7 @@ namespace Lanralin.Core
             string name = m_ItemNames.GetName(symbol);
             if (string.IsNullOrEmpty(name))
             {
-                name = ((ICoreBase)this.CoreServer).GetData(userId, symbol, "name@@aocdb", (string)null) as string;
+                name = this.CoreServer.GetData(userId, symbol, "name@@aocdb", null) as string;
                 if ((String.IsNullOrEmpty(name)) || (CoreResult.IsCoreError(name)))
                 {
                     name = sr.GetValue(TAFeedField.name) as string;
@@ -278,7 +278,7 @@ namespace Lanralin.Core
             var it = default(ItemType);
 
             // fast return - try get from db
-            object o = ((ICoreBase)this.CoreServer).GetData("", seccode.ToString(), "db_type@@aocdb", (string)null);
+            object o = this.CoreServer.GetData("", seccode.ToString(), "db_type@@aocdb", null);
             try
             {
                 if (!(o is CoreError))

@@ -757,7 +757,7 @@ namespace Lanralin.Core
 			object newValue = base.ConvertToType(value, k300f.DataType);
 			
 			// there are cases where messages are reset in the Spider. Without this hack, other peers get misleading messages for the symbols and such per default behaviour elsewhere
-			if (value != null && CoreResult.IsCoreError(value) && value == (rx)(rx_i)"^!error!nof!")
+			if (value != null && CoreResult.IsCoreError(value) && value == (rx_i)"^!error!nof!")
 				newValue = CoreResult.NotFound;
 
 			// Stored doubles are kept unscaled; GetData multiplies by the same Multiplier, so
@@ -843,11 +843,11 @@ namespace Lanralin.Core
 				// gives "MAR". Puts use M..X, mapped by subtracting 'M' (77), so "O" is 2 and also
 				// gives "MAR". A letter outside A..X yields an index that GetAbbreviatedMonthName
 				// rejects with an exception.
-				var monthIndex = (int)quotedMonth[0] - 65;
+				var monthIndex = quotedMonth[0] - 65;
 				if (quotedMonth == (rx)"^[M-X]$")
 				{
 						oldStrike = "P";
-						monthIndex = (int)quotedMonth[0] - 77;
+						monthIndex = quotedMonth[0] - 77;
 				}
 				quotedMonth = CultureInfo.InvariantCulture.DateTimeFormat.GetAbbreviatedMonthName(monthIndex + 1).ToUpper();
 			}

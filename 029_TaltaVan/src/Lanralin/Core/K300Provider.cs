@@ -868,7 +868,7 @@ namespace Lanralin.Core
 
         private void HandleVAMessage(VAMessage m, DateTime t)
         {
-            SecRow s = GetOrCreateSecRow((uint)m.SecurityID);
+            SecRow s = GetOrCreateSecRow(m.SecurityID);
             s.StartUpdate(m.SecurityID);
             s.SetValue(TAFeedField.NameHeb, Lanralin.Hebrew.P2L(Lanralin.Hebrew.HebUnicodeTo7Bit(m.NameHebrew), true).Trim());
             s.SetValue(TAFeedField.SymbHeb, Lanralin.Hebrew.P2L(Lanralin.Hebrew.HebUnicodeTo7Bit(m.SymbolHebrew), true).Trim());
@@ -882,8 +882,8 @@ namespace Lanralin.Core
             s.SetValue(TAFeedField.SubSector, m.SubSector);
             s.SetValue(TAFeedField.DerivativeType, 0);
             s.SetValue(TAFeedField.UpdateTime, t);
-            s.SetValue(TAFeedField.InTA125, (bool)(Types.TASEBool)m.In_TA125_Index);
-            s.SetValue(TAFeedField.InTA35, (bool)(Types.TASEBool)m.In_TA35_Index);
+            s.SetValue(TAFeedField.InTA125, (bool)m.In_TA125_Index);
+            s.SetValue(TAFeedField.InTA35, (bool)m.In_TA35_Index);
             s.SetValue(TAFeedField.CurrencyType, m.CurrencyType);
             s.SetValue(TAFeedField.CompanyNumber, m.CompanyNum);
             s.SetValue(TAFeedField.ISINCode, m.ISINCode);

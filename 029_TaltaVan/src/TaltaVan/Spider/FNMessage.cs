@@ -41,9 +41,9 @@ namespace TaltaVan.Spider
 			: base()
 		{
 			this.MarketID               = MarketID;
-			this.SecurityID             = (uint)(SecurityID.Trim().Length > 0 ? UInt32.Parse(SecurityID) : 0);
+			this.SecurityID             = SecurityID.Trim().Length > 0 ? UInt32.Parse(SecurityID) : 0;
 			// Blank text becomes 0 for both numbers; non-numeric text throws.
-			this.OpenInterest           = (uint)(OpenInterest.Trim().Length > 0 ? UInt32.Parse(OpenInterest) : 0);
+			this.OpenInterest           = OpenInterest.Trim().Length > 0 ? UInt32.Parse(OpenInterest) : 0;
 			this.OpenInterestPercentage = new TASEDecimalOpenInterestPercentage (OpenInterestPercentage);
 		}
 		public FNMessage (	String MarketID,

@@ -35,7 +35,7 @@ namespace TaltaVan.Spider
 			: base()
 		{
 			this.MarketID               = MarketID;
-			this.SecurityID             = (uint)(SecurityID.Trim().Length > 0 ? UInt32.Parse(SecurityID) : 0);
+			this.SecurityID             = SecurityID.Trim().Length > 0 ? UInt32.Parse(SecurityID) : 0;
 			this.NextDayStatus          = NextDayStatus; 
 		}
 		public FOMessage (	String MarketID,

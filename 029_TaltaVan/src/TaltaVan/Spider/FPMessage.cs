@@ -59,8 +59,8 @@ namespace TaltaVan.Spider
             : base()
         {
             this.MarketID = MarketID;
-            this.UnderlyingAssetCode = (uint)(UnderlyingAssetCode.Trim().Length > 0 ? UInt32.Parse(UnderlyingAssetCode) : 0);
-            this.UnderlyingAssetType = (uint)(UnderlyingAssetType.Trim().Length > 0 ? UInt32.Parse(UnderlyingAssetType) : 0);
+            this.UnderlyingAssetCode = UnderlyingAssetCode.Trim().Length > 0 ? UInt32.Parse(UnderlyingAssetCode) : 0;
+            this.UnderlyingAssetType = UnderlyingAssetType.Trim().Length > 0 ? UInt32.Parse(UnderlyingAssetType) : 0;
             // The asset ID goes through SpiderParser rather than the Trim/Parse pattern used for
             // the two codes above.
             UnderlyingAssetID = SpiderParser.ParseUInt32(UnderlyingAssetIDStr);

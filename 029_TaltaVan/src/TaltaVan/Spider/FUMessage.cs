@@ -62,7 +62,7 @@ namespace TaltaVan.Spider
 			: base()
 		{
 			this.MarketID               = MarketID;
-			this.UnderlyingAssetCode    = (uint)(UnderlyingAssetCode.Trim().Length > 0    ? UInt32.Parse(UnderlyingAssetCode) : 0);
+			this.UnderlyingAssetCode    = UnderlyingAssetCode.Trim().Length > 0    ? UInt32.Parse(UnderlyingAssetCode) : 0;
 			this.StatusOfUnderlyingAsset= StatusOfUnderlyingAsset; 
 			this.SecStateCode           = SecStateCode; 
 			this.TradeSuspensionCode    = TradeSuspensionCode.Trim().Length > 0 ? Int32.Parse(TradeSuspensionCode) : 0;

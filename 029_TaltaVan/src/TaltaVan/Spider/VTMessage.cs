@@ -102,7 +102,7 @@ namespace TaltaVan.Spider
 			this.MarketID                   = MarketID;
 			// A blank or all-space SecurityID becomes 0; any other text must parse as UInt32 or
 			// the constructor throws.
-			this.SecurityID                 = (uint)(SecurityID.Trim().Length > 0 ? UInt32.Parse(SecurityID) : 0);
+			this.SecurityID                 = SecurityID.Trim().Length > 0 ? UInt32.Parse(SecurityID) : 0;
 			this.LastTradePrice             = new TASEDecimalPrice(LastTradePrice);
 			DateTime dt;
 			// A time that does not match exactly HH:mm:ss.fff, including an empty field, is stored
@@ -141,10 +141,10 @@ namespace TaltaVan.Spider
 			this.PercentYield               = PercentYield;
 			// The UInt32 counts are widened to decimal and then cast to TASEDecimalPrice, so these
 			// fields share the type used when parsing text.
-			this.LastTradeVolume            = (TASEDecimalPrice)(decimal)LastTradeVolume;
-			this.TotalVolume                = (TASEDecimalPrice)(decimal)TotalVolume;
-			this.TotalMonetaryVolume        = (TASEDecimalPrice)(decimal)TotalMonetaryVolume;
-			this.NumberOfTrades             = (TASEDecimalPrice)(decimal)NumberOfTrades;
+			this.LastTradeVolume            = (TASEDecimalPrice)LastTradeVolume;
+			this.TotalVolume                = (TASEDecimalPrice)TotalVolume;
+			this.TotalMonetaryVolume        = (TASEDecimalPrice)TotalMonetaryVolume;
+			this.NumberOfTrades             = (TASEDecimalPrice)NumberOfTrades;
 			this.CoordinatedTradeIndicator  = CoordinatedTradeIndicator;
 			this.Retransmission             = new TASERetransmissionCode(Retransmission);
 		}

@@ -138,7 +138,7 @@ namespace TaltaVan.Spider
 			this.MarketID = MarketID;
 			// A blank security field yields 0; any other non-numeric text makes uint.Parse throw
 			// and aborts the whole message.
-			this.SecurityID = (uint)((SecurityID.Trim().Length > 0)? uint.Parse(SecurityID): 0);
+			this.SecurityID = (SecurityID.Trim().Length > 0)? uint.Parse(SecurityID): 0;
 			this.LastTradePrice = new TaltaVan.Types.TASEDecimalPrice(LastTradePrice);
 			DateTime tmpDateTime;
 			// A blank or malformed time does not throw; it becomes DateTime.MinValue, which
@@ -192,10 +192,10 @@ namespace TaltaVan.Spider
 			this.LastTradePrice = LastTradePrice;
 			this.LastTradeTime = LastTradeTime;
 			this.PercentChange = PercentChange;
-			this.LastTradeVolume = (TaltaVan.Types.TASEDecimalPrice)(decimal)LastTradeVolume;
-			this.TotalVolume = (TaltaVan.Types.TASEDecimalPrice)(decimal)TotalVolume;
-			this.TotalMonetaryVolume = (TaltaVan.Types.TASEDecimalPrice)(decimal)TotalMonetaryVolume;
-			this.NumberOfTrades = (TaltaVan.Types.TASEDecimalPrice)(decimal)NumberOfTrades;
+			this.LastTradeVolume = (TaltaVan.Types.TASEDecimalPrice)LastTradeVolume;
+			this.TotalVolume = (TaltaVan.Types.TASEDecimalPrice)TotalVolume;
+			this.TotalMonetaryVolume = (TaltaVan.Types.TASEDecimalPrice)TotalMonetaryVolume;
+			this.NumberOfTrades = (TaltaVan.Types.TASEDecimalPrice)NumberOfTrades;
 			this.Retransmission = new TaltaVan.Types.TASERetransmissionCode(Retransmission);
 			this.CoordinatedTradeIndicator = CoordinatedTradeIndicator;
 		}
@@ -276,7 +276,7 @@ namespace TaltaVan.Spider
 		internal VIMessage(String MarketID, String SecurityID, String HighTradePrice, String LowTradePrice)
 		{
 			this.MarketID = MarketID;
-			this.SecurityID = (uint)((SecurityID.Trim().Length > 0)? uint.Parse(SecurityID): 0);
+			this.SecurityID = (SecurityID.Trim().Length > 0)? uint.Parse(SecurityID): 0;
 			this.HighTradePrice = new TaltaVan.Types.TASEDecimalPrice(HighTradePrice);
 			this.LowTradePrice = new TaltaVan.Types.TASEDecimalPrice(LowTradePrice);
 		}
@@ -317,7 +317,7 @@ namespace TaltaVan.Spider
 		internal FIMessage(String MarketID, String SecurityID, String HighTradePrice, String LowTradePrice)
 		{
 			this.MarketID = MarketID;
-			this.SecurityID = (uint)((SecurityID.Trim().Length > 0)? uint.Parse(SecurityID): 0);
+			this.SecurityID = (SecurityID.Trim().Length > 0)? uint.Parse(SecurityID): 0;
 			this.HighTradePrice = new TaltaVan.Types.TASEDecimalPrice(HighTradePrice);
 			this.LowTradePrice = new TaltaVan.Types.TASEDecimalPrice(LowTradePrice);
 		}
@@ -487,7 +487,7 @@ namespace TaltaVan.Spider
 		internal VMMessage(String MarketID, String SecurityID, String BaseYield, String redemptionDate, String CompoundInterest)
 		{
 			this.MarketID = MarketID;
-			this.SecurityID = (uint)((SecurityID.Trim().Length > 0)? uint.Parse(SecurityID): 0);
+			this.SecurityID = (SecurityID.Trim().Length > 0)? uint.Parse(SecurityID): 0;
 			this.BaseYield = new TaltaVan.Types.TASEDecimalYiled(BaseYield);
 			DateTime tmpDate = DateTime.MinValue;
 			// An unparsable date is left as DateTime.MinValue and comes back out of Serialize as

@@ -139,7 +139,7 @@ namespace Lanralin.Core.K300
             foreach (int symbol in dict.Keys)
             {
                 w.Write(symbol);
-                SecRow row = dict[symbol] as SecRow;
+                SecRow row = dict[symbol];
                 row.Write(w);
             }
             // The marker is written last; a reader that finds 0 rejects the file.
@@ -159,7 +159,7 @@ namespace Lanralin.Core.K300
             foreach (int symbol in dict.Keys)
             {
                 w.Write(symbol);
-                SecRow row = dict[symbol] as SecRow;
+                SecRow row = dict[symbol];
                 row.Write(w);
             }
             sw.Stop();
