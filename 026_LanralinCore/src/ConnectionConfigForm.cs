@@ -329,7 +329,7 @@ namespace Lanralin.Core
             protocol = "";
             // When the prefix is null or the comparison fails, the protocol falls back to "http"
             // and the port to 0, which then appears in the port box.
-            if ((prefix ?? "") != (Lanralin.rx)(Lanralin.rx_i)"(http(s?))://\\*:(\\d+)/?")
+            if ((prefix ?? "") != (Lanralin.rx_i)"(http(s?))://\\*:(\\d+)/?")
             {
                 protocol = "http";
                 return 0;
@@ -436,7 +436,7 @@ namespace Lanralin.Core
                 {
                     // Missing credentials, or the user name equal to the literal shown, fall back
                     // to Tester.
-                    if (string.IsNullOrEmpty(dealerUrl) || string.IsNullOrEmpty(userName) || userName == (Lanralin.rx)(Lanralin.rx_i)"@@user@@")
+                    if (string.IsNullOrEmpty(dealerUrl) || string.IsNullOrEmpty(userName) || userName == (Lanralin.rx_i)"@@user@@")
                     {
                         coreMode = CoreMode.Tester;
                     }

@@ -54,7 +54,7 @@ namespace Lanralin.Core
       {
         // A snapshot is taken under the lock so that filtering, which may be slow, does not block
         // LoadChains from clearing the list or ChainInit from adding to it.
-        DynamicChain[] dynamicChainArray1 = (DynamicChain[]) null;
+        DynamicChain[] dynamicChainArray1 = null;
         lock (this.m_DynamicChains)
           dynamicChainArray1 = this.m_DynamicChains.ToArray();
         foreach (DynamicChain dynamicChain in dynamicChainArray1)
@@ -66,7 +66,7 @@ namespace Lanralin.Core
           if (!dynamicChain.EqualContent(filter))
           {
             dynamicChain.Content = filter.ToArray();
-            Logger.WriteVerbose("Dynamic Chain {0} changed: now has {1} items", (object) dynamicChain.Symbol, (object) filter.Count);
+            Logger.WriteVerbose("Dynamic Chain {0} changed: now has {1} items", dynamicChain.Symbol, filter.Count);
             // Only chains whose content actually changed are updated and have their cluster cache
             // cleared.
             Cluster.ClearCacheForChain(dynamicChain.Symbol);
@@ -79,8 +79,8 @@ namespace Lanralin.Core
     public HierManager(NorvaNoServer core)
     {
       this.m_Core = core;
-      core.RegisterNotificationListener((ICoreNotify) this);
-      this.m_Timer = new Timer(new TimerCallback(this.HandleTimer), (object) null, -1, -1);
+      core.RegisterNotificationListener(this);
+      this.m_Timer = new Timer(new TimerCallback(this.HandleTimer), null, -1, -1);
       this.m_OutChainsFilename = Path.Combine(FensaVio.Misc.GetApplicationDirectory(), "CoreChains.ace");
       this.m_AliasFilename = Path.Combine(FensaVio.Misc.GetApplicationDirectory(), "CoreChainsAlias.ace");
       // A missing or invalid saved tree is rebuilt synchronously once. If the second load still
@@ -118,12 +118,12 @@ namespace Lanralin.Core
       {
         // Chains themselves are added as items, so the cache holds both chains and their members.
         // A member shared by several chains appears once, because of set equality.
-        itemInfoSet.Add((ItemInfo) chainNode);
+        itemInfoSet.Add(chainNode);
         foreach (ItemInfo itemInfo in chainNode.Content)
           itemInfoSet.Add(itemInfo);
       }
       this.m_ItemsCache = itemInfoSet;
-      this.m_AllItemsCache = new ItemInfoList((IEnumerable<ItemInfo>) itemInfoSet);
+      this.m_AllItemsCache = new ItemInfoList(itemInfoSet);
     }
 
     public ChainNode GetChain(string userid, string symbol = "")
@@ -145,7 +145,7 @@ namespace Lanralin.Core
           return this.m_Core.GetDynamicChain(symbol.Remove(0, dynamicPrefix.Length), userid);
         return chain;
       }
-      return (ChainNode) null;
+      return null;
     }
 
     private ChainNode CreateChain(XmlElement el, Dictionary<string, ChainNode> dict) => this.CreateChain(el, dict, false, out bool _);
@@ -165,10 +165,10 @@ namespace Lanralin.Core
     {
       isLink = false;
       if (el == null || dict == null)
-        return (ChainNode) null;
+        return null;
       string s = el.GetAttribute("Symbol");
       if (string.IsNullOrEmpty(s))
-        return (ChainNode) null;
+        return null;
       string symbol = HierManager.FixBadSymbol(s);
       ChainNode owner;
       // A symbol already in the dictionary returns the existing node rather than a new one. This
@@ -177,14 +177,14 @@ namespace Lanralin.Core
       if (dict.TryGetValue(symbol.ToLower(), out owner))
       {
         if (!bool.TryParse(el.GetAttribute("Link"), out isLink) || !isLink || isdynamic)
-          AceLogger.WriteError("HierManager: CreateChain() - chain {0} is already defined", (object) symbol);
+          AceLogger.WriteError("HierManager: CreateChain() - chain {0} is already defined", symbol);
         return owner;
       }
       string name = el.GetAttribute("Name");
       if (string.IsNullOrEmpty(name))
         name = symbol;
       if (isdynamic)
-        owner = (ChainNode) new DynamicChain(symbol, name, el.GetAttribute("Cluster"), this.m_Core);
+        owner = new DynamicChain(symbol, name, el.GetAttribute("Cluster"), this.m_Core);
       else
         owner = new ChainNode(symbol, name);
       dict.Add(symbol.ToLower(), owner);
@@ -201,12 +201,12 @@ namespace Lanralin.Core
           {
             if (dict.ContainsKey(key.ToLower()))
             {
-              AceLogger.WriteError("HierManager: CreateChain() - alias chain {0} (to {1}) is already defined", (object) key, (object) symbol);
+              AceLogger.WriteError("HierManager: CreateChain() - alias chain {0} (to {1}) is already defined", key, symbol);
             }
             else
             {
-              Logger.WriteVerbose("HierManager: CreateChain() - adding alias {0} to chain {1}", (object) key, (object) symbol);
-              dict.Add(key.ToLower(), (ChainNode) owner);
+              Logger.WriteVerbose("HierManager: CreateChain() - adding alias {0} to chain {1}", key, symbol);
+              dict.Add(key.ToLower(), owner);
             }
           }
         }
@@ -228,11 +228,11 @@ namespace Lanralin.Core
     private ItemInfo CreateItem(XmlElement el)
     {
       if (el == null)
-        return (ItemInfo) null;
+        return null;
       string symbol = el.GetAttribute("Symbol");
       string name = el.GetAttribute("Name");
       if (string.IsNullOrEmpty(symbol))
-        return (ItemInfo) null;
+        return null;
       if (string.IsNullOrEmpty(name))
         name = symbol;
       ItemType Result = ItemType.rtt;
@@ -244,7 +244,7 @@ namespace Lanralin.Core
 
     private Dictionary<string, ChainNode> LoadChains(string fname, string aliasFname)
     {
-      Logger.WriteInfo("HierManager: starting LoadChains() from {0}", (object) fname);
+      Logger.WriteInfo("HierManager: starting LoadChains() from {0}", fname);
       // Dynamic chains are cleared before parsing. If loading then fails and returns null, the
       // background thread has no dynamic chains to refresh, even though the previous dictionary
       // stays in use.
@@ -255,26 +255,26 @@ namespace Lanralin.Core
         XmlDocument document = FensaVio.Misc.ReadFromFile(fname, false);
         if (document == null)
         {
-          AceLogger.WriteError("HierManager: Cannot LoadChains from {0}", (object) fname);
-          return (Dictionary<string, ChainNode>) null;
+          AceLogger.WriteError("HierManager: Cannot LoadChains from {0}", fname);
+          return null;
         }
         XmlElement documentElement = document.DocumentElement;
         if (documentElement == null || documentElement.Name != "CoreChains")
         {
           AceLogger.WriteError("HierManager: Root element <CoreChains> is missing");
-          return (Dictionary<string, ChainNode>) null;
+          return null;
         }
         XmlElement firstChild = documentElement.FirstChild as XmlElement;
         if (firstChild == null || firstChild.Name != "Chain")
         {
-          AceLogger.WriteError("HierManager: invalid root element in {0}", (object) fname);
-          return (Dictionary<string, ChainNode>) null;
+          AceLogger.WriteError("HierManager: invalid root element in {0}", fname);
+          return null;
         }
         ChainNode me = this.CreateChain(firstChild, dict);
         if (me == null)
         {
-          AceLogger.WriteError("HierManager: cannot create root chain from {0}", (object) fname);
-          return (Dictionary<string, ChainNode>) null;
+          AceLogger.WriteError("HierManager: cannot create root chain from {0}", fname);
+          return null;
         }
         this.ChainInit(me, firstChild, dict);
         // The root symbol comes from the file's first Chain, so GetChain with no symbol follows
@@ -283,25 +283,25 @@ namespace Lanralin.Core
         // Aliases load after the whole tree so they can point to any chain. An alias that collides
         // with an existing key or names an unknown chain is logged and skipped.
         this.LoadAliases(aliasFname, dict);
-        Logger.WriteInfo("HierManager: done LoadChains(). Total: {0} chains loaded", (object) dict.Keys.Count);
+        Logger.WriteInfo("HierManager: done LoadChains(). Total: {0} chains loaded", dict.Keys.Count);
       }
       catch (Exception ex)
       {
         AceLogger.WriteException(ex);
-        return (Dictionary<string, ChainNode>) null;
+        return null;
       }
       return dict;
     }
 
     private void LoadAliases(string fname, Dictionary<string, ChainNode> chains)
     {
-      Logger.WriteInfo("HierManager: loading chains aliases from {0}", (object) fname);
+      Logger.WriteInfo("HierManager: loading chains aliases from {0}", fname);
       try
       {
         XmlDocument document = FensaVio.Misc.ReadFromFile(fname, false);
         if (document == null)
         {
-          AceLogger.WriteError("HierManager: Cannot Load aliases from {0}", (object) fname);
+          AceLogger.WriteError("HierManager: Cannot Load aliases from {0}", fname);
         }
         else
         {
@@ -322,18 +322,18 @@ namespace Lanralin.Core
                 {
                   if (chains.ContainsKey(alias.ToLower()))
                   {
-                    AceLogger.WriteError("HierManager: LoadAliases() - alias chain {0} (to {1}) is already defined", (object) alias, (object) chainName);
+                    AceLogger.WriteError("HierManager: LoadAliases() - alias chain {0} (to {1}) is already defined", alias, chainName);
                   }
                   else
                   {
                     ChainNode chainNode;
                     if (!chains.TryGetValue(chainName.ToLower(), out chainNode))
                     {
-                      AceLogger.WriteError("HierManager: LoadAliases() - chain {0} not found", (object) chainName);
+                      AceLogger.WriteError("HierManager: LoadAliases() - chain {0} not found", chainName);
                     }
                     else
                     {
-                      Logger.WriteVerbose("HierManager: LoadAliases() - adding alias {0} to chain {1}", (object) alias, (object) chainName);
+                      Logger.WriteVerbose("HierManager: LoadAliases() - adding alias {0} to chain {1}", alias, chainName);
                       chains.Add(alias.ToLower(), chainNode);
                     }
                   }
@@ -370,7 +370,7 @@ namespace Lanralin.Core
               // expanded. Expanding them would overwrite the original chain's Content.
               if (!isLink)
                 this.ChainInit(me1, el1, dict);
-              newContent.Add((ItemInfo) me1);
+              newContent.Add(me1);
             }
           }
           else if (this.IsDynamicChain(el1.Name))
@@ -381,7 +381,7 @@ namespace Lanralin.Core
               // Dynamic chains start empty. The background DynamicChains thread fills them from
               // m_AllItemsCache.
               dynamicChain.Content = new ItemInfo[0];
-              newContent.Add((ItemInfo) dynamicChain);
+              newContent.Add(dynamicChain);
               this.AddDynamicChain(dynamicChain as DynamicChain);
             }
           }
@@ -411,7 +411,7 @@ namespace Lanralin.Core
       {
         HierManager.HierState hierState = this.BuildHierarchy();
         if (hierState == HierManager.HierState.Changed)
-          this.m_Core.NotifyListeners((ICoreNotify) null, CoreResult.hierChangedNotify.ToString());
+          this.m_Core.NotifyListeners(null, CoreResult.hierChangedNotify.ToString());
         if (hierState == HierManager.HierState.Cyclic)
           this.m_Timer.Change(1000, -1);
         if (hierState != HierManager.HierState.Error)
@@ -475,13 +475,13 @@ namespace Lanralin.Core
         this.SetItemsDictionary();
         XmlDocument document = FensaVio.Misc.ReadFromFile(HierManager.m_MainHierFilename, false);
         if (document == null)
-          throw new AceException("Cannot read from {0} hierarchy file", (object) HierManager.m_MainHierFilename);
+          throw new AceException("Cannot read from {0} hierarchy file", HierManager.m_MainHierFilename);
         if (!(document.SelectSingleNode("MainHier") is XmlElement elSrc))
-          throw new AceException("HierManager: Missing root 'MainHier' element in main hierarchy file {0}", (object) HierManager.m_MainHierFilename);
+          throw new AceException("HierManager: Missing root 'MainHier' element in main hierarchy file {0}", HierManager.m_MainHierFilename);
         XmlDocument xmlDocument1 = new XmlDocument();
         XmlElement element = xmlDocument1.CreateElement(elSrc.Name);
         this.ExpandInclude(elSrc, element);
-        xmlDocument1.AppendChild((XmlNode) element);
+        xmlDocument1.AppendChild(element);
         try
         {
           xmlDocument1.Save("HierInter.tmp.ace");
@@ -491,11 +491,11 @@ namespace Lanralin.Core
         }
         XmlDocument xmlDocument2 = new XmlDocument();
         XmlElement el = xmlDocument2.CreateElement("CoreChains");
-        xmlDocument2.AppendChild((XmlNode) el);
+        xmlDocument2.AppendChild(el);
         this.DoHierarchyChain(element, el);
         string str = this.m_OutChainsFilename + ".tmp";
         xmlDocument2.Save(str);
-        Logger.WriteInfo("HierManager: Temporary hierarchy XML file {0} saved OK", (object) str);
+        Logger.WriteInfo("HierManager: Temporary hierarchy XML file {0} saved OK", str);
         // Comments and whitespace are ignored so that only a real structural or value change in
         // the rebuilt tree counts as a change. When the comparison throws, for example because the
         // output file does not exist yet, flag stays false and the new file is copied into place.
@@ -505,15 +505,15 @@ namespace Lanralin.Core
         bool flag = false;
         try
         {
-          flag = xmlDiff.Compare(this.m_OutChainsFilename, str, false, (XmlWriter) null);
+          flag = xmlDiff.Compare(this.m_OutChainsFilename, str, false, null);
         }
         catch (Exception ex)
         {
-          AceLogger.WriteError("HierManager: Exception in xmlDiff {0} comparing {1} with {2}", (object) ex.Message, (object) this.m_OutChainsFilename, (object) str);
+          AceLogger.WriteError("HierManager: Exception in xmlDiff {0} comparing {1} with {2}", ex.Message, this.m_OutChainsFilename, str);
         }
         if (flag)
         {
-          Logger.WriteInfo("HierManager: No changes detected in {0}", (object) this.m_OutChainsFilename);
+          Logger.WriteInfo("HierManager: No changes detected in {0}", this.m_OutChainsFilename);
           return HierManager.HierState.Unchanged;
         }
         try
@@ -522,7 +522,7 @@ namespace Lanralin.Core
           // diff, so readers never see a half-written CoreChains file and an unchanged tree leaves
           // the file timestamp untouched.
           File.Copy(str, this.m_OutChainsFilename, true);
-          Logger.WriteInfo("Hiermanager: Hierarchy file {0} updated OK", (object) this.m_OutChainsFilename);
+          Logger.WriteInfo("Hiermanager: Hierarchy file {0} updated OK", this.m_OutChainsFilename);
         }
         catch (Exception ex)
         {
@@ -562,7 +562,7 @@ namespace Lanralin.Core
             {
               XmlElement newChild = this.LoadFromInclude(filename, dstEl.OwnerDocument);
               if (newChild != null)
-                dstEl.AppendChild((XmlNode) newChild);
+                dstEl.AppendChild(newChild);
             }
           }
           else if (xmlElement.Name == "AutoInclude")
@@ -577,7 +577,7 @@ namespace Lanralin.Core
               HashSet<string> autoParams = new HashSet<string>();
               XmlElement autoHier = this.m_Core.GetAutoHier(attribute, dstEl.OwnerDocument, xmlElement, autoParams);
               if (autoHier != null)
-                dstEl.AppendChild((XmlNode) autoHier);
+                dstEl.AppendChild(autoHier);
             }
           }
           else
@@ -585,7 +585,7 @@ namespace Lanralin.Core
             XmlElement element = dstEl.OwnerDocument.CreateElement(xmlElement.Name);
             foreach (XmlAttribute attribute in (XmlNamedNodeMap) xmlElement.Attributes)
               element.SetAttribute(attribute.Name, attribute.Value);
-            dstEl.AppendChild((XmlNode) element);
+            dstEl.AppendChild(element);
             this.ExpandInclude(xmlElement, element);
           }
         }
@@ -631,7 +631,7 @@ namespace Lanralin.Core
           {
             XmlElement element = dstEl.OwnerDocument.CreateElement("Item");
             this.XmlCopyAttributes(xmlElement, element);
-            dstEl.AppendChild((XmlNode) element);
+            dstEl.AppendChild(element);
             if (usedItems != null)
               usedItems.Add(element.GetAttribute("Symbol"));
           }
@@ -648,7 +648,7 @@ namespace Lanralin.Core
             if (Result)
             {
               element.SetAttribute("Cluster", xmlElement.GetAttribute("Cluster"));
-              dstEl.AppendChild((XmlNode) element);
+              dstEl.AppendChild(element);
             }
             else
             {
@@ -669,7 +669,7 @@ namespace Lanralin.Core
               // empty element, with no provider lookup.
               if (xmlElement.ChildNodes.Count == 0 && string.IsNullOrEmpty(whereExp) && string.IsNullOrEmpty(source) && string.IsNullOrEmpty(baseWhere))
               {
-                dstEl.AppendChild((XmlNode) element);
+                dstEl.AppendChild(element);
               }
               else
               {
@@ -678,7 +678,7 @@ namespace Lanralin.Core
                   Result = distinctBase;
                 HashSet<string> chainUsedItems = new HashSet<string>();
                 bool chainFiltered = this.DoWhereExpression(element, whereExp, sort, chainItems, chainUsedItems, usedItems, Result);
-                dstEl.AppendChild((XmlNode) element);
+                dstEl.AppendChild(element);
                 this.DoHierarchyChain(xmlElement, element, source, chainItems, chainUsedItems, Result, chainFiltered);
                 // The leftovers chain, named Symbol_OTHERS, collects base items no sub-branch
                 // used. It is added only under the root or where BaseWhere is set, though note
@@ -692,7 +692,7 @@ namespace Lanralin.Core
                 // Symbols used in the subtree are passed up, so distinct siblings and the parent's
                 // leftovers exclude them.
                 if (usedItems != null)
-                  usedItems.UnionWith((IEnumerable<string>) chainUsedItems);
+                  usedItems.UnionWith(chainUsedItems);
               }
             }
           }
@@ -701,7 +701,7 @@ namespace Lanralin.Core
             XmlElement element = dstEl.OwnerDocument.CreateElement("Chain");
             element.SetAttribute("Symbol", xmlElement.GetAttribute("Symbol"));
             element.SetAttribute("Link", "True");
-            dstEl.AppendChild((XmlNode) element);
+            dstEl.AppendChild(element);
           }
         }
       }
@@ -725,7 +725,7 @@ namespace Lanralin.Core
       element.SetAttribute("Name", el.GetAttribute("Name") + " - אחר");
       foreach (ItemInfo itemInfo in (List<ItemInfo>) leftover)
         this.AddItem(element, itemInfo, usedItems);
-      el.AppendChild((XmlNode) element);
+      el.AppendChild(element);
     }
 
     private ItemInfoList GetLeftoverItems(ItemInfoList baseItems, HashSet<string> usedItems)
@@ -770,7 +770,7 @@ namespace Lanralin.Core
 
     private ItemInfoList GetBaseItems(string baseWhere, ItemInfoList items, string src)
     {
-      ItemInfoList itemInfoList = (ItemInfoList) null;
+      ItemInfoList itemInfoList = null;
       if (items != null)
         itemInfoList = items;
       if (string.IsNullOrEmpty(src))
@@ -790,7 +790,7 @@ namespace Lanralin.Core
             }
           }
           itemInfoList = new ItemInfoList();
-          itemInfoList.AddRange((IEnumerable<ItemInfo>) collection);
+          itemInfoList.AddRange(collection);
         }
       }
       else
@@ -798,10 +798,10 @@ namespace Lanralin.Core
         ItemInfoList itemInfoList2;
         if (!this.m_ItemsPerProviderDict.TryGetValue(src.ToLower(), out itemInfoList2))
         {
-          AceLogger.WriteError("HierManager.GetBaseItems: Source {0} is not in ItemsPerProvider dictionary", (object) src);
+          AceLogger.WriteError("HierManager.GetBaseItems: Source {0} is not in ItemsPerProvider dictionary", src);
           // An unknown source gives null, and DoFilterCluster treats a null list as unfiltered, so
           // the chain gets no items.
-          return (ItemInfoList) null;
+          return null;
         }
         if (itemInfoList == null)
         {
@@ -829,20 +829,20 @@ namespace Lanralin.Core
         }
       }
       if (itemInfoList == null)
-        return (ItemInfoList) null;
+        return null;
       return string.IsNullOrEmpty(baseWhere) ? itemInfoList : this.GetFilteredItems(itemInfoList, baseWhere);
     }
 
     private ItemInfoList GetFilteredItems(ItemInfoList allItems, string expr)
     {
       if (string.IsNullOrEmpty(expr) || allItems == null)
-        return (ItemInfoList) null;
-      Cluster cluster = new Cluster((ICoreBase) this.m_Core);
+        return null;
+      Cluster cluster = new Cluster(this.m_Core);
       cluster.Parse("WHERE " + expr);
       ItemInfoList filteredItems = new ItemInfoList();
       foreach (ItemInfo d in (List<ItemInfo>) allItems)
       {
-        if (cluster.Filter.Eval((IExpNodeDataField) new ExpNodeClasterDataField((ICoreBase) this.m_Core, string.Empty, (Item) d)) is bool flag && flag)
+        if (cluster.Filter.Eval(new ExpNodeClasterDataField(this.m_Core, string.Empty, d)) is bool flag && flag)
           filteredItems.Add(d);
       }
       return filteredItems;
@@ -856,26 +856,26 @@ namespace Lanralin.Core
 
     private XmlElement LoadFromInclude(string inclFile, XmlDocument dstDoc)
     {
-      XmlElement newChild = (XmlElement) null;
+      XmlElement newChild = null;
       try
       {
-        Logger.WriteInfo("HierManager: including hierarchy from {0}", (object) inclFile);
+        Logger.WriteInfo("HierManager: including hierarchy from {0}", inclFile);
         XmlDocument document = FensaVio.Misc.ReadFromFile(inclFile, false);
         if (document == null)
         {
-          AceLogger.WriteError("HierManager: failed to load xml {0}", (object) inclFile);
-          return (XmlElement) null;
+          AceLogger.WriteError("HierManager: failed to load xml {0}", inclFile);
+          return null;
         }
         XmlElement documentElement = document.DocumentElement;
         if (documentElement == null)
         {
-          AceLogger.WriteError("HierManager: Missing root element in hierarchy file {0}", (object) inclFile);
-          return (XmlElement) null;
+          AceLogger.WriteError("HierManager: Missing root element in hierarchy file {0}", inclFile);
+          return null;
         }
         if (!this.IsChain(documentElement.Name))
         {
-          AceLogger.WriteError("HierManager: Root element must be 'Chain' in hierarchy file {0}", (object) inclFile);
-          return (XmlElement) null;
+          AceLogger.WriteError("HierManager: Root element must be 'Chain' in hierarchy file {0}", inclFile);
+          return null;
         }
         newChild = dstDoc.CreateElement("Chain");
         newChild.SetAttribute("Symbol", documentElement.GetAttribute("Symbol"));
@@ -885,7 +885,7 @@ namespace Lanralin.Core
       catch (Exception ex)
       {
         AceLogger.WriteException(ex);
-        return (XmlElement) null;
+        return null;
       }
       return newChild;
     }
@@ -903,7 +903,7 @@ namespace Lanralin.Core
         return false;
       try
       {
-        Cluster cluster = new Cluster((ICoreBase) this.m_Core);
+        Cluster cluster = new Cluster(this.m_Core);
         string exp = "WHERE " + whereExp;
         if (!string.IsNullOrEmpty(sort))
           exp = exp + " SORTBY " + sort;
@@ -912,13 +912,13 @@ namespace Lanralin.Core
       }
       catch (Exception ex)
       {
-        AceLogger.WriteException(ex, string.Format("Bad Hierarchy Where expression: {0}", (object) whereExp));
+        AceLogger.WriteException(ex, string.Format("Bad Hierarchy Where expression: {0}", whereExp));
         // A bad Where expression yields a visible error item inside the chain instead of aborting
         // the whole build. It still returns false, so base items may also be added.
         XmlElement element = chainEl.OwnerDocument.CreateElement("Item");
         element.SetAttribute("Symbol", "erroritem");
         element.SetAttribute("Name", "!שגיאה ביצירת הענף!");
-        chainEl.AppendChild((XmlNode) element);
+        chainEl.AppendChild(element);
       }
       return false;
     }
@@ -933,14 +933,14 @@ namespace Lanralin.Core
     {
       if (ilist == null || ilist.Count == 0)
         return false;
-      List<ItemInfo> itemInfoList = new List<ItemInfo>((IEnumerable<ItemInfo>) ilist);
+      List<ItemInfo> itemInfoList = new List<ItemInfo>(ilist);
       List<Tuple<XmlElement, ItemInfo>> matchedItems = new List<Tuple<XmlElement, ItemInfo>>();
       Stopwatch stopwatch = Stopwatch.StartNew();
       int num = 30000;
       // Items whose filter evaluates to a "nic" result are skipped but kept in the working list,
       // so they are evaluated again on the next pass. The loop therefore repeats until every item
       // gives a definite result or 30000 ms have passed.
-      while (itemInfoList.Count > 0 && stopwatch.ElapsedMilliseconds < (long) num)
+      while (itemInfoList.Count > 0 && stopwatch.ElapsedMilliseconds < num)
       {
         HashSet<ItemInfo> itemInfoSet = new HashSet<ItemInfo>();
         foreach (ItemInfo itemInfo in itemInfoList)
@@ -953,7 +953,7 @@ namespace Lanralin.Core
             bool matches = true;
             if (cluster != null)
             {
-              object obj = cluster.Filter.Eval((IExpNodeDataField) new ExpNodeClasterDataField((ICoreBase) this.m_Core, string.Empty, (Item) itemInfo));
+              object obj = cluster.Filter.Eval(new ExpNodeClasterDataField(this.m_Core, string.Empty, itemInfo));
               if (CoreResult.IsNic(obj))
                 continue;
               matches = obj is bool passes ? passes : false;
@@ -968,8 +968,8 @@ namespace Lanralin.Core
         foreach (ItemInfo itemInfo in itemInfoSet)
           itemInfoList.Remove(itemInfo);
       }
-      if (stopwatch.ElapsedMilliseconds >= (long) num)
-        AceLogger.WriteError("HierManager Timeout on doing where expression {0}", (object) cluster?.Filter?.ToString());
+      if (stopwatch.ElapsedMilliseconds >= num)
+        AceLogger.WriteError("HierManager Timeout on doing where expression {0}", cluster?.Filter?.ToString());
       // "ordinal" is always appended as the last sort key, so items that compare equal on the
       // configured fields still get a fixed order. Without it, the saved file could change between
       // builds and cause false Changed results.
@@ -991,14 +991,14 @@ namespace Lanralin.Core
       Cluster cluster)
     {
       if (sortFields == null || sortFields.Count == 0)
-        return new List<Tuple<XmlElement, ItemInfo>>((IEnumerable<Tuple<XmlElement, ItemInfo>>) items);
+        return new List<Tuple<XmlElement, ItemInfo>>(items);
       List<HierManager.HierItem> hierItemList = new List<HierManager.HierItem>();
       foreach (Tuple<XmlElement, ItemInfo> tuple in items)
       {
         HierManager.HierItem hierItem = new HierManager.HierItem();
         hierItem.XmlElement = tuple.Item1;
         hierItem.ItemInfo = tuple.Item2;
-        hierItem.Item = new ClusterElement(hierItem.ItemInfo.Symbol, ClusterElementKind.Symbol, (string) null);
+        hierItem.Item = new ClusterElement(hierItem.ItemInfo.Symbol, ClusterElementKind.Symbol, null);
         hierItem.Branch = 0;
         hierItem.SortFields = sortFields;
         hierItem.cluster = cluster;
@@ -1020,13 +1020,13 @@ namespace Lanralin.Core
       // The display name is taken from the data provider when available, falling back to the
       // item's own name. ItemType is written only when it is not the default rtt, which keeps the
       // output file small.
-      string str = this.m_Core.GetData(string.Empty, item.Symbol, "name@@aocdb", (string) null) as string;
-      if (string.IsNullOrEmpty(str) || CoreResult.IsCoreError((object) str))
+      string str = this.m_Core.GetData(string.Empty, item.Symbol, "name@@aocdb", null) as string;
+      if (string.IsNullOrEmpty(str) || CoreResult.IsCoreError(str))
         str = item.Name;
       element.SetAttribute("Name", str);
       if (item.ItemType != ItemType.rtt)
         element.SetAttribute("ItemType", item.ItemType.ToString());
-      el.AppendChild((XmlNode) element);
+      el.AppendChild(element);
       if (usedItems == null)
         return;
       usedItems.Add(item.Symbol);
@@ -1051,7 +1051,7 @@ namespace Lanralin.Core
           return;
         this.m_ChainsDictionary = dictionary;
         this.RebuildItemsCache();
-        Cluster.ClearAllCache((Context) null);
+        Cluster.ClearAllCache(null);
         ClusterManager.Instance.ExpandAllClusters();
         if (!File.Exists(this.m_OutChainsFilename))
           return;
@@ -1070,7 +1070,7 @@ namespace Lanralin.Core
       element2.SetAttribute("Chains", this.m_ChainsDictionary.Count.ToString());
       element2.SetAttribute("ItemsCache", this.m_ItemsCache.Count.ToString());
       element2.SetAttribute("AllItemsCache", this.m_AllItemsCache.Count.ToString());
-      element1.AppendChild((XmlNode) element2);
+      element1.AppendChild(element2);
       return element1;
     }
 

@@ -35,7 +35,7 @@ namespace Lanralin.Core
             if (!Enum.TryParse(datakind, true, out kind) || kind == HistSqlDataKind.None || kind == HistSqlDataKind.RealTime)
                 kind = HistSqlDataKind.Rates;
             ISqlDataProvider provider = kind == HistSqlDataKind.IntraDay
-                ? (ISqlDataProvider)new IntradayDataProvider()
+                ? new IntradayDataProvider()
                 : kind == HistSqlDataKind.Dividend
                 ? new DividendDataProvider()
                 : new HistoricalDataProvider(kind, NorvaNoServer.Instance);

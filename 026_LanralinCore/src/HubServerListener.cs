@@ -245,9 +245,9 @@ namespace Lanralin.Core
       while (true)
       {
         var contentLenLine = ReceiveLine(socket);
-        if (contentLenLine != null && contentLenLine == (rx)(rx_i)"^content-length: +(\\d+)\\s*$")
+        if (contentLenLine != null && contentLenLine == (rx_i)"^content-length: +(\\d+)\\s*$")
           contentLength = int.Parse(rx.D1);
-        if (contentLenLine != null && contentLenLine == (rx)(rx_i)"^content-type: +(.+)\\s*$")
+        if (contentLenLine != null && contentLenLine == (rx_i)"^content-type: +(.+)\\s*$")
           contentType = rx.D1;
         if (contentLenLine == "") break;
       }
@@ -381,7 +381,7 @@ namespace Lanralin.Core
           SendStatus(socket, uplogStat, outStrl, remoteAddress, false);
           return true;
         case "/lanralin": // rss
-          if (query == (rx)(rx_i)"^/?rss")
+          if (query == (rx_i)"^/?rss")
           {
             var rssStat = HttpStatusCode.InternalServerError;
             string outStrr;

@@ -50,7 +50,7 @@ namespace Lanralin.Core {
                 return response;
             }
 
-			if (query != (rx)(rx_i)@"select\s.*$") {
+			if (query != (rx_i)@"select\s.*$") {
                 response.Error = "bad query";
                 return response;
             }
@@ -62,16 +62,16 @@ namespace Lanralin.Core {
 
             if (symbol != null)
             {
-                query += (rx)(rx_i)@"\$seccode\b" / symbol;
+                query += (rx_i)@"\$seccode\b" / symbol;
                 var issuerno = NorvaNoServer.Instance.GetData(accountToken.Id, symbol, "issuer_num", null);
                 if (issuerno != null && !CoreResult.IsCoreError(issuerno))
                 {
-                    query += (rx)(rx_i)@"\$issuer\b" / issuerno.ToString();
+                    query += (rx_i)@"\$issuer\b" / issuerno.ToString();
                 }
                 var isin = NorvaNoServer.Instance.GetData(accountToken.Id, symbol, "isin", null);
                 if (isin != null && !CoreResult.IsCoreError(isin) && isin.ToString() != "")
                 {
-                    query += (rx)(rx_i)@"\$isin\b" / isin.ToString();
+                    query += (rx_i)@"\$isin\b" / isin.ToString();
                 }
             }
 

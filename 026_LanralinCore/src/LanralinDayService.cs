@@ -98,7 +98,7 @@ namespace Lanralin.Core
 					return response;
 				}
 
-			if (query != (rx)(rx_i)@"select\s.*$")
+			if (query != (rx_i)@"select\s.*$")
 			{
 				response.Error = "bad query";
 				return response;	
@@ -113,12 +113,12 @@ namespace Lanralin.Core
 
 			if (symbol != null)
 			{
-				query += (rx)(rx_i)@"\$seccode\b" / symbol; 
+				query += (rx_i)@"\$seccode\b" / symbol; 
 
 				object issuerRes = NorvaNoServer.Instance.GetData(token.Id, symbol, "issuer_num");
 				bool isIssuerValid = (issuerRes != null && !CoreResult.IsCoreError(issuerRes));
 
-				if (query == (rx)(rx_i)@"\$issuer\b" && !isIssuerValid)
+				if (query == (rx_i)@"\$issuer\b" && !isIssuerValid)
 				{
 					response.Error = "No Issuer For " + symbol;
 					return response;
@@ -126,13 +126,13 @@ namespace Lanralin.Core
 
 				if (isIssuerValid)
 				{
-					query += (rx)(rx_i)@"\$issuer\b" / issuerRes.ToString();
+					query += (rx_i)@"\$issuer\b" / issuerRes.ToString();
 				}
 
 				object isinRes = NorvaNoServer.Instance.GetData(token.Id, symbol, "isin");
 				bool isIsinValid = (isinRes != null && !CoreResult.IsCoreError(isinRes) && isinRes.ToString() != "");
 
-				if (query == (rx)(rx_i)@"\$isin\b" && !isIsinValid)
+				if (query == (rx_i)@"\$isin\b" && !isIsinValid)
 				{
 					response.Error = "No Isin For " + symbol;
 					return response;
@@ -140,7 +140,7 @@ namespace Lanralin.Core
 
 				if (isIsinValid)
 				{
-					query += (rx)(rx_i)@"\$isin\b" / isinRes.ToString();
+					query += (rx_i)@"\$isin\b" / isinRes.ToString();
 				}
 			}
 
@@ -208,7 +208,7 @@ namespace Lanralin.Core
 
 			foreach (DataRow row in result.Rows)
 			{
-				var rowValAsString = (string[])(row.ItemArray.Select<object, string>(x => x.ToString()).ToArray());
+				var rowValAsString = row.ItemArray.Select<object, string>(x => x.ToString()).ToArray();
 				resultStruct.Records.Add(rowValAsString);
 			}
 

@@ -87,7 +87,7 @@ namespace Lanralin.Core
             {
                 // A null request list or null Requests array gives an error before any per-user
                 // stats are recorded.
-                ret.Error = ((object)CoreResult.InvalidParameters ).ToString();
+                ret.Error = CoreResult.InvalidParameters.ToString();
                 return ret;
             }
 

@@ -30,7 +30,7 @@ namespace Lanralin.Core
             switch (feature)
             {
                 case "ClusterRows":
-                    if (software == (rx)(rx_i)"^ace$")
+                    if (software == (rx_i)"^ace$")
                     {
                         // Only "ace" clients qualify, matched case-insensitively; a parsed version
                         // of exactly 0.0 is accepted as well, so "0.0.x" builds get the feature
@@ -39,7 +39,7 @@ namespace Lanralin.Core
                     }
                     return false;
                 case "LanralinHist":
-                    if (software == (rx)(rx_i)"^ace$")
+                    if (software == (rx_i)"^ace$")
                     {
                         return versionNum >= new Version(4, 0) || versionNum == new Version(0, 0);
                     }
@@ -47,7 +47,7 @@ namespace Lanralin.Core
                 case "Search2":
                     // Note that that workaround commited at rev NT 18705 means that Ace 4.16 version doesn't have this
                     //     feature, even thought the bug has been fixed in the mean-time
-                    if (software == (rx)(rx_i)"^ace$")
+                    if (software == (rx_i)"^ace$")
                     {
                         return versionNum > new Version(4, 23) || versionNum == new Version(0, 0);
                     }

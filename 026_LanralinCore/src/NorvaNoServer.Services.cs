@@ -405,7 +405,7 @@ namespace Lanralin.Core
             // Any property whose name ends in "time", in any case, is answered from provider
             // update times; MinValue gives an empty string, and a null result falls through to the
             // later checks.
-            if (property_name == (rx)(rx_i)"time$")
+            if (property_name == (rx_i)"time$")
             {
                 DateTime? time = GetProvidersLastUpdate(property_name);
                 if (time.HasValue)
@@ -441,13 +441,13 @@ namespace Lanralin.Core
                 K300Provider provider = m_K300Provider as K300Provider;
                 if (provider == null)
                     return DateTime.MinValue;
-                if (prop == (rx)(rx_i)"^updtime$")
+                if (prop == (rx_i)"^updtime$")
                     return provider.LastMsgTaseTime;
-                if (prop == (rx)(rx_i)"^tasetime$")
+                if (prop == (rx_i)"^tasetime$")
                     return provider.LastMsgTaseTime;
             }
 
-            if (prop == (rx)(rx_i)"^intltime$")
+            if (prop == (rx_i)"^intltime$")
                 return DateTime.MinValue;
 
             return null;
@@ -522,7 +522,7 @@ namespace Lanralin.Core
             FensaVio.AceRegistry.SaveToRegistry("LanralinValServ", "HttpUrl", ub.Uri);
         }
 
-        public SecurityManager SecurityManager { get { return m_SecurityManager as SecurityManager; } }
+        public SecurityManager SecurityManager { get { return m_SecurityManager; } }
         public LorroRix.Security Secure { get { return this.SecurityManager.Security; } }
 
         public String GetUserToken(String s, bool redirect, out String err)
@@ -675,7 +675,7 @@ namespace Lanralin.Core
         {
             if (m_XDataProvider == null)
                 return;
-            (m_XDataProvider as ICoreNotify).OnNotification("XData:Reload");
+            m_XDataProvider.OnNotification("XData:Reload");
         }
 
         public bool ReadFromK300File(String fileName, int speed)

@@ -162,7 +162,7 @@ namespace Lanralin.Core {
 
         private static void SetResetCacheTime() {
             string resetCache = Settings.Default.ResetCache;
-            if (resetCache != null && resetCache == (rx)(rx_i)"^no$") {
+            if (resetCache != null && resetCache == (rx_i)"^no$") {
                 m_ResetCacheTime = TimeSpan.Zero;
                 Logger.WriteInfo("Reset Cache Disabled");
                 return;
@@ -175,7 +175,7 @@ namespace Lanralin.Core {
 
         private static void SetRestoreLogVerbosity() {
             string restoreTime = Settings.Default.RestoreFileVerbosityTime;
-            if (restoreTime == null || restoreTime != (rx)(rx_i)"^(\\d+)days$")
+            if (restoreTime == null || restoreTime != (rx_i)"^(\\d+)days$")
                 return;
             int days = int.Parse(rx.D1);
             string tm = DateTime.Now.AddDays(days).ToString("O");

@@ -311,7 +311,7 @@ namespace Lanralin.Core
             Logger.WriteVerbose("Dealer RenewToken returned: {0}", token ?? "null");
 
             string newerr;
-            if (token != null && token == (rx)(rx_i)"^!error!")
+            if (token != null && token == (rx_i)"^!error!")
             {
                 var errdsc = rx.Post;
                 AceLogger.WriteError("Token renewal failed. mesg={0}. dealer={1}", token, ActualDealerUrl);
@@ -328,7 +328,7 @@ namespace Lanralin.Core
                             () => InitDealerConnection());
                     return;
                 }
-                if (errdsc == (rx)(rx_i)"^token!bad http response")
+                if (errdsc == (rx_i)"^token!bad http response")
                 {
                     if (InternalCoreToken == null || InternalCoreToken.ExpiresAt < DateTime.Now)
                     {

@@ -159,7 +159,7 @@ namespace Lanralin.Core
                 TBufProvider.TbcBufProvider buf = provider as TBufProvider.TbcBufProvider;
                 if (buf != null)
                 {
-                    this.m_Provider.Items.Add(((ExternalProvider)buf).GetName());
+                    this.m_Provider.Items.Add(buf.GetName());
                 }
             }
         }

@@ -35,7 +35,7 @@ namespace Lanralin.Core
                 TBufProvider.TbcBufProvider buf = provider as TBufProvider.TbcBufProvider;
                 if (buf != null)
                 {
-                    m_ComboProviders.Items.Add(((ExternalProvider)buf).GetName());
+                    m_ComboProviders.Items.Add(buf.GetName());
                 }
             }
 

@@ -158,7 +158,7 @@ namespace Lanralin.Core
             {
                 var f = funcs[i];
                 m_TotalRows++;
-                if(f != null && f.FuncName != null && f.FuncName == (rx)(rx_i)"^acestat$")
+                if(f != null && f.FuncName != null && f.FuncName == (rx_i)"^acestat$")
                     m_TotalAceStatRows++;
                 // A null entry yields null at the same index, so results stay aligned with funcs.
                 res[i] = f != null ? GetData(spread, f.FuncName, f.CellContext, f.Args) : null;

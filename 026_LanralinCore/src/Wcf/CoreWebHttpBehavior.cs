@@ -38,7 +38,7 @@ namespace Lanralin.Wcf
         {
             fault = System.ServiceModel.Channels.Message.CreateMessage(version, MessageFault.CreateFault(
                 new FaultCode("InternalServiceFault", "http://schemas.microsoft.com/net/2005/12/windowscommunicationfoundation/dispatcher"),
-                "The server was unable to process the request due to an internal error."), (string)null);
+                "The server was unable to process the request due to an internal error."), null);
         }
 
         public override void ApplyDispatchBehavior(ServiceEndpoint endpoint, EndpointDispatcher endpointDispatcher)

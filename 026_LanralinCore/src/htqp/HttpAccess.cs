@@ -89,7 +89,7 @@ namespace htqp {
             string k = _k;
             string _v = uriArgs[k];
 
-            if (_v == null || _v.ToString() == (rx)(rx_i)@"^(null|undefined)$") {
+            if (_v == null || _v.ToString() == (rx_i)@"^(null|undefined)$") {
               _v = null;
             }
 

@@ -249,7 +249,7 @@ namespace htqp {
         // means its not Ajax (or no browser, prob C#), not really important though..
         return;
       }
-      if (origin != (rx)(rx_i)Settings.Default.HttpCORS) {
+      if (origin != (rx_i)Settings.Default.HttpCORS) {
         origin = "*";
       }
 
