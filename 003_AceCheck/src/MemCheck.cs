@@ -34,7 +34,7 @@ namespace AceCheck
 
       AceCheckLogger.WriteLine(string.Format("Memory: {0}", currentMemory.ToString() + "MB"));
 
-      if ((int)currentMemory >= m_SystemMemory)
+      if (currentMemory >= m_SystemMemory)
       {
         return CheckResult.Pass;
       }
