@@ -292,7 +292,7 @@ namespace Tests
                         continue;
                     box = string.Join(" ", f.GetType().GetFields(BindingFlags.Instance | BindingFlags.NonPublic)
                         .Where(x => x.FieldType == typeof(string)).Select(x => x.GetValue(f) as string));
-                    f.Invoke((Action)f.Close);
+                    f.Invoke(f.Close);
                 }
             }) { IsBackground = true };
             using (var dlg = new AutoSaveOptConf { Options = options })

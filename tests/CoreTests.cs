@@ -842,7 +842,7 @@ namespace Tests
                         .Where(f => f.FieldType == typeof(string)).Select(f => f.GetValue(box) as string));
                     // the text is kept before the box closes: the caller reads it once the box is gone
                     m_Text = box.Text + ": " + message;
-                    box.Invoke((Action)box.Close);
+                    box.Invoke(box.Close);
                 }
             }) { IsBackground = true }.Start();
         }

@@ -21,7 +21,7 @@ namespace Tests
         [Fact]
         public void RxIMatchesInAnyCase()
         {
-            Assert.True("Data Source=c:\\aoc.db;" == (rx)(rx_i)"^data source=([^;]+)");
+            Assert.True("Data Source=c:\\aoc.db;" == (rx_i)"^data source=([^;]+)");
             Assert.Equal("c:\\aoc.db", rx.D1);
             Assert.True("Data Source=x" != (rx)"^data source=");
             Assert.True("LOG.ZIP".I().IsMatch(@"\.zip$"));
@@ -33,7 +33,7 @@ namespace Tests
         {
             Assert.Equal(@"out\$.$", @"out\*.*" + (rx)@"\*|\?" / "$");
             Assert.Equal("a+b-c", "a-b-c" - (rx)"-" / "+");
-            Assert.Equal("solvelin_12", "SOLVELIN:12" - (rx)(rx_i)@"^(solvelin):(\d+)$" / "solvelin_$2");
+            Assert.Equal("solvelin_12", "SOLVELIN:12" - (rx_i)@"^(solvelin):(\d+)$" / "solvelin_$2");
         }
 
         // LanralinDealerHelper.CreateProxy: proxyUrl.Match(...) then RE.D1, RE.D2.
