@@ -174,7 +174,7 @@ namespace FarPoint.CalcEngine
             CalcError error = BuiltinFunction.Numbers(args, out numbers);
             if (error != null)
                 return error;
-            return numbers.Count == 0 ? (object)CalcError.DivideByZero : numbers.Average();
+            return numbers.Count == 0 ? CalcError.DivideByZero : numbers.Average();
         }
     }
 

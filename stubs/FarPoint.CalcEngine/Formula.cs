@@ -139,7 +139,7 @@ namespace FarPoint.CalcEngine
                 if (op == "*")
                     left = e => Arithmetic(l(e), r(e), (a, b) => a * b);
                 else
-                    left = e => Arithmetic(l(e), r(e), (a, b) => b == 0 ? (object)CalcError.DivideByZero : a / b);
+                    left = e => Arithmetic(l(e), r(e), (a, b) => b == 0 ? CalcError.DivideByZero : a / b);
             }
             return left;
         }

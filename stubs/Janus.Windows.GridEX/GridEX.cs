@@ -776,7 +776,7 @@ namespace Janus.Windows.GridEX
                     DataGridViewColumn viewColumn = ViewColumnOf(column);
                     if (viewColumn == null)
                     {
-                        viewColumn = column.ColumnType == ColumnType.CheckBox ? (DataGridViewColumn)new DataGridViewCheckBoxColumn() : new DataGridViewTextBoxColumn();
+                        viewColumn = column.ColumnType == ColumnType.CheckBox ? new DataGridViewCheckBoxColumn() : new DataGridViewTextBoxColumn();
                         viewColumn.Tag = column;
                         viewColumn.SortMode = DataGridViewColumnSortMode.Programmatic;
                         m_View.Columns.Add(viewColumn);

@@ -146,7 +146,7 @@ namespace Solvelin.AIEBrowser
             Match m = Regex.Match(body, @"(?<![\w-])" + style + @"\s*:\s*([^;""']+)", RegexOptions.IgnoreCase);
             try
             {
-                return m.Success ? ColorTranslator.FromHtml(m.Groups[1].Value.Trim()) : (Color?)null;
+                return m.Success ? ColorTranslator.FromHtml(m.Groups[1].Value.Trim()) : null;
             }
             catch (Exception)
             {
