@@ -215,16 +215,14 @@ namespace Solvelin.Ace.AccountProvider
             if (context == null)
                 return null;
             var accountId = context["account"];
-            var a = Manager.GetAccountById(userId, accountId);
-            return a;
+            return Manager.GetAccountById(userId, accountId);
         }
 
 		public List<IAceAccount> GetAllAccounts(string userId)
 		{
 			if (Manager == null)
 				return null;
-			var accounts = Manager.GetAccounts(userId);
-			return accounts;
+			return Manager.GetAccounts(userId);
 		}
 
         public void Close()

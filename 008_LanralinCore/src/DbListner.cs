@@ -76,8 +76,7 @@ namespace Lanralin.Core
 				try
 				{
                     LanralinSyncSql db = new LanralinSyncSql(connectionString);
-					int last_package_id = db.GetLastPackageId();
-					return last_package_id;
+					return db.GetLastPackageId();
 				}
 				catch (Exception ex)
 				{

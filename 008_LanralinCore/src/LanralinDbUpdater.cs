@@ -191,8 +191,7 @@ namespace Lanralin.Core
             string tempPath = Path.GetTempPath();
             string appName = "m2020z";
             // Combine them to create a unique folder
-            string appFolder = Path.Combine(tempPath, appName);
-            return appFolder;
+            return Path.Combine(tempPath, appName);
         }
 
         public void StartDownloadDbs(DownloadClient.AfterDownloadFinishedDelegate afterDownDetegate = null, bool forceDownload = false)

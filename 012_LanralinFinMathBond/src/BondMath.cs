@@ -685,8 +685,7 @@ namespace Lanralin.FinMath.Bond
                 }
             }
 
-            CouponDate t_xtmate = new CouponDate(tradeCal, tmate, is_trade);
-            return t_xtmate;
+            return new CouponDate(tradeCal, tmate, is_trade);
         }
 
         bool clean_tazrim(List<BondFlowRec> flow_rec, bool early_flow)

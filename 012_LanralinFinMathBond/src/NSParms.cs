@@ -35,16 +35,14 @@ namespace Lanralin.FinMath.Bond
                 x /= tau;
 
             double emx = Math.Exp(-x);
-            double res = beta0 + beta1 * (1 - emx) / x + beta2 * ((1 - emx) / x - emx);
-            return res;
+            return beta0 + beta1 * (1 - emx) / x + beta2 * ((1 - emx) / x - emx);
         }
 
         public double zcDiscount(double time)
         {
             // The yield is in percent and the exponent is positive, giving a growth factor: yield
             // 5 at time 2 gives exp(0.1), about 1.105.
-            double res = Math.Exp(zcYield(time) / 100.0 * time);
-            return res;
+            return Math.Exp(zcYield(time) / 100.0 * time);
         }
 
     }

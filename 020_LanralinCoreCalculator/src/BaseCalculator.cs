@@ -252,8 +252,7 @@ namespace Lanralin.Core.Calculator
             object[] values;
             if (computedValues.TryGetValue(item, out values) && values != null)
             {
-                var indValue = values[index];
-                return indValue;
+                return values[index];
             }
 
             m_ParameterValues = GetParameters(item);

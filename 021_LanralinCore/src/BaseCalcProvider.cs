@@ -1128,8 +1128,7 @@ namespace Lanralin.Core
                 n_field = m_FieldValsCache.Count;
             }
 
-            string ret = String.Format("{0} Provider: fieldsval={1}, NP fieldsval={2}", Name , n_field, n_npfield);
-            return ret;
+            return String.Format("{0} Provider: fieldsval={1}, NP fieldsval={2}", Name , n_field, n_npfield);
         }
 
         public abstract bool IsSuitableForItem(string userId, string fieldsGroup, Item item);

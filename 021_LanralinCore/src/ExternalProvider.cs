@@ -662,8 +662,7 @@ namespace Lanralin.Core
             MemoryStream ms = new MemoryStream();
             BinaryWriter w = new BinaryWriter(ms);
             o.Write(w);
-            string s = Convert.ToBase64String(ms.ToArray());
-            return s;
+            return Convert.ToBase64String(ms.ToArray());
         }
 
         /// <summary>
@@ -1027,8 +1026,7 @@ namespace Lanralin.Core
         /// </summary>
         protected virtual CoreBaseTradeInfo ConvertToTradeInfo(SnapshotTradeInfo sti, Item item)
         {
-            CoreBaseTradeInfo ti = new CoreBaseTradeInfo(null, -1, sti.Time, sti.Rate, sti.Volume, sti.Bid, sti.Ask);
-            return ti;
+            return new CoreBaseTradeInfo(null, -1, sti.Time, sti.Rate, sti.Volume, sti.Bid, sti.Ask);
         }
 
     }

@@ -373,8 +373,7 @@ namespace Lanralin.Core
 
 				// Returns at most maxUpdates updates. The caller continues from the last returned
 				// counter.
-				List<HubUpdate> ret = m_CurrUpdates.GetRange(idx, Math.Min(m_CurrUpdates.Count - idx, maxUpdates));
-				return ret;
+				return m_CurrUpdates.GetRange(idx, Math.Min(m_CurrUpdates.Count - idx, maxUpdates));
 			}
 		}
 

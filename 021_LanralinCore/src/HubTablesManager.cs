@@ -253,8 +253,7 @@ namespace Lanralin.Core
 
             // The wait happens outside the lock so that SetEvent and registrations are not blocked
             // while clients sleep. ms follows WaitOne: -1 waits forever.
-            var result = resetEvent.WaitOne(ms);
-            return result;
+            return resetEvent.WaitOne(ms);
         }
 
         public bool SetEvent(string table, string client = null)
@@ -733,8 +732,7 @@ namespace Lanralin.Core
                     // ErrorNum is read back as a single byte, so the writer's ErrorNum value must
                     // serialize to exactly one byte.
                     byte errorNum = br.ReadByte();
-                    CoreError err = CoreError.GetCoreError(errorNum);
-                    return err;
+                    return CoreError.GetCoreError(errorNum);
                 case type_hub_obj:
                     {
                         // The type is resolved by its assembly-qualified name and built with its
@@ -780,8 +778,7 @@ namespace Lanralin.Core
                     if (type == null)
                         return value;  // still unknown type, last resort return string.
 
-                    var result_unknown_type = Convert.ChangeType(value, type);
-                    return result_unknown_type;
+                    return Convert.ChangeType(value, type);
                 default:
                     throw new AceException("ReadObject: Type bits not defined: {0}", t);
             }

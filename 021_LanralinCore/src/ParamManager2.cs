@@ -1604,8 +1604,7 @@ namespace Lanralin.Core
             GroupId = GroupId.ToLower();
             // The extra "/" gives "//tree/calc[...]", a descendant search from the root, which
             // matches the same calc as the single-slash form.
-            XmlNode groupNode = paramsXml.SelectSingleNode("/" + string.Format(m_ParamGroupFormat, GroupId));
-            return groupNode;
+            return paramsXml.SelectSingleNode("/" + string.Format(m_ParamGroupFormat, GroupId));
         }
 
         public void AddSessionsParamKeyToGroup(string GroupId, string KeyId, string keyHeader, List<ParamInfo> paramsInfoList)
@@ -1861,8 +1860,7 @@ namespace Lanralin.Core
                 return null;
 
             string startPath = string.Format(m_ParamGroupFormat, calcId) + "/key";
-            XmlNodeList nodelst = paramsXml.SelectNodes(startPath);
-            return nodelst;
+            return paramsXml.SelectNodes(startPath);
         }
 
         /// <summary>

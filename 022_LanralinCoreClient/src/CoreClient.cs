@@ -3524,8 +3524,7 @@ namespace Lanralin.CoreClient
             }
             try
             {
-                var res = m_Spread.RtdList(SessionId, funcs);
-                return res;
+                return m_Spread.RtdList(SessionId, funcs);
             }
             catch (Exception e)
             {

@@ -357,8 +357,7 @@ namespace Lanralin.Core
 
         public object Clone()
         {
-            Alert a = new Alert(this);
-            return a;
+            return new Alert(this);
         }
     }
 }

@@ -75,8 +75,7 @@ namespace Lanralin.Core
 
 		public FieldInfoList GetAllFields(string userId)
 		{
-			FieldInfoList fields = m_FieldsManager.GetFields();
-			return fields;
+			return m_FieldsManager.GetFields();
 		}
 
 		public ItemInfo GetItemInfo(string userId, string symbol)

@@ -802,8 +802,7 @@ namespace Lanralin.Core
             DataRow dr = table.Rows[rIndex];
             try
             {
-                var v = FensaVio.Misc.ConvertToDouble(dr[colName]);
-                return v;
+                return FensaVio.Misc.ConvertToDouble(dr[colName]);
             }
             catch
             {
@@ -968,8 +967,7 @@ namespace Lanralin.Core
                         if (dt.Month != 12 || dt.Day != 31)
                             throw new Exception("bad index date");
 
-            int result = (dt.Year - 1980) * 4 + dt.Month / 3 - 1;
-            return result;
+            return (dt.Year - 1980) * 4 + dt.Month / 3 - 1;
         }
 
         public static DateTime ToDate(int quarter)
@@ -981,8 +979,7 @@ namespace Lanralin.Core
             // Negative input gives invalid months, and the DateTime constructor throws.
             int m = (quarter % 4 + 1) * 3;
             int d = m == 3 || m == 12 ? 31 : 30;
-            DateTime dt = new DateTime(y, m, d);
-            return dt;
+            return new DateTime(y, m, d);
         }
     }
 

@@ -627,8 +627,7 @@ namespace Lanralin.Core
                 newFields=StorageMetadata.LoadFieldsFromXml(info, xlselement);
                 // For an existing XML storage on AddField, SaveAs or SaveStorage, newStorage is
                 // passed as false so the fields are merged into the existing file.
-                string er= AddNewFields(userId, exitsStorage, newFields, !mergeWarning);
-                return er;
+                return AddNewFields(userId, exitsStorage, newFields, !mergeWarning);
             }
             catch(Exception ex)
             {

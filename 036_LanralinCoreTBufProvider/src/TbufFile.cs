@@ -199,20 +199,16 @@ namespace Lanralin.Core.TBufProvider
                 return null;
             try {
                 if (type == typeof(double)) {
-                    double d = BrUtil.svtod(GetInt(v));
-                    return d;
+                    return BrUtil.svtod(GetInt(v));
                 }
                 if (type == typeof(int)) {
-                    int i = BrUtil.svtoi(GetInt(v));
-                    return i;
+                    return BrUtil.svtoi(GetInt(v));
                 }
                 if (type == typeof(DateTime)) {
-                    DateTime dd = CSLConvertTime.ToDateTime(GetInt(v));
-                    return dd;
+                    return CSLConvertTime.ToDateTime(GetInt(v));
                 }
                 if (type == typeof(string)) {
-                    string s = v.ToString();
-                    return s;
+                    return v.ToString();
                 }
             } catch (Exception ex) {
                 AceLogger.WriteError("TBufManager: ConvertToType {0} of {1} exception {2}", type.Name, v, ex.Message);

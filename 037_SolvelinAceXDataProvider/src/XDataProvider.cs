@@ -182,8 +182,7 @@ namespace Solvelin.Ace.XDataProvider
         public override object GetData(string userId, Item item, Field f, Context context = null)
         {
             string contextid = ((context == null) ? null : context.Symbol);
-            object val = GetData(item.Symbol, f.Symbol, contextid);
-            return val;
+            return GetData(item.Symbol, f.Symbol, contextid);
         }
 
     /// <summary>
@@ -524,8 +523,7 @@ namespace Solvelin.Ace.XDataProvider
         {
             // Only these exact formats are accepted; for example, "05.03.24" parses as 5 March
             // 2024, but an ISO form like "2024-03-05" does not parse.
-            bool b = DateTime.TryParseExact(s, dateTimeFormatStrings, ilCulture, DateTimeStyles.None, out dt);
-            return b;
+            return DateTime.TryParseExact(s, dateTimeFormatStrings, ilCulture, DateTimeStyles.None, out dt);
         }
 
         Type GuessDataType(string sval)
@@ -590,8 +588,7 @@ namespace Solvelin.Ace.XDataProvider
             {
                 // Any other type goes through the string form; a failed conversion returns null so
                 // the caller keeps the original value.
-                var obj = Convert.ChangeType(sv, t);
-                return obj;
+                return Convert.ChangeType(sv, t);
             }
             catch
             {
@@ -672,8 +669,7 @@ namespace Solvelin.Ace.XDataProvider
                 return null;
 
             // A fresh ItemInfo is returned, so callers never get the XItem with its field values.
-            ItemInfo ii = new ItemInfo(xx.Symbol, xx.Name, xx.ItemType);
-            return ii;
+            return new ItemInfo(xx.Symbol, xx.Name, xx.ItemType);
         }
 
         public override ItemInfoList GetAllItems(string userId)

@@ -131,14 +131,12 @@ namespace Solvelin.Ace.YahooProvider {
                 string symbolEncoded = XmlConvert.DecodeName(symbol);
                 sb.Append(symbolEncoded);
             }
-            string restext = sb.ToString();
-            return restext;
+            return sb.ToString();
         }
 
         private string GetSymbolQueryString(string symbol) {
             string baseurl = "https://finance.yahoo.com/quote/{0}";
-            string result = string.Format(baseurl, XmlConvert.DecodeName(symbol));
-            return result;
+            return string.Format(baseurl, XmlConvert.DecodeName(symbol));
         }
 
         private static double ConvertToPercentChange(string val) {

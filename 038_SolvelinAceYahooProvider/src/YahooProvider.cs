@@ -351,8 +351,7 @@ namespace Solvelin.Ace.YahooProvider
 
         public YField[] GetAllFields()
         {
-            YField[] fields = m_FieldsDictionary.Values.ToArray();
-            return fields;
+            return m_FieldsDictionary.Values.ToArray();
         }
 
         /// <summary>
@@ -715,8 +714,7 @@ namespace Solvelin.Ace.YahooProvider
 
             if (m_ItemsDictionary.ContainsKey(symbol))
             {
-                ItemInfo ii = m_ItemsDictionary[symbol].Item;
-                return ii;
+                return m_ItemsDictionary[symbol].Item;
             }
 
             ItemType typeMapping = ItemType.None;

@@ -64,8 +64,7 @@ namespace Lanralin.Core.HistRate
             if (Double.IsNaN(close)) return null;
 
             // A dividend has one value, so open, high, low and close all equal it and volume is 0.
-            ChartPointInfo cpInfo = new ChartPointInfo(dt, close, close, close, close, 0);
-            return cpInfo;
+            return new ChartPointInfo(dt, close, close, close, close, 0);
         }
 
         public override void DoGetUpdatedData()

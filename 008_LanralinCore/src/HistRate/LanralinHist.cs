@@ -114,8 +114,7 @@ namespace Lanralin.Core.HistRate
             // it holds that symbol.
             ILanralinHistDbAdapter dbAdapter = CreateInstance(null, symbol);
 
-            DataTable result = dbAdapter.GetEvents(symbol, start, end, filter);
-            return result;
+            return dbAdapter.GetEvents(symbol, start, end, filter);
         }
 
         public static DataTable GetEvents(string symbol)
@@ -127,8 +126,7 @@ namespace Lanralin.Core.HistRate
         {
             ILanralinHistDbAdapter dbAdapter = CreateInstance(CoreServ, symbol);
 
-            DataTable result = dbAdapter.GetHistoricData(out dataKind, symbol, reqDataKind, dtStart, dtEnd);
-            return result;
+            return dbAdapter.GetHistoricData(out dataKind, symbol, reqDataKind, dtStart, dtEnd);
         }
 
         public static DateTime GetLastUpdateDate()

@@ -162,8 +162,7 @@ namespace Lanralin.Core.HistRate
                 if (dt == null || dt.Rows.Count == 0) return -1;
                 // An empty Packages table gives DBNull, and Convert.ToInt32 throws on it. That
                 // lands in the catch, so the result is -1.
-                int days = Convert.ToInt32(dt.Rows[0][0]);
-                return days;
+                return Convert.ToInt32(dt.Rows[0][0]);
             }
             catch
             {

@@ -583,8 +583,7 @@ namespace Lanralin.Core.HistRate
                 }
                 File.Copy(source, tmpfile, true);
                 DateTime tim = File.GetLastWriteTime(source);
-                bool ret = AceFile.MoveFileWithTime(tmpfile, dest, tim);
-                return ret;
+                return AceFile.MoveFileWithTime(tmpfile, dest, tim);
             }
             catch (Exception ec)
             {

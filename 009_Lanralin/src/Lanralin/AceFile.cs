@@ -149,8 +149,7 @@ namespace Lanralin {
                 return null;
             }
             string addin = AceTextStreamWriter.GetTempFileName(fileName);
-            string str2 = Path.Combine(tempUserFolder, addin);
-            return str2;
+            return Path.Combine(tempUserFolder, addin);
         }
 
         public static bool MoveFileWithTime(string target, string dest, DateTime time) {

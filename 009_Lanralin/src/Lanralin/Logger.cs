@@ -190,8 +190,7 @@ namespace Lanralin
             string dt = DateTime.Now.ToString("yyyy.MM.dd-HH.mm.ss");
             string ext = Path.GetExtension(fname);
             // "data.csv" becomes "data2024.01.31-12.00.00.csv" style: name, timestamp, extension.
-            string tmpfname = string.Format("{0}{1}{2}", Path.GetFileNameWithoutExtension(Path.GetFileName(fname)), dt, ext);
-            return tmpfname;
+            return string.Format("{0}{1}{2}", Path.GetFileNameWithoutExtension(Path.GetFileName(fname)), dt, ext);
         }
 
         public static string GetTempFileName(string fname)

@@ -199,8 +199,7 @@ namespace Lanralin.CoreClient.Http
 			// Unwraps the WCF reply envelope: {"FooResult":[1,2]} becomes [1,2] before fastJSON
 			// parses it as T.
 			var parsedRes = res + (rx)(@"\{""" + fname + @"Result"":(.*)\}$") / "$1";
-			var typerxRes = fastJSON.json.ToObject<T>(parsedRes);
-			return typerxRes; 
+			return fastJSON.json.ToObject<T>(parsedRes);
 		}
 		
 		protected T GetFuncResult<T>(string fname, params object[] args)

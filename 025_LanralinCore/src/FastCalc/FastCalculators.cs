@@ -1119,8 +1119,7 @@ namespace Lanralin.Core.FastCalc
             double baseRate = GetDoubleValue(userId, item.Symbol, "prev_trade_base");
             if (baseRate == 0 || double.IsNaN(baseRate) || double.IsNaN(last))
                 return null;
-            double res = last - baseRate;
-            return res;
+            return last - baseRate;
         }
 
         [ServerCalculatorAttribute("prev_trade_pcg")]
@@ -1130,8 +1129,7 @@ namespace Lanralin.Core.FastCalc
             double baseRate = GetDoubleValue(userId, item.Symbol, "prev_trade_base");
             if (baseRate == 0 || double.IsNaN(baseRate) || double.IsNaN(last))
                 return null;
-            double res = last / baseRate - 1;
-            return res;
+            return last / baseRate - 1;
         }
 
         [ServerCalculatorAttribute("yield_week")]
@@ -1144,8 +1142,7 @@ namespace Lanralin.Core.FastCalc
             if (rate_week == 0)
                 return null;
             // Example: last_known 110 against rate_week 100 gives 0.10.
-            double res = last_known / rate_week - 1;
-            return res;
+            return last_known / rate_week - 1;
         }
 
         [ServerCalculatorAttribute("yield_mtd")]
@@ -1155,8 +1152,7 @@ namespace Lanralin.Core.FastCalc
             double rate_mtd = GetDoubleValue(userId, item.Symbol, "rate_mtd");
             if (rate_mtd == 0)
                 return null;
-            double res = last_known / rate_mtd - 1;
-            return res;
+            return last_known / rate_mtd - 1;
         }
 
         [ServerCalculatorAttribute("yield_30")]
@@ -1166,8 +1162,7 @@ namespace Lanralin.Core.FastCalc
             double rate_30 = GetDoubleValue(userId, item.Symbol, "rate_30");
             if (rate_30 == 0)
                 return null;
-            double res = last_known / rate_30 - 1;
-            return res;
+            return last_known / rate_30 - 1;
         }
 
         [ServerCalculatorAttribute("yield_90")]
@@ -1177,8 +1172,7 @@ namespace Lanralin.Core.FastCalc
             double rate_90 = GetDoubleValue(userId, item.Symbol, "rate_90");
             if (rate_90 == 0)
                 return null;
-            double res = last_known / rate_90 - 1;
-            return res;
+            return last_known / rate_90 - 1;
         }
 
         [ServerCalculatorAttribute("yield_ytd")]
@@ -1188,8 +1182,7 @@ namespace Lanralin.Core.FastCalc
             double rate_year = GetDoubleValue(userId, item.Symbol, "rate_year");
             if (rate_year == 0)
                 return null;
-            double res = last_known / rate_year - 1;
-            return res;
+            return last_known / rate_year - 1;
         }
 
         [ServerCalculatorAttribute("yield_365")]
@@ -1199,8 +1192,7 @@ namespace Lanralin.Core.FastCalc
             double rate_365 = GetDoubleValue(userId, item.Symbol, "rate_365");
             if (rate_365 == 0)
                 return null;
-            double res = last_known / rate_365 - 1;
-            return res;
+            return last_known / rate_365 - 1;
         }
 
         [ServerCalculatorAttribute("yield_3y")]
@@ -1210,8 +1202,7 @@ namespace Lanralin.Core.FastCalc
             double rate_3y = GetDoubleValue(userId, item.Symbol, "rate_3y");
             if (rate_3y == 0)
                 return null;
-            double res = last_known / rate_3y - 1;
-            return res;
+            return last_known / rate_3y - 1;
         }
 
         [ServerCalculatorAttribute("yield_5y")]
@@ -1221,8 +1212,7 @@ namespace Lanralin.Core.FastCalc
             double rate_5y = GetDoubleValue(userId, item.Symbol, "rate_5y");
             if (rate_5y == 0)
                 return null;
-            double res = last_known / rate_5y - 1;
-            return res;
+            return last_known / rate_5y - 1;
         }
 
         [ServerCalculatorAttribute("yield_qtd")]
@@ -1238,8 +1228,7 @@ namespace Lanralin.Core.FastCalc
             if (rate_qtr == 0)
                 return null;
 
-            double res = last_known / rate_qtr - 1;
-            return res;
+            return last_known / rate_qtr - 1;
         }
 
         [ServerCalculatorAttribute("yield_2y")]
@@ -1249,8 +1238,7 @@ namespace Lanralin.Core.FastCalc
             double rate_2y = GetDoubleValue(userId, item.Symbol, "rate_2y");
             if (rate_2y == 0)
                 return null;
-            double res = last_known / rate_2y - 1;
-            return res;
+            return last_known / rate_2y - 1;
         }
 
         [ServerCalculatorAttribute("yield_6m")]
@@ -1260,8 +1248,7 @@ namespace Lanralin.Core.FastCalc
             double rate_6m = GetDoubleValue(userId, item.Symbol, "rate_6m");
             if (rate_6m == 0)
                 return null;
-            double res = last_known / rate_6m - 1;
-            return res;
+            return last_known / rate_6m - 1;
         }
 
         [ServerCalculatorAttribute("yield_9m")]
@@ -1271,8 +1258,7 @@ namespace Lanralin.Core.FastCalc
             double rate_9m = GetDoubleValue(userId, item.Symbol, "rate_9m");
             if (rate_9m == 0)
                 return null;
-            double res = last_known / rate_9m - 1;
-            return res;
+            return last_known / rate_9m - 1;
         }
 
         [ServerCalculatorAttribute("yield_18m")]
@@ -1282,8 +1268,7 @@ namespace Lanralin.Core.FastCalc
             double rate_18m = GetDoubleValue(userId, item.Symbol, "rate_18m");
             if (rate_18m == 0)
                 return null;
-            double res = last_known / rate_18m - 1;
-            return res;
+            return last_known / rate_18m - 1;
         }
 
         [ServerCalculatorAttribute("last_2low_week")]
@@ -1294,8 +1279,7 @@ namespace Lanralin.Core.FastCalc
             // Example: last_known 95 against a low of 80 gives 0.1875.
             if (low_week == 0)
                 return null;
-            double res = last_known / low_week - 1;
-            return res;
+            return last_known / low_week - 1;
         }
 
         [ServerCalculatorAttribute("last_2high_week")]
@@ -1305,8 +1289,7 @@ namespace Lanralin.Core.FastCalc
             double high_week = GetDoubleValue(userId, item.Symbol, "high_week");
             if (high_week == 0)
                 return null;
-            double res = last_known / high_week - 1;
-            return res;
+            return last_known / high_week - 1;
         }
 
         [ServerCalculatorAttribute("last_2low_mtd")]
@@ -1316,8 +1299,7 @@ namespace Lanralin.Core.FastCalc
             double low_mtd = GetDoubleValue(userId, item.Symbol, "low_mtd");
             if (low_mtd == 0)
                 return null;
-            double res = last_known / low_mtd - 1;
-            return res;
+            return last_known / low_mtd - 1;
         }
 
         [ServerCalculatorAttribute("last_2high_mtd")]
@@ -1327,8 +1309,7 @@ namespace Lanralin.Core.FastCalc
             double high_mtd = GetDoubleValue(userId, item.Symbol, "high_mtd");
             if (high_mtd == 0)
                 return null;
-            double res = last_known / high_mtd - 1;
-            return res;
+            return last_known / high_mtd - 1;
         }
 
         [ServerCalculatorAttribute("last_2low_30")]
@@ -1338,8 +1319,7 @@ namespace Lanralin.Core.FastCalc
             double low_30 = GetDoubleValue(userId, item.Symbol, "low_30");
             if (low_30 == 0)
                 return null;
-            double res = last_known / low_30 - 1;
-            return res;
+            return last_known / low_30 - 1;
         }
 
         [ServerCalculatorAttribute("last_2high_30")]
@@ -1349,8 +1329,7 @@ namespace Lanralin.Core.FastCalc
             double high_30 = GetDoubleValue(userId, item.Symbol, "high_30");
             if (high_30 == 0)
                 return null;
-            double res = last_known / high_30 - 1;
-            return res;
+            return last_known / high_30 - 1;
         }
 
         [ServerCalculatorAttribute("last_2low_90")]
@@ -1360,8 +1339,7 @@ namespace Lanralin.Core.FastCalc
             double low_90 = GetDoubleValue(userId, item.Symbol, "low_90");
             if (low_90 == 0)
                 return null;
-            double res = last_known / low_90 - 1;
-            return res;
+            return last_known / low_90 - 1;
         }
 
         [ServerCalculatorAttribute("last_2high_90")]
@@ -1371,8 +1349,7 @@ namespace Lanralin.Core.FastCalc
             double high_90 = GetDoubleValue(userId, item.Symbol, "high_90");
             if (high_90 == 0)
                 return null;
-            double res = last_known / high_90 - 1;
-            return res;
+            return last_known / high_90 - 1;
         }
 
         [ServerCalculatorAttribute("last_2low_ytd")]
@@ -1382,8 +1359,7 @@ namespace Lanralin.Core.FastCalc
             double low_ytd = GetDoubleValue(userId, item.Symbol, "low_ytd");
             if (low_ytd == 0)
                 return null;
-            double res = last_known / low_ytd - 1;
-            return res;
+            return last_known / low_ytd - 1;
         }
 
         [ServerCalculatorAttribute("last_2high_ytd")]
@@ -1393,8 +1369,7 @@ namespace Lanralin.Core.FastCalc
             double high_ytd = GetDoubleValue(userId, item.Symbol, "high_ytd");
             if (high_ytd == 0)
                 return null;
-            double res = last_known / high_ytd - 1;
-            return res;
+            return last_known / high_ytd - 1;
         }
 
         [ServerCalculatorAttribute("last_2low_365")]
@@ -1404,8 +1379,7 @@ namespace Lanralin.Core.FastCalc
             double low_365 = GetDoubleValue(userId, item.Symbol, "low_365");
             if (low_365 == 0)
                 return null;
-            double res = last_known / low_365 - 1;
-            return res;
+            return last_known / low_365 - 1;
         }
 
         [ServerCalculatorAttribute("last_2high_365")]
@@ -1415,8 +1389,7 @@ namespace Lanralin.Core.FastCalc
             double high_365 = GetDoubleValue(userId, item.Symbol, "high_365");
             if (high_365 == 0)
                 return null;
-            double res = last_known / high_365 - 1;
-            return res;
+            return last_known / high_365 - 1;
         }
 
         [ServerCalculatorAttribute("last_2low_3y")]
@@ -1426,8 +1399,7 @@ namespace Lanralin.Core.FastCalc
             double low_3y = GetDoubleValue(userId, item.Symbol, "low_3y");
             if (low_3y == 0)
                 return null;
-            double res = last_known / low_3y - 1;
-            return res;
+            return last_known / low_3y - 1;
         }
 
         [ServerCalculatorAttribute("last_2high_3y")]
@@ -1437,8 +1409,7 @@ namespace Lanralin.Core.FastCalc
             double high_3y = GetDoubleValue(userId, item.Symbol, "high_3y");
             if (high_3y == 0)
                 return null;
-            double res = last_known / high_3y - 1;
-            return res;
+            return last_known / high_3y - 1;
         }
 
         [ServerCalculatorAttribute("last_2low_2y")]
@@ -1448,8 +1419,7 @@ namespace Lanralin.Core.FastCalc
             double low_2y = GetDoubleValue(userId, item.Symbol, "low_2y");
             if (low_2y == 0)
                 return null;
-            double res = last_known / low_2y - 1;
-            return res;
+            return last_known / low_2y - 1;
         }
 
         [ServerCalculatorAttribute("last_2high_2y")]
@@ -1459,8 +1429,7 @@ namespace Lanralin.Core.FastCalc
             double high_2y = GetDoubleValue(userId, item.Symbol, "high_2y");
             if (high_2y == 0)
                 return null;
-            double res = last_known / high_2y - 1;
-            return res;
+            return last_known / high_2y - 1;
         }
 
         [ServerCalculatorAttribute("last_2low_6m")]
@@ -1470,8 +1439,7 @@ namespace Lanralin.Core.FastCalc
             double low_6m = GetDoubleValue(userId, item.Symbol, "low_6m");
             if (low_6m == 0)
                 return null;
-            double res = last_known / low_6m - 1;
-            return res;
+            return last_known / low_6m - 1;
         }
 
         [ServerCalculatorAttribute("last_2high_6m")]
@@ -1481,8 +1449,7 @@ namespace Lanralin.Core.FastCalc
             double high_6m = GetDoubleValue(userId, item.Symbol, "high_6m");
             if (high_6m == 0)
                 return null;
-            double res = last_known / high_6m - 1;
-            return res;
+            return last_known / high_6m - 1;
         }
 
         [ServerCalculatorAttribute("last_2low_9m")]
@@ -1492,8 +1459,7 @@ namespace Lanralin.Core.FastCalc
             double low_9m = GetDoubleValue(userId, item.Symbol, "low_9m");
             if (low_9m == 0)
                 return null;
-            double res = last_known / low_9m - 1;
-            return res;
+            return last_known / low_9m - 1;
         }
 
         [ServerCalculatorAttribute("last_2high_9m")]
@@ -1503,8 +1469,7 @@ namespace Lanralin.Core.FastCalc
             double high_9m = GetDoubleValue(userId, item.Symbol, "high_9m");
             if (high_9m == 0)
                 return null;
-            double res = last_known / high_9m - 1;
-            return res;
+            return last_known / high_9m - 1;
         }
 
         [ServerCalculatorAttribute("last_2low_18m")]
@@ -1514,8 +1479,7 @@ namespace Lanralin.Core.FastCalc
             double low_18m = GetDoubleValue(userId, item.Symbol, "low_18m");
             if (low_18m == 0)
                 return null;
-            double res = last_known / low_18m - 1;
-            return res;
+            return last_known / low_18m - 1;
         }
 
         [ServerCalculatorAttribute("last_2high_18m")]
@@ -1525,8 +1489,7 @@ namespace Lanralin.Core.FastCalc
             double high_18m = GetDoubleValue(userId, item.Symbol, "high_18m");
             if (high_18m == 0)
                 return null;
-            double res = last_known / high_18m - 1;
-            return res;
+            return last_known / high_18m - 1;
         }
 
         [ServerCalculatorAttribute("yield_1year_ago")]
@@ -1537,8 +1500,7 @@ namespace Lanralin.Core.FastCalc
             if (rate_1year_ago == 0 || double.IsNaN(rate_1year_ago) || double.IsNaN(rate_year))
                 return null;
             // The yield of the year before: rate_year over rate_1year_ago minus 1.
-            double res = rate_year / rate_1year_ago - 1;
-            return res;
+            return rate_year / rate_1year_ago - 1;
         }
 
         [ServerCalculatorAttribute("yield_2year_ago")]
@@ -1548,8 +1510,7 @@ namespace Lanralin.Core.FastCalc
             double rate_2year_ago = GetDoubleValue(userId, item.Symbol, "rate_2year_ago");
             if (rate_2year_ago == 0 || double.IsNaN(rate_2year_ago) || double.IsNaN(rate_1year_ago))
                 return null;
-            double res = rate_1year_ago / rate_2year_ago - 1;
-            return res;
+            return rate_1year_ago / rate_2year_ago - 1;
         }
 
         [ServerCalculatorAttribute("yield_3year_ago")]
@@ -1559,8 +1520,7 @@ namespace Lanralin.Core.FastCalc
             double rate_3year_ago = GetDoubleValue(userId, item.Symbol, "rate_3year_ago");
             if (rate_3year_ago == 0 || double.IsNaN(rate_3year_ago) || double.IsNaN(rate_2year_ago))
                 return null;
-            double res = rate_2year_ago / rate_3year_ago - 1;
-            return res;
+            return rate_2year_ago / rate_3year_ago - 1;
         }
 
         [ServerCalculatorAttribute("yield_4year_ago")]
@@ -1570,8 +1530,7 @@ namespace Lanralin.Core.FastCalc
             double rate_4year_ago = GetDoubleValue(userId, item.Symbol, "rate_4year_ago");
             if (rate_4year_ago == 0 || double.IsNaN(rate_4year_ago) || double.IsNaN(rate_3year_ago))
                 return null;
-            double res = rate_3year_ago / rate_4year_ago - 1;
-            return res;
+            return rate_3year_ago / rate_4year_ago - 1;
         }
 
         [ServerCalculatorAttribute("yield_5year_ago")]
@@ -1581,8 +1540,7 @@ namespace Lanralin.Core.FastCalc
             double rate_5year_ago = GetDoubleValue(userId, item.Symbol, "rate_5year_ago");
             if (rate_5year_ago == 0 || double.IsNaN(rate_5year_ago) || double.IsNaN(rate_4year_ago))
                 return null;
-            double res = rate_4year_ago / rate_5year_ago - 1;
-            return res;
+            return rate_4year_ago / rate_5year_ago - 1;
         }
 
         [ServerCalculatorAttribute("yield_average_5year")]
@@ -1595,8 +1553,7 @@ namespace Lanralin.Core.FastCalc
             // Fifth root of the five-year growth. Example: 161.05 over 100 gives 1.6105, and its
             // 0.2 power minus 1 is 0.10.
             double g = rate_year / rate_5year_ago;
-            double res = Math.Pow(g, 0.2) - 1;
-            return res;
+            return Math.Pow(g, 0.2) - 1;
         }
 
         [ServerCalculatorAttribute("sharp_week")]
@@ -1878,8 +1835,7 @@ namespace Lanralin.Core.FastCalc
             double highRate = GetDoubleValue(userId, item.Symbol, "high");
             if (baseRate == 0 || highRate == 0 || double.IsNaN(baseRate) || double.IsNaN(highRate))
                 return null;
-            double res = highRate / baseRate - 1;
-            return res;
+            return highRate / baseRate - 1;
         }
 
         [ServerCalculatorAttribute("low_pcg")]
@@ -1889,8 +1845,7 @@ namespace Lanralin.Core.FastCalc
             double lowRate = GetDoubleValue(userId, item.Symbol, "low");
             if (baseRate == 0 || lowRate == 0 || double.IsNaN(baseRate) || double.IsNaN(lowRate))
                 return null;
-            double res = lowRate / baseRate - 1;
-            return res;
+            return lowRate / baseRate - 1;
         }
 
         [ServerCalculatorAttribute("open_pcg")]
@@ -1900,8 +1855,7 @@ namespace Lanralin.Core.FastCalc
             double openRate = GetDoubleValue(userId, item.Symbol, "open");
             if (baseRate == 0 || openRate == 0 || double.IsNaN(baseRate) || double.IsNaN(openRate))
                 return null;
-            double res = openRate / baseRate - 1;
-            return res;
+            return openRate / baseRate - 1;
         }
 
         [ServerCalculatorAttribute("last1_pcg")]
@@ -1912,8 +1866,7 @@ namespace Lanralin.Core.FastCalc
 
             if (baseRate == 0 || last1 == 0 || double.IsNaN(baseRate) || double.IsNaN(last1))
                 return null;
-            double res = last1 / baseRate - 1;
-            return res;
+            return last1 / baseRate - 1;
         }
 
         [ServerCalculatorAttribute("last2_pcg")]
@@ -1923,8 +1876,7 @@ namespace Lanralin.Core.FastCalc
             double last2 = GetDoubleValue(userId, item.Symbol, "prevprevtrade");
             if (baseRate == 0 || last2 == 0 || double.IsNaN(baseRate) || double.IsNaN(last2))
                 return null;
-            double res = last2 / baseRate - 1;
-            return res;
+            return last2 / baseRate - 1;
         }
 
         [ServerCalculatorAttribute("last_known_pcg")]
@@ -1934,8 +1886,7 @@ namespace Lanralin.Core.FastCalc
             double lastRate = GetDoubleValue(userId, item.Symbol, "last_known");
             if (baseRate == 0 || lastRate == 0 || double.IsNaN(baseRate) || double.IsNaN(lastRate))
                 return null;
-            double res = lastRate / baseRate - 1;
-            return res;
+            return lastRate / baseRate - 1;
         }
 
         [ServerCalculatorAttribute("arrow_direction_chg")]
@@ -1947,8 +1898,7 @@ namespace Lanralin.Core.FastCalc
             // Prices under 0.00001 count as missing.
             if (double.IsNaN(last1) || last1 < 0.00001 || double.IsNaN(lastRate) || lastRate < 0.00001)
                 return null;
-            double res = lastRate - last1;
-            return res;
+            return lastRate - last1;
         }
 
         [ServerCalculatorAttribute("last_known_chg")]
@@ -1958,8 +1908,7 @@ namespace Lanralin.Core.FastCalc
             double lastRate = GetDoubleValue(userId, item.Symbol, "last_known");
             if (double.IsNaN(baseRate) || double.IsNaN(lastRate))
                 return null;
-            double res = lastRate - baseRate;
-            return res;
+            return lastRate - baseRate;
         }
 
         [ServerCalculatorAttribute("PercentChange")]
@@ -1973,8 +1922,7 @@ namespace Lanralin.Core.FastCalc
             if (last == 0)
                 return null;
             // Same as last/base - 1; last 105 against base 100 gives 0.05.
-            double res = (last - baseVal) / baseVal;
-            return res;
+            return (last - baseVal) / baseVal;
         }
 
         [ServerCalculatorAttribute("Change")]
@@ -2368,8 +2316,7 @@ namespace Lanralin.Core.FastCalc
                 case "I": //ביטוח
                     return GetDoubleValue(userId, item.Symbol, "internal_ins_claims1");
                 default:// general and others
-                    double internalCurrentRatio1 = GetDoubleValue(userId, item.Symbol, "internal_current_ratio1@@sacalc");
-                    return internalCurrentRatio1;
+                    return GetDoubleValue(userId, item.Symbol, "internal_current_ratio1@@sacalc");
             }
         }
 
@@ -2384,8 +2331,7 @@ namespace Lanralin.Core.FastCalc
                 case "I": //ביטוח
                     return GetDoubleValue(userId, item.Symbol, "internal_ins_claims2");
                 default:// general and others
-                    double internalCurrentRatio2 = GetDoubleValue(userId, item.Symbol, "internal_current_ratio2@@sacalc");
-                    return internalCurrentRatio2;
+                    return GetDoubleValue(userId, item.Symbol, "internal_current_ratio2@@sacalc");
             }
         }
 
@@ -2400,8 +2346,7 @@ namespace Lanralin.Core.FastCalc
                 case "I": //ביטוח
                     return GetDoubleValue(userId, item.Symbol, "internal_ins_claims3");
                 default:// general and others
-                    double internalCurrentRatio3 = GetDoubleValue(userId, item.Symbol, "internal_current_ratio3@@sacalc");
-                    return internalCurrentRatio3;
+                    return GetDoubleValue(userId, item.Symbol, "internal_current_ratio3@@sacalc");
             }
         }
 

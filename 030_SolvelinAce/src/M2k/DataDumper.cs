@@ -194,29 +194,24 @@ namespace Solvelin.Ace.M2k
 					return null;
 
 				case double_type:
-					double d = br.ReadDouble();
-					return d;
+					return br.ReadDouble();
 
 				case datetime_type:
 					string s = br.ReadString();
-					DateTime dt = DateTime.Parse(s, CultureInfo.CurrentCulture, DateTimeStyles.RoundtripKind);
-					return dt;
+					return DateTime.Parse(s, CultureInfo.CurrentCulture, DateTimeStyles.RoundtripKind);
 
 				case int32_type:
-					int i = br.ReadInt32();
-					return i;
+					return br.ReadInt32();
 
 				case string_type:
-					string ss = br.ReadString();
-					return ss;
+					return br.ReadString();
 
 				case unknown_type:
 					string ts = br.ReadString(); // type
 					Type t = Type.GetType(ts);
 					string sv = br.ReadString();
 					Logger.WriteInfo("ReadObject unknown type {0} value = {1}", ts, sv);
-					object o = Convert.ChangeType(sv, t);
-					return o;
+					return Convert.ChangeType(sv, t);
 
 				default:
 					throw new AceException("Type not defined: " + type);

@@ -119,8 +119,7 @@ namespace Solvelin.Ace.M2k
 			// from a real value.
 			if ((item == null) || (f == null))
 				return CoreResult.InvalidParameters;
-			var result = GetData(item.Symbol, f.Symbol);
-			return result;
+			return GetData(item.Symbol, f.Symbol);
 		}
 
 		public object GetData(string itemId, string fieldId)
@@ -218,8 +217,7 @@ namespace Solvelin.Ace.M2k
 
 			try
 			{
-				var o = Convert.ChangeType(sv, t);
-				return o;
+				return Convert.ChangeType(sv, t);
 			}
 			catch
 			{ }

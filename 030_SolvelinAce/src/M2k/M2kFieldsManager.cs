@@ -219,8 +219,7 @@ namespace Solvelin.Ace.M2k
 
 				public static M2kField GetField(int fnum)
 				{
-					M2kField f = FieldFromCode(fnum);
-					return f;
+					return FieldFromCode(fnum);
 				}
 
 				public M2kField GetField(string fid)

@@ -91,8 +91,7 @@ namespace Solvelin.Ace.M2k
 			if (string.IsNullOrEmpty(name))
 				name = symbol;
 
-			ChainNode chainNode = new ChainNode(symbol, name);
-			return chainNode;
+			return new ChainNode(symbol, name);
 		}
 
 		public ItemInfo CreateItem(XmlElement el)

@@ -1215,8 +1215,7 @@ namespace Solvelin.Ace.M2k
 
         public string CachedMemoryString()
         {
-            string mem_str = string.Format("Trades Cache= {0}", m_TradesDictionary.Count);
-            return mem_str;
+            return string.Format("Trades Cache= {0}", m_TradesDictionary.Count);
         }
 
         public void AddTrade(ItemInfo item, CoreTradeInfo ti)

@@ -1002,8 +1002,7 @@ namespace Solvelin.Ace.M2k
 				}
 				else if (result == 1)
 				{
-					double d = sr.ReadDouble();
-					return d;
+					return sr.ReadDouble();
 				}
 				else if (result == MGMCMD_GETFLDVAL)
 				{
@@ -1016,8 +1015,7 @@ namespace Solvelin.Ace.M2k
 					}
 
 					byte[] bytes = sr.ReadBytes(resType);
-					string str = Encoding.Default.GetString(bytes);
-					return str;
+					return Encoding.Default.GetString(bytes);
 				}
 				else if (result == MGMCMD_GETUPDSECS)
 				{
@@ -1155,8 +1153,7 @@ namespace Solvelin.Ace.M2k
 					}
 
 					byte[] bytes = sr.ReadBytes(resType);
-					string str = Encoding.Default.GetString(bytes);
-					return str;
+					return Encoding.Default.GetString(bytes);
 				}
 			}
 			catch (Exception e)
@@ -1410,8 +1407,7 @@ namespace Solvelin.Ace.M2k
 				if (m_netStream != null) m_netStream.Write(buf, 0, 4);
 				bw.Close();
 
-				List<int> updatedSeccodes = GetResponse() as List<int>;
-				return updatedSeccodes;
+				return GetResponse() as List<int>;
 			}
 			catch (Exception e)
 			{
@@ -1522,8 +1518,7 @@ namespace Solvelin.Ace.M2k
 			}
 			bw.Close();
 
-			string[] messages = GetResponse() as string[];
-			return messages;
+			return GetResponse() as string[];
 		}
 
 		private string GetBursaTime()
@@ -1554,8 +1549,7 @@ namespace Solvelin.Ace.M2k
 			}
 			bw.Close();
 
-			string str = GetResponse() as string;
-			return str;
+			return GetResponse() as string;
 		}
 
 		#region Trades
@@ -1848,8 +1842,7 @@ namespace Solvelin.Ace.M2k
 				if (m_netStream != null) m_netStream.Write(buf, 0, 4);
 				bw.Close();
 
-				List<int> updatedInfoPageCodes = GetResponse() as List<int>;
-				return updatedInfoPageCodes;
+				return GetResponse() as List<int>;
 			}
 			catch (Exception e)
 			{

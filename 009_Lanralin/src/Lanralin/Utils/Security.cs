@@ -389,8 +389,7 @@ namespace Lanralin.Utils
 			else
 			{
 				var chaintoexport = "-----BEGIN CERTIFICATE-----" + Environment.NewLine + FormatBase64WithLineBreaks(Convert.ToBase64String(cert.Export(X509ContentType.Cert)), 64) + Environment.NewLine + "-----END CERTIFICATE-----" + Environment.NewLine;
-				var ret = BitConverter.ToString(SHA256.Create().ComputeHash(Encoding.UTF8.GetBytes(chaintoexport))).Replace("-", "");
-				return ret;
+				return BitConverter.ToString(SHA256.Create().ComputeHash(Encoding.UTF8.GetBytes(chaintoexport))).Replace("-", "");
 			}
 		}
 		private static string FormatBase64WithLineBreaks(string input, int lineLength = 64)

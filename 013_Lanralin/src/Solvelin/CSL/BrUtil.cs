@@ -103,8 +103,7 @@ namespace Solvelin.CSL
                 return val * 0.01 * 0.015625;
             }
             // Bits 2 and 3 index multby, so tag 13 selects 1000.0.
-            var base_0 = (val >> 4) * multby[(val & 12) >> 2];
-            return base_0;
+            return (val >> 4) * multby[(val & 12) >> 2];
         }
 
 

@@ -156,8 +156,7 @@ namespace Lanralin.Core
                 msggrpItems[idx] = mgi;
             }
 
-            MsgGroup mg = new MsgGroup(itemid, msggrpItems);
-            return mg;
+            return new MsgGroup(itemid, msggrpItems);
         }
 
         private string GetFormattedCodesList(string codesList)
@@ -211,8 +210,7 @@ namespace Lanralin.Core
 
         public override FieldInfoList GetAllFields(string userId)
         {
-            var fields = m_FieldsManager.GetFields();
-            return fields;
+            return m_FieldsManager.GetFields();
         }
 
         public override ItemInfo GetItemInfo(string userId, string symbol)
@@ -604,8 +602,7 @@ namespace Lanralin.Core
             }
 
             // simple contructor has no flags - ok here
-            var ti = new K300TradeInfo(null, msgNum, -1, sti.Time, sti.Rate, sti.Volume, sti.Value, sti.Trades, sti.Special == "J", sti.Special == "B", sti.TradeStage, sti.Bid, sti.Ask);
-            return ti;
+            return new K300TradeInfo(null, msgNum, -1, sti.Time, sti.Rate, sti.Volume, sti.Value, sti.Trades, sti.Special == "J", sti.Special == "B", sti.TradeStage, sti.Bid, sti.Ask);
         }
 
         public override bool LoadFromSnapshot(ExternalProvider.SnapshotData data, ExternalProvider.SnapshotTrades trades, DateTime date, string version)

@@ -318,8 +318,7 @@ namespace Lanralin.Core
 				return null;
 			}
 
-			var secRow = this.GetOrCreateSecRow(symbol, true);
-			return secRow;
+			return this.GetOrCreateSecRow(symbol, true);
 		}
 
 		/// <summary>
@@ -657,8 +656,7 @@ namespace Lanralin.Core
 
 			if (fieldid == "messages_internal_")	// fields starting with _ (just one underscore) are intentionally non-standard internal fields.
 			{
-				var infoPage = this.GetInfoPage(itemid);
-				return infoPage;
+				return this.GetInfoPage(itemid);
 			}
 
 			if (fieldid == "msggroup_internal_")	// fields starting with _ (just one underscore) are intentionally non-standard internal fields.
