@@ -72,8 +72,7 @@ namespace Lanralin.Core {
 
 			NorvaNoServer.Instance.SecurityManager.AddUserCounterStats(token.Id, m_CntNames[(int)Cnt.GetAlertsOccurred], 1);
 
-			AlertsOccurred alerts = AlertsManager.Instance.GetAlertsOccurred(token.Id, lastRequest);
-			return alerts;
+			return AlertsManager.Instance.GetAlertsOccurred(token.Id, lastRequest);
 		}
 
 		public Alert GetAlert(string sid, string alertId, bool refreshData) {

@@ -948,8 +948,7 @@ namespace Lanralin.Core
         public string GetCluserFromClusterJson(string userId, ClusterJson clusterJson)
         {
             var cluster = new Cluster(NorvaNoServer.Instance, userId, clusterJson);
-            var id = genId(cluster);
-            return id;
+            return genId(cluster);
         }
 
         internal ClusterClientData GetClusterData(string clusterId)

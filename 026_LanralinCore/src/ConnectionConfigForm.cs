@@ -335,8 +335,7 @@ namespace Lanralin.Core
                 return 0;
             }
             protocol = Lanralin.rx.D1;
-            int port = int.Parse(Lanralin.rx.D3);
-            return port;
+            return int.Parse(Lanralin.rx.D3);
         }
         private void LoadHubServerProperties()
         {

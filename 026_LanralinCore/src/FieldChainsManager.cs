@@ -377,8 +377,7 @@ namespace Lanralin.Core
 
             symbol = symbol.ToLower();
 
-            FieldInfo f = new FieldInfo( symbol , caption ,null, header );
-            return f;
+            return new FieldInfo( symbol , caption ,null, header );
         }
         
        

@@ -94,16 +94,14 @@ namespace Lanralin.Core {
             AccountProvider ap = m_AccountProvider as AccountProvider;
             if (ap == null) return null;
 
-            IAceAccount account = ap.GetAccount(userId, context);
-            return account;
+            return ap.GetAccount(userId, context);
         }
 
         public List<IAceAccount> GetAllAccounts(string userId) {
             AccountProvider ap = m_AccountProvider as AccountProvider;
             if (ap == null) return null;
 
-            List<IAceAccount> res = ap.GetAllAccounts(userId);
-            return res;
+            return ap.GetAllAccounts(userId);
         }
 
 
@@ -654,12 +652,10 @@ namespace Lanralin.Core {
         }
 
         internal InfoPage GetInfoPage(string pageId) {
-            var ip = GetData(string.Empty, pageId, "messages_internal_", null) as InfoPage;
-            return ip;
+            return GetData(string.Empty, pageId, "messages_internal_", null) as InfoPage;
         }
         internal MsgGroup GetMsgGroup(string pageId) {
-            var ip = GetData(string.Empty, pageId, "msggroup_internal_", null) as MsgGroup;
-            return ip;
+            return GetData(string.Empty, pageId, "msggroup_internal_", null) as MsgGroup;
         }
 
         //-------------------------------------------
@@ -714,13 +710,11 @@ namespace Lanralin.Core {
         //-------------------------------------------
 
         public string GetCluster(string userId, string s) {
-            string cluster = ClusterManager.Instance.GetCluster(userId, s);
-            return cluster;
+            return ClusterManager.Instance.GetCluster(userId, s);
         }
 
         public Cluster GetClusterFromIdAndTouch(string id) {
-            Cluster cluster = ClusterManager.Instance.GetClusterFromIdAndTouch(id);
-            return cluster;
+            return ClusterManager.Instance.GetClusterFromIdAndTouch(id);
         }
 
         public CellArrayResponse GetClusterValues(string userId, string cluster) {
@@ -887,8 +881,7 @@ namespace Lanralin.Core {
 
 
         internal List<ChainNode> GetItemChains(string userId, string itemSymbol) {
-            List<ChainNode> chains = m_HierManager.GetItemChains(itemSymbol);
-            return chains;
+            return m_HierManager.GetItemChains(itemSymbol);
         }
 
         public void UpdateWcfReplyCounter(string name, string wcfsession, int nbytes) {

@@ -749,8 +749,7 @@ namespace Lanralin.Core
             if (!string.IsNullOrEmpty(contextId))
                 context = new Context(contextId);
 
-            string rc = m_StroageProvider.UpdateData(userId, item, field, context, value);
-            return rc;
+            return m_StroageProvider.UpdateData(userId, item, field, context, value);
         }
 
         #endregion
@@ -1001,8 +1000,7 @@ namespace Lanralin.Core
 
         public List<SessionUser> GetSessions()
         {
-            List<SessionUser> sessions = new List<SessionUser>();
-            return sessions;
+            return new List<SessionUser>();
         }
 
 
@@ -1012,8 +1010,7 @@ namespace Lanralin.Core
 
         public ChainNode GetCoreChain(string userId, string chainId)
         {
-            ChainNode node = m_HierManager.GetChain(userId, chainId);
-            return node;
+            return m_HierManager.GetChain(userId, chainId);
         }
 
         public ChainNode GetCoreChain(string chainId)

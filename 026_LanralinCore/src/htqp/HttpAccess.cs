@@ -67,15 +67,13 @@ namespace htqp {
       public object[] ParseQueryArgs(string query, out string user) {
         NameValueCollection uriArgs = HttpUtility.ParseQueryString(query);
 
-        var rs = ParseQueryArgs(uriArgs.AllKeys.Where(x => x != null).ToDictionary(k => k, k => uriArgs[k]), out user);
-        return rs;
+        return ParseQueryArgs(uriArgs.AllKeys.Where(x => x != null).ToDictionary(k => k, k => uriArgs[k]), out user);
       }
 
       public object[] ParseQueryJsonArgs(string json, out string user) {
         System.Collections.Generic.Dictionary<string, string> dict = fastJSON.json.ToObject<System.Collections.Generic.Dictionary<string, string>>(json);
 
-        var rs = ParseQueryArgs(dict, out user);
-        return rs;
+        return ParseQueryArgs(dict, out user);
       }
 
       //------------------------------------------------------------
@@ -152,8 +150,7 @@ namespace htqp {
       //------------------------------------------------------------
 
       public object DoInvoke(object[] args) {
-        var rs = Function.Method.Invoke(Function.Target, args);
-        return rs;
+        return Function.Method.Invoke(Function.Target, args);
       }
 
       //------------------------------------------------------------
@@ -249,8 +246,7 @@ namespace htqp {
         throw (E)("unknown rpc: " + url);
       }
 
-      var rs = rpc.DoInvoke(args);
-      return rs;
+      return rpc.DoInvoke(args);
       
     }
     //------------------------------------------------------------
