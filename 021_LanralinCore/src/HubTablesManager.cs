@@ -671,7 +671,7 @@ namespace Lanralin.Core
             // A first byte below 224 (type_mask) can only start a 2-byte special number; tagged
             // values always have the top three bits set. Example: 12.5 is written as 41125 =
             // 0xA0A5, first byte 160.
-            if (t < 224)
+            if (t < type_mask)
             {
                 var b = br.ReadByte();
                 ushort i = (ushort)(t << 8 | b);
