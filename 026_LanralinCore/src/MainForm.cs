@@ -283,7 +283,7 @@ namespace Lanralin.Core
         /// <param name="maxLevel"></param>
         /// <param name="maxLines"></param>
         /// <returns></returns>
-        private string[] GetScreenLogs(IEnumerable<string> logs, SourceLevels maxLevel, int maxLines = 3000)
+        private string[] GetScreenLogs(IEnumerable<string> logs, SourceLevels maxLevel, int maxLines = MaxScreenLines)
         {
             List<string> screenLogs = new List<string>();
             foreach (var s1 in logs)
