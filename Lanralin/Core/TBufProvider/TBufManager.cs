@@ -125,7 +125,7 @@ namespace Lanralin.Core.TBufProvider
 		internal DateTime	m_DataImageTime = DateTime.MinValue;
 		internal DateTime	m_TradesImageTime = DateTime.MinValue;
 
-		private const UInt16 cFileDoneOK = unchecked(unchecked(0x71D0));
+		private const UInt16 cFileDoneOK = 0x71D0;
 
 		public TBufManager(TbcBufProvider provider)
 		{
