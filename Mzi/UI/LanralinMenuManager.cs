@@ -294,8 +294,7 @@ namespace Solvelin.Ace.UI
 				XmlAttribute xmlAttribute = node.Attributes[i];
 				string attributeValue = xmlAttribute.Value;
 				string attributeName = xmlAttribute.Name.ToLower();
-				string text3 = attributeName;
-				switch (text3)
+				switch (attributeName)
 				{
 				case "name":
 					lanralinMenuInfo.Name = attributeValue;
