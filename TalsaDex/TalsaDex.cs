@@ -671,7 +671,7 @@ namespace TalsaDex
             this.m_MainText.BorderStyle = System.Windows.Forms.BorderStyle.None;
             this.m_MainText.Cursor = System.Windows.Forms.Cursors.Default;
             this.m_MainText.Dock = System.Windows.Forms.DockStyle.Fill;
-            this.m_MainText.Font = new System.Drawing.Font("Miriam", 12F, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.Point, ((byte)(177)));
+            this.m_MainText.Font = new System.Drawing.Font("Miriam", 12F, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.Point, 177);
             this.m_MainText.ForeColor = System.Drawing.Color.RoyalBlue;
             this.m_MainText.Location = new System.Drawing.Point(0, 0);
             this.m_MainText.Multiline = true;
@@ -917,7 +917,7 @@ namespace TalsaDex
             // 
             // m_UpgLabel
             // 
-            this.m_UpgLabel.Anchor = ((System.Windows.Forms.AnchorStyles)((System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Right)));
+            this.m_UpgLabel.Anchor = (System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Right);
             this.m_UpgLabel.Location = new System.Drawing.Point(5, 9);
             this.m_UpgLabel.Name = "m_UpgLabel";
             this.m_UpgLabel.RightToLeft = System.Windows.Forms.RightToLeft.Yes;
@@ -927,7 +927,7 @@ namespace TalsaDex
             // 
             // m_Button
             // 
-            this.m_Button.Anchor = ((System.Windows.Forms.AnchorStyles)((System.Windows.Forms.AnchorStyles.Bottom | System.Windows.Forms.AnchorStyles.Right)));
+            this.m_Button.Anchor = (System.Windows.Forms.AnchorStyles.Bottom | System.Windows.Forms.AnchorStyles.Right);
             this.m_Button.Location = new System.Drawing.Point(109, 72);
             this.m_Button.Name = "m_Button";
             this.m_Button.RightToLeft = System.Windows.Forms.RightToLeft.Yes;

@@ -751,9 +751,9 @@ namespace Lanralin.Core
             // 
             // panel1
             // 
-            this.panel1.Anchor = ((System.Windows.Forms.AnchorStyles)((((System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Bottom) 
+            this.panel1.Anchor = (((System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Bottom) 
             | System.Windows.Forms.AnchorStyles.Left) 
-            | System.Windows.Forms.AnchorStyles.Right)));
+            | System.Windows.Forms.AnchorStyles.Right);
             this.panel1.Controls.Add(this.m_TextServiceType);
             this.panel1.Controls.Add(this.label8);
             this.panel1.Controls.Add(this.m_RadioLite);
@@ -791,8 +791,8 @@ namespace Lanralin.Core
             // 
             // m_TextServiceType
             // 
-            this.m_TextServiceType.Anchor = ((System.Windows.Forms.AnchorStyles)(((System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Left) 
-            | System.Windows.Forms.AnchorStyles.Right)));
+            this.m_TextServiceType.Anchor = ((System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Left) 
+            | System.Windows.Forms.AnchorStyles.Right);
             this.m_TextServiceType.Location = new System.Drawing.Point(320, 42);
             this.m_TextServiceType.Name = "m_TextServiceType";
             this.m_TextServiceType.Size = new System.Drawing.Size(164, 20);
@@ -864,9 +864,9 @@ namespace Lanralin.Core
             // 
             // m_AdvancedPanel
             // 
-            this.m_AdvancedPanel.Anchor = ((System.Windows.Forms.AnchorStyles)((((System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Bottom) 
+            this.m_AdvancedPanel.Anchor = (((System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Bottom) 
             | System.Windows.Forms.AnchorStyles.Left) 
-            | System.Windows.Forms.AnchorStyles.Right)));
+            | System.Windows.Forms.AnchorStyles.Right);
             this.m_AdvancedPanel.Controls.Add(this.m_NoDisconnectOnStart);
             this.m_AdvancedPanel.Controls.Add(this.label11);
             this.m_AdvancedPanel.Controls.Add(this.m_DisconnectDelay);
@@ -980,8 +980,8 @@ namespace Lanralin.Core
             // 
             // m_PanelHub
             // 
-            this.m_PanelHub.Anchor = ((System.Windows.Forms.AnchorStyles)(((System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Left) 
-            | System.Windows.Forms.AnchorStyles.Right)));
+            this.m_PanelHub.Anchor = ((System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Left) 
+            | System.Windows.Forms.AnchorStyles.Right);
             this.m_PanelHub.Controls.Add(this.m_RadioHubHttps);
             this.m_PanelHub.Controls.Add(this.m_RadioHubSocket);
             this.m_PanelHub.Controls.Add(this.m_RadioHubHttp);
@@ -1052,8 +1052,8 @@ namespace Lanralin.Core
             // 
             // m_TextServerId
             // 
-            this.m_TextServerId.Anchor = ((System.Windows.Forms.AnchorStyles)(((System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Left) 
-            | System.Windows.Forms.AnchorStyles.Right)));
+            this.m_TextServerId.Anchor = ((System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Left) 
+            | System.Windows.Forms.AnchorStyles.Right);
             this.m_TextServerId.Location = new System.Drawing.Point(99, 42);
             this.m_TextServerId.Name = "m_TextServerId";
             this.m_TextServerId.Size = new System.Drawing.Size(165, 20);
@@ -1081,8 +1081,8 @@ namespace Lanralin.Core
             // 
             // m_Rss
             // 
-            this.m_Rss.Anchor = ((System.Windows.Forms.AnchorStyles)(((System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Left) 
-            | System.Windows.Forms.AnchorStyles.Right)));
+            this.m_Rss.Anchor = ((System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Left) 
+            | System.Windows.Forms.AnchorStyles.Right);
             this.m_Rss.Location = new System.Drawing.Point(99, 198);
             this.m_Rss.Name = "m_Rss";
             this.m_Rss.Size = new System.Drawing.Size(386, 20);
@@ -1099,8 +1099,8 @@ namespace Lanralin.Core
             // 
             // m_Download
             // 
-            this.m_Download.Anchor = ((System.Windows.Forms.AnchorStyles)(((System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Left) 
-            | System.Windows.Forms.AnchorStyles.Right)));
+            this.m_Download.Anchor = ((System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Left) 
+            | System.Windows.Forms.AnchorStyles.Right);
             this.m_Download.Location = new System.Drawing.Point(99, 224);
             this.m_Download.Name = "m_Download";
             this.m_Download.Size = new System.Drawing.Size(386, 20);
@@ -1117,7 +1117,7 @@ namespace Lanralin.Core
             // 
             // m_OpenFolderDlgBtn
             // 
-            this.m_OpenFolderDlgBtn.Anchor = ((System.Windows.Forms.AnchorStyles)((System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Right)));
+            this.m_OpenFolderDlgBtn.Anchor = (System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Right);
             this.m_OpenFolderDlgBtn.Location = new System.Drawing.Point(463, 169);
             this.m_OpenFolderDlgBtn.Name = "m_OpenFolderDlgBtn";
             this.m_OpenFolderDlgBtn.Size = new System.Drawing.Size(22, 23);
@@ -1128,8 +1128,8 @@ namespace Lanralin.Core
             // 
             // m_CoreRoot
             // 
-            this.m_CoreRoot.Anchor = ((System.Windows.Forms.AnchorStyles)(((System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Left) 
-            | System.Windows.Forms.AnchorStyles.Right)));
+            this.m_CoreRoot.Anchor = ((System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Left) 
+            | System.Windows.Forms.AnchorStyles.Right);
             this.m_CoreRoot.Location = new System.Drawing.Point(99, 171);
             this.m_CoreRoot.Name = "m_CoreRoot";
             this.m_CoreRoot.Size = new System.Drawing.Size(358, 20);
@@ -1146,8 +1146,8 @@ namespace Lanralin.Core
             // 
             // m_TextPass
             // 
-            this.m_TextPass.Anchor = ((System.Windows.Forms.AnchorStyles)(((System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Left) 
-            | System.Windows.Forms.AnchorStyles.Right)));
+            this.m_TextPass.Anchor = ((System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Left) 
+            | System.Windows.Forms.AnchorStyles.Right);
             this.m_TextPass.Enabled = false;
             this.m_TextPass.Location = new System.Drawing.Point(99, 119);
             this.m_TextPass.Name = "m_TextPass";
@@ -1166,8 +1166,8 @@ namespace Lanralin.Core
             // 
             // m_TextUser
             // 
-            this.m_TextUser.Anchor = ((System.Windows.Forms.AnchorStyles)(((System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Left) 
-            | System.Windows.Forms.AnchorStyles.Right)));
+            this.m_TextUser.Anchor = ((System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Left) 
+            | System.Windows.Forms.AnchorStyles.Right);
             this.m_TextUser.Enabled = false;
             this.m_TextUser.Location = new System.Drawing.Point(99, 93);
             this.m_TextUser.Name = "m_TextUser";
@@ -1185,8 +1185,8 @@ namespace Lanralin.Core
             // 
             // m_TextDealer
             // 
-            this.m_TextDealer.Anchor = ((System.Windows.Forms.AnchorStyles)(((System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Left) 
-            | System.Windows.Forms.AnchorStyles.Right)));
+            this.m_TextDealer.Anchor = ((System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Left) 
+            | System.Windows.Forms.AnchorStyles.Right);
             this.m_TextDealer.Enabled = false;
             this.m_TextDealer.Location = new System.Drawing.Point(99, 67);
             this.m_TextDealer.Name = "m_TextDealer";
@@ -1260,7 +1260,7 @@ namespace Lanralin.Core
             // 
             // m_ButtonOk
             // 
-            this.m_ButtonOk.Anchor = ((System.Windows.Forms.AnchorStyles)((System.Windows.Forms.AnchorStyles.Bottom | System.Windows.Forms.AnchorStyles.Left)));
+            this.m_ButtonOk.Anchor = (System.Windows.Forms.AnchorStyles.Bottom | System.Windows.Forms.AnchorStyles.Left);
             this.m_ButtonOk.Location = new System.Drawing.Point(6, 390);
             this.m_ButtonOk.Name = "m_ButtonOk";
             this.m_ButtonOk.Size = new System.Drawing.Size(75, 23);
@@ -1271,7 +1271,7 @@ namespace Lanralin.Core
             // 
             // m_ButtonCancel
             // 
-            this.m_ButtonCancel.Anchor = ((System.Windows.Forms.AnchorStyles)((System.Windows.Forms.AnchorStyles.Bottom | System.Windows.Forms.AnchorStyles.Left)));
+            this.m_ButtonCancel.Anchor = (System.Windows.Forms.AnchorStyles.Bottom | System.Windows.Forms.AnchorStyles.Left);
             this.m_ButtonCancel.Location = new System.Drawing.Point(87, 390);
             this.m_ButtonCancel.Name = "m_ButtonCancel";
             this.m_ButtonCancel.Size = new System.Drawing.Size(75, 23);
@@ -1282,7 +1282,7 @@ namespace Lanralin.Core
             // 
             // m_ButtonSave
             // 
-            this.m_ButtonSave.Anchor = ((System.Windows.Forms.AnchorStyles)((System.Windows.Forms.AnchorStyles.Bottom | System.Windows.Forms.AnchorStyles.Right)));
+            this.m_ButtonSave.Anchor = (System.Windows.Forms.AnchorStyles.Bottom | System.Windows.Forms.AnchorStyles.Right);
             this.m_ButtonSave.Location = new System.Drawing.Point(410, 390);
             this.m_ButtonSave.Name = "m_ButtonSave";
             this.m_ButtonSave.Size = new System.Drawing.Size(75, 23);

@@ -778,9 +778,9 @@ namespace Lanralin.Core
 			// 
 			// m_DataPanel
 			// 
-			this.m_DataPanel.Anchor = ((System.Windows.Forms.AnchorStyles)((((System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Bottom) 
+			this.m_DataPanel.Anchor = (((System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Bottom) 
 				| System.Windows.Forms.AnchorStyles.Left) 
-				| System.Windows.Forms.AnchorStyles.Right)));
+				| System.Windows.Forms.AnchorStyles.Right);
 			this.m_DataPanel.BackColor = System.Drawing.Color.Gray;
 			this.m_DataPanel.Location = new System.Drawing.Point(0, 155);
 			this.m_DataPanel.Name = "m_DataPanel";
@@ -789,8 +789,8 @@ namespace Lanralin.Core
 			// 
 			// m_UserPanel
 			// 
-			this.m_UserPanel.Anchor = ((System.Windows.Forms.AnchorStyles)(((System.Windows.Forms.AnchorStyles.Bottom | System.Windows.Forms.AnchorStyles.Left) 
-				| System.Windows.Forms.AnchorStyles.Right)));
+			this.m_UserPanel.Anchor = ((System.Windows.Forms.AnchorStyles.Bottom | System.Windows.Forms.AnchorStyles.Left) 
+				| System.Windows.Forms.AnchorStyles.Right);
 			this.m_UserPanel.BackColor = System.Drawing.Color.Gray;
 			this.m_UserPanel.BorderStyle = System.Windows.Forms.BorderStyle.FixedSingle;
 			this.m_UserPanel.Location = new System.Drawing.Point(0, 420);
@@ -800,8 +800,8 @@ namespace Lanralin.Core
 			// 
 			// m_ClusterIdLbl
 			// 
-			this.m_ClusterIdLbl.Anchor = ((System.Windows.Forms.AnchorStyles)(((System.Windows.Forms.AnchorStyles.Bottom | System.Windows.Forms.AnchorStyles.Left) 
-				| System.Windows.Forms.AnchorStyles.Right)));
+			this.m_ClusterIdLbl.Anchor = ((System.Windows.Forms.AnchorStyles.Bottom | System.Windows.Forms.AnchorStyles.Left) 
+				| System.Windows.Forms.AnchorStyles.Right);
 			this.m_ClusterIdLbl.AutoSize = true;
 			this.m_ClusterIdLbl.ForeColor = System.Drawing.Color.SaddleBrown;
 			this.m_ClusterIdLbl.Location = new System.Drawing.Point(255, 661);
@@ -812,8 +812,8 @@ namespace Lanralin.Core
 			// 
 			// label11
 			// 
-			this.label11.Anchor = ((System.Windows.Forms.AnchorStyles)(((System.Windows.Forms.AnchorStyles.Bottom | System.Windows.Forms.AnchorStyles.Left) 
-				| System.Windows.Forms.AnchorStyles.Right)));
+			this.label11.Anchor = ((System.Windows.Forms.AnchorStyles.Bottom | System.Windows.Forms.AnchorStyles.Left) 
+				| System.Windows.Forms.AnchorStyles.Right);
 			this.label11.AutoSize = true;
 			this.label11.ForeColor = System.Drawing.Color.Black;
 			this.label11.Location = new System.Drawing.Point(158, 661);

@@ -153,13 +153,13 @@ namespace Lanralin.Core.HistRate
             this._cmdGethistData.CommandType = CommandType.StoredProcedure;
             this._cmdGethistData.Connection = this._connection;
             this._cmdGethistData.Parameters.AddRange(new SqlParameter[] {
-                new SqlParameter("@RETURN_VALUE", SqlDbType.Int, 4, ParameterDirection.ReturnValue, false, ((byte)(0)), ((byte)(0)), "", DataRowVersion.Current, null),
-                new SqlParameter("@dataKind", SqlDbType.NVarChar, 30, ParameterDirection.Output, false, ((byte)(0)), ((byte)(0)), "", DataRowVersion.Current, null),
+                new SqlParameter("@RETURN_VALUE", SqlDbType.Int, 4, ParameterDirection.ReturnValue, false, 0, 0, "", DataRowVersion.Current, null),
+                new SqlParameter("@dataKind", SqlDbType.NVarChar, 30, ParameterDirection.Output, false, 0, 0, "", DataRowVersion.Current, null),
                 new SqlParameter("@symbol", SqlDbType.NVarChar, 15),
-                new SqlParameter("@dtStart", SqlDbType.DateTime, 8, ParameterDirection.Input, false, ((byte)(0)), ((byte)(0)), "", DataRowVersion.Current, "NULL"),
-                new SqlParameter("@dtEnd", SqlDbType.DateTime, 8, ParameterDirection.Input, false, ((byte)(0)), ((byte)(0)), "", DataRowVersion.Current, "NULL"),
-                new SqlParameter("@byItemType", SqlDbType.Bit, 1, ParameterDirection.Input, false, ((byte)(0)), ((byte)(0)), "", DataRowVersion.Current, "1"),
-                new SqlParameter("@fixedRates", SqlDbType.Bit, 1, ParameterDirection.Input, false, ((byte)(0)), ((byte)(0)), "", DataRowVersion.Current, "1")});
+                new SqlParameter("@dtStart", SqlDbType.DateTime, 8, ParameterDirection.Input, false, 0, 0, "", DataRowVersion.Current, "NULL"),
+                new SqlParameter("@dtEnd", SqlDbType.DateTime, 8, ParameterDirection.Input, false, 0, 0, "", DataRowVersion.Current, "NULL"),
+                new SqlParameter("@byItemType", SqlDbType.Bit, 1, ParameterDirection.Input, false, 0, 0, "", DataRowVersion.Current, "1"),
+                new SqlParameter("@fixedRates", SqlDbType.Bit, 1, ParameterDirection.Input, false, 0, 0, "", DataRowVersion.Current, "1")});
 
             // _daHistData
             this._daHistData.SelectCommand = this._cmdGethistData;
@@ -169,11 +169,11 @@ namespace Lanralin.Core.HistRate
             this._cmdEvents.CommandType = CommandType.StoredProcedure;
             this._cmdEvents.Connection = this._connection;
             this._cmdEvents.Parameters.AddRange(new SqlParameter[] {
-                new SqlParameter("@RETURN_VALUE", SqlDbType.Int, 4, ParameterDirection.ReturnValue, false, ((byte)(0)), ((byte)(0)), "", DataRowVersion.Current, null),
+                new SqlParameter("@RETURN_VALUE", SqlDbType.Int, 4, ParameterDirection.ReturnValue, false, 0, 0, "", DataRowVersion.Current, null),
                 new SqlParameter("@symbol", SqlDbType.NVarChar, 15),
-                new SqlParameter("@dtStart", SqlDbType.DateTime, 8, ParameterDirection.Input, false, ((byte)(0)), ((byte)(0)), "", DataRowVersion.Current, "NULL"),
-                new SqlParameter("@dtEnd", SqlDbType.DateTime, 8, ParameterDirection.Input, false, ((byte)(0)), ((byte)(0)), "", DataRowVersion.Current, "NULL"),
-                new SqlParameter("@filter", SqlDbType.NVarChar, 255, ParameterDirection.Input, false, ((byte)(0)), ((byte)(0)), "", DataRowVersion.Current, "NULL")});
+                new SqlParameter("@dtStart", SqlDbType.DateTime, 8, ParameterDirection.Input, false, 0, 0, "", DataRowVersion.Current, "NULL"),
+                new SqlParameter("@dtEnd", SqlDbType.DateTime, 8, ParameterDirection.Input, false, 0, 0, "", DataRowVersion.Current, "NULL"),
+                new SqlParameter("@filter", SqlDbType.NVarChar, 255, ParameterDirection.Input, false, 0, 0, "", DataRowVersion.Current, "NULL")});
 
             // _daHistEvents
             this._daHistEvents.SelectCommand = this._cmdEvents;
@@ -183,7 +183,7 @@ namespace Lanralin.Core.HistRate
             this.sqlSelectCommand1.CommandType = CommandType.StoredProcedure;
             this.sqlSelectCommand1.Connection = this._connection;
             this.sqlSelectCommand1.Parameters.AddRange(new SqlParameter[] {
-                new SqlParameter("@RETURN_VALUE", SqlDbType.Int, 4, ParameterDirection.ReturnValue, false, ((byte)(0)), ((byte)(0)), "", DataRowVersion.Current, null),
+                new SqlParameter("@RETURN_VALUE", SqlDbType.Int, 4, ParameterDirection.ReturnValue, false, 0, 0, "", DataRowVersion.Current, null),
                 new SqlParameter("@symbol", SqlDbType.NVarChar, 15),
                 new SqlParameter("@dtStart", SqlDbType.DateTime, 8),
                 new SqlParameter("@dtEnd", SqlDbType.DateTime, 8)});
