@@ -43,7 +43,8 @@ namespace AceCheck
           if (subkey.StartsWith("v"))
           {
             // "v2.0.50727" becomes "2.0.50727". "v4" becomes "4", which Version rejects because it
-            // needs a minor part, so that key is skipped.
+            // needs a minor part; 4.5 and later keep the name v4 and write their version to the
+            // Version value of its Full subkey, which is read in its place.
             string version = subkey.Trim("v".ToCharArray());
             RegistryKey tmpRegistryKey = ndpKey.OpenSubKey(subkey);
             if (tmpRegistryKey != null)
@@ -52,6 +53,11 @@ namespace AceCheck
               if (SPKey != null)
               {
                 servicePack = (int)SPKey;
+              }
+              RegistryKey fullKey = tmpRegistryKey.OpenSubKey("Full");
+              if (fullKey != null && fullKey.GetValue("Version") != null)
+              {
+                version = fullKey.GetValue("Version").ToString();
               }
             }
             AceCheckLogger.WriteLine(string.Format(".Net version: {0}, service pack: {1}", version, servicePack));
