@@ -113,6 +113,28 @@ namespace Tests
             Assert.True(new DotNetCheck().Ignore);
         }
 
+        // 4.5 and later keep the name v4 and write their version to its Full subkey: the key is put in Mono's machine registry.
+        [Fact]
+        public void DotNetCheckFindsTheVersionOfTheV4FullKey()
+        {
+            AceCheckLogger.Init(System.IO.Path.Combine(TempDir.Make(), "AceCheck.log"), false);
+            const string v4 = "SOFTWARE\\Microsoft\\NET Framework Setup\\NDP\\v4";
+            using (Microsoft.Win32.RegistryKey full = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(v4 + "\\Full"))
+                full.SetValue("Version", "4.8.04084");
+            try
+            {
+                Set("DotNet", "4.5");
+                DotNetCheck check = new DotNetCheck();
+                Assert.Equal(CheckResult.Pass, check.RunCheck());
+                Assert.Equal(new Version("4.8.04084"), check.Found);
+            }
+            finally
+            {
+                Microsoft.Win32.Registry.LocalMachine.DeleteSubKeyTree(v4);
+                AceCheckLogger.Close();
+            }
+        }
+
         // This machine has one screen: short of the two required it warns, and with one required it passes.
         [Fact]
         public void ScreensCheckWarnsWhenThereAreFewerScreensThanRequired()
