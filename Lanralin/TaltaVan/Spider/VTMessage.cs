@@ -150,12 +150,12 @@ namespace TaltaVan.Spider
 		}
 		
 		/// <summary>
-		/// Writes a fixed 105-byte ASCII record; each field has a fixed offset and width, and the
-		/// offsets add up as 2+1+8+16+12+8+8+14+14+14+8+1+1 = 105.
+		/// Writes a fixed 107-byte ASCII record; each field has a fixed offset and width, and the
+		/// offsets add up as 2+1+8+16+12+8+8+14+14+14+8+1+1 = 107.
 		/// </summary>
 		public byte[] Serialize()
 		{
-			const int size = 105;
+			const int size = 107;
 			byte[] bytes = new byte[size];
 
 			Encoding.ASCII.GetBytes("VT", 0, 2, bytes, 0);
@@ -169,18 +169,18 @@ namespace TaltaVan.Spider
 			// MinValue marks an unparsed time and is written as 12 spaces so the record width
 			// stays fixed.
 			if (LastTradeTime == DateTime.MinValue)
-                Encoding.ASCII.GetBytes(String.Empty.PadLeft(12), 0, 12, bytes, 25);
+                Encoding.ASCII.GetBytes(String.Empty.PadLeft(12), 0, 12, bytes, 27);
 			else
-                Encoding.ASCII.GetBytes(LastTradeTime.ToString("HH:mm:ss.fff"), 0, 12, bytes, 25);
-			Encoding.ASCII.GetBytes(PercentChange.ToString(), 0, 8, bytes, 37);
-			Encoding.ASCII.GetBytes(PercentYield.ToString(), 0, 8, bytes, 45);
-			Encoding.ASCII.GetBytes(LastTradeVolume.ToString(), 0, 14, bytes, 53);
-			Encoding.ASCII.GetBytes(TotalVolume.ToString(), 0, 14, bytes, 67);
-			Encoding.ASCII.GetBytes(TotalMonetaryVolume.ToString(), 0, 14, bytes, 81);
-			Encoding.ASCII.GetBytes(NumberOfTrades.ToString(), 0, 8, bytes, 95);
-			Encoding.ASCII.GetBytes(CoordinatedTradeIndicator.ToString(), 0, 1, bytes, 103);
+                Encoding.ASCII.GetBytes(LastTradeTime.ToString("HH:mm:ss.fff"), 0, 12, bytes, 27);
+			Encoding.ASCII.GetBytes(PercentChange.ToString(), 0, 8, bytes, 39);
+			Encoding.ASCII.GetBytes(PercentYield.ToString(), 0, 8, bytes, 47);
+			Encoding.ASCII.GetBytes(LastTradeVolume.ToString(), 0, 14, bytes, 55);
+			Encoding.ASCII.GetBytes(TotalVolume.ToString(), 0, 14, bytes, 69);
+			Encoding.ASCII.GetBytes(TotalMonetaryVolume.ToString(), 0, 14, bytes, 83);
+			Encoding.ASCII.GetBytes(NumberOfTrades.ToString(), 0, 8, bytes, 97);
+			Encoding.ASCII.GetBytes(CoordinatedTradeIndicator.ToString(), 0, 1, bytes, 105);
 			// Retransmission writes one character from its ToString.
-			Encoding.ASCII.GetBytes(Retransmission.ToString(), 0, 1, bytes, 104);
+			Encoding.ASCII.GetBytes(Retransmission.ToString(), 0, 1, bytes, 106);
 
 			return bytes;
 		}
