@@ -165,7 +165,7 @@ namespace TaltaVan.Spider
 			// D8 pads to eight digits, e.g. 1234 becomes "00001234"; an ID above 99999999 has more
 			// digits and only the first eight are written.
 			Encoding.ASCII.GetBytes(SecurityID.ToString("D8"), 0, 8, bytes, 3);
-			Encoding.ASCII.GetBytes(LastTradePrice.ToString(), 0, 16, bytes, 11);
+			Encoding.ASCII.GetBytes(LastTradePrice.ToString().PadLeft(16), 0, 16, bytes, 11);
 			// MinValue marks an unparsed time and is written as 12 spaces so the record width
 			// stays fixed.
 			if (LastTradeTime == DateTime.MinValue)
@@ -174,10 +174,10 @@ namespace TaltaVan.Spider
                 Encoding.ASCII.GetBytes(LastTradeTime.ToString("HH:mm:ss.fff"), 0, 12, bytes, 27);
 			Encoding.ASCII.GetBytes(PercentChange.ToString(), 0, 8, bytes, 39);
 			Encoding.ASCII.GetBytes(PercentYield.ToString(), 0, 8, bytes, 47);
-			Encoding.ASCII.GetBytes(LastTradeVolume.ToString(), 0, 14, bytes, 55);
-			Encoding.ASCII.GetBytes(TotalVolume.ToString(), 0, 14, bytes, 69);
-			Encoding.ASCII.GetBytes(TotalMonetaryVolume.ToString(), 0, 14, bytes, 83);
-			Encoding.ASCII.GetBytes(NumberOfTrades.ToString(), 0, 8, bytes, 97);
+			Encoding.ASCII.GetBytes(LastTradeVolume.ToString().PadLeft(14), 0, 14, bytes, 55);
+			Encoding.ASCII.GetBytes(TotalVolume.ToString().PadLeft(14), 0, 14, bytes, 69);
+			Encoding.ASCII.GetBytes(TotalMonetaryVolume.ToString().PadLeft(14), 0, 14, bytes, 83);
+			Encoding.ASCII.GetBytes(NumberOfTrades.ToString().PadLeft(8), 0, 8, bytes, 97);
 			Encoding.ASCII.GetBytes(CoordinatedTradeIndicator.ToString(), 0, 1, bytes, 105);
 			// Retransmission writes one character from its ToString.
 			Encoding.ASCII.GetBytes(Retransmission.ToString(), 0, 1, bytes, 106);
