@@ -89,15 +89,16 @@ namespace Solvelin.Ace.AccountProvider
                 SetOutput("MorningValue", currMornVal * currBase);
 
                 SetOutput("TotalProfit", profVal);
-                // A near-zero morning value would blow up the ratio, so the percentage is reported
-                // as 0. Example: current 110 and morning 100 give 0.1.
-                if (Math.Abs(currMornVal) < 0.00000001)
+                // The percentage is measured against the cost basis, as the total profit is; a
+                // near-zero cost would blow up the ratio, so it is reported as 0. Example: current
+                // 110 and cost 100 give 0.1.
+                if (Math.Abs(currAvgVal) < 0.00000001)
                 {
                     SetOutput("TotalProfitPcg", 0d);
                 }
                 else
                 {
-                    SetOutput("TotalProfitPcg", currVal / currMornVal - 1);
+                    SetOutput("TotalProfitPcg", currVal / currAvgVal - 1);
                 }
                 SetOutput("DailyValueChangeOrigCurr", dailyVal);
                 SetOutput("DailyValueChange", dailyVal * currRate);
