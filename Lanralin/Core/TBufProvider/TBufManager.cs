@@ -15,6 +15,7 @@ namespace Lanralin.Core.TBufProvider
 	{
 		internal TBufFile m_BufFile = null;
 		private Thread m_Thread = null;
+		private volatile bool m_Stop;
 
 		internal class BvkTable : Dictionary<int, Dictionary<string, BvkField>>
 		{
@@ -161,6 +162,7 @@ namespace Lanralin.Core.TBufProvider
 				Logger.WriteInfo("TBcBufProvider - cant load data and/or trades from files {0} & {1}. start new (pos = {2})", GetImageFileName(), GetTradesFileName(), m_BufFile.CurrPos);
 			}
 
+			m_Stop = false;
 			m_Thread = new Thread(TBufThread);
 			m_Thread.Name = "TbcBufThread";
 			m_Thread.Start();
@@ -174,6 +176,7 @@ namespace Lanralin.Core.TBufProvider
 			{
 				return;
 			}
+			m_Stop = true;
 			m_BufFile.Close();
 		}
 
@@ -601,13 +604,13 @@ namespace Lanralin.Core.TBufProvider
 			m_HubTables.SetupTables();
 
 			// wait the core to completely start and also the provider to be loaded
-			while (m_Provider.CoreServer.CoreStatus() != LanralinCoreStatus.fine || !CoreBase.IsProviderLoaded("aocdb"))
+			while (!m_Stop && (m_Provider.CoreServer.CoreStatus() != LanralinCoreStatus.fine || !CoreBase.IsProviderLoaded("aocdb")))
 			{
 				Thread.Sleep(10);
 			}
 
 			System.DateTime lastTime = DateTime.Now;
-			while (true)
+			while (!m_Stop)
 			{
 				m_BufFile.DoRead();
 				DateTime curTime = DateTime.Now;
