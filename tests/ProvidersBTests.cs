@@ -199,12 +199,7 @@ namespace Tests
         public void Dispose()
         {
             if (m_Provider != null)
-            {
-                // The provider's reading thread runs until the core's process ends.
-                var manager = (TBufManager)typeof(TbcBufProvider).GetField("m_Manager", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(m_Provider);
-                ((Thread)typeof(TBufManager).GetField("m_Thread", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(manager))?.Abort();
                 m_Provider.Close();
-            }
             Environment.CurrentDirectory = m_Cwd;
             AceFile.Instance.Init(null);
         }
@@ -233,6 +228,17 @@ namespace Tests
             var item = new Item("1081124");
             Assert.True(m_Provider.SetData(Constants.PRX_NULL, "", item, new Field("bid")));   // the null mark clears the value
             Assert.Equal(CoreResult.NotFound, m_Provider.GetData("", item, new Field("bid")));
+        }
+
+        [Fact]
+        public void TheReadingThreadEndsWhenTheProviderCloses()
+        {
+            ReadLast(m_Journal);
+            var manager = (TBufManager)typeof(TbcBufProvider).GetField("m_Manager", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(m_Provider);
+            var thread = (Thread)typeof(TBufManager).GetField("m_Thread", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(manager);
+            m_Provider.Close();
+            m_Provider = null;
+            Assert.True(thread.Join(5000));
         }
 
         [Fact]
