@@ -169,12 +169,12 @@ namespace Lanralin.CoreClient
 				// changes.
 				if (FileTime.ToString() != time.ToString())
 				{
-					FileTime = time;
 					long length = 0;
 					if (long.TryParse(lenStr, out length))
 						FileLength = length;
 					if (CopyToClient())
 					{
+						FileTime = time;
 						Logger.WriteInfo("FileInfoUser: copy {0} file from {1} to {2}", FileName, FileLocation, TargetFolder);
 						if (m_Owner != null)
 							m_Owner.OnCoreInfoValueChanged(oldVal, LastValue);
