@@ -1,10 +1,13 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading.Tasks;
+using System.Xml.Linq;
+using Lanralin;
 using Lanralin.Core;
 using Lanralin.CoreClient;
 using Lanralin.CoreClient.Http;
@@ -134,6 +137,38 @@ namespace Tests
             Assert.Equal("101", cluster.GetLastUpdatedValue(new Item("TEVA"), new Field("last")));
             Assert.Equal(new[] { "teva" }, cluster.GetItems().Select(i => i.Symbol));
             Assert.Equal(2, owner.ItemsChanged);
+        }
+    }
+
+    /// <summary>
+    /// A file that the core lists in its info is copied into the client's folder when the core reports a new time.
+    /// </summary>
+    public class FileInfoUserTests
+    {
+        [Fact]
+        public void AFileWhoseCopyFailedIsCopiedAtTheNextReport()
+        {
+            string core = TempDir.Make(), client = TempDir.Make();
+            string src = Path.Combine(core, "m20daily.zip"), trgt = Path.Combine(client, "m20daily.zip");
+            File.WriteAllText(src, "daily");
+            var info = new XElement("CoreInfo", new XElement("FilesInfo", new XAttribute("Dir", core),
+                new XElement("File", new XAttribute("Name", "m20daily.zip"), new XAttribute("Length", "5"),
+                    new XAttribute("Time", File.GetLastWriteTime(src).ToString("dd-MM-yy HH:mm:ss")))));
+            AceFile.Instance.Init(TempDir.Make());
+            try
+            {
+                var user = new FileInfoUser(null, "m20daily.zip", client);
+                Directory.CreateDirectory(trgt);   // a folder in the file's place: the copy fails
+                user.ProcessResult(info);
+                Assert.False(File.Exists(trgt));
+                Directory.Delete(trgt);
+                user.ProcessResult(info);   // the same time again
+                Assert.Equal("daily", File.ReadAllText(trgt));
+            }
+            finally
+            {
+                AceFile.Instance.Init(null);
+            }
         }
     }
 }
