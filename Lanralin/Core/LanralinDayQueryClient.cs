@@ -41,7 +41,7 @@ namespace Lanralin.Core
         }
         /// <summary>
         /// Starts a new thread and returns at once. DataTable and Error are set later by that
-        /// thread.
+        /// thread, which then hands both to the client given to the constructor.
         /// </summary>
         public void Execute()
         {
@@ -61,10 +61,14 @@ namespace Lanralin.Core
             {
                 Error = error;
                 DataTable = null;
+                if (m_Client != null)
+                    m_Client.DataReceived(DataTable, Error);
                 return;
             }
             Error = null;
             DataTable = resTable;
+            if (m_Client != null)
+                m_Client.DataReceived(DataTable, Error);
         }
         /// <summary>
         /// Synchronous variant that runs the query on the calling thread.
