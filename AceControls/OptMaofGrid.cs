@@ -342,7 +342,7 @@ namespace Solvelin.Ace.UI
 						DateTime d;
 						// Rows whose date does not parse are left out; their name is then ignored,
 						// since only rows with a date are kept.
-						if (!DateTime.TryParse(cell.Value, out d))
+						if (!DateTimeParser.TryParseExact(cell.Value, out d))
 							continue;
 						d = d.Date;
 						symdt[row] = d;
@@ -381,7 +381,7 @@ namespace Solvelin.Ace.UI
 		}
 
 		/// <summary>
-		/// Returns the index-th expiration of the given kind ("" matches any kind) as a short date
+		/// Returns the index-th expiration of the given kind ("" matches any kind) as a dd/MM/yyyy
 		/// string, or "" when there is none. For example, with dates W1, M1, W2, M2, a call with
 		/// "W" and 1 gives W2, and a call with "M" and 1 gives M2.
 		/// </summary>
@@ -412,9 +412,9 @@ namespace Solvelin.Ace.UI
 				{
 					var d = l[i].Item1;
 					d = d.Date;
-					// The text uses the current culture's short date format, because it goes
-					// straight into the query's WHERE clause.
-					return d.ToShortDateString();
+					// The text is day-first, as the core reads the dates of the query's WHERE
+					// clause.
+					return d.ToString("dd/MM/yyyy", CultureInfo.InvariantCulture);
 				}
 			}
 
