@@ -209,7 +209,7 @@ namespace Solvelin.Ace.UI
                 // is passed on as null.
                 IList lst = OptMaofGrid.GetAvailableExpirations(pi.GetValue(m_MziControl, null) as string);
                 foreach (DateTime exp in lst)
-                    Items.Add(exp.ToShortDateString());
+                    Items.Add(exp.ToString("dd/MM/yyyy", System.Globalization.CultureInfo.InvariantCulture));
             }
 
             if (Items.Contains(oldItem))
