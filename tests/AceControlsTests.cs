@@ -582,6 +582,43 @@ namespace Tests
             }
         }
 
+        [Fact]
+        public void OptionsGridOnAMonthFirstMachineAsksForItsChainsExpiryDayFirstByItsPeriodAndByItsDate()
+        {
+            var chains = (System.Collections.Concurrent.ConcurrentDictionary<string, Tuple<int, string>>)typeof(CoreClient)
+                .GetField("m_BaseAssetsChains", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(CoreClient.Instance);
+            var culture = System.Threading.Thread.CurrentThread.CurrentCulture;
+            string query = null;
+            using (new ClientApp())
+            using (var grid = new OptMaofGrid())
+            {
+                chains["מעו\"ף"] = Tuple.Create(0, "ta35monthfirst");
+                var core = new Mock<ICoreClient>();
+                core.Setup(c => c.SyncObject).Returns(new object());
+                // the chain's expiry and name, as the core writes them
+                core.Setup(c => c.GetClusterValuesInChunks(It.IsAny<string>(), It.IsAny<int>(), It.IsAny<int>()))
+                    .Returns(new CellArrayResponse { Error = "", Cells = new[] { Cell(1, 1, "24-06-2027"), Cell(1, 2, "C 2000 JUN27") } });
+                core.Setup(c => c.CreateCluster(It.IsAny<string>(), It.IsAny<IClusterUser>())).Callback<string, IClusterUser>((q, u) => query = q);
+                typeof(AceRTControlBase).GetField("m_CoreClient", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(grid, core.Object);
+                try
+                {
+                    System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("en-US");
+                    ClientApp.Tick(grid);
+                    Assert.Contains("(expiration_date=24/06/2027)", query);
+                    // the same expiry chosen by its date from the grid's period list
+                    query = null;
+                    var periods = new AceToolStripOptionTypeCombo(grid, typeof(OptMaofGrid).GetProperty("OptionType"));
+                    periods.SelectedIndex = periods.Items.Count - 1;
+                    Assert.Contains("(expiration_date=24/06/2027)", query);
+                }
+                finally
+                {
+                    System.Threading.Thread.CurrentThread.CurrentCulture = culture;
+                    chains.TryRemove("מעו\"ף", out _);
+                }
+            }
+        }
+
         static System.Collections.Generic.IEnumerable<LTRTLabel> Labels(System.Collections.Generic.IEnumerable<ILTControl> controls)
         {
             return controls.SelectMany(c => Labels(c.LTControls).Concat(c is LTRTLabel l ? new[] { l } : new LTRTLabel[0]));
