@@ -232,29 +232,28 @@ namespace Solvelin.Ace
                 return;
 
             List<SqlDataKindInf> l = null;
+            bool removed = false;
             using (TimedLock.Lock(m_RequiredTypes))
             {
                 if (!m_RequiredTypes.TryGetValue(symbol, out l))
                     return;
-            }
-            // The scan and decrement below run outside the lock and can mutate the list and
-            // dictionary without holding it. Only the first matching entry is decremented, and the
-            // event is raised only when its count drops below 1.
-            bool removed = false;
-            for (int i = 0; i < l.Count; i++)
-            {
-                SqlDataKindInf sdki = l[i];
-                if (sdki.DataKind == dk)
+                // Only the first matching entry is decremented, and the event is raised, outside
+                // the lock, only when its count drops below 1.
+                for (int i = 0; i < l.Count; i++)
                 {
-                    sdki.Ref--;
-                    if (sdki.Ref < 1)
+                    SqlDataKindInf sdki = l[i];
+                    if (sdki.DataKind == dk)
                     {
-                        l.RemoveAt(i);
-                        if (l.Count == 0)
-                            m_RequiredTypes.Remove(symbol);
-                        removed = true;
+                        sdki.Ref--;
+                        if (sdki.Ref < 1)
+                        {
+                            l.RemoveAt(i);
+                            if (l.Count == 0)
+                                m_RequiredTypes.Remove(symbol);
+                            removed = true;
+                        }
+                        break;
                     }
-                    break;
                 }
             }
             if (removed)
