@@ -1016,7 +1016,7 @@ namespace Solvelin.Ace.UI
 			// repeats on every tick.
 			if (ParentForm == null)
                 return;	// the control is in the catalog!
-			// Any connection status other than LoggingOn stops the strip and sets
+			// Any connection status other than Online stops the strip and sets
 			// m_StartRenderingOnConnect, so OnConnectToCore restarts it later.
 			if (CoreClient.GetConnectionStatus() != ConnectionStatus.Online)
 			{
