@@ -519,10 +519,10 @@ namespace Solvelin.Ace.UI
                 DrawnPanel drawnPanel = c as DrawnPanel;
                 if (drawnPanel != null && drawnPanel.Status == DrawnPanelStatus.Open)
                 {
-                    // The bounds are built from Location, which is in parent coordinates, but are
-                    // then mapped with the panel's own RectangleToScreen.
+                    // The bounds are built from Location, which is in the mesh's coordinates, so
+                    // the mesh maps them to the screen.
                     Rectangle rectClient = new Rectangle(drawnPanel.Location, drawnPanel.Size);
-                    if (!drawnPanel.RectangleToScreen(rectClient).Contains(screenPoint))
+                    if (!this.RectangleToScreen(rectClient).Contains(screenPoint))
                         continue;
 
                     return drawnPanel.ContentPanel;
