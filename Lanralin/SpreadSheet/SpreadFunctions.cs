@@ -96,7 +96,7 @@ namespace Lanralin.SpreadSheet
             // Kind is assigned only after the caption, so an early return still leaves the caption
             // updated.
             Kind = btnKind;
-            if (Kind == ButtonInfoKind.Exe && string.IsNullOrEmpty(props[2].ToString()))
+            if (Kind == ButtonInfoKind.Exe && string.IsNullOrEmpty((props[2] ?? "").ToString()))
                 return false;
 
             // Args holds every item from index 2 on, with nulls turned into empty strings.
