@@ -75,7 +75,7 @@ namespace Lanralin.Message
                 sb.AppendFormat("TopN({0}) and ", TopN);
             if (!string.IsNullOrEmpty(SecSymbols))
                 sb.AppendFormat("SecSymbols in ({0}) and ", SecSymbols);
-            if (DaysBack >= 0)
+            if (DaysBack > 0)
                 sb.AppendFormat("PublishedDate >= '{0}' and ", DateTime.Now.Date.AddDays(-1 * (DaysBack - 1)));
             if (ReadFilter != LanralinReadState.All)
                 sb.AppendFormat("Read={0} and ", (ReadFilter == LanralinReadState.Read));
