@@ -112,6 +112,15 @@ namespace Tests
         }
 
         [Fact]
+        public void AProgramButtonWithoutItsProgramIsAValueError()
+        {
+            var spread = new SpreadFuncsExecuter(m_Core.Core, "u1");
+
+            Assert.Equal("Run Exe notepad", spread.GetFuncData("ACEBUTTON", "R1C1", new object[] { "Run", "exe", "notepad" }));
+            Assert.Equal(CalcError.Value, spread.GetFuncData("ACEBUTTON", "R1C1", new object[] { "Run", "exe", null }));
+        }
+
+        [Fact]
         public void TradeStatSumsTheTradesThatPassTheFilter()
         {
             var trades = new Trades(new Item("teva"));
