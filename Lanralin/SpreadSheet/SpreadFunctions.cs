@@ -83,7 +83,7 @@ namespace Lanralin.SpreadSheet
             ButtonInfoKind btnKind;
             // An unknown or empty kind name falls back to Exe, which then requires a non-empty
             // first argument.
-            if (!TryParseButtonInfoKind(props[1].ToString(), out btnKind))
+            if (!TryParseButtonInfoKind((props[1] ?? "").ToString(), out btnKind))
                 btnKind = ButtonInfoKind.Exe;
 
             Caption  = (props[0] ?? "").ToString();
