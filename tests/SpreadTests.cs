@@ -112,12 +112,13 @@ namespace Tests
         }
 
         [Fact]
-        public void AProgramButtonWithoutItsProgramIsAValueError()
+        public void AButtonOfNoKindIsAProgramButtonAndNeedsItsProgram()
         {
             var spread = new SpreadFuncsExecuter(m_Core.Core, "u1");
 
             Assert.Equal("Run Exe notepad", spread.GetFuncData("ACEBUTTON", "R1C1", new object[] { "Run", "exe", "notepad" }));
             Assert.Equal(CalcError.Value, spread.GetFuncData("ACEBUTTON", "R1C1", new object[] { "Run", "exe", null }));
+            Assert.Equal("Run Exe notepad", spread.GetFuncData("ACEBUTTON", "R1C1", new object[] { "Run", null, "notepad" }));
         }
 
         [Fact]
