@@ -94,16 +94,17 @@ namespace Solvelin.Ace.UI
 
             MziPage page = null;
             page = e.EventData as MziPage;
-            if (page == null) return;
+            if (page != null)
+            {
+                // Every tool an added page needs is ensured on the page's drawn panels.
+                MziControlDescription[] toolTypes =
+                    NeededToolAttribute.GetNeededTools(page);
+                if (toolTypes == null || toolTypes.Length == 0) return;
 
-            // Every tool the page needs is ensured on the page's drawn panels before the added
-            // control is looked at.
-            MziControlDescription[] toolTypes =
-                NeededToolAttribute.GetNeededTools(page);
-            if (toolTypes == null || toolTypes.Length == 0) return;
-
-            MziControlDescription toolDescription = null;
-            DrawnPanelByNeededTools(toolTypes, page.DrawnPanelCollection, ref toolDescription);
+                MziControlDescription toolDescription = null;
+                DrawnPanelByNeededTools(toolTypes, page.DrawnPanelCollection, ref toolDescription);
+                return;
+            }
 
             IMziControl control;
             control = e.EventData as IMziControl;
