@@ -364,9 +364,9 @@ namespace Solvelin.Ace.UI
             }
 
             // A page is found only when the new panel has a parent; a fresh view with no parent
-            // sends no ControlAddedToPage.
+            // sends no ControlAddedToPage, nor does a null control.
             MziPage page = MziPage.GetPage(m_MziControlPanel);
-            if (page != null)
+            if (page != null && value != null)
             {
                 /// Send ControlAddedToPage note
                 MziGui.OnAceApplicationEvent(AceApplicationEventType.ControlAddedToPage,value,page);
@@ -377,10 +377,12 @@ namespace Solvelin.Ace.UI
                 value.NotifyEvent(e);
             }
 
-            // Throws a NullReferenceException when value is null, so callers must not clear the
-            // control through this method.
-            m_MziControl.PropertyChanged += HandleMziControlPropertyChanged;
-            m_MziControl.CaptionChanged += HandleMziControlCaptionChanged;
+            // A null control, which clears the view, has no handlers to wire.
+            if (m_MziControl != null)
+            {
+                m_MziControl.PropertyChanged += HandleMziControlPropertyChanged;
+                m_MziControl.CaptionChanged += HandleMziControlCaptionChanged;
+            }
             OnPropertyChanged();
         }
 

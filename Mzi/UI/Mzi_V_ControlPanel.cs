@@ -72,7 +72,9 @@ namespace Solvelin.Ace.UI
 
             this.HandleCreated += new EventHandler(HandleHandleCreated);
 
-            m_RealContentPanel.MouseHover += new EventHandler(HandleMouseHover);
+            // A view without a control gets no content panel from Build.
+            if (m_RealContentPanel != null)
+                m_RealContentPanel.MouseHover += new EventHandler(HandleMouseHover);
         }
 
         private void HandleHandleCreated(object sender, EventArgs e)
