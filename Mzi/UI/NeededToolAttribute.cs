@@ -61,7 +61,7 @@ namespace Solvelin.Ace.UI
             }
 
             Type objType = control.GetType();
-            MziControlDescription mzcd = MziGui.Application.AceControlsManager.GetMziControlDescription(neededToolFullTypeName);
+            MziControlDescription mzcd = AceControlsManager.Instance.GetMziControlDescription(neededToolFullTypeName);
             if (mzcd == null)
             {
                 throw new AceException("Bad type name: " + neededToolFullTypeName);
