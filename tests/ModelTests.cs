@@ -107,6 +107,19 @@ namespace Tests
             Assert.Equal(new[] { "1101", "1103" }, cluster.GetResultItems().Select(e => e.Symbol));
         }
 
+        // AND binds tighter than OR: last > 200 or (last > 100 and last < 120).
+        [Fact]
+        public void AndBindsTighterThanOr()
+        {
+            var core = new ItemsCore().Add("1101", "last", 150.0).Add("1102", "last", 90.0).Add("1103", "last", 250.0);
+            var cluster = new Cluster(core);
+            cluster.Parse("from 1101 + 1102 + 1103 where last > 200 or last > 100 and last < 120");
+
+            cluster.DoFilter();
+
+            Assert.Equal(new[] { "1103" }, cluster.GetResultItems().Select(e => e.Symbol));
+        }
+
         [Fact]
         public void ANegatedConjunctionKeepsItsMeaningWhenTheTextIsRebuilt()
         {
