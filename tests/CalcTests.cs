@@ -136,6 +136,29 @@ namespace Tests
                 Assert.EndsWith(", 103, 103, 103\n", (string)provider.GetData("calc-user", new Item("1101"), new Field("flow"), null));
             }, "CalcDate", "10/01/2025", "cpi", "100", "CpiDate", "15/12/2024");
         }
+
+        // A bond record with no link asset at all (null) has the empty asset key, as one whose
+        // asset the tables lack.
+        [Fact]
+        public void ABondWithNoLinkAssetHasTheEmptyAssetKey()
+        {
+            var core = new CalcCore();
+            CalcCore.WithParams(() =>
+            {
+                var paramManager = new ParamManager2(core.Core);
+                var coreBond = new CoreBond(core.Core, paramManager);
+                coreBond.BondManager.LoadBondsFromDB(double.NaN);
+                var rec = new BondRec { Code = 1101, Principal_PercentFinalYear = 100, ParValue = 100, Tax = 25 };
+                rec.SetSimpleBond(4.0, 1, new DateTime(2027, 1, 11), new DateTime(2020, 1, 11), new DateTime(2021, 1, 11));
+                rec.SetXDate(BondRec.BondXDateKind.Days, 1, true);
+                Assert.True(coreBond.BondManager.AddBondRec(rec));
+                var provider = new BondCalcProvider(paramManager, coreBond);
+                provider.Initialize(core.Core);
+
+                Assert.Equal("", provider.GetData("calc-user", new Item("1101"), new Field("asset_key"), null));
+                Assert.Equal("bondcommission", provider.GetData("calc-user", new Item("1101"), new Field("commission_key"), null));
+            }, "CalcDate", "10/01/2025", "cpi", "100", "CpiDate", "15/12/2024");
+        }
     }
 
     public class BSCalcProviderTests

@@ -883,18 +883,20 @@ namespace Lanralin.Core.Calculator
         }
 
         /// <summary>
-        /// TryGetValue throws on a null key, so the asset must not be null here.
+        /// TryGetValue throws on a null key, so a bond with no link asset (null) gets the empty key
+        /// without a lookup.
         /// </summary>
         private object AssetToKey(string asset)
         {
             string res = null;
-            if (m_AssetKeys.TryGetValue(asset, out res))
+            if (asset != null && m_AssetKeys.TryGetValue(asset, out res))
                 return res;
             return "";
         }
 
         /// <summary>
-        /// The same null-key rule applies to the interest base taken from the record.
+        /// TryGetValue throws on a null key, so the interest base taken from the record must not be
+        /// null here.
         /// </summary>
         private object InterestToKey(string intr)
         {
