@@ -286,6 +286,10 @@ namespace Lanralin
       {
         PerformUpgrade();
       }
+      else
+      {
+        IsOnUpgrade = false;
+      }
     }
 
     public virtual bool OnBeforePerformUpgrade()

@@ -95,6 +95,39 @@ namespace Tests
     }
 
     /// <summary>
+    /// The upgrade manager's base, with a subclass whose hook puts off an upgrade ready to be performed.
+    /// </summary>
+    public class UpgradeManagerTests
+    {
+        class PuttingOffUpgradeManager : UpgradeManager
+        {
+            public override bool OnBeforePerformUpgrade() { return false; }
+        }
+
+        [Fact]
+        public void AnUpgradePutOffBeforeItIsPerformedIsNoLongerUnderWay()
+        {
+            string down = TempDir.Make();
+            using (ZipArchive a = ZipFile.Open(Path.Combine(down, "m20zupg.zip"), ZipArchiveMode.Create))
+            using (var w = new StreamWriter(a.CreateEntry("info.dat").Open()))
+                w.Write("<upgrade><version/></upgrade>");
+            var upgrade = new PuttingOffUpgradeManager();
+            try
+            {
+                upgrade.Initialize("AceClient", down, "m20zupg.zip");
+                upgrade.HandleUpgrade();
+                Assert.True(File.Exists(Path.Combine(upgrade.UpgradeFolder, "info.dat")));
+                Assert.False(upgrade.IsOnUpgrade);
+            }
+            finally
+            {
+                upgrade.Cleanup();
+                Directory.Delete(upgrade.UpgradeFolder, true);
+            }
+        }
+    }
+
+    /// <summary>
     /// The client program's login: it is started (bin/Ace/AceClient.exe, its own user folder) with the
     /// dealer at a local listener that records what the client asks (its core hub's address, the
     /// "corehubdns" of the saved services). The client checks the address first; with a saved user
