@@ -65,8 +65,8 @@ namespace Lanralin.Core
                     m_Client.DataReceived(DataTable, Error);
                 return;
             }
-            Error = null;
             DataTable = resTable;
+            Error = null;
             if (m_Client != null)
                 m_Client.DataReceived(DataTable, Error);
         }
