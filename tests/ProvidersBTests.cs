@@ -160,6 +160,20 @@ namespace Tests
             Assert.Equal("1135912", ((XmlElement)root.SelectSingleNode("Solvelin.Ace.Finance.Chain[@Symbol='M2k.Bonds']/Solvelin.Ace.Finance.Item")).GetAttribute("Symbol"));
             Assert.Empty(root.SelectNodes("Solvelin.Ace.Finance.Chain[@Symbol='^OTHER_']/*"));   // every security has its branch
         }
+
+        [Fact]
+        public void TheSalaryFilesCsvIsReadInTheWesternCodePage()
+        {
+            string csv = TempDir.Make();
+            File.WriteAllText(Path.Combine(m_Dir, "m2kSal.fld"), "5,Name,22,String\n");
+            File.WriteAllBytes(Path.Combine(m_Dir, "m2kSal.val"), new byte[] { 0x31, 0x2C, 0x22, 0x43, 0x61, 0x66, 0xE9, 0x22, 0x0A });   // 1,"Café" in code page 1252
+            var daily = System.Runtime.Serialization.FormatterServices.GetUninitializedObject(typeof(SolvelinDaily));
+            var flags = BindingFlags.Instance | BindingFlags.NonPublic;
+            typeof(SolvelinDaily).GetField("m_M2kDir", flags).SetValue(daily, m_Dir);
+            typeof(SolvelinDaily).GetField("m_M2kCsvDir", flags).SetValue(daily, csv);
+            typeof(SolvelinDaily).GetMethod("MakeCsvFile", flags).Invoke(daily, new object[] { "m2kSal.val", false, null, null });
+            Assert.Equal("1,\"Café\"", File.ReadAllLines(Path.Combine(csv, "m2kSal.csv"))[1]);
+        }
     }
 
     /// <summary>

@@ -38,11 +38,11 @@ namespace Solvelin.Ace.Daily
         List<FieldInfo> m_Fields;
         string m_FldFile;
         string m_ValFile;
-        HebEncoding m_Encoding;
+        Encoding m_Encoding;
 
-        public FldValReader(string valFileName)
+        public FldValReader(string valFileName, Encoding encoding = null)
         {
-            m_Encoding = new HebEncoding();
+            m_Encoding = encoding ?? new HebEncoding();
             m_ValFile = valFileName;
             // The .fld path is the .val path with its extension swapped, case-insensitively; a
             // name not ending in .val leaves both paths the same.
@@ -50,9 +50,9 @@ namespace Solvelin.Ace.Daily
             Init();
         }
 
-        public FldValReader(string valFileName, string fldFileName)
+        public FldValReader(string valFileName, string fldFileName, Encoding encoding = null)
         {
-            m_Encoding = new HebEncoding();
+            m_Encoding = encoding ?? new HebEncoding();
             m_ValFile = valFileName;
             m_FldFile = fldFileName;
             Init();

@@ -496,7 +496,6 @@ namespace Solvelin.Ace.Daily
 			if(String.IsNullOrEmpty(csvFile))
 				csvFile = Path.ChangeExtension(srcFile, ".csv");
 			string dst = Path.Combine(m_M2kCsvDir, csvFile);
-			// The encoding chosen here is not passed to FldValReader.
 			Encoding enc = Encoding.GetEncoding(Hebrew.OemCodePage);
 			if(!isHebOem)
 				enc = Encoding.GetEncoding("windows-1252"); //Windows Western europe - page code 1252
@@ -506,9 +505,9 @@ namespace Solvelin.Ace.Daily
 			{
 				FldValReader vr = null;
 				if(fldPath == null)
-					vr = new FldValReader(src);
+					vr = new FldValReader(src, enc);
 				else
-					vr = new FldValReader(src, fldPath);
+					vr = new FldValReader(src, fldPath, enc);
 				vr.SaveToCsv(dst);
 				Logger.WriteInfo("Done.");
 			}
