@@ -122,6 +122,16 @@ namespace Tests
         }
 
         [Fact]
+        public void ADateButtonOfEmptyDateAndFormatShowsToday()
+        {
+            var spread = new SpreadFuncsExecuter(m_Core.Core, "u1");
+            string today = DateTime.Today.ToString("dd-MM-yyyy");
+
+            Assert.Equal(today + " Date x ", spread.GetFuncData("ACEBUTTON", "R1C1", new object[] { "", "date", "x", null }));
+            Assert.Equal(today + " Date x ", spread.GetFuncData("ACEBUTTON", "R1C1", new object[] { "", "date", "x", "", null }));
+        }
+
+        [Fact]
         public void TradeStatSumsTheTradesThatPassTheFilter()
         {
             var trades = new Trades(new Item("teva"));

@@ -158,9 +158,10 @@ namespace Lanralin.SpreadSheet
             else if (Kind == ButtonInfoKind.Date)
             {
                 DateTime dt = DateTime.Today;
-                // props[3] may be a spreadsheet date serial or a date string. When parsing fails,
-                // the error text set here is overwritten by the assignment of dt below.
-                if (props.Length > 3)
+                // props[3] may be a spreadsheet date serial or a date string; an empty one keeps
+                // today. When parsing fails, the error text set here is overwritten by the
+                // assignment of dt below.
+                if (props.Length > 3 && Args[1] != "")
                 {
                     object o = props[3];
                     string s = o.ToString();
@@ -173,8 +174,9 @@ namespace Lanralin.SpreadSheet
                 }
                 Value = dt;
                 string format = "dd-MM-yyyy";
-                // props[4] optionally supplies the caption's date format.
-                if (props.Length > 4)
+                // props[4] optionally supplies the caption's date format; an empty one keeps the
+                // default.
+                if (props.Length > 4 && Args[2] != "")
                     format = props[4].ToString();
                 if (string.IsNullOrEmpty(Caption))
                     Caption = dt.ToString(format);
