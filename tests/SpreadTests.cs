@@ -189,6 +189,17 @@ namespace Tests
             again.RecalculateSheets();
             Assert.Equal(6.0, again.ActiveSheetData.GetCellValue(2, 1));
         }
+
+        [Fact]
+        public void SavingIntoAMissingFolderReportsTheFailure()
+        {
+            var book = new Workbook(new EmptySpreadFuncExecuter());
+            Assert.True(book.LoadFromXml(SheetXml.Make(SheetXml.Cell(0, 0, "1+1"))));
+            string dir = TempDir.Make();
+
+            Assert.False(book.SaveToFile(Path.Combine(dir, "missing", "book.ace")));
+            Assert.True(book.SaveToFile(Path.Combine(dir, "book.ace")));
+        }
     }
 
     /// <summary>

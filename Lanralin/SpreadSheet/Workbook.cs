@@ -305,17 +305,19 @@ namespace Lanralin.SpreadSheet
 		/// Save a sheet file on a given path.
 		/// </summary>
 		/// <param name="fileName">The file to save to.</param>
-		public void SaveToFile(string fileName)
+		/// <returns>True if saved successfully.</returns>
+		public bool SaveToFile(string fileName)
 		{
-			SaveSheetsToFile(fileName, m_Sheets,false);
+			return SaveSheetsToFile(fileName, m_Sheets,false);
 		}
 
 		/// <summary>
 		/// Save a Data on a given path.
 		/// </summary>
-		public void SaveDataToFile(string fileName)
+		/// <returns>True if saved successfully.</returns>
+		public bool SaveDataToFile(string fileName)
 		{
-			SaveSheetsToFile(fileName, m_Sheets,true);
+			return SaveSheetsToFile(fileName, m_Sheets,true);
 		}
 		/// <summary>
 		/// Returns a subPath value. 
