@@ -161,6 +161,24 @@ namespace Tests
         }
     }
 
+    public class BatTests
+    {
+        [Fact]
+        public void AVariableThatIsNotSetReadsAsEmpty()
+        {
+            Logger.CloseLogFile();
+            Logger.Init(Logger.RenameType.EveryDay, TempDir.Make(), "bat", false);
+            try
+            {
+                Assert.Equal("", new Lanralin.Utils.bat().Val("%no_such_var%"));
+            }
+            finally
+            {
+                Logger.CloseLogFile();
+            }
+        }
+    }
+
     public class AceFileTests
     {
         [Fact]

@@ -151,7 +151,8 @@ namespace Lanralin.Utils
 
     public string Val(string key)
     {
-      return S(this[key]);
+      // A variable that is not set reads as empty, as in batch.
+      return S(this[key] ?? string.Empty);
     }
 
     public void Set(string key, string value)
