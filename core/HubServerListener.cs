@@ -268,8 +268,11 @@ namespace Lanralin.Core
       {
         var bufferLength = Math.Min(contentLength, Math.Max(socket.Available, socket.ReceiveBufferSize));
         var bytes = new byte[bufferLength];
-        var form = socket.Receive(bytes, bufferLength, SocketFlags.None);
-        postData = Encoding.UTF8.GetString(bytes, 0, form);
+        var body = new MemoryStream();
+        // the body may come in several segments, and be longer than the buffer: read up to its length
+        for (int form; body.Length < contentLength && (form = socket.Receive(bytes, (int)Math.Min(bufferLength, contentLength - body.Length), SocketFlags.None)) > 0; )
+          body.Write(bytes, 0, form);
+        postData = Encoding.UTF8.GetString(body.ToArray());
       }
 
       NameValueCollection query = null;
