@@ -289,7 +289,7 @@ namespace Lanralin.Core
       q = q.FastToLower();
 
       var didHandle = HandleProxyRequest(socket, q, method, url, service, postData, contentType, remoteAddress);
-      if (didHandle) return true;
+      if (didHandle) return socket.Connected; // a download closes its connection: it is not kept
 
       if (!m_ProxyOnly) {
         SendStatus(socket, HttpStatusCode.BadRequest, "bad non-proxy req", remoteAddress, true);
@@ -333,7 +333,7 @@ namespace Lanralin.Core
       return true;
     }
 
-    // return true if should continue, return false if has handled the request and can be removed
+    // return true if has handled the request, return false if it is not a proxied service (the hub's own follow)
     private bool HandleProxyRequest(Socket socket, string service, string method, string url, string query, string postData, string contentType, string remoteAddress)
     {
       switch (service)
@@ -342,8 +342,8 @@ namespace Lanralin.Core
         case "/downloads":
         case "/packages":
           var handled = HubDownloadsServ.Instance.HandleDownloadService(service, socket, url, query, remoteAddress);
-          if (handled) return false;
-          return true;
+          if (handled) return true;
+          return false;
         case "/ext":
           var inStatus1 = HttpStatusCode.InternalServerError;
           string outStr;
