@@ -291,9 +291,9 @@ namespace Lanralin.Core
       var didHandle = HandleProxyRequest(socket, q, method, url, service, postData, contentType, remoteAddress);
       if (didHandle) return socket.Connected; // a download closes its connection: it is not kept
 
-      if (!m_ProxyOnly) {
+      if (m_ProxyOnly) {
         SendStatus(socket, HttpStatusCode.BadRequest, "bad non-proxy req", remoteAddress, true);
-        return true;
+        return false;
       }
 
       switch (q)

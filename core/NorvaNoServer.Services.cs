@@ -31,9 +31,9 @@ namespace Lanralin.Core
         {
             String prefix = (Lanralin.Core.Properties.HubServer.Default.HubListenerPrefix ?? "").Trim();
             int port = Lanralin.Core.Properties.HubServer.Default.HubListenPort;
-            // The hub server is told to save only when the Save flag is set in m_HubMode; the
-            // third argument is true when that flag is clear.
-            m_HttpHubServer = new HubHttpServer(prefix, port, (m_HubMode & CoreHubMode.Save) == 0);
+            // A core that is no hub server (a dealer proxy alone) only proxies: the third argument is
+            // true when the Server flag is clear in m_HubMode.
+            m_HttpHubServer = new HubHttpServer(prefix, port, (m_HubMode & CoreHubMode.HubServerOnly) == 0);
             if (m_HttpHubServer.StartServer())
                 Lanralin.Logger.WriteInfo("HttpHubServer started OK on {0} and {1}", prefix, port);
             else
