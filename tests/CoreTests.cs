@@ -452,7 +452,7 @@ namespace Tests
     /// The core process with its feeds' providers enabled as a user enables them in core.exe.config, each reading its
     /// stand-in on a free port of 127.0.0.1: K300 (K300Feed, from a data file of its own), Yahoo (YahooQuotes, as the
     /// web proxy of Connection's ProxyUrl, a user-scoped setting), M2k (the terminal's stand-in m2k.exe, which the
-    /// provider starts from its folder); and a core hub (HubMode Server) on HubListenPort.
+    /// provider starts from its folder); and a core hub (HubMode Server, Save: a full hub, not a proxy alone) on HubListenPort.
     /// </summary>
     public sealed class CoreFeedsProcess : CoreProcess
     {
@@ -496,7 +496,7 @@ namespace Tests
             Set(config, "M2kProvider", "M2Kport", m2kPort.ToString());
             Set(config, "M2kProvider", "MgmConfigurationPath", M2kFolder);
             HubPort = FreePort();
-            Set(config, "Settings", "HubMode", "Server");
+            Set(config, "Settings", "HubMode", "Server, Save");
             Set(config, "HubServer", "HubListenPort", HubPort.ToString());
             HubPrefixPort = FreePort();
             Set(config, "HubServer", "HubListenerPrefix", "http://127.0.0.1:" + HubPrefixPort + "/");
@@ -578,6 +578,22 @@ namespace Tests
                 // the hub's root (its basic info) asked twice on one connection: the second on the kept-alive one
                 Assert.Contains("\"status\"", HubAsk(other, "/"));
                 Assert.Contains("\"status\"", HubAsk(other, "/"));
+            }
+        }
+
+        [Fact]
+        public void TheCoreHubReadsAPostedBodyThatComesInSegments()
+        {
+            string token = m_Core.Login("user1");
+            string body = "token=" + Uri.EscapeDataString(token) + "&info=" + Uri.EscapeDataString("{\"Tables\":[]}");
+            using (var socket = HubConnection())
+            {
+                // a client core's alive command, its body sent in two parts
+                socket.Send(System.Text.Encoding.ASCII.GetBytes("POST /hubcmd?cmd=alive HTTP/1.1\r\nHost: 127.0.0.1\r\nContent-Length: " + body.Length + "\r\n\r\n" + body.Substring(0, 10)));
+                Thread.Sleep(500);
+                socket.Send(System.Text.Encoding.ASCII.GetBytes(body.Substring(10)));
+
+                Assert.StartsWith("HTTP/1.1 200", HubReceive(socket));
             }
         }
 
