@@ -152,8 +152,9 @@ namespace Lanralin.Core
 				if (resetUpdates && m_TableImage != null && ((m_Owner.CoreServer.HubMode & CoreHubMode.Server) == 0))
 					return m_TableImage;
 
-				// The cached image is reused only while it is under 5 minutes old and no retained
-				// update is newer than the image counter.
+				// The cached image is reused only while it is under 5 minutes old and the retained
+				// updates still reach back to the image counter (the oldest is not newer than it), so
+				// the updates after the image can follow it.
 				if (m_TableImage != null && m_ImageTime.AddMinutes(5) > DateTime.Now)
 				{
 					if (m_CurrUpdates.Count == 0 || (m_CurrUpdates.Count > 0 && m_CurrUpdates[0].Counter <= m_ImageUpdateCounter))
