@@ -779,6 +779,11 @@ namespace Tests
                     var controls = mesh.AceFrameWinCollection.Cast<MziFrameWin>()
                         .Select(w => (MziControlBase)((MziArticle)w.MziSplitterPanel.Control).GetSelectedControl()).ToArray();
                     Assert.Equal(new[] { "AceMessagesControl", "AceTicker" }, controls.Select(c => c.GetType().Name).OrderBy(n => n));
+                    // a copy of the table (a duplicated page's) keeps sources of its own
+                    var table = controls.OfType<AceMessagesControl>().Single();
+                    var copy = (AceMessagesControl)table.Clone();
+                    copy.Props.SourcesToShow.Add(new AceMessageSource(new Lanralin.Message.LanralinMessageSource(Lanralin.Message.LanralinMessageType.RSS, 1, "Exchange")));
+                    Assert.Empty(table.Props.SourcesToShow);
                     foreach (var control in controls)
                         control.ActiveStatus = true;
                     // closing the window disposes them: each is made inactive while it is whole

@@ -617,7 +617,7 @@ namespace Solvelin.Ace.UI
 		{
 			AceMessagesControl clone = base.Clone() as AceMessagesControl;
 			clone.Panel2Percent = this.Panel2Percent;
-			clone.Props = this.Props;
+			clone.Props = new AceMessagesControlProperties(this.Props.SourcesToShow.Copy());
 			clone.FilterTopN = this.FilterTopN;
 			clone.ReadFilter = this.ReadFilter;
 			clone.DAStyleIndex = this.DAStyleIndex;
