@@ -1284,9 +1284,8 @@ namespace Solvelin.Ace.UI
         {
             get
             {
-                // This assumes the root panel is present. It throws once the root has been
-                // detached by TransformSplitters.
-                return m_RootPanel.Controls[0] as MziSplitterPanel;
+                // Null once the root has been detached by TransformSplitters.
+                return m_RootPanel == null ? null : m_RootPanel.Controls[0] as MziSplitterPanel;
             }
         }
         #endregion
