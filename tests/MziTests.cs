@@ -84,6 +84,23 @@ namespace Tests
             }
         }
 
+        // A mesh whose splitter panes became floating windows (TransformSplitters) has no root panel: a page's
+        // command other than a split passes it by, and a copy of the page has no root either.
+        [Fact]
+        public void AMeshWhoseSplittersBecameWindowsTakesCommandsAndCopiesWithoutItsRoot()
+        {
+            using (new ClientApp())
+            using (MziMesh mesh = new MziMesh())
+            {
+                mesh.TransformSplitters();
+                mesh.MenuClick("MziPage", "Paste", null);
+                using (MziMesh copy = mesh.Clone())
+                {
+                    Assert.Null(copy.RootPanel);
+                }
+            }
+        }
+
         // DependsOn: the property named is loaded first, whatever the order of the elements.
         public class Holder : MziObjectNoId
         {

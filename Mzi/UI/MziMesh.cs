@@ -1567,12 +1567,15 @@ namespace Solvelin.Ace.UI
         }
 
         /// <summary>
-        /// The root panel and every floating window are copied in depth. The copies go into the new
+        /// The root panel and every floating window are copied in depth; a mesh whose root was
+        /// detached by TransformSplitters gives a clone without one. The copies go into the new
         /// mesh in reverse, so the stacking order matches this mesh.
         /// </summary>
         public MziMesh Clone()
         {
-            MziMesh mesh = new MziMesh(this.RootPanel.Clone());
+            MziMesh mesh = new MziMesh(this.RootPanel == null ? null : this.RootPanel.Clone());
+            if (this.RootPanel == null)
+                mesh.TransformSplitters();
 
             m_AceFrameWinCollection = AceFrameWinCollection;
             // Iterating backwards to preserv the winsoows order 
