@@ -672,17 +672,17 @@ namespace Solvelin.Ace.UI
 
         public override void OnClusterUpdate(ClusterUpdates updates)
         {
-            base.OnClusterUpdate(updates);
-
             // Ticker items and scroller lists are touched only on the UI thread; an update from
-            // another thread is re-sent there with a blocking Invoke and handled by the re-entered
-            // call.
+            // another thread is re-sent there with a blocking Invoke and handled, base included,
+            // by the re-entered call.
             if (MziGui.Application.AceBar.InvokeRequired)
             {
                 Action mAction = () => { OnClusterUpdate(updates); };
                 MziGui.Application.AceBar.Invoke(mAction);
                 return;
             }
+
+            base.OnClusterUpdate(updates);
 
             // A change in the column count makes every queued TickerItem stale, so the list and
             // the scroller are cleared before the new updates are added.
